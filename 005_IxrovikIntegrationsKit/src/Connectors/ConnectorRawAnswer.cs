@@ -1,0 +1,6 @@
+using System.Net;
+
+namespace Ixrovik.Integrations.Kit.Connectors;
+
+// An answer kept as it arrived: its status, its content type and its raw bytes.
+public sealed record ConnectorRawAnswer(HttpStatusCode Status, string ContentType, byte[] Body);

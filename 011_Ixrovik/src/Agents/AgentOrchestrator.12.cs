@@ -1,0 +1,6 @@
+using System;
+
+namespace Ixrovik.Agents {
+    public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprovalService, IDisposable {
+    }
+}

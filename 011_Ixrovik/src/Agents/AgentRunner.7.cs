@@ -1,0 +1,6 @@
+namespace Ixrovik.Agents
+{
+    public partial class AgentRunner
+    {
+    }
+}

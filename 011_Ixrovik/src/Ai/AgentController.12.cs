@@ -1,0 +1,6 @@
+namespace Ixrovik.Ai
+{
+    public partial class AgentController : BaseController
+    {
+    }
+}

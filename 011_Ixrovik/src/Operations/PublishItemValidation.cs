@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Ixrovik.Operations
+{
+  public static class PublishItemValidation
+  {
+    /// <summary>
+    /// Any value other than "republish" in any casing, null included, becomes "smart", so callers
+    /// never see an unknown mode.
+    /// </summary>
+    public static string NormalizePublishMode(string publishMode)
+    {
+      return string.Equals(publishMode, "republish", StringComparison.OrdinalIgnoreCase)
+        ? "republish"
+        : "smart";
+    }
+
+    /// <summary>
+    /// Null input gives an empty list; blank entries are dropped, the rest trimmed and deduplicated
+    /// ignoring case, keeping the first spelling.
+    /// </summary>
+    public static IReadOnlyList<string> NormalizeSelections(IEnumerable<string> values)
+    {
+      return values?
+        .Where(x => !string.IsNullOrWhiteSpace(x))
+        .Select(x => x.Trim())
+        .Distinct(StringComparer.OrdinalIgnoreCase)
+        .ToList() ?? new List<string>();
+    }
+  }
+}

@@ -1,0 +1,6 @@
+namespace Ixrovik.Operations;
+
+/// <summary>
+/// Looks up the versioning state of a content store.
+/// </summary>
+public delegate bool? StoreVersioningLookup(string storeId);

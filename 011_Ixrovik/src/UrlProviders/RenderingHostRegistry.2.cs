@@ -1,0 +1,38 @@
+using Ixrovik.Integrations.IIS;
+using Ixrovik.Items;
+using Ixrovik.Settings;
+using Ixrovik.Strings;
+
+namespace Ixrovik.UrlProviders;
+
+/// <summary>Re-implements the retained rendering-host registry through native settings and IIS.</summary>
+public interface IRenderingHostRegistry
+{
+    IReadOnlyList<RenderingHostEntry> GetEntries();
+    RenderingHostEntry? FindByName(string name);
+    /// <summary>
+    /// Candidates are site names to try; null entries are allowed.
+    /// </summary>
+    RenderingHostEntry? FindBySite(params string?[] siteNameCandidates);
+}
+
+public enum RenderingHostMode
+{
+    /// <summary>
+    /// Explicit values keep the stored and serialized numbers stable, so do not reorder these
+    /// members.
+    /// </summary>
+    Proxy = 0,
+    Direct = 1,
+}
+
+public class RenderingHostEntry
+{
+    public string? Name { get; set; }
+    /// <summary>
+    /// A new entry defaults to Proxy.
+    /// </summary>
+    public RenderingHostMode Mode { get; set; } = RenderingHostMode.Proxy;
+    public string? LinkDatabaseConnectionString { get; set; }
+    public Guid? SxaPredefinedRenderingHostItemId { get; set; }
+}

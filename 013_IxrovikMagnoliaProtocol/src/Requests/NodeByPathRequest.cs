@@ -1,0 +1,9 @@
+using System.Text.Json.Serialization;
+
+namespace Ixrovik.Magnolia.Protocol.Requests;
+
+/// <remarks>Passing <see cref="Owned"/> marks the nodes as owned by the caller. Absent / false leaves ownership untouched and is omitted from the wire.</remarks>
+public sealed record NodeByPathRequest(
+    [property: JsonPropertyName("ws")] string Workspace,
+    IReadOnlyList<string> Paths,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool Owned = false);

@@ -1,0 +1,11 @@
+namespace Ixrovik.Contentful.Cma;
+
+/// <summary>The CMA answered 403 <c>AccessDenied</c> for a <em>management</em> resource
+/// family: the token cannot read the requested scope. Distinct from
+/// <see cref="CmaUnauthorizedException"/>, whose 401 means the token itself is
+/// refused.</summary>
+public sealed class CmaForbiddenException : Exception
+{
+    /// <summary>The credential whose token was refused.</summary>
+    public CredentialRef Credential { get; }
+}

@@ -1,0 +1,6 @@
+namespace Ixrovik.Contentful.Cma;
+
+/// <summary>
+/// Record equality compares Id and Name by value.
+/// </summary>
+public sealed record ContentfulEnvironmentSummary(string Id, string Name);

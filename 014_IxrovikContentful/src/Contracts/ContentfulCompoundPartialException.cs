@@ -1,0 +1,10 @@
+namespace Ixrovik.Contentful.Contracts;
+
+/// <summary>Internal detail of a partially applied compound add.</summary>
+internal sealed class ContentfulCompoundPartialException : Exception
+{
+    /// <summary>
+    /// The record of what was applied before the compound add stopped partway.
+    /// </summary>
+    public ContentfulCompoundAddPartialEvidence Evidence { get; }
+}

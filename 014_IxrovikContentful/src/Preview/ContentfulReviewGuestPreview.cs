@@ -1,0 +1,172 @@
+using System.Net;
+using Ixrovik.Extensions.Preview;
+
+namespace Ixrovik.Contentful.Preview;
+
+// Serves a review guest's preview reads from Contentful: the guest is admitted, the read is
+// made with the guest's own key, and the answer is passed on as JSON, as "not found", or as a
+// named refusal.
+internal sealed class ContentfulReviewGuestPreview : IReviewGuestPreviewExtension
+{
+    private readonly IContentfulPreviewApi _api;
+    private readonly ContentfulOptions _options;
+    private readonly ContentfulReviewGuestAdmission _admission;
+
+    internal ContentfulReviewGuestPreview(ContentfulOptions options,
+        IContentfulPreviewApi api, Func<DateTimeOffset>? now = null,
+        ContentfulReviewGuestAdmission? admission = null)
+    {
+        _options = options ?? throw new ArgumentNullException(nameof(options));
+        _api = api ?? throw new ArgumentNullException(nameof(api));
+        // The clock is used only when no admission is given; a supplied admission brings its own.
+        _admission = admission ?? new ContentfulReviewGuestAdmission(options, now);
+    }
+
+    // Present when the provider reads as the person, has a CMA gateway and has review guest
+    // access bound; null otherwise.
+    internal static ContentfulReviewGuestPreview? For(ContentfulItemProvider provider)
+    {
+        ArgumentNullException.ThrowIfNull(provider);
+        // All three conditions must hold. Missing any one means this provider serves no review
+        // guests, so the caller gets null.
+        return provider.ReadsAsPerson &&
+               provider.CmaGateway is not null
+               && provider.ReviewGuests is { } access
+            ? new ContentfulReviewGuestPreview(provider.Options, access.Api, admission: access.Admission)
+            : null;
+    }
+
+    public async Task<PersonPreviewAnswer> ServeReviewGuestAsync(PersonPreviewRead read,
+        PersonPreviewReviewGuest guest, CancellationToken cancellationToken)
+    {
+        // The invocation carries the request path, so admission sees exactly which resource the
+        // guest is about to read.
+        ContentfulPreviewRequest request = ContentfulPreviewKinds.TypeFor(read);
+        var invocation = new ContentfulReviewGuestAdmission.Invocation(
+            nameof(ContentfulReviewGuestPreview),
+            nameof(ServeReviewGuestAsync),
+            PathOf(request));
+
+        ContentfulReviewGuestAdmission.Scope scope =
+            await _admission.AdmitAsync(read, guest, invocation, cancellationToken)
+                .ConfigureAwait(false);
+        // A refused guest gets the refusal as is, and nothing is read from Contentful.
+        if (scope.Refuse is { } refused)
+        {
+            return refused;
+        }
+
+        ContentfulPreviewApiAnswer answer;
+        // The admission scope is ended in finally, so it closes even when the read throws or is
+        // cancelled. It closes before the answer is inspected.
+        try
+        {
+            answer = await _api.ReadAsync(request, scope.Access.AccessToken, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        finally
+        {
+            await _admission.EndAsync(scope, invocation, cancellationToken).ConfigureAwait(false);
+        }
+
+        // A 404 is checked before the success range, so it becomes "not found" rather than a
+        // refusal.
+        if (answer.Status == (int)HttpStatusCode.NotFound)
+        {
+            return NotFound(request);
+        }
+
+        // Any 2xx counts as success, from 200 through 299. Every other status is named by Failed.
+        return answer.Status >= 200 && answer.Status < 300
+            ? ContentfulPreviewShape.Json(answer.Body)
+            : Failed(answer);
+    }
+
+    /// <summary>
+    /// The id is escaped, so an id holding "/" or "?" stays a single path segment.
+    /// </summary>
+    private string EntryPath(string id) =>
+        _admission.EnvironmentPath + "/entries/" + Uri.EscapeDataString(id);
+
+    // The request path for each kind of preview read, within the admitted environment
+    // (the space itself is addressed by its id alone).
+    private string PathOf(ContentfulPreviewRequest request)
+    {
+        // Each id is escaped for the same reason. An unknown kind throws rather than building a
+        // path.
+        return request.Kind switch
+        {
+            ContentfulPreviewKind.Space =>
+                "/spaces/" + Uri.EscapeDataString(_options.SpaceId),
+            ContentfulPreviewKind.Locales =>
+                _admission.EnvironmentPath + "/locales",
+            ContentfulPreviewKind.ContentTypes =>
+                _admission.EnvironmentPath + "/content_types",
+            ContentfulPreviewKind.ContentType =>
+                _admission.EnvironmentPath + "/content_types/" + Uri.EscapeDataString(request.Id),
+            ContentfulPreviewKind.Entries =>
+                _admission.EnvironmentPath + "/entries",
+            ContentfulPreviewKind.Entry =>
+                EntryPath(request.Id),
+            ContentfulPreviewKind.Assets =>
+                _admission.EnvironmentPath + "/assets",
+            ContentfulPreviewKind.Asset =>
+                _admission.EnvironmentPath + "/assets/" + Uri.EscapeDataString(request.Id),
+            _ => throw new ArgumentOutOfRangeException(nameof(request), request.Kind,
+                "Unknown preview read.")
+        };
+    }
+
+    private static string QueryOf(string? query)
+    {
+        // Every leading "?" is stripped and one is put back. For example, "??a=1" gives "?a=1",
+        // "a=1" gives "?a=1", and "?" or null gives "".
+        string trimmed = (query ?? string.Empty).TrimStart('?');
+        return trimmed.Length == 0 ? string.Empty : "?" + trimmed;
+    }
+
+    // A 404 is answered as "not found", naming the kind of thing that was asked for.
+    private PersonPreviewAnswer NotFound(ContentfulPreviewRequest request) =>
+        ContentfulPreviewShape.NotFound(
+            request.Kind switch
+            {
+                ContentfulPreviewKind.Assets or ContentfulPreviewKind.Asset => "Asset",
+                ContentfulPreviewKind.ContentTypes or ContentfulPreviewKind.ContentType =>
+                    "ContentType",
+                ContentfulPreviewKind.Space => "Space",
+                _ => "Entry"
+            },
+            request.Id ?? _options.SpaceId,
+            _options.SpaceId,
+            _options.Environment);
+
+    // Contentful's refusals, named from the status it answered with.
+    private PersonPreviewAnswer Failed(ContentfulPreviewApiAnswer answer)
+    {
+        // The guest is told 400 for 400 or 422, and 403 for 401 or 403, since the guest's own key
+        // was rejected. A 429 passes on Contentful's Retry-After, and anything else becomes 502.
+        return answer.Status switch
+        {
+            400 or 422 =>
+                Refuse(400, "preview-parameter-invalid",
+                    "Contentful refused this query for the review's preview; nothing was read."),
+            401 or 403 =>
+                Refuse(403, "preview-review-guest-not-served",
+                    ContentfulReviewGuestAccess.RejectedKeyRefusal(_options)),
+            429 =>
+                ContentfulPreviewShape.Error(429,
+                    new PersonPreviewRefusal("preview-cms-throttled",
+                        "Contentful is throttling the review's preview reads; the preview can be read again shortly."),
+                    answer.RetryAfter),
+            _ =>
+                Refuse(502, "preview-cms-unavailable",
+                    "Contentful could not answer the preview read.")
+        };
+    }
+
+    /// <summary>
+    /// A plain refusal carries no retry hint.
+    /// </summary>
+    private static PersonPreviewAnswer Refuse(int status, string code, string words) =>
+        ContentfulPreviewShape.Error(status, new PersonPreviewRefusal(code, words), null);
+}

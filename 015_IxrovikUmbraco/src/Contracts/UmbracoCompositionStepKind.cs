@@ -1,0 +1,11 @@
+namespace Ixrovik.Umbraco.Contracts;
+
+/// <summary>
+/// One step of a composition change.
+/// </summary>
+internal enum UmbracoCompositionStepKind
+{
+    Take,
+    Put,
+    Move,
+}

@@ -1,0 +1,13 @@
+namespace Ixrovik.Umbraco.Http;
+
+/// <summary>
+/// The site API a request goes to.
+/// </summary>
+public enum UmbracoApi
+{
+    Token,
+    Management,
+    Package,
+    Delivery,
+    MediaFile,
+}

@@ -1,0 +1,23 @@
+namespace Ixrovik.Changes;
+
+/// <summary>
+///     The item, and when IncludesDescendants is true its whole subtree, has been unpublished for one or more
+///     languages. LanguageNames is the list of languages for this unpublish call.
+/// </summary>
+public sealed class ContentItemUnpublishedEvent : ContentLifecycleEvent
+{
+    /// <summary>
+    /// Same shape as the published event, without a version.
+    /// </summary>
+    public ContentItemUnpublishedEvent(
+        string databaseName,
+        string targetName,
+        Guid itemId,
+        bool includesDescendants,
+        IReadOnlyList<string> languageNames,
+        Ixrovik.Content.ActingSubject actor,
+        DateTimeOffset occurredAtUtc)
+        : base(databaseName, targetName, itemId, includesDescendants, languageNames, actor, occurredAtUtc)
+    {
+    }
+}

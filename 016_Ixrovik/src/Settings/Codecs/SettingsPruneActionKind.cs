@@ -1,0 +1,8 @@
+namespace Ixrovik.Settings.Codecs;
+
+public enum SettingsPruneActionKind
+{
+	Delete,
+
+	Update
+}

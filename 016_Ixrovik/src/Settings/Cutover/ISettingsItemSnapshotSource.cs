@@ -1,0 +1,8 @@
+namespace Ixrovik.Settings.Cutover;
+
+public interface ISettingsItemSnapshotSource
+{
+	string Description { get; }
+
+	SettingsItemSnapshot Read();
+}

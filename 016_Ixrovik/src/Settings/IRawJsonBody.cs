@@ -1,0 +1,8 @@
+using Newtonsoft.Json.Linq;
+
+namespace Ixrovik.Settings;
+
+public interface IRawJsonBody
+{
+	JToken Read();
+}

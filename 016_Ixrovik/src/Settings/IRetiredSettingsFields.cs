@@ -1,0 +1,6 @@
+namespace Ixrovik.Settings;
+
+public interface IRetiredSettingsFields
+{
+	bool IsRetired(string area, string fieldName);
+}

@@ -1,0 +1,7 @@
+namespace Ixrovik.Settings;
+
+public interface IReviewsSettingsStore
+{
+	ReviewsSettings Get();
+	void Update(ReviewsSettingsPatch patch);
+}

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Ixrovik.Settings;
+
+public interface ISamplePromptStore
+{
+	IReadOnlyList<SamplePromptConfig> GetAll();
+}

@@ -1,0 +1,7 @@
+namespace Ixrovik.Settings;
+
+public interface ISearchSettingsStore
+{
+	SearchSettings Get();
+	void Update(SearchSettingsPatch patch);
+}

@@ -1,0 +1,9 @@
+namespace Ixrovik.Settings;
+
+public interface ISettingsChangeObserver
+{
+	/// <summary>
+	/// Called for each agent settings change.
+	/// </summary>
+	void OnChanged(AgentSettingsChangedEvent change);
+}

@@ -1,0 +1,6 @@
+namespace Ixrovik.Settings;
+
+public interface ITextCompletionSettingsStore
+{
+	TextCompletionSettings Get();
+}

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Ixrovik.Settings;
+
+public interface IWorkspaceStore
+{
+	IReadOnlyList<WorkspaceConfig> GetAll();
+}

@@ -1,0 +1,8 @@
+namespace Ixrovik.Settings;
+
+public enum SettingsStoreHealth
+{
+	NotConfigured,
+	Ready,
+	Unavailable
+}

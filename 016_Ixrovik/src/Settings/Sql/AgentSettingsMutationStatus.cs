@@ -1,0 +1,8 @@
+namespace Ixrovik.Settings.Sql;
+
+public enum AgentSettingsMutationStatus
+{
+	Pending,
+	Done,
+	Failed
+}

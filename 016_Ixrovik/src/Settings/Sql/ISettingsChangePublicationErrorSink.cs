@@ -1,0 +1,8 @@
+using System;
+
+namespace Ixrovik.Settings.Sql;
+
+public interface ISettingsChangePublicationErrorSink
+{
+	void Report(Exception exception);
+}

@@ -1,0 +1,8 @@
+namespace Ixrovik.Settings.Sql;
+
+public interface ISettingsUnitOfWorkFactory
+{
+	bool IsConfigured { get; }
+
+	ISettingsUnitOfWork Open();
+}

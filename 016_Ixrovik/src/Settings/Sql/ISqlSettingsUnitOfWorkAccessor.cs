@@ -1,0 +1,6 @@
+namespace Ixrovik.Settings.Sql;
+
+internal interface ISqlSettingsUnitOfWorkAccessor
+{
+	SqlSettingsUnitOfWork SqlUnitOfWork { get; }
+}

@@ -1,0 +1,7 @@
+namespace Ixrovik.Settings.Sql;
+
+public enum SettingsLockMode
+{
+	Shared,
+	Exclusive
+}

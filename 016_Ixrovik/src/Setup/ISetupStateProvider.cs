@@ -1,0 +1,6 @@
+namespace Ixrovik.Setup;
+
+public interface ISetupStateProvider
+{
+	SetupState Get();
+}

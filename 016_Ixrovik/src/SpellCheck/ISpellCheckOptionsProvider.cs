@@ -1,0 +1,6 @@
+namespace Ixrovik.SpellCheck;
+
+public interface ISpellCheckOptionsProvider
+{
+	SpellCheckOptions Get();
+}

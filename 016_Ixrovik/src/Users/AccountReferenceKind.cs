@@ -1,0 +1,7 @@
+namespace Ixrovik.Users;
+
+public enum AccountReferenceKind
+{
+	Person,
+	Role
+}

@@ -1,0 +1,8 @@
+using Ixrovik.Content;
+
+namespace Ixrovik.Users;
+
+public interface IActingSubjectAccessor
+{
+	ActingSubject Current { get; }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Ixrovik.Users;
+
+public interface IAmbientUserBridge
+{
+	IDisposable Mirror(AmbientUser user);
+	AmbientUser Resolve();
+}

@@ -1,0 +1,6 @@
+namespace Ixrovik.Users;
+
+public interface IUserDirectoryMaintenance
+{
+	void Start();
+}

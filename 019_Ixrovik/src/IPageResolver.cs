@@ -1,0 +1,9 @@
+namespace Ixrovik;
+
+/// <summary>
+/// Turns a ResolvePageRequest into a ResolvedPage.
+/// </summary>
+public interface IPageResolver
+{
+	ResolvedPage ResolvePage(ResolvePageRequest graphQlRequestModel);
+}

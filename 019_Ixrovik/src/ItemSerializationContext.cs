@@ -1,0 +1,11 @@
+using System.Text.Json;
+
+namespace Ixrovik
+{
+    /// <summary>
+    /// Declares no members, so its instances carry no state.
+    /// </summary>
+    public class ItemSerializationContext
+    {
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace Ixrovik.Reviews
+{
+    /// <summary>
+    /// A lightweight representation of a related item with comment badges.
+    /// </summary>
+    public class CommentRelatedItem
+    {
+        /// <summary>
+        /// The ID that appears in Comment.Tags. The remaining properties are display data for the
+        /// badge.
+        /// </summary>
+        public Guid ItemId { get; set; }
+        public DateTime Created { get; set; }
+        public string CreatedBy { get; set; }
+        public string ItemName { get; set; }
+        public string ItemPath { get; set; }
+        public string TemplateName { get; set; }
+    }
+}
