@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Ixrovik.Settings;
+using HttpRequest = Microsoft.AspNetCore.Http.HttpRequest;
 
 namespace Ixrovik.Server.Web.Mvc.Hosting;
 

@@ -1,0 +1,9 @@
+namespace System.Web.Http;
+
+/// <summary>
+/// Restricts an action to HTTP PUT requests.
+/// </summary>
+[AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = true)]
+public sealed class HttpPutAttribute : Attribute
+{
+}
