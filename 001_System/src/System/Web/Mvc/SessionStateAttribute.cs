@@ -7,7 +7,7 @@ namespace System.Web.Mvc;
 /// declaration is recorded for readers and changes nothing at dispatch.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
-public class SessionStateAttribute : Attribute
+public sealed class SessionStateAttribute : Attribute
 {
     public SessionStateAttribute(SessionStateBehavior behavior)
     {
