@@ -3,19 +3,6 @@ using Ixrovik.Users;
 
 namespace Ixrovik.Integrations.Kit;
 
-/// <summary>An identity link's summary.</summary>
-public enum MountPersonLinkState
-{
-    /// <summary>No link exists between the mount subject and the person.</summary>
-    NotLinked,
-
-    /// <summary>A usable link pairs the mount subject with the person.</summary>
-    Linked,
-
-    /// <summary>The link storage could not answer; the state is unknown, never "not linked".</summary>
-    Unavailable,
-}
-
 /// <summary>
 /// A mount's identity links as one uniform shape: a durable join between an acting subject and a
 /// person user, and what reads it is behind the interface.

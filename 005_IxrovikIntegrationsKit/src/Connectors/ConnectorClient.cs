@@ -336,19 +336,19 @@ public sealed class ConnectorClient
             // A failure that demonstrably never left is not ambiguity (§26.3): the connection could not be opened,
             // so the connector never received the message. Any other failure may have come after the call was
             // written, so its outcome is unknown.
-            throw new ConnectorUnansweredException(call, outcomeAmbiguous: !NeverLeft(cause), cause);
+            throw new ConnectorUnansweredException(call, sent: !NeverLeft(cause), cause);
         }
         catch (TaskCanceledException cause) when (!cancellationToken.IsCancellationRequested)
         {
             // HttpClient reports its own timeout as a cancellation the caller did not ask for; the call may have
             // left, so its outcome is ambiguous.
-            throw new ConnectorUnansweredException(call, outcomeAmbiguous: true, cause);
+            throw new ConnectorUnansweredException(call, sent: true, cause);
         }
         catch (OperationCanceledException cause) when (cancellationToken.IsCancellationRequested)
         {
             // A cancellation requested after sending began may have come after the message left,
             // so it is reported as ambiguous too.
-            throw new ConnectorUnansweredException(call, outcomeAmbiguous: true, cause);
+            throw new ConnectorUnansweredException(call, sent: true, cause);
         }
     }
 

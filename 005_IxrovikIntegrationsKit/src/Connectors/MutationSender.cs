@@ -164,7 +164,7 @@ public sealed class MutationSender<TReceipt>
             {
                 outcome = await _client
                     .GetAsync<MutationOutcomeAnswer<TReceipt>>(
-                        path, subject, cancellationToken, validate: null)
+                        path, subject, cancellationToken)
                     .ConfigureAwait(false);
                 ask = 0;
             }
