@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using Ixrovik.Ai;
 using Ixrovik.Ai.Clients;
-using Ixrovik.DataLayer;
-using Ixrovik.DataLayer.Collections;
 using Ixrovik.Services;
 
 namespace Ixrovik.ComponentConversion;

@@ -7,7 +7,6 @@ using Ixrovik.FieldSerializers;
 using Ixrovik.ComponentProviders;
 using Ixrovik.Media;
 using Ixrovik.Operations;
-using Ixrovik.ServerContracts;
 
 namespace Ixrovik.ComponentConversion
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Ixrovik.ComponentProviders.RulesEditor;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Hosting;

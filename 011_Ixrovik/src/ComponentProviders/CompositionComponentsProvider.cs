@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Ixrovik.Commands;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Layout;
 using Ixrovik.Content.Layout.Model;
-using Ixrovik.Layouts;
 using Ixrovik.Operations;
 
 namespace Ixrovik.ComponentProviders

@@ -7,11 +7,6 @@ using Newtonsoft.Json;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Layout.Model;
-using Ixrovik.Content.Layout.Presentation;
-using Ixrovik.Content.Layout.Rules;
-using Ixrovik.Content.Portable.ContentTransfer;
-using Ixrovik.Content.Providers.Layout;
-using Ixrovik.Control.Catalog;
 using Ixrovik.Operations;
 using Ixrovik.Utils;
 

@@ -5,13 +5,9 @@ using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Layout;
 using Ixrovik.Content.Layout.Model;
-using Ixrovik.ContentItem;
-using Ixrovik.Control;
-using Ixrovik.Data;
 using Ixrovik.Extensions.Layout;
 using Ixrovik.Operations;
 using Ixrovik.Providers;
-using Ixrovik.RulesEngine;
 using Ixrovik.Sites;
 using Ixrovik.Utils;
 

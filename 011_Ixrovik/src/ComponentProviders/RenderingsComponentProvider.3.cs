@@ -6,16 +6,11 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Ixrovik.Content;
 using Ixrovik.Content.Layout.Model;
-using Ixrovik.Content.Layout.Ai;
-using Ixrovik.Content.Layout.Operations;
-using Ixrovik.Content.Layout.Serialization;
-using Ixrovik.Editor.Profiling;
 using Ixrovik.Extensions.Layout;
 using Ixrovik.Security;
 using Ixrovik.Sites;
 using Ixrovik.Utils;
 using Ixrovik.Ai.Functions;
-using Ixrovik.Experience;
 
 namespace Ixrovik.ComponentProviders;
 

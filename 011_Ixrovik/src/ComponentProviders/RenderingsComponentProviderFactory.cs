@@ -3,7 +3,6 @@ using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Layout;
 using Ixrovik.Providers;
-using Ixrovik.Sites.Configuration;
 using System;
 
 namespace Ixrovik.ComponentProviders

@@ -1,5 +1,4 @@
 using System;
-using Ixrovik.Agents.Api;
 using Ixrovik.Ai;
 using Ixrovik.Settings;
 

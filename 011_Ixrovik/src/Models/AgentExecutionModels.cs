@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Ixrovik.Ai;
 using Ixrovik.Agents;
-using Ixrovik.Agents.Api;
 using Ixrovik.Security;
 using Ixrovik.Settings;
 using System;

@@ -1,4 +1,3 @@
-using Ixrovik.Data;
 using System;
 
 namespace Ixrovik.Models

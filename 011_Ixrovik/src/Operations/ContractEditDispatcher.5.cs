@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Data;
 
 namespace Ixrovik.Operations;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.DevelopmentTools;
 using Ixrovik.Serialization;
 using Newtonsoft.Json;
 

@@ -4,7 +4,6 @@ using System.Threading.Channels;
 using Newtonsoft.Json;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Jobs;
 using Ixrovik.Serialization;
 using System.Text.Json.Serialization;
 

@@ -5,11 +5,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Ixrovik.Content;
 using Ixrovik.Content.Layout;
-using Ixrovik.Content.Variance;
-using Ixrovik.Layout;
 using Ixrovik.Realtime;
 using Ixrovik.Serialization;
-using Ixrovik.Text;
 using Ixrovik.Utils;
 
 namespace Ixrovik.Operations;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Ixrovik.PostToParse;
 using Ixrovik.Realtime;
 using Ixrovik.Serialization;
 using Ixrovik.Utils;

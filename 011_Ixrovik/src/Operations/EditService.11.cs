@@ -1,17 +1,13 @@
 using Microsoft.Extensions.DependencyInjection;
 
 using Ixrovik.ComponentProviders;
-using Ixrovik.ComponentProviders.V2;
 
 using System.Web;
 using Microsoft.Extensions.Logging.Abstractions;
 
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.DataModel;
-using Ixrovik.Release;
 using Ixrovik.Security;
-using Ixrovik.Server.Rendering.Placeholders;
 
 namespace Ixrovik.Operations
 {

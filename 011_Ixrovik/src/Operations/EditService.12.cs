@@ -8,29 +8,15 @@ using System.Net.Http;
 using System.Net.Sockets;
 using HtmlAgilityPack;
 using Ixrovik;
-using Ixrovik.Pipelines.RenameItems;
-using Ixrovik.Configuration;
 using Ixrovik.Hosting;
-using Ixrovik.Commands.Operations.Models;
-using Ixrovik.Commands.Operations.Templates;
-using Ixrovik.Commands.Operations.Snapshots;
-using Ixrovik.Commands.Operations.Recovery;
-using static Ixrovik.Commands.Operations.DatabaseHelper;
 using Ixrovik.Providers;
 using System.Linq;
 using System.Collections.Generic;
-using Ixrovik.Core.Extensions.DictionaryExtensions;
 using Newtonsoft.Json;
 using Ixrovik.Utils;
 using Ixrovik.Globalization;
-using Ixrovik.Layouts;
-using Ixrovik.Layouts.Components;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Workflows.Publishing;
-using Ixrovik.Layouts.ConditionalRenderings;
-using Ixrovik.Layouts.Placeholders;
-using Ixrovik.Workflows.Workflows;
 
 namespace Ixrovik.Operations
 {

@@ -1,25 +1,17 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Newtonsoft.Json;
-using Ixrovik.Item;
 using Ixrovik.Operations;
 using Ixrovik.Providers;
-using Ixrovik.Roles;
-using Ixrovik.SecurityPrincipals;
-using Ixrovik.Site;
 using Ixrovik.Utils;
-using Ixrovik.Web.Mvc;
 using Ixrovik.Security;
 using Ixrovik.Content;
-using Ixrovik.Sxa;
 using Ixrovik.ComponentProviders;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Layout.Model;
-using Ixrovik.Content.ResourceValues;
 using Ixrovik.Extensions.Layout;
 using ProviderLayoutMode = Ixrovik.ComponentProviders.LayoutMode;
 using LayoutModel = Ixrovik.Content.Layout.Model.LayoutMode;
-using Ixrovik.Providers.Content;
 
 namespace Ixrovik.Operations
 {

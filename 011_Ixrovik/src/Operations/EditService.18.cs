@@ -9,10 +9,8 @@ using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Security;
 using Ixrovik.Content.Security.Data;
 using Ixrovik.EditorModel;
-using Ixrovik.Operations.Dataset;
 using Ixrovik.Security;
 using Ixrovik.Utils;
-using Ixrovik.Utils.Web;
 
 namespace Ixrovik.Operations
 {

@@ -10,23 +10,14 @@ using Newtonsoft.Json.Linq;
 using Ixrovik.ComponentProviders;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Content.Capabilities;
-using Ixrovik.Content.Model;
-using Ixrovik.Databases;
 using Ixrovik.Globalization;
 using Ixrovik.Content.Layout;
 using Ixrovik.Content.Layout.Model;
-using Ixrovik.Items;
 using LayoutItem = Ixrovik.Content.Layout.Model.LayoutItem;
 using LayoutField = Ixrovik.Content.Layout.Model.LayoutField;
-using Ixrovik.Items.Media;
-using Ixrovik.Operations.SuperEdit;
 using Ixrovik.Providers;
-using Ixrovik.Partials;
 using Ixrovik.Security;
 using Ixrovik.Users;
-using Ixrovik.Policy.Eligibility;
-using Ixrovik.Content.Navigation;
 
 
 namespace Ixrovik.Operations;

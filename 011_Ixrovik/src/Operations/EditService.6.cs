@@ -14,7 +14,6 @@ using Ixrovik.ComponentConversion;
 using Ixrovik.Content;
 using Ixrovik.Models;
 using Ixrovik.Security;
-using Ixrovik.Websockets;
 namespace Ixrovik.Operations {
     /// <summary>
     /// Runs editor operations on pages and their components, records undo snapshots on the

@@ -1,13 +1,9 @@
 using Ixrovik.ComponentProviders;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Content.CXProvider;
-using Ixrovik.Content.EditingContracts;
 using Ixrovik.Content.Layout;
 using Ixrovik.Content.Layout.Model;
-using Ixrovik.ElasticsearchQueryApi;
 using Ixrovik.Providers;
 using Ixrovik.Security;
-using Ixrovik.SearchIndex;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

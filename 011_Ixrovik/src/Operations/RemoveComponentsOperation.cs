@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Collections.Generic;
-using Ixrovik.Data;
 using Newtonsoft.Json;
 using Ixrovik.Serialization;
 using Ixrovik.Content;

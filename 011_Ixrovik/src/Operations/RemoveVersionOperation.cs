@@ -1,6 +1,5 @@
 using System;
 
-using Ixrovik.Data;
 namespace Ixrovik.Operations
 {
   // Represents the removal of an item version.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Ixrovik.Data;
 namespace Ixrovik.Operations
 {
   // Descriptor for the undo operation of set-publishing-restrictions.

@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Ixrovik.Data;
 using Ixrovik.Serialization;
 
 namespace Ixrovik.Operations

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.RichText;
-using Ixrovik.Sitecore;
 
 namespace Ixrovik.Operations
 {

@@ -1,4 +1,3 @@
-using Ixrovik.Optimizations;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Providers;

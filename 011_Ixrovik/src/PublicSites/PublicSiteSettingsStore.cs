@@ -6,7 +6,6 @@ using System.Text;
 using System.Web;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Content.Contracts.Security;
 using Ixrovik.Operations;
 using Ixrovik.Security;
 using Ixrovik.Settings;

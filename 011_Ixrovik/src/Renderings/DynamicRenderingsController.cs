@@ -6,7 +6,6 @@ using System.Web;
 using System.Web.Mvc;
 using Newtonsoft.Json;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Editor.Common;
 using Ixrovik.Extensions.DynamicRenderings;
 using Ixrovik.Operations;
 

@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Content.Item;
-using Ixrovik.Configuration.Schema;
 using Ixrovik.Operations;
 using Ixrovik.Search;
 using System;

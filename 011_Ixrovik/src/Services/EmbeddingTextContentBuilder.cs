@@ -1,4 +1,3 @@
-using Ixrovik.Configuration.Schema;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Search;

@@ -3,7 +3,6 @@ using Ixrovik.Search;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content;
 using Microsoft.Extensions.DependencyInjection;
-using Ixrovik.Content.Descriptor;
 using Ixrovik.Extensions.Query;
 using Ixrovik.Operations;
 using Ixrovik.AiSearch;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Ixrovik.Ai.Embedding;
 using Ixrovik.ComponentProviders;
 using Ixrovik.ComponentProviders.SchemaProviders;
 using Ixrovik.Content.Contracts;

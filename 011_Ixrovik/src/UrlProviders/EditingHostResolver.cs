@@ -1,5 +1,4 @@
 using Ixrovik.Content.Contracts;
-using Ixrovik.Environment;
 
 namespace Ixrovik.UrlProviders;
 

@@ -1,7 +1,4 @@
-using Ixrovik.Integrations.IIS;
-using Ixrovik.Items;
 using Ixrovik.Settings;
-using Ixrovik.Strings;
 
 namespace Ixrovik.UrlProviders;
 

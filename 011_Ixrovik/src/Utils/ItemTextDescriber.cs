@@ -7,7 +7,6 @@ using Ixrovik.ComponentProviders;
 using Ixrovik.ComponentProviders.SchemaProviders;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Data;
 using Ixrovik.Operations;
 using Ixrovik.Search;
 

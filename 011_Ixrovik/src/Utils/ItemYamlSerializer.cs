@@ -8,18 +8,9 @@ using HtmlAgilityPack;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 
-using Ixrovik.Apps;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Configuration;
-using Ixrovik.Content.Publication;
-using Ixrovik.Database;
-using Ixrovik.Database.Repositories;
-using Ixrovik.DataLayer.Factories;
-using Ixrovik.DataLayer.Security;
-using Ixrovik.DataLayer.TreeCursors;
 using Ixrovik.Operations;
-using Ixrovik.Pipelines.ComponentRendering;
 using Ixrovik.Serialization;
 using Ixrovik.Export;
 using Ixrovik.Utils.Yaml;

@@ -1,7 +1,6 @@
 using System;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.FieldTypes;
 using Newtonsoft.Json.Linq;
 
 #nullable disable

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Ixrovik.Diagnostics;
 using Ixrovik.Changes;
 using Ixrovik.Operations;
 

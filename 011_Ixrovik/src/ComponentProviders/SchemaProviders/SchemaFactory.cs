@@ -1,7 +1,6 @@
 using Ixrovik.ComponentProviders;
 using Ixrovik.ComponentProviders.SchemaProviders;
 using Ixrovik.Operations;
-using Ixrovik.Output;
 using Ixrovik.Settings;
 using Ixrovik.Utils;
 

@@ -1,9 +1,6 @@
 using System.Text;
-using Ixrovik.Bootstrap;
 using Ixrovik.ComponentProviders;
-using Ixrovik.Output;
 using Ixrovik.Utils;
-using Ixrovik.Configuration;
 using Ixrovik.Operations;
 
 namespace Ixrovik.ComponentProviders.SchemaProviders

@@ -1,6 +1,5 @@
 using Ixrovik.Content;
 using Ixrovik.Operations;
-using Ixrovik.Diagnostics;
 using Ixrovik.Settings;
 
 namespace Ixrovik.TreeIndicators.Providers;
