@@ -19,7 +19,7 @@ namespace Ixrovik.Operations {
     /// Runs editor operations on pages and their components, records undo snapshots on the
     /// operation on first execution, and returns an error message or null on success.
     /// </summary>
-    public class EditService {
+    public partial class EditService {
         private readonly ComponentsProviderFactory _componentsProviderFactory;
         private readonly ITraceLog _traceLog;
         private readonly ComponentConversionExecutor _conversionExecutor;

@@ -22,14 +22,3 @@ public enum RenderingHostMode
     Proxy = 0,
     Direct = 1,
 }
-
-public class RenderingHostEntry
-{
-    public string? Name { get; set; }
-    /// <summary>
-    /// A new entry defaults to Proxy.
-    /// </summary>
-    public RenderingHostMode Mode { get; set; } = RenderingHostMode.Proxy;
-    public string? LinkDatabaseConnectionString { get; set; }
-    public Guid? SxaPredefinedRenderingHostItemId { get; set; }
-}
