@@ -1,5 +1,4 @@
 using Ixrovik.ComponentProviders;
-using Ixrovik.DB;
 using Ixrovik.Search;
 using System.Collections.Generic;
 

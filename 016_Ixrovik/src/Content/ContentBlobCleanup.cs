@@ -1,5 +1,4 @@
 using System;
-using Ixrovik.Content.Blobs;
 
 namespace Ixrovik.Content;
 

@@ -49,12 +49,6 @@ public enum ContentChildOrder
     ByDisplayName
 }
 
-public enum ContentFieldInheritance
-{
-    Effective,
-    OwnValuesOnly
-}
-
 public enum ContentFieldOrder
 {
     OwnValuesFirst,
@@ -205,14 +199,6 @@ public enum ContentPageLayouts
     Carried,
     None,
     Composed
-}
-
-public enum ContentPathRefusalKind
-{
-    NoItem,
-    Ambiguous,
-    NotAnAddress,
-    NotAPlace
 }
 
 public enum ContentPrefetchCoverage

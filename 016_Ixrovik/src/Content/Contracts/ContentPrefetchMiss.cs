@@ -52,6 +52,8 @@ namespace Ixrovik.Content.Contracts
     /// <summary>Thrown when a read fell outside its scope. Fix the rule, not the read.</summary>
     public sealed class ContentPrefetchMissException : InvalidOperationException
     {
+        public ContentPrefetchMissException(ContentPrefetchMiss miss) : base(miss?.ToString()) => Miss = miss;
+
         public ContentPrefetchMiss Miss { get; }
     }
 }

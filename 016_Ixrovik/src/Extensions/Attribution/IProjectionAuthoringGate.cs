@@ -28,9 +28,3 @@ public interface IProjectionAuthoringGate
         ActingSubject actor,
         CancellationToken cancellationToken = default);
 }
-
-/// <summary>
-/// The answer, and why when no. The text is for the surface the answer is about; a surface that
-/// has its own words for the reason ignores it.
-/// </summary>
-public sealed record ProjectionAuthoring(ProjectionAuthoringStatus Status, string Reason);

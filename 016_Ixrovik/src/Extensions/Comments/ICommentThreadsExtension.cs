@@ -63,10 +63,6 @@ public enum CommentListingUnknownReason
     NotFoundOrUnreadable, Unauthorized, Refused, Unavailable, Transient
 }
 
-/// <summary>The answer to "may this subject write, and if not why" — the same question a render
-/// presenter's detection asks and the write path re-decides (§13.2, rule 4).</summary>
-public sealed record CommentWriteRefusal(CommentWriteRefusalReason Reason);
-
 /// <summary>
 /// WriteRefusalFor returns null when writing is allowed.
 /// </summary>

@@ -30,18 +30,6 @@ public sealed class MediaFieldFacts
 }
 
 /// <summary>
-/// How a medium's value was captured.
-/// </summary>
-public enum MediaFieldMediumKind
-{
-    Entered,
-
-    Selection,
-
-    Derived,
-}
-
-/// <summary>
 /// A medium's value together with where it came from.
 /// </summary>
 public sealed class MediaFieldMedium
