@@ -104,7 +104,7 @@ public static class SafeUrlPolicy
         {
             // No addresses are returned for a trusted URL because nothing was resolved; callers
             // must not treat the empty list as a resolution result.
-            return SafeUrlDecision.Allow(host, addresses: []);
+            return SafeUrlDecision.Allow(host, resolvedAddresses: []);
         }
 
         var addresses = ResolveAddresses(host, resolveHost);
@@ -112,7 +112,7 @@ public static class SafeUrlPolicy
         // rather than allowed by default.
         if (addresses.Count == 0)
         {
-            return SafeUrlDecision.Deny("URL host could not be resolved.", host: host);
+            return SafeUrlDecision.Deny("URL host could not be resolved.", normalizedHost: host);
         }
 
         // Every resolved address must pass; one blocked address among several public ones denies
@@ -121,7 +121,7 @@ public static class SafeUrlPolicy
         {
             if (IsBlockedAddress(address))
             {
-                return SafeUrlDecision.Deny("URL resolves to a blocked network address.", host: host, addresses: addresses);
+                return SafeUrlDecision.Deny("URL resolves to a blocked network address.", normalizedHost: host, resolvedAddresses: addresses);
             }
         }
 

@@ -1,4 +1,3 @@
-using Ixrovik.Settings.Operations;
 
 namespace Ixrovik.Settings;
 

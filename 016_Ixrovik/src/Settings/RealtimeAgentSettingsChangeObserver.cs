@@ -1,4 +1,3 @@
-using Ixrovik.RealTime;
 
 namespace Ixrovik.Settings;
 

@@ -67,7 +67,7 @@ public sealed class SettingsAreaCodecRegistry
             new SettingsAreaCodec("agent-cms-guidance", "agent-cms-guidance", SettingsAreaCodecKind.UnionById, "Provider"),
             new SettingsAreaCodec("ai-text-edit", "ai-text-edit", SettingsAreaCodecKind.AllOrNothing),
             new SettingsAreaCodec("ai-image-edit", "ai-image-edit", SettingsAreaCodecKind.AllOrNothing),
-            new SettingsAreaCodec("ai-generators", "ai-generators", SettingsAreaCodecKind.UnionById, null, hasGlobalPriority: true),
+            new SettingsAreaCodec("ai-generators", "ai-generators", SettingsAreaCodecKind.UnionById, null, customerFirst: true),
             new SettingsAreaCodec("content-schemas", "content-schemas", SettingsAreaCodecKind.AllOrNothing),
             new SettingsAreaCodec("user-manual", "user-manual", SettingsAreaCodecKind.DefaultsOnly),
             new SettingsAreaCodec("agent-profile-schema", "agent-profiles", SettingsAreaCodecKind.DefaultsOnly),

@@ -45,7 +45,7 @@ namespace Ixrovik.Settings.Cutover
                     // The epoch check applies to every kind. Nodes must have seen the epoch bumped
                     // by the latest precheck.
                     if (epoch != state.Epoch) errors.Add("settings-cutover-node-epoch:" + node.InstanceId);
-                    if (kind == SettingsCutoverQuorumKind.Fence && !guardArmed) errors.Add("settings-cutover-node-guard:" + node.InstanceId);
+                    if (kind == SettingsCutoverQuorumKind.Guarded && !guardArmed) errors.Add("settings-cutover-node-guard:" + node.InstanceId);
                     if (kind == SettingsCutoverQuorumKind.SqlCompletion && (!string.Equals(backend, "sql", StringComparison.OrdinalIgnoreCase) || !fenced || !string.Equals(floor, "sql", StringComparison.OrdinalIgnoreCase))) errors.Add("settings-cutover-node-sql-quorum:" + node.InstanceId);
                     if (kind == SettingsCutoverQuorumKind.RollbackStart && !string.Equals(floor, "items", StringComparison.OrdinalIgnoreCase)) errors.Add("settings-cutover-node-items-floor:" + node.InstanceId);
                     if (kind == SettingsCutoverQuorumKind.ItemsCompletion && !string.Equals(backend, "items", StringComparison.OrdinalIgnoreCase)) errors.Add("settings-cutover-node-items-quorum:" + node.InstanceId);

@@ -30,7 +30,7 @@ namespace Ixrovik.Settings.Cutover
                 current ??= new SettingsBackendCutoverState();
                 // The inventory can only be replaced in these early phases. Any later phase throws
                 // inside the transition.
-                if (current.Phase is not (SettingsBackendCutoverPhase.Legacy or SettingsBackendCutoverPhase.Imported or SettingsBackendCutoverPhase.Verified))
+                if (current.Phase is not (SettingsBackendCutoverPhase.ItemBacked or SettingsBackendCutoverPhase.Imported or SettingsBackendCutoverPhase.Verified))
                     throw new SettingsCutoverException("settings-cutover-phase", "Writer inventory can only be changed before the guarded phase.");
                 var next = current.Clone();
                 // Bumping the epoch makes nodes that reported the old epoch fail the quorum epoch

@@ -3,21 +3,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Ixrovik.AgentCms.Guidance;
-using Ixrovik.AgentCms.Tools;
 using Ixrovik.Ai;
-using Ixrovik.ContentPublishing;
-using Ixrovik.Google;
 using Ixrovik.Licensing;
-using Ixrovik.Mcp.Discovery;
-using Ixrovik.Pages.Workflow;
 using Ixrovik.Reviews;
 using Ixrovik.Settings.Codecs;
 using Ixrovik.Tasks;
-using Ixrovik.Web.CommentSystems;
-using Ixrovik.Web.DictionaryTranslation;
-using Ixrovik.Web.Indexing;
-using Ixrovik.Workspace.Configuration;
 
 namespace Ixrovik.Settings.Sql;
 
