@@ -127,6 +127,9 @@ public sealed class PersonReadScope : IAsyncDisposable
         }
     }
 
+    /// <summary>Records one store that answered a read through the request.</summary>
+    internal void AnswersFrom(string storeId) => AnswersFrom(new[] { storeId });
+
     /// <summary>
     /// Enters this scope for code that reads content, ending at the synchronous
     /// boundary (OpenXml's), where re-entrant reads simply fall through.
