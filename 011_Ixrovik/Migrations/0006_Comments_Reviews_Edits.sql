@@ -14,7 +14,7 @@ CREATE TABLE [dbo].[Ixrovik.Comments] (
     [QuoteParentComment] bit NOT NULL DEFAULT 0,
     [RangeStart] int NULL,
     [RangeEnd] int NULL,
-    [Author] nvarchar(255) NOT NULL,
+    [Author] nvarchar(255) NULL,
     [AuthorDisplayName] nvarchar(255) NULL,
     [Created] datetime NOT NULL,
     [Text] nvarchar(max) NOT NULL,
