@@ -1,7 +1,4 @@
-using Ixrovik.Integrations.IIS;
-using Ixrovik.Items;
 using Ixrovik.Settings;
-using Ixrovik.Strings;
 
 namespace Ixrovik.UrlProviders;
 
@@ -24,15 +21,4 @@ public enum RenderingHostMode
     /// </summary>
     Proxy = 0,
     Direct = 1,
-}
-
-public class RenderingHostEntry
-{
-    public string? Name { get; set; }
-    /// <summary>
-    /// A new entry defaults to Proxy.
-    /// </summary>
-    public RenderingHostMode Mode { get; set; } = RenderingHostMode.Proxy;
-    public string? LinkDatabaseConnectionString { get; set; }
-    public Guid? SxaPredefinedRenderingHostItemId { get; set; }
 }
