@@ -14,13 +14,12 @@ using Ixrovik.ComponentConversion;
 using Ixrovik.Content;
 using Ixrovik.Models;
 using Ixrovik.Security;
-using Ixrovik.Websockets;
 namespace Ixrovik.Operations {
     /// <summary>
     /// Runs editor operations on pages and their components, records undo snapshots on the
     /// operation on first execution, and returns an error message or null on success.
     /// </summary>
-    public class EditService {
+    public partial class EditService {
         private readonly ComponentsProviderFactory _componentsProviderFactory;
         private readonly ITraceLog _traceLog;
         private readonly ComponentConversionExecutor _conversionExecutor;
