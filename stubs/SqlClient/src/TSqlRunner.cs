@@ -121,6 +121,7 @@ internal sealed class TSqlRunner
 		if (k.K != TK.Word || !StmtStart.Contains(k.T)) return false;
 		var prev = i > 0 ? _t[i - 1] : null;
 		if (prev != null && prev.IsAny("ON", "UNION", "ALL", "EXCEPT", "INTERSECT", "INSTEAD", "FOR") ) return false;
+		if (k.Is("IF") && prev != null && prev.IsAny("TABLE", "INDEX", "DATABASE", "VIEW", "PROCEDURE", "PROC", "TYPE", "FUNCTION", "SCHEMA", "CONSTRAINT", "COLUMN", "TRIGGER")) return false;
 		if (k.Is("WITH"))
 		{
 			if (lead == "RAISERROR" || i + 1 >= _t.Count || _t[i + 1].K == TK.LP || _t[i + 1].IsAny("CHECK", "NOCHECK", "NOWAIT", "TIES", "LOG", "SETERROR")) return false;
