@@ -119,6 +119,7 @@ internal sealed class TSqlRunner
 	{
 		var k = _t[i];
 		if (k.K != TK.Word || !StmtStart.Contains(k.T)) return false;
+		if (lead == "MERGE" || lead == "PROC") return false;
 		var prev = i > 0 ? _t[i - 1] : null;
 		if (prev != null && prev.IsAny("ON", "UNION", "ALL", "EXCEPT", "INTERSECT", "INSTEAD", "FOR") ) return false;
 		if (k.Is("IF") && prev != null && prev.IsAny("TABLE", "INDEX", "DATABASE", "VIEW", "PROCEDURE", "PROC", "TYPE", "FUNCTION", "SCHEMA", "CONSTRAINT", "COLUMN", "TRIGGER")) return false;
@@ -127,7 +128,6 @@ internal sealed class TSqlRunner
 			if (lead == "RAISERROR" || i + 1 >= _t.Count || _t[i + 1].K == TK.LP || _t[i + 1].IsAny("CHECK", "NOCHECK", "NOWAIT", "TIES", "LOG", "SETERROR")) return false;
 			return i + 2 < _t.Count && (_t[i + 2].Is("AS") || _t[i + 2].K == TK.LP);
 		}
-		if (lead == "MERGE" || lead == "PROC") return false;
 		if (lead == "CTE" && k.IsAny("SELECT", "INSERT", "UPDATE", "DELETE", "MERGE") && !absorbed) { absorbed = true; return false; }
 		if (lead == "INSERT" && k.IsAny("SELECT", "EXEC", "EXECUTE", "VALUES") && !absorbed) { absorbed = true; return false; }
 		if (lead == "UPDATE" && k.Is("SET") && !absorbed) { absorbed = true; return false; }
@@ -284,7 +284,7 @@ internal sealed class TSqlRunner
 		{
 			case "DECLARE": Declare(s + 1, e); return;
 			case "SET": Set(s + 1, e); return;
-			case "PRINT": case "GO": case "USE": case "GRANT": case "DENY": return;
+			case "PRINT": case "GO": case "END": case "USE": case "GRANT": case "DENY": return;
 			case "BREAK": case "CONTINUE": throw new LoopSignal { Break = k.Is("BREAK") };
 			case "RETURN": throw new ReturnSignal { Value = e > s + 1 ? Scalar(_t.GetRange(s + 1, e - s - 1)) : null };
 			case "THROW": Throw(s, e); return;

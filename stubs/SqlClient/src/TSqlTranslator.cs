@@ -837,7 +837,8 @@ internal sealed class TSqlTranslator
 		return i;
 	}
 
-	private static string CatalogLiteral(string s) => s.Equals("dbo", StringComparison.OrdinalIgnoreCase) ? "public" : s.ToLowerInvariant();
+	// Catalog names are stored folded to lower case; one- and two-letter literals are object type codes.
+	private static string CatalogLiteral(string s) => s.Equals("dbo", StringComparison.OrdinalIgnoreCase) ? "public" : s.Length <= 2 ? s : s.ToLowerInvariant();
 
 	private string Args(int lp, out List<(int S, int E)> args)
 	{

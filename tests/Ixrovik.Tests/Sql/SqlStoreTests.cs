@@ -1,0 +1,99 @@
+using Ixrovik.Cluster;
+using Ixrovik.Notifications;
+using Ixrovik.Services;
+using Ixrovik.Settings.Sql;
+using Ixrovik.SpellCheck;
+using Xunit;
+
+namespace Ixrovik.Tests.Sql;
+
+[Collection("Sql")]
+public sealed class SqlStoreTests
+{
+	private readonly SqlDatabaseFixture _db;
+
+	public SqlStoreTests(SqlDatabaseFixture db) => _db = db;
+
+	[Fact]
+	public void MigrationsCreateTheSchemaOnAFreshDatabaseAndJournalIt()
+	{
+		Assert.True(_db.Migration.Success, _db.Migration.ErrorMessage);
+		Assert.NotEmpty(_db.Migration.ExecutedMigrations);
+		var status = new DatabaseMigrationService(null).GetMigrationStatus();
+		Assert.Null(status.ErrorMessage);
+		Assert.False(status.HasPendingMigrations);
+		Assert.Equal(_db.Migration.ExecutedMigrations.Count, status.AppliedMigrations.Count);
+	}
+
+	[Fact]
+	public void ClusterRegistryMergeInsertsThenUpdatesTheInstance()
+	{
+		var store = new ClusterRegistryStore(_db.ConnectionString);
+		var id = "node-" + Guid.NewGuid().ToString("N");
+		store.UpsertInstanceHeartbeat(new ClusterInstanceRegistration { InstanceId = id, BaseUrl = "http://a", CapabilitiesJson = "{}" });
+		store.UpsertInstanceHeartbeat(new ClusterInstanceRegistration { InstanceId = id, BaseUrl = "http://b", Status = "draining" });
+
+		var route = Assert.Single(store.GetRegisteredInstances(), r => r.InstanceId == id);
+		Assert.Equal("http://b", route.BaseUrl);
+		Assert.Equal("draining", route.Status);
+		Assert.Equal("cm", route.Type);
+		Assert.Null(route.CapabilitiesJson);
+		Assert.Null(store.GetLiveInstance(id, TimeSpan.FromMinutes(1)));
+	}
+
+	[Fact]
+	public void AggregateLockIsHeldUntilReleasedAndRefusesASecondSession()
+	{
+		var factory = new SqlSettingsUnitOfWorkFactory(_db.ConnectionString);
+		var locks = new SqlAggregateLockProvider();
+		var resource = AgentSettingsLockKeys.Entity("agents", Guid.NewGuid());
+		using var first = factory.Open();
+		using var second = factory.Open();
+
+		using (var handle = locks.Acquire(first, new[] { resource }))
+		{
+			Assert.True(handle.VerifyOwnership());
+			var refused = Assert.Throws<AggregateLockUnavailableException>(() => locks.Acquire(second, new[] { resource }));
+			Assert.Equal(-1, refused.Result);
+		}
+
+		using var again = locks.Acquire(second, new[] { resource });
+		Assert.True(again.VerifyOwnership());
+	}
+
+	[Fact]
+	public async Task SpellCheckDuplicateWordReachesTheDuplicateKeyHandler()
+	{
+		var store = new SpellCheckWordsStore(_db.ConnectionString);
+		var dictionary = "en-" + Guid.NewGuid().ToString("N")[..8];
+
+		Assert.True((await store.AddAsync(dictionary, "colour", "Colour", "editor")).Added);
+		var duplicate = await store.AddAsync(dictionary, "colour", "COLOUR", "editor");
+
+		Assert.False(duplicate.Added);
+		Assert.Equal("Colour", duplicate.ExistingWord);
+		var word = Assert.Single(await store.ListAsync(dictionary));
+		Assert.Equal(DateTimeKind.Utc, word.CreatedUtc.Kind);
+		Assert.True(await store.RemoveAsync(dictionary, "colour"));
+		Assert.False(await store.RemoveAsync(dictionary, "colour"));
+	}
+
+	[Fact]
+	public async Task NotificationsRoundTripWithPagingAndReadFlags()
+	{
+		var store = new NotificationStore(_db.ConnectionString);
+		var user = "user-" + Guid.NewGuid().ToString("N");
+		for (var i = 0; i < 3; i++)
+		{
+			await store.CreateAsync(new NotificationRecord { Id = Guid.NewGuid(), UserId = user, Type = "task", Priority = "low", Title = "T" + i, Message = "M", DeduplicationKey = "k" + i });
+		}
+
+		Assert.Equal(3, await store.GetUnreadCountAsync(user));
+		var found = await store.FindUnreadByDeduplicationKeyAsync(user, "k1");
+		Assert.NotNull(found);
+		Assert.True(await store.MarkReadAsync(found!.Id, user));
+		Assert.Equal(2, await store.GetUnreadCountAsync(user));
+		Assert.Equal(2, await store.MarkAllReadAsync(user));
+		Assert.Equal(3, await store.DeleteForUserAsync(user));
+	}
+}
