@@ -1,5 +1,7 @@
 using Ixrovik.Cluster;
+using Ixrovik.Integrations.Mounts;
 using Ixrovik.Notifications;
+using Ixrovik.Server.ContentMounts.Storage;
 using Ixrovik.Services;
 using Ixrovik.Settings.Sql;
 using Ixrovik.SpellCheck;
@@ -95,5 +97,18 @@ public sealed class SqlStoreTests
 		Assert.Equal(2, await store.GetUnreadCountAsync(user));
 		Assert.Equal(2, await store.MarkAllReadAsync(user));
 		Assert.Equal(3, await store.DeleteForUserAsync(user));
+	}
+
+	[Fact]
+	public async Task ReadGrantForAnUnknownUserStopsAtTheCustomThrowAndWritesNothing()
+	{
+		var store = new ContentServiceReadGrantStore(_db.ConnectionString);
+		var mount = MountIdentity.Of("contentful", "space-" + Guid.NewGuid().ToString("N")[..8]);
+
+		var refused = await Assert.ThrowsAsync<Microsoft.Data.SqlClient.SqlException>(() => store.GrantAsync(mount, mount.StoreId, Guid.NewGuid(), Guid.NewGuid()));
+
+		Assert.Equal(51091, refused.Number);
+		Assert.Equal("The grant target must be an active non-preview user.", refused.Message);
+		Assert.Empty(await store.ListAsync(mount));
 	}
 }
