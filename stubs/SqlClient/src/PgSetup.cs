@@ -16,7 +16,7 @@ internal static class PgSetup
 	{
 		string key = pg.Host + ":" + pg.Port + "/" + pg.Database;
 		lock (Done) if (Done.Contains(key)) return;
-		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v1()') IS NOT NULL", pg))
+		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v2()') IS NOT NULL", pg))
 		{
 			if (check.ExecuteScalar() is not true)
 			{
@@ -140,12 +140,35 @@ CREATE OR REPLACE FUNCTION public.applock_mode(principal text, resource text, ow
   FROM pg_locks, (SELECT hashtextextended(resource, 0) AS k) h
   WHERE locktype = 'advisory' AND pid = pg_backend_pid() AND granted
     AND classid = ((h.k >> 32) & 4294967295)::oid AND objid = (h.k & 4294967295)::oid AND objsubid = 1 $$;
-CREATE OR REPLACE FUNCTION public.session_context(k text) RETURNS text LANGUAGE sql STABLE AS $$ SELECT current_setting('tsql_ctx.' || md5(lower(k)), true) $$;
+CREATE OR REPLACE FUNCTION public.session_context(k text) RETURNS text LANGUAGE sql STABLE AS $$ SELECT current_setting('tsql_ctx.k' || md5(lower(k)), true) $$;
 CREATE OR REPLACE FUNCTION public.tsql_concat(a text, b text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT a || b $$;
 DO $$ BEGIN
   IF NOT EXISTS (SELECT 1 FROM pg_operator WHERE oprname = '+' AND oprleft = 'text'::regtype AND oprright = 'text'::regtype) THEN
     CREATE OPERATOR public.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = public.tsql_concat);
   END IF;
+END $$;
+CREATE OR REPLACE FUNCTION public.tsql_uuid_eq(a uuid, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT a = b::uuid $$;
+CREATE OR REPLACE FUNCTION public.tsql_uuid_eq(a text, b uuid) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT a::uuid = b $$;
+CREATE OR REPLACE FUNCTION public.tsql_uuid_ne(a uuid, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT a <> b::uuid $$;
+CREATE OR REPLACE FUNCTION public.tsql_uuid_ne(a text, b uuid) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT a::uuid <> b $$;
+CREATE OR REPLACE FUNCTION public.json_modify(j text, p text, v anyelement) RETURNS text LANGUAGE sql IMMUTABLE AS $$
+  SELECT jsonb_set(j::jsonb, string_to_array(regexp_replace(p, '^(lax |strict )?\$\.?', ''), '.'), to_jsonb(v), true)::text $$;
+DO $$ BEGIN
+  IF NOT EXISTS (SELECT 1 FROM pg_operator WHERE oprname = '=' AND oprleft = 'uuid'::regtype AND oprright = 'text'::regtype) THEN
+    CREATE OPERATOR public.= (LEFTARG = uuid, RIGHTARG = text, FUNCTION = public.tsql_uuid_eq);
+    CREATE OPERATOR public.= (LEFTARG = text, RIGHTARG = uuid, FUNCTION = public.tsql_uuid_eq);
+    CREATE OPERATOR public.<> (LEFTARG = uuid, RIGHTARG = text, FUNCTION = public.tsql_uuid_ne);
+    CREATE OPERATOR public.<> (LEFTARG = text, RIGHTARG = uuid, FUNCTION = public.tsql_uuid_ne);
+  END IF;
+END $$;
+-- SQL Server converts an untyped NULL or a string on assignment; these casts need a superuser and are skipped without one.
+DO $$ DECLARE t text; BEGIN
+  FOREACH t IN ARRAY ARRAY['uuid', 'timestamp', 'timestamptz', 'numeric', 'integer', 'bigint', 'smallint', 'date', 'double precision', 'bytea'] LOOP
+    IF NOT EXISTS (SELECT 1 FROM pg_cast WHERE castsource = 'text'::regtype AND casttarget = t::regtype) THEN
+      EXECUTE format('CREATE CAST (text AS %s) WITH INOUT AS ASSIGNMENT', t);
+    END IF;
+  END LOOP;
+EXCEPTION WHEN insufficient_privilege THEN NULL;
 END $$;
 CREATE OR REPLACE VIEW sys.databases AS SELECT datname::text AS name, 1 AS database_id, 1 AS is_read_committed_snapshot_on, 1 AS snapshot_isolation_state FROM pg_database WHERE datname = current_database();
 CREATE OR REPLACE VIEW sys.objects AS
@@ -160,6 +183,6 @@ CREATE OR REPLACE VIEW sys.columns AS SELECT a.attname::text AS name, a.attrelid
 CREATE OR REPLACE VIEW sys.types AS SELECT name, CASE WHEN true THEN 1 END AS is_table_type, abs(hashtext(name)) AS user_type_id FROM tsql.types;
 CREATE OR REPLACE VIEW sys.table_types AS SELECT * FROM sys.types;
 CREATE OR REPLACE VIEW sys.procedures AS SELECT name, object_id, schema_id FROM sys.objects WHERE type = 'P';
-CREATE OR REPLACE FUNCTION public.tsql_setup_v1() RETURNS void LANGUAGE sql AS $$ SELECT $$;
+CREATE OR REPLACE FUNCTION public.tsql_setup_v2() RETURNS void LANGUAGE sql AS $$ SELECT $$;
 """;
 }

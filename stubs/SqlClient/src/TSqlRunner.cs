@@ -581,7 +581,7 @@ internal sealed class TSqlRunner
 		string key = Str(v, "key", Str(v, "#0", ""));
 		v.TryGetValue("value", out var value);
 		_conn.SessionContext[key] = value;
-		Pg("SELECT set_config('tsql_ctx.' || md5(lower($1)), $2, false)", new() { Param(key), Param(value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture)) }, out _, false);
+		Pg("SELECT set_config('tsql_ctx.k' || md5(lower($1)), $2, false)", new() { Param(key), Param(value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture)) }, out _, false);
 		return 0;
 	}
 

@@ -604,8 +604,15 @@ internal sealed class TSqlTranslator
 			int j = a + 1;
 			if (j < b && t[j].Is("AS"))
 			{
-				var sbc = new StringBuilder("text GENERATED ALWAYS AS (");
-				Render(j + 1, Find(t, j, b, "PERSISTED") is var p && p > 0 ? p : b, sbc);
+				// Computed column: its type comes from an outer CAST/CONVERT, else text.
+				int ce = Find(t, j, b, "PERSISTED") is var p && p > 0 ? p : b;
+				int x = j + 1;
+				while (x < ce && t[x].K == TK.LP) x++;
+				string ctype = "text";
+				if (x + 2 < ce && t[x].IsAny("CONVERT", "TRY_CONVERT")) ctype = MapType(x + 2, TypeEnd(x + 2, ce));
+				else if (x + 1 < ce && t[x].IsAny("CAST", "TRY_CAST")) { int asAt = Find(t, x + 2, Close(t, x + 1), "AS"); if (asAt > 0) ctype = MapType(asAt + 1, Close(t, x + 1)); }
+				var sbc = new StringBuilder(ctype).Append(" GENERATED ALWAYS AS (");
+				Render(j + 1, ce, sbc);
 				parts.Add(sb.Append(sbc).Append(") STORED").ToString());
 				continue;
 			}
@@ -807,7 +814,7 @@ internal sealed class TSqlTranslator
 				case TK.Semi: sb.Append(';'); break;
 				case TK.Quoted: i = Ident(i, sb); break;
 				case TK.Word:
-					if (i + 1 < e && t[i + 1].K == TK.LP && !Keywords.Contains(k.T)) { i = Function(i, e, sb); break; }
+					if (i + 1 < e && t[i + 1].K == TK.LP && !Keywords.Contains(k.T) && !k.T.StartsWith('#') && !(i > 0 && t[i - 1].IsAny("INTO", "TABLE", "REFERENCES", "WITH", "RECURSIVE"))) { i = Function(i, e, sb); break; }
 					if (k.Is("WITH") && i == 0 && i + 1 < e && t[i + 1].K != TK.LP && !t[i + 1].Is("RECURSIVE")) { sb.Append("WITH RECURSIVE"); break; }
 					if (k.Is("INTO") && i + 1 < e && t[i + 1].T.StartsWith('#') && !(i > 0 && t[i - 1].IsAny("INSERT", "MERGE"))) { sb.Append("INTO TEMP TABLE"); break; }
 					if (k.Is("TABLE") && i > 0 && t[i - 1].Is("CREATE") && i + 1 < e && t[i + 1].T.StartsWith('#')) { sb.Length -= "CREATE".Length + 1; sb.Append(" CREATE TEMP TABLE"); break; }
