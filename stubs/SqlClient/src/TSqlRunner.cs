@@ -322,6 +322,9 @@ internal sealed class TSqlRunner
 			case "SELECT":
 				if (IsAssignment(s, e)) { AssignSelect(s, e); return; }
 				break;
+			case "UPDATE":
+				if (UpdateAssign(s, e)) return;
+				break;
 		}
 		var rs = Query(_t, s, e, out int affected);
 		bool dml = k.IsAny("INSERT", "UPDATE", "DELETE", "MERGE") || (k.Is("WITH") && Find(_t, s, e, "INSERT", "UPDATE", "DELETE", "MERGE") >= 0);
@@ -384,6 +387,46 @@ internal sealed class TSqlRunner
 		if (rs.Rows.Count == 0) return;
 		var row = rs.Rows[^1];
 		for (int c = 0; c < targets.Count; c++) Assign(targets[c].Name, row[c]);
+	}
+
+	/// <summary>UPDATE ... SET @v = col = expr, @w = col: the variables take the values of the last updated row.</summary>
+	private bool UpdateAssign(int s, int e)
+	{
+		int set = Find(_t, s, e, "SET");
+		if (set < 0) return false;
+		int end = new[] { Find(_t, set, e, "FROM"), Find(_t, set, e, "WHERE"), Find(_t, set, e, "OUTPUT"), e }.Where(x => x > set).Min();
+		var items = Split(_t, set + 1, end);
+		if (!items.Any(it => _t[it.S].K == TK.Var && it.E > it.S + 1 && _t[it.S + 1].T == "=")) return false;
+		var keep = new List<List<Tok>>();
+		var output = new List<Tok>();
+		var targets = new List<string>();
+		foreach (var (a, b) in items)
+		{
+			if (_t[a].K == TK.Var && _t[a + 1].T == "=")
+			{
+				targets.Add(_t[a].T);
+				if (output.Count > 0) output.Add(new Tok(TK.Comma, ","));
+				if (a + 3 < b && _t[a + 2].IsIdent && _t[a + 3].T == "=")
+				{
+					keep.Add(_t.GetRange(a + 2, b - a - 2));
+					output.Add(new Tok(TK.Word, "INSERTED"));
+					output.Add(new Tok(TK.Dot, "."));
+					output.Add(_t[a + 2]);
+				}
+				else output.AddRange(_t.GetRange(a + 2, b - a - 2));
+			}
+			else keep.Add(_t.GetRange(a, b - a));
+		}
+		var toks = _t.GetRange(s, set + 1 - s);
+		for (int i = 0; i < keep.Count; i++) { if (i > 0) toks.Add(new Tok(TK.Comma, ",")); toks.AddRange(keep[i]); }
+		toks.Add(new Tok(TK.Word, "OUTPUT"));
+		toks.AddRange(output);
+		toks.AddRange(_t.GetRange(end, e - end));
+		var rs = Query(toks, 0, toks.Count, out int affected);
+		RowCount = Math.Max(0, affected);
+		_affected = Math.Max(0, _affected) + RowCount;
+		if (rs.Rows.Count > 0) for (int c = 0; c < targets.Count; c++) Assign(targets[c], rs.Rows[^1][c]);
+		return true;
 	}
 
 	private Var Lookup(string name)

@@ -42,6 +42,7 @@ internal sealed class TSqlTranslator
 		foreach (var k in t) if (k.IsIdent && !Names.ContainsKey(k.T.ToLowerInvariant())) Names[k.T.ToLowerInvariant()] = k.T;
 		StripHints();
 		Top();
+		NullOrdering();
 		SelectAliases();
 		int m = 0;
 		if (t.Count > 0 && t[0].Is("WITH")) m = CteEnd(0);
@@ -117,6 +118,27 @@ internal sealed class TSqlTranslator
 			ins.AddRange(count);
 			ins.Add(Tok.Raw(")"));
 			t.InsertRange(end, ins);
+		}
+	}
+
+	// SQL Server sorts NULL first ascending and last descending; PostgreSQL the other way round.
+	private void NullOrdering()
+	{
+		for (int i = t.Count - 2; i >= 0; i--)
+		{
+			if (!(t[i].Is("ORDER") && t[i + 1].Is("BY"))) continue;
+			int d = 0, end = t.Count;
+			for (int j = i + 2; j < t.Count; j++)
+			{
+				if (t[j].K == TK.LP) d++;
+				else if (t[j].K == TK.RP) { if (--d < 0) { end = j; break; } }
+				else if (d == 0 && (t[j].K == TK.Semi || (t[j].K == TK.Raw && t[j].T.StartsWith("LIMIT")) || t[j].IsAny("OFFSET", "FOR", "UNION", "EXCEPT", "INTERSECT", "OPTION", "ROWS", "RANGE"))) { end = j; break; }
+			}
+			foreach (var (a, b) in Split(t, i + 2, end).AsEnumerable().Reverse())
+			{
+				if (b <= a || Find(t, a, b, "NULLS") >= 0) continue;
+				t.Insert(b, Tok.Raw(t[b - 1].Is("DESC") ? "NULLS LAST" : "NULLS FIRST"));
+			}
 		}
 	}
 
