@@ -348,6 +348,8 @@ internal sealed class TSqlRunner
 		return _t[j].T.ToLowerInvariant();
 	}
 
+	private static string LastIdent(string name) => TSqlLexer.Lex(name ?? "").LastOrDefault(k => k.IsIdent)?.T.ToLowerInvariant() ?? string.Empty;
+
 	private bool IsAssignment(int s, int e)
 	{
 		int i = s + 1;
@@ -641,7 +643,7 @@ internal sealed class TSqlRunner
 
 	private object CallProc(string name, List<(string Name, List<Tok> Expr, bool Out)> args)
 	{
-		name = name.Split('.').Last().Trim('[', ']').ToLowerInvariant();
+		name = LastIdent(name);
 		var rs = Pg("SELECT params, body FROM tsql.procs WHERE name = $1", new() { Param(name) }, out _, false);
 		if (rs.Rows.Count == 0) throw SqlException.Create(2812, 16, $"Could not find stored procedure '{name}'.");
 		var nested = new TSqlRunner(_conn, _timeout, Results);
@@ -748,7 +750,7 @@ internal sealed class TSqlRunner
 	{
 		string table = TSqlTranslator.Quote("@" + name);
 		var dt = p.Value as DataTable;
-		string typeName = (p.TypeName ?? "").Split('.').Last().Trim('[', ']').ToLowerInvariant();
+		string typeName = LastIdent(p.TypeName);
 		string body = null;
 		List<string> names = null;
 		if (typeName.Length > 0)

@@ -44,6 +44,27 @@ public sealed class SqlStoreTests
 	}
 
 	[Fact]
+	public void ClusterSessionsTravelAsTableValuedParameters()
+	{
+		var store = new ClusterRegistryStore(_db.ConnectionString);
+		var a = Guid.NewGuid();
+		var b = Guid.NewGuid();
+		store.UpsertSessions(new[]
+		{
+			new ClusterSessionRegistration { SessionId = a, InstanceId = "node-1", UserId = "ann", ConsumesLicenseSeat = true, ConnectedSinceUtc = DateTime.UtcNow },
+			new ClusterSessionRegistration { SessionId = b, InstanceId = "node-1", UserId = "bob", ConnectedSinceUtc = DateTime.UtcNow },
+		});
+		store.MarkSessionRevoked(b, "test", "admin", "tests", null);
+
+		var sessions = store.GetSessions(new[] { a, b, Guid.NewGuid() }).OrderBy(s => s.UserId).ToList();
+		Assert.Equal(new[] { "ann", "bob" }, sessions.Select(s => s.UserId));
+		Assert.True(sessions[0].ConsumesLicenseSeat);
+		Assert.False(sessions[0].IsRevoked);
+		Assert.True(sessions[1].IsRevoked);
+		Assert.Equal(a, Assert.Single(store.GetLiveSessions(new[] { a, b }, TimeSpan.FromMinutes(1))).SessionId);
+	}
+
+	[Fact]
 	public void AggregateLockIsHeldUntilReleasedAndRefusesASecondSession()
 	{
 		var factory = new SqlSettingsUnitOfWorkFactory(_db.ConnectionString);
