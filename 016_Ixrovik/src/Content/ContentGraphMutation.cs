@@ -255,7 +255,7 @@ namespace Ixrovik.Content
             OriginalReceipt = originalReceipt ?? throw new ArgumentNullException(nameof(originalReceipt));
             // Only hard delete and move to recycle bin are accepted; any other mode value,
             // including an undefined numeric one, is out of range.
-            if (mode != ContentDeleteMode.Hard && mode != ContentDeleteMode.MoveToRecycleBin)
+            if (mode != ContentDeleteMode.Hard && mode != ContentDeleteMode.Recycle)
                 throw new ArgumentOutOfRangeException(nameof(mode));
             Mode = mode;
         }

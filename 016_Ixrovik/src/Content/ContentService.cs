@@ -603,9 +603,15 @@ namespace Ixrovik.Content {
         // The item was deleted and a new one made under the same id, so the token names an item that no longer exists. Reloading the current item would hide that the answer for the old one is gone.
         private const string ReplacedMessage = "The item was deleted and made again under the same id after it was read: the revision quoted belongs to the item that was deleted, so nothing was written. Read the item again before editing it; it is another item now.";
         /// <summary>
-        /// Code, IsExplained, CurrentRevision and Kind have no setters and no constructor here, so
-        /// they keep their default values.
+        /// An explanation, where given, is the message and marks the conflict explained; otherwise the
+        /// kind picks the message.
         /// </summary>
+        public ContentRevisionConflictException(string? currentRevision = null, ContentRevisionConflictKind kind = default, string? explanation = null)
+            : base(explanation ?? (kind == ContentRevisionConflictKind.NotIssuedForItem ? NotIssuedMessage : kind == ContentRevisionConflictKind.Replaced ? ReplacedMessage : ChangedMessage)) {
+            CurrentRevision = currentRevision;
+            Kind = kind;
+            IsExplained = explanation != null;
+        }
         public new string Code { get { return "revision-conflict"; } }
         public bool IsExplained { get; }
         public string? CurrentRevision { get; }

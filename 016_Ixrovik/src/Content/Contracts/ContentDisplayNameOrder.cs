@@ -380,7 +380,7 @@ namespace Ixrovik.Content.Contracts
                 throw new ArgumentNullException(nameof(row));
             }
 
-            return direction == ContentLinkDirection.Incoming ? row.Source : row.Target;
+            return direction == ContentLinkDirection.Referrers ? row.Source : row.Target;
         }
 
         // The number of distinct other-end items. Other ends with no item

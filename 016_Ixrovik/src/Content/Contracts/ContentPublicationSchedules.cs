@@ -31,7 +31,7 @@ public sealed class ContentPublicationSchedules
     {
         // The mask leaves only the three scope bits, so None or any bit beyond them throws; a
         // scope set of Live | Deleting passes, Live | 8 does not.
-        if (scopes is PublicationScheduleScopes.None || (scopes & ~(PublicationScheduleScopes.Live | PublicationScheduleScopes.Placing | PublicationScheduleScopes.Deleting)) != 0)
+        if (scopes is PublicationScheduleScopes.None || (scopes & ~PublicationScheduleScopes.All) != 0)
             throw new ArgumentOutOfRangeException(nameof(scopes), "A store that books states at least one of the three scopes.");
         return scopes;
     }

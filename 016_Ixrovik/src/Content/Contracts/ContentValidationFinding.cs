@@ -104,5 +104,5 @@ public sealed class ContentValidationFinding
     /// True when this finding is a defect. A finding that is NOT an issue is still a
     /// finding; it stops nothing and blocks nothing.
     /// </summary>
-    public bool IsIssue => Severity > ContentFindingSeverity.Definition;
+    public bool IsIssue => Severity > ContentFindingSeverity.Valid;
 }

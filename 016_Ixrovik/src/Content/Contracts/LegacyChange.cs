@@ -240,7 +240,7 @@ public sealed class LegacyChange
         {
             Only(operation, nameof(rootBackups), ContentOperation.Delete);
             // Only a downward delete may carry backups; an upward delete with backups is refused.
-            if (direction != ReplayDirection.Downward)
+            if (direction != ReplayDirection.Undo)
             {
                 throw new ArgumentException(
                     "Root backups are what a delete's undo puts back; no other direction reads them.", nameof(rootBackups));
@@ -275,14 +275,14 @@ public sealed class LegacyChange
     public static bool WritesOntoAbsentTarget(ContentOperation operation, ReplayDirection direction)
     {
         // Downward means undo: it puts back what a delete or a version removal took away.
-        return direction == ReplayDirection.Downward
+        return direction == ReplayDirection.Undo
                && (operation == ContentOperation.Delete || operation == ContentOperation.RemoveVersion);
     }
 
     /// <summary>True where the direction writes the whole item, so the target may name its item without a version.</summary>
     public static bool AcceptsItemTarget(ContentOperation operation, ReplayDirection direction)
     {
-        return direction == ReplayDirection.Downward
+        return direction == ReplayDirection.Undo
                && (operation == ContentOperation.Delete || operation == ContentOperation.Copy
                    || operation == ContentOperation.Import);
     }

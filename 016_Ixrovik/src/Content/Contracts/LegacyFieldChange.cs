@@ -37,6 +37,6 @@ public sealed class LegacyFieldChange
     {
         // Downward is the undo, so it writes the previous value; any other direction writes the
         // new one. Either may be null.
-        return direction == ReplayDirection.Downward ? PreviousNativeValue : NewNativeValue;
+        return direction == ReplayDirection.Undo ? PreviousNativeValue : NewNativeValue;
     }
 }

@@ -21,7 +21,7 @@ namespace Ixrovik.EditorModel.Serializers
       => context.FindRegistration is null || context.Access is null
         ? MediaUrl.Build(itemId, null, context.RequestOrigin)
         : ContentMediaPreview.ValidStore(storeId) && ContentMediaPreview.ValidLocale(locale)
-          ? AddressOf(context, storeId!, itemId, locale!, 0, new ContentMediaPreviewOptions(Origin: context.RequestOrigin))
+          ? AddressOf(context, storeId!, itemId, locale!, 0, new ContentMediaPreviewOptions(origin: context.RequestOrigin))
           : null;
 
     /// <summary>

@@ -286,7 +286,7 @@ namespace Ixrovik.EditorModel.Serializers
       {
         // Version 0 is the current version. An empty preview means the media is gated or has no
         // binary, and is written as an empty string.
-        var src = EditorMediaPreview.AddressOf(context, field.Item.Database, picked, context.LanguageName, 0, new ContentMediaPreviewOptions(Origin: context.RequestOrigin));
+        var src = EditorMediaPreview.AddressOf(context, field.Item.Database, picked, context.LanguageName, 0, new ContentMediaPreviewOptions(origin: context.RequestOrigin));
         if (string.IsNullOrEmpty(src))
         {
           writer.WriteStringValue(string.Empty);
@@ -371,7 +371,7 @@ namespace Ixrovik.EditorModel.Serializers
         // Each file member is written only when known; a gated or failing store omits all three.
         var ( fileName, extension, mimeType ) = EditorMediaPreview.FileOf(context, field.Item?.Database, picked, context.LanguageName);
         writer.WriteStartObject();
-        writer.WriteString("src", EditorMediaUrlPolicy.UseBrowserProtocol(EditorMediaPreview.CurrentAddressOf(context, field.Item?.Database, picked, context.LanguageName, new ContentMediaPreviewOptions(Origin: context.RequestOrigin)) ?? string.Empty));
+        writer.WriteString("src", EditorMediaUrlPolicy.UseBrowserProtocol(EditorMediaPreview.CurrentAddressOf(context, field.Item?.Database, picked, context.LanguageName, new ContentMediaPreviewOptions(origin: context.RequestOrigin)) ?? string.Empty));
 
         if (fileName != null)
         {

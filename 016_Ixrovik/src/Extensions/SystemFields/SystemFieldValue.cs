@@ -32,7 +32,7 @@ public sealed class SystemFieldValue
 
         // A value that comes from nowhere has nothing stored, so a native spelling alongside it
         // would contradict the origin.
-        if (origin == FieldValueOrigin.NoVersionedValue && nativeValue is not null)
+        if (origin == FieldValueOrigin.None && nativeValue is not null)
         {
             throw new ArgumentException("A field whose value comes from nowhere has no stored spelling.", nameof(nativeValue));
         }
