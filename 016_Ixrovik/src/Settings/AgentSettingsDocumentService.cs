@@ -363,7 +363,7 @@ public sealed class AgentSettingsDocumentService : IAgentSettingsDocumentService
         string? reason = null;
         if (authorization is null || !_authorizer.CanManage(authorization, $"folders:{verb}", out reason))
             throw new AgentSettingsOperationException("forbidden",
-                "You are not permitted to manage agent settings.", reasonCode: reason);
+                "You are not permitted to manage agent settings.", detail: reason);
     }
 
     /// <summary>
@@ -472,7 +472,7 @@ public sealed class AgentSettingsDocumentService : IAgentSettingsDocumentService
         string? reason = null;
         if (authorization is null || !_authorizer.CanManage(authorization, Action(area, verb), out reason))
             throw new AgentSettingsOperationException("forbidden",
-                "You are not permitted to manage agent settings.", reasonCode: reason);
+                "You are not permitted to manage agent settings.", detail: reason);
     }
 
     private static string Action(string area, string verb)

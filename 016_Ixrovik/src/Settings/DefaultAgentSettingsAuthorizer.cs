@@ -31,7 +31,7 @@ public sealed class DefaultAgentSettingsAuthorizer : IAgentSettingsAuthorizer
             return false;
         }
 
-        if (context.Kind == AgentSettingsAuthorizationKind.Administrator)
+        if (context.Kind == AgentSettingsAuthorizationKind.LiveRequest)
         {
             // Passes when the user is authenticated and is either flagged as administrator or has
             // the role "ixrovik\Administrators", matched ignoring case.

@@ -6,6 +6,6 @@ public enum LinkedPeopleStatus
 {
 	None,
 	One,
-	Ambiguous,
+	Multiple,
 	Unavailable
 }

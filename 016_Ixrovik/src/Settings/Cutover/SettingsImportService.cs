@@ -146,7 +146,7 @@ public sealed class SettingsImportClassifier
     /// produce a coverage gap.
     /// </summary>
     private static bool MergesShippedLayer(SettingsAreaCodecKind kind)
-        => kind is SettingsAreaCodecKind.UnionCollection
+        => kind is SettingsAreaCodecKind.UnionById
             or SettingsAreaCodecKind.SparseSingleton
             or SettingsAreaCodecKind.AllOrNothing;
 

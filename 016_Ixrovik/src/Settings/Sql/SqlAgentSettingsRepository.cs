@@ -70,7 +70,7 @@ namespace Ixrovik.Settings.Sql
                 NormalizeForFingerprint(intended),
                 null,
                 mutationId,
-                AgentSettingsLockKeys.ForMutation(ownerArea, new[] { id }, createsFolder: true),
+                AgentSettingsLockKeys.ForMutation(ownerArea, new[] { id }, touchesGraph: true),
                 (unitOfWork, current) =>
                 {
                     // This check uses the state read under the lock. TryInsert below also catches
@@ -180,7 +180,7 @@ namespace Ixrovik.Settings.Sql
                 ? DocumentAreas.Select(AgentSettingsLockKeys.Graph)
                     .Concat(new[] { AgentSettingsLockKeys.Entity(lockOwnerArea, id) })
                     .ToList()
-                : AgentSettingsLockKeys.ForMutation(lockOwnerArea, new[] { id }, createsFolder: false);
+                : AgentSettingsLockKeys.ForMutation(lockOwnerArea, new[] { id }, touchesGraph: false);
             return Mutate<T>(
                 area,
                 id,
@@ -234,7 +234,7 @@ namespace Ixrovik.Settings.Sql
                 null,
                 expectedRevision,
                 mutationId,
-                AgentSettingsLockKeys.ForMutation(lockOwnerArea, new[] { id }, createsFolder: true),
+                AgentSettingsLockKeys.ForMutation(lockOwnerArea, new[] { id }, touchesGraph: true),
                 (unitOfWork, current) =>
                 {
                     RequireCurrentAndRevision(current, expectedRevision);
@@ -445,16 +445,16 @@ namespace Ixrovik.Settings.Sql
         private static object? NormalizeForFingerprint<T>(T intended)
             => intended switch
             {
-                AgentToolConfig tool => tool with
-                {
-                    AncestorIds = new List<Guid>(),
-                },
-                AgentSkillConfig skill => skill with
-                {
-                    AncestorIds = new List<Guid>(),
-                },
+                AgentToolConfig tool => WithoutAncestors(tool.Clone(), copy => copy.AncestorIds = new List<Guid>()),
+                AgentSkillConfig skill => WithoutAncestors(skill.Clone(), copy => copy.AncestorIds = new List<Guid>()),
                 _ => intended,
             };
+
+        private static TConfig WithoutAncestors<TConfig>(TConfig copy, Action<TConfig> clear)
+        {
+            clear(copy);
+            return copy;
+        }
 
         private AgentSettingsRepositoryState<T>? GetStateOnSession<T>(
             ISettingsUnitOfWork unitOfWork,
@@ -515,7 +515,7 @@ namespace Ixrovik.Settings.Sql
                 Revision = storedDocument == null
                     ? "shipped:" + shippedDocument!.ContentHash
                     : storedDocument.Revision.ToString(CultureInfo.InvariantCulture),
-                Origin = shippedDocument == null ? AgentSettingsOrigin.User : AgentSettingsOrigin.Shipped,
+                Origin = shippedDocument == null ? AgentSettingsOrigin.Custom : AgentSettingsOrigin.Shipped,
                 HasOverride = shippedDocument != null && storedDocument != null,
             };
         }
@@ -850,7 +850,7 @@ namespace Ixrovik.Settings.Sql
             => new(
                 "validation",
                 "The settings request is invalid.",
-                errors: new[] { new AgentSettingsFieldErrorDto { Path = path, Message = message } });
+                fieldErrors: new[] { new AgentSettingsFieldErrorDto { Path = path, Message = message } });
 
         private static string Serialize<T>(T value)
             => JsonSerializer.Serialize(value);

@@ -408,7 +408,7 @@ public class SqlSettingsDocumentStore : ISettingsDocumentStore
             // a write carrying a retired key is rejected by the database and surfaces as ClientOutdated
             if (SettingsWriteContract.IsRetiredKeyViolation(exception))
             {
-                throw SettingsWriteContract.ClientOutdated(writerSchema: null, exception);
+                throw SettingsWriteContract.ClientOutdated(fieldErrors: null, exception);
             }
 
             throw new SettingsStoreUnavailableException(
@@ -438,7 +438,7 @@ public class SqlSettingsDocumentStore : ISettingsDocumentStore
         {
             if (SettingsWriteContract.IsRetiredKeyViolation(exception))
             {
-                throw SettingsWriteContract.ClientOutdated(writerSchema: null, exception);
+                throw SettingsWriteContract.ClientOutdated(fieldErrors: null, exception);
             }
 
             throw new SettingsStoreUnavailableException(
