@@ -31,4 +31,10 @@ public sealed class SubjectRefusals
     /// <summary>The refusal remembered for the subject under <paramref name="incarnation"/>, or null.</summary>
     public string? Of(string subjectId, long incarnation) =>
         _refusals.TryGet((subjectId, incarnation), out var refusal) ? refusal : null;
+
+    /// <summary>Forgets every remembered refusal, so each subject is asked again.</summary>
+    public void Clear()
+    {
+        foreach (var refusal in _refusals.Snapshot()) _refusals.Remove(refusal.Key);
+    }
 }
