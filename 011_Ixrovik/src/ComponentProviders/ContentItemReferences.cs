@@ -10,7 +10,7 @@ public static class ContentItemReferences
 {
     /// <summary>The reference of one described item, naming its version; <see langword="null"/>
     /// for no item.</summary>
-    public static ContentItemReference? ToContentItemReference(ContentItemDescriptor? item)
+    public static ContentItemReference? ToContentItemReference(this ContentItemDescriptor? item)
     {
         if (item is null) return null;
         return new ContentItemReference
@@ -29,11 +29,11 @@ public static class ContentItemReferences
 
     /// <summary>The reference of a page already loaded through the content seam, which a
     /// components provider reads the page's components from.</summary>
-    public static ContentItemReference? ToLoadedContentItemReference(ContentItemDescriptor? item)
+    public static ContentItemReference? ToLoadedContentItemReference(this ContentItemDescriptor? item)
         => ToContentItemReference(item);
 
     /// <summary>The item descriptor a reference names; <see langword="null"/> for no reference.</summary>
-    public static ItemDescriptor? ToItemDescriptor(ContentItemReference? reference)
+    public static ItemDescriptor? ToItemDescriptor(this ContentItemReference? reference)
     {
         if (reference is null) return null;
         return new ItemDescriptor

@@ -20,15 +20,6 @@ namespace Ixrovik.Operations {
     /// operation on first execution, and returns an error message or null on success.
     /// </summary>
     public partial class EditService {
-        private readonly ComponentsProviderFactory _componentsProviderFactory;
-        private readonly ITraceLog _traceLog;
-        private readonly ComponentConversionExecutor _conversionExecutor;
-
-        /// <summary>
-        /// Optional contract-edit dispatcher. When present its contract path is
-        /// tried before the provider-based handlers.
-        /// </summary>
-        internal ContractEditDispatcher ContractDispatcher { get; set; }
 
         /// <summary>
         /// Order matters: conditional operations short-circuit; then write checks run; then the
