@@ -1,0 +1,14 @@
+namespace Ixrovik.Models
+{
+    using System;
+    using Newtonsoft.Json;
+    using Ixrovik.Operations;
+
+    [PreserveNames]
+    public class AgentRunErrorPayload
+    {
+        public string AgentId { get; set; }
+        public DateTime Timestamp { get; set; }
+        public string Error { get; set; }
+    }
+}

@@ -1,0 +1,33 @@
+namespace Ixrovik.Models
+{
+    using System;
+    using Newtonsoft.Json;
+    using Ixrovik.Operations;
+
+    /// <summary>
+    /// Totals are nullable so an update carrying only State can leave them null instead of
+    /// reporting zero cost.
+    /// </summary>
+    [PreserveNames]
+    public class AgentStatusUpdateData
+    {
+        public string State { get; set; }
+        /// <summary>
+        /// Costs use decimal, so small per-token amounts add exactly, for example 0.1 + 0.2 is
+        /// exactly 0.3.
+        /// </summary>
+        public decimal? TotalCost { get; set; }
+        public decimal? TotalInputTokenCost { get; set; }
+        public decimal? TotalOutputTokenCost { get; set; }
+        public decimal? TotalCachedTokenCost { get; set; }
+        public decimal? TotalCacheWriteTokenCost { get; set; }
+        /// <summary>
+        /// Token totals are int, which caps them at 2,147,483,647.
+        /// </summary>
+        public int? TotalTokens { get; set; }
+        public int? TotalInputTokens { get; set; }
+        public int? TotalOutputTokens { get; set; }
+        public int? TotalCachedTokens { get; set; }
+        public int? TotalCacheWriteTokens { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace Ixrovik.Models
+{
+    using System;
+    using System.Collections.Generic;
+    using Ixrovik.Operations;
+    using Newtonsoft.Json;
+    using System.Text.Json.Serialization;
+
+    [PreserveNames]
+    public class UndoRequest
+    {
+        public ItemDescriptor Item { get; set; }
+        public List<string> EditOperationIds { get; set; }
+    }
+}
