@@ -32,7 +32,7 @@ internal sealed class Typo3DeletionUndo(Typo3StoreReads reads, MountReader reade
         var language = _reads.LanguageOf(target.Locale) ?? 0;
         var page = await _reads.ItemAsync(_reader, target.ItemId, language, cancellationToken).ConfigureAwait(false);
         // Only nodes (pages) can carry a notice; a missing item or any other kind gets none.
-        if (page is not { Kind: ItemKind.Node })
+        if (page is not { Kind: Typo3ItemKind.Page })
             return null;
 
         // A notice is returned only when the page's coordinate, or any coordinate when none exists
