@@ -40,7 +40,7 @@ internal static class Typo3ValueCodec
         {
             // Relations are resolved before the absent check because a "relation" schema reads its
             // targets from the relation lines, not from the value.
-            case ContentFieldKind.LinkTo or ContentFieldKind.OneReferenceTo:
+            case ContentFieldKind.ReferenceList or ContentFieldKind.Reference:
                 return References(field, value, relations, storeId, bound);
         }
 
@@ -50,21 +50,21 @@ internal static class Typo3ValueCodec
         JsonElement stored = value ?? default;
         switch (field.Kind)
         {
-            case ContentFieldKind.SingleLineText or ContentFieldKind.MultiLineText:
+            case ContentFieldKind.Text or ContentFieldKind.MultilineText:
                 {
                     string text = Text(stored);
                     if (text is null)
                         return Mismatch(field);
                     return text.Length == 0 ? Typo3ValueRead.Empty : Typo3ValueRead.Of(text);
                 }
-            case ContentFieldKind.Html:
+            case ContentFieldKind.RichText:
                 {
                     string text = Text(stored);
                     if (text is null)
                         return Mismatch(field);
                     return text.Length == 0 ? Typo3ValueRead.Empty : Typo3RichText.Read(text, storeId, bound);
                 }
-            case ContentFieldKind.Flag:
+            case ContentFieldKind.Boolean:
                 {
                     long? whole = Whole(stored);
                     // Anything but exactly 0 or 1 is refused, including a missing or non-numeric
@@ -73,7 +73,7 @@ internal static class Typo3ValueCodec
                         return Typo3ValueRead.Refused("This TYPO3 check box holds a value other than 0 or 1; it is shown read-only. Edit it in TYPO3.");
                     return Typo3ValueRead.Of(CanonicalFieldValues.Format(whole is 1));
                 }
-            case ContentFieldKind.Choice:
+            case ContentFieldKind.Integer:
                 {
                     long? whole = Whole(stored);
                     if (whole is not { } number)
@@ -90,16 +90,16 @@ internal static class Typo3ValueCodec
                     // The number keeps its raw text.
                     return Typo3ValueRead.Of(text);
                 }
-            case ContentFieldKind.Date or ContentFieldKind.Time:
+            case ContentFieldKind.Date or ContentFieldKind.DateTime:
                 return Moment(stored, field);
-            case ContentFieldKind.RefersTo:
+            case ContentFieldKind.Link:
                 {
                     string link = Text(stored);
                     if (link is null)
                         return Mismatch(field);
                     return Typo3LinkField.Read(link, storeId, bound);
                 }
-            case ContentFieldKind.StructuredTable:
+            case ContentFieldKind.Json:
                 // A structured table is kept whole, as its stored text or as its JSON text.
                 return Typo3ValueRead.Of(stored.ValueKind == JsonValueKind.String ? stored.GetString() : CanonicalFieldValues.FormatJson(stored));
         }
@@ -116,11 +116,11 @@ internal static class Typo3ValueCodec
             return Typo3FileField.FilesOf(files);
         switch (field.Kind)
         {
-            case ContentFieldKind.Html when value is { ValueKind: JsonValueKind.String } text:
+            case ContentFieldKind.RichText when value is { ValueKind: JsonValueKind.String } text:
                 return Typo3RichText.TargetsOf(text.GetString());
-            case ContentFieldKind.RefersTo when value is { ValueKind: JsonValueKind.String } text && Typo3LinkField.TargetOf(text.GetString()) is { } target:
+            case ContentFieldKind.Link when value is { ValueKind: JsonValueKind.String } text && Typo3LinkField.TargetOf(text.GetString()) is { } target:
                 return [target];
-            case ContentFieldKind.LinkTo or ContentFieldKind.OneReferenceTo:
+            case ContentFieldKind.ReferenceList or ContentFieldKind.Reference:
                 return RecordsOf(field, value, relations) ?? [];
         }
         return [];
@@ -154,7 +154,7 @@ internal static class Typo3ValueCodec
         }
         if (entries.Count == 0)
             return Typo3ValueRead.Empty;
-        return field.Kind == ContentFieldKind.OneReferenceTo
+        return field.Kind == ContentFieldKind.Reference
             ? entries.Count == 1
                 ? Typo3ValueRead.Of(entries[0].Format())
                 : Typo3ValueRead.Refused("This TYPO3 field holds several records where it takes one; it is shown read-only. Edit it in TYPO3.")

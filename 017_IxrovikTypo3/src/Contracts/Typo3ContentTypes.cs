@@ -91,7 +91,7 @@ internal sealed class Typo3ContentTypes : IContentTypes
             Validation: () => field.Required ? new(Required: true) : null,
             Presentation: () => string.IsNullOrEmpty(field.Tab) ? new(field.Label, Order: field.Order) : new(field.Label, field.Tab, field.TabOrder, field.Order),
             LinkParts: kind == ContentFieldKind.Link ? Codecs.Typo3LinkField.Parts : null,
-            LinkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.References
+            LinkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.ReferenceList
                 ? new(ContentReferenceKind.Item, localized: true) : null);
     }
 }

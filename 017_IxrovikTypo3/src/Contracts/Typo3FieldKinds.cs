@@ -95,14 +95,14 @@ internal static class Typo3FieldKinds
             // A single file is an image when its allowed list holds only
             // pictures; otherwise it is a general asset.
             ContentFieldKind kind = gallery
-                ? ContentFieldKind.ContentReferenceCollection
-                : IsImageOnly(Text(field, "allowed")) ? ContentFieldKind.Image : ContentFieldKind.Asset;
+                ? ContentFieldKind.ReferenceList
+                : IsImageOnly(Text(field, "allowed")) ? ContentFieldKind.Image : ContentFieldKind.Attachment;
             return (kind, null);
         }
 
         if (TextTypes.Contains(type))
         {
-            return (ContentFieldKind.SingleLineText, null);
+            return (ContentFieldKind.Text, null);
         }
 
         switch (type)
@@ -113,12 +113,12 @@ internal static class Typo3FieldKinds
                 {
                     // Raw HTML keeps its text kind but always carries a reason, so the value is
                     // shown and never written back.
-                    return (ContentFieldKind.MultiLineText, RawHtmlReason);
+                    return (ContentFieldKind.MultilineText, RawHtmlReason);
                 }
 
                 return Flag(field, "enableRichtext")
                     ? (ContentFieldKind.RichText, null)
-                    : (ContentFieldKind.MultiLineText, null);
+                    : (ContentFieldKind.MultilineText, null);
 
             case "check":
                 // A group of flags has no kind of its own.
@@ -131,7 +131,7 @@ internal static class Typo3FieldKinds
 
             case "number":
                 return Text(field, "format") == "decimal"
-                    ? (ContentFieldKind.Decimal, null)
+                    ? (ContentFieldKind.Number, null)
                     : (ContentFieldKind.Integer, null);
 
             case "datetime":
@@ -182,8 +182,8 @@ internal static class Typo3FieldKinds
                     // A select with no maxitems is single only for selectSingle or no renderType,
                     // per MaxItems.
                     return MaxItems(field) != 1
-                        ? (ContentFieldKind.ContentReferenceCollection, null)
-                        : (ContentFieldKind.ContentReference, null);
+                        ? (ContentFieldKind.ReferenceList, null)
+                        : (ContentFieldKind.Reference, null);
                 }
 
             // Radio returns no reason, so it is not labelled with UnmappedReason.

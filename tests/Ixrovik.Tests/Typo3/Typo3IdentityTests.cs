@@ -1,6 +1,7 @@
 using Ixrovik.Integrations.Kit;
 using Ixrovik.Integrations.Kit.Connectors;
 using Ixrovik.Typo3.Codecs;
+using Ixrovik.Typo3.Contracts;
 using Ixrovik.Typo3.Protocol;
 using Xunit;
 
@@ -14,16 +15,24 @@ public class Typo3IdentityTests
     public void ItemIdIsTheSameForOneRecordAndDiffersAcrossWorkspaces()
     {
         var address = RecordAddress.Of("tt_content", 7);
-        var key = ItemSeeds.Of(Installation, 1, address)!;
 
-        var first = NameBasedGuid.Create(ItemSeeds.Namespace, key);
-        var again = NameBasedGuid.Create(ItemSeeds.Namespace, ItemSeeds.Of(Installation, 1, address)!);
-        var otherWorkspace = NameBasedGuid.Create(ItemSeeds.Namespace, ItemSeeds.Of(Installation, 2, address)!);
+        var first = Typo3ItemIds.Of(Installation, 1, address);
+        var again = Typo3ItemIds.Of(Installation, 1, RecordAddress.Of("tt_content", 7));
+        var otherWorkspace = Typo3ItemIds.Of(Installation, 2, address);
 
         Assert.Equal(first, again);
         Assert.NotEqual(first, otherWorkspace);
+        Assert.Equal(NameBasedGuid.Create(ItemSeeds.Namespace, ItemSeeds.Of(Installation, 1, address)!), first);
         // A version 5 (name-based, SHA-1) id.
         Assert.Equal('5', first.ToString("D")[14]);
+        Assert.Equal((Typo3ItemIds.PageKind, Typo3ItemIds.ElementKind, Typo3ItemIds.RecordKind),
+            (Typo3ItemIds.KindOf("pages"), Typo3ItemIds.KindOf("tt_content"), Typo3ItemIds.KindOf("tx_news")));
+    }
+
+    [Fact]
+    public void AnInstallationNotSpelledCanonicallyGetsNoId()
+    {
+        Assert.Throws<ArgumentException>(() => Typo3ItemIds.Of(Installation.ToUpperInvariant(), 1, RecordAddress.Of("pages", 3)));
     }
 
     [Theory]
