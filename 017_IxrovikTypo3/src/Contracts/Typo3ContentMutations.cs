@@ -512,8 +512,8 @@ internal sealed class Typo3ContentMutations : IContentMutations
             };
             // The made-up coordinate allows editing only, so the encoder checks field rules and
             // not the parent's own rights.
-            typeCoordinate.Access = new CoordinateAccess(
-                Read: true, Edit: true, Delete: false, CreatePages: false, CreateContent: null, ReorderChildren: null);
+            typeCoordinate = typeCoordinate with { Access = new CoordinateAccess(
+                Read: true, Edit: true, Delete: false, Publish: false, CreatePages: false, CreateContent: null) };
             // Files are given once the page exists.
             if (content.TouchedFields.FirstOrDefault(field =>
                    type.Fields.FirstOrDefault(definition => definition.Name == field) is { } found &&
@@ -886,7 +886,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         MutationSendResult<MutationAnswer> result = await _writes.RunAsync(address, expected.Value, "write",
                 new WriteRequest(address.Table, address.Uid, language,
                     new Dictionary<string, JsonNode?>(StringComparer.Ordinal) { ["title"] = name },
-                    ifValues: new[] { expected.Value }, ifVersion: true),
+                    Expect: new[] { expected.Value }, Rename: true),
                 _reader.User,
                 answer => answer.TokenOf(address.Table, address.Uid, language),
                 payload: null, cancellationToken)

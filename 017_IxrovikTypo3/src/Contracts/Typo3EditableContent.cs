@@ -353,7 +353,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
             address.Table, address.Uid, language,
             Fields: changes.ToDictionary(change => change.Field, change => change.After?.DeepClone(),
                 StringComparer.Ordinal),
-            Revisions: new[] { expected.Value });
+            Expect: new[] { expected.Value });
         var result = await _writes.RunAsync(
             address, expected.Value, "write", request, _reader.User,
             answer => answer.TokenOf(address.Table, address.Uid, language), deltas, cancellationToken).ConfigureAwait(false);
