@@ -15,7 +15,6 @@ using Ixrovik.Editor;
 using Ixrovik.Reviews;
 using Ixrovik.Security;
 using Ixrovik.Sites;
-using Ixrovik.HostQuery;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Users;
 using System.Net;
@@ -23,10 +22,8 @@ using Newtonsoft.Json;
 using System.Threading.Tasks;
 using System.Web.SessionState;
 using Microsoft.Extensions.DependencyInjection;
-using Ixrovik.Presentation;
 using Ixrovik.Settings;
 using System.Collections.Concurrent;
-using Ixrovik.Content.Query;
 using System.Text.Json;
 
 namespace Ixrovik

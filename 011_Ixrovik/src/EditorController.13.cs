@@ -17,7 +17,6 @@ using System.Web.Mvc;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Workflows;
 using System.Net.Mail;
-using Ixrovik.GenericModels;
 using Ixrovik.Models;
 using System.Web;
 using Ixrovik.ComponentProviders;

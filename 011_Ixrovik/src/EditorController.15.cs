@@ -2,29 +2,21 @@ namespace Ixrovik;
 
 using System.Web.SessionState;
 using System.Web.Http;
-using System.Web.Http.Controllers;
 using System.Web.Mvc;
 using System.Net;
 using System.Collections.Concurrent;
 using Content;
 using Content.Contracts;
-using Content.Search;
 using Content.Security;
-using Content.Versions;
-using Data;
 using Models;
 using Operations;
 using Serialization;
 using Settings;
-using Publishing;
-using Configuration;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
-using Ixrovik.Content.Publishing;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Extensions;
-using Extensions.Revisions;
 
 public partial class EditorController : BaseController
 {

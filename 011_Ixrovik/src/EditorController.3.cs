@@ -3,7 +3,6 @@ using Newtonsoft.Json.Serialization;
 using Ixrovik.Ai;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Core.Services;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Models;
 using Ixrovik.Operations;
@@ -24,14 +23,8 @@ namespace Ixrovik;
 /// Session state is off for this controller, so requests from one browser session are not
 /// serialized behind each other while an image job or an undo is in flight.
 /// </summary>
-[SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-public class EditorController : BaseController
+public partial class EditorController : BaseController
 {
-	private readonly EditService _editService;
-	private readonly EditSessions _sessions;
-	private readonly EditOperationSqlStore _editOperationSqlStore;
-	private readonly ITraceLog _traceLog;
-	private readonly ImageGenerator _imageGenerator;
 
 	[HttpPost]
 	public async Task<ActionResult> StartImageJob([JsonModelBinder] StartImageJobRequest request, Guid sessionId)

@@ -6,33 +6,26 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.Configuration;
 using System.Web.Mvc;
 using System.Web.WebSockets;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Ixrovik.Models;
 using Ixrovik.Ai;
-using Ixrovik.Html;
 using Ixrovik.Operations;
 using Ixrovik;
 using Ixrovik.Utils;
 using Ixrovik.Content;
-using Ixrovik.Diagnostics;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Security;
-using Ixrovik.Content.Editors;
 using Ixrovik.ComponentProviders;
-using Ixrovik.ComponentProviders.Core;
 using Ixrovik.Content.Media;
 using Ixrovik.Content.Layout;
 using Ixrovik.Hosting;
-using Ixrovik.Publishing;
 using Ixrovik.Reviews;
 using Ixrovik.Security;
 using Ixrovik.TreeIndicators;
 using Ixrovik.Users;
-using Ixrovik.Xhtml;
 
 namespace Ixrovik
 {

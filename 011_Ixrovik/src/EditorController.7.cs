@@ -8,8 +8,6 @@ using ImageMagick;
 using Ixrovik.ComponentProviders;
 using Ixrovik.Operations;
 using Ixrovik.Parts;
-using Ixrovik.Lifecycle;
-using Ixrovik.Layouts;
 using Ixrovik.Models;
 using Ixrovik.Operations;
 using Ixrovik.Pipelines;

@@ -490,35 +490,6 @@ namespace Ixrovik
                 : null;
         }
 
-        [HttpPost]
-        public async System.Threading.Tasks.Task<ActionResult> GetReferrerCounts([System.Web.Http.FromBody] GetReferrerCountsRequest request)
-        {
-            if (!IsAuthorized())
-            {
-                return new HttpUnauthorizedResult();
-            }
-
-            var id = request?.ItemId;
-            if (string.IsNullOrWhiteSpace(id))
-            {
-                return new HttpStatusCodeResult(System.Net.HttpStatusCode.BadRequest, "ItemId is required");
-            }
-
-            // When the request names no database, "master" is used.
-            var database = request?.Database ?? "master";
-
-            var referrers = await Operations.ContractBrowseTree.ReferrersOfAsync(database, id);
-            // A null result counts as zero; the total is simply aliases plus links.
-            var aliasCount = referrers?.Aliases.Count ?? 0;
-            var linksCount = referrers?.LinksTo.Count ?? 0;
-            return JsonResult(new GetReferrerCountsResponse
-            {
-                AliasesCount = aliasCount,
-                LinksCount = linksCount,
-                TotalCount = aliasCount + linksCount
-            });
-        }
-
         // Lookup options for a link field's source, resolved for the loaded item in its database and locale:
         // linked entries are browsed below the source (or found by its query), other kinds come from the asset references.
         [System.Web.Mvc.HttpPost, Ixrovik.Content.PrefetchForItself]

@@ -97,8 +97,6 @@ namespace Ixrovik
             "Restoring this version replaces them, and they cannot be restored afterwards. " +
             "Nothing was restored; confirm to restore anyway.";
 
-        private static readonly ConcurrentDictionary<string, bool> ContractRoutesSeen = new ConcurrentDictionary<string, bool>();
-
         private ContentResult UnpairedComposition(
             ContentItemDescriptor item, string kind, string reason)
         {

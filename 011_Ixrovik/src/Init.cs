@@ -13,7 +13,6 @@ using Ixrovik.Reviews;
 using Ixrovik.Search;
 using Ixrovik.Setup;
 using Ixrovik.Settings.ItemBacked;
-using Ixrovik.Settings.Upgrade;
 using Ixrovik.SpellCheck;
 using Ixrovik.ComponentConversion;
 using Ixrovik.Analytics;
@@ -26,7 +25,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
 using Ixrovik.Users;
-using Ixrovik.Sc;
 using System.Web.Routing;
 using System.Web.Security;
 using Ixrovik;
@@ -34,7 +32,6 @@ using Ixrovik.Operations;
 using Ixrovik.Settings;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;
-using Ixrovik.Agents.Execution.Openai;
 
 namespace Ixrovik
 {

@@ -1,6 +1,5 @@
 using Ixrovik.Agents.Memory;
 using Ixrovik.DependencyInjection;
-using Ixrovik.Exceptions;
 using Ixrovik.Globalization;
 using Ixrovik.Licensing;
 using Ixrovik.Modules;

@@ -16,7 +16,6 @@ using Ixrovik.Ai;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Ixrovik.Ai.Functions;
-using Ixrovik.Persistence;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;
 using Ixrovik.Operations;
@@ -25,7 +24,6 @@ using System.Web.SessionState;
 
 namespace Ixrovik.Ai
 {
-    [SessionState(SessionStateBehavior.Disabled)]
     public partial class AgentController : Ixrovik.BaseController
     {
         [HttpGet]

@@ -1,26 +1,18 @@
 using System.Net;
 using Newtonsoft.Json;
-using Ixrovik.Data.Items;
-using Ixrovik.ExceptionHandling;
-using Ai;
 using Ixrovik.Operations;
 using Ixrovik.Security;
-using Ixrovik.Tracing;
 using Ixrovik.Caching;
 using Ixrovik;
-using Ixrovik.ImagesProviders;
 using Ixrovik.Models;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;
-using Ixrovik.Agents.Tools;
-using static Ixrovik.Agents.Execution.AgentToolGuard;
 using System.Text.RegularExpressions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Mvc;
-using System.Web.UI;
 using System.Web.SessionState;
 
 namespace Ixrovik.Ai
@@ -30,8 +22,7 @@ namespace Ixrovik.Ai
     /// the ASP.NET session lock. A prompt can therefore arrive while another request for the same
     /// agent is still in flight.
     /// </summary>
-    [SessionState(SessionStateBehavior.Disabled)]
-    public class AgentController : BaseController
+    public partial class AgentController : BaseController
     {
         public async Task<ActionResult> Start(RunAgentRequest prompt)
         {

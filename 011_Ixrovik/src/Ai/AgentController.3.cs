@@ -5,14 +5,9 @@ using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Ai.Functions;
-using Ixrovik.DataModel;
-using Ixrovik.Jobs;
 using Ixrovik.Models;
 using Ixrovik.Operations;
 using Ixrovik.Search;
-using Ixrovik.Sitecore.FieldTypes;
-using Ixrovik.Watchdog;
-using Ixrovik.XA.Foundation.Core.Constants;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,45 +23,9 @@ namespace Ixrovik.Ai
 {
 	public partial class AgentController : BaseController
 	{
-		public partial class UpdateSettingsRequest
+		public partial class GuidanceActionCompletedRequest
 		{
-			public Guid AgentId { get; set; }
-			public string Mode { get; set; }
-			public string Model { get; set; }
-			public string ReasoningEffort { get; set; }
-			public Guid? ProfileId { get; set; }
-			public string ProfileName { get; set; }
-		}
-
-		public partial class SwitchProfileRequest
-		{
-			public Guid AgentId { get; set; }
-			public Guid TargetProfileId { get; set; }
-			public string Reason { get; set; }
-		}
-
-		public partial class SwitchProfileResponse
-		{
-			public bool Success { get; set; }
-			public bool NoChange { get; set; }
-			public string Error { get; set; }
-			public Guid? NewProfileId { get; set; }
-			public string NewProfileName { get; set; }
-			public bool IsOriginalProfile { get; set; }
-		}
-
-		public partial class UpdateCostLimitRequest
-		{
-			public Guid AgentId { get; set; }
-			public string Action { get; set; } // "extend" or "set"
-			public decimal? Amount { get; set; } // Amount to extend by or set to
-		}
-
-		public class GuidanceActionCompletedRequest
-		{
-			public Guid AgentId { get; set; }
 			public int StepNumber { get; set; }
-			public string Title { get; set; }
 			public string Timestamp { get; set; }
 		}
 

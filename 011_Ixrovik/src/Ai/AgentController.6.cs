@@ -7,20 +7,12 @@ using System.Threading.Tasks;
 using System.Web.Mvc;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;
-using Ixrovik.Agents.Services;
 using Ixrovik.Models;
-using Ixrovik.Character;
-using Ixrovik.Data.Models;
 using Ixrovik.Operations;
-using Ixrovik.Operations.Services;
 using Ixrovik.Security;
-using Ixrovik.Sitecore;
-using Ixrovik.Powershell;
-using Ixrovik.Ai.Models;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Settings;
 using Microsoft.Extensions.DependencyInjection;
-using Ixrovik.Definitions;
 
 namespace Ixrovik.Ai;
 

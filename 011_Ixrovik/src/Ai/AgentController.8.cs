@@ -451,7 +451,7 @@ public async Task<ActionResult> DownloadDocument(Guid documentId)
             public int? Version { get; set; }
         }
 
-        public class GuidanceActionCompletedRequest
+        public partial class GuidanceActionCompletedRequest
         {
             [JsonProperty("agentId")]
             public Guid AgentId { get; set; }

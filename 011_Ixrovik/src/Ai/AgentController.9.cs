@@ -1,42 +1,16 @@
-using Ionic.Zlib;
-using Valnotix.Framework;
-using Valnotix.Helpers;
-using Valnotix.Models;
-using Valnotix.Operations;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Allowances;
-using Ixrovik.Agents.Contexts;
-using Ixrovik.Agents.Plugins;
-using Ixrovik.Agents.Prompts;
-using Ixrovik.Agents.SkillCreator;
-using Ixrovik.Agents.Tools;
 using Ixrovik.Ai;
-using Ixrovik.Ai.ClientProtocol;
-using Ixrovik.Ai.Llm;
-using Ixrovik.Ai.Tokenization;
 using Ixrovik.Ai.Tools;
-using Ixrovik.Buckets;
 using Ixrovik.Data;
-using Ixrovik.Data.AgentSkillProfiles;
 using Ixrovik.Data.AgentsSkillsPills;
 using Ixrovik.Data.AgentsSkillsPills.EntityFramework;
-using Ixrovik.Data.AllowedSwitchProfiles;
-using Ixrovik.Data.OrchestratorProfiles;
-using Ixrovik.Data.WorkflowProfiles;
-using Ixrovik.Files;
-using Ixrovik.Helpers;
-using Ixrovik.Logging;
 using Ixrovik.Models;
 using Ixrovik.Operations;
-using Ixrovik.Operations.EditingSurfaces;
 using Ixrovik.Search;
-using Ixrovik.Search.Similarity;
-using Ixrovik.Search.Similarity.SemanticSearch;
-using Ixrovik.Semantics;
-using Ixrovik.Semantics.EmbeddingPreprocessorProcessors;
 using Ixrovik.Server;
 using Ixrovik.Settings;
 using System;
@@ -53,7 +27,6 @@ using System.Web.Routing;
 
 namespace Ixrovik.Ai
 {
-    [SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
     public partial class AgentController : BaseController
     {
         /// <summary>

@@ -3,8 +3,6 @@ using Ixrovik;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Allowances;
 using Ixrovik.Agents.Memory;
-using Ixrovik.Diagnostics;
-using Ixrovik.Logging;
 using Ixrovik.Models;
 using Ixrovik.Operations;
 using Ixrovik.Security;

@@ -6,7 +6,6 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
-using System.Web.Script.Serialization;
 using System.Web.SessionState;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;

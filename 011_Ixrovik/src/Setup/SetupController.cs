@@ -4,15 +4,11 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.SessionState;
-using Ixrovik.DataLayer;
 using System.Data.Common;
 using Ixrovik.Models;
 using Ixrovik.Ai;
-using Ixrovik.Ai.Database;
-using Ixrovik.Ai.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Ixrovik.DataLayer.Context;
 using Ixrovik.Setup.ModelCatalog;
 
 namespace Ixrovik.Setup

@@ -18,7 +18,7 @@ namespace Ixrovik.Tasks
     /// MVC Controller for the Tasks panel
     /// Exposes task management endpoints for projects, tasks, etc.
     /// </summary>
-    [System.Web.SessionState.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
+    [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
     public class TasksController : BaseController
     {
         /// <summary>

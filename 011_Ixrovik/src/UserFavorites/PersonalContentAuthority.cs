@@ -15,7 +15,7 @@ namespace Ixrovik.UserFavorites
     /// Session state is disabled, so requests from one session are not serialized by the session
     /// lock.
     /// </summary>
-    [System.Web.SessionState.SessionStateAttribute(System.Web.SessionState.SessionStateBehavior.Disabled)]
+    [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
     public class FavoritesController : BaseController
     {
         private readonly UserFavoritesService _favoritesService;

@@ -8,7 +8,7 @@ namespace Ixrovik.Mcp.Server
     /// <summary>
     /// The MCP endpoint (POST: JSON-RPC, OPTIONS: CORS preflight, other verbs: 405).
     /// </summary>
-    [System.Web.SessionState.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
+    [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
     public class McpController : McpControllerBase
     {
         private readonly Ixrovik.Mcp.OAuth.McpBearerAuthenticator _authenticator;
