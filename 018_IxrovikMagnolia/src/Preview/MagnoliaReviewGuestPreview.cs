@@ -39,7 +39,7 @@ internal sealed class MagnoliaReviewGuestPreview : IReviewGuestPreviewExtension
         // The null-forgiving operator holds because Scope returns a non-null user whenever it
         // returns no refusal.
         ConnectorRawAnswer answer = await _mount.PerformAsRole(
-            user!, MagnoliaPreviewRoles.PersonRole, read.Environment, client => client.RawGetAsRoleAsync(endpoint, cancellationToken)).ConfigureAwait(false);
+            user!, Ixrovik.Magnolia.Protocol.Answers.ConnectorStatus.PersonRole, read.Environment, client => client.RawGetAsRoleAsync(endpoint, cancellationToken)).ConfigureAwait(false);
 
         if (answer.ReadFailed)
             return Refuse(502, "magnolia.connector-outage", $"mount {_mount.Mount.Key.Value} names no AEM to serve this preview from");
