@@ -11,6 +11,7 @@ using Ixrovik.Magnolia.Protocol;
 using Ixrovik.Magnolia.Protocol.Answers;
 using Ixrovik.Magnolia.Writes;
 using Ixrovik.Preview.Protocol.ReviewScopes;
+using PersonLinkRedemption = Ixrovik.Typo3.Protocol.Answers.PersonLinkRedemption;
 
 namespace Ixrovik.Magnolia.Contracts;
 

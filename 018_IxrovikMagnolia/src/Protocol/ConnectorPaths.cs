@@ -14,6 +14,10 @@ public static class ConnectorPaths
     /// <summary>The outcome of the mutation <paramref name="mutation"/>.</summary>
     public static string Mutation(Guid mutation) => "mutations/" + mutation.ToString("D");
 
+    /// <summary>The state of the job <paramref name="job"/>.</summary>
+    public static string Job(string job) =>
+        "jobs/" + Uri.EscapeDataString(job ?? throw new ArgumentNullException(nameof(job)));
+
     /// <summary>The stored bytes of the node <paramref name="uuid"/> of <paramref name="workspace"/>.</summary>
     public static string Binary(string workspace, string uuid) => Node(workspace, uuid) + "/binary";
 
