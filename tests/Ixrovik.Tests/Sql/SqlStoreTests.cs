@@ -28,6 +28,27 @@ public sealed class SqlStoreTests
 	}
 
 	[Fact]
+	public void SettingsDocumentsKeepRevisionsAndRefuseStaleWrites()
+	{
+		var store = new SqlSettingsDocumentStore(_db.ConnectionString);
+		var id = Guid.NewGuid();
+
+		Assert.True(store.TryInsert(SettingsAreas.AiModels, id, "{\"name\":\"a\"}"));
+		Assert.False(store.TryInsert(SettingsAreas.AiModels, id, "{}"));
+		var stored = store.Get(SettingsAreas.AiModels, id)!;
+		Assert.Equal(id, stored.Id);
+		Assert.Equal("{\"name\":\"a\"}", stored.Json);
+
+		Assert.True(store.TryUpdateWithRevision(SettingsAreas.AiModels, id, "{\"name\":\"b\"}", stored.Revision));
+		Assert.False(store.TryUpdateWithRevision(SettingsAreas.AiModels, id, "{\"name\":\"c\"}", stored.Revision));
+		var updated = Assert.Single(store.GetArea(SettingsAreas.AiModels), d => d.Id == id);
+		Assert.Equal(stored.Revision + 1, updated.Revision);
+		Assert.False(store.TryDeleteWithRevision(SettingsAreas.AiModels, id, stored.Revision));
+		Assert.True(store.TryDeleteWithRevision(SettingsAreas.AiModels, id, updated.Revision));
+		Assert.Null(store.Get(SettingsAreas.AiModels, id));
+	}
+
+	[Fact]
 	public void ClusterRegistryMergeInsertsThenUpdatesTheInstance()
 	{
 		var store = new ClusterRegistryStore(_db.ConnectionString);
