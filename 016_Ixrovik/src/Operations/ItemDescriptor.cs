@@ -9,6 +9,9 @@ public class ItemDescriptor : IEqualityComparer<ItemDescriptor>
 {
     public ItemDescriptor() { }
 
+    /// <summary>The current version (0) of the item in the language.</summary>
+    public ItemDescriptor(Guid id, string language) : this(id, language, 0) { }
+
     public ItemDescriptor(Guid id, string language, int versionNumber)
     {
         // Guid.ToString() gives the lowercase hyphenated form, so Ids compare with ordinal string
