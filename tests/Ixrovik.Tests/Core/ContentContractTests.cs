@@ -120,4 +120,30 @@ public class ContentContractTests
         Assert.Equal("/-/media/" + id.ToString("N") + ".ashx?mw=96&mh=96",
             MediaUrl.Build(id, new MediaUrlOptions { MaxWidth = 96, MaxHeight = 96 }, "https://host"));
     }
+
+    [Fact]
+    public async Task Media_upload_is_spooled_described_and_limited()
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "ixrovik-tests-" + Guid.NewGuid().ToString("N"));
+        var resolver = new MediaMetadataResolver(null, new MediaSpoolOptions { ThresholdBytes = 4, MaxUploadBytes = 16, TempDirectory = directory });
+        try
+        {
+            using (var resolved = await resolver.ResolveAsync("Logo", "logo.PNG", new MemoryStream(new byte[10]), 10, "alt", "en"))
+            {
+                Assert.Equal("png", resolved.Content.Extension);
+                Assert.Equal("image/png", resolved.Content.MimeType);
+                Assert.Equal(10, resolved.Spool.Length);
+                Assert.Single(Directory.GetFiles(directory));
+            }
+
+            // Disposing releases the spool file.
+            Assert.Empty(Directory.GetFiles(directory));
+            await Assert.ThrowsAsync<InvalidDataException>(() => resolver.ResolveAsync("Big", "big.bin", new MemoryStream(new byte[17]), null, null, null));
+            Assert.Null(MediaMetadataResolver.ResolveMimeType(".unknown"));
+        }
+        finally
+        {
+            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+        }
+    }
 }
