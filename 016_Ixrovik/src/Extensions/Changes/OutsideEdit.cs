@@ -97,7 +97,7 @@ public sealed class OutsideEditRecordResult
     /// keeps the result incomplete until it is listed here.
     /// </summary>
     static bool IsDone(OutsideTriggerTargetStatus status)
-        => status == OutsideTriggerTargetStatus.Resolved
+        => status == OutsideTriggerTargetStatus.Queued
             || status == OutsideTriggerTargetStatus.AlreadyQueued
             || status == OutsideTriggerTargetStatus.Filtered
             || status == OutsideTriggerTargetStatus.Skipped
