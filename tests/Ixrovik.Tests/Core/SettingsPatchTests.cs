@@ -38,15 +38,17 @@ public class SettingsPatchTests
         {
             EmbeddingsDimensions = PatchValue<int?>.Of(1536),
             ValidationModelId = PatchValue<SettingsId?>.Of(null),
+            EmbeddingsModelId = PatchValue<SettingsId?>.Of(new SettingsId(new Guid("0b5a7f1e-3c41-4a4e-9b59-1d2a3c4d5e6f"))),
         };
 
         var json = System.Text.Json.JsonSerializer.Serialize(patch);
         var read = System.Text.Json.JsonSerializer.Deserialize<SearchSettingsPatch>(json)!;
 
-        Assert.Equal("{\"EmbeddingsDimensions\":1536,\"ValidationModelId\":null}", json);
+        Assert.Equal("{\"EmbeddingsModelId\":\"0b5a7f1e-3c41-4a4e-9b59-1d2a3c4d5e6f\",\"EmbeddingsDimensions\":1536,\"ValidationModelId\":null}", json);
         Assert.Equal(1536, read.EmbeddingsDimensions.Value);
+        Assert.Equal(patch.EmbeddingsModelId.Value, read.EmbeddingsModelId.Value);
         Assert.True(read.ValidationModelId.IsClear);
-        Assert.False(read.EmbeddingsModelId.IsSpecified);
+        Assert.False(read.InputsPerEmbeddingsRequest.IsSpecified);
     }
 
     [Fact]
