@@ -42,10 +42,10 @@ public sealed class ContentChangeFeed : IContentChanges
     /// <summary>The per-item notice of <paramref name="exact"/>, naming this feed's backend.</summary>
     public ChangeNotice Notice(ContentRef exact, ContentChangeKind kind) => new(exact, kind, BackendId);
 
-    /// <summary>Reports <paramref name="notice"/> to <paramref name="feed"/>; nothing when either is missing.</summary>
-    public static void Report(ContentChangeFeed? feed, ChangeNotice? notice)
+    /// <summary>Reports <paramref name="notice"/> to <paramref name="changes"/>; nothing when either is missing.</summary>
+    public static void Report(IContentChanges? changes, ChangeNotice? notice)
     {
-        if (feed is not null && notice is not null) feed.Notify(notice);
+        if (changes is not null && notice is not null) changes.Notify(notice);
     }
 
     /// <summary>
