@@ -57,7 +57,7 @@ public sealed class ConnectionTest
         {
             // The step is recorded only after a successful read, so a refusal leaves Passed
             // holding just the earlier steps.
-            var status = await _client.GetAsync<TStatus>(statusPath, null, cancellationToken).ConfigureAwait(false);
+            var status = await _client.GetAsync<TStatus>(statusPath, cancellationToken: cancellationToken).ConfigureAwait(false);
             _passed.Add("status");
             return status;
         }
@@ -130,7 +130,7 @@ public sealed class ConnectionTest
         ArgumentException.ThrowIfNullOrWhiteSpace(step);
         try
         {
-            var value = await _client.GetAsync<T>(path, null, cancellationToken).ConfigureAwait(false);
+            var value = await _client.GetAsync<T>(path, cancellationToken: cancellationToken).ConfigureAwait(false);
             _passed.Add(step);
             return value;
         }

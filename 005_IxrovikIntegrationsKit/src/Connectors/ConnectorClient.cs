@@ -58,7 +58,7 @@ public sealed class ConnectorClient
     /// <param name="subject">The CMS user asked as, or null for none.</param>
     /// <param name="rawQuery">The query string exactly as sent and signed (RFC 3986, §23.7), without the leading '?', or null for none.</param>
     /// <param name="cancellationToken">The work's; a cancelled call sends nothing.</param>
-    public Task<T> GetAsync<T>(string endpoint, string? subject, CancellationToken cancellationToken, string? rawQuery = null)
+    public Task<T> GetAsync<T>(string endpoint, string? subject = null, CancellationToken cancellationToken = default, string? rawQuery = null)
     {
         // The query is passed as given and becomes part of both the target and the signed line; a
         // null or empty one adds no '?'.
@@ -70,7 +70,7 @@ public sealed class ConnectorClient
     /// <param name="body">A message, serialized under <see cref="Json" />.</param>
     /// <param name="subject">The CMS user asked as, or null for none.</param>
     /// <param name="cancellationToken">The work's; a call cancelled before it leaves is never sent.</param>
-    public Task<T> PostAsync<T>(string endpoint, object body, string? subject, CancellationToken cancellationToken)
+    public Task<T> PostAsync<T>(string endpoint, object body, string? subject = null, CancellationToken cancellationToken = default)
     {
         // Serialized here, once, so the signed bytes and the sent bytes are the same array.
         return SendAsync<T>(HttpMethod.Post, endpoint, null, JsonSerializer.SerializeToUtf8Bytes(body, Json), subject, null, cancellationToken);
