@@ -19,15 +19,15 @@ public sealed class ProjectionAuthoringExtension(
 
     /// <summary>
     /// The gate's answer for a person whose subject id is the provenance's (ordinal
-    /// comparison) under a bound registration; refused as unavailable otherwise.
+    /// comparison) under a bound registration; refused as not connected otherwise.
     /// </summary>
     public Task<ProjectionAuthoring> MayAuthorAsync(ActingSubject actor, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(actor);
-        // Before the provenance is bound, every request is refused as unavailable.
+        // Before the provenance is bound, every request is refused as not connected.
         return _provenance.Registration is { } registration
             && actor.Kind == ActingSubjectKind.Person && string.Equals(actor.SubjectId, _provenance.SubjectId, StringComparison.Ordinal)
             ? _gate.MayAuthorAsync(registration, _provenance, actor, cancellationToken)
-            : Task.FromResult(ProjectionAuthoring.Refused(ProjectionAuthoringStatus.Unavailable));
+            : Task.FromResult(ProjectionAuthoring.Refused(ProjectionAuthoringStatus.NotConnected));
     }
 }

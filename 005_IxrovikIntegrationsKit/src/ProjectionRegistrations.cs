@@ -12,13 +12,13 @@ public static class ProjectionRegistrations
 {
     /// <summary>
     /// The mount's store with its writability set to <paramref name="writes"/> and
-    /// <see cref="ContentStore.Publishes"/> always off.
+    /// <see cref="ContentStore.IsDefaultEditable"/> always off.
     /// </summary>
     public static ContentStore StoreOf(ContentStore mountStore, bool writes)
     {
         ArgumentNullException.ThrowIfNull(mountStore);
-        // The store's id, name and provider are kept; publishing is always turned off for a mount.
-        return new(mountStore.Id, mountStore.Name, mountStore.ProviderName, writes, Publishes: false);
+        // The store's id, name and provider are kept; a mount is never the default store for editing.
+        return new(mountStore.Id, mountStore.Name, mountStore.ProviderName, writes, isDefaultEditable: false);
     }
 
     /// <summary>The faces' published extensions over their (optionally decorated) backend.</summary>

@@ -47,9 +47,9 @@ public static class PublishRequestChecks
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(reason);
         return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-            MutationOutcome.RejectionKind.Unsupported, reason));
+            MutationOutcome.RejectionKind.Applicability, reason));
     }
 
     private static MutationOutcome.Rejected Applicability(string message) =>
-        new(MutationOutcome.RejectionKind.NotApplicable, message);
+        new(MutationOutcome.RejectionKind.Applicability, message);
 }
