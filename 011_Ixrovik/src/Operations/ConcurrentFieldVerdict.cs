@@ -1,19 +1,14 @@
 namespace Ixrovik.Operations;
 
-/// <summary>
-/// What a concurrent editing session knows about one field by the time it sends its write, reconciled
-/// against what the page held when that user last read it.
-/// </summary>
+/// <summary>How a field stands against the base its writer read.</summary>
 public enum ConcurrentFieldVerdict
 {
-    /// <summary>The intervening edits never touched this field.</summary>
-    AsRead,
+    /// <summary>The field still holds the value the writer read.</summary>
+    Unchanged,
 
-    /// <summary>Someone else's edit reached this field but the persisted value already equals what was
-    /// just written.</summary>
-    Converged,
+    /// <summary>The field already holds the value the writer writes.</summary>
+    AlreadyWritten,
 
-    /// <summary>Someone else's edit changed this field under the value the user read before writing
-    /// into it.</summary>
+    /// <summary>Someone else changed the field after the writer read it.</summary>
     ChangedByOthers
 }
