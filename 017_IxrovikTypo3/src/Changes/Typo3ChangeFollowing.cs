@@ -75,7 +75,7 @@ internal sealed class Typo3ChangeFollowing
             "created" or "restored" => ContentChangeKind.Created,
             "deleted" => ContentChangeKind.Deleted,
             "moved" => ContentChangeKind.Moved,
-            "published" => ContentChangeKind.Event,
-            _ => ContentChangeKind.ContentChanged
+            "published" => ContentChangeKind.Published,
+            _ => ContentChangeKind.Saved
         };
 }

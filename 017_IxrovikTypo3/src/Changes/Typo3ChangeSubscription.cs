@@ -77,7 +77,7 @@ internal sealed class Typo3ChangeSubscription : IChangeSubscriptionExtension
 
             // The id recorded is the one the connector answers with, not the target's id;
             // DeleteAsync is later given that remote id.
-            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Made, answer.Id, null);
+            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, answer.Id, null);
         }
         catch (ConnectorRefusedException refused)
         {
@@ -100,7 +100,7 @@ internal sealed class Typo3ChangeSubscription : IChangeSubscriptionExtension
 
         // The connector answers no look-up of a subscription's definition; making it again
         // replaces it, which the wording says.
-        return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Unrecognised, null,
+        return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.NotFound, null,
             "The connector answers no look-up of a subscription; making it again replaces it."));
     }
 
@@ -123,7 +123,7 @@ internal sealed class Typo3ChangeSubscription : IChangeSubscriptionExtension
 
             // Made is returned with the id asked for, because the delete gives no answer of its
             // own.
-            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Made, remoteDefinitionId, null);
+            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, remoteDefinitionId, null);
         }
         catch (ConnectorRefusedException refused)
         {

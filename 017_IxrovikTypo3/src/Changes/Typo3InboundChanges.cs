@@ -79,7 +79,7 @@ internal sealed class Typo3InboundChanges : IInboundChangeExtension
                 RecordKind,
                 entry.Record.ToString(),
                 _mount.Reads.IdOf(entry.Record),
-                InboundChangeKind.Updated,
+                InboundChangeKind.Saved,
                 null,
                 null,
                 null,
@@ -229,17 +229,17 @@ internal sealed class Typo3InboundChanges : IInboundChangeExtension
 
     internal static InboundChangeKind? LoggedKind(string action) => action switch
     {
-        "created" or "restored" => InboundChangeKind.Restored,
-        "deleted" => InboundChangeKind.Removed,
+        "created" or "restored" => InboundChangeKind.Created,
+        "deleted" => InboundChangeKind.Deleted,
         "published" => InboundChangeKind.Published,
-        "localized" or "edited" or "moved" => InboundChangeKind.Updated,
+        "localized" or "edited" or "moved" => InboundChangeKind.Saved,
         _ => null,
     };
 
     private static string ActionOf(InboundChangeKind kind) => kind switch
     {
-        InboundChangeKind.Removed => "deleted",
-        InboundChangeKind.Restored => "created",
+        InboundChangeKind.Deleted => "deleted",
+        InboundChangeKind.Created => "created",
         InboundChangeKind.Published => "published",
         _ => "edited",
     };

@@ -79,14 +79,14 @@ internal sealed class Typo3ShownItemsCheck(Typo3Mount mount) : IShownItemsCheckE
         {
             Typo3Item? item = reads.Held(reader, judged_.ItemId);
             // An item this reader can no longer read is gone.
-            if (item is null) { changed.Add(new(judged_, ShownItemChangeKind.EditionGone)); continue; }
+            if (item is null) { changed.Add(new(judged_, ShownItemChangeKind.Gone)); continue; }
 
             // The item's own language coordinate is judged, else any coordinate it holds.
             string? carried = (item.Coordinate(language) ?? item.Any).Token;
             TokenParts? tokenParts = RevisionTokens.Read(carried);
             // A token that cannot be read, or whose ordinal is equal to or below the kept one,
             // leaves the item unchanged.
-            if (tokenParts is not null && tokenParts.Ord > kept) changed.Add(new(judged_, ShownItemChangeKind.EditionChanged));
+            if (tokenParts is not null && tokenParts.Ord > kept) changed.Add(new(judged_, ShownItemChangeKind.Changed));
         }
         // The judged count is the number of seen items, including those found unchanged.
         return new(changed, held.Count, null);

@@ -70,7 +70,7 @@ internal sealed class Typo3Composition : IContentComposition
     public Task<CompositionContentPlan> PrepareCompoundContentAsync(CompositionContentPreparation request, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
-        throw new ContentOperationRefusedException(ContentOperationRefusalReason.Unsupported, CompoundReason);
+        throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, CompoundReason);
     }
 
     /// <summary>
@@ -81,7 +81,7 @@ internal sealed class Typo3Composition : IContentComposition
     {
         ArgumentNullException.ThrowIfNull(request);
         return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-            MutationOutcome.RejectionKind.Unsupported, CompoundReason));
+            MutationOutcome.RejectionKind.Applicability, CompoundReason));
     }
 
     /// <summary>Why compound content is refused: a TYPO3 content element carries its own fields.</summary>
@@ -108,11 +108,11 @@ internal sealed class Typo3Composition : IContentComposition
     /// </summary>
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
-        new(ContentOperation.AddInstance, OperationGuarantee.ExactContent),
-        new(ContentOperation.RemoveInstance, OperationGuarantee.ExactContent),
-        new(ContentOperation.MoveInstance, OperationGuarantee.ExactContent),
-        new(ContentOperation.Restore, OperationGuarantee.ContainerOnly),
-        new(ContentOperation.PlaceComponents, OperationGuarantee.ExactContent),
+        new(ContentOperation.CompositionAdd, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionRemove, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionMove, OperationGuarantee.Atomic),
+        new(ContentOperation.Restore, OperationGuarantee.BestEffort),
+        new(ContentOperation.CompositionPaste, OperationGuarantee.Atomic),
     ];
 
     /// <summary>
@@ -308,7 +308,7 @@ internal sealed class Typo3Composition : IContentComposition
         var type = TypeOfKey(request.ComponentKey);
         if (type is null || !Offers(slot, type))
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 $"'{request.ComponentKey}' is no content type this TYPO3 column offers. Nothing was changed.");
         }
         // Position equal to Entries.Count appends; anything beyond it is refused before anything
@@ -330,7 +330,7 @@ internal sealed class Typo3Composition : IContentComposition
         var exact = Exact(request.Page, read.Page);
         if (sent is not MutationSendResult<MutationAnswer>.Answered answered)
         {
-            return Typo3WriteAnswers.Of(sent, exact, ContentOperation.AddInstance, "page");
+            return Typo3WriteAnswers.Of(sent, exact, ContentOperation.CompositionAdd, "page");
         }
         // A collection slot makes its record in the schema's child table; anything else makes a
         // tt_content row.
@@ -339,7 +339,7 @@ internal sealed class Typo3Composition : IContentComposition
         // can be built.
         if (answered.Answer.Uid is not { } uid || !RecordAddress.IsUid(uid))
         {
-            return Unaccounted(exact, ContentOperation.AddInstance, answered);
+            return Unaccounted(exact, ContentOperation.CompositionAdd, answered);
         }
         var placed = RecordAddress.Of(table, uid);
         // Undo takes the new record away again: a collection child from its collection,
@@ -348,7 +348,7 @@ internal sealed class Typo3Composition : IContentComposition
             ? Typo3CompositionPayload.TakingChildren(page.Uid, read.Language,
                 new Typo3CompositionPayload.Owner(slot.Owner!.Uid, slot.Field!), [uid])
             : Typo3CompositionPayload.Taking(page.Uid, read.Language, [uid]);
-        return Taken(exact, read, ContentOperation.AddInstance, answered, [(placed, type)], payload, "The content element was added in TYPO3.");
+        return Taken(exact, read, ContentOperation.CompositionAdd, answered, [(placed, type)], payload, "The content element was added in TYPO3.");
     }
 
     public async Task<MutationOutcome> PasteComponentsAsync(CompositionPaste request, CancellationToken cancellationToken = default)
@@ -357,7 +357,7 @@ internal sealed class Typo3Composition : IContentComposition
         // TYPO3 pastes one content element per step, so the list names one.
         if (request.Sources.Count != 1)
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 "TYPO3 pastes one content element at a time; paste them one by one. Nothing was changed.");
         }
         var (read, refusal) = await BeginAsync(request, cancellationToken).ConfigureAwait(false);
@@ -384,7 +384,7 @@ internal sealed class Typo3Composition : IContentComposition
         var type = _reads.Types.TypeOf(placed.Entry.Address.Table, placed.Entry.Type);
         if (!slot.Takes(placed.Entry.Type))
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 $"This TYPO3 column does not take a content element of the type '{type.Name}'. Nothing was changed.");
         }
         if (request.Position > slot.Entries.Count)
@@ -400,13 +400,13 @@ internal sealed class Typo3Composition : IContentComposition
         var exact = Exact(request.Page, read.Page);
         if (sent is not MutationSendResult<MutationAnswer>.Answered answered)
         {
-            return Typo3WriteAnswers.Of(sent, exact, ContentOperation.PlaceComponents, "page");
+            return Typo3WriteAnswers.Of(sent, exact, ContentOperation.CompositionPaste, "page");
         }
         if (answered.Answer.Uid is not { } uid || !RecordAddress.IsUid(uid))
         {
-            return Unaccounted(exact, ContentOperation.PlaceComponents, answered);
+            return Unaccounted(exact, ContentOperation.CompositionPaste, answered);
         }
-        return Taken(exact, read, ContentOperation.PlaceComponents, answered,
+        return Taken(exact, read, ContentOperation.CompositionPaste, answered,
             [(RecordAddress.Of("tt_content", uid), type)], Typo3CompositionPayload.Taking(page.Uid, read.Language, [uid]),
             "The content element was pasted in TYPO3.");
     }
@@ -420,7 +420,7 @@ internal sealed class Typo3Composition : IContentComposition
             return refusal;
         }
         return await MoveAsync(request.Page, read!, request.ExpectedRevision!, request.InstanceKey,
-            request.SlotKey, request.Position, ContentOperation.MoveInstance, cancellationToken).ConfigureAwait(false);
+            request.SlotKey, request.Position, ContentOperation.CompositionMove, cancellationToken).ConfigureAwait(false);
     }
 
     [SuppressMessage("Design", "CA1502", Justification = "Naming what TYPO3 did and did not pass is this contract's own difference between its operations.")]
@@ -435,7 +435,7 @@ internal sealed class Typo3Composition : IContentComposition
         if (placed.Slot.Kind == Typo3PageSlots.SlotKind.Collection)
         {
             // TYPO3's connector does not reorder a collection's children.
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 "TYPO3's connector does not reorder a collection's children; change their order in TYPO3. Nothing was changed.");
         }
         if (read.Slots.Find(slotKey) is not { Kind: not Typo3PageSlots.SlotKind.Collection } slot)
@@ -446,12 +446,12 @@ internal sealed class Typo3Composition : IContentComposition
         // owners, it would end up inside itself.
         if (Within(read, slot, placed.Entry.Address))
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 "A container cannot be moved into a column of its own. Nothing was changed.");
         }
         if (!slot.Takes(placed.Entry.Type))
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 "This TYPO3 column does not take a content element of this type. Nothing was changed.");
         }
         // The position counts the column without the moved element. Example: moving the first of
@@ -510,7 +510,7 @@ internal sealed class Typo3Composition : IContentComposition
             fences[key] = token;
         }
         return await TakeAsync(request.Page, read!, request.ExpectedRevision!, request.InstanceKeys,
-            fences, ContentOperation.RemoveInstance, cancellationToken).ConfigureAwait(false);
+            fences, ContentOperation.CompositionRemove, cancellationToken).ConfigureAwait(false);
     }
 
     [SuppressMessage("Design", "CA1502", Justification = "Naming what TYPO3 did and did not pass is this contract's own difference between its operations.")]
@@ -536,7 +536,7 @@ internal sealed class Typo3Composition : IContentComposition
             if (placements.Select(entry => entry.Slot.Key).Distinct(StringComparer.OrdinalIgnoreCase).Count() != 1
                 || placements.Any(entry => entry.Slot.Kind != Typo3PageSlots.SlotKind.Collection))
             {
-                return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+                return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                     "TYPO3 removes the children of one collection at a time, apart from content elements. Nothing was changed.");
             }
             var collection = placements[0].Slot;
@@ -576,7 +576,7 @@ internal sealed class Typo3Composition : IContentComposition
                 || !string.Equals(status.Elements, named.Elements, StringComparison.Ordinal))
             {
                 return new MutationOutcome.Conflict(read.Token is { Length: > 0 } current ? RevisionToken.From(current) : null,
-                    ContentRevisionConflictKind.StaleContent);
+                    ContentRevisionConflictKind.ContentChanged);
             }
             // Dropping the held copies makes the prefetch below fetch these elements from TYPO3
             // instead of returning a cached revision.
@@ -601,14 +601,14 @@ internal sealed class Typo3Composition : IContentComposition
                 // A fence that is unreadable or names another record is malformed, not stale.
                 if (RevisionTokens.Read(their.Value) is not { } fenced)
                 {
-                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.MalformedToken);
+                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
                 }
                 // A fence whose table or uid differs from the element it is paired with is
                 // malformed. It is refused before anything is sent, so one bad fence stops the
                 // whole removal.
                 if (fenced.Table != placed.Entry.Address.Table || fenced.Uid != placed.Entry.Address.Uid)
                 {
-                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.MalformedToken);
+                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
                 }
                 cleared.Add(their.Value);
             }
@@ -665,7 +665,7 @@ internal sealed class Typo3Composition : IContentComposition
         // with a foreign payload is refused before the page is read.
         if (!StringComparer.Ordinal.Equals(request.Page.StoreId, _reads.StoreId) || Typo3CompositionPayload.TryRead(receipt.ReplayPayload) is not { } payload)
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid, "This receipt was not issued by this TYPO3 store.");
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, "This receipt was not issued by this TYPO3 store.");
         }
         var (read, refusal) = await BeginAsync(request, cancellationToken).ConfigureAwait(false);
         if (refusal is not null)
@@ -676,7 +676,7 @@ internal sealed class Typo3Composition : IContentComposition
         // refused even when the quoted revision is valid.
         if (read!.Page.Address.Uid != payload.Page || read.Language != payload.Language)
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid, "This receipt was issued for another TYPO3 page or language.");
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, "This receipt was issued for another TYPO3 page or language.");
         }
         if (payload.Undo == "take")
         {
@@ -684,7 +684,7 @@ internal sealed class Typo3Composition : IContentComposition
             // the revisions the receipt made.
             if (request.PutBack is not null)
             {
-                return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+                return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                     "This change took nothing away, so there is nothing to put back; restore it whole instead. Nothing was changed.");
             }
             // Instance keys here are item ids formatted as "D", matching InstanceKeyOf. This lets
@@ -708,7 +708,7 @@ internal sealed class Typo3Composition : IContentComposition
         // Any undo kind other than take or return is treated as a move back.
         if (request.PutBack is not null)
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 "This change took nothing away, so there is nothing to put back; restore it whole instead. Nothing was changed.");
         }
         var moved = payload.Moved;
@@ -736,7 +736,7 @@ internal sealed class Typo3Composition : IContentComposition
             // elements as were removed, and each must match one of them.
             if (chosen.Count != payload.Removed.Count)
             {
-                return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+                return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                     "TYPO3 puts back every content element of a removal together; restore the whole removal instead. Nothing was changed.");
             }
             var choices = new List<(Typo3CompositionPayload.Place Place, string InstanceKey, string Slot, int Index)>();
@@ -745,19 +745,19 @@ internal sealed class Typo3Composition : IContentComposition
                 var target = targets.FirstOrDefault(target => string.Equals(target.InstanceKey, placement.InstanceKey, StringComparison.OrdinalIgnoreCase));
                 if (target.Place is null)
                 {
-                    return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+                    return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                         $"This change did not take '{placement.InstanceKey}' away, so it cannot be put back. Nothing was changed.");
                 }
                 // TYPO3 puts an element back into the column it was removed from, so no
                 // other column can be asked for.
                 if (PlacementOf(read, placement.InstanceKey) is not null)
                 {
-                    return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+                    return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                         $"'{placement.InstanceKey}' is on the page already. Nothing was changed.");
                 }
                 if (!string.Equals(placement.SlotKey, target.Slot, StringComparison.OrdinalIgnoreCase))
                 {
-                    return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+                    return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                         $"TYPO3 puts a content element back into the column it was removed from; '{placement.SlotKey}' is another. Nothing was changed.");
                 }
                 choices.Add((target.Place, target.InstanceKey, placement.SlotKey, placement.Position));
@@ -912,21 +912,21 @@ internal sealed class Typo3Composition : IContentComposition
     {
         if (!StringComparer.Ordinal.Equals(request.Page.StoreId, _reads.StoreId))
         {
-            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid, "This page does not belong to this TYPO3 mount."));
+            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, "This page does not belong to this TYPO3 mount."));
         }
         if (request.Layer is not null)
         {
-            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 "A TYPO3 page has one composition per language; it advertises no authoring layer. Nothing was changed."));
         }
         if (!_reader.Reads)
         {
-            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.NotPermitted,
+            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                 NoPersonReason + " Nothing was changed."));
         }
         if (_reads.LanguageOf(request.Page.Locale) is not { } language)
         {
-            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid,
+            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 $"This TYPO3 site has no language '{request.Page.Locale}'. Nothing was changed."));
         }
         // The quoted revision must be this page's own, in this language.
@@ -936,7 +936,7 @@ internal sealed class Typo3Composition : IContentComposition
         // malformed, not stale, and no read is made.
         if (quoted is not { IsPage: true, Table: "pages" } || quoted.Language != language)
         {
-            return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.MalformedToken));
+            return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem));
         }
         var item = await _reads.ItemAsync(_reader, request.Page.ItemId, language, cancellationToken).ConfigureAwait(false);
         if (item is not { Kind: Typo3ItemKind.Page })
@@ -946,7 +946,7 @@ internal sealed class Typo3Composition : IContentComposition
         if (item.Address.Uid != quoted.Uid)
         {
             // A revision quoted for another page is malformed, not stale.
-            return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.MalformedToken));
+            return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem));
         }
         // A held page whose revision differs from the quoted one is read afresh before it is judged.
         var arranged = RevisionTokens.Read(item.Coordinate(language)?.Token);
@@ -972,13 +972,13 @@ internal sealed class Typo3Composition : IContentComposition
         if (head is null || !string.Equals(head.Composition, quoted.Composition, StringComparison.Ordinal))
         {
             return (null, new MutationOutcome.Conflict(coordinate.Token is { Length: > 0 } token ? RevisionToken.From(token) : null,
-                ContentRevisionConflictKind.StaleComposition));
+                ContentRevisionConflictKind.Changed));
         }
         // The write right is checked after the revision check, so a caller who quoted an old
         // revision hears of the conflict first, even when the user could not write anyway.
         if (coordinate.Access is not { CreateContent: true })
         {
-            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.NotPermitted,
+            return (null, Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                 WriteDeniedReason + " Nothing was changed."));
         }
         return await ReadAsync(item, language, cancellationToken).ConfigureAwait(false) is { } read
@@ -1052,8 +1052,8 @@ internal sealed class Typo3Composition : IContentComposition
     /// <summary>Announces that the page's composition changed.</summary>
     private void Report(PageRead read, ContentRef exact) =>
         ContentChangeFeed.Report(_changes, new ChangeNotice(exact.ToAddress(), null, null,
-            ContentChangeKind.ItemUpdated, new ChangeObservation(
-                ChangeOrigin.Backend, null, new ChangeImage(new Typo3ContentBrowse(_reads, _reader).DisplayNameOf(read.Page, read.Language), null,
+            ContentChangeKind.Saved, new ChangeObservation(
+                ChangeOrigin.Remote, null, new ChangeImage(new Typo3ContentBrowse(_reads, _reader).DisplayNameOf(read.Page, read.Language), null,
                     Guid.Empty, _reads.Types.TypeOf(read.Coordinate.Table, read.Coordinate.Type).Key, true)),
             SourceId: _changes?.BackendId));
 
@@ -1074,16 +1074,16 @@ internal sealed class Typo3Composition : IContentComposition
             null, null, true, [.. Recovered(answered), "TYPO3 confirmed the change without naming the page's new revision: reload the page."]));
 
     private static MutationOutcome NoSlot(string slotKey) =>
-        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid, $"This page has no column '{slotKey}' in TYPO3. Nothing was changed.");
+        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, $"This page has no column '{slotKey}' in TYPO3. Nothing was changed.");
 
     private static MutationOutcome NotPlaced(string instanceKey) =>
-        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid, $"'{instanceKey}' is no content element of this page in TYPO3 (removed or moved meanwhile). Nothing was changed.");
+        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, $"'{instanceKey}' is no content element of this page in TYPO3 (removed or moved meanwhile). Nothing was changed.");
 
     private static MutationOutcome BeyondSlot() =>
-        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid, "This position is beyond the column's content elements in TYPO3. Nothing was changed.");
+        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, "This position is beyond the column's content elements in TYPO3. Nothing was changed.");
 
     private static MutationOutcome GonePage() =>
-        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Invalid, "This page no longer exists in the TYPO3 workspace, or your backend user may not read it. Nothing was changed.");
+        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, "This page no longer exists in the TYPO3 workspace, or your backend user may not read it. Nothing was changed.");
 
     private static string Describe(MutationOutcome outcome) => (outcome as MutationOutcome.Rejected)?.Message ?? (outcome is MutationOutcome.Conflict ? "the page changed meanwhile." : "TYPO3 did not confirm it.");
 }

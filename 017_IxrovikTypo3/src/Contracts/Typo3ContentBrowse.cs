@@ -80,7 +80,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
             // not hold drops the place instead of inventing one.
             Typo3Folder? holder = FolderOfFile(item);
             ContentRef? parentRef = holder is null ? null : FolderRef(holder, locale);
-            return new ContentStub(self, name, name, schema, ContentHasChildren.No, null, parentRef, true, null, false, null, state);
+            return new ContentStub(self, name, name, schema, ContentHasChildren.None, null, parentRef, true, null, false, null, state);
         }
 
         if (item.Kind is not Typo3ItemKind.Page)
@@ -88,7 +88,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
             // an element: placed by the page that owns it.
             Typo3Item? owner = _reads.OwnerOf(_reader, item, language);
             ContentRef? ownerRef = owner is null ? null : Ref(owner, locale);
-            return new ContentStub(self, name, name, schema, ContentHasChildren.No, null, ownerRef, false, null, false, () => ownerRef, state);
+            return new ContentStub(self, name, name, schema, ContentHasChildren.None, null, ownerRef, false, null, false, () => ownerRef, state);
         }
 
         // ascending, strictly above this page.
@@ -101,7 +101,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
             name,
             name,
             schema,
-            item.HasChildren is { } hasChildren ? hasChildren ? ContentHasChildren.Yes : ContentHasChildren.No : ContentHasChildren.Unknown,
+            item.HasChildren is { } hasChildren ? hasChildren ? ContentHasChildren.Some : ContentHasChildren.None : ContentHasChildren.Unknown,
             Typo3StoreReads.PlaceOf(above, item),
             parent,
             false,
@@ -260,7 +260,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
             // 'this store does not have that path'
             if (_reads.Schema.Table(into.Table) is null)
                 return ContentPathAnswer.None(new ContentPathRefusal(
-                    ContentPathRefusalKind.NotFound,
+                    ContentPathRefusalKind.NoItem,
                     $"no item you may read at '{path}'"));
 
             address = into;
@@ -270,7 +270,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
             // anything else must be a path from the pages root.
             if (!place.StartsWith('/'))
                 return ContentPathAnswer.None(new ContentPathRefusal(
-                    ContentPathRefusalKind.Malformed,
+                    ContentPathRefusalKind.NotAnAddress,
                     $"'{path}' is no place of this TYPO3 store (a place is a page's uid below the pages above it, '/1/10', or a record's '{{table}}:{{uid}}')"));
 
             // A trailing slash is dropped first, so "/1/10/" and "/1/10" name the same page;
@@ -279,7 +279,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
             var steps = place.TrimEnd('/').Split('/').Skip(1).ToArray();
             if (steps.Length == 0)
                 return ContentPathAnswer.None(new ContentPathRefusal(
-                    ContentPathRefusalKind.NotAnItem,
+                    ContentPathRefusalKind.NotAPlace,
                     $"'{path}' is a container, not an item"));
 
             uids = new long[steps.Length];
@@ -289,7 +289,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
                 if (!long.TryParse(steps[index], NumberStyles.None, CultureInfo.InvariantCulture, out uids[index])
                     || !RecordAddress.IsUid(uids[index]) || steps[index][0] == '0')
                     return ContentPathAnswer.None(new ContentPathRefusal(
-                        ContentPathRefusalKind.Malformed,
+                        ContentPathRefusalKind.NotAnAddress,
                         $"'{path}' is not a page's place"));
             }
 
@@ -304,7 +304,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
         // a connection that may not read finds nothing.
         if (!_reader.Reads)
             return ContentPathAnswer.None(new ContentPathRefusal(
-                ContentPathRefusalKind.NotFound,
+                ContentPathRefusalKind.NoItem,
                 $"no item you may read at '{path}'"));
 
         // the item the traversal ends at, or the item at the address, at the serving language.
@@ -313,7 +313,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
         // address may name a record of any mounted table.
         if (tail is null || (into is null && tail.Kind is not Typo3ItemKind.Page))
             return ContentPathAnswer.None(new ContentPathRefusal(
-                ContentPathRefusalKind.NotFound,
+                ContentPathRefusalKind.NoItem,
                 $"no item you may read at '{path}'"));
 
         // the pages above the item must be the steps the path named, in order.
@@ -323,7 +323,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
         if (into is null
             && !above.Select(page => page.Address.Uid).SequenceEqual(uids))
             return ContentPathAnswer.None(new ContentPathRefusal(
-                ContentPathRefusalKind.NotFound,
+                ContentPathRefusalKind.NoItem,
                 $"no item you may read at '{path}'"));
 
         // the item and the pages above it are held for this view's next reads.
@@ -451,7 +451,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
         // the pages root, in the tree's default language.
         List<ContentBrowseRoot> roots =
         [
-            new(RootStub(_reads.DefaultLocale), ContentBrowseRootKind.ContentRoot, ContentBrowseRootShape.List, true, true)
+            new(RootStub(_reads.DefaultLocale), ContentBrowseRootKind.Content, ContentBrowseRootShape.Hierarchy, true, true)
         ];
 
         return Task.FromResult<ContentPage<ContentBrowseRoot>?>(ContentListings.OffsetPage(
@@ -731,10 +731,10 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
     /// </summary>
     internal static ContentPublishState PublicationOf(CoordinateAnswer coordinate) => coordinate.State?.Version switch
     {
-        "new" => ContentPublishState.Added,
+        "new" => ContentPublishState.Draft,
         "modified" or "moved" or "deleted" => ContentPublishState.Changed,
         "none" or "synchronised" => ContentPublishState.Published,
-        _ => ContentPublishState.Unversioned
+        _ => ContentPublishState.Unknown
     };
 
     // ----- helpers -----

@@ -65,10 +65,10 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
     /// <summary>What this capability promises for each media operation.</summary>
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
-        new StoreOperationCapability(ContentOperation.UploadMedia, OperationGuarantee.Exact),
-        new StoreOperationCapability(ContentOperation.ReadMediaBinary, OperationGuarantee.Unsupported),
-        new StoreOperationCapability(ContentOperation.ReplaceMedia, OperationGuarantee.Exact),
-        new StoreOperationCapability(ContentOperation.DeleteMedia, OperationGuarantee.Exact)
+        new StoreOperationCapability(ContentOperation.MediaUpload, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.ReadMediaBinary, OperationGuarantee.None),
+        new StoreOperationCapability(ContentOperation.MediaReplace, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.MediaDelete, OperationGuarantee.Atomic)
     ];
 
     public ContentMediaBinary? OpenBinary(ContentRef reference)
@@ -125,18 +125,18 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         // refused before any reading -- the calling user's own file mounts are checked by TYPO3 inside the write.
         if (request.Folder is not { } folderRef)
         {
-            return Refuse(MutationOutcome.RejectionKind.Refused,
+            return Refuse(MutationOutcome.RejectionKind.Applicability,
                 "TYPO3 keeps its files in folders of its file storages: name the folder the upload goes into.");
         }
 
         if (!Owns(folderRef))
         {
-            return Refuse(MutationOutcome.RejectionKind.Conflict, "This folder does not belong to this TYPO3 mount.");
+            return Refuse(MutationOutcome.RejectionKind.Applicability, "This folder does not belong to this TYPO3 mount.");
         }
 
         if (!reader.Reads)
         {
-            return Refuse(MutationOutcome.RejectionKind.Unsupported,
+            return Refuse(MutationOutcome.RejectionKind.Applicability,
                 "TYPO3 is read only as your own linked backend user; open this item in your own view.");
         }
 
@@ -145,7 +145,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         // TYPO3 inside the write.
         if (await reads.FolderAsync(folderRef.ItemId, cancellationToken).ConfigureAwait(false) is not { } folder)
         {
-            return Refuse(MutationOutcome.RejectionKind.Conflict,
+            return Refuse(MutationOutcome.RejectionKind.Applicability,
                 "This is no folder of this TYPO3 mount's file storages. Nothing was uploaded.");
         }
 
@@ -153,13 +153,13 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         // sent.
         if (await BytesOfAsync(request.Data, cancellationToken).ConfigureAwait(false) is not { } data)
         {
-            return Refuse(MutationOutcome.RejectionKind.Conflict, TooLargeReason);
+            return Refuse(MutationOutcome.RejectionKind.Applicability, TooLargeReason);
         }
 
         // Emptiness is checked after reading, since a stream's length is not known beforehand.
         if (data.Length == 0)
         {
-            return Refuse(MutationOutcome.RejectionKind.Invalid,
+            return Refuse(MutationOutcome.RejectionKind.Structural,
                 "The file is empty; TYPO3 takes no empty upload. Nothing was uploaded.");
         }
 
@@ -182,7 +182,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         {
             return send is MutationSendResult<MutationAnswer>.Committed committed
                 ? MadeUnnamed(placeholder, committed.MutationId, committed.Reason)
-                : Typo3WriteAnswers.Of(send, placeholder, ContentOperation.UploadMedia, "folder");
+                : Typo3WriteAnswers.Of(send, placeholder, ContentOperation.MediaUpload, "folder");
         }
 
         // The answer must name the new file; what Ixrovik reports is that file, addressed and stamped by TYPO3's
@@ -243,7 +243,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 AltText: null,
                 Description: null);
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            ContentOperation.UploadMedia,
+            ContentOperation.MediaUpload,
             containsNew,
             new UndoAvailability.Unavailable("An upload is not undone; delete the file instead."),
             string.IsNullOrEmpty(containsRevision) ? null : RevisionToken.From(containsRevision),
@@ -274,17 +274,17 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         // TYPO3 keeps a replaced file's name, so the new file must keep its type.
         if (!IsSameFileType(file!.File!.Extension, ExtensionOf(replacement.FileName)))
         {
-            return Refuse(MutationOutcome.RejectionKind.Conflict, KeepsItsTypeReason(file.File!.Extension!));
+            return Refuse(MutationOutcome.RejectionKind.Applicability, KeepsItsTypeReason(file.File!.Extension!));
         }
 
         if (await BytesOfAsync(replacement.Data, cancellationToken).ConfigureAwait(false) is not { } data)
         {
-            return Refuse(MutationOutcome.RejectionKind.Conflict, TooLargeReason);
+            return Refuse(MutationOutcome.RejectionKind.Applicability, TooLargeReason);
         }
 
         if (data.Length == 0)
         {
-            return Refuse(MutationOutcome.RejectionKind.Invalid,
+            return Refuse(MutationOutcome.RejectionKind.Structural,
                 "The file is empty; TYPO3 takes no empty replacement. Nothing was changed.");
         }
 
@@ -311,7 +311,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 : new ContentMediaFacts(exact, "sys_file", MimeTypeOr(replacement.MimeType), data.Length,
                     file.File?.Extension, null, null, PublicAddressOf: null, AltText: null, Description: null);
             return new MutationOutcome.Succeeded(new MutationReceipt(
-                ContentOperation.ReplaceMedia,
+                ContentOperation.MediaReplace,
                 exact,
                 new UndoAvailability.Unavailable("A replaced file is not put back; replace it again with the earlier file."),
                 revision is null ? null : RevisionToken.From(revision),
@@ -328,7 +328,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             var reread = await ReadAgainAsync(file).ConfigureAwait(false);
             var rereadRevision = reread?.Coordinate(0)?.Token;
             return new MutationOutcome.Succeeded(new MutationReceipt(
-                ContentOperation.ReplaceMedia,
+                ContentOperation.MediaReplace,
                 exact,
                 new UndoAvailability.Unavailable("A replaced file is not put back; replace it again with the earlier file."),
                 string.IsNullOrEmpty(rereadRevision) ? null : RevisionToken.From(rereadRevision),
@@ -348,7 +348,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             reads.Forget([file.Id]);
         }
 
-        return Typo3WriteAnswers.Of(send, exact, ContentOperation.ReplaceMedia, "file");
+        return Typo3WriteAnswers.Of(send, exact, ContentOperation.MediaReplace, "file");
     }
 
     public async Task<MutationOutcome> DeleteAsync(ContentRef medium, RevisionToken expected, bool permanent = false,
@@ -380,7 +380,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 reads.Forget([file.Id]);
             }
 
-            return Typo3WriteAnswers.Of(send, exact, ContentOperation.DeleteContentItem, "file");
+            return Typo3WriteAnswers.Of(send, exact, ContentOperation.Delete, "file");
         }
 
         // After a confirmed delete the cached item is dropped, so no later read serves the deleted
@@ -398,7 +398,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         }
 
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            ContentOperation.DeleteContentItem,
+            ContentOperation.Delete,
             exact,
             new UndoAvailability.Unavailable(
                 "TYPO3 does not restore a deleted file through Ixrovik; upload it again if it is wanted."),
@@ -420,13 +420,13 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
     {
         if (!Owns(medium))
         {
-            return (null, Refuse(MutationOutcome.RejectionKind.Conflict,
+            return (null, Refuse(MutationOutcome.RejectionKind.Applicability,
                 "This medium does not belong to this TYPO3 mount."));
         }
 
         if (!reader.Reads)
         {
-            return (null, Refuse(MutationOutcome.RejectionKind.Unsupported,
+            return (null, Refuse(MutationOutcome.RejectionKind.Applicability,
                 "TYPO3 is read only as your own linked backend user; open this item in your own view."));
         }
 
@@ -437,7 +437,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             : await reads.ItemAsync(reader, medium.ItemId, language, cancellationToken).ConfigureAwait(false);
         if (created is not { Kind: Typo3ItemKind.File, File: not null } file)
         {
-            return (null, Refuse(MutationOutcome.RejectionKind.Conflict,
+            return (null, Refuse(MutationOutcome.RejectionKind.Applicability,
                 "This is no TYPO3 file, or your backend user may not read it in their file mounts. Nothing was changed."));
         }
 
@@ -445,14 +445,14 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         // is sent unfenced.
         if (expected is null)
         {
-            return (null, Refuse(MutationOutcome.RejectionKind.Conflict, FenceRequiredReason));
+            return (null, Refuse(MutationOutcome.RejectionKind.Applicability, FenceRequiredReason));
         }
 
         // The remembered revision must be a token for this very file: one for another record is incompatible.
         if (RevisionTokens.Read(expected.Value) is not { Table: "sys_file" } token || token.Uid is not { } tokenUid
             || tokenUid != file.Address.Uid)
         {
-            return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Incompatible));
+            return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem));
         }
 
         // Deleting and replacing are separate rights in TYPO3's file mounts; each is asked for on its own.
@@ -461,7 +461,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         // coordinate fails both patterns, so an unknown right is refused.
         if (forDelete ? access is not { Delete: true } : access is not { Edit: true })
         {
-            return (null, Refuse(MutationOutcome.RejectionKind.Unsupported, forDelete
+            return (null, Refuse(MutationOutcome.RejectionKind.Applicability, forDelete
                 ? "Your TYPO3 backend user may not delete this file (FAL's file rights in your file mounts). "
                   + "Nothing was deleted."
                 : "Your TYPO3 backend user may not replace this file (FAL's file rights in your file mounts). "
@@ -484,7 +484,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         // read, a vanished file or unreadable usage all refuse.
         return fresh?.Coordinate(0)?.Usage is { } usage && !usage.IsInUse()
             ? null
-            : Refuse(MutationOutcome.RejectionKind.Unsupported, AgentReplaceReason);
+            : Refuse(MutationOutcome.RejectionKind.Applicability, AgentReplaceReason);
     }
 
     /// <summary>
@@ -622,7 +622,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
     private static MutationOutcome.Uncertain MadeUnnamed(ContentRef folder, Guid mutationId, string reason)
         => new(
             new MutationReceipt(
-                ContentOperation.UploadMedia,
+                ContentOperation.MediaUpload,
                 folder,
                 new UndoAvailability.Unavailable(reason),
                 Warnings: [reason, PublicImmediatelyWarning],

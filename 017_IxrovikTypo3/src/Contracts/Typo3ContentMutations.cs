@@ -109,7 +109,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (!string.Equals(ProposeName(request.NewName), request.NewName, StringComparison.Ordinal))
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidName,
+                MutationOutcome.RejectionKind.Validation,
                 $"TYPO3 does not keep the name '{request.NewName}' as it is; it would keep '{ProposeName(request.NewName)}'. {NothingChanged}");
         }
         return await RenameToAsync(
@@ -124,14 +124,14 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (!StringComparer.Ordinal.Equals(request.NewParent.StoreId, _reads.StoreId))
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "A page of this TYPO3 mount moves only under another page of the same mount. Nothing was changed.");
         }
         // A move that also renames is refused before anything is read, so nothing is half done.
         if (request.NewName is not null)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.NotSupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "TYPO3 moves a page and renames it in two changes; move it, then rename it. Nothing was changed.");
         }
 
@@ -165,7 +165,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (!StringComparer.Ordinal.Equals(request.NewParent.StoreId, _reads.StoreId))
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "A page of this TYPO3 mount moves only under another page of the same mount. Nothing was changed.");
         }
         (Typo3Item? page, int language, MutationOutcome? refusal) = await BeginAsync(
@@ -188,7 +188,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         TokenParts? parts = RevisionTokens.Read(request.ExpectedParentRevision.Value);
         if (parts is null || !parts.IsPage || parts.Table != "pages" || parts.Uid != destination!.Address.Uid)
         {
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionMoved);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
         }
         // The parent is read again so that its current children fingerprint can be compared with
         // the one the caller saw. If the caller's language has no coordinate, the default language
@@ -205,7 +205,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         // index could land somewhere else, so the move is refused as a conflict.
         if (!string.Equals(parentParts.Children, parts.Children, StringComparison.Ordinal))
         {
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.ChildrenChanged);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
         }
         IReadOnlyList<long>? siblings = await SiblingsAsync(destination.Id, language, cancellationToken).ConfigureAwait(false);
         if (siblings is null)
@@ -217,7 +217,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (Placement(siblings, page!.Address.Uid, request.Position) is not (var after, _))
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "This position is beyond the parent's subpages in TYPO3. Nothing was changed.");
         }
         // The parent token fences the write only when the page goes after a sibling. A page placed
@@ -278,7 +278,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (coordinate.Access is not { Delete: true })
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.Forbidden, "Your TYPO3 backend user may not delete this page. Nothing was changed.");
+                MutationOutcome.RejectionKind.Authorization, "Your TYPO3 backend user may not delete this page. Nothing was changed.");
         }
         // Subpages are listed in the default language so that a subpage with no translation still
         // counts. A page with children is never deleted. If the listing fails, it returns null and
@@ -286,7 +286,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (await SiblingsAsync(page.Id, 0, cancellationToken).ConfigureAwait(false) is { Count: > 0 })
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest, SubpagesReason + " Nothing was changed.");
+                MutationOutcome.RejectionKind.Structural, SubpagesReason + " Nothing was changed.");
         }
         // The parent id is taken before the delete, while the page can still be read, because the
         // notice's before image needs it.
@@ -305,9 +305,9 @@ internal sealed class Typo3ContentMutations : IContentMutations
         _reads.Forget([page.Id, .. ParentIds(page)]);
         _reads.ForgetReaders(_ => true);
         Report(new ChangeNotice(
-            exact.ToAddress(), exact.Locale, null, ContentChangeKind.Removed,
+            exact.ToAddress(), exact.Locale, null, ContentChangeKind.Deleted,
             new ChangeObservation(
-                ChangeOrigin.LocalMutation,
+                ChangeOrigin.Local,
                 Image(page, language, parentId),
                 After: null,
                 default,
@@ -366,24 +366,24 @@ internal sealed class Typo3ContentMutations : IContentMutations
         // payload must be a restore payload, and its undo must still be offered.
         if (!StringComparer.Ordinal.Equals(target.StoreId, _reads.StoreId))
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidRequest, "This receipt was not issued by this TYPO3 store.");
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, "This receipt was not issued by this TYPO3 store.");
         }
         Typo3StructurePayload? payload = Typo3StructurePayload.TryRead(request.Deletion.ReplayPayload);
         if (payload is null || payload.Undo != "restore")
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidRequest, "This receipt was not issued by this TYPO3 store.");
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, "This receipt was not issued by this TYPO3 store.");
         }
         // If the receipt says it cannot be undone, its own reason is returned so the caller sees
         // why.
         if (request.Deletion.Undo is not UndoAvailability.Available)
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidRequest,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                 (request.Deletion.Undo as UndoAvailability.Unavailable)?.Reason ?? "The undo of this deletion is no longer offered.");
         }
         if (!_reader.Reads)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.Forbidden,
+                MutationOutcome.RejectionKind.Authorization,
                 "TYPO3 is read only as your own linked backend user; open this item in your own view. Nothing was changed.");
         }
         RecordAddress record = payload.Record;
@@ -391,7 +391,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         // restore a different page.
         if (_reads.IdOf(record) != target.ItemId)
         {
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidRequest, "This receipt was issued for another TYPO3 item.");
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, "This receipt was issued for another TYPO3 item.");
         }
         // A locale the site does not know falls back to the default language here, where
         // BeginAsync would refuse it.
@@ -415,8 +415,8 @@ internal sealed class Typo3ContentMutations : IContentMutations
         {
             _reads.Forget(ParentIds(restored));
             Report(new ChangeNotice(
-                exact.ToAddress(), exact.Locale, null, ContentChangeKind.Added,
-                new ChangeObservation(ChangeOrigin.LocalMutation, After: Image(restored, language, ParentIdOf(restored))),
+                exact.ToAddress(), exact.Locale, null, ContentChangeKind.Created,
+                new ChangeObservation(ChangeOrigin.Local, After: Image(restored, language, ParentIdOf(restored))),
                 _changes?.BackendId));
         }
         // A restore can be undone only when TYPO3 names the page's new token. The undo is a delete
@@ -445,20 +445,20 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (request.RequestedItemId is not null)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.NotSupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "TYPO3 chooses the uid of a page it creates, and the page's Guid follows from it; " +
                 "this store does not create under a requested identity. Nothing was changed.");
         }
         if (!StringComparer.Ordinal.Equals(request.Parent.StoreId, _reads.StoreId))
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "A page of this TYPO3 mount is created only under another page of the same mount. Nothing was changed.");
         }
         if (!_reader.Reads)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.Forbidden,
+                MutationOutcome.RejectionKind.Authorization,
                 "TYPO3 is read only as your own linked backend user; open this item in your own view. Nothing was changed.");
         }
         Typo3TypeInfo? type = _reads.Types.Find(request.TypeKey);
@@ -467,7 +467,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (type is null || type.Table != "pages" || type.Type.Length == 0)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 $"'{request.TypeKey}' is no page type of this TYPO3 site; a content element is added " +
                 "through its page's composition. Nothing was changed.");
         }
@@ -484,7 +484,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (parentCoordinate.Access is not { CreatePages: true })
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.Forbidden,
+                MutationOutcome.RejectionKind.Authorization,
                 "Your TYPO3 backend user may not create pages under this page. Nothing was changed.");
         }
 
@@ -520,7 +520,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                    Typo3FieldKinds.IsFiles(found.Schema)) is { } fileChange)
             {
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.InvalidRequest,
+                    MutationOutcome.RejectionKind.Structural,
                     $"'{fileChange}' cannot be given at creation: TYPO3 takes a page's files once the page exists. Nothing was changed.",
                     new[] { new FieldRejection(fileChange, "TYPO3 takes a page's files once the page exists.") });
             }
@@ -555,7 +555,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         ContentRef parentStructural = request.Parent.WithVersion(VersionSelector.Unversioned);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
-            return Typo3WriteAnswers.Of(result, parentStructural, ContentOperation.CreateItem, "page");
+            return Typo3WriteAnswers.Of(result, parentStructural, ContentOperation.Create, "page");
         }
         _reads.Forget(parent.Id);
         long? uid = answered.Answer.Uid;
@@ -563,7 +563,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         // the parent and no undo.
         if (uid is not { } made || !RecordAddress.IsUid(made))
         {
-            return UnaccountedCreation(parentStructural, ContentOperation.CreateItem, answered);
+            return UnaccountedCreation(parentStructural, ContentOperation.Create, answered);
         }
         var address = RecordAddress.Of("pages", made);
         // The new record's identity is bound before its Guid is read, and a failed bind is
@@ -573,14 +573,14 @@ internal sealed class Typo3ContentMutations : IContentMutations
                 VersionSelector.Unversioned)
             .WithNativeId(address.ToString());
         Report(new ChangeNotice(
-            created.ToAddress(), created.Locale, null, ContentChangeKind.Added,
-            new ChangeObservation(ChangeOrigin.LocalMutation, After: new ChangeImage(name, null, parent.Id, type.Key, Safe: true)),
+            created.ToAddress(), created.Locale, null, ContentChangeKind.Created,
+            new ChangeObservation(ChangeOrigin.Local, After: new ChangeImage(name, null, parent.Id, type.Key, Safe: true)),
             _changes?.BackendId));
         // The new page exists in the default language, so its token is looked up only there.
         // Without a token the creation cannot be undone.
         if (answered.Answer.TokenOf("pages", made, 0) is not { } revision)
         {
-            return Unaccounted(created, ContentOperation.CreateItem, answered);
+            return Unaccounted(created, ContentOperation.Create, answered);
         }
         RevisionToken token = RevisionToken.From(revision);
         var warnings = Recovered(answered).ToList();
@@ -593,7 +593,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         }
         // A creation is undone by a delete fenced on the new page's token.
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            ContentOperation.CreateItem, created,
+            ContentOperation.Create, created,
             new UndoAvailability.Available(token.Value), token,
             Typo3StructurePayload.Deleting(address).Format(), warnings: warnings));
     }
@@ -606,7 +606,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (request.IsPerItem)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.NotSupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "TYPO3 chooses the uids of a copy and copies a page whole: this store does not copy under " +
                 "requested identities or leave records out. Nothing was changed.");
         }
@@ -614,20 +614,20 @@ internal sealed class Typo3ContentMutations : IContentMutations
             !StringComparer.Ordinal.Equals(request.Parent.StoreId, _reads.StoreId))
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "A page of this TYPO3 mount is copied only under another page of the same mount. Nothing was changed.");
         }
         if (!_reader.Reads)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.Forbidden,
+                MutationOutcome.RejectionKind.Authorization,
                 "TYPO3 is read only as your own linked backend user; open this item in your own view. Nothing was changed.");
         }
         // The root of the page tree cannot be copied.
         if (request.Source.ItemId == _reads.PagesRoot)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "The page tree's root is no page that is copied. Nothing was changed.");
         }
 
@@ -652,7 +652,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if ((parent!.Coordinate(0) ?? parent.Any).Access is not { CreatePages: true })
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.Forbidden,
+                MutationOutcome.RejectionKind.Authorization,
                 "Your TYPO3 backend user may not create pages under this page. Nothing was changed.");
         }
         // The source is checked against the parent and the parent's chain, so a page is never
@@ -660,7 +660,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (await IsAboveOrSameAsync(source, parent, cancellationToken).ConfigureAwait(false))
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "A page is not copied into itself or below itself. Nothing was changed.");
         }
         // A copy with its descendants is refused while the page has subpages.
@@ -668,7 +668,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
             await SiblingsAsync(source.Id, 0, cancellationToken).ConfigureAwait(false) is { Count: > 0 })
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "TYPO3 copies a page with its content, not with its subpages: copy the subpages one by one, " +
                 "or copy the branch in TYPO3. Nothing was changed.");
         }
@@ -693,7 +693,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                 if (Placement(siblings, 0, position) is not (var after, _))
                 {
                     return Typo3WriteAnswers.Refuse(
-                        MutationOutcome.RejectionKind.InvalidRequest,
+                        MutationOutcome.RejectionKind.Structural,
                         "This position is beyond the parent's subpages in TYPO3. Nothing was changed.");
                 }
                 if (after is not null)
@@ -712,13 +712,13 @@ internal sealed class Typo3ContentMutations : IContentMutations
         var parentStructural = request.Parent.WithVersion(VersionSelector.Unversioned);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
-            return Typo3WriteAnswers.Of(result, parentStructural, ContentOperation.ImportItem, "page");
+            return Typo3WriteAnswers.Of(result, parentStructural, ContentOperation.Import, "page");
         }
         _reads.Forget(parent.Id);
         long? uid = answered.Answer.Uid;
         if (uid is not { } made || !RecordAddress.IsUid(made))
         {
-            return UnaccountedCreation(parentStructural, ContentOperation.ImportItem, answered);
+            return UnaccountedCreation(parentStructural, ContentOperation.Import, answered);
         }
         var address = RecordAddress.Of("pages", made);
         await BindAnsweredAsync(address).ConfigureAwait(false);
@@ -728,13 +728,13 @@ internal sealed class Typo3ContentMutations : IContentMutations
                 _reads.IdOf(address), request.Source.Locale, VersionSelector.Unversioned)
             .WithNativeId(address.ToString());
         Report(new ChangeNotice(
-            copy.ToAddress(), copy.Locale, null, ContentChangeKind.Added,
-            new ChangeObservation(ChangeOrigin.LocalMutation, After: Image(source, language, parent.Id)),
+            copy.ToAddress(), copy.Locale, null, ContentChangeKind.Created,
+            new ChangeObservation(ChangeOrigin.Local, After: Image(source, language, parent.Id)),
             _changes?.BackendId));
         if ((answered.Answer.TokenOf("pages", made, language)
             ?? answered.Answer.TokenOf("pages", made, 0)) is not { } revision)
         {
-            return Unaccounted(copy, ContentOperation.ImportItem, answered);
+            return Unaccounted(copy, ContentOperation.Import, answered);
         }
         RevisionToken token = RevisionToken.From(revision);
         var warnings = Recovered(answered).ToList();
@@ -749,7 +749,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         var payload = new Typo3StructurePayload.Copied(
             request.Source.ItemId, request.Parent.ItemId, request.Name, request.Position);
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            ContentOperation.ImportItem, copy,
+            ContentOperation.Import, copy,
             new UndoAvailability.Available(token.Value), token,
             Typo3StructurePayload.Uncopying(address, payload).Format(), warnings: warnings));
     }
@@ -766,7 +766,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (_reads.IdOf(payload.Record) != target.ItemId)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.NotSupported, "This receipt was not issued for this TYPO3 item.");
+                MutationOutcome.RejectionKind.Applicability, "This receipt was not issued for this TYPO3 item.");
         }
         switch (payload.Undo)
         {
@@ -774,7 +774,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                 // A restore payload is honoured only on a delete receipt.
                 return receipt.Operation is ContentOperation.Delete
                     ? await RestoreAsync(new ContentRestore(receipt), cancellationToken).ConfigureAwait(false)
-                    : Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.NotSupported,
+                    : Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                         "This receipt was not issued by this TYPO3 store.");
             case "delete":
                 return await DeleteAsync(new ContentDeletion(target, ReceiptReplay.Fence(receipt)), cancellationToken)
@@ -790,7 +790,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                     }
                     // the receipt that copies the page again
                     return new MutationOutcome.Succeeded(new MutationReceipt(
-                        ContentOperation.ImportItem, succeeded.Receipt.Touched[0],
+                        ContentOperation.Import, succeeded.Receipt.Touched[0],
                         new UndoAvailability.Available("typo3-copy-again:" + payload.Record),
                         replayPayload: Typo3StructurePayload.CopyingAgain(payload.Record, payload.Copy).Format(),
                         warnings: succeeded.Receipt.Warnings));
@@ -860,7 +860,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
 
     private static Task<MutationOutcome> NotDeclared(string what) => Task.FromResult<MutationOutcome>(
         new MutationOutcome.Rejected(
-            MutationOutcome.RejectionKind.NotSupported,
+            MutationOutcome.RejectionKind.Applicability,
             what + " is not something this TYPO3 store does through Ixrovik. Nothing was changed."));
 
     private async Task<MutationOutcome> RenameToAsync(
@@ -875,7 +875,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (Typo3FieldProjection.CoordinateReason(coordinate) is { } reason)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.Forbidden, reason + " Nothing was changed.");
+                MutationOutcome.RejectionKind.Authorization, reason + " Nothing was changed.");
         }
 
         var browse = new Typo3ContentBrowse(_reads, _reader);
@@ -908,7 +908,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         Report(new ChangeNotice(
             exact.ToAddress(), exact.Locale, null, ContentChangeKind.Renamed,
             new ChangeObservation(
-                ChangeOrigin.LocalMutation,
+                ChangeOrigin.Local,
                 Image(page, language, parentId),
                 Image(page, language, parentId, name),
                 default, null, null, null, true, before),
@@ -936,7 +936,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (former <= 0)
         {
             return Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "This page is at the top of the TYPO3 page tree; Ixrovik moves only pages below another page. " +
                 "Nothing was changed.");
         }
@@ -978,7 +978,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         Report(new ChangeNotice(
             exact.ToAddress(), exact.Locale, null, ContentChangeKind.Moved,
             new ChangeObservation(
-                ChangeOrigin.LocalMutation,
+                ChangeOrigin.Local,
                 Image(page, language, formerParentId),
                 Image(page, language, toParent),
                 formerParentId),
@@ -1003,32 +1003,32 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (!StringComparer.Ordinal.Equals(target.StoreId, _reads.StoreId))
         {
             return (null, 0, Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest, "This item does not belong to this TYPO3 mount."));
+                MutationOutcome.RejectionKind.Structural, "This item does not belong to this TYPO3 mount."));
         }
         if (target.ItemId == _reads.PagesRoot)
         {
             return (null, 0, Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "The page tree's root is no page that moves or goes away. Nothing was changed."));
         }
         if (!_reader.Reads)
         {
             return (null, 0, Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.Forbidden,
+                MutationOutcome.RejectionKind.Authorization,
                 "TYPO3 is read only as your own linked backend user; open this item in your own view. Nothing was changed."));
         }
         // An unknown locale is refused here, so every later step has a real language id.
         if (_reads.LanguageOf(target.Locale) is not { } language)
         {
             return (null, 0, Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 $"This TYPO3 site has no language '{target.Locale}'. Nothing was changed."));
         }
         // the token must name the page's own record
         TokenParts? parts = RevisionTokens.Read(expected.Value);
         if (parts is null)
         {
-            return (null, 0, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionMoved));
+            return (null, 0, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed));
         }
         Typo3Item? page = await _reads.ItemAsync(_reader, target.ItemId, language, cancellationToken)
             .ConfigureAwait(false);
@@ -1044,7 +1044,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         // moved revision.
         if (parts.Table != page.Address.Table || parts.Uid != page.Address.Uid)
         {
-            return (null, 0, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionMoved));
+            return (null, 0, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed));
         }
         // A page with no coordinate in the requested language is treated as gone.
         return page.Coordinate(language) is null ? (null, 0, Gone()) : (page, language, null);
@@ -1057,7 +1057,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (parent.ItemId == _reads.PagesRoot)
         {
             return (null, Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "Ixrovik moves a TYPO3 page only below another page, not to the top of the page tree. " +
                 "Nothing was changed."));
         }
@@ -1073,13 +1073,13 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (item.Kind != Typo3ItemKind.Page)
         {
             return (null, Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest, "A page goes only below another page. Nothing was changed."));
+                MutationOutcome.RejectionKind.Structural, "A page goes only below another page. Nothing was changed."));
         }
         // The destination may be neither the page itself nor any page below it.
         if (await IsAboveOrSameAsync(page, item, cancellationToken).ConfigureAwait(false))
         {
             return (null, Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "A page cannot be placed under itself or below itself. Nothing was changed."));
         }
         return (item, null);
@@ -1092,7 +1092,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         if (parent.ItemId == _reads.PagesRoot)
         {
             return (null, Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "Ixrovik creates TYPO3 pages below another page, not at the top of the page tree. " +
                 "Nothing was changed."));
         }
@@ -1104,7 +1104,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         }
         return item.Kind != Typo3ItemKind.Page
             ? (null, Typo3WriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "A page is created only below another page; a content element is added through its page's composition. Nothing was changed."))
             : (item, null);
     }
@@ -1209,7 +1209,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
             warnings: Recovered(answered).Concat(new[] { "TYPO3 confirmed the change without naming what it made: reload the parent." })));
 
     private static MutationOutcome NotAPage(Typo3ItemKind kind) => Typo3WriteAnswers.Refuse(
-        MutationOutcome.RejectionKind.InvalidRequest, kind switch
+        MutationOutcome.RejectionKind.Structural, kind switch
         {
             Typo3ItemKind.Element => "A content element is added, moved, pasted and removed through its page's composition. Nothing was changed.",
             Typo3ItemKind.Owned => "A collection's child is added and removed through its element's collection. Nothing was changed.",
@@ -1217,23 +1217,23 @@ internal sealed class Typo3ContentMutations : IContentMutations
         });
 
     private static MutationOutcome Gone() => Typo3WriteAnswers.Refuse(
-        MutationOutcome.RejectionKind.InvalidRequest,
+        MutationOutcome.RejectionKind.Structural,
         "This page no longer exists in the TYPO3 workspace, or your backend user may not read it. Nothing was changed.");
 
     private static MutationOutcome GoneParent() => Typo3WriteAnswers.Refuse(
-        MutationOutcome.RejectionKind.InvalidRequest,
+        MutationOutcome.RejectionKind.Structural,
         "The parent page no longer exists in the TYPO3 workspace, or your backend user may not read it. Nothing was changed.");
 
     /// <summary>The store's declared operations.</summary>
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } = new[]
     {
-        new StoreOperationCapability(ContentOperation.CreateItem, OperationGuarantee.Exact),
-        new StoreOperationCapability(ContentOperation.ImportItem, OperationGuarantee.Exact),
-        new StoreOperationCapability(ContentOperation.Uncollapse, OperationGuarantee.Exact),
-        new StoreOperationCapability(ContentOperation.Move, OperationGuarantee.Exact),
-        new StoreOperationCapability(ContentOperation.Rename, OperationGuarantee.Exact),
-        new StoreOperationCapability(ContentOperation.MoveToPosition, OperationGuarantee.Exact),
-        new StoreOperationCapability(ContentOperation.Delete, OperationGuarantee.Exact),
-        new StoreOperationCapability(ContentOperation.Restore, OperationGuarantee.Exact),
+        new StoreOperationCapability(ContentOperation.Create, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Import, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Uncollapse, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Move, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Rename, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.MoveToPosition, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Delete, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Restore, OperationGuarantee.Atomic),
     };
 }

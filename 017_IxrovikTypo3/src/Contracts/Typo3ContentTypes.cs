@@ -92,6 +92,6 @@ internal sealed class Typo3ContentTypes : IContentTypes
             Presentation: () => string.IsNullOrEmpty(field.Tab) ? new(field.Label, Order: field.Order) : new(field.Label, field.Tab, field.TabOrder, field.Order),
             LinkParts: kind == ContentFieldKind.Link ? Codecs.Typo3LinkField.Parts : null,
             LinkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.ReferenceList
-                ? new(ContentReferenceKind.Item, localized: true) : null);
+                ? new(ContentReferenceKind.Entry, localized: true) : null);
     }
 }

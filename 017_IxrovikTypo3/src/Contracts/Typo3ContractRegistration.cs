@@ -3,7 +3,6 @@ using Ixrovik.Content.Contracts;
 using Ixrovik.Extensions.Attribution;
 using Ixrovik.Integrations.Kit;
 using Ixrovik.Integrations.Mounts;
-using Ixrovik.Preview.Contracts;
 using Ixrovik.Providers;
 using Ixrovik.Typo3.Changes;
 using Ixrovik.Typo3.Preview;
@@ -67,7 +66,7 @@ public static class Typo3ContractRegistration
         // A review guest reads under its review, is registered with writes forced off and never
         // gets an authoring gate, whatever the mount allows.
         var reader = MountReader.ReviewGuest(subjectId, reviewId, reviewUser);
-        var provenance = new BoundProjectionProvenance(mount.Mount, mount.StoreId, subjectId, ProjectionAccessMode.ReviewGuest);
+        var provenance = new BoundProjectionProvenance(mount.Mount, mount.StoreId, subjectId, ProjectionAccessMode.ServiceGrant);
         return ProjectionRegistrations.Build(
             mount.Store, writes: false, provenance,
             (store, registrationExtensions) => Compose(mount, reader, store, registrationExtensions),
@@ -88,7 +87,7 @@ public static class Typo3ContractRegistration
     }
 
     private static BoundProjectionProvenance ProvenanceOf(Typo3Mount mount, string subjectId)
-        => new(mount.Mount, mount.StoreId, subjectId, ProjectionAccessMode.Person);
+        => new(mount.Mount, mount.StoreId, subjectId, ProjectionAccessMode.LinkedAccount);
 
     /// <summary>
     /// The site-wide set reads as nobody and is the only one that carries the preview, change-feed

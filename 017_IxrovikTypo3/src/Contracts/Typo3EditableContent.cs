@@ -70,14 +70,14 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
 
     /// <summary>
     /// One node's capabilities: TYPO3 saves an existing language version of a page or content
-    /// element atomically, so the element names <see cref="ContentOperation.UpdateFields"/>
+    /// element atomically, so the element names <see cref="ContentOperation.Save"/>
     /// and its undo. The media ops, the composition ops (<see cref="Typo3Composition"/>), the
     /// mutation ops and the publication ops (<see cref="Typo3Publishing"/>) join them.
     /// </summary>
     internal static IReadOnlyList<StoreOperationCapability> Operations { get; } =
     [
-        new StoreOperationCapability(ContentOperation.UpdateFields, OperationGuarantee.Atomic),
-        new StoreOperationCapability(ContentOperation.UndoFields, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Save, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Undo, OperationGuarantee.Atomic),
         .. Typo3ContentMedia.Declared,
         .. Typo3Composition.Declared,
         .. Typo3ContentMutations.Declared,
@@ -121,7 +121,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
     public ContentPageLayouts PageLayouts => ContentPageLayouts.Native;
 
     /// <summary>The page tree keeps children ordered by <c>sorting</c>.</summary>
-    public ContentChildOrder ChildOrder => ContentChildOrder.Position;
+    public ContentChildOrder ChildOrder => ContentChildOrder.Native;
 
     /// <summary>
     /// TYPO3 keeps no history of an item's past saves: a version is a token carrying the
@@ -251,7 +251,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         // The stated flag is true only when the fenced read still carries the fence's own
         // revision; then the before values are known and an undo can be offered.
         return await WriteAsync(reference, item, fenced, expected, changes!,
-            ContentOperation.UpdateFields, ReadsFenced(fenced, fence!), cancellationToken)
+            ContentOperation.Save, ReadsFenced(fenced, fence!), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -278,7 +278,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         // another coordinate is refused, and names why.
         if (!item.Address.Equals(payload.Record) ||
             RevisionTokens.Read(coordinate.Token)?.Language != payload.Language)
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.InvalidRequest,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Structural,
                 "This receipt was not issued for this TYPO3 item.", null);
         if (Writable(coordinate, fence!) is { } refusedWrite)
             return refusedWrite;
@@ -292,11 +292,11 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
             // A field the type no longer has, or one the backend user may no longer see, is
             // refused with the reason and nothing is saved.
             if (definition is null)
-                return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidRequest,
+                return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
                     $"The TYPO3 item no longer has the field '{change.Field}' this receipt would put back. Nothing was saved.");
             if (Typo3FieldProjection.IsHidden(coordinate, definition.Name))
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Refused,
+                    MutationOutcome.RejectionKind.Applicability,
                     $"'{definition.Name}' cannot be put back: TYPO3 does not show this field to your backend user "
                     + "(an exclude field your groups give no right to, or a field for administrators only), "
                     + "so Ixrovik neither shows nor changes it. Ask a TYPO3 administrator for the right, "
@@ -309,7 +309,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
             // service wrote it once and TYPO3 kept it.
             if (Typo3FieldWrites.ExecutableIn(definition, change.Before) is { } executable)
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Refused,
+                    MutationOutcome.RejectionKind.Applicability,
                     $"'{definition.Name}' cannot be put back: its earlier value holds {executable}. Nothing was saved.",
                     new[] { new FieldRejection(definition.Name,
                         "Its earlier value holds content a page would run.") });
@@ -326,7 +326,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
             changes.Add(before);
         }
         return await WriteAsync(reference, item, coordinate, expected, changes,
-            ContentOperation.UndoFields, ReadsFenced(coordinate, fence!), cancellationToken)
+            ContentOperation.Undo, ReadsFenced(coordinate, fence!), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -444,7 +444,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                 changes.Select(change => new ChangeFieldValue(change.FieldId, change.CanonicalBefore,
                     change.CanonicalAfter, change.CanonicalAfter == null)),
                 image, _changes?.BackendId)
-            : new ChangeNotice(exact.ToAddress(), exact.Locale, null, ContentChangeKind.Updated,
+            : new ChangeNotice(exact.ToAddress(), exact.Locale, null, ContentChangeKind.Saved,
                 new ChangeObservation(ChangeOrigin.Local, null, image, default, null, null, null,
                     false, null, false, false),
                 _changes?.BackendId));
@@ -557,7 +557,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         // Language 0 is the default language; with no default-language version to build from,
         // TYPO3 cannot make a new language version, so the save is refused.
         if (language == 0 || !item.Has(0))
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 "This TYPO3 record exists in one language only (TYPO3's free mode): it has no other "
                 + "language version. Add a new element in that language instead. Nothing was saved.");
         // The default-language coordinate comes from the cached item when it holds one, otherwise
@@ -578,7 +578,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         var unsavable = patch.TouchedFields.Where(name => Typo3FieldProjection.IsHidden(source, name)).ToArray();
         if (unsavable.Length != 0)
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Refused,
+                MutationOutcome.RejectionKind.Applicability,
                 $"{string.Join(", ", unsavable.Select(name => $"'{name}'"))} cannot be saved: "
                 + "TYPO3 does not show this field to your backend user (an exclude field your groups give "
                 + "no right to, or a field for administrators only), so Ixrovik neither shows nor changes "
@@ -644,7 +644,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                     warnings.Add(KeptSentence(reference.Locale, answered.Answer.Entries,
                         Array.Empty<string>()));
                     return new MutationOutcome.Succeeded(new MutationReceipt(
-                        Operation: ContentOperation.UpdateFields,
+                        Operation: ContentOperation.Save,
                         Touched: exact,
                         Undo: new UndoAvailability.Unavailable(LanguageVersionUndoReason),
                         NewRevision: string.IsNullOrEmpty(createdToken) ? null : RevisionToken.From(createdToken),
@@ -673,7 +673,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                 // The receipt is built from startsAs, not from a fenced read, and stated is passed
                 // as true because the before values come from TYPO3's own answer.
                 var exactResult = Saved(exact, item, startsAs, recorded,
-                    ContentOperation.UpdateFields, true, answered.Answer, answered.Recovered, language);
+                    ContentOperation.Save, true, answered.Answer, answered.Recovered, language);
                 if (exactResult is not MutationOutcome.Succeeded exactSucceeded)
                     return exactResult;
                 var receipt = exactSucceeded.Receipt;
@@ -699,15 +699,15 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
             }
             case MutationSendResult<MutationAnswer>.Answered:
                 return await CommittedWithoutReceiptAsync(exact, item, language,
-                    ContentOperation.UpdateFields,
+                    ContentOperation.Save,
                     "TYPO3 confirms the new language version was made but no longer holds its receipt.",
                     cancellationToken).ConfigureAwait(false);
             case MutationSendResult<MutationAnswer>.Committed committed:
                 return await CommittedWithoutReceiptAsync(exact, item, language,
-                    ContentOperation.UpdateFields, committed.Reason, cancellationToken)
+                    ContentOperation.Save, committed.Reason, cancellationToken)
                     .ConfigureAwait(false);
             default:
-                return Typo3WriteAnswers.Of(sendResult, exact, ContentOperation.UpdateFields, "item");
+                return Typo3WriteAnswers.Of(sendResult, exact, ContentOperation.Save, "item");
         }
     }
 
@@ -760,31 +760,31 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         // A reference with a moving selector is refused: a save must name the exact coordinate the
         // view answered with.
         if (reference.IsMoving)
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 "A write names an exact coordinate; reload and save against the selector the view answered with.");
         if (!StringComparer.Ordinal.Equals(reference.StoreId, _reads.StoreId))
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 "This coordinate does not belong to this TYPO3 mount.");
         if (!ContentRefGate.NamesLocale(reference) || _reads.LanguageOf(reference.Locale) is not { } named)
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"This TYPO3 site has no language '{reference.Locale}'; name one of its site languages.");
         language = named;
         if (reference.ItemId == _reads.PagesRoot)
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 "The page tree's root has no fields to write.");
         if (!_reader.Reads)
-            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Forbidden,
+            return Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                 NoPersonReason + " Nothing was saved.");
         var parts = RevisionTokens.Read(expected.Value);
         // A token that does not parse counts as a Diverged conflict rather than a refusal, so the
         // editor is told to reload.
         if (parts is null)
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Diverged);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
         // The fence is the record itself: a token naming another record than the item is
         // known as must not be followed.
         if (_reads.Identities.Known(reference.ItemId) is { } known &&
             (known.Table != parts.Table || known.Uid != parts.Uid))
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Diverged);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
         fence = parts;
         return null;
     }
@@ -794,17 +794,17 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
     {
         var parts = RevisionTokens.Read(coordinate.Token);
         if (parts is null || parts.Table != fence.Table || parts.Uid != fence.Uid || parts.Language != fence.Language)
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Diverged);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
         if (Typo3FieldProjection.CoordinateReason(coordinate) is { } denied)
             return Typo3WriteAnswers.Refuse(coordinate.Access is { Edit: true }
-                    ? MutationOutcome.RejectionKind.Refused
-                    : MutationOutcome.RejectionKind.Forbidden,
+                    ? MutationOutcome.RejectionKind.Applicability
+                    : MutationOutcome.RejectionKind.Authorization,
                 denied + " Nothing was saved.");
         return null;
     }
 
     private static MutationOutcome Unchanged(ContentRef exact, RevisionToken expected) => new MutationOutcome.Succeeded(new MutationReceipt(
-        Operation: ContentOperation.UpdateFields,
+        Operation: ContentOperation.Save,
         Touched: exact,
         Undo: new UndoAvailability.Unavailable("This save changed nothing, so there is nothing to undo."),
         NewRevision: expected,
@@ -813,7 +813,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         Warnings: new[] { "Nothing was written: the save named no field." }));
 
     private static MutationOutcome Gone() =>
-        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
             "This item no longer exists in the TYPO3 workspace, or your backend user may not read it. Nothing was saved.");
 
     /// <summary>The coordinate a save or an undo touched, naming the version actually saved.</summary>

@@ -128,8 +128,8 @@ internal static class Typo3FieldProjection
             addAt,
             native: includeNative && !empty ? native : null,
             media: MediaOf(field, canonical),
-            origin: includeOrigin ? empty ? FieldValueOrigin.Empty : sharedInherited ? FieldValueOrigin.Shared : FieldValueOrigin.Stored : null,
-            richTextSpelling: field.Kind == ContentFieldKind.RichText ? ContentRichTextSpelling.Html : null);
+            origin: includeOrigin ? empty ? FieldValueOrigin.None : sharedInherited ? FieldValueOrigin.Own : FieldValueOrigin.Own : null,
+            richTextSpelling: field.Kind == ContentFieldKind.RichText ? ContentRichTextSpelling.Markup : null);
     }
 
     /// <summary>

@@ -51,8 +51,8 @@ internal sealed class Typo3Publishing : IContentPublishing
     /// <summary>Every operation this owner can over TYPO3: publish and revision rebind, at their whole-item grade.</summary>
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
-        new(ContentOperation.Publish, OperationGuarantee.WholeItem),
-        new(ContentOperation.RevisionRebind, OperationGuarantee.WholeItem),
+        new(ContentOperation.Publish, OperationGuarantee.Atomic),
+        new(ContentOperation.PublishFence, OperationGuarantee.Atomic),
     ];
 
     /// <summary>The one publish target of TYPO3: Ixrovik controls the item's whole workspace graph.</summary>
@@ -167,14 +167,14 @@ internal sealed class Typo3Publishing : IContentPublishing
         // reason whoever asks.
         if (reference.ItemId == _reads.PagesRoot)
         {
-            return Refuse(MutationOutcome.RejectionKind.Unsupported,
+            return Refuse(MutationOutcome.RejectionKind.Applicability,
                 "The pages of a TYPO3 site are not published all at once: publish a page.");
         }
 
         // Nothing is read or sent unless the mount reads as the person's own linked backend user.
         if (!_reader.Reads)
         {
-            return Refuse(MutationOutcome.RejectionKind.Unauthorized,
+            return Refuse(MutationOutcome.RejectionKind.Authorization,
                 "TYPO3 is read only as your own linked backend user; open this item in your own view.");
         }
 
@@ -184,7 +184,7 @@ internal sealed class Typo3Publishing : IContentPublishing
         var item = await _reads.ItemAsync(_reader, reference.ItemId, language.Id, cancellationToken).ConfigureAwait(false);
         if (item is null)
         {
-            return Refuse(MutationOutcome.RejectionKind.Unsupported,
+            return Refuse(MutationOutcome.RejectionKind.Applicability,
                 "This page no longer exists in the TYPO3 workspace, or your backend user may not read it.");
         }
 
@@ -192,18 +192,18 @@ internal sealed class Typo3Publishing : IContentPublishing
         // ElementReason.
         if (item.Kind == Typo3ItemKind.File)
         {
-            return Refuse(MutationOutcome.RejectionKind.Unsupported, FileReason);
+            return Refuse(MutationOutcome.RejectionKind.Applicability, FileReason);
         }
 
         if (item.Kind != Typo3ItemKind.Page)
         {
-            return Refuse(MutationOutcome.RejectionKind.Unsupported, ElementReason);
+            return Refuse(MutationOutcome.RejectionKind.Applicability, ElementReason);
         }
 
         // The version this wholeness names must be one the workspace serves.
         if (item.Coordinate(language.Id) is not { } entry)
         {
-            return Refuse(MutationOutcome.RejectionKind.Unsupported,
+            return Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"This page has no {language.Title} version in TYPO3, so there is nothing to publish in {language.Title}.");
         }
 
@@ -228,7 +228,7 @@ internal sealed class Typo3Publishing : IContentPublishing
         // says so here first, while nothing was sent.
         if (entry.Access is { Publish: false })
         {
-            return Refuse(MutationOutcome.RejectionKind.Unauthorized,
+            return Refuse(MutationOutcome.RejectionKind.Authorization,
                 "TYPO3's workspace publish rule does not let your backend user publish here (in this workspace only its owners publish, or your user lacks the right to edit the live site).");
         }
 

@@ -1,5 +1,7 @@
+using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Integrations.Kit;
+using Ixrovik.Operations;
 using Ixrovik.Typo3.Writes;
 
 namespace Ixrovik.Typo3.Contracts;

@@ -23,10 +23,10 @@ internal static class Typo3PublishAnswers
     {
         MutationSendResult<PublishAnswer>.Refused refused => Refused(refused.Refusal),
         MutationSendResult<PublishAnswer>.NotWritten notWritten => Typo3WriteAnswers.Refuse(
-            MutationOutcome.RejectionKind.Applicable, notWritten.Reason + " Nothing was published."),
+            MutationOutcome.RejectionKind.Applicability, notWritten.Reason + " Nothing was published."),
         MutationSendResult<PublishAnswer>.Unknown unknown => new MutationOutcome.Uncertain(
             new MutationReceipt(
-                ContentOperation.Published, exact,
+                ContentOperation.Publish, exact,
                 UndoAvailability: new UndoAvailability.Unavailable(
                     "The publish was sent, but TYPO3 never confirmed it: " + unknown.Reason),
                 Attention: [unknown.Reason]),
@@ -273,10 +273,10 @@ internal static class Typo3PublishAnswers
     /// user's rights instead.
     /// </summary>
     private static MutationOutcome.Rejected Applicability(string message) =>
-        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicable, message + " " + NothingPublished);
+        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, message + " " + NothingPublished);
 
     private static MutationOutcome.Rejected Authorization(string message) =>
-        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Unauthorized, message + " " + NothingPublished);
+        Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization, message + " " + NothingPublished);
 
     /// <summary>The live row's token TYPO3 named — none when it is not a readable token.</summary>
     private static RevisionToken? Current(RefusalAnswer? body) =>

@@ -142,41 +142,41 @@ internal static class Typo3WriteAnswers
             case "subject-not-member":
             case "subject-not-opted-in":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Forbidden,
+                    MutationOutcome.RejectionKind.Authorization,
                     $"TYPO3 does not let Ixrovik act as your linked backend user ({refused.Refusal}). "
                     + "Nothing was saved.");
             case "page-permission":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Forbidden,
+                    MutationOutcome.RejectionKind.Authorization,
                     "Your TYPO3 backend user lacks the page right this change needs. Nothing was saved.");
             case "table-not-modifiable":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Forbidden,
+                    MutationOutcome.RejectionKind.Authorization,
                     "Your TYPO3 backend user may not change records of this kind. Nothing was saved.");
             case "type-not-allowed":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Forbidden,
+                    MutationOutcome.RejectionKind.Authorization,
                     $"Your TYPO3 backend user may not use this type{(field is { } name ? $" ('{name}')" : "")}. "
                     + "Nothing was saved.");
             case "page-type-not-allowed":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Forbidden,
+                    MutationOutcome.RejectionKind.Authorization,
                     "Your TYPO3 backend user may not use this page type. Nothing was saved.");
             case "language-not-allowed":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Forbidden,
+                    MutationOutcome.RejectionKind.Authorization,
                     "Your TYPO3 backend user may not edit this language. Nothing was saved.");
             case "page-locked":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Forbidden,
+                    MutationOutcome.RejectionKind.Authorization,
                     "The page is locked for editing in TYPO3 (editlock). Nothing was saved.");
             case "record-locked":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Forbidden,
+                    MutationOutcome.RejectionKind.Authorization,
                     $"This {item} is locked for editing in TYPO3 (editlock). Nothing was saved.");
             case "delete-denied":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Forbidden,
+                    MutationOutcome.RejectionKind.Authorization,
                     "TYPO3 does not let your backend user delete everything this change would remove. "
                     + "Nothing was saved.");
             case "capacity-reached":
@@ -201,14 +201,14 @@ internal static class Typo3WriteAnswers
             // that field. Without one the whole file is refused with FileTypeMismatchReason.
             case "file-type-mismatch" when body?.DetailField is { Length: > 0 } contested:
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Invalid,
+                    MutationOutcome.RejectionKind.Structural,
                     $"'{contested}' cannot be saved: {FieldFileTypeReason} {NothingSaved}",
                     new[] { new FieldRejection(contested, FieldFileTypeReason) });
             case "file-type-mismatch":
-                return Refuse(MutationOutcome.RejectionKind.Invalid, FileTypeMismatchReason);
+                return Refuse(MutationOutcome.RejectionKind.Structural, FileTypeMismatchReason);
             case "name-taken":
                 return Refuse(
-                    MutationOutcome.RejectionKind.Invalid,
+                    MutationOutcome.RejectionKind.Structural,
                     "A file of that name already exists there in TYPO3. Nothing was saved.");
             case "file-in-use":
                 return Refuse(MutationOutcome.RejectionKind.Validation, FileInUseSentence(body));
