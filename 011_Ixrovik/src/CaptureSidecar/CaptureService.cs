@@ -5,6 +5,41 @@ using System.Linq;
 
 namespace Ixrovik.CaptureSidecar
 {
+    /// <summary>
+    /// The capture service of one host: its options, the run-as cookie signer, the job mailbox,
+    /// the worker registry and the subject lookup, built once and shared.
+    /// </summary>
+    public sealed class CaptureService : IDisposable
+    {
+        public CaptureService(CaptureServiceOptions options, ICaptureWorkerStore store,
+            ICaptureSubjects subjects, ICaptureAttemptCredentials credentials = null,
+            Func<DateTime> utcNow = null)
+        {
+            Options = options ?? throw new ArgumentNullException(nameof(options));
+            Subjects = subjects ?? throw new ArgumentNullException(nameof(subjects));
+            Cookies = new CaptureCookieSigner();
+            Workers = new CaptureWorkerRegistry(store, options, utcNow);
+            Jobs = new CaptureJobQueue(Cookies, subjects, options, utcNow, credentials);
+        }
+
+        public CaptureServiceOptions Options { get; }
+
+        public ICaptureSubjects Subjects { get; }
+
+        /// <summary>Signs and reads the run-as cookies of claimed jobs.</summary>
+        public CaptureCookieSigner Cookies { get; }
+
+        public CaptureWorkerRegistry Workers { get; }
+
+        public CaptureJobQueue Jobs { get; }
+
+        /// <summary>Stops the job sweep.</summary>
+        public void Dispose()
+        {
+            Jobs.Dispose();
+        }
+    }
+
     /// <summary>One enrolled worker. The key itself is never kept, only what checks it.</summary>
     public sealed class CaptureWorker
     {
