@@ -26,6 +26,9 @@ internal static class MagnoliaAssetTypes
 
     public const string ResourceType = "mgnl:resource";
 
+    /// <summary>The Magnolia node type, and the type key, of a folder.</summary>
+    public const string Folder = "mgnl:folder";
+
     /// <summary>Why an asset's file is not saved through Ixrovik.</summary>
     internal const string FileFieldReason = "An asset's file is changed by uploading or replacing the asset in the Media Browser, not by saving its form.";
 
@@ -90,25 +93,15 @@ internal static class MagnoliaAssetTypes
     /// </summary>
     public static MagnoliaFieldDefinition FileField { get; } = new(
         Name: ResourceName,
-        DataType: "attachment",
-        Inherited: false,
-        Optional: false,
-        Computed: true,
-        ControlName: "File",
+        ConnectorKind: "attachment",
+        Localized: false,
+        Required: false,
+        ReadOnly: true,
+        Label: "File",
         FieldId: FieldIdOf(ResourceName),
-        Width: 0,
-        Collapsed: false,
-        Link: null,
-        Repeatable: false,
-        TranslatableText: false,
+        Order: 0,
         File: new MagnoliaFileNode(ResourceName, ResourceType),
-        Mergeable: false,
-        Behaviour: null,
-        Structured: null,
-        Locked: true,
-        NotSavedBecause: null,
-        Help: null,
-        Order: null);
+        AssetFile: true);
 
     /// <summary>The asset's own bytes child, or null when it carries none.</summary>
     public static NodeRecord? ResourceOf(NodeRecord asset)

@@ -55,6 +55,9 @@ internal sealed record MagnoliaFieldDefinition(
 	internal const string NodeNameReason =
 		"This entry's name is also its node name in Magnolia; a save here would change the property but not the node. Rename the entry in Magnolia.";
 
+	/// <summary>True for a structured field declared inside another structure, rather than on the form itself.</summary>
+	public bool Nested { get; init; }
+
 	/// <summary>Magnolia's declared presentation of this field — its label, section, in-section position, order, and help.</summary>
 	public ContentFieldPresentation Presentation() =>
 		new(

@@ -609,7 +609,7 @@ internal sealed class MagnoliaStoreReads
         // is marked missing even though a node was held for it.
         var answered = records.Select(record => record.Path).ToHashSet(StringComparer.Ordinal);
         foreach (var path in owed.Where(path => !answered.Contains(path)
-            && !session.ForgottenSince(epoch, placeKey: MagnoliaReadSession.PlaceKey(workspace, path))))
+            && !session.ForgottenSince(epoch, place: MagnoliaReadSession.PlaceKey(workspace, path))))
             session.MissingPlaces.TryAdd(MagnoliaReadSession.PlaceKey(workspace, path), 0);
         return held;
     }
@@ -703,7 +703,7 @@ internal sealed class MagnoliaStoreReads
             // ancestor walks from reading that path again.
             if (!bound.TryGetValue(address, out var id))
             {
-                if (!session.ForgottenSince(epoch, placeKey: place))
+                if (!session.ForgottenSince(epoch, place: place))
                     session.MissingPlaces.TryAdd(place, 0);
                 continue;
             }
@@ -762,7 +762,7 @@ internal sealed class MagnoliaStoreReads
         if (node.Kind != MagnoliaNodeKind.Owned
             || await PlaceAsync(reader, node, cancellationToken).ConfigureAwait(false) is not { } place)
             return null;
-        if (place.Steps[^1].Kind != MagnoliaStructureStepKind.Property
+        if (place.Steps[^1].Kind != MagnoliaStructureStepKind.Composite
             || place.AddressOf(place.Steps.Count - 1) is not { } address)
             return null;
         return (await Parts.BindPartsAsync([address], cancellationToken).ConfigureAwait(false))
@@ -794,7 +794,7 @@ internal sealed class MagnoliaStoreReads
             // anchor. For example, the steps Entry, Property "a", Property "b" at index 2 give the
             // anchor Nodes[0] and the path "a/b". Any other kind of step in that range means there
             // is no address.
-            if (Steps.Skip(since).Take(index - since + 1).Any(step => step.Kind != MagnoliaStructureStepKind.Property))
+            if (Steps.Skip(since).Take(index - since + 1).Any(step => step.Kind != MagnoliaStructureStepKind.Composite))
                 return null;
             return Protocol.PartAddress.Of(anchor, string.Join('/',
                 Steps.Skip(since).Take(index - since + 1).Select(step => step.Field!.Name)));
@@ -809,7 +809,7 @@ internal sealed class MagnoliaStoreReads
             for (var i = index - 1; i >= 0; i--)
             {
                 if (Steps[i].Kind == MagnoliaStructureStepKind.Entry) return Nodes[i].Id;
-                if (Steps[i].Kind == MagnoliaStructureStepKind.Property)
+                if (Steps[i].Kind == MagnoliaStructureStepKind.Composite)
                     if (AddressOf(i) is { } address) return MagnoliaItemIds.Part(address);
             }
             return Owner.Id;

@@ -327,8 +327,8 @@ internal sealed class MagnoliaStructuredField
                 false,
                 false,
                 null,
-                Readable: true,
-                Reason: childReason,
+                InPart: true,
+                InPartReason: childReason,
                 Help: child.Help));
         }
 

@@ -183,7 +183,7 @@ internal sealed class MagnoliaTypeCatalog
                 MagnoliaItemIds.Field(form.Id, field.Path),
                 index,
                 Link: MagnoliaLink.Of(field),
-                IsName: entry && field.Path == "name",
+                NodeName: entry && field.Path == "name",
                 File: MagnoliaFileNode.Of(field),
                 Structured: structured.GetValueOrDefault(field.Path),
                 Help: field.Help,
@@ -198,7 +198,7 @@ internal sealed record MagnoliaTypeInfo(
     string Name,
     string? FormId,
     IReadOnlyList<MagnoliaFieldDefinition> Fields,
-    SchemaTemplate? Template,
+    SchemaTemplate? Template = null,
     MagnoliaStructuredField? Part = null,
     IReadOnlyList<MagnoliaStructuredField>? Structures = null)
 {
