@@ -6,6 +6,7 @@ using Ixrovik.Magnolia.Contracts;
 using Ixrovik.Magnolia.Protocol;
 using Ixrovik.Magnolia.Protocol.Answers;
 using Ixrovik.Magnolia.Protocol.Requests;
+using SubscriptionAnswer = Ixrovik.Typo3.Protocol.Answers.SubscriptionAnswer;
 
 namespace Ixrovik.Magnolia.Changes;
 

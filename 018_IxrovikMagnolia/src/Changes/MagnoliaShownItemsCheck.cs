@@ -122,8 +122,8 @@ internal sealed class MagnoliaShownItemsCheck : IShownItemsCheckExtension
                     // together with what it described: node content and listed subtrees. Cached content
                     // bodies and binaries stay, valid forever at their own ordinal (ADR 7). The watermark
                     // is this person's own.
-                    reads.ForgetSubtrees(itemId);
-                    reads.ForgetNodes(itemId);
+                    reads.ForgetSubtrees([itemId]);
+                    reads.ForgetNodes([itemId]);
                     // The newer ordinal is noted only after the stale reads are dropped, so the
                     // next pass compares against 7 and reports nothing.
                     reads.Seen.Note(reader, itemId, item.Item.Ordinal);

@@ -227,7 +227,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             placed.Add(Placement(field, made.ItemId, MagnoliaPageSlots.InstanceKeyOf(added.Uuid), added.ToString(), placedAt, request.Page.Locale));
         }
 
-        var revision = MagnoliaItemRevision.Of(answer, page.Address, present: true);
+        var revision = MagnoliaItemRevision.Of(answer, page.Address, page: true);
 
         if (revision is null)
             return Unaccounted(exact, ContentOperation.AddComponent, answered);
@@ -348,7 +348,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             return MagnoliaWriteAnswers.Of(sent, exact, operation, "page", false);
 
         // The moved entry is reported too when its identity is already known.
-        var revision = MagnoliaItemRevision.Of(answered.Answer, page.Address, present: true);
+        var revision = MagnoliaItemRevision.Of(answered.Answer, page.Address, page: true);
 
         if (revision is null)
             return Unaccounted(exact, operation, answered);

@@ -247,7 +247,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         }
 
         MagnoliaPageSlots slots = MagnoliaPageSlots.Of(tree!, _reads.Schema);
-        IReadOnlyList<MagnoliaPartSlots> partSlots = PartSlotsOf(tree!, requested.Locale);
+        IReadOnlyList<MagnoliaPartSlots.Slot> partSlots = PartSlotsOf(tree!, requested.Locale);
 
         // A removal made up entirely of list entries goes down the list-entry path. That path
         // applies only to RemoveComponents, so a restore with entries still falls through to the
@@ -333,7 +333,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             // could not say where to put the component back, and the outcome is reported as
             // unaccounted.
             MutationExport? export = answered.Answer.Export?.FirstOrDefault(record =>
-                Guid.TryParse(record.Node.Uuid, out Guid exported) &&
+                Guid.TryParse(record.Uuid, out Guid exported) &&
                 exported == Guid.Parse(uuid));
             if (export?.Parent == null)
             {

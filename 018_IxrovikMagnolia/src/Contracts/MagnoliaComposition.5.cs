@@ -32,7 +32,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 		// Binding runs before the cache is forgotten so the identities are read while the write's
 		// answer is still current.
 		var bound = await BindAnsweredAsync(done.Select(entry => entry.Address).ToArray()).ConfigureAwait(false);
-		var pageVersion = MagnoliaItemRevision.Of(last.Answer, page.Address, viaDelivery: true);
+		var pageVersion = MagnoliaItemRevision.Of(last.Answer, page.Address, page: true);
 		var restored = done
 			.Select(entry => (entry.Address, Content: Component(entry.Address, bound, locale), entry.Revision, entry.Template))
 			.ToArray();
@@ -78,14 +78,14 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 		IReadOnlyList<string> what)
 	{
 		// A revision that cannot be read from the answer is not a result to report.
-		var pageVersion = MagnoliaItemRevision.Of(answered.Answer, page.Address, viaDelivery: true);
+		var pageVersion = MagnoliaItemRevision.Of(answered.Answer, page.Address, page: true);
 		// Any unreadable revision, for the page or for a made node, turns the whole result into
 		// Unaccounted; no partial receipt is returned.
 		if (pageVersion is null) { return Unaccounted(exact, operation, answered); }
 		var newRevisions = new List<MadeItemRevision>();
 		foreach (var (created, fresh) in made)
 		{
-			var freshVersion = MagnoliaItemRevision.Of(answered.Answer, created, viaDelivery: false);
+			var freshVersion = MagnoliaItemRevision.Of(answered.Answer, created, page: false);
 			if (freshVersion is null) { return Unaccounted(exact, operation, answered); }
 			newRevisions.Add(new(fresh, freshVersion.ToToken(), null));
 		}

@@ -246,7 +246,7 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
             change.Locale, change.Field, null, change.SpelledAfter)).ToArray();
         MutationSendResult<MutationAnswer> sent = await _writes.RunAsync(holder, holderToken, "write", new WriteRequest(holder.Workspace,
             holder.Uuid, new Dictionary<string, PropertyWrite>(), [holderToken.ToString()],
-            Values: new Dictionary<string, ValueNodeWrite> { [created] = creation }), _reader.User, deltas, cancellationToken).ConfigureAwait(false);
+            Nodes: new Dictionary<string, ValueNodeWrite> { [created] = creation }), _reader.User, deltas, cancellationToken).ConfigureAwait(false);
         MagnoliaPartInfo forgotten = part;
         // Cached reads are forgotten before the outcome is checked. Even a refused or unanswered
         // send may have left the holder, owner or made steps changed, so none of their reads are

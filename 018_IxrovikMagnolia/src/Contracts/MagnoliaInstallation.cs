@@ -48,8 +48,8 @@ public sealed class MagnoliaInstallation
         // instead of as an unreadable status.
         await test.AddressAsync(
             static (connector, ct) => connector.AnswersAsMagnoliaAsync(ct),
-            kind: "not-magnolia",
-            reason: $"{client.BaseUri} does not answer as a Magnolia author "
+            code: "not-magnolia",
+            message: $"{client.BaseUri} does not answer as a Magnolia author "
                 + "(its /.rest/health/ready is not ready). Check the address and its context path.",
             cancellationToken).ConfigureAwait(false);
 
@@ -58,14 +58,14 @@ public sealed class MagnoliaInstallation
         // The identity comes from the status, so it is only known after the status has been read.
         var identity = test.Installation(status.Installation);
 
-        test.Require("person-role", status.StatesPersonRole, kind: "person-role-missing",
-            reason: $"The Ixrovik connector at {origin} states no 'ixrovik-person' role. Install the "
+        test.Require("person-role", status.StatesPersonRole, code: "person-role-missing",
+            message: $"The Ixrovik connector at {origin} states no 'ixrovik-person' role. Install the "
                 + $"connector's 'ixrovik' light module, which defines the role every Magnolia user who works through "
                 + $"Ixrovik holds.");
         // Only an explicit true counts; a missing evidence section or a null flag fails the same
         // as false.
-        test.Require("evidence", status.Evidence?.Protected == true, kind: "evidence-unprotected",
-            reason: $"The Ixrovik connector at {origin} does not state its commit evidence as protected: the "
+        test.Require("evidence", status.Evidence?.Protected == true, code: "evidence-unprotected",
+            message: $"The Ixrovik connector at {origin} does not state its commit evidence as protected: the "
                 + "'ixrovik-person' role must "
                 + "carry exactly its three entries on /ixrovik-mutations, and no other role of a "
                 + "linked person may read or remove there.");
@@ -75,15 +75,15 @@ public sealed class MagnoliaInstallation
         var schema = await test.ReadAsync<ConnectorSchema>(
             "schema",
             "schema",
-            wanted: "its schema",
+            what: "its schema",
             cancellationToken).ConfigureAwait(false);
         var vocabulary = new MagnoliaSchema(schema);
         // A schema is usable only with at least one locale, a non-empty default locale and the
         // website workspace allowed; all three are needed for serving.
         test.Require("site", vocabulary.Locales.Count > 0 && vocabulary.DefaultLocale.Length > 0
             && vocabulary.Allows("website"),
-            kind: "schema-unusable",
-            reason: $"The Ixrovik connector at {origin} names no site locale, or does not allow the "
+            code: "schema-unusable",
+            message: $"The Ixrovik connector at {origin} names no site locale, or does not allow the "
                 + "website workspace.");
 
         return new MagnoliaInstallation(identity, status, schema);

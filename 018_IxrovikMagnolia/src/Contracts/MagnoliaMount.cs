@@ -12,6 +12,7 @@ using Ixrovik.Magnolia.Protocol.Answers;
 using Ixrovik.Magnolia.Writes;
 using Ixrovik.Preview.Protocol.ReviewScopes;
 using PersonLinkRedemption = Ixrovik.Typo3.Protocol.Answers.PersonLinkRedemption;
+using ReconcileAnswer = Ixrovik.Typo3.Protocol.Answers.ReconcileAnswer;
 
 namespace Ixrovik.Magnolia.Contracts;
 

@@ -9,6 +9,7 @@ using Ixrovik.Magnolia.Protocol;
 using Ixrovik.Magnolia.Protocol.Answers;
 using Ixrovik.Magnolia.Protocol.Requests;
 using Ixrovik.Magnolia.Writes;
+using RefusalAnswer = Ixrovik.Typo3.Protocol.Answers.RefusalAnswer;
 
 namespace Ixrovik.Magnolia.Contracts;
 

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Ixrovik.Content;
 using Ixrovik.Extensions.Preview;
+using Ixrovik.Integrations.Kit.Connectors;
 using Ixrovik.Integrations.Kit.Preview;
 using Ixrovik.Magnolia.Contracts;
 using Ixrovik.Preview.Protocol.ReviewScopes;

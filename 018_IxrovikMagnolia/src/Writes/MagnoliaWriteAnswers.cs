@@ -2,6 +2,7 @@ using Ixrovik.Content.Contracts;
 using Ixrovik.Content;
 using Ixrovik.Integrations.Kit.Connectors;
 using Ixrovik.Magnolia.Protocol.Answers;
+using RefusalAnswer = Ixrovik.Typo3.Protocol.Answers.RefusalAnswer;
 
 namespace Ixrovik.Magnolia.Writes;
 
