@@ -42,6 +42,7 @@ internal sealed class TSqlTranslator
 		foreach (var k in t) if (k.IsIdent && !Names.ContainsKey(k.T.ToLowerInvariant())) Names[k.T.ToLowerInvariant()] = k.T;
 		StripHints();
 		Top();
+		NullOrdering();
 		SelectAliases();
 		int m = 0;
 		if (t.Count > 0 && t[0].Is("WITH")) m = CteEnd(0);
@@ -117,6 +118,27 @@ internal sealed class TSqlTranslator
 			ins.AddRange(count);
 			ins.Add(Tok.Raw(")"));
 			t.InsertRange(end, ins);
+		}
+	}
+
+	// SQL Server sorts NULL first ascending and last descending; PostgreSQL the other way round.
+	private void NullOrdering()
+	{
+		for (int i = t.Count - 2; i >= 0; i--)
+		{
+			if (!(t[i].Is("ORDER") && t[i + 1].Is("BY"))) continue;
+			int d = 0, end = t.Count;
+			for (int j = i + 2; j < t.Count; j++)
+			{
+				if (t[j].K == TK.LP) d++;
+				else if (t[j].K == TK.RP) { if (--d < 0) { end = j; break; } }
+				else if (d == 0 && (t[j].K == TK.Semi || (t[j].K == TK.Raw && t[j].T.StartsWith("LIMIT")) || t[j].IsAny("OFFSET", "FOR", "UNION", "EXCEPT", "INTERSECT", "OPTION", "ROWS", "RANGE"))) { end = j; break; }
+			}
+			foreach (var (a, b) in Split(t, i + 2, end).AsEnumerable().Reverse())
+			{
+				if (b <= a || Find(t, a, b, "NULLS") >= 0) continue;
+				t.Insert(b, Tok.Raw(t[b - 1].Is("DESC") ? "NULLS LAST" : "NULLS FIRST"));
+			}
 		}
 	}
 
@@ -604,8 +626,15 @@ internal sealed class TSqlTranslator
 			int j = a + 1;
 			if (j < b && t[j].Is("AS"))
 			{
-				var sbc = new StringBuilder("text GENERATED ALWAYS AS (");
-				Render(j + 1, Find(t, j, b, "PERSISTED") is var p && p > 0 ? p : b, sbc);
+				// Computed column: its type comes from an outer CAST/CONVERT, else text.
+				int ce = Find(t, j, b, "PERSISTED") is var p && p > 0 ? p : b;
+				int x = j + 1;
+				while (x < ce && t[x].K == TK.LP) x++;
+				string ctype = "text";
+				if (x + 2 < ce && t[x].IsAny("CONVERT", "TRY_CONVERT")) ctype = MapType(x + 2, TypeEnd(x + 2, ce));
+				else if (x + 1 < ce && t[x].IsAny("CAST", "TRY_CAST")) { int asAt = Find(t, x + 2, Close(t, x + 1), "AS"); if (asAt > 0) ctype = MapType(asAt + 1, Close(t, x + 1)); }
+				var sbc = new StringBuilder(ctype).Append(" GENERATED ALWAYS AS (");
+				Render(j + 1, ce, sbc);
 				parts.Add(sb.Append(sbc).Append(") STORED").ToString());
 				continue;
 			}
@@ -807,7 +836,7 @@ internal sealed class TSqlTranslator
 				case TK.Semi: sb.Append(';'); break;
 				case TK.Quoted: i = Ident(i, sb); break;
 				case TK.Word:
-					if (i + 1 < e && t[i + 1].K == TK.LP && !Keywords.Contains(k.T)) { i = Function(i, e, sb); break; }
+					if (i + 1 < e && t[i + 1].K == TK.LP && !Keywords.Contains(k.T) && !k.T.StartsWith('#') && !(i > 0 && t[i - 1].IsAny("INTO", "TABLE", "REFERENCES", "WITH", "RECURSIVE"))) { i = Function(i, e, sb); break; }
 					if (k.Is("WITH") && i == 0 && i + 1 < e && t[i + 1].K != TK.LP && !t[i + 1].Is("RECURSIVE")) { sb.Append("WITH RECURSIVE"); break; }
 					if (k.Is("INTO") && i + 1 < e && t[i + 1].T.StartsWith('#') && !(i > 0 && t[i - 1].IsAny("INSERT", "MERGE"))) { sb.Append("INTO TEMP TABLE"); break; }
 					if (k.Is("TABLE") && i > 0 && t[i - 1].Is("CREATE") && i + 1 < e && t[i + 1].T.StartsWith('#')) { sb.Length -= "CREATE".Length + 1; sb.Append(" CREATE TEMP TABLE"); break; }
