@@ -25,12 +25,12 @@ public static class InboundEventEnvelope
         // Depth beyond eight levels fails as a JsonException and is refused as not JSON, before
         // any member is looked at.
         try { document = JsonDocument.Parse(delivery.Body, new JsonDocumentOptions { MaxDepth = 8 }); }
-        catch (JsonException) { return InboundParse.Refused(InboundRefusal.NotChanges, "not JSON"); }
+        catch (JsonException) { return InboundParse.Refused(InboundRefusal.Malformed, "not JSON"); }
         using (document)
         {
             var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object)
-                return InboundParse.Refused(InboundRefusal.NotChanges, "not a JSON object");
+                return InboundParse.Refused(InboundRefusal.Malformed, "not a JSON object");
 
             // Every top-level member except events must be a scalar and pass the optional envelope
             // check; without that check any extra member refuses the whole message.
@@ -49,18 +49,18 @@ public static class InboundEventEnvelope
             // A missing events member, or one that is not an array, is refused; an empty array
             // passes and yields an empty change list.
             if (!root.TryGetProperty("events", out var array) || array.ValueKind != JsonValueKind.Array)
-                return InboundParse.Refused(InboundRefusal.NotChanges, "no events");
+                return InboundParse.Refused(InboundRefusal.Malformed, "no events");
 
             // The cap is checked on the array length before any event is read, so 501 events are
             // refused without inspecting one.
             if (array.GetArrayLength() > MaxEvents)
-                return InboundParse.Refused(InboundRefusal.NotChanges, "too many events");
+                return InboundParse.Refused(InboundRefusal.Malformed, "too many events");
 
             var events = new List<T>();
             foreach (var element in array.EnumerateArray())
             {
                 if (element.ValueKind != JsonValueKind.Object)
-                    return InboundParse.Refused(InboundRefusal.NotChanges, "an event is not an object");
+                    return InboundParse.Refused(InboundRefusal.Malformed, "an event is not an object");
                 // Each member must be allowed and plain before read runs, so read only ever sees
                 // vetted members.
                 foreach (var property in element.EnumerateObject())

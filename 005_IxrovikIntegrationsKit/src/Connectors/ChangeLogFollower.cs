@@ -316,7 +316,7 @@ public sealed class ChangeLogFollower<TEntry> : IDisposable
         _source.Changes.Notify(new ChangeNotice(
             _source.StoreId,
             new StoreInvalidation(
-                StoreInvalidationReason.Truncated,
+                StoreInvalidationReason.HistoryLost,
                 key,
                 "The " + _source.SourceName + "'s change log no longer holds every change since this node last followed it."),
             _source.Changes.BackendId));
