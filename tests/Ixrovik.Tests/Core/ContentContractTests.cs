@@ -146,4 +146,14 @@ public class ContentContractTests
             if (Directory.Exists(directory)) Directory.Delete(directory, true);
         }
     }
+
+    [Theory]
+    [InlineData("<p>Hello</p><script>alert(1)</script>", "a <script> element")]
+    [InlineData("<img src=\"x.png\" onerror=\"alert(1)\">", "an event-handler attribute (onerror)")]
+    [InlineData("<a href=\"jav&#x61;script:alert(1)\">x</a>", "a javascript: address")]
+    [InlineData("<p>Online = javascript: a language</p>", null)]
+    public void Executable_markup_is_found_in_tags_only(string value, string? finding)
+    {
+        Assert.Equal(finding, Ixrovik.Markup.ExecutableMarkup.Find(value));
+    }
 }
