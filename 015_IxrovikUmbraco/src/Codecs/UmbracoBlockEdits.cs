@@ -7,42 +7,6 @@ using System.Text.Json.Nodes;
 namespace Ixrovik.Umbraco.Codecs;
 
 /// <summary>
-/// How a slot addresses an area: the host element's stable key, and the area's key
-/// on the nested slots. The root addresses neither.
-/// </summary>
-internal readonly record struct UmbracoBlockSlotAddress(Guid? OwnerKey, Guid? AreaKey)
-{
-    /// <summary>The page's own blocks, which no area holds.</summary>
-    public static UmbracoBlockSlotAddress Root { get; } = default;
-
-    /// <summary>
-    /// Only the owner decides rootness. An address with an area key but no owner still means the
-    /// page itself.
-    /// </summary>
-    public bool IsRoot => OwnerKey is null;
-}
-
-/// <summary>
-/// One layout item with its data entries — a single block's footprint, and the fragment
-/// a drag moves. Moving this whole footprint takes the subtree with it.
-///
-/// <para>
-/// Content and settings both key on <c>key</c>, so an entry belongs to the item by
-/// membership of its key in the item's subtree.
-/// </para>
-/// </summary>
-internal sealed record UmbracoBlockCapture(
-    JsonObject LayoutItem,
-    IReadOnlyList<UmbracoCapturedEntry> Content,
-    IReadOnlyList<UmbracoCapturedEntry> Settings,
-    IReadOnlyList<UmbracoCapturedEntry> Expose);
-
-/// <summary>
-/// One entry with the index it was taken from, so it can be put back where it was.
-/// </summary>
-internal sealed record UmbracoCapturedEntry(int Index, JsonObject Entry);
-
-/// <summary>
 /// In place edits to one multivalue block property value (<c>blockList</c> or
 /// <c>blockGrid</c>): a layout array and the data arrays, one record per block instance —
 /// the same block twice is held twice, under its own content key.

@@ -3,14 +3,6 @@ using System.Text.Json.Nodes;
 
 namespace Ixrovik.Umbraco.Contracts;
 
-/// <summary>What changes about one media item, gets its parent, or goes away.</summary>
-internal enum UmbracoMediaStep
-{
-    Write,
-    Move,
-    Remove,
-}
-
 /// <summary>One step on one media item, in one locale, as it is replayed.</summary>
 internal sealed record UmbracoMediaReplay(UmbracoMediaStep Step, Guid Medium, string Locale, Guid? Parent = null)
 {

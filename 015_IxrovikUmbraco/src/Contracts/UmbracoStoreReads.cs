@@ -8,9 +8,6 @@ using Ixrovik.Umbraco.Protocol;
 
 namespace Ixrovik.Umbraco.Contracts;
 
-/// <summary>The result of a path lookup: the page, or the refusal that says why none is.</summary>
-internal sealed record UmbracoPathLookup(UmbracoItem? Item, ContentPathRefusal? Refusal);
-
 /// <summary>
 /// Every answer the Umbraco Provider may give, owned in one place.
 /// </summary>
