@@ -397,7 +397,7 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
             // which page it addresses.
             return documents.Count == 1 ? documents[0] : null;
         }
-        catch (UmbracoRefusedException refused) when (refused.Kind is UmbracoRefusalKind.Forbidden or UmbracoRefusalKind.Unauthorized)
+        catch (UmbracoRefusedException refused) when (refused.Kind is UmbracoRefusalKind.Forbidden or UmbracoRefusalKind.LinkBroken)
         {
             return null;
         }

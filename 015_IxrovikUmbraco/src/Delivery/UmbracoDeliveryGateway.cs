@@ -28,7 +28,7 @@ public sealed class UmbracoDeliveryGateway
         _apiKey = apiKey;
         // The channel owns the journal and pacer, so every read through this gateway is recorded
         // and paced by them.
-        _channel = new UmbracoHttpChannel(http, baseUri, journal: journal, pacer: pacer);
+        _channel = new UmbracoHttpChannel(http, baseUri, tokens: null, journal: journal, pacer: pacer);
     }
 
     internal UmbracoCallJournal? Journal => _channel.Journal;
@@ -61,7 +61,7 @@ public sealed class UmbracoDeliveryGateway
                 if (!string.IsNullOrEmpty(culture))
                     h.TryAddWithoutValidation("Accept-Language", culture);
             },
-            declaredKind: UmbracoCredentialKind.DeliveryKey);
+            credential: UmbracoCredentialKind.DeliveryKey);
     }
 }
 

@@ -196,7 +196,7 @@ public sealed class UmbracoClientCredentialsTokenSource : IUmbracoAccessTokenSou
             }
 
             // An answer without a usable token is reported as an unexpected answer.
-            _journal.Record(new UmbracoCall(UmbracoApi.Token, request.Method.Method, TokenPath, (int)response.StatusCode, UmbracoCredentialKind.None));
+            _journal.Record(new UmbracoCall(UmbracoApi.Token, request.Method.Method, TokenPath, (int)response.StatusCode, UmbracoCredentialKind.None, null));
             try
             {
                 using var document = JsonDocument.Parse(payload);
@@ -223,8 +223,7 @@ public sealed class UmbracoClientCredentialsTokenSource : IUmbracoAccessTokenSou
                     request.Method.Method,
                     TokenPath,
                     200,
-                    ProblemType: null,
-                    Message: "The token answer has no access_token."), exception);
+                    Detail: "The token answer has no access_token."), exception);
             }
         }
     }

@@ -38,7 +38,8 @@ public sealed class UmbracoPersonTokenSource : IUmbracoAccessTokenSource
                 UmbracoApi.Management,
                 Method: "",
                 "",
-                Message: "The person has no linked Umbraco account."));
+                null,
+                Detail: "The person has no linked Umbraco account."));
         }
 
         // Invalidate returns false, because there is nothing cached to drop and so a retry would

@@ -14,8 +14,8 @@ namespace Ixrovik.Umbraco.Http;
 /// <remarks>
 /// <para>
 /// A 401 is read by the credential that was sent. A person's bearer lands on <see
-/// cref="UmbracoRefusalKind.Unauthorized"/> and a key lands on <see
-/// cref="UmbracoRefusalKind.KeyDenied"/>. <see cref="UmbracoRefusalKind.AppBelowPackageFloor"/>
+/// cref="UmbracoRefusalKind.LinkBroken"/> and a key lands on <see
+/// cref="UmbracoRefusalKind.CredentialRejected"/>. <see cref="UmbracoRefusalKind.PackageMissing"/>
 /// is read OUTSIDE any envelope: a package route's 404 that carries no package reason is the
 /// host's own route miss.
 /// </para>
@@ -77,7 +77,7 @@ internal static class UmbracoRefusals
             return code switch
             {
                 503 when IsIndexNotReady(parsedBody) => Make(UmbracoRefusalKind.IndexNotReady),
-                503 => Make(UmbracoRefusalKind.AppServiceUnavailable),
+                503 => Make(UmbracoRefusalKind.Unavailable),
                 _ => Make(UmbracoRefusalKind.ServerError),
             };
         }
@@ -87,11 +87,11 @@ internal static class UmbracoRefusals
         return code switch
         {
             401 => Make(credential == UmbracoCredentialKind.Person
-                ? UmbracoRefusalKind.Unauthorized
-                : UmbracoRefusalKind.KeyDenied),
+                ? UmbracoRefusalKind.LinkBroken
+                : UmbracoRefusalKind.CredentialRejected),
             403 => Make(UmbracoRefusalKind.Forbidden),
             404 when api == UmbracoApi.Package && parsedBody.Reason is null
-                => Make(UmbracoRefusalKind.AppBelowPackageFloor),
+                => Make(UmbracoRefusalKind.PackageMissing),
             404 => Make(UmbracoRefusalKind.NotFound),
             409 => Make(UmbracoRefusalKind.Conflict),
             422 => Make(UmbracoRefusalKind.Validation),
@@ -139,7 +139,7 @@ internal static class UmbracoRefusals
         string method, string path, int code, ParsedBody parsed)
     {
         // The HTTPS check runs before everything else. A 401 whose description contains "HTTPS"
-        // reads as HttpsRequired, not KeyDenied.
+        // reads as HttpsRequired, not CredentialRejected.
         var httpsViaErrorUri =
             parsed.ErrorUri?.Contains("ID2083", StringComparison.Ordinal) is true
             || parsed.ErrorDescription?.Contains("HTTPS", StringComparison.Ordinal) is true;
@@ -148,8 +148,8 @@ internal static class UmbracoRefusals
         var kind =
             httpsViaErrorUri ? UmbracoRefusalKind.HttpsRequired :
             parsed.Error is "invalid_client" or "unauthorized_client"
-                || code == 401 ? UmbracoRefusalKind.KeyDenied :
-            code >= 500 ? UmbracoRefusalKind.TokenServiceUnavailable :
+                || code == 401 ? UmbracoRefusalKind.CredentialRejected :
+            code >= 500 ? UmbracoRefusalKind.Unavailable :
             UmbracoRefusalKind.ServerError;
         // The OAuth error code is carried in the title slot and its description in the detail
         // slot. No field errors or revision details are carried from a token body.

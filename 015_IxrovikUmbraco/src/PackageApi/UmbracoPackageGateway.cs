@@ -124,7 +124,7 @@ public sealed class UmbracoPackageGateway
     public async Task DeleteSubscriptionAsync(Guid id, CancellationToken cancellationToken = default)
     {
         // The answer body is not read; a delete only needs the send to succeed.
-        await _channel.SendAsync(UmbracoApi.Package, HttpMethod.Delete, SubscriptionPath(id), cancellationToken: cancellationToken).ConfigureAwait(false);
+        await _channel.SendAsync(UmbracoApi.Package, HttpMethod.Delete, SubscriptionPath(id), null, cancellationToken).ConfigureAwait(false);
     }
 
     private static string SubscriptionPath(Guid id)
