@@ -53,7 +53,7 @@ public static class UmbracoFieldKinds
             case "Umbraco.TextBox":
                 return Field(ContentFieldKind.Text, editorAlias);
             case "Umbraco.TextArea":
-                return Field(ContentFieldKind.Multiline, editorAlias);
+                return Field(ContentFieldKind.MultilineText, editorAlias);
             case "Umbraco.TinyMCE":
             case "Umbraco.RichText":
                 return new(UmbracoFieldRole.RichText, ContentFieldKind.RichText, editorAlias);
@@ -71,12 +71,12 @@ public static class UmbracoFieldKinds
             case "Umbraco.Integer":
                 return Field(ContentFieldKind.Integer, editorAlias);
             case "Umbraco.Decimal":
-                return Field(ContentFieldKind.Decimal, editorAlias);
+                return Field(ContentFieldKind.Number, editorAlias);
             case "Umbraco.Slider":
                 // Range is read as a flag; a missing or unparseable "enableRange" is a single
                 // decimal, not a pair.
                 return !Bool(config("enableRange"))
-                    ? Field(ContentFieldKind.Decimal, editorAlias)
+                    ? Field(ContentFieldKind.Number, editorAlias)
                     // A range holds a pair of numbers; no field kind holds a pair.
                     : ReadOnly(editorAlias,
                         "A range slider holds two numbers; no field kind holds a range.");
@@ -85,18 +85,18 @@ public static class UmbracoFieldKinds
                 // Multiplicity is checked before the filter, so a multiple pick is a list of
                 // references whatever types it allows.
                 if (Bool(config("multiple")))
-                    return Field(ContentFieldKind.References, editorAlias, multiple: true);
+                    return Field(ContentFieldKind.ReferenceList, editorAlias, multiple: true);
 
                 return Field(
                     IsImageOnly(String(config("filter")))
-                        ? ContentFieldKind.Media
-                        : ContentFieldKind.File,
+                        ? ContentFieldKind.Image
+                        : ContentFieldKind.Attachment,
                     editorAlias);
 
             case "Umbraco.ContentPicker":
                 return Field(ContentFieldKind.Reference, editorAlias);
             case "Umbraco.MultiNodeTreePicker":
-                return Field(ContentFieldKind.References, editorAlias, multiple: true);
+                return Field(ContentFieldKind.ReferenceList, editorAlias, multiple: true);
             case "Umbraco.MultiUrlPicker":
                 return Field(ContentFieldKind.Link, editorAlias);
 
@@ -105,7 +105,7 @@ public static class UmbracoFieldKinds
                 // one is plain text, both limited to the items.
                 bool multiple = Bool(config("multiple"));
                 return Field(
-                    multiple ? ContentFieldKind.Tags : ContentFieldKind.Text,
+                    multiple ? ContentFieldKind.TextList : ContentFieldKind.Text,
                     editorAlias,
                     Items(config("items")),
                     multiple);
@@ -114,17 +114,17 @@ public static class UmbracoFieldKinds
                     ContentFieldKind.Text, editorAlias, Items(config("items")));
             case "Umbraco.CheckBoxList":
                 return Field(
-                    ContentFieldKind.Tags,
+                    ContentFieldKind.TextList,
                     editorAlias, Items(config("items")), multiple: true);
             case "Umbraco.Tags":
                 // Tags has no configured item list.
                 return Field(
-                    ContentFieldKind.Tags, editorAlias,
+                    ContentFieldKind.TextList, editorAlias,
                     multiple: true);
 
             case "Umbraco.BlockGrid":
             case "Umbraco.BlockList":
-                return new(UmbracoFieldRole.Composition, ContentFieldKind.Composition,
+                return new(UmbracoFieldRole.Composition, ContentFieldKind.Layout,
                           editorAlias);
 
             // NAMED but NOT covered: Ixrovik never guesses a shape into existence. Each
@@ -187,7 +187,7 @@ public static class UmbracoFieldKinds
         new(UmbracoFieldRole.Field, kind, alias, allowed, multiple);
 
     private static UmbracoFieldShape ReadOnly(string alias, string reason) =>
-        new(UmbracoFieldRole.ReadOnly, ContentFieldKind.None, alias, ReadOnlyReason: reason);
+        new(UmbracoFieldRole.ReadOnly, ContentFieldKind.Unknown, alias, ReadOnlyReason: reason);
 
     private static string? String(JsonElement? value) =>
         value is { ValueKind: JsonValueKind.String } s ? s.GetString() : null;

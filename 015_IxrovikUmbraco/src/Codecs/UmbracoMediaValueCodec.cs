@@ -28,8 +28,8 @@ internal sealed class UmbracoMediaValueCodec(Func<Guid, string?> mediaTypeAliasO
         // representation, so nothing is invented and the raw text rides verbatim. Any other
         // type key is not carried.
         return string.Equals(field.TypeKey, "image", StringComparison.OrdinalIgnoreCase)
-            ? MediaFieldShape.Carried
-            : MediaFieldShape.NotMedia;
+            ? MediaFieldShape.Medium
+            : MediaFieldShape.None;
     }
 
     public IReadOnlyList<MediaFieldMedium> MediaOf(MediaFieldFacts field, string? value)
@@ -37,7 +37,7 @@ internal sealed class UmbracoMediaValueCodec(Func<Guid, string?> mediaTypeAliasO
         ArgumentNullException.ThrowIfNull(field);
         // An absent type key does not exclude the field, so a value is still read when the type is
         // unknown; only a known non-image type answers empty.
-        if (string.IsNullOrWhiteSpace(value) || ShapeOf(field) == MediaFieldShape.NotMedia
+        if (string.IsNullOrWhiteSpace(value) || ShapeOf(field) == MediaFieldShape.None
             && field.TypeKey is not null)
             return [];
 
@@ -49,14 +49,14 @@ internal sealed class UmbracoMediaValueCodec(Func<Guid, string?> mediaTypeAliasO
             : [.. entries
                 .Select(MediaKeyOf)
                 .Where(key => !string.IsNullOrWhiteSpace(key))
-                .Select(key => new MediaFieldMedium(key!))];
+                .Select(key => new MediaFieldMedium(key!, MediaFieldMediumKind.Image))];
     }
 
     public string? ValueFor(
         MediaFieldFacts field, string? currentValue, Guid? medium,
         string? altText, string? renditionName)
     {
-        if (ShapeOf(field) != MediaFieldShape.Carried)
+        if (ShapeOf(field) != MediaFieldShape.Medium)
             return null;
 
         var entries = string.IsNullOrWhiteSpace(currentValue) ? null : Entries(currentValue!);
@@ -101,7 +101,7 @@ internal sealed class UmbracoMediaValueCodec(Func<Guid, string?> mediaTypeAliasO
 
     public string? FormatRefusal(MediaFieldFacts field, string? value)
     {
-        if (string.IsNullOrWhiteSpace(value) || ShapeOf(field) != MediaFieldShape.Carried)
+        if (string.IsNullOrWhiteSpace(value) || ShapeOf(field) != MediaFieldShape.Medium)
             return null;
 
         var entries = Entries(value!);

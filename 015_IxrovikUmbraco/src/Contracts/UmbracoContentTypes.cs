@@ -223,10 +223,10 @@ internal sealed class UmbracoContentTypes : IContentTypes
         // composition and rich text override the shape's own kind.
         var kind = shape?.Role switch
         {
-            null => ContentFieldKind.Unsupported,
-            UmbracoFieldRole.Composition => ContentFieldKind.Composite,
+            null => ContentFieldKind.Unknown,
+            UmbracoFieldRole.Composition => ContentFieldKind.Layout,
             UmbracoFieldRole.RichText => ContentFieldKind.RichText,
-            UmbracoFieldRole.ReadOnly => ContentFieldKind.Unsupported,
+            UmbracoFieldRole.ReadOnly => ContentFieldKind.Unknown,
             _ => shape!.Kind
         };
         // Captured so the Validation delegate closes over this property's rules and not a later
@@ -276,9 +276,9 @@ internal sealed class UmbracoContentTypes : IContentTypes
     /// <summary>The foreign lane's `editor` key for a field (MV-04, L-04, L-11).</summary>
     internal static string EditorKeyOf(ContentFieldKind kind, UmbracoFieldShape? shape)
     {
-        // A Choice with its own values keeps Umbraco's editor key instead of the kit's
+        // A Text with its own values keeps Umbraco's editor key instead of the kit's
         // generic one; every other kind falls back to it only where the kit has none.
-        var key = kind == ContentFieldKind.Choice && shape?.AllowedValues is not null
+        var key = kind == ContentFieldKind.Text && shape?.AllowedValues is not null
             ? null
             : FieldEditorKeys.Of(kind);
         // "unknown" is the last resort when neither the kit nor Umbraco supplies an editor key.

@@ -145,7 +145,7 @@ internal static class UmbracoFieldProjection
     {
         ContentFieldKind.Image when canonical is not null
             && CanonicalFieldValues.TryParseImage(canonical, out var image) => image?.Asset,
-        ContentFieldKind.File when canonical is not null
+        ContentFieldKind.Attachment when canonical is not null
             && CanonicalFieldValues.TryParseAttachment(canonical, out var file) => file,
         _ => null
     };

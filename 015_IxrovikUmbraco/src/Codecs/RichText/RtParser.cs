@@ -245,7 +245,7 @@ internal sealed partial class RtParser
         if (tag.Name is "umb-rte-block" or "umb-rte-block-inline")
         {
             var inline = tag.Name == "umb-rte-block-inline";
-            var category = inline ? RtCategory.Phrasing : RtCategory.Flow;
+            var category = inline ? RtCategory.Phrasing : RtCategory.Block;
             RequirePosition(model, category, where, inline ? "an inline block" : "a block");
             RejectReserved(tag);
             // A missing data-content-key is passed as null, and Guid.TryParse returns false for
@@ -273,7 +273,7 @@ internal sealed partial class RtParser
         {
             // Only the element name decides the category. A span holder sits in phrasing content;
             // a div holder is flow content.
-            var category = tag.Name == "span" ? RtCategory.Phrasing : RtCategory.Flow;
+            var category = tag.Name == "span" ? RtCategory.Phrasing : RtCategory.Block;
             RequirePosition(model, category, where, "embedded media");
             RejectReserved(tag);
             if (tag.SelfClosing)
@@ -619,10 +619,10 @@ internal sealed partial class RtParser
             }
             if (!Guid.TryParse(reference.Target, out var key))
             {
-                throw Refuse(UmbracoRichTextRefusalKind.UnknownReference, $"the link '{Clip(href)}' names no {(reference.Kind == Ixrovik.Content.Contracts.ContentReferenceKind.Media ? "media" : "document")} key");
+                throw Refuse(UmbracoRichTextRefusalKind.UnknownReference, $"the link '{Clip(href)}' names no {(reference.Kind == Ixrovik.Content.Contracts.ContentReferenceKind.Asset ? "media" : "document")} key");
             }
             link = new RtLink(
-                reference.Kind == Ixrovik.Content.Contracts.ContentReferenceKind.Media ? RtLinkKind.Media : RtLinkKind.Document,
+                reference.Kind == Ixrovik.Content.Contracts.ContentReferenceKind.Asset ? RtLinkKind.Media : RtLinkKind.Document,
                 key,
                 suffix,
                 null,
@@ -665,8 +665,8 @@ internal sealed partial class RtParser
     /// </summary>
     internal string CanonicalHref(RtLink link) => link.Kind switch
     {
-        RtLinkKind.Document => new Ixrovik.Content.Contracts.ContentReferenceValue(_storeId, link.Key.ToString("D"), Ixrovik.Content.Contracts.ContentReferenceKind.Document).Format() + link.Suffix,
-        RtLinkKind.Media => new Ixrovik.Content.Contracts.ContentReferenceValue(_storeId, link.Key.ToString("D"), Ixrovik.Content.Contracts.ContentReferenceKind.Media).Format() + link.Suffix,
+        RtLinkKind.Document => new Ixrovik.Content.Contracts.ContentReferenceValue(_storeId, link.Key.ToString("D"), Ixrovik.Content.Contracts.ContentReferenceKind.Entry).Format() + link.Suffix,
+        RtLinkKind.Media => new Ixrovik.Content.Contracts.ContentReferenceValue(_storeId, link.Key.ToString("D"), Ixrovik.Content.Contracts.ContentReferenceKind.Asset).Format() + link.Suffix,
         _ => link.ExternalHref,
     };
 

@@ -368,5 +368,5 @@ internal sealed record UmbracoRichTextConstruct(
     string? Extension,
     UmbracoRichTextCoverageStatus Status,
     string StoredExample,
-    string Canonical,
+    string? Canonical = null,
     UmbracoRichTextRefusalKind? Refusal = null);

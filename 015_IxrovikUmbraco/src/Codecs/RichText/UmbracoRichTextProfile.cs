@@ -173,7 +173,7 @@ namespace Ixrovik.Umbraco.Codecs.RichText;
                     groups.Add(new RichTextToolbarGroup(
                         $"toolbar-{row}-{group}",
                         string.Empty,
-                        RichTextToolbarDisplay.Button,
+                        RichTextToolbarDisplay.Buttons,
                         true,
                         options,
                         row));
