@@ -148,7 +148,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
             if (administrator.Kind != ActingSubjectKind.Person
                 || string.IsNullOrWhiteSpace(administrator.SubjectId)
                 || _mount.PersonGateways is null
-                || _mount.PersonLinkOf(administrator) is not { State: PersonLinkState.Linked, Incarnation: { } incarnation })
+                || _mount.PersonLinkOf(administrator) is not { State: UmbracoPersonLinkState.Linked, Incarnation: { } incarnation })
             {
                 return new ChangeSubscriptionOutcome(
                     ChangeSubscriptionStatus.AdministratorIdentityMissing,
