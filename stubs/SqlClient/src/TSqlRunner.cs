@@ -658,7 +658,9 @@ internal sealed class TSqlRunner
 	{
 		var pt = TSqlLexer.Lex(paramList);
 		var decls = Split(pt, 0, pt.Count);
-		var values = args.Count == 0 ? new Dictionary<string, object>() : Values(args);
+		bool IsTable(List<Tok> ex) => ex.Count == 1 && ex[0].K == TK.Var && _vars.TryGetValue(ex[0].T.TrimStart('@'), out var tv) && tv.Table != null;
+		var scalars = args.Where(x => !IsTable(x.Expr)).ToList();
+		var values = scalars.Count == 0 ? new Dictionary<string, object>() : Values(scalars);
 		for (int i = 0; i < decls.Count; i++)
 		{
 			var (a, b) = decls[i];

@@ -842,7 +842,7 @@ internal sealed class TSqlTranslator
 					if (k.Is("TABLE") && i > 0 && t[i - 1].Is("CREATE") && i + 1 < e && t[i + 1].T.StartsWith('#')) { sb.Length -= "CREATE".Length + 1; sb.Append(" CREATE TEMP TABLE"); break; }
 					if (Keywords.Contains(k.T) && !(i + 1 < e && t[i + 1].K == TK.Dot) && !(i > 0 && t[i - 1].K == TK.Dot))
 					{
-						sb.Append(k.U switch { "LIKE" => "ILIKE", _ => k.U });
+						sb.Append(k.U switch { "LIKE" => "ILIKE", "CURRENT_TIMESTAMP" => "LOCALTIMESTAMP", _ => k.U });
 						break;
 					}
 					if (k.IsAny("INFORMATION_SCHEMA")) { _catalog = true; sb.Append("information_schema"); break; }
