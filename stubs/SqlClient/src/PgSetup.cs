@@ -16,7 +16,7 @@ internal static class PgSetup
 	{
 		string key = pg.Host + ":" + pg.Port + "/" + pg.Database;
 		lock (Done) if (Done.Contains(key)) return;
-		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v2()') IS NOT NULL", pg))
+		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v4()') IS NOT NULL", pg))
 		{
 			if (check.ExecuteScalar() is not true)
 			{
@@ -33,6 +33,7 @@ internal static class PgSetup
 CREATE SCHEMA IF NOT EXISTS tsql;
 CREATE SCHEMA IF NOT EXISTS sys;
 CREATE TABLE IF NOT EXISTS tsql.procs (name text PRIMARY KEY, params text NOT NULL, body text NOT NULL);
+CREATE TABLE IF NOT EXISTS tsql.names (lower text PRIMARY KEY, original text NOT NULL, is_bit boolean NOT NULL DEFAULT false);
 CREATE TABLE IF NOT EXISTS tsql.types (name text PRIMARY KEY, columns text NOT NULL, names text NOT NULL);
 CREATE OR REPLACE FUNCTION public.sysutcdatetime() RETURNS timestamp LANGUAGE sql STABLE AS $$ SELECT statement_timestamp() AT TIME ZONE 'UTC' $$;
 CREATE OR REPLACE FUNCTION public.getutcdate() RETURNS timestamp LANGUAGE sql STABLE AS $$ SELECT statement_timestamp() AT TIME ZONE 'UTC' $$;
@@ -170,6 +171,15 @@ DO $$ DECLARE t text; BEGIN
   END LOOP;
 EXCEPTION WHEN insufficient_privilege THEN NULL;
 END $$;
+CREATE OR REPLACE FUNCTION public.tsql_str(v text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT v $$;
+CREATE OR REPLACE FUNCTION public.tsql_str(v anyelement) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN pg_typeof(v) = 'uuid'::regtype THEN upper(v::text) ELSE v::text END $$;
+CREATE OR REPLACE FUNCTION public.tsql_rekey(j jsonb) RETURNS jsonb LANGUAGE sql STABLE AS $$
+  SELECT CASE jsonb_typeof(j)
+    WHEN 'array' THEN (SELECT jsonb_agg(tsql_rekey(e)) FROM jsonb_array_elements(j) AS e)
+    WHEN 'object' THEN (SELECT COALESCE(jsonb_object_agg(COALESCE(n.original, x.key),
+        CASE WHEN n.is_bit AND jsonb_typeof(x.value) = 'number' THEN to_jsonb(x.value::text <> '0') ELSE tsql_rekey(x.value) END), '{}'::jsonb)
+      FROM jsonb_each(j) AS x LEFT JOIN tsql.names n ON n.lower = x.key)
+    ELSE j END $$;
 CREATE OR REPLACE VIEW sys.databases AS SELECT datname::text AS name, 1 AS database_id, 1 AS is_read_committed_snapshot_on, 1 AS snapshot_isolation_state FROM pg_database WHERE datname = current_database();
 CREATE OR REPLACE VIEW sys.objects AS
   SELECT c.relname::text AS name, c.oid::bigint::integer AS object_id, CASE c.relkind WHEN 'v' THEN 'V' ELSE 'U' END::text AS type, 1 AS schema_id
@@ -183,6 +193,6 @@ CREATE OR REPLACE VIEW sys.columns AS SELECT a.attname::text AS name, a.attrelid
 CREATE OR REPLACE VIEW sys.types AS SELECT name, CASE WHEN true THEN 1 END AS is_table_type, abs(hashtext(name)) AS user_type_id FROM tsql.types;
 CREATE OR REPLACE VIEW sys.table_types AS SELECT * FROM sys.types;
 CREATE OR REPLACE VIEW sys.procedures AS SELECT name, object_id, schema_id FROM sys.objects WHERE type = 'P';
-CREATE OR REPLACE FUNCTION public.tsql_setup_v2() RETURNS void LANGUAGE sql AS $$ SELECT $$;
+CREATE OR REPLACE FUNCTION public.tsql_setup_v4() RETURNS void LANGUAGE sql AS $$ SELECT $$;
 """;
 }

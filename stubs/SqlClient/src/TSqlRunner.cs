@@ -327,6 +327,7 @@ internal sealed class TSqlRunner
 				break;
 		}
 		var rs = Query(_t, s, e, out int affected);
+		if (_lastTranslator.Columns.Count > 0) RecordNames(_lastTranslator.Columns);
 		bool dml = k.IsAny("INSERT", "UPDATE", "DELETE", "MERGE") || (k.Is("WITH") && Find(_t, s, e, "INSERT", "UPDATE", "DELETE", "MERGE") >= 0);
 		if (rs.Columns.Length > 0 && !(k.Is("SELECT") && Find(_t, s, e, "INTO") >= 0 && !dml)) { Results.Add(rs); RowCount = rs.Rows.Count; }
 		else RowCount = Math.Max(0, affected);
@@ -886,7 +887,7 @@ internal sealed class TSqlRunner
 		var saved = _t;
 		_t = toks;
 		_params = new List<NpgsqlParameter>();
-		var tr = new TSqlTranslator(this);
+		var tr = _lastTranslator = new TSqlTranslator(this);
 		string sql;
 		try { sql = tr.Translate(toks, s, e); }
 		finally { _t = saved; }
@@ -900,6 +901,7 @@ internal sealed class TSqlRunner
 		try
 		{
 			if (tx != null) Raw("SAVEPOINT tsql_stmt");
+			var schemaNames = names != null ? SchemaNames() : null;
 			using var cmd = new NpgsqlCommand(sql, _conn.Pg) { CommandTimeout = _timeout };
 			if (ps != null) foreach (var p in ps) cmd.Parameters.Add(p);
 			var rs = new ResultSet();
@@ -914,7 +916,7 @@ internal sealed class TSqlRunner
 					for (int i = 0; i < n; i++)
 					{
 						string pgName = r.GetName(i);
-						rs.Columns[i] = pgName == "?column?" ? string.Empty : names != null && names.TryGetValue(pgName, out var orig) ? orig : pgName;
+						rs.Columns[i] = pgName == "?column?" ? string.Empty : names != null && names.TryGetValue(pgName, out var orig) ? orig : schemaNames != null && schemaNames.TryGetValue(pgName, out var known) ? known : pgName;
 						types[i] = r.GetDataTypeName(i);
 						rs.Types[i] = ClrType(types[i], r.GetFieldType(i));
 					}
@@ -936,6 +938,29 @@ internal sealed class TSqlRunner
 			throw SqlException.From(ex);
 		}
 		catch (NpgsqlException ex) { throw SqlException.From(ex); }
+	}
+
+	private TSqlTranslator _lastTranslator;
+	private static readonly Dictionary<string, Dictionary<string, string>> KnownNames = new();
+
+	/// <summary>Column spellings as the schema wrote them; result columns and FOR JSON keys take them back.</summary>
+	private void RecordNames(List<(string Name, bool Bit)> columns)
+	{
+		Pg("INSERT INTO tsql.names (lower, original, is_bit) SELECT lower(n), n, b FROM unnest($1::text[], $2::boolean[]) AS x(n, b) ON CONFLICT (lower) DO NOTHING",
+			new() { new NpgsqlParameter { Value = columns.Select(c => c.Name).ToArray() }, new NpgsqlParameter { Value = columns.Select(c => c.Bit).ToArray() } }, out _, true);
+		lock (KnownNames) KnownNames.Remove(_conn.Pg.DataSource + _conn.Pg.Database);
+	}
+
+	private Dictionary<string, string> SchemaNames()
+	{
+		string key = _conn.Pg.DataSource + _conn.Pg.Database;
+		lock (KnownNames) if (KnownNames.TryGetValue(key, out var known)) return known;
+		var names = new Dictionary<string, string>(StringComparer.Ordinal);
+		using (var c = new NpgsqlCommand("SELECT lower, original FROM tsql.names", _conn.Pg))
+		using (var r = c.ExecuteReader())
+			while (r.Read()) names[r.GetString(0)] = r.GetString(1);
+		lock (KnownNames) KnownNames[key] = names;
+		return names;
 	}
 
 	private void Raw(string sql)

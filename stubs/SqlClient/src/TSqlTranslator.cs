@@ -32,6 +32,8 @@ internal sealed class TSqlTranslator
 	private bool _catalog;
 	private int _aliasSeq;
 	public readonly Dictionary<string, string> Names = new(StringComparer.Ordinal);
+	/// <summary>Columns of a CREATE TABLE / ALTER TABLE ADD on a permanent table: spelling as written and whether it is bit.</summary>
+	public readonly List<(string Name, bool Bit)> Columns = new();
 
 	public TSqlTranslator(TSqlRunner run) { _run = run; }
 
@@ -570,12 +572,14 @@ internal sealed class TSqlTranslator
 		int i = m + 2;
 		int ne = NameEnd(i);
 		bool temp = t[ne - 1].T.StartsWith('#');
+		int before = Columns.Count;
 		int lp = ne;
 		var body = t.GetRange(lp + 1, Close(t, lp) - lp - 1);
 		var saved = t;
 		t = body;
 		string cols = TableBody(out var indexes, out _);
 		t = saved;
+		if (temp) Columns.RemoveRange(before, Columns.Count - before);
 		string name = RenderList(t.GetRange(i, ne - i));
 		var sb = new StringBuilder(temp ? "CREATE TEMP TABLE " : "CREATE TABLE ").Append(name).Append(" (").Append(cols).Append(')');
 		foreach (var ix in indexes) sb.Append(";\n").Append(ix.Replace("{table}", name));
@@ -622,6 +626,7 @@ internal sealed class TSqlTranslator
 				continue;
 			}
 			names.Add(t[a].T.ToLowerInvariant());
+			Columns.Add((t[a].T, a + 1 < b && t[a + 1].Is("BIT")));
 			var sb = new StringBuilder(Quote(t[a].T)).Append(' ');
 			int j = a + 1;
 			if (j < b && t[j].Is("AS"))
@@ -754,7 +759,7 @@ internal sealed class TSqlTranslator
 			}
 			if (sel < 0) continue;
 			string row = nulls ? "row_to_json(\"__fj\")" : "json_strip_nulls(row_to_json(\"__fj\"))";
-			string agg = noWrap ? $"CAST((json_agg({row})->0) AS text)" : $"CAST(json_agg({row}) AS text)";
+			string agg = noWrap ? $"CAST(tsql_rekey(CAST(json_agg({row})->0 AS jsonb)) AS text)" : $"CAST(tsql_rekey(CAST(json_agg({row}) AS jsonb)) AS text)";
 			t.RemoveRange(i, end - i);
 			t.Insert(i, Tok.Raw(") AS \"__fj\""));
 			t.Insert(sel, Tok.Raw($"SELECT {agg} FROM ("));
@@ -906,6 +911,7 @@ internal sealed class TSqlTranslator
 			case "CONVERT": case "TRY_CONVERT":
 			{
 				string ty = t[a[0].S].T.ToLowerInvariant();
+				if (a.Count > 2 && t[a[2].S].T is "126" or "127") { sb.Append("CAST(to_char(").Append(R(a[1])).Append(", 'YYYY-MM-DD\"T\"HH24:MI:SS.US') AS ").Append(MapType(a[0].S, a[0].E)).Append(')'); return rp; }
 				return Cast(sb, R(a[1]), ty, MapType(a[0].S, a[0].E), k.U == "TRY_CONVERT", rp);
 			}
 			case "DATEADD": case "DATEDIFF": case "DATEPART": case "DATENAME": case "DATETRUNC": case "DATEDIFF_BIG":
@@ -993,6 +999,8 @@ internal sealed class TSqlTranslator
 			};
 			if (fn != null) { sb.Append("CAST(").Append(fn).Append("(CAST(").Append(expr).Append(" AS text)) AS ").Append(pgType).Append(')'); return rp; }
 		}
+		// SQL Server spells a uniqueidentifier in upper case when it becomes a string.
+		if (pgType == "text" || pgType.StartsWith("varchar") || pgType.StartsWith("char")) expr = $"tsql_str({expr})";
 		sb.Append("CAST(").Append(expr).Append(" AS ").Append(pgType).Append(')');
 		return rp;
 	}
