@@ -21,13 +21,19 @@ public sealed class SqlDatabaseFixture : IDisposable
 			: "Server=127.0.0.1,55432;Database=ixrovik;User ID=ixrovik;Password=ixrovik";
 		Admin($"CREATE DATABASE [{_name}]");
 		ConnectionString = new SqlConnectionStringBuilder(_server) { InitialCatalog = _name }.ConnectionString;
-		IxrovikConnectionStringResolver.UseHostSources(Array.Empty<string>(), () => new IxrovikConnectionStringInfo("ixrovik", ConnectionString));
-		Migration = new DatabaseMigrationService(new TraceLog()).PerformUpgrade();
+		// The program finds its database through the resolver; a host-registered variable comes first.
+		Environment.SetEnvironmentVariable("IXROVIK_TEST_SQL_DATABASE", ConnectionString);
+		IxrovikConnectionStringResolver.UseHostSources(new[] { "IXROVIK_TEST_SQL_DATABASE" }, null);
+		var migrations = new DatabaseMigrationService(new TraceLog());
+		Migration = migrations.PerformUpgrade();
+		StatusAfter = migrations.GetMigrationStatus();
 	}
 
 	public string ConnectionString { get; }
 
 	public MigrationResult Migration { get; }
+
+	public MigrationStatus StatusAfter { get; }
 
 	public void Dispose()
 	{

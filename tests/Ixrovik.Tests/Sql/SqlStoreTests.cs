@@ -21,7 +21,7 @@ public sealed class SqlStoreTests
 	{
 		Assert.True(_db.Migration.Success, _db.Migration.ErrorMessage);
 		Assert.NotEmpty(_db.Migration.ExecutedMigrations);
-		var status = new DatabaseMigrationService(null).GetMigrationStatus();
+		var status = _db.StatusAfter;
 		Assert.Null(status.ErrorMessage);
 		Assert.False(status.HasPendingMigrations);
 		Assert.Equal(_db.Migration.ExecutedMigrations.Count, status.AppliedMigrations.Count);
