@@ -1,3 +1,4 @@
+using Ixrovik.Agents.Allowances;
 using Ixrovik.Cluster;
 using Ixrovik.Integrations.Mounts;
 using Ixrovik.Notifications;
@@ -103,6 +104,24 @@ public sealed class SqlStoreTests
 
 		using var again = locks.Acquire(second, new[] { resource });
 		Assert.True(again.VerifyOwnership());
+	}
+
+	[Fact]
+	public async Task ProceduralAllowanceBatchGrantsOnceAndRevokesByPrefix()
+	{
+		var store = new OperationAllowanceStore(_db.ConnectionString);
+		var agent = Guid.NewGuid();
+		var item = Guid.NewGuid();
+
+		await store.RegisterSubtreeAllowanceAsync(agent, "web", item, null, "Edit", "ann");
+		await store.RegisterSubtreeAllowanceAsync(agent, "web", item, null, "edit", "ann");
+		await store.RegisterItemOwnershipAsync(agent, "web", item, null, null, "system:create");
+
+		var active = await store.GetActiveAllowancesForAgentAsync(agent);
+		Assert.Equal(new[] { "*", "edit" }, active.Select(a => a.OperationType).OrderBy(o => o, StringComparer.Ordinal));
+		Assert.True(await store.HasAllowanceForAgentAsync(agent, "web", item, "edit"));
+		await store.RevokeAllowancesBySourcePrefixAsync(agent, "system:");
+		Assert.Equal("user", Assert.Single(await store.GetActiveAllowancesForAgentAsync(agent)).Source);
 	}
 
 	[Fact]
