@@ -66,7 +66,7 @@ internal sealed class TSqlRunner
 			{
 				var args = cmd.Parameters.Cast<SqlParameter>().Where(p => p.Direction != ParameterDirection.ReturnValue)
 					.Select(p => (Name: SqlParameterCollection.Norm(p.ParameterName), Expr: (List<Tok>)null, Out: p.Direction != ParameterDirection.Input)).ToList();
-				ReturnValue = CallProc(cmd.CommandText, args.Select(a => (a.Name, a.Expr ?? new List<Tok> { new Tok(TK.Var, "@" + a.Name) }, a.Out)).ToList());
+				ReturnValue = Call(cmd.CommandText, args.Select(a => (a.Name, a.Expr ?? new List<Tok> { new Tok(TK.Var, "@" + a.Name) }, a.Out)).ToList());
 			}
 			else RunBatch(cmd.CommandText);
 		}
@@ -566,16 +566,18 @@ internal sealed class TSqlRunner
 			else args.Add(("#" + pos, _t.GetRange(a, be - a), isOut));
 			pos++;
 		}
-		object result = name switch
-		{
-			"sp_getapplock" => GetAppLock(args),
-			"sp_releaseapplock" => ReleaseAppLock(args),
-			"sp_set_session_context" => SetSessionContext(args),
-			"sp_executesql" => ExecuteSql(args),
-			_ => CallProc(name, args),
-		};
+		object result = Call(name, args);
 		if (retVar != null) Assign(retVar, result);
 	}
+
+	private object Call(string name, List<(string Name, List<Tok> Expr, bool Out)> args) => LastIdent(name) switch
+	{
+		"sp_getapplock" => GetAppLock(args),
+		"sp_releaseapplock" => ReleaseAppLock(args),
+		"sp_set_session_context" => SetSessionContext(args),
+		"sp_executesql" => ExecuteSql(args),
+		_ => CallProc(name, args),
+	};
 
 	private Dictionary<string, object> Values(List<(string Name, List<Tok> Expr, bool Out)> args)
 	{
