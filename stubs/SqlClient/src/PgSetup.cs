@@ -16,7 +16,7 @@ internal static class PgSetup
 	{
 		string key = pg.Host + ":" + pg.Port + "/" + pg.Database;
 		lock (Done) if (Done.Contains(key)) return;
-		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v4()') IS NOT NULL", pg))
+		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v5()') IS NOT NULL", pg))
 		{
 			if (check.ExecuteScalar() is not true)
 			{
@@ -162,6 +162,22 @@ DO $$ BEGIN
     CREATE OPERATOR public.<> (LEFTARG = text, RIGHTARG = uuid, FUNCTION = public.tsql_uuid_ne);
   END IF;
 END $$;
+-- SQL Server compares a string with a number or date by converting the string, as these operators do.
+DO $$ DECLARE t text; f text; BEGIN
+  FOREACH t IN ARRAY ARRAY['integer', 'bigint', 'smallint', 'numeric', 'timestamp', 'timestamptz', 'date', 'double precision'] LOOP
+    f := 'tsql_cmp_' || replace(t, ' ', '_');
+    IF NOT EXISTS (SELECT 1 FROM pg_operator WHERE oprname = '=' AND oprleft = t::regtype AND oprright = 'text'::regtype) THEN
+      EXECUTE format('CREATE FUNCTION public.%s_eq(a %s, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT a = b::%s $f$', f, t, t);
+      EXECUTE format('CREATE FUNCTION public.%s_eq(a text, b %s) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT a::%s = b $f$', f, t, t);
+      EXECUTE format('CREATE FUNCTION public.%s_ne(a %s, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT a <> b::%s $f$', f, t, t);
+      EXECUTE format('CREATE FUNCTION public.%s_ne(a text, b %s) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT a::%s <> b $f$', f, t, t);
+      EXECUTE format('CREATE OPERATOR public.= (LEFTARG = %s, RIGHTARG = text, FUNCTION = public.%s_eq)', t, f);
+      EXECUTE format('CREATE OPERATOR public.= (LEFTARG = text, RIGHTARG = %s, FUNCTION = public.%s_eq)', t, f);
+      EXECUTE format('CREATE OPERATOR public.<> (LEFTARG = %s, RIGHTARG = text, FUNCTION = public.%s_ne)', t, f);
+      EXECUTE format('CREATE OPERATOR public.<> (LEFTARG = text, RIGHTARG = %s, FUNCTION = public.%s_ne)', t, f);
+    END IF;
+  END LOOP;
+END $$;
 -- SQL Server converts an untyped NULL or a string on assignment; these casts need a superuser and are skipped without one.
 DO $$ DECLARE t text; BEGIN
   FOREACH t IN ARRAY ARRAY['uuid', 'timestamp', 'timestamptz', 'numeric', 'integer', 'bigint', 'smallint', 'date', 'double precision', 'bytea'] LOOP
@@ -193,6 +209,6 @@ CREATE OR REPLACE VIEW sys.columns AS SELECT a.attname::text AS name, a.attrelid
 CREATE OR REPLACE VIEW sys.types AS SELECT name, CASE WHEN true THEN 1 END AS is_table_type, abs(hashtext(name)) AS user_type_id FROM tsql.types;
 CREATE OR REPLACE VIEW sys.table_types AS SELECT * FROM sys.types;
 CREATE OR REPLACE VIEW sys.procedures AS SELECT name, object_id, schema_id FROM sys.objects WHERE type = 'P';
-CREATE OR REPLACE FUNCTION public.tsql_setup_v4() RETURNS void LANGUAGE sql AS $$ SELECT $$;
+CREATE OR REPLACE FUNCTION public.tsql_setup_v5() RETURNS void LANGUAGE sql AS $$ SELECT $$;
 """;
 }
