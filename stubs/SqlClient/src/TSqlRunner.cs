@@ -671,10 +671,6 @@ internal sealed class TSqlRunner
 			int te = a + 2;
 			if (te < b && pt[te].K == TK.LP) te = Close(pt, te) + 1;
 			string pgType = TSqlTranslator.MapType(pt[a + 1].T.ToLowerInvariant(), a + 2 < b && pt[a + 2].K == TK.LP ? string.Join("", pt.GetRange(a + 3, Close(pt, a + 2) - a - 3).Select(x => x.T)).ToLowerInvariant() : null);
-			if (pt[a + 1].IsAny("READONLY") || (te < b && pt[te].Is("READONLY")))
-			{
-				// table-valued parameter: the caller's table variable is read directly
-			}
 			var arg = args.FindIndex(x => x.Name.Equals(pname, StringComparison.OrdinalIgnoreCase));
 			if (arg < 0) arg = args.FindIndex(x => x.Name == "#" + i);
 			object value = null;

@@ -874,20 +874,13 @@ internal sealed class TSqlTranslator
 	// Catalog names are stored folded to lower case; one- and two-letter literals are object type codes.
 	private static string CatalogLiteral(string s) => s.Equals("dbo", StringComparison.OrdinalIgnoreCase) ? "public" : s.Length <= 2 ? s : s.ToLowerInvariant();
 
-	private string Args(int lp, out List<(int S, int E)> args)
-	{
-		int rp = Close(t, lp);
-		args = Split(t, lp + 1, rp);
-		return null;
-	}
-
 	private string R((int S, int E) a) { var sb = new StringBuilder(); Render(a.S, a.E, sb); return sb.ToString().Trim(); }
 
 	private int Function(int i, int e, StringBuilder sb)
 	{
 		var k = t[i];
 		int lp = i + 1, rp = Close(t, lp);
-		Args(lp, out var a);
+		var a = Split(t, lp + 1, rp);
 		switch (k.U)
 		{
 			case "ISNULL": sb.Append("COALESCE(").Append(string.Join(", ", a.Select(R))).Append(')'); return rp;
