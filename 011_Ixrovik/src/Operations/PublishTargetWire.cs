@@ -36,22 +36,22 @@ namespace Ixrovik.Operations
 
       // Flags are emitted in a fixed order; a flag not listed here never reaches the client.
       writer.WriteStartArray("capabilities");
-      if ((target.Capabilities & Ixrovik.Content.ContentTargetCapabilities.Publish) != 0)
+      if ((target.Capabilities & Ixrovik.Content.PublishCapabilities.Publish) != 0)
       {
         writer.WriteStringValue("publish");
       }
 
-      if ((target.Capabilities & Ixrovik.Content.ContentTargetCapabilities.Unpublish) != 0)
+      if ((target.Capabilities & Ixrovik.Content.PublishCapabilities.Unpublish) != 0)
       {
         writer.WriteStringValue("unpublish");
       }
 
-      if ((target.Capabilities & Ixrovik.Content.ContentTargetCapabilities.Smart) != 0)
+      if ((target.Capabilities & Ixrovik.Content.PublishCapabilities.SmartPublish) != 0)
       {
         writer.WriteStringValue("smart");
       }
 
-      if ((target.Capabilities & Ixrovik.Content.ContentTargetCapabilities.Related) != 0)
+      if ((target.Capabilities & Ixrovik.Content.PublishCapabilities.RelatedItems) != 0)
       {
         writer.WriteStringValue("related");
       }
