@@ -31,7 +31,7 @@ namespace Ixrovik.Renderings
 				WHERE ApprovalHash = @ApprovalHash AND PromptVersion = @PromptVersion", connection))
                 {
                     command.Parameters.Add(new SqlParameter("@ApprovalHash", SqlDbType.VarChar, 64) { Value = approvalHash });
-                    command.Parameters.Add(new SqlParameter("@PromptVersion", SqlDbType.NVarChar, 32) { Value = RenderingAiChecker.PromptVersion });
+                    command.Parameters.Add(new SqlParameter("@PromptVersion", SqlDbType.NVarChar, 32) { Value = RenderingAiCheckProtocol.PromptVersion });
                     using (var reader = await command.ExecuteReaderAsync())
                     {
                         // At most one row is expected per hash and prompt version; only the first
@@ -85,7 +85,7 @@ namespace Ixrovik.Renderings
 						 @InputTokens, @OutputTokens, @Cost, @DurationMs, @CheckedBy, @CheckedAtUtc);", connection))
                 {
                     command.Parameters.Add(new SqlParameter("@ApprovalHash", SqlDbType.VarChar, 64) { Value = check.ApprovalHash });
-                    command.Parameters.Add(new SqlParameter("@PromptVersion", SqlDbType.NVarChar, 32) { Value = RenderingAiChecker.PromptVersion });
+                    command.Parameters.Add(new SqlParameter("@PromptVersion", SqlDbType.NVarChar, 32) { Value = RenderingAiCheckProtocol.PromptVersion });
                     command.Parameters.AddWithValue("@RenderingId", check.RenderingId);
                     command.Parameters.AddWithValue("@ModelName", Clip(check.ModelName, 256) ?? (object)DBNull.Value);
                     command.Parameters.AddWithValue("@Summary", Clip(check.Report != null ? check.Report.Summary : null, 2000) ?? (object)DBNull.Value);
@@ -132,7 +132,7 @@ namespace Ixrovik.Renderings
                 {
                     command.Parameters.AddWithValue("@Id", Guid.NewGuid());
                     command.Parameters.Add(new SqlParameter("@ApprovalHash", SqlDbType.VarChar, 64) { Value = approvalHash });
-                    command.Parameters.Add(new SqlParameter("@PromptVersion", SqlDbType.NVarChar, 32) { Value = RenderingAiChecker.PromptVersion });
+                    command.Parameters.Add(new SqlParameter("@PromptVersion", SqlDbType.NVarChar, 32) { Value = RenderingAiCheckProtocol.PromptVersion });
                     command.Parameters.AddWithValue("@RenderingId", renderingId);
                     command.Parameters.AddWithValue("@OverriddenBy", Clip(userName, 256) ?? string.Empty);
                     // Reason is clipped to 2000 characters and stored as an empty string when
