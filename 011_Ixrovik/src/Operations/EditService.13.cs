@@ -20,15 +20,15 @@ public partial class EditService
         if (named.Contains("neverPublish"))
             yield return "Publishable: " + (operation.NeverPublish ? "no" : "yes");
         if (named.Contains("publish"))
-            yield return "Publish from: " + gtf(operation.Publish);
+            yield return "Publish from: " + FormatUtc(operation.Publish);
         if (named.Contains("unpublish"))
-            yield return "Unpublish at: " + gtf(operation.Unpublish);
+            yield return "Unpublish at: " + FormatUtc(operation.Unpublish);
         if (named.Contains("hideVersion"))
             yield return $"Version {operation.Item?.Version} publishable: " + (operation.HideVersion ? "no" : "yes");
         if (named.Contains("validFrom"))
-            yield return $"Version {operation.Item?.Version} valid from: " + gtf(operation.ValidFrom);
+            yield return $"Version {operation.Item?.Version} valid from: " + FormatUtc(operation.ValidFrom);
         if (named.Contains("validTo"))
-            yield return $"Version {operation.Item?.Version} valid to: " + gtf(operation.ValidTo);
+            yield return $"Version {operation.Item?.Version} valid to: " + FormatUtc(operation.ValidTo);
     }
 
     /// <summary>

@@ -494,7 +494,7 @@ namespace Ixrovik.Operations {
         private void BroadcastRenamedItemChanged(ContentItemDescriptor item) {
             try {
                 var descriptor = ItemDescriptors.From(item);
-                WebsocketService.BroadcastMessageToEveryoneWithReadAccessToItem(
+                Ixrovik.Websockets.BroadcastMessageToEveryoneWithReadAccessToItem(
                     "item-changed",
                     new ItemChangedPayload {
                         Item = descriptor,
@@ -516,7 +516,7 @@ namespace Ixrovik.Operations {
 
             try {
                 var descriptor = new ItemDescriptor(item.Id, item.Language, item.Version) { Database = item.StoreId };
-                WebsocketService.BroadcastMessageToEveryoneWithReadAccessToItem(
+                Ixrovik.Websockets.BroadcastMessageToEveryoneWithReadAccessToItem(
                     "item-changed",
                     new ItemChangedPayload {
                         Item = descriptor,
