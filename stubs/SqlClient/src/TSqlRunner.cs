@@ -322,6 +322,9 @@ internal sealed class TSqlRunner
 			case "SELECT":
 				if (IsAssignment(s, e)) { AssignSelect(s, e); return; }
 				break;
+			case "UPDATE":
+				if (UpdateAssign(s, e)) return;
+				break;
 		}
 		var rs = Query(_t, s, e, out int affected);
 		bool dml = k.IsAny("INSERT", "UPDATE", "DELETE", "MERGE") || (k.Is("WITH") && Find(_t, s, e, "INSERT", "UPDATE", "DELETE", "MERGE") >= 0);
@@ -344,6 +347,8 @@ internal sealed class TSqlRunner
 		while (j + 2 < e && _t[j + 1].K == TK.Dot) j += 2;
 		return _t[j].T.ToLowerInvariant();
 	}
+
+	private static string LastIdent(string name) => TSqlLexer.Lex(name ?? "").LastOrDefault(k => k.IsIdent)?.T.ToLowerInvariant() ?? string.Empty;
 
 	private bool IsAssignment(int s, int e)
 	{
@@ -384,6 +389,46 @@ internal sealed class TSqlRunner
 		if (rs.Rows.Count == 0) return;
 		var row = rs.Rows[^1];
 		for (int c = 0; c < targets.Count; c++) Assign(targets[c].Name, row[c]);
+	}
+
+	/// <summary>UPDATE ... SET @v = col = expr, @w = col: the variables take the values of the last updated row.</summary>
+	private bool UpdateAssign(int s, int e)
+	{
+		int set = Find(_t, s, e, "SET");
+		if (set < 0) return false;
+		int end = new[] { Find(_t, set, e, "FROM"), Find(_t, set, e, "WHERE"), Find(_t, set, e, "OUTPUT"), e }.Where(x => x > set).Min();
+		var items = Split(_t, set + 1, end);
+		if (!items.Any(it => _t[it.S].K == TK.Var && it.E > it.S + 1 && _t[it.S + 1].T == "=")) return false;
+		var keep = new List<List<Tok>>();
+		var output = new List<Tok>();
+		var targets = new List<string>();
+		foreach (var (a, b) in items)
+		{
+			if (_t[a].K == TK.Var && _t[a + 1].T == "=")
+			{
+				targets.Add(_t[a].T);
+				if (output.Count > 0) output.Add(new Tok(TK.Comma, ","));
+				if (a + 3 < b && _t[a + 2].IsIdent && _t[a + 3].T == "=")
+				{
+					keep.Add(_t.GetRange(a + 2, b - a - 2));
+					output.Add(new Tok(TK.Word, "INSERTED"));
+					output.Add(new Tok(TK.Dot, "."));
+					output.Add(_t[a + 2]);
+				}
+				else output.AddRange(_t.GetRange(a + 2, b - a - 2));
+			}
+			else keep.Add(_t.GetRange(a, b - a));
+		}
+		var toks = _t.GetRange(s, set + 1 - s);
+		for (int i = 0; i < keep.Count; i++) { if (i > 0) toks.Add(new Tok(TK.Comma, ",")); toks.AddRange(keep[i]); }
+		toks.Add(new Tok(TK.Word, "OUTPUT"));
+		toks.AddRange(output);
+		toks.AddRange(_t.GetRange(end, e - end));
+		var rs = Query(toks, 0, toks.Count, out int affected);
+		RowCount = Math.Max(0, affected);
+		_affected = Math.Max(0, _affected) + RowCount;
+		if (rs.Rows.Count > 0) for (int c = 0; c < targets.Count; c++) Assign(targets[c], rs.Rows[^1][c]);
+		return true;
 	}
 
 	private Var Lookup(string name)
@@ -581,7 +626,7 @@ internal sealed class TSqlRunner
 		string key = Str(v, "key", Str(v, "#0", ""));
 		v.TryGetValue("value", out var value);
 		_conn.SessionContext[key] = value;
-		Pg("SELECT set_config('tsql_ctx.' || md5(lower($1)), $2, false)", new() { Param(key), Param(value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture)) }, out _, false);
+		Pg("SELECT set_config('tsql_ctx.k' || md5(lower($1)), $2, false)", new() { Param(key), Param(value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture)) }, out _, false);
 		return 0;
 	}
 
@@ -598,7 +643,7 @@ internal sealed class TSqlRunner
 
 	private object CallProc(string name, List<(string Name, List<Tok> Expr, bool Out)> args)
 	{
-		name = name.Split('.').Last().Trim('[', ']').ToLowerInvariant();
+		name = LastIdent(name);
 		var rs = Pg("SELECT params, body FROM tsql.procs WHERE name = $1", new() { Param(name) }, out _, false);
 		if (rs.Rows.Count == 0) throw SqlException.Create(2812, 16, $"Could not find stored procedure '{name}'.");
 		var nested = new TSqlRunner(_conn, _timeout, Results);
@@ -705,7 +750,7 @@ internal sealed class TSqlRunner
 	{
 		string table = TSqlTranslator.Quote("@" + name);
 		var dt = p.Value as DataTable;
-		string typeName = (p.TypeName ?? "").Split('.').Last().Trim('[', ']').ToLowerInvariant();
+		string typeName = LastIdent(p.TypeName);
 		string body = null;
 		List<string> names = null;
 		if (typeName.Length > 0)
