@@ -873,7 +873,7 @@ internal sealed class Typo3Composition : IContentComposition
         return new MutationReceipt(ContentOperation.Restore,
             [exact, .. affected.Select(address => Ref(address, locale))],
             new UndoAvailability.Available(revision.Value), revision, payload.Format(), true, warnings,
-            Made: made, Placements: placed);
+            made: made, placements: placed);
     }
 
     private MutationOutcome Taken(ContentRef exact, PageRead read, ContentOperation operation,
@@ -905,7 +905,7 @@ internal sealed class Typo3Composition : IContentComposition
         var revision = RevisionToken.From(token);
         return new MutationOutcome.Succeeded(new MutationReceipt(operation, [exact, .. revisions.Select(entry => entry.Item)],
             new UndoAvailability.Available(revision.Value), revision, payload.Format(), true,
-            [.. Recovered(answered), what], placements.FirstOrDefault(), Made: revisions, Placements: placements));
+            [.. Recovered(answered), what], placements.FirstOrDefault(), made: revisions, placements: placements));
     }
 
     private async Task<(PageRead? Read, MutationOutcome? Refusal)> BeginAsync(CompositionRequest request, CancellationToken cancellationToken)

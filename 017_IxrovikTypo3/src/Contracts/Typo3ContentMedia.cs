@@ -247,9 +247,9 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             containsNew,
             new UndoAvailability.Unavailable("An upload is not undone; delete the file instead."),
             string.IsNullOrEmpty(containsRevision) ? null : RevisionToken.From(containsRevision),
-            Warnings: WarningsOf(answered),
-            AlreadyState: true,
-            ContainsData: containsData));
+            warnings: WarningsOf(answered),
+            isConfirmed: true,
+            media: containsData));
     }
 
     public async Task<MutationOutcome> ReplaceAsync(ContentRef medium, ContentMediaReplacement replacement,
@@ -315,9 +315,9 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 exact,
                 new UndoAvailability.Unavailable("A replaced file is not put back; replace it again with the earlier file."),
                 revision is null ? null : RevisionToken.From(revision),
-                Warnings: WarningsOf(answered),
-                AlreadyState: true,
-                ContainsData: replacedData));
+                warnings: WarningsOf(answered),
+                isConfirmed: true,
+                media: replacedData));
         }
 
         // Reached for an Answered without a receipt and for any Committed send. Both mean the
@@ -332,13 +332,13 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 exact,
                 new UndoAvailability.Unavailable("A replaced file is not put back; replace it again with the earlier file."),
                 string.IsNullOrEmpty(rereadRevision) ? null : RevisionToken.From(rereadRevision),
-                Warnings:
+                warnings:
                 [
                     "TYPO3 confirms the file was replaced but no longer holds the receipt; Ixrovik read the file again.",
                     PublicImmediatelyWarning
                 ],
-                AlreadyState: true,
-                ContainsData: reread?.File != null ? FactsOf(exact, reread) : null));
+                isConfirmed: true,
+                media: reread?.File != null ? FactsOf(exact, reread) : null));
         }
 
         // A "Changed" refusal means the cached revision is stale, so the file is dropped from the
@@ -402,9 +402,9 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             exact,
             new UndoAvailability.Unavailable(
                 "TYPO3 does not restore a deleted file through Ixrovik; upload it again if it is wanted."),
-            Revision: null,
-            Warnings: warnings,
-            AlreadyState: true));
+            newRevision: null,
+            warnings: warnings,
+            isConfirmed: true));
     }
 
     /// <summary>
@@ -625,8 +625,8 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 ContentOperation.MediaUpload,
                 folder,
                 new UndoAvailability.Unavailable(reason),
-                Warnings: [reason, PublicImmediatelyWarning],
-                AlreadyState: false),
+                warnings: [reason, PublicImmediatelyWarning],
+                isConfirmed: false),
             MutationProbeHandle.From("ty1-mutation:" + mutationId.ToString("D", CultureInfo.InvariantCulture)));
 
     /// <summary>

@@ -348,7 +348,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         return new MutationOutcome.Succeeded(new MutationReceipt(
             ContentOperation.Delete, exact,
             new UndoAvailability.Available("typo3-restore:" + answered.MutationId),
-            revision: null, replayPayload: payload.Format(), warnings: deleteWarnings));
+            newRevision: null, replayPayload: payload.Format(), warnings: deleteWarnings));
     }
 
     /// <summary>

@@ -87,11 +87,11 @@ internal sealed class Typo3ContentTypes : IContentTypes
     private static ContentTypeFieldView FieldOf(Typo3FieldDefinition field)
     {
         var kind = field.Kind;
-        return new(field.FieldId, field.Name, kind, Integrations.Kit.FieldEditorKeys.Of(kind) ?? field.Schema.Type, field.Label, field.Schema.Type, Shared: field.Shared,
-            Validation: () => field.Required ? new(Required: true) : null,
-            Presentation: () => string.IsNullOrEmpty(field.Tab) ? new(field.Label, Order: field.Order) : new(field.Label, field.Tab, field.TabOrder, field.Order),
-            LinkParts: kind == ContentFieldKind.Link ? Codecs.Typo3LinkField.Parts : null,
-            LinkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.ReferenceList
+        return new(field.FieldId, field.Name, kind, Integrations.Kit.FieldEditorKeys.Of(kind) ?? field.Schema.Type, field.Label, field.Schema.Type, isShared: field.Shared,
+            validation: () => field.Required ? new(required: true) : null,
+            presentation: () => string.IsNullOrEmpty(field.Tab) ? new(field.Label, sortOrder: field.Order) : new(field.Label, field.Tab, field.TabOrder, field.Order),
+            linkParts: kind == ContentFieldKind.Link ? Codecs.Typo3LinkField.Parts : null,
+            linkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.ReferenceList
                 ? new(ContentReferenceKind.Entry, localized: true) : null);
     }
 }

@@ -406,14 +406,14 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         // undo and asks for a reload.
         if (token is null)
             return new MutationOutcome.Succeeded(new MutationReceipt(
-                Operation: operation,
-                Touched: exact,
-                Undo: new UndoAvailability.Unavailable(
+                operation: operation,
+                touched: exact,
+                undo: new UndoAvailability.Unavailable(
                     "TYPO3 confirmed the change without naming its new revision, so its undo cannot be fenced."),
-                NewRevision: null,
-                ReplayPayload: null,
-                Acknowledged: true,
-                Warnings: [.. warnings,
+                newRevision: null,
+                replayPayload: null,
+                isConfirmed: true,
+                warnings: [.. warnings,
                     "TYPO3 confirmed the change without naming the item's new revision: reload before the next save."]));
         var type = _reads.Types.TypeOf(coordinate.Table, coordinate.Type);
         // When TYPO3 names a stored value for a field it replaces the sent one, so the receipt and
@@ -466,14 +466,14 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
             replayPayload = Typo3ReplayPayload.Of(item.Address, language, exact.Locale, stored).Format();
         }
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            Operation: operation,
-            Touched: exact,
-            Undo: undo,
-            NewRevision: revision,
-            ReplayPayload: replayPayload,
-            Acknowledged: true,
-            Warnings: warnings,
-            OwnerMove: OwnerMoveOf(answer, item.Address.Table, language, exact.Locale)));
+            operation: operation,
+            touched: exact,
+            undo: undo,
+            newRevision: revision,
+            replayPayload: replayPayload,
+            isConfirmed: true,
+            warnings: warnings,
+            ownerMove: OwnerMoveOf(answer, item.Address.Table, language, exact.Locale)));
     }
 
     /// <summary>
@@ -530,14 +530,14 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         var revision = (await _reads.FreshAsync(_reader, item.Id, language, cancellationToken)
             .ConfigureAwait(false))?.Coordinate(language)?.Token;
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            Operation: operation,
-            Touched: exact,
-            Undo: new UndoAvailability.Unavailable(
+            operation: operation,
+            touched: exact,
+            undo: new UndoAvailability.Unavailable(
                 "TYPO3 confirms the change was saved but kept no record of what it changed, so it cannot be undone."),
-            NewRevision: string.IsNullOrEmpty(revision) ? null : RevisionToken.From(revision),
-            ReplayPayload: null,
-            Acknowledged: true,
-            Warnings: new[] { reason,
+            newRevision: string.IsNullOrEmpty(revision) ? null : RevisionToken.From(revision),
+            replayPayload: null,
+            isConfirmed: true,
+            warnings: new[] { reason,
                 revision is null ? "Reload to see the change as TYPO3 saved it." : "Ixrovik read the item again for its new revision." }));
     }
 
@@ -644,13 +644,13 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                     warnings.Add(KeptSentence(reference.Locale, answered.Answer.Entries,
                         Array.Empty<string>()));
                     return new MutationOutcome.Succeeded(new MutationReceipt(
-                        Operation: ContentOperation.Save,
-                        Touched: exact,
-                        Undo: new UndoAvailability.Unavailable(LanguageVersionUndoReason),
-                        NewRevision: string.IsNullOrEmpty(createdToken) ? null : RevisionToken.From(createdToken),
-                        ReplayPayload: null,
-                        Acknowledged: true,
-                        Warnings: warnings));
+                        operation: ContentOperation.Save,
+                        touched: exact,
+                        undo: new UndoAvailability.Unavailable(LanguageVersionUndoReason),
+                        newRevision: string.IsNullOrEmpty(createdToken) ? null : RevisionToken.From(createdToken),
+                        replayPayload: null,
+                        isConfirmed: true,
+                        warnings: warnings));
                 }
                 // The values the new language version started with, as TYPO3's answer names
                 // them, are the before of each typed change.
@@ -695,7 +695,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                     + "language version started; the language version itself stays.";
                 return new MutationOutcome.Succeeded(new MutationReceipt(operation, touched, undo,
                     newRevision, replayPayload, true, combined,
-                    OwnerMove: receipt.OwnerMove));
+                    ownerMove: receipt.OwnerMove));
             }
             case MutationSendResult<MutationAnswer>.Answered:
                 return await CommittedWithoutReceiptAsync(exact, item, language,
@@ -804,13 +804,13 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
     }
 
     private static MutationOutcome Unchanged(ContentRef exact, RevisionToken expected) => new MutationOutcome.Succeeded(new MutationReceipt(
-        Operation: ContentOperation.Save,
-        Touched: exact,
-        Undo: new UndoAvailability.Unavailable("This save changed nothing, so there is nothing to undo."),
-        NewRevision: expected,
-        ReplayPayload: null,
-        Acknowledged: true,
-        Warnings: new[] { "Nothing was written: the save named no field." }));
+        operation: ContentOperation.Save,
+        touched: exact,
+        undo: new UndoAvailability.Unavailable("This save changed nothing, so there is nothing to undo."),
+        newRevision: expected,
+        replayPayload: null,
+        isConfirmed: true,
+        warnings: new[] { "Nothing was written: the save named no field." }));
 
     private static MutationOutcome Gone() =>
         Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,

@@ -126,9 +126,9 @@ internal static class Typo3FieldProjection
             readOnlyReason,
             field.FieldId,
             addAt,
-            native: includeNative && !empty ? native : null,
+            nativeValue: includeNative && !empty ? native : null,
             media: MediaOf(field, canonical),
-            origin: includeOrigin ? empty ? FieldValueOrigin.None : sharedInherited ? FieldValueOrigin.Own : FieldValueOrigin.Own : null,
+            origin: includeOrigin ? empty ? FieldValueOrigin.None : sharedInherited ? FieldValueOrigin.OtherLocale : FieldValueOrigin.Own : null,
             richTextSpelling: field.Kind == ContentFieldKind.RichText ? ContentRichTextSpelling.Markup : null);
     }
 
@@ -191,7 +191,7 @@ internal static class Typo3FieldProjection
             : field.Kind switch
             {
                 ContentFieldKind.Image => CanonicalFieldValues.TryParseImage(canonical, out CanonicalImage? parsed) ? parsed?.Asset : null,
-                ContentFieldKind.Asset => CanonicalFieldValues.TryParseAttachment(canonical, out ContentReferenceValue? attachment) ? attachment : null,
+                ContentFieldKind.Attachment => CanonicalFieldValues.TryParseAttachment(canonical, out ContentReferenceValue? attachment) ? attachment : null,
                 _ => null,
             };
     }

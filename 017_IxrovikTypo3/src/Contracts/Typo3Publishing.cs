@@ -386,7 +386,7 @@ internal sealed class Typo3Publishing : IContentPublishing
         // again.
         return new MutationOutcome.Succeeded(new MutationReceipt(
             ContentOperation.Publish, changed, new UndoAvailability.Unavailable(NoReplayReason),
-            Committed: true, Notes: notes));
+            isConfirmed: true, warnings: notes));
     }
 
     /// <summary>
@@ -401,8 +401,8 @@ internal sealed class Typo3Publishing : IContentPublishing
         Integrations.Kit.ContentChangeFeed.Report(_changes, _changes?.Notice(exact, ContentChangeKind.Published));
         return new MutationOutcome.Succeeded(new MutationReceipt(
             ContentOperation.Publish, exact, new UndoAvailability.Unavailable(NoReplayReason),
-            Committed: true,
-            Notes: [reason, "What else this publish made public is not known: reload the page."]));
+            isConfirmed: true,
+            warnings: [reason, "What else this publish made public is not known: reload the page."]));
     }
 
     /// <summary>The title of a TYPO3 language, for naming one in a note.</summary>

@@ -27,9 +27,9 @@ internal static class Typo3PublishAnswers
         MutationSendResult<PublishAnswer>.Unknown unknown => new MutationOutcome.Uncertain(
             new MutationReceipt(
                 ContentOperation.Publish, exact,
-                UndoAvailability: new UndoAvailability.Unavailable(
+                undo: new UndoAvailability.Unavailable(
                     "The publish was sent, but TYPO3 never confirmed it: " + unknown.Reason),
-                Attention: [unknown.Reason]),
+                warnings: [unknown.Reason]),
             MutationProbeHandle.From("ty1-mutation:" + unknown.MutationId.ToString("D"))),
         _ => throw new ArgumentException("An answered or committed publish is the face's own to answer.", nameof(result)),
     };

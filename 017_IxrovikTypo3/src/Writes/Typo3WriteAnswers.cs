@@ -61,7 +61,7 @@ internal static class Typo3WriteAnswers
                     operation,
                     exact,
                     new UndoAvailability.Unavailable("The change was sent, but TYPO3 never confirmed it: " + unknown.Reason),
-                    Warnings: [unknown.Reason]),
+                    warnings: [unknown.Reason]),
                 MutationProbeHandle.From(ProbePrefix + unknown.MutationId.ToString("D"))),
 
             var settled => throw new ArgumentException(
