@@ -92,6 +92,6 @@ internal sealed class Typo3ContentTypes : IContentTypes
             presentation: () => string.IsNullOrEmpty(field.Tab) ? new(field.Label, sortOrder: field.Order) : new(field.Label, field.Tab, field.TabOrder, field.Order),
             linkParts: kind == ContentFieldKind.Link ? Codecs.Typo3LinkField.Parts : null,
             linkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.ReferenceList
-                ? new(ContentReferenceKind.Entry, localized: true) : null);
+                ? new(ContentReferenceKind.Entry, null, placedInTree: true) : null);
     }
 }

@@ -104,7 +104,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
     /// A save replaces a language version's values inside TYPO3's own workspace overlay: one
     /// row per (record, language), superseded in place. No history of values is kept.
     /// </summary>
-    public ContentVersioning Versioning => ContentVersioning.Superseding;
+    public ContentVersioning Versioning => ContentVersioning.Unversioned;
 
     /// <summary>
     /// A save made here is reported to the change feed by this class; the feed's own reads
@@ -116,9 +116,9 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
     /// Content entries are ordinary rows on TYPO3's tables, so a saved change is visible to
     /// every consumer of those tables at once.
     /// </summary>
-    public ContentListingReach ListingReach => ContentListingReach.Shared;
+    public ContentListingReach ListingReach => ContentListingReach.Complete;
 
-    public ContentPageLayouts PageLayouts => ContentPageLayouts.Native;
+    public ContentPageLayouts PageLayouts => ContentPageLayouts.Composed;
 
     /// <summary>The page tree keeps children ordered by <c>sorting</c>.</summary>
     public ContentChildOrder ChildOrder => ContentChildOrder.Native;
@@ -156,8 +156,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
             return null;
         var type = _reads.Types.TypeOf(coordinate.Table, coordinate.Type);
         var values = Typo3FieldProjection.FieldsOf(coordinate, type, _reads,
-            options.IncludeNativeValues, options.IncludeValueOrigins,
-            retrieveHiddenValues: false);
+            options.IncludeNativeValues, options.IncludeValueOrigins);
         // The page chain above the item, held for prefetch.
         var ancestorChain = _reads.Chain(_reader, item, language);
         ContentPrefetch.Hold(_reads.StoreId, ancestorChain.Select(above => above.Id).Append(item.Id));
@@ -319,8 +318,8 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                 Before = Typo3FieldWrites.WireOf(coordinate, definition),
                 After = change.Before?.DeepClone(),
                 CanonicalBefore = Typo3FieldProjection.FieldOf(coordinate, definition,
-                    _reads, includeNativeValue: false, includeValueOrigin: false,
-                    retrieveHiddenValues: false).CanonicalValue,
+                    _reads, includeNative: false, includeOrigin: false)
+                    .CanonicalValue,
                 CanonicalAfter = change.CanonicalBefore,
             };
             changes.Add(before);
@@ -666,8 +665,8 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                         {
                             Before = Typo3FieldWrites.WireOf(started, definition),
                             CanonicalBefore = Typo3FieldProjection.FieldOf(started, definition,
-                                _reads, includeNativeValue: false, includeValueOrigin: false,
-                                retrieveHiddenValues: false).CanonicalValue,
+                                _reads, includeNative: false, includeOrigin: false)
+                                .CanonicalValue,
                         }
                         : change).ToArray();
                 // The receipt is built from startsAs, not from a fenced read, and stated is passed
