@@ -92,7 +92,7 @@ internal sealed class Typo3ChangeLog : IChangeLogConsumer<ChangeEntry>
     {
         // The batch is announced to the following state first, and the count returned is that
         // announcement, whatever the inbox later keeps.
-        var announced = _following.Follow(batch, speak: true);
+        var announced = _following.Follow(batch, announce: true);
 
         // With no inbox on the mount the entries are still followed; only the neutral change
         // records are skipped.

@@ -33,14 +33,14 @@ internal sealed class Typo3ChangeSubscription : IChangeSubscriptionExtension
     {
         ArgumentNullException.ThrowIfNull(target);
         return new ChangeSubscriptionInstructions(
-            Title: target.DefinitionName,
-            Receiver: target.CallbackUrl,
-            Header: "X-Ixrovik-Webhook-Key",
-            Key: target.Secret,
-            Events: ["Every change the Ixrovik connector records in the mount's workspace (its change log)."],
-            FixedBody: null,
-            FixedHeaders: null,
-            Steps:
+            name: target.DefinitionName,
+            callbackUrl: target.CallbackUrl,
+            keyHeaderName: "X-Ixrovik-Webhook-Key",
+            secret: target.Secret,
+            topics: ["Every change the Ixrovik connector records in the mount's workspace (its change log)."],
+            payloadTemplate: null,
+            filter: null,
+            steps:
             [
                 "Ixrovik sets up the TYPO3 site's change notices itself, through the Ixrovik connector; there is nothing to enter in TYPO3.",
                 "If it could not: check the connector on the CMS Integrations card (its change capture, and that the site has an encryption key), make sure the site reaches this callback address over https, then turn instant updates on again.",

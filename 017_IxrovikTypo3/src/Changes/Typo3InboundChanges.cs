@@ -60,10 +60,10 @@ internal sealed class Typo3InboundChanges : IInboundChangeExtension
             "workspace" when value.ValueKind == System.Text.Json.JsonValueKind.Number &&
                              value.TryGetInt64(out var workspace) &&
                              workspace == _mount.Installation.Workspace => null,
-            "installation" => (InboundRefusal.Mistaken, "another installation"),
-            "workspace" => (InboundRefusal.Mistaken, "another workspace"),
+            "installation" => (InboundRefusal.NotThisStore, "another installation"),
+            "workspace" => (InboundRefusal.NotThisStore, "another workspace"),
             _ => (
-                InboundRefusal.Unsupported,
+                InboundRefusal.Malformed,
                 "a property beyond the events: " + (name.Length <= 40 ? name : name[..40])),
         };
 
@@ -151,7 +151,7 @@ internal sealed class Typo3InboundChanges : IInboundChangeExtension
                 null));
         }
 
-        _mount.Following.Follow(entries, speak: false);
+        _mount.Following.Follow(entries, announce: false);
 
         // A notice that names no revision: the follower seeks the head now instead of
         // waiting for the backstop.

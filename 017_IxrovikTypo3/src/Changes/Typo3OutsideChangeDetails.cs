@@ -100,7 +100,7 @@ internal sealed class Typo3OutsideChangeDetails : IOutsideChangeDetailsExtension
         var id = reads.IdOf(address);
         // A record with no parseable revision token counts as unreadable, so details are never
         // returned without a revision.
-        var item = await reads.FreshAsync(reader, id, recordUid: 0, cancellationToken).ConfigureAwait(false);
+        var item = await reads.FreshAsync(reader, id, language: 0, cancellationToken).ConfigureAwait(false);
         if (item is null ||
             Typo3Revisions.Of(item.Any.Token) is not { } observed)
         {
@@ -134,7 +134,7 @@ internal sealed class Typo3OutsideChangeDetails : IOutsideChangeDetailsExtension
                 values.Add(new ObservedFieldValue(
                     language.Locale,
                     field.Name,
-                    Typo3FieldProjection.FieldOf(coordinate, field, reads, label: false, history: false, leaf: false)
+                    Typo3FieldProjection.FieldOf(coordinate, field, reads, includeNative: false, includeOrigin: false, storedOrder: false)
                         .CanonicalValue));
             }
         }

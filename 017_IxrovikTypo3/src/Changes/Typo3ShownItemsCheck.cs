@@ -36,7 +36,7 @@ internal sealed class Typo3ShownItemsCheck(Typo3Mount mount) : IShownItemsCheckE
                 asking = ReaderOf(person);
                 return JudgeAsync(judged, asking, ct);
             },
-            id => reads.Forget(new ItemKey<Guid>(id)),
+            id => reads.Forget([id]),
             id => { if (asking is not null) reads.ForgetFor(asking, id); },
             _mount.Changes,
             cancellationToken);
