@@ -999,7 +999,7 @@ internal sealed class Typo3Composition : IContentComposition
     private Task<MutationSendResult<MutationAnswer>> SendAsync(PageRead read, RevisionToken expected, string endpoint,
         object body, CancellationToken cancellationToken) =>
         _writes.RunAsync(read.Page.Address, expected.Value, endpoint, body, _reader.User,
-            answer => PageToken(answer, read), cancellationToken: cancellationToken);
+            answer => PageToken(answer, read), deltas: null, cancellationToken: cancellationToken);
 
     /// <summary>The page row's revision as TYPO3 answers it for this composition's language.</summary>
     private static string? PageToken(MutationAnswer answer, PageRead read) =>

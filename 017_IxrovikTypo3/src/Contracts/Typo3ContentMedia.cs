@@ -169,8 +169,8 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         var placeholder = folderRef.WithVersion(VersionSelector.Unversioned).WithNativeId(folder.ToString());
         var send = await writes.RunAsync(
             RecordAddress.Of(StorageTable, folder.Storage),
-            expected: null,
-            capability: "media",
+            fence: null,
+            endpoint: "media",
             MediaRequest.UploadOf(folder.Storage, folder.Identifier, name, data),
             reader.User,
             answer => answer.Uid is { } uid ? answer.TokenOf("sys_file", uid) : null,
@@ -292,8 +292,8 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         var uid = file.Address.Uid;
         var send = await writes.RunAsync(
             file.Address,
-            expected: replacement.Expected.Value,
-            capability: "media",
+            fence: replacement.Expected.Value,
+            endpoint: "media",
             MediaRequest.ReplaceOf(uid, data, replacement.Expected.Value),
             reader.User,
             answer => answer.TokenOf("sys_file", uid),
@@ -366,8 +366,8 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         var uid = file!.Address.Uid;
         var send = await writes.RunAsync(
             file.Address,
-            expected: null,
-            capability: "media",
+            fence: null,
+            endpoint: "media",
             MediaRequest.DeleteOf(uid, expected.Value),
             reader.User,
             _ => null,

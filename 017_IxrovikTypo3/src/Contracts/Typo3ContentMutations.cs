@@ -292,9 +292,9 @@ internal sealed class Typo3ContentMutations : IContentMutations
         // notice's before image needs it.
         ContentRef exact = Exact(request.Target, page);
         Guid parentId = ParentIdOf(page);
-        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(page.Address, ifVersion: null, "delete",
+        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(page.Address, fence: null, "delete",
                 StructureRequest.Delete(page.Address.Table, page.Address.Uid, request.ExpectedRevision.Value),
-                _reader.User, _ => null, payload: null, cancellationToken)
+                _reader.User, _ => null, deltas: null, cancellationToken)
             .ConfigureAwait(false);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
@@ -398,9 +398,9 @@ internal sealed class Typo3ContentMutations : IContentMutations
         int language = _reads.LanguageOf(target.Locale) ?? 0;
         ContentRef exact = target.WithVersion(VersionSelector.Unversioned)
             .WithNativeId(record.ToString());
-        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(record, ifVersion: null, "restore",
+        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(record, fence: null, "restore",
                 new RestoreRequest(payload.Mutation, payload.ParentToken is { Length: > 0 } parent ? new[] { parent } : null),
-                _reader.User, _ => null, payload: null, cancellationToken)
+                _reader.User, _ => null, deltas: null, cancellationToken)
             .ConfigureAwait(false);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
@@ -546,9 +546,9 @@ internal sealed class Typo3ContentMutations : IContentMutations
             fields[_reads.Schema.Table("pages")?.TypeField ?? "doktype"] =
                 int.TryParse(type.Type, out int asNumber) ? asNumber : type.Type;
         }
-        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(parent.Address, ifVersion: null, "create",
+        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(parent.Address, fence: null, "create",
                 StructureRequest.Create(parent.Address.Uid, null, fields),
-                _reader.User, _ => null, payload: null, cancellationToken)
+                _reader.User, _ => null, deltas: null, cancellationToken)
             .ConfigureAwait(false);
         // If a creation fails or its result cannot be worked out, the answer refers to the parent,
         // because no page reference exists yet.
@@ -705,9 +705,9 @@ internal sealed class Typo3ContentMutations : IContentMutations
         }
 
         // No fence tokens are sent for a copy, because nothing that exists is changed.
-        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(parent.Address, ifVersion: null, "copy",
+        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(parent.Address, fence: null, "copy",
                 StructureRequest.Place(source.Address.Table, source.Address.Uid, target, Array.Empty<string>()),
-                _reader.User, _ => null, payload: null, cancellationToken)
+                _reader.User, _ => null, deltas: null, cancellationToken)
             .ConfigureAwait(false);
         var parentStructural = request.Parent.WithVersion(VersionSelector.Unversioned);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
@@ -889,7 +889,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                     Expect: new[] { expected.Value }, Rename: true),
                 _reader.User,
                 answer => answer.TokenOf(address.Table, address.Uid, language),
-                payload: null, cancellationToken)
+                deltas: null, cancellationToken)
             .ConfigureAwait(false);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
@@ -958,7 +958,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                 StructureRequest.Place(address.Table, address.Uid, target, parentTokens),
                 _reader.User,
                 answer => answer.TokenOf(address.Table, address.Uid, language) ?? answer.TokenOf(address.Table, address.Uid, 0),
-                payload: null, cancellationToken)
+                deltas: null, cancellationToken)
             .ConfigureAwait(false);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
