@@ -173,7 +173,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             endpoint: "media",
             MediaRequest.UploadOf(folder.Storage, folder.Identifier, name, data),
             reader.User,
-            answer => answer.Uid is { } uid ? answer.TokenOf("sys_file", uid) : null,
+            answer => answer.Uid is { } uid ? answer.TokenOf("sys_file", uid, 0) : null,
             null,
             cancellationToken).ConfigureAwait(false);
         // Committed means TYPO3 holds the change but the answer is gone, so the new file cannot be
@@ -226,7 +226,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             request.Locale,
             VersionSelector.Unversioned).WithNativeId(address.ToString());
         // TYPO3's answer token for the new file, else the one just read.
-        var containsRevision = answered.Answer.TokenOf("sys_file", made) ?? created?.Coordinate(0)?.Token;
+        var containsRevision = answered.Answer.TokenOf("sys_file", made, 0) ?? created?.Coordinate(0)?.Token;
         // Without readable facts, the receipt is built from what was sent: the request's MIME type
         // or the generic one, the byte count, and the name's extension.
         var containsData = created?.File != null
@@ -239,9 +239,9 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 ExtensionOf(name),
                 null,
                 null,
-                PublicAddressOf: null,
-                AltText: null,
-                Description: null);
+                previewAddress: null,
+                alternateText: null,
+                caption: null);
         return new MutationOutcome.Succeeded(new MutationReceipt(
             ContentOperation.MediaUpload,
             containsNew,
@@ -296,7 +296,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             endpoint: "media",
             MediaRequest.ReplaceOf(uid, data, replacement.Expected.Value),
             reader.User,
-            answer => answer.TokenOf("sys_file", uid),
+            answer => answer.TokenOf("sys_file", uid, 0),
             null,
             cancellationToken).ConfigureAwait(false);
         // Only an answer that still carries its receipt takes TYPO3's token straight from the
@@ -305,11 +305,11 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         {
             // TYPO3 answered with its receipt: the file is read again for its new facts; the token is TYPO3's own.
             var after = await ReadAgainAsync(file).ConfigureAwait(false);
-            var revision = answered.Answer.TokenOf("sys_file", uid);
+            var revision = answered.Answer.TokenOf("sys_file", uid, 0);
             var replacedData = after?.File != null
                 ? FactsOf(exact, after)
                 : new ContentMediaFacts(exact, "sys_file", MimeTypeOr(replacement.MimeType), data.Length,
-                    file.File?.Extension, null, null, PublicAddressOf: null, AltText: null, Description: null);
+                    file.File?.Extension, null, null, previewAddress: null, alternateText: null, Description: null);
             return new MutationOutcome.Succeeded(new MutationReceipt(
                 ContentOperation.MediaReplace,
                 exact,
@@ -545,7 +545,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             && cell.TryGetValue("alternative", out var alt) && alt.ValueKind == System.Text.Json.JsonValueKind.String
                 ? alt.GetString() is { Length: > 0 } value ? value : null
                 : null,
-            Description: null);
+            caption: null);
     }
 
     /// <summary>Ixrovik's own media address for the file, given only for a file with a public copy.</summary>

@@ -409,7 +409,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         // The restored page is read fresh so that its parent caches can be dropped and the notice
         // can describe it. If the page cannot be read, no notice is sent, but the restore still
         // succeeds.
-        _reads.Forget(target.ItemId);
+        _reads.Forget([target.ItemId]);
         Typo3Item? restored = await AnsweredReadAsync(target.ItemId, language).ConfigureAwait(false);
         if (restored is not null)
         {
@@ -557,7 +557,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         {
             return Typo3WriteAnswers.Of(result, parentStructural, ContentOperation.Create, "page");
         }
-        _reads.Forget(parent.Id);
+        _reads.Forget([parent.Id]);
         long? uid = answered.Answer.Uid;
         // If the answer names no valid uid, the page may still exist. The success is reported with
         // the parent and no undo.
@@ -714,7 +714,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         {
             return Typo3WriteAnswers.Of(result, parentStructural, ContentOperation.Import, "page");
         }
-        _reads.Forget(parent.Id);
+        _reads.Forget([parent.Id]);
         long? uid = answered.Answer.Uid;
         if (uid is not { } made || !RecordAddress.IsUid(made))
         {
@@ -897,7 +897,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         }
         // The cached page is dropped even if no token comes back, because the title has changed
         // either way.
-        _reads.Forget(page.Id);
+        _reads.Forget([page.Id]);
         // the new token, recorded by the write just made
         if (answered.Answer.TokenOf(address.Table, address.Uid, language) is not { } revision)
         {

@@ -216,7 +216,7 @@ internal sealed class Typo3Publishing : IContentPublishing
             // without sending anything to TYPO3.
             if (seen is null || seen.Table != item.Address.Table || seen.Uid != item.Address.Uid || seen.Language != language.Id)
             {
-                return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Unavailable);
+                return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
             }
 
             // The token is passed on unchanged for TYPO3 to compare. Leaving expect null sends an
