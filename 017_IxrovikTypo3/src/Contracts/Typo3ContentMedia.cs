@@ -66,7 +66,6 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
         new StoreOperationCapability(ContentOperation.MediaUpload, OperationGuarantee.Atomic),
-        new StoreOperationCapability(ContentOperation.ReadMediaBinary, OperationGuarantee.None),
         new StoreOperationCapability(ContentOperation.MediaReplace, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.MediaDelete, OperationGuarantee.Atomic)
     ];
@@ -309,7 +308,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             var replacedData = after?.File != null
                 ? FactsOf(exact, after)
                 : new ContentMediaFacts(exact, "sys_file", MimeTypeOr(replacement.MimeType), data.Length,
-                    file.File?.Extension, null, null, previewAddress: null, alternateText: null, Description: null);
+                    file.File?.Extension, null, null, previewAddress: null, alternateText: null, caption: null);
             return new MutationOutcome.Succeeded(new MutationReceipt(
                 ContentOperation.MediaReplace,
                 exact,
@@ -449,8 +448,8 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         }
 
         // The remembered revision must be a token for this very file: one for another record is incompatible.
-        if (RevisionTokens.Read(expected.Value) is not { Table: "sys_file" } token || token.Uid is not { } tokenUid
-            || tokenUid != file.Address.Uid)
+        if (RevisionTokens.Read(expected.Value) is not { Table: "sys_file" } token
+            || token.Uid != file.Address.Uid)
         {
             return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem));
         }

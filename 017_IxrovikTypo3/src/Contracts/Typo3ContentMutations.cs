@@ -1229,7 +1229,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
     {
         new StoreOperationCapability(ContentOperation.Create, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.Import, OperationGuarantee.Atomic),
-        new StoreOperationCapability(ContentOperation.Uncollapse, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Copy, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.Move, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.Rename, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.MoveToPosition, OperationGuarantee.Atomic),

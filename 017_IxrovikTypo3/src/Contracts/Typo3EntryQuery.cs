@@ -40,7 +40,7 @@ internal sealed class Typo3EntryQuery(Typo3StoreReads reads,
     public ContentQueryTypesResult? TypesBelow(Guid scopeId) => !Serves(scopeId) ? null :
         new([.. reads.Types.All.Where(type => type.Table == "pages")
             .OrderBy(type => type.Name, StringComparer.OrdinalIgnoreCase)
-            .Select(type => new ContentQueryType(type.Key, type.Name))]);
+            .Select(type => new ContentQueryType(type.Key, type.Name))], truncated: false);
 
     /// <inheritdoc />
     public bool ListsPaths => true;
@@ -64,15 +64,15 @@ internal sealed class Typo3EntryQuery(Typo3StoreReads reads,
         // The total counts every match among the scanned children, so filtering happens before the
         // window is cut; at most ScopeCap children are seen, and Truncated reports when more
         // existed.
-        var rows = children.Value.Pages.Where(Match).Select(page => Row(browse, page)).ToList();
+        var rows = children.Value.Items.Where(Match).Select(page => Row(browse, page)).ToList();
         // Skip 50, take 50 over 120 matches returns rows 51 to 100, with a total of 120.
         var paged = rows.Skip(skip).Take(take).ToList();
         ContentPrefetch.Hold(reads.StoreId, paged.Select(row => row.Id));
-        return ContentQueryPage.Offset(rows.Count, paged, skip, children.Value.Truncated);
+        return ContentQueryPage.Offset(rows.Count, paged, skip, children.Value.More);
 
         bool Match(Typo3Item page) =>
             (type is null || string.Equals(KeyOf(page), type, StringComparison.Ordinal)) &&
-            (text is null || browse.DisplayNameOf(page).Contains(text, StringComparison.OrdinalIgnoreCase));
+            (text is null || browse.DisplayNameOf(page, 0).Contains(text, StringComparison.OrdinalIgnoreCase));
     }
 
     // ── helpers ──────────────────────────────────────────────────────────────
@@ -89,7 +89,7 @@ internal sealed class Typo3EntryQuery(Typo3StoreReads reads,
     {
         var coordinate = page.Coordinate(0) ?? page.Any!;
         var type = reads.Types.TypeOf(coordinate.Table, coordinate.Type);
-        return new(page.Id, browse.DisplayNameOf(page), Typo3StoreReads.PlaceOf(reads.Chain(reader, page), page), type.Key, type.Name,
-            PublicationAt: Typo3ContentBrowse.PublicationOf(coordinate));
+        return new(page.Id, browse.DisplayNameOf(page, 0), Typo3StoreReads.PlaceOf(reads.Chain(reader, page, 0) ?? [], page), type.Key, type.Name,
+            updatedUtc: null, publication: Typo3ContentBrowse.PublicationOf(coordinate));
     }
 }
