@@ -309,7 +309,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
             new ChangeObservation(
                 ChangeOrigin.Local,
                 Image(page, language, parentId),
-                After: null,
+                after: null,
                 default,
                 new[] { page.Id }),
             _changes?.BackendId));
@@ -416,7 +416,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
             _reads.Forget(ParentIds(restored));
             Report(new ChangeNotice(
                 exact.ToAddress(), exact.Locale, null, ContentChangeKind.Created,
-                new ChangeObservation(ChangeOrigin.Local, After: Image(restored, language, ParentIdOf(restored))),
+                new ChangeObservation(ChangeOrigin.Local, null, Image(restored, language, ParentIdOf(restored))),
                 _changes?.BackendId));
         }
         // A restore can be undone only when TYPO3 names the page's new token. The undo is a delete
@@ -574,7 +574,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
             .WithNativeId(address.ToString());
         Report(new ChangeNotice(
             created.ToAddress(), created.Locale, null, ContentChangeKind.Created,
-            new ChangeObservation(ChangeOrigin.Local, After: new ChangeImage(name, null, parent.Id, type.Key, Safe: true)),
+            new ChangeObservation(ChangeOrigin.Local, null, new ChangeImage(name, null, parent.Id, type.Key, isPage: true)),
             _changes?.BackendId));
         // The new page exists in the default language, so its token is looked up only there.
         // Without a token the creation cannot be undone.
@@ -729,7 +729,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
             .WithNativeId(address.ToString());
         Report(new ChangeNotice(
             copy.ToAddress(), copy.Locale, null, ContentChangeKind.Created,
-            new ChangeObservation(ChangeOrigin.Local, After: Image(source, language, parent.Id)),
+            new ChangeObservation(ChangeOrigin.Local, null, Image(source, language, parent.Id)),
             _changes?.BackendId));
         if ((answered.Answer.TokenOf("pages", made, language)
             ?? answered.Answer.TokenOf("pages", made, 0)) is not { } revision)
@@ -803,7 +803,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                     return await CopyAsync(new ContentCopy(
                         new ContentRef(_reads.StoreId, copy.Source, target.Locale, VersionSelector.Unversioned),
                         new ContentRef(_reads.StoreId, copy.Parent, target.Locale, VersionSelector.Unversioned),
-                        copy.Name, IncludeDescendants: false, copy.Position), cancellationToken).ConfigureAwait(false);
+                        copy.Name, includeDescendants: false, copy.Position), cancellationToken).ConfigureAwait(false);
                 }
             // Any other payload moves the page back. It is a rename when it carries a name, and
             // otherwise a placement after the recorded sibling, or first under the recorded
@@ -1177,7 +1177,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
     /// <summary>A page's item, with its type already resolved (the image's display type)</summary>
     private ChangeImage Image(Typo3Item page, int language, Guid parent, string? name = null)
         => new(name ?? new Typo3ContentBrowse(_reads, _reader).DisplayNameOf(page, language), null, parent,
-            _reads.Types.TypeOf(page.Any.Table, page.Any.Type).Key, Safe: true);
+            _reads.Types.TypeOf(page.Any.Table, page.Any.Type).Key, isPage: true);
 
     /// <summary>A notice onto this mount's feed; none when the provider keeps no feed</summary>
     private void Report(ChangeNotice notice) => ContentChangeFeed.Report(_changes, notice);
