@@ -238,7 +238,7 @@ internal sealed class Typo3Composition : IContentComposition
         if (slot.Kind == Typo3PageSlots.SlotKind.Collection)
         {
             // A collection's children are one type: its child table offers it directly.
-            var child = _reads.Types.TypeOf(slot.ChildTable!);
+            var child = _reads.Types.TypeOf(slot.ChildTable!, null);
             return [new ComponentTypeOffer(ComponentKeyOf(child), child.Name)];
         }
         return _reads.Types.All
@@ -255,7 +255,7 @@ internal sealed class Typo3Composition : IContentComposition
             return null;
         }
         var type = _reads.Types.TypeOf(entry.Address.Table, entry.Type);
-        return new PlacedComponent(InstanceKeyOf(entry.Address), ComponentKeyOf(type), type.Name, Ref(entry.Address, locale), Kind: type.Name);
+        return new PlacedComponent(InstanceKeyOf(entry.Address), ComponentKeyOf(type), type.Name, Ref(entry.Address, locale), typeName: type.Name);
     }
 
     internal string InstanceKeyOf(RecordAddress address) => _reads.IdOf(address).ToString("D");
@@ -396,7 +396,7 @@ internal sealed class Typo3Composition : IContentComposition
         // A copy, never a move: the original stays in its column.
         var sent = await SendAsync(read, request.ExpectedRevision!, "composition",
             CompositionStepRequest.Paste(page.Uid, read.Language, placed.Entry.Address.Uid, slot.Column,
-                after, request.ExpectedRevision!.Value), cancellationToken).ConfigureAwait(false);
+                after, request.ExpectedRevision!.Value, null), cancellationToken).ConfigureAwait(false);
         var exact = Exact(request.Page, read.Page);
         if (sent is not MutationSendResult<MutationAnswer>.Answered answered)
         {
@@ -867,7 +867,7 @@ internal sealed class Typo3Composition : IContentComposition
                 made.Add(new MadeItemRevision(reference, RevisionToken.From(token)));
             }
             var type = _reads.Types.TypeOf(address.Table, place.Type);
-            placed.Add(new PlacedComponent(InstanceKeyOf(address), ComponentKeyOf(type), type.Name, reference, Kind: type.Name));
+            placed.Add(new PlacedComponent(InstanceKeyOf(address), ComponentKeyOf(type), type.Name, reference, typeName: type.Name));
         }
         var payload = Typo3CompositionPayload.Taking(read.Page.Address.Uid, read.Language, [.. affected.Select(address => address.Uid)]);
         return new MutationReceipt(ContentOperation.Restore,
@@ -898,7 +898,7 @@ internal sealed class Typo3Composition : IContentComposition
                 return Unaccounted(exact, operation, answered);
             }
             revisions.Add(new MadeItemRevision(reference, RevisionToken.From(madeToken)));
-            placements.Add(new PlacedComponent(InstanceKeyOf(address), ComponentKeyOf(type), type.Name, reference, Kind: type.Name));
+            placements.Add(new PlacedComponent(InstanceKeyOf(address), ComponentKeyOf(type), type.Name, reference, typeName: type.Name));
         }
         Forget(read, made.Select(entry => entry.Address).ToArray(), answered.Answer);
         Report(read, exact);
@@ -1053,9 +1053,9 @@ internal sealed class Typo3Composition : IContentComposition
     private void Report(PageRead read, ContentRef exact) =>
         ContentChangeFeed.Report(_changes, new ChangeNotice(exact.ToAddress(), null, null,
             ContentChangeKind.Saved, new ChangeObservation(
-                ChangeOrigin.Remote, null, new ChangeImage(new Typo3ContentBrowse(_reads, _reader).DisplayNameOf(read.Page, read.Language), null,
+                ChangeOrigin.Local, null, new ChangeImage(new Typo3ContentBrowse(_reads, _reader).DisplayNameOf(read.Page, read.Language), null,
                     Guid.Empty, _reads.Types.TypeOf(read.Coordinate.Table, read.Coordinate.Type).Key, true)),
-            SourceId: _changes?.BackendId));
+            backendId: _changes?.BackendId));
 
     /// <summary>A warning for a call whose answer was lost and then confirmed.</summary>
     private static IReadOnlyList<string> Recovered(MutationSendResult<MutationAnswer>.Answered answered) =>
