@@ -356,7 +356,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
 
     public IReadOnlyList<string>? LocalesOf(string store, Guid item) =>
         StringComparer.Ordinal.Equals(store, StoreId)
-            ? LocalesOf(new ContentRef(store, item, _reads.DefaultLocale))
+            ? LocalesOf(new ContentRef(store, item, _reads.DefaultLocale, VersionSelector.Unversioned))
             : null;
 
     public IReadOnlyList<ContentVersion>? VersionsOf(ContentRef reference, string locale)
@@ -369,7 +369,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
         // an answer only for a language the item is declared in; the pages root is in every
         // language the tree declares (above).
         return locales.Contains(locale, StringComparer.OrdinalIgnoreCase)
-            ? [new ContentVersion(VersionSelector.Unversioned, null)]
+            ? [new ContentVersion(VersionSelector.Unversioned)]
             : [];
     }
 
@@ -623,7 +623,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
 
         // one nobody may read is not a target, and a link must point at a file.
         if (_reads.Point(_reader, id, language, nameof(ResolveReference)) is not { } point
-            || (reference.Kind is ContentReferenceKind.Link && point.Kind is not Typo3ItemKind.File))
+            || (reference.Kind is ContentReferenceKind.Asset && point.Kind is not Typo3ItemKind.File))
             return null;
 
         return Ref(point, _reads.Schema.Canonical(locale) ?? locale);
@@ -637,7 +637,7 @@ internal sealed class Typo3ContentBrowse : IContentBrowse
 
         // one nobody may read is not a target, and a link must point at a file.
         if (_reads.Point(_reader, reference.ItemId, language, nameof(ReferenceOf)) is not { } point
-            || (kind is ContentReferenceKind.Link && point.Kind is not Typo3ItemKind.File))
+            || (kind is ContentReferenceKind.Asset && point.Kind is not Typo3ItemKind.File))
             return null;
 
         // The target is written in the "D" format, hyphens and no braces, which Guid.TryParse in
