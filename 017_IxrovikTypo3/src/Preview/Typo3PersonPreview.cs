@@ -9,6 +9,7 @@ using Ixrovik.Content.Contracts;
 using Ixrovik.Extensions.Preview;
 using Ixrovik.Integrations.Kit;
 using Ixrovik.Integrations.Kit.Connectors;
+using Ixrovik.Integrations.Kit.Preview;
 using Ixrovik.Typo3.Contracts;
 using Ixrovik.Typo3.Protocol;
 
@@ -76,43 +77,31 @@ internal sealed class Typo3PersonPreview : IPersonPreviewExtension
                 "A TYPO3 site's dashboard area is re-served as the signed-in person's own " +
                 "TYPO3 backend user, and this read carries no signed-in person.");
 
-        // The acting person as the connector's own identity.
-        Integrations.Kit.MountPersonLink link = _mount.License.MountPersonLink (
-            _mount.Mount.Key.Value,
-            news: new NoticeTo (
-                Severity.Informative,
-                message: "Keyed `{kind}` person subject `{subject}` had no named form of its own, so TYPO3 " +
-                         "attributes its edits to `person:{subject}`.",
-                cause: "The connector's identity vocabulary is named, while a Ixrovik host names one explicitly.",
-                because: "A named-principal mount passes a person's own kinded subject (`github:8675309`, `orcid:…`, " +
-                         "`oauth:…`), and TYPO3 attributes its own person by `{namespace}:{value}`, assigning a new " +
-                         "numeric subject a `person:{subject}` identity.",
-                action: "Check the TYPO3 changelog column for the expected value, or key the person by a kind the " +
-                        "connector already names (`typo3`, `user`, `uid`, `username`, `email`, `ixrovik`) when it " +
-                        "must land as a named identity.",
-                subject: new
-                {
-                    Source = "release-ledger:typo3",
-                    Kind = person.Principal.Kind,
-                    Subject = person.SubjectId,
-                }));
+        // The acting person as the connector's own identity: the backend user they are linked to.
+        Integrations.Kit.MountPersonLink? link = _mount.PersonLinkOf (person);
+        if (link is not { State: MountPersonLinkState.Linked, User: { } user })
+            return Refuse (409, "preview-person-required", _mount.PersonLinkRefusalFor (person)
+                ?? "This person is not linked to a TYPO3 backend user of this site.");
 
-        // The request carries the reader's own bearer credential, so TYPO3 answers as that backend
-        // user and not as the mount's signing identity.
-        ConnectorRawAnswer answer = await _mount.Client.GetRawAsync (
-            WhoAmIPath,
-            cancellationToken,
-            PersonPreviewRead.Bearer (read.Input)).ConfigureAwait (false);
-        // The shared failure shaping chooses between this 502 refusal, the throttled message and
+        // The request is signed for the person's own backend user, so TYPO3 answers as that
+        // backend user and not as the mount's signing identity.
+        ConnectorRawAnswer answer = await _mount.Reads.Client.GetRawAsync (
+            ConnectorEndpoints.WhoAmI,
+            null,
+            user,
+            cancellationToken).ConfigureAwait (false);
+        // The failure shaping chooses between this 502 refusal, the throttled message and
         // whatever else the connector answered.
-        if (!answer.Succeeded)
-            return this.ShapeConnectorFailure (
-                answer,
-                serviceRefused: Refuse (
+        if ((int) answer.Status is < 200 or > 299)
+            return (int) answer.Status switch
+            {
+                429 => Refuse (429, "preview-cms-throttled", "TYPO3 throttled the person preview — please retry shortly."),
+                >= 500 => Refuse (
                     502,
                     "preview-cms-unavailable",
                     "TYPO3 could not be read for this established person preview."),
-                throttledMessage: "TYPO3 throttled the person preview — please retry shortly.");
+                var status => new PersonPreviewAnswer (status, answer.ContentType, answer.Body),
+            };
 
         // The connector's body is passed on unchanged, with no parsing or filtering on this side.
         return new PersonPreviewAnswer (200, "application/json", answer.Body);

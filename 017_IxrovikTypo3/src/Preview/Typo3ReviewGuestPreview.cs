@@ -37,14 +37,17 @@ internal sealed class Typo3ReviewGuestPreview : IReviewGuestPreviewExtension
         if (scope is null)
             return Refuse (503, "preview-review-guest-scope-unavailable", scopeRefusal!);
 
-        ConnectorRawAnswer answer = await _mount.Client.GetRawAsync (
+        // A scope is only made for a mount that names its reviewer, so the read is signed for that
+        // backend user.
+        ConnectorRawAnswer answer = await _mount.Reads.Client.GetRawAsync (
             ConnectorEndpoints.WhoAmI,
-            cancellationToken,
-            PersonPreviewRead.Bearer (read.Input)).ConfigureAwait (false);
+            null,
+            _mount.ReviewUser!,
+            cancellationToken).ConfigureAwait (false);
         // Any failure is folded by status: 500 and above become 502, 429 stays 429, and everything
         // else becomes 403 naming the reviewer user.
-        if (!answer.Succeeded)
-            return ServiceRefused (this.ConnectorFailureStatus (answer));
+        if ((int) answer.Status is < 200 or > 299)
+            return ServiceRefused ((int) answer.Status);
 
         return new PersonPreviewAnswer (200, "application/json", answer.Body);
     }
