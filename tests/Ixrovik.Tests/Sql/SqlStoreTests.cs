@@ -28,6 +28,27 @@ public sealed class SqlStoreTests
 	}
 
 	[Fact]
+	public void SettingsDocumentsKeepRevisionsAndRefuseStaleWrites()
+	{
+		var store = new SqlSettingsDocumentStore(_db.ConnectionString);
+		var id = Guid.NewGuid();
+
+		Assert.True(store.TryInsert(SettingsAreas.AiModels, id, "{\"name\":\"a\"}"));
+		Assert.False(store.TryInsert(SettingsAreas.AiModels, id, "{}"));
+		var stored = store.Get(SettingsAreas.AiModels, id)!;
+		Assert.Equal(id, stored.Id);
+		Assert.Equal("{\"name\":\"a\"}", stored.Json);
+
+		Assert.True(store.TryUpdateWithRevision(SettingsAreas.AiModels, id, "{\"name\":\"b\"}", stored.Revision));
+		Assert.False(store.TryUpdateWithRevision(SettingsAreas.AiModels, id, "{\"name\":\"c\"}", stored.Revision));
+		var updated = Assert.Single(store.GetArea(SettingsAreas.AiModels), d => d.Id == id);
+		Assert.Equal(stored.Revision + 1, updated.Revision);
+		Assert.False(store.TryDeleteWithRevision(SettingsAreas.AiModels, id, stored.Revision));
+		Assert.True(store.TryDeleteWithRevision(SettingsAreas.AiModels, id, updated.Revision));
+		Assert.Null(store.Get(SettingsAreas.AiModels, id));
+	}
+
+	[Fact]
 	public void ClusterRegistryMergeInsertsThenUpdatesTheInstance()
 	{
 		var store = new ClusterRegistryStore(_db.ConnectionString);
@@ -41,6 +62,27 @@ public sealed class SqlStoreTests
 		Assert.Equal("cm", route.Type);
 		Assert.Null(route.CapabilitiesJson);
 		Assert.Null(store.GetLiveInstance(id, TimeSpan.FromMinutes(1)));
+	}
+
+	[Fact]
+	public void ClusterSessionsTravelAsTableValuedParameters()
+	{
+		var store = new ClusterRegistryStore(_db.ConnectionString);
+		var a = Guid.NewGuid();
+		var b = Guid.NewGuid();
+		store.UpsertSessions(new[]
+		{
+			new ClusterSessionRegistration { SessionId = a, InstanceId = "node-1", UserId = "ann", ConsumesLicenseSeat = true, ConnectedSinceUtc = DateTime.UtcNow },
+			new ClusterSessionRegistration { SessionId = b, InstanceId = "node-1", UserId = "bob", ConnectedSinceUtc = DateTime.UtcNow },
+		});
+		store.MarkSessionRevoked(b, "test", "admin", "tests", null);
+
+		var sessions = store.GetSessions(new[] { a, b, Guid.NewGuid() }).OrderBy(s => s.UserId).ToList();
+		Assert.Equal(new[] { "ann", "bob" }, sessions.Select(s => s.UserId));
+		Assert.True(sessions[0].ConsumesLicenseSeat);
+		Assert.False(sessions[0].IsRevoked);
+		Assert.True(sessions[1].IsRevoked);
+		Assert.Equal(a, Assert.Single(store.GetLiveSessions(new[] { a, b }, TimeSpan.FromMinutes(1))).SessionId);
 	}
 
 	[Fact]
