@@ -567,7 +567,7 @@ namespace Ixrovik
             RouteTable.Routes.MapRoute(
               "ixrovik.components-editable",
               "ixrovik/components/editable",
-              new { controller = "Editor", action = "EditablePageComponents" },
+              new { controller = "Editor", action = "GetEditablePageComponents" },
               new { httpMethod = new HttpMethodConstraint("POST") },
               new[] { "Ixrovik" }
             );

@@ -230,6 +230,57 @@ public class DynamicRenderingsController : BaseController
                ?? DecisionResult(extension.Revoke(rendering));
     }
 
+    /// <summary>
+    /// What the authoring UI shows for a pinned page: whether its store carries dynamic
+    /// renderings, whether the caller may review and approve their code there, and the approval
+    /// state of the page's renderings named in <paramref name="ids"/> (comma separated, at most
+    /// <see cref="MaxIds"/>). A store without dynamic renderings answers Available false with the
+    /// reason rather than an error, so the UI can simply hide the feature.
+    /// </summary>
+    [HttpGet]
+    public ActionResult PageState(string store, string item, string language, int? version, string ids)
+    {
+        var refusal = RefuseCaller() ?? RefuseStore(store);
+        if (refusal != null) return refusal;
+        var extension = ExtensionOf(store);
+        if (extension is null)
+        {
+            return NoStore(new RenderingPageStateResponse
+            {
+                Available = false,
+                Reason = "Dynamic renderings are not available for this content store."
+            });
+        }
+        var page = PageRef(Stores, store, item, language, version, out var refuseMessage);
+        if (page is null) return ErrorResult(HttpStatusCode.BadRequest, refuseMessage);
+
+        var renderingIds = (ids ?? string.Empty)
+            .Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries)
+            .Select(id => id.Trim())
+            .Where(id => id.Length > 0)
+            .Distinct(System.StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        if (renderingIds.Count > MaxIds)
+            return ErrorResult(HttpStatusCode.BadRequest, $"At most {MaxIds} renderings per request.");
+
+        var response = new RenderingPageStateResponse
+        {
+            Available = true,
+            CanReview = CanReview(extension.TenantOf(page)),
+            // Approving and revoking are administrator only.
+            CanApprove = IsAmbientAdministrator()
+        };
+        foreach (var id in renderingIds)
+        {
+            // Ids that do not name a rendering of this store are left out of the answer.
+            var rendering = RenderingRef(Stores, store, id, null);
+            if (rendering is null || extension.StateOf(rendering) is not { } state)
+                continue;
+            response.Renderings.Add(RenderingStateResponse.From(state));
+        }
+        return NoStore(response);
+    }
+
     /// <summary>Refuses callers with a preview token and callers not signed in.</summary>
     private ActionResult? RefuseCaller()
     {
