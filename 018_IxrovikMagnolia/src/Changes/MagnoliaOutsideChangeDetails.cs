@@ -4,7 +4,6 @@ using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Extensions.Changes;
 using Ixrovik.Integrations.Kit;
-using Ixrovik.Magnolia.Authority;
 using Ixrovik.Magnolia.Contracts;
 using Ixrovik.Magnolia.Protocol;
 using Ixrovik.Magnolia.Protocol.Answers;

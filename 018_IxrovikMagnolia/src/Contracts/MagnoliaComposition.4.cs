@@ -5,7 +5,6 @@ using Ixrovik.Integrations.Kit;
 using Ixrovik.Integrations.Kit.Connectors;
 using Ixrovik.Magnolia.Protocol;
 using Ixrovik.Magnolia.Protocol.Answers;
-using Ixrovik.Magnolia.Protocol.Failures;
 using Ixrovik.Magnolia.Protocol.Requests;
 using Ixrovik.Magnolia.Writes;
 

@@ -4,7 +4,6 @@ using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Integrations.Kit;
 using Ixrovik.Integrations.Kit.Connectors;
-using Ixrovik.Integrations.Kit.Endpoints;
 using Ixrovik.Magnolia.Protocol;
 using Ixrovik.Magnolia.Protocol.Requests;
 using Ixrovik.Magnolia.Protocol.Answers;
