@@ -101,6 +101,6 @@ internal sealed class MagnoliaChangeFollowing
         "renamed" => ContentChangeKind.Renamed,
         "published" => ContentChangeKind.Published,
         "unpublished" => ContentChangeKind.Unpublished,
-        _ => ContentChangeKind.Changed,
+        _ => ContentChangeKind.Saved,
     };
 }

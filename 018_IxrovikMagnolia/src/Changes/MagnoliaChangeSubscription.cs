@@ -55,7 +55,7 @@ internal sealed class MagnoliaChangeSubscription : IChangeSubscriptionExtension
                 cancellationToken).ConfigureAwait(false);
             // The subscription is recorded under the id the connector answered with, which
             // DeleteAsync later receives.
-            return new(ChangeSubscriptionStatus.Created, set.Id, null);
+            return new(ChangeSubscriptionStatus.Done, set.Id, null);
         }
         catch (ConnectorRefusedException refused)
         {
@@ -72,7 +72,7 @@ internal sealed class MagnoliaChangeSubscription : IChangeSubscriptionExtension
         ArgumentException.ThrowIfNullOrWhiteSpace(subscriptionId);
         ArgumentNullException.ThrowIfNull(administrator);
         // Always Unavailable: the connector offers no read of a subscription.
-        return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Unavailable, null,
+        return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Refused, null,
             "The connector answers no look-up of a subscription; making it again replaces it."));
     }
 
@@ -88,7 +88,7 @@ internal sealed class MagnoliaChangeSubscription : IChangeSubscriptionExtension
                 .ConfigureAwait(false);
             // A successful removal is reported with the Created status and the id that was
             // removed.
-            return new(ChangeSubscriptionStatus.Created, remoteDefinitionId, null);
+            return new(ChangeSubscriptionStatus.Done, remoteDefinitionId, null);
         }
         catch (ConnectorRefusedException refused)
         {

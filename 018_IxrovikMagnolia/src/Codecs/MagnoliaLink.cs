@@ -30,7 +30,7 @@ internal sealed record MagnoliaLink(string Workspace, string RootPath, bool Asse
     }
 
     public ContentReferenceKind ReferenceKind =>
-        Workspace == "dam" ? ContentReferenceKind.Asset : ContentReferenceKind.Item;
+        Workspace == "dam" ? ContentReferenceKind.Asset : ContentReferenceKind.Entry;
 
     public string LookupSource => MagnoliaRoots.PlacePrefixOf(Workspace) + RootPath;
 

@@ -21,20 +21,20 @@ internal sealed class MagnoliaMediaFieldCodec(MagnoliaTypeCatalog types, IssuedI
         var type = types.Find(field.TypeKey);
         if (type is null)
         {
-            return MediaFieldShape.Opaque;
+            return MediaFieldShape.None;
         }
 
         var declared = type.Field(field.FieldId) ?? (field.Name is { } name ? type.Field(name) : null);
-        return declared?.Kind == ContentFieldKind.Media
+        return declared?.Kind == ContentFieldKind.Image
                && declared.ReadOnlyReason is null
-            ? MediaFieldShape.Single
-            : MediaFieldShape.Opaque;
+            ? MediaFieldShape.Medium
+            : MediaFieldShape.None;
     }
 
     public IReadOnlyList<MediaFieldMedium> MediaOf(MediaFieldFacts field, string? value)
     {
         ArgumentNullException.ThrowIfNull(field);
-        if (field.TypeKey is not null && ShapeOf(field) is MediaFieldShape.Opaque)
+        if (field.TypeKey is not null && ShapeOf(field) is MediaFieldShape.None)
         {
             return [];
         }
@@ -47,7 +47,7 @@ internal sealed class MagnoliaMediaFieldCodec(MagnoliaTypeCatalog types, IssuedI
     public string? ValueFor(MediaFieldFacts field, string? currentValue, Guid? medium, string? altText, string? renditionName)
     {
         ArgumentNullException.ThrowIfNull(field);
-        if (ShapeOf(field) is not MediaFieldShape.Single)
+        if (ShapeOf(field) is not MediaFieldShape.Medium)
         {
             return null;
         }
@@ -66,7 +66,7 @@ internal sealed class MagnoliaMediaFieldCodec(MagnoliaTypeCatalog types, IssuedI
     {
         ArgumentNullException.ThrowIfNull(field);
         return !string.IsNullOrWhiteSpace(value)
-               && ShapeOf(field) is MediaFieldShape.Single
+               && ShapeOf(field) is MediaFieldShape.Medium
                && MagnoliaValueCodec.AssetOf(value.Trim()) is null
             ? $"The Magnolia field '{field.Name ?? field.FieldId.ToString("D")}' holds an asset link (jcr:{{uuid}} of the Assets workspace); this text is none, so it is not stored."
             : null;

@@ -32,7 +32,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         // The requested key must be either this field's copy key or its entry key, compared
         // without regard to case. Any other key is refused before anything is read.
         if (!copy && !String.Equals(request.ComponentKey, MagnoliaPartSlots.EntryKeyOf(field), StringComparison.OrdinalIgnoreCase))
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotApplicable,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"'{request.ComponentKey}' is no entry this Magnolia list '{field.DisplayName}' takes. {NothingChanged}");
 
         // Read again, under the revision this edit was planned under, and take the list (or the
@@ -52,12 +52,12 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         // The copy of a list's own default entries is only ever asked for the language the page's own
         // entries do not have; asking for it when they already do is a stale mind, not a value to copy.
         if (copy && slot.Fallback is null)
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotApplicable,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"'{field.DisplayName}' has a list of its own in this language already; there is nothing to copy. Nothing was changed.");
 
         // A list with a maximum keeps at most that many entries.
         if (!copy && field.MaxItems is { } cap && slot.Parts.Count >= cap)
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.StoreRefused,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"Magnolia keeps at most {cap} entries in '{field.DisplayName}'. {NothingChanged}");
 
         var workspace = page.Workspace;
@@ -95,7 +95,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             var name = field.NewEntryName(slot.Children.Select(child => child.Name).ToArray());
 
             if (name is null)
-                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.StoreRefused,
+                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                     $"Magnolia names no more entries of '{field.DisplayName}' (every index up to 999 is taken). {NothingChanged}");
 
             children = new Dictionary<String, ValueNodeWrite>
@@ -122,7 +122,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             var name = field.NewEntryName(fellBackOn);
 
             if (name is null)
-                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.StoreRefused,
+                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                     $"Magnolia names no more entries of '{field.DisplayName}'. Nothing was changed.");
 
             children = new Dictionary<String, ValueNodeWrite>
@@ -166,7 +166,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             // dropped to force a fresh read next time.
             _reads.ForgetNodes([read.Fence.Id]);
             return MagnoliaWriteAnswers.Of(
-                sent, exact, ContentOperation.AddComponent, "page", false);
+                sent, exact, ContentOperation.CompositionAdd, "page", false);
         }
 
         var answer = answered.Answer;
@@ -183,7 +183,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
                 .Value;
 
             if (added is null || !NodeAddress.TryParse(workspace + ":" + added, out var copiedAddress))
-                return Unaccounted(exact, ContentOperation.AddComponent, answered);
+                return Unaccounted(exact, ContentOperation.CompositionAdd, answered);
 
             placedEntries.Add((copiedAddress, i));
         }
@@ -193,7 +193,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             var publicId = answer.Created?.GetValueOrDefault(entryPath);
 
             if (publicId is null || !NodeAddress.TryParse(workspace + ":" + publicId, out var created))
-                return Unaccounted(exact, ContentOperation.AddComponent, answered);
+                return Unaccounted(exact, ContentOperation.CompositionAdd, answered);
 
             // The new entry is put first so it becomes the primary component of the receipt, ahead
             // of any copied defaults.
@@ -204,7 +204,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         var takeUuid = answer.Created?.GetValueOrDefault(takePath);
 
         if (takeUuid is null)
-            return Unaccounted(exact, ContentOperation.AddComponent, answered);
+            return Unaccounted(exact, ContentOperation.CompositionAdd, answered);
 
         var minted = await BindAnsweredAsync(placedEntries.Select(entry => entry.Address).ToArray())
             .ConfigureAwait(false);
@@ -218,7 +218,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             var itemToken = answer.ItemTokenOf(workspace, added.Uuid);
 
             if (itemToken is null)
-                return Unaccounted(exact, ContentOperation.AddComponent, answered);
+                return Unaccounted(exact, ContentOperation.CompositionAdd, answered);
 
             var made = Component(added, minted, request.Page.Locale);
 
@@ -230,7 +230,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         var revision = MagnoliaItemRevision.Of(answer, page.Address, page: true);
 
         if (revision is null)
-            return Unaccounted(exact, ContentOperation.AddComponent, answered);
+            return Unaccounted(exact, ContentOperation.CompositionAdd, answered);
 
         // Caches are cleared only after every id in the answer has been accounted for. An
         // unaccounted outcome returns earlier and leaves them as they were.
@@ -243,7 +243,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             workspace, page.Address.Uuid, [takeUuid]));
 
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            ContentOperation.AddComponent,
+            ContentOperation.CompositionAdd,
             changed,
             new UndoAvailability.Available(Undo: token.Value),
             token,
@@ -275,13 +275,13 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         // Only moves within the same slot are accepted. A different slot key is refused, and
         // nothing is read or written.
         if (!String.Equals(holding.Key, slotKey, StringComparison.OrdinalIgnoreCase))
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotApplicable,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"An entry of '{field.DisplayName}' moves within its own list in Magnolia, never into another place. Nothing was changed.");
 
         // A field that is not orderable refuses only a reorder; other move operations pass on to
         // the checks that follow.
-        if (!field.Orderable && operation == ContentOperation.ReorderComponents)
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotApplicable,
+        if (!field.Orderable && operation == ContentOperation.CompositionMove)
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"Magnolia keeps the entries of '{field.DisplayName}' in the order they were made; they are not reordered. Nothing was changed.");
 
         var list = holding.List;

@@ -27,7 +27,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         // to act on and is refused before anything is sent.
         if (request.PutBack != null)
         {
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unsupported, "This change took nothing away, so there is nothing to put back; restore it whole instead. Nothing was changed.");
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This change took nothing away, so there is nothing to put back; restore it whole instead. Nothing was changed.");
         }
 
         if (payload.Undo == "take")
@@ -54,7 +54,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
                 return NotPlaced(payload.Take[0]);
             }
 
-            return await TakePartsAsync(request.Page, page, expected, tree, payload.Take.Select<string, string>(MagnoliaPageSlots.InstanceKeyOf).ToArray(), fences, false, ContentOperation.RestoreComposition, cancellationToken).ConfigureAwait(false);
+            return await TakePartsAsync(request.Page, page, expected, tree, payload.Take.Select<string, string>(MagnoliaPageSlots.InstanceKeyOf).ToArray(), fences, false, ContentOperation.CompositionRestore, cancellationToken).ConfigureAwait(false);
         }
 
         // Otherwise the change being undone was a move, and the entry goes back to its recorded
@@ -70,7 +70,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             return NotPlaced(back.Uuid);
         }
 
-        return await MoveEntryAsync(request.Page, page, expected, held.Item1, held.Item2, back.Slot, back.Position, ContentOperation.RestoreComposition, cancellationToken).ConfigureAwait(false);
+        return await MoveEntryAsync(request.Page, page, expected, held.Item1, held.Item2, back.Slot, back.Position, ContentOperation.CompositionRestore, cancellationToken).ConfigureAwait(false);
     }
 
     private MutationOutcome PartialReturn(ContentRef exact, MagnoliaNode page, string locale, IReadOnlyDictionary<string, MagnoliaStructuredField> lists, IReadOnlyList<(NodeAddress Address, ItemToken Token, bool Listed, string List)> done, Answered last, int total, IReadOnlyList<MutationStep> remaining)
@@ -114,7 +114,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             MagnoliaCompositionPayload.Taking(page.Workspace, page.Address.Uuid, done.Select(entry => entry.Address.Uuid).ToArray()));
 
         return new MutationReceipt(
-            ContentOperation.RestoreComposition,
+            ContentOperation.CompositionRestore,
             new[] { exact }.Concat(returned.Select(pair => pair.Ref)).ToArray(),
             new UndoAvailability.Available(token.Value),
             token,
@@ -154,7 +154,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         string template = TemplateOf(request.ComponentKey);
         if (template == null)
         {
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unsupported, "'" + request.ComponentKey + "' is no component type this Magnolia store offers. Nothing was changed.");
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "'" + request.ComponentKey + "' is no component type this Magnolia store offers. Nothing was changed.");
         }
 
         ContentRef exact = Exact(request.Page, page);
@@ -163,20 +163,20 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         MutationSendResult<MutationAnswer> sent = await SendAsync(page, expected, CompositionStepRequest.Add(page.Workspace, page.Address.Uuid, area, template, request.Position, expected.Composition.ToString()), cancellationToken).ConfigureAwait(false);
         if (sent is not Answered answered)
         {
-            return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.AddComponent, "page", false);
+            return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.CompositionAdd, "page", false);
         }
 
         // The component was already added in Magnolia at this point. An answer whose id does not
         // form an address is reported as unaccounted rather than as a failure.
         if (!NodeAddress.TryParse(page.Workspace + ":" + answered.Answer.Uuid, out NodeAddress made))
         {
-            return Unaccounted(exact, ContentOperation.AddComponent, answered);
+            return Unaccounted(exact, ContentOperation.CompositionAdd, answered);
         }
 
         IReadOnlyDictionary<NodeAddress, Guid> bound = await BindAnsweredAsync([made]).ConfigureAwait(false);
         ContentRef component = Component(made, bound, request.Page.Locale);
         var placed = new PlacedComponent(MagnoliaPageSlots.InstanceKeyOf(made.Uuid), ComponentKeyOf(template), TypeName(template), component, null, null);
-        return Taken(exact, page, ContentOperation.AddComponent, answered, [(made, component)], [placed], ["The component was added in Magnolia."]);
+        return Taken(exact, page, ContentOperation.CompositionAdd, answered, [(made, component)], [placed], ["The component was added in Magnolia."]);
     }
 
     public async Task<MutationOutcome> PasteComponentsAsync(CompositionPaste request, CancellationToken cancellationToken = default)
@@ -192,7 +192,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         // Pasting into a list slot is refused before anything is sent.
         if (await ListSlotAsync(page, request.SlotKey, request.Page.Locale, cancellationToken).ConfigureAwait(false) is not null)
         {
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unsupported, PasteIntoListReason);
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, PasteIntoListReason);
         }
 
         CompositionArea area = await AreaAsync(page, request.SlotKey, cancellationToken).ConfigureAwait(false);
@@ -208,7 +208,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         {
             if (!Guid.TryParse(source.InstanceKey, out Guid id))
             {
-                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unsupported, "'" + source.InstanceKey + "' is no component of a Magnolia page. Nothing was changed.");
+                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "'" + source.InstanceKey + "' is no component of a Magnolia page. Nothing was changed.");
             }
 
             sources.Add(id.ToString("D"));
@@ -222,7 +222,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         MutationSendResult<MutationAnswer> sent = await SendAsync(page, expected, CompositionStepRequest.Paste(page.Workspace, page.Address.Uuid, area, request.Position, sources, expected.Composition.ToString()), cancellationToken).ConfigureAwait(false);
         if (sent is not Answered answered)
         {
-            return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.PasteComponents, "page", false);
+            return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.CompositionPaste, "page", false);
         }
 
         var copies = new List<NodeAddress>();
@@ -234,7 +234,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             string copy = answered.Answer.IdMap?.FirstOrDefault(pair => string.Equals(pair.Key, source, StringComparison.OrdinalIgnoreCase)).Value;
             if (!NodeAddress.TryParse(page.Workspace + ":" + copy, out NodeAddress address))
             {
-                return Unaccounted(exact, ContentOperation.PasteComponents, answered);
+                return Unaccounted(exact, ContentOperation.CompositionPaste, answered);
             }
 
             copies.Add(address);
@@ -249,7 +249,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             .Select((entry, i) => new PlacedComponent(MagnoliaPageSlots.InstanceKeyOf(entry.Address.Uuid), ComponentKeyOf(templates[i]), TypeName(templates[i]), entry.Ref, null, null))
             .ToArray();
 
-        return Taken(exact, page, ContentOperation.PasteComponents, answered, pasted, placed,
+        return Taken(exact, page, ContentOperation.CompositionPaste, answered, pasted, placed,
             [placed.Length == 1 ? "The component was pasted in Magnolia." : $"{placed.Length} components were pasted in Magnolia."]);
     }
 }

@@ -28,7 +28,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         return refused != null
             ? refused
             : await MoveAsync(request.Page, page!, expected!, request.InstanceKey, request.SlotKey, request.Position,
-                ContentOperation.MoveComponent, cancellationToken).ConfigureAwait(false);
+                ContentOperation.CompositionMove, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         }
 
         return await TakeAsync(request.Page, page!, expected!, request.InstanceKeys, fences,
-            ContentOperation.RemoveComponents, cancellationToken).ConfigureAwait(false);
+            ContentOperation.CompositionRemove, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<MutationOutcome> RestoreCompositionAsync(
@@ -82,7 +82,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             _reads.Identities.Known(request.Page.ItemId) is { } known &&
             !known.Uuid.Equals(payloadPage.ToString("D"), StringComparison.OrdinalIgnoreCase))
         {
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidReceipt,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation,
                 "This receipt was not issued by this Magnolia store.");
         }
 
@@ -97,7 +97,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         // check could only use a cached identity, and it passes when none is known.
         if (!page!.Address.Uuid.Equals(payloadPage.ToString("D"), StringComparison.OrdinalIgnoreCase))
         {
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidReceipt,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation,
                 "This receipt was issued for another Magnolia page.");
         }
 
@@ -114,7 +114,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             // Only a "return" receipt holds removed content that can be put back piece by piece. A
             // put-back request against any other kind is refused before anything is sent.
             case "take" when request.PutBack != null:
-                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidReceipt,
+                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation,
                     "This change took nothing away, so there is nothing to put back; restore it whole instead. Nothing was changed.");
             case "take":
                 break;
@@ -124,7 +124,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             default:
                 if (request.PutBack != null)
                 {
-                    return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidReceipt,
+                    return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation,
                         "This change took nothing away, so there is nothing to put back; restore it whole instead. Nothing was changed.");
                 }
 
@@ -132,7 +132,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
                 // slot key and index it had before the move.
                 MagnoliaCompositionPayload.MovedBack back = payload.Move!;
                 return await MoveAsync(request.Page, page, expected!, back.Uuid, back.Slot, back.Position,
-                    ContentOperation.RestoreComposition, cancellationToken).ConfigureAwait(false);
+                    ContentOperation.CompositionRestore, cancellationToken).ConfigureAwait(false);
         }
 
         // Undoing a "take" removes the components the original change returned. Each one is fenced
@@ -149,7 +149,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 
         return await TakeAsync(request.Page, page, expected!,
                 payload.Take.Select(MagnoliaPageSlots.InstanceKeyOf).ToArray(), fences,
-                ContentOperation.RestoreComposition, cancellationToken)
+                ContentOperation.CompositionRestore, cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -252,7 +252,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         // applies only to RemoveComponents, so a restore with entries still falls through to the
         // mixed check below.
         int inParts = uuids.Count(uuid => EntryOf(partSlots, uuid) != null);
-        if (inParts == uuids.Count && operation == ContentOperation.RemoveComponents)
+        if (inParts == uuids.Count && operation == ContentOperation.CompositionRemove)
         {
             return await TakePartsAsync(requested, page, expected, tree!, uuids, fences, true, operation,
                     cancellationToken)
@@ -263,7 +263,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         // that was not sent down the list-entry path is refused before anything changes.
         if (inParts > 0)
         {
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidReceipt,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation,
                 "Components and the entries of a Magnolia list are removed apart: remove each on its own. Nothing was changed.");
         }
 
@@ -301,7 +301,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
                 // a page expected at 12 is refused.
                 if (expectation.Item.Ordinal > expected.Item.Ordinal)
                 {
-                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.ComponentChanged);
+                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
                 }
 
                 moving.Add(expectation.Item.ToString()!);

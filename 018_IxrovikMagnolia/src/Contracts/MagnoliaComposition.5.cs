@@ -123,20 +123,20 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 		// The store id is compared ordinally, so ids differing only in case name different mounts.
 		if (!StringComparer.Ordinal.Equals(request.Page.StoreId, _reads.StoreId))
 		{
-			return (null, null, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Rejected, "This page does not belong to this Magnolia mount."));
+			return (null, null, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This page does not belong to this Magnolia mount."));
 		}
 
 		// A Magnolia page has exactly ONE composition: there is no draft/authored/published shape to author, so a layer
 		// is refused rather than silently ignored.
 		if (request.Layer is not null)
 		{
-			return (null, null, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Rejected, "A Magnolia page has one composition; it advertises no authoring layer. Nothing was changed."));
+			return (null, null, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "A Magnolia page has one composition; it advertises no authoring layer. Nothing was changed."));
 		}
 
 		if (!_reader.Reads)
 		{
 			return (null, null, MagnoliaWriteAnswers.Refuse(
-				MutationOutcome.RejectionKind.PermissionRequired,
+				MutationOutcome.RejectionKind.Authorization,
 				"Magnolia is edited only as your own linked Magnolia user; open this item in your own view. Nothing was changed."));
 		}
 
@@ -144,27 +144,27 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 		// it is treated as changed rather than refused.
 		if (!MagnoliaItemRevision.TryParse(request.ExpectedRevision, out var expected) || expected.Composition is null)
 		{
-			return (null, null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.ItemRevisionChanged));
+			return (null, null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed));
 		}
 
 		var page = await PageAsync(request.Page.ItemId, cancellationToken).ConfigureAwait(false);
 		if (page is null)
 		{
-			return (null, null, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Rejected, "This page no longer exists in Magnolia, or your Magnolia user may not read it. Nothing was changed."));
+			return (null, null, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This page no longer exists in Magnolia, or your Magnolia user may not read it. Nothing was changed."));
 		}
 
 		// This check uses the page just read, so it runs only after the read succeeded.
 		if (!expected.Names(page.Address))
 		{
 			// A moved address names a different page: the same refusal as a changed revision.
-			return (null, null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.ItemRevisionChanged));
+			return (null, null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed));
 		}
 
 		// Read access says YOU may see the page; it does not say you may CHANGE it.
 		if (page.Record.Access is not { Write: true })
 		{
 			return (null, null, MagnoliaWriteAnswers.Refuse(
-				MutationOutcome.RejectionKind.PermissionRequired,
+				MutationOutcome.RejectionKind.Authorization,
 				"Your Magnolia user may read this page but not change its components; ask a Magnolia administrator for write access, or edit it in Magnolia. Nothing was changed."));
 		}
 
@@ -183,14 +183,14 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 		var tree = await _reads.ItemTreeAsync(_reader, page.Address, components, cancellationToken).ConfigureAwait(false);
 		if (tree is null)
 		{
-			return (null, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Rejected, "This page no longer exists in Magnolia, or your Magnolia user may not read it. Nothing was changed."));
+			return (null, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This page no longer exists in Magnolia, or your Magnolia user may not read it. Nothing was changed."));
 		}
 
 		var current = MagnoliaItemRevision.Of(tree.Page.Record);
 		// The conflict carries the current token where one can be read, so the caller can retry
 		// against it; an unreadable current revision also conflicts.
 		return current?.Composition is null || !string.Equals(current.Composition.Composition, expected.Composition.Composition, StringComparison.Ordinal)
-			? (null, new MutationOutcome.Conflict(current?.ToToken(), ContentRevisionConflictKind.CompositionRevisionChanged))
+			? (null, new MutationOutcome.Conflict(current?.ToToken(), ContentRevisionConflictKind.Changed))
 			: (tree, null);
 	}
 

@@ -19,11 +19,11 @@ internal sealed partial class MagnoliaComposition : IContentComposition
     /// </summary>
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
-        new(ContentOperation.ReadComposition, OperationGuarantee.Live),
-        new(ContentOperation.ReadComponentSource, OperationGuarantee.Live),
-        new(ContentOperation.ReadComponentUsages, OperationGuarantee.Live),
-        new(ContentOperation.ComposeContent, OperationGuarantee.ProviderConfirmation),
-        new(ContentOperation.PasteComponent, OperationGuarantee.Live),
+        new(ContentOperation.ReadComposition, OperationGuarantee.Atomic),
+        new(ContentOperation.ReadComponentSource, OperationGuarantee.Atomic),
+        new(ContentOperation.ReadComponentUsages, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionCompoundCreate, OperationGuarantee.BestEffort),
+        new(ContentOperation.CompositionPaste, OperationGuarantee.Atomic),
     ];
 
     /// <summary>
@@ -69,10 +69,10 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             [.. Recovered(answered), "Magnolia confirmed the change without naming the page's new revision: reload the page."],
             null, null, null, null, null, null));
 
-    private static MutationOutcome NoSlot(string slotKey) => MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotFound,
+    private static MutationOutcome NoSlot(string slotKey) => MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
         "This page has no area '" + slotKey + "' in Magnolia. Nothing was changed.");
 
-    private static MutationOutcome NotPlaced(string instanceKey) => MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotFound,
+    private static MutationOutcome NotPlaced(string instanceKey) => MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
         "'" + instanceKey + "' is no component of this page in Magnolia (removed or moved meanwhile). Nothing was changed.");
 
     /// <summary>

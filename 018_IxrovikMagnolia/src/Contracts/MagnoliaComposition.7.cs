@@ -67,14 +67,14 @@ namespace Ixrovik.Magnolia.Contracts
                     !string.Equals(part.Node?.Uuid, uuid, StringComparison.OrdinalIgnoreCase)))))
             {
                 return MagnoliaWriteAnswers.Refuse(
-                    MutationOutcome.RejectionKind.Invalid,
+                    MutationOutcome.RejectionKind.Validation,
                     "These are no entries of one Magnolia list: remove the entries of each list on their own. Nothing was changed.");
             }
 
             if (removal && !slot.Field.Removable)
             {
                 return MagnoliaWriteAnswers.Refuse(
-                    MutationOutcome.RejectionKind.Invalid,
+                    MutationOutcome.RejectionKind.Validation,
                     "Magnolia removes no entry of '" + slot.Field.DisplayName + "'. Nothing was changed.");
             }
 
@@ -108,7 +108,7 @@ namespace Ixrovik.Magnolia.Contracts
             if (tree == null)
             {
                 return MagnoliaWriteAnswers.Refuse(
-                    MutationOutcome.RejectionKind.Invalid,
+                    MutationOutcome.RejectionKind.Validation,
                     "This page no longer exists in Magnolia, or your Magnolia user may not read it. Nothing was changed.");
             }
 
@@ -180,7 +180,7 @@ namespace Ixrovik.Magnolia.Contracts
                     part.Names(NodeAddress.Of(page.Workspace, Guid.Parse(instance)));
                 if (!placed)
                 {
-                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.SelectedContentMissing);
+                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Replaced);
                 }
 
                 var sent = tree.Component(instance);

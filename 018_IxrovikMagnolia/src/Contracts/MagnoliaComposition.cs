@@ -68,7 +68,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
     {
         ArgumentNullException.ThrowIfNull(request);
         return Task.FromResult<MutationOutcome>(
-            new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unsupported, CompoundReason, null));
+            new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability, CompoundReason, null));
     }
 
     internal CompositionView View(ContentRef reference, MagnoliaItemTree tree)
@@ -329,7 +329,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         if (tree is null)
         {
             return (null, MagnoliaWriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.TargetMissing,
+                MutationOutcome.RejectionKind.Structural,
                 "This page no longer exists in Magnolia, or your Magnolia user may not read it. Nothing was changed."));
         }
 

@@ -75,7 +75,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
             var location = new ContentRef(StoreId, part.SlotOwner, locale);
             // A part reports its own name for an entry, the area's field name for a singular part.
             var slot = part.IsEntry ? node.Name : part.Field.Name;
-            return new ContentStub(Ref(node, locale), slot, PartDisplayNameOf(node, part, locale), schema, ContentHasChildren.No,
+            return new ContentStub(Ref(node, locale), slot, PartDisplayNameOf(node, part, locale), schema, ContentHasChildren.None,
                 null, location, false, () => new ContentStatistics(created?.UtcDateTime, updated?.UtcDateTime), false,
                 () => ownerRef, PublicationOf(owner ?? part.Owner), false);
         }
@@ -85,7 +85,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         {
             var owner = _reads.OwnerOf(reader, node);
             var ownerRef = owner == null ? null : Ref(owner, locale);
-            return new ContentStub(Ref(node, locale), node.Name, display, schema, ContentHasChildren.No,
+            return new ContentStub(Ref(node, locale), node.Name, display, schema, ContentHasChildren.None,
                 null, ownerRef, false, () => new ContentStatistics(created?.UtcDateTime, updated?.UtcDateTime), false,
                 () => ownerRef, PublicationOf(owner ?? node), false);
         }
@@ -96,7 +96,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
             var owner = _reads.OwnerOf(reader, node);
             var ownerRef = owner == null ? null : Ref(owner, locale);
             return new ContentStub(Ref(node, locale), node.Name, MagnoliaAssetTypes.FileNameOf(node.Record) ?? node.Name,
-                schema, ContentHasChildren.No, null, ownerRef, true,
+                schema, ContentHasChildren.None, null, ownerRef, true,
                 () => new ContentStatistics(created?.UtcDateTime, updated?.UtcDateTime), false,
                 () => ownerRef, PublicationOf(owner ?? node), false);
         }
@@ -113,7 +113,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         var above = node.IsTopLevel || chain == null || chain.Count == 0 ? null : Ref(chain[^1], locale);
 
         return new ContentStub(Ref(node, locale), node.Name, display, schema,
-            node.TreeChildren(_reads.Schema).Count > 0 ? ContentHasChildren.Yes : ContentHasChildren.No,
+            node.TreeChildren(_reads.Schema).Count > 0 ? ContentHasChildren.Some : ContentHasChildren.None,
             path, above, node.Kind == MagnoliaNodeKind.Asset,
             () => new ContentStatistics(created?.UtcDateTime, updated?.UtcDateTime),
             path != null, null, PublicationOf(node), false);
@@ -127,7 +127,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         var schema = new ContentSchemaSummary(MagnoliaRoots.TypeKeyOf(workspace), name);
         return new ContentStub(new ContentRef(StoreId, MagnoliaItemIds.Root(workspace), locale), name, name, schema,
             ContentHasChildren.Unknown, MagnoliaRoots.PlacePrefixOf(workspace) + "/", null, false,
-            () => new ContentStatistics(null, null), false, null, ContentPublishState.NeverPublished, false);
+            () => new ContentStatistics(null, null), false, null, ContentPublishState.Draft, false);
     }
 
     public ContentStub? Parent(ContentRef reference)
@@ -201,16 +201,16 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         var workspace = namesWorkspace ? path[..separator] : "website";
         var placePath = namesWorkspace ? path[(separator + 1)..] : path;
         if (!placePath.StartsWith('/') || !_reads.Schema.Allows(workspace))
-            return ContentPathAnswer.None(new(ContentPathRefusalKind.NotInStore,
+            return ContentPathAnswer.None(new(ContentPathRefusalKind.NotAnAddress,
                 "'" + path + "' is no place of this Magnolia store (a place is a page's path, or '{workspace}:' and a node's path)"));
 
         // The workspace root is a container, not an item.
         var subtraction = placePath.TrimEnd('/');
-        if (subtraction.Length == 0) return ContentPathAnswer.None(new(ContentPathRefusalKind.NotTheKind, "'" + path + "' is a container, not an item"));
+        if (subtraction.Length == 0) return ContentPathAnswer.None(new(ContentPathRefusalKind.NotAPlace, "'" + path + "' is a container, not an item"));
 
         // Empty, '.' and '..' segments name no node.
         if (subtraction.Split('/').Skip(1).Any(segment => segment.Length == 0 || segment == "." || segment == ".."))
-            return ContentPathAnswer.None(new(ContentPathRefusalKind.NotInStore, "'" + path + "' is not a node's path"));
+            return ContentPathAnswer.None(new(ContentPathRefusalKind.NotAnAddress, "'" + path + "' is not a node's path"));
 
         // A path into repository internals is refused before the backend is asked.
         if (MagnoliaStoreReads.IsEvidence(subtraction))
@@ -578,7 +578,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         // A singular part always shows its field's display name.
         if (!part.IsEntry) return part.Field.DisplayName;
 
-        foreach (var field in part.Field.Leaves.Where(leaf => leaf.Kind == ContentFieldKind.String))
+        foreach (var field in part.Field.Leaves.Where(leaf => leaf.Kind == ContentFieldKind.Text))
         {
             // The first string leaf with non-blank text in the requested locale names the entry;
             // blank and non-string values are skipped.
@@ -606,14 +606,14 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         return node.Name;
     }
 
-    /// <summary>The record's activation code mapped onto the publication states: '0' published,
-    /// '1' unpublished, '2' queued, anything else never published.</summary>
+    /// <summary>The record's activation code mapped onto the publication states: '0' not activated,
+    /// '1' modified since activated, '2' activated, anything else never published.</summary>
     internal static ContentPublishState PublicationOf(MagnoliaNode node) => node.Record.Activation?.Code switch
     {
-        0 => ContentPublishState.Published,
-        1 => ContentPublishState.Unpublished,
-        2 => ContentPublishState.PublishingQueued,
-        _ => ContentPublishState.NeverPublished,
+        0 => ContentPublishState.Draft,
+        1 => ContentPublishState.Changed,
+        2 => ContentPublishState.Published,
+        _ => ContentPublishState.Draft,
     };
 
     /// <summary>

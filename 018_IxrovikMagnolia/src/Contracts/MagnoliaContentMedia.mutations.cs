@@ -21,10 +21,10 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 
 	internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
 	[
-		new StoreOperationCapability(ContentOperation.CreateMedia, OperationGuarantee.Confirmed),
-		new StoreOperationCapability(ContentOperation.PreviewMedia, OperationGuarantee.Confirmed),
-		new StoreOperationCapability(ContentOperation.ReplaceMedia, OperationGuarantee.Confirmed),
-		new StoreOperationCapability(ContentOperation.ReadMedia, OperationGuarantee.Confirmed),
+		new StoreOperationCapability(ContentOperation.MediaUpload, OperationGuarantee.Atomic),
+		new StoreOperationCapability(ContentOperation.PreviewMedia, OperationGuarantee.Atomic),
+		new StoreOperationCapability(ContentOperation.MediaReplace, OperationGuarantee.Atomic),
+		new StoreOperationCapability(ContentOperation.ReadMedia, OperationGuarantee.Atomic),
 	];
 
 	internal static readonly string TooLargeReason = "The file is larger than Magnolia's connector takes in one request (11 MiB); nothing was sent.";
@@ -102,15 +102,15 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		ContentRef? folder = request.Folder;
 		if (folder is null)
 		{
-			return Refuse(RejectionKind.Unsupported, "A Magnolia site keeps its assets in folders: name the folder the upload goes into.");
+			return Refuse(RejectionKind.Applicability, "A Magnolia site keeps its assets in folders: name the folder the upload goes into.");
 		}
 		if (!Owns(folder))
 		{
-			return Refuse(RejectionKind.NotEditable, "This folder does not belong to this Magnolia mount.");
+			return Refuse(RejectionKind.Authorization, "This folder does not belong to this Magnolia mount.");
 		}
 		if (!_reader.Reads)
 		{
-			return Refuse(RejectionKind.Forbidden, "Magnolia is edited only as your own linked Magnolia user; open this item in your own view.");
+			return Refuse(RejectionKind.Authorization, "Magnolia is edited only as your own linked Magnolia user; open this item in your own view.");
 		}
 
 		// The folder the upload goes into: the Assets workspace root itself, or a folder that is somewhere under it.
@@ -120,13 +120,13 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		{
 			if (!string.Equals(workspace, "dam", StringComparison.Ordinal))
 			{
-				return Refuse(RejectionKind.NotEditable,
+				return Refuse(RejectionKind.Authorization,
 					"Magnolia keeps its assets in the Assets workspace (dam).");
 			}
 			NodeRecord? root = await _reads.WorkspaceRootAsync(_reader, workspace, cancellationToken).ConfigureAwait(false);
 			if (root is null)
 			{
-				return Refuse(RejectionKind.Forbidden, "Your Magnolia user may not read the Assets workspace.");
+				return Refuse(RejectionKind.Authorization, "Your Magnolia user may not read the Assets workspace.");
 			}
 			parent = root.Uuid;
 		}
@@ -138,13 +138,13 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 			if (target is null || target.Kind != MagnoliaNodeKind.Folder || target.Workspace != "dam")
 			{
 				// Assets are uploaded only into folders of the Assets workspace.
-				return Refuse(RejectionKind.NotEditable,
+				return Refuse(RejectionKind.Authorization,
 					"This is no folder of Magnolia's assets, or your Magnolia user may not read it.");
 			}
 			// A missing access record counts as no write permission.
 			if (target.Record.Access?.Write is not true)
 			{
-				return Refuse(RejectionKind.Forbidden, "Your Magnolia user may not add assets to this folder. Nothing was uploaded.");
+				return Refuse(RejectionKind.Authorization, "Your Magnolia user may not add assets to this folder. Nothing was uploaded.");
 			}
 			parent = target.Address.Uuid;
 		}
@@ -153,7 +153,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		byte[]? bytes = await BytesOfAsync(request.Data, cancellationToken).ConfigureAwait(false);
 		if (bytes is null)
 		{
-			return Refuse(RejectionKind.NotEditable, TooLargeReason);
+			return Refuse(RejectionKind.Authorization, TooLargeReason);
 		}
 
 		string nodeName = NodeNameOf(request.Name);
@@ -169,7 +169,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		{
 			// Before Magnolia names the new asset, every non-answered send result is reported
 			// against the folder's reference.
-			return MagnoliaWriteAnswers.Of(sent, fallback, ContentOperation.CreateMedia, "asset", true);
+			return MagnoliaWriteAnswers.Of(sent, fallback, ContentOperation.MediaUpload, "asset", true);
 		}
 
 		string? named = answered.Answer.Uuid;
@@ -202,7 +202,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		// The receipt carries the new asset's facts as uploaded.
 		RevisionToken? used = answered.Answer.ItemTokenOf(address.Workspace, address.Uuid) is { } token ? RevisionToken.From(token.ToString()) : null;
 		return new MutationOutcome.Succeeded(new MutationReceipt(
-			ContentOperation.CreateMedia, made,
+			ContentOperation.MediaUpload, made,
 			new UndoAvailability.Unavailable("An upload is not undone; delete the asset instead."),
 			used, null, true, Recovered(answered), null,
 			FactsOf(made, resource: null, recordedMimeType: request.MimeType, size: bytes.Length, fileName: request.FileName)));
@@ -222,7 +222,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		byte[]? bytes = await BytesOfAsync(replacement.Data, cancellationToken).ConfigureAwait(false);
 		if (bytes is null)
 		{
-			return Refuse(RejectionKind.NotEditable, TooLargeReason);
+			return Refuse(RejectionKind.Authorization, TooLargeReason);
 		}
 
 		// WritableAssetAsync refuses a null Expected, so Value is present once the method gets
@@ -240,7 +240,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 
 		if (sent is not MutationSendResult<MutationAnswer>.Answered answered)
 		{
-			return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.ReplaceMedia, "asset", true);
+			return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.MediaReplace, "asset", true);
 		}
 
 		// The asset changed: its cached facts and its binary are no longer what a read means now.
@@ -248,7 +248,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 
 		RevisionToken? used = answered.Answer.ItemTokenOf(asset.Address.Workspace, asset.Address.Uuid) is { } token ? RevisionToken.From(token.ToString()) : null;
 		return new MutationOutcome.Succeeded(new MutationReceipt(
-			ContentOperation.ReplaceMedia, exact,
+			ContentOperation.MediaReplace, exact,
 			new UndoAvailability.Unavailable("A replaced file is not put back; replace it again with the earlier file."),
 			used, null, true, Recovered(answered), null,
 			FactsOf(exact, resource: null, recordedMimeType: replacement.MimeType, size: bytes.Length, fileName: replacement.FileName)));
@@ -267,7 +267,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		NodeAccess? access = asset!.Record.Access;
 		if (access?.Remove is not true)
 		{
-			return Refuse(RejectionKind.Forbidden, "Your Magnolia user may not delete this asset. Nothing was deleted.");
+			return Refuse(RejectionKind.Authorization, "Your Magnolia user may not delete this asset. Nothing was deleted.");
 		}
 		ContentRef exact = Exact(medium, asset);
 		// The delete carries the item ordinal of the expected revision as its fence; a token that
@@ -277,7 +277,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 
 		if (sent is not MutationSendResult<MutationAnswer>.Answered answered)
 		{
-			return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.DeleteMedia, "asset", true);
+			return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.MediaDelete, "asset", true);
 		}
 
 		// Gone: the cached asset, its binary, and the folder that counted it.
@@ -301,7 +301,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 			warnings.Add("Magnolia keeps no recycle bin for assets: the asset was deleted outright.");
 		}
 		return new MutationOutcome.Succeeded(new MutationReceipt(
-			ContentOperation.DeleteMedia, exact,
+			ContentOperation.MediaDelete, exact,
 			new UndoAvailability.Unavailable("Magnolia keeps no recycle bin for assets, so a deleted asset is not put back from here."),
 			null, null, true, warnings));
 	}
@@ -312,7 +312,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		// Uncertain carries a probe handle built from the mutation id, so the caller can later ask
 		// whether the upload was applied.
 		return new MutationOutcome.Uncertain(
-			new MutationReceipt(ContentOperation.CreateMedia, folder, new UndoAvailability.Unavailable(reason),
+			new MutationReceipt(ContentOperation.MediaUpload, folder, new UndoAvailability.Unavailable(reason),
 				null, null, false, [reason, .. Recovered(answered)]),
 			MutationProbeHandle.From("mg1-mutation:" + answered.MutationId.ToString("D")));
 	}
@@ -357,11 +357,11 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 	{
 		if (!Owns(medium))
 		{
-			return (null, Refuse(RejectionKind.NotEditable, "This medium does not belong to this Magnolia mount."));
+			return (null, Refuse(RejectionKind.Authorization, "This medium does not belong to this Magnolia mount."));
 		}
 		if (!_reader.Reads)
 		{
-			return (null, Refuse(RejectionKind.Forbidden, "Magnolia is edited only as your own linked Magnolia user; open this item in your own view."));
+			return (null, Refuse(RejectionKind.Authorization, "Magnolia is edited only as your own linked Magnolia user; open this item in your own view."));
 		}
 
 		MagnoliaNode? asset = await _reads.NodeAsync(_reader, medium.ItemId, cancellationToken).ConfigureAwait(false);
@@ -370,19 +370,19 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		if (asset is not null && IsFieldFile(asset))
 		{
 			// Magnolia keeps a field's file inside its field: it is changed through the field, not as an asset.
-			return (null, Refuse(RejectionKind.NotEditable, MagnoliaAssetTypes.IsResource(asset) ? AssetResourceReason : FieldFileReason));
+			return (null, Refuse(RejectionKind.Authorization, MagnoliaAssetTypes.IsResource(asset) ? AssetResourceReason : FieldFileReason));
 		}
 		// A null node covers both a missing item and one the user may not read; Magnolia gives no
 		// way to tell these apart.
 		if (asset is null || asset.Kind != MagnoliaNodeKind.Asset)
 		{
-			return (null, Refuse(RejectionKind.NotEditable, "This is no Magnolia asset, or your Magnolia user may not read it. Nothing was changed."));
+			return (null, Refuse(RejectionKind.Authorization, "This is no Magnolia asset, or your Magnolia user may not read it. Nothing was changed."));
 		}
 		// Replace and delete always need an expected revision; without one they are refused before
 		// anything is sent.
 		if (expected is null)
 		{
-			return (null, Refuse(RejectionKind.NotEditable, FenceRequiredReason));
+			return (null, Refuse(RejectionKind.Authorization, FenceRequiredReason));
 		}
 		// The token must name this same workspace and UUID, with the UUID compared
 		// case-insensitively. A token for another node counts as a revision conflict, not as a
@@ -391,12 +391,12 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 			|| fence.Workspace != asset.Address.Workspace
 			|| !string.Equals(fence.Uuid, asset.Address.Uuid, StringComparison.OrdinalIgnoreCase))
 		{
-			return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionChanged));
+			return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed));
 		}
 		NodeAccess? access = asset.Record.Access;
 		if (access?.Write is not true)
 		{
-			return (null, Refuse(RejectionKind.Forbidden, "Your Magnolia user may not change this asset. Nothing was changed."));
+			return (null, Refuse(RejectionKind.Authorization, "Your Magnolia user may not change this asset. Nothing was changed."));
 		}
 
 		return (asset, null);

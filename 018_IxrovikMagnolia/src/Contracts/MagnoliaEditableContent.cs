@@ -29,8 +29,8 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
 
     internal static IReadOnlyList<StoreOperationCapability> Operations { get; } = new StoreOperationCapability[]
     {
-        new(ContentOperation.UpdateContent, OperationGuarantee.Certain),
-        new(ContentOperation.UpdateMadeContent, OperationGuarantee.Certain),
+        new(ContentOperation.Save, OperationGuarantee.Atomic),
+        new(ContentOperation.Undo, OperationGuarantee.Atomic),
     }.Concat(MagnoliaContentMedia.Declared)
      .Concat(MagnoliaComposition.Declared)
      .Concat(MagnoliaContentMutations.Declared)
@@ -203,14 +203,14 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         // The view answered the holder's revision (MagnoliaPartRevision), so the save checks exactly what the
         // editor holds.
         if (!MagnoliaPartRevision.TryParseAbsent(expected, out ItemToken holderToken) || !NamesNode(holderToken, part.Holder.Address))
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Malformed);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
         if (part.Holder.Record.Access?.Write != true)
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.PermissionDenied, WriteDeniedReason + " Nothing was saved.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Authorization, WriteDeniedReason + " Nothing was saved.");
         string? otherLanguage = OtherLocaleReason(node, reference.Locale);
-        if (otherLanguage != null) return MagnoliaWriteAnswers.Refuse(RejectionKind.InvalidPosition, otherLanguage + " Nothing was saved.");
+        if (otherLanguage != null) return MagnoliaWriteAnswers.Refuse(RejectionKind.Structural, otherLanguage + " Nothing was saved.");
         // A patch that touches no field succeeds without a write and keeps the caller's token.
         if (patch.TouchedFields.Count == 0)
-            return Unchanged(reference, node, expected, ContentOperation.UpdateContent);
+            return Unchanged(reference, node, expected, ContentOperation.Save);
         (IReadOnlyList<MagnoliaPropertyChange> values, MutationOutcome.Rejected? rejected) = await MagnoliaFieldWrites
             .EncodeAsync(_reads, _reader, node, patch, reference.Locale, cancellationToken, false).ConfigureAwait(false);
         if (rejected != null) return rejected;
@@ -218,9 +218,9 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         // remove in a node that does not exist yet.
         MagnoliaPropertyChange[] named = values.Where(change => change.After != null).ToArray();
         if (named.Length == 0)
-            return Unchanged(reference, node, expected, ContentOperation.UpdateContent, "Nothing was written: the part holds no values in this language yet.");
+            return Unchanged(reference, node, expected, ContentOperation.Save, "Nothing was written: the part holds no values in this language yet.");
         // The holder's token fences the write, because the part node does not exist yet.
-        return await MakeAsync(reference, node, holderToken, named, ContentOperation.UpdateContent, cancellationToken).ConfigureAwait(false);
+        return await MakeAsync(reference, node, holderToken, named, ContentOperation.Save, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Writes the values of a part Magnolia holds no node for, together with the missing step nodes under
@@ -288,7 +288,7 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         // The receipt is refused when the part has no address, or when it is still absent and its
         // holder differs from the one the receipt names.
         if (part?.Address == null || (!part.Holder.Address.Equals(payload.HolderAddress) && part.Stored == null))
-            return new MutationOutcome.Rejected(RejectionKind.InvalidUndo, "This receipt was not issued for this Magnolia part.", null);
+            return new MutationOutcome.Rejected(RejectionKind.Validation, "This receipt was not issued for this Magnolia part.", null);
         if (!payload.Made)
         {
             // Remaking needs the part still absent and an absent-part token. Otherwise the
@@ -297,16 +297,16 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
             if (part.Stored != null || !MagnoliaPartRevision.TryParseAbsent(expected, out ItemToken holderToken))
                 return new MutationOutcome.Conflict(MagnoliaItemRevision.Of(part.Stored?.Record ?? part.Holder.Record)?.ToToken(), ContentRevisionConflictKind.Changed);
             if (payload is { Export: not null, Node: not null }) return await ReimportAsync(reference, node, holderToken, payload, cancellationToken).ConfigureAwait(false);
-            return await MakeAsync(reference, node!, holderToken, payload.Changes, ContentOperation.UpdateMadeContent, cancellationToken).ConfigureAwait(false);
+            return await MakeAsync(reference, node!, holderToken, payload.Changes, ContentOperation.Undo, cancellationToken).ConfigureAwait(false);
         }
         MagnoliaNode? stored = part.Stored;
         // Removing a made part needs the stored node to be exactly the one the receipt recorded.
         if (stored == null || payload.NodeAddress == null || !stored.Address.Equals(payload.NodeAddress))
             return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
         if (!MagnoliaItemRevision.TryParse(expected, out MagnoliaItemRevision? fenced) || !fenced!.Names(stored.Address))
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Malformed);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
         if (stored.Record.Access?.Write != true)
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.PermissionDenied, WriteDeniedReason + " Nothing was saved.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Authorization, WriteDeniedReason + " Nothing was saved.");
         ContentRef exact = reference.WithVersion(VersionSelector.Unversioned).WithNativeId(NativeIdOf(node!));
         MutationSendResult<MutationAnswer> sent = await _writes.RunAsync(stored.Address, fenced.Item, "write", new WriteRequest(stored.Address.Workspace,
             stored.Address.Uuid, new Dictionary<string, PropertyWrite>(), [fenced.Item.ToString()], null, null, true, null), _reader.User,
@@ -315,7 +315,7 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         MagnoliaPartInfo forgotten = part;
         ForgetPart(forgotten, (sent as MutationSendResult<MutationAnswer>.Answered)?.Answer.Owner);
         if (sent is not MutationSendResult<MutationAnswer>.Answered answered)
-            return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.UpdateMadeContent, "item", true);
+            return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.Undo, "item", true);
         ContentChangeFeed.Report(_changes, ContentChangeFeed.OwnSave(exact, payload.Changes.Select(change =>
             new ChangeFieldValue(change.FieldId, change.SpelledAfter, null, true)),
             new ChangeImage(part.Field.Name, stored.Path, Guid.Empty, part.Field.PartTypeKey, false), _changes?.BackendId));
@@ -323,7 +323,7 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         // replay.
         ItemToken? withoutPart = answered.Answer.ItemTokenOf(payload.Workspace, payload.Holder);
         if (withoutPart == null)
-            return new MutationOutcome.Succeeded(new MutationReceipt(ContentOperation.UpdateMadeContent, exact,
+            return new MutationOutcome.Succeeded(new MutationReceipt(ContentOperation.Undo, exact,
                 new UndoAvailability.Unavailable("Magnolia confirmed the removal without naming the revision it left; reload this part."), null, null, true,
                 ["Reload this part before its next save."]));
         RevisionToken revision = MagnoliaPartRevision.Absent(withoutPart);
@@ -332,7 +332,7 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         // The undo of a removal carries the export Magnolia returned, so a later replay can
         // re-import the node instead of rebuilding it from values.
         MagnoliaPartPayload undo = payload with { Kind = "magnolia-part-unmade", Export = export?.Data, Position = export?.Position };
-        return new MutationOutcome.Succeeded(new MutationReceipt(ContentOperation.UpdateMadeContent, exact, new UndoAvailability.Available(revision.Value), revision, undo.Format(), true, null));
+        return new MutationOutcome.Succeeded(new MutationReceipt(ContentOperation.Undo, exact, new UndoAvailability.Available(revision.Value), revision, undo.Format(), true, null));
     }
 
     /// <summary>Puts a removed part node back under its holder from the export its removal kept.</summary>
@@ -353,21 +353,21 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         MagnoliaPartInfo forgotten = part;
         ForgetPart(forgotten, (sent as MutationSendResult<MutationAnswer>.Answered)?.Answer.Owner);
         if (sent is not MutationSendResult<MutationAnswer>.Answered answered)
-            return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.UpdateMadeContent, "item", true);
+            return MagnoliaWriteAnswers.Of(sent, exact, ContentOperation.Undo, "item", true);
         ChangeImage image = new(part.Field.Name, string.Concat(part.Holder.Path, "/", payload.Name),
             Guid.Empty, part.Field.PartTypeKey, false);
         ContentChangeFeed.Report(_changes, ContentChangeFeed.OwnSave(exact, payload.Changes.Select(change =>
             new ChangeFieldValue(change.FieldId, null, change.SpelledAfter, false)), image, _changes?.BackendId));
         ItemToken? token = answered.Answer.ItemTokenOf(holder.Workspace, payload.Node!);
         if (token == null)
-            return new MutationOutcome.Succeeded(new MutationReceipt(ContentOperation.UpdateMadeContent, exact,
+            return new MutationOutcome.Succeeded(new MutationReceipt(ContentOperation.Undo, exact,
                 new UndoAvailability.Unavailable("Magnolia confirmed the put-back without naming the part's revision; reload this part."), null, null, true,
                 ["Reload this part before its next save."]));
         RevisionToken revision = new MagnoliaItemRevision(token, null).ToToken();
         // Once re-imported, the part is "made" again. Its undo removes the node, so the export and
         // position are cleared.
         MagnoliaPartPayload undo = payload with { Kind = "magnolia-part-made", Export = null, Position = null };
-        return new MutationOutcome.Succeeded(new MutationReceipt(ContentOperation.UpdateMadeContent, exact, new UndoAvailability.Available(revision.Value), revision, undo.Format(), true, null));
+        return new MutationOutcome.Succeeded(new MutationReceipt(ContentOperation.Undo, exact, new UndoAvailability.Available(revision.Value), revision, undo.Format(), true, null));
     }
 
     private void ForgetPart(MagnoliaPartInfo part, MutationOwner? owner)
@@ -404,14 +404,14 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         MutationOutcome? rejected = Writable(node, reference, expected);
         if (rejected != null) return rejected;
         if (patch.TouchedFields.Count == 0)
-            return Unchanged(reference, node!, expected, ContentOperation.UpdateContent);
+            return Unchanged(reference, node!, expected, ContentOperation.Save);
         (IReadOnlyList<MagnoliaPropertyChange> changes, MutationOutcome.Rejected? refused) = await MagnoliaFieldWrites.EncodeAsync(_reads, _reader, node!, patch, reference.Locale, cancellationToken, false).ConfigureAwait(false);
         if (refused != null) return refused;
         // When the encoded values already equal Magnolia's, nothing is sent and the same token is
         // handed back.
         if (changes.Count == 0)
-            return Unchanged(reference, node!, expected, ContentOperation.UpdateContent, "Nothing was written: Magnolia already holds these values.");
-        return await WriteAsync(reference, node!, expected, changes, ContentOperation.UpdateContent, cancellationToken).ConfigureAwait(false);
+            return Unchanged(reference, node!, expected, ContentOperation.Save, "Nothing was written: Magnolia already holds these values.");
+        return await WriteAsync(reference, node!, expected, changes, ContentOperation.Save, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>A replay of a save receipt: writes every Before side of the receipt's changes back.</summary>
@@ -425,14 +425,14 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         if (rejected != null) return rejected;
         MagnoliaNode node = read!;
         if (!node.Address.Equals(payload.Node))
-            return new MutationOutcome.Rejected(RejectionKind.InvalidUndo, "This receipt was not issued for this Magnolia item.", null);
+            return new MutationOutcome.Rejected(RejectionKind.Validation, "This receipt was not issued for this Magnolia item.", null);
         // File changes reverse against the file child node as it now stands. Property changes
         // write the old Before back, and take the current value as their new Before so the undo
         // can itself be undone.
         MagnoliaPropertyChange[] reversed = payload.Changes.Select(change => change.File is { } file
             ? change with { File = file.Reversed(FileNodeOf(node, change.Property)) }
             : change with { Before = MagnoliaFieldWrites.WriteOf(node.Property(change.Property)), After = change.Before }).ToArray();
-        return await WriteAsync(reference, node, expected, reversed, ContentOperation.UpdateMadeContent, cancellationToken).ConfigureAwait(false);
+        return await WriteAsync(reference, node, expected, reversed, ContentOperation.Undo, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>A save or a replay of one: write exactly <paramref name="changes"/>' After sides, fenced by the
@@ -484,8 +484,8 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
         ContentChangeFeed.Report(_changes, stated
             ? ContentChangeFeed.OwnSave(exact, changes.Select(change => new ChangeFieldValue(change.FieldId, change.SpelledBefore, change.SpelledAfter, change.Removes)), touched, _changes?.BackendId)
             // Without the replaced values, only the coordinate is reported.
-            : new ChangeNotice(exact.ToAddress(), exact.Locale, null, ContentChangeKind.Completed,
-                new ChangeObservation(ChangeOrigin.Own, null, touched), _changes?.BackendId));
+            : new ChangeNotice(exact.ToAddress(), exact.Locale, null, ContentChangeKind.Saved,
+                new ChangeObservation(ChangeOrigin.Local, null, touched), _changes?.BackendId));
         string[] confirmed = answered.Recovered
             ? ["Magnolia's answer to this save was lost on the way; Ixrovik asked Magnolia and it confirmed the save."]
             : [];
@@ -544,45 +544,45 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
     private MutationOutcome? Before(ContentRef reference, RevisionToken expected)
     {
         if (reference.IsMoving)
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.InvalidPosition, "A write names an exact coordinate; reload and save against the selector the view answered with.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Structural, "A write names an exact coordinate; reload and save against the selector the view answered with.");
         if (!StringComparer.Ordinal.Equals(reference.StoreId, _reads.StoreId))
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.InvalidPosition, "This coordinate does not belong to this Magnolia mount.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Structural, "This coordinate does not belong to this Magnolia mount.");
         if (!ContentRefGate.NamesLocale(reference))
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.InvalidPosition, "A Magnolia site has no unnamed language to write in; name one of its languages (a shared value is written in any of them).");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Structural, "A Magnolia site has no unnamed language to write in; name one of its languages (a shared value is written in any of them).");
         if (!_reads.Schema.Declares(reference.Locale))
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.InvalidPosition, $"This Magnolia site has no language '{reference.Locale}'.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Structural, $"This Magnolia site has no language '{reference.Locale}'.");
         if (_reads.Roots.IsRoot(reference.ItemId))
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.InvalidPosition, "A workspace of the Magnolia site has no fields to write.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Structural, "A workspace of the Magnolia site has no fields to write.");
         if (!_reader.Reads)
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.PermissionDenied, NoPersonReason + " Nothing was saved.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Authorization, NoPersonReason + " Nothing was saved.");
         // A part Magnolia holds no node for is fenced by its holder's revision (MagnoliaPartRevision).
         if (MagnoliaPartRevision.TryParseAbsent(expected, out _)) return null;
         if (!MagnoliaItemRevision.TryParse(expected, out var parsed))
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Malformed);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
         // A node already known for this item must be the one the token names.
         NodeAddress? known = _reads.Identities.Known(reference.ItemId);
         // If the identity map already knows this item's node, a token naming any other node counts
         // as malformed, not as a conflict.
-        if (known != null && !parsed!.Names(known)) return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Malformed);
+        if (known != null && !parsed!.Names(known)) return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
         return null;
     }
 
     private MutationOutcome? Writable(MagnoliaNode? node, ContentRef reference, RevisionToken expected)
     {
         if (node == null)
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.InvalidPosition, "This item no longer exists in Magnolia, or your Magnolia user may not read it. Nothing was saved.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Structural, "This item no longer exists in Magnolia, or your Magnolia user may not read it. Nothing was saved.");
         if (!IsItem(node))
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.InvalidPosition, "This Magnolia node has no fields of its own to write.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Structural, "This Magnolia node has no fields of its own to write.");
         // The token names this node, and carries a composition exactly when the node is a page.
         if (!MagnoliaItemRevision.TryParse(expected, out var parsed) || !parsed!.Names(node.Address) ||
             (parsed.Composition != null) != (node.Kind == MagnoliaNodeKind.Page))
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Malformed);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
         if (node.Record.Access?.Write != true)
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.PermissionDenied, WriteDeniedReason + " Nothing was saved.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Authorization, WriteDeniedReason + " Nothing was saved.");
         // Another language's part is not this language's to write.
         string? otherLanguage = OtherLocaleReason(node, reference.Locale);
         if (otherLanguage != null)
-            return MagnoliaWriteAnswers.Refuse(RejectionKind.InvalidPosition, otherLanguage + " Nothing was saved.");
+            return MagnoliaWriteAnswers.Refuse(RejectionKind.Structural, otherLanguage + " Nothing was saved.");
         return null;
     }
 

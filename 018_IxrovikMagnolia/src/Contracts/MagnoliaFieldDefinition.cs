@@ -71,11 +71,11 @@ internal sealed record MagnoliaFieldDefinition(
 
 	/// <summary>The content-field kind: structured for a structured field whose parts are edited, else the kind the connector's kind maps to (<see cref="MagnoliaFieldKinds"/>).</summary>
 	public ContentFieldKind Kind => Structured is { IsEdited: true }
-		? ContentFieldKind.Structured
+		? ContentFieldKind.Layout
 		: MagnoliaFieldKinds.Of(ConnectorKind);
 
 	/// <summary>True when this field is a structured composite.</summary>
-	public bool IsComposed => Kind == ContentFieldKind.Structured;
+	public bool IsComposed => Kind == ContentFieldKind.Layout;
 
 	/// <summary>The property this field's value is saved to: its own name for a part field, else the schema's property for the name, localization, and locale.</summary>
 	public string PropertyIn(MagnoliaSchema schema, string locale) =>
@@ -122,12 +122,12 @@ internal sealed record MagnoliaFieldDefinition(
 				?? (Structured is { IsEdited: false } unsupported ? unsupported.Reason : null)
 				?? (Structured is { IsEdited: true } ? "A structured field's parts are edited as its slot's items, not as one value." : null)
 				?? MagnoliaFieldKinds.ReasonOf(ConnectorKind)
-				?? (Kind == ContentFieldKind.MediaSelection && Link is null
+				?? (Kind == ContentFieldKind.ReferenceList && Link is null
 					? "Magnolia's connector does not state which workspace this link list names items of (a connector before its link facts); Ixrovik shows it read-only. Update the Ixrovik connector in Magnolia, or edit it in Magnolia."
 					: null)
-				?? (Kind == ContentFieldKind.FileBinary && File is null
+				?? (Kind == ContentFieldKind.Attachment && File is null
 					? "Magnolia's connector does not state where this upload field keeps its file (it keeps it on the item itself, or the connector predates upload fields); Ixrovik shows it read-only. Edit it in Magnolia."
-					: Kind == ContentFieldKind.FileBinary && File is { Writable: false }
+					: Kind == ContentFieldKind.Attachment && File is { Writable: false }
 						? "This Magnolia upload field keeps its file in a node of a reserved name; Ixrovik shows it read-only. Edit it in Magnolia."
 					: ReadOnly ? "Magnolia's form shows this field read-only." : null);
 		}

@@ -12,18 +12,18 @@ internal static class MagnoliaFieldKinds
 	/// <summary>The kind the connector reports, else <see cref="ContentFieldKind.Unknown"/> (read-only).</summary>
 	public static ContentFieldKind Of(string kind) => kind switch
 	{
-		"text" => ContentFieldKind.ShortText,
-		"multilineText" => ContentFieldKind.LongText,
+		"text" => ContentFieldKind.Text,
+		"multilineText" => ContentFieldKind.MultilineText,
 		"richText" => ContentFieldKind.RichText,
 		"boolean" => ContentFieldKind.Boolean,
 		"date" => ContentFieldKind.Date,
 		"dateTime" => ContentFieldKind.DateTime,
 		"number" => ContentFieldKind.Number,
-		"reference" => ContentFieldKind.MediaReference,
-		"referenceList" => ContentFieldKind.MediaSelection,
+		"reference" => ContentFieldKind.Reference,
+		"referenceList" => ContentFieldKind.ReferenceList,
 		"image" => ContentFieldKind.Image,
-		"textList" => ContentFieldKind.StringSelection,
-		"attachment" => ContentFieldKind.FileBinary,
+		"textList" => ContentFieldKind.TextList,
+		"attachment" => ContentFieldKind.Attachment,
 		_ => ContentFieldKind.Unknown,
 	};
 

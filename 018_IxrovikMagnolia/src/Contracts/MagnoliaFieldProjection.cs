@@ -88,7 +88,7 @@ internal static class MagnoliaFieldProjection
         var schema = reads.Schema;
 
         // An upload is read together with its file node.
-        if (field.Kind == ContentFieldKind.File)
+        if (field.Kind == ContentFieldKind.Attachment)
         {
             return UploadFieldOf(node, field, reads, locale, includeNative, includeOrigin);
         }
@@ -115,7 +115,7 @@ internal static class MagnoliaFieldProjection
 
         // A reference selection's answer value is its raw native value, replacing whatever the
         // codec decoded, even when the codec did not cover it.
-        if (field.Kind == ContentFieldKind.ReferenceSelection && value is not null)
+        if (field.Kind == ContentFieldKind.NativeText && value is not null)
         {
             canonical = MagnoliaValueCodec.Native(value);
         }
@@ -136,7 +136,7 @@ internal static class MagnoliaFieldProjection
         // Where the value comes from: the node's own store, or the type's default for an
         // empty property.
         var origin = includeOrigin
-            ? empty ? FieldValueOrigin.TypeDefault : FieldValueOrigin.NodeStore
+            ? empty ? FieldValueOrigin.TypeDefault : FieldValueOrigin.Own
             : (FieldValueOrigin?)null;
 
         return new FieldValue(
@@ -178,7 +178,7 @@ internal static class MagnoliaFieldProjection
             null,
             includeNative && fileNode is not null ? $"{node.Workspace}:{fileNode.Uuid}" : null,
             asset,
-            includeOrigin ? (fileNode is null ? FieldValueOrigin.TypeDefault : FieldValueOrigin.NodeStore) : (FieldValueOrigin?)null,
+            includeOrigin ? (fileNode is null ? FieldValueOrigin.TypeDefault : FieldValueOrigin.Own) : (FieldValueOrigin?)null,
             null);
     }
 
@@ -192,11 +192,11 @@ internal static class MagnoliaFieldProjection
     {
         foreach (var field in DefinitionsOf(node, type, schema).Where(static f =>
             f.Kind is ContentFieldKind.RichText or ContentFieldKind.Image
-            or ContentFieldKind.Reference or ContentFieldKind.ReferenceList or ContentFieldKind.File))
+            or ContentFieldKind.Reference or ContentFieldKind.ReferenceList or ContentFieldKind.Attachment))
         {
             // Uploads resolve their own targets, including the file node, so the per-locale
             // property reading below does not apply to them.
-            if (field.Kind == ContentFieldKind.File)
+            if (field.Kind == ContentFieldKind.Attachment)
             {
                 foreach (var target in MagnoliaUploadFields.TargetsOf(node, field, schema))
                 {

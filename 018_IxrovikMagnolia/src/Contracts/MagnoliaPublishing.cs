@@ -138,8 +138,8 @@ internal sealed class MagnoliaPublishing : IContentPublishing
         // and 2 is published. Any other code, or no record at all, is Unknown.
         return node.Record.Activation?.Code switch
         {
-            0 => ContentPublishState.NotPublished,
-            1 => ContentPublishState.PublishedWithChanges,
+            0 => ContentPublishState.Draft,
+            1 => ContentPublishState.Changed,
             2 => ContentPublishState.Published,
             _ => ContentPublishState.Unknown,
         };
@@ -164,14 +164,14 @@ internal sealed class MagnoliaPublishing : IContentPublishing
             // node, names no revision of it.
             if (!MagnoliaItemRevision.TryParse(expected, out fence) || !fence.Names(node.Address)
                 || (fence.Composition is null) == (node.Kind == MagnoliaNodeKind.Page))
-                return new MutationOutcome.Conflict(currentToken: null, ContentRevisionConflictKind.Unrecognized);
+                return new MutationOutcome.Conflict(currentToken: null, ContentRevisionConflictKind.NotIssuedForItem);
         }
 
         // The item's own record is checked before any job is started, so a publish that is known
         // to be denied never reaches Magnolia.
         var access = node.Record.Access?.Publish;
         if (access is { Allowed: false })
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 RefusedBecause(access.Reasons) + " " + NothingPublished);
 
         var exact = Exact(reference, node);
@@ -180,7 +180,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
                 new PublishRequest(node.Workspace, node.Address.Uuid,
                     request.IncludeDescendants, fence is null ? null : [fence.Item.ToString()]),
                 _reader.User, cancellationToken)).ConfigureAwait(false);
-        return await AnswerAsync(outcome, node, exact, ContentOperation.PublishItem,
+        return await AnswerAsync(outcome, node, exact, ContentOperation.Publish,
             unfenced: fence is null, cancellationToken).ConfigureAwait(false);
     }
 
@@ -199,7 +199,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
 
         var access = node.Record.Access?.Publish;
         if (access is { Allowed: false })
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 RefusedBecause(access.Reasons) + " " + NothingUnpublished);
 
         var exact = Exact(reference, node);
@@ -210,7 +210,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
                 _jobs.RunAsync(node.Address, "unpublish",
                     new UnpublishRequest(node.Workspace, node.Address.Uuid),
                     _reader.User, cancellationToken)).ConfigureAwait(false);
-        return await AnswerAsync(outcome, node, exact, ContentOperation.UnpublishItem,
+        return await AnswerAsync(outcome, node, exact, ContentOperation.Unpublish,
             unfenced: false, cancellationToken).ConfigureAwait(false);
     }
 
@@ -259,7 +259,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
     private async Task<MutationOutcome> AnswerAsync(MagnoliaJobOutcome outcome, MagnoliaNode node,
         ContentRef exact, ContentOperation operation, bool unfenced, CancellationToken cancellationToken)
     {
-        var publish = operation == ContentOperation.PublishItem;
+        var publish = operation == ContentOperation.Publish;
         var nothing = publish ? NothingPublished : NothingUnpublished;
         switch (outcome)
         {
@@ -267,7 +267,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
                 return RefusedOutcome(refused.Refusal, node, publish, nothing);
             case MagnoliaJobOutcome.NotStarted notStarted:
                 // The record is withdrawn by RunJobAsync.
-                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.ProviderFailure,
+                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                     notStarted.Reason + " " + nothing);
             case MagnoliaJobOutcome.Unknown unknown:
                 // Forgotten, so a next read asks Magnolia again.
@@ -391,9 +391,9 @@ internal sealed class MagnoliaPublishing : IContentPublishing
                 }
 
                 if (failure?.Refusal == "publish-denied")
-                    return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+                    return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                         RefusedBecause(failure.Reasons) + " " + nothing);
-                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.ProviderFailure,
+                return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                     $"Magnolia's {(publish ? "publish" : "unpublish")} job {ended.JobId} ended "
                     + $"{job.State} ({Describe(failure)}). {nothing}");
         }
@@ -406,10 +406,10 @@ internal sealed class MagnoliaPublishing : IContentPublishing
         MagnoliaNode node, bool publish, string nothing)
     {
         if (refused.Is("publish-denied"))
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 RefusedBecause(refused.BodyAs<RefusalAnswer>()?.Reasons) + " " + nothing);
         if (refused.Is("type-not-allowed"))
-            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.ProviderFailure,
+            return MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"Magnolia does not {(publish ? "publish" : "unpublish")} this node on its own "
                 + "(type-not-allowed). " + nothing);
         return MagnoliaWriteAnswers.Refused(refused, "item", node.Kind != MagnoliaNodeKind.Folder);
@@ -547,11 +547,11 @@ internal sealed class MagnoliaPublishing : IContentPublishing
             return refusal;
         // The root refusal is a provider failure. A user who cannot read gets a Refused answer.
         return _reads.Roots.IsRoot(reference.ItemId)
-                   ? MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.ProviderFailure,
+                   ? MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                        $"A workspace of the Magnolia site is not published on its own. {nothing}")
                : _reader.Reads
                    ? null
-                   : MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+                   : MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                        "Magnolia is edited only as your own linked Magnolia user; open this item in your own view. " + nothing);
     }
 
@@ -564,15 +564,15 @@ internal sealed class MagnoliaPublishing : IContentPublishing
     {
         var node = await _reads.NodeAsync(_reader, reference.ItemId, cancellationToken).ConfigureAwait(false);
         if (node is null)
-            return (null!, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.ProviderFailure,
+            return (null!, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 "This item no longer exists in Magnolia, or your Magnolia user may not read it. " + nothing));
         // A component is caught before the general tree-item check, so it gets the more specific
         // advice to publish its page.
         if (node.Kind == MagnoliaNodeKind.Component)
-            return (null!, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.ProviderFailure,
+            return (null!, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"A component is published with its page: {verb} the page that holds it. {nothing}"));
         if (!node.IsTreeItem || node.Kind == MagnoliaNodeKind.Folder)
-            return (null!, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.ProviderFailure,
+            return (null!, MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 $"Magnolia does not {verb} this node on its own. {nothing}"));
         return (node, null);
     }
@@ -640,10 +640,10 @@ internal sealed class MagnoliaPublishing : IContentPublishing
     /// <summary>What this provider's publishing responsibility carries onto the provider matrix.</summary>
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
-        new StoreOperationCapability(ContentOperation.PublishItem, OperationGuarantee.VerifiedReadBack),
+        new StoreOperationCapability(ContentOperation.Publish, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.ReadPublishState, OperationGuarantee.Atomic),
-        new StoreOperationCapability(ContentOperation.UnpublishItem, OperationGuarantee.VerifiedReadBack),
-        new StoreOperationCapability(ContentOperation.RecallPublicationSchedule, OperationGuarantee.VerifiedReadBack),
+        new StoreOperationCapability(ContentOperation.Unpublish, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.SchedulePublication, OperationGuarantee.Atomic),
     ];
 
     /// <summary>The account's one publish target.</summary>

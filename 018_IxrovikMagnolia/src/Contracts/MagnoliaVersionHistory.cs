@@ -174,25 +174,25 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 		var reader = _reader.For(person);
 		if (reader is null)
 		{
-			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotPermitted, NotRead().Message + " " + NothingRestored));
+			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization, NotRead().Message + " " + NothingRestored));
 		}
 
 		// An item of this mount, not its root, in a language its site declares.
 		if (!ContentRefGate.Serves(_reads.StoreId, item) || _reads.Roots.IsRoot(item.ItemId) || !_reads.Schema.Declares(item.Locale))
 		{
-			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Malformed, "Name an item of this Magnolia mount in one of its site's languages. " + NothingRestored));
+			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation, "Name an item of this Magnolia mount in one of its site's languages. " + NothingRestored));
 		}
 
 		// The expected revision must be this item's, wherever the item's address is known.
 		if (!MagnoliaItemRevision.TryParse(expectedRevision, out var fence) || (_reads.Identities.Known(item.ItemId) is { } onItem && !fence.Names(onItem)))
 		{
-			return new VersionRestoreResult(new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Mismatch));
+			return new VersionRestoreResult(new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem));
 		}
 
 		var (node, readRefused) = await ItemAsync(reader, item, cancellationToken).ConfigureAwait(false);
 		if (readRefused is not null)
 		{
-			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Malformed, readRefused.Message + " " + NothingRestored));
+			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation, readRefused.Message + " " + NothingRestored));
 		}
 
 		// The fence must name the item read, and be a page's fence exactly when the item is a page.
@@ -202,13 +202,13 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 		// component, or the reverse, is a mismatch even when the address agrees.
 		if (!fence.Names(node.Address) || (fence.Composition is null) == page)
 		{
-			return new VersionRestoreResult(new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Mismatch));
+			return new VersionRestoreResult(new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem));
 		}
 
 		var name = NameOf(versionId, node.Address);
 		if (name is null)
 		{
-			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Malformed, "This is not a version of this item. " + NothingRestored));
+			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation, "This is not a version of this item. " + NothingRestored));
 		}
 
 		if (name == DraftName)
@@ -251,9 +251,9 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 			exact.ToAddress(),
 			exact.Locale,
 			null,
-			ContentChangeKind.Updated,
+			ContentChangeKind.Saved,
 			new ChangeObservation(
-				ChangeOrigin.Direct,
+				ChangeOrigin.Local,
 				null,
 				new ChangeImage(node.Name, node.Path, Guid.Empty, _reads.Types.TypeOf(node).Key, page),
 				default,
@@ -282,7 +282,7 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 
 		// A restore is undone only by restoring another version.
 		var receipt = new MutationReceipt(
-			ContentOperation.Other,
+			ContentOperation.Restore,
 			exact,
 			new UndoAvailability.Unavailable("A restored version is undone by restoring another version."),
 			revision?.ToToken(),
@@ -458,7 +458,7 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 		// nothing to hold the fence against.
 		if (onNow is null || MagnoliaItemRevision.Of(onNow.Record) is not { } current)
 		{
-			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Malformed, "This item no longer exists in Magnolia, or your Magnolia user may not read it. " + NothingRestored));
+			return new VersionRestoreResult(MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation, "This item no longer exists in Magnolia, or your Magnolia user may not read it. " + NothingRestored));
 		}
 
 		// The draft is judged against the item as it stands: a fence taken before the item
@@ -467,12 +467,12 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 		{
 			// The conflict carries the revision read now, so the person can reload against it
 			// without another read.
-			return new VersionRestoreResult(new MutationOutcome.Conflict(current.ToToken(), ContentRevisionConflictKind.Stale));
+			return new VersionRestoreResult(new MutationOutcome.Conflict(current.ToToken(), ContentRevisionConflictKind.Changed));
 		}
 
 		var refreshed = item.WithVersion(VersionSelector.Unversioned).WithNativeId(node.Address.ToString());
 		var receipt = new MutationReceipt(
-			ContentOperation.Other,
+			ContentOperation.Restore,
 			refreshed,
 			new UndoAvailability.Unavailable("A restored version is undone by restoring another version."),
 			current.ToToken(),
@@ -791,17 +791,17 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 			MutationOutcome? refusal = refused.Refusal switch
 			{
 				"structure-differs"
-					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Malformed, "This version's areas or components differ from the item's now (added, removed, moved or of another template). A restore of one language cannot bring them back, because every language shares them (structure-differs). Nothing was restored."),
+					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation, "This version's areas or components differ from the item's now (added, removed, moved or of another template). A restore of one language cannot bring them back, because every language shares them (structure-differs). Nothing was restored."),
 				"shared-value-denied"
 					=> SharedValueDenied(refused.BodyAs<RefusalAnswer>()?.Field),
 				"descendant-denied"
-					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotPermitted, "This version holds content your Magnolia user may not read (descendant-denied), so it is not restored. Nothing was restored."),
+					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization, "This version holds content your Magnolia user may not read (descendant-denied), so it is not restored. Nothing was restored."),
 				"not-found"
-					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Malformed, "This is not a version of this item (Magnolia may have pruned it), or your Magnolia user may no longer read the item. Nothing was restored."),
+					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation, "This is not a version of this item (Magnolia may have pruned it), or your Magnolia user may no longer read the item. Nothing was restored."),
 				"bad-request"
-					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Malformed, "Magnolia did not take this restore in " + exact.Locale + " (bad-request). Nothing was restored."),
+					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Validation, "Magnolia did not take this restore in " + exact.Locale + " (bad-request). Nothing was restored."),
 				"access-denied"
-					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotPermitted, "Your Magnolia user may not change this item's values in this language (access-denied). Nothing was restored."),
+					=> MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization, "Your Magnolia user may not change this item's values in this language (access-denied). Nothing was restored."),
 				_ => null,
 			};
 			if (refusal is not null)
@@ -815,18 +815,18 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 				var where = field ?? "a shared value";
 				var reasons = new FieldRejection(where, shared);
 				return new MutationOutcome.Rejected(
-					MutationOutcome.RejectionKind.NotPermitted,
+					MutationOutcome.RejectionKind.Authorization,
 					"This version holds another value in '" + where + "', " + shared + " (shared-value-denied); restoring it would change it. " + NothingRestored,
 					[reasons]);
 			}
 		}
 
-		var verdict = MagnoliaWriteAnswers.Of(result, exact, ContentOperation.Other, "item", !page);
+		var verdict = MagnoliaWriteAnswers.Of(result, exact, ContentOperation.Restore, "item", !page);
 
 		// A stale conflict on a page names no current revision: the page is read again, and
 		// the conflict carries the revision it holds now, when it can be read.
 		if (page
-			&& verdict is MutationOutcome.Conflict { CurrentRevision: null, Kind: ContentRevisionConflictKind.Stale } stale
+			&& verdict is MutationOutcome.Conflict { CurrentRevision: null, Kind: ContentRevisionConflictKind.Changed } stale
 			&& await _reads.FreshAsync(reader, node.Address, cancellationToken).ConfigureAwait(false) is { } onNow
 			&& MagnoliaItemRevision.Of(onNow.Record) is { } current)
 		{
@@ -837,7 +837,7 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 	}
 
 	private static VersionHistoryRefusal NotRead()
-		=> new(VersionHistoryRefusalReason.NotRead, "This Magnolia view reads for another person: Magnolia's versions are read as your own linked Magnolia user.");
+		=> new(VersionHistoryRefusalReason.Unauthorized, "This Magnolia view reads for another person: Magnolia's versions are read as your own linked Magnolia user.");
 
 	private static VersionHistoryRefusal NoSuchVersion()
 		=> NotFound("This item has no such version in Magnolia.");
@@ -857,9 +857,9 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 		=> refused.Refusal switch
 		{
 			"not-found" or "workspace-not-allowed" => NotFound("This item no longer exists in Magnolia, or your Magnolia user may not read it."),
-			"descendant-denied" => new VersionHistoryRefusal(VersionHistoryRefusalReason.NotRead, "This item's versions hold content your Magnolia user may not read, so they are not shown (Magnolia does not filter a version by your rights)."),
-			"subject-unknown" or "subject-disabled" => new VersionHistoryRefusal(VersionHistoryRefusalReason.SubjectNotResolvable, "Magnolia does not know your linked Magnolia user as an active user (" + refused.Refusal + "): link your Magnolia user again."),
-			"subject-required" or "subject-privileged" or "subject-not-enabled" => new VersionHistoryRefusal(VersionHistoryRefusalReason.NotRead, "Magnolia does not let Ixrovik act as your linked Magnolia user (" + refused.Refusal + ")."),
+			"descendant-denied" => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, "This item's versions hold content your Magnolia user may not read, so they are not shown (Magnolia does not filter a version by your rights)."),
+			"subject-unknown" or "subject-disabled" => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, "Magnolia does not know your linked Magnolia user as an active user (" + refused.Refusal + "): link your Magnolia user again."),
+			"subject-required" or "subject-privileged" or "subject-not-enabled" => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, "Magnolia does not let Ixrovik act as your linked Magnolia user (" + refused.Refusal + ")."),
 			_ => Unavailable(),
 		};
 }

@@ -42,7 +42,7 @@ internal static class MagnoliaFieldWrites
         // Unknown names are refused as a group before any per-field check, so later lookups into
         // definitions cannot miss.
         if (unknown.Length > 0)
-            return (null, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Invalid,
+            return (null, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation,
                 $"This Magnolia item has no field {string.Join(", ", unknown.Select(name => $"'{name}'"))}. " +
                 $"Nothing was saved.",
                 unknown.Select(name => new FieldRejection(name, "This item has no field of that name.")).ToArray()));
@@ -60,7 +60,7 @@ internal static class MagnoliaFieldWrites
 
             // A file is several properties, which MagnoliaValueCodec does not read, so it is judged by
             // its own reader.
-            refusal ??= definition.Kind == ContentFieldKind.File
+            refusal ??= definition.Kind == ContentFieldKind.Attachment
                 ? MagnoliaUploadFields.Read(node, definition, reads.Schema, locale, reads.StoreId,
                     reads.Identities.Known).Refusal
                 : MagnoliaValueCodec.Read(definition, stored, reads.StoreId, reads.Identities.Known).Refusal
@@ -69,7 +69,7 @@ internal static class MagnoliaFieldWrites
             // This pass runs before TargetsAsync, so a write refused here never sends a resolve
             // request to the store.
             if (refusal is not null)
-                return (null, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.NotSupported,
+                return (null, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                     $"'{name}' cannot be saved: {refusal} Nothing was saved.",
                     new[] { new FieldRejection(name, refusal) }));
         }
@@ -82,7 +82,7 @@ internal static class MagnoliaFieldWrites
         // The refusal kind stays Invalid while every rejection blames the value. One rejection
         // that blames the field itself turns the whole refusal into NotSupported, and later value
         // rejections do not turn it back.
-        var applicability = MutationOutcome.RejectionKind.Invalid;
+        var applicability = MutationOutcome.RejectionKind.Validation;
         foreach (var name in patch.TouchedFields)
         {
             var definition = definitions[name];
@@ -91,7 +91,7 @@ internal static class MagnoliaFieldWrites
             patch.TryGetValue(name, out var canonical);
 
             // A file is not one property, so it has its own encoding.
-            if (definition.Kind == ContentFieldKind.File)
+            if (definition.Kind == ContentFieldKind.Attachment)
             {
                 // A file's target lookup gives the address alone, or null when the id did not
                 // resolve.
@@ -101,7 +101,7 @@ internal static class MagnoliaFieldWrites
                 {
                     rejections.Add(new FieldRejection(name, file.Refusal));
                     if (file.Applicability)
-                        applicability = MutationOutcome.RejectionKind.NotSupported;
+                        applicability = MutationOutcome.RejectionKind.Applicability;
                     continue;
                 }
                 // A file whose encoding finds nothing changed adds no change at all, instead of an
@@ -124,7 +124,7 @@ internal static class MagnoliaFieldWrites
             {
                 rejections.Add(new FieldRejection(name, refusal));
                 if (applies)
-                    applicability = MutationOutcome.RejectionKind.NotSupported;
+                    applicability = MutationOutcome.RejectionKind.Applicability;
                 continue;
             }
 
@@ -180,7 +180,7 @@ internal static class MagnoliaFieldWrites
         switch (field.Kind)
         {
             case ContentFieldKind.Text:
-            case ContentFieldKind.Secret:
+            case ContentFieldKind.MultilineText:
                 // Written as Magnolia's own String, in the canonical text it is already in.
                 return (PropertyWrite.Single("String", canonical), null, false);
 
@@ -223,7 +223,7 @@ internal static class MagnoliaFieldWrites
             }
 
             case ContentFieldKind.Date:
-            case ContentFieldKind.Timestamp:
+            case ContentFieldKind.DateTime:
             {
                 if (!CanonicalFieldValues.TryParseDateTime(canonical, out var moment, out var utc))
                     return (null, "The value is not a date and time (yyyy-MM-ddTHH:mm:ssZ).", false);
@@ -234,7 +234,7 @@ internal static class MagnoliaFieldWrites
                 return (PropertyWrite.Single("Date", moment.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture)), null, false);
             }
 
-            case ContentFieldKind.ContentReference:
+            case ContentFieldKind.Reference:
             {
                 // A parse that succeeds but yields no reference is refused like a parse failure.
                 if (!ContentReferenceValue.TryParse(canonical, out var reference) || reference is null)
@@ -255,7 +255,7 @@ internal static class MagnoliaFieldWrites
                 return (PropertyWrite.Single("String", target.Address.Uuid), null, false);
             }
 
-            case ContentFieldKind.LinkList:
+            case ContentFieldKind.ReferenceList:
                 // A link list needs the workspace its items belong to; without it the list is refused.
                 return field.Link is not { } link
                     ? (null, "Magnolia's connector does not state which workspace this link list names items of (a connector before its link facts); Ixrovik shows it read-only. Update the Ixrovik connector in Magnolia, or edit it in Magnolia.", true)
@@ -315,7 +315,7 @@ internal static class MagnoliaFieldWrites
                 continue;
             switch (definitions[name].Kind)
             {
-                case ContentFieldKind.ContentReference:
+                case ContentFieldKind.Reference:
                     if (ContentReferenceValue.TryParse(canonical, out var reference) && reference is not null)
                         Reference(wanted, reference);
                     break;
@@ -323,11 +323,11 @@ internal static class MagnoliaFieldWrites
                     if (CanonicalFieldValues.TryParseImage(canonical, out var image) && image?.Asset is { } asset)
                         Reference(wanted, asset);
                     break;
-                case ContentFieldKind.File:
+                case ContentFieldKind.Attachment:
                     if (CanonicalFieldValues.TryParseAttachment(canonical, out var attachment) && attachment is not null)
                         Reference(wanted, attachment);
                     break;
-                case ContentFieldKind.LinkList:
+                case ContentFieldKind.ReferenceList:
                     foreach (var listed in MagnoliaLinkLists.ReferencesOf(canonical))
                         Reference(wanted, listed);
                     break;

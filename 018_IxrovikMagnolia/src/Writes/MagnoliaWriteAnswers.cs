@@ -31,7 +31,7 @@ internal static class MagnoliaWriteAnswers
             MutationSendResult<MutationAnswer>.Refused refusal =>
                 Refused(refusal.Refusal, item, statesCurrent),
             MutationSendResult<MutationAnswer>.NotWritten unsent =>
-                Refuse(MutationOutcome.RejectionKind.Other, unsent.Reason + " " + NothingSaved),
+                Refuse(MutationOutcome.RejectionKind.Applicability, unsent.Reason + " " + NothingSaved),
             MutationSendResult<MutationAnswer>.Committed committed =>
                 // Saved, but with no record of what changed: nothing to undo with.
                 new MutationOutcome.Succeeded(new MutationReceipt(operation, exact,
@@ -69,49 +69,49 @@ internal static class MagnoliaWriteAnswers
         // numeric status when the code is null or empty, so a 409 with no code reads "(409)".
         return refused.Refusal switch
         {
-            "bad-request" => Refuse(MutationOutcome.RejectionKind.BadChange, "Magnolia could not take these values. " + NothingSaved),
-            "name-exists" => Refuse(MutationOutcome.RejectionKind.BadChange,
+            "bad-request" => Refuse(MutationOutcome.RejectionKind.Validation, "Magnolia could not take these values. " + NothingSaved),
+            "name-exists" => Refuse(MutationOutcome.RejectionKind.Validation,
                 "Another item there already has this name in Magnolia (name-exists). " + NothingSaved),
-            "name-invalid" => Refuse(MutationOutcome.RejectionKind.BadChange, "Magnolia does not take this name (name-invalid). " + NothingSaved),
-            "lock-lost" => Refuse(MutationOutcome.RejectionKind.Other, "Magnolia could not hold this " + item + " for the whole save (it was moved or removed meanwhile, or the save "
+            "name-invalid" => Refuse(MutationOutcome.RejectionKind.Validation, "Magnolia does not take this name (name-invalid). " + NothingSaved),
+            "lock-lost" => Refuse(MutationOutcome.RejectionKind.Applicability, "Magnolia could not hold this " + item + " for the whole save (it was moved or removed meanwhile, or the save "
                 + "took too long), so nothing was saved. Try again in a moment."),
-            "not-found" => Refuse(MutationOutcome.RejectionKind.Other,
+            "not-found" => Refuse(MutationOutcome.RejectionKind.Applicability,
                 "This " + item + " no longer exists in Magnolia, or your Magnolia user may no longer read it. " + NothingSaved),
-            "type-not-allowed" => Refuse(MutationOutcome.RejectionKind.Other, "Magnolia does not allow this change here (type-not-allowed). " + NothingSaved),
-            "file-too-large" => Refuse(MutationOutcome.RejectionKind.Other,
+            "type-not-allowed" => Refuse(MutationOutcome.RejectionKind.Applicability, "Magnolia does not allow this change here (type-not-allowed). " + NothingSaved),
+            "file-too-large" => Refuse(MutationOutcome.RejectionKind.Applicability,
                 "The file is larger than Magnolia's connector copies into an upload field (file-too-large). " + NothingSaved),
-            "file-source-missing" => Refuse(MutationOutcome.RejectionKind.Other,
+            "file-source-missing" => Refuse(MutationOutcome.RejectionKind.Applicability,
                 "The file to put into the upload field is not in Magnolia, or your Magnolia user may not read it (file-source-missing). " + NothingSaved),
-            "capacity-reached" => Refuse(MutationOutcome.RejectionKind.Other,
+            "capacity-reached" => Refuse(MutationOutcome.RejectionKind.Applicability,
                 "The area already holds as many components as its definition allows in Magnolia (capacity-reached). " + NothingSaved),
-            "component-not-offered" => Refuse(MutationOutcome.RejectionKind.Other,
+            "component-not-offered" => Refuse(MutationOutcome.RejectionKind.Applicability,
                 "The area's definition in Magnolia does not offer this component (component-not-offered). " + NothingSaved),
-            "evidence-key-missing" => Refuse(MutationOutcome.RejectionKind.Other,
+            "evidence-key-missing" => Refuse(MutationOutcome.RejectionKind.Applicability,
                 "The Ixrovik connector in Magnolia has no evidence key, so it cannot record saves; ask a Magnolia administrator to configure it. "
                 + NothingSaved),
-            "uuid-exists" => Refuse(MutationOutcome.RejectionKind.Other,
+            "uuid-exists" => Refuse(MutationOutcome.RejectionKind.Applicability,
                 "Magnolia already holds a node with an identifier of what would be put back (uuid-exists). " + NothingSaved),
             // The stamp inside the content no longer matches: a conflict on the stated current revision.
             "ContentChanged" => new MutationOutcome.Conflict(current, ContentRevisionConflictKind.ContentChanged),
             "Changed" => new MutationOutcome.Conflict(current, ContentRevisionConflictKind.Changed),
             // The expected revision was missing or did not match.
-            "expect-required" or "expect-mismatch" => new MutationOutcome.Conflict(null, ContentRevisionConflictKind.ExpectationFailed),
+            "expect-required" or "expect-mismatch" => new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed),
             // Another change of the same item is being saved right now.
-            "locked" => Refuse(MutationOutcome.RejectionKind.Other,
+            "locked" => Refuse(MutationOutcome.RejectionKind.Applicability,
                 "Another change of this " + item + " is being saved in Magnolia right now, so nothing was saved. Try again in a moment."),
             // The connector is not recording changes (starting or recovering), so it wrote nothing.
             "change-capture-unavailable" => throw new ContentWriteUnavailableException(
                 "Magnolia is not recording changes right now (its Ixrovik connector is starting or recovering), so nothing was saved. Try again in a moment.",
                 null),
-            "evidence-acl-broken" => Refuse(MutationOutcome.RejectionKind.SiteCannotAct, "Magnolia refuses saves by your Magnolia user: its roles let it read or remove the records "
+            "evidence-acl-broken" => Refuse(MutationOutcome.RejectionKind.Applicability, "Magnolia refuses saves by your Magnolia user: its roles let it read or remove the records "
                 + "Ixrovik keeps of its saves. Ask a Magnolia administrator to fix the user's roles. " + NothingSaved),
-            "access-denied" => Refuse(MutationOutcome.RejectionKind.SiteCannotAct, "Your Magnolia user may not change this " + item + ". " + NothingSaved),
+            "access-denied" => Refuse(MutationOutcome.RejectionKind.Applicability, "Your Magnolia user may not change this " + item + ". " + NothingSaved),
             // Refused by the connector's gates on acting as the linked user.
             "subject-privileged" or "subject-unknown" or "subject-not-enabled" or "subject-disabled" or "subject-required"
-                => Refuse(MutationOutcome.RejectionKind.SiteCannotAct,
+                => Refuse(MutationOutcome.RejectionKind.Applicability,
                     "Magnolia does not let Ixrovik act as your linked Magnolia user (" + refused.Refusal + "). " + NothingSaved),
             // Anything else: refused in general words, with the refusal's code or the status.
-            _ => Refuse(MutationOutcome.RejectionKind.Other, "Magnolia refused the change ("
+            _ => Refuse(MutationOutcome.RejectionKind.Applicability, "Magnolia refused the change ("
                 + (string.IsNullOrEmpty(refused.Refusal) ? ((int)refused.Status).ToString() : refused.Refusal) + "). " + NothingSaved)
         };
     }
