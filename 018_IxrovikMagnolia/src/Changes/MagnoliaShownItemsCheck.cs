@@ -107,7 +107,7 @@ internal sealed class MagnoliaShownItemsCheck : IShownItemsCheckExtension
                 // address never reaches this point.
                 if (!fresh.TryGetValue(itemId, out var node))
                 {
-                    changes.Add(new ShownItemChange(c, ShownItemChangeKind.Archived));
+                    changes.Add(new ShownItemChange(c, ShownItemChangeKind.Gone));
                     continue;
                 }
 

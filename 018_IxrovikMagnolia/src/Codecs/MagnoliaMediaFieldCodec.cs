@@ -40,7 +40,7 @@ internal sealed class MagnoliaMediaFieldCodec(MagnoliaTypeCatalog types, IssuedI
         }
 
         return MagnoliaValueCodec.AssetOf(value?.Trim()) is { } address
-            ? [new MediaFieldMedium(identities.Known(address)?.ToString("D") ?? "jcr:" + address.Uuid, MediaFieldMediumKind.Asset)]
+            ? [new MediaFieldMedium(identities.Known(address)?.ToString("D") ?? "jcr:" + address.Uuid, MediaFieldMediumKind.Image)]
             : [];
     }
 

@@ -79,7 +79,7 @@ internal static class MagnoliaAssetTypes
     /// </summary>
     public static IReadOnlyList<ContentWellKnownType> RolesOf(string typeKey) => typeKey switch
     {
-        ImageKey => [ContentWellKnownType.Picture, ContentWellKnownType.File],
+        ImageKey => [ContentWellKnownType.Image, ContentWellKnownType.File],
         VideoKey => [ContentWellKnownType.Video, ContentWellKnownType.File],
         FileKey => [ContentWellKnownType.File],
         _ => [],

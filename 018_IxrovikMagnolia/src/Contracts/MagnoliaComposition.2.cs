@@ -245,10 +245,10 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         return new MutationOutcome.Succeeded(new MutationReceipt(
             ContentOperation.CompositionAdd,
             changed,
-            new UndoAvailability.Available(Undo: token.Value),
+            new UndoAvailability.Available(token: token.Value),
             token,
             payload.Format(),
-            ConfirmationStrong: true,
+            isConfirmed: true,
             Recovered: [.. Recovered(answered)],
             PrimaryComponent: placed.FirstOrDefault(),
             OwnerRevision: null,
@@ -375,10 +375,10 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         return new MutationOutcome.Succeeded(new MutationReceipt(
             operation,
             minted is null ? [exact] : [exact, minted],
-            new UndoAvailability.Available(Undo: token.Value),
+            new UndoAvailability.Available(token: token.Value),
             token,
             payload.Format(),
-            ConfirmationStrong: true,
+            isConfirmed: true,
             Recovered: Recovered(answered)));
     }
 

@@ -280,7 +280,7 @@ namespace Ixrovik.Magnolia.Contracts
                     new UndoAvailability.Available(undo.Value),
                     undo,
                     payload.Format(),
-                    ResultReturned: true,
+                    isConfirmed: true,
                     Recovered: Recovered(answered)));
         }
     }

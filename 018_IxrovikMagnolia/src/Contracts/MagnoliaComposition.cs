@@ -61,7 +61,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         ArgumentNullException.ThrowIfNull(request);
         // Preparing compound content is refused with an exception, while creating it below returns
         // a rejection outcome. Either way, nothing is written.
-        throw new ContentOperationRefusedException(ContentOperationRefusalReason.Unsupported, CompoundReason);
+        throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, CompoundReason);
     }
 
     public Task<MutationOutcome> CreateCompoundComponentAsync(CompositionCompoundCreate request, CancellationToken cancellationToken = default)

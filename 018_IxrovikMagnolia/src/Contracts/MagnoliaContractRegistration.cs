@@ -75,7 +75,7 @@ public static class MagnoliaContractRegistration
         // the guest, reads run as the review.
         MountReader reader = MountReader.ReviewGuest(subject, reviewId, reviewUser);
         // A guest's provenance is always read-only, whatever the mount allows.
-        BoundProjectionProvenance provenance = new(mount.Mount, mount.StoreId, subject, ProjectionAccessMode.ReadOnly, StringComparer.OrdinalIgnoreCase);
+        BoundProjectionProvenance provenance = new(mount.Mount, mount.StoreId, subject, ProjectionAccessMode.ServiceGrant, StringComparer.OrdinalIgnoreCase);
         // Writes are passed as false and no authoring gate is given, so a review guest never
         // writes regardless of the mount.
         return ProjectionRegistrations.Build(mount.Store, false, provenance, (store, extensions) => Compose(mount, reader, store, extensions).Faces, null, decorate, bindExtensions);
@@ -94,7 +94,7 @@ public static class MagnoliaContractRegistration
     }
 
     private static BoundProjectionProvenance ProvenanceOf(MagnoliaMount mount, string subjectId) =>
-        new(mount.Mount, mount.StoreId, subjectId, ProjectionAccessMode.ReadAndWrite, StringComparer.OrdinalIgnoreCase);
+        new(mount.Mount, mount.StoreId, subjectId, ProjectionAccessMode.LinkedAccount, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The global projection faces, with the preview and change extensions as services.</summary>
     internal static MagnoliaStoreFaces Global(MagnoliaMount mount)

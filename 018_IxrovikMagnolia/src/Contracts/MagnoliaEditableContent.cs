@@ -73,13 +73,13 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
 
     public string? NativeName => null;
 
-    public ContentVersioning Versioning => ContentVersioning.None;
+    public ContentVersioning Versioning => ContentVersioning.Unversioned;
 
     public bool ChangesCoverLocalWrites => false;
 
     public ContentListingReach ListingReach => ContentListingReach.Structural;
 
-    public ContentPageLayouts PageLayouts => ContentPageLayouts.Fixed;
+    public ContentPageLayouts PageLayouts => ContentPageLayouts.Carried;
 
     public ContentChildOrder ChildOrder => ContentChildOrder.ByName;
 

@@ -149,7 +149,7 @@ internal static class MagnoliaFieldProjection
             working,
             asset,
             origin,
-            field.Kind == ContentFieldKind.RichText ? ContentRichTextSpelling.Native : null);
+            field.Kind == ContentFieldKind.RichText ? ContentRichTextSpelling.Markup : null);
     }
 
     /// <summary>

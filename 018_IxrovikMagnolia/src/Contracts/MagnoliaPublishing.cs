@@ -75,7 +75,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
     /// The account may publish now only — Magnolia's job publishes at once and books
     /// nothing for a time ahead.
     /// </summary>
-    public PublicationScheduleScopes PublishScopes => PublicationScheduleScopes.PublishNow;
+    public PublicationScheduleScopes PublishScopes => PublicationScheduleScopes.None;
 
     /// <summary>What the publish target says about how Magnolia publishes.</summary>
     internal string Note
@@ -164,7 +164,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
             // node, names no revision of it.
             if (!MagnoliaItemRevision.TryParse(expected, out fence) || !fence.Names(node.Address)
                 || (fence.Composition is null) == (node.Kind == MagnoliaNodeKind.Page))
-                return new MutationOutcome.Conflict(currentToken: null, ContentRevisionConflictKind.NotIssuedForItem);
+                return new MutationOutcome.Conflict(currentRevision: null, ContentRevisionConflictKind.NotIssuedForItem);
         }
 
         // The item's own record is checked before any job is started, so a publish that is known
@@ -279,7 +279,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
                         exact, new UndoAvailability.Unavailable(
                             "Magnolia never confirmed how this " + (publish ? "publish" : "unpublish")
                             + " ended: " + unknown.Reason),
-                        null, null, Verified: false, [unknown.Reason]),
+                        null, null, isConfirmed: false, [unknown.Reason]),
                     MutationProbeHandle.From("mg1-mutation:" + unknown.MutationId.ToString("D")));
             case MagnoliaJobOutcome.Ended ended:
                 var job = ended.Job!;
@@ -334,7 +334,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
                         Report(touched, publish);
                         return new MutationOutcome.Succeeded(new MutationReceipt(operation,
                             touched, new UndoAvailability.Unavailable(NoReplayReason), null, null,
-                            Verified: true, messages, null));
+                            isConfirmed: true, messages, null));
 
                     // Only a publish is split into done and left steps. A partial unpublish falls
                     // through to the failure handling below.
@@ -358,7 +358,7 @@ internal sealed class MagnoliaPublishing : IContentPublishing
                                 done.Add(new MutationStep($"'{coordinate.NativeId ?? jobNode.Uuid}' published at its version "
                                     + jobNode.Version, new MutationReceipt(operation, coordinate,
                                     new UndoAvailability.Unavailable(NoReplayReason), null, null,
-                                    Verified: true, messages, null)));
+                                    isConfirmed: true, messages, null)));
                             else
                                 left.Add(new MutationStep(
                                     $"'{coordinate?.NativeId ?? node.Workspace + ":" + jobNode.Uuid}': not published ({Describe(stop)}).", null));
