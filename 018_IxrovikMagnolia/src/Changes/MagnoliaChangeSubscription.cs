@@ -32,9 +32,9 @@ internal sealed class MagnoliaChangeSubscription : IChangeSubscriptionExtension
             "X-Ixrovik-Webhook-Key",
             target.Secret,
             ["Every change the Ixrovik connector records (its change log)."],
-            SubscribeAddress: null,
-            AuthorizationHeaderFormat: null,
-            Steps: ["Ixrovik sets up the Magnolia author's deliveries itself, through the Ixrovik connector; there is nothing to enter in Magnolia.", "If it could not: check the connector on the CMS Integrations card (its change capture and its evidence key), make sure the author reaches this callback address over https, then turn instant updates on again."]);
+            filter: null,
+            payloadTemplate: null,
+            steps: ["Ixrovik sets up the Magnolia author's deliveries itself, through the Ixrovik connector; there is nothing to enter in Magnolia.", "If it could not: check the connector on the CMS Integrations card (its change capture and its evidence key), make sure the author reaches this callback address over https, then turn instant updates on again."]);
     }
 
     public async Task<ChangeSubscriptionOutcome> CreateAsync(ChangeSubscriptionTarget target, ActingSubject administrator, CancellationToken cancellationToken = default)

@@ -249,7 +249,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             token,
             payload.Format(),
             isConfirmed: true,
-            Recovered: [.. Recovered(answered)],
+            warnings: [.. Recovered(answered)],
             PrimaryComponent: placed.FirstOrDefault(),
             OwnerRevision: null,
             MadeItemRevisions: revisions,
@@ -379,7 +379,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             token,
             payload.Format(),
             isConfirmed: true,
-            Recovered: Recovered(answered)));
+            warnings: Recovered(answered)));
     }
 
     #endregion

@@ -63,7 +63,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 			delta.Format(),
 			isConfirmed: true,
 			warnings,
-			affected: null,
+			placement: null,
 			createdItemRevisions: restored.Select(entry => new MadeItemRevision(entry.Content, entry.Revision.ToToken(), null)).ToArray(),
 			createdPlacedComponents: placements);
 	}
@@ -105,7 +105,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 			delta.Format(),
 			isConfirmed: true,
 			Recovered(answered),
-			affected: placements.FirstOrDefault(),
+			placement: placements.FirstOrDefault(),
 			createdItemRevisions: newRevisions,
 			createdPlacedComponents: placements));
 	}

@@ -30,10 +30,10 @@ internal sealed partial class MagnoliaComposition : IContentComposition
     /// The change is reported as coming from outside, with an empty Guid and the page's type key;
     /// BackendId stays null when there is no change feed.
     /// </summary>
-    private void Report(MagnoliaNode page, ContentRef exact) => ContentChangeFeed.Report(_changes, new ChangeNotice(exact.ToAddress(),
-        Observation: new ChangeObservation(ChangeOrigin.External,
-            Current: new ChangeImage(page.Name, page.Path, Guid.Empty, _reads.Types.TypeOf(page).Key, MediaReference: true)),
-        BackendId: _changes?.BackendId));
+    private void Report(MagnoliaNode page, ContentRef exact) => ContentChangeFeed.Report(_changes, new ChangeNotice(exact.ToAddress(), exact.Locale, null, ContentChangeKind.Saved,
+        observation: new ChangeObservation(ChangeOrigin.External, null,
+            after: new ChangeImage(page.Name, page.Path, Guid.Empty, _reads.Types.TypeOf(page).Key, isPage: true)),
+        backendId: _changes?.BackendId));
 
     /// <summary>Forget what the store remembers about a page and its components.</summary>
     private void Forget(MagnoliaNode page, IReadOnlyCollection<NodeAddress> components)

@@ -281,7 +281,7 @@ namespace Ixrovik.Magnolia.Contracts
                     undo,
                     payload.Format(),
                     isConfirmed: true,
-                    Recovered: Recovered(answered)));
+                    warnings: Recovered(answered)));
         }
     }
 }

@@ -240,7 +240,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         new(instanceKey, ComponentKeyOf(field.PartTypeKey),
             field.IsMulti ? $"{field.DisplayName} {index + 1}" : field.DisplayName,
             new ContentRef(_reads.StoreId, id, locale, VersionSelector.Unversioned).WithNativeId(nativeId),
-            FieldSummary: field.DisplayName);
+            typeName: field.DisplayName);
 
     /// <summary>The placements a list slot offers: a new entry, and a copy of the fallback list when
     /// the slot has one.</summary>

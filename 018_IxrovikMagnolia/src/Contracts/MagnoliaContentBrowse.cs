@@ -72,7 +72,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
             var ownerRef = owner == null ? null : Ref(owner, locale);
             // The location is the node owning the slot, which can differ from the publishing owner
             // found above.
-            var location = new ContentRef(StoreId, part.SlotOwner, locale);
+            var location = new ContentRef(StoreId, part.SlotOwner, locale, VersionSelector.Unversioned);
             // A part reports its own name for an entry, the area's field name for a singular part.
             var slot = part.IsEntry ? node.Name : part.Field.Name;
             return new ContentStub(Ref(node, locale), slot, PartDisplayNameOf(node, part, locale), schema, ContentHasChildren.None,
@@ -125,7 +125,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
     {
         var name = _reads.Roots.NameOf(workspace);
         var schema = new ContentSchemaSummary(MagnoliaRoots.TypeKeyOf(workspace), name);
-        return new ContentStub(new ContentRef(StoreId, MagnoliaItemIds.Root(workspace), locale), name, name, schema,
+        return new ContentStub(new ContentRef(StoreId, MagnoliaItemIds.Root(workspace), locale, VersionSelector.Unversioned), name, name, schema,
             ContentHasChildren.Unknown, MagnoliaRoots.PlacePrefixOf(workspace) + "/", null, false,
             () => new ContentStatistics(null, null), false, null, ContentPublishState.Draft, false);
     }
@@ -249,7 +249,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
     public IReadOnlyList<string>? LocalesOf(string store, Guid item) =>
         !System.StringComparer.Ordinal.Equals(store, StoreId)
             ? null
-            : LocalesOf(new ContentRef(store, item, _reads.DefaultLocale));
+            : LocalesOf(new ContentRef(store, item, _reads.DefaultLocale, VersionSelector.Unversioned));
 
     public IReadOnlyList<ContentVersion>? VersionsOf(ContentRef reference, string? locale)
     {
@@ -319,7 +319,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         // one.
         var workspaces = _reads.Roots.All.Select(id => _reads.Roots.WorkspaceOf(id)!)
             .Select(workspace => new ContentBrowseRoot(RootStub(workspace, locale),
-                workspace == "dam" ? ContentBrowseRootKind.Media : ContentBrowseRootKind.None,
+                workspace == "dam" ? ContentBrowseRootKind.Media : ContentBrowseRootKind.Content,
                 default(ContentBrowseRootShape), workspace == "website", true)).ToList();
         // The few roots are paged in memory with the same offset rules as the listings.
         return Task.FromResult<ContentPage<ContentBrowseRoot>?>(ContentListings.OffsetPage<ContentBrowseRoot>(workspaces, page));
@@ -347,7 +347,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         ContentRef container;
         // A path that trims to nothing names the workspace root itself, which ResolvePath refuses
         // as a container, so the root reference is built directly.
-        if (path.TrimEnd('/').Length == 0) container = new ContentRef(StoreId, MagnoliaItemIds.Root(workspace), locale);
+        if (path.TrimEnd('/').Length == 0) container = new ContentRef(StoreId, MagnoliaItemIds.Root(workspace), locale, VersionSelector.Unversioned);
         else if (ResolvePath(StoreId, MagnoliaRoots.PlacePrefixOf(workspace) + path, locale).Reference is { } found) container = found;
         else return null;
 
@@ -414,16 +414,16 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
     {
         if (Served(reference) is not { } reader) return null;
         // A root carries an empty presentation: no icon and not a container.
-        if (_reads.Roots.IsRoot(reference.ItemId)) return new();
+        if (_reads.Roots.IsRoot(reference.ItemId)) return new(hasLayout: false);
 
         // A template's icon follows its type: a page template's the page icon, any other the component icon.
         if (_reads.Types.Find(reference.ItemId)?.Template is { } template)
-            return new(Icon: IconOf(string.Equals(template.Type, "page", System.StringComparison.Ordinal)
+            return new(hasLayout: false, icon: IconOf(string.Equals(template.Type, "page", System.StringComparison.Ordinal)
                 ? MagnoliaNodeKind.Page : MagnoliaNodeKind.Component));
 
         // A part type or a copy offer wears the part icon.
         if (_reads.Types.Find(reference.ItemId)?.IsPart == true || _reads.Types.FindCopyOffer(reference.ItemId) != null)
-            return new(Icon: IconOf(MagnoliaNodeKind.Part));
+            return new(hasLayout: false, icon: IconOf(MagnoliaNodeKind.Part));
 
         var node = _reads.PointItem(reader, reference.ItemId, reference.Locale, nameof(PresentationOf));
         // Field files and other non-item nodes answer null here, unlike in ResolveReference.
@@ -433,7 +433,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         // An asset's icon follows its asset type; every other node's its kind.
         var icon = node.Kind == MagnoliaNodeKind.Asset ? MagnoliaAssetTypes.IconOf(_reads.Types.KeyOf(node)) : IconOf(node.Kind);
         // A page that carries a template is a container.
-        return new(IsContainer: node.Kind == MagnoliaNodeKind.Page && !string.IsNullOrEmpty(node.Record.Template), Icon: icon);
+        return new(hasLayout: node.Kind == MagnoliaNodeKind.Page && !string.IsNullOrEmpty(node.Record.Template), icon: icon);
     }
 
     // A mounted site reports none.

@@ -29,7 +29,7 @@ public static class MagnoliaContractRegistration
         ArgumentNullException.ThrowIfNull(mount);
         // A blank name falls back to the store id, so a store always has a display name. Lifecycle
         // is always false for this provider.
-        return new(mount.StoreId, string.IsNullOrWhiteSpace(name) ? mount.StoreId : name, ProviderName, writes, Lifecycle: false);
+        return new(mount.StoreId, string.IsNullOrWhiteSpace(name) ? mount.StoreId : name, ProviderName, writes, isDefaultEditable: false);
     }
 
     /// <summary>

@@ -77,11 +77,11 @@ internal sealed class MagnoliaEditableContent : IEditableContent, IContentBacken
 
     public bool ChangesCoverLocalWrites => false;
 
-    public ContentListingReach ListingReach => ContentListingReach.Structural;
+    public ContentListingReach ListingReach => ContentListingReach.Paged;
 
     public ContentPageLayouts PageLayouts => ContentPageLayouts.Carried;
 
-    public ContentChildOrder ChildOrder => ContentChildOrder.ByName;
+    public ContentChildOrder ChildOrder => ContentChildOrder.Native;
 
     public VersionSelector SelectorForPersistedVersion(int persistedVersion) =>
         UnversionedSelectors.ForPersistedVersion(persistedVersion);

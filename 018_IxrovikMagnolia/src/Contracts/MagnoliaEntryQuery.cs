@@ -68,7 +68,7 @@ internal sealed class MagnoliaEntryQuery : IEntryQueryExtension
             .ToList();
         // The types list all page templates of the store, not only those present below the scope,
         // hence not authoritative.
-        return new ContentQueryTypesResult(types, scopeTypesAuthoritative: false);
+        return new ContentQueryTypesResult(types, truncated: false);
     }
 
     /// <inheritdoc />

@@ -35,7 +35,7 @@ internal sealed class MagnoliaIntegrationDescription(MagnoliaMount mount) : IInt
             Kind = "cms",
             Description = "Magnolia 6.3 integrated through the Ixrovik connector, as each person's own Magnolia user.",
             CanWrite = _mount.Writes,
-            Health = ContentIntegrationHealth.Healthy,
+            Health = ContentIntegrationHealth.Ready,
             HealthDetail = ServingText
         };
 

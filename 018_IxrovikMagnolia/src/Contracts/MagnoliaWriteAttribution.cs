@@ -10,7 +10,7 @@ internal sealed class MagnoliaWriteAttribution(MagnoliaMount mount) : IWriteAttr
 {
     public string? WriteRefusalFor(ActingSubject? subject)
     {
-        if (subject is null || subject.Kind != ActingSubjectKind.User || string.IsNullOrWhiteSpace(subject.SubjectId))
+        if (subject is null || subject.Kind != ActingSubjectKind.Person || string.IsNullOrWhiteSpace(subject.SubjectId))
         {
             return "This Magnolia site is read as each person's own Magnolia user, and no signed-in person is known for this read.";
         }
