@@ -250,10 +250,10 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             payload.Format(),
             isConfirmed: true,
             warnings: [.. Recovered(answered)],
-            PrimaryComponent: placed.FirstOrDefault(),
-            OwnerRevision: null,
-            MadeItemRevisions: revisions,
-            PlacedComponents: placed));
+            placement: placed.FirstOrDefault(),
+            ownerMove: null,
+            made: revisions,
+            placements: placed));
     }
 
     #endregion

@@ -64,8 +64,8 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 			isConfirmed: true,
 			warnings,
 			placement: null,
-			createdItemRevisions: restored.Select(entry => new MadeItemRevision(entry.Content, entry.Revision.ToToken(), null)).ToArray(),
-			createdPlacedComponents: placements);
+			made: restored.Select(entry => new MadeItemRevision(entry.Content, entry.Revision.ToToken(), null)).ToArray(),
+			placements: placements);
 	}
 
 	private MutationOutcome Taken(
@@ -106,8 +106,8 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 			isConfirmed: true,
 			Recovered(answered),
 			placement: placements.FirstOrDefault(),
-			createdItemRevisions: newRevisions,
-			createdPlacedComponents: placements));
+			made: newRevisions,
+			placements: placements));
 	}
 
 	// MARK: - The gates

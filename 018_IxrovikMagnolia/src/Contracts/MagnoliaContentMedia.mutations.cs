@@ -445,7 +445,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 
 	// Where the browser asks for the medium's bytes: the host's own preview endpoint for the item, its locale and
 	// the requested view.
-	private string? HostAddressOf(Guid medium, string? locale, ContentMediaPreviewOptions options) => ContentMediaPreview.BuildUrl(new ContentEditCoordinate(new(_reads.StoreId, medium), locale), new()
+	private string? HostAddressOf(Guid medium, string? locale, ContentMediaPreviewOptions options) => ContentMediaPreview.BuildUrl(new ContentEditCoordinate(new(_reads.StoreId, medium), locale, 0), new()
 		{
 			MaxWidth = options.MaxWidth,
 			MaxHeight = options.MaxHeight,

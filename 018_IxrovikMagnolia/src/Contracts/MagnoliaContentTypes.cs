@@ -99,7 +99,7 @@ internal sealed class MagnoliaContentTypes : IContentTypes
             () => field.Required ? new ContentFieldValidation(Required: true) : null,
             field.Presentation,
             Options: null,
-            LinkTargets: kind == ContentFieldKind.Attachment ? new ContentLinkTargets(ContentReferenceKind.Asset) : reference ? new ContentLinkTargets(field.Link.ReferenceKind) : null,
+            LinkTargets: kind == ContentFieldKind.Attachment ? new ContentLinkTargets(ContentReferenceKind.Asset, null, false) : reference ? new ContentLinkTargets(field.Link.ReferenceKind, null, false) : null,
             Editable: null,
             LinkParts: null);
     }

@@ -479,7 +479,7 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 			null,
 			true,
 			new[] { "The draft already holds this entry's values: nothing was written." });
-		return new VersionRestoreResult(new MutationOutcome.Succeeded(receipt), Array.Empty<VersionRestoreChange>());
+		return new VersionRestoreResult(new MutationOutcome.Succeeded(receipt), Array.Empty<VersionRestoreChange>(), null, null, null);
 	}
 
 	/// <summary>
