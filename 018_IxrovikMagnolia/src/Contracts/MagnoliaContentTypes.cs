@@ -93,14 +93,14 @@ internal sealed class MagnoliaContentTypes : IContentTypes
             string.IsNullOrWhiteSpace(field.Label) ? field.Name : field.Label,
             field.ConnectorKind, // the native connector, kept: a custom one has no generic field kind
             reference ? field.Link.LookupSource : null,
-            Control: null,
-            Shared: !field.Localized, // a field saved per language is not one value for every locale
-            Explicit: false,
-            () => field.Required ? new ContentFieldValidation(Required: true) : null,
+            canonicalDefault: null,
+            isShared: !field.Localized, // a field saved per language is not one value for every locale
+            isUnversioned: false,
+            () => field.Required ? new ContentFieldValidation(required: true) : null,
             field.Presentation,
-            Options: null,
-            LinkTargets: kind == ContentFieldKind.Attachment ? new ContentLinkTargets(ContentReferenceKind.Asset, null, false) : reference ? new ContentLinkTargets(field.Link.ReferenceKind, null, false) : null,
-            Editable: null,
-            LinkParts: null);
+            allowedValues: null,
+            linkTargets: kind == ContentFieldKind.Attachment ? new ContentLinkTargets(ContentReferenceKind.Asset, null, false) : reference ? new ContentLinkTargets(field.Link.ReferenceKind, null, false) : null,
+            excludedFromTextSearch: null,
+            linkParts: null);
     }
 }
