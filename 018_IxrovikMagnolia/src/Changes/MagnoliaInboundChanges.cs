@@ -88,7 +88,7 @@ internal sealed class MagnoliaInboundChanges : IInboundChangeExtension, IContent
         }
         // Following is recorded without its own wake and the follower is woken once afterwards, so
         // a whole batch shares one wake-up however many changes it holds.
-        _mount.Following.Follow(follow, wake: false);
+        _mount.Following.Follow(follow, announce: false);
         _mount.WakeFollower();
         return Task.CompletedTask;
     }
@@ -128,11 +128,11 @@ internal sealed class MagnoliaInboundChanges : IInboundChangeExtension, IContent
         // A sequence must be a whole number of at least 1, since entries are ordered by it; a
         // zero, negative, fractional or missing sequence refuses the entry.
         if (!e.TryGetProperty("seq", out var sequence) || !sequence.TryGetInt64(out var seq) || seq < 1)
-            return (null, InboundRefusal.Refused, "no sequence");
+            return (null, InboundRefusal.Malformed, "no sequence");
         // An ordinal may be zero but not negative; it becomes the change's revision and part of
         // its duplicate key.
         if (!e.TryGetProperty("ord", out var ordinal) || !ordinal.TryGetInt64(out var ord) || ord < 0)
-            return (null, InboundRefusal.Refused, "no ordinal");
+            return (null, InboundRefusal.Malformed, "no ordinal");
         var workspace = InboundEventEnvelope.Text(e, "ws");
         var uuid = InboundEventEnvelope.Text(e, "uuid");
         var action = InboundEventEnvelope.Text(e, "action");
@@ -140,9 +140,9 @@ internal sealed class MagnoliaInboundChanges : IInboundChangeExtension, IContent
         // the uuid is then rewritten in "D" form, so the same id spelled differently yields one
         // key.
         if (workspace == null || !_mount.Schema.Allows(workspace) || !Guid.TryParse(uuid, out var id))
-            return (null, InboundRefusal.Refused, "no node of this store");
+            return (null, InboundRefusal.NotThisStore, "no node of this store");
         if (action == null || !ChangeActions.All.Contains(action))
-            return (null, InboundRefusal.Refused, "an unknown action");
+            return (null, InboundRefusal.Malformed, "an unknown action");
         // Only a JSON true marks an entry as owned; a missing flag, false, a string or a number
         // all read as not owned.
         var owned = e.TryGetProperty("owned", out var flag) && flag.ValueKind == JsonValueKind.True;
@@ -161,7 +161,7 @@ internal sealed class MagnoliaInboundChanges : IInboundChangeExtension, IContent
         "deleted" => InboundChangeKind.Deleted,
         "published" => InboundChangeKind.Published,
         "unpublished" => InboundChangeKind.Unpublished,
-        _ => InboundChangeKind.Edited,
+        _ => InboundChangeKind.Saved,
     };
 
     /// <summary>The action named for a common kind the repeat gate remembers.</summary>

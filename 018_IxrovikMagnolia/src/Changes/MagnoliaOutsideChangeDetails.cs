@@ -108,7 +108,7 @@ internal sealed class MagnoliaOutsideChangeDetails : IOutsideChangeDetailsExtens
         var who = record.Property("mgnl:lastModifiedBy")?.Value is { ValueKind: JsonValueKind.String } by ? by.GetString() : null;
         // The item's own name and path ride along: a title field vanishes from the fields the moment the locale being
         // read has no token for it, and the notification then has nothing to say the item IS.
-        return new OutsideChangeDetails(identity, who, values, scope, Name: record.Name);
+        return new OutsideChangeDetails(identity, who, values, scope, itemName: record.Name);
     }
 
     /// <summary>

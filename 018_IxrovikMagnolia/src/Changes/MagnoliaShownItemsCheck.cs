@@ -39,8 +39,8 @@ internal sealed class MagnoliaShownItemsCheck : IShownItemsCheckExtension
             {
                 // Subtrees are let go before nodes, the same order the judge uses when it sees a
                 // newer ordinal.
-                reads.ForgetSubtrees(id);
-                reads.ForgetNodes(id);
+                reads.ForgetSubtrees([id]);
+                reads.ForgetNodes([id]);
             },
             id =>
             {

@@ -202,7 +202,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
 		MagnoliaItemRevision expected,
 		CompositionStepRequest body,
 		CancellationToken cancellationToken)
-		=> _writes.RunAsync(page.Address, expected.Item, "composition", body, _reader.User, connection: null, cancellationToken);
+		=> _writes.RunAsync(page.Address, expected.Item, "composition", body, _reader.User, deltas: null, cancellationToken);
 
 	// MARK: - Templates
 

@@ -161,7 +161,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		// own address; ParseExact throws if it is not.
 		NodeAddress folderAddress = NodeAddress.Of("dam", Guid.ParseExact(parent, "D"));
 		MutationSendResult<MutationAnswer> sent = await _writes.RunAsync(folderAddress, null, "media",
-			MediaRequest.Upload(parent, nodeName, request.FileName, request.MimeType, bytes), _reader.User, cancellationToken: cancellationToken).ConfigureAwait(false);
+			MediaRequest.Upload(parent, nodeName, request.FileName, request.MimeType, bytes), _reader.User, null, cancellationToken).ConfigureAwait(false);
 
 		// An upload's reference until Magnolia has named the new asset: the folder's.
 		ContentRef fallback = folder.WithVersion(VersionSelector.Unversioned);
@@ -236,7 +236,7 @@ internal sealed class MagnoliaContentMedia : IContentMedia
 		// The write is fenced by the revision the asset was read at.
 		MutationSendResult<MutationAnswer> sent = await _writes.RunAsync(asset!.Address, fence, "media",
 			MediaRequest.Replace(asset.Address.Uuid, replacement.FileName, replacement.MimeType, bytes, wanted),
-			_reader.User, cancellationToken: cancellationToken).ConfigureAwait(false);
+			_reader.User, null, cancellationToken).ConfigureAwait(false);
 
 		if (sent is not MutationSendResult<MutationAnswer>.Answered answered)
 		{

@@ -247,7 +247,7 @@ internal sealed class MagnoliaVersionHistory : IVersionHistoryExtension
 
 		// What the restore moved, field by field, from the changes its answer names.
 		var changes = await ChangesAsync(reader, node, name, answer.Changes ?? Array.Empty<RestoreChange>(), item.Locale, cancellationToken).ConfigureAwait(false);
-		_changes.Report(new ChangeNotice(
+		ContentChangeFeed.Report(_changes, new ChangeNotice(
 			exact.ToAddress(),
 			exact.Locale,
 			null,
