@@ -32,9 +32,9 @@ internal sealed class MagnoliaChangeSubscription : IChangeSubscriptionExtension
             "X-Ixrovik-Webhook-Key",
             target.Secret,
             ["Every change the Ixrovik connector records (its change log)."],
-            SubscribeAddress: null,
-            AuthorizationHeaderFormat: null,
-            Steps: ["Ixrovik sets up the Magnolia author's deliveries itself, through the Ixrovik connector; there is nothing to enter in Magnolia.", "If it could not: check the connector on the CMS Integrations card (its change capture and its evidence key), make sure the author reaches this callback address over https, then turn instant updates on again."]);
+            filter: null,
+            payloadTemplate: null,
+            steps: ["Ixrovik sets up the Magnolia author's deliveries itself, through the Ixrovik connector; there is nothing to enter in Magnolia.", "If it could not: check the connector on the CMS Integrations card (its change capture and its evidence key), make sure the author reaches this callback address over https, then turn instant updates on again."]);
     }
 
     public async Task<ChangeSubscriptionOutcome> CreateAsync(ChangeSubscriptionTarget target, ActingSubject administrator, CancellationToken cancellationToken = default)
@@ -55,7 +55,7 @@ internal sealed class MagnoliaChangeSubscription : IChangeSubscriptionExtension
                 cancellationToken).ConfigureAwait(false);
             // The subscription is recorded under the id the connector answered with, which
             // DeleteAsync later receives.
-            return new(ChangeSubscriptionStatus.Created, set.Id, null);
+            return new(ChangeSubscriptionStatus.Done, set.Id, null);
         }
         catch (ConnectorRefusedException refused)
         {
@@ -72,7 +72,7 @@ internal sealed class MagnoliaChangeSubscription : IChangeSubscriptionExtension
         ArgumentException.ThrowIfNullOrWhiteSpace(subscriptionId);
         ArgumentNullException.ThrowIfNull(administrator);
         // Always Unavailable: the connector offers no read of a subscription.
-        return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Unavailable, null,
+        return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Refused, null,
             "The connector answers no look-up of a subscription; making it again replaces it."));
     }
 
@@ -88,7 +88,7 @@ internal sealed class MagnoliaChangeSubscription : IChangeSubscriptionExtension
                 .ConfigureAwait(false);
             // A successful removal is reported with the Created status and the id that was
             // removed.
-            return new(ChangeSubscriptionStatus.Created, remoteDefinitionId, null);
+            return new(ChangeSubscriptionStatus.Done, remoteDefinitionId, null);
         }
         catch (ConnectorRefusedException refused)
         {

@@ -72,10 +72,10 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
             var ownerRef = owner == null ? null : Ref(owner, locale);
             // The location is the node owning the slot, which can differ from the publishing owner
             // found above.
-            var location = new ContentRef(StoreId, part.SlotOwner, locale);
+            var location = new ContentRef(StoreId, part.SlotOwner, locale, VersionSelector.Unversioned);
             // A part reports its own name for an entry, the area's field name for a singular part.
             var slot = part.IsEntry ? node.Name : part.Field.Name;
-            return new ContentStub(Ref(node, locale), slot, PartDisplayNameOf(node, part, locale), schema, ContentHasChildren.No,
+            return new ContentStub(Ref(node, locale), slot, PartDisplayNameOf(node, part, locale), schema, ContentHasChildren.None,
                 null, location, false, () => new ContentStatistics(created?.UtcDateTime, updated?.UtcDateTime), false,
                 () => ownerRef, PublicationOf(owner ?? part.Owner), false);
         }
@@ -85,7 +85,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         {
             var owner = _reads.OwnerOf(reader, node);
             var ownerRef = owner == null ? null : Ref(owner, locale);
-            return new ContentStub(Ref(node, locale), node.Name, display, schema, ContentHasChildren.No,
+            return new ContentStub(Ref(node, locale), node.Name, display, schema, ContentHasChildren.None,
                 null, ownerRef, false, () => new ContentStatistics(created?.UtcDateTime, updated?.UtcDateTime), false,
                 () => ownerRef, PublicationOf(owner ?? node), false);
         }
@@ -96,7 +96,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
             var owner = _reads.OwnerOf(reader, node);
             var ownerRef = owner == null ? null : Ref(owner, locale);
             return new ContentStub(Ref(node, locale), node.Name, MagnoliaAssetTypes.FileNameOf(node.Record) ?? node.Name,
-                schema, ContentHasChildren.No, null, ownerRef, true,
+                schema, ContentHasChildren.None, null, ownerRef, true,
                 () => new ContentStatistics(created?.UtcDateTime, updated?.UtcDateTime), false,
                 () => ownerRef, PublicationOf(owner ?? node), false);
         }
@@ -113,7 +113,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         var above = node.IsTopLevel || chain == null || chain.Count == 0 ? null : Ref(chain[^1], locale);
 
         return new ContentStub(Ref(node, locale), node.Name, display, schema,
-            node.TreeChildren(_reads.Schema).Count > 0 ? ContentHasChildren.Yes : ContentHasChildren.No,
+            node.TreeChildren(_reads.Schema).Count > 0 ? ContentHasChildren.Some : ContentHasChildren.None,
             path, above, node.Kind == MagnoliaNodeKind.Asset,
             () => new ContentStatistics(created?.UtcDateTime, updated?.UtcDateTime),
             path != null, null, PublicationOf(node), false);
@@ -125,9 +125,9 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
     {
         var name = _reads.Roots.NameOf(workspace);
         var schema = new ContentSchemaSummary(MagnoliaRoots.TypeKeyOf(workspace), name);
-        return new ContentStub(new ContentRef(StoreId, MagnoliaItemIds.Root(workspace), locale), name, name, schema,
+        return new ContentStub(new ContentRef(StoreId, MagnoliaItemIds.Root(workspace), locale, VersionSelector.Unversioned), name, name, schema,
             ContentHasChildren.Unknown, MagnoliaRoots.PlacePrefixOf(workspace) + "/", null, false,
-            () => new ContentStatistics(null, null), false, null, ContentPublishState.NeverPublished, false);
+            () => new ContentStatistics(null, null), false, null, ContentPublishState.Draft, false);
     }
 
     public ContentStub? Parent(ContentRef reference)
@@ -201,16 +201,16 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         var workspace = namesWorkspace ? path[..separator] : "website";
         var placePath = namesWorkspace ? path[(separator + 1)..] : path;
         if (!placePath.StartsWith('/') || !_reads.Schema.Allows(workspace))
-            return ContentPathAnswer.None(new(ContentPathRefusalKind.NotInStore,
+            return ContentPathAnswer.None(new(ContentPathRefusalKind.NotAnAddress,
                 "'" + path + "' is no place of this Magnolia store (a place is a page's path, or '{workspace}:' and a node's path)"));
 
         // The workspace root is a container, not an item.
         var subtraction = placePath.TrimEnd('/');
-        if (subtraction.Length == 0) return ContentPathAnswer.None(new(ContentPathRefusalKind.NotTheKind, "'" + path + "' is a container, not an item"));
+        if (subtraction.Length == 0) return ContentPathAnswer.None(new(ContentPathRefusalKind.NotAPlace, "'" + path + "' is a container, not an item"));
 
         // Empty, '.' and '..' segments name no node.
         if (subtraction.Split('/').Skip(1).Any(segment => segment.Length == 0 || segment == "." || segment == ".."))
-            return ContentPathAnswer.None(new(ContentPathRefusalKind.NotInStore, "'" + path + "' is not a node's path"));
+            return ContentPathAnswer.None(new(ContentPathRefusalKind.NotAnAddress, "'" + path + "' is not a node's path"));
 
         // A path into repository internals is refused before the backend is asked.
         if (MagnoliaStoreReads.IsEvidence(subtraction))
@@ -249,7 +249,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
     public IReadOnlyList<string>? LocalesOf(string store, Guid item) =>
         !System.StringComparer.Ordinal.Equals(store, StoreId)
             ? null
-            : LocalesOf(new ContentRef(store, item, _reads.DefaultLocale));
+            : LocalesOf(new ContentRef(store, item, _reads.DefaultLocale, VersionSelector.Unversioned));
 
     public IReadOnlyList<ContentVersion>? VersionsOf(ContentRef reference, string? locale)
     {
@@ -319,7 +319,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         // one.
         var workspaces = _reads.Roots.All.Select(id => _reads.Roots.WorkspaceOf(id)!)
             .Select(workspace => new ContentBrowseRoot(RootStub(workspace, locale),
-                workspace == "dam" ? ContentBrowseRootKind.Media : ContentBrowseRootKind.None,
+                workspace == "dam" ? ContentBrowseRootKind.Media : ContentBrowseRootKind.Content,
                 default(ContentBrowseRootShape), workspace == "website", true)).ToList();
         // The few roots are paged in memory with the same offset rules as the listings.
         return Task.FromResult<ContentPage<ContentBrowseRoot>?>(ContentListings.OffsetPage<ContentBrowseRoot>(workspaces, page));
@@ -347,7 +347,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         ContentRef container;
         // A path that trims to nothing names the workspace root itself, which ResolvePath refuses
         // as a container, so the root reference is built directly.
-        if (path.TrimEnd('/').Length == 0) container = new ContentRef(StoreId, MagnoliaItemIds.Root(workspace), locale);
+        if (path.TrimEnd('/').Length == 0) container = new ContentRef(StoreId, MagnoliaItemIds.Root(workspace), locale, VersionSelector.Unversioned);
         else if (ResolvePath(StoreId, MagnoliaRoots.PlacePrefixOf(workspace) + path, locale).Reference is { } found) container = found;
         else return null;
 
@@ -414,16 +414,16 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
     {
         if (Served(reference) is not { } reader) return null;
         // A root carries an empty presentation: no icon and not a container.
-        if (_reads.Roots.IsRoot(reference.ItemId)) return new();
+        if (_reads.Roots.IsRoot(reference.ItemId)) return new(hasLayout: false);
 
         // A template's icon follows its type: a page template's the page icon, any other the component icon.
         if (_reads.Types.Find(reference.ItemId)?.Template is { } template)
-            return new(Icon: IconOf(string.Equals(template.Type, "page", System.StringComparison.Ordinal)
+            return new(hasLayout: false, icon: IconOf(string.Equals(template.Type, "page", System.StringComparison.Ordinal)
                 ? MagnoliaNodeKind.Page : MagnoliaNodeKind.Component));
 
         // A part type or a copy offer wears the part icon.
         if (_reads.Types.Find(reference.ItemId)?.IsPart == true || _reads.Types.FindCopyOffer(reference.ItemId) != null)
-            return new(Icon: IconOf(MagnoliaNodeKind.Part));
+            return new(hasLayout: false, icon: IconOf(MagnoliaNodeKind.Part));
 
         var node = _reads.PointItem(reader, reference.ItemId, reference.Locale, nameof(PresentationOf));
         // Field files and other non-item nodes answer null here, unlike in ResolveReference.
@@ -433,7 +433,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         // An asset's icon follows its asset type; every other node's its kind.
         var icon = node.Kind == MagnoliaNodeKind.Asset ? MagnoliaAssetTypes.IconOf(_reads.Types.KeyOf(node)) : IconOf(node.Kind);
         // A page that carries a template is a container.
-        return new(IsContainer: node.Kind == MagnoliaNodeKind.Page && !string.IsNullOrEmpty(node.Record.Template), Icon: icon);
+        return new(hasLayout: node.Kind == MagnoliaNodeKind.Page && !string.IsNullOrEmpty(node.Record.Template), icon: icon);
     }
 
     // A mounted site reports none.
@@ -578,7 +578,7 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         // A singular part always shows its field's display name.
         if (!part.IsEntry) return part.Field.DisplayName;
 
-        foreach (var field in part.Field.Leaves.Where(leaf => leaf.Kind == ContentFieldKind.String))
+        foreach (var field in part.Field.Leaves.Where(leaf => leaf.Kind == ContentFieldKind.Text))
         {
             // The first string leaf with non-blank text in the requested locale names the entry;
             // blank and non-string values are skipped.
@@ -606,14 +606,14 @@ internal sealed class MagnoliaContentBrowse : IContentBrowse
         return node.Name;
     }
 
-    /// <summary>The record's activation code mapped onto the publication states: '0' published,
-    /// '1' unpublished, '2' queued, anything else never published.</summary>
+    /// <summary>The record's activation code mapped onto the publication states: '0' not activated,
+    /// '1' modified since activated, '2' activated, anything else never published.</summary>
     internal static ContentPublishState PublicationOf(MagnoliaNode node) => node.Record.Activation?.Code switch
     {
-        0 => ContentPublishState.Published,
-        1 => ContentPublishState.Unpublished,
-        2 => ContentPublishState.PublishingQueued,
-        _ => ContentPublishState.NeverPublished,
+        0 => ContentPublishState.Draft,
+        1 => ContentPublishState.Changed,
+        2 => ContentPublishState.Published,
+        _ => ContentPublishState.Draft,
     };
 
     /// <summary>
