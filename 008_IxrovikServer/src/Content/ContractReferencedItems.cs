@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Editor;
-using Ixrovik.Extensions.Presentations;
 using Ixrovik.Utils;
 
 namespace Ixrovik.Server.Content;

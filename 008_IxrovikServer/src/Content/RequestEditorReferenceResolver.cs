@@ -3,7 +3,6 @@ using Ixrovik.ComponentProviders;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Editor;
-using Ixrovik.Editor;
 using Ixrovik.Operations;
 using Ixrovik.Sites;
 

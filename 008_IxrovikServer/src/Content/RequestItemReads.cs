@@ -2,9 +2,7 @@ using System.Runtime.CompilerServices;
 using Ixrovik.ComponentProviders;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Persistence.Media;
 using Ixrovik.Providers;
-using Ixrovik.Rendering;
 using Ixrovik.Security;
 
 namespace Ixrovik.Server.Content;

@@ -5,7 +5,6 @@ using Ixrovik.ComponentProviders;
 using Ixrovik.Extensions.Attribution;
 using Ixrovik.Extensions.Presentation;
 using Ixrovik.Providers;
-using Ixrovik.Rendering;
 
 namespace Ixrovik.Server.Content;
 

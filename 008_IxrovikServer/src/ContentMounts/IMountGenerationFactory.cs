@@ -9,26 +9,12 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Net.Http.Headers;
-using Site.ControlPlane.Models;
-using Site.ControlPlane.Selection;
-using Site.ControlPlane.Services;
-using Site.ControlPlane.Storage;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Integrations;
 using Ixrovik.Integrations.Mounts;
 using Ixrovik.Server.Content;
-using Ixrovik.Server.ContentMounts.Rendering;
-using Ixrovik.Server.ContentMounts.Upstream;
-using Ixrovik.Server.Publishing;
-using Site.ControlPlane.Web;
-using Ixrovik.Security.Mfa;
-using Site.ControlPlane.Security.Credentials;
 using Ixrovik.Server.Web;
-using Ixrovik.Preview.Presentation;
-using static Ixrovik.Server.ContentMounts.MountUri;
-using static Ixrovik.Server.ContentMounts.Admin.MountEndpointMapping;
-using static Ixrovik.Server.ContentMounts.MountJson;
 
 namespace Ixrovik.Server.ContentMounts;
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Data.SqlClient;
-using Ixrovik.Core;
 using Ixrovik.Services;
 using Ixrovik.Settings;
 using Ixrovik.Settings.Sql;

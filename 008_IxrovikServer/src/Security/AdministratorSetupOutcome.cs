@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using Ixrovik.Server.Paths;
-using Ixrovik.Server.Security.Authentication;
 
 namespace Ixrovik.Server.Security;
 

@@ -45,7 +45,7 @@ internal sealed class RuntimeAgentSettingsSecurityStampAuthority : IAgentSetting
     {
         // Only user subjects whose id parses as a GUID are looked up; every other subject resolves
         // to no record.
-        if (subject is not { Kind: Ixrovik.Content.ActingSubjectKind.User } user
+        if (subject is not { Kind: Ixrovik.Content.ActingSubjectKind.Person } user
             || !Guid.TryParse(user.SubjectId, out var subjectId))
         {
             return null;

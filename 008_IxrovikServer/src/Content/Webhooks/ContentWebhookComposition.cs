@@ -5,7 +5,6 @@ using Microsoft.Extensions.Hosting;
 using Ixrovik.Integrations.Kit;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
-using Ixrovik.Server.Content.Live.Sql;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Ixrovik.Server.ContentMounts.Storage;
-using Ixrovik.Server.Mounts.ReadGrants;
 using Ixrovik.Server.Security;
 using Ixrovik.Server.Web;
 

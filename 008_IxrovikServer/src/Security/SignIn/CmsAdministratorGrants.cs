@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Http;
 using Ixrovik.Server.ContentMounts;
-using Ixrovik.Server.Logging;
 
 namespace Ixrovik.Server.Security.SignIn;
 

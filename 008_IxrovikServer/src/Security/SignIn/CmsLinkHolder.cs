@@ -18,8 +18,6 @@ using Microsoft.AspNetCore.Routing;
 using System.Security.Cryptography;
 using System.Net.Mail;
 using System.Net.Http.Json;
-using Ixrovik.Core;
-using Ixrovik.Editor;
 using Ixrovik.Integrations.Kit;
 using Ixrovik.Security;
 using Ixrovik.Settings;

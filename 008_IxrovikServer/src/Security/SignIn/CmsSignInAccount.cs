@@ -1,5 +1,3 @@
-using Ixrovik.Core;
-using Ixrovik.Editor;
 
 namespace Ixrovik.Server.Security.SignIn;
 

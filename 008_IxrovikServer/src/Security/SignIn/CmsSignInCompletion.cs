@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Ixrovik.Server.Security.Connected;
-using Ixrovik.Server.Security.Runtime;
 using Ixrovik.Server.Security.SignIn.Connectors;
 
 namespace Ixrovik.Server.Security.SignIn;

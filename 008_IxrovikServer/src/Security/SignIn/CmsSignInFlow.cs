@@ -1,6 +1,5 @@
 using System.Data.Common;
 using Microsoft.AspNetCore.Http;
-using Ixrovik.Server.Security.Authentication;
 
 namespace Ixrovik.Server.Security.SignIn;
 
