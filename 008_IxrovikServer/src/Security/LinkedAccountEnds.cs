@@ -101,7 +101,7 @@ internal sealed class LinkedAccountEnds
             // The listing is not cancellable, so an ending that has started is never cut short by
             // a token.
             links = await vault.ListActiveAsync(
-                    providerId: null,
+                    provider: null,
                     subject: null,
                     subjectId: subjectId,
                     CancellationToken.None)
@@ -594,7 +594,7 @@ internal sealed class LinkedAccountEnds
         try
         {
             IReadOnlyList<LinkedCmsTokenRecord> links = await vault.ListActiveAsync(
-                    providerId: link.Provider,
+                    provider: link.Provider,
                     subject: null,
                     subjectId: link.SubjectId,
                     CancellationToken.None)
