@@ -1,10 +1,8 @@
 using Microsoft.Extensions.Logging;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Content.Models;
 using Ixrovik.Contentful.Cda;
 using Ixrovik.Contentful.Cma;
-using Ixrovik.Contentful.Cms;
 using Ixrovik.Contentful.Contracts;
 using Ixrovik.Contentful.Mapping;
 using Ixrovik.Contentful.ReadAuthority;

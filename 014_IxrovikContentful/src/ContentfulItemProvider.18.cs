@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Ixrovik.Content;
 using Ixrovik.Contentful.Cda;
 using Ixrovik.Contentful.Cma;
-using Ixrovik.Contentful.Cpa;
 using Ixrovik.Contentful.Preview;
 
 namespace Ixrovik.Contentful;
@@ -101,7 +100,7 @@ public sealed partial class ContentfulItemProvider :
         }
     }
 
-    private sealed record CreationFields(JsonObject Fields,
+    private sealed partial record CreationFields(JsonObject Fields,
         List<(Guid Id, string Kind, string Locale)> LocalValues,
         int SortOrder, CdaContentTypeField? NameField, CdaContentTypeField ParentField);
 }

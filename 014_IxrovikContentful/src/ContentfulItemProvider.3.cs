@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using Ixrovik.Content;
 using Ixrovik.Contentful.Cda;
 using Ixrovik.Contentful.Cma;
-using Ixrovik.Contentful.Media;
 using Ixrovik.Contentful.Preview;
 using Ixrovik.Contentful.Reader;
 

@@ -5,7 +5,6 @@ using Ixrovik.Contentful.Cda;
 using Ixrovik.Contentful.Cma;
 using Ixrovik.Content;
 using Ixrovik.Integrations.Kit;
-using Ixrovik.Jobs;
 using Ixrovik.Contentful.Preview;
 using Ixrovik.Contentful.Reader;
 using Microsoft.Extensions.Logging;

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using Ixrovik.Content;
-using Ixrovik.Content.BlockComponents;
 using Ixrovik.Content.Contracts;
 
 namespace Ixrovik.Contentful;

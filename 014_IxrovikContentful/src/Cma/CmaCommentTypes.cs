@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Ixrovik.Core;
 
 namespace Ixrovik.Contentful.Cma;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Ixrovik.Integrations.Kit.Validation;
 
 namespace Ixrovik.Contentful.Cma;
 

@@ -4,12 +4,10 @@ using System.Text.RegularExpressions;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Contentful.BulkImport.Assets;
 using Ixrovik.Contentful.Cda;
-using Ixrovik.Contentful.Cda.Models;
 using Ixrovik.Contentful.Mapping;
 using Ixrovik.Content;
 using Ixrovik.Contentful.Mapping.RichText;
 using Ixrovik.FieldSerializers;
-using Ixrovik.KernelBridge;
 using Ixrovik.Layouts.Contracts;
 
 namespace Ixrovik.Contentful.Contracts;

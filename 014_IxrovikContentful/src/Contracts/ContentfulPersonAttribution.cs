@@ -1,7 +1,6 @@
 using System;
 using Ixrovik.Content;
 using Ixrovik.Contentful.Cma;
-using Ixrovik.Users.Identity;
 
 namespace Ixrovik.Contentful.Contracts;
 

@@ -1,4 +1,3 @@
-using Ixrovik.Core.Providers;
 
 namespace Ixrovik.Contentful.Contracts;
 

@@ -4,10 +4,7 @@ using Ixrovik.Contentful.Cda;
 using Ixrovik.ComponentProviders;
 using Ixrovik.ComponentProviders.SchemaProviders;
 using Ixrovik.Contentful.Mapping;
-using Ixrovik.Content.Fields;
-using Ixrovik.ComponentProviders.ContentProviders;
 using Ixrovik.Providers;
-using Ixrovik.TreeProviders;
 
 namespace Ixrovik.Contentful.ReadAuthority;
 

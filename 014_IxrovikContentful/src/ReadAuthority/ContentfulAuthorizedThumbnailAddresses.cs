@@ -1,6 +1,5 @@
 using Ixrovik.Content.Contracts;
 using Ixrovik.Extensions.Presentation;
-using Ixrovik.Presentation;
 
 namespace Ixrovik.Contentful.ReadAuthority;
 

@@ -58,8 +58,3 @@ public enum ContentfulReadProof
     ReviewGuest,
 }
 
-public interface IContentfulProjectionProvenanceExtension : Content.Contracts.IContentExtension
-{
-    /// <summary>Provenance for one covered projection.</summary>
-    ContentfulAuthorizedRegistrationProvenance Provenance { get; }
-}
