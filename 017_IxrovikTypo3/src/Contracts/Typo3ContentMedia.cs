@@ -66,7 +66,6 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
         new StoreOperationCapability(ContentOperation.MediaUpload, OperationGuarantee.Atomic),
-        new StoreOperationCapability(ContentOperation.ReadMediaBinary, OperationGuarantee.None),
         new StoreOperationCapability(ContentOperation.MediaReplace, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.MediaDelete, OperationGuarantee.Atomic)
     ];
@@ -169,11 +168,11 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         var placeholder = folderRef.WithVersion(VersionSelector.Unversioned).WithNativeId(folder.ToString());
         var send = await writes.RunAsync(
             RecordAddress.Of(StorageTable, folder.Storage),
-            expected: null,
-            capability: "media",
+            fence: null,
+            endpoint: "media",
             MediaRequest.UploadOf(folder.Storage, folder.Identifier, name, data),
             reader.User,
-            answer => answer.Uid is { } uid ? answer.TokenOf("sys_file", uid) : null,
+            answer => answer.Uid is { } uid ? answer.TokenOf("sys_file", uid, 0) : null,
             null,
             cancellationToken).ConfigureAwait(false);
         // Committed means TYPO3 holds the change but the answer is gone, so the new file cannot be
@@ -226,7 +225,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             request.Locale,
             VersionSelector.Unversioned).WithNativeId(address.ToString());
         // TYPO3's answer token for the new file, else the one just read.
-        var containsRevision = answered.Answer.TokenOf("sys_file", made) ?? created?.Coordinate(0)?.Token;
+        var containsRevision = answered.Answer.TokenOf("sys_file", made, 0) ?? created?.Coordinate(0)?.Token;
         // Without readable facts, the receipt is built from what was sent: the request's MIME type
         // or the generic one, the byte count, and the name's extension.
         var containsData = created?.File != null
@@ -239,17 +238,17 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 ExtensionOf(name),
                 null,
                 null,
-                PublicAddressOf: null,
-                AltText: null,
-                Description: null);
+                previewAddress: null,
+                alternateText: null,
+                caption: null);
         return new MutationOutcome.Succeeded(new MutationReceipt(
             ContentOperation.MediaUpload,
             containsNew,
             new UndoAvailability.Unavailable("An upload is not undone; delete the file instead."),
             string.IsNullOrEmpty(containsRevision) ? null : RevisionToken.From(containsRevision),
-            Warnings: WarningsOf(answered),
-            AlreadyState: true,
-            ContainsData: containsData));
+            warnings: WarningsOf(answered),
+            isConfirmed: true,
+            media: containsData));
     }
 
     public async Task<MutationOutcome> ReplaceAsync(ContentRef medium, ContentMediaReplacement replacement,
@@ -292,11 +291,11 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         var uid = file.Address.Uid;
         var send = await writes.RunAsync(
             file.Address,
-            expected: replacement.Expected.Value,
-            capability: "media",
+            fence: replacement.Expected.Value,
+            endpoint: "media",
             MediaRequest.ReplaceOf(uid, data, replacement.Expected.Value),
             reader.User,
-            answer => answer.TokenOf("sys_file", uid),
+            answer => answer.TokenOf("sys_file", uid, 0),
             null,
             cancellationToken).ConfigureAwait(false);
         // Only an answer that still carries its receipt takes TYPO3's token straight from the
@@ -305,19 +304,19 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         {
             // TYPO3 answered with its receipt: the file is read again for its new facts; the token is TYPO3's own.
             var after = await ReadAgainAsync(file).ConfigureAwait(false);
-            var revision = answered.Answer.TokenOf("sys_file", uid);
+            var revision = answered.Answer.TokenOf("sys_file", uid, 0);
             var replacedData = after?.File != null
                 ? FactsOf(exact, after)
                 : new ContentMediaFacts(exact, "sys_file", MimeTypeOr(replacement.MimeType), data.Length,
-                    file.File?.Extension, null, null, PublicAddressOf: null, AltText: null, Description: null);
+                    file.File?.Extension, null, null, previewAddress: null, alternateText: null, caption: null);
             return new MutationOutcome.Succeeded(new MutationReceipt(
                 ContentOperation.MediaReplace,
                 exact,
                 new UndoAvailability.Unavailable("A replaced file is not put back; replace it again with the earlier file."),
                 revision is null ? null : RevisionToken.From(revision),
-                Warnings: WarningsOf(answered),
-                AlreadyState: true,
-                ContainsData: replacedData));
+                warnings: WarningsOf(answered),
+                isConfirmed: true,
+                media: replacedData));
         }
 
         // Reached for an Answered without a receipt and for any Committed send. Both mean the
@@ -332,13 +331,13 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 exact,
                 new UndoAvailability.Unavailable("A replaced file is not put back; replace it again with the earlier file."),
                 string.IsNullOrEmpty(rereadRevision) ? null : RevisionToken.From(rereadRevision),
-                Warnings:
+                warnings:
                 [
                     "TYPO3 confirms the file was replaced but no longer holds the receipt; Ixrovik read the file again.",
                     PublicImmediatelyWarning
                 ],
-                AlreadyState: true,
-                ContainsData: reread?.File != null ? FactsOf(exact, reread) : null));
+                isConfirmed: true,
+                media: reread?.File != null ? FactsOf(exact, reread) : null));
         }
 
         // A "Changed" refusal means the cached revision is stale, so the file is dropped from the
@@ -366,8 +365,8 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         var uid = file!.Address.Uid;
         var send = await writes.RunAsync(
             file.Address,
-            expected: null,
-            capability: "media",
+            fence: null,
+            endpoint: "media",
             MediaRequest.DeleteOf(uid, expected.Value),
             reader.User,
             _ => null,
@@ -402,9 +401,9 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             exact,
             new UndoAvailability.Unavailable(
                 "TYPO3 does not restore a deleted file through Ixrovik; upload it again if it is wanted."),
-            Revision: null,
-            Warnings: warnings,
-            AlreadyState: true));
+            newRevision: null,
+            warnings: warnings,
+            isConfirmed: true));
     }
 
     /// <summary>
@@ -449,8 +448,8 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
         }
 
         // The remembered revision must be a token for this very file: one for another record is incompatible.
-        if (RevisionTokens.Read(expected.Value) is not { Table: "sys_file" } token || token.Uid is not { } tokenUid
-            || tokenUid != file.Address.Uid)
+        if (RevisionTokens.Read(expected.Value) is not { Table: "sys_file" } token
+            || token.Uid != file.Address.Uid)
         {
             return (null, new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem));
         }
@@ -545,7 +544,7 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
             && cell.TryGetValue("alternative", out var alt) && alt.ValueKind == System.Text.Json.JsonValueKind.String
                 ? alt.GetString() is { Length: > 0 } value ? value : null
                 : null,
-            Description: null);
+            caption: null);
     }
 
     /// <summary>Ixrovik's own media address for the file, given only for a file with a public copy.</summary>
@@ -625,8 +624,8 @@ internal sealed class Typo3ContentMedia(Typo3StoreReads reads, MountReader reade
                 ContentOperation.MediaUpload,
                 folder,
                 new UndoAvailability.Unavailable(reason),
-                Warnings: [reason, PublicImmediatelyWarning],
-                AlreadyState: false),
+                warnings: [reason, PublicImmediatelyWarning],
+                isConfirmed: false),
             MutationProbeHandle.From("ty1-mutation:" + mutationId.ToString("D", CultureInfo.InvariantCulture)));
 
     /// <summary>

@@ -292,9 +292,9 @@ internal sealed class Typo3ContentMutations : IContentMutations
         // notice's before image needs it.
         ContentRef exact = Exact(request.Target, page);
         Guid parentId = ParentIdOf(page);
-        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(page.Address, ifVersion: null, "delete",
+        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(page.Address, fence: null, "delete",
                 StructureRequest.Delete(page.Address.Table, page.Address.Uid, request.ExpectedRevision.Value),
-                _reader.User, _ => null, payload: null, cancellationToken)
+                _reader.User, _ => null, deltas: null, cancellationToken)
             .ConfigureAwait(false);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
@@ -309,7 +309,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
             new ChangeObservation(
                 ChangeOrigin.Local,
                 Image(page, language, parentId),
-                After: null,
+                after: null,
                 default,
                 new[] { page.Id }),
             _changes?.BackendId));
@@ -348,7 +348,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         return new MutationOutcome.Succeeded(new MutationReceipt(
             ContentOperation.Delete, exact,
             new UndoAvailability.Available("typo3-restore:" + answered.MutationId),
-            revision: null, replayPayload: payload.Format(), warnings: deleteWarnings));
+            newRevision: null, replayPayload: payload.Format(), warnings: deleteWarnings));
     }
 
     /// <summary>
@@ -398,9 +398,9 @@ internal sealed class Typo3ContentMutations : IContentMutations
         int language = _reads.LanguageOf(target.Locale) ?? 0;
         ContentRef exact = target.WithVersion(VersionSelector.Unversioned)
             .WithNativeId(record.ToString());
-        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(record, ifVersion: null, "restore",
+        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(record, fence: null, "restore",
                 new RestoreRequest(payload.Mutation, payload.ParentToken is { Length: > 0 } parent ? new[] { parent } : null),
-                _reader.User, _ => null, payload: null, cancellationToken)
+                _reader.User, _ => null, deltas: null, cancellationToken)
             .ConfigureAwait(false);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
@@ -409,14 +409,14 @@ internal sealed class Typo3ContentMutations : IContentMutations
         // The restored page is read fresh so that its parent caches can be dropped and the notice
         // can describe it. If the page cannot be read, no notice is sent, but the restore still
         // succeeds.
-        _reads.Forget(target.ItemId);
+        _reads.Forget([target.ItemId]);
         Typo3Item? restored = await AnsweredReadAsync(target.ItemId, language).ConfigureAwait(false);
         if (restored is not null)
         {
             _reads.Forget(ParentIds(restored));
             Report(new ChangeNotice(
                 exact.ToAddress(), exact.Locale, null, ContentChangeKind.Created,
-                new ChangeObservation(ChangeOrigin.Local, After: Image(restored, language, ParentIdOf(restored))),
+                new ChangeObservation(ChangeOrigin.Local, null, Image(restored, language, ParentIdOf(restored))),
                 _changes?.BackendId));
         }
         // A restore can be undone only when TYPO3 names the page's new token. The undo is a delete
@@ -546,9 +546,9 @@ internal sealed class Typo3ContentMutations : IContentMutations
             fields[_reads.Schema.Table("pages")?.TypeField ?? "doktype"] =
                 int.TryParse(type.Type, out int asNumber) ? asNumber : type.Type;
         }
-        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(parent.Address, ifVersion: null, "create",
+        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(parent.Address, fence: null, "create",
                 StructureRequest.Create(parent.Address.Uid, null, fields),
-                _reader.User, _ => null, payload: null, cancellationToken)
+                _reader.User, _ => null, deltas: null, cancellationToken)
             .ConfigureAwait(false);
         // If a creation fails or its result cannot be worked out, the answer refers to the parent,
         // because no page reference exists yet.
@@ -557,7 +557,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         {
             return Typo3WriteAnswers.Of(result, parentStructural, ContentOperation.Create, "page");
         }
-        _reads.Forget(parent.Id);
+        _reads.Forget([parent.Id]);
         long? uid = answered.Answer.Uid;
         // If the answer names no valid uid, the page may still exist. The success is reported with
         // the parent and no undo.
@@ -574,7 +574,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
             .WithNativeId(address.ToString());
         Report(new ChangeNotice(
             created.ToAddress(), created.Locale, null, ContentChangeKind.Created,
-            new ChangeObservation(ChangeOrigin.Local, After: new ChangeImage(name, null, parent.Id, type.Key, Safe: true)),
+            new ChangeObservation(ChangeOrigin.Local, null, new ChangeImage(name, null, parent.Id, type.Key, isPage: true)),
             _changes?.BackendId));
         // The new page exists in the default language, so its token is looked up only there.
         // Without a token the creation cannot be undone.
@@ -705,16 +705,16 @@ internal sealed class Typo3ContentMutations : IContentMutations
         }
 
         // No fence tokens are sent for a copy, because nothing that exists is changed.
-        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(parent.Address, ifVersion: null, "copy",
+        MutationSendResult<MutationAnswer> result = await _writes.RunAsync(parent.Address, fence: null, "copy",
                 StructureRequest.Place(source.Address.Table, source.Address.Uid, target, Array.Empty<string>()),
-                _reader.User, _ => null, payload: null, cancellationToken)
+                _reader.User, _ => null, deltas: null, cancellationToken)
             .ConfigureAwait(false);
         var parentStructural = request.Parent.WithVersion(VersionSelector.Unversioned);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
             return Typo3WriteAnswers.Of(result, parentStructural, ContentOperation.Import, "page");
         }
-        _reads.Forget(parent.Id);
+        _reads.Forget([parent.Id]);
         long? uid = answered.Answer.Uid;
         if (uid is not { } made || !RecordAddress.IsUid(made))
         {
@@ -729,7 +729,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
             .WithNativeId(address.ToString());
         Report(new ChangeNotice(
             copy.ToAddress(), copy.Locale, null, ContentChangeKind.Created,
-            new ChangeObservation(ChangeOrigin.Local, After: Image(source, language, parent.Id)),
+            new ChangeObservation(ChangeOrigin.Local, null, Image(source, language, parent.Id)),
             _changes?.BackendId));
         if ((answered.Answer.TokenOf("pages", made, language)
             ?? answered.Answer.TokenOf("pages", made, 0)) is not { } revision)
@@ -803,7 +803,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                     return await CopyAsync(new ContentCopy(
                         new ContentRef(_reads.StoreId, copy.Source, target.Locale, VersionSelector.Unversioned),
                         new ContentRef(_reads.StoreId, copy.Parent, target.Locale, VersionSelector.Unversioned),
-                        copy.Name, IncludeDescendants: false, copy.Position), cancellationToken).ConfigureAwait(false);
+                        copy.Name, includeDescendants: false, copy.Position), cancellationToken).ConfigureAwait(false);
                 }
             // Any other payload moves the page back. It is a rename when it carries a name, and
             // otherwise a placement after the recorded sibling, or first under the recorded
@@ -889,7 +889,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                     Expect: new[] { expected.Value }, Rename: true),
                 _reader.User,
                 answer => answer.TokenOf(address.Table, address.Uid, language),
-                payload: null, cancellationToken)
+                deltas: null, cancellationToken)
             .ConfigureAwait(false);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
@@ -897,7 +897,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
         }
         // The cached page is dropped even if no token comes back, because the title has changed
         // either way.
-        _reads.Forget(page.Id);
+        _reads.Forget([page.Id]);
         // the new token, recorded by the write just made
         if (answered.Answer.TokenOf(address.Table, address.Uid, language) is not { } revision)
         {
@@ -958,7 +958,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
                 StructureRequest.Place(address.Table, address.Uid, target, parentTokens),
                 _reader.User,
                 answer => answer.TokenOf(address.Table, address.Uid, language) ?? answer.TokenOf(address.Table, address.Uid, 0),
-                payload: null, cancellationToken)
+                deltas: null, cancellationToken)
             .ConfigureAwait(false);
         if (result is not MutationSendResult<MutationAnswer>.Answered answered)
         {
@@ -1177,7 +1177,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
     /// <summary>A page's item, with its type already resolved (the image's display type)</summary>
     private ChangeImage Image(Typo3Item page, int language, Guid parent, string? name = null)
         => new(name ?? new Typo3ContentBrowse(_reads, _reader).DisplayNameOf(page, language), null, parent,
-            _reads.Types.TypeOf(page.Any.Table, page.Any.Type).Key, Safe: true);
+            _reads.Types.TypeOf(page.Any.Table, page.Any.Type).Key, isPage: true);
 
     /// <summary>A notice onto this mount's feed; none when the provider keeps no feed</summary>
     private void Report(ChangeNotice notice) => ContentChangeFeed.Report(_changes, notice);
@@ -1229,7 +1229,7 @@ internal sealed class Typo3ContentMutations : IContentMutations
     {
         new StoreOperationCapability(ContentOperation.Create, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.Import, OperationGuarantee.Atomic),
-        new StoreOperationCapability(ContentOperation.Uncollapse, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.Copy, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.Move, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.Rename, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.MoveToPosition, OperationGuarantee.Atomic),
