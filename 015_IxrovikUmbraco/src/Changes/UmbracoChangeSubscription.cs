@@ -77,7 +77,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
                 id, new IxrovikSubscriptionDefinition(target.CallbackUrl, target.Secret), cancellationToken).ConfigureAwait(false);
             // The returned id comes from Umbraco's answer in "D" form, the same form FindAsync
             // reports.
-            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Ok, subscription.Id.ToString("D"), Message: null);
+            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, subscription.Id.ToString("D"), Message: null);
         });
     }
 
@@ -92,7 +92,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
             try
             {
                 IxrovikSubscription subscription = await gateways.Package.GetSubscriptionAsync(id, cancellationToken).ConfigureAwait(false);
-                return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Ok, subscription.Id.ToString("D"), Message: null);
+                return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, subscription.Id.ToString("D"), Message: null);
             }
             catch (UmbracoRefusedException refused) when (refused.Kind == UmbracoRefusalKind.NotFound)
             {
@@ -110,7 +110,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
         if (!Guid.TryParse(remoteDefinitionId, out Guid id))
         {
             // The unparsed id is echoed back so the caller can drop its record of it.
-            return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Ok, RemoteDefinitionId: remoteDefinitionId, Message: null));
+            return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, RemoteDefinitionId: remoteDefinitionId, Message: null));
         }
 
         return AsAdministratorAsync(administrator, async gateways =>
@@ -123,7 +123,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
             catch (UmbracoRefusedException refused) when (refused.Kind == UmbracoRefusalKind.NotFound)
             {
             }
-            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Ok, remoteDefinitionId, Message: null);
+            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, remoteDefinitionId, Message: null);
         });
     }
 
@@ -151,7 +151,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
                 || _mount.PersonLinkOf(administrator) is not { State: UmbracoPersonLinkState.Linked, Incarnation: { } incarnation })
             {
                 return new ChangeSubscriptionOutcome(
-                    ChangeSubscriptionStatus.AdministratorIdentityMissing,
+                    ChangeSubscriptionStatus.NotLinked,
                     RemoteDefinitionId: null,
                     Message: "your Umbraco account is not linked for this site");
             }
@@ -178,27 +178,27 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
             switch (refused.Kind)
             {
                 case UmbracoRefusalKind.Forbidden:
-                    status = ChangeSubscriptionStatus.AdministratorRequired;
+                    status = ChangeSubscriptionStatus.Refused;
                     message = "Umbraco refused the account (setting up instant updates needs Umbraco's Administrators group)";
                     break;
                 case UmbracoRefusalKind.LinkMissing:
                 case UmbracoRefusalKind.LinkBroken:
-                    status = ChangeSubscriptionStatus.AdministratorIdentityMissing;
+                    status = ChangeSubscriptionStatus.NotLinked;
                     message = "your Umbraco sign-in has expired or was revoked";
                     break;
                 // A rejected site credential is reported as needing an administrator, since
                 // someone with rights must replace it.
                 case UmbracoRefusalKind.CredentialRejected:
-                    status = ChangeSubscriptionStatus.AdministratorRequired;
+                    status = ChangeSubscriptionStatus.Refused;
                     message = "Umbraco rejected the mount's API credential";
                     break;
                 case UmbracoRefusalKind.PackageMissing:
-                    status = ChangeSubscriptionStatus.SubscriptionsUnavailable;
+                    status = ChangeSubscriptionStatus.Failed;
                     message = "the site has no Ixrovik.Umbraco package with subscriptions";
                     break;
                 // Unlisted refusals pass Umbraco's own reason through as the message.
                 default:
-                    status = ChangeSubscriptionStatus.SubscriptionsUnavailable;
+                    status = ChangeSubscriptionStatus.Failed;
                     message = refused.Refusal.Reason;
                     break;
             }

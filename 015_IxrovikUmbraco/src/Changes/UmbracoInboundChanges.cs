@@ -52,7 +52,7 @@ internal sealed class UmbracoInboundChanges : IInboundChangeExtension
             bool held = reads.Holds(id);
             // An update forgets only the item; any other kind forgets its place too, since a
             // create, delete or move changes what sits there.
-            if (change.Kind == InboundChangeKind.Updated)
+            if (change.Kind == InboundChangeKind.Saved)
             {
                 reads.Forget(id);
             }
@@ -68,11 +68,11 @@ internal sealed class UmbracoInboundChanges : IInboundChangeExtension
             // place still ends up with that place looking different, because everything below it did.
             if (announce && held && !_mount.Journal.IsOwn(id, change.Revision))
             {
-                bool deleted = change.Kind == InboundChangeKind.Tombstone;
+                bool deleted = change.Kind == InboundChangeKind.Deleted;
                 _mount.Changes.Notify(ChangeNotice.Outside(
                     _mount.StoreId,
                     id,
-                    deleted ? ContentChangeKind.Deleted : ContentChangeKind.Changed,
+                    deleted ? ContentChangeKind.Deleted : ContentChangeKind.Saved,
                     _mount.Changes.BackendId));
             }
         }
@@ -101,15 +101,15 @@ internal sealed class UmbracoInboundChanges : IInboundChangeExtension
     private (InboundChange? Change, InboundRefusal? Refusal, string? Reason) Change(JsonElement e)
     {
         if (!Guid.TryParse(InboundEventEnvelope.Text(e, "id"), out Guid id) || id == Guid.Empty)
-            return (null, InboundRefusal.Invalid, "no entity id");
+            return (null, InboundRefusal.Malformed, "no entity id");
 
         string entityType = InboundEventEnvelope.Text(e, "entityType");
         // Only documents and media are followed; any other entity type refuses the whole event.
-        if (entityType is not ("document" or "media")) return (null, InboundRefusal.Invalid, "an unknown entity type");
+        if (entityType is not ("document" or "media")) return (null, InboundRefusal.Malformed, "an unknown entity type");
 
         IReadOnlyList<string> kinds = Strings(e, "kinds");
         if (kinds.Count == 0 || kinds.Any(k => !IxrovikChangeKinds.All.Contains(k)))
-            return (null, InboundRefusal.Invalid, "an unknown change kind");
+            return (null, InboundRefusal.Malformed, "an unknown change kind");
         // A gap is passed on to revision parsing and later clears the type cache.
         bool gap = kinds.Contains("gap");
 
@@ -123,7 +123,7 @@ internal sealed class UmbracoInboundChanges : IInboundChangeExtension
             || ordinal.ValueKind != JsonValueKind.Number || !ordinal.TryGetInt64(out long number)
             || number != revision.Ordinal)
         {
-            return (null, InboundRefusal.Invalid, "no revision");
+            return (null, InboundRefusal.Malformed, "no revision");
         }
 
         // A gap's writer is not "the writer", it is "the writers", which is not one value; and an
@@ -160,10 +160,10 @@ internal sealed class UmbracoInboundChanges : IInboundChangeExtension
     {
         // Order matters: a list holding both "deleted" and "created" reads as a deletion, and
         // "created" with "content" as a creation.
-        return kinds.Contains("deleted") ? InboundChangeKind.Tombstone
+        return kinds.Contains("deleted") ? InboundChangeKind.Deleted
             : kinds.Contains("created") ? InboundChangeKind.Created
             : kinds.Contains("content") || kinds.Contains("gap")
-                ? InboundChangeKind.Updated
+                ? InboundChangeKind.Saved
                 // A list that only renamed or re-typed the entry is still a change to its subtree.
                 : InboundChangeKind.Structure;
     }

@@ -196,7 +196,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
         return WriteAsync(
             request,
-            ContentOperation.AddComponent,
+            ContentOperation.CompositionAdd,
             edit =>
             {
                 // The block's name is its type's name, always: a name asked for cannot be stored, and
@@ -220,7 +220,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
         return WriteAsync(
             request,
-            ContentOperation.CreateCompoundComponent,
+            ContentOperation.CompositionCompoundCreate,
             edit =>
             {
                 // An Umbraco block's content is of its own block type: the only content a fresh block
@@ -230,7 +230,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                     || componentKey != contentTypeKey)
                 {
                     return Task.FromResult<MutationOutcome?>(Refuse(
-                        MutationOutcome.RejectionKind.InvalidRequest,
+                        MutationOutcome.RejectionKind.Structural,
                         "An Umbraco block's content is of its own block type: the content type must be the "
                         + "component's. Nothing was changed."));
                 }
@@ -251,7 +251,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
         return WriteAsync(
             request,
-            ContentOperation.RemoveComponents,
+            ContentOperation.CompositionRemove,
             edit =>
             {
                 // The whole batch taken out in one save, an unknown instance refused before anything
@@ -281,7 +281,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                         // A block of a rich text field is placed inside its text: there is no list for
                         // it to be taken out of.
                         return Task.FromResult<MutationOutcome?>(Refuse(
-                            MutationOutcome.RejectionKind.InvalidRequest, RichTextSlotReason));
+                            MutationOutcome.RejectionKind.Structural, RichTextSlotReason));
                     }
 
                     // A key with no stated content revision is removed on the structural fence
@@ -317,7 +317,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
         return WriteAsync(
             request,
-            ContentOperation.MoveComponent,
+            ContentOperation.CompositionMove,
             edit =>
             {
                 if (!Guid.TryParse(request.InstanceKey, out var key) || edit.Page.SlotOf(key) is not { } source)
@@ -333,7 +333,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                 if (!source.Editable || !target.Editable)
                 {
                     // A block of a rich text field cannot be moved out of the text it sits in.
-                    return Task.FromResult<MutationOutcome?>(Refuse(MutationOutcome.RejectionKind.InvalidRequest, RichTextSlotReason));
+                    return Task.FromResult<MutationOutcome?>(Refuse(MutationOutcome.RejectionKind.Structural, RichTextSlotReason));
                 }
 
                 // SlotOf already found the block in source, so First cannot miss here.
@@ -343,7 +343,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                 if (!target.Offering(moved.ContentTypeKey))
                 {
                     return Task.FromResult<MutationOutcome?>(Refuse(
-                        MutationOutcome.RejectionKind.InvalidRequest,
+                        MutationOutcome.RejectionKind.Structural,
                         $"'{target.DisplayName}' does not take a {TypeName(moved.ContentTypeKey)} block. {NothingChanged}"));
                 }
 
@@ -371,7 +371,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                     && _reads.Types.Find(moved.ContentTypeKey)?.VariesByCulture == true)
                 {
                     return Task.FromResult<MutationOutcome?>(Refuse(
-                        MutationOutcome.RejectionKind.InvalidRequest,
+                        MutationOutcome.RejectionKind.Structural,
                         "Moving this block between a shared and a per-language block field would lose its values in the other languages. Nothing was changed."));
                 }
 
@@ -411,13 +411,13 @@ internal sealed class UmbracoContentComposition : IContentComposition
             || !string.Equals(payload.Locale, request.Page.Locale, StringComparison.OrdinalIgnoreCase))
         {
             return Task.FromResult<MutationOutcome>(Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "This composition receipt was not issued by this Umbraco store for this page, so it cannot be put back here."));
         }
 
         return WriteAsync(
             request,
-            ContentOperation.RestoreComposition,
+            ContentOperation.CompositionRestore,
             edit =>
             {
                 // When the host says what is to be put back, only those blocks are set in, each
@@ -432,7 +432,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                             || payload.Steps.FirstOrDefault(s => s.Kind == UmbracoCompositionStepKind.Put && s.Key == askKey) is not { } step)
                         {
                             return Task.FromResult<MutationOutcome?>(Refuse(
-                                MutationOutcome.RejectionKind.InvalidRequest,
+                                MutationOutcome.RejectionKind.Structural,
                                 "The change being reversed did not take " + ask.InstanceKey
                                 + " away, so it has nothing of it to put back. Nothing was changed."));
                         }
@@ -442,7 +442,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                         if (edit.Page.SlotOf(askKey) is not null)
                         {
                             return Task.FromResult<MutationOutcome?>(Refuse(
-                                MutationOutcome.RejectionKind.InvalidRequest,
+                                MutationOutcome.RejectionKind.Structural,
                                 ask.InstanceKey + " is on the page already. Nothing was changed."));
                         }
 
@@ -454,7 +454,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                         if (!putSlot.Editable)
                         {
                             return Task.FromResult<MutationOutcome?>(Refuse(
-                                MutationOutcome.RejectionKind.InvalidRequest, RichTextSlotReason));
+                                MutationOutcome.RejectionKind.Structural, RichTextSlotReason));
                         }
 
                         // The capture as taken when the asking slot is the same property row, else
@@ -515,7 +515,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
         return WriteAsync(
             request,
-            ContentOperation.PasteComponents,
+            ContentOperation.CompositionAdd,
             async edit =>
             {
                 if (edit.Page.Slot(request.SlotKey) is not { } target)
@@ -525,7 +525,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
                 if (!target.Editable)
                 {
-                    return Refuse(MutationOutcome.RejectionKind.InvalidRequest, RichTextSlotReason);
+                    return Refuse(MutationOutcome.RejectionKind.Structural, RichTextSlotReason);
                 }
 
                 var index = target.StoredIndex(request.Position, null);
@@ -555,7 +555,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                             || sourceDocument.Decision != UmbracoReadDecision.Readable
                             || sourceDocument.IsTrashed || sourceDocument.Snapshot is null)
                         {
-                            return Refuse(MutationOutcome.RejectionKind.Unauthorized,
+                            return Refuse(MutationOutcome.RejectionKind.Authorization,
                                 "You may not read the page the blocks were copied from. Nothing was changed.");
                         }
 
@@ -580,7 +580,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
                     var elementType = taken.ContentTypeKey ?? Guid.Empty;
                     if (!target.Offering(elementType))
                     {
-                        return Refuse(MutationOutcome.RejectionKind.InvalidRequest,
+                        return Refuse(MutationOutcome.RejectionKind.Structural,
                             $"'{target.DisplayName}' does not take a {TypeName(elementType)} block. {NothingChanged}");
                     }
 
@@ -639,13 +639,13 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
         if (!slot.Editable)
         {
-            return Refuse(MutationOutcome.RejectionKind.InvalidRequest, RichTextSlotReason);
+            return Refuse(MutationOutcome.RejectionKind.Structural, RichTextSlotReason);
         }
 
         if (!Guid.TryParse(componentKey, out var elementType) || !slot.Offering(elementType))
         {
             return Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 $"'{componentKey}' is not a block type '{slot.DisplayName}' offers. {NothingChanged}");
         }
 
@@ -657,7 +657,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
         // The block type's own definition: its properties are what the initial values are written to.
         if (_reads.Types.Find(elementType) is not { } blockType)
         {
-            return Refuse(MutationOutcome.RejectionKind.InvalidRequest, "The block type could not be read. Nothing was changed.");
+            return Refuse(MutationOutcome.RejectionKind.Structural, "The block type could not be read. Nothing was changed.");
         }
 
         var contentKey = Guid.NewGuid();
@@ -814,21 +814,21 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
         if (!string.Equals(page.StoreId, _reads.StoreId, StringComparison.Ordinal))
         {
-            return Refuse(MutationOutcome.RejectionKind.InvalidRequest, "This page does not belong to this Umbraco mount.");
+            return Refuse(MutationOutcome.RejectionKind.Structural, "This page does not belong to this Umbraco mount.");
         }
 
         // An Umbraco page has one composition: no request may name a layer.
         if (request.Layer is not null)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "An Umbraco page has one composition and advertises no layer. Nothing was changed.");
         }
 
         if (!Addressable(page))
         {
             return Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 $"This Umbraco site has no language '{page.Locale}' to change the page's blocks in.");
         }
 
@@ -837,7 +837,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
         if (UmbracoStoreIds.IsRoot(page.ItemId) || _reads.Blocks.DocumentOf(page.ItemId) is not null)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "Only an Umbraco page has a composition (a block or a root container has none).");
         }
 
@@ -858,14 +858,14 @@ internal sealed class UmbracoContentComposition : IContentComposition
             if (!user.MayWriteLocale(page.Locale))
             {
                 return Refuse(
-                    MutationOutcome.RejectionKind.Unauthorized,
+                    MutationOutcome.RejectionKind.Authorization,
                     $"Your Umbraco account may not edit content in {page.Locale} (its user groups do not allow that language). Nothing was changed.");
             }
 
             if (!UmbracoWriterRights.MayUpdate(user))
             {
                 return Refuse(
-                    MutationOutcome.RejectionKind.Unauthorized,
+                    MutationOutcome.RejectionKind.Authorization,
                     "Your Umbraco account may not edit content (its user groups do not grant Update). Nothing was changed.");
             }
 
@@ -885,7 +885,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
         if (lane.IsBarred)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.InvalidRequest,
+                MutationOutcome.RejectionKind.Structural,
                 "An earlier write to this Umbraco page was sent but never confirmed, so its outcome is unknown. "
                 + "Nothing more is written to it through this connection until the Umbraco mount is reconnected; check the page in Umbraco first.");
         }
@@ -906,21 +906,21 @@ internal sealed class UmbracoContentComposition : IContentComposition
                 if (document is null || document.IsTrashed)
                 {
                     return Refuse(
-                        MutationOutcome.RejectionKind.InvalidRequest,
+                        MutationOutcome.RejectionKind.Structural,
                         "This page no longer exists in Umbraco (or is in the recycle bin). Nothing was changed.");
                 }
 
                 if (document.Decision != UmbracoReadDecision.Readable || document.Snapshot is null)
                 {
                     return Refuse(
-                        MutationOutcome.RejectionKind.Unauthorized,
+                        MutationOutcome.RejectionKind.Authorization,
                         "Your Umbraco account may not read this page, so it may not change it. Nothing was changed.");
                 }
 
                 if (document.Snapshot.Revision is not { } current)
                 {
                     return Refuse(
-                        MutationOutcome.RejectionKind.InvalidRequest,
+                        MutationOutcome.RejectionKind.Structural,
                         "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.");
                 }
 
@@ -958,7 +958,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
         // may not fill shared values.
         if (shared is not null && changed.Any(p => p.Culture is null))
         {
-            return Refuse(MutationOutcome.RejectionKind.Unauthorized, $"{shared} {NothingChanged}");
+            return Refuse(MutationOutcome.RejectionKind.Authorization, $"{shared} {NothingChanged}");
         }
 
         if (changed.Length == 0)
@@ -1037,9 +1037,9 @@ internal sealed class UmbracoContentComposition : IContentComposition
             newToken,
             ReplayPayload: new UmbracoCompositionPayload(page.ItemId, page.Locale, edit.Inverse).Format(),
             Warnings: warnings,
-            CreatedComponent: operation is ContentOperation.AddComponent or ContentOperation.CreateCompoundComponent or ContentOperation.PasteComponents ? placed.FirstOrDefault() : null,
+            CreatedComponent: operation is ContentOperation.CompositionAdd or ContentOperation.CompositionCompoundCreate or ContentOperation.CompositionAdd ? placed.FirstOrDefault() : null,
             Made: made,
-            PlacedComponents: operation == ContentOperation.PasteComponents ? placed : null));
+            PlacedComponents: operation == ContentOperation.CompositionAdd ? placed : null));
     }
 
     /// <summary>The store's one block ref form: a block rides under this mount's id with its own id as the native id.</summary>
@@ -1065,15 +1065,15 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
     private static MutationOutcome SlotFull(UmbracoCompositionSlot slot) =>
         Refuse(
-            MutationOutcome.RejectionKind.InvalidRequest,
+            MutationOutcome.RejectionKind.Structural,
             $"'{slot.DisplayName}' holds at most {slot.Capacity} blocks and is full. {NothingChanged}");
 
     private static MutationOutcome NoSlot(string? slotKey, string locale) =>
-        Refuse(MutationOutcome.RejectionKind.InvalidRequest, $"This page has no place '{slotKey}' in {locale}. {NothingChanged}");
+        Refuse(MutationOutcome.RejectionKind.Structural, $"This page has no place '{slotKey}' in {locale}. {NothingChanged}");
 
     private static MutationOutcome NotOnPage(string? instanceKey) =>
         Refuse(
-            MutationOutcome.RejectionKind.InvalidRequest,
+            MutationOutcome.RejectionKind.Structural,
             $"The block {instanceKey} is not on this page. Nothing was changed.");
 
     private static MutationOutcome.Rejected Refuse(MutationOutcome.RejectionKind kind, string message) =>
@@ -1085,12 +1085,12 @@ internal sealed class UmbracoContentComposition : IContentComposition
     /// </summary>
     internal static IReadOnlyList<StoreOperationCapability> DeclaredOperations { get; } =
     [
-        new StoreOperationCapability(ContentOperation.AddComponent, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.RemoveComponents, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.MoveComponent, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.RestoreComposition, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.CreateCompoundComponent, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.PasteComponents, OperationGuarantee.Verified),
+        new StoreOperationCapability(ContentOperation.CompositionAdd, OperationGuarantee.Verified),
+        new StoreOperationCapability(ContentOperation.CompositionRemove, OperationGuarantee.Verified),
+        new StoreOperationCapability(ContentOperation.CompositionMove, OperationGuarantee.Verified),
+        new StoreOperationCapability(ContentOperation.CompositionRestore, OperationGuarantee.Verified),
+        new StoreOperationCapability(ContentOperation.CompositionCompoundCreate, OperationGuarantee.Verified),
+        new StoreOperationCapability(ContentOperation.CompositionAdd, OperationGuarantee.Verified),
         new StoreOperationCapability(ContentOperation.UpdateContentMediaFacts, OperationGuarantee.Verified),
     ];
 
@@ -1218,7 +1218,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
             // which is never saved when the plan refuses.
             if (UmbracoCompositionRunner.Run(Page, step, _revision, out var refusal) is not { } inverse)
             {
-                return Refuse(MutationOutcome.RejectionKind.InvalidRequest, refusal + " Nothing was changed.");
+                return Refuse(MutationOutcome.RejectionKind.Structural, refusal + " Nothing was changed.");
             }
 
             // Inverses are prepended so the receipt's reversal runs last step first: a move across

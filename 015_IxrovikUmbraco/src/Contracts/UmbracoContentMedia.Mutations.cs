@@ -32,7 +32,7 @@ internal sealed partial class UmbracoContentMedia
         if (!Writable)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.Unsupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.");
         }
 
@@ -40,7 +40,7 @@ internal sealed partial class UmbracoContentMedia
         // never deleted through the media capability.
         if (!Serves(medium) || UmbracoStoreIds.IsRoot(medium.ItemId) || _reads.Blocks.DocumentOf(medium.ItemId) is not null)
         {
-            return Refuse(MutationOutcome.RejectionKind.ContentUnusable, "The coordinate is not a medium of this Umbraco store. Nothing was deleted.");
+            return Refuse(MutationOutcome.RejectionKind.Validation, "The coordinate is not a medium of this Umbraco store. Nothing was deleted.");
         }
 
         var id = medium.ItemId;
@@ -53,7 +53,7 @@ internal sealed partial class UmbracoContentMedia
         if (lane.IsBarred)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "An earlier write to this Umbraco page was sent but never confirmed, so its outcome is unknown. Nothing more is written to it through this connection until the Umbraco mount is reconnected; check the page in Umbraco first.");
         }
 
@@ -79,7 +79,7 @@ internal sealed partial class UmbracoContentMedia
             var read = await ReadMediumAsync(id, chain: !permanent, cancellationToken).ConfigureAwait(false);
             if (read is null)
             {
-                return Refuse(MutationOutcome.RejectionKind.ContentUnusable, "The coordinate is not a medium of this Umbraco store. Nothing was deleted.");
+                return Refuse(MutationOutcome.RejectionKind.Validation, "The coordinate is not a medium of this Umbraco store. Nothing was deleted.");
             }
 
             if (read.Outcome is not null)
@@ -171,7 +171,7 @@ internal sealed partial class UmbracoContentMedia
         Report(Notice(
             id,
             exact.Locale,
-            ContentChangeKind.Removed,
+            ContentChangeKind.Deleted,
             new ChangeObservation(
                 ChangeOrigin.Local,
                 AffectedImage: Image(item?.NameFor(exact.Locale, _reads.DefaultLocale), parent, item?.TypeId ?? Guid.Empty),
@@ -219,20 +219,20 @@ internal sealed partial class UmbracoContentMedia
         if (step is null || step.Medium != touched.ItemId)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.Unsupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "This receipt was not issued by this Umbraco store. Nothing was changed.");
         }
 
         if (receipt.Undo is UndoAvailability.Expired)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "The undo window for this change has passed.");
         }
 
         if (receipt.Undo is UndoAvailability.Unavailable stale)
         {
-            return Refuse(MutationOutcome.RejectionKind.ContentUnusable, stale.Reason);
+            return Refuse(MutationOutcome.RejectionKind.Validation, stale.Reason);
         }
 
         // NewRevision takes precedence; otherwise the Available undo token is used. The cast holds
@@ -253,7 +253,7 @@ internal sealed partial class UmbracoContentMedia
         if (!Writable)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.Unsupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.");
         }
 
@@ -261,7 +261,7 @@ internal sealed partial class UmbracoContentMedia
         if (lane.IsBarred)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "An earlier write to this Umbraco page was sent but never confirmed, so its outcome is unknown. Nothing more is written to it through this connection until the Umbraco mount is reconnected; check the page in Umbraco first.");
         }
 
@@ -306,7 +306,7 @@ internal sealed partial class UmbracoContentMedia
         catch (UmbracoRefusedException refused) when (refused.Kind == UmbracoRefusalKind.NotFound)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "The medium is no longer in Umbraco's media recycle bin (it was emptied, or the medium or its folder was deleted). Nothing was restored.");
         }
         catch (UmbracoRefusedException refused)
@@ -363,30 +363,30 @@ internal sealed partial class UmbracoContentMedia
         if (!Writable)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.Unsupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.");
         }
 
         if (!StringComparer.Ordinal.Equals(request.StoreId, _reads.StoreId))
         {
-            return Refuse(MutationOutcome.RejectionKind.ContentUnusable, "The upload is not for this Umbraco store. Nothing was uploaded.");
+            return Refuse(MutationOutcome.RejectionKind.Validation, "The upload is not for this Umbraco store. Nothing was uploaded.");
         }
 
         // A request with no folder is refused as unsupported, not as unusable.
         if (request.Folder is not { } folder)
         {
-            return Refuse(MutationOutcome.RejectionKind.Unsupported, FolderRequired);
+            return Refuse(MutationOutcome.RejectionKind.Applicability, FolderRequired);
         }
 
         if (!Serves(folder))
         {
-            return Refuse(MutationOutcome.RejectionKind.ContentUnusable, "The folder is not a media folder of this Umbraco store in one of its languages. Nothing was uploaded.");
+            return Refuse(MutationOutcome.RejectionKind.Validation, "The folder is not a media folder of this Umbraco store in one of its languages. Nothing was uploaded.");
         }
 
         // Under the content root or inside a document, a media upload has nowhere to go.
         if (folder.ItemId == UmbracoStoreIds.ContentRoot || _reads.Blocks.DocumentOf(folder.ItemId) is not null)
         {
-            return Refuse(MutationOutcome.RejectionKind.ContentUnusable, "Media go into the media tree, not the content tree. Nothing was uploaded.");
+            return Refuse(MutationOutcome.RejectionKind.Validation, "Media go into the media tree, not the content tree. Nothing was uploaded.");
         }
 
         // The extension is lowercased with its dot taken off; "Photo.JPG" gives "jpg". A name with
@@ -394,7 +394,7 @@ internal sealed partial class UmbracoContentMedia
         var extension = Path.GetExtension(request.FileName).TrimStart('.').ToLowerInvariant();
         if (extension.Length == 0)
         {
-            return Refuse(MutationOutcome.RejectionKind.ContentRefused, "The file name has no extension, so Umbraco cannot tell what kind of medium it is. Nothing was uploaded.");
+            return Refuse(MutationOutcome.RejectionKind.Validation, "The file name has no extension, so Umbraco cannot tell what kind of medium it is. Nothing was uploaded.");
         }
 
         // Under the media root the operator's default folder, when one is set, takes the upload.
@@ -438,7 +438,7 @@ internal sealed partial class UmbracoContentMedia
             }
             catch (ContentWriteException refused)
             {
-                return Refuse(MutationOutcome.RejectionKind.ContentUnusable, refused.Message + " Nothing was uploaded.");
+                return Refuse(MutationOutcome.RejectionKind.Validation, refused.Message + " Nothing was uploaded.");
             }
 
             // From here on, every early return must dispose the resolved spool. The using block
@@ -455,7 +455,7 @@ internal sealed partial class UmbracoContentMedia
             {
                 resolved.Dispose();
                 return Refuse(
-                    MutationOutcome.RejectionKind.ContentUnusable,
+                    MutationOutcome.RejectionKind.Validation,
                     $"Umbraco takes no .{extension} file as a medium {(parentKey is null ? "at the top of the media tree" : "in this folder")} (no media type for it is allowed there). " + NothingUploaded);
             }
 
@@ -500,7 +500,7 @@ internal sealed partial class UmbracoContentMedia
                 // it. Any other refusal goes through the general before-write handling.
                 var bad = refused.Kind is UmbracoRefusalKind.Validation or UmbracoRefusalKind.BadRequest;
                 return bad
-                    ? Refuse(MutationOutcome.RejectionKind.ContentUnusable, "Umbraco refused the file (" + refused.Refusal.Reason + "). Nothing was uploaded.")
+                    ? Refuse(MutationOutcome.RejectionKind.Validation, "Umbraco refused the file (" + refused.Refusal.Reason + "). Nothing was uploaded.")
                     : UmbracoWriteAnswers.BeforeWrite(refused, NothingUploaded, Medium);
             }
 
@@ -522,7 +522,7 @@ internal sealed partial class UmbracoContentMedia
             {
                 // A failed create may still have taken effect. The probe looks for the key this
                 // upload sent.
-                return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.Upload, Probe("create", id), nothingTag: NothingUploaded, locationTag: Medium);
+                return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.MediaUpload, Probe("create", id), nothingTag: NothingUploaded, locationTag: Medium);
             }
 
             // A different key from Umbraco means the medium cannot be found by the key the receipt
@@ -531,7 +531,7 @@ internal sealed partial class UmbracoContentMedia
             {
                 return new MutationOutcome.Uncertain(
                     new MutationReceipt(
-                        ContentOperation.Upload,
+                        ContentOperation.MediaUpload,
                         exact,
                         new UndoAvailability.Unavailable("Umbraco answered another key than the one the upload sent."),
                         PermanentExecution: false),
@@ -571,7 +571,7 @@ internal sealed partial class UmbracoContentMedia
 
             return new MutationOutcome.Succeeded(
                 new MutationReceipt(
-                    ContentOperation.Upload,
+                    ContentOperation.MediaUpload,
                     exact,
                     new UndoAvailability.Unavailable("An upload is not undone here; delete the medium instead."),
                     Token(id, ack.RevisionOf(id)),
@@ -595,19 +595,19 @@ internal sealed partial class UmbracoContentMedia
         if (!Writable)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.Unsupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.");
         }
 
         if (!Serves(medium) || UmbracoStoreIds.IsRoot(medium.ItemId) || _reads.Blocks.DocumentOf(medium.ItemId) is not null)
         {
-            return Refuse(MutationOutcome.RejectionKind.ContentUnusable, "The coordinate is not a medium of this Umbraco store. Nothing was changed.");
+            return Refuse(MutationOutcome.RejectionKind.Validation, "The coordinate is not a medium of this Umbraco store. Nothing was changed.");
         }
 
         var extension = Path.GetExtension(replacement.FileName).TrimStart('.').ToLowerInvariant();
         if (extension.Length == 0)
         {
-            return Refuse(MutationOutcome.RejectionKind.ContentRefused, "The file name has no extension, so Umbraco cannot tell what kind of file it is. Nothing was changed.");
+            return Refuse(MutationOutcome.RejectionKind.Validation, "The file name has no extension, so Umbraco cannot tell what kind of file it is. Nothing was changed.");
         }
 
         var id = medium.ItemId;
@@ -616,7 +616,7 @@ internal sealed partial class UmbracoContentMedia
         if (lane.IsBarred)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "An earlier write to this Umbraco page was sent but never confirmed, so its outcome is unknown. Nothing more is written to it through this connection until the Umbraco mount is reconnected; check the page in Umbraco first.");
         }
 
@@ -643,7 +643,7 @@ internal sealed partial class UmbracoContentMedia
             var read = await ReadMediumAsync(id, chain: false, cancellationToken).ConfigureAwait(false);
             if (read is null)
             {
-                return Refuse(MutationOutcome.RejectionKind.ContentUnusable, "The coordinate is not a medium of this Umbraco store. Nothing was changed.");
+                return Refuse(MutationOutcome.RejectionKind.Validation, "The coordinate is not a medium of this Umbraco store. Nothing was changed.");
             }
 
             if (read.Outcome is not null)
@@ -677,7 +677,7 @@ internal sealed partial class UmbracoContentMedia
             if (!candidates.Any(candidate => candidate.Id == type.Id))
             {
                 return Refuse(
-                    MutationOutcome.RejectionKind.ContentUnusable,
+                    MutationOutcome.RejectionKind.Validation,
                     $"This medium is a '{type.Name}', which does not take a .{extension} file in Umbraco; upload the file as a new medium instead. " + NothingChanged);
             }
 
@@ -690,7 +690,7 @@ internal sealed partial class UmbracoContentMedia
             }
             catch (ContentWriteException refused)
             {
-                return Refuse(MutationOutcome.RejectionKind.ContentUnusable, refused.Message + " Nothing was changed.");
+                return Refuse(MutationOutcome.RejectionKind.Validation, refused.Message + " Nothing was changed.");
             }
 
             refuser = TooLarge(rules, resolved.Spool.Length);
@@ -730,7 +730,7 @@ internal sealed partial class UmbracoContentMedia
             {
                 var bad = refused.Kind is UmbracoRefusalKind.Validation or UmbracoRefusalKind.BadRequest;
                 return bad
-                    ? Refuse(MutationOutcome.RejectionKind.ContentUnusable, "Umbraco refused the file (" + refused.Refusal.Reason + "). Nothing was changed.")
+                    ? Refuse(MutationOutcome.RejectionKind.Validation, "Umbraco refused the file (" + refused.Refusal.Reason + "). Nothing was changed.")
                     : UmbracoWriteAnswers.BeforeWrite(refused, NothingChanged, Medium);
             }
 
@@ -762,7 +762,7 @@ internal sealed partial class UmbracoContentMedia
             }
             catch (UmbracoRefusedException refused)
             {
-                return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.ReplaceMedia, UmbracoWriteAnswers.Probe(id, revision), observed: id, nothingTag: NothingChanged, locationTag: Medium);
+                return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.MediaReplace, UmbracoWriteAnswers.Probe(id, revision), observed: id, nothingTag: NothingChanged, locationTag: Medium);
             }
 
             _reads.ForgetPlace([id]);
@@ -784,7 +784,7 @@ internal sealed partial class UmbracoContentMedia
 
             return new MutationOutcome.Succeeded(
                 new MutationReceipt(
-                    ContentOperation.ReplaceMedia,
+                    ContentOperation.MediaReplace,
                     exact,
                     new UndoAvailability.Unavailable("A file replace is not undone; replace the file again instead."),
                     token,
@@ -804,14 +804,14 @@ internal sealed partial class UmbracoContentMedia
         if (!Writable)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.Unsupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.");
         }
 
         if (!Serves(request.Parent))
         {
             return Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "The parent is not a media folder of this Umbraco store in one of its languages. Nothing was created.");
         }
 
@@ -820,13 +820,13 @@ internal sealed partial class UmbracoContentMedia
         if (request.InitialContent is { TouchedFields: { Count: > 0 } })
         {
             return Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "A media folder carries no values: create it empty. Nothing was created.");
         }
 
         if (!Guid.TryParse(request.TypeKey, out var typeId))
         {
-            return Refuse(MutationOutcome.RejectionKind.ContentRefused, "'" + request.TypeKey + "' is not a media type of this Umbraco site. Nothing was created.");
+            return Refuse(MutationOutcome.RejectionKind.Validation, "'" + request.TypeKey + "' is not a media type of this Umbraco site. Nothing was created.");
         }
 
         // The media root becomes a null parent. Unlike an upload, the operator's default folder
@@ -849,7 +849,7 @@ internal sealed partial class UmbracoContentMedia
             if (folderType is null || !folderType.IsMedia || !UmbracoMediaValues.IsFolderType(folderType))
             {
                 return Refuse(
-                    MutationOutcome.RejectionKind.ContentRefused,
+                    MutationOutcome.RejectionKind.Validation,
                     "'" + request.TypeKey + "' is not a media folder type of this Umbraco site. Nothing was created.");
             }
 
@@ -860,7 +860,7 @@ internal sealed partial class UmbracoContentMedia
             if (!Allows(parentType, type))
             {
                 return Refuse(
-                    MutationOutcome.RejectionKind.ContentUnusable,
+                    MutationOutcome.RejectionKind.Validation,
                     $"Umbraco does not allow a '{type.Name}' {(parentKey is null ? "at the top of the media tree" : "in this folder")}. " +
                     "Nothing was created.");
             }
@@ -875,7 +875,7 @@ internal sealed partial class UmbracoContentMedia
             if (request.RequestedItemId is Guid && await HeldAnywhereAsync(requested, cancellationToken).ConfigureAwait(false))
             {
                 return Refuse(
-                    MutationOutcome.RejectionKind.ContentUnusable,
+                    MutationOutcome.RejectionKind.Validation,
                     "This Umbraco site already holds an item with the requested identity. Nothing was created.");
             }
         }
@@ -902,7 +902,7 @@ internal sealed partial class UmbracoContentMedia
         }
         catch (UmbracoRefusedException refused)
         {
-            return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.CreateContent, Probe("create", id), nothingTag: "Nothing was created.", locationTag: "media folder");
+            return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.Create, Probe("create", id), nothingTag: "Nothing was created.", locationTag: "media folder");
         }
 
         // Umbraco names the created medium in its response: a disagreement is the cross-backend
@@ -911,7 +911,7 @@ internal sealed partial class UmbracoContentMedia
         {
             return new MutationOutcome.Uncertain(
                 new MutationReceipt(
-                    ContentOperation.CreateContent,
+                    ContentOperation.Create,
                     exact,
                     new UndoAvailability.Unavailable("Umbraco answered another key than the one the create sent."),
                     PermanentExecution: false),
@@ -931,7 +931,7 @@ internal sealed partial class UmbracoContentMedia
         var token = Token(id, ack.RevisionOf(id));
         return new MutationOutcome.Succeeded(
             new MutationReceipt(
-                ContentOperation.CreateContent,
+                ContentOperation.Create,
                 exact,
                 token is null
                     ? new UndoAvailability.Unavailable("Umbraco named no revision for the new folder, so its undo cannot be fenced.")
@@ -962,7 +962,7 @@ internal sealed partial class UmbracoContentMedia
             return UmbracoMediaRights.MayUseMediaRoot(await _writers.OfAsync(_reader, cancellationToken).ConfigureAwait(false))
                 ? null
                 : new UmbracoMediaRead(null, null, Refuse(
-                    MutationOutcome.RejectionKind.AccessDenied,
+                    MutationOutcome.RejectionKind.Authorization,
                     "Your Umbraco account may only work below its media start nodes, not at the top of the media tree: choose a folder you can open. Nothing was changed."));
         }
 
@@ -970,14 +970,14 @@ internal sealed partial class UmbracoContentMedia
         if (item is null || item.IsTrashed)
         {
             return new UmbracoMediaRead(null, null, Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "No media folder of this Umbraco store has this key (or it is in the recycle bin). Nothing was changed."));
         }
 
         if (item.Decision == UmbracoReadDecision.Refused)
         {
             return new UmbracoMediaRead(null, null, Refuse(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "Your Umbraco account may not open this media folder (it is outside your media start nodes). Nothing was changed."));
         }
 
@@ -986,7 +986,7 @@ internal sealed partial class UmbracoContentMedia
         if (folderType is null || !UmbracoMediaValues.IsFolderType(folderType))
         {
             return new UmbracoMediaRead(null, null, Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "The parent is a medium, not a media folder. Nothing was changed."));
         }
 
@@ -998,7 +998,7 @@ internal sealed partial class UmbracoContentMedia
         return UmbracoMediaRights.MayWriteMedia(await _writers.OfAsync(_reader, cancellationToken).ConfigureAwait(false))
             ? null
             : Refuse(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "Your Umbraco account has no access to the Media section, so it may not change media. Nothing was changed.");
     }
 
@@ -1017,14 +1017,14 @@ internal sealed partial class UmbracoContentMedia
         if (item.Decision == UmbracoReadDecision.Refused)
         {
             return new UmbracoMediaRead(null, null, Refuse(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "Your Umbraco account may not open this medium (it is outside your media start nodes). Nothing was changed."));
         }
 
         if (item.IsTrashed)
         {
             return new UmbracoMediaRead(null, null, Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "The medium is in Umbraco's recycle bin. Nothing was changed."));
         }
 
@@ -1033,14 +1033,14 @@ internal sealed partial class UmbracoContentMedia
         if (type is null)
         {
             return new UmbracoMediaRead(null, null, Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "The medium's media type could not be read. Nothing was changed."));
         }
 
         if (UmbracoMediaValues.IsFolderType(type))
         {
             return new UmbracoMediaRead(null, null, Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "This is a media folder, not a medium: a folder is changed through the media tree. Nothing was changed."));
         }
 
@@ -1057,7 +1057,7 @@ internal sealed partial class UmbracoContentMedia
         if (revisions.Refused.Contains(id))
         {
             return (0, null, Refuse(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "Your Umbraco account may not open this medium (it is outside your media start nodes). Nothing was changed."));
         }
 
@@ -1065,7 +1065,7 @@ internal sealed partial class UmbracoContentMedia
         if (row is null)
         {
             return (0, null, Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "The coordinate is not a medium of this Umbraco store. Nothing was changed."));
         }
 
@@ -1102,7 +1102,7 @@ internal sealed partial class UmbracoContentMedia
                 && !rules.AllowedUploadedFileExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase)))
         {
             return Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 "This Umbraco site does not accept ." + extension + " uploads. Nothing was changed.");
         }
 
@@ -1116,7 +1116,7 @@ internal sealed partial class UmbracoContentMedia
         if (rules.MaxFileSize is long max && max > 0 && length > max * 1024)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.ContentUnusable,
+                MutationOutcome.RejectionKind.Validation,
                 $"The file is {length} bytes; this Umbraco site accepts uploads up to {max} kB. " + NothingChanged);
         }
 

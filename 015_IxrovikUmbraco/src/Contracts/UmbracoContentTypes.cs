@@ -378,12 +378,12 @@ internal sealed class UmbracoContentTypes : IContentTypes
         if (dataType.EditorAlias == "Umbraco.ContentPicker")
         {
             // Content and media pickers restrict no types, so the target list is empty.
-            return new ContentLinkTargets(ContentReferenceKind.Document, [], true);
+            return new ContentLinkTargets(ContentReferenceKind.Entry, [], true);
         }
 
         if (dataType.EditorAlias == "Umbraco.MediaPicker3")
         {
-            return new ContentLinkTargets(ContentReferenceKind.Media, [], true);
+            return new ContentLinkTargets(ContentReferenceKind.Asset, [], true);
         }
 
         if (dataType.EditorAlias != "Umbraco.MultiNodeTreePicker")
@@ -397,8 +397,8 @@ internal sealed class UmbracoContentTypes : IContentTypes
         var kind = start is { ValueKind: System.Text.Json.JsonValueKind.Object } startElement
                    && startElement.TryGetProperty("type", out var typeElement)
                    && typeElement.GetString() == "media"
-            ? ContentReferenceKind.Media
-            : ContentReferenceKind.Document;
+            ? ContentReferenceKind.Asset
+            : ContentReferenceKind.Entry;
 
         // The filter lists the allowed type keys: one that does not parse is skipped,
         // one the cache does not know keeps no name.

@@ -434,7 +434,7 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                     // The type no longer declares the property: there is no path to put the value back
                     // through, so the undo is refused.
                     return (null, new MutationOutcome.Rejected(
-                        MutationOutcome.RejectionKind.InvalidTarget,
+                        MutationOutcome.RejectionKind.Structural,
                         $"'{write.Name}' is no longer a field of this item, so the change cannot be undone. Nothing was written.",
                         new[] { new FieldRejection(write.Name, $"'{write.Name}' is no longer a field of this item.") }));
                 }
@@ -451,7 +451,7 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                     if (!replay.IsWritable)
                     {
                         return (null, new MutationOutcome.Rejected(
-                            MutationOutcome.RejectionKind.InvalidTarget,
+                            MutationOutcome.RejectionKind.Structural,
                             $"'{write.Name}' cannot be put back as it was: {replay.Refusal}. Nothing was written.",
                             new[] { new FieldRejection(write.Name, replay.Refusal!) }));
                     }
@@ -481,33 +481,33 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
         // when several apply.
         if (reference.IsMoving)
         {
-            return Refuse(MutationOutcome.RejectionKind.InvalidTarget, "A write names an exact coordinate; reload and save against the selector the view answered with.");
+            return Refuse(MutationOutcome.RejectionKind.Structural, "A write names an exact coordinate; reload and save against the selector the view answered with.");
         }
 
         if (!StringComparer.Ordinal.Equals(reference.StoreId, _reads.StoreId))
         {
-            return Refuse(MutationOutcome.RejectionKind.InvalidTarget, "This coordinate does not belong to this Umbraco mount.");
+            return Refuse(MutationOutcome.RejectionKind.Structural, "This coordinate does not belong to this Umbraco mount.");
         }
 
         // An Umbraco site has no unnamed language, so a write names one of its languages.
         if (!ContentRefGate.NamesLocale(reference))
         {
-            return Refuse(MutationOutcome.RejectionKind.InvalidTarget, "An Umbraco site has no unnamed (invariant) language to write in; name one of its languages (a shared value is written in any of them).");
+            return Refuse(MutationOutcome.RejectionKind.Structural, "An Umbraco site has no unnamed (invariant) language to write in; name one of its languages (a shared value is written in any of them).");
         }
 
         if (!_reads.Locales.Contains(reference.Locale, StringComparer.OrdinalIgnoreCase))
         {
-            return Refuse(MutationOutcome.RejectionKind.InvalidTarget, $"This Umbraco site has no language '{reference.Locale}'.");
+            return Refuse(MutationOutcome.RejectionKind.Structural, $"This Umbraco site has no language '{reference.Locale}'.");
         }
 
         if (UmbracoStoreIds.IsRoot(reference.ItemId))
         {
-            return Refuse(MutationOutcome.RejectionKind.InvalidTarget, "A root container of the Umbraco tree has no fields to write.");
+            return Refuse(MutationOutcome.RejectionKind.Structural, "A root container of the Umbraco tree has no fields to write.");
         }
 
         if (!_reads.PackagePresent)
         {
-            return Refuse(MutationOutcome.RejectionKind.InvalidTarget, PackageMissingReason);
+            return Refuse(MutationOutcome.RejectionKind.Structural, PackageMissingReason);
         }
 
         // A token this store cannot read is reported as a moved revision, not an error, so the
@@ -515,7 +515,7 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
         if (!UmbracoRevisionTokens.TryRead(expected, out var tokenDocument, out var revision))
         {
             // Not one of this store's tokens: the caller's expected token no longer names the content.
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionMoved);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
         }
 
         var reader = _reader;
@@ -545,14 +545,14 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                 else
                 {
                     // The key names no block the holder knows of and not the token's document: the item moved.
-                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionMoved);
+                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
                 }
 
                 // Holds for a block placed under a document other than the one the token names;
                 // the token then fences the wrong document.
                 if (tokenDocument != documentId)
                 {
-                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionMoved);
+                    return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
                 }
 
                 // The writer's groups must allow the write; otherwise the save is refused before the wire.
@@ -561,12 +561,12 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                 // about the language first.
                 if (!writers.MayWriteLocale(reference.Locale))
                 {
-                    return Refuse(MutationOutcome.RejectionKind.PermissionDenied, $"Your Umbraco account may not edit content in {reference.Locale} (its user groups do not allow that language). Nothing was saved.");
+                    return Refuse(MutationOutcome.RejectionKind.Authorization, $"Your Umbraco account may not edit content in {reference.Locale} (its user groups do not allow that language). Nothing was saved.");
                 }
 
                 if (!UmbracoWriterRights.MayUpdate(writers))
                 {
-                    return Refuse(MutationOutcome.RejectionKind.PermissionDenied, "Your Umbraco account may not edit content (its user groups do not grant Update). Nothing was saved.");
+                    return Refuse(MutationOutcome.RejectionKind.Authorization, "Your Umbraco account may not edit content (its user groups do not grant Update). Nothing was saved.");
                 }
 
                 shared = UmbracoSharedFields.ReasonFor(writers, reference.Locale, _defaultLanguage, _sharedValuesFromAnyLanguage);
@@ -582,7 +582,7 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
             // BarredReason says.
             if (lane.IsBarred)
             {
-                return Refuse(MutationOutcome.RejectionKind.InvalidTarget, BarredReason);
+                return Refuse(MutationOutcome.RejectionKind.Structural, BarredReason);
             }
 
             UmbracoWriteTarget target;
@@ -600,24 +600,24 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                     document = await _reads.ReadFreshAsync(reader, documentId, cancellationToken).ConfigureAwait(false);
                     if (document is null || document.IsTrashed)
                     {
-                        return Refuse(MutationOutcome.RejectionKind.InvalidTarget, "This page no longer exists in Umbraco (or is in the recycle bin). Nothing was saved.");
+                        return Refuse(MutationOutcome.RejectionKind.Structural, "This page no longer exists in Umbraco (or is in the recycle bin). Nothing was saved.");
                     }
 
                     if (document.Decision != UmbracoReadDecision.Readable || document.Snapshot is null)
                     {
-                        return Refuse(MutationOutcome.RejectionKind.PermissionDenied, "Your Umbraco account may not read this page, so it may not save it.");
+                        return Refuse(MutationOutcome.RejectionKind.Authorization, "Your Umbraco account may not read this page, so it may not save it.");
                     }
 
                     if (document.Snapshot.Revision is not { } liveRevision)
                     {
-                        return Refuse(MutationOutcome.RejectionKind.InvalidTarget, PackageMissingReason);
+                        return Refuse(MutationOutcome.RejectionKind.Structural, PackageMissingReason);
                     }
 
                     // The live document has moved past the token's revision, so a stale conflict
                     // is returned carrying a fresh token the caller can retry with.
                     if (liveRevision != revision)
                     {
-                        return new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(documentId, liveRevision), ContentRevisionConflictKind.Stale);
+                        return new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(documentId, liveRevision), ContentRevisionConflictKind.Changed);
                     }
                 }
 
@@ -628,14 +628,14 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                     {
                         // Gone from the page, or held on it only in another language.
                         return !UmbracoBlockPlaces.HoldsAnywhere(document, key)
-                            ? new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(documentId, revision), ContentRevisionConflictKind.Stale)
-                            : Refuse(MutationOutcome.RejectionKind.InvalidTarget, $"This block is not on the page in {reference.Locale}. Nothing was saved.");
+                            ? new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(documentId, revision), ContentRevisionConflictKind.Changed)
+                            : Refuse(MutationOutcome.RejectionKind.Structural, $"This block is not on the page in {reference.Locale}. Nothing was saved.");
                     }
 
                     await _reads.Types.EnsureAsync(new[] { place.ElementTypeId }, Array.Empty<Guid>(), true, cancellationToken).ConfigureAwait(false);
                     if (_reads.Types.Find(place.ElementTypeId) is not { } blockType)
                     {
-                        return Refuse(MutationOutcome.RejectionKind.InvalidTarget, "The block's element type could not be read. Nothing was saved.");
+                        return Refuse(MutationOutcome.RejectionKind.Structural, "The block's element type could not be read. Nothing was saved.");
                     }
 
                     // A block the target language does not expose is unreachable upstream, so the write
@@ -643,7 +643,7 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                     if (!UmbracoBlockPlaces.ExposedIn(place, reference.Locale, DefaultLocale, _reads.Types))
                     {
                         return Refuse(
-                            MutationOutcome.RejectionKind.InvalidTarget,
+                            MutationOutcome.RejectionKind.Structural,
                             $"Umbraco does not show this block in {reference.Locale} (it is not exposed for that language), so it has no fields to save there. Nothing was saved.");
                     }
 
@@ -653,7 +653,7 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                 {
                     if (_reads.Types.Find(document.TypeId) is not { } pageType)
                     {
-                        return Refuse(MutationOutcome.RejectionKind.InvalidTarget, "The page's document type could not be read. Nothing was saved.");
+                        return Refuse(MutationOutcome.RejectionKind.Structural, "The page's document type could not be read. Nothing was saved.");
                     }
 
                     target = new UmbracoWriteTarget(document, null, document, pageType);
@@ -792,12 +792,12 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                 // failed or the block is still there, the write is refused.
                 if (fresh?.Snapshot?.Revision is { } freshRevision && !UmbracoBlockPlaces.HoldsAnywhere(fresh, target.Block.BlockKey))
                 {
-                    return new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(documentId, freshRevision), ContentRevisionConflictKind.Stale);
+                    return new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(documentId, freshRevision), ContentRevisionConflictKind.Changed);
                 }
             }
 
             return Refuse(
-                MutationOutcome.RejectionKind.InvalidTarget,
+                MutationOutcome.RejectionKind.Structural,
                 $"Umbraco could not apply this change: a patch path did not resolve ({refused.Refusal.Reason}). Nothing was saved.");
         }
 

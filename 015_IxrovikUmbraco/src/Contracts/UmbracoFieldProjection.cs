@@ -202,7 +202,7 @@ internal static class UmbracoFieldProjection
         {
             case "Umbraco.ContentPicker" when value.ValueKind == JsonValueKind.String
                 && Guid.TryParse(value.GetString(), out var document):
-                yield return (document, ContentReferenceKind.Document);
+                yield return (document, ContentReferenceKind.Entry);
                 break;
             case "Umbraco.MultiNodeTreePicker":
             case "Umbraco.MultiUrlPicker":
@@ -217,7 +217,7 @@ internal static class UmbracoFieldProjection
                         // An entry is media only when its type is exactly "media". Anything else,
                         // including a missing type, counts as a document.
                         var mediaPicker = entry.TryGetProperty("type", out var type) && type.GetString() == "media";
-                        yield return (target, mediaPicker ? ContentReferenceKind.Media : ContentReferenceKind.Document);
+                        yield return (target, mediaPicker ? ContentReferenceKind.Asset : ContentReferenceKind.Entry);
                     }
                 }
                 break;
@@ -228,15 +228,15 @@ internal static class UmbracoFieldProjection
                     {
                         if (entry.ValueKind != JsonValueKind.Object || !entry.TryGetProperty("mediaKey", out var key)
                             || !Guid.TryParse(key.GetString(), out var target)) continue;
-                        yield return (target, ContentReferenceKind.Media);
+                        yield return (target, ContentReferenceKind.Asset);
                     }
                 }
                 break;
             case "Umbraco.RichText":
             case "Umbraco.TinyMCE":
                 var richText = UmbracoRichTextCodec.References(value, storeId);
-                foreach (var linked in richText.Documents) yield return (linked, ContentReferenceKind.Document);
-                foreach (var media in richText.Media) yield return (media, ContentReferenceKind.Media);
+                foreach (var linked in richText.Documents) yield return (linked, ContentReferenceKind.Entry);
+                foreach (var media in richText.Media) yield return (media, ContentReferenceKind.Asset);
                 break;
             case "Umbraco.BlockList":
             case "Umbraco.BlockGrid":

@@ -63,11 +63,11 @@ internal static class UmbracoFieldWrites
             }
         }
         // Read-only first: it is version-stable, where the other refusals describe the stored item as it stood when the caller read it — a retry after refetching fixes them, but would only lead to rediscovering a second read-only field under the first. One set per attempt; the second follows the next fetch.
-        if (readOnly.Count > 0) return (null, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Refused,
+        if (readOnly.Count > 0) return (null, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization,
             $"{string.Join(" ", readOnly.Select(r => r.Message))} Nothing was saved.", readOnly));
         // Reached only when no field was read-only; every invalid field is named at once, and no
         // values are returned.
-        if (problems.Count > 0) return (null, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Invalid,
+        if (problems.Count > 0) return (null, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation,
             $"{string.Join(" ", problems.Select(r => r.Message))} Nothing was saved.", problems));
         return (values, null);
     }

@@ -75,24 +75,24 @@ internal sealed class UmbracoMutations : IContentMutations
         // Checked after the media side has had its chance, so that only a page creation aimed at
         // the media tree is refused here.
         if (request.Parent.ItemId == UmbracoStoreIds.MediaRoot)
-            return Refuse(RejectionKind.Precondition, "Pages are created in the content tree; the media tree holds media. Nothing was created.");
+            return Refuse(RejectionKind.Structural, "Pages are created in the content tree; the media tree holds media. Nothing was created.");
         // An Umbraco page is created empty: a page's own values are one save after the create.
         // A non-empty creation patch is therefore rejected before anything is sent.
         if (request.InitialContent?.TouchedFields is { Count: > 0 })
-            return Refuse(RejectionKind.Precondition, InitialContentUnsupportedReason);
+            return Refuse(RejectionKind.Structural, InitialContentUnsupportedReason);
         if (!Guid.TryParse(request.TypeKey, out var typeKeyGuid))
-            return Refuse(RejectionKind.Invalid, $"'{request.TypeKey}' is not a document type of this Umbraco site. Nothing was created.");
+            return Refuse(RejectionKind.Validation, $"'{request.TypeKey}' is not a document type of this Umbraco site. Nothing was created.");
 
         var name = request.Name.Trim();
         if (name.Length is 0 or > MaxNameLength)
-            return Refuse(RejectionKind.Invalid, $"An Umbraco page name has 1 to {MaxNameLength} characters. Nothing was created.");
+            return Refuse(RejectionKind.Validation, $"An Umbraco page name has 1 to {MaxNameLength} characters. Nothing was created.");
 
         // The content root stands for "no parent" in Umbraco's create, move and copy calls.
         var parentKey = request.Parent.ItemId == UmbracoStoreIds.ContentRoot ? (Guid?)null : request.Parent.ItemId;
         // A key that resolves to a block's document is a block, not a page, so nothing can be
         // created under it.
         if (parentKey is { } parentId && _reads.Blocks.DocumentOf(parentId) is not null)
-            return Refuse(RejectionKind.Precondition, BlockReason);
+            return Refuse(RejectionKind.Structural, BlockReason);
         // Foreign has already refused a reference that names no locale of this site.
         var locale = request.Parent.Locale!;
 
@@ -100,7 +100,7 @@ internal sealed class UmbracoMutations : IContentMutations
         try
         {
             if (await PageTypeAsync(typeKeyGuid, cancellationToken).ConfigureAwait(false) is not { } found)
-                return Refuse(RejectionKind.Invalid, $"'{request.TypeKey}' is not a page type of this Umbraco site. Nothing was created.");
+                return Refuse(RejectionKind.Validation, $"'{request.TypeKey}' is not a page type of this Umbraco site. Nothing was created.");
             type = found;
             // Creating a page needs Umbraco's create permission, in the name's language where the type varies by culture.
             if (await RightsAsync("create pages", NameCulture(type, locale), cancellationToken, "Umb.Document.Create").ConfigureAwait(false) is { } badRights)
@@ -124,12 +124,12 @@ internal sealed class UmbracoMutations : IContentMutations
             }
 
             if (!Allows(parentType, type, atRoot: parentKey is null))
-                return Refuse(RejectionKind.Precondition, $"Umbraco does not allow a '{type.Name}' page {(parentKey is null ? "at the top of the content tree" : "under this parent")}. Nothing was created.");
+                return Refuse(RejectionKind.Structural, $"Umbraco does not allow a '{type.Name}' page {(parentKey is null ? "at the top of the content tree" : "under this parent")}. Nothing was created.");
             // Any item already holding the requested key, whether a page or a medium, makes the
             // create refused before anything is sent.
             if (request.RequestedItemId is { } requested
                 && await HeldAsync(answer!, requested, cancellationToken).ConfigureAwait(false))
-                return Refuse(RejectionKind.Precondition, "This Umbraco site already holds an item with the requested identity. Nothing was created.");
+                return Refuse(RejectionKind.Structural, "This Umbraco site already holds an item with the requested identity. Nothing was created.");
         }
         catch (UmbracoRefusedException refused)
         {
@@ -165,7 +165,7 @@ internal sealed class UmbracoMutations : IContentMutations
         // Only the parent's placement is dropped; the new page had none cached.
         _reads.ForgetPlace(parentKey is { } placed ? [placed] : Array.Empty<Guid>());
         Report(id, locale, ContentChangeKind.Structure,
-            new ChangeObservation(ChangeOrigin.AppOwnWrite, Node: null, Image(name, parentKey, type.Id)));
+            new ChangeObservation(ChangeOrigin.Local, Node: null, Image(name, parentKey, type.Id)));
         return new MutationOutcome.Succeeded(Made(ContentOperation.Create, exact, acknowledged.RevisionOf(id), []));
     }
 
@@ -217,20 +217,20 @@ internal sealed class UmbracoMutations : IContentMutations
         // Position, requested identities and exclusions are all refused before the rights check
         // and before any read, so nothing is sent.
         if (request.Position is not null)
-            return Refuse(RejectionKind.UnsupportedByStore, "This Umbraco store places no copy among its new siblings in the same operation (a positioned copy is not declared). Nothing was copied.");
+            return Refuse(RejectionKind.Applicability, "This Umbraco store places no copy among its new siblings in the same operation (a positioned copy is not declared). Nothing was copied.");
         // Umbraco assigns fresh keys to every copy; there is no requested-identity overload.
         if (request.RequestedIdentities.Count > 0)
-            return Refuse(RejectionKind.UnsupportedByStore, "Umbraco chooses the keys of a copy itself; a copy under requested identities is not declared. Nothing was copied.");
+            return Refuse(RejectionKind.Applicability, "Umbraco chooses the keys of a copy itself; a copy under requested identities is not declared. Nothing was copied.");
         // Umbraco copies a subtree whole: no single excluded item.
         if (request.ExcludedItemIds.Count > 0)
-            return Refuse(RejectionKind.UnsupportedByStore, "Umbraco copies a subtree whole; a copy that leaves items out is not declared. Nothing was copied.");
+            return Refuse(RejectionKind.Applicability, "Umbraco copies a subtree whole; a copy that leaves items out is not declared. Nothing was copied.");
         if (NotAPage(request.Source) is { } sourceNotAPage)
             return sourceNotAPage;
         if (request.Parent.ItemId == UmbracoStoreIds.MediaRoot || _reads.Blocks.DocumentOf(request.Parent.ItemId) is not null)
-            return Refuse(RejectionKind.Precondition, "A page is copied under a page or to the top of the content tree. Nothing was copied.");
+            return Refuse(RejectionKind.Structural, "A page is copied under a page or to the top of the content tree. Nothing was copied.");
         var name = request.Name.Trim();
         if (name.Length is 0 or > MaxNameLength)
-            return Refuse(RejectionKind.Invalid, $"An Umbraco page name has 1 to {MaxNameLength} characters. Nothing was copied.");
+            return Refuse(RejectionKind.Validation, $"An Umbraco page name has 1 to {MaxNameLength} characters. Nothing was copied.");
         var parentKey = request.Parent.ItemId == UmbracoStoreIds.ContentRoot ? (Guid?)null : request.Parent.ItemId;
         var locale = request.Parent.Locale!;
 
@@ -250,7 +250,7 @@ internal sealed class UmbracoMutations : IContentMutations
                 return refused;
             source = src!;
             if (await PageTypeAsync(source.DocumentType.Id, cancellationToken).ConfigureAwait(false) is not { } st)
-                return Refuse(RejectionKind.Precondition, "The source is not a page. Nothing was copied.");
+                return Refuse(RejectionKind.Structural, "The source is not a page. Nothing was copied.");
             type = st;
             UmbracoTypeInfo? parentType = null;
             if (parentKey is { } parentId)
@@ -261,7 +261,7 @@ internal sealed class UmbracoMutations : IContentMutations
                 parentType = await PageTypeAsync(parent!.DocumentType.Id, cancellationToken).ConfigureAwait(false);
             }
             if (!Allows(parentType, type, atRoot: parentKey is null))
-                return Refuse(RejectionKind.Precondition, $"Umbraco does not allow a '{type.Name}' page {(parentKey is null ? "at the top of the content tree" : "under this parent")}. Nothing was copied.");
+                return Refuse(RejectionKind.Structural, $"Umbraco does not allow a '{type.Name}' page {(parentKey is null ? "at the top of the content tree" : "under this parent")}. Nothing was copied.");
         }
         catch (UmbracoRefusedException refused)
         {
@@ -296,7 +296,7 @@ internal sealed class UmbracoMutations : IContentMutations
         // Every page copied below the copy is reported as new.
         foreach (var (made, _) in madeBelow)
             Report(made, locale, ContentChangeKind.Structure,
-                new ChangeObservation(ChangeOrigin.AppOwnWrite, Node: null, new ChangeImage(null, null, Guid.Empty, null, true)));
+                new ChangeObservation(ChangeOrigin.Local, Node: null, new ChangeImage(null, null, Guid.Empty, null, true)));
 
         var warnings = new List<string>();
         // Without a source name in this culture the copy cannot be renamed there. It keeps the
@@ -342,7 +342,7 @@ internal sealed class UmbracoMutations : IContentMutations
                 // The copy exists under the source's name. It is reported with that name before
                 // the partial outcome is returned.
                 Report(copyId, locale, ContentChangeKind.Structure,
-                    new ChangeObservation(ChangeOrigin.AppOwnWrite, Node: null, Image(sourceName, parentKey, type.Id)));
+                    new ChangeObservation(ChangeOrigin.Local, Node: null, Image(sourceName, parentKey, type.Id)));
                 return new MutationOutcome.Partial(
                     [new("The page was copied (named as its source).", copied)],
                     [new("Naming the copy '" + name + "': " + refused.Refusal.Reason, null)]);
@@ -350,7 +350,7 @@ internal sealed class UmbracoMutations : IContentMutations
         }
         // The copy is reported with its (renamed) name under its parent.
         Report(copyId, locale, ContentChangeKind.Structure,
-            new ChangeObservation(ChangeOrigin.AppOwnWrite, Node: null, Image(sourceName is null ? null : name, parentKey, type.Id)));
+            new ChangeObservation(ChangeOrigin.Local, Node: null, Image(sourceName is null ? null : name, parentKey, type.Id)));
         return new MutationOutcome.Succeeded(Made(ContentOperation.Copy, Exact(copyId, locale), copyRevision, madeBelow, warnings));
     }
 
@@ -463,7 +463,7 @@ internal sealed class UmbracoMutations : IContentMutations
     }
 
     private static Task<MutationOutcome> NotDeclared(string why)
-        => Task.FromResult<MutationOutcome>(Refuse(RejectionKind.UnsupportedByStore, why + ". Nothing was changed."));
+        => Task.FromResult<MutationOutcome>(Refuse(RejectionKind.Applicability, why + ". Nothing was changed."));
 
     /// <summary>
     /// Checked in order: the reference belongs to this mount, names an exact item, names one of the
@@ -473,22 +473,22 @@ internal sealed class UmbracoMutations : IContentMutations
     {
         ArgumentNullException.ThrowIfNull(reference);
         if (!StringComparer.Ordinal.Equals(reference.StoreId, _reads.StoreId))
-            return Refuse(RejectionKind.Precondition, "The " + role + " does not belong to this Umbraco mount; nothing was changed.");
+            return Refuse(RejectionKind.Structural, "The " + role + " does not belong to this Umbraco mount; nothing was changed.");
         if (reference.IsMoving)
-            return Refuse(RejectionKind.Precondition, "The " + role + " must be named exactly; reload it and try again.");
+            return Refuse(RejectionKind.Structural, "The " + role + " must be named exactly; reload it and try again.");
         if (!ContentRefGate.NamesLocale(reference) || !_reads.Locales.Contains(reference.Locale, StringComparer.OrdinalIgnoreCase))
-            return Refuse(RejectionKind.Precondition, "Name one of this Umbraco site's languages for the " + role + "; nothing was changed.");
+            return Refuse(RejectionKind.Structural, "Name one of this Umbraco site's languages for the " + role + "; nothing was changed.");
         if (!_reads.PackagePresent)
-            return Refuse(RejectionKind.Precondition, "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.");
+            return Refuse(RejectionKind.Structural, "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.");
         return null;
     }
 
     private MutationOutcome.Rejected? NotAPage(ContentRef reference)
     {
         if (UmbracoStoreIds.IsRoot(reference.ItemId))
-            return Refuse(RejectionKind.Precondition, "A root container of the Umbraco tree cannot be changed. Nothing was changed.");
+            return Refuse(RejectionKind.Structural, "A root container of the Umbraco tree cannot be changed. Nothing was changed.");
         if (_reads.Blocks.DocumentOf(reference.ItemId) is not null)
-            return Refuse(RejectionKind.Precondition, BlockReason);
+            return Refuse(RejectionKind.Structural, BlockReason);
         return null;
     }
 
@@ -502,10 +502,10 @@ internal sealed class UmbracoMutations : IContentMutations
         foreach (var permission in permissions)
         {
             if (!UmbracoWriterRights.May(user, permission))
-                return Refuse(RejectionKind.Forbidden, $"Your Umbraco account may not {action} (its user groups do not grant {permission}). Nothing was changed.");
+                return Refuse(RejectionKind.Authorization, $"Your Umbraco account may not {action} (its user groups do not grant {permission}). Nothing was changed.");
         }
         if (!user.MayWriteLocale(culture))
-            return Refuse(RejectionKind.Forbidden, "Your Umbraco account may not edit content in " + culture + " (its user groups do not allow that language). Nothing was changed.");
+            return Refuse(RejectionKind.Authorization, "Your Umbraco account may not edit content in " + culture + " (its user groups do not allow that language). Nothing was changed.");
         return null;
     }
 
@@ -523,12 +523,12 @@ internal sealed class UmbracoMutations : IContentMutations
     private static (IxrovikDocument? Document, MutationOutcome.Rejected? Refused) Pick(IxrovikDocumentsResponse answer, Guid id, string role, bool trashed = false)
     {
         if (answer.Refused.Contains(id))
-            return (null, Refuse(RejectionKind.Forbidden, "Your Umbraco account may not read the " + role + ". Nothing was changed."));
+            return (null, Refuse(RejectionKind.Authorization, "Your Umbraco account may not read the " + role + ". Nothing was changed."));
         var document = answer.Items.FirstOrDefault(d => d.Id == id);
         if (document is null)
-            return (null, Refuse(RejectionKind.Precondition, "The " + role + " is not a page of this Umbraco site (or no longer exists). Nothing was changed."));
+            return (null, Refuse(RejectionKind.Structural, "The " + role + " is not a page of this Umbraco site (or no longer exists). Nothing was changed."));
         if (document.IsTrashed != trashed)
-            return (null, Refuse(RejectionKind.Precondition, trashed
+            return (null, Refuse(RejectionKind.Structural, trashed
                 ? "The " + role + " is not in Umbraco's recycle bin any more. Nothing was changed."
                 : "The " + role + " is in Umbraco's recycle bin. Nothing was changed."));
         return (document, null);
@@ -692,12 +692,12 @@ internal sealed class UmbracoMutations : IContentMutations
         if (!StringComparer.Ordinal.Equals(touched.StoreId, _reads.StoreId)
             || UmbracoStructureReplay.TryRead(receipt.ReplayPayload) is not { } step
             || step.Document != touched.ItemId)
-            return Refuse(RejectionKind.UnsupportedByStore, "This receipt was not issued by this Umbraco store. Nothing was changed.");
+            return Refuse(RejectionKind.Applicability, "This receipt was not issued by this Umbraco store. Nothing was changed.");
         // An expired or unavailable undo is refused with its own reason before any fence is read.
         if (receipt.Undo is UndoAvailability.Expired)
-            return Refuse(RejectionKind.Precondition, "The undo window for this change has passed.");
+            return Refuse(RejectionKind.Structural, "The undo window for this change has passed.");
         if (receipt.Undo is UndoAvailability.Unavailable unavailable)
-            return Refuse(RejectionKind.Precondition, unavailable.Reason);
+            return Refuse(RejectionKind.Structural, unavailable.Reason);
         // The fence is the revision the receipt says the write produced. When the receipt names
         // none, the fence is the revision in its undo token. The token must name this same page,
         // or the replay is answered as an unreadable conflict.
@@ -717,7 +717,7 @@ internal sealed class UmbracoMutations : IContentMutations
     }
 
     private static Task<MutationOutcome> MoveAndPlaceAtRootAsync(UmbracoStructureReplay step, CancellationToken cancellationToken)
-        => Task.FromResult<MutationOutcome>(Refuse(RejectionKind.Precondition, "The page came from the top of the content tree, whose order is set in Umbraco; move it back there in Umbraco. Nothing was changed."));
+        => Task.FromResult<MutationOutcome>(Refuse(RejectionKind.Structural, "The page came from the top of the content tree, whose order is set in Umbraco; move it back there in Umbraco. Nothing was changed."));
 
     /// <summary>
     /// Puts the recorded sibling order back as far as the siblings still exist, and appends any
@@ -749,7 +749,7 @@ internal sealed class UmbracoMutations : IContentMutations
         // at a time. A barred lane means an earlier write's outcome is unknown.
         using var lane = await _lanes.EnterAsync(id, cancellationToken).ConfigureAwait(false);
         if (lane.IsBarred)
-            return Refuse(RejectionKind.Precondition, UnconfirmedWriteReason);
+            return Refuse(RejectionKind.Structural, UnconfirmedWriteReason);
 
         UmbracoWriteAck acknowledged;
         try
@@ -779,7 +779,7 @@ internal sealed class UmbracoMutations : IContentMutations
             .FirstOrDefault(v => v.Culture is null || string.Equals(v.Culture, locale, StringComparison.OrdinalIgnoreCase))
             ?.Name;
         Report(id, locale, ContentChangeKind.Deleted,
-            new ChangeObservation(ChangeOrigin.AppOwnWrite, Image(name, parent, item.DocumentType.Id), null, default, new[] { id }.Concat(below).ToArray()));
+            new ChangeObservation(ChangeOrigin.Local, Image(name, parent, item.DocumentType.Id), null, default, new[] { id }.Concat(below).ToArray()));
         var touched = new[] { exact }.Concat(below.Select(b => Exact(b, locale)));
         // A permanent delete offers no undo and records no replay.
         if (permanent)
@@ -817,7 +817,7 @@ internal sealed class UmbracoMutations : IContentMutations
 
         using var lane = await _lanes.EnterAsync(id, cancellationToken).ConfigureAwait(false);
         if (lane.IsBarred)
-            return Refuse(RejectionKind.Precondition, UnconfirmedWriteReason);
+            return Refuse(RejectionKind.Structural, UnconfirmedWriteReason);
 
         UmbracoWriteAck acknowledged;
         try
@@ -828,7 +828,7 @@ internal sealed class UmbracoMutations : IContentMutations
         }
         catch (UmbracoRefusedException gone) when (gone.Kind == UmbracoRefusalKind.NotFound)
         {
-            return Refuse(RejectionKind.Precondition, "The page is no longer in Umbraco's recycle bin (it was emptied, or the page or its former parent was deleted). Nothing was restored.");
+            return Refuse(RejectionKind.Structural, "The page is no longer in Umbraco's recycle bin (it was emptied, or the page or its former parent was deleted). Nothing was restored.");
         }
         catch (UmbracoRefusedException refused)
         {
@@ -838,7 +838,7 @@ internal sealed class UmbracoMutations : IContentMutations
         var below = acknowledged.Revisions.Keys.Where(k => k != id).ToArray();
         _reads.ForgetPlace(new[] { id }.Concat(below).Concat(Parents(step.Parent)));
         Report(id, step.Locale, ContentChangeKind.Structure,
-            new ChangeObservation(ChangeOrigin.AppOwnWrite, null, Image(null, step.Parent, null)));
+            new ChangeObservation(ChangeOrigin.Local, null, Image(null, step.Parent, null)));
         RevisionToken? restored = acknowledged.RevisionOf(id) is { } r ? Token(id, r) : null;
         // A restore always warns that the page went last, because its former position is not
         // recorded.
@@ -869,7 +869,7 @@ internal sealed class UmbracoMutations : IContentMutations
             return foreignDestination;
         // Moving and renaming in one operation is refused before any read.
         if (request.NewName is not null)
-            return Refuse(RejectionKind.UnsupportedByStore, "This Umbraco store does not rename a page in the same operation as a move (a move with a new name is not declared). Nothing was moved.");
+            return Refuse(RejectionKind.Applicability, "This Umbraco store does not rename a page in the same operation as a move (a move with a new name is not declared). Nothing was moved.");
         if (NotAPage(request.Target) is { } notAPage)
             return notAPage;
         if (Destination(request.NewParent, request.Target.ItemId) is { } badDestination)
@@ -891,7 +891,7 @@ internal sealed class UmbracoMutations : IContentMutations
         // Placement against the root is refused because the sort is fenced by a parent revision,
         // which the root container lacks.
         if (UmbracoStoreIds.IsRoot(request.NewParent.ItemId))
-            return Refuse(RejectionKind.Precondition, "The order at the top of the Umbraco content tree is set in Umbraco (its root container has no revision to place against). Nothing was moved.");
+            return Refuse(RejectionKind.Structural, "The order at the top of the Umbraco content tree is set in Umbraco (its root container has no revision to place against). Nothing was moved.");
         if (Destination(request.NewParent, request.Target.ItemId) is { } badDestination)
             return badDestination;
         if (!Fence(request.ExpectedRevision, request.Target.ItemId, out var revision)
@@ -969,7 +969,7 @@ internal sealed class UmbracoMutations : IContentMutations
 
         using var lane = await _lanes.EnterAsync(id, cancellationToken).ConfigureAwait(false);
         if (lane.IsBarred)
-            return Refuse(RejectionKind.Precondition, UnconfirmedWriteReason);
+            return Refuse(RejectionKind.Structural, UnconfirmedWriteReason);
 
         UmbracoWriteAck acknowledged;
         try
@@ -991,7 +991,7 @@ internal sealed class UmbracoMutations : IContentMutations
         var name = NameIn(item, null)
             ?? item.Variants.FirstOrDefault(v => string.Equals(v.Culture, locale, StringComparison.OrdinalIgnoreCase))?.Name;
         Report(id, locale, ContentChangeKind.Moved,
-            new ChangeObservation(ChangeOrigin.AppOwnWrite,
+            new ChangeObservation(ChangeOrigin.Local,
                 Image(name, from, item.DocumentType.Id),
                 Image(name, parentKey, item.DocumentType.Id),
                 from ?? UmbracoStoreIds.ContentRoot));
@@ -1021,11 +1021,11 @@ internal sealed class UmbracoMutations : IContentMutations
             // The parent's ancestors include the page itself when the page is asked to go below
             // its own subtree, so such a move is refused before any write.
             if (parent!.Ancestors.Any(a => a.Id == id))
-                return Refuse(RejectionKind.Precondition, "A page cannot be placed under itself or below itself. Nothing was moved.");
+                return Refuse(RejectionKind.Structural, "A page cannot be placed under itself or below itself. Nothing was moved.");
             // The caller's expected parent revision must match the parent as read now. Otherwise
             // the caller gets the current token back as a stale conflict.
             if (parentRevision is { } expected && parent.Revision != expected)
-                return new MutationOutcome.Conflict(Token(parentId, parent.Revision), ContentRevisionConflictKind.Stale);
+                return new MutationOutcome.Conflict(Token(parentId, parent.Revision), ContentRevisionConflictKind.Changed);
 
             from = item.Parent?.Id;
             var across = from != parentId;
@@ -1043,7 +1043,7 @@ internal sealed class UmbracoMutations : IContentMutations
             // refused rather than written against a partial list.
             var children = await ChildrenAsync(parentId, cancellationToken).ConfigureAwait(false);
             if (children is null)
-                return Refuse(RejectionKind.Precondition, $"The parent holds more than {MaxChildren} pages; place this one in Umbraco. Nothing was moved.");
+                return Refuse(RejectionKind.Structural, $"The parent holds more than {MaxChildren} pages; place this one in Umbraco. Nothing was moved.");
             var before = children.ToList();
             // A move across parents adds the page at the end, as Umbraco's move does, so that the
             // arranged order names every child of the new parent.
@@ -1051,7 +1051,7 @@ internal sealed class UmbracoMutations : IContentMutations
                 children.Add(id);
             var arranged = arrange(children, id);
             if (arranged is null)
-                return Refuse(RejectionKind.Precondition, "That position lies beyond the parent's children. Nothing was moved.");
+                return Refuse(RejectionKind.Structural, "That position lies beyond the parent's children. Nothing was moved.");
             order = arranged;
             // The undo needs the order the page left. Across parents that is the old parent's
             // children, read before the move; a parent with more than MaxChildren yields an empty
@@ -1073,7 +1073,7 @@ internal sealed class UmbracoMutations : IContentMutations
 
         using var lane = await _lanes.EnterAsync(id, cancellationToken).ConfigureAwait(false);
         if (lane.IsBarred)
-            return Refuse(RejectionKind.Precondition, UnconfirmedWriteReason);
+            return Refuse(RejectionKind.Structural, UnconfirmedWriteReason);
 
         var management = _reader.Gateways.Management;
         var fence = new UmbracoFence(id, revision);
@@ -1129,7 +1129,7 @@ internal sealed class UmbracoMutations : IContentMutations
             .FirstOrDefault(v => v.Culture is null || string.Equals(v.Culture, locale, StringComparison.OrdinalIgnoreCase))
             ?.Name;
         Report(id, locale, ContentChangeKind.Moved,
-            new ChangeObservation(ChangeOrigin.AppOwnWrite,
+            new ChangeObservation(ChangeOrigin.Local,
                 Image(name, from, item.DocumentType.Id),
                 Image(name, parentId, item.DocumentType.Id),
                 from ?? UmbracoStoreIds.ContentRoot));
@@ -1142,7 +1142,7 @@ internal sealed class UmbracoMutations : IContentMutations
         // The name is trimmed before the length check, so " a " counts as one character.
         var name = requestedName.Trim();
         if (name.Length is 0 or > MaxNameLength)
-            return Refuse(RejectionKind.Invalid, $"An Umbraco page name has 1 to {MaxNameLength} characters. Nothing was renamed.");
+            return Refuse(RejectionKind.Validation, $"An Umbraco page name has 1 to {MaxNameLength} characters. Nothing was renamed.");
 
         IxrovikDocument item;
         string? culture;
@@ -1154,12 +1154,12 @@ internal sealed class UmbracoMutations : IContentMutations
                 return refused;
             item = found!;
             if (await PageTypeAsync(item.DocumentType.Id, cancellationToken).ConfigureAwait(false) is not { } type)
-                return Refuse(RejectionKind.Precondition, "This is not a page. Nothing was renamed.");
+                return Refuse(RejectionKind.Structural, "This is not a page. Nothing was renamed.");
             culture = NameCulture(type, locale);
             // A page with no variant in this culture has no name to replace. Umbraco would refuse
             // the patch, so it is refused here first.
             if (NameIn(item, culture) is not { } current)
-                return Refuse(RejectionKind.Precondition, $"The page has no {locale} version to rename; it gets a {locale} name when it is created in that language. Nothing was renamed.");
+                return Refuse(RejectionKind.Structural, $"The page has no {locale} version to rename; it gets a {locale} name when it is created in that language. Nothing was renamed.");
             oldName = current;
             // For a culture-varying page, the rights check also covers the language being renamed.
             if (await RightsAsync("rename pages", culture, cancellationToken, "Umb.Document.Update").ConfigureAwait(false) is { } badRights)
@@ -1178,7 +1178,7 @@ internal sealed class UmbracoMutations : IContentMutations
 
         using var lane = await _lanes.EnterAsync(id, cancellationToken).ConfigureAwait(false);
         if (lane.IsBarred)
-            return Refuse(RejectionKind.Precondition, UnconfirmedWriteReason);
+            return Refuse(RejectionKind.Structural, UnconfirmedWriteReason);
 
         UmbracoWriteAck acknowledged;
         try
@@ -1200,7 +1200,7 @@ internal sealed class UmbracoMutations : IContentMutations
         _reads.Forget(id);
         _reads.ForgetPlace([id]);
         Report(id, locale, ContentChangeKind.Renamed,
-            new ChangeObservation(ChangeOrigin.AppOwnWrite,
+            new ChangeObservation(ChangeOrigin.Local,
                 Image(oldName, item.Parent?.Id, item.DocumentType.Id),
                 Image(name, item.Parent?.Id, item.DocumentType.Id),
                 default, null, null, null, true, oldName));
@@ -1235,9 +1235,9 @@ internal sealed class UmbracoMutations : IContentMutations
     private MutationOutcome.Rejected? Destination(ContentRef parent, Guid page)
     {
         if (parent.ItemId == UmbracoStoreIds.MediaRoot || _reads.Blocks.DocumentOf(parent.ItemId) is not null)
-            return Refuse(RejectionKind.Precondition, "A page goes under a page or at the top of the content tree. Nothing was moved.");
+            return Refuse(RejectionKind.Structural, "A page goes under a page or at the top of the content tree. Nothing was moved.");
         if (parent.ItemId == page)
-            return Refuse(RejectionKind.Precondition, "A page cannot be placed under itself. Nothing was moved.");
+            return Refuse(RejectionKind.Structural, "A page cannot be placed under itself. Nothing was moved.");
         return null;
     }
 
@@ -1250,13 +1250,13 @@ internal sealed class UmbracoMutations : IContentMutations
             if (refused is not null)
                 return refused;
             if (parent!.Ancestors.Any(a => a.Id == item.Id))
-                return Refuse(RejectionKind.Precondition, "A page cannot be placed below itself. Nothing was moved.");
+                return Refuse(RejectionKind.Structural, "A page cannot be placed below itself. Nothing was moved.");
             parentType = await PageTypeAsync(parent.DocumentType.Id, cancellationToken).ConfigureAwait(false);
         }
         if (await PageTypeAsync(item.DocumentType.Id, cancellationToken).ConfigureAwait(false) is not { } type)
-            return Refuse(RejectionKind.Precondition, "This is not a page. Nothing was moved.");
+            return Refuse(RejectionKind.Structural, "This is not a page. Nothing was moved.");
         if (!Allows(parentType, type, atRoot: parentKey is null))
-            return Refuse(RejectionKind.Precondition, $"Umbraco does not allow a '{type.Name}' page {(parentKey is null ? "at the top of the content tree" : "under this parent")}. Nothing was moved.");
+            return Refuse(RejectionKind.Structural, $"Umbraco does not allow a '{type.Name}' page {(parentKey is null ? "at the top of the content tree" : "under this parent")}. Nothing was moved.");
         return null;
     }
 
@@ -1283,14 +1283,14 @@ internal sealed class UmbracoMutations : IContentMutations
         try
         {
             if (await ElementTypeAsync(target.ItemId, cancellationToken).ConfigureAwait(false) is not { } element)
-                return Refuse(RejectionKind.Precondition, "The coordinate names no element type of this Umbraco site: a thumbnail is kept for a block type, not for a page, a medium or one block. Nothing was changed.");
+                return Refuse(RejectionKind.Structural, "The coordinate names no element type of this Umbraco site: a thumbnail is kept for a block type, not for a page, a medium or one block. Nothing was changed.");
             type = element;
             if (!UmbracoBlockThumbnails.MaySetThumbnails(await _writers.OfAsync(_reader, cancellationToken).ConfigureAwait(false)))
-                return Refuse(RejectionKind.Forbidden, "Your Umbraco account has no access to the Settings section, so it may not change a block type's thumbnail (Umbraco keeps it in the data type). Nothing was changed.");
+                return Refuse(RejectionKind.Authorization, "Your Umbraco account has no access to the Settings section, so it may not change a block type's thumbnail (Umbraco keeps it in the data type). Nothing was changed.");
             if (request.Medium is { } medium)
             {
                 if (!StringComparer.Ordinal.Equals(medium.StoreId, _reads.StoreId))
-                    return Refuse(RejectionKind.Precondition, "The thumbnail's medium is an item of another store; a block type is pictured with a medium of its own site. Nothing was changed.");
+                    return Refuse(RejectionKind.Structural, "The thumbnail's medium is an item of another store; a block type is pictured with a medium of its own site. Nothing was changed.");
                 var file = await _reads.MediumAsync(_reader, medium.ItemId, false, cancellationToken).ConfigureAwait(false);
                 // Only a readable, untrashed medium that is not a folder yields a source. A medium
                 // whose type is not cached is not treated as a folder.
@@ -1299,9 +1299,9 @@ internal sealed class UmbracoMutations : IContentMutations
                     ? UmbracoMediaValues.Source(file)
                     : null;
                 if (source is null)
-                    return Refuse(RejectionKind.Precondition, "The thumbnail's medium is no file of this site's media library that your Umbraco account may read. Nothing was changed.");
+                    return Refuse(RejectionKind.Structural, "The thumbnail's medium is no file of this site's media library that your Umbraco account may read. Nothing was changed.");
                 if (!UmbracoBlockThumbnails.IsPicture(UmbracoMediaValues.ExtensionOf(file!)))
-                    return Refuse(RejectionKind.Precondition, "The thumbnail's medium is no picture the Umbraco back office can draw. Nothing was changed.");
+                    return Refuse(RejectionKind.Structural, "The thumbnail's medium is no picture the Umbraco back office can draw. Nothing was changed.");
                 thumbnail = UmbracoBlockThumbnails.PathOf(source);
             }
             dataTypes = await _reads.Types.BlockDataTypesAsync(true, cancellationToken).ConfigureAwait(false);
@@ -1313,15 +1313,15 @@ internal sealed class UmbracoMutations : IContentMutations
 
         // Null data types mean there were too many to read whole, so the write is refused.
         if (dataTypes is null)
-            return Refuse(RejectionKind.Precondition, UmbracoBlockThumbnails.TooManyDataTypes);
+            return Refuse(RejectionKind.Structural, UmbracoBlockThumbnails.TooManyDataTypes);
         var holders = UmbracoBlockThumbnails.Holders(dataTypes, type.Id);
         if (holders.Count == 0)
-            return Refuse(RejectionKind.Precondition, "No Block Grid, Block List or rich text data type of this Umbraco site offers '" + type.Name + "' as a block, and Umbraco keeps a block type's thumbnail there. Nothing was changed.");
+            return Refuse(RejectionKind.Structural, "No Block Grid, Block List or rich text data type of this Umbraco site offers '" + type.Name + "' as a block, and Umbraco keeps a block type's thumbnail there. Nothing was changed.");
         var current = UmbracoBlockThumbnails.Revision(type.Id, holders);
         // The revision covers the thumbnail in every data type that offers the block. A change in
         // any of them makes the request stale.
         if (!current.Equals(request.ExpectedRevision))
-            return new MutationOutcome.Conflict(current, ContentRevisionConflictKind.Stale);
+            return new MutationOutcome.Conflict(current, ContentRevisionConflictKind.Changed);
 
         var written = new List<MutationStep>();
         // Only data types whose current thumbnail differs are written. When none differ, the loop
@@ -1392,13 +1392,13 @@ internal sealed class UmbracoMutations : IContentMutations
     [
         new(ContentOperation.Create, OperationGuarantee.Atomic),
         new(ContentOperation.CreateFolder, OperationGuarantee.Atomic),
-        new(ContentOperation.Copy, OperationGuarantee.Stepwise),
+        new(ContentOperation.Copy, OperationGuarantee.MultiStep),
         new(ContentOperation.Move, OperationGuarantee.Atomic),
-        new(ContentOperation.MoveToPosition, OperationGuarantee.Stepwise),
+        new(ContentOperation.MoveToPosition, OperationGuarantee.MultiStep),
         new(ContentOperation.Rename, OperationGuarantee.Atomic),
         new(ContentOperation.Delete, OperationGuarantee.Atomic),
         new(ContentOperation.Undo, OperationGuarantee.Atomic),
         new(ContentOperation.Restore, OperationGuarantee.Atomic),
-        new(ContentOperation.SetThumbnail, OperationGuarantee.Stepwise),
+        new(ContentOperation.SetThumbnail, OperationGuarantee.MultiStep),
     ];
 }

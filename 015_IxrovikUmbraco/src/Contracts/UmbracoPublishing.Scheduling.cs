@@ -114,7 +114,7 @@ internal sealed partial class UmbracoPublishing
 		// A key that does not parse is refused before any read.
 		if (!TryReadKey(scheduleKey, out string? culture, out PublicationScheduleAction action, out DateTime at))
 		{
-			return Task.FromResult<MutationOutcome>(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+			return Task.FromResult<MutationOutcome>(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 				"'" + scheduleKey + "' names no pending booking of this page. Nothing was cancelled."));
 		}
 
@@ -138,7 +138,7 @@ internal sealed partial class UmbracoPublishing
 		// store is never replayed here.
 		if (payload is null || payload.Document != target.ItemId || !StringComparer.Ordinal.Equals(target.StoreId, reads.StoreId))
 		{
-			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidRequest, "This receipt was not issued by this Umbraco store.");
+			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural, "This receipt was not issued by this Umbraco store.");
 		}
 
 		if (BookingRefusal(target, "Nothing was changed.") is { } refusal)
@@ -166,7 +166,7 @@ internal sealed partial class UmbracoPublishing
 		// UTC.
 		if (at <= time.GetUtcNow().UtcDateTime)
 		{
-			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 				"The instant " + at.ToString("o", CultureInfo.InvariantCulture) + " has passed. Nothing was booked.");
 		}
 
@@ -179,7 +179,7 @@ internal sealed partial class UmbracoPublishing
 
 			if (document.IsTrashed)
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing, "This page is in Umbraco's recycle bin. Nothing was booked.");
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This page is in Umbraco's recycle bin. Nothing was booked.");
 			}
 
 			bool varies = await VariesAsync(document, cancellationToken).ConfigureAwait(false);
@@ -189,14 +189,14 @@ internal sealed partial class UmbracoPublishing
 			// invariant one.
 			if (scope != wholePage)
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing, varies
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, varies
 					? "Umbraco books a publish or unpublish of one language of this page, not of the whole page or a version. Nothing was booked."
 					: "Umbraco books a publish or unpublish of this page whole (it has no languages of its own), not of one language or a version. Nothing was booked.");
 			}
 
 			if (!UmbracoWriterRights.May(user, permission))
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unauthorized,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
 					"Your Umbraco account may not publish (its user groups do not grant " + permission + "), so it may not book a publication either. Nothing was booked.");
 			}
 
@@ -204,7 +204,7 @@ internal sealed partial class UmbracoPublishing
 
 			if (!user.MayWriteLocale(target.Locale))
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unauthorized,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
 					"Your Umbraco account may not publish " + target.Locale + " (its user groups do not allow that language). Nothing was booked.");
 			}
 
@@ -214,7 +214,7 @@ internal sealed partial class UmbracoPublishing
 
 			if (variant is null || string.Equals(variant.State, "NotCreated", StringComparison.Ordinal))
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 					"This page has no " + target.Locale + " version to book. Nothing was booked.");
 			}
 
@@ -228,7 +228,7 @@ internal sealed partial class UmbracoPublishing
 			// instants instead of Umbraco's status.
 			if (release is { } publishAt && pull is { } unpublishAt && unpublishAt <= publishAt)
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 					"Umbraco unpublishes only after it publishes: the unpublish booked for " + Utc(unpublishAt).ToString("o", CultureInfo.InvariantCulture)
 					+ " is not after the publish booked for " + Utc(publishAt).ToString("o", CultureInfo.InvariantCulture) + ". " + NothingBooked);
 			}
@@ -238,7 +238,7 @@ internal sealed partial class UmbracoPublishing
 		}
 		catch (UmbracoRefusedException notFound) when (notFound.Kind == UmbracoRefusalKind.NotFound)
 		{
-			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 				"This is not a page of this Umbraco site (or it no longer exists). Nothing was booked.");
 		}
 		catch (UmbracoRefusedException refused)
@@ -265,14 +265,14 @@ internal sealed partial class UmbracoPublishing
 			// Same clock, whole seconds: the instant is DateTime and the booking DateTimeOffset.
 			if (variant is null || held is null || Seconds(held.Value) != Seconds(new DateTimeOffset(at, TimeSpan.Zero)))
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 					"'" + Key(culture, action, new DateTimeOffset(at, TimeSpan.Zero))
 					+ "' names no pending booking of this page (carried out, cancelled or replaced meanwhile). Nothing was cancelled.");
 			}
 
 			if (!UmbracoWriterRights.May(user, UmbracoPublishing.PublishPermission))
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unauthorized,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
 					"Your Umbraco account may not publish (its user groups do not grant " + UmbracoPublishing.PublishPermission + "), so it may not cancel a booking either."
 					+ " Nothing was cancelled.");
 			}
@@ -280,7 +280,7 @@ internal sealed partial class UmbracoPublishing
 			// A null culture, an invariant booking, is passed to the language check as it stands.
 			if (!user.MayWriteLocale(culture))
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unauthorized,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
 					"Your Umbraco account may not publish " + culture + " (its user groups do not allow that language). Nothing was cancelled.");
 			}
 
@@ -294,7 +294,7 @@ internal sealed partial class UmbracoPublishing
 		}
 		catch (UmbracoRefusedException notFound) when (notFound.Kind == UmbracoRefusalKind.NotFound)
 		{
-			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 				"This is not a page of this Umbraco site (or it no longer exists). Nothing was cancelled.");
 		}
 		catch (UmbracoRefusedException refused)
@@ -319,7 +319,7 @@ internal sealed partial class UmbracoPublishing
 		{
 			if (gate.IsBarred)
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 					"An earlier write to this Umbraco page was sent but never confirmed, so its outcome is unknown. Nothing more is written"
 					+ " to it through this connection until the Umbraco mount is reconnected; check the page in Umbraco first.");
 			}
@@ -346,7 +346,7 @@ internal sealed partial class UmbracoPublishing
 						_ => "Umbraco refused the booking (" + refused.Refusal.Reason + "). " + nothing,
 					};
 
-					return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing, why);
+					return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, why);
 				}
 
 				// The probe key names only the page, not the instant, so any schedule write to the
@@ -376,26 +376,26 @@ internal sealed partial class UmbracoPublishing
 		// Store ids are compared ordinally, while locales below are compared ignoring case.
 		if (!StringComparer.Ordinal.Equals(item.StoreId, reads.StoreId))
 		{
-			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 				("This coordinate does not belong to this Umbraco mount. " + nothing).Trim());
 		}
 
 		if (!ContentRefGate.NamesLocale(item) || !reads.Locales.Contains(item.Locale, StringComparer.OrdinalIgnoreCase))
 		{
-			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 				("Name one of this Umbraco site's languages. " + nothing).Trim());
 		}
 
 		if (UmbracoStoreIds.IsRoot(item.ItemId) || reads.Blocks.DocumentOf(item.ItemId) is not null)
 		{
-			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 				("Only a page is booked to be published (a block is published with its page). " + nothing).Trim());
 		}
 
 		// The package check comes last, so a coordinate that cannot be served is refused for that
 		// first, even on a site without the package.
 		return !reads.PackagePresent
-			? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+			? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 				"The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.")
 			: null;
 	}

@@ -322,7 +322,7 @@ internal sealed partial class UmbracoPublishing(
 			// the page is refused until the mount reconnects.
 			if (lane.IsBarred)
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 					"An earlier write to this Umbraco page was sent but never confirmed, so its outcome is unknown. Nothing more is written"
 					+ " to it through this connection until the Umbraco mount is reconnected; check the page in Umbraco first.");
 			}
@@ -382,7 +382,7 @@ internal sealed partial class UmbracoPublishing(
 		// request asks for them.
 		if (request.IncludeDescendants)
 		{
-			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.InvalidRequest,
+			return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
 				"Umbraco unpublishes one page, not the pages below it (they stay published, but are no longer reachable"
 				+ " through it). Unpublish the page alone, or each page below it. Nothing was unpublished.");
 		}
@@ -404,7 +404,7 @@ internal sealed partial class UmbracoPublishing(
 		{
 			if (lane.IsBarred)
 			{
-				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+				return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 					"An earlier write to this Umbraco page was sent but never confirmed, so its outcome is unknown. Nothing more is written"
 					+ " to it through this connection until the Umbraco mount is reconnected; check the page in Umbraco first.");
 			}
@@ -458,7 +458,7 @@ internal sealed partial class UmbracoPublishing(
 
 			// The cached place is dropped, so later reads do not show the page as still published.
 			reads.ForgetPlace([page.Id]);
-			ContentChangeFeed.Report(changes, changes?.Notice(exact, ContentChangeKind.Removed));
+			ContentChangeFeed.Report(changes, changes?.Notice(exact, ContentChangeKind.Deleted));
 
 			// Unpublishing one of the site's mandatory languages takes the whole page offline in every language.
 			bool extra = varies && languages.Any(l => l.IsMandatory && string.Equals(l.IsoCode, reference.Locale, StringComparison.OrdinalIgnoreCase));
@@ -564,12 +564,12 @@ internal sealed partial class UmbracoPublishing(
 		PublishRequestChecks.Refusal(reads.StoreId, "Umbraco", Site, reference, target, verb, nothing,
 			locale => reads.Locales.Contains(locale, StringComparer.OrdinalIgnoreCase))
 		?? (!reads.PackagePresent
-			? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+			? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 				"The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.")
 			: UmbracoStoreIds.IsRoot(reference.ItemId)
-				? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing, "A root container of the Umbraco tree is not published. " + nothing)
+				? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "A root container of the Umbraco tree is not published. " + nothing)
 				: reads.Blocks.DocumentOf(reference.ItemId) is not null
-					? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing, "A block is published with its page: " + verb + " the page that holds it. " + nothing)
+					? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "A block is published with its page: " + verb + " the page that holds it. " + nothing)
 					: null);
 
 	/// <summary>
@@ -587,13 +587,13 @@ internal sealed partial class UmbracoPublishing(
 
 			if (!UmbracoWriterRights.May(user, permission))
 			{
-				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unauthorized,
+				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
 					$"Your Umbraco account may not {verb} (its user groups do not grant {permission}). {nothing}"));
 			}
 
 			if (!user.MayWriteLocale(reference.Locale))
 			{
-				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unauthorized,
+				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
 					$"Your Umbraco account may not {verb} {reference.Locale} (its user groups do not allow that language). {nothing}"));
 			}
 
@@ -613,7 +613,7 @@ internal sealed partial class UmbracoPublishing(
 
 			if (page is null || page.Kind != UmbracoItemKind.Document)
 			{
-				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 					"This is not a page of this Umbraco site (or it no longer exists). " + nothing));
 			}
 
@@ -621,19 +621,19 @@ internal sealed partial class UmbracoPublishing(
 			// share the unauthorized refusal.
 			if (page.Decision == UmbracoReadDecision.Refused || page.Snapshot is null)
 			{
-				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unauthorized, "Your Umbraco account may not read this page. " + nothing));
+				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization, "Your Umbraco account may not read this page. " + nothing));
 			}
 
 			if (page.IsTrashed)
 			{
-				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing, "This page is in Umbraco's recycle bin. " + nothing));
+				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This page is in Umbraco's recycle bin. " + nothing));
 			}
 
 			// A snapshot without a revision means the package is not reporting one, which is the
 			// same condition as a site without the package.
 			if (page.Snapshot.Revision is not { } current)
 			{
-				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+				return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 					"The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco."));
 			}
 
@@ -654,7 +654,7 @@ internal sealed partial class UmbracoPublishing(
 
 				if (variant is null || !variant.Exists)
 				{
-					return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.CapabilityMissing,
+					return Declined(UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
 						$"This page has no {reference.Locale} version to {verb}: name it in {reference.Locale} first. {nothing}"));
 				}
 			}
@@ -678,7 +678,7 @@ internal sealed partial class UmbracoPublishing(
 		// The cache is dropped and the change feed notified before the receipt is built, so any
 		// reader the feed wakes sees the new state.
 		reads.ForgetPlace([page.Id]);
-		ContentChangeFeed.Report(changes, changes?.Notice(exact, ContentChangeKind.Changed));
+		ContentChangeFeed.Report(changes, changes?.Notice(exact, ContentChangeKind.Saved));
 
 		List<ContentRef> touched = [exact];
 		List<string> warnings = [];

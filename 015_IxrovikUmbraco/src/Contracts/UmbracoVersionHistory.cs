@@ -150,10 +150,10 @@ internal sealed class UmbracoVersionHistory : IVersionHistoryExtension, IContent
     private async Task<MutationOutcome> RestoreOutcomeAsync(ContentRef item, string versionId, RevisionToken expectedRevision, ActingSubject person, RestoreStatement stated, CancellationToken cancellationToken)
     {
         var reader = _reader.For(person);
-        if (reader is null) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.AccessRefused, $"{NotRead().Message} {NothingRestored}");
+        if (reader is null) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization, $"{NotRead().Message} {NothingRestored}");
         if (Applicability(item) is { } refused) return refused;
-        if (!_reads.PackagePresent) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, PackageMissing);
-        if (!Guid.TryParseExact(versionId, "D", out var version)) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, "This is not a version of this page. Nothing was restored.");
+        if (!_reads.PackagePresent) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, PackageMissing);
+        if (!Guid.TryParseExact(versionId, "D", out var version)) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This is not a version of this page. Nothing was restored.");
         // The token must be readable and must name this same item; a token issued for another item
         // is treated like an unreadable one, not as stale.
         if (!UmbracoRevisionTokens.TryRead(expectedRevision, out var owner, out var revision) || owner != item.ItemId)
@@ -164,31 +164,31 @@ internal sealed class UmbracoVersionHistory : IVersionHistoryExtension, IContent
         {
             var user = await _writers.OfAsync(reader, cancellationToken).ConfigureAwait(false);
             if (!UmbracoWriterRights.May(user, RollbackPermission) || !UmbracoWriterRights.MayUpdate(user))
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.AccessRefused,
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                     $"Your Umbraco account may not restore versions (its user groups do not grant {RollbackPermission} and Umb.Document.Update). {NothingRestored}");
             // The snapshot held at the token's revision is preferred; only when none is held is
             // the page read fresh, and that fresh read may then be at another revision and fail
             // the check below.
             var snapshot = _reads.Snapshots.At(reader.Key, item.ItemId, revision) ?? await _reads.ReadFreshAsync(reader, item.ItemId, cancellationToken).ConfigureAwait(false);
-            if (snapshot is null || snapshot.Kind != UmbracoItemKind.Document) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, "This is not a page of this Umbraco site (or it no longer exists). Nothing was restored.");
-            if (snapshot.Decision == UmbracoReadDecision.Refused || snapshot.Snapshot is null) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.AccessRefused, "Your Umbraco account may not read this page. Nothing was restored.");
-            if (snapshot.IsTrashed) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, "This page is in Umbraco's recycle bin. Nothing was restored.");
+            if (snapshot is null || snapshot.Kind != UmbracoItemKind.Document) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This is not a page of this Umbraco site (or it no longer exists). Nothing was restored.");
+            if (snapshot.Decision == UmbracoReadDecision.Refused || snapshot.Snapshot is null) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization, "Your Umbraco account may not read this page. Nothing was restored.");
+            if (snapshot.IsTrashed) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This page is in Umbraco's recycle bin. Nothing was restored.");
             // A snapshot without a revision cannot be fenced, which is the read-only mount case,
             // so it answers with the package message.
-            if (snapshot.Snapshot.Revision is not { } heldRevision) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, PackageMissing);
+            if (snapshot.Snapshot.Revision is not { } heldRevision) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, PackageMissing);
             // A held revision different from the token's means the page changed since the editor
             // loaded it; the conflict carries a fresh token for the held revision so the editor
             // can retry against it.
-            if (heldRevision != revision) return new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(snapshot.Id, heldRevision), ContentRevisionConflictKind.Stale);
+            if (heldRevision != revision) return new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(snapshot.Id, heldRevision), ContentRevisionConflictKind.Changed);
             await _reads.Types.EnsureAsync(new BackendTypeId<Guid>(snapshot.TypeId), [], true, cancellationToken).ConfigureAwait(false);
             culture = CultureOf(snapshot, item.Locale);
             // The restore changes only this culture's content: a writer without it is refused.
             if (culture is not null && !user.MayWriteLocale(culture))
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.AccessRefused,
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                     $"Your Umbraco account may not restore {culture} (its user groups do not allow that language). {NothingRestored}");
             // One fetched version answers every preflight below.
             var versionValues = await reader.Gateways.Management.GetDocumentVersionAsync(version, cancellationToken).ConfigureAwait(false);
-            if (versionValues.Document?.Id != snapshot.Id) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, "This is not a version of this page. Nothing was restored.");
+            if (versionValues.Document?.Id != snapshot.Id) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This is not a version of this page. Nothing was restored.");
             // Checked before any state is built, so a refused shared change never reaches the
             // journal.
             if (SharedRefusal(user, snapshot, versionValues, item.Locale) is { } shared) return shared;
@@ -201,7 +201,7 @@ internal sealed class UmbracoVersionHistory : IVersionHistoryExtension, IContent
         {
             // Preflight, still before any send.
             return refused.Kind == UmbracoRefusalKind.NotFound
-                ? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, "This is not a version of this page. Nothing was restored.")
+                ? UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This is not a version of this page. Nothing was restored.")
                 : UmbracoWriteAnswers.BeforeWrite(refused, NothingRestored, "page");
         }
 
@@ -213,7 +213,7 @@ internal sealed class UmbracoVersionHistory : IVersionHistoryExtension, IContent
         using var lane = await _lanes.EnterAsync(current.Id, cancellationToken).ConfigureAwait(false);
         // A barred lane stays barred for this item until the mount is reconnected; no request is
         // sent.
-        if (lane.IsBarred) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, "An earlier write to this Umbraco page was sent but never confirmed, so its outcome is unknown. Nothing more is written to it through this connection until the Umbraco mount is reconnected; check the page in Umbraco first.");
+        if (lane.IsBarred) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "An earlier write to this Umbraco page was sent but never confirmed, so its outcome is unknown. Nothing more is written to it through this connection until the Umbraco mount is reconnected; check the page in Umbraco first.");
         UmbracoWriteAck ack;
         try
         {
@@ -273,11 +273,11 @@ internal sealed class UmbracoVersionHistory : IVersionHistoryExtension, IContent
     private MutationOutcome.Rejected? Applicability(ContentRef item)
     {
         if (!StringComparer.Ordinal.Equals(item.StoreId, _reads.StoreId))
-            return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, "This coordinate does not belong to this Umbraco mount. Nothing was restored.");
+            return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This coordinate does not belong to this Umbraco mount. Nothing was restored.");
         if (UmbracoStoreIds.IsRoot(item.ItemId))
-            return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, "A root container of the Umbraco tree keeps no versions. Nothing was restored.");
+            return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "A root container of the Umbraco tree keeps no versions. Nothing was restored.");
         if (_reads.Blocks.DocumentOf(item.ItemId) is not null)
-            return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotWritable, "A block keeps no versions of its own: restore a version of the page that holds it. Nothing was restored.");
+            return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "A block keeps no versions of its own: restore a version of the page that holds it. Nothing was restored.");
         return null;
     }
 
@@ -362,11 +362,11 @@ internal sealed class UmbracoVersionHistory : IVersionHistoryExtension, IContent
         // Shared values of another type's version cannot be matched field by field, so when the
         // writer may not change shared values, such a restore is refused whole.
         if (version.DocumentType.Id != page.TypeId || _reads.Types.Find(page.TypeId) is not { } type || page.Snapshot is not { } snapshot)
-            return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.AccessRefused, $"{reason} This version is of another document type than the page, so its shared values cannot be compared with the draft's. Nothing was restored.");
+            return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization, $"{reason} This version is of another document type than the page, so its shared values cannot be compared with the draft's. Nothing was restored.");
         var differing = type.Properties.Where(property => !property.VariesByCulture
             && !SameStored(StoredOf(snapshot.Values, property, locale), StoredOf(version.Values, property, locale))).ToList();
         return differing.Count is 0 ? null
-            : new MutationOutcome.Rejected(MutationOutcome.RejectionKind.AccessRefused,
+            : new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization,
                 $"{reason} This version holds other values in {string.Join(", ", differing.Select(p => $"'{p.Name}'"))}, so restoring it would change them. {NothingRestored}",
                 differing.Select(property => new FieldRejection(property.Alias, reason)));
     }

@@ -39,17 +39,17 @@ internal static class UmbracoWriteAnswers
         // read-only and not just this page.
         return refused.Kind switch
         {
-            UmbracoRefusalKind.LinkMissing => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            UmbracoRefusalKind.LinkMissing => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                 "There is no linked Umbraco account to write with: sign in to Umbraco to edit this site's content. " + nothing),
-            UmbracoRefusalKind.LinkBroken => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            UmbracoRefusalKind.LinkBroken => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                 "Your Umbraco sign-in has expired or was revoked: sign in to Umbraco again. " + nothing),
-            UmbracoRefusalKind.CredentialRejected => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            UmbracoRefusalKind.CredentialRejected => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                 "Umbraco rejected the mount's API credential: reconnect the Umbraco mount. " + nothing),
-            UmbracoRefusalKind.Forbidden => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+            UmbracoRefusalKind.Forbidden => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                 "Your Umbraco account may not read this " + item + ", so it may not change it. " + nothing),
-            UmbracoRefusalKind.PackageMissing => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected,
+            UmbracoRefusalKind.PackageMissing => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco."),
-            _ => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected,
+            _ => UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                 "Umbraco could not be read before the change (" + refused.Refusal.Reason + "). " + nothing),
         };
     }
@@ -109,21 +109,21 @@ internal static class UmbracoWriteAnswers
             // both go through it and the InvalidPatch case below is never reached. Without one,
             // BadRequest falls to the default case.
             case UmbracoRefusalKind.BadRequest or UmbracoRefusalKind.InvalidPatch when badRequest is not null:
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected, badRequest(r));
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, badRequest(r));
             case UmbracoRefusalKind.InvalidPatch:
                 // A patch path that failed to resolve means the cached shape no longer matches
                 // Umbraco's, so the reads are dropped before the refusal.
                 reads.Forget(documentId);
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected,
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                     "Umbraco could not apply this change: a patch path did not resolve (" + r.Reason + "). " + nothing);
             case UmbracoRefusalKind.Validation:
                 return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unacceptable,
                     "Umbraco refused the values: " + r.Reason + " " + nothing);
             case UmbracoRefusalKind.LanguageNotAllowed:
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                     "Umbraco refused the change: your account may not edit " + string.Join(", ", r.Cultures ?? [exact.Locale]) + ". " + nothing);
             case UmbracoRefusalKind.Forbidden:
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Refused,
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,
                     "Umbraco refused the change: your account may not edit this " + item + ". " + nothing);
             // These three are refusals about auth and links, not about the write itself. They
             // reuse the before-write wording so both paths read the same.
@@ -133,21 +133,21 @@ internal static class UmbracoWriteAnswers
                 return UmbracoWriteAnswers.BeforeWrite(refused, nothing, item);
             case UmbracoRefusalKind.NotFound:
                 reads.Forget(documentId);
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected, "This " + item + " no longer exists in Umbraco. " + nothing);
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This " + item + " no longer exists in Umbraco. " + nothing);
             case UmbracoRefusalKind.LockTimeout:
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected,
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                     "Umbraco could not lock its content tree in time (another save held it), so nothing was changed. Try again in a moment.");
             case UmbracoRefusalKind.CancelledByNotification:
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected,
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                     "A handler on the Umbraco site cancelled the change (" + r.Reason + "). " + nothing);
             case UmbracoRefusalKind.RateLimited:
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected,
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                     "The Umbraco site is limiting requests right now, so nothing was changed. Try again in a moment.");
             // This guard must stay ahead of the plain Unreachable case below. Only a
             // name-resolution or connection failure proves nothing reached Umbraco; any other
             // Unreachable is handled as sent.
             case UmbracoRefusalKind.Unreachable when UmbracoWriteAnswers.NotSent(refused):
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected, "The Umbraco site could not be reached, so nothing was changed.");
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "The Umbraco site could not be reached, so nothing was changed.");
             case UmbracoRefusalKind.Unavailable:
             case UmbracoRefusalKind.ServerError:
             case UmbracoRefusalKind.Unreachable:
@@ -168,7 +168,7 @@ internal static class UmbracoWriteAnswers
                         new UndoAvailability.Unavailable("The write was sent but Umbraco never confirmed it.")),
                     MutationProbeHandle.From(probe));
             default:
-                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Unexpected, "Umbraco refused the change (" + r.Reason + "). " + nothing);
+                return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "Umbraco refused the change (" + r.Reason + "). " + nothing);
         }
     }
 
