@@ -107,7 +107,7 @@ internal sealed class UmbracoShownItemsCheck : IShownItemsCheckExtension
                     if (!current.TryGetValue(id, out IxrovikRevisionRow? row)
                         || string.Equals(row.Source, "delete", StringComparison.Ordinal))
                     {
-                        changes.Add(new ShownItemChange(item, ShownItemChangeKind.NoLongerThere));
+                        changes.Add(new ShownItemChange(item, ShownItemChangeKind.Gone));
                         continue;
                     }
 

@@ -262,7 +262,7 @@ internal sealed class UmbracoContentTypes : IContentTypes
                 property.Section is null ? null : property.SectionOrder,
                 property.Order,
                 string.IsNullOrWhiteSpace(property.Description) ? null : property.Description),
-            Options: shape is not null && shape.Role == UmbracoFieldRole.Value
+            Options: shape is not null && shape.Role == UmbracoFieldRole.Field
                 ? shape.AllowedValues
                 : null,
             LinkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.ReferenceList

@@ -56,7 +56,7 @@ public static class UmbracoContractRegistration
         if (mount.Attribution != UmbracoAttribution.LinkedPerson) throw new InvalidOperationException("A Mode 1 Umbraco mount reads as its API user; a person reads it under a grant, never with their own token.");
         var id = ProjectionSubject.RequirePerson(person);
         var reader = UmbracoReader.Person(id, linkIncarnation, personGateways);
-        return Projection(mount, reader, id, ProjectionAccessMode.Live, authoring, decorate, bindExtensions);
+        return Projection(mount, reader, id, ProjectionAccessMode.LinkedAccount, authoring, decorate, bindExtensions);
     }
 
     /// <summary>A person's registration on a Mode 2 mount, read through the service reader granted to that person.</summary>
@@ -69,9 +69,9 @@ public static class UmbracoContractRegistration
         ArgumentNullException.ThrowIfNull(mount);
         // Only an Impersonated mount hands out a granted reader; this is the mirror of the check
         // in ForPerson.
-        if (mount.Attribution != UmbracoAttribution.Impersonated) throw new InvalidOperationException("A Mode 2 Umbraco mount reads with each person's own token, never under a grant.");
+        if (mount.Attribution != UmbracoAttribution.ServiceCredential) throw new InvalidOperationException("A Mode 2 Umbraco mount reads with each person's own token, never under a grant.");
         var id = ProjectionSubject.RequirePerson(person);
-        return Projection(mount, mount.ServiceReader.ForGrantedPerson(id), id, ProjectionAccessMode.Granted, authoring, decorate, bindExtensions);
+        return Projection(mount, mount.ServiceReader.ForGrantedPerson(id), id, ProjectionAccessMode.ServiceGrant, authoring, decorate, bindExtensions);
     }
 
     /// <summary>A person's composition on a Mode 1 mount, read through the person's linked gateways.</summary>
@@ -88,7 +88,7 @@ public static class UmbracoContractRegistration
         // the person's provenance, so the preview, change and attribution extensions of the global
         // form are absent.
         var store = ProjectionRegistrations.StoreOf(mount.Store, mount.Store.CanWrite);
-        var extensions = new object[] { ProvenanceOf(mount, id, ProjectionAccessMode.Live) };
+        var extensions = new object[] { ProvenanceOf(mount, id, ProjectionAccessMode.LinkedAccount) };
         return Compose(mount, reader, store, extensions);
     }
 
@@ -107,7 +107,7 @@ public static class UmbracoContractRegistration
         var reader = mount.ServiceReader.ForGrantedPerson(id);
         // A review guest is always registered read-only and with no authoring gate, whatever the
         // mount allows; unlike the person paths, it checks no attribution mode.
-        return ProjectionRegistrations.Build(mount.Store, false, ProvenanceOf(mount, id, ProjectionAccessMode.Granted),
+        return ProjectionRegistrations.Build(mount.Store, false, ProvenanceOf(mount, id, ProjectionAccessMode.ServiceGrant),
             (store, extensions) => Compose(mount, reader, store, extensions).Faces,
             null, decorate, bindExtensions);
     }

@@ -83,11 +83,11 @@ internal static class UmbracoFieldProjection
             ? (json.ValueKind == JsonValueKind.String ? json.GetString() : json.GetRawText())
             : null;
         var provenance = includeOrigin
-            ? (value is null || IsEmpty(json) ? FieldValueOrigin.Unset : FieldValueOrigin.Native)
+            ? (value is null || IsEmpty(json) ? FieldValueOrigin.None : FieldValueOrigin.Own)
             : (FieldValueOrigin?)null;
         // An unset origin clears the native form, so a caller never gets a native value for a
         // field reported as unset.
-        if (provenance == FieldValueOrigin.Unset) native = null;
+        if (provenance == FieldValueOrigin.None) native = null;
         // Without a readable data type the raw JSON is still carried, but under an unknown kind
         // and with a refusal, so it is never treated as decoded.
         if (shape is null)
@@ -102,7 +102,7 @@ internal static class UmbracoFieldProjection
             return new FieldValue(property.Alias, ContentFieldKind.RichText,
                 richText.IsCovered ? richText.Canonical : null,
                 richText.IsCovered ? readOnlyReason : richText.Refusal,
-                property.Id, order, includeNative && provenance != FieldValueOrigin.Unset ? RichTextNative(json) : null, Origin: provenance, Spelling: ContentRichTextSpelling.UmbracoRenderStorage);
+                property.Id, order, includeNative && provenance != FieldValueOrigin.None ? RichTextNative(json) : null, Origin: provenance, Spelling: ContentRichTextSpelling.UmbracoRenderStorage);
         }
 
         if (shape.Role == UmbracoFieldRole.ReadOnly)

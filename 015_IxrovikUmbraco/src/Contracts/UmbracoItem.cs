@@ -118,14 +118,14 @@ internal sealed record UmbracoItem(
         new(row.Id, UmbracoItemKind.Document, row.DocumentType.Id, row.DocumentType.Icon,
             row.Variants.Select(v => new UmbracoVariantInfo(v.Culture, v.Name, v.State, null, null)).ToArray(),
             row.HasChildren, row.IsTrashed, true, row.Parent?.Id, true,
-            listed ? row.NoAccess ? UmbracoReadDecision.Withheld : UmbracoReadDecision.Readable : default(UmbracoReadDecision),
+            listed ? row.NoAccess ? UmbracoReadDecision.Refused : UmbracoReadDecision.Readable : default(UmbracoReadDecision),
             null, row.CreateDate);
 
     internal static UmbracoItem FromTree(UmbracoMediaTreeItem row, bool listed) =>
         new(row.Id, UmbracoItemKind.Media, row.MediaType.Id, row.MediaType.Icon,
             row.Variants.Select(v => new UmbracoVariantInfo(v.Culture, v.Name, v.State, null, null)).ToArray(),
             row.HasChildren, row.IsTrashed, true, row.Parent?.Id, true,
-            listed ? row.NoAccess ? UmbracoReadDecision.Withheld : UmbracoReadDecision.Readable : default(UmbracoReadDecision),
+            listed ? row.NoAccess ? UmbracoReadDecision.Refused : UmbracoReadDecision.Readable : default(UmbracoReadDecision),
             null, row.CreateDate);
 
     /// <summary>

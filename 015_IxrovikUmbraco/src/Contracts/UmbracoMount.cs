@@ -50,7 +50,7 @@ public sealed class UmbracoMount
         Mount = setup.Mount;
         // Reading grants are passed on only when attribution is by token.
         ServiceReader = UmbracoReader.Service(setup.Service, Mount,
-                                              setup.Attribution == UmbracoAttribution.Token ? setup.Grants : null);
+                                              setup.Attribution == UmbracoAttribution.ServiceCredential ? setup.Grants : null);
     }
 
     /// <summary>This mount's own store, built through <see cref="UmbracoContractRegistration.StoreOf"/>.</summary>

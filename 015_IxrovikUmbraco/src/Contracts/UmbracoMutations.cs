@@ -616,8 +616,8 @@ internal sealed class UmbracoMutations : IContentMutations
 
     /// <summary>True for the refusals after which the write may still have landed at the far end.</summary>
     private static bool MayHaveLanded(UmbracoRefusedException refused)
-        => refused.Kind is UmbracoRefusalKind.Timeout or UmbracoRefusalKind.ConnectionLost
-            or UmbracoRefusalKind.ServerError or UmbracoRefusalKind.BadGateway;
+        => refused.Kind is UmbracoRefusalKind.Unreachable
+            or UmbracoRefusalKind.ServerError or UmbracoRefusalKind.Unavailable;
 
     private MutationOutcome Refused(UmbracoRefusedException refused, string action, ContentOperation operation, ContentRef exact, Guid? lane, string probe)
     {

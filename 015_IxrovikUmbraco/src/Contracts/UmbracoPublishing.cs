@@ -213,7 +213,7 @@ internal sealed partial class UmbracoPublishing(
 		// published rather than refused.
 		if (!Serves(reference) || !Site.Equals(target))
 		{
-			return ContentPublishState.NotPublished;
+			return ContentPublishState.Draft;
 		}
 
 		// A block is not a page here; it answers with the page that holds it.
@@ -224,7 +224,7 @@ internal sealed partial class UmbracoPublishing(
 
 		// A missing variant for the locale counts as not published, the same as a page that cannot
 		// be read.
-		return item?.VariantFor(reference.Locale)?.Publication ?? ContentPublishState.NotPublished;
+		return item?.VariantFor(reference.Locale)?.Publication ?? ContentPublishState.Draft;
 	}
 
 	/// <summary>
@@ -890,7 +890,7 @@ internal sealed partial class UmbracoPublishing(
 
 		// These kinds can leave the write landed or not; only a send known to have gone out drops
 		// the cached place.
-		bool uncertain = refused.Kind is UmbracoRefusalKind.Timeout or UmbracoRefusalKind.Transport
+		bool uncertain = refused.Kind is UmbracoRefusalKind.Unreachable
 			or UmbracoRefusalKind.ServerError or UmbracoRefusalKind.Unavailable;
 
 		if (uncertain && !UmbracoWriteAnswers.NotSent(refused))

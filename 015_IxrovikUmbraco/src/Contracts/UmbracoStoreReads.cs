@@ -197,7 +197,7 @@ internal sealed class UmbracoStoreReads
                 await ChainsAsync(session, reader, ids.Where(id => !UmbracoStoreIds.IsRoot(id)).ToArray(), cancellationToken).ConfigureAwait(false);
             }
         }
-        catch (UmbracoRefusedException refusal) when (refusal.Kind is UmbracoRefusalKind.CredentialRefused or UmbracoRefusalKind.ReadFailed)
+        catch (UmbracoRefusedException refusal) when (refusal.Kind is UmbracoRefusalKind.CredentialRejected or UmbracoRefusalKind.LinkBroken)
         {
             session.CredentialRefusal = refusal;
             foreach (var id in ids.Where(id => id != Guid.Empty && !UmbracoStoreIds.IsRoot(id) && session.Find(id) is null))
@@ -351,7 +351,7 @@ internal sealed class UmbracoStoreReads
                 var page = await ChildrenAsync(reader, parent.Id, skip, PathPageSize, cancellationToken).ConfigureAwait(false);
                 if (page is null)
                 {
-                    return new UmbracoPathLookup(null, new ContentPathRefusal(ContentPathRefusalKind.NotFound, $"no page you may read at '{path}'"));
+                    return new UmbracoPathLookup(null, new ContentPathRefusal(ContentPathRefusalKind.NoItem, $"no page you may read at '{path}'"));
                 }
                 siblings.AddRange(page.Value.Items);
                 // The loop ends when the next page would start past the total or when a page comes
@@ -364,7 +364,7 @@ internal sealed class UmbracoStoreReads
                 // level still unfinished after it is refused rather than read further.
                 if (skip + PathPageSize >= PathLevelCap)
                 {
-                    return new UmbracoPathLookup(null, new ContentPathRefusal(ContentPathRefusalKind.NotFound, $"a level of '{path}' holds more than {PathLevelCap} items; a path lookup reads no more than that"));
+                    return new UmbracoPathLookup(null, new ContentPathRefusal(ContentPathRefusalKind.NoItem, $"a level of '{path}' holds more than {PathLevelCap} items; a path lookup reads no more than that"));
                 }
                 skip += PathPageSize;
             }
@@ -373,7 +373,7 @@ internal sealed class UmbracoStoreReads
             var matching = siblings.Where(sibling => string.Equals(sibling.NameFor(locale, DefaultLocale), segment, StringComparison.OrdinalIgnoreCase)).ToArray();
             if (matching.Length == 0)
             {
-                return new UmbracoPathLookup(null, new ContentPathRefusal(ContentPathRefusalKind.NotFound, $"no page you may read at '{path}'"));
+                return new UmbracoPathLookup(null, new ContentPathRefusal(ContentPathRefusalKind.NoItem, $"no page you may read at '{path}'"));
             }
             if (matching.Length > 1)
             {
@@ -384,7 +384,7 @@ internal sealed class UmbracoStoreReads
         // A refused final item is reported as not found, so a path never confirms that a forbidden
         // page exists.
         return parent.Decision == UmbracoReadDecision.Refused
-            ? new UmbracoPathLookup(null, new ContentPathRefusal(ContentPathRefusalKind.NotFound, $"no page you may read at '{path}'"))
+            ? new UmbracoPathLookup(null, new ContentPathRefusal(ContentPathRefusalKind.NoItem, $"no page you may read at '{path}'"))
             : new UmbracoPathLookup(parent, null);
     }
 

@@ -259,7 +259,7 @@ internal sealed class UmbracoVersionHistory : IVersionHistoryExtension, IContent
         if (document is null || document.Kind != UmbracoItemKind.Document)
             return (null, NotFound("This is not a page of this Umbraco site (or it no longer exists)."));
         if (document.Decision == UmbracoReadDecision.Refused)
-            return (null, new VersionHistoryRefusal(VersionHistoryRefusalReason.AccessRefused, "Your Umbraco account may not read this page."));
+            return (null, new VersionHistoryRefusal(VersionHistoryRefusalReason.Refused, "Your Umbraco account may not read this page."));
         await _reads.Types.EnsureAsync(new BackendTypeId<Guid>(document.TypeId), [], false, cancellationToken).ConfigureAwait(false);
         var culture = CultureOf(document, item.Locale);
         // A locale that is not a language of the site is refused, but only when the document
@@ -482,17 +482,17 @@ internal sealed class UmbracoVersionHistory : IVersionHistoryExtension, IContent
     private static string? HashAt(UmbracoItem page, long revision) =>
         page.Snapshot is { } snapshot && snapshot.Revision == revision ? page.Snapshot.ContentHash : null;
 
-    private static VersionHistoryRefusal NotRead() => new(VersionHistoryRefusalReason.AccessRefused,
+    private static VersionHistoryRefusal NotRead() => new(VersionHistoryRefusalReason.Refused,
         "This Umbraco view reads for another person: Umbraco's versions are read with your own access.");
     private static VersionHistoryRefusal NoSuchVersion() => NotFound("This page has no such version in Umbraco.");
     private static VersionHistoryRefusal NotFound(string message) => new(VersionHistoryRefusalReason.NotFound, message);
     private static VersionHistoryRefusal RefusalOf(UmbracoRefusedException refused) => refused.Kind switch
     {
         UmbracoRefusalKind.NotFound => NotFound("This page no longer exists in Umbraco."),
-        UmbracoRefusalKind.Forbidden => new VersionHistoryRefusal(VersionHistoryRefusalReason.AccessRefused, "Your Umbraco account may not read this page's versions."),
-        UmbracoRefusalKind.LinkMissing => new VersionHistoryRefusal(VersionHistoryRefusalReason.AccessRevoked, "There is no linked Umbraco account to read with: sign in to Umbraco to see this page's versions."),
-        UmbracoRefusalKind.LinkBroken => new VersionHistoryRefusal(VersionHistoryRefusalReason.AccessRevoked, "Your Umbraco sign-in has expired or was revoked: sign in to Umbraco again."),
-        UmbracoRefusalKind.CredentialRejected => new VersionHistoryRefusal(VersionHistoryRefusalReason.AccessRevoked, "Umbraco rejected the mount's API credential: reconnect the Umbraco mount."),
+        UmbracoRefusalKind.Forbidden => new VersionHistoryRefusal(VersionHistoryRefusalReason.Refused, "Your Umbraco account may not read this page's versions."),
+        UmbracoRefusalKind.LinkMissing => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, "There is no linked Umbraco account to read with: sign in to Umbraco to see this page's versions."),
+        UmbracoRefusalKind.LinkBroken => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, "Your Umbraco sign-in has expired or was revoked: sign in to Umbraco again."),
+        UmbracoRefusalKind.CredentialRejected => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, "Umbraco rejected the mount's API credential: reconnect the Umbraco mount."),
         _ => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unavailable, $"Umbraco could not answer this page's versions now ({refused.Refusal.Reason}). Try again in a moment.")
     };
 
