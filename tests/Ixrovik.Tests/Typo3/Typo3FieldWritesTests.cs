@@ -16,10 +16,10 @@ public class Typo3FieldWritesTests
 {
     private const string Installation = "0f8fad5b-d9cb-469f-a165-70867728950e";
 
-    private static SchemaField Field(string type, string config = "{}") =>
+    internal static SchemaField Field(string type, string config = "{}") =>
         new(type, type, "value", false, "", false, false, JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(config));
 
-    private static async Task<(Typo3StoreReads Reads, Guid Page12)> ReadsAsync()
+    internal static async Task<(Typo3StoreReads Reads, Guid Page12)> ReadsAsync()
     {
         var schema = new Typo3Schema(new ConnectorSchema(
         [
@@ -35,7 +35,7 @@ public class Typo3FieldWritesTests
                     ["secret"] = Field("input"),
                 }),
             new SchemaTable("pages", "Page", true, true, "doktype", "title", [], new Dictionary<string, SchemaField>()),
-        ], [], [], [], [], [], []));
+        ], [new SchemaSite("main", 1, "/", [new SchemaLanguage(0, "English", "en-US", "/", true, "strict", [])])], [], [], [], [], []));
         var connection = new Typo3ConnectionSettings
         {
             BaseUrl = "https://cms.example.org", KeyId = "k", Key = new string('A', 43), Installation = Installation, Workspace = 1,
