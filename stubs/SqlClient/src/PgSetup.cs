@@ -16,7 +16,7 @@ internal static class PgSetup
 	{
 		string key = pg.Host + ":" + pg.Port + "/" + pg.Database;
 		lock (Done) if (Done.Contains(key)) return;
-		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v2()') IS NOT NULL", pg))
+		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v5()') IS NOT NULL", pg))
 		{
 			if (check.ExecuteScalar() is not true)
 			{
@@ -33,6 +33,7 @@ internal static class PgSetup
 CREATE SCHEMA IF NOT EXISTS tsql;
 CREATE SCHEMA IF NOT EXISTS sys;
 CREATE TABLE IF NOT EXISTS tsql.procs (name text PRIMARY KEY, params text NOT NULL, body text NOT NULL);
+CREATE TABLE IF NOT EXISTS tsql.names (lower text PRIMARY KEY, original text NOT NULL, is_bit boolean NOT NULL DEFAULT false);
 CREATE TABLE IF NOT EXISTS tsql.types (name text PRIMARY KEY, columns text NOT NULL, names text NOT NULL);
 CREATE OR REPLACE FUNCTION public.sysutcdatetime() RETURNS timestamp LANGUAGE sql STABLE AS $$ SELECT statement_timestamp() AT TIME ZONE 'UTC' $$;
 CREATE OR REPLACE FUNCTION public.getutcdate() RETURNS timestamp LANGUAGE sql STABLE AS $$ SELECT statement_timestamp() AT TIME ZONE 'UTC' $$;
@@ -161,6 +162,22 @@ DO $$ BEGIN
     CREATE OPERATOR public.<> (LEFTARG = text, RIGHTARG = uuid, FUNCTION = public.tsql_uuid_ne);
   END IF;
 END $$;
+-- SQL Server compares a string with a number or date by converting the string, as these operators do.
+DO $$ DECLARE t text; f text; BEGIN
+  FOREACH t IN ARRAY ARRAY['integer', 'bigint', 'smallint', 'numeric', 'timestamp', 'timestamptz', 'date', 'double precision'] LOOP
+    f := 'tsql_cmp_' || replace(t, ' ', '_');
+    IF NOT EXISTS (SELECT 1 FROM pg_operator WHERE oprname = '=' AND oprleft = t::regtype AND oprright = 'text'::regtype) THEN
+      EXECUTE format('CREATE FUNCTION public.%s_eq(a %s, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT a = b::%s $f$', f, t, t);
+      EXECUTE format('CREATE FUNCTION public.%s_eq(a text, b %s) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT a::%s = b $f$', f, t, t);
+      EXECUTE format('CREATE FUNCTION public.%s_ne(a %s, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT a <> b::%s $f$', f, t, t);
+      EXECUTE format('CREATE FUNCTION public.%s_ne(a text, b %s) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT a::%s <> b $f$', f, t, t);
+      EXECUTE format('CREATE OPERATOR public.= (LEFTARG = %s, RIGHTARG = text, FUNCTION = public.%s_eq)', t, f);
+      EXECUTE format('CREATE OPERATOR public.= (LEFTARG = text, RIGHTARG = %s, FUNCTION = public.%s_eq)', t, f);
+      EXECUTE format('CREATE OPERATOR public.<> (LEFTARG = %s, RIGHTARG = text, FUNCTION = public.%s_ne)', t, f);
+      EXECUTE format('CREATE OPERATOR public.<> (LEFTARG = text, RIGHTARG = %s, FUNCTION = public.%s_ne)', t, f);
+    END IF;
+  END LOOP;
+END $$;
 -- SQL Server converts an untyped NULL or a string on assignment; these casts need a superuser and are skipped without one.
 DO $$ DECLARE t text; BEGIN
   FOREACH t IN ARRAY ARRAY['uuid', 'timestamp', 'timestamptz', 'numeric', 'integer', 'bigint', 'smallint', 'date', 'double precision', 'bytea'] LOOP
@@ -170,6 +187,15 @@ DO $$ DECLARE t text; BEGIN
   END LOOP;
 EXCEPTION WHEN insufficient_privilege THEN NULL;
 END $$;
+CREATE OR REPLACE FUNCTION public.tsql_str(v text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT v $$;
+CREATE OR REPLACE FUNCTION public.tsql_str(v anyelement) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN pg_typeof(v) = 'uuid'::regtype THEN upper(v::text) ELSE v::text END $$;
+CREATE OR REPLACE FUNCTION public.tsql_rekey(j jsonb) RETURNS jsonb LANGUAGE sql STABLE AS $$
+  SELECT CASE jsonb_typeof(j)
+    WHEN 'array' THEN (SELECT jsonb_agg(tsql_rekey(e)) FROM jsonb_array_elements(j) AS e)
+    WHEN 'object' THEN (SELECT COALESCE(jsonb_object_agg(COALESCE(n.original, x.key),
+        CASE WHEN n.is_bit AND jsonb_typeof(x.value) = 'number' THEN to_jsonb(x.value::text <> '0') ELSE tsql_rekey(x.value) END), '{}'::jsonb)
+      FROM jsonb_each(j) AS x LEFT JOIN tsql.names n ON n.lower = x.key)
+    ELSE j END $$;
 CREATE OR REPLACE VIEW sys.databases AS SELECT datname::text AS name, 1 AS database_id, 1 AS is_read_committed_snapshot_on, 1 AS snapshot_isolation_state FROM pg_database WHERE datname = current_database();
 CREATE OR REPLACE VIEW sys.objects AS
   SELECT c.relname::text AS name, c.oid::bigint::integer AS object_id, CASE c.relkind WHEN 'v' THEN 'V' ELSE 'U' END::text AS type, 1 AS schema_id
@@ -183,6 +209,6 @@ CREATE OR REPLACE VIEW sys.columns AS SELECT a.attname::text AS name, a.attrelid
 CREATE OR REPLACE VIEW sys.types AS SELECT name, CASE WHEN true THEN 1 END AS is_table_type, abs(hashtext(name)) AS user_type_id FROM tsql.types;
 CREATE OR REPLACE VIEW sys.table_types AS SELECT * FROM sys.types;
 CREATE OR REPLACE VIEW sys.procedures AS SELECT name, object_id, schema_id FROM sys.objects WHERE type = 'P';
-CREATE OR REPLACE FUNCTION public.tsql_setup_v2() RETURNS void LANGUAGE sql AS $$ SELECT $$;
+CREATE OR REPLACE FUNCTION public.tsql_setup_v5() RETURNS void LANGUAGE sql AS $$ SELECT $$;
 """;
 }
