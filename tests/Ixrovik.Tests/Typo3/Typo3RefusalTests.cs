@@ -45,6 +45,19 @@ public class Typo3RefusalTests
         Assert.Throws<ContentWriteUnavailableException>(() => Typo3WriteAnswers.Refused(Refusal("locked")));
     }
 
+    [Fact]
+    public void APublishTheWorkspaceCannotMakeNamesWhatMustGoLiveFirst()
+    {
+        var unpublished = Typo3PublishAnswers.Refused(Refusal("publish-page-unpublished",
+            """{"refusal":"publish-page-unpublished","record":{"table":"pages","uid":4}}"""));
+        var denied = Typo3PublishAnswers.Refused(Refusal("publish-record-denied"));
+
+        var applicability = Assert.IsType<MutationOutcome.Rejected>(unpublished);
+        Assert.Equal(MutationOutcome.RejectionKind.Applicability, applicability.Kind);
+        Assert.Contains("publish that page first", applicability.Message);
+        Assert.Equal(MutationOutcome.RejectionKind.Authorization, Assert.IsType<MutationOutcome.Rejected>(denied).Kind);
+    }
+
     private static Typo3ConnectionSettings Connection() => new()
     {
         BaseUrl = "https://cms.example.org",
