@@ -104,7 +104,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
     /// A save replaces a language version's values inside TYPO3's own workspace overlay: one
     /// row per (record, language), superseded in place. No history of values is kept.
     /// </summary>
-    public ContentVersioning Versioning => ContentVersioning.Superseding;
+    public ContentVersioning Versioning => ContentVersioning.Unversioned;
 
     /// <summary>
     /// A save made here is reported to the change feed by this class; the feed's own reads
@@ -116,9 +116,9 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
     /// Content entries are ordinary rows on TYPO3's tables, so a saved change is visible to
     /// every consumer of those tables at once.
     /// </summary>
-    public ContentListingReach ListingReach => ContentListingReach.Shared;
+    public ContentListingReach ListingReach => ContentListingReach.Complete;
 
-    public ContentPageLayouts PageLayouts => ContentPageLayouts.Native;
+    public ContentPageLayouts PageLayouts => ContentPageLayouts.Composed;
 
     /// <summary>The page tree keeps children ordered by <c>sorting</c>.</summary>
     public ContentChildOrder ChildOrder => ContentChildOrder.Native;
@@ -156,8 +156,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
             return null;
         var type = _reads.Types.TypeOf(coordinate.Table, coordinate.Type);
         var values = Typo3FieldProjection.FieldsOf(coordinate, type, _reads,
-            options.IncludeNativeValues, options.IncludeValueOrigins,
-            retrieveHiddenValues: false);
+            options.IncludeNativeValues, options.IncludeValueOrigins);
         // The page chain above the item, held for prefetch.
         var ancestorChain = _reads.Chain(_reader, item, language);
         ContentPrefetch.Hold(_reads.StoreId, ancestorChain.Select(above => above.Id).Append(item.Id));
@@ -319,8 +318,8 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                 Before = Typo3FieldWrites.WireOf(coordinate, definition),
                 After = change.Before?.DeepClone(),
                 CanonicalBefore = Typo3FieldProjection.FieldOf(coordinate, definition,
-                    _reads, includeNativeValue: false, includeValueOrigin: false,
-                    retrieveHiddenValues: false).CanonicalValue,
+                    _reads, includeNative: false, includeOrigin: false)
+                    .CanonicalValue,
                 CanonicalAfter = change.CanonicalBefore,
             };
             changes.Add(before);
@@ -406,14 +405,14 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         // undo and asks for a reload.
         if (token is null)
             return new MutationOutcome.Succeeded(new MutationReceipt(
-                Operation: operation,
-                Touched: exact,
-                Undo: new UndoAvailability.Unavailable(
+                operation: operation,
+                touched: exact,
+                undo: new UndoAvailability.Unavailable(
                     "TYPO3 confirmed the change without naming its new revision, so its undo cannot be fenced."),
-                NewRevision: null,
-                ReplayPayload: null,
-                Acknowledged: true,
-                Warnings: [.. warnings,
+                newRevision: null,
+                replayPayload: null,
+                isConfirmed: true,
+                warnings: [.. warnings,
                     "TYPO3 confirmed the change without naming the item's new revision: reload before the next save."]));
         var type = _reads.Types.TypeOf(coordinate.Table, coordinate.Type);
         // When TYPO3 names a stored value for a field it replaces the sent one, so the receipt and
@@ -466,14 +465,14 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
             replayPayload = Typo3ReplayPayload.Of(item.Address, language, exact.Locale, stored).Format();
         }
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            Operation: operation,
-            Touched: exact,
-            Undo: undo,
-            NewRevision: revision,
-            ReplayPayload: replayPayload,
-            Acknowledged: true,
-            Warnings: warnings,
-            OwnerMove: OwnerMoveOf(answer, item.Address.Table, language, exact.Locale)));
+            operation: operation,
+            touched: exact,
+            undo: undo,
+            newRevision: revision,
+            replayPayload: replayPayload,
+            isConfirmed: true,
+            warnings: warnings,
+            ownerMove: OwnerMoveOf(answer, item.Address.Table, language, exact.Locale)));
     }
 
     /// <summary>
@@ -530,14 +529,14 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         var revision = (await _reads.FreshAsync(_reader, item.Id, language, cancellationToken)
             .ConfigureAwait(false))?.Coordinate(language)?.Token;
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            Operation: operation,
-            Touched: exact,
-            Undo: new UndoAvailability.Unavailable(
+            operation: operation,
+            touched: exact,
+            undo: new UndoAvailability.Unavailable(
                 "TYPO3 confirms the change was saved but kept no record of what it changed, so it cannot be undone."),
-            NewRevision: string.IsNullOrEmpty(revision) ? null : RevisionToken.From(revision),
-            ReplayPayload: null,
-            Acknowledged: true,
-            Warnings: new[] { reason,
+            newRevision: string.IsNullOrEmpty(revision) ? null : RevisionToken.From(revision),
+            replayPayload: null,
+            isConfirmed: true,
+            warnings: new[] { reason,
                 revision is null ? "Reload to see the change as TYPO3 saved it." : "Ixrovik read the item again for its new revision." }));
     }
 
@@ -644,13 +643,13 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                     warnings.Add(KeptSentence(reference.Locale, answered.Answer.Entries,
                         Array.Empty<string>()));
                     return new MutationOutcome.Succeeded(new MutationReceipt(
-                        Operation: ContentOperation.Save,
-                        Touched: exact,
-                        Undo: new UndoAvailability.Unavailable(LanguageVersionUndoReason),
-                        NewRevision: string.IsNullOrEmpty(createdToken) ? null : RevisionToken.From(createdToken),
-                        ReplayPayload: null,
-                        Acknowledged: true,
-                        Warnings: warnings));
+                        operation: ContentOperation.Save,
+                        touched: exact,
+                        undo: new UndoAvailability.Unavailable(LanguageVersionUndoReason),
+                        newRevision: string.IsNullOrEmpty(createdToken) ? null : RevisionToken.From(createdToken),
+                        replayPayload: null,
+                        isConfirmed: true,
+                        warnings: warnings));
                 }
                 // The values the new language version started with, as TYPO3's answer names
                 // them, are the before of each typed change.
@@ -666,8 +665,8 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                         {
                             Before = Typo3FieldWrites.WireOf(started, definition),
                             CanonicalBefore = Typo3FieldProjection.FieldOf(started, definition,
-                                _reads, includeNativeValue: false, includeValueOrigin: false,
-                                retrieveHiddenValues: false).CanonicalValue,
+                                _reads, includeNative: false, includeOrigin: false)
+                                .CanonicalValue,
                         }
                         : change).ToArray();
                 // The receipt is built from startsAs, not from a fenced read, and stated is passed
@@ -695,7 +694,7 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
                     + "language version started; the language version itself stays.";
                 return new MutationOutcome.Succeeded(new MutationReceipt(operation, touched, undo,
                     newRevision, replayPayload, true, combined,
-                    OwnerMove: receipt.OwnerMove));
+                    ownerMove: receipt.OwnerMove));
             }
             case MutationSendResult<MutationAnswer>.Answered:
                 return await CommittedWithoutReceiptAsync(exact, item, language,
@@ -804,13 +803,13 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
     }
 
     private static MutationOutcome Unchanged(ContentRef exact, RevisionToken expected) => new MutationOutcome.Succeeded(new MutationReceipt(
-        Operation: ContentOperation.Save,
-        Touched: exact,
-        Undo: new UndoAvailability.Unavailable("This save changed nothing, so there is nothing to undo."),
-        NewRevision: expected,
-        ReplayPayload: null,
-        Acknowledged: true,
-        Warnings: new[] { "Nothing was written: the save named no field." }));
+        operation: ContentOperation.Save,
+        touched: exact,
+        undo: new UndoAvailability.Unavailable("This save changed nothing, so there is nothing to undo."),
+        newRevision: expected,
+        replayPayload: null,
+        isConfirmed: true,
+        warnings: new[] { "Nothing was written: the save named no field." }));
 
     private static MutationOutcome Gone() =>
         Typo3WriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,

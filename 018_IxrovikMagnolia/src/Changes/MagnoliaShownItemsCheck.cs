@@ -39,8 +39,8 @@ internal sealed class MagnoliaShownItemsCheck : IShownItemsCheckExtension
             {
                 // Subtrees are let go before nodes, the same order the judge uses when it sees a
                 // newer ordinal.
-                reads.ForgetSubtrees(id);
-                reads.ForgetNodes(id);
+                reads.ForgetSubtrees([id]);
+                reads.ForgetNodes([id]);
             },
             id =>
             {
@@ -107,7 +107,7 @@ internal sealed class MagnoliaShownItemsCheck : IShownItemsCheckExtension
                 // address never reaches this point.
                 if (!fresh.TryGetValue(itemId, out var node))
                 {
-                    changes.Add(new ShownItemChange(c, ShownItemChangeKind.Archived));
+                    changes.Add(new ShownItemChange(c, ShownItemChangeKind.Gone));
                     continue;
                 }
 

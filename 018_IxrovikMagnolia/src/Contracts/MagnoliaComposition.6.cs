@@ -19,21 +19,21 @@ internal sealed partial class MagnoliaComposition : IContentComposition
     /// </summary>
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
-        new(ContentOperation.ReadComposition, OperationGuarantee.Live),
-        new(ContentOperation.ReadComponentSource, OperationGuarantee.Live),
-        new(ContentOperation.ReadComponentUsages, OperationGuarantee.Live),
-        new(ContentOperation.ComposeContent, OperationGuarantee.ProviderConfirmation),
-        new(ContentOperation.PasteComponent, OperationGuarantee.Live),
+        new(ContentOperation.ReadComposition, OperationGuarantee.Atomic),
+        new(ContentOperation.ReadComponentSource, OperationGuarantee.Atomic),
+        new(ContentOperation.ReadComponentUsages, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionCompoundCreate, OperationGuarantee.BestEffort),
+        new(ContentOperation.CompositionPaste, OperationGuarantee.Atomic),
     ];
 
     /// <summary>
     /// The change is reported as coming from outside, with an empty Guid and the page's type key;
     /// BackendId stays null when there is no change feed.
     /// </summary>
-    private void Report(MagnoliaNode page, ContentRef exact) => ContentChangeFeed.Report(_changes, new ChangeNotice(exact.ToAddress(),
-        Observation: new ChangeObservation(ChangeOrigin.External,
-            Current: new ChangeImage(page.Name, page.Path, Guid.Empty, _reads.Types.TypeOf(page).Key, MediaReference: true)),
-        BackendId: _changes?.BackendId));
+    private void Report(MagnoliaNode page, ContentRef exact) => ContentChangeFeed.Report(_changes, new ChangeNotice(exact.ToAddress(), exact.Locale, null, ContentChangeKind.Saved,
+        observation: new ChangeObservation(ChangeOrigin.External, null,
+            after: new ChangeImage(page.Name, page.Path, Guid.Empty, _reads.Types.TypeOf(page).Key, isPage: true)),
+        backendId: _changes?.BackendId));
 
     /// <summary>Forget what the store remembers about a page and its components.</summary>
     private void Forget(MagnoliaNode page, IReadOnlyCollection<NodeAddress> components)
@@ -69,10 +69,10 @@ internal sealed partial class MagnoliaComposition : IContentComposition
             [.. Recovered(answered), "Magnolia confirmed the change without naming the page's new revision: reload the page."],
             null, null, null, null, null, null));
 
-    private static MutationOutcome NoSlot(string slotKey) => MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotFound,
+    private static MutationOutcome NoSlot(string slotKey) => MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
         "This page has no area '" + slotKey + "' in Magnolia. Nothing was changed.");
 
-    private static MutationOutcome NotPlaced(string instanceKey) => MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.NotFound,
+    private static MutationOutcome NotPlaced(string instanceKey) => MagnoliaWriteAnswers.Refuse(MutationOutcome.RejectionKind.Structural,
         "'" + instanceKey + "' is no component of this page in Magnolia (removed or moved meanwhile). Nothing was changed.");
 
     /// <summary>

@@ -61,14 +61,14 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         ArgumentNullException.ThrowIfNull(request);
         // Preparing compound content is refused with an exception, while creating it below returns
         // a rejection outcome. Either way, nothing is written.
-        throw new ContentOperationRefusedException(ContentOperationRefusalReason.Unsupported, CompoundReason);
+        throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, CompoundReason);
     }
 
     public Task<MutationOutcome> CreateCompoundComponentAsync(CompositionCompoundCreate request, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         return Task.FromResult<MutationOutcome>(
-            new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unsupported, CompoundReason, null));
+            new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability, CompoundReason, null));
     }
 
     internal CompositionView View(ContentRef reference, MagnoliaItemTree tree)
@@ -240,7 +240,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         new(instanceKey, ComponentKeyOf(field.PartTypeKey),
             field.IsMulti ? $"{field.DisplayName} {index + 1}" : field.DisplayName,
             new ContentRef(_reads.StoreId, id, locale, VersionSelector.Unversioned).WithNativeId(nativeId),
-            FieldSummary: field.DisplayName);
+            typeName: field.DisplayName);
 
     /// <summary>The placements a list slot offers: a new entry, and a copy of the fallback list when
     /// the slot has one.</summary>
@@ -329,7 +329,7 @@ internal sealed partial class MagnoliaComposition : IContentComposition
         if (tree is null)
         {
             return (null, MagnoliaWriteAnswers.Refuse(
-                MutationOutcome.RejectionKind.TargetMissing,
+                MutationOutcome.RejectionKind.Structural,
                 "This page no longer exists in Magnolia, or your Magnolia user may not read it. Nothing was changed."));
         }
 
