@@ -213,7 +213,7 @@ internal sealed partial class UmbracoContentMedia : IContentMedia
             return null;
         }
 
-        var item = _reads.Point(_reader, reference.ItemId, member, chain: true);
+        var item = _reads.Point(_reader, reference.ItemId, member, content: true);
         if (item is not { Kind: UmbracoItemKind.Media, Decision: UmbracoReadDecision.Readable, IsTrashed: false, Snapshot: not null })
         {
             return null;

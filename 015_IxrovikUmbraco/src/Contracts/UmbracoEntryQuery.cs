@@ -24,7 +24,7 @@ internal sealed class UmbracoEntryQuery(UmbracoStoreReads reads, UmbracoReader r
 		if (scopeId == UmbracoStoreIds.ContentRoot) return true;
 		if (scopeId == UmbracoStoreIds.MediaRoot) return false;
 		ContentPrefetch.Hold(_reads.StoreId, scopeId);
-		var item = _reads.Point(r, scopeId, "Serves", fetchMissing: false);
+		var item = _reads.Point(r, scopeId, "Serves", content: false);
 		// A document the reader cannot read may still be served as a scope when it is navigable,
 		// so its readable children can be listed.
 		return item is not null && item.Kind == UmbracoItemKind.Document && !item.IsTrashed && (item.Decision == UmbracoReadDecision.Readable || item.Navigable);

@@ -108,7 +108,7 @@ internal static class UmbracoFieldWrites
                         ["value"] = value.DeepClone()
                     }));
                 }
-                else operations.Add(value is null ? UmbracoPatchOperation.AddValue(property.Alias, culture, segment: null) : UmbracoPatchOperation.SetValue(property.Alias, culture, segment: null, value, stored is not null));
+                else operations.Add(value is null ? UmbracoPatchOperation.AddValue(property.Alias, culture, segment: null, value: null) : UmbracoPatchOperation.SetValue(property.Alias, culture, segment: null, value, stored is not null));
                 // Before is null when the stored value was empty, so a change from an empty string
                 // to a value is recorded the same way as a change from nothing.
                 writes.Add(new UmbracoFieldWrite(property.Alias, property.Id, before, value?.ToJsonString()));

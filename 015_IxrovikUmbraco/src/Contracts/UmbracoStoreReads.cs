@@ -389,7 +389,7 @@ internal sealed class UmbracoStoreReads
     }
 
     /// <summary>One held item, or <c>null</c> when the backend holds nothing by that identifier: the cold pipeline's synchronous read.</summary>
-    internal UmbracoItem? Point(UmbracoReader reader, Guid id, string member, bool content)
+    internal UmbracoItem? Point(UmbracoReader reader, Guid id, string member, bool content = false)
     {
         var session = SessionFor(reader);
         if (UmbracoStoreIds.IsRoot(id))

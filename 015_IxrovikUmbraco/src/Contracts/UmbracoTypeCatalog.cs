@@ -128,8 +128,8 @@ internal sealed class UmbracoTypeCatalog
     public async Task EnsureAsync(
         IEnumerable<Guid> documentTypes,
         IEnumerable<Guid> mediaTypes,
-        bool dataTypes,
-        CancellationToken cancellationToken)
+        bool dataTypes = false,
+        CancellationToken cancellationToken = default)
     {
         var service = _service;
 
@@ -166,7 +166,7 @@ internal sealed class UmbracoTypeCatalog
     /// Ensure one type's allowed children — its document types for a document
     /// type, its media types for a media type.
     /// </summary>
-    public Task EnsureAllowedChildrenAsync(UmbracoTypeInfo type, CancellationToken cancellationToken)
+    public Task EnsureAllowedChildrenAsync(UmbracoTypeInfo type, CancellationToken cancellationToken = default)
         => type.IsMedia
             ? EnsureAsync(Array.Empty<Guid>(), type.AllowedChildren, dataTypes: false, cancellationToken)
             : EnsureAsync(type.AllowedChildren, Array.Empty<Guid>(), dataTypes: false, cancellationToken);
