@@ -197,7 +197,7 @@ internal sealed class UmbracoReader
                 : null;
         }
 
-        if (acting.Kind == ActingSubjectKind.Mount)
+        if (acting.Kind == ActingSubjectKind.System)
         {
             return this;
         }

@@ -45,7 +45,7 @@ internal static class UmbracoBlockItems
             name,
             name,
             new ContentSchemaSummary(owner.ToString("D"), name),
-            ContentHasChildren.No,
+            ContentHasChildren.None,
             pagePlace is null ? null : pagePlace.TrimEnd('/') + "/" + block.Slot.Key + "/" + name,
             null,
             false,

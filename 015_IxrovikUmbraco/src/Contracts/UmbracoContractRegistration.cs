@@ -217,7 +217,7 @@ internal sealed class UmbracoDeletionUndo(UmbracoStoreReads reads, UmbracoReader
         if (item is null || item.Kind != UmbracoItemKind.Document || item.Decision != UmbracoReadDecision.Readable || item.IsTrashed) return null;
         // The notice appears when at least one variant is published or pending; a page whose every
         // variant is in neither state gets null, since undo loses nothing there.
-        return item.Variants.Any(v => v.Publication is ContentPublishState.Published or ContentPublishState.Pending)
+        return item.Variants.Any(v => v.Publication is ContentPublishState.Published or ContentPublishState.Changed)
             ? "Undo brings this page back unpublished: Umbraco's recycle bin does not keep a page published. Publish it again after the undo."
             : null;
     }

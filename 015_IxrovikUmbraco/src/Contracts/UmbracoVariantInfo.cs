@@ -18,8 +18,8 @@ internal sealed record UmbracoVariantInfo(
     {
         "Draft" => ContentPublishState.Draft,
         "Published" => ContentPublishState.Published,
-        "PublishedPendingChanges" => ContentPublishState.PublishedPendingChanges,
-        _ => ContentPublishState.None
+        "PublishedPendingChanges" => ContentPublishState.Changed,
+        _ => ContentPublishState.Unknown
     };
 
     /// <summary>

@@ -117,7 +117,7 @@ internal static class UmbracoWriteAnswers
                 return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability,
                     "Umbraco could not apply this change: a patch path did not resolve (" + r.Reason + "). " + nothing);
             case UmbracoRefusalKind.Validation:
-                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unacceptable,
+                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation,
                     "Umbraco refused the values: " + r.Reason + " " + nothing);
             case UmbracoRefusalKind.LanguageNotAllowed:
                 return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization,

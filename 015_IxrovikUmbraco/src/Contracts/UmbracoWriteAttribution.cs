@@ -30,7 +30,7 @@ internal sealed class UmbracoWriteAttribution : IWriteAttributionExtension
 
         // Only a Delegated subject with a non-blank id can be matched to a linked Umbraco key. An
         // application or anonymous subject is refused before any network traffic.
-        if (subject == null || subject.Kind != ActingSubjectKind.Delegated || string.IsNullOrWhiteSpace(subject.SubjectId))
+        if (subject == null || subject.Kind != ActingSubjectKind.Person || string.IsNullOrWhiteSpace(subject.SubjectId))
         {
             return "Umbraco write refused because the acting identity is unknown. Sign in with a verified account and try again.";
         }

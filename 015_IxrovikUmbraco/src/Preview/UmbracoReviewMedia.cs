@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Ixrovik.Extensions.Preview;
 using Ixrovik.Umbraco.Contracts;
 using Ixrovik.Umbraco.Http;
+using Ixrovik.Umbraco.Protocol;
 
 namespace Ixrovik.Umbraco.Preview;
 
