@@ -1085,13 +1085,13 @@ internal sealed class UmbracoContentComposition : IContentComposition
     /// </summary>
     internal static IReadOnlyList<StoreOperationCapability> DeclaredOperations { get; } =
     [
-        new StoreOperationCapability(ContentOperation.CompositionAdd, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.CompositionRemove, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.CompositionMove, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.CompositionRestore, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.CompositionCompoundCreate, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.CompositionAdd, OperationGuarantee.Verified),
-        new StoreOperationCapability(ContentOperation.UpdateContentMediaFacts, OperationGuarantee.Verified),
+        new StoreOperationCapability(ContentOperation.CompositionAdd, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.CompositionRemove, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.CompositionMove, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.CompositionRestore, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.CompositionCompoundCreate, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.CompositionAdd, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.UpdateContentMediaFacts, OperationGuarantee.Atomic),
     ];
 
     // -- The types -----------------------------------------------------------------------------
@@ -1278,7 +1278,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
 
             // The conflict carries the token of the revision planned against, so the caller can
             // re-read the block there before retrying.
-            return new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(Document.Id, _revision), ContentRevisionConflictKind.Content);
+            return new MutationOutcome.Conflict(UmbracoRevisionTokens.Issue(Document.Id, _revision), ContentRevisionConflictKind.ContentChanged);
         }
 
         private IReadOnlyDictionary<Guid, string>? _now;

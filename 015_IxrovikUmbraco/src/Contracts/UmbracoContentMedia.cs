@@ -325,9 +325,9 @@ internal sealed partial class UmbracoContentMedia : IContentMedia
 
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
-        new StoreOperationCapability(ContentOperation.MediaUpload, OperationGuarantee.Native),
-        new StoreOperationCapability(ContentOperation.CreateMediaFolder, OperationGuarantee.Native),
-        new StoreOperationCapability(ContentOperation.MediaReplace, OperationGuarantee.Native),
-        new StoreOperationCapability(ContentOperation.DeleteMedia, OperationGuarantee.Native),
+        new StoreOperationCapability(ContentOperation.MediaUpload, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.CreateMediaFolder, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.MediaReplace, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.DeleteMedia, OperationGuarantee.Atomic),
     ];
 }

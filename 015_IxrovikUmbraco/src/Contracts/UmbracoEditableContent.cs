@@ -103,8 +103,8 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
         // is fenced too.
         var operations = new List<StoreOperationCapability>
         {
-            new(ContentOperation.Save, OperationGuarantee.Implemented),
-            new(ContentOperation.Undo, OperationGuarantee.Implemented),
+            new(ContentOperation.Save, OperationGuarantee.Atomic),
+            new(ContentOperation.Undo, OperationGuarantee.Atomic),
         };
         // The package-backed families are appended after Save and Undo, so both of those always
         // lead the list when the package is present.

@@ -69,10 +69,10 @@ internal sealed partial class UmbracoPublishing(
 	/// </summary>
 	internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
 	[
-		new StoreOperationCapability(ContentOperation.Publish, OperationGuarantee.Confirmed),
+		new StoreOperationCapability(ContentOperation.Publish, OperationGuarantee.Atomic),
 		new StoreOperationCapability(ContentOperation.PublishDescendants, OperationGuarantee.BestEffort),
 		new StoreOperationCapability(ContentOperation.Unpublish, OperationGuarantee.BestEffort),
-		new StoreOperationCapability(ContentOperation.PublishTargets, OperationGuarantee.Confirmed),
+		new StoreOperationCapability(ContentOperation.PublishTargets, OperationGuarantee.Atomic),
 		new StoreOperationCapability(ContentOperation.SchedulePublish, OperationGuarantee.BestEffort),
 	];
 
