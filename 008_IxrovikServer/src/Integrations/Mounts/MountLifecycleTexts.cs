@@ -15,6 +15,13 @@ public sealed class MountLifecycleTexts
         ResyncRequired = $"The {cmsName} {noun} has to be read again before it can be used.";
         Configured = $"Connected to the {cmsName} {noun} set in the host's configuration.";
         Connected = $"Connected to the {cmsName} {noun}.";
+        Reloading = $"The {cmsName} {noun} connection changed and is being loaded again.";
+        ReloadFailed = $"The changed {cmsName} {noun} connection could not be loaded.";
+        SetupRequired = initial;
+        Loading = $"The {cmsName} {noun} connection is being loaded.";
+        ConfiguredLoadFailed = $"The {cmsName} {noun} set in the host's configuration could not be loaded.";
+        CommittedLoadFailed = $"The saved {cmsName} {noun} connection could not be loaded.";
+        RequiresDatabase = $"A {cmsName} {noun} connected in Settings needs the Ixrovik database.";
     }
 
     public string CmsName { get; }
@@ -31,6 +38,21 @@ public sealed class MountLifecycleTexts
     public string Configured { get; }
 
     public string Connected { get; }
+
+    public string Reloading { get; }
+
+    public string ReloadFailed { get; }
+
+    /// <summary>The detail of a mount whose connection was removed: how to connect one again.</summary>
+    public string SetupRequired { get; }
+
+    public string Loading { get; }
+
+    public string ConfiguredLoadFailed { get; }
+
+    public string CommittedLoadFailed { get; }
+
+    public string RequiresDatabase { get; }
 
     public static MountLifecycleTexts For(string cmsName, string noun, string connectHint)
     {
