@@ -58,7 +58,7 @@ public static class SqlSettingsComposition
 			ServicesConfigurator.GetConnectionString(),
 			Path.Combine(stateDirectory, "settings-backend.json"),
 			SettingsBackendFloor.Constraining,
-			cutoverRequested: true);
+			forceSql: true);
 
 		// The hub is registered here as a singleton, and the change publisher above resolves it on
 		// first use.
