@@ -216,7 +216,7 @@ internal sealed class Typo3Publishing : IContentPublishing
             // without sending anything to TYPO3.
             if (seen is null || seen.Table != item.Address.Table || seen.Uid != item.Address.Uid || seen.Language != language.Id)
             {
-                return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Unavailable);
+                return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.NotIssuedForItem);
             }
 
             // The token is passed on unchanged for TYPO3 to compare. Leaving expect null sends an
@@ -386,7 +386,7 @@ internal sealed class Typo3Publishing : IContentPublishing
         // again.
         return new MutationOutcome.Succeeded(new MutationReceipt(
             ContentOperation.Publish, changed, new UndoAvailability.Unavailable(NoReplayReason),
-            Committed: true, Notes: notes));
+            isConfirmed: true, warnings: notes));
     }
 
     /// <summary>
@@ -401,8 +401,8 @@ internal sealed class Typo3Publishing : IContentPublishing
         Integrations.Kit.ContentChangeFeed.Report(_changes, _changes?.Notice(exact, ContentChangeKind.Published));
         return new MutationOutcome.Succeeded(new MutationReceipt(
             ContentOperation.Publish, exact, new UndoAvailability.Unavailable(NoReplayReason),
-            Committed: true,
-            Notes: [reason, "What else this publish made public is not known: reload the page."]));
+            isConfirmed: true,
+            warnings: [reason, "What else this publish made public is not known: reload the page."]));
     }
 
     /// <summary>The title of a TYPO3 language, for naming one in a note.</summary>

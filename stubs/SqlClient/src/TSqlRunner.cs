@@ -66,7 +66,7 @@ internal sealed class TSqlRunner
 			{
 				var args = cmd.Parameters.Cast<SqlParameter>().Where(p => p.Direction != ParameterDirection.ReturnValue)
 					.Select(p => (Name: SqlParameterCollection.Norm(p.ParameterName), Expr: (List<Tok>)null, Out: p.Direction != ParameterDirection.Input)).ToList();
-				ReturnValue = CallProc(cmd.CommandText, args.Select(a => (a.Name, a.Expr ?? new List<Tok> { new Tok(TK.Var, "@" + a.Name) }, a.Out)).ToList());
+				ReturnValue = Call(cmd.CommandText, args.Select(a => (a.Name, a.Expr ?? new List<Tok> { new Tok(TK.Var, "@" + a.Name) }, a.Out)).ToList());
 			}
 			else RunBatch(cmd.CommandText);
 		}
@@ -327,6 +327,7 @@ internal sealed class TSqlRunner
 				break;
 		}
 		var rs = Query(_t, s, e, out int affected);
+		if (_lastTranslator.Columns.Count > 0) RecordNames(_lastTranslator.Columns);
 		bool dml = k.IsAny("INSERT", "UPDATE", "DELETE", "MERGE") || (k.Is("WITH") && Find(_t, s, e, "INSERT", "UPDATE", "DELETE", "MERGE") >= 0);
 		if (rs.Columns.Length > 0 && !(k.Is("SELECT") && Find(_t, s, e, "INTO") >= 0 && !dml)) { Results.Add(rs); RowCount = rs.Rows.Count; }
 		else RowCount = Math.Max(0, affected);
@@ -565,16 +566,18 @@ internal sealed class TSqlRunner
 			else args.Add(("#" + pos, _t.GetRange(a, be - a), isOut));
 			pos++;
 		}
-		object result = name switch
-		{
-			"sp_getapplock" => GetAppLock(args),
-			"sp_releaseapplock" => ReleaseAppLock(args),
-			"sp_set_session_context" => SetSessionContext(args),
-			"sp_executesql" => ExecuteSql(args),
-			_ => CallProc(name, args),
-		};
+		object result = Call(name, args);
 		if (retVar != null) Assign(retVar, result);
 	}
+
+	private object Call(string name, List<(string Name, List<Tok> Expr, bool Out)> args) => LastIdent(name) switch
+	{
+		"sp_getapplock" => GetAppLock(args),
+		"sp_releaseapplock" => ReleaseAppLock(args),
+		"sp_set_session_context" => SetSessionContext(args),
+		"sp_executesql" => ExecuteSql(args),
+		_ => CallProc(name, args),
+	};
 
 	private Dictionary<string, object> Values(List<(string Name, List<Tok> Expr, bool Out)> args)
 	{
@@ -658,7 +661,9 @@ internal sealed class TSqlRunner
 	{
 		var pt = TSqlLexer.Lex(paramList);
 		var decls = Split(pt, 0, pt.Count);
-		var values = args.Count == 0 ? new Dictionary<string, object>() : Values(args);
+		bool IsTable(List<Tok> ex) => ex.Count == 1 && ex[0].K == TK.Var && _vars.TryGetValue(ex[0].T.TrimStart('@'), out var tv) && tv.Table != null;
+		var scalars = args.Where(x => !IsTable(x.Expr)).ToList();
+		var values = scalars.Count == 0 ? new Dictionary<string, object>() : Values(scalars);
 		for (int i = 0; i < decls.Count; i++)
 		{
 			var (a, b) = decls[i];
@@ -666,10 +671,6 @@ internal sealed class TSqlRunner
 			int te = a + 2;
 			if (te < b && pt[te].K == TK.LP) te = Close(pt, te) + 1;
 			string pgType = TSqlTranslator.MapType(pt[a + 1].T.ToLowerInvariant(), a + 2 < b && pt[a + 2].K == TK.LP ? string.Join("", pt.GetRange(a + 3, Close(pt, a + 2) - a - 3).Select(x => x.T)).ToLowerInvariant() : null);
-			if (pt[a + 1].IsAny("READONLY") || (te < b && pt[te].Is("READONLY")))
-			{
-				// table-valued parameter: the caller's table variable is read directly
-			}
 			var arg = args.FindIndex(x => x.Name.Equals(pname, StringComparison.OrdinalIgnoreCase));
 			if (arg < 0) arg = args.FindIndex(x => x.Name == "#" + i);
 			object value = null;
@@ -884,7 +885,7 @@ internal sealed class TSqlRunner
 		var saved = _t;
 		_t = toks;
 		_params = new List<NpgsqlParameter>();
-		var tr = new TSqlTranslator(this);
+		var tr = _lastTranslator = new TSqlTranslator(this);
 		string sql;
 		try { sql = tr.Translate(toks, s, e); }
 		finally { _t = saved; }
@@ -898,6 +899,7 @@ internal sealed class TSqlRunner
 		try
 		{
 			if (tx != null) Raw("SAVEPOINT tsql_stmt");
+			var schemaNames = names != null ? SchemaNames() : null;
 			using var cmd = new NpgsqlCommand(sql, _conn.Pg) { CommandTimeout = _timeout };
 			if (ps != null) foreach (var p in ps) cmd.Parameters.Add(p);
 			var rs = new ResultSet();
@@ -912,7 +914,7 @@ internal sealed class TSqlRunner
 					for (int i = 0; i < n; i++)
 					{
 						string pgName = r.GetName(i);
-						rs.Columns[i] = pgName == "?column?" ? string.Empty : names != null && names.TryGetValue(pgName, out var orig) ? orig : pgName;
+						rs.Columns[i] = pgName == "?column?" ? string.Empty : names != null && names.TryGetValue(pgName, out var orig) ? orig : schemaNames != null && schemaNames.TryGetValue(pgName, out var known) ? known : pgName;
 						types[i] = r.GetDataTypeName(i);
 						rs.Types[i] = ClrType(types[i], r.GetFieldType(i));
 					}
@@ -934,6 +936,29 @@ internal sealed class TSqlRunner
 			throw SqlException.From(ex);
 		}
 		catch (NpgsqlException ex) { throw SqlException.From(ex); }
+	}
+
+	private TSqlTranslator _lastTranslator;
+	private static readonly Dictionary<string, Dictionary<string, string>> KnownNames = new();
+
+	/// <summary>Column spellings as the schema wrote them; result columns and FOR JSON keys take them back.</summary>
+	private void RecordNames(List<(string Name, bool Bit)> columns)
+	{
+		Pg("INSERT INTO tsql.names (lower, original, is_bit) SELECT lower(n), n, b FROM unnest($1::text[], $2::boolean[]) AS x(n, b) ON CONFLICT (lower) DO NOTHING",
+			new() { new NpgsqlParameter { Value = columns.Select(c => c.Name).ToArray() }, new NpgsqlParameter { Value = columns.Select(c => c.Bit).ToArray() } }, out _, true);
+		lock (KnownNames) KnownNames.Remove(_conn.Pg.DataSource + _conn.Pg.Database);
+	}
+
+	private Dictionary<string, string> SchemaNames()
+	{
+		string key = _conn.Pg.DataSource + _conn.Pg.Database;
+		lock (KnownNames) if (KnownNames.TryGetValue(key, out var known)) return known;
+		var names = new Dictionary<string, string>(StringComparer.Ordinal);
+		using (var c = new NpgsqlCommand("SELECT lower, original FROM tsql.names", _conn.Pg))
+		using (var r = c.ExecuteReader())
+			while (r.Read()) names[r.GetString(0)] = r.GetString(1);
+		lock (KnownNames) KnownNames[key] = names;
+		return names;
 	}
 
 	private void Raw(string sql)
