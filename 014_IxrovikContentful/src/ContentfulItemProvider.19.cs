@@ -1,3 +1,5 @@
+using Ixrovik.Content;
+
 namespace Ixrovik.Contentful;
 
 public sealed partial class ContentfulItemProvider : IContentfulMediaUploadStatement,

@@ -1,6 +1,7 @@
 namespace Ixrovik.Contentful.Cma;
 
 using System.Net.Http;
+using Ixrovik.Integrations.Kit;
 
 /// <summary>
 /// Spaces the management API's calls so Contentful does not answer 429.
