@@ -10,6 +10,9 @@ namespace Ixrovik.Contentful.Cma;
 public sealed partial class CmaValidationFailedException : HttpRequestException {
     public IReadOnlyList<CmaValidationError> Errors { get; }
 
+    private CmaValidationFailedException(string message, IReadOnlyList<CmaValidationError> errors)
+        : base(message, null, System.Net.HttpStatusCode.UnprocessableEntity) => Errors = errors;
+
     /// <summary>
     /// Returns null rather than throwing when the body is empty, not JSON, not an object, not one
     /// of the three refusal kinds, or yields no usable errors, so callers can fall back to the
