@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Web.Mvc;
 using Ixrovik.Ai;
-using Ixrovik.Ai.Content.Xml;
 
 namespace Ixrovik.Settings;
 

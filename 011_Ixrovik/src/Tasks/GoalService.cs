@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using Ixrovik.Data.MySql;
 using Ixrovik.Users;
 
 namespace Ixrovik.Tasks;

@@ -1,5 +1,4 @@
 using Ixrovik.Agents;
-using Ixrovik.Core.Services;
 using Ixrovik.Models;
 using System;
 using System.Collections.Generic;

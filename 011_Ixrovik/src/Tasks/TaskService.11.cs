@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Ixrovik.Agents;
 using Ixrovik.Models;
-using Ixrovik.Skills;
 
 namespace Ixrovik.Tasks
 {

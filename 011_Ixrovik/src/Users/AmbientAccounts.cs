@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Ixrovik.Data.Items;
 
 #nullable disable
 namespace Ixrovik.Users;

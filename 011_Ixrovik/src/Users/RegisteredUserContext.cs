@@ -1,5 +1,4 @@
 using System;
-using Ixrovik.Data.Items;
 using Ixrovik.DependencyInjection;
 
 #nullable disable
