@@ -4,13 +4,15 @@ namespace Ixrovik.Typo3.Protocol.Answers;
 
 /// <summary>A refused ask, read whole — <see cref="Refusal"/> names the word
 /// and the record the request spoke to; <see cref="Detail"/> is the extra
-/// structure some refusals carry, typed as read. The vocabulary is the
+/// structure some refusals carry, typed as read; <see cref="Reasons"/> lists
+/// why a <c>publish-denied</c> refusal fell. The vocabulary is the
 /// server's (protocol v1); this type adds none of its own.</summary>
 public sealed record RefusalAnswer(
     string Refusal,
     string? Field = null,
     RefusedRecordName? Record = null,
-    JsonElement? Detail = null)
+    JsonElement? Detail = null,
+    IReadOnlyList<string>? Reasons = null)
 {
     /// <summary>The detail as text, when the server sent plain text —
     /// <c>invalid-path</c> and <c>invalid-identifier</c> name the refused

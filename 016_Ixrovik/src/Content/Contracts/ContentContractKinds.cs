@@ -187,7 +187,15 @@ public enum ContentOperation
     CompositionAddMakesContent,
     MediaFolders,
     CompositionPaste,
-    PublishFence
+    PublishFence,
+    Read,
+    ReadMedia,
+    ReadMediaRoots,
+    PreviewMedia,
+    ReadComposition,
+    ReadComponentSource,
+    ReadComponentUsages,
+    ReadPublishState
 }
 
 /// <summary>
