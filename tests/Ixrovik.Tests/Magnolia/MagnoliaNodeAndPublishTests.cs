@@ -1,8 +1,10 @@
 using System.Net;
 using System.Text.Json;
+using Ixrovik.Content.Contracts;
 using Ixrovik.Integrations.Kit.Connectors;
 using Ixrovik.Magnolia.Contracts;
 using Ixrovik.Magnolia.Protocol.Answers;
+using Ixrovik.Providers;
 using RefusalAnswer = Ixrovik.Typo3.Protocol.Answers.RefusalAnswer;
 using Xunit;
 
@@ -64,5 +66,20 @@ public class MagnoliaNodeAndPublishTests
             "Magnolia does not let your user publish this item: your Magnolia user may not open the app that publishes it; quota.",
             MagnoliaPublishing.RefusedBecause(reasons));
         Assert.Equal("Magnolia does not let your user publish this item.", MagnoliaPublishing.RefusedBecause(null));
+    }
+
+    [Fact]
+    public void A_mount_declares_its_reads_beside_its_writes_and_none_twice()
+    {
+        // The capabilities refuse an operation declared twice, so this throws if two faces overlap.
+        var capabilities = new StoreOperationCapabilities("magnolia", new ContentCapabilitySet(true, []),
+            MagnoliaEditableContent.Operations);
+
+        Assert.True(capabilities.Supports(ContentOperation.ReadMedia));
+        Assert.True(capabilities.Supports(ContentOperation.ReadComposition));
+        Assert.True(capabilities.Supports(ContentOperation.ReadPublishState));
+        Assert.True(capabilities.Supports(ContentOperation.Save));
+        // Magnolia declares no generic read.
+        Assert.False(capabilities.Supports(ContentOperation.Read));
     }
 }
