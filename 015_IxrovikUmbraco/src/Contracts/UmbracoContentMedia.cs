@@ -213,7 +213,7 @@ internal sealed partial class UmbracoContentMedia : IContentMedia
             return null;
         }
 
-        var item = _reads.Point(_reader, reference.ItemId, member, chain: true);
+        var item = _reads.Point(_reader, reference.ItemId, member, content: true);
         if (item is not { Kind: UmbracoItemKind.Media, Decision: UmbracoReadDecision.Readable, IsTrashed: false, Snapshot: not null })
         {
             return null;
@@ -325,9 +325,9 @@ internal sealed partial class UmbracoContentMedia : IContentMedia
 
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
-        new StoreOperationCapability(ContentOperation.Upload, OperationGuarantee.Native),
-        new StoreOperationCapability(ContentOperation.CreateMediaFolder, OperationGuarantee.Native),
-        new StoreOperationCapability(ContentOperation.ReplaceMedia, OperationGuarantee.Native),
-        new StoreOperationCapability(ContentOperation.DeleteMedia, OperationGuarantee.Native),
+        new StoreOperationCapability(ContentOperation.MediaUpload, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.CreateMediaFolder, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.MediaReplace, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.DeleteMedia, OperationGuarantee.Atomic),
     ];
 }
