@@ -1,6 +1,4 @@
 using Ixrovik.Content;
-using Ixrovik.Journaling;
-using Ixrovik.Accounts;
 using Ixrovik.Sharing;
 
 namespace Ixrovik.Reviews;

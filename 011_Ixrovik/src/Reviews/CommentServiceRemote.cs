@@ -1,7 +1,5 @@
-using Ixrovik.Accounts;
 using Ixrovik.Content;
 using Ixrovik.Extensions.Comments;
-using Ixrovik.Journaling;
 using Ixrovik.Sharing;
 using System;
 
@@ -66,7 +64,7 @@ public sealed class CommentWriter
     /// back to the named-users form of the author key (CN §15).
     /// </summary>
     public ActingSubject StoreSubject => Subject
-        ?? new ActingSubject(ActingSubjectKind.Account, null, UserName);
+        ?? new ActingSubject(ActingSubjectKind.Person, null, UserName);
 }
 
 /// <summary>
