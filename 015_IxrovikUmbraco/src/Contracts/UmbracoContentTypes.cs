@@ -223,10 +223,10 @@ internal sealed class UmbracoContentTypes : IContentTypes
         // composition and rich text override the shape's own kind.
         var kind = shape?.Role switch
         {
-            null => ContentFieldKind.Unsupported,
-            UmbracoFieldRole.Composition => ContentFieldKind.Composite,
+            null => ContentFieldKind.Unknown,
+            UmbracoFieldRole.Composition => ContentFieldKind.Layout,
             UmbracoFieldRole.RichText => ContentFieldKind.RichText,
-            UmbracoFieldRole.ReadOnly => ContentFieldKind.Unsupported,
+            UmbracoFieldRole.ReadOnly => ContentFieldKind.Unknown,
             _ => shape!.Kind
         };
         // Captured so the Validation delegate closes over this property's rules and not a later
@@ -262,7 +262,7 @@ internal sealed class UmbracoContentTypes : IContentTypes
                 property.Section is null ? null : property.SectionOrder,
                 property.Order,
                 string.IsNullOrWhiteSpace(property.Description) ? null : property.Description),
-            Options: shape is not null && shape.Role == UmbracoFieldRole.Value
+            Options: shape is not null && shape.Role == UmbracoFieldRole.Field
                 ? shape.AllowedValues
                 : null,
             LinkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.ReferenceList
@@ -276,9 +276,9 @@ internal sealed class UmbracoContentTypes : IContentTypes
     /// <summary>The foreign lane's `editor` key for a field (MV-04, L-04, L-11).</summary>
     internal static string EditorKeyOf(ContentFieldKind kind, UmbracoFieldShape? shape)
     {
-        // A Choice with its own values keeps Umbraco's editor key instead of the kit's
+        // A Text with its own values keeps Umbraco's editor key instead of the kit's
         // generic one; every other kind falls back to it only where the kit has none.
-        var key = kind == ContentFieldKind.Choice && shape?.AllowedValues is not null
+        var key = kind == ContentFieldKind.Text && shape?.AllowedValues is not null
             ? null
             : FieldEditorKeys.Of(kind);
         // "unknown" is the last resort when neither the kit nor Umbraco supplies an editor key.
@@ -378,12 +378,12 @@ internal sealed class UmbracoContentTypes : IContentTypes
         if (dataType.EditorAlias == "Umbraco.ContentPicker")
         {
             // Content and media pickers restrict no types, so the target list is empty.
-            return new ContentLinkTargets(ContentReferenceKind.Document, [], true);
+            return new ContentLinkTargets(ContentReferenceKind.Entry, [], true);
         }
 
         if (dataType.EditorAlias == "Umbraco.MediaPicker3")
         {
-            return new ContentLinkTargets(ContentReferenceKind.Media, [], true);
+            return new ContentLinkTargets(ContentReferenceKind.Asset, [], true);
         }
 
         if (dataType.EditorAlias != "Umbraco.MultiNodeTreePicker")
@@ -397,8 +397,8 @@ internal sealed class UmbracoContentTypes : IContentTypes
         var kind = start is { ValueKind: System.Text.Json.JsonValueKind.Object } startElement
                    && startElement.TryGetProperty("type", out var typeElement)
                    && typeElement.GetString() == "media"
-            ? ContentReferenceKind.Media
-            : ContentReferenceKind.Document;
+            ? ContentReferenceKind.Asset
+            : ContentReferenceKind.Entry;
 
         // The filter lists the allowed type keys: one that does not parse is skipped,
         // one the cache does not know keeps no name.
