@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Elnoria.PublicDomain;
 using Ixrovik.Analytics.Google;
 
 namespace Ixrovik.Analytics

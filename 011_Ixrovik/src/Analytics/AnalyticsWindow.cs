@@ -1,5 +1,4 @@
 using System;
-using Elnoria.PublicDomain;
 using Ixrovik.Analytics.Google;
 
 namespace Ixrovik.Analytics

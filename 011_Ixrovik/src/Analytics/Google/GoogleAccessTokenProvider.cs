@@ -68,7 +68,7 @@ namespace Ixrovik.Analytics.Google
                     return cached.AccessToken; // another caller refreshed while we waited
 
                 // Failures propagate without caching, so the next call retries the request.
-                CachedToken fresh = credential.Kind == GoogleCredentialKind.WorkloadIdentity
+                CachedToken fresh = credential.Kind == GoogleCredentialKind.MetadataServer
                     ? await RequestMetadataTokenAsync(scopeList, cancellationToken).ConfigureAwait(false)
                     : await RequestServiceAccountTokenAsync(credential, scopeList, cancellationToken).ConfigureAwait(false);
                 _tokens[key] = fresh;
