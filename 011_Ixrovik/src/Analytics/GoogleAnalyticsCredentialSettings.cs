@@ -116,7 +116,7 @@ public class GoogleAnalyticsCredentialSettings
     {
         // Configured entries are matched by name ignoring case and take precedence over
         // environment variables.
-        var fromConfig = ConnectionStringConfigReader.Read(name).FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase))?.Value;
+        var fromConfig = ConnectionStringConfigReader.Read(name, Array.Empty<string>()).FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase))?.Value;
         if (!string.IsNullOrWhiteSpace(fromConfig))
         {
             return fromConfig;

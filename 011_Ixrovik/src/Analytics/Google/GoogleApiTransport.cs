@@ -27,7 +27,16 @@ namespace Ixrovik.Analytics.Google
         }
 
         /// <summary>Posts the body as JSON with a bearer token for the scopes and returns the parsed answer.</summary>
-        public async Task<JObject> PostJsonAsync(string url, JObject body, string key, GoogleCredentialReference credential,
+        public Task<JObject> PostJsonAsync(string url, JObject body, string key, GoogleCredentialReference credential,
+            IReadOnlyList<string> scopes, CancellationToken cancellationToken)
+            => SendJsonAsync(HttpMethod.Post, url, body ?? new JObject(), key, credential, scopes, cancellationToken);
+
+        /// <summary>Reads a resource with a bearer token for the scopes and returns the parsed answer.</summary>
+        public Task<JObject> GetJsonAsync(string url, string key, GoogleCredentialReference credential,
+            IReadOnlyList<string> scopes, CancellationToken cancellationToken)
+            => SendJsonAsync(HttpMethod.Get, url, null, key, credential, scopes, cancellationToken);
+
+        private async Task<JObject> SendJsonAsync(HttpMethod method, string url, JObject body, string key, GoogleCredentialReference credential,
             IReadOnlyList<string> scopes, CancellationToken cancellationToken)
         {
             string token = await _tokens.GetAccessTokenAsync(credential, scopes, cancellationToken).ConfigureAwait(false);
@@ -35,10 +44,11 @@ namespace Ixrovik.Analytics.Google
             await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url))
+                using (HttpRequestMessage request = new HttpRequestMessage(method, url))
                 {
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    request.Content = new StringContent((body ?? new JObject()).ToString(Formatting.None), Encoding.UTF8, "application/json");
+                    if (body != null)
+                        request.Content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json");
                     using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false))
                     {
                         string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
