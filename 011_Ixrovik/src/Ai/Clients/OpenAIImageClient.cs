@@ -4,7 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Ixrovik.Settings;
 using Newtonsoft.Json;
 using Ixrovik;
-using Ixrovik.ApiIntegration;
 
 namespace Ixrovik.Ai.Clients;
 

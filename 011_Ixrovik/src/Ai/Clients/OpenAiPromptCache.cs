@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Ixrovik.Shared.Models.Chat;
 using System;
 using System.Collections.Generic;
 using System.Linq;

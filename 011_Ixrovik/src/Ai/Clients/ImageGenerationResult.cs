@@ -1,0 +1,8 @@
+namespace Ixrovik.Ai.Clients
+{
+    public class ImageGenerationResult
+    {
+        public byte[] ImageData { get; set; }
+        public decimal Cost { get; set; }
+    }
+}
