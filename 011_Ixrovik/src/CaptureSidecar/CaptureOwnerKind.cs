@@ -9,5 +9,6 @@ public enum CaptureOwnerKind
     Browser = 1,
     Worker = 2,
     Completed = 3,
-    Cancelled = 4
+    Cancelled = 4,
+    Pending = 5
 }
