@@ -83,11 +83,11 @@ internal static class UmbracoFieldProjection
             ? (json.ValueKind == JsonValueKind.String ? json.GetString() : json.GetRawText())
             : null;
         var provenance = includeOrigin
-            ? (value is null || IsEmpty(json) ? FieldValueOrigin.Unset : FieldValueOrigin.Native)
+            ? (value is null || IsEmpty(json) ? FieldValueOrigin.None : FieldValueOrigin.Own)
             : (FieldValueOrigin?)null;
         // An unset origin clears the native form, so a caller never gets a native value for a
         // field reported as unset.
-        if (provenance == FieldValueOrigin.Unset) native = null;
+        if (provenance == FieldValueOrigin.None) native = null;
         // Without a readable data type the raw JSON is still carried, but under an unknown kind
         // and with a refusal, so it is never treated as decoded.
         if (shape is null)
@@ -102,7 +102,7 @@ internal static class UmbracoFieldProjection
             return new FieldValue(property.Alias, ContentFieldKind.RichText,
                 richText.IsCovered ? richText.Canonical : null,
                 richText.IsCovered ? readOnlyReason : richText.Refusal,
-                property.Id, order, includeNative && provenance != FieldValueOrigin.Unset ? RichTextNative(json) : null, Origin: provenance, Spelling: ContentRichTextSpelling.UmbracoRenderStorage);
+                property.Id, order, includeNative && provenance != FieldValueOrigin.None ? RichTextNative(json) : null, Origin: provenance, Spelling: ContentRichTextSpelling.UmbracoRenderStorage);
         }
 
         if (shape.Role == UmbracoFieldRole.ReadOnly)
@@ -145,7 +145,7 @@ internal static class UmbracoFieldProjection
     {
         ContentFieldKind.Image when canonical is not null
             && CanonicalFieldValues.TryParseImage(canonical, out var image) => image?.Asset,
-        ContentFieldKind.File when canonical is not null
+        ContentFieldKind.Attachment when canonical is not null
             && CanonicalFieldValues.TryParseAttachment(canonical, out var file) => file,
         _ => null
     };
@@ -202,7 +202,7 @@ internal static class UmbracoFieldProjection
         {
             case "Umbraco.ContentPicker" when value.ValueKind == JsonValueKind.String
                 && Guid.TryParse(value.GetString(), out var document):
-                yield return (document, ContentReferenceKind.Document);
+                yield return (document, ContentReferenceKind.Entry);
                 break;
             case "Umbraco.MultiNodeTreePicker":
             case "Umbraco.MultiUrlPicker":
@@ -217,7 +217,7 @@ internal static class UmbracoFieldProjection
                         // An entry is media only when its type is exactly "media". Anything else,
                         // including a missing type, counts as a document.
                         var mediaPicker = entry.TryGetProperty("type", out var type) && type.GetString() == "media";
-                        yield return (target, mediaPicker ? ContentReferenceKind.Media : ContentReferenceKind.Document);
+                        yield return (target, mediaPicker ? ContentReferenceKind.Asset : ContentReferenceKind.Entry);
                     }
                 }
                 break;
@@ -228,15 +228,15 @@ internal static class UmbracoFieldProjection
                     {
                         if (entry.ValueKind != JsonValueKind.Object || !entry.TryGetProperty("mediaKey", out var key)
                             || !Guid.TryParse(key.GetString(), out var target)) continue;
-                        yield return (target, ContentReferenceKind.Media);
+                        yield return (target, ContentReferenceKind.Asset);
                     }
                 }
                 break;
             case "Umbraco.RichText":
             case "Umbraco.TinyMCE":
                 var richText = UmbracoRichTextCodec.References(value, storeId);
-                foreach (var linked in richText.Documents) yield return (linked, ContentReferenceKind.Document);
-                foreach (var media in richText.Media) yield return (media, ContentReferenceKind.Media);
+                foreach (var linked in richText.Documents) yield return (linked, ContentReferenceKind.Entry);
+                foreach (var media in richText.Media) yield return (media, ContentReferenceKind.Asset);
                 break;
             case "Umbraco.BlockList":
             case "Umbraco.BlockGrid":
