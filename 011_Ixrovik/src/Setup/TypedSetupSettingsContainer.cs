@@ -42,7 +42,7 @@ namespace Ixrovik.Setup
         /// Search is always reported as present with the all-zero GUID, since there is no separate
         /// search row to create.
         /// </summary>
-        public (bool exists, string id) GetSearchInfo() => (true, Guid.Empty.ToString("D"));
+        public (bool Exists, string Id) GetSearchInfo() => (true, Guid.Empty.ToString("D"));
 
         public string EnsureSearch() => Guid.Empty.ToString("D");
 
