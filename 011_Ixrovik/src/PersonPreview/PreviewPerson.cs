@@ -12,5 +12,5 @@ public sealed record PreviewPerson(Guid SubjectId, string UserName, Guid Securit
     /// The person as an acting user, so the preview runs under exactly the
     /// authority granted to them.
     /// </summary>
-    public ActingSubject Acting => new(ActingSubjectKind.User, SubjectId.ToString("D"), UserName);
+    public ActingSubject Acting => new(ActingSubjectKind.Person, SubjectId.ToString("D"), UserName);
 }
