@@ -40,7 +40,7 @@ internal interface IPreviewTicketStore
 
     Task<int> RevokeCaptureJobAsync(Guid captureJobId, string reason, CancellationToken cancellationToken);
 
-    Task RecordRefusalAsync(Guid ticketId, int status, string code, string message, string store, CancellationToken cancellationToken);
+    Task RecordRefusalAsync(Guid ticketId, int status, string code, string message, string outcomeStore, CancellationToken cancellationToken);
 
     Task<PreviewOutcomeRow> FindOutcomeAsync(Guid codeId, CancellationToken cancellationToken);
 

@@ -153,7 +153,7 @@ public sealed class PreviewTicketService : IPersonPreviewTicketGateway
         var session = request.EditSessionId is { } candidate
                       && _sessions.IsOwnedLive(candidate, person.SubjectId.ToString("D"))
             ? candidate
-            : null;
+            : (Guid?)null;
 
         // The code's cap is at most 8 hours, and no longer than the person's sign-in.
         var capSeconds = 8 * 60 * 60;
@@ -170,16 +170,16 @@ public sealed class PreviewTicketService : IPersonPreviewTicketGateway
         var code = PreviewSecrets.NewCode();
         var codeId = Guid.NewGuid();
         var grant = new PreviewGrant(
-            subjectId: person.SubjectId,
-            userName: person.UserName,
-            securityStamp: person.SecurityStamp,
-            hostName: entry.Name,
-            audience: PreviewSecrets.Audience(entry),
-            stores: stores,
-            editSessionId: session,
-            review: review,
-            mintAuthority: MintAuthorityOf(request.RequestAuthority),
-            capture: null);
+            SubjectId: person.SubjectId,
+            UserName: person.UserName,
+            SecurityStamp: person.SecurityStamp,
+            HostName: entry.Name,
+            Audience: PreviewSecrets.Audience(entry),
+            Stores: stores,
+            EditSessionId: session,
+            Review: review,
+            MintAuthority: MintAuthorityOf(request.RequestAuthority),
+            Capture: null);
         var issued = await _store.InsertCodeAsync(
             codeId, PreviewSecrets.Hash(code), grant,
             lifetimeSeconds: 60, capSeconds: capSeconds, cancellationToken: cancellationToken).ConfigureAwait(false);
@@ -222,16 +222,16 @@ public sealed class PreviewTicketService : IPersonPreviewTicketGateway
         var code = PreviewSecrets.NewCode();
         var codeId = Guid.NewGuid();
         var grant = new PreviewGrant(
-            subjectId: person.SubjectId,
-            userName: person.UserName,
-            securityStamp: person.SecurityStamp,
-            hostName: entry.Name,
-            audience: PreviewSecrets.Audience(entry),
-            stores: stores,
-            editSessionId: null,
-            review: null,
-            mintAuthority: MintAuthorityOf(requestAuthority),
-            capture: capture);
+            SubjectId: person.SubjectId,
+            UserName: person.UserName,
+            SecurityStamp: person.SecurityStamp,
+            HostName: entry.Name,
+            Audience: PreviewSecrets.Audience(entry),
+            Stores: stores,
+            EditSessionId: null,
+            Review: null,
+            MintAuthority: MintAuthorityOf(requestAuthority),
+            Capture: capture);
         var issued = await _store.InsertCodeAsync(
             codeId, PreviewSecrets.Hash(code), grant,
             lifetimeSeconds: Math.Min(60, capSeconds), capSeconds: capSeconds,
