@@ -1,13 +1,5 @@
 namespace Ixrovik.Agents.Execution;
 
-/// <summary>What to do with a call just before it runs.</summary>
-public enum AutoDispatchCheckOutcome
-{
-    Proceed,
-    Human,
-    Fail
-}
-
 public sealed class AutoDispatchCheck
 {
     public AutoDispatchCheckOutcome Outcome { get; set; }

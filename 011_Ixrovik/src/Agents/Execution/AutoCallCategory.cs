@@ -1,31 +1,5 @@
 namespace Ixrovik.Agents.Execution
 {
-    /// <summary>The way a call may proceed.</summary>
-    public enum AutoCallRoute
-    {
-        /// <summary>The call carries complete, valid arguments and may run.</summary>
-        Safe,
-        /// <summary>A person decides.</summary>
-        Human,
-        /// <summary>The call is refused and does not run.</summary>
-        Refuse,
-        /// <summary>Streamed arguments are not complete yet; wait for the full call.</summary>
-        AwaitArguments,
-        /// <summary>The separate review must approve.</summary>
-        Review
-    }
-
-    /// <summary>The kind of tool classification that drives the automatic route.</summary>
-    public enum AutoCallCategoryKind
-    {
-        /// <summary>No special handling; the risk evaluation classifies the call.</summary>
-        None,
-        /// <summary>Requires a person; never auto-released.</summary>
-        HumanOnly,
-        /// <summary>Requires the separate-context review before the call can proceed.</summary>
-        ReviewRequired
-    }
-
     /// <summary>
     /// A tool's declared auto-approval treatment. The neutral default lives on the
     /// static singleton; a tool states only what moves it to a stricter bucket.
