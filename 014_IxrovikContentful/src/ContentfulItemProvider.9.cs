@@ -377,7 +377,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
 
         if (!_options.IsConfigured)
         {
-            descriptor.Health = ContentIntegrationHealth.Unconfigured;
+            descriptor.Health = ContentIntegrationHealth.NotConfigured;
             descriptor.HealthDetail = "SpaceId or the active API token is missing.";
         }
         else if (_lastRefreshError is { } error)

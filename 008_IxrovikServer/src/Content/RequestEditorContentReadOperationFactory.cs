@@ -1077,7 +1077,7 @@ internal sealed class RequestEditorContentReadOperationFactory(
 			// A fully authoritative source is asked once with the caller's own request. Its rows
 			// are still filtered by read access unless the store is a projection, in which case
 			// the result is returned untouched.
-			if (registration?.GetCapability<IContentBackendDeclaration>()?.ListingReach == ContentListingReach.FullyAuthoritative)
+			if (registration?.GetCapability<IContentBackendDeclaration>()?.ListingReach == ContentListingReach.Complete)
 			{
 				var native = await inner.EntriesAsync(request, cancellationToken).ConfigureAwait(false);
 				_ = owner.Registrations;

@@ -72,7 +72,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings>
             {
                 _appliedSource = null;
                 Volatile.Write(ref _appliedMountRevision, row.MountRevision);
-                SetHealth(ContentIntegrationHealth.Unconfigured, texts.SetupRequired);
+                SetHealth(ContentIntegrationHealth.NotConfigured, texts.SetupRequired);
                 return;
             }
 
@@ -86,7 +86,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings>
                 // The revision is recorded only after a successful swap, so a failed build leaves
                 // it older and the next poll retries.
                 Volatile.Write(ref _appliedMountRevision, row.MountRevision);
-                SetHealth(ContentIntegrationHealth.Connected, texts.Connected);
+                SetHealth(ContentIntegrationHealth.Ready, texts.Connected);
                 Announce(row.MountRevision, "settled", publication);
                 DropHostCaches();
                 var identity = _factory.SourceIdentityOf(row.Settings);
@@ -200,7 +200,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings>
             // A notice raised meanwhile scheduled a fresh pass; this one leaves the health to it.
             if (_disposed || slot.Retired || !ReferenceEquals(_current, slot) || ReferenceEquals(_resyncing, slot)) return;
             if (_health.Health == ContentIntegrationHealth.ResyncRequired)
-                SetHealth(ContentIntegrationHealth.Connected, _configurationOwned ? _factory.Texts.Configured : _factory.Texts.Connected);
+                SetHealth(ContentIntegrationHealth.Ready, _configurationOwned ? _factory.Texts.Configured : _factory.Texts.Connected);
         }
     }
 

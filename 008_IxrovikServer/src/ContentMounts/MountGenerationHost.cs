@@ -63,7 +63,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings> : IDispo
         // Starts with an empty slot so Acquire never sees a null _current; its lease carries a
         // null generation until the first Swap.
         _current = new Slot(this, null);
-        _health = new MountHealth(ContentIntegrationHealth.Unconfigured, factory.Texts.Initial);
+        _health = new MountHealth(ContentIntegrationHealth.NotConfigured, factory.Texts.Initial);
         // The queue reports a change that failed after its caller stopped waiting, so that failure
         // is logged rather than lost.
         _changes = new MountChangeQueue(_options.ChangeWait, failure =>
@@ -459,7 +459,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings> : IDispo
                 // Cleared once Swap owns the candidate, so the finally disposes it only when Swap
                 // was never reached or threw.
                 candidate = null;
-                SetHealth(ContentIntegrationHealth.Connected, texts.Configured);
+                SetHealth(ContentIntegrationHealth.Ready, texts.Configured);
             }
             catch (Exception exception)
             {
@@ -479,7 +479,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings> : IDispo
         var source = rowSource?.Invoke();
         if (source is null)
         {
-            SetHealth(ContentIntegrationHealth.Unconfigured, texts.RequiresDatabase);
+            SetHealth(ContentIntegrationHealth.NotConfigured, texts.RequiresDatabase);
             return;
         }
 
@@ -493,7 +493,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings> : IDispo
                 // An empty committed row still records its revision, so ReconcileAsync does not
                 // reapply it.
                 Volatile.Write(ref _appliedMountRevision, row.MountRevision);
-                SetHealth(ContentIntegrationHealth.Unconfigured, texts.SetupRequired);
+                SetHealth(ContentIntegrationHealth.NotConfigured, texts.SetupRequired);
                 return;
             }
 
@@ -504,7 +504,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings> : IDispo
             // needs a store-wide refresh.
             _appliedSource = _factory.SourceIdentityOf(row.Settings);
             Volatile.Write(ref _appliedMountRevision, row.MountRevision);
-            SetHealth(ContentIntegrationHealth.Connected, texts.Connected);
+            SetHealth(ContentIntegrationHealth.Ready, texts.Connected);
         }
         catch (Exception exception)
         {

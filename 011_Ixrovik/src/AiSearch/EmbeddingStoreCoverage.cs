@@ -100,7 +100,7 @@ public static class EmbeddingStoreCoverage
         try { backend = stores.Resolve(storeId); }
         catch (Exception) { backend = null; }
         // Only a backend that a rebuild cannot enumerate whole is listed as indexed on save.
-        if (backend is not null && backend.ListingReach != ContentListingReach.Enumerate)
+        if (backend is not null && backend.ListingReach != ContentListingReach.Complete)
         {
             coverage = StoreCoverageStates.IndexedOnSave;
             return IndexedOnSaveReason;

@@ -56,7 +56,7 @@ internal sealed class PersonWritesRefused :
     /// </summary>
     private Task<MutationOutcome> Refused()
         => Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-            MutationOutcome.RejectionKind.PermissionDenied, _refusal));
+            MutationOutcome.RejectionKind.Authorization, _refusal));
 
     // Component duplication (ADR 0023). Routed by the scheduler to the backend of
     // a request's item detail and of each descendant copy it would materialise;
@@ -122,7 +122,7 @@ internal sealed class PersonWritesRefused :
     // IContentPublishing — reads stay owner-answered (ADR 0019 read component,
     // trusted and sealed pages keep using the owner path); only writes refuse.
     public PublicationScheduleScopes PublishScopes
-        => _registered.Publishing?.PublishScopes ?? PublicationScheduleScopes.Exact;
+        => _registered.Publishing?.PublishScopes ?? PublicationScheduleScopes.None;
 
     /// <summary>
     /// No targets and NotPublished keep callers from offering a publish that would only be refused.
@@ -167,7 +167,7 @@ internal sealed class PersonWritesRefused :
     public Task<ContentPublicationSchedules> PublicationSchedulesOfAsync(
         ContentRef item, CancellationToken cancellationToken = default)
         => Task.FromResult(new ContentPublicationSchedules(
-            PublicationScheduleScopes.Exact,
+            PublicationScheduleScopes.None,
             Array.Empty<ContentPublicationSchedule>()));
 
     public Task<MutationOutcome> CancelPublicationScheduleAsync(

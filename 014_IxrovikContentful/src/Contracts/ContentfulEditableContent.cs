@@ -124,7 +124,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
     /// <remarks>
     /// <see cref="IContentListing"/> is not implemented here.
     /// </remarks>
-    public ContentListingReach ListingReach => ContentListingReach.Unimplemented;
+    public ContentListingReach ListingReach => ContentListingReach.None;
 
     /// <inheritdoc cref="IContentBackendDeclaration.PageLayouts"/>
     public ContentPageLayouts PageLayouts => CompositionOperations.AnyDeclared(Capabilities)

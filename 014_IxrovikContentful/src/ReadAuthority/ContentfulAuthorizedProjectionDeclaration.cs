@@ -92,7 +92,7 @@ internal sealed class ContentfulAuthorizedProjectionDeclaration : IContentBacken
   {
    EnsureLive();
 
-   return ContentListingReach.FullScan;
+   return ContentListingReach.Complete;
   }
  }
 

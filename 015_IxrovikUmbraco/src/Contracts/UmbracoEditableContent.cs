@@ -136,7 +136,7 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
 
     public bool ChangesCoverLocalWrites => false;
 
-    public ContentListingReach ListingReach => ContentListingReach.CrossLanguage;
+    public ContentListingReach ListingReach => ContentListingReach.Complete;
 
     public ContentPageLayouts PageLayouts => ContentPageLayouts.Pages;
 

@@ -4,7 +4,8 @@ public enum ActingSubjectKind
 {
     Person,
     System,
-    Unknown
+    Unknown,
+    User = Person
 }
 
 /// <summary>
@@ -107,7 +108,12 @@ public enum ContentFieldKind
     Layout,
     TextList,
     KeyValueList,
-    NativeText
+    NativeText,
+    ContentDateTime,
+    MultilistExtension,
+    Frequency,
+    SingleReference,
+    Metadata
 }
 
 public enum ContentOperationRefusalReason
@@ -131,7 +137,8 @@ public enum ContentPublishState
     Draft,
     Published,
     Changed,
-    Archived
+    Archived,
+    NotPublished
 }
 
 public enum ContentRevisionConflictKind

@@ -42,4 +42,7 @@ public sealed class MediaUploadSagaState
 
     /// <summary>The subject the upload acts for.</summary>
     public ActingSubject Subject => new ActingSubject(SubjectKind, SubjectId, SubjectUserName);
+
+    /// <summary>A copy that later changes to this record do not reach.</summary>
+    public MediaUploadSagaState Clone() => (MediaUploadSagaState)MemberwiseClone();
 }

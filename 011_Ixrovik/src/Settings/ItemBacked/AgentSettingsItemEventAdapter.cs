@@ -138,16 +138,16 @@ public sealed class AgentSettingsItemEventAdapter
             || IsToolTemplate(templateId);
 
     public void OnSaved(ContentItemSavedEvent contentEvent)
-        => Handle(contentEvent, kind: "saved", AgentSettingsChangeAction.Changed);
+        => Handle(contentEvent, kind: "saved", AgentSettingsChangeAction.Updated);
 
     public void OnCreated(ContentItemCreatedEvent contentEvent)
         => Handle(contentEvent, kind: "created", AgentSettingsChangeAction.Created);
 
     public void OnMoved(ContentItemMovedEvent contentEvent)
-        => Handle(contentEvent, kind: "moved", AgentSettingsChangeAction.Changed);
+        => Handle(contentEvent, kind: "moved", AgentSettingsChangeAction.Updated);
 
     public void OnRenamed(ContentItemRenamedEvent contentEvent)
-        => Handle(contentEvent, kind: "renamed", AgentSettingsChangeAction.Changed);
+        => Handle(contentEvent, kind: "renamed", AgentSettingsChangeAction.Updated);
 
     public void OnDeleted(ContentItemDeletedEvent contentEvent)
         => Handle(contentEvent, kind: "deleted", AgentSettingsChangeAction.Deleted);
@@ -229,7 +229,7 @@ public sealed class AgentSettingsItemEventAdapter
             var profile = FindAncestor(contentEvent, parentId,
                 key => keys.Is(key, AgentProfileTemplateId), out _);
             if (profile is not null)
-                Enqueue("agent-profiles", profile.Id, AgentSettingsChangeAction.Changed, ownerArea: null);
+                Enqueue("agent-profiles", profile.Id, AgentSettingsChangeAction.Updated, ownerArea: null);
             // A profile descendant returns here even when no profile is found, so it can never
             // reach the owner-folder branch.
             return;

@@ -96,8 +96,8 @@ public class SettingsCacheInvalidator
 
         // Both handlers run only in the Committed phase, so invalidation never follows a change
         // that has not been committed.
-        _contentEvents.Subscribe<ContentItemEvent>(ContentEventPhase.Committed, OnItemEvent);
-        _contentEvents.Subscribe<ContentStoreInvalidatedEvent>(ContentEventPhase.Committed, invalidated =>
+        _contentEvents.Subscribe<ContentItemEvent>(ContentEventPhase.Invalidation, OnItemEvent);
+        _contentEvents.Subscribe<ContentStoreInvalidatedEvent>(ContentEventPhase.Invalidation, invalidated =>
         {
             if (SettingsStoreEvents.IsFromSettingsStore(invalidated))
                 InvalidateAll();

@@ -148,7 +148,7 @@ public class ValidationIndicatorProvider : IIndicatorProvider, IStoreScopedIndic
         try
         {
             return _stores.Resolve(storeId)?.ListingReach
-                is ContentListingReach.Pages;
+                is ContentListingReach.Paged;
         }
         catch (Exception)
         {

@@ -64,6 +64,7 @@ namespace Ixrovik.Content.Contracts
         HistoryLost,
         Restored,
         Repointed,
-        Requested
+        Requested,
+        StoreRefresh
     }
 }

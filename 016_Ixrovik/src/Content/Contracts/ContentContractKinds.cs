@@ -122,7 +122,11 @@ public enum ContentLinkPart
 public enum ContentListingReach
 {
     Complete,
-    Paged
+    Paged,
+    None,
+    Local,
+    ChildrenOnly,
+    MaterializableSubtree
 }
 
 public enum ContentLookupScopeKind

@@ -19,7 +19,9 @@ public enum SettingsBackendCutoverPhase
 	SqlActive,
 	Finalized,
 	RollbackPending,
-	RolledBack
+	RolledBack,
+	Writable,
+	RetainedFenced
 }
 
 public enum SettingsBackendFloor
