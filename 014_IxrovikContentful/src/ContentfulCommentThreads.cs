@@ -118,7 +118,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
             var reason = refused.Reason switch
             {
                 ContentOperationRefusalReason.NeedsLinkedAccount => CommentWriteRefusalReason.NeedsLinkedAccount,
-                ContentOperationRefusalReason.Forbidden => CommentWriteRefusalReason.NotAuthorized,
+                ContentOperationRefusalReason.NotPermitted => CommentWriteRefusalReason.NotAuthorized,
                 _ => CommentWriteRefusalReason.Unavailable,
             };
 
@@ -626,7 +626,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
         refused.Reason switch
         {
             ContentOperationRefusalReason.NeedsLinkedAccount => CommentWriteRefusalReason.NeedsLinkedAccount,
-            ContentOperationRefusalReason.Forbidden => CommentWriteRefusalReason.NotAuthorized,
+            ContentOperationRefusalReason.NotPermitted => CommentWriteRefusalReason.NotAuthorized,
             _ => CommentWriteRefusalReason.Unavailable,
         },
         refused.Message);

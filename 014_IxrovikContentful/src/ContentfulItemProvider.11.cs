@@ -463,7 +463,7 @@ public sealed partial class ContentfulItemProvider :
         };
 
     private static Exception UnsupportedNode(ContentfulSpaceSnapshot.Node node, string verb) =>
-        new ContentOperationRefusedException(ContentOperationRefusalReason.Unsupported,
+        new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported,
             $"'{node.Path}' is a structural projection item and cannot be {verb}d.");
 
     public async Task EnsureCanWriteMediaAsync(ActingSubject actor, MediaOperation operation, CancellationToken ct)
@@ -479,7 +479,7 @@ public sealed partial class ContentfulItemProvider :
         // such operations fall through to the writability and token checks.
         if ((Capabilities & needed) != needed)
         {
-            throw new ContentOperationRefusedException(ContentOperationRefusalReason.Unsupported,
+            throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported,
                 $"Contentful does not support media operation {operation}.");
         }
 

@@ -283,7 +283,7 @@ public sealed partial class ContentfulItemProvider :
             slot = slots.FirstOrDefault(candidate =>
                     string.Equals(candidate.Id, request.PlaceholderId, StringComparison.Ordinal))
                 ?? throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.UnsupportedOperation,
+                    ContentOperationRefusalReason.ProviderUnsupported,
                     "The placeholder is not a reference-array slot of the page content type.");
             blockType = space.GetContentTypeForTemplate(request.Creation.TemplateId)
                 ?? throw new ContentOperationRefusedException(
@@ -316,7 +316,7 @@ public sealed partial class ContentfulItemProvider :
                 if (display.Slots[0].Ids.Count > 0)
                 {
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.UnsupportedOperation,
+                        ContentOperationRefusalReason.ProviderUnsupported,
                         "Slot '" + slot.Id + "' holds one component; remove it before placing another.");
                 }
             }
@@ -330,7 +330,7 @@ public sealed partial class ContentfulItemProvider :
             if (!request.Creation.Parent.Equals(expectedParent))
             {
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.UnsupportedOperation,
+                    ContentOperationRefusalReason.ProviderUnsupported,
                     $"A '{blockType.Sys.Id}' block is created in its blocks folder at the page locale " +
                     "(Current 0); the requested parent coordinate differs.");
             }
@@ -346,7 +346,7 @@ public sealed partial class ContentfulItemProvider :
         catch (ContentReadOnlyException refusal)
         {
             return ContentfulCompoundAddOutcome.RefusedBeforeEffects(
-                ContentOperationRefusalReason.UnsupportedOperation, refusal.Message);
+                ContentOperationRefusalReason.ProviderUnsupported, refusal.Message);
         }
         catch (ContentRevisionConflictException exception)
         {
@@ -414,7 +414,7 @@ public sealed partial class ContentfulItemProvider :
             catch (ContentReadOnlyException refusal)
             {
                 return ContentfulCompoundAddOutcome.RefusedBeforeEffects(
-                    ContentOperationRefusalReason.UnsupportedOperation, refusal.Message);
+                    ContentOperationRefusalReason.ProviderUnsupported, refusal.Message);
             }
             catch (ContentWriteUnavailableException exception)
             {

@@ -312,7 +312,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     }
 
     private static ContentOperationRefusedException UnsupportedBackup(string reason)
-        => new(ContentOperationRefusalReason.UnsupportedOperation, reason);
+        => new(ContentOperationRefusalReason.ProviderUnsupported, reason);
 
     /// <summary>
     /// Walks the path one object at a time. Any missing segment, non-object step or value that
@@ -450,7 +450,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 ContentfulIds.Template(binding.ContentTypeId) != node.TemplateId)
             {
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.UnsupportedOperation,
+                    ContentOperationRefusalReason.ProviderUnsupported,
                     "The selected field has no writable persisted Contentful counterpart.");
             }
             // Non-localized fields always write to the default locale, whatever locale the editor
@@ -585,7 +585,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         CdaContentType contentType = snapshot.GetContentTypeForTemplate(node.TemplateId);
         return ContentfulNameRole.WrittenTo(contentType, _options.NameFields)
             ?? throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.UnsupportedOperation,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 "The entry type has no writable name field.");
     }
 
@@ -613,19 +613,19 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             .FirstOrDefault(field => field.Id == _options.ParentField &&
                 !field.Omitted && !field.Disabled)
             ?? throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.UnsupportedOperation,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 "This entry has no persisted parent reference.");
         EnsureAdmitted(actor, parent.ItemId);
         ContentfulSpaceSnapshot.Node target = snapshot.GetNode(parent.ItemId)
             ?? throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.UnsupportedOperation,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 OutsideThisMount("The parent"));
         // Only the content root may have no entry id. Any other parent must be a real entry, or it
         // could not be written as a link.
         if (parent.ItemId != ContentfulIds.Root && target.EntrySysId is null)
         {
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.UnsupportedOperation,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 "The parent must be a page or the content root.");
         }
         // Walks up from the target parent, starting from a set that holds the moved node. Meeting
@@ -639,7 +639,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             if (!descendants.Add(cursor.Id))
             {
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.UnsupportedOperation,
+                    ContentOperationRefusalReason.ProviderUnsupported,
                     "A move cannot create a hierarchy cycle.");
             }
         }
@@ -702,7 +702,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         if (await HasChildPagesAsync(actor, node.Id, cancellationToken).ConfigureAwait(false))
         {
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.UnsupportedOperation,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 "Contentful has no cascading delete; move or delete child pages first. " +
                 "Descendant races are not protected.");
         }

@@ -41,7 +41,7 @@ public sealed partial class ContentfulItemProvider
 
         var gateway = _gateway;
         var linking = gateway as ICmaChildEntryGateway
-            ?? throw Refuse(ContentOperationRefusalReason.Unsupported,
+            ?? throw Refuse(ContentOperationRefusalReason.ProviderUnsupported,
                 "This Contentful connection cannot list what links an entry, so it could not "
                 + "tell whether another entry uses the page's own block; nothing was changed.");
         await ValidateActiveBindingAsync(cancellationToken).ConfigureAwait(false);

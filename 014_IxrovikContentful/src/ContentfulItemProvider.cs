@@ -163,7 +163,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             && !string.Equals(contentTypeId, blockType.Sys.Id, StringComparison.Ordinal))
         {
             throw Refuse(
-                ContentOperationRefusalReason.Unsupported,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 $"{who} is a '{contentTypeId}' entry, not a '{blockType.Sys.Id}' one; nothing was placed.");
         }
         // A published or archived entry is no longer the draft this add made, whatever its fields

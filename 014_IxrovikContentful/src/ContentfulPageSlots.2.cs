@@ -336,7 +336,7 @@ internal sealed partial class ContentfulPageSlots
                         // already fenced, rather than as a separate pre-check.
                         if (notAccepted is not null)
                         {
-                            throw new ContentOperationRefusedException(ContentOperationRefusalReason.Invalid, notAccepted);
+                            throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, notAccepted);
                         }
 
                         // The exact key is used so the placement keeps its occurrence identity
@@ -361,7 +361,7 @@ internal sealed partial class ContentfulPageSlots
                 {
                     if (notAccepted is not null)
                     {
-                        throw new ContentOperationRefusedException(ContentOperationRefusalReason.Invalid, notAccepted);
+                        throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, notAccepted);
                     }
 
                     editor.InsertExactly(target.Id, index, key);
@@ -385,7 +385,7 @@ internal sealed partial class ContentfulPageSlots
         // moved.
         if (notAccepted is not null)
         {
-            throw new ContentOperationRefusedException(ContentOperationRefusalReason.Invalid, notAccepted);
+            throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, notAccepted);
         }
 
         var blockId = source.Link.Entry;
@@ -604,5 +604,5 @@ internal sealed partial class ContentfulPageSlots
 
     /// <summary>A refusal of an operation these slots do not support.</summary>
     private static ContentOperationRefusedException Unsupported(string message) =>
-        new(ContentOperationRefusalReason.NotSupported, message);
+        new(ContentOperationRefusalReason.ProviderUnsupported, message);
 }

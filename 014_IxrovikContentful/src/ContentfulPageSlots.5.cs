@@ -124,7 +124,7 @@ internal sealed partial class ContentfulPageSlots
         // A nested segment with no recorded owner state gives nothing to judge the live owner
         // against, so it is refused rather than written blind.
         var left = segment.OwnerAfter
-                   ?? throw new ContentOperationRefusedException(ContentOperationRefusalReason.Invalid,
+                   ?? throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest,
                        NestedWithoutOwnerStateReason);
         var read = await space.ReadSlotLayoutAsync(Actor,
             NestedOwnerCoordinate(segment.Owner), cancellationToken).ConfigureAwait(false);
@@ -187,7 +187,7 @@ internal sealed partial class ContentfulPageSlots
             // Guessing one would put a placement back against links the owner might not hold
             // any more, so the change is refused and nothing is touched.
             if (current.Any(cell => cell.Field.Localized))
-                throw new ContentOperationRefusedException(ContentOperationRefusalReason.Invalid,
+                throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest,
                     "This change was made before this page's slots were kept per language, so " +
                     "it cannot be undone or redone here. Nothing was changed; make the change " +
                     "again by hand instead.");
@@ -303,7 +303,7 @@ internal sealed partial class ContentfulPageSlots
             var fence = contentFences.FirstOrDefault(
                 pair => ContentfulPlacementKey.EntryOf(pair.Key) == block.ItemId).Value;
             if (fence is null)
-                throw new ContentOperationRefusedException(ContentOperationRefusalReason.Invalid,
+                throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest,
                     UnfencedBlockReason(block.Name));
             if (!SameState(block.Revision, fence))
                 throw new ContentRevisionConflictException(block.Revision,

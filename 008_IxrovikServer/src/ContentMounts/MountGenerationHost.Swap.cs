@@ -287,7 +287,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings>
             var refusal = PersonRefusal;
             if (refusal is not null)
                 throw new Ixrovik.Content.ContentOperationRefusedException(
-                    ContentOperationRefusalReason.LiveStoreProviderUnsupported, refusal);
+                    ContentOperationRefusalReason.ProviderUnsupported, refusal);
         }
     }
 

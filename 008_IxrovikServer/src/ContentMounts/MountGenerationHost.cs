@@ -334,7 +334,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings> : IDispo
             // A lease bound to a replaced slot is refused, so work never runs against a generation
             // that is no longer published.
             if (_disposed || slot.Retired || !ReferenceEquals(_current, slot))
-                throw new ContentOperationRefusedException(ContentOperationRefusalReason.WriteNotPermitted,
+                throw new ContentOperationRefusedException(ContentOperationRefusalReason.NotPermitted,
                     _factory.Texts.Retired);
             // Reads pass during the barrier; only writes are refused while a committed change
             // applies.
@@ -420,7 +420,7 @@ public sealed partial class MountGenerationHost<TGeneration, TSettings> : IDispo
     }
 
     private Ixrovik.Content.ContentOperationRefusedException BarrierRefusal() =>
-        new(ContentOperationRefusalReason.WriteNotPermitted, _factory.Texts.Changing);
+        new(ContentOperationRefusalReason.NotPermitted, _factory.Texts.Changing);
 
     // --------------------------------------------------------------- life cycle
 

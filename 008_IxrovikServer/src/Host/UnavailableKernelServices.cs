@@ -60,7 +60,7 @@ internal sealed class UnavailableMediaEditor : IMediaEditor
 internal sealed class UnavailablePublishEditor : IPublishEditor
 {
     internal static ContentOperationRefusedException Refusal(string subject) =>
-        new(ContentOperationRefusalReason.UnsupportedByStore,
+        new(ContentOperationRefusalReason.ProviderUnsupported,
             subject + " cannot be published through the legacy publish editor: host-core serves every store through its "
                     + "contract faces only, and a store publishes through its own publishing face when it states that the face "
                     + "carries the publish job.");

@@ -281,7 +281,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
             {
                 // A refusal thrown inside the write is mapped to a rejection by Mutate.
                 // Unsupported refusals are reported as not found.
-                throw new ContentOperationRefusedException(ContentOperationRefusalReason.Unsupported, InitialContentUnsupportedReason);
+                throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, InitialContentUnsupportedReason);
             }
 
             var written = await slots.AddPlacedBlockAsync(
@@ -509,7 +509,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
         {
             // An unsupported request is reported apart from plain invalid input.
             return new MutationOutcome.Rejected(
-                refusal.Reason is ContentOperationRefusalReason.Unsupported
+                refusal.Reason is ContentOperationRefusalReason.ProviderUnsupported
                     ? RejectionKind.NotFound
                     : RejectionKind.Invalid,
                 refusal.Message);

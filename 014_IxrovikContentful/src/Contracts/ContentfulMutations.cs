@@ -1574,7 +1574,7 @@ public sealed class ContentfulMutations : IContentMutations
                     missing.Message);
             case ContentOperationRefusedException refused:
                 return new MutationOutcome.Rejected(
-                    refused.Reason == ContentOperationRefusalReason.Unsupported
+                    refused.Reason == ContentOperationRefusalReason.ProviderUnsupported
                         ? MutationOutcome.RejectionKind.RequestFailed
                         : MutationOutcome.RejectionKind.ConstraintFailed,
                     refused.Message);

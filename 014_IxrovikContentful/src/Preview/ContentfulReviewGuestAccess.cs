@@ -154,7 +154,7 @@ internal sealed class ContentfulReviewGuestAccess
         if (request.Method != HttpMethod.Get || request.Content is not null || request.RequestUri is null)
         {
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.MutationUnsupported,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 "A review guest only reads; this Contentful call is not a read.");
         }
 

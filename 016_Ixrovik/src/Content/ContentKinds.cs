@@ -128,7 +128,11 @@ public enum ContentOperationRefusalReason
     IdentityUnknown,
     PublishingUnavailable,
     Unknown,
-    LockedByAnotherUser
+    LockedByAnotherUser,
+    NotPermitted,
+    Conflict,
+    InvalidRequest,
+    StaleRevision
 }
 
 public enum ContentPublishState
