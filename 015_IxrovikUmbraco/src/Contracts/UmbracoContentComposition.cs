@@ -808,7 +808,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
         if (!_reads.PackagePresent)
         {
             return Refuse(
-                MutationOutcome.RejectionKind.UnsupportedOperation,
+                MutationOutcome.RejectionKind.Applicability,
                 "The Ixrovik.Umbraco package is not installed on this Umbraco site, so the mount is read-only (tree and form, refreshed when opened). Edit it in Umbraco.");
         }
 

@@ -326,8 +326,8 @@ internal sealed partial class UmbracoContentMedia : IContentMedia
     internal static IReadOnlyList<StoreOperationCapability> Declared { get; } =
     [
         new StoreOperationCapability(ContentOperation.MediaUpload, OperationGuarantee.Atomic),
-        new StoreOperationCapability(ContentOperation.CreateMediaFolder, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.MediaFolders, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.MediaReplace, OperationGuarantee.Atomic),
-        new StoreOperationCapability(ContentOperation.DeleteMedia, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.MediaDelete, OperationGuarantee.Atomic),
     ];
 }

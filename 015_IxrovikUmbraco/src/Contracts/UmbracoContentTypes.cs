@@ -146,9 +146,9 @@ internal sealed class UmbracoContentTypes : IContentTypes
         return wellKnown switch
         {
             ContentWellKnownType.MediaFolder => type == UmbracoContentBrowse.FolderMediaType,
-            ContentWellKnownType.MediaImage => type == ImageMediaType,
-            ContentWellKnownType.MediaVideo => type == VideoMediaType,
-            ContentWellKnownType.MediaBrowse =>
+            ContentWellKnownType.Image => type == ImageMediaType,
+            ContentWellKnownType.Video => type == VideoMediaType,
+            ContentWellKnownType.File =>
                 type == FileMediaType || type == ImageMediaType || type == VideoMediaType,
             _ => false
         };

@@ -132,15 +132,15 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
 
     public string? NativeName => null;
 
-    public ContentVersioning Versioning => ContentVersioning.VersionStateful;
+    public ContentVersioning Versioning => ContentVersioning.Versioned;
 
     public bool ChangesCoverLocalWrites => false;
 
     public ContentListingReach ListingReach => ContentListingReach.Complete;
 
-    public ContentPageLayouts PageLayouts => ContentPageLayouts.Pages;
+    public ContentPageLayouts PageLayouts => ContentPageLayouts.Composed;
 
-    public ContentChildOrder ChildOrder => ContentChildOrder.Fixed;
+    public ContentChildOrder ChildOrder => ContentChildOrder.Native;
 
     /// <summary>The mount's per-document write lanes.</summary>
     internal ItemWriteLanes<Guid> Lanes => _lanes;

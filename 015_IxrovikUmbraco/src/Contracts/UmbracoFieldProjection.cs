@@ -102,7 +102,7 @@ internal static class UmbracoFieldProjection
             return new FieldValue(property.Alias, ContentFieldKind.RichText,
                 richText.IsCovered ? richText.Canonical : null,
                 richText.IsCovered ? readOnlyReason : richText.Refusal,
-                property.Id, order, includeNative && provenance != FieldValueOrigin.None ? RichTextNative(json) : null, Origin: provenance, Spelling: ContentRichTextSpelling.UmbracoRenderStorage);
+                property.Id, order, includeNative && provenance != FieldValueOrigin.None ? RichTextNative(json) : null, Origin: provenance, Spelling: ContentRichTextSpelling.RichTextEditor);
         }
 
         if (shape.Role == UmbracoFieldRole.ReadOnly)

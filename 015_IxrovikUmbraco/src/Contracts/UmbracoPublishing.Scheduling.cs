@@ -19,8 +19,8 @@ internal sealed partial class UmbracoPublishing
 	private const string NothingCancelled = "Nothing was cancelled.";
 
 	/// <inheritdoc />
-	public PublicationScheduleScopes PublishScopes => PublicationScheduleScopes.Culture
-		| PublicationScheduleScopes.WholePage;
+	public PublicationScheduleScopes PublishScopes => PublicationScheduleScopes.Locale
+		| PublicationScheduleScopes.Item;
 
 	/// <inheritdoc />
 	public Task<MutationOutcome> SchedulePublicationAsync(ContentPublicationScheduleRequest request, CancellationToken cancellationToken = default)
@@ -33,7 +33,7 @@ internal sealed partial class UmbracoPublishing
 			return Task.FromResult<MutationOutcome>(refusal);
 		}
 
-		return BookAsync(request.Target, request.Action, request.At, request.Scope, ContentOperation.SchedulePublish, cancellationToken);
+		return BookAsync(request.Target, request.Action, request.At, request.Scope, ContentOperation.SchedulePublication, cancellationToken);
 	}
 
 	/// <inheritdoc />
@@ -58,7 +58,7 @@ internal sealed partial class UmbracoPublishing
 			}
 
 			bool varies = await VariesAsync(document, cancellationToken).ConfigureAwait(false);
-			PublicationScheduleScopes scope = varies ? PublicationScheduleScopes.Culture : PublicationScheduleScopes.WholePage;
+			PublicationScheduleScopes scope = varies ? PublicationScheduleScopes.Locale : PublicationScheduleScopes.Item;
 			List<ContentPublicationSchedule> schedules = [];
 
 			// Only segment-less variants are read; segmented ones do not carry their own bookings
@@ -118,7 +118,7 @@ internal sealed partial class UmbracoPublishing
 				"'" + scheduleKey + "' names no pending booking of this page. Nothing was cancelled."));
 		}
 
-		return CancelAsync(item, culture, action, at, ContentOperation.SchedulePublish, cancellationToken);
+		return CancelAsync(item, culture, action, at, ContentOperation.SchedulePublication, cancellationToken);
 	}
 
 	/// <summary>
@@ -151,7 +151,7 @@ internal sealed partial class UmbracoPublishing
 		return payload.IsBooking
 			? await CancelAsync(target, payload.Culture, payload.Action, payload.At, ContentOperation.Undo, cancellationToken).ConfigureAwait(false)
 			: await BookAsync(target, payload.Action, payload.At,
-				payload.Culture is null ? PublicationScheduleScopes.WholePage : PublicationScheduleScopes.Culture,
+				payload.Culture is null ? PublicationScheduleScopes.Item : PublicationScheduleScopes.Locale,
 				ContentOperation.Undo, cancellationToken).ConfigureAwait(false);
 	}
 
@@ -183,7 +183,7 @@ internal sealed partial class UmbracoPublishing
 			}
 
 			bool varies = await VariesAsync(document, cancellationToken).ConfigureAwait(false);
-			PublicationScheduleScopes wholePage = varies ? PublicationScheduleScopes.Culture : PublicationScheduleScopes.WholePage;
+			PublicationScheduleScopes wholePage = varies ? PublicationScheduleScopes.Locale : PublicationScheduleScopes.Item;
 
 			// Scope must match how the page varies: Culture for a varying page, WholePage for an
 			// invariant one.

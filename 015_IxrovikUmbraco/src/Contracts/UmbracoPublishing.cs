@@ -73,7 +73,7 @@ internal sealed partial class UmbracoPublishing(
 		new StoreOperationCapability(ContentOperation.PublishDescendants, OperationGuarantee.BestEffort),
 		new StoreOperationCapability(ContentOperation.Unpublish, OperationGuarantee.BestEffort),
 		new StoreOperationCapability(ContentOperation.PublishTargets, OperationGuarantee.Atomic),
-		new StoreOperationCapability(ContentOperation.SchedulePublish, OperationGuarantee.BestEffort),
+		new StoreOperationCapability(ContentOperation.SchedulePublication, OperationGuarantee.BestEffort),
 	];
 
 	/// <summary>

@@ -150,7 +150,12 @@ public enum ContentRevisionConflictKind
     Changed,
     NotIssuedForItem,
     ContentChanged,
-    Replaced
+    Replaced,
+    Unreadable,
+    Structural,
+    SupersededStructural,
+    RevisionMismatch,
+    ExpiredAfterRestore
 }
 
 public enum ContentRootKind

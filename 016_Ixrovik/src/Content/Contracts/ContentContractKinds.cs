@@ -40,7 +40,10 @@ public enum ContentChangeKind
     /// <summary>
     /// Applies to the whole store rather than one item.
     /// </summary>
-    StoreInvalidated
+    StoreInvalidated,
+    Structure,
+    Mutated,
+    ItemChanged
 }
 
 public enum ContentChildOrder
@@ -199,7 +202,14 @@ public enum ContentOperation
     ReadComposition,
     ReadComponentSource,
     ReadComponentUsages,
-    ReadPublishState
+    ReadPublishState,
+    DeleteVariant,
+    RestoreVariant,
+    Rollback,
+    PublishTargets,
+    PublishDescendants,
+    CreateFolder,
+    UpdateContentMediaFacts
 }
 
 /// <summary>

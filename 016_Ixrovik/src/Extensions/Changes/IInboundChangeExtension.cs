@@ -11,7 +11,8 @@ public enum InboundChangeKind
     Unarchived,
     Created,
     Deleted,
-    ModelChanged
+    ModelChanged,
+    Structure
 }
 
 /// <summary>
