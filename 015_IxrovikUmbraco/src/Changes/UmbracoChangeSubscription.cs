@@ -49,9 +49,9 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
             "X-Ixrovik-Webhook-Key",
             target.Secret,
             new[] { "Every document and media change the Ixrovik.Umbraco package journals" },
-            Method: null,
-            BodyHint: body,
-            Steps: new[]
+            filter: null,
+            payloadTemplate: body,
+            steps: new[]
             {
                 "Sign in to the Umbraco back office of " + site + " as a member of the Administrators group.",
                 $"Open {site}/umbraco/swagger, choose the Ixrovik document and authorize.",
@@ -77,7 +77,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
                 id, new IxrovikSubscriptionDefinition(target.CallbackUrl, target.Secret), cancellationToken).ConfigureAwait(false);
             // The returned id comes from Umbraco's answer in "D" form, the same form FindAsync
             // reports.
-            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, subscription.Id.ToString("D"), Message: null);
+            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, subscription.Id.ToString("D"), detail: null);
         });
     }
 
@@ -85,20 +85,20 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
         string subscriptionId, ActingSubject administrator, CancellationToken cancellationToken = default)
     {
         // Umbraco names a subscription by Ixrovik's subscription id (a GUID). One that does not parse names none.
-        if (!Guid.TryParse(subscriptionId, out Guid id)) return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.NotFound, RemoteDefinitionId: null, Message: null));
+        if (!Guid.TryParse(subscriptionId, out Guid id)) return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.NotFound, remoteDefinitionId: null, detail: null));
 
         return AsAdministratorAsync(administrator, async gateways =>
         {
             try
             {
                 IxrovikSubscription subscription = await gateways.Package.GetSubscriptionAsync(id, cancellationToken).ConfigureAwait(false);
-                return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, subscription.Id.ToString("D"), Message: null);
+                return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, subscription.Id.ToString("D"), detail: null);
             }
             catch (UmbracoRefusedException refused) when (refused.Kind == UmbracoRefusalKind.NotFound)
             {
                 // Only a not-found refusal means "none"; any other refusal still reaches the
                 // mapping in AsAdministratorAsync.
-                return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.NotFound, RemoteDefinitionId: null, Message: null);
+                return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.NotFound, remoteDefinitionId: null, detail: null);
             }
         });
     }
@@ -110,7 +110,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
         if (!Guid.TryParse(remoteDefinitionId, out Guid id))
         {
             // The unparsed id is echoed back so the caller can drop its record of it.
-            return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, RemoteDefinitionId: remoteDefinitionId, Message: null));
+            return Task.FromResult(new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, remoteDefinitionId: remoteDefinitionId, detail: null));
         }
 
         return AsAdministratorAsync(administrator, async gateways =>
@@ -123,7 +123,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
             catch (UmbracoRefusedException refused) when (refused.Kind == UmbracoRefusalKind.NotFound)
             {
             }
-            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, remoteDefinitionId, Message: null);
+            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, remoteDefinitionId, detail: null);
         });
     }
 
@@ -152,8 +152,8 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
             {
                 return new ChangeSubscriptionOutcome(
                     ChangeSubscriptionStatus.NotLinked,
-                    RemoteDefinitionId: null,
-                    Message: "your Umbraco account is not linked for this site");
+                    remoteDefinitionId: null,
+                    detail: "your Umbraco account is not linked for this site");
             }
             // The incarnation pins the gateways to the current link, so a revoked and relinked
             // account does not reuse an older one.
@@ -202,7 +202,7 @@ internal sealed class UmbracoChangeSubscription : IChangeSubscriptionExtension
                     message = refused.Refusal.Reason;
                     break;
             }
-            return new ChangeSubscriptionOutcome(status, RemoteDefinitionId: null, message);
+            return new ChangeSubscriptionOutcome(status, remoteDefinitionId: null, message);
         }
     }
 

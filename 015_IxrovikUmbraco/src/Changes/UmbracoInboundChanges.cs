@@ -149,7 +149,7 @@ internal sealed class UmbracoInboundChanges : IInboundChangeExtension
             writer,
             changedAt,
             // The key names the entity and its revision, so a repeated delivery of one entry is recognised.
-            Key: "umb:" + id.ToString("N") + ":" + revision.Id), null, null);
+            deliveryKey: "umb:" + id.ToString("N") + ":" + revision.Id), null, null);
     }
 
     /// <summary>

@@ -141,19 +141,18 @@ internal sealed class UmbracoContentComposition : IContentComposition
         // CanBeEmptied follows the slot alone, not the account's right, since it describes the
         // slot's rules rather than this account.
         var slots = composition.Slots.Select(slot => new CompositionSlot(
-            Key: slot.Key,
-            DisplayName: slot.DisplayName,
-            Components: slot.Shown.Select(item => Placed(slot.Property, item, reference.Locale)),
-            CanAdd: editable && slot.Editable,
+            key: slot.Key,
+            displayName: slot.DisplayName,
+            components: slot.Shown.Select(item => Placed(slot.Property, item, reference.Locale)),
+            canEdit: editable && slot.Editable,
             // The offered types are the slot's own assignment, which also must exist: an assignment
             // to a deleted type is not on offer (it could only be written as nothing).
-            AllowedComponentTypes: editable && slot.Editable
+            offers: editable && slot.Editable
                 ? slot.Offers.Select(Offer).Where(o => o is not null).Cast<ComponentTypeOffer>()
                 : null,
-            Capacity: slot.Capacity,
-            CanBeEmptied: slot.Editable,
+            capacity: slot.Capacity,
             // The slot's type-level identity: the key of the block that owns the slot, if any.
-            ComponentTypeKey: slot.Address.OwnerKey?.ToString("D")));
+            ownerInstanceKey: slot.Address.OwnerKey?.ToString("D")));
 
         return new CompositionView(exact, slots, token, blocked, null);
     }
@@ -674,7 +673,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
             var (writes, refused) = UmbracoFieldWrites.Encode(
                 new UmbracoWriteTarget(edit.Document, placeValue, UmbracoBlockPlaces.ItemOf(placeValue), blockType), initial, edit.Locale,
                 _reads.StoreId, _reads.Types,
-                mediaName: MediaTypeAliasOf);
+                mediaTypeAliasOf: MediaTypeAliasOf);
             if (refused is not null)
             {
                 return refused;
@@ -968,13 +967,13 @@ internal sealed class UmbracoContentComposition : IContentComposition
                 exact,
                 new UndoAvailability.Unavailable("This change changed nothing, so there is nothing to undo."),
                 request.ExpectedRevision,
-                Warnings: ["Nothing was written: the page already was as asked."]));
+                warnings: ["Nothing was written: the page already was as asked."]));
         }
 
         // Every changed property row is set in the one save, fenced to the revision the change was
         // planned against: a save under another editor's later changes is refused as a revision
         // conflict, not written over them.
-        var operations = changed.Select(p => UmbracoPatchOperation.SetValue(p.Alias, p.Culture, null, p.Value.DeepClone(), p.HasEntry)).ToArray();
+        var operations = changed.Select(p => UmbracoPatchOperation.SetValue(p.Alias, p.Culture, null, p.Value.DeepClone(), p.Stored)).ToArray();
         UmbracoWriteAck ack;
         try
         {
@@ -1035,11 +1034,11 @@ internal sealed class UmbracoContentComposition : IContentComposition
                 ? new UndoAvailability.Available(newToken.Value)
                 : new UndoAvailability.Unavailable("Umbraco named no revision for this change, so its undo cannot be fenced."),
             newToken,
-            ReplayPayload: new UmbracoCompositionPayload(page.ItemId, page.Locale, edit.Inverse).Format(),
-            Warnings: warnings,
-            CreatedComponent: operation is ContentOperation.CompositionAdd or ContentOperation.CompositionCompoundCreate or ContentOperation.CompositionAdd ? placed.FirstOrDefault() : null,
-            Made: made,
-            PlacedComponents: operation == ContentOperation.CompositionAdd ? placed : null));
+            replayPayload: new UmbracoCompositionPayload(page.ItemId, page.Locale, edit.Inverse).Format(),
+            warnings: warnings,
+            placement: operation is ContentOperation.CompositionAdd or ContentOperation.CompositionCompoundCreate or ContentOperation.CompositionAdd ? placed.FirstOrDefault() : null,
+            made: made,
+            placements: operation == ContentOperation.CompositionAdd ? placed : null));
     }
 
     /// <summary>The store's one block ref form: a block rides under this mount's id with its own id as the native id.</summary>
@@ -1108,19 +1107,18 @@ internal sealed class UmbracoContentComposition : IContentComposition
         }
 
         return new ComponentTypeOffer(
-            ComponentTypeKey: info.Key,
-            DisplayName: info.Name,
-            Description: null);
+            componentKey: info.Key,
+            displayName: info.Name);
     }
 
     /// <summary>A block of the page: its OWN type key (the slot's assignment being its offers, not the block's identity), its store ref, its values' identity.</summary>
     internal PlacedComponent Placed(UmbracoCompositionProperty property, UmbracoSlotEntry item, string locale) =>
         new(
-            InstanceKey: item.Key.ToString("D"),
-            ComponentTypeKey: item.ContentTypeKey.ToString("D"),
-            DisplayName: TypeName(item.ContentTypeKey),
-            Ref: new ContentRef(_reads.StoreId, item.Key, locale, VersionSelector.Unversioned, UmbracoStoreIds.NativeIdOf(item.Key)),
-            Fingerprint: UmbracoBlockFingerprints.SettingsOf(property.Value, item.Key));
+            instanceKey: item.Key.ToString("D"),
+            componentKey: item.ContentTypeKey.ToString("D"),
+            displayName: TypeName(item.ContentTypeKey),
+            dataSource: new ContentRef(_reads.StoreId, item.Key, locale, VersionSelector.Unversioned, UmbracoStoreIds.NativeIdOf(item.Key)),
+            settingsRevision: UmbracoBlockFingerprints.SettingsOf(property.Value, item.Key));
 
     private string TypeName(Guid elementType) =>
         _reads.Types.Find(elementType)?.Name ?? "Block";

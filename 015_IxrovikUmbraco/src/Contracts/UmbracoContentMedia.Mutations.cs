@@ -160,9 +160,9 @@ internal sealed partial class UmbracoContentMedia
                 id,
                 ContentOperation.DeleteVariant,
                 UmbracoWriteAnswers.Probe(id, revision),
-                observed: id,
-                nothingTag: "Nothing was deleted.",
-                locationTag: Medium);
+                bar: id,
+                nothing: "Nothing was deleted.",
+                item: Medium);
         }
 
         // The parent's cached listing is dropped together with the medium, so the next tree read
@@ -174,8 +174,9 @@ internal sealed partial class UmbracoContentMedia
             ContentChangeKind.Deleted,
             new ChangeObservation(
                 ChangeOrigin.Local,
-                AffectedImage: Image(item?.NameFor(exact.Locale, _reads.DefaultLocale), parent, item?.TypeId ?? Guid.Empty),
-                AffectedItems: [id])));
+                before: Image(item?.NameFor(exact.Locale, _reads.DefaultLocale), parent, item?.TypeId ?? Guid.Empty),
+                after: null,
+                subtree: [id])));
 
         // A permanent delete carries no replay payload, so it can never be undone.
         if (permanent)
@@ -185,7 +186,7 @@ internal sealed partial class UmbracoContentMedia
                     ContentOperation.DeleteVariant,
                     exact,
                     new UndoAvailability.Unavailable("The medium was deleted permanently in Umbraco, with its file; it cannot be put back."),
-                    PermanentExecution: true));
+                    isConfirmed: true));
         }
 
         // The restore is fenced on the revision Umbraco reports for the medium after the move to
@@ -198,8 +199,8 @@ internal sealed partial class UmbracoContentMedia
                 fence is null
                     ? new UndoAvailability.Unavailable("Umbraco named no revision for the medium in its recycle bin, so its restore cannot be fenced; restore it in Umbraco.")
                     : new UndoAvailability.Available(UmbracoRevisionTokens.Issue(id, fence.Value).Value),
-                ReplayPayload: new UmbracoMediaReplay(UmbracoMediaStep.Restore, id, exact.Locale, parent).Format(),
-                PermanentExecution: true));
+                replayPayload: new UmbracoMediaReplay(UmbracoMediaStep.Restore, id, exact.Locale, parent).Format(),
+                isConfirmed: true));
     }
 
     /// <summary>
@@ -319,9 +320,9 @@ internal sealed partial class UmbracoContentMedia
                 id,
                 ContentOperation.RestoreVariant,
                 UmbracoWriteAnswers.Probe(id, revision),
-                observed: id,
-                nothingTag: "Nothing was restored.",
-                locationTag: Medium);
+                bar: id,
+                nothing: "Nothing was restored.",
+                item: Medium);
         }
 
         _reads.ForgetPlace(parent is Guid folder ? [id, folder] : [id]);
@@ -346,8 +347,8 @@ internal sealed partial class UmbracoContentMedia
                     : new UndoAvailability.Available(token.Value),
                 token,
                 new UmbracoMediaReplay(UmbracoMediaStep.Trash, id, exact.Locale, parent).Format(),
-                PermanentExecution: true,
-                Warnings: ["Umbraco places a restored medium last in its folder."]));
+                isConfirmed: true,
+                warnings: ["Umbraco places a restored medium last in its folder."]));
     }
 
     /// <summary>
@@ -522,7 +523,7 @@ internal sealed partial class UmbracoContentMedia
             {
                 // A failed create may still have taken effect. The probe looks for the key this
                 // upload sent.
-                return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.MediaUpload, Probe("create", id), nothingTag: NothingUploaded, locationTag: Medium);
+                return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.MediaUpload, Probe("create", id), id, nothing: NothingUploaded, item: Medium);
             }
 
             // A different key from Umbraco means the medium cannot be found by the key the receipt
@@ -534,7 +535,7 @@ internal sealed partial class UmbracoContentMedia
                         ContentOperation.MediaUpload,
                         exact,
                         new UndoAvailability.Unavailable("Umbraco answered another key than the one the upload sent."),
-                        PermanentExecution: false),
+                        isConfirmed: false),
                     MutationProbeHandle.From(Probe("create", id)));
             }
 
@@ -575,9 +576,9 @@ internal sealed partial class UmbracoContentMedia
                     exact,
                     new UndoAvailability.Unavailable("An upload is not undone here; delete the medium instead."),
                     Token(id, ack.RevisionOf(id)),
-                    PermanentExecution: true,
-                    Warnings: warnings,
-                    SavedContent: saved));
+                    isConfirmed: true,
+                    warnings: warnings,
+                    media: saved));
         }
     }
 
@@ -762,7 +763,7 @@ internal sealed partial class UmbracoContentMedia
             }
             catch (UmbracoRefusedException refused)
             {
-                return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.MediaReplace, UmbracoWriteAnswers.Probe(id, revision), observed: id, nothingTag: NothingChanged, locationTag: Medium);
+                return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.MediaReplace, UmbracoWriteAnswers.Probe(id, revision), bar: id, nothing: NothingChanged, item: Medium);
             }
 
             _reads.ForgetPlace([id]);
@@ -788,9 +789,9 @@ internal sealed partial class UmbracoContentMedia
                     exact,
                     new UndoAvailability.Unavailable("A file replace is not undone; replace the file again instead."),
                     token,
-                    PermanentExecution: true,
-                    Warnings: warnings,
-                    SavedContent: saved));
+                    isConfirmed: true,
+                    warnings: warnings,
+                    media: saved));
         }
     }
 
@@ -902,7 +903,7 @@ internal sealed partial class UmbracoContentMedia
         }
         catch (UmbracoRefusedException refused)
         {
-            return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.Create, Probe("create", id), nothingTag: "Nothing was created.", locationTag: "media folder");
+            return UmbracoWriteAnswers.AfterSend(refused, _reads, _lanes, exact, id, ContentOperation.Create, Probe("create", id), id, nothing: "Nothing was created.", item: "media folder");
         }
 
         // Umbraco names the created medium in its response: a disagreement is the cross-backend
@@ -914,7 +915,7 @@ internal sealed partial class UmbracoContentMedia
                     ContentOperation.Create,
                     exact,
                     new UndoAvailability.Unavailable("Umbraco answered another key than the one the create sent."),
-                    PermanentExecution: false),
+                    isConfirmed: false),
                 MutationProbeHandle.From(Probe("create", id)));
         }
 
@@ -938,8 +939,8 @@ internal sealed partial class UmbracoContentMedia
                     : new UndoAvailability.Available(token.Value),
                 token,
                 new UmbracoMediaReplay(UmbracoMediaStep.Trash, id, locale, parentKey).Format(),
-                PermanentExecution: true,
-                Warnings: token is null ? ["Umbraco confirmed the create without naming the new folder's revision."] : null));
+                isConfirmed: true,
+                warnings: token is null ? ["Umbraco confirmed the create without naming the new folder's revision."] : null));
     }
 
     /// <summary>

@@ -121,8 +121,8 @@ internal sealed partial class UmbracoContentMedia : IContentMedia
                     return null;
                 }
             },
-            Length: UmbracoMediaValues.SizeOf(item),
-            FileName: UmbracoMediaValues.FileNameOf(item));
+            size: UmbracoMediaValues.SizeOf(item),
+            fileName: UmbracoMediaValues.FileNameOf(item));
     }
 
     public ContentMediaFolderType FolderType() => ContentMediaFolderType.Of(UmbracoContentBrowse.FolderMediaType.ToString("D"));

@@ -246,30 +246,30 @@ internal sealed class UmbracoContentTypes : IContentTypes
                 ? LookupSourceOf(dataType)
                 : null,
             null,
-            Required: !property.VariesByCulture,
-            ElementType: false,
+            isShared: !property.VariesByCulture,
+            isUnversioned: false,
             // Only a mandatory or pattern-checked property carries a validation.
-            Validation: () => validation is not null
+            validation: () => validation is not null
                 && (validation.Mandatory || !string.IsNullOrEmpty(validation.RegEx))
                 ? new ContentFieldValidation(
                     validation.Mandatory,
                     validation.RegEx,
                     validation.RegExMessage ?? validation.MandatoryMessage)
                 : null,
-            Presentation: () => new ContentFieldPresentation(
+            presentation: () => new ContentFieldPresentation(
                 string.IsNullOrWhiteSpace(property.Name) ? property.Alias : property.Name,
                 property.Section,
                 property.Section is null ? null : property.SectionOrder,
                 property.Order,
                 string.IsNullOrWhiteSpace(property.Description) ? null : property.Description),
-            Options: shape is not null && shape.Role == UmbracoFieldRole.Field
+            allowedValues: shape is not null && shape.Role == UmbracoFieldRole.Field
                 ? shape.AllowedValues
                 : null,
-            LinkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.ReferenceList
+            linkTargets: kind is ContentFieldKind.Reference or ContentFieldKind.ReferenceList
                 ? LinkTargetsOf(dataType)
                 : null,
             null,
-            LinkParts: kind == ContentFieldKind.Link ? UmbracoValueCodec.LinkParts : null
+            linkParts: kind == ContentFieldKind.Link ? UmbracoValueCodec.LinkParts : null
         );
     }
 

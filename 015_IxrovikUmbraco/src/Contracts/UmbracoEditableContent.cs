@@ -265,13 +265,13 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
             schema,
             fields,
             capabilities,
-            writesRevisionToken: writesRevisionToken,
+            revision: writesRevisionToken,
             backendId: BackendId,
             readOnlyReason: reason,
-            readOnlyCaution: null,
-            entryToken: entry,
+            uncheckedReason: null,
+            readRevision: entry,
             itemName: name,
-            parentId: parentId);
+            itemParentId: parentId);
     }
 
     private async Task<string?> SharedFieldsReasonAsync(UmbracoReader reader, string locale, CancellationToken cancellationToken)
@@ -689,9 +689,9 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                     exact,
                     new UndoAvailability.Unavailable("This save changed nothing, so there is nothing to undo."),
                     UmbracoRevisionTokens.Issue(documentId, revision),
-                    enduringFormat: null,
-                    appliesImmediately: true,
-                    diagnostics: new[] { "Nothing was written: the save changed no stored value." }));
+                    replayPayload: null,
+                    isConfirmed: true,
+                    warnings: new[] { "Nothing was written: the save changed no stored value." }));
             }
 
             UmbracoWriteAck ack;
@@ -741,9 +741,9 @@ internal sealed class UmbracoEditableContent : IEditableContent, IContentBackend
                 exact,
                 revisionToken is not null ? new UndoAvailability.Available(revisionToken.Value) : new UndoAvailability.Unavailable("Umbraco named no revision for this save, so its undo cannot be fenced."),
                 revisionToken,
-                enduringFormat: replayPayload.Format(),
-                appliesImmediately: true,
-                diagnostics: diagnostics,
+                replayPayload: replayPayload.Format(),
+                isConfirmed: true,
+                warnings: diagnostics,
                 ownerMove: ownerMove));
         }
     }

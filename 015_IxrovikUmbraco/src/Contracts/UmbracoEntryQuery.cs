@@ -34,7 +34,7 @@ internal sealed class UmbracoEntryQuery(UmbracoStoreReads reads, UmbracoReader r
 	{
 		if (!Serves(scopeId)) return null;
 		var names = _reads.Types.Held.Where(t => !t.IsElement && !t.IsMedia).OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase).Select(t => new ContentQueryType(t.Key, t.Name)).ToList();
-		return new ContentQueryTypesResult(names, Certain: true);
+		return new ContentQueryTypesResult(names, truncated: false);
 	}
 
 	public bool ListsPaths => false;

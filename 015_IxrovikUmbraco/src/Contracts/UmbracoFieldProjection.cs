@@ -93,7 +93,7 @@ internal static class UmbracoFieldProjection
         if (shape is null)
         {
             return new FieldValue(property.Alias, ContentFieldKind.Unknown,
-                IsEmpty(json) ? null : json.GetRawText(), NoDataType, property.Id, order, native, Origin: provenance);
+                IsEmpty(json) ? null : json.GetRawText(), NoDataType, property.Id, order, native, origin: provenance);
         }
 
         if (shape.Role == UmbracoFieldRole.RichText)
@@ -102,7 +102,7 @@ internal static class UmbracoFieldProjection
             return new FieldValue(property.Alias, ContentFieldKind.RichText,
                 richText.IsCovered ? richText.Canonical : null,
                 richText.IsCovered ? readOnlyReason : richText.Refusal,
-                property.Id, order, includeNative && provenance != FieldValueOrigin.None ? RichTextNative(json) : null, Origin: provenance, Spelling: ContentRichTextSpelling.RichTextEditor);
+                property.Id, order, includeNative && provenance != FieldValueOrigin.None ? RichTextNative(json) : null, origin: provenance, richTextSpelling: ContentRichTextSpelling.Markup);
         }
 
         if (shape.Role == UmbracoFieldRole.ReadOnly)
@@ -112,7 +112,7 @@ internal static class UmbracoFieldProjection
             return new FieldValue(property.Alias, ContentFieldKind.Unknown,
                 IsEmpty(json) ? null : json.GetRawText(),
                 shape.ReadOnlyReason ?? "Read-only in Ixrovik.",
-                property.Id, order, native, Origin: provenance);
+                property.Id, order, native, origin: provenance);
         }
 
         var read = UmbracoValueCodec.Read(shape, json, storeId);
@@ -121,7 +121,7 @@ internal static class UmbracoFieldProjection
         if (!read.IsCovered)
         {
             return new FieldValue(property.Alias, shape.Kind, null, read.Refusal,
-                property.Id, order, native, Origin: provenance);
+                property.Id, order, native, origin: provenance);
         }
 
         return new FieldValue(property.Alias, shape.Kind, read.Canonical, readOnlyReason,

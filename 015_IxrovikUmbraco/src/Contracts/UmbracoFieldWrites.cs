@@ -45,7 +45,7 @@ internal static class UmbracoFieldWrites
             {
                 // The same projection a read uses decides writability, so a field a read reports
                 // as read-only is refused here with the same reason.
-                var field = UmbracoFieldProjection.FieldOf(target.ViewItem, property, types, storeId, locale, anchor: false, isNew: false, containers: false, sharedReadOnlyReason);
+                var field = UmbracoFieldProjection.FieldOf(target.ViewItem, property, types, storeId, locale, includeNative: false, includeOrigin: false, storedOrder: false, sharedReadOnlyReason);
                 if (field is null || field.ReadOnlyReason is not null)
                     readOnly.Add(new FieldRejection(id, field?.ReadOnlyReason ?? $"'{id}' cannot be written here."));
                 else if (ForeignStore(wanted, storeId) is { } foreignStore)
@@ -97,9 +97,9 @@ internal static class UmbracoFieldWrites
                 if (target.Block is { } block)
                 {
                     // Clearing a block's value removes its entry; a value with nothing stored yet is appended whole.
-                    if (value is null) operations.Add(UmbracoPatchOperation.Remove(UmbracoPatchPaths.BlockValueEntry(block.Property.Alias, block.PropertyCulture, block.BlockKey, property.Alias, culture, segment: null, listAlias: null, editor: false, richText: block.InRichText)));
-                    else if (stored is not null) operations.Add(UmbracoPatchOperation.Replace(UmbracoPatchPaths.BlockValue(block.Property.Alias, block.PropertyCulture, block.BlockKey, property.Alias, culture, segment: null, listAlias: null, editor: false, richText: block.InRichText), value));
-                    else operations.Add(UmbracoPatchOperation.Add(UmbracoPatchPaths.BlockValueAppend(block.Property.Alias, block.PropertyCulture, block.BlockKey, listAlias: null, editor: false, richText: block.InRichText), new JsonObject
+                    if (value is null) operations.Add(UmbracoPatchOperation.Remove(UmbracoPatchPaths.BlockValueEntry(block.Property.Alias, block.PropertyCulture, block.BlockKey, property.Alias, culture, propertySegment: null, blockValueSegment: null, settings: false, inRichText: block.InRichText)));
+                    else if (stored is not null) operations.Add(UmbracoPatchOperation.Replace(UmbracoPatchPaths.BlockValue(block.Property.Alias, block.PropertyCulture, block.BlockKey, property.Alias, culture, propertySegment: null, blockValueSegment: null, settings: false, inRichText: block.InRichText), value));
+                    else operations.Add(UmbracoPatchOperation.Add(UmbracoPatchPaths.BlockValueAppend(block.Property.Alias, block.PropertyCulture, block.BlockKey, propertySegment: null, settings: false, inRichText: block.InRichText), new JsonObject
                     {
                         ["alias"] = property.Alias,
                         ["culture"] = culture,
@@ -165,7 +165,7 @@ internal static class UmbracoFieldWrites
     /// Cleared follows After alone, so a removal is still flagged even when Before was null.
     /// </summary>
     public static IEnumerable<ChangeFieldValue> AsChanges(IReadOnlyList<UmbracoFieldWrite> writes)
-        => writes.Select(w => new ChangeFieldValue(w.FieldId, Spelled(w.Before), Spelled(w.After), Cleared: w.After is null));
+        => writes.Select(w => new ChangeFieldValue(w.FieldId, Spelled(w.Before), Spelled(w.After), removed: w.After is null));
 
     /// <summary>
     /// Back to the spelling a field read returns: a JSON string is unwrapped to its text; anything else, or anything that is not JSON, is returned as it is.

@@ -160,12 +160,12 @@ internal sealed class UmbracoMutations : IContentMutations
         // Umbraco named a different key than the one sent. The page may exist under a key this
         // code cannot vouch for, so the outcome is uncertain and carries a probe.
         if (acknowledged.CreatedId is { } answered && answered != id)
-            return new MutationOutcome.Uncertain(new MutationReceipt(ContentOperation.Create, exact, new UndoAvailability.Unavailable("Umbraco answered another key than the one the create sent."), Evidence: false), MutationProbeHandle.From(Probe("create", id, null)));
+            return new MutationOutcome.Uncertain(new MutationReceipt(ContentOperation.Create, exact, new UndoAvailability.Unavailable("Umbraco answered another key than the one the create sent."), isConfirmed: false), MutationProbeHandle.From(Probe("create", id, null)));
 
         // Only the parent's placement is dropped; the new page had none cached.
         _reads.ForgetPlace(parentKey is { } placed ? [placed] : Array.Empty<Guid>());
         Report(id, locale, ContentChangeKind.Structure,
-            new ChangeObservation(ChangeOrigin.Local, Node: null, Image(name, parentKey, type.Id)));
+            new ChangeObservation(ChangeOrigin.Local, before: null, Image(name, parentKey, type.Id)));
         return new MutationOutcome.Succeeded(Made(ContentOperation.Create, exact, acknowledged.RevisionOf(id), []));
     }
 
@@ -280,7 +280,7 @@ internal sealed class UmbracoMutations : IContentMutations
             return Refused(refused, "copy the page", ContentOperation.Copy, Exact(source.Id, locale), lane: null, Probe("copy", source.Id, null));
         }
         if (acknowledged.CreatedId is not { } copyId)
-            return new MutationOutcome.Uncertain(new MutationReceipt(ContentOperation.Copy, Exact(source.Id, locale), new UndoAvailability.Unavailable("Umbraco confirmed the copy without naming it."), Evidence: false), MutationProbeHandle.From(Probe("copy", source.Id, null)));
+            return new MutationOutcome.Uncertain(new MutationReceipt(ContentOperation.Copy, Exact(source.Id, locale), new UndoAvailability.Unavailable("Umbraco confirmed the copy without naming it."), isConfirmed: false), MutationProbeHandle.From(Probe("copy", source.Id, null)));
 
         _reads.ForgetPlace(parentKey is { } placed ? [placed] : Array.Empty<Guid>());
         // Every revision the copy answered, other than the copy's own, belongs to a page made
@@ -296,7 +296,7 @@ internal sealed class UmbracoMutations : IContentMutations
         // Every page copied below the copy is reported as new.
         foreach (var (made, _) in madeBelow)
             Report(made, locale, ContentChangeKind.Structure,
-                new ChangeObservation(ChangeOrigin.Local, Node: null, new ChangeImage(null, null, Guid.Empty, null, true)));
+                new ChangeObservation(ChangeOrigin.Local, before: null, new ChangeImage(null, null, Guid.Empty, null, true)));
 
         var warnings = new List<string>();
         // Without a source name in this culture the copy cannot be renamed there. It keeps the
@@ -342,7 +342,7 @@ internal sealed class UmbracoMutations : IContentMutations
                 // The copy exists under the source's name. It is reported with that name before
                 // the partial outcome is returned.
                 Report(copyId, locale, ContentChangeKind.Structure,
-                    new ChangeObservation(ChangeOrigin.Local, Node: null, Image(sourceName, parentKey, type.Id)));
+                    new ChangeObservation(ChangeOrigin.Local, before: null, Image(sourceName, parentKey, type.Id)));
                 return new MutationOutcome.Partial(
                     [new("The page was copied (named as its source).", copied)],
                     [new("Naming the copy '" + name + "': " + refused.Refusal.Reason, null)]);
@@ -350,7 +350,7 @@ internal sealed class UmbracoMutations : IContentMutations
         }
         // The copy is reported with its (renamed) name under its parent.
         Report(copyId, locale, ContentChangeKind.Structure,
-            new ChangeObservation(ChangeOrigin.Local, Node: null, Image(sourceName is null ? null : name, parentKey, type.Id)));
+            new ChangeObservation(ChangeOrigin.Local, before: null, Image(sourceName is null ? null : name, parentKey, type.Id)));
         return new MutationOutcome.Succeeded(Made(ContentOperation.Copy, Exact(copyId, locale), copyRevision, madeBelow, warnings));
     }
 
@@ -378,9 +378,9 @@ internal sealed class UmbracoMutations : IContentMutations
             fence,
             // Undoing a creation sends the new page to the recycle bin.
             new UmbracoStructureReplay(UmbracoStructureStep.Trash, made.ItemId, made.Locale).Format(),
-            Evidence: true,
-            Warnings: notices,
-            Made: pointed.Select(b => new MadeItemRevision(b.Ref, b.Token)).ToArray());
+            isConfirmed: true,
+            warnings: notices,
+            made: pointed.Select(b => new MadeItemRevision(b.Ref, b.Token)).ToArray());
     }
 
     private async Task<bool> HeldAsync(IxrovikDocumentsResponse answer, Guid key, CancellationToken cancellationToken)

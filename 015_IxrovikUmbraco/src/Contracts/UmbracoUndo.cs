@@ -84,7 +84,7 @@ internal sealed class UmbracoUndo : IContentUndo
                 return ReceiptReplay.NotIssued(Cms);
             }
             return await _composition.RestoreCompositionAsync(
-                new CompositionRestore(target, ReceiptReplay.Fence(receipt), Receipt: receipt),
+                new CompositionRestore(target, ReceiptReplay.Fence(receipt), receipt: receipt),
                 cancellationToken).ConfigureAwait(false);
         }
 

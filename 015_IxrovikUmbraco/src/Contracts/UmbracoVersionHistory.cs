@@ -151,7 +151,7 @@ internal sealed class UmbracoVersionHistory : IVersionHistoryExtension, IContent
     {
         var reader = _reader.For(person);
         if (reader is null) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Authorization, $"{NotRead().Message} {NothingRestored}");
-        if (Applicability(item) is { } refused) return refused;
+        if (Applicability(item) is { } inapplicable) return inapplicable;
         if (!_reads.PackagePresent) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, PackageMissing);
         if (!Guid.TryParseExact(versionId, "D", out var version)) return UmbracoWriteAnswers.Refuse(MutationOutcome.RejectionKind.Applicability, "This is not a version of this page. Nothing was restored.");
         // The token must be readable and must name this same item; a token issued for another item
