@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Ixrovik.Localization;
 using Ixrovik.Server;
 using Ixrovik.Server.Content;
 using Ixrovik.Server.Media;
@@ -214,7 +213,6 @@ public static class IxrovikHostBootstrap
         }
         // Server init comes after the content stack, whichever branch composed it.
         builder.AddIxrovikServerInit();
-        builder.Services.AddHostedService<LocalizationInit>();
 
         if (profile != null)
             profile.ConfigureServices(builder, context);
@@ -240,7 +238,7 @@ public static class IxrovikHostBootstrap
 
         // Controllers and views come from the localization assembly, the test-support assemblies
         // when enabled, the profile's assemblies, and each integration's test-support assemblies.
-        var mvcAssemblies = new List<Assembly> { typeof(Ixrovik.Localization.Init).Assembly };
+        var mvcAssemblies = new List<Assembly> { typeof(Ixrovik.Init).Assembly };
         // Test-support assemblies are only added when enabled, so their controllers never exist
         // otherwise.
         if (testSupportEnabled)
