@@ -99,7 +99,7 @@ public static class SettingsImportCommand
                 {
                     // verify and repair both call with repair set; only diff reads without
                     // repairing.
-                    var result = store.Verify(repair: verb != "diff");
+                    var result = store.Verify(advanceLifecycle: verb != "diff");
                     output.WriteLine($"batch {result.BatchId:D}: staged={result.Staged}, adopted={result.Adopted}, skipped={result.Skipped}, collisions={result.Collisions.Count}");
                     foreach (var value in result.Collisions) output.WriteLine("collision " + value);
                     return result.IsValid ? 0 : 1;
