@@ -45,9 +45,9 @@ public sealed partial class ContractEditDispatcher
             change = new(
                 view!.Reference, view.Revision, kinds,
                 kinds.HasFlag(PublishingRestrictionKinds.NeverPublish) && operation.NeverPublish,
-                kinds.HasFlag(PublishingRestrictionKinds.Publish) ? Utc(operation.Publish) : null,
-                kinds.HasFlag(PublishingRestrictionKinds.Unpublish) ? Utc(operation.Unpublish) : null,
-                kinds.HasFlag(PublishingRestrictionKinds.Hidden) && operation.HideVersion,
+                kinds.HasFlag(PublishingRestrictionKinds.PublishAt) ? Utc(operation.Publish) : null,
+                kinds.HasFlag(PublishingRestrictionKinds.UnpublishAt) ? Utc(operation.Unpublish) : null,
+                kinds.HasFlag(PublishingRestrictionKinds.HideVersion) && operation.HideVersion,
                 kinds.HasFlag(PublishingRestrictionKinds.ValidFrom) ? Utc(operation.ValidFrom) : null,
                 kinds.HasFlag(PublishingRestrictionKinds.ValidTo) ? Utc(operation.ValidTo) : null);
         }

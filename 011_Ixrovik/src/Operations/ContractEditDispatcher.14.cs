@@ -19,8 +19,8 @@ public sealed partial class ContractEditDispatcher
         new Dictionary<string, PublishingRestrictionKinds>(StringComparer.Ordinal)
         {
             ["neverPublish"] = PublishingRestrictionKinds.NeverPublish,
-            ["publish"] = PublishingRestrictionKinds.Publish,
-            ["unpublish"] = PublishingRestrictionKinds.Unpublish,
+            ["publish"] = PublishingRestrictionKinds.PublishAt,
+            ["unpublish"] = PublishingRestrictionKinds.UnpublishAt,
             ["hideVersion"] = PublishingRestrictionKinds.HideVersion,
             ["validFrom"] = PublishingRestrictionKinds.ValidFrom,
             ["validTo"] = PublishingRestrictionKinds.ValidTo,

@@ -11,7 +11,6 @@ using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Layout.Model;
 using Ixrovik.Extensions.Layout;
 using ProviderLayoutMode = Ixrovik.ComponentProviders.LayoutMode;
-using LayoutModel = Ixrovik.Content.Layout.Model.LayoutMode;
 
 namespace Ixrovik.Operations
 {

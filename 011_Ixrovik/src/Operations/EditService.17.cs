@@ -6,8 +6,8 @@ using Ixrovik.Content.Layout.Model;
 using Ixrovik.Extensions.Layout;
 using Ixrovik.Operations;
 using Ixrovik.Providers;
+using Ixrovik.Security;
 using Newtonsoft.Json;
-using Ixrovik.ComponentProviders.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,14 +25,14 @@ namespace Ixrovik.Operations
         /// need. It returns null on success; the only non-null result is the message from the paste
         /// datasource closure.
         /// </summary>
-        public async Task<string> ApplyEditOperationAsync(EditOperation operation, RequestSubject subject, bool undo, bool redo, CompositionFence fence)
+        internal async Task<string> ApplyEditOperationAsync(EditOperation operation, ContentSubject subject, bool undo, bool redo, CompositionFence fence)
         {
             // Once partial datasource evidence is recorded, no history direction may run until an
             // operator has inspected the page.
             if (operation.ComponentDatasourcePartialEvidence != null)
                 throw new ContentWriteUnavailableException(operation.HistoryUnavailableReason ?? "Compound mutation requires operator inspection before further history actions.");
             var coordinate = operation.ExpectedCoordinate;
-            CapturedItemReference pageItem = operation.MainItem;
+            ItemDescriptor pageItem = operation.MainItem;
             // Every part of the page identity must match the captured coordinate, with ordinal
             // comparison and the exact version. Writing to another version or locale would slip
             // past the revision check.

@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Security;
-using Ixrovik.Content.Security.Data;
 using Ixrovik.EditorModel;
 using Ixrovik.Security;
 using Ixrovik.Utils;
@@ -30,12 +29,7 @@ namespace Ixrovik.Operations
             {
                 var answer = await UnderCapturedSubject(
                     executionAccount,
-                    () => browse.LinksFromTargetAsync(new ContentLinkQuery
-                    {
-                        Target = medium,
-                        LinkType = ContentLinkType.MediaLink,
-                        Page = ContentPageRequest.Single(),
-                    })).ConfigureAwait(false);
+                    () => browse.ReferrersAnswerAsync(medium, ContentLinkPageRequest.First(1))).ConfigureAwait(false);
                 // Only the first linking row names the medium, since the query asks for a single
                 // row.
                 var row = answer?.Rows.FirstOrDefault();

@@ -13,8 +13,6 @@ using Ixrovik.Content.Contracts;
 using Ixrovik.Globalization;
 using Ixrovik.Content.Layout;
 using Ixrovik.Content.Layout.Model;
-using LayoutItem = Ixrovik.Content.Layout.Model.LayoutItem;
-using LayoutField = Ixrovik.Content.Layout.Model.LayoutField;
 using Ixrovik.Providers;
 using Ixrovik.Security;
 using Ixrovik.Users;

@@ -407,15 +407,15 @@ public class EventBroadcaster : IDisposable
     {
         // After commit, so the history write and the broadcast follow the
         // stored change.
-        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemSavedEvent>( ContentEventPhase.AfterCommit, OnContentItemSaved ) );
-        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemCreatedEvent>( ContentEventPhase.AfterCommit, OnContentItemCreated ) );
-        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemDeletingEvent>( ContentEventPhase.AfterCommit, OnContentItemDeleting ) );
-        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemDeletedEvent>( ContentEventPhase.AfterCommit, OnContentItemDeleted ) );
-        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemMovedEvent>( ContentEventPhase.AfterCommit, OnContentItemMoved ) );
-        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemRenamedEvent>( ContentEventPhase.AfterCommit, OnContentItemRenamed ) );
-        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemVersionAddedEvent>( ContentEventPhase.AfterCommit, OnContentItemVersionAdded ) );
-        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemVersionRemovedEvent>( ContentEventPhase.AfterCommit, OnContentItemVersionRemoved ) );
-        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentStoreInvalidatedEvent>( ContentEventPhase.AfterCommit, OnContentStoreInvalidated ) );
+        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemSavedEvent>( ContentEventPhase.Notification, OnContentItemSaved ) );
+        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemCreatedEvent>( ContentEventPhase.Notification, OnContentItemCreated ) );
+        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemDeletingEvent>( ContentEventPhase.Notification, OnContentItemDeleting ) );
+        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemDeletedEvent>( ContentEventPhase.Notification, OnContentItemDeleted ) );
+        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemMovedEvent>( ContentEventPhase.Notification, OnContentItemMoved ) );
+        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemRenamedEvent>( ContentEventPhase.Notification, OnContentItemRenamed ) );
+        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemVersionAddedEvent>( ContentEventPhase.Notification, OnContentItemVersionAdded ) );
+        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentItemVersionRemovedEvent>( ContentEventPhase.Notification, OnContentItemVersionRemoved ) );
+        _contentEventSubscriptions.Add( _contentEvents.Subscribe<ContentStoreInvalidatedEvent>( ContentEventPhase.Notification, OnContentStoreInvalidated ) );
         if( _stores != null )
         {
             _contentEventSubscriptions.Add( new LayoutChangeBroadcaster( _contentEvents, _stores, ( payload, item ) => Websockets.BroadcastMessageToEveryoneWithReadAccessToItem( "layoutChanged", payload, item ) ) );

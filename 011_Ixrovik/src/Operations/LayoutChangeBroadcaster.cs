@@ -23,7 +23,7 @@ public sealed class LayoutChangeBroadcaster : IDisposable
         if (stores is null) throw new ArgumentNullException(nameof(stores));
         if (sendWithReadAccess is null) throw new ArgumentNullException(nameof(sendWithReadAccess));
         // Runs only after commit, so tabs never hear of a layout change that was rolled back.
-        _subscription = events.Subscribe<ContentLayoutChangedEvent>(ContentEventPhase.AfterCommit, change =>
+        _subscription = events.Subscribe<ContentLayoutChangedEvent>(ContentEventPhase.Notification, change =>
         {
             // Drops events that cannot be addressed or are suppressed; only shared and final
             // layouts are sent, any other kind is ignored.

@@ -1,6 +1,6 @@
 namespace Ixrovik.Operations
 {
-	public class VersionAddedNotificationDisabler : Ixrovik.AmbientScope<bool, VersionAddedNotificationDisabler>
+	public class VersionAddedNotificationDisabler : AmbientScope<bool, VersionAddedNotificationDisabler>
 	{
 		/// <summary>
 		/// Entering the scope sets the ambient value to true for as long as the scope stays

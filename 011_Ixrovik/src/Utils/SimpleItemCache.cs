@@ -46,9 +46,9 @@ public class SimpleItemCache<TKey, TValue>
         _includeInheritedTemplates = includeInheritedTemplates;
 
         (contentEvents ?? ContentEventBus.Instance)
-            .Subscribe<ContentItemEvent>(ContentEventPhase.Finished, OnItemEvent);
+            .Subscribe<ContentItemEvent>(ContentEventPhase.Invalidation, OnItemEvent);
         (contentEvents ?? ContentEventBus.Instance)
-            .Subscribe<ContentStoreInvalidatedEvent>(ContentEventPhase.Finished,
+            .Subscribe<ContentStoreInvalidatedEvent>(ContentEventPhase.Invalidation,
                 OnStoreInvalidated);
     }
 
