@@ -1,6 +1,5 @@
 using Ixrovik.Ai.Clients;
 using Ixrovik.Agents.Execution;
-using Ixrovik.Agents.ProjectContext.Concrete.Mutating;
 using Ixrovik.Models;
 using Ixrovik.Operations;
 using Ixrovik.Settings;

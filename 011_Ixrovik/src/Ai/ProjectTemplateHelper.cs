@@ -1,5 +1,4 @@
 using Ixrovik;
-using Ixrovik.DataTypes;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Models;
 using Ixrovik.Settings;
@@ -9,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Ixrovik.Log;
 
 namespace Ixrovik.Ai
 {

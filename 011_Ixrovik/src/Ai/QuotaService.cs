@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Ixrovik.Data;
 using Ixrovik.Modules;
 using Ixrovik.Security;
 using Ixrovik.Settings;

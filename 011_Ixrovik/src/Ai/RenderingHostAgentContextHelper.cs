@@ -1,4 +1,3 @@
-using Ixrovik.Data;
 using Ixrovik.Models;
 
 namespace Ixrovik.Ai

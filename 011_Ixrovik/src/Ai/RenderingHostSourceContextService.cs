@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Data;
 using Ixrovik.Hosting;
 using Ixrovik.Sites;
 using Ixrovik.UrlProviders;

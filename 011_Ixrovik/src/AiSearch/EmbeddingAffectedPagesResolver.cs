@@ -1,5 +1,4 @@
 using Ixrovik.Content.Contracts;
-using Ixrovik.Core.Layout;
 using Ixrovik.Search;
 using Ixrovik.Services;
 

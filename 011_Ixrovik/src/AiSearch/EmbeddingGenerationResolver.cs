@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Ixrovik.DataProvider;
 using Ixrovik.Search;
 using Ixrovik.Settings;
 

@@ -1,18 +1,9 @@
 using Ixrovik;
-using Ixrovik.ContentExtensions;
 using HtmlAgilityPack;
 using Jint;
 using Ixrovik.Ai.Clients;
-using Ixrovik.Ai.Jint;
-using Ixrovik.Ai.Jint.OpenAi;
-using Ixrovik.DataTemplates;
-using Ixrovik.DataTemplates.FieldTypes;
-using Ixrovik.Blobs;
-using Ixrovik.DataTemplates.FieldTypes.Models;
 using Ixrovik.FieldSerializers;
-using Ixrovik.Search.ContentSearch;
 using System;
-using Ixrovik.Ai.DataHandling;
 
 namespace Ixrovik.Ai.Functions
 {

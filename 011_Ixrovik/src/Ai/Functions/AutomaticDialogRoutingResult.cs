@@ -1,8 +1,5 @@
 using Ixrovik.Ai;
-using Ixrovik.Core.Mongo;
-using Ixrovik.Editor;
 using Ixrovik.Operations;
-using Ixrovik.RuntimeModel.Widgets;
 
 namespace Ixrovik.Ai.Functions
 {

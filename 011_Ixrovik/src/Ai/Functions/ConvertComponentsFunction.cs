@@ -11,7 +11,6 @@ using Ixrovik.Ai.Clients;
 using Ixrovik.ComponentProviders;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Content.Surfaces;
 using Ixrovik.Operations;
 
 namespace Ixrovik.Ai.Functions

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Ixrovik.Ai.Clients;
-using Ixrovik.Attributes;
 using Ixrovik.Models;
 using Ixrovik.Services;
 using Ixrovik.Tasks;

@@ -1,9 +1,7 @@
 using Ixrovik.Reviews;
 using Ixrovik.Ai.Clients;
-using Ixrovik.Attributes;
 using Ixrovik.Models;
 using Newtonsoft.Json;
-using STEAM.Extensions;
 
 namespace Ixrovik.Ai.Functions;
 

@@ -7,7 +7,6 @@ using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;
 using Ixrovik.Content;
 using Ixrovik.Content.Security;
-using Ixrovik.Core.Extensions;
 using Ixrovik.Models;
 using Ixrovik.Operations;
 using Ixrovik.Security;

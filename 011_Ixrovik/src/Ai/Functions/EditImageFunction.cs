@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Content;
 using Ixrovik.Content.Editor;
-using Ixrovik.Data.Models;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Models;
 using Ixrovik.Operations;

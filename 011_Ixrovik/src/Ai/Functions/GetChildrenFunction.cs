@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using Ixrovik.Agents.Allowances;
-using Ixrovik.Agents.Authorization;
 using Ixrovik.Ai.Clients;
 using System;
 using System.Collections.Generic;

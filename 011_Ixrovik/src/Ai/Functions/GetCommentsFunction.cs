@@ -1,4 +1,3 @@
-using Ixrovik.Agents.Authorization;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Reviews;
 using System;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Ixrovik.Agents.Allowances;
-using Ixrovik.Agents.Authorization;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Security;
 using Ixrovik.Extensions.Personalization;

@@ -1,6 +1,4 @@
 using System;
-using Ixrovik.Ai.Ontology;
-using Ixrovik.ContentEditor.Parity;
 
 namespace Ixrovik.Ai.Functions
 {

@@ -6,7 +6,6 @@ using Ixrovik.Ai.Clients;
 using Ixrovik.ComponentProviders;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Server.Configuration;
 
 namespace Ixrovik.Ai.Functions;
 

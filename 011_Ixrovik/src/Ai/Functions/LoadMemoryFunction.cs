@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using halochat;
 using Newtonsoft.Json;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Memory;
-using Ixrovik.Agents.Memory.Loading;
 using Ixrovik.Operations;
 
 namespace Ixrovik.Ai.Functions

@@ -1,4 +1,3 @@
-using halochat;
 using Ixrovik.Agents.Execution;
 
 namespace Ixrovik.Ai.Functions

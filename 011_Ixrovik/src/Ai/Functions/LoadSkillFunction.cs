@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using halochat;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using halochat;
 using Ixrovik.Agents;
 using Ixrovik.Operations;
 using Newtonsoft.Json;

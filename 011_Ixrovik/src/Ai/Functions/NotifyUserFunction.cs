@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Ixrovik;
 using Ixrovik.Ai.Clients;
-using Ixrovik.Messages;
 using Ixrovik.Notifications;
 using Ixrovik.Operations;
 

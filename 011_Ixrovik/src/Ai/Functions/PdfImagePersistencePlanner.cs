@@ -1,4 +1,4 @@
-using Ixrovik.Utils.PdfParser;
+using static Ixrovik.Utils.PdfParser;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-using Ixrovik.Utils.PdfParser;
+using static Ixrovik.Utils.PdfParser;
 
 namespace Ixrovik.Ai.Functions;
 

@@ -1,5 +1,4 @@
 using Ixrovik.Ai.Clients;
-using Ixrovik.Data.Caching;
 using Ixrovik.Operations;
 using Newtonsoft.Json;
 using HtmlAgilityPack;

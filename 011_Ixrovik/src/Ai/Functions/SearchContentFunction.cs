@@ -8,12 +8,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Ixrovik.Search.Models;
 using IxrovikSearchService = Ixrovik.Search.SearchService;
 using Ixrovik;
 using Ixrovik.Content;
 using Ixrovik.ComponentProviders;
-using Constants = Ixrovik.Constants;
 
 namespace Ixrovik.Ai.Functions
 {

@@ -2,7 +2,6 @@ using Ixrovik.Ai.Clients;
 using Ixrovik.Content;
 using Ixrovik.Operations;
 using Ixrovik.Search;
-using Ixrovik.Search.Models;
 using Ixrovik;
 using Newtonsoft.Json;
 using System;

@@ -14,7 +14,6 @@ using Ixrovik.Settings;
 using Newtonsoft.Json.Linq;
 using Ixrovik.Content;
 using Ixrovik.DependencyInjection;
-using Ixrovik.Data.Models;
 
 namespace Ixrovik.AiSearch.Providers
 {
