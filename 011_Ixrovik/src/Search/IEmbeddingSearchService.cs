@@ -1,3 +1,5 @@
+using Ixrovik.AiSearch;
+
 namespace Ixrovik.Search;
 
 /// <summary>

@@ -143,7 +143,7 @@ namespace Ixrovik.AiSearch.Providers
                         /// that points at it. The returned file id and batch id are both needed
                         /// later for polling, downloading and cleanup.
                         /// </summary>
-                        public async Task<(string fileId, string batchId)> UploadAndSubmitBatchAsync(
+                        public async Task<(string inputFileId, string batchId)> UploadAndSubmitBatchAsync(
                                 IEnumerable<StagedEmbeddingRequest> requests,
                                 string rebuildId,
                                 string model,

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+
+namespace Ixrovik.Analytics.Clarity
+{
+    /// <summary>Microsoft Clarity Data Export API access. A project token allows a handful of calls a
+    /// day, so callers cache the export and pick pages out of it.</summary>
+    public class ClarityClient
+    {
+        private const string ExportUrl = "https://www.clarity.ms/export-data/api/v1/project-live-insights";
+        private readonly HttpClient _httpClient;
+
+        public ClarityClient(HttpClient httpClient) => _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
+
+        /// <summary>The project's dashboard metrics for the last 1 to 3 days, broken down by URL.</summary>
+        public async Task<ClarityExport> ExportByUrlAsync(string token, int numOfDays, CancellationToken cancellationToken)
+        {
+            int days = Math.Min(3, Math.Max(1, numOfDays));
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, ExportUrl + "?numOfDays=" + days + "&dimension1=URL"))
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false))
+                {
+                    string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        string detail = string.IsNullOrWhiteSpace(text) ? response.ReasonPhrase : (text.Length > 300 ? text.Substring(0, 300) : text);
+                        throw new ClarityApiException((int)response.StatusCode, $"Clarity answered {(int)response.StatusCode}: {detail}");
+                    }
+
+                    JArray metrics;
+                    try { metrics = JArray.Parse(text); }
+                    catch (Exception) { throw new ClarityApiException((int)response.StatusCode, "Clarity answered with something other than a metric list."); }
+
+                    ClarityExport export = new ClarityExport { Days = days, FetchedAtUtc = DateTime.UtcNow };
+                    foreach (JObject metric in metrics.OfType<JObject>())
+                    {
+                        string name = metric.Value<string>("metricName");
+                        if (string.IsNullOrWhiteSpace(name)) continue;
+                        if (!export.Metrics.TryGetValue(name, out List<JObject> rows))
+                            export.Metrics[name] = rows = new List<JObject>();
+                        rows.AddRange(((metric["information"] as JArray) ?? new JArray()).OfType<JObject>());
+                    }
+                    return export;
+                }
+            }
+        }
+    }
+}
