@@ -113,7 +113,7 @@ namespace Ixrovik.Ai.Functions;
             var identity = AgentToolExecutionIdentity.Resolve(context, user);
             // The read check runs against the store, page, language and version given by the
             // caller, for the resolved execution identity rather than only the session user.
-            if (!AgentAccess.MayAs(ContentAccessRight.ItemRead, functionArgs.PageStore, pageGuid,
+            if (!AgentAccess.MayAs(ContentAccessRight.Read, functionArgs.PageStore, pageGuid,
                     functionArgs.PageLanguage, pageVersion, identity.AccountName, true))
             {
                 return new ToolCallResult { Error = "Access denied" };

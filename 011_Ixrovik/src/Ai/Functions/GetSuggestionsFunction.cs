@@ -128,7 +128,7 @@ public class GetSuggestionsFunction : BaseAgentFunction
             return new ToolCallResult { Error = "Page not found" };
         }
 
-        if (!HasSuggestionAccess(pageItem, context, user, ContentAccessRight.ItemRead))
+        if (!HasSuggestionAccess(pageItem, context, user, ContentAccessRight.Read))
         {
             return new ToolCallResult { Error = "Access denied" };
         }
@@ -160,14 +160,14 @@ public class GetSuggestionsFunction : BaseAgentFunction
             pageItem.StoreId, pageItem.ItemId, pageItem.Locale, pageItem.Version);
         // Write access on the page is worked out once and reused for every suggestion's visibility
         // test.
-        var hasWriteAccess = HasSuggestionAccess(pageItem, context, user, ContentAccessRight.ItemWrite);
+        var hasWriteAccess = HasSuggestionAccess(pageItem, context, user, ContentAccessRight.Write);
         // Each suggestion must be fully qualified, readable at its own target coordinate (which
         // can differ from the page), and visible to this viewer; failing any of these drops it
         // quietly.
         suggestions = suggestions.Where(suggestion =>
             SuggestedEditIdentity.IsQualified(suggestion)
             && HasSuggestionAccess(SuggestedEditIdentity.Resolve(suggestion.TargetStore, suggestion.ItemId,
-                suggestion.ItemLanguage, suggestion.ItemVersion), context, user, ContentAccessRight.ItemRead)
+                suggestion.ItemLanguage, suggestion.ItemVersion), context, user, ContentAccessRight.Read)
             && FeedbackVisibilityPolicy.IsVisible(viewer.IsAdministrator, hasWriteAccess, false,
                 suggestion.Author, viewerUserId)).ToList();
 
