@@ -156,7 +156,7 @@ public static class ContractAgentReads
     /// <returns>Null where the item cannot be addressed or the answer never settled.</returns>
     public static Task<AgentLinkAnswer?> ReferrersOfAsync(string storeId, Guid itemId, string locale, int version, int maxItems = MaxLinkItems, CancellationToken cancellationToken = default)
     {
-        return LinksFromAsync(storeId, itemId, locale, version, ContentLinkDirection.IncomingRows, maxItems, cancellationToken);
+        return LinksFromAsync(storeId, itemId, locale, version, ContentLinkDirection.Referrers, maxItems, cancellationToken);
     }
 
     /// <summary>
@@ -166,7 +166,7 @@ public static class ContractAgentReads
     /// </summary>
     public static Task<AgentLinkAnswer?> ReferencesOfAsync(string storeId, Guid itemId, string locale, int version, int maxItems = MaxLinkItems, CancellationToken cancellationToken = default)
     {
-        return LinksFromAsync(storeId, itemId, locale, version, ContentLinkDirection.OutgoingItems, maxItems, cancellationToken);
+        return LinksFromAsync(storeId, itemId, locale, version, ContentLinkDirection.References, maxItems, cancellationToken);
     }
 
     /// <summary>
@@ -871,7 +871,7 @@ public static class ContractAgentReads
 
     private static async Task<AgentLinkAnswer?> LinksFromAsync(string storeId, Guid itemId, string locale, int version, ContentLinkDirection direction, int maxItems, CancellationToken cancellationToken)
     {
-        var incoming = direction == ContentLinkDirection.IncomingRows;
+        var incoming = direction == ContentLinkDirection.Referrers;
         var reference = ReferenceFor(storeId, itemId, locale, version, out var backend, out var browse);
         if (reference is null || backend is null || browse is null)
         {
@@ -912,7 +912,7 @@ public static class ContractAgentReads
                 return null;
             }
 
-            rows.Add(new AgentLinkRow(other.StoreId, other.ItemId, other.Locale, resolvedVersion, edge.FieldName, edge.Kind == ContentReferenceKind.WeakContent));
+            rows.Add(new AgentLinkRow(other.StoreId, other.ItemId, other.Locale, resolvedVersion, edge.FieldName, edge.Kind == ContentReferenceKind.Asset));
         }
 
         // IsLastPage is carried as IsReadToItsEnd. ListsEveryReference needs it together with
@@ -1281,10 +1281,10 @@ public sealed class AgentLinkAnswer
     /// <summary>
     /// Whether this answer lists every link: complete within its items and read to its end.
     /// </summary>
-    public bool ListsEveryReference => Completeness == ContentLinkCompleteness.CompleteWithinItems && IsReadToItsEnd;
+    public bool ListsEveryReference => Completeness == ContentLinkCompleteness.Complete && IsReadToItsEnd;
 
     /// <summary>
     /// Whether this answer lists every link and is also current as of <see cref="AsOf"/>.
     /// </summary>
-    public bool ListsEveryReferenceNow => Completeness == ContentLinkCompleteness.CompleteWithinItems && IsCurrent && IsReadToItsEnd;
+    public bool ListsEveryReferenceNow => Completeness == ContentLinkCompleteness.Complete && IsCurrent && IsReadToItsEnd;
 }
