@@ -18,7 +18,7 @@ public static class NativeCommentListingStates
 /// <summary>
 /// What the posting-linkage check answered.
 /// </summary>
-public enum CommentIntentConfirmation { Confirmed, AlreadyNative, Gone }
+public enum CommentIntentConfirmation { Confirmed, AlreadyNative, Gone, Conflict }
 
 /// <summary>How a mirrored comment refresh concluded.</summary>
 public enum CommentMirrorRefreshKind
