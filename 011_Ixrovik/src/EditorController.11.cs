@@ -11,7 +11,6 @@ using Ixrovik.Models;
 using Ixrovik.Serialization;
 using Ixrovik.Services;
 using Ixrovik.Operations;
-using Ixrovik.Editor;
 using Ixrovik.Reviews;
 using Ixrovik.Security;
 using Ixrovik.Sites;

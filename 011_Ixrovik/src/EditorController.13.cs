@@ -22,7 +22,6 @@ using System.Web;
 using Ixrovik.ComponentProviders;
 using Ixrovik.Export;
 using Ixrovik.Operations;
-using Ixrovik.Content.Vocabularies;
 using Ixrovik.Reviews;
 using Ixrovik.Content;
 using Ixrovik.Security;

@@ -18,7 +18,6 @@ using System.Text;
 using ImageMagick;
 using Ixrovik.Utils.Yaml;
 using Ixrovik.Models;
-using ItemsResult = Ixrovik.Models.ItemsResult;
 using Microsoft.Data.SqlClient;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Security;

@@ -17,6 +17,7 @@ using Newtonsoft.Json;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Extensions;
+using Extensions.Revisions;
 
 public partial class EditorController : BaseController
 {

@@ -19,7 +19,6 @@ using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Security;
 using Ixrovik.ComponentProviders;
-using Ixrovik.Content.Media;
 using Ixrovik.Content.Layout;
 using Ixrovik.Hosting;
 using Ixrovik.Reviews;

@@ -2010,7 +2010,7 @@ namespace Ixrovik
                 if (_licenseService.TryStoreLicense(requestBody, out var failureReason))
                 {
                     _traceLog.Info<IxrovikController>("[license-store] License stored by admin='" + admin + "' from " + clientIp);
-                    return JsonResult(new LicenseStoreResponseDto 
+                    return JsonResult(new SuccessMessageResponse
                     { 
                         Success = true, 
                         Message = "License stored successfully" 
@@ -2111,7 +2111,7 @@ namespace Ixrovik
 
             _licenseService.ClearCache();
 
-            return JsonResult(new SuccessResponseDto { Success = true });
+            return JsonResult(new SuccessResponse { Success = true });
         }
 
         [HttpGet]

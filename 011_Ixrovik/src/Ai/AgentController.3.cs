@@ -17,7 +17,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Mvc;
 using static Ixrovik.Ai.AgentController;
-using Constants = Ixrovik.Ai.Constants;
 
 namespace Ixrovik.Ai
 {

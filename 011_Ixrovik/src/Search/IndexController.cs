@@ -9,7 +9,6 @@ using System.Web.Mvc;
 using System.Web.SessionState;
 using Newtonsoft.Json;
 using Ixrovik.Ai.Functions;
-using Ixrovik.Ai.Tools;
 using Ixrovik.AiSearch;
 using Ixrovik.ComponentProviders;
 using Ixrovik.Content;
