@@ -329,10 +329,10 @@ namespace Ixrovik
         /// Administrators pass both gates without the per-item check.
         /// </summary>
         protected static bool HasWriteAccess(ContentItemDescriptor mainItem)
-            => IsAmbientAdministrator() || AmbientCan(mainItem, Content.Security.ContentAccessRight.Write);
+            => IsAmbientAdministrator() || AmbientCan(mainItem, Ixrovik.Content.Security.ContentAccessRight.Write);
 
         protected static bool HasReadAccess(ContentItemDescriptor mainItem)
-            => IsAmbientAdministrator() || AmbientCan(mainItem, Content.Security.ContentAccessRight.Read);
+            => IsAmbientAdministrator() || AmbientCan(mainItem, Ixrovik.Content.Security.ContentAccessRight.Read);
 
         protected static bool IsAmbientAdministrator()
             => ContentSubjects.DescribeAmbient()?.IsAdministrator == true;
@@ -345,7 +345,7 @@ namespace Ixrovik
         /// <summary>
         /// The descriptor gate for the ambient user. It answers Read and Write only.
         /// </summary>
-        protected static bool AmbientCan(ContentItemDescriptor item, Content.Security.ContentAccessRight right)
+        protected static bool AmbientCan(ContentItemDescriptor item, Ixrovik.Content.Security.ContentAccessRight right)
         {
             // A null item is denied, even for administrators calling this directly.
             if (item is null)
@@ -355,9 +355,9 @@ namespace Ixrovik
             // Write throws.
             return right switch
             {
-                Content.Security.ContentAccessRight.Read => Operations.ContractAccess.MayReadAt(
+                Ixrovik.Content.Security.ContentAccessRight.Read => Operations.ContractAccess.MayReadAt(
                     item.StoreId, item.Id, item.LanguageName, item.Version) == true,
-                Content.Security.ContentAccessRight.Write => Operations.ContractAccess.MayEdit(
+                Ixrovik.Content.Security.ContentAccessRight.Write => Operations.ContractAccess.MayEdit(
                     item.StoreId, item.Id, item.LanguageName, item.Version) == true,
                 _ => throw new ArgumentOutOfRangeException(nameof(right), right,
                     "The ambient descriptor gate answers Read and Write only."),

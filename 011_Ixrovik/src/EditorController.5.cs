@@ -382,7 +382,7 @@ namespace Ixrovik
 		/// </summary>
 		/// <param name="fieldTypeKey">The type key of the field type definition template, or null when the store
 		/// or the template is unknown.</param>
-		private static ContentRef FieldTypesRoot(out string fieldTypeKey)
+		internal static ContentRef FieldTypesRoot(out string fieldTypeKey)
 		{
 			var storeId = ContractBrowseTree.StoreIdNamed(RichTextSystemProfileStore);
 			var fieldTypeTemplate = Ixrovik.Content.WellKnownNativeTypes.FieldTypeDefinition;
@@ -393,7 +393,7 @@ namespace Ixrovik
 		}
 
 		/// <summary>Immediate children of a group folder or field type item; empty when they cannot be read.</summary>
-		private static IReadOnlyList<ContentStub> FieldTypeChildren(ContentRef parent)
+		internal static IReadOnlyList<ContentStub> FieldTypeChildren(ContentRef parent)
 		{
 			try
 			{
@@ -406,13 +406,13 @@ namespace Ixrovik
 		}
 
 		/// <summary>Whether the row is of the field type definition type.</summary>
-		private static bool IsFieldTypeRow(ContentStub row, string fieldTypeKey)
+		internal static bool IsFieldTypeRow(ContentStub row, string fieldTypeKey)
 		{
 			return fieldTypeKey != null && string.Equals(row?.Schema?.TypeKey, fieldTypeKey, StringComparison.Ordinal);
 		}
 
 		/// <summary>All descendants of the root, depth first.</summary>
-		private static IEnumerable<ContentStub> FieldTypeDescendants(ContentRef root)
+		internal static IEnumerable<ContentStub> FieldTypeDescendants(ContentRef root)
 		{
 			if (root == null)
 			{
