@@ -102,7 +102,7 @@ internal sealed class LinkedAccountEnds
             // a token.
             links = await vault.ListActiveAsync(
                     provider: null,
-                    subject: null,
+                    scope: null,
                     subjectId: subjectId,
                     CancellationToken.None)
                 .ConfigureAwait(false);
@@ -595,7 +595,7 @@ internal sealed class LinkedAccountEnds
         {
             IReadOnlyList<LinkedCmsTokenRecord> links = await vault.ListActiveAsync(
                     provider: link.Provider,
-                    subject: null,
+                    scope: null,
                     subjectId: link.SubjectId,
                     CancellationToken.None)
                 .ConfigureAwait(false);
