@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Routing;
 
 namespace Ixrovik.Server.Content;
 
-internal sealed record ShownItemsRequestItem(string Store, string ItemId, string Locale);
 /// <summary>
 /// Intervals defaults to null, so an answer built without it carries no intervals rather than an
 /// empty map.
