@@ -13,4 +13,7 @@ public sealed class CdaContentType
     public string? DisplayField { get; set; }
 
     public List<CdaContentTypeField> Fields { get; set; } = [];
+
+    /// <summary>The editor interface read for the type, where one was read.</summary>
+    public Cma.CmaEditorInterface? EditorInterface { get; set; }
 }

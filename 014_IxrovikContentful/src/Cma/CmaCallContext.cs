@@ -17,6 +17,9 @@ public sealed record CmaCallContext(ActingSubject Subject)
     /// <summary>Only the mount's credential may be used.</summary>
     public bool MountCredentialOnly { get; init; }
 
+    /// <summary>The read must reach Contentful, not be answered from an earlier answer.</summary>
+    public bool FreshRead { get; init; }
+
     /// <summary>A context that refuses any credential other than the person's own.</summary>
     public static CmaCallContext PersonOnly(ActingSubject person) => new(person) { PersonCredentialOnly = true };
 

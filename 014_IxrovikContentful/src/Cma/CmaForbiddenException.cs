@@ -6,6 +6,12 @@ namespace Ixrovik.Contentful.Cma;
 /// refused.</summary>
 public sealed class CmaForbiddenException : Exception
 {
+    public CmaForbiddenException(CredentialRef credential)
+        : base("CMA answered 403 AccessDenied: the credential cannot reach this resource.")
+    {
+        Credential = credential;
+    }
+
     /// <summary>The credential whose token was refused.</summary>
     public CredentialRef Credential { get; }
 }

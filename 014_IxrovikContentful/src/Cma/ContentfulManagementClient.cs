@@ -1963,7 +1963,7 @@ public sealed class ContentfulManagementClient :
         var total = collection["total"] is JsonValue totalValue && totalValue.TryGetValue<long>(out var counted)
             ? counted
             : (long)skip + snapshots.Length;
-        return new CmaEntrySnapshotPage(total, snapshots);
+        return new CmaEntrySnapshotPage(total, snapshots) { Skip = skip };
     }
 
     public async Task<CmaEntrySnapshot?> GetEntrySnapshotAsync(
