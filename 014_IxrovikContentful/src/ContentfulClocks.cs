@@ -28,7 +28,7 @@ internal static class ContentfulClocks
     {
         // A failing refresh alone withholds the snapshot even when it is young, whereas
         // AcknowledgementCovers ignores that flag.
-        if (origin?.Source == ContentfulValueSource.Snapshot
+        if (origin?.Source == ContentfulValueSource.Management
             && origin.AsOfUtc is { } asOf
             && !followFailed
             && Within(asOf, interval, nowUtc)
@@ -54,7 +54,7 @@ internal static class ContentfulClocks
     /// </summary>
     internal static bool AcknowledgementCovers(
         ContentfulValueProvenance? values, DateTimeOffset? behindSinceUtc, TimeSpan? interval, DateTimeOffset nowUtc)
-        => values?.Source == ContentfulValueSource.Snapshot
+        => values?.Source == ContentfulValueSource.Management
             && values.Origin == ContentfulValueOrigin.WriteAcknowledgement
             && values.AsOfUtc is { } acknowledgedAt
             && Within(acknowledgedAt, interval, nowUtc)

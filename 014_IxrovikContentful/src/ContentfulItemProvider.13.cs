@@ -444,7 +444,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 // An entry that cannot be read as visible is reported as a stale revision
                 // conflict, not as a refusal.
                 var current = await TryReadVisibleAsync(entryId, context, cancellationToken).ConfigureAwait(false)
-                    ?? throw new Ixrovik.Content.ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale, null);
+                    ?? throw new Ixrovik.Content.ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, null);
                 // An entry that was published or archived cannot go with its placement.
                 if (current.SysState?.PublishedVersion is not null
                     || current.SysState?.ArchivedVersion is not null)

@@ -134,7 +134,7 @@ internal sealed partial class ContentfulPageSlots
         // Either a matching revision or unchanged slot contents is enough. An owner that was saved
         // again without its slots changing can therefore still be put back.
         if (!SameState(read.Revision, left.Revision) && !SameCells(read.Slots, left))
-            throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale);
+            throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed);
         return read.Revision;
     }
 
@@ -307,7 +307,7 @@ internal sealed partial class ContentfulPageSlots
                     UnfencedBlockReason(block.Name));
             if (!SameState(block.Revision, fence))
                 throw new ContentRevisionConflictException(block.Revision,
-                    ContentRevisionConflictKind.Stale);
+                    ContentRevisionConflictKind.Changed);
         }
     }
 

@@ -120,7 +120,7 @@ internal static class ContentfulRevision
         // fails. A token carrying an incarnation therefore never passes against an entry that
         // reports none.
         if (string.Equals(incarnation, Incarnation(pair), StringComparison.Ordinal)) return;
-        throw new ContentRevisionConflictException(current: null, KindOf(incarnation, pair));
+        throw new ContentRevisionConflictException(currentRevision: null, KindOf(incarnation, pair));
     }
 
     /// <summary>Whether <paramref name="revision"/> names the entry <paramref name="pair"/> is — the read-path counterpart to <see cref="RequireIncarnation"/>.</summary>
@@ -139,7 +139,7 @@ internal static class ContentfulRevision
         // An undecodable token is still classed as Stale instead of Missing, because the entry it
         // is checked against exists.
         try { return KindOf(Decode(revision).Incarnation, pair); }
-        catch (ContentRevisionConflictException) { return ContentRevisionConflictKind.Stale; }
+        catch (ContentRevisionConflictException) { return ContentRevisionConflictKind.Changed; }
     }
 
     /// <summary>
@@ -184,8 +184,8 @@ internal static class ContentfulRevision
         // identity there is no evidence a different entry took its place, so re-reading is the
         // only sensible step.
         return current is null || string.Equals(incarnation, current, StringComparison.Ordinal)
-            ? ContentRevisionConflictKind.Stale
-            : ContentRevisionConflictKind.Recreated;
+            ? ContentRevisionConflictKind.Changed
+            : ContentRevisionConflictKind.Replaced;
     }
 
     /// <summary>
@@ -231,9 +231,9 @@ internal static class ContentfulRevision
 
     /// <summary>
     /// Classifies a compare-and-set loss against the live revision: the same cell at a different state, or a live revision that does not
-    /// decode, is <see cref="ContentRevisionConflictKind.Stale"/>; the same cell of a different incarnation is
-    /// <see cref="ContentRevisionConflictKind.Recreated"/>; anything else — an absent or unreadable quote, another slot — is
-    /// <see cref="ContentRevisionConflictKind.Missing"/>.
+    /// decode, is <see cref="ContentRevisionConflictKind.Changed"/>; the same cell of a different incarnation is
+    /// <see cref="ContentRevisionConflictKind.Replaced"/>; anything else — an absent or unreadable quote, another slot — is
+    /// <see cref="ContentRevisionConflictKind.NotIssuedForItem"/>.
     /// </summary>
     internal static ContentRevisionConflictKind ConflictKind(string? quoted, string current)
     {
@@ -241,22 +241,22 @@ internal static class ContentfulRevision
         // is checked before the quote because the quote's shape does not matter then.
         Token live;
         try { live = Decode(current); }
-        catch (ContentRevisionConflictException) { return ContentRevisionConflictKind.Stale; }
+        catch (ContentRevisionConflictException) { return ContentRevisionConflictKind.Changed; }
 
         // No quote short-circuits as Missing: the read path quotes whenever it has a token to give, and an absent one means the read
         // found no entry at all.
-        if (string.IsNullOrWhiteSpace(quoted)) return ContentRevisionConflictKind.Missing;
+        if (string.IsNullOrWhiteSpace(quoted)) return ContentRevisionConflictKind.NotIssuedForItem;
 
         try
         {
             var asked = Decode(quoted);
             return Names(asked, live.Store, live.Item, live.Entry, live.Locale, live.Version)
                 ? string.Equals(asked.Incarnation, live.Incarnation, StringComparison.Ordinal)
-                    ? ContentRevisionConflictKind.Stale
-                    : ContentRevisionConflictKind.Recreated
-                : ContentRevisionConflictKind.Missing;
+                    ? ContentRevisionConflictKind.Changed
+                    : ContentRevisionConflictKind.Replaced
+                : ContentRevisionConflictKind.NotIssuedForItem;
         }
-        catch (ContentRevisionConflictException) { return ContentRevisionConflictKind.Missing; }
+        catch (ContentRevisionConflictException) { return ContentRevisionConflictKind.NotIssuedForItem; }
     }
 
     /// <summary>
@@ -271,7 +271,7 @@ internal static class ContentfulRevision
         && string.Equals(token.Entry, entry, StringComparison.Ordinal)
         && string.Equals(token.Locale, locale, StringComparison.OrdinalIgnoreCase);
 
-    private static ContentRevisionConflictException NotIssued() => new(current: null, ContentRevisionConflictKind.Missing);
+    private static ContentRevisionConflictException NotIssued() => new(currentRevision: null, ContentRevisionConflictKind.NotIssuedForItem);
 
     private static Token Decode(string revision)
     {

@@ -20,6 +20,12 @@ public sealed record CmaCallContext(ActingSubject Subject)
     /// <summary>The read must reach Contentful, not be answered from an earlier answer.</summary>
     public bool FreshRead { get; init; }
 
+    /// <summary>
+    /// The form of this context a fencing read runs under: the state a version check rests on is
+    /// read fresh from Contentful.
+    /// </summary>
+    public CmaCallContext ForFencingRead() => this with { FreshRead = true };
+
     /// <summary>A context that refuses any credential other than the person's own.</summary>
     public static CmaCallContext PersonOnly(ActingSubject person) => new(person) { PersonCredentialOnly = true };
 

@@ -43,7 +43,7 @@ public sealed class ContentfulAccessAuthority
             return false;
         }
 
-        if (acting.Kind == ActingSubjectKind.Service)
+        if (acting.Kind == ActingSubjectKind.System)
         {
             return _mount.HasServiceCredential;
         }
@@ -78,6 +78,6 @@ public sealed class ContentfulAccessAuthority
         // Without a subject the mount's own declared acting subject answers; an anonymous
         // one is no principal.
         var declared = _mount.ActingSubject;
-        return declared is not null && declared.Kind != ActingSubjectKind.Anonymous ? declared : null;
+        return declared is not null && declared.Kind != ActingSubjectKind.Unknown ? declared : null;
     }
 }

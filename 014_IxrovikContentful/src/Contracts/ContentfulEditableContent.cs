@@ -525,7 +525,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Stale);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
         }
         var typeId = entry.ContentType.Sys.Id;
         if (items is not null)
@@ -536,7 +536,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         }
         return new MutationOutcome.Conflict(
             Revision(reference, entry.EntrySysId, current),
-            fence is null ? ContentRevisionConflictKind.Stale : ContentfulRevision.ConflictKindAgainst(fence, current));
+            fence is null ? ContentRevisionConflictKind.Changed : ContentfulRevision.ConflictKindAgainst(fence, current));
     }
 
     /// <summary>
@@ -640,7 +640,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
             var newer = _items.EditingViewAt(call, entry.EntrySysId, keptVersion);
             return (null, false, new MutationOutcome.Conflict(
                 newer is null ? null : Revision(reference, entry.EntrySysId, newer),
-                newer is null ? ContentRevisionConflictKind.Stale : ContentfulRevision.ConflictKindAgainst(expected.Value, newer)));
+                newer is null ? ContentRevisionConflictKind.Changed : ContentfulRevision.ConflictKindAgainst(expected.Value, newer)));
         }
         CmaEntry read;
         try
@@ -747,7 +747,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         catch (CmaVersionConflictException)
         {
             _items?.NoteGone(ContentfulResourceKind.Entry, entry.EntrySysId);
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Stale);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
         }
         catch (CmaForbiddenException ex)
         {

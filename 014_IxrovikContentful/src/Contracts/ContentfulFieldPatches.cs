@@ -2,13 +2,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Contentful.BulkImport.Assets;
 using Ixrovik.Contentful.Cda;
 using Ixrovik.Contentful.Mapping;
 using Ixrovik.Content;
 using Ixrovik.Contentful.Mapping.RichText;
 using Ixrovik.FieldSerializers;
-using Ixrovik.Layouts.Contracts;
 
 namespace Ixrovik.Contentful.Contracts;
 

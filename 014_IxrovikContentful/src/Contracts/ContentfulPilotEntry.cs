@@ -29,7 +29,7 @@ public sealed record ContentfulPilotEntry(Guid ItemId, string EntrySysId, CdaCon
 {
     /// <summary>The children answer: the carried answer, else the boolean.</summary>
     public ContentHasChildren Children =>
-        ChildrenAnswer ?? (HasChildren ? ContentHasChildren.Child : ContentHasChildren.Childless);
+        ChildrenAnswer ?? (HasChildren ? ContentHasChildren.Some : ContentHasChildren.None);
 
     /// <summary>The parent in the REQUESTER's tree, CTC.e4c3: the entry's own parent, else the
     /// migration root; an unplaced last entry sits at the delivery document's root — no parent.</summary>

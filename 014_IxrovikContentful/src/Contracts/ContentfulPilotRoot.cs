@@ -14,7 +14,7 @@ public sealed record ContentfulPilotRoot(
     ContentBrowseRootKind Kind,
     string? Place = null,
     bool HasChildren = false,
-    ContentBrowseRootShape BrowseShape = ContentBrowseRootShape.Items,
+    ContentBrowseRootShape BrowseShape = ContentBrowseRootShape.Hierarchy,
     bool CanQuery = false)
 {
 }

@@ -330,7 +330,7 @@ public sealed class ContentfulPublishing : IContentPublishing
         {
             fence = FenceOf(reference, entry.EntrySysId, expected);
             if (fence is null)
-                return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Stale);
+                return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed);
         }
 
         // The page goes together with its descendants, unless the request opts out of them, and with its own blocks.

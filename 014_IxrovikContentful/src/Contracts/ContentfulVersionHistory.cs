@@ -211,7 +211,7 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
 
         // A revision that cannot be the entry's is a stale conflict, and nothing is written.
         if (ContentfulRevision.VersionFor(expectedRevision.Value, ContentfulRevision.CoordinateOf(_editable.Exact(item)), resolved.Entry!.EntrySysId) is not { } stored)
-            return new VersionRestoreResult(new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Stale));
+            return new VersionRestoreResult(new MutationOutcome.Conflict(null, ContentRevisionConflictKind.Changed));
 
         // The snapshot is read before the draft is touched, so a refused or missing snapshot
         // writes nothing.

@@ -44,16 +44,16 @@ public static class ContentfulFieldValidations
         // token and the required token stays first.
         var values = tokens.Distinct(StringComparer.Ordinal).ToList();
         return new ContentFieldValidation(
-            Required: field.Required,
-            Pattern: pattern,
-            PatternMessage: pattern is null ? null : message,
-            AnyOf: null,
-            AllOf: values,
-            AssetFileType: null,
-            AssetMimeType: null,
-            AssetImageWidth: values,
-            AssetImageHeight: values,
-            AssetFileSize: values);
+            required: field.Required,
+            pattern: pattern,
+            message: pattern is null ? null : message,
+            validatorBar: null,
+            workflow: values,
+            validateButton: null,
+            quickActionBar: null,
+            runAtWorkflow: values,
+            runOnRequest: values,
+            runAtPublish: values);
     }
 
     // Only Symbol and Text fields carry a pattern, and only one whose language is the same in both dialects.

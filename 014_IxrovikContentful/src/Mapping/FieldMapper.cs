@@ -177,7 +177,7 @@ public static class FieldMapper
                     return value.GetString();
                 }
 
-                return CanonicalFieldValues.Format(dt.UtcDateTime, isoDateTime: true);
+                return CanonicalFieldValues.Format(dt.UtcDateTime, isUtc: true);
 
             case "Location":
                 if (!value.TryGetProperty("lat", out var lat) || !value.TryGetProperty("lon", out var lon))

@@ -31,7 +31,7 @@ using System.Text.Json;
    Mount = mount ?? throw new ArgumentNullException(nameof(mount));
    ArgumentNullException.ThrowIfNull(subject, nameof(subject));
 
-   if (subject.Kind != ActingSubjectKind.Service || accessMode != ContentfulReadAccessMode.ServiceGrant)
+   if (subject.Kind != ActingSubjectKind.System || accessMode != ContentfulReadAccessMode.ServiceGrant)
    {
     if (subject.Kind != ActingSubjectKind.Person || string.IsNullOrWhiteSpace(subject.SubjectId))
     {

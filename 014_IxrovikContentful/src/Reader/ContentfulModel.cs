@@ -42,7 +42,7 @@ public sealed class ContentfulModel
         this._types = types.ToImmutableDictionary(
             type => type.Id,
             StringComparer.Ordinal);
-        this.Locales = locales.ToArray().AsImmutableArray();
+        this.Locales = locales.ToImmutableArray();
         this.DefaultLocale = defaultLocale;
         this.EditorInterfaces = editorInterfaces is null
             ? null
@@ -51,7 +51,7 @@ public sealed class ContentfulModel
         this.ReadUtc = readUtc;
         this.LocaleDocuments = localeDocuments is null
             ? ImmutableArray<JsonObject>.Empty
-            : localeDocuments.ToArray().AsImmutableArray();
+            : localeDocuments.ToImmutableArray();
     }
 
     // The types in id order, for everything keyed by it.

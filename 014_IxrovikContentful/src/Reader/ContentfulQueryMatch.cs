@@ -14,7 +14,7 @@ internal static class ContentfulQueryMatch
 	{
 		var sys = document["sys"] as JsonObject;
 		// Any collection other than Entry is treated as Asset.
-		var collection = query.Collection == ContentfulReadCollection.Entry ? "Entry" : "Asset";
+		var collection = query.Collection == ContentfulResourceKind.Entry ? "Entry" : "Asset";
 
 		if (collection != Text(sys?["type"]))
 		{

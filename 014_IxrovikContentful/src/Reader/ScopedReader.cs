@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
-using Ixrovik.Contentful.Diagnostics;
 
 /// <summary>
 /// Bounds for the scoped reader, which reads exactly the resource documents requested and any explicit relationship closure.

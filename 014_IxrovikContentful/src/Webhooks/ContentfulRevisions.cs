@@ -58,7 +58,7 @@ internal static class ContentfulRevisions
         {
             // Each intermediate step's kind is Unknown since only the version number, not what
             // changed, is known.
-            steps.Add(new RevisionStep(Of(ordinal), RevisionStepKind.Unknown));
+            steps.Add(new RevisionStep(Of(ordinal), RevisionStepKind.Unstated));
         }
 
         return steps;
