@@ -226,7 +226,7 @@ public sealed class ContentfulMutations : IContentMutations
             return FromException(ContentOperation.Create, parentRef, thrown);
         }
 
-        if (outcome.Kind == ContentCreationOutcomeKind.Success && outcome.Receipt is { } receipt)
+        if (outcome.Kind == ContentCreationOutcomeKind.Acknowledged && outcome.Receipt is { } receipt)
         {
             // The mount acknowledged the creation under an identity other than the one sent. An
             // undo fenced on the requested identity could delete the wrong entry or nothing, so
