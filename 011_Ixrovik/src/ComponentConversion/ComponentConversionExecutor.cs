@@ -322,7 +322,7 @@ namespace Ixrovik.ComponentConversion
                         // KeptAfterRollback still hands every step to the conversion's undo.
                         rollback = ReplayResult.Untouched(context.Journal.Count, "the conversion ended before it could put the page back");
                     }
-                    else if (any && context.UnstatedContentSave && ex is ContentRevisionConflictException conflict && conflict.Kind == ContentRevisionConflictKind.Stale)
+                    else if (any && context.UnstatedContentSave && ex is ContentRevisionConflictException conflict && conflict.Kind == ContentRevisionConflictKind.Changed)
                     {
                         // The page may be exactly as this operation left it.
                         rollback = ReplayResult.Untouched(context.Journal.Count, UnstatedContentSaveReason);
@@ -606,7 +606,7 @@ namespace Ixrovik.ComponentConversion
 
             // The same test is repeated per language in EnsureVersion. Checking it here refuses
             // the plan before any write.
-            if (backend.Mutations == null || !backend.Capabilities.Supports(ContentOperation.CreateVersion))
+            if (backend.Mutations == null || !backend.Capabilities.Supports(ContentOperation.AddVersion))
             {
                 return "The store '" + backend.StoreId + "' does not declare version creation through its editing contract, so the new component cannot be written in more than one language; nothing was converted.";
             }
@@ -1518,7 +1518,7 @@ namespace Ixrovik.ComponentConversion
                 return row;
             }
 
-            if (backend.Mutations == null || !backend.Capabilities.Supports(ContentOperation.CreateVersion))
+            if (backend.Mutations == null || !backend.Capabilities.Supports(ContentOperation.AddVersion))
             {
                 context.Warnings.Add(language + ": the store does not declare version creation, so the new component was not written there.");
                 return null;
@@ -2291,7 +2291,7 @@ namespace Ixrovik.ComponentConversion
                                     composed.Restore(entry.CompositionReceipt);
                                 }
                             }
-                            catch (ContentRevisionConflictException conflict) when (!judged && ownSteps != null && conflict.Kind == ContentRevisionConflictKind.Stale)
+                            catch (ContentRevisionConflictException conflict) when (!judged && ownSteps != null && conflict.Kind == ContentRevisionConflictKind.Changed)
                             {
                                 // The page changed after the conversion's own
                                 // write: the step is restored where the change

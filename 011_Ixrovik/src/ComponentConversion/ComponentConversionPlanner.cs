@@ -114,7 +114,7 @@ namespace Ixrovik.ComponentConversion
 
         // ------------------------------------------------------------------ the plan
 
-        public async Task<ConversionPlan> BuildPlanAsync(ConversionPlanRequest request, ContentItemDescriptor page, string userName, CancellationToken cancellationToken)
+        public async Task<ConversionPlan> BuildPlanAsync(ConversionPlanRequest request, ContentItemDescriptor page, string userName, CancellationToken cancellationToken = default)
         {
             if (request == null || page == null || request.ComponentIds == null || request.ComponentIds.Count == 0)
                 throw new ConversionPlanException("Select at least one component to convert.");

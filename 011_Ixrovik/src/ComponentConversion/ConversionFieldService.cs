@@ -36,7 +36,7 @@ namespace Ixrovik.ComponentConversion
     /// values never count as source content.
     /// </summary>
     private static readonly ContentFieldListing OwnValuesListing =
-      new ContentFieldListing(ContentFieldInheritance.OwnValues, ContentFieldOrder.Authored, populate: false);
+      new ContentFieldListing(ContentFieldInheritance.OwnValuesOnly, ContentFieldOrder.OwnValuesFirst);
 
     private readonly IContentStores _stores;
 

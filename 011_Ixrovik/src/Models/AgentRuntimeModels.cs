@@ -145,7 +145,7 @@ namespace Ixrovik.Models
         {
             // Converts through ItemDescriptor.From so both wrapping constructors share one copy
             // path.
-            var descriptor = ItemDescriptor.From(item);
+            var descriptor = ItemDescriptors.From(item);
             CopyFrom(descriptor);
         }
 

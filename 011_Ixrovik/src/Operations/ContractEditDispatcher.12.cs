@@ -192,7 +192,7 @@ namespace Ixrovik.Operations {
             // Only the first page of referrers, up to PlacingPagesLimit, is read. A referrer
             // beyond that page is never checked for placements.
             try { answer = await backend.Browse.ReferrersAnswerAsync(target, Ixrovik.Content.Contracts.ContentLinkPageRequest.First(PlacingPagesLimit)).ConfigureAwait(false); } catch (System.Exception ex) when (ex is not System.OperationCanceledException) { answer = null; }
-            foreach (var row in answer?.Rows ?? System.Array.Empty<Ixrovik.Content.Contracts.ContentLinkRow>()) Add(Ixrovik.Content.Contracts.ContentLinkPaging.OtherEnd(row, Ixrovik.Content.Contracts.ContentLinkDirection.ReferencedBy));
+            foreach (var row in answer?.Rows ?? System.Array.Empty<Ixrovik.Content.Contracts.ContentLinkRow>()) Add(Ixrovik.Content.Contracts.ContentLinkPaging.OtherEnd(row, Ixrovik.Content.Contracts.ContentLinkDirection.Referrers));
             // Only the first PlacingPagesLimit referrers are sampled.
 
             return pages;

@@ -193,7 +193,7 @@ public static class ContractItemReads
     {
         ContentRef? reference = ReferenceFor(storeId, itemId, locale, out _, out IContentBrowse? browse);
         return reference is not null && browse is not null
-            ? await ContentLinkReads.ReadAsync(browse, reference, ContentLinkDirection.Outgoing,
+            ? await ContentLinkReads.ReadAsync(browse, reference, ContentLinkDirection.References,
                 MaxReferencesRead, cancellationToken).ConfigureAwait(false)
             : null;
     }

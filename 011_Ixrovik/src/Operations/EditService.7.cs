@@ -184,7 +184,7 @@ namespace Ixrovik.Operations
         {
             // A recorded target, when there is one, takes priority over MainItem's language,
             // version and database, so a replay reads exactly the coordinate first edited.
-            var recordedTarget = Ixrovik.Content.HistoryTargetCoordinates.ForPersistence(operation);
+            var recordedTarget = HistoryTargetCoordinates.ForPersistence(operation);
             if (recordedTarget == null)
             {
                 return ReadStoreItem(new ItemDescriptor(itemId, operation.MainItem.Language, operation.MainItem.Version)
@@ -235,7 +235,7 @@ namespace Ixrovik.Operations
                 new Ixrovik.Content.ContentItemAddress(item.StoreId, item.Id),
                 item.LanguageName,
                 item.Version);
-            var recorded = Ixrovik.Content.HistoryTargetCoordinates.ForPersistence(operation);
+            var recorded = HistoryTargetCoordinates.ForPersistence(operation);
             // The first execution records the target. Later replays must match it exactly, and a
             // changed target throws.
             if (recorded != null && !recorded.Equals(target))
@@ -245,7 +245,7 @@ namespace Ixrovik.Operations
             }
 
             operation.RecordedTargetCoordinate = target;
-            Ixrovik.Content.HistoryTargetCoordinates.ForPersistence(operation);
+            HistoryTargetCoordinates.ForPersistence(operation);
         }
 
         /// <summary>

@@ -1,28 +1,36 @@
+using System;
 using Ixrovik.Content;
 
-namespace Ixrovik.Operations;
-
-/// <summary>The item descriptors an edit operation records, taken from the items the content
-/// seam describes.</summary>
-public static class ItemDescriptors
+namespace Ixrovik.Operations
 {
-    /// <summary>The descriptor of one described item: its id, name, path, version, language and
-    /// store; <see langword="null"/> for no item.</summary>
-    public static ItemDescriptor? From(ContentItemDescriptor? item)
-    {
-        if (item is null)
-        {
-            return null;
-        }
+	/// <summary>
+	/// Builds and reads the editor's <see cref="ItemDescriptor"/> of a content item.
+	/// </summary>
+	public static class ItemDescriptors
+	{
+		/// <summary>
+		/// The descriptor of the item version: id, language and version, with its name, path and
+		/// store; null for a null item.
+		/// </summary>
+		public static ItemDescriptor From(ContentItemDescriptor item)
+		{
+			if (item == null)
+				return null;
+			return new ItemDescriptor(item.Id, item.LanguageName, item.Version)
+			{
+				Name = item.Name,
+				Path = item.Path,
+				Database = item.StoreId
+			};
+		}
 
-        return new ItemDescriptor
-        {
-            Id = item.Id.ToString(),
-            Name = item.Name,
-            Path = item.Path,
-            Version = item.Version,
-            Language = item.LanguageName,
-            Database = item.StoreId,
-        };
-    }
+		/// <summary>
+		/// The descriptor's id as a Guid; false when it has none or it is not a Guid.
+		/// </summary>
+		public static bool TryGetId(this ItemDescriptor descriptor, out Guid id)
+		{
+			id = Guid.Empty;
+			return descriptor?.Id != null && Guid.TryParse(descriptor.Id, out id);
+		}
+	}
 }

@@ -499,7 +499,7 @@ namespace Ixrovik.Operations
 
             try
             {
-                ContentLinkAnswer answer = await ReadOf(item, ContentLinkDirection.Outgoing, cancellationToken).ConfigureAwait(false);
+                ContentLinkAnswer answer = await ReadOf(item, ContentLinkDirection.References, cancellationToken).ConfigureAwait(false);
                 if (answer == null)
                     return referenceInfo;
 
@@ -564,7 +564,7 @@ namespace Ixrovik.Operations
         {
             var referenceInfo = new ProjectedItemReferenceInfo
             {
-                Item = ItemDescriptor.From(item)
+                Item = ItemDescriptors.From(item)
             };
 
             try
@@ -660,12 +660,12 @@ namespace Ixrovik.Operations
         {
             var referenceInfo = new ProjectedItemOutgoingReferenceInfo
             {
-                Item = ItemDescriptor.From(item)
+                Item = ItemDescriptors.From(item)
             };
 
             try
             {
-                ContentLinkAnswer answer = await ReadOf(item, ContentLinkDirection.Outgoing, cancellationToken).ConfigureAwait(false);
+                ContentLinkAnswer answer = await ReadOf(item, ContentLinkDirection.References, cancellationToken).ConfigureAwait(false);
                 if (answer == null)
                     return referenceInfo;
 
@@ -753,7 +753,7 @@ namespace Ixrovik.Operations
         /// <summary>The item's descriptor without its database.</summary>
         private static ItemDescriptor ToIdentityDescriptor(Content.ContentItemDescriptor item)
         {
-            ItemDescriptor descriptor = ItemDescriptor.From(item);
+            ItemDescriptor descriptor = ItemDescriptors.From(item);
             // The database is cleared so the non-projected answers identify the item without
             // naming its store.
             descriptor.Database = null;

@@ -153,7 +153,7 @@ namespace Ixrovik.Operations
                 // already recorded.
                 int persisted = _history.AddEditOperationsOnce(rows);
 
-                result.History = persisted > 0 ? OutsideHistoryOutcome.Recorded : OutsideHistoryOutcome.AlreadyPresent;
+                result.History = persisted > 0 ? OutsideHistoryOutcome.Written : OutsideHistoryOutcome.AlreadyPresent;
             }
             catch (SqlException duplicate) when (duplicate.Number is 2627 or 2601)
             {

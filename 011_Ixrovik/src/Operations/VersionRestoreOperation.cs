@@ -95,7 +95,7 @@ public class VersionRestoreOperation : EditOperation, IPromoteItemId
 			throw new ArgumentException("Only a restore that succeeded is recorded.", nameof(restored));
 		}
 
-		var main = ItemDescriptor.From(item);
+		var main = ItemDescriptors.From(item);
 		// The title uses the display name, then the name, then the id in "D" format when both are
 		// blank.
 		var name = string.IsNullOrWhiteSpace(item.DisplayName) ? item.Name : item.DisplayName;

@@ -30,7 +30,7 @@ public sealed class ConfiguredEffectivePublicSites : IEffectivePublicSites
         var configuredSites = _registry.GetEntries()
             .Select(entry => (Entry: entry, Source: "public-site-connection-string"))
             .Concat(_store.GetEntries()
-                .Select(entry => ((PublicSiteEntry)entry, Source: "public-site-settings-item")));
+                .Select(entry => (Entry: (PublicSiteEntry)entry, Source: "public-site-settings-item")));
 
         var result = new List<EffectivePublicSiteDto>();
         foreach (var site in configuredSites
