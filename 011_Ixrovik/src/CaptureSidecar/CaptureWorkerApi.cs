@@ -66,7 +66,7 @@ namespace Ixrovik.CaptureSidecar
             _service = service ?? throw new ArgumentNullException(nameof(service));
             _utcNow = utcNow ?? (() => DateTime.UtcNow);
             _bridgeScript = bridgeScript ?? (() =>
-                Web.Mvc.StaticApplicationZipFileProvider.TryReadEmbeddedBridge(out var script) ? script : null);
+                StaticApplicationZipFileProvider.TryReadEmbeddedBridge(out var script) ? script : null);
         }
 
         /// <summary>
