@@ -1,0 +1,37 @@
+using Newtonsoft.Json;
+
+namespace Ixrovik.Reviews
+{
+    /// <summary>
+    /// Notification payload for feedback left as a comment on an item; the JsonProperty names fix the camelCase keys the notification target rules read.
+    /// </summary>
+    public class ItemFeedbackCommentNotificationContext
+    {
+        [JsonProperty("targetType")]
+        public string TargetType { get; set; }
+
+        [JsonProperty("contextStoreId")]
+        public string ContextStoreId { get; set; }
+
+        [JsonProperty("targetId")]
+        public string TargetId { get; set; }
+
+        [JsonProperty("itemId")]
+        public string ItemId { get; set; }
+
+        [JsonProperty("itemPath")]
+        public string ItemPath { get; set; }
+
+        [JsonProperty("language")]
+        public string Language { get; set; }
+
+        [JsonProperty("version")]
+        public int? Version { get; set; }
+
+        [JsonProperty("feedbackType")]
+        public string FeedbackType { get; set; }
+
+        [JsonProperty("commentId")]
+        public string CommentId { get; set; }
+    }
+}
