@@ -1,9 +1,6 @@
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Content.Localization;
 using Ixrovik.Content.Security;
-using Ixrovik.Content.Service;
-using Ixrovik.Data;
 using Ixrovik.Extensions;
 using Ixrovik.Extensions.Comments;
 using Ixrovik.Notifications;

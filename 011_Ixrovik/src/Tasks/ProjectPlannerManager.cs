@@ -5,7 +5,6 @@ using Ixrovik.Ai;
 using Ixrovik.Models;
 using Ixrovik.Security;
 using Ixrovik.Triggers;
-using Ixrovik.Web.Mvc.ActionHandling;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

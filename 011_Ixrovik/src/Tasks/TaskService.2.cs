@@ -1,17 +1,10 @@
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Ixrovik.Ai;
-using Ixrovik.Ai.OpenAi;
-using Ixrovik.DataObjects;
-using Ixrovik.Editor.Services;
-using Ixrovik.Members;
 using Ixrovik.Models;
-using Ixrovik.Server.Constants;
 using Ixrovik.Services;
 using Ixrovik.Users;
-using Ixrovik.Users.DataObjects;
 using Ixrovik.Utils;
-using Ixrovik.Websockets;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,6 @@ using Ixrovik.Agents;
 using Ixrovik.Ai;
 using Ixrovik.Models;
 using Ixrovik.Notifications;
-using Ixrovik.Server.Web.Mvc.ViewModels.Planner;
 using Ixrovik.Services;
 using Ixrovik.Triggers;
 using Ixrovik.Users;
