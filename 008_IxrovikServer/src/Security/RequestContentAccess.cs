@@ -95,7 +95,7 @@ internal sealed class RequestContentAccess : IContentAccess
 
         // requireExplicitVersion makes the pinned version part of the address; a null reference
         // means the address did not resolve and is a denial.
-        var reference = AccessRefs.ForRead(_stores, storeId, itemId, locale, version, requireExplicitVersion: true);
+        var reference = AccessRefs.ForRead(_stores, storeId, itemId, locale, version, defaultForBlankLocale: false);
 
         return reference is not null && MayRead(reference, subject);
     }
@@ -111,7 +111,7 @@ internal sealed class RequestContentAccess : IContentAccess
             return false;
         }
 
-        var reference = AccessRefs.ForRead(_stores, storeId, itemId, locale, version, requireExplicitVersion: true);
+        var reference = AccessRefs.ForRead(_stores, storeId, itemId, locale, version, defaultForBlankLocale: false);
 
         // Both checks must pass; the locale check is skipped when the item read is already
         // refused.
@@ -139,7 +139,7 @@ internal sealed class RequestContentAccess : IContentAccess
 
         // A fetched item carries its own version, so no explicit pin is demanded here, unlike the
         // pinned overloads.
-        var reference = AccessRefs.ForRead(_stores, item.StoreId, item.Id, item.LanguageName, item.Version, requireExplicitVersion: false);
+        var reference = AccessRefs.ForRead(_stores, item.StoreId, item.Id, item.LanguageName, item.Version, defaultForBlankLocale: false);
 
         return reference is not null && MayRead(reference, subject);
     }
@@ -160,7 +160,7 @@ internal sealed class RequestContentAccess : IContentAccess
             return false;
         }
 
-        var reference = AccessRefs.ForRead(_stores, item.StoreId, item.Id, item.LanguageName, item.Version, requireExplicitVersion: false);
+        var reference = AccessRefs.ForRead(_stores, item.StoreId, item.Id, item.LanguageName, item.Version, defaultForBlankLocale: false);
 
         return reference is not null
             && MayRead(reference, subject)
@@ -316,7 +316,7 @@ internal sealed class RequestContentAccess : IContentAccess
     private bool HasAuthorizedRegistration(ContentStoreRegistration registration)
     {
         // Only a humanoid actor with a non-blank subject id can hold an authorized registration.
-        if (_actor.Kind != ActingSubjectKind.Humanoid || string.IsNullOrWhiteSpace(_actor.SubjectId))
+        if (_actor.Kind != ActingSubjectKind.Person || string.IsNullOrWhiteSpace(_actor.SubjectId))
         {
             return false;
         }
