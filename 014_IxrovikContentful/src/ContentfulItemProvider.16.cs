@@ -301,7 +301,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         internal ContentfulCellState State { get; init; } = ContentfulCellState.Links;
 
         /// <summary>Where the shown links are literally written.</summary>
-        internal FieldValueOrigin Origin { get; init; } = FieldValueOrigin.Local;
+        internal FieldValueOrigin Origin { get; init; } = FieldValueOrigin.Own;
 
         internal string? OriginLocale { get; init; }
 
@@ -326,7 +326,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         /// Any origin other than Local means the shown links come from elsewhere rather than being
         /// written on this cell.
         /// </summary>
-        internal bool Inherits => Origin != FieldValueOrigin.Local;
+        internal bool Inherits => Origin != FieldValueOrigin.Own;
     }
 
     internal sealed partial record ContentfulSlotLayoutRead(

@@ -159,7 +159,7 @@ public sealed partial class ContentfulItemProvider :
                 // later checks treat legacy preimages separately.
                 decoded = new DecodedSlotPreimage(true, null, [.. v1.Cells.Select(cell => new SlotPreimageCell(
                     cell.Key, false, cell.Value is not null and not JsonArray, v1.Locale, cell.Value is not null,
-                    cell.Value, string.Empty, FieldValueOrigin.Authored, null, null, null, null, null))]);
+                    cell.Value, string.Empty, FieldValueOrigin.Own, null, null, null, null, null))]);
             }
             else
             {

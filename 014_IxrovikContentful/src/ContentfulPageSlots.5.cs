@@ -377,7 +377,7 @@ internal sealed partial class ContentfulPageSlots
         CdaContentTypeField Field,
         string Key,
         IReadOnlyList<GuidContainer> Ids,
-        FieldValueOrigin Origin = FieldValueOrigin.OwnHeader,
+        FieldValueOrigin Origin = FieldValueOrigin.Own,
         string? OriginLocale = null,
         ContentfulCellState State = ContentfulCellState.Links);
 }

@@ -81,7 +81,7 @@ internal sealed partial class ContentfulPageSlots
                 Source: new CompositionSlotField(EntryRef(slot.Owner.Id), ContentfulIds.TemplateField(slot.Owner.Type.Sys.Id, slot.Field.Id)),
                 Shared: !slot.Field.Localized,
                 Origin: slot.Origin,
-                OriginLocale: slot.Origin == FieldValueOrigin.Fallback ? slot.OriginLocale : null);
+                OriginLocale: slot.Origin == FieldValueOrigin.OtherLocale ? slot.OriginLocale : null);
         })];
     }
 
@@ -96,7 +96,7 @@ internal sealed partial class ContentfulPageSlots
                 // Cells are matched to fields by exact, case-sensitive field id; a field with no
                 // cell is shown empty with the Missing state.
                 var cell = pageCells.FirstOrDefault(candidate => string.Equals(candidate.Field.Id, field.Id, StringComparison.Ordinal));
-                slots.Add(new ViewSlot(page, field, SlotModel.PlaceholderKeyFor(field, _options), cell?.Ids ?? [], cell?.Origin ?? FieldValueOrigin.Unrecorded, cell?.OriginLocale, cell?.State ?? ContentfulCellState.Missing));
+                slots.Add(new ViewSlot(page, field, SlotModel.PlaceholderKeyFor(field, _options), cell?.Ids ?? [], cell?.Origin ?? FieldValueOrigin.None, cell?.OriginLocale, cell?.State ?? ContentfulCellState.Missing));
             }
             else
             {
@@ -351,7 +351,7 @@ internal sealed partial class ContentfulPageSlots
         var cell = ResolveSlotCell(owner, field);
         return cell != null
             ? new ViewSlot(owner, field, key, [.. cell.SysIds.Select(ContentfulIds.Entry)], cell.Origin, cell.OriginLocale, cell.State)
-            : new ViewSlot(owner, field, key, [], FieldValueOrigin.Unrecorded, null, ContentfulCellState.Missing);
+            : new ViewSlot(owner, field, key, [], FieldValueOrigin.None, null, ContentfulCellState.Missing);
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ internal sealed record ContentfulResolvedCell(
     /// <summary>
     /// Null for own values so callers only see a locale when the value came through fallback.
     /// </summary>
-    internal string? OriginLocale => Origin == FieldValueOrigin.Fallback ? Locale : null;
+    internal string? OriginLocale => Origin == FieldValueOrigin.OtherLocale ? Locale : null;
 }
 
 internal static class ContentfulSlotCells
@@ -132,7 +132,7 @@ internal static class ContentfulSlotCells
             // Case-insensitive so "en-US" and "en-us" both count as the field's own locale.
             var origin = string.Equals(locale, cellLocale, StringComparison.OrdinalIgnoreCase)
                     ? FieldValueOrigin.Own
-                    : FieldValueOrigin.Fallback;
+                    : FieldValueOrigin.OtherLocale;
             return new ContentfulResolvedCell(
                     field,
                     cellLocale,

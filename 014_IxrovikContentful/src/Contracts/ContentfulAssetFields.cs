@@ -115,7 +115,7 @@ public static class ContentfulAssetFields
                 row.StoredOrder,
                 options.IncludeNativeValues ? ContentfulBrowseValues.NativeOf(stored) : null,
                 null,
-                options.IncludeValueOrigins ? (Holds(stored) ? FieldValueOrigin.StoredValue : FieldValueOrigin.DefinitionDefault) : null,
+                options.IncludeValueOrigins ? (Holds(stored) ? FieldValueOrigin.Own : FieldValueOrigin.TypeDefault) : null,
                 null));
         }
 
@@ -137,7 +137,7 @@ public static class ContentfulAssetFields
             null,
             options.IncludeNativeValues && present ? pinned.GetRawText() : null,
             present ? reference : null,
-            options.IncludeValueOrigins ? (present ? FieldValueOrigin.StoredValue : FieldValueOrigin.DefinitionDefault) : null,
+            options.IncludeValueOrigins ? (present ? FieldValueOrigin.Own : FieldValueOrigin.TypeDefault) : null,
             null));
         return rows;
     }

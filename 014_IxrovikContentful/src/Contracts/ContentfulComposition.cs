@@ -132,7 +132,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
             if (!source.Page.ItemId.Equals(request.Page.ItemId) && !_access.MayRead(source.Page))
             {
                 return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-                    RejectionKind.Forbidden, "You may not read the page the components were copied from; nothing was pasted."));
+                    RejectionKind.Authorization, "You may not read the page the components were copied from; nothing was pasted."));
             }
         }
 
@@ -379,12 +379,12 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
         // refusal and learns nothing about edit rights.
         if (!_access.MayRead(page))
         {
-            return new MutationOutcome.Rejected(RejectionKind.Forbidden, "You may not read this page.");
+            return new MutationOutcome.Rejected(RejectionKind.Authorization, "You may not read this page.");
         }
 
         if (!_access.MayEdit(page))
         {
-            return new MutationOutcome.Rejected(RejectionKind.Forbidden, "You may not change this page's composition.");
+            return new MutationOutcome.Rejected(RejectionKind.Authorization, "You may not change this page's composition.");
         }
 
         // The page factory may return null for a page that is not composed here. That case is
@@ -393,7 +393,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
 
         if (composed is null)
         {
-            return new MutationOutcome.Rejected(RejectionKind.NotFound, "This page is not composed on this mount.");
+            return new MutationOutcome.Rejected(RejectionKind.Applicability, "This page is not composed on this mount.");
         }
 
         try
@@ -492,26 +492,26 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
         catch (ContentRevisionRequiredException required)
         {
             // The write required a revision the request did not assert.
-            return new MutationOutcome.Rejected(RejectionKind.Precondition, required.Message);
+            return new MutationOutcome.Rejected(RejectionKind.Applicability, required.Message);
         }
         catch (ContentReadOnlyException readOnly)
         {
             // A read-only backend is reported as forbidden, the same as a refused edit check.
-            return new MutationOutcome.Rejected(RejectionKind.Forbidden, readOnly.Message);
+            return new MutationOutcome.Rejected(RejectionKind.Authorization, readOnly.Message);
         }
         catch (ContentWriteUnavailableException unavailable)
         {
             // A write that cannot be made here is reported as not found, matching unsupported
             // refusals.
-            return new MutationOutcome.Rejected(RejectionKind.NotFound, unavailable.Message);
+            return new MutationOutcome.Rejected(RejectionKind.Applicability, unavailable.Message);
         }
         catch (ContentOperationRefusedException refusal)
         {
             // An unsupported request is reported apart from plain invalid input.
             return new MutationOutcome.Rejected(
                 refusal.Reason is ContentOperationRefusalReason.ProviderUnsupported
-                    ? RejectionKind.NotFound
-                    : RejectionKind.Invalid,
+                    ? RejectionKind.Applicability
+                    : RejectionKind.Validation,
                 refusal.Message);
         }
     }
@@ -600,7 +600,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
             ? value
             : throw new ArgumentException("A backend and its store name themselves.", argument);
 
-    private static MutationOutcome Reject(string message) => new MutationOutcome.Rejected(RejectionKind.Invalid, message);
+    private static MutationOutcome Reject(string message) => new MutationOutcome.Rejected(RejectionKind.Validation, message);
 
     private static Task<MutationOutcome> Rejected(string message) => Task.FromResult<MutationOutcome>(Reject(message));
 

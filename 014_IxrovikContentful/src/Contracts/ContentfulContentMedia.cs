@@ -100,20 +100,20 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (!TakesReplace)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Unsupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "This mount replaces no asset binary.");
         }
 
         if (!StringComparer.Ordinal.Equals(medium.StoreId, _entries.StoreId))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid, "The medium is not of this store.");
+                MutationOutcome.RejectionKind.Validation, "The medium is not of this store.");
         }
 
         if (ContentLocales.IsInvariant(medium))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid,
+                MutationOutcome.RejectionKind.Validation,
                 "A Contentful space has no unnamed (invariant) language.");
         }
 
@@ -121,7 +121,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (asset is null)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid,
+                MutationOutcome.RejectionKind.Validation,
                 "The coordinate is not an asset of this store.");
         }
 
@@ -130,14 +130,14 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (string.IsNullOrEmpty(asset.Url))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid,
+                MutationOutcome.RejectionKind.Validation,
                 "The asset has no processed binary to replace yet.");
         }
 
         if (!_access.MayEdit(medium, subject: null))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "The acting subject may not edit this asset.");
         }
 
@@ -166,12 +166,12 @@ public sealed class ContentfulContentMedia : IContentMedia
         catch (ContentOperationRefusedException refused)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.AccessDenied, refused.Message);
+                MutationOutcome.RejectionKind.Authorization, refused.Message);
         }
         catch (ContentWriteException denied)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid, denied.Message);
+                MutationOutcome.RejectionKind.Validation, denied.Message);
         }
 
         // The written reference always uses the store's default locale and the unversioned
@@ -234,7 +234,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         {
             // Nothing was written, so it is a refusal for the caller to retry or correct.
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid, exactOutcome.Message);
+                MutationOutcome.RejectionKind.Validation, exactOutcome.Message);
         }
         catch (MediaRemoteWriteException seen) when (seen.Outcome == MediaRemoteOutcome.Uncertain)
         {
@@ -263,7 +263,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         catch (ContentWriteException deterministic) when (deterministic is not MediaRemoteWriteException)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid, deterministic.Message);
+                MutationOutcome.RejectionKind.Validation, deterministic.Message);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -272,7 +272,7 @@ public sealed class ContentfulContentMedia : IContentMedia
             if (!dispatched || ex is InvalidOperationException or NotSupportedException)
             {
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Invalid, ex.Message);
+                    MutationOutcome.RejectionKind.Validation, ex.Message);
             }
 
             return new MutationOutcome.Uncertain(
@@ -296,14 +296,14 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (!TakesUploads)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Unsupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "This mount serves its assets read-only and takes no upload.");
         }
 
         if (!StringComparer.Ordinal.Equals(request.StoreId, _entries.StoreId))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid, "The upload is not for this store.");
+                MutationOutcome.RejectionKind.Validation, "The upload is not for this store.");
         }
 
         // The space places no folder and names no container; the mount is the medium's home, and a
@@ -311,7 +311,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (request.Folder is not null)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Unsupported, FolderRefusal);
+                MutationOutcome.RejectionKind.Applicability, FolderRefusal);
         }
 
         // A mount with no asset collection has nowhere to put one; creating the collection is not
@@ -320,7 +320,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (root is null)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid,
+                MutationOutcome.RejectionKind.Validation,
                 "This store holds no asset collection to upload into.");
         }
 
@@ -330,7 +330,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (!_access.MayRead(owner, subject: null))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "The acting subject does not reach this mount.");
         }
 
@@ -345,12 +345,12 @@ public sealed class ContentfulContentMedia : IContentMedia
         catch (ContentOperationRefusedException refused)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.AccessDenied, refused.Message);
+                MutationOutcome.RejectionKind.Authorization, refused.Message);
         }
         catch (ContentWriteException denied)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid, denied.Message);
+                MutationOutcome.RejectionKind.Validation, denied.Message);
         }
 
         // The outcome's id is minted before the write, because the provider needs it before the
@@ -450,8 +450,8 @@ public sealed class ContentfulContentMedia : IContentMedia
             return new MutationOutcome.Rejected(
                 // A refusal the exception carries as the operation's own refusal.
                 refused.InnerException is ContentOperationRefusedException
-                    ? MutationOutcome.RejectionKind.AccessDenied
-                    : MutationOutcome.RejectionKind.Invalid,
+                    ? MutationOutcome.RejectionKind.Authorization
+                    : MutationOutcome.RejectionKind.Validation,
                 refused.Message);
         }
         catch (MediaRemoteWriteException seen) when (seen.Outcome == MediaRemoteOutcome.Uncertain)
@@ -483,7 +483,7 @@ public sealed class ContentfulContentMedia : IContentMedia
             if (!rowCreated)
             {
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Invalid, ex.Message);
+                    MutationOutcome.RejectionKind.Validation, ex.Message);
             }
 
             return new MutationOutcome.Uncertain(
@@ -825,20 +825,20 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (!TakesDelete)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Unsupported,
+                MutationOutcome.RejectionKind.Applicability,
                 "This mount deletes no asset.");
         }
 
         if (!StringComparer.Ordinal.Equals(medium.StoreId, _entries.StoreId))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid, "The medium is not of this store.");
+                MutationOutcome.RejectionKind.Validation, "The medium is not of this store.");
         }
 
         if (ContentLocales.IsInvariant(medium))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid,
+                MutationOutcome.RejectionKind.Validation,
                 "A Contentful space has no unnamed (invariant) language.");
         }
 
@@ -846,14 +846,14 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (asset is null)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid,
+                MutationOutcome.RejectionKind.Validation,
                 "The coordinate is not an asset of this store; an entry is deleted through the structural face.");
         }
 
         if (!_access.MayEdit(medium, subject: null))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "The acting subject may not delete this asset.");
         }
 
@@ -862,7 +862,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (expected is not null && Mount.Read(provider => provider.HasMediaWriteInProgress(medium.ItemId)))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid, StillProcessingRefusal);
+                MutationOutcome.RejectionKind.Validation, StillProcessingRefusal);
         }
 
         // The observed version, read before the fenced delete.
@@ -898,14 +898,14 @@ public sealed class ContentfulContentMedia : IContentMedia
         catch (ContentOperationRefusedException refused)
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.AccessDenied, refused.Message);
+                MutationOutcome.RejectionKind.Authorization, refused.Message);
         }
         catch (Exception deterministic) when (deterministic is ContentWriteException
             or InvalidOperationException or NotSupportedException)
         {
             // A deterministic refusal: no delete was attempted.
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Invalid, deterministic.Message);
+                MutationOutcome.RejectionKind.Validation, deterministic.Message);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

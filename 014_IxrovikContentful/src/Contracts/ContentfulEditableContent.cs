@@ -273,12 +273,12 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         // Every field value in a Contentful space is keyed by a language, so an invariant
         // coordinate can never be written.
         if (ContentLocales.IsInvariant(reference))
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.InvalidPatch,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Structural,
                 "A Contentful space has no unnamed (invariant) language to write in.");
         // A moving selector (one not pinned to a version) cannot fence a write. The caller must
         // save against the exact coordinate a view returned.
         if (reference.IsMoving)
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.InvalidPatch,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Structural,
                 "A write names an exact coordinate; reload and save against the selector the view answered with.");
         // Entries are resolved first. Only a coordinate that is not an entry of this space is
         // tried as an asset.
@@ -287,21 +287,21 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         {
             var asset = ResolveAsset(reference);
             return asset is null
-                ? new MutationOutcome.Rejected(MutationOutcome.RejectionKind.InvalidPatch, "This coordinate is not a Contentful entry on the pilot path.")
+                ? new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Structural, "This coordinate is not a Contentful entry on the pilot path.")
                 : await SaveAssetAsync(reference, asset, patch, expected, cancellationToken).ConfigureAwait(false);
         }
         if (!_access.MayEdit(reference))
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.CredentialRejected, "This account may not edit this entry.");
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, "This account may not edit this entry.");
         var parentLink = ContentfulPlacement.ParentLinkOf(entry.ContentType, _entries.ParentLinkField);
         // Parent and owner links are never changed through a field save. Any patch that touches
         // either field is rejected before the space is read.
         if (parentLink is not null && patch.TouchedFields.Contains(parentLink.Id, StringComparer.Ordinal))
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.ValidationFailed,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation,
                 ContentParentLink.SaveRefusal(parentLink.Id),
                 new[] { new FieldRejection(parentLink.Id, ContentParentLink.SaveRefusal(parentLink.Id)) });
         var ownerLink = ContentfulOwnership.OwnerLinkOf(entry.ContentType, _entries.OwnerLinkField);
         if (ownerLink is not null && patch.TouchedFields.Contains(ownerLink.Id, StringComparer.Ordinal))
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.ValidationFailed,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation,
                 ContentOwnerLink.SaveRefusal(ownerLink.Id),
                 new[] { new FieldRejection(ownerLink.Id, ContentOwnerLink.SaveRefusal(ownerLink.Id)) });
         var coordinate = ContentfulRevision.CoordinateOf(Exact(reference));
@@ -463,10 +463,10 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         // A value shown from a fallback language counts as a fallback. A value the entry holds, or
         // an explicit JSON null, counts as stored. Anything else counts as absent.
         var origin = fellBack
-            ? FieldValueOrigin.LocaleFallback
+            ? FieldValueOrigin.OtherLocale
             : ContentfulBrowseValues.Holds(value) || value.ValueKind == JsonValueKind.Null
-                ? FieldValueOrigin.Stored
-                : FieldValueOrigin.Absent;
+                ? FieldValueOrigin.Own
+                : FieldValueOrigin.None;
         return new FieldValue(
             row.Name,
             row.Kind,
@@ -555,17 +555,17 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         ArgumentNullException.ThrowIfNull(expected);
         ArgumentNullException.ThrowIfNull(plan);
         if (ContentLocales.IsInvariant(reference))
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.InvalidPatch,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Structural,
                 "A Contentful space has no unnamed (invariant) language to write in.");
         if (reference.IsMoving)
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.InvalidPatch,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Structural,
                 "A write names an exact coordinate; reload and restore against the selector the view answered with.");
         var entry = await ResolveAsync(reference, cancellationToken).ConfigureAwait(false);
         if (entry is null)
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.InvalidPatch,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Structural,
                 "This coordinate is not an entry of this Contentful space, so it keeps no versions here.");
         if (!_access.MayEdit(reference))
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.CredentialRejected, "This account may not edit this entry.");
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, "This account may not edit this entry.");
         var coordinate = ContentfulRevision.CoordinateOf(Exact(reference));
         int expectedVersion;
         if (ContentfulRevision.VersionFor(expected.Value, coordinate, entry.EntrySysId) is { } expectedIncarnationVersion)
@@ -652,12 +652,12 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
             // A rejected credential forgets everything kept for this acting call, so nothing read
             // under it is served again.
             _items?.Forget(call);
-            return (null, false, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.CredentialRejected,
+            return (null, false, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization,
                 "The management credential was rejected; reconnect the Contentful account."));
         }
         catch (ContentOperationRefusedException ex)
         {
-            return (null, false, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.CredentialRejected, ex.Message));
+            return (null, false, new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, ex.Message));
         }
         // The fresh read is kept as the editing view even when it then fails the fence, so a
         // reload can reuse it.
@@ -751,7 +751,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         }
         catch (CmaForbiddenException ex)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.CredentialRejected, ex.Message);
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, ex.Message);
         }
         catch (Exception ex) when ((ex is TimeoutException or TaskCanceledException) && !cancellationToken.IsCancellationRequested)
         {

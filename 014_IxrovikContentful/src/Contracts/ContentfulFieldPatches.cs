@@ -70,7 +70,7 @@ internal sealed class ContentfulFieldPatches
             if (canonical.IsCovered && !canonical.Value.CanWrite)
             {
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Unrepresentable,
+                    MutationOutcome.RejectionKind.Structural,
                     $"'{name}' holds a value this editor cannot represent, so it was not rewritten.",
                     new[] { new FieldRejection(name, canonical.Value.ReadOnlyReason) });
             }
@@ -85,7 +85,7 @@ internal sealed class ContentfulFieldPatches
             catch (RichTextNotRepresentableException ex)
             {
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Unrepresentable,
+                    MutationOutcome.RejectionKind.Structural,
                     ex.Message,
                     new[] { new FieldRejection(name, ex.Message) });
             }

@@ -172,16 +172,16 @@ public sealed class ContentfulMutations : IContentMutations
         var parentRef = request.Parent;
         if (!string.Equals(parentRef.StoreId, _storeId, StringComparison.Ordinal))
             return Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 $"This backend owns {_storeId} and was handed {parentRef.StoreId}.");
         if (parentRef.IsMoving)
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "A creation names the exact parent coordinate; a moving selector is a lookup request.");
 
         // First values are written by the save that follows the creation, not with it.
         if (request.InitialContent is { TouchedFields.Count: > 0 })
-            return Rejected(MutationOutcome.RejectionKind.ConstraintFailed, InitialContentUnsupportedReason);
+            return Rejected(MutationOutcome.RejectionKind.Validation, InitialContentUnsupportedReason);
 
         // The key names a content type; the template is what it was derived from.
         var templateId = ContentfulIds.Template(request.TypeKey);
@@ -193,19 +193,19 @@ public sealed class ContentfulMutations : IContentMutations
             request.TypeKey, StringComparison.Ordinal));
         if (!templateExists)
             return Rejected(
-                MutationOutcome.RejectionKind.Halted,
+                MutationOutcome.RejectionKind.Applicability,
                 $"The type key is not one this store issued: {request.TypeKey}");
 
         if (!ContentCreationGate.Admits(_access, request))
             return Rejected(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "This subject may not create content here.");
 
         // Create never overwrites: a requested identity already in this store is refused
         // before it is spent.
         if (request.RequestedItemId is { } requested && _mount.Read(provider => provider.HoldsIdentity(requested)))
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "This store already holds an item with the requested identity; nothing was written.");
 
         var parent = Exact(parentRef);
@@ -301,7 +301,7 @@ public sealed class ContentfulMutations : IContentMutations
         if (!ContentfulStructuralPayload.TryReadCreation(receipt.ReplayPayload, out var createdId) ||
             createdId != touched.ItemId)
             return Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 "This receipt carries no creation this backend can reverse.");
 
         // The receipt's new revision is preferred, and the undo token is the fallback. With
@@ -309,7 +309,7 @@ public sealed class ContentfulMutations : IContentMutations
         var revision = receipt.NewRevision?.Value ?? (receipt.Undo as UndoAvailability.Available)?.Token;
         if (string.IsNullOrWhiteSpace(revision))
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "This creation carries no revision to fence its reversal on.");
 
         if (Refuses(touched, out var refusal))
@@ -422,33 +422,33 @@ public sealed class ContentfulMutations : IContentMutations
         // A position and left-out items are refused before anything is made.
         if (request.Position is not null)
             return Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 CopyToPositionUnsupportedReason);
 
         // Refused before any access check or write. An empty exclusion list passes.
         if (request.ExcludedItemIds.Count > 0)
-            return Rejected(MutationOutcome.RejectionKind.RequestFailed, CopyExcludingUnsupportedReason);
+            return Rejected(MutationOutcome.RejectionKind.Applicability, CopyExcludingUnsupportedReason);
 
         // One store owns both coordinates.
         if (!string.Equals(request.Parent.StoreId, _storeId, StringComparison.Ordinal))
             return Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 $"This backend owns {_storeId} and was handed {request.Parent.StoreId}.");
         // The parent was already matched to this store above, so this also ties the source to this
         // store.
         if (!string.Equals(request.Source.StoreId, request.Parent.StoreId, StringComparison.Ordinal))
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "A copy names one store for its source and its parent; copying across content " +
                 "stores is not a designed feature.");
         if (request.Parent.IsMoving)
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "A copy names the exact parent coordinate; a moving selector is a lookup request.");
 
         if (!ContentCreationGate.Admits(_access, request))
             return Rejected(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "This subject may not create content here.");
 
         // The referrer scan reads one entry's incoming links through the graph, when one was wired.
@@ -524,12 +524,12 @@ public sealed class ContentfulMutations : IContentMutations
         ArgumentNullException.ThrowIfNull(receipt);
         if (!ContentfulCopyPayload.TryRead(receipt.ReplayPayload, out var payload))
             return Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 "This receipt carries no copy this backend can replay.");
         var touched = receipt.Touched[0];
         if (!string.Equals(touched.StoreId, _storeId, StringComparison.Ordinal))
             return Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 "This receipt was not issued by this backend.");
 
         // An undone copy is made again; the subject must be allowed to create at each parent.
@@ -541,7 +541,7 @@ public sealed class ContentfulMutations : IContentMutations
                 // each entry's recorded parent, not of the entry itself.
                 if (!_access.MayCreate(ParentRefOf(made, payload), null, null))
                     return Rejected(
-                        MutationOutcome.RejectionKind.AccessDenied,
+                        MutationOutcome.RejectionKind.Authorization,
                         "This subject may not create content here.");
             }
 
@@ -568,7 +568,7 @@ public sealed class ContentfulMutations : IContentMutations
         {
             if (!_access.MayDelete(made, null))
                 return Rejected(
-                    MutationOutcome.RejectionKind.AccessDenied,
+                    MutationOutcome.RejectionKind.Authorization,
                     "This subject may not remove what the copy made; nothing was deleted.");
         }
 
@@ -697,7 +697,7 @@ public sealed class ContentfulMutations : IContentMutations
         if (copy.Made.Count == 0)
         {
             if (!stop.Uncertain)
-                return Rejected(MutationOutcome.RejectionKind.Halted, stop.Reason);
+                return Rejected(MutationOutcome.RejectionKind.Applicability, stop.Reason);
             return new MutationOutcome.Uncertain(
                 new MutationReceipt(
                     ContentOperation.Copy,
@@ -798,10 +798,10 @@ public sealed class ContentfulMutations : IContentMutations
         ArgumentNullException.ThrowIfNull(request);
 
         if (request.NewName is not null)
-            return Rejected(MutationOutcome.RejectionKind.RequestFailed, MoveWithNewNameUnsupportedReason);
+            return Rejected(MutationOutcome.RejectionKind.Applicability, MoveWithNewNameUnsupportedReason);
         if (!string.Equals(request.Target.StoreId, request.NewParent.StoreId, StringComparison.Ordinal))
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "A move names one store for both coordinates; moving across content stores is not a designed feature.");
 
         if (Refuses(request.Target, out var refusal))
@@ -816,7 +816,7 @@ public sealed class ContentfulMutations : IContentMutations
         // could not be reversed.
         if (before?.ParentId is not { } oldParent)
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "This entry has no readable parent link, so a move could not be reversed.");
 
         try
@@ -892,7 +892,7 @@ public sealed class ContentfulMutations : IContentMutations
                 _actor(), target, Array.Empty<Guid>(), cancellationToken)).ConfigureAwait(false);
         if (before?.Header is null)
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "This entry's current name is not readable, so a rename could not be reversed.");
 
         ContentConditionalWriteReceipt result;
@@ -1113,7 +1113,7 @@ public sealed class ContentfulMutations : IContentMutations
             {
                 case ContentfulSubtreeStopKind.ChildAppeared:
                     return Rejected(
-                        MutationOutcome.RejectionKind.ConstraintFailed,
+                        MutationOutcome.RejectionKind.Validation,
                         $"{stop.Reason} Nothing was deleted.");
                 case ContentfulSubtreeStopKind.Conflict:
                     // No current revision is known at this point, so the conflict carries none.
@@ -1230,18 +1230,18 @@ public sealed class ContentfulMutations : IContentMutations
 
         if (!string.Equals(request.Target.StoreId, _storeId, StringComparison.Ordinal))
             return Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 "This receipt was not issued by this backend.");
 
         // Expired and Unavailable are checked before the payload is parsed, so a closed window
         // answers with its own reason.
         if (request.Deletion.Undo is UndoAvailability.Expired)
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "The undo window for this deletion has passed.");
 
         if (request.Deletion.Undo is UndoAvailability.Unavailable unavailable)
-            return Rejected(MutationOutcome.RejectionKind.ConstraintFailed, unavailable.Reason);
+            return Rejected(MutationOutcome.RejectionKind.Validation, unavailable.Reason);
 
         // The captured before-state, root first. Only deletions of this backend in this store restore.
         if (!ContentfulStructuralPayload.TryReadDeletions(
@@ -1249,7 +1249,7 @@ public sealed class ContentfulMutations : IContentMutations
                 out var backups) ||
             backups[0].Item.ItemId != request.Target.ItemId)
             return Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 "This receipt carries no captured entry this backend can put back.");
 
         // With more than one entry, each is put back as a draft first and finished at the end.
@@ -1558,25 +1558,25 @@ public sealed class ContentfulMutations : IContentMutations
                     conflict.Kind);
             case ContentRevisionRequiredException required:
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Halted,
+                    MutationOutcome.RejectionKind.Applicability,
                     required.Message);
             case ContentReadOnlyException immutable:
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.AccessDenied,
+                    MutationOutcome.RejectionKind.Authorization,
                     immutable.Message);
             case ContentWriteUnavailableException offline:
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.RequestFailed,
+                    MutationOutcome.RejectionKind.Applicability,
                     offline.Message);
             case ContentVersionMissingException missing:
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.ConstraintFailed,
+                    MutationOutcome.RejectionKind.Validation,
                     missing.Message);
             case ContentOperationRefusedException refused:
                 return new MutationOutcome.Rejected(
                     refused.Reason == ContentOperationRefusalReason.ProviderUnsupported
-                        ? MutationOutcome.RejectionKind.RequestFailed
-                        : MutationOutcome.RejectionKind.ConstraintFailed,
+                        ? MutationOutcome.RejectionKind.Applicability
+                        : MutationOutcome.RejectionKind.Validation,
                     refused.Message);
             // A cancelled or timed-out write may or may not have committed.
             case OperationCanceledException canceled:
@@ -1585,7 +1585,7 @@ public sealed class ContentfulMutations : IContentMutations
                 return Unacknowledged(operation, touched, timedOut.Message);
             case ContentWriteException refused:
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Halted,
+                    MutationOutcome.RejectionKind.Applicability,
                     refused.Message);
             default:
                 // Unrecognised exceptions are rethrown, so every catch above that calls this lets
@@ -1634,7 +1634,7 @@ public sealed class ContentfulMutations : IContentMutations
             throw new ArgumentNullException(nameof(request));
 
         return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-            MutationOutcome.RejectionKind.RequestFailed,
+            MutationOutcome.RejectionKind.Applicability,
             reason));
     }
 
@@ -1656,7 +1656,7 @@ public sealed class ContentfulMutations : IContentMutations
         if (!string.Equals(reference.StoreId, _storeId, StringComparison.Ordinal))
         {
             refusal = Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 $"This backend owns {_storeId} and was handed {reference.StoreId}.");
             return true;
         }
@@ -1664,7 +1664,7 @@ public sealed class ContentfulMutations : IContentMutations
         if (reference.IsMoving)
         {
             refusal = Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "A structural mutation names an exact coordinate; a moving selector is a lookup request.");
             return true;
         }
@@ -1672,7 +1672,7 @@ public sealed class ContentfulMutations : IContentMutations
         if (!_access.MayEdit(reference, null))
         {
             refusal = Rejected(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "This subject may not change content here.");
             return true;
         }
@@ -1921,21 +1921,21 @@ public sealed class ContentfulMutations : IContentMutations
 
         if (!string.Equals(request.TypeRoot.StoreId, _storeId, StringComparison.Ordinal))
             return Rejected(
-                MutationOutcome.RejectionKind.RequestFailed,
+                MutationOutcome.RejectionKind.Applicability,
                 $"This backend owns {_storeId} and was handed {request.TypeRoot.StoreId}.");
         // Refused before access is checked when the mount keeps no thumbnails, which matches
         // DeclaredOperations leaving this operation out.
         if (!_keepsTypeThumbnails)
-            return Rejected(MutationOutcome.RejectionKind.RequestFailed, ThumbnailsUnsupportedReason);
+            return Rejected(MutationOutcome.RejectionKind.Applicability, ThumbnailsUnsupportedReason);
 
         var target = request.TypeRoot;
         if (!_access.MayEdit(target, null))
             return Rejected(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "This subject may not change this content type.");
         if (target.IsMoving)
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "A thumbnail change names the exact content type.");
 
         var found = _mount.Read(provider =>
@@ -1951,8 +1951,8 @@ public sealed class ContentfulMutations : IContentMutations
         if (found.TypeKey is null)
             return Rejected(
                 found.Entry || found.Asset
-                    ? MutationOutcome.RejectionKind.ConstraintFailed
-                    : MutationOutcome.RejectionKind.RequestFailed,
+                    ? MutationOutcome.RejectionKind.Validation
+                    : MutationOutcome.RejectionKind.Applicability,
                 found.Entry || found.Asset
                     ? "This thumbnail belongs to an entry, and Contentful draws an entry's thumbnail from the entry itself."
                     : "This backend holds no content type here.");
@@ -1971,7 +1971,7 @@ public sealed class ContentfulMutations : IContentMutations
                     : (long?)null;
         if (expected is null)
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "This token is not a thumbnail fence this store issued.");
 
         var medium = request.Medium;
@@ -1980,15 +1980,15 @@ public sealed class ContentfulMutations : IContentMutations
         if (medium is not null &&
             !string.Equals(medium.StoreId, _storeId, StringComparison.Ordinal))
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "A thumbnail is a resource this backend was handed, not one it holds.");
         if (medium is not null && medium.IsMoving)
             return Rejected(
-                MutationOutcome.RejectionKind.ConstraintFailed,
+                MutationOutcome.RejectionKind.Validation,
                 "A thumbnail names the exact medium.");
         if (medium is not null && !_access.MayRead(medium, null))
             return Rejected(
-                MutationOutcome.RejectionKind.AccessDenied,
+                MutationOutcome.RejectionKind.Authorization,
                 "This subject may not read the medium it would thumbnail the type with.");
 
         ContentfulTypeThumbnailWrite written;

@@ -68,7 +68,7 @@ public sealed class ContentfulPublishing : IContentPublishing
     {
         ArgumentNullException.ThrowIfNull(request);
         return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-            MutationOutcome.RejectionKind.Unsupported,
+            MutationOutcome.RejectionKind.Applicability,
             RestrictionsUnsupportedReason + " (Named: " + request.Changed + ".)"));
     }
 
@@ -247,7 +247,7 @@ public sealed class ContentfulPublishing : IContentPublishing
         // Permission and write-refusal failures are reported as forbidden; every other failure,
         // including network errors, becomes a validation refusal.
         return exception is ContentOperationRefusedException or ContentWriteException or CmaForbiddenException or CmaUnauthorizedException
-            ? new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Forbidden, message)
+            ? new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, message)
             : new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation, message);
     }
 
@@ -343,7 +343,7 @@ public sealed class ContentfulPublishing : IContentPublishing
         }
         catch (ContentOperationRefusedException failure)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Forbidden, failure.Message);
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, failure.Message);
         }
 
         // The named entry is always first in the worklist; descendants follow it, and an id equal
@@ -483,7 +483,7 @@ public sealed class ContentfulPublishing : IContentPublishing
                     return myConflict
                         ? new MutationOutcome.Conflict(null, ConflictKindOf(failure))
                         : spaceRefusal is { } named
-                            ? new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Invalid, named.Reason, named.Fields)
+                            ? new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation, named.Reason, named.Fields)
                             : new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation, failure.Message);
 
                 var reason = myConflict
@@ -711,7 +711,7 @@ public sealed class ContentfulPublishing : IContentPublishing
         }
         catch (ContentWriteException failure)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Forbidden, failure.Message);
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, failure.Message);
         }
         catch (InvalidOperationException failure)
         {

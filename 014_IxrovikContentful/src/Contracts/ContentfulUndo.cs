@@ -78,7 +78,7 @@ public sealed class ContentfulUndo : IContentUndo
             : null;
         if (asset is null)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.TargetGone,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "The asset this change was made to is no longer in the space.");
         }
 
@@ -89,7 +89,7 @@ public sealed class ContentfulUndo : IContentUndo
         if (assetSysId is null || !string.Equals(assetSysId, asset.AssetSysId, StringComparison.Ordinal)
             || payload["previous"] is not JsonObject previous || payload["version"]?.GetValue<int>() is not { } expectedVersion)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.TargetGone,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "This receipt's replay payload is not readable.");
         }
 
@@ -113,12 +113,12 @@ public sealed class ContentfulUndo : IContentUndo
         }
         catch (ContentOperationRefusedException ex)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unauthorized, ex.Message);
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, ex.Message);
         }
         catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
         {
             // A 404 is reported as a refusal to read the asset.
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unauthorized,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization,
                 "Your Contentful account cannot read this asset, so the change was not undone.");
         }
 
@@ -264,19 +264,19 @@ public sealed class ContentfulUndo : IContentUndo
         if (record.Operation is not (ContentOperation.Saved or ContentOperation.Renamed))
         {
             return new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Unverifiable,
+                MutationOutcome.RejectionKind.Applicability,
                 NeverWritten(record.Operation));
         }
 
         if (_mount is null)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "This backend does not interpret schema 1 history rows without the mount's lease path.");
         }
 
         if (!string.Equals(record.Target.StoreId, _entries.StoreId, StringComparison.Ordinal))
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "This row was not written by this backend.");
         }
 
@@ -292,7 +292,7 @@ public sealed class ContentfulUndo : IContentUndo
             var back = record.Direction == ReplayDirection.Undo ? record.NewName : record.PreviousName;
             if (string.IsNullOrWhiteSpace(back) || string.IsNullOrWhiteSpace(name))
             {
-                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                     "This row records no name for that direction.");
             }
 
@@ -303,7 +303,7 @@ public sealed class ContentfulUndo : IContentUndo
 
         if (record.Fields.Count == 0)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "This row records no field to write.");
         }
 
@@ -313,7 +313,7 @@ public sealed class ContentfulUndo : IContentUndo
         {
             // This store writes fields by their identifier; a row that names a field only by its
             // name cannot be written here.
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "This store writes a field by its own identifier; the row named one only by name.");
         }
 
@@ -406,7 +406,7 @@ public sealed class ContentfulUndo : IContentUndo
         var expectedRevision = receipt.NewRevision?.Value ?? (receipt.Undo as UndoAvailability.Available)?.Token;
         if (_mount is null || string.IsNullOrWhiteSpace(expectedRevision))
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "This receipt names a schema 1 replay this face cannot run.");
         }
 
@@ -421,7 +421,7 @@ public sealed class ContentfulUndo : IContentUndo
             return await LegacySaveAsync(target, expectedRevision, fields, cancellationToken).ConfigureAwait(false);
         }
 
-        return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.TargetGone,
+        return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
             "This receipt's replay payload is not readable.");
     }
 
@@ -452,7 +452,7 @@ public sealed class ContentfulUndo : IContentUndo
 
         if (receipt.ReplayPayload is null)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.TargetGone,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "This receipt carries nothing to replay.");
         }
 
@@ -466,7 +466,7 @@ public sealed class ContentfulUndo : IContentUndo
         if (ContentfulSchedulePayload.IsSchedule(receipt.ReplayPayload))
         {
             return _publishing is null
-                ? new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+                ? new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                     "This mount has no publishing face, so a scheduled action cannot be undone here.")
                 : await _publishing.ReplayScheduleAsync(receipt, cancellationToken).ConfigureAwait(false);
         }
@@ -476,7 +476,7 @@ public sealed class ContentfulUndo : IContentUndo
         {
             if (_composition is null)
             {
-                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                     "This mount has no composition face, so a composition change cannot be undone here.");
             }
 
@@ -491,7 +491,7 @@ public sealed class ContentfulUndo : IContentUndo
         {
             if (_mutations is null)
             {
-                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                     "This mount has no structural face, so a structural change cannot be undone here.");
             }
 
@@ -513,7 +513,7 @@ public sealed class ContentfulUndo : IContentUndo
             : null;
         if (entry is null)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.TargetGone,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "The entry this receipt names is no longer on the pilot path.");
         }
 
@@ -522,7 +522,7 @@ public sealed class ContentfulUndo : IContentUndo
         // version it was fenced at.
         if (payload?["previous"] is not JsonObject previous || payload["version"]?.GetValue<int>() is not { } payloadVersion)
         {
-            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.TargetGone,
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
                 "This receipt's replay payload is not readable.");
         }
 
@@ -569,7 +569,7 @@ public sealed class ContentfulUndo : IContentUndo
             }
             catch (ContentOperationRefusedException ex)
             {
-                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unauthorized, ex.Message);
+                return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, ex.Message);
             }
 
             // The fetched view is kept even when the checks below fail, so a later attempt can use
@@ -763,7 +763,7 @@ public sealed class ContentfulUndo : IContentUndo
                 return await own2.ReplayCopyAsync(receipt, cancellationToken).ConfigureAwait(false);
         }
 
-        return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.TargetGone,
+        return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
             "This backend does not reverse a " + receipt.Operation + " by replay.");
     }
 
@@ -806,6 +806,6 @@ public sealed class ContentfulUndo : IContentUndo
     }
     /// <summary>The pinned refusal for a replay payload that names no pre-image.</summary>
     private static MutationOutcome NoPreimage()
-        => new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Unverifiable,
+        => new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability,
             "This receipt carries no pre-image this backend can replay.");
 }

@@ -195,10 +195,10 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
 
         // A restore writes as the person, so it needs the same verified person a read does.
         if (!ReadsFor(person))
-            return Refused(MutationOutcome.RejectionKind.Permission, NotRead().Message + ' ' + NothingRestored);
+            return Refused(MutationOutcome.RejectionKind.Authorization, NotRead().Message + ' ' + NothingRestored);
         // The open row is the draft: restoring it is a no-op request, refused before any read.
         if (string.Equals(versionId, DraftVersionId, StringComparison.Ordinal))
-            return Refused(MutationOutcome.RejectionKind.Unsupported,
+            return Refused(MutationOutcome.RejectionKind.Applicability,
                 "This is the entry's current draft, so there is nothing to restore. " + NothingRestored);
 
         // Draft and verification checks come first, so those refusals never touch Contentful or
@@ -206,7 +206,7 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
         var resolved = await EntryAsync(item, cancellationToken).ConfigureAwait(false);
         if (resolved.Refusal is not null)
             return Refused(
-                resolved.Refusal.Reason == VersionHistoryRefusalReason.Permission ? MutationOutcome.RejectionKind.Permission : MutationOutcome.RejectionKind.Unsupported,
+                resolved.Refusal.Reason == VersionHistoryRefusalReason.Permission ? MutationOutcome.RejectionKind.Authorization : MutationOutcome.RejectionKind.Applicability,
                 resolved.Refusal.Message + ' ' + ContentfulVersionHistory.NothingRestored);
 
         // A revision that cannot be the entry's is a stale conflict, and nothing is written.
@@ -229,14 +229,14 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
             // One read problem and two refusal shapes: the shared mapping (RefusalOf).
             return Refused(
                 refused.Reason is VersionHistoryRefusalReason.Unauthenticated or VersionHistoryRefusalReason.Permission
-                    ? MutationOutcome.RejectionKind.Permission
-                    : MutationOutcome.RejectionKind.Unsupported,
+                    ? MutationOutcome.RejectionKind.Authorization
+                    : MutationOutcome.RejectionKind.Applicability,
                 refused.Message + ' ' + ContentfulVersionHistory.NothingRestored);
         }
 
         // A null snapshot is reported as not a version of this entry, with nothing written.
         if (snapshot is null)
-            return Refused(MutationOutcome.RejectionKind.Unsupported,
+            return Refused(MutationOutcome.RejectionKind.Applicability,
                 "This is not a version of this entry. " + ContentfulVersionHistory.NothingRestored);
 
         // What the restored values turn out to be is only known against the CURRENT draft, so the
@@ -578,7 +578,7 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
         if (locked.Count > 0)
         {
             return ContentfulStoredValuesPlan.Refuse(new MutationOutcome.Rejected(
-                MutationOutcome.RejectionKind.Permission,
+                MutationOutcome.RejectionKind.Authorization,
                 "This version holds other values in " + string.Join(", ", locked.Select(field => "'" + (field.Name ?? field.Id) + "'"))
                 + ", which the content type does not let anyone edit, so restoring it would change them. "
                 + ContentfulVersionHistory.NothingRestored,

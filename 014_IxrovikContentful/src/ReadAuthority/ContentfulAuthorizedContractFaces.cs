@@ -277,7 +277,7 @@ using System.Threading.Tasks;
 
    EnsureLive();
 
-   return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(MutationOutcome.RejectionKind.NoEditSession, ReadOnlyRefusal, null));
+   return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability, ReadOnlyRefusal, null));
   }
 
   public Task<MutationOutcome> ReplaceAsync(ContentRef medium, ContentMediaReplacement replacement, CancellationToken cancellationToken = default)
@@ -287,7 +287,7 @@ using System.Threading.Tasks;
 
    EnsureLive();
 
-   return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(MutationOutcome.RejectionKind.NoEditSession, ReadOnlyRefusal, null));
+   return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability, ReadOnlyRefusal, null));
   }
 
   private void EnsureLive()
@@ -301,6 +301,6 @@ using System.Threading.Tasks;
 
    EnsureLive();
 
-   return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(MutationOutcome.RejectionKind.NoEditSession, ReadOnlyRefusal, null));
+   return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability, ReadOnlyRefusal, null));
   }
  }

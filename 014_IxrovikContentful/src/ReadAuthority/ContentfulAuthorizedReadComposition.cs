@@ -159,7 +159,7 @@ internal sealed class ContentfulAuthorizedReadComposition : IContentComposition,
         // than being quietly rejected.
         this.RequireOwnStore(request.Page);
         return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-            MutationOutcome.RejectionKind.ReadOnly, ReadOnlyReason, null));
+            MutationOutcome.RejectionKind.Authorization, ReadOnlyReason, null));
     }
 
     private void RequireOwnStore(ContentRef reference)
