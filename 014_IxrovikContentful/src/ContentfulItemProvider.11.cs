@@ -558,7 +558,7 @@ public sealed partial class ContentfulItemProvider :
             // A failed attempt still settles the TCS with a WillRetry failure, so waiters never
             // see an exception or hang.
             settlement.TrySetResult(new ContentFlushFailure(
-                itemId, exception.Message, MediaRemoteOutcome.WillRetry));
+                itemId, exception.Message, MediaRemoteOutcome.OutcomeUnknown));
         }
     }
 
@@ -607,7 +607,7 @@ public sealed partial class ContentfulItemProvider :
                 // The saga is marked Failed and persisted after every failed attempt. A run that
                 // ends here leaves a record that can be resumed later, and a later success is
                 // returned without changing it back.
-                saga.Phase = MediaUploadSagaPhase.Failed;
+                saga.Phase = MediaUploadSagaPhase.Parked;
                 saga.LastError = exception.Message;
                 TryPersistSaga(saga);
                 // Cancellation, a refusal and an unauthorized token will not change on retry, so
@@ -626,7 +626,7 @@ public sealed partial class ContentfulItemProvider :
         throw RemoteFailure(
             saga.ItemId,
             saga.BlobId,
-            MediaRemoteOutcome.WillRetry,
+            MediaRemoteOutcome.OutcomeUnknown,
             $"Contentful upload {saga.UploadId} was acknowledged but asset creation exhausted its retry budget",
             last ?? new InvalidOperationException("Asset creation did not run."));
     }

@@ -52,7 +52,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 lastFailure = exception;
                 // The phase is rewound so a restart resumes at the processing request instead of
                 // treating it as done.
-                saga.Phase = Media.MediaUploadSagaPhase.ProcessingRequestStarted;
+                saga.Phase = Media.MediaUploadSagaPhase.ProcessSending;
                 saga.LastError = exception.Message;
                 TryPersistSaga(saga);
                 // Cancellation, refusal and unauthorized failures cannot succeed on retry, so the
@@ -62,7 +62,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         }
 
         throw RemoteFailure(
-            saga.ItemId, saga.BlobId, Content.MediaRemoteOutcome.EntryCommitted,
+            saga.ItemId, saga.BlobId, Content.MediaRemoteOutcome.RemoteStateKnown,
             $"Contentful asset {saga.AssetId} exists but processing exhausted its retry budget",
             lastFailure ?? new InvalidOperationException("Asset processing did not run."));
     }
@@ -191,7 +191,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 _logger.LogInformation("Contentful asset {SysId} processed: {Url}", assetSysId, url);
                 if (_pendingAssetBinaries.TryRemove(pending.BlobId, out var accepted))
                     accepted.TryDelete();
-                saga.Phase = Media.MediaUploadSagaPhase.AssetProcessed;
+                saga.Phase = Media.MediaUploadSagaPhase.Complete;
                 saga.LastError = null;
                 TryPersistSaga(saga);
                 // Persisting AssetProcessed before removal leaves the row harmless if removal
@@ -215,8 +215,8 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
 
         var failureMessage = lastFailure?.Message ?? $"Asset remained unprocessed after {attempts} poll attempts.";
         var failure = new ContentFlushFailure(
-            itemId, failureMessage, Content.MediaRemoteOutcome.EntryCommitted);
-        saga.Phase = Media.MediaUploadSagaPhase.Exhausted;
+            itemId, failureMessage, Content.MediaRemoteOutcome.RemoteStateKnown);
+        saga.Phase = Media.MediaUploadSagaPhase.Parked;
         saga.LastError = failureMessage;
         // The Exhausted row is kept, not removed, so its spool file survives the orphan sweep.
         TryPersistSaga(saga); // retains spool identity for recovery after process replacement
@@ -248,7 +248,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         {
             var message = $"Could not persist Contentful media saga phase {state.Phase}: {exception.Message}";
             ReportMaintenance(state.ItemId, state.BlobId, message);
-            if (failureOutcome == Content.MediaRemoteOutcome.Unchanged)
+            if (failureOutcome == Content.MediaRemoteOutcome.NoRemoteEffect)
                 throw new Content.ContentWriteException(message, exception);
             throw new Content.MediaRemoteWriteException(failureOutcome, message, exception);
         }
@@ -316,7 +316,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // Case-insensitive matching keeps a path spelled differently from the enumerated one from
         // being treated as an orphan.
         var expected = new Dictionary<string, Media.MediaUploadSagaState>(StringComparer.OrdinalIgnoreCase);
-        foreach (var state in journal.Where(state => state.Phase != Media.MediaUploadSagaPhase.AssetProcessed && !string.IsNullOrWhiteSpace(state.SpoolPath)))
+        foreach (var state in journal.Where(state => state.Phase != Media.MediaUploadSagaPhase.Complete && !string.IsNullOrWhiteSpace(state.SpoolPath)))
         {
             try { expected[Path.GetFullPath(state.SpoolPath!)] = state; }
             catch (Exception exception) { ReportMaintenance(state.ItemId, state.BlobId, "Saga journal contains an invalid pending spool path: " + exception.Message); }
@@ -378,7 +378,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         foreach (var saga in journal)
         {
             // Rows already AssetProcessed are finished and only need retiring.
-            if (saga.Phase == Media.MediaUploadSagaPhase.AssetProcessed)
+            if (saga.Phase == Media.MediaUploadSagaPhase.Complete)
             {
                 TryRemoveSaga(saga);
                 continue;
@@ -394,12 +394,12 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     {
         // Both phases mean the binary POST may have been consumed; only an operator can tell
         // whether Contentful kept it, so the saga is parked rather than retried.
-        if (saga.Phase is Media.MediaUploadSagaPhase.PostOutcomeUncertain or Media.MediaUploadSagaPhase.UploadPostStarted)
+        if (saga.Phase is Media.MediaUploadSagaPhase.UploadOutcomeUnknown or Media.MediaUploadSagaPhase.UploadSending)
         {
             // The POST body may have been consumed and lost its response after Contentful committed it.
             // Automatically retrying or deleting it could either duplicate or remove the committed asset.
             // Keep everything the operator needs visible and let them choose the next administrative action.
-            saga.Phase = Media.MediaUploadSagaPhase.PostOutcomeUncertain;
+            saga.Phase = Media.MediaUploadSagaPhase.UploadOutcomeUnknown;
             saga.LastError ??= "Upload POST outcome is unknown; operator action is required.";
             TryPersistSaga(saga);
             ReportMaintenance(saga.ItemId, saga.BlobId, saga.LastError);
@@ -412,13 +412,13 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         if (string.IsNullOrWhiteSpace(saga.SpoolPath) || !File.Exists(saga.SpoolPath))
         {
             var reason = $"Pending media spool '{saga.SpoolPath}' is missing; the saga is parked.";
-            saga.Phase = Media.MediaUploadSagaPhase.Exhausted;
+            saga.Phase = Media.MediaUploadSagaPhase.Parked;
             saga.LastError = reason;
             TryPersistSaga(saga);
             ReportMaintenance(saga.ItemId, saga.BlobId, reason);
             ReportLostAssetWriteFromSaga(saga, reason);
             return new ContentFlushFailure(
-                saga.ItemId, reason, Content.MediaRemoteOutcome.EntryCommitted);
+                saga.ItemId, reason, Content.MediaRemoteOutcome.RemoteStateKnown);
         }
 
         var gateway = _gateway;
@@ -428,7 +428,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         {
             var reason = "Contentful media saga cannot resume because the provider is not writable or loaded.";
             return new ContentFlushFailure(
-                saga.ItemId, reason, Content.MediaRemoteOutcome.EntryCommitted);
+                saga.ItemId, reason, Content.MediaRemoteOutcome.RemoteStateKnown);
         }
 
         PendingAssetBinary pending;
@@ -460,13 +460,13 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         catch (Exception exception)
         {
             var reason = $"Contentful media saga could not rehydrate from its journal row: {exception.Message}";
-            saga.Phase = Media.MediaUploadSagaPhase.Exhausted;
+            saga.Phase = Media.MediaUploadSagaPhase.Parked;
             saga.LastError = reason;
             TryPersistSaga(saga);
             ReportMaintenance(saga.ItemId, saga.BlobId, reason);
             ReportLostAssetWriteFromSaga(saga, reason);
             return new ContentFlushFailure(
-                saga.ItemId, reason, Content.MediaRemoteOutcome.EntryCommitted);
+                saga.ItemId, reason, Content.MediaRemoteOutcome.RemoteStateKnown);
         }
 
         var context = new CmaCallContext(saga.Subject);
@@ -474,13 +474,13 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         {
             await _tokenSelector.SelectAsync(
                 saga.Subject, CmaOperation.AssetUpload, ct).ConfigureAwait(false);
-            if (saga.Phase == Media.MediaUploadSagaPhase.Registered)
+            if (saga.Phase == Media.MediaUploadSagaPhase.Pending)
             {
-                saga.Phase = Media.MediaUploadSagaPhase.UploadPostStarted;
+                saga.Phase = Media.MediaUploadSagaPhase.UploadSending;
                 // Contentful's binary POST body is consumed as we stream it. Ambiguity must be durable
                 // before entering that request, otherwise a lost response after Contentful commits could
                 // be mistaken for a safe payload-retry case.
-                PersistSaga(saga, Content.MediaRemoteOutcome.Unchanged);
+                PersistSaga(saga, Content.MediaRemoteOutcome.NoRemoteEffect);
                 try
                 {
                     using var source = pending.OpenRead();
@@ -491,7 +491,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 {
                     // Any failure after the POST began is ambiguous, so it is parked as uncertain
                     // like an interrupted upload.
-                    saga.Phase = Media.MediaUploadSagaPhase.PostOutcomeUncertain;
+                    saga.Phase = Media.MediaUploadSagaPhase.UploadOutcomeUnknown;
                     saga.LastError = exception.Message;
                     TryPersistSaga(saga);
                     ReportMaintenance(saga.ItemId, saga.BlobId, exception.Message);
@@ -499,18 +499,18 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                         saga.ItemId, exception.Message, Content.MediaRemoteOutcome.OutcomeUnknown);
                 }
 
-                saga.Phase = Media.MediaUploadSagaPhase.UploadCreated;
-                PersistSaga(saga, Content.MediaRemoteOutcome.EntryCommitted);
+                saga.Phase = Media.MediaUploadSagaPhase.BinaryUploaded;
+                PersistSaga(saga, Content.MediaRemoteOutcome.RemoteStateKnown);
             }
 
             bool postMayBeUncertain;
             // Resuming in AssetWriteStarted means an earlier create or update may have committed
             // without a response, so creation must reconcile instead of blindly posting again.
-            if (saga.Phase is Media.MediaUploadSagaPhase.UploadCreated or Media.MediaUploadSagaPhase.AssetWriteStarted)
+            if (saga.Phase is Media.MediaUploadSagaPhase.BinaryUploaded or Media.MediaUploadSagaPhase.AssetCreateSending)
             {
-                postMayBeUncertain = saga.Phase == Media.MediaUploadSagaPhase.AssetWriteStarted;
-                saga.Phase = Media.MediaUploadSagaPhase.AssetWriteStarted;
-                PersistSaga(saga, Content.MediaRemoteOutcome.EntryCommitted);
+                postMayBeUncertain = saga.Phase == Media.MediaUploadSagaPhase.AssetCreateSending;
+                saga.Phase = Media.MediaUploadSagaPhase.AssetCreateSending;
+                PersistSaga(saga, Content.MediaRemoteOutcome.RemoteStateKnown);
                 var fileName = string.IsNullOrEmpty(saga.Extension) ? saga.Name : $"{saga.Name}.{saga.Extension}";
                 int createdVersion;
                 if (saga.IsReplace)
@@ -534,18 +534,18 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                         postMayBeUncertain, ct).ConfigureAwait(false);
                     saga.AssetVersion = createdVersion;
                 }
-                saga.Phase = Media.MediaUploadSagaPhase.AssetWriteCommitted;
+                saga.Phase = Media.MediaUploadSagaPhase.AssetCreated;
                 saga.LastError = null;
-                PersistSaga(saga, Content.MediaRemoteOutcome.EntryCommitted);
+                PersistSaga(saga, Content.MediaRemoteOutcome.RemoteStateKnown);
             }
 
             // The fall-through ordering lets a saga resumed at any later phase skip the steps it
             // already completed.
-            if (saga.Phase is Media.MediaUploadSagaPhase.AssetWriteCommitted
-                or Media.MediaUploadSagaPhase.ProcessingRequestStarted)
+            if (saga.Phase is Media.MediaUploadSagaPhase.AssetCreated
+                or Media.MediaUploadSagaPhase.ProcessSending)
             {
-                saga.Phase = Media.MediaUploadSagaPhase.ProcessingRequestStarted;
-                PersistSaga(saga, Content.MediaRemoteOutcome.EntryCommitted);
+                saga.Phase = Media.MediaUploadSagaPhase.ProcessSending;
+                PersistSaga(saga, Content.MediaRemoteOutcome.RemoteStateKnown);
                 // Reconciling before the first attempt covers a processing request that a previous
                 // process sent but never saw answered.
                 var processed = await RequestAssetProcessingAsync(
@@ -555,7 +555,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 saga.ProcessingRequested = true;
                 saga.Phase = Media.MediaUploadSagaPhase.ProcessingRequested;
                 saga.LastError = null;
-                PersistSaga(saga, Content.MediaRemoteOutcome.EntryCommitted);
+                PersistSaga(saga, Content.MediaRemoteOutcome.RemoteStateKnown);
             }
 
             var receipt = new Content.MediaWriteReceipt(saga.ItemId, saga.BlobId, saga.Size);
@@ -571,7 +571,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             ReportMaintenance(saga.ItemId, saga.BlobId, exception.Message);
             ReportLostAssetWriteFromSaga(saga, exception.Message);
             return new ContentFlushFailure(
-                saga.ItemId, exception.Message, Content.MediaRemoteOutcome.EntryCommitted);
+                saga.ItemId, exception.Message, Content.MediaRemoteOutcome.RemoteStateKnown);
         }
     }
 

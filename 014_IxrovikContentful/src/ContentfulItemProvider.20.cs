@@ -116,15 +116,15 @@ public sealed partial class ContentfulItemProvider :
             }
 
             var existingSaga = _mediaSagaJournal.Get("contentful", _databaseName, itemId);
-            if (existingSaga is not null && existingSaga.Phase != MediaUploadSagaPhase.Completed)
+            if (existingSaga is not null && existingSaga.Phase != MediaUploadSagaPhase.Complete)
             {
                 // A saga stopped at BinarySendStarting or UnknownFailed may already have sent
                 // bytes, so its outcome is reported as indeterminate; any other unfinished phase
                 // is reported as confirmed.
-                var outcome = existingSaga.Phase is MediaUploadSagaPhase.BinarySendStarting or
-                    MediaUploadSagaPhase.UnknownFailed
-                    ? MediaRemoteOutcome.IndeterminateMutation
-                    : MediaRemoteOutcome.OutcomeConfirmed;
+                var outcome = existingSaga.Phase is MediaUploadSagaPhase.UploadSending or
+                    MediaUploadSagaPhase.UploadOutcomeUnknown
+                    ? MediaRemoteOutcome.OutcomeUnknown
+                    : MediaRemoteOutcome.RemoteStateKnown;
                 throw new MediaRemoteWriteException(outcome,
                     $"Contentful media item {itemId} already has a durable saga at phase " +
                     $"{existingSaga.Phase}; it must resume from that phase rather than upload again.");
@@ -196,7 +196,7 @@ public sealed partial class ContentfulItemProvider :
                 Width = content.Width,
                 Height = content.Height,
                 SpoolPath = pending.Path,
-                Phase = MediaUploadSagaPhase.Captured,
+                Phase = MediaUploadSagaPhase.Pending,
                 IsReplace = isReplace,
                 PreviousBlobId = previousBlobId,
                 SubjectKind = capturedSubject.Kind,
@@ -207,11 +207,11 @@ public sealed partial class ContentfulItemProvider :
             {
                 // Both capture and the immediate pre-mutation record are persisted
                 // before the first byte is sent.
-                PersistSaga(sagaState, MediaRemoteOutcome.NoEvidenceOfMutation);
+                PersistSaga(sagaState, MediaRemoteOutcome.NoRemoteEffect);
                 // The saga is persisted twice, at Captured and then at BinarySendStarting, so that
                 // recovery can tell an upload that never began from one that may have started.
-                sagaState.Phase = MediaUploadSagaPhase.BinarySendStarting;
-                PersistSaga(sagaState, MediaRemoteOutcome.NoEvidenceOfMutation);
+                sagaState.Phase = MediaUploadSagaPhase.UploadSending;
+                PersistSaga(sagaState, MediaRemoteOutcome.NoRemoteEffect);
             }
             catch
             {
@@ -238,21 +238,21 @@ public sealed partial class ContentfulItemProvider :
                 // Upload request exceptions and incomplete upload response reads are
                 // an unresolved outcome: a connection error is not a response. The
                 // uploaded bytes may sit at an uncommitted URL.
-                sagaState.Phase = MediaUploadSagaPhase.UnknownFailed;
+                sagaState.Phase = MediaUploadSagaPhase.UploadOutcomeUnknown;
                 sagaState.LastError = ex.Message;
                 // TryPersistSaga is used so that a journal failure here cannot hide the original
                 // upload error.
                 TryPersistSaga(sagaState);
-                throw RemoteFailure(itemId, blobId, MediaRemoteOutcome.IndeterminateMutation,
+                throw RemoteFailure(itemId, blobId, MediaRemoteOutcome.OutcomeUnknown,
                     "Contentful upload response was not acknowledged", ex);
             }
             sagaState.UploadId = uploadId;
-            sagaState.Phase = MediaUploadSagaPhase.UploadAcknowledged;
+            sagaState.Phase = MediaUploadSagaPhase.BinaryUploaded;
             // Each acknowledged remote step is persisted before the next step's "starting" phase,
             // keeping at most one remote mutation in doubt at any point of recovery.
-            PersistSaga(sagaState, MediaRemoteOutcome.OutcomeConfirmed);
-            sagaState.Phase = MediaUploadSagaPhase.AssetMutationStarting;
-            PersistSaga(sagaState, MediaRemoteOutcome.OutcomeConfirmed);
+            PersistSaga(sagaState, MediaRemoteOutcome.RemoteStateKnown);
+            sagaState.Phase = MediaUploadSagaPhase.AssetCreateSending;
+            PersistSaga(sagaState, MediaRemoteOutcome.RemoteStateKnown);
 
             // An empty or null extension leaves the bare name; for example "logo" with "png" gives
             // "logo.png".
@@ -285,11 +285,11 @@ public sealed partial class ContentfulItemProvider :
                         writeContext, createLocaleFails: false, ct);
             }
             sagaState.AssetVersion = version;
-            sagaState.Phase = MediaUploadSagaPhase.AssetMutationAcknowledged;
+            sagaState.Phase = MediaUploadSagaPhase.AssetCreated;
             sagaState.LastError = null;
-            PersistSaga(sagaState, MediaRemoteOutcome.OutcomeConfirmed);
-            sagaState.Phase = MediaUploadSagaPhase.ProcessingRequestStarting;
-            PersistSaga(sagaState, MediaRemoteOutcome.OutcomeConfirmed);
+            PersistSaga(sagaState, MediaRemoteOutcome.RemoteStateKnown);
+            sagaState.Phase = MediaUploadSagaPhase.ProcessSending;
+            PersistSaga(sagaState, MediaRemoteOutcome.RemoteStateKnown);
 
             // A processing request targets this version exactly.
             var processing = await RequestAssetProcessingAsync(
@@ -300,9 +300,9 @@ public sealed partial class ContentfulItemProvider :
             version = processing.Version;
             sagaState.AssetVersion = version;
             sagaState.ProcessingRequested = true;
-            sagaState.Phase = MediaUploadSagaPhase.ProcessingRequestAcknowledged;
+            sagaState.Phase = MediaUploadSagaPhase.ProcessingRequested;
             sagaState.LastError = null;
-            PersistSaga(sagaState, MediaRemoteOutcome.OutcomeConfirmed);
+            PersistSaga(sagaState, MediaRemoteOutcome.RemoteStateKnown);
 
             var receipt = new Ixrovik.Content.MediaWriteReceipt(itemId, blobId, pending.Length);
             // The receipt is recorded only after processing was acknowledged, so the early return
@@ -327,7 +327,7 @@ public sealed partial class ContentfulItemProvider :
         {
             // The failure is reported to the settlement owner unchanged.
             var failureOutcome = (ex as MediaRemoteWriteException)?.Outcome
-                ?? MediaRemoteOutcome.NoEvidenceOfMutation;
+                ?? MediaRemoteOutcome.NoRemoteEffect;
             // TrySetResult is used because the settlement may already hold a result.
             ownedSettlement?.TrySetResult(new ContentFlushFailure(itemId, ex.Message, failureOutcome));
             // Once a durable saga exists it owns the failure; only failures before
@@ -335,7 +335,7 @@ public sealed partial class ContentfulItemProvider :
             if (!attemptStartedDurableSaga &&
                 ex is not MediaRemoteWriteException and not OperationCanceledException)
             {
-                throw new MediaRemoteWriteException(MediaRemoteOutcome.NoEvidenceOfMutation,
+                throw new MediaRemoteWriteException(MediaRemoteOutcome.NoRemoteEffect,
                     ex.Message,
                     ex);
             }

@@ -230,13 +230,13 @@ public sealed class ContentfulContentMedia : IContentMedia
         // The remote write's own outcomes first, so a typed failure is never relabelled by the
         // catch-alls below.
         catch (MediaRemoteWriteException exactOutcome) when (exactOutcome.Outcome
-            == MediaRemoteOutcome.AcknowledgedNegative)
+            == MediaRemoteOutcome.NoRemoteEffect)
         {
             // Nothing was written, so it is a refusal for the caller to retry or correct.
             return new MutationOutcome.Rejected(
                 MutationOutcome.RejectionKind.Validation, exactOutcome.Message);
         }
-        catch (MediaRemoteWriteException seen) when (seen.Outcome == MediaRemoteOutcome.Uncertain)
+        catch (MediaRemoteWriteException seen) when (seen.Outcome == MediaRemoteOutcome.OutcomeUnknown)
         {
             // Past the upload: the space may now carry the new binary, but its processing was not
             // confirmed.
@@ -396,7 +396,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                                 .ConfigureAwait(false);
                         }
                         catch (MediaRemoteWriteException verdict)
-                            when (verdict.Outcome == MediaRemoteOutcome.AcknowledgedNegative)
+                            when (verdict.Outcome == MediaRemoteOutcome.NoRemoteEffect)
                         {
                             // Nothing was committed, so the pending record is discarded and the
                             // id is free again.
@@ -443,7 +443,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         // The same split as `ReplaceAsync`: a typed denial is the space's answer, and past the
         // upload the space may hold anything.
         catch (MediaRemoteWriteException refused) when (refused.Outcome
-            == MediaRemoteOutcome.AcknowledgedNegative)
+            == MediaRemoteOutcome.NoRemoteEffect)
         {
             // The provider wraps its own refusal as the inner exception, so only that case is
             // reported as AccessDenied; every other acknowledged negative is Invalid.
@@ -454,7 +454,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                     : MutationOutcome.RejectionKind.Validation,
                 refused.Message);
         }
-        catch (MediaRemoteWriteException seen) when (seen.Outcome == MediaRemoteOutcome.Uncertain)
+        catch (MediaRemoteWriteException seen) when (seen.Outcome == MediaRemoteOutcome.OutcomeUnknown)
         {
             return new MutationOutcome.Partial(
                 [
