@@ -117,7 +117,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
             // resolution failure reads as unavailable.
             var reason = refused.Reason switch
             {
-                ContentOperationRefusalReason.NeedsLinkedAccount => CommentWriteRefusalReason.NeedsLinkedAccount,
+                ContentOperationRefusalReason.IdentityNotLinked => CommentWriteRefusalReason.NeedsLinkedAccount,
                 ContentOperationRefusalReason.NotPermitted => CommentWriteRefusalReason.NotAuthorized,
                 _ => CommentWriteRefusalReason.Unavailable,
             };
@@ -185,7 +185,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
         {
             var reason = refused.Reason switch
             {
-                ContentOperationRefusalReason.NeedsLinkedAccount => CommentListingUnknownReason.NeedsLinkedAccount,
+                ContentOperationRefusalReason.IdentityNotLinked => CommentListingUnknownReason.NeedsLinkedAccount,
                 ContentOperationRefusalReason.Unavailable => CommentListingUnknownReason.Unavailable,
                 _ => CommentListingUnknownReason.Refused,
             };
@@ -625,7 +625,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
     private static CommentWriteRefusal SelectionRefusal(ContentOperationRefusedException refused) => new(
         refused.Reason switch
         {
-            ContentOperationRefusalReason.NeedsLinkedAccount => CommentWriteRefusalReason.NeedsLinkedAccount,
+            ContentOperationRefusalReason.IdentityNotLinked => CommentWriteRefusalReason.NeedsLinkedAccount,
             ContentOperationRefusalReason.NotPermitted => CommentWriteRefusalReason.NotAuthorized,
             _ => CommentWriteRefusalReason.Unavailable,
         },

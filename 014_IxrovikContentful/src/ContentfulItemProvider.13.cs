@@ -169,7 +169,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             var lookup = _linkedTokenSource.TryGetToken("contentful",
                 ContentfulLinkScope.Of(_options.SpaceId, _options.Environment), _options.Database, administrator);
             // A found lookup with a blank token is treated like no token at all.
-            return lookup.Status == LinkedTokenStatus.Found
+            return lookup.Status == LinkedTokenStatus.Linked
                 && !string.IsNullOrWhiteSpace(lookup.Token) ? lookup.Token : null;
         }
         catch (Exception exception)

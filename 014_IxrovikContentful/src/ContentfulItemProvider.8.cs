@@ -484,7 +484,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 subject);
 
             // A found status with a blank token still counts as no link.
-            return lookup.Status == LinkedTokenStatus.Found && !string.IsNullOrWhiteSpace(lookup.Token);
+            return lookup.Status == LinkedTokenStatus.Linked && !string.IsNullOrWhiteSpace(lookup.Token);
         }
         catch (Exception exception)
         {
