@@ -252,13 +252,13 @@ public sealed class ContentfulBrowseValues
     {
         // The snapshot must be built and belong to this instance's scope; a person-scope read
         // offered to a service-scope instance, or the reverse, never vouches.
-        if (dataset is not { Scope: var scope, Source: ContentfulSnapshotSource.Built } ||
+        if (dataset is not { Scope: var scope, Source: ContentfulValueSource.Management } ||
             scope != _scope)
         {
             return false;
         }
 
-        if (values is not { Source: ContentfulSnapshotSource.Built })
+        if (values is not { Source: ContentfulValueSource.Management })
         {
             return false;
         }

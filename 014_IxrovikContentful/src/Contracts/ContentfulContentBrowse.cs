@@ -771,7 +771,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         var read = _entries.GraphRead(reference.ItemId, incoming);
         // Only a graph read whose snapshot came from the API and carries an as-of instant is
         // answered; cached or undated snapshots give no link answer at all.
-        if (read?.Origin is not { Source: ContentfulSnapshotSource.Api } origin || origin.AsOfUtc is not { } snapshotAsOf)
+        if (read?.Origin is not { Source: ContentfulValueSource.Management } origin || origin.AsOfUtc is not { } snapshotAsOf)
         {
             return null;
         }
