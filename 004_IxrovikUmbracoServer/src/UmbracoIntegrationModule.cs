@@ -1,0 +1,31 @@
+using Ixrovik.Server.Host;
+using Ixrovik.Umbraco.Server.Integration;
+using Ixrovik.Umbraco.Server.Mounts;
+using Ixrovik.Umbraco.Server.SignIn;
+
+namespace Ixrovik.Umbraco.Server;
+
+/// <summary>
+/// The Umbraco integration as an executable carries it: its mounts and settings, its back-office
+/// sign-in and person links, and its routes under the integration prefix.
+/// </summary>
+public sealed class UmbracoIntegrationModule : IContentIntegrationModule
+{
+    /// <inheritdoc />
+    public string Name => "umbraco";
+
+    /// <inheritdoc />
+    public void ConfigureServices(WebApplicationBuilder builder, HostBootContext context)
+    {
+        ArgumentNullException.ThrowIfNull(builder);
+        builder.Services.AddUmbracoMounts();
+        builder.AddUmbracoSignIn();
+    }
+
+    /// <inheritdoc />
+    public void MapEndpoints(WebApplication app, HostBootContext context)
+    {
+        ArgumentNullException.ThrowIfNull(app);
+        app.MapUmbracoIntegration();
+    }
+}
