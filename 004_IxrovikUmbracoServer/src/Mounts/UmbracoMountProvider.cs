@@ -91,7 +91,7 @@ internal sealed class UmbracoMountProvider
             // retired generation's store does not match.
             var provenance = ProjectionAuthoringGate.PersonsOwnProvenance(projection, actor, Mount, registered.Store.Id);
             return provenance is not null
-                && provenance.AccessMode == (generation.Mount.Attribution == UmbracoAttribution.LinkedUser
+                && provenance.AccessMode == (generation.Mount.Attribution == UmbracoAttribution.LinkedPerson
                     ? AccessMode.Personal
                     : AccessMode.Service);
         });
@@ -139,7 +139,7 @@ internal sealed class UmbracoMountProvider
         {
             var origin = settings.Connection.BaseUri;
             // A linked-user mount acts for each person through their own Umbraco account.
-            var personConnection = settings.Attribution == UmbracoAttribution.LinkedUser
+            var personConnection = settings.Attribution == UmbracoAttribution.LinkedPerson
                 ? new UmbracoPersonConnection(
                     http,
                     origin,

@@ -11,7 +11,7 @@ namespace Ixrovik.Umbraco.Server.Mounts;
 /// One Umbraco origin as the server mounts it: its mount identity, display name, connection, attribution, default media folder, public base address and installation binding.
 /// </summary>
 /// <param name="Attribution">
-/// <see cref="UmbracoAttribution.LinkedUser"/> reads and writes for each person through their linked Umbraco account; <see cref="UmbracoAttribution.Service"/> acts through the connection's service credentials.
+/// <see cref="UmbracoAttribution.LinkedPerson"/> reads and writes for each person through their linked Umbraco account; <see cref="UmbracoAttribution.ServiceCredential"/> acts through the connection's service credentials.
 /// </param>
 /// <param name="Binding">the installation binding recorded for this mount (see <see cref="MountInstallationBinding"/>), or null when none was recorded.</param>
 /// <param name="DefaultMediaFolder">the Umbraco media folder used when none is named, or null.</param>
@@ -81,7 +81,7 @@ internal sealed class UmbracoMountSettingsIntegration : IMountSettingsIntegratio
     public MountSettingsFacts Describe(UmbracoMountSettings? settings)
     {
         // Null settings count as not linked-user, so they are described as Service.
-        var personal = settings?.Attribution == UmbracoAttribution.LinkedUser;
+        var personal = settings?.Attribution == UmbracoAttribution.LinkedPerson;
         return new(
             personal ? "LinkedUser" : "Service",
             personal ? "linkedUserLink" : "serviceGrant",

@@ -9,7 +9,7 @@ namespace Ixrovik.Umbraco.Server.SignIn;
 /// Links a subject's account to a mount's own Umbraco installation, and ends the link.
 /// </summary>
 /// <remarks>
-/// The link is offered where the mount is configured with the <see cref="UmbracoAttribution.SignInUser"/>
+/// The link is offered where the mount is configured with the <see cref="UmbracoAttribution.LinkedPerson"/>
 /// attribution, or where a sign-in target serves the mount already.
 /// </remarks>
 internal sealed class UmbracoMountAccountLinks : IMountAccountLinks<UmbracoMountSettings>
@@ -39,7 +39,7 @@ internal sealed class UmbracoMountAccountLinks : IMountAccountLinks<UmbracoMount
 
         // Mounts neither configured for signed-in users nor served by a target offer no link at
         // all.
-        if (mount.Settings?.Attribution != UmbracoAttribution.SignInUser
+        if (mount.Settings?.Attribution != UmbracoAttribution.LinkedPerson
             && !targets.Serves(mount.Summary.MountKey))
         {
             return MountAccountLinkTarget.NotConnected;

@@ -56,7 +56,7 @@ internal sealed class UmbracoSignInTargets(
         }
 
         // A site read under its API user holds no personal Umbraco identity to sign in to.
-        if (settings.Attribution != UmbracoAttribution.Impersonation)
+        if (settings.Attribution != UmbracoAttribution.LinkedPerson)
         {
             refusal = "Umbraco mount '" + mountKey
                 + "' is read with its API user under Ixrovik grants; no personal Umbraco account is used there.";
