@@ -169,7 +169,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             var lookup = _linkedTokenSource.TryGetToken("contentful",
                 ContentfulLinkScope.Of(_options.SpaceId, _options.Environment), _options.Database, administrator);
             // A found lookup with a blank token is treated like no token at all.
-            return lookup.Status == LinkedTokenStatus.Found
+            return lookup.Status == LinkedTokenStatus.Linked
                 && !string.IsNullOrWhiteSpace(lookup.Token) ? lookup.Token : null;
         }
         catch (Exception exception)
@@ -444,7 +444,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 // An entry that cannot be read as visible is reported as a stale revision
                 // conflict, not as a refusal.
                 var current = await TryReadVisibleAsync(entryId, context, cancellationToken).ConfigureAwait(false)
-                    ?? throw new Ixrovik.Content.ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale, null);
+                    ?? throw new Ixrovik.Content.ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, null);
                 // An entry that was published or archived cannot go with its placement.
                 if (current.SysState?.PublishedVersion is not null
                     || current.SysState?.ArchivedVersion is not null)
