@@ -16,7 +16,7 @@ namespace Ixrovik.Content
 
 			var id = Guid.Empty;
 			// Version 0 asks for the current version; negative versions are rejected.
-			if (request == null || !request.TryGetId(ref id) || id == Guid.Empty
+			if (request == null || !request.TryGetId(out id) || id == Guid.Empty
 				|| !ContentMediaPreview.ValidStore(request.Database) || !ContentMediaPreview.ValidLocale(request.Language)
 				|| request.Version < 0)
 			{
@@ -62,7 +62,7 @@ namespace Ixrovik.Content
 			var id = Guid.Empty;
 			// Navigation parents describe only the current version, so any explicit version is
 			// rejected.
-			if (request == null || !request.TryGetId(ref id) || id == Guid.Empty || request.Version != 0
+			if (request == null || !request.TryGetId(out id) || id == Guid.Empty || request.Version != 0
 				|| !ContentMediaPreview.ValidStore(request.Database) || !ContentMediaPreview.ValidLocale(request.Language))
 			{
 				return null;

@@ -434,7 +434,7 @@ public sealed partial class ContractEditDispatcher
         {
             var item = delete.Items[0];
             var itemId = Guid.Empty;
-            if (item is null || !item.TryGetId(ref itemId) || itemId != coordinate.Item.ItemId)
+            if (item is null || !item.TryGetId(out itemId) || itemId != coordinate.Item.ItemId)
             {
                 refusal = "Deletion requires the exact captured item, store, locale and version.";
                 return null;

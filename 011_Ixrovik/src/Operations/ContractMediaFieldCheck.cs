@@ -58,7 +58,7 @@ internal static class ContractMediaFieldCheck
         if (!StoreMediaFields.TryCodecOf(StoreMediaFields.Extensions, reference.StoreId, out IMediaFieldCodecExtension? codec))
             return StoreMediaFields.CodecUnavailableRefusal(fieldName);
         if (codec is null) return null;
-        var facts = new MediaFieldFacts(loaded.FieldId ?? Guid.Empty, fieldName);
+        var facts = new MediaFieldFacts(loaded.FieldId ?? Guid.Empty, fieldName, null);
         foreach (var medium in codec.MediaOf(facts, value))
         {
             // Braces are trimmed so both "{guid}" and bare guid spellings parse.

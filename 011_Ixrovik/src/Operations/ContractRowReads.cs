@@ -25,7 +25,7 @@ namespace Ixrovik.Operations
         /// folds to the store's default locale; the invariant marker is refused. Never throws: null on
         /// an absent or unservable target.
         /// </summary>
-        public static ContractRow Describe(string storeId, Guid itemId, string locale, int? version = null)
+        public static ContractRow Describe(string storeId, Guid itemId, string locale = null, int? version = null)
         {
             if (string.IsNullOrWhiteSpace(storeId) || itemId == Guid.Empty) return null;
             ContentBackend backend;

@@ -313,7 +313,7 @@ namespace Ixrovik.Operations
         {
             answeredBy = null;
             Guid id = Guid.Empty;
-            if (descriptor == null || !descriptor.TryGetId(ref id) || id == Guid.Empty) return null;
+            if (descriptor == null || !descriptor.TryGetId(out id) || id == Guid.Empty) return null;
 
             // An empty language is read as the invariant locale. "*" asks for all languages and is
             // refused, because only one locale can be described.

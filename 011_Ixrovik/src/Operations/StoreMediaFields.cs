@@ -69,7 +69,7 @@ namespace Ixrovik.Operations
       new MediaFieldFacts(field.Id, field.Name, field.TypeKey);
 
     internal static MediaFieldFacts ItemThumbnail =>
-      new MediaFieldFacts(WellKnownSystemFields.ItemThumbnail);
+      new MediaFieldFacts(WellKnownSystemFields.ItemThumbnail, null, null);
 
     /// <summary>
     /// With no codec the field counts as not media.

@@ -66,7 +66,7 @@ public class CloneIndicatorProvider : IIndicatorProvider, IStoreScopedIndicatorP
             // Both the store registry and its capability record may be absent; either case answers
             // the store rather than hiding possible clones.
             var caps = ContractPublishReads.Stores?.CapabilitiesOf(storeId)?.Capabilities;
-            return caps == null || caps.Clone;
+            return caps == null || caps.Clone != Ixrovik.Content.CapabilitySupport.None;
         }
         catch (Exception)
         {
