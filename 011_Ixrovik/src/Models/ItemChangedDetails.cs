@@ -15,6 +15,8 @@ namespace Ixrovik.Models
         public bool? Children { get; set; }
         public object Properties { get; set; }
         public bool? Versions { get; set; }
+        /// <summary>Whether a version was added or removed; set only with Versions.</summary>
+        public string VersionAction { get; set; }
         public Guid? ParentId { get; set; }
     }
 }

@@ -15,5 +15,7 @@ namespace Ixrovik.Models
         public string Action { get; set; }
         public ItemChangedDetails Changes { get; set; }
         public Guid? ParentId { get; set; }
+        /// <summary>The edit session whose operation made the change; null for changes from elsewhere.</summary>
+        public string SessionId { get; set; }
     }
 }
