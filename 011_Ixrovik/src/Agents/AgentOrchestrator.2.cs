@@ -1,17 +1,13 @@
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
-using Ixrovik.Agents._Graveyard;
 using Ixrovik.Agents.Execution;
 using Ixrovik.Ai;
-using Ixrovik.Ai.ToolCalls;
 using Ixrovik.Models;
 using Ixrovik.Operations;
-using Ixrovik.Server.Web.Mvc.Access;
 using Ixrovik.Services;
 using Ixrovik.Triggers;
 using Ixrovik.Users;
-using static Ixrovik.Database;
 using static Ixrovik.Websockets;
 
 namespace Ixrovik.Agents;

@@ -3,18 +3,12 @@ using System.Text.Json;
 using Ixrovik.Ai;
 using Ixrovik.Ai.Collections;
 using Ixrovik.Ai.Mcp;
-using Ixrovik.Ai.Utils;
-using Ixrovik.Documents;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;
-using Ixrovik.Environment;
 using Ixrovik.Models;
 using Ixrovik.Notifications;
 using Ixrovik.Operations;
-using Ixrovik.Profiles;
 using Ixrovik.Security;
-using Ixrovik.Server.Incentives;
-using Ixrovik.Logging;
 using Ixrovik.Users;
 
 namespace Ixrovik.Agents;

@@ -4,30 +4,11 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixrovik.Ai;
-using Ixrovik.Ai.Agents;
 using Ixrovik.Media;
-using Ixrovik.Agents.Backups;
-using Ixrovik.Agents.Branches;
-using Ixrovik.Agents.Context;
 using Ixrovik.Agents.Execution;
-using Ixrovik.Agents.Events;
-using Ixrovik.Agents.Maintenance;
-using Ixrovik.Agents.Messages;
 using Ixrovik.Agents.Notifications;
-using Ixrovik.Agents.Prompts;
-using Ixrovik.Agents.Todos;
-using Ixrovik.Agents.Tools;
-using Ixrovik.Agents.Workspace;
-using Ixrovik.Models.Attributes;
-using Ixrovik.Models.Interfaces;
-using Ixrovik.System;
-using Ixrovik.System.Helpers;
-using Ixrovik.System.Logging;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
-using Ixrovik.Ai.Models;
-using Ixrovik.Ai.Tools;
-using Ixrovik.Host.ToolExecution;
 namespace Ixrovik.Agents
 {
     public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprovalService, IDisposable

@@ -7,12 +7,8 @@ using Ixrovik;
 using Ixrovik.Ai;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Ai.Tools.TextContent;
-using Ixrovik.Data.PublishedContent;
-using Ixrovik.FluentWhere;
-using Ixrovik.Files;
 using Ixrovik.Models;
 using Ixrovik.Tasks;
-using Ixrovik.Web;
 
 namespace Ixrovik.Agents;
 

@@ -1,22 +1,14 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
-using Ixrovik.Data;
 using Ixrovik.Models;
-using Ixrovik.AI;
-using Ixrovik.Platform.Diagnostics;
 using Ixrovik.Platform.Filesystem;
 using Ixrovik.Search;
-using Ixrovik.Search.Models;
-using Ixrovik.Platform.Serialization;
 using Ixrovik.Services;
-using Ixrovik.Tools;
 using Ixrovik.Licensing;
-using Ixrovik.Editor.Agents;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using MudBlazor;
 
 namespace Ixrovik.Agents;
 

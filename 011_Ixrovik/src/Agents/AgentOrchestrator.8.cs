@@ -1,10 +1,5 @@
 using Newtonsoft.Json;
-using Ixrovik.Agents.TransformerBlocks;
 using Ixrovik.Ai;
-using Ixrovik.Contracts;
-using Ixrovik.Contracts.Desktop;
-using Ixrovik.Core;
-using Ixrovik.Core.Validation;
 using Ixrovik.Core.Validation.Results;
 using Ixrovik.Models;
 using Ixrovik.Security;

@@ -1,11 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
 using Ixrovik.Ai;
-using Ixrovik.AgentPolicies;
-using Ixrovik.Ai.OpenAi.Payload;
-using Ixrovik.Configuration;
-using Ixrovik.Data.Agents;
-using Ixrovik.Logging;
 using Ixrovik.Models;
 using Ixrovik.Operations;
 using Ixrovik.Search;

@@ -7,12 +7,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixrovik.Agents.Execution;
-using Ixrovik.Ai.Functions.Builtin;
 using Newtonsoft.Json;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Models;
 using Ixrovik.Tasks;
-using Ixrovik.Tasks.Requests;
 
 namespace Ixrovik.Agents;
 
@@ -61,7 +59,7 @@ SELECT @result;", connection);
     /// Returns null when the agent has no user message, since the query then yields no result set
     /// row.
     /// </summary>
-    private async Task<AgentTurnOutcome> LoadAgentTurnOutcomeAsync(Guid agentId, string functionName)
+    public async Task<AgentTurnOutcome> GetLatestTurnOutcomeAsync(Guid agentId, string functionName)
     {
         using var connection = new SqlConnection(this._connectionString);
         // The turn starts at the highest user MessageIndex. FinalAnswer is the latest non-blank

@@ -1,4 +1,3 @@
-using Ixrovik.WebUI.Extensions;
 using System;
 using System.Data;
 using System.Collections.Generic;

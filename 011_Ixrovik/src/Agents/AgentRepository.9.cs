@@ -1,7 +1,5 @@
 using System.Data.SqlClient;
 using Ixrovik.Agents;
-using Ixrovik.Configuration;
-using Ixrovik.Logging;
 using Ixrovik.Models;
 using Ixrovik.Users;
 using System.Data;

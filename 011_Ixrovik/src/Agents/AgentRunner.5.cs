@@ -7,18 +7,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Todo;
 using Ixrovik.Agents.Tasks;
-using Ixrovik.Websockets;
 using Ixrovik.Ai;
-using Ixrovik.Ai.Queue;
 using Ixrovik.Ai.Clients;
 using Ixrovik.DependencyInjection;
-using Ixrovik.Interfaces.Drivers;
-using Ixrovik.Interfaces.Factories;
 using Ixrovik.Models;
 using Ixrovik.Operations;
 using Ixrovik.Services;
 using Ixrovik.Settings;
-using Ixrovik.Text;
 
 namespace Ixrovik.Agents
 {

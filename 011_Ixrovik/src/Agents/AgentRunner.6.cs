@@ -3,21 +3,14 @@ using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Ixrovik.Agents.Execution;
-using Ixrovik.Agents.Sessions;
 using Ixrovik.Ai;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Ai.Clients.OpenAi;
-using Ixrovik.Ai.Foundation;
-using Ixrovik.Ai.Manifest;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Models;
 using Ixrovik.Services;
 using Newtonsoft.Json;
-using Ixrovik.Agents.Tools;
-using Ixrovik.Data;
-using Ixrovik.Commands;
 using Ixrovik.Settings;
-using Ixrovik.Core.Diagnostics;
 
 namespace Ixrovik.Agents;
 

@@ -3,14 +3,11 @@ using System.Linq;
 using System.Net.WebSockets;
 using Ixrovik.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
-using Ixrovik.Agents.AgentTools;
 using Ixrovik.Agents.Todo;
 using Ixrovik.Ai;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Ai.Functions;
-using Ixrovik.Ai.LocalAgents;
 
-using Ixrovik.Jobs.Jobs;
 using Ixrovik.Models;
 using Ixrovik.Agents.Execution;
 using Ixrovik.Agents.Notifications;
@@ -24,7 +21,6 @@ using Ixrovik.UserFavorites;
 using Ixrovik.Services;
 using Newtonsoft.Json;
 using Formatting = Newtonsoft.Json.Formatting;
-using Ixrovik.SitecoreIntegration;
 
 
 namespace Ixrovik.Agents

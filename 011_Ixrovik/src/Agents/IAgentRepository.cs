@@ -139,7 +139,7 @@ public interface IAgentRepository
     /// <summary>
     /// Gets the Agents whose runs were recorded under the given account.
     /// </summary>
-    Task<List<(Guid, bool)>> GetAgentRunsOfAccountAsync(string subjectId, string userName);
+    Task<List<(Guid AgentId, bool PrimaryActiveOwner)>> GetAgentRunsOfAccountAsync(string subjectId, string userName);
 
     /// <summary>
     /// Records the account a run of the Agent executes under.

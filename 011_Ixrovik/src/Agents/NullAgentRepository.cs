@@ -115,7 +115,7 @@ public class NullAgentRepository : IAgentRepository
         Models.AgentChatStatus status, int limit = 1000, bool includeMessages = false, string instanceId = null)
         => Task.FromResult(new List<Models.Agent>());
 
-    public Task<List<(Guid AgentId, bool IsCurrent)>> GetAgentRunsOfAccountAsync(string subjectId, string userName)
+    public Task<List<(Guid AgentId, bool PrimaryActiveOwner)>> GetAgentRunsOfAccountAsync(string subjectId, string userName)
         => Task.FromResult(new List<(Guid AgentId, bool IsCurrent)>());
 
     public Task<bool> RecordRunAccountAsync(Guid agentId, string runSubjectId)

@@ -7,8 +7,14 @@ public enum AdmissionKind
     /// The kind lets admission apply different rules to a fresh run, a resume, a restart and a
     /// queued trigger start.
     /// </summary>
-    Run,
+    Fresh,
     Resume,
     Restart,
-    QueuedTrigger
+    QueuedTrigger,
+
+    /// <summary>A start the system makes by itself, such as delivering a recovered message.</summary>
+    Automatic,
+
+    /// <summary>A start that delivers prompts queued while the agent was busy.</summary>
+    QueuedPrompt
 }

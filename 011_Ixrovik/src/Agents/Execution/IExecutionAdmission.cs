@@ -3,16 +3,6 @@ using Ixrovik.Models;
 
 namespace Ixrovik.Agents.Execution
 {
-    /// <summary>
-    /// Why an admission question is being asked.
-    /// </summary>
-    public enum AdmissionKind
-    {
-        UserMessage,
-        Dispatch,
-        Takeover
-    }
-
     public sealed class AdmissionRequest
     {
         public Guid AgentId { get; set; }

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Ixrovik.Core.Identity;
 using Ixrovik.Mcp.Server;
 using Ixrovik.Security;
 

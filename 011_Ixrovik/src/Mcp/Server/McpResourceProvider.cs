@@ -14,7 +14,6 @@ using Ixrovik.Models;
 using Ixrovik.Providers;
 using Ixrovik.Security;
 using Ixrovik.Settings;
-using Ixrovik.Traceability;
 
 namespace Ixrovik.Mcp.Server
 {
