@@ -2,13 +2,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Contentful.BulkImport.Assets;
 using Ixrovik.Contentful.Cda;
 using Ixrovik.Contentful.Mapping;
 using Ixrovik.Content;
 using Ixrovik.Contentful.Mapping.RichText;
 using Ixrovik.FieldSerializers;
-using Ixrovik.Layouts.Contracts;
 
 namespace Ixrovik.Contentful.Contracts;
 
@@ -72,7 +70,7 @@ internal sealed class ContentfulFieldPatches
             if (canonical.IsCovered && !canonical.Value.CanWrite)
             {
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Unrepresentable,
+                    MutationOutcome.RejectionKind.Structural,
                     $"'{name}' holds a value this editor cannot represent, so it was not rewritten.",
                     new[] { new FieldRejection(name, canonical.Value.ReadOnlyReason) });
             }
@@ -87,7 +85,7 @@ internal sealed class ContentfulFieldPatches
             catch (RichTextNotRepresentableException ex)
             {
                 return new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Unrepresentable,
+                    MutationOutcome.RejectionKind.Structural,
                     ex.Message,
                     new[] { new FieldRejection(name, ex.Message) });
             }
