@@ -113,5 +113,8 @@ namespace Ixrovik.Reviews
         public string NativeState { get; set; }
         public string NativeFieldKey { get; set; }
         public string CmsAuthorId { get; set; }
+
+        /// <summary>A row without full coordinates is a legacy audit record and cannot be written.</summary>
+        public bool IsReadOnly => !CommentIdentity.IsFullyQualified(this);
     }
 }
