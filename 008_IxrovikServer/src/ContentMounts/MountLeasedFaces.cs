@@ -625,7 +625,7 @@ public static class MountLeasedFaces
         /// The created-graph undo returns its own outcome type and is still answered through the
         /// lease before it is returned.
         /// </summary>
-        public async Task<Ixrovik.Operations.ContentCreatedGraphUndoOutcome> UndoCreatedGraphAsync(
+        public async Task<Ixrovik.Content.Contracts.ContentCreatedGraphUndoOutcome> UndoCreatedGraphAsync(
             Ixrovik.Content.ContentCreatedGraphUndoRequest request,
             CancellationToken cancellationToken = default)
         {
