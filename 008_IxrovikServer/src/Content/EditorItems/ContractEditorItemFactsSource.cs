@@ -12,7 +12,7 @@ using Ixrovik.Providers;
 using Ixrovik.Security;
 using Ixrovik.Server.ContentMounts;
 using Ixrovik.Users;
-using Ixrovik.Website.Rendering; using Ixrovik.Extensions.Attribution;
+using Ixrovik.Extensions.Attribution;
 
 namespace Ixrovik.Server.Content.EditorItems;
 

@@ -6,7 +6,7 @@ using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Editor;
 using Ixrovik.Extensions.SystemFields;
 using Ixrovik.Utils;
-using Helper = Ixrovik.Editor.EditorItemFacts;
+using Helper = Ixrovik.Helper;
 
 namespace Ixrovik.Server.Content.EditorItems
 {
