@@ -16,6 +16,15 @@ public sealed class ContentfulRawFields
     public static ContentfulRawFields From(Dictionary<string, Dictionary<string, JsonElement>>? fields) =>
         new(JsonSerializer.SerializeToUtf8Bytes(fields ?? new Dictionary<string, Dictionary<string, JsonElement>>()));
 
+    /// <summary>The values as a management answer gives them.</summary>
+    public static ContentfulRawFields From(JsonObject? fields) =>
+        new(JsonSerializer.SerializeToUtf8Bytes(fields ?? new JsonObject()));
+
+    /// <summary>The values in the shape a delivery read gives them: field id, then locale, then value.</summary>
+    public Dictionary<string, Dictionary<string, JsonElement>> ToDeliveryShape() =>
+        JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, JsonElement>>>(_utf8)
+            ?? new Dictionary<string, Dictionary<string, JsonElement>>();
+
     /// <summary>The values tree, parsed; the caller disposes it.</summary>
     public JsonDocument Open() => JsonDocument.Parse(_utf8);
 

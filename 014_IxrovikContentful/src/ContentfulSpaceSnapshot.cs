@@ -468,6 +468,22 @@ public sealed partial class ContentfulSpaceSnapshot
         }
     }
 
+    /// <summary>
+    /// Records the publication a management answer reported for the item: the published version
+    /// and time, the version now known and whether it is archived; an answer that could not tell
+    /// its publication is recorded as unknown. Called under the mutation lock.
+    /// </summary>
+    private void SetPublicationState(Guid id, CmaSysState sys)
+    {
+        var state = new PublicationState(sys.PublishedVersion, sys.PublishedAt?.ToUniversalTime(), sys.Version,
+            Archived: sys.ArchivedVersion is not null)
+        {
+            Unknown = sys.PublicationUnknown,
+        };
+        _publicationStates[id] = state;
+        if (_nodes.TryGetValue(id, out var node)) node.Publication = state;
+    }
+
     public Node AddEntryNode(
         Guid itemId,
         string name,

@@ -159,7 +159,7 @@ internal static class ContentfulStoreSpoolDirectoryIdentity
             // character, so two different ill-formed IDs cannot map to the same bytes and folder.
             bytes = StrictUtf8.GetBytes(storeId);
         }
-        catch (EncoderFallbackException exception)
+        catch (System.Text.EncoderFallbackException exception)
         {
             throw new ArgumentException("The Contentful StoreId must contain valid Unicode scalar values.", nameof(storeId), exception);
         }
