@@ -41,11 +41,10 @@ internal abstract class CmaCapturedReadContext {
         ContentfulMountIdentity mount, Content.ActingSubject subject, ContentfulReadCredential credential) {
         Mount = mount ?? throw new ArgumentNullException(nameof(mount));
         ArgumentNullException.ThrowIfNull(subject);
-        // Only a verified anonymous guest, or a live person with a non-blank subject id, is
-        // accepted; every other kind throws.
-        if (subject.Kind != Content.ActingSubjectKind.VerifiedAnonymousGuest &&
-            (subject.Kind != Content.ActingSubjectKind.LiveUmbracoPerson ||
-             string.IsNullOrWhiteSpace(subject.SubjectId)))
+        // Only a live person with a non-blank subject id is accepted (the subject kinds name no
+        // anonymous guest); every other kind throws.
+        if (subject.Kind != Content.ActingSubjectKind.Person ||
+            string.IsNullOrWhiteSpace(subject.SubjectId))
             throw new ArgumentException(
                 "A captured verified person subject is required.", nameof(subject));
         // A fresh subject is built from the passed values so the captured authority holds its own
