@@ -233,7 +233,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 itemCache,
                 PersonItemsMount,
                 options.RequiresLinkedUserAttribution
-                    ? ContentfulReadAccessMode.PerUserLink : ContentfulReadAccessMode.ServiceAccount,
+                    ? ContentfulReadAccessMode.LinkedUserLink : ContentfulReadAccessMode.ServiceGrant,
                 CredentialIdentityOf,
                 modelCache: modelCache);
 
@@ -245,7 +245,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         _projectionItems = PersonItems ?? new ContentfulPersonItems(
             new ContentfulPersonItemCache(), PersonItemsMount,
             options.RequiresLinkedUserAttribution
-                ? ContentfulReadAccessMode.PerUserLink : ContentfulReadAccessMode.ServiceAccount,
+                ? ContentfulReadAccessMode.LinkedUserLink : ContentfulReadAccessMode.ServiceGrant,
             CredentialIdentityOf,
             modelCache: modelCache);
 

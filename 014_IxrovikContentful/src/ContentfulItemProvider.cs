@@ -239,8 +239,8 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         }
         var identity = PersonItemsMount();
         var access = personOnly
-            ? ContentfulReadAccessMode.PersonOnly
-            : ContentfulReadAccessMode.SpaceReadable;
+            ? ContentfulReadAccessMode.LinkedUserLink
+            : ContentfulReadAccessMode.ServiceGrant;
         // Unattributed subjects were replaced above by a system subject, so every such reader
         // shares the "system" actor id in its cache key.
         var actorId = subject.Kind == ActingSubjectKind.Person
