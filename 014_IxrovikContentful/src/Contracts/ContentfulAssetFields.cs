@@ -124,7 +124,7 @@ public static class ContentfulAssetFields
         JsonElement pinned = ContentfulFieldPatches.Value(fields, File, locale);
         // The file row points back to the asset itself as a media reference, so its canonical
         // value is the formatted asset reference rather than any property of the stored file.
-        ContentReferenceValue reference = new(storeId, assetSysId, ContentReferenceKind.Media);
+        ContentReferenceValue reference = new(storeId, assetSysId, ContentReferenceKind.Asset);
         // Only an object counts as a file; a string, number or JSON null at this locale is treated
         // as absent and reported as a definition default.
         bool present = pinned.ValueKind == JsonValueKind.Object;

@@ -437,7 +437,7 @@ public sealed class ContentfulBrowseValues
     /// <summary>A row's carried reference value, set only for the media and downloadable-file kinds.</summary>
     internal static ContentReferenceValue MediaOf(FieldValue row)
     {
-        return row.Kind is ContentFieldKind.Media or ContentFieldKind.DownloadableFile
+        return row.Kind is ContentFieldKind.Image or ContentFieldKind.Attachment
             ? row.Reference
             : null;
     }

@@ -709,7 +709,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
                 // The value carries the item's sys id, not its mapped Guid.
                 return new ContentReferenceValue(_entries.StoreId, asset.AssetSysId, ContentReferenceKind.Asset);
             }
-            case ContentReferenceKind.Entity:
+            case ContentReferenceKind.Entry:
             {
                 var entry = _entries.Find(reference.ItemId);
                 if (entry is null)
@@ -721,7 +721,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
                 {
                     return null;
                 }
-                return new ContentReferenceValue(_entries.StoreId, entry.EntrySysId, ContentReferenceKind.Entity);
+                return new ContentReferenceValue(_entries.StoreId, entry.EntrySysId, ContentReferenceKind.Entry);
             }
             default:
                 return null;
@@ -798,7 +798,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
                 VersionSelector.Unversioned, incoming ? row.SourceSysId : row.TargetSysId);
             held.Add(new ContentLinkRow(
                 incoming ? other : reference, incoming ? reference : other, row.FieldId,
-                row.TargetKind == ContentfulLinkTargetKind.Asset ? ContentReferenceKind.Asset : ContentReferenceKind.Entity,
+                row.TargetKind == ContentfulLinkTargetKind.Asset ? ContentReferenceKind.Asset : ContentReferenceKind.Entry,
                 // The field's template id under its source content type.
                 new Guid?(ContentfulIds.TemplateField(row.SourceContentTypeId, row.FieldId))));
         }

@@ -140,7 +140,7 @@ public sealed class ContentfulContentTypes : IContentTypes
         // A missing TypeKeys list means no declared target types; a key whose type is not cached
         // keeps its key with a null name.
         var types = (target.TypeKeys ?? []).Select(key => new ContentLinkTargetType(key, _entries.FindType(key)?.Name));
-        return new ContentLinkTargets(ContentReferenceKind.StructuralLink, types);
+        return new ContentLinkTargets(ContentReferenceKind.Entry, types);
     }
 
     /// <summary>

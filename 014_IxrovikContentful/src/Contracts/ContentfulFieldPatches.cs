@@ -545,14 +545,14 @@ internal sealed class ContentfulFieldPatches
     // value that is already a reference, or names nothing in this store, passes through unchanged.
     private string FromOwnCoordinate(CdaContentTypeField definition, string? value, string locale)
     {
-        if (!string.IsNullOrWhiteSpace(value) && CanonicalFieldMapper.KindOf(definition) == ContentFieldKind.Gallery)
+        if (!string.IsNullOrWhiteSpace(value) && CanonicalFieldMapper.KindOf(definition) == ContentFieldKind.ReferenceList)
             return ListFromOwnCoordinates(definition, value!, locale);
 
         // An image may be an item id or image markup naming one by its mediaid.
         if (!string.IsNullOrWhiteSpace(value) && CanonicalFieldMapper.KindOf(definition) == ContentFieldKind.Image)
             return ImageFromOwnCoordinate(value!, locale);
 
-        if (string.IsNullOrWhiteSpace(value) || CanonicalFieldMapper.KindOf(definition) != ContentFieldKind.ContentReference)
+        if (string.IsNullOrWhiteSpace(value) || CanonicalFieldMapper.KindOf(definition) != ContentFieldKind.Reference)
             return value;
 
         // Already a reference, not an id, or the empty id: the value passes through unchanged.
@@ -569,7 +569,7 @@ internal sealed class ContentfulFieldPatches
         if (!_access.MayRead(lookup, subject: null))
             return value;
 
-        return new ContentReferenceValue(_entries.StoreId, entry.EntrySysId, ContentReferenceKind.Item).Format();
+        return new ContentReferenceValue(_entries.StoreId, entry.EntrySysId, ContentReferenceKind.Entry).Format();
     }
 
     /// <summary>
@@ -665,7 +665,7 @@ internal sealed class ContentfulFieldPatches
 
             // Order follows the parts, and duplicate parts stay duplicated.
             references.Add(new ContentReferenceValue(_entries.StoreId, sys,
-                assetList ? ContentReferenceKind.Asset : ContentReferenceKind.Item));
+                assetList ? ContentReferenceKind.Asset : ContentReferenceKind.Entry));
         }
 
         return CanonicalFieldValues.FormatReferenceList(references);

@@ -26,8 +26,8 @@ internal static class ContentfulHeldEntryPages
                 ? rows
                 : rows.Where(entry => page.Scope.Kind switch
                 {
-                    ContentLookupScopeKind.Unowned => entry.OwnerId is null,
-                    ContentLookupScopeKind.Owner => entry.OwnerId == page.Scope.Owner!.ItemId,
+                    ContentLookupScopeKind.Shared => entry.OwnerId is null,
+                    ContentLookupScopeKind.OwnedBy => entry.OwnerId == page.Scope.Owner!.ItemId,
                     _ => true
                 }));
         }

@@ -37,8 +37,8 @@ internal sealed class ContentfulShownItemsCheck : IShownItemsCheckExtension
             .ConfigureAwait(false);
         var changes = findings.Select(finding =>
             new ShownItemChange(
-                mine.First(reference => reference.ItemId == finding.itemId),
-                finding.visible ? ShownItemChangeKind.BecameVisible : ShownItemChangeKind.LeftView))
+                mine.First(reference => reference.ItemId == finding.ItemId),
+                !finding.Gone ? ShownItemChangeKind.Changed : ShownItemChangeKind.Gone))
             .ToList();
         // The checked count is capped at 200: with 250 of this store's items shown, 200 is
         // reported.

@@ -327,7 +327,7 @@ public sealed class ContentfulSnapshotPilotEntries : IContentfulPilotEntries
                 current.RootName,
                 "contentful:space",
                 "Contentful Space",
-                ContentBrowseRootKind.Pages,
+                ContentBrowseRootKind.Content,
                 current.ContentRoot,
                 MayHaveChildren: this.served is not null || HasTopLevelEntry(current)),
             new ContentfulPilotRoot(

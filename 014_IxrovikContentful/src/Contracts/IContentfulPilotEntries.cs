@@ -186,7 +186,7 @@ public interface IContentfulPilotEntries
 
     /// <summary>The identity the first content root carries, or null.</summary>
     Guid? ContentRootId
-        => this.Roots()?.FirstOrDefault(root => root.Kind == ContentBrowseRootKind.ContentRoot)?.ItemId;
+        => this.Roots()?.FirstOrDefault(root => root.Kind == ContentBrowseRootKind.Content)?.ItemId;
 
     /// <summary>The held entries declared with the given type key.</summary>
     IReadOnlyList<ContentfulPilotEntry>? EntriesOfType(string typeKey)

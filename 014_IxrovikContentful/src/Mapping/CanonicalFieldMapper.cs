@@ -60,10 +60,10 @@ public static class CanonicalFieldMapper
     public static ContentFieldKind KindOf(CdaContentTypeField field) => field.Type switch
     {
         CdaFieldTypes.Symbol => ContentFieldKind.Text,
-        CdaFieldTypes.Text => ContentFieldKind.Html,
+        CdaFieldTypes.Text => ContentFieldKind.MultilineText,
         CdaFieldTypes.RichText => ContentFieldKind.RichText,
         CdaFieldTypes.Integer => ContentFieldKind.Integer,
-        CdaFieldTypes.Number => ContentFieldKind.Decimal,
+        CdaFieldTypes.Number => ContentFieldKind.Number,
         CdaFieldTypes.Boolean => ContentFieldKind.Boolean,
         CdaFieldTypes.Date => ContentFieldKind.DateTime,
         // an object or a location is handed over as its JSON value

@@ -24,8 +24,8 @@ internal sealed class ContentfulMediaValueCodec : IMediaFieldCodecExtension
     {
         ArgumentNullException.ThrowIfNull(field);
         return string.Equals(field.TypeKey, "image", StringComparison.OrdinalIgnoreCase)
-            ? MediaFieldShape.Single
-            : MediaFieldShape.Structured;
+            ? MediaFieldShape.Medium
+            : MediaFieldShape.None;
     }
 
     public IReadOnlyList<MediaFieldMedium> MediaOf(MediaFieldFacts field, string? value)
@@ -33,19 +33,19 @@ internal sealed class ContentfulMediaValueCodec : IMediaFieldCodecExtension
         ArgumentNullException.ThrowIfNull(field);
         // A Structured field with a non-null type key yields nothing; a null type key falls
         // through and is read like an image value.
-        if (string.IsNullOrWhiteSpace(value) || (ShapeOf(field) == MediaFieldShape.Structured && field.TypeKey is not null))
+        if (string.IsNullOrWhiteSpace(value) || (ShapeOf(field) == MediaFieldShape.None && field.TypeKey is not null))
         {
             return [];
         }
         var medium = MediumOf(value);
         // The returned medium string is whatever MediumOf produced, so it can be a GUID, a
         // formatted asset id or a raw media id.
-        return medium is null ? [] : [new MediaFieldMedium(medium, MediaFieldMediumKind.Asset)];
+        return medium is null ? [] : [new MediaFieldMedium(medium, MediaFieldMediumKind.Image)];
     }
 
     public string? ValueFor(MediaFieldFacts field, string? currentValue, Guid? medium, string? altText, string? renditionName)
     {
-        if (ShapeOf(field) != MediaFieldShape.Single)
+        if (ShapeOf(field) != MediaFieldShape.Medium)
         {
             return null;
         }
@@ -65,7 +65,7 @@ internal sealed class ContentfulMediaValueCodec : IMediaFieldCodecExtension
 
     public string? FormatRefusal(MediaFieldFacts field, string? value)
     {
-        if (string.IsNullOrWhiteSpace(value) || ShapeOf(field) != MediaFieldShape.Single)
+        if (string.IsNullOrWhiteSpace(value) || ShapeOf(field) != MediaFieldShape.Medium)
         {
             return null;
         }

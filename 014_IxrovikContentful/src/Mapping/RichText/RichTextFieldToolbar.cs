@@ -70,12 +70,12 @@ public static class RichTextFieldToolbar
             : null;
         var groups = new List<RichTextToolbarGroup>
         {
-            new("format-group", string.Empty, RichTextToolbarDisplay.Always, false, format, -1),
+            new("format-group", string.Empty, RichTextToolbarDisplay.Buttons, false, format, -1),
         };
         // The responsive button group is added only when at least one mark, list, quote or link
         // survives; the format group is always present.
         if (buttons.Count > 0)
-            groups.Add(new("toolbar-0", "Toolbar 1", RichTextToolbarDisplay.Responsive, true, buttons, 0));
+            groups.Add(new("toolbar-0", "Toolbar 1", RichTextToolbarDisplay.Dropdown, true, buttons, 0));
         return new(groups, false, null, true, linkKinds);
     }
 

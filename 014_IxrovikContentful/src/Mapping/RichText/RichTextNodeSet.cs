@@ -283,15 +283,15 @@ public static class RichTextNodeSet
     /// address and for nodes that are not links.</summary>
     public static ContentReferenceKind? ReferenceKindOf(string nodeType) => nodeType switch
     {
-        EntryHyperlink => ContentReferenceKind.ContentItem,
-        AssetHyperlink => ContentReferenceKind.Media,
+        EntryHyperlink => ContentReferenceKind.Entry,
+        AssetHyperlink => ContentReferenceKind.Asset,
         _ => null,
     };
 
     /// <summary>The node type a node of this kind is, so creation and diagnostics never
     /// spell a link by hand.</summary>
     public static string NodeTypeFor(ContentReferenceKind kind) =>
-        kind == ContentReferenceKind.Media ? AssetHyperlink : EntryHyperlink;
+        kind == ContentReferenceKind.Asset ? AssetHyperlink : EntryHyperlink;
 
     /// <summary>The canonical mounted address a link node of this kind mounts to.</summary>
     public static string CanonicalHref(string nodeType, string storeId, string targetId)
