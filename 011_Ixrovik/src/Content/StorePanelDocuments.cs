@@ -53,7 +53,7 @@ public sealed class StorePanelCompositionDocument
             IsShared = slot.IsShared,
             Origin = slot.Origin is null ? null : slot.Origin switch
             {
-                FieldValueOrigin.NoValue => "none",
+                FieldValueOrigin.None => "none",
                 FieldValueOrigin.Own => "own",
                 FieldValueOrigin.OtherLocale => "otherLocale",
                 _ => slot.Origin.ToString()

@@ -289,7 +289,7 @@ namespace Ixrovik.Content
 
 			// A store whose capabilities cannot be found counts as keeping no layouts, and is
 			// answered with 200 and Available false.
-			if (LayoutOf(stores, page.StoreId) == CapabilitySupport.Unsupported)
+			if (LayoutOf(stores, page.StoreId) == CapabilitySupport.None)
 			{
 				return Unavailable(page.StoreId, "The store '" + page.StoreId + "' keeps no page layouts.", 200);
 			}
@@ -385,14 +385,14 @@ namespace Ixrovik.Content
 		{
 			try
 			{
-				EffectiveContentCapabilities capabilities = stores.CapabilitiesOf(storeId);
+				StoreOperationCapabilities capabilities = stores.CapabilitiesOf(storeId);
 				// A registered store that returns no capabilities is treated the same as an
 				// unknown one.
-				return capabilities == null ? CapabilitySupport.Unsupported : capabilities.Capabilities.Get(ContentCapability.Layout);
+				return capabilities == null ? CapabilitySupport.None : capabilities.Capabilities.Get(ContentCapability.Layout);
 			}
 			catch (KeyNotFoundException)
 			{
-				return CapabilitySupport.Unsupported;
+				return CapabilitySupport.None;
 			}
 		}
 

@@ -129,7 +129,7 @@ public class Agent
     /// Relies on the enum's numeric order: any level at or above Manage grants management.
     /// </summary>
     [JsonProperty("canManage")]
-    public bool CanManage => EffectiveAccessLevelValue >= AgentAccessLevel.Manage;
+    public bool CanManage => EffectiveAccessLevelValue >= AgentAccessLevel.FullAccess;
 
     public Guid? ProfileId { get; set; }
     public string ProfileName { get; set; }

@@ -263,7 +263,7 @@ namespace Ixrovik.Operations
             }
 
             if (field.Kind == ContentFieldKind.RichText && field.CanonicalValue is not null
-                && field.RichTextSpelling == ContentRichTextSpelling.Structured)
+                && field.RichTextSpelling == ContentRichTextSpelling.StructuredDocument)
             {
                 // Structured rich text also gets a JSON copy of the canonical value alongside
                 // RawValue.

@@ -178,7 +178,7 @@ namespace Ixrovik.Operations
                 // A media face alone is not enough: the capability must also be declared for the
                 // store to count as taking uploads.
                 return backend?.Media != null
-                    && backend.Capabilities.Supports(ContentOperation.UploadMedium);
+                    && backend.Capabilities.Supports(ContentOperation.MediaUpload);
             }
             catch (Exception)
             {
