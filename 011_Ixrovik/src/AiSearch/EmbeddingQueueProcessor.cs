@@ -1179,7 +1179,7 @@ namespace Ixrovik.AiSearch
 
                 // Mark batch as completed only after all outputs were stored.
                 if (successCount == batchRequests.Count)
-                    await _embeddingRepository.UpdateBatchAsync(batch.Id, "completed", outputFileId: outputFileId);
+                    await _embeddingRepository.UpdateBatchAsync(batch.Id, "completed", providerOutputFileId: outputFileId);
 
                 lock (_statusLock)
                 {
