@@ -132,7 +132,7 @@ namespace Ixrovik.Agents
 				// Notify clients about the new queued prompt
 				try
 				{
-					var agent = await GetAgentAsync(targetAgentId, includeMessages: false, includeParticipants: false);
+					var agent = await GetAgentAsync(targetAgentId, includeMessages: false);
 					if (agent != null && !string.IsNullOrEmpty(agent.UserId))
 					{
 						var queuedEntry = new Models.AgentPromptQueueEntry
@@ -264,7 +264,7 @@ namespace Ixrovik.Agents
 
 					if (targetAgentId.HasValue)
 					{
-						var agent = await GetAgentAsync(targetAgentId.Value, includeMessages: false, includeParticipants: false);
+						var agent = await GetAgentAsync(targetAgentId.Value, includeMessages: false);
 						if (agent != null && !string.IsNullOrEmpty(agent.UserId))
 						{
 							var payload = new Models.AgentPromptProcessedPayload

@@ -241,7 +241,7 @@ public partial class AgentRepository : IAgentRepository
 			// actually changed, so repeating the same status is silent.
 			if (updated && statusChanged)
 			{
-				await NotifyTaskStateChangedAsync(currentAgent!, runningStateChanged);
+				await NotifyTaskStateMayHaveChangedAsync(currentAgent!, runningStateChanged);
 			}
 			return updated;
 		}

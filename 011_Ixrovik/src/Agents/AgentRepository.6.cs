@@ -416,7 +416,7 @@ namespace Ixrovik.Agents
                     command.Parameters.AddWithValue("@ToolCallId", toolCallId);
                     command.Parameters.AddWithValue("@ApprovalBy", approvedBy);
                     command.Parameters.AddWithValue("@ApprovalAt", DateTime.UtcNow);
-                    command.Parameters.AddWithValue("@CurrentGeneration", authority.CurrentGeneration);
+                    command.Parameters.AddWithValue("@CurrentGeneration", authority.Generation);
                     command.Parameters.AddWithValue("@CurrentDigest", (object)currentDigest ?? DBNull.Value);
                     command.Parameters.AddWithValue("@ExpectedBindingVersion", (object)expectedBindingVersion ?? DBNull.Value);
 
@@ -442,7 +442,7 @@ namespace Ixrovik.Agents
                     command.Parameters.AddWithValue("@ToolCallId", toolCallId);
                     command.Parameters.AddWithValue("@ApprovalBy", approvedBy);
                     command.Parameters.AddWithValue("@ApprovalAt", DateTime.UtcNow);
-                    command.Parameters.AddWithValue("@CurrentGeneration", authority.CurrentGeneration);
+                    command.Parameters.AddWithValue("@CurrentGeneration", authority.Generation);
                     command.Parameters.AddWithValue("@CurrentDigest", (object)currentDigest ?? DBNull.Value);
                     command.Parameters.AddWithValue("@ExpectedBindingVersion", (object)expectedBindingVersion ?? DBNull.Value);
 
@@ -462,7 +462,7 @@ namespace Ixrovik.Agents
                     return ToolCallUpdateOutcome.Updated;
                 }
 
-                return probe.Exists ? ToolCallUpdateOutcome.RecordMutated : ToolCallUpdateOutcome.NotFound;
+                return probe.Exists ? ToolCallUpdateOutcome.AlreadyResolved : ToolCallUpdateOutcome.NotFound;
             }
             catch (Exception ex)
             {
@@ -519,7 +519,7 @@ namespace Ixrovik.Agents
                 }
 
                 var probe = await ProbeToolCallStateAsync(connection, agentId, toolCallId);
-                return probe.Exists ? ToolCallUpdateOutcome.RecordMutated : ToolCallUpdateOutcome.NotFound;
+                return probe.Exists ? ToolCallUpdateOutcome.AlreadyResolved : ToolCallUpdateOutcome.NotFound;
             }
             catch (Exception ex)
             {

@@ -1,3 +1,5 @@
+using Ixrovik.Agents.Execution;
+
 namespace Ixrovik.Agents;
 
 /// <summary>

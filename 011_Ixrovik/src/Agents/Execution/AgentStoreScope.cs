@@ -176,7 +176,7 @@ namespace Ixrovik.Agents.Execution
                 // A capability counts when the statement names any support other than Unsupported;
                 // a missing statement or entry is false, as is a throwing one.
                 return Capabilities?.Capabilities?.Get(capability) is { } support
-                    && support != CapabilitySupport.Unsupported;
+                    && support != CapabilitySupport.None;
             }
             catch (Exception)
             {

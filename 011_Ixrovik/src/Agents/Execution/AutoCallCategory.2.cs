@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Ixrovik.Ai;
-using Ixrovik.Data;
 using Ixrovik.Markup;
 
 namespace Ixrovik.Agents.Execution;
