@@ -189,8 +189,6 @@ public static class IxrovikHostBootstrap
         builder.AddIxrovikServer(
             profile == null ? null : new Action<IServiceCollection>(profile.ConfigureEditorServices)
         );
-        // Localization services are registered before test support and the content stack.
-        new ServicesConfigurator().Configure(builder.Services); // Ixrovik.Localization
         // Test-support services come before the profile's and integrations' registrations.
         if (testSupportEnabled)
             // Before the integration's own registrations and the content stack.
