@@ -104,4 +104,20 @@ public sealed class RuntimeUserStoreTests
 		Assert.Equal(AdministratorSetupOutcome.AdministratorExists,
 			(await _users.CreateAdministratorWithSetupCodeAsync(code, 2, NewName(), "A", null, "pw", default)).Outcome);
 	}
+
+	[Fact]
+	public async Task AnExternalIdentityIsProvisionedOnceAndNeverTakesOverAnExistingName()
+	{
+		var name = NewName();
+		await _users.CreateLocalUserAsync(name, "local secret");
+		var subject = Guid.NewGuid().ToString("N");
+
+		Assert.Null(await _users.GetOrProvisionExternalUserAsync("https://idp.test", subject, name, "Ann", null, allowProvisioning: false));
+		var provisioned = await _users.GetOrProvisionExternalUserAsync("https://idp.test", subject, name, "Ann", "ann@example.org", allowProvisioning: true);
+		Assert.NotEqual(@"ixrovik\" + name, provisioned.UserName);
+		Assert.StartsWith(@"ixrovik\" + name + "-", provisioned.UserName);
+
+		var again = await _users.GetOrProvisionExternalUserAsync("https://idp.test", subject, "other", null, null, allowProvisioning: false);
+		Assert.Equal(provisioned.SubjectId, again.SubjectId);
+	}
 }
