@@ -233,7 +233,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 itemCache,
                 PersonItemsMount,
                 options.RequiresLinkedUserAttribution
-                    ? ContentfulReadAccessMode.PerUserLink : ContentfulReadAccessMode.ServiceAccount,
+                    ? ContentfulReadAccessMode.LinkedUserLink : ContentfulReadAccessMode.ServiceGrant,
                 CredentialIdentityOf,
                 modelCache: modelCache);
 
@@ -245,7 +245,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         _projectionItems = PersonItems ?? new ContentfulPersonItems(
             new ContentfulPersonItemCache(), PersonItemsMount,
             options.RequiresLinkedUserAttribution
-                ? ContentfulReadAccessMode.PerUserLink : ContentfulReadAccessMode.ServiceAccount,
+                ? ContentfulReadAccessMode.LinkedUserLink : ContentfulReadAccessMode.ServiceGrant,
             CredentialIdentityOf,
             modelCache: modelCache);
 
@@ -484,7 +484,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 subject);
 
             // A found status with a blank token still counts as no link.
-            return lookup.Status == LinkedTokenStatus.Found && !string.IsNullOrWhiteSpace(lookup.Token);
+            return lookup.Status == LinkedTokenStatus.Linked && !string.IsNullOrWhiteSpace(lookup.Token);
         }
         catch (Exception exception)
         {

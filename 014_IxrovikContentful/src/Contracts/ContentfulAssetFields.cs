@@ -115,7 +115,7 @@ public static class ContentfulAssetFields
                 row.StoredOrder,
                 options.IncludeNativeValues ? ContentfulBrowseValues.NativeOf(stored) : null,
                 null,
-                options.IncludeValueOrigins ? (Holds(stored) ? FieldValueOrigin.StoredValue : FieldValueOrigin.DefinitionDefault) : null,
+                options.IncludeValueOrigins ? (Holds(stored) ? FieldValueOrigin.Own : FieldValueOrigin.TypeDefault) : null,
                 null));
         }
 
@@ -124,7 +124,7 @@ public static class ContentfulAssetFields
         JsonElement pinned = ContentfulFieldPatches.Value(fields, File, locale);
         // The file row points back to the asset itself as a media reference, so its canonical
         // value is the formatted asset reference rather than any property of the stored file.
-        ContentReferenceValue reference = new(storeId, assetSysId, ContentReferenceKind.Media);
+        ContentReferenceValue reference = new(storeId, assetSysId, ContentReferenceKind.Asset);
         // Only an object counts as a file; a string, number or JSON null at this locale is treated
         // as absent and reported as a definition default.
         bool present = pinned.ValueKind == JsonValueKind.Object;
@@ -137,7 +137,7 @@ public static class ContentfulAssetFields
             null,
             options.IncludeNativeValues && present ? pinned.GetRawText() : null,
             present ? reference : null,
-            options.IncludeValueOrigins ? (present ? FieldValueOrigin.StoredValue : FieldValueOrigin.DefinitionDefault) : null,
+            options.IncludeValueOrigins ? (present ? FieldValueOrigin.Own : FieldValueOrigin.TypeDefault) : null,
             null));
         return rows;
     }
