@@ -190,19 +190,26 @@ public static class CanonicalRichTextParser
         return content;
     }
 
+    // The writer marks every seam beside a non-text node where no text stands with a gap, so a
+    // non-text node with neither text nor a gap beside it had an empty text there.
+    private enum Seam { Start, Text, Gap, NonText }
+
     private static void ReadInline(Element parent, IReadOnlyList<string> marks, JsonArray content, string storeId)
     {
+        var seam = Seam.Start;
         foreach (var child in parent.Children)
         {
             if (child is string text)
             {
                 AppendText(content, text, marks);
+                seam = Seam.Text;
                 continue;
             }
             var element = (Element)child;
             if (element.Tag == "br")
             {
                 AppendText(content, "\n", marks);
+                seam = Seam.Text;
                 continue;
             }
             if (RichTextNodeSet.MarkForTag(element.Tag) is { } mark)
@@ -212,6 +219,7 @@ public static class CanonicalRichTextParser
                 ReadInline(element, inner, content, storeId);
                 // A mark around nothing is an empty text carrying it.
                 if (content.Count == before) content.Add(Text(string.Empty, inner));
+                seam = Seam.Text;
                 continue;
             }
             if (marks.Count > 0)
@@ -219,20 +227,21 @@ public static class CanonicalRichTextParser
             if (element.Tag == "span" && element.Attributes.ContainsKey(RichTextNodeSet.BareGapAttribute))
             {
                 if (element.Children.Count != 0) throw Declined("A seam marker holds nothing.");
+                seam = Seam.Gap;
                 continue;
             }
+            JsonObject node;
             if (element.Tag == "span" && element.Attributes.ContainsKey(RichTextNodeSet.EmbedKindAttribute))
-            {
-                content.Add(Embedded(element, RichTextPosition.Inline, RichTextContentModel.Inline));
-                continue;
-            }
-            if (element.Tag == "a")
-            {
-                content.Add(Link(element, storeId));
-                continue;
-            }
-            throw Declined($"'<{element.Tag}>' cannot stand inside text.");
+                node = Embedded(element, RichTextPosition.Inline, RichTextContentModel.Inline);
+            else if (element.Tag == "a")
+                node = Link(element, storeId);
+            else
+                throw Declined($"'<{element.Tag}>' cannot stand inside text.");
+            if (seam is Seam.Start or Seam.NonText) content.Add(Text(string.Empty, []));
+            content.Add(node);
+            seam = Seam.NonText;
         }
+        if (seam == Seam.NonText) content.Add(Text(string.Empty, []));
     }
 
     // Text beside text with the same marks is one text, as the writer cannot tell them apart.
