@@ -64,10 +64,10 @@ public static class ContentfulAssetFields
             false,
             () => ContentfulFieldValidations.Of(field),
             () => new ContentFieldPresentation(
-                Label: field.Name,
-                Group: null,
-                Order: null,
-                Position: position)));
+                title: field.Name,
+                section: null,
+                sectionOrder: null,
+                sortOrder: position)));
         // The file field is not localized and has no validations, even though its value is still
         // read per locale in Rows.
         ContentTypeFieldView file = new(
@@ -75,24 +75,24 @@ public static class ContentfulAssetFields
             File,
             ContentFieldKind.Attachment,
             "attachment",
-            Name: "File",
-            NativeType: "File",
-            PresentationHints: null,
-            Validations: null,
-            ReadOnly: false,
-            Localized: false,
-            Validation: null,
-            Presentation: () => new ContentFieldPresentation(
-                Label: "File",
-                Group: null,
-                Order: null,
-                Position: 2));
+            displayName: "File",
+            nativeType: "File",
+            lookupSource: null,
+            canonicalDefault: null,
+            isShared: false,
+            isUnversioned: false,
+            validation: null,
+            presentation: () => new ContentFieldPresentation(
+                title: "File",
+                section: null,
+                sectionOrder: null,
+                sortOrder: 2));
         return new ContentTypeView(
             storeId,
             new ContentSchemaSummary(typeKey, ContentfulMediaRoles.AssetTypeNameOf(typeKey)),
             ContentfulMediaRoles.AssetTypeNameOf(typeKey),
             fields.Append(file),
-            RoleFields: new Dictionary<ContentFieldRole, string> { [ContentFieldRole.Title] = Title });
+            fieldRoles: new Dictionary<ContentFieldRole, string> { [ContentFieldRole.Title] = Title });
     }
 
     /// <summary>Metadata plus the canonical File locale in one.</summary>

@@ -418,7 +418,7 @@ public sealed class ContentfulBrowseValues
     /// <summary>A field row's rich-text spelling, set only for a rich-text kind.</summary>
     internal static ContentRichTextSpelling? SpellingOf(ContentFieldKind kind)
     {
-        return kind is ContentFieldKind.RichText ? ContentRichTextSpelling.Sitecore : null;
+        return kind is ContentFieldKind.RichText ? ContentRichTextSpelling.Markup : null;
     }
 
     /// <summary>The stored value as native text, or null where it is absent, JSON null or empty.</summary>
@@ -515,7 +515,7 @@ public sealed class ContentfulBrowseValues
                             : null,
                         native
                             ? ContentfulBrowseValues.NativeOf(shown)
-                            : null, ContentfulBrowseValues.MediaOf(fieldValue), RichTextSpelling: fieldValue.RichTextSpelling));
+                            : null, ContentfulBrowseValues.MediaOf(fieldValue), richTextSpelling: fieldValue.RichTextSpelling));
                 }
 
                 return projected;
