@@ -113,20 +113,20 @@ public sealed class ContentfulContentTypes : IContentTypes
         contentType.Fields
             .Where(field => !field.Omitted)
             .Select((field, position) => new ContentTypeFieldView(
-                NativeTypeId: ContentfulIds.TemplateField(contentType.Sys.Id, field.Id),
-                Name: field.Id,
-                Kind: CanonicalFieldMapper.KindOf(field),
-                SourceTypeId: FieldMapper.MapType(field).ToLowerInvariant(),
-                DisplayName: string.IsNullOrWhiteSpace(field.Name) ? field.Id : field.Name,
-                SourceTypeName: field.Type,
-                LookupSources: ContentfulLookupSources.Of(field),
-                IsReadOnly: !field.Localized,
-                IsShared: false,
-                Validation: () => ContentfulFieldValidations.Of(field),
-                Presentation: () => Presentation(contentType, field, position),
-                AllowedValues: FieldMapper.AllowedValues(field),
-                LinkTargets: LinkTargetsOf(field))),
-        Roles: RolesOf(contentType, _entries.ParentLinkField, _entries.OwnerLinkField));
+                fieldId: ContentfulIds.TemplateField(contentType.Sys.Id, field.Id),
+                name: field.Id,
+                kind: CanonicalFieldMapper.KindOf(field),
+                typeKey: FieldMapper.MapType(field).ToLowerInvariant(),
+                displayName: string.IsNullOrWhiteSpace(field.Name) ? field.Id : field.Name,
+                nativeType: field.Type,
+                lookupSource: ContentfulLookupSources.Of(field),
+                isShared: !field.Localized,
+                isUnversioned: false,
+                validation: () => ContentfulFieldValidations.Of(field),
+                presentation: () => Presentation(contentType, field, position),
+                allowedValues: FieldMapper.AllowedValues(field),
+                linkTargets: LinkTargetsOf(field))),
+        fieldRoles: RolesOf(contentType, _entries.ParentLinkField, _entries.OwnerLinkField));
 
     // A reference field's declared targets come from its link validations (BA8 Contract 11).
     // Media references are asset-targeted; every other reference targets entries.
@@ -136,11 +136,11 @@ public sealed class ContentfulContentTypes : IContentTypes
         // targets.
         if (!ContentfulLookupSources.TryParse(ContentfulLookupSources.Of(field), out var target)) return null;
         if (target.Kind == ContentfulResourceKind.Asset)
-            return new ContentLinkTargets(ContentReferenceKind.Asset, Array.Empty<ContentLinkTargetType>());
+            return new ContentLinkTargets(ContentReferenceKind.Asset, Array.Empty<ContentLinkTargetType>(), placedInTree: false);
         // A missing TypeKeys list means no declared target types; a key whose type is not cached
         // keeps its key with a null name.
         var types = (target.TypeKeys ?? []).Select(key => new ContentLinkTargetType(key, _entries.FindType(key)?.Name));
-        return new ContentLinkTargets(ContentReferenceKind.Entry, types);
+        return new ContentLinkTargets(ContentReferenceKind.Entry, types, placedInTree: false);
     }
 
     /// <summary>
@@ -162,12 +162,12 @@ public sealed class ContentfulContentTypes : IContentTypes
             roles[ContentFieldRole.Title] = contentType.DisplayField!;
         var parent = ContentfulPlacement.ParentLinkOf(contentType, parentLinkField);
         if (parent is not null)
-            roles[ContentFieldRole.Parent] = parent.Id;
+            roles[ContentFieldRole.ParentLink] = parent.Id;
         var owner = ContentfulOwnership.OwnerLinkOf(contentType, ownerLinkField);
         // An owner field already named as title or parent is skipped, so one field never carries
         // two roles; the parent role is set first and so wins.
         if (owner is not null && !roles.ContainsValue(owner.Id))
-            roles[ContentFieldRole.Owner] = owner.Id;
+            roles[ContentFieldRole.OwnerLink] = owner.Id;
         // No role resolves to null, not an empty map, so callers can treat "no roles" and "no
         // dictionary" the same way.
         return roles.Count == 0 ? null : roles;
