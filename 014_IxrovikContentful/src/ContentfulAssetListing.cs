@@ -10,7 +10,7 @@ namespace Ixrovik.Contentful;
 /// </summary>
 internal static class ContentfulAssetListing
 {
-    internal static ContentQueryTypesResult Kinds() => new(ContentfulAssetKinds.All);
+    internal static ContentQueryTypesResult Kinds() => new(ContentfulAssetKinds.All, truncated: false);
 
     internal static ContentQueryResult Query(ContentfulSpaceSnapshot snapshot, ContentQueryRequest request)
     {
@@ -67,10 +67,10 @@ internal static class ContentfulAssetListing
             new ContentQueryFile(
                 candidate.Decisive,
                 candidate.Asset.FileName,
-                Size: candidate.Asset.Size is >= 0 ? candidate.Asset.Size : null,
-                Width: candidate.Asset.Width is >= 0 ? candidate.Asset.Width : null,
-                Height: candidate.Asset.Height is >= 0 ? candidate.Asset.Height : null),
-            Publication: ContentfulSnapshotPilotEntries.PublicationOf(candidate.Asset.Publication))).ToArray();
+                size: candidate.Asset.Size is >= 0 ? candidate.Asset.Size : null,
+                width: candidate.Asset.Width is >= 0 ? candidate.Asset.Width : null,
+                height: candidate.Asset.Height is >= 0 ? candidate.Asset.Height : null),
+            publication: ContentfulSnapshotPilotEntries.PublicationOf(candidate.Asset.Publication))).ToArray();
 
         // The total is the count after filtering and before paging, so callers can page through
         // the filtered set.
