@@ -2,6 +2,7 @@ namespace Ixrovik.Content
 {
 	using Ixrovik.Content.Contracts;
 	using Ixrovik.Media;
+	using Ixrovik.Operations;
 
 	/// <summary>Reads items named by editor requests through a read operation's configured stores and authority.</summary>
 	internal static class EditorContentReadRequests
