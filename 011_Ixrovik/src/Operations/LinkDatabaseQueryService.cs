@@ -160,7 +160,7 @@ namespace Ixrovik.Operations
             IContentStores registry = PersonReadRoute.Over(_stores ?? ContractGatedReads.Stores);
             return (descriptors ?? Enumerable.Empty<ItemDescriptor>())
                 .Where(descriptor => descriptor != null)
-                .Select(descriptor => ContractServiceReads.Read(descriptor, registry, bypassCache: false))
+                .Select(descriptor => ContractServiceReads.Read(descriptor, registry))
                 .Where(item => item != null)
                 .ToList();
         }

@@ -61,7 +61,7 @@ namespace Ixrovik.Services
                 var storeId = row.Reference.StoreId;
                 // A missing persisted version reads as 0.
                 int version = ContractPublishReads.PersistedVersionOf(row).GetValueOrDefault();
-                string captionField = ContractSearchReads.FieldPlaying(storeId, row.Schema?.TypeKey, ContentFieldRole.Playing);
+                string captionField = ContractSearchReads.FieldPlaying(storeId, row.Schema?.TypeKey, ContentFieldRole.Caption);
                 if (captionField == null)
                 {
                     return null;
@@ -142,7 +142,7 @@ namespace Ixrovik.Services
                 {
                     return null;
                 }
-                var response = await client.GetResponse(model, messages);
+                var response = await client.GetResponse(model, messages, null, null);
                 // A blank or whitespace-only reply is treated as no description.
                 string generatedDescription = response?.Content?.Trim();
 
