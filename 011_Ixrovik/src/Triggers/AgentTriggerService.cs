@@ -339,8 +339,8 @@ namespace Ixrovik.Triggers
                     await _agentRepository.AddPromptToQueueAsync(
                         sub.AgentId,
                         prompt,
-                        createdByUserId: agent.UserId,
-                        eventPayloadJson: JsonConvert.SerializeObject(data),
+                        userId: agent.UserId,
+                        data: JsonConvert.SerializeObject(data),
                         priority: 5);
 
                     await LogPersistentEventAsync(new AgentPersistentLogEvent
@@ -515,8 +515,8 @@ namespace Ixrovik.Triggers
                         sub.AgentId,
                         prompt,
                         dedupeKey,
-                        createdByUserId: agent.UserId,
-                        eventPayloadJson: JsonConvert.SerializeObject(data),
+                        userId: agent.UserId,
+                        data: JsonConvert.SerializeObject(data),
                         priority: 5);
 
                     results.Add(Target(target,

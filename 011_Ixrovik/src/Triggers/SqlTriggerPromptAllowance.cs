@@ -105,7 +105,7 @@ namespace Ixrovik.Triggers
                         return new TriggerAdmission
                         {
                             Repeated = reader.GetBoolean(0),
-                            Decision = reader.GetBoolean(1) ? TriggerAdmissionDecision.Coalesced : TriggerAdmissionDecision.Admitted,
+                            Decision = reader.GetBoolean(1) ? TriggerAdmissionDecision.Coalesced : TriggerAdmissionDecision.Individual,
                             WindowStartUtc = DateTime.SpecifyKind(reader.GetDateTime(2), DateTimeKind.Utc),
                             WindowEndUtc = reader.IsDBNull(3) ? default : DateTime.SpecifyKind(reader.GetDateTime(3), DateTimeKind.Utc),
                             Limit = reader.GetInt32(4),
@@ -142,7 +142,7 @@ WHERE a.AgentId = @AgentId AND a.TriggerName = @TriggerName AND a.AdmissionKey =
                         return new TriggerAdmission
                         {
                             Repeated = true,
-                            Decision = reader.GetBoolean(0) ? TriggerAdmissionDecision.Coalesced : TriggerAdmissionDecision.Admitted,
+                            Decision = reader.GetBoolean(0) ? TriggerAdmissionDecision.Coalesced : TriggerAdmissionDecision.Individual,
                             WindowStartUtc = DateTime.SpecifyKind(reader.GetDateTime(1), DateTimeKind.Utc),
                             WindowEndUtc = reader.IsDBNull(2) ? default : DateTime.SpecifyKind(reader.GetDateTime(2), DateTimeKind.Utc),
                             Limit = reader.GetInt32(3)

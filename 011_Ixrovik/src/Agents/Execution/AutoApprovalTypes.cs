@@ -19,7 +19,10 @@ public enum ApprovalBindingMode
     /// </summary>
     RecordedApproval,
     Mcp,
-    Strict
+    Strict,
+
+    /// <summary>Binds the approval to no call, so any call and any arguments are covered.</summary>
+    None
 }
 
 /// <summary>What the approval gate decides for a tool call.</summary>

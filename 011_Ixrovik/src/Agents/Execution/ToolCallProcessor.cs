@@ -224,7 +224,7 @@ namespace Ixrovik.Agents.Execution
                 var requiresApproval = classified.Decision == ToolCallBatchDecision.Block;
                 existingToolcall.RequiresApproval = requiresApproval;
 
-                if (classified.Decision == ToolCallBatchDecision.Refuse)
+                if (classified.Decision == ToolCallBatchDecision.Reject)
                 {
                     run.RejectedCount++;
                     await CompleteWithoutRunningAsync(
@@ -1309,7 +1309,7 @@ namespace Ixrovik.Agents.Execution
                             claimId.Value);
                     }
 
-                    return completed ? AutoExecutionOutcome.Completed : AutoExecutionOutcome.Parked;
+                    return completed ? AutoExecutionOutcome.Completed : AutoExecutionOutcome.ParkedForApproval;
                 }
                 finally
                 {

@@ -162,7 +162,7 @@ namespace Ixrovik.Agents.Persistence
         {
             try
             {
-                var agent = await _agentRepository.GetAgentAsync(agentId, includeTask: false, includeChildren: false);
+                var agent = await _agentRepository.GetAgentAsync(agentId);
                 return agent?.ProjectId;
             }
             catch

@@ -77,7 +77,7 @@ namespace Ixrovik.Agents.Todo
             while (true)
             {
                 // One full agent run
-                agent = await _agentRepository.GetAgentAsync(rootAgentId, includeDocuments: false);
+                agent = await _agentRepository.GetAgentAsync(rootAgentId);
                 if (agent == null)
                 {
                     break;
@@ -156,7 +156,7 @@ namespace Ixrovik.Agents.Todo
                 await runner.ExecuteAsync(agent, effectiveProfile, aiModel, context, followUp, callback, cancellationToken, true, true, true, true);
 
                 // Re-fetch status after run and decide whether to continue
-                var updated = await _agentRepository.GetAgentAsync(rootAgentId, includeDocuments: false);
+                var updated = await _agentRepository.GetAgentAsync(rootAgentId);
                 // Returns without marking the item complete, so a later call picks up the same
                 // item again. The final Completed status is skipped too.
                 if (updated?.Status == AgentChatStatus.WaitingForApproval || updated?.Status == AgentChatStatus.Error || updated?.Status == AgentChatStatus.CostLimitReached)
@@ -172,7 +172,7 @@ namespace Ixrovik.Agents.Todo
             // Set final status
             if (!string.IsNullOrEmpty(context.UserId))
             {
-                var latest = await _agentRepository.GetAgentAsync(rootAgentId, includeDocuments: false);
+                var latest = await _agentRepository.GetAgentAsync(rootAgentId);
                 // The status is read again so that a halt state set while the loop was ending is
                 // never overwritten with Completed.
                 if (latest?.Status != AgentChatStatus.WaitingForApproval

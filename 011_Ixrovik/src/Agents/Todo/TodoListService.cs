@@ -88,7 +88,7 @@ namespace Ixrovik.Agents.Todo
             string? userId = null,
             Func<EditorAiResponse, Task>? callback = null)
         {
-            var agent = await _agentRepository.GetAgentAsync(agentId, includeDocuments: false);
+            var agent = await _agentRepository.GetAgentAsync(agentId);
             if (agent == null)
             {
                 return null;
@@ -147,7 +147,7 @@ namespace Ixrovik.Agents.Todo
             string? userId = null,
             Func<EditorAiResponse, Task>? callback = null)
         {
-            var agent = await _agentRepository.GetAgentAsync(agentId, includeDocuments: false);
+            var agent = await _agentRepository.GetAgentAsync(agentId);
             if (agent == null)
             {
                 return;
