@@ -70,4 +70,19 @@ public class CommentIdentityTests
         Assert.False(CommentIdentity.IsQualifiedReference(new CommentRelatedItem { ItemId = id, ReferenceKind = "setting-tag", Store = "web" }));
         Assert.False(CommentIdentity.IsQualifiedReference(new CommentRelatedItem { ItemId = id, ReferenceKind = "content" }));
     }
+
+    [Fact]
+    public async Task AnUnconfirmedNativeCommentNotifiesOnlyItsAuthorAndALocalNoteAsksNothingMore()
+    {
+        var posting = Qualified();
+        posting.Residence = "native";
+        posting.NativeState = "posting";
+        var admit = CommentEntryAdmission.RecipientAdmissionFor(posting);
+
+        Assert.True(await admit("Anna"));
+        Assert.False(await admit("ben"));
+        var local = Qualified();
+        local.TargetKind = "component";
+        Assert.Null(CommentEntryAdmission.RecipientAdmissionFor(local));
+    }
 }
