@@ -57,4 +57,8 @@ public enum ProjectionRetirementPhase
     Completed,
     /// <summary>The projection was restored.</summary>
     Restored,
+    /// <summary>A retired built-in footprint sits in SQL; its retirement is still to run.</summary>
+    BootstrapPending,
+    /// <summary>Retirement stopped and will not go on by itself.</summary>
+    Failed,
 }

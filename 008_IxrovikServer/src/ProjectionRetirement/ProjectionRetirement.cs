@@ -60,12 +60,15 @@ public sealed class ProjectionMigrationResult
 
     public List<Guid> DroppedModelSelectionIds { get; set; } = [];
 
+    /// <summary>True for a refusal a later try may get past, such as a lock another instance holds.</summary>
+    public bool Transient { get; set; }
+
     /// <summary>
     /// A refusal always fails; skipped marks a step that was not applicable rather than one that
     /// went wrong.
     /// </summary>
-    public static ProjectionMigrationResult Refused(string message, bool skipped = false) =>
-        new() { Succeeded = false, Skipped = skipped, Message = message };
+    public static ProjectionMigrationResult Refused(string message, bool skipped = false, bool transient = false) =>
+        new() { Succeeded = false, Skipped = skipped, Message = message, Transient = transient };
 }
 
 public sealed class ProjectionPreflightResult
@@ -116,12 +119,15 @@ public sealed class ProjectionCleanupResult
 
     public string? Message { get; set; }
 
+    /// <summary>True for a refusal a later try may get past, such as a lock another instance holds.</summary>
+    public bool Transient { get; set; }
+
     /// <summary>
     /// Unlike the migration result, Succeeded already defaults to false here, so the refusal only
     /// needs to set Skipped and Message.
     /// </summary>
-    public static ProjectionCleanupResult Refused(string message, bool skipped = false) =>
-        new() { Skipped = skipped, Message = message };
+    public static ProjectionCleanupResult Refused(string message, bool skipped = false, bool transient = false) =>
+        new() { Skipped = skipped, Message = message, Transient = transient };
 }
 
 public sealed class ProjectionResetResult

@@ -143,11 +143,11 @@ public sealed class ProjectionRetirementService
         // These are the ids that already have typed documents. An item whose GUID is in this set
         // has been migrated, because a document takes its item's identity.
         var sqlDocumentIds = new HashSet<Guid>(
-            _repository.GetArea<AgentProfileConfig>(AgentSettingsAreaNames.Profiles).Select(state => state.Id)
-            .Concat(_repository.GetArea<AgentToolConfig>(AgentSettingsAreaNames.Tools).Select(state => state.Id))
-            .Concat(_documentStore.GetArea(SettingsAreaNames.AiModels).Select(document => document.Id)));
+            _repository.GetArea<AgentProfileConfig>(SettingsAreas.AgentProfiles).Select(state => state.Id)
+            .Concat(_repository.GetArea<AgentToolConfig>(SettingsAreas.AgentTools).Select(state => state.Id))
+            .Concat(_documentStore.GetArea(SettingsAreas.AiModels).Select(document => document.Id)));
         var settingsFolderIds = new HashSet<Guid>(
-            _repository.GetArea<SettingsFolderConfig>(SettingsAreaNames.SettingsFolders).Select(state => state.Id));
+            _repository.GetArea<SettingsFolderConfig>(SettingsAreas.AgentSettingsFolders).Select(state => state.Id));
         var legacyModelFolderIds = LegacyModelFolderIds();
 
         var candidates = new Dictionary<Guid, ProjectionRetirementCandidate>();
@@ -195,13 +195,13 @@ public sealed class ProjectionRetirementService
                 var kind = !_items.IsSqlOwned(node.Id)
                     ? ProjectionCandidateKind.Unexpected
                     : sqlDocumentIds.Contains(node.Id)
-                        ? ProjectionCandidateKind.Migrated
+                        ? ProjectionCandidateKind.Document
                         : settingsFolderIds.Contains(node.Id)
-                            ? ProjectionCandidateKind.Folder
+                            ? ProjectionCandidateKind.MigratedFolder
                             : RetiredEntityTemplateIds.Contains(node.TemplateId)
-                                ? ProjectionCandidateKind.Migrated
+                                ? ProjectionCandidateKind.Document
                                 : legacyModelFolderIds.Contains(node.Id)
-                                    ? ProjectionCandidateKind.Folder
+                                    ? ProjectionCandidateKind.MigratedFolder
                                     : ProjectionCandidateKind.Unexpected;
                 candidates[node.Id] = Describe(node, kind);
             }
@@ -280,20 +280,20 @@ public sealed class ProjectionRetirementService
                 transient: false);
         }
 
-        var folders = _repository.GetArea<SettingsFolderConfig>(SettingsAreaNames.SettingsFolders)
+        var folders = _repository.GetArea<SettingsFolderConfig>(SettingsAreas.AgentSettingsFolders)
             .ToDictionary(state => state.Id, state => state.Effective);
         // Despite the name, this set holds the profile and tool document ids, which mark items
         // that must not be turned into folders.
         var legacyModelFolderIds = new HashSet<Guid>(
-            _repository.GetArea<AgentProfileConfig>(AgentSettingsAreaNames.Profiles).Select(state => state.Id)
-            .Concat(_repository.GetArea<AgentToolConfig>(AgentSettingsAreaNames.Tools).Select(state => state.Id)));
+            _repository.GetArea<AgentProfileConfig>(SettingsAreas.AgentProfiles).Select(state => state.Id)
+            .Concat(_repository.GetArea<AgentToolConfig>(SettingsAreas.AgentTools).Select(state => state.Id)));
 
         // The scripts root imports into the Tools area, so folders under it are owned by tools.
         foreach (var (rootId, documentArea) in new[]
         {
-            (ProfilesRootId, AgentSettingsAreaNames.Profiles),
-            (ToolsRootId, AgentSettingsAreaNames.Tools),
-            (ScriptsRootId, AgentSettingsAreaNames.Tools),
+            (ProfilesRootId, SettingsAreas.AgentProfiles),
+            (ToolsRootId, SettingsAreas.AgentTools),
+            (ScriptsRootId, SettingsAreas.AgentTools),
         })
         {
             // Documents and existing folders are skipped, so a rerun preserves
@@ -328,7 +328,7 @@ public sealed class ProjectionRetirementService
 
                 // Passing createMissingParent: true means CreateFolder may add a parent it lacks.
                 // The fresh mutation id makes each call a distinct mutation.
-                _documents.CreateFolder(folder, createMissingParent: true, Guid.NewGuid(), authorization);
+                _documents.CreateFolder(folder, expectedAbsent: true, Guid.NewGuid(), authorization);
                 // The new folder is recorded straight away, so deeper nodes in the same walk and
                 // ResolveFolderId below can see it.
                 folders[node.Id] = folder;
@@ -339,7 +339,7 @@ public sealed class ProjectionRetirementService
         // A document whose folder already matches the nearest folder in its
         // live item ancestry is not rewritten. Only a disagreement receives
         // one patch checked against its exact current revision.
-        foreach (var state in _repository.GetArea<AgentProfileConfig>(AgentSettingsAreaNames.Profiles))
+        foreach (var state in _repository.GetArea<AgentProfileConfig>(SettingsAreas.AgentProfiles))
         {
             var chain = ProjectionFolderChain(state.Id);
             if (chain is null)
@@ -367,7 +367,7 @@ public sealed class ProjectionRetirementService
             }
         }
 
-        foreach (var state in _repository.GetArea<AgentToolConfig>(AgentSettingsAreaNames.Tools))
+        foreach (var state in _repository.GetArea<AgentToolConfig>(SettingsAreas.AgentTools))
         {
             var chain = ProjectionFolderChain(state.Id);
             if (chain is null)
@@ -409,10 +409,10 @@ public sealed class ProjectionRetirementService
         ProjectionMigrationResult result,
         AgentSettingsAuthorizationContext authorization)
     {
-        var modelDocumentIds = _documentStore.GetArea(SettingsAreaNames.AiModels).Select(document => document.Id).ToHashSet();
+        var modelDocumentIds = _documentStore.GetArea(SettingsAreas.AiModels).Select(document => document.Id).ToHashSet();
         var legacyFolderIds = LegacyModelFolderIds();
 
-        foreach (var state in _repository.GetArea<AgentProfileConfig>(AgentSettingsAreaNames.Profiles))
+        foreach (var state in _repository.GetArea<AgentProfileConfig>(SettingsAreas.AgentProfiles))
         {
             // Any entry that does not parse as a GUID is silently discarded by ParseMultilist, so
             // the rewrite below also drops it from the stored value.
@@ -487,7 +487,7 @@ public sealed class ProjectionRetirementService
     private IReadOnlyList<Guid> ProfilesWithLegacyModelFolderSelections()
     {
         var legacyFolderIds = LegacyModelFolderIds();
-        return _repository.GetArea<AgentProfileConfig>(AgentSettingsAreaNames.Profiles)
+        return _repository.GetArea<AgentProfileConfig>(SettingsAreas.AgentProfiles)
             .Where(state => ParseMultilist(state.Effective.GetField("Models")).Any(legacyFolderIds.Contains))
             .Select(state => state.Id)
             .ToList();
@@ -542,7 +542,7 @@ public sealed class ProjectionRetirementService
             return parity;
         }
 
-        var folders = _repository.GetArea<SettingsFolderConfig>(SettingsAreaNames.SettingsFolders)
+        var folders = _repository.GetArea<SettingsFolderConfig>(SettingsAreas.AgentSettingsFolders)
             .ToDictionary(state => state.Id, state => state.Effective);
         foreach (var (documentId, folder) in DocumentAncestors())
         {
@@ -575,9 +575,9 @@ public sealed class ProjectionRetirementService
     }
 
     private IEnumerable<(Guid DocumentId, Guid? FolderId)> DocumentAncestors()
-        => _repository.GetArea<AgentProfileConfig>(AgentSettingsAreaNames.Profiles)
+        => _repository.GetArea<AgentProfileConfig>(SettingsAreas.AgentProfiles)
             .Select(state => (state.Id, state.Effective.FolderId is { } id ? (Guid?)id.Value : null))
-            .Concat(_repository.GetArea<AgentToolConfig>(AgentSettingsAreaNames.Tools)
+            .Concat(_repository.GetArea<AgentToolConfig>(SettingsAreas.AgentTools)
                 .Select(state => (state.Id, state.Effective.FolderId is { } id ? (Guid?)id.Value : null)));
 
     /// <summary>
