@@ -351,7 +351,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         if (node.AssetSysId is not null)
             MutateProjection(() => snapshot.SetPublicationState(id, state));
 
-        var receipt = new PublishReceipt(itemId, Content.ContentPublishState.Unpublished);
+        var receipt = new PublishReceipt(itemId, Content.ContentPublishState.NotPublished);
         // unpublishedAt stays null when nothing was unpublished, so an entry without a published
         // version never gets a raced notice.
         if (unpublishedAt is int unpublishedFrom && unpublishedFrom != readBefore)

@@ -451,7 +451,7 @@ public sealed partial class ContentfulItemProvider :
             return ContentPublishState.Published;
         }
 
-        return ContentPublishState.Modified;
+        return ContentPublishState.Changed;
     }
 
     private static PublishReceipt Receipt(

@@ -90,7 +90,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         // When the page supplies a children callback and the entry's answer is unknown or only
         // "potentially has children", the stub asks lazily through that callback. Otherwise it
         // uses the entry's recorded Children value.
-        return childrenOf is not null && entry.ChildrenAnswer is null or ContentHasChildren.PotentiallyHasChildren
+        return childrenOf is not null && entry.ChildrenAnswer is null or ContentHasChildren.Unknown
             ? new ContentStub(reference, name, name, schema, () => childrenOf(entry.ItemId),
                 entry.Place, parent, placeIsAddress: entry.PlaceIsAddress, statistics: statistics,
                 ownerEdit: ownerReference, publication: entry.Publication)

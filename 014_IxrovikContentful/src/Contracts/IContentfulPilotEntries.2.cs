@@ -262,7 +262,7 @@ public sealed class ContentfulSnapshotPilotEntries : IContentfulPilotEntries
         // below.
         ContentHasChildren? hasChildren = this.served is null
             ? null
-            : isPageType ? ContentHasChildren.UnknownProvider : ContentHasChildren.NoChildren;
+            : isPageType ? ContentHasChildren.Unknown : ContentHasChildren.None;
         // A placement-only item (surrogated around a section the gate refused — spec 054) reads
         // by its stored authoring name, never its raw id.
         var urlSlug = this.served is null
@@ -279,7 +279,7 @@ public sealed class ContentfulSnapshotPilotEntries : IContentfulPilotEntries
             contentType,
             urlSlug,
             hasChildren is { } known
-                ? known != ContentHasChildren.NoChildren
+                ? known != ContentHasChildren.None
                 : current.TryGetHasChildren(itemId) == true,
             providerPath,
             parentKnown ? node.ParentId : null,
@@ -302,7 +302,7 @@ public sealed class ContentfulSnapshotPilotEntries : IContentfulPilotEntries
     /// mapper.
     /// </summary>
     internal static ContentPublishState PublicationOf(ContentfulSpaceSnapshot.PublicationState? state)
-        => state is null ? ContentPublishState.NeverPublished : ContentfulItemProvider.MapPublicationState(state);
+        => state is null ? ContentPublishState.Draft : ContentfulItemProvider.MapPublicationState(state);
 
     /// <inheritdoc />
     public Guid? ContentRootId =>
@@ -329,7 +329,7 @@ public sealed class ContentfulSnapshotPilotEntries : IContentfulPilotEntries
                 "Contentful Space",
                 ContentBrowseRootKind.Content,
                 current.ContentRoot,
-                MayHaveChildren: this.served is not null || HasTopLevelEntry(current)),
+                HasChildren: this.served is not null || HasTopLevelEntry(current)),
             new ContentfulPilotRoot(
                 ContentfulIds.MediaRoot,
                 current.MediaRootName,
@@ -337,7 +337,7 @@ public sealed class ContentfulSnapshotPilotEntries : IContentfulPilotEntries
                 "Contentful Media",
                 ContentBrowseRootKind.Media,
                 current.MediaRoot,
-                MayHaveChildren: this.served is not null || current.GetMediaItemIds().Count > 0),
+                HasChildren: this.served is not null || current.GetMediaItemIds().Count > 0),
         ];
     }
 

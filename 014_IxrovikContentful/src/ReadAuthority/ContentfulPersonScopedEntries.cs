@@ -130,13 +130,13 @@ internal sealed class ContentfulPersonScopedEntries : IContentfulPilotEntries
         }
         // Non-pages never have tree children, whatever the reads recorded.
         if (!IsPage(seeded.ContentType))
-            return seeded with { HasChildren = false, ChildrenAnswer = ContentHasChildren.No };
+            return seeded with { HasChildren = false, ChildrenAnswer = ContentHasChildren.None };
 
         var seededAnswer = _reads.ChildrenAnswerOf(itemId);
         // Without a recorded answer a page may have children only if some type can be a child;
         // otherwise the answer is a firm No.
-        var answer = seededAnswer ?? (_reads.AnyChildType ? ContentHasChildren.Unknown : ContentHasChildren.No);
-        return seeded with { HasChildren = answer != ContentHasChildren.No, ChildrenAnswer = answer };
+        var answer = seededAnswer ?? (_reads.AnyChildType ? ContentHasChildren.Unknown : ContentHasChildren.None);
+        return seeded with { HasChildren = answer != ContentHasChildren.None, ChildrenAnswer = answer };
     }
 
     /// <inheritdoc/>

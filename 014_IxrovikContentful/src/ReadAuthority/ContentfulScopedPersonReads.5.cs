@@ -577,7 +577,7 @@ internal sealed partial class ContentfulScopedPersonReads
                         || reads.Type(typeId) is not { } pageType
                         || !IsPageType(pageType))
                     {
-                        _childrenAnswers[row] = ContentHasChildren.No;
+                        _childrenAnswers[row] = ContentHasChildren.None;
                         continue;
                     }
 
@@ -593,7 +593,7 @@ internal sealed partial class ContentfulScopedPersonReads
             // Every open row starts as No; a hit on any child type makes it Yes, and an inexact
             // page lowers only a not-yet-Yes row to Unknown.
             var answers = open.ToDictionary(
-                row => row.SysId, _ => ContentHasChildren.No, StringComparer.Ordinal);
+                row => row.SysId, _ => ContentHasChildren.None, StringComparer.Ordinal);
             foreach (var entryType in ChildTypes(reads))
             {
                 var parent = ParentFieldOf(entryType);
@@ -621,9 +621,9 @@ internal sealed partial class ContentfulScopedPersonReads
                     {
                         if (hits.Contains(id))
                         {
-                            answers[id] = ContentHasChildren.Yes;
+                            answers[id] = ContentHasChildren.Some;
                         }
-                        else if (!exact && answers[id] != ContentHasChildren.Yes)
+                        else if (!exact && answers[id] != ContentHasChildren.Some)
                         {
                             answers[id] = ContentHasChildren.Unknown;
                         }
