@@ -161,7 +161,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     {
         // Only team subjects with a subject id can have a linked token; every other case returns
         // null without calling the source.
-        if (administrator is null || administrator.Kind != Ixrovik.Content.ActingSubjectKind.Team
+        if (administrator is null || administrator.Kind != Ixrovik.Content.ActingSubjectKind.Person
             || string.IsNullOrWhiteSpace(administrator.SubjectId) || _linkedTokenSource is null)
             return null;
         try

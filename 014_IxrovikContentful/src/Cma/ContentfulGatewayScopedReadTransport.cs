@@ -134,7 +134,7 @@ internal sealed class ContentfulGatewayScopedReadTransport : IContentfulScopedRe
             .ToList();
         // Only "assets" reads as an asset link; every other collection name reads as a snapshot.
         var read = new CmaDocumentRead(collection, segments.Length == 2 ? segments[1] : null, parameters,
-            collection == "assets" ? CmaOperation.ResolveAssetLink : CmaOperation.ReadSnapshot);
+            collection == "assets" ? CmaOperation.AssetRead : CmaOperation.EntryRead);
 
         // The gateway holds the one pooled session the client of this mount runs on (ADR-0030), every
         // call through it is governed and costed like every other (ADR-0028); a missing document becomes

@@ -7,7 +7,7 @@ namespace Ixrovik.Contentful.Reader;
 ///     answer onto <see cref="Ixrovik.Core.ProviderResponse"/> without the transport knowing
 ///     anything about Ixrovik's wire shapes.
 /// </summary>
-internal sealed record ContentfulReadAnswer(ContentfulReadStatus Status, JsonObject Document)
+internal sealed record ContentfulReadAnswer(ContentfulReadStatus Status, JsonObject Document = null)
 {
     /// <summary>
     /// These properties are re-declared with init so that a with-copy can replace the status or

@@ -81,7 +81,7 @@ public sealed class ContentfulChangeSubscription : IChangeSubscriptionExtension
             // Runs with the administrator's own token, so the webhook is attributed to them in
             // Contentful rather than to a service account.
             var definitionId = await client.CreateWebhookAsync(token, SpaceId, Definition(target), cancellationToken).ConfigureAwait(false);
-            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Completed, definitionId, null);
+            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, definitionId, null);
         }).ConfigureAwait(false);
     }
 
@@ -95,7 +95,7 @@ public sealed class ContentfulChangeSubscription : IChangeSubscriptionExtension
             var subscription = await client.FindWebhookByNameAsync(token, SpaceId, "Ixrovik " + subscriptionId, cancellationToken).ConfigureAwait(false);
             return subscription is null
                 ? new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.NotFound, null, null)
-                : new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Completed, subscription.Id, null);
+                : new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, subscription.Id, null);
         });
 
     /// <summary>Turn the subscription off on the administrator's behalf - no key is needed to stop it, only to start it.</summary>
@@ -104,7 +104,7 @@ public sealed class ContentfulChangeSubscription : IChangeSubscriptionExtension
         => WithAdministratorAsync(administrator, async (client, token) =>
         {
             await client.DeleteWebhookAsync(token, SpaceId, remoteDefinitionId, cancellationToken).ConfigureAwait(false);
-            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Completed, remoteDefinitionId, null);
+            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, remoteDefinitionId, null);
         });
 
     /// <summary>The definition created on the administrator's behalf: named, its triggers mirroring the delivered topics,
@@ -137,14 +137,14 @@ public sealed class ContentfulChangeSubscription : IChangeSubscriptionExtension
 
         // Only administrators get a token; every other subject kind falls through to
         // SubjectUnavailable without contacting Contentful.
-        var token = administrator.Kind == ActingSubjectKind.Administrator ? _provider.LinkedTokenOf(administrator) : null;
+        var token = administrator.Kind == ActingSubjectKind.Person ? _provider.LinkedTokenOf(administrator) : null;
 
         // A missing or blank linked token is reported as an outcome rather than thrown, so callers
         // handle it like the other statuses.
         if (string.IsNullOrWhiteSpace(token))
         {
             return new ChangeSubscriptionOutcome(
-                ChangeSubscriptionStatus.SubjectUnavailable,
+                ChangeSubscriptionStatus.NotLinked,
                 null,
                 "your Contentful account is not linked for this space");
         }
@@ -161,7 +161,7 @@ public sealed class ContentfulChangeSubscription : IChangeSubscriptionExtension
             // Unauthorized is mapped to PermissionDenied because managing webhooks needs the space
             // admin role; the exception message is not passed on.
             return new ChangeSubscriptionOutcome(
-                ChangeSubscriptionStatus.PermissionDenied,
+                ChangeSubscriptionStatus.Refused,
                 null,
                 "Contentful refused your account (managing webhooks needs the space admin role)");
         }
@@ -169,7 +169,7 @@ public sealed class ContentfulChangeSubscription : IChangeSubscriptionExtension
         {
             // Transport failures become Unreachable with the exception's message; other exceptions
             // propagate to the caller.
-            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Unreachable, null, exception.Message);
+            return new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Failed, null, exception.Message);
         }
     }
 }
