@@ -102,7 +102,7 @@ public sealed class ContentfulContentExport : IContentExport
                     field.Id,
                     value?.ToJsonString() ?? "null",
                     NativeType(field),
-                    Trusted: false);
+                    isBookkeeping: false);
                 if (!field.Localized)
                 {
                     // A non-localized field's cell in the default locale goes to the default
@@ -168,8 +168,8 @@ public sealed class ContentfulContentExport : IContentExport
                 [],
                 // One unversioned version per locale, holding that locale's cells.
                 [new ContentExportVersion(VersionSelector.Unversioned, pair.Value)])).ToList(),
-            CleanFields: null,
-            Refusals: refusals);
+            branchKey: null,
+            refused: refusals);
     }
 
     /// <summary>The field's native type, with the link type appended for a link, which is
