@@ -172,7 +172,7 @@ internal sealed class ContentfulCompoundAddResult
         }
         // Creation and link are separate requests, so an atomic claim would overstate what
         // happened; only other known guarantees pass.
-        if (guarantee == ContentWriteGuarantee.AtomicCompound)
+        if (guarantee == ContentWriteGuarantee.Atomic)
         {
             throw new ArgumentException(
                 "Contentful never issues an atomic compound guarantee.",

@@ -570,6 +570,6 @@ public sealed partial class ContentfulItemProvider :
 
         return ContentfulCompoundAddOutcome.Acknowledged(new ContentfulCompoundAddResult(
             request, write.Receipt, receipt, write.Preimage, insertedPosition, afterIds.Count,
-            ContentWriteGuarantee.ReadBackVerified, write.Before.Any(cell => cell.Present), write.After));
+            ContentWriteGuarantee.ConditionalSteps, write.Before.Any(cell => cell.Present), write.After));
     }
 }
