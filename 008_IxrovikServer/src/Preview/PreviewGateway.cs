@@ -31,15 +31,15 @@ internal static class PreviewGateway
         // The two trailing arguments are passed as null; the gateway request takes them
         // positionally after the named ones.
         PreviewGatewayRequest gatewayRequest = new(
-            Target: TargetOf(context),
-            HttpMethod: request.Method,
-            Header: name => request.Headers[name].ToString(),
-            ContentType: request.ContentType,
-            RemoteAddress: context.Connection.RemoteIpAddress?.ToString(),
-            ReadBodyAsync: (maxBytes, cancellationToken)
+            target: TargetOf(context),
+            method: request.Method,
+            header: name => request.Headers[name].ToString(),
+            contentType: request.ContentType,
+            sourceAddress: context.Connection.RemoteIpAddress?.ToString(),
+            readBody: (maxBytes, cancellationToken)
                 => PreviewResponses.ReadBodyAsync(request, maxBytes, cancellationToken),
-            Content: context.RequestServices.GetService<IContentStores>(),
-            StoreReadFailure: (error, storeId, ticketId) => context.RequestServices
+            stores: context.RequestServices.GetService<IContentStores>(),
+            readFailed: (error, storeId, ticketId) => context.RequestServices
                 .GetRequiredService<ILoggerFactory>().CreateLogger(typeof(PreviewGateway).FullName!)
                 .LogWarning(error, "[Preview] Store {StoreId} failed a read of ticket {TicketId}.",
                     storeId, ticketId),
