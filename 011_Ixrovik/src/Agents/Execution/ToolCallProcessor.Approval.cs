@@ -246,8 +246,7 @@ namespace Ixrovik.Agents.Execution
                         executionCompletedAt: DateTime.UtcNow,
                         executionSource: "approval-resume",
                         resultBytes: Encoding.UTF8.GetByteCount(serializedResult ?? ""),
-                        claimId: approvedClaimId,
-                        preserveAutoMode: false);
+                        executionClaimId: approvedClaimId);
                     if (!string.IsNullOrWhiteSpace(serializedRichContent))
                     {
                         await _agentRepository.SaveToolCallRichContentAsync(
@@ -316,8 +315,7 @@ namespace Ixrovik.Agents.Execution
                             executionCompletedAt: DateTime.UtcNow,
                             executionSource: "approval-resume",
                             resultBytes: 0,
-                            claimId: approvedClaimId,
-                            preserveAutoMode: false);
+                            executionClaimId: approvedClaimId);
                     }
                     catch
                     {

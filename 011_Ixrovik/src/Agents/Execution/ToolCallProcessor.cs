@@ -364,8 +364,7 @@ namespace Ixrovik.Agents.Execution
                     call.Id,
                     null,
                     recordedError,
-                    true,
-                    preserveAutoMode: run.AgentContext?.IsAutoMode ?? false);
+                    true);
             }
 
             await LogPersistentEventAsync(new AgentPersistentLogEvent
@@ -649,12 +648,11 @@ namespace Ixrovik.Agents.Execution
                     functionError: existing?.Error,
                     isCompleted: true,
                     responseTimeMs: existing?.ResponseTimeMs,
-                    approvalResponseTimeMs: null,
                     executionStartedAt: existing?.ExecutionStartedAt,
                     executionCompletedAt: existing?.ExecutionCompletedAt,
                     executionSource: existing?.ExecutionSource,
                     resultBytes: existing?.ResultBytes,
-                    claimId: run.ClaimIds.TryGetValue(toolCall.Id, out var claimId) ? claimId : null);
+                    executionClaimId: run.ClaimIds.TryGetValue(toolCall.Id, out var claimId) ? claimId : null);
 
                 if (!string.IsNullOrWhiteSpace(serializedRichContent))
                 {

@@ -143,8 +143,8 @@ namespace Ixrovik.Mcp.Server
                 throw McpException.Internal("The " + parsed.FunctionName + " tool is not configured.");
             }
 
-            var dispatcher = new AgentFunctions(_traceLog, _catalog.AllFunctions, configured, _mcpService, imageGenerator: null, looper: null);
-            AgentFunctionCallContext context = AgentFunctionCallContext.Create(agent, "read-only", editSession: null, sendMessage: null);
+            var dispatcher = new AgentFunctions(_traceLog, _catalog.AllFunctions, configured, _mcpService);
+            AgentFunctionCallContext context = AgentFunctionCallContext.Create(agent, "read-only", session: null, streamMessageCallback: null);
             // The direct policy intersects the consenter's clamp with exactly the two read
             // functions, and writes are switched off on top of it, so no write path is reachable
             // from a resource read even if the policy would allow one.
@@ -172,7 +172,7 @@ namespace Ixrovik.Mcp.Server
             ToolCallResult result = await PersonReadRoute.RunAsync(
                     PersonOf(principal.UserName),
                     ContractAgentReads.Stores,
-                    () => dispatcher.ExecuteFunction(call, "mcp_res_" + Guid.NewGuid().ToString("N"), wasFetched: true, context),
+                    () => dispatcher.ExecuteFunction(call, "mcp_res_" + Guid.NewGuid().ToString("N"), isComplete: true, context),
                     refused => refusals = refused)
                 .ConfigureAwait(true);
 

@@ -113,13 +113,13 @@ namespace Ixrovik.Mcp.Server
                     McpToolEntry entry;
                     // A registered tool with no matching catalog entry counts as not read-only, so
                     // it is advertised with destructiveHint true.
-                    entriesByItem.TryGetValue(registered.tool?.Key ?? string.Empty, out entry);
+                    entriesByItem.TryGetValue(registered.ToolConfig?.Key ?? string.Empty, out entry);
                     bool readOnly = entry?.IsRead ?? false;
 
                     JObject tool = new JObject
                     {
                         ["name"] = publicName,
-                        ["title"] = !string.IsNullOrWhiteSpace(registered.tool?.Label) ? registered.tool.Label : fn.name,
+                        ["title"] = !string.IsNullOrWhiteSpace(registered.ToolConfig?.Label) ? registered.ToolConfig.Label : fn.name,
                         ["description"] = fn.description ?? string.Empty,
                         ["inputSchema"] = McpSchemaConverter.ToInputSchema(JObject.FromObject(fn.parameters ?? new GptFunctionParameters())),
                         // Hints only: access is enforced when a tool is actually called.
@@ -341,7 +341,7 @@ namespace Ixrovik.Mcp.Server
             if (!nameMap.TryGetDispatchKey(toolName, out dispatchKey))
                 throw McpException.InvalidParams("Unknown tool: " + toolName);
             var registered = dispatcher.RegisteredTools[dispatchKey];
-            var entry = toolSet.Entries.FirstOrDefault(e => string.Equals(e.ItemName, registered.tool?.Key, StringComparison.InvariantCultureIgnoreCase));
+            var entry = toolSet.Entries.FirstOrDefault(e => string.Equals(e.ItemName, registered.ToolConfig?.Key, StringComparison.InvariantCultureIgnoreCase));
             if (entry == null)
                 throw McpException.InvalidParams("Unknown tool: " + toolName);
 
@@ -363,14 +363,14 @@ namespace Ixrovik.Mcp.Server
                 // A missing grant and an inactive grant are treated alike and answered with HTTP
                 // 401.
                 if (grant == null || !grant.IsActive)
-                    throw new McpException(-32600, "This connection has been revoked. Sign in again.", httpStatus: 401);
+                    throw new McpException(-32600, "This connection has been revoked. Sign in again.", modernHttpStatus: 401);
 
                 var agent = await _grantAgents.EnsureGrantAgentAsync(principal, grant);
                 var context = CreateContext(agent, principal, toolSet);
 
                 // Validate arguments before admitting the call: this is the call that may carry an
                 // approval elicitation. Required properties come from the tool's parameter schema.
-                string validationError = await ValidateArgumentsAsync(principal, registered.function, registered.tool, context, argumentsJson);
+                string validationError = await ValidateArgumentsAsync(principal, registered.Function, registered.ToolConfig, context, argumentsJson);
                 // Invalid arguments are rejected before quota, approval and execution, so a
                 // malformed call neither uses a nonce nor reaches the tool.
                 if (validationError != null)
@@ -409,7 +409,7 @@ namespace Ixrovik.Mcp.Server
                 var functionCall = new FunctionCall { Name = dispatchKey, Arguments = argumentsJson };
                 // A null return from the dispatcher is turned into an error result, so the code
                 // below never sees a null result.
-                ToolCallResult result = (await dispatcher.ExecuteFunction(functionCall, callId, parallelize: true, context))
+                ToolCallResult result = (await dispatcher.ExecuteFunction(functionCall, callId, isComplete: true, context))
                     ?? new ToolCallResult { Error = "The tool returned no result." };
 
                 clock.Stop();
