@@ -655,7 +655,7 @@ namespace Ixrovik.Triggers
             try
             {
                 // At most 20 due windows are handled per pass; the rest wait for the next call.
-                due = await _allowance.DueWindowsAsync(maxToQueue: 20);
+                due = await _allowance.DueWindowsAsync(max: 20);
             }
             catch (Exception ex)
             {

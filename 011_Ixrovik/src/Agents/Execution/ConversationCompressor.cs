@@ -54,13 +54,12 @@ namespace Ixrovik.Agents.Execution
                 // Call GPT to compress
                 var response = await client.GetResponse(
                     model: model,
-                    prompt: compressionMessages,
-                    tools: null, // No tools for compression
-                    choice: default,
-                    attempts: default,
+                    messages: compressionMessages,
+                    functions: null, // No tools for compression
+                    callback: null,
                     stream: false,
                     forceJsonResponse: false,
-                    cancellation: cancellationToken,
+                    cancellationToken: cancellationToken,
                     agentId: null);
                 
                 // A reply of only whitespace counts as a failure, so an empty summary is never
