@@ -90,7 +90,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         // When the page supplies a children callback and the entry's answer is unknown or only
         // "potentially has children", the stub asks lazily through that callback. Otherwise it
         // uses the entry's recorded Children value.
-        return childrenOf is not null && entry.ChildrenAnswer is null or ContentHasChildren.PotentiallyHasChildren
+        return childrenOf is not null && entry.ChildrenAnswer is null or ContentHasChildren.Unknown
             ? new ContentStub(reference, name, name, schema, () => childrenOf(entry.ItemId),
                 entry.Place, parent, placeIsAddress: entry.PlaceIsAddress, statistics: statistics,
                 ownerEdit: ownerReference, publication: entry.Publication)
@@ -709,7 +709,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
                 // The value carries the item's sys id, not its mapped Guid.
                 return new ContentReferenceValue(_entries.StoreId, asset.AssetSysId, ContentReferenceKind.Asset);
             }
-            case ContentReferenceKind.Entity:
+            case ContentReferenceKind.Entry:
             {
                 var entry = _entries.Find(reference.ItemId);
                 if (entry is null)
@@ -721,7 +721,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
                 {
                     return null;
                 }
-                return new ContentReferenceValue(_entries.StoreId, entry.EntrySysId, ContentReferenceKind.Entity);
+                return new ContentReferenceValue(_entries.StoreId, entry.EntrySysId, ContentReferenceKind.Entry);
             }
             default:
                 return null;
@@ -798,7 +798,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
                 VersionSelector.Unversioned, incoming ? row.SourceSysId : row.TargetSysId);
             held.Add(new ContentLinkRow(
                 incoming ? other : reference, incoming ? reference : other, row.FieldId,
-                row.TargetKind == ContentfulLinkTargetKind.Asset ? ContentReferenceKind.Asset : ContentReferenceKind.Entity,
+                row.TargetKind == ContentfulLinkTargetKind.Asset ? ContentReferenceKind.Asset : ContentReferenceKind.Entry,
                 // The field's template id under its source content type.
                 new Guid?(ContentfulIds.TemplateField(row.SourceContentTypeId, row.FieldId))));
         }
