@@ -1,3 +1,8 @@
+using Newtonsoft.Json;
+using Ixrovik.Ai.Clients;
+using Ixrovik.Operations;
+using Ixrovik.Personalization;
+
 namespace Ixrovik.Ai.Functions;
 
 /// <summary>

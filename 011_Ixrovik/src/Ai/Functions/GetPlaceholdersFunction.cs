@@ -1,3 +1,8 @@
+using Ixrovik.Agents.Allowances;
+using Ixrovik.Ai.Clients;
+using Ixrovik.ComponentProviders;
+using Ixrovik.Operations;
+
 namespace Ixrovik.Ai.Functions;
 
 public class GetPlaceholdersFunction : BaseAgentFunction
