@@ -178,7 +178,7 @@ public static class MountLeasedFaces
         /// <summary>
         /// MultipleAllowed applies only when both the backend and the body leave versioning null.
         /// </summary>
-        public ContentVersioning Versioning => inner.Versioning ?? Declared?.Versioning ?? ContentVersioning.MultipleAllowed;
+        public ContentVersioning Versioning => inner.Versioning ?? Declared?.Versioning ?? ContentVersioning.Versioned;
         /// <summary>
         /// True if either declaration says true. A false from the backend does not override a true
         /// from the body.
@@ -203,8 +203,8 @@ public static class MountLeasedFaces
         /// Same rule as the page layouts: the backend's None defers to the body, and any other
         /// backend value wins.
         /// </summary>
-        public ContentChildOrder ChildOrder => inner.ChildOrder is ContentChildOrder.None
-            ? Declared?.ChildOrder ?? ContentChildOrder.None : inner.ChildOrder;
+        public ContentChildOrder ChildOrder => inner.ChildOrder is ContentChildOrder.Native
+            ? Declared?.ChildOrder ?? ContentChildOrder.Native : inner.ChildOrder;
 
         public async Task<EditingView> LoadForEditingAsync(
             ContentRef reference,
@@ -349,8 +349,8 @@ public static class MountLeasedFaces
             {
                 return new Ixrovik.Extensions.Revisions.VersionRestoreResult(new MutationOutcome.Rejected(
                     refused.Reason == ContentOperationRefusalReason.NotPermitted
-                        ? MutationOutcome.RejectionKind.NotPermitted
-                        : MutationOutcome.RejectionKind.Unavailable,
+                        ? MutationOutcome.RejectionKind.Authorization
+                        : MutationOutcome.RejectionKind.Applicability,
                     refused.Message));
             }
             // The using block keeps the write lease open until the outcome has been answered and
@@ -372,7 +372,7 @@ public static class MountLeasedFaces
         private static Ixrovik.Extensions.Revisions.VersionHistoryRefusal RefusalOf(ContentOperationRefusedException refused) =>
             new(
                 refused.Reason == ContentOperationRefusalReason.NotPermitted
-                    ? Ixrovik.Extensions.Revisions.VersionHistoryRefusalReason.NotPermitted
+                    ? Ixrovik.Extensions.Revisions.VersionHistoryRefusalReason.Unauthorized
                     : Ixrovik.Extensions.Revisions.VersionHistoryRefusalReason.Unavailable,
                 refused.Message);
     }

@@ -21,9 +21,9 @@ internal sealed class MountReadinessDescription(IMountOwnerRegistry owners) : IC
             Kind = inert.Length == 0 ? "internal" : "cms",
             Description = "The configured " + owners.CmsName + " mounts that serve no content on this node.",
             CanWrite = false,
-            Health = inert.Length == 0 ? ContentIntegrationHealth.Unknown
-                : inert.Any(configured => configured.Owner.Health.Health == ContentIntegrationHealth.Error)
-                ? ContentIntegrationHealth.Error : ContentIntegrationHealth.Unknown,
+            Health = inert.Length == 0 ? ContentIntegrationHealth.Ready
+                : inert.Any(configured => configured.Owner.Health.Health == ContentIntegrationHealth.Unavailable)
+                ? ContentIntegrationHealth.Unavailable : ContentIntegrationHealth.NotConfigured,
             HealthDetail = inert.Length == 0 ? null
                 : string.Join(" ", inert.Select(configured
                     => configured.Owner.Mount.Key.Value + ": " + configured.Owner.Health.Detail)),

@@ -34,7 +34,7 @@ public sealed class VaultMountPersonLinks : IMountPersonLinks
 
         // Only a caller whose subject id is a user id can have a linked
         // credential; anything else is answered as not linked without asking.
-        if (person.Kind != ActingSubjectKind.Caller || !Guid.TryParse(person.SubjectId, out var person_id)
+        if (person.Kind != ActingSubjectKind.Person || !Guid.TryParse(person.SubjectId, out var person_id)
             || string.IsNullOrWhiteSpace(scope))
             return MountPersonLink.NotLinked;
 
@@ -50,7 +50,7 @@ public sealed class VaultMountPersonLinks : IMountPersonLinks
 
             switch (stored.Status)
             {
-                case LinkedTokenStatus.Found:
+                case LinkedTokenStatus.Linked:
                     // A Found answer with no credential id or no token can't be used. It is logged
                     // and reported as Unavailable, not as NotLinked.
                     if (stored.CredentialId is { } credential_id && !string.IsNullOrWhiteSpace(stored.Token))

@@ -23,4 +23,7 @@ public sealed class ConfiguredMount<TSettings>
     public TSettings Settings { get; }
 
     public string? Error { get; }
+
+    /// <summary>The remote the mount's settings reach, when known; it claims that remote for this key.</summary>
+    public string? RemoteIdentity { get; init; }
 }

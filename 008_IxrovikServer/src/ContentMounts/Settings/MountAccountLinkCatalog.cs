@@ -133,9 +133,9 @@ internal sealed class MountAccountLinkCatalog<TSettings>(
                 reported,
                 keys,
                 keys.FirstOrDefault(),
-                storeId: null,
-                mountRevision: null,
-                linkPath: null,
+                null,
+                null,
+                null,
                 StoresOf(bound),
                 MountAccountLinkState.Of(link, HeldElsewhere(link, mine, secrets))));
         }

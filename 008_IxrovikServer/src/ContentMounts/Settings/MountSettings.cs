@@ -725,7 +725,7 @@ public sealed class MountSettings<TSettings> where TSettings : class
 
         // An offline apply shows the owner's own detail; any other pending state shows the generic
         // still-applying text.
-        return state is not null && state.Health == Ixrovik.Integrations.ContentIntegrationHealth.Offline
+        return state is not null && state.Health == Ixrovik.Integrations.ContentIntegrationHealth.Unavailable
             ? state.Detail
             : $"This {CmsName} mount's committed change is still being applied on this node.";
     }
@@ -737,7 +737,7 @@ public sealed class MountSettings<TSettings> where TSettings : class
     private string? UnavailableDetail(string mountKey) =>
         _owners is not null
         && _owners.TryGetOwner(mountKey, out var owner)
-        && owner?.Health is { Health: Ixrovik.Integrations.ContentIntegrationHealth.Offline } health
+        && owner?.Health is { Health: Ixrovik.Integrations.ContentIntegrationHealth.Unavailable } health
             ? health.Detail
             : null;
 }

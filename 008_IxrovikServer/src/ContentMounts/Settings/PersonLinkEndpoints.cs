@@ -180,7 +180,7 @@ internal static class PersonLinkEndpoints
 			LinkedCmsTokenRecord link = orphan.OrderByDescending(candidate => candidate.LinkedAtUtc).First();
 			// An orphan row has no store, link address or identifiers and is never broken; its
 			// state reads "unknown".
-			rows.Add(new MountAccountLinkRow(link.Provider, link.Scope, "unknown", [], null, null, null, null, [], MountAccountLinkState.Of(link, broken: false)));
+			rows.Add(new MountAccountLinkRow(link.Provider, link.Scope, "unknown", [], null, null, null, null, [], MountAccountLinkState.Of(link, false)));
 		}
 
 		return rows;
@@ -198,7 +198,7 @@ internal static class PersonLinkEndpoints
 
 		try
 		{
-			return await catalog.StoreIdsOfScopeAsync(scope).ConfigureAwait(false);
+			return await catalog.StoreIdsOfScopeAsync(scope, CancellationToken.None).ConfigureAwait(false);
 		}
 		catch (Exception exception) when (exception is not OperationCanceledException)
 		{
