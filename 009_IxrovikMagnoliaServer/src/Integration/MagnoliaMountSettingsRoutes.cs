@@ -51,7 +51,7 @@ internal sealed class MagnoliaMountSettingsRoutes
         };
     }
 
-    protected override (MagnoliaMountSettings? Settings, IReadOnlyList<MountSettingsProblem> Problems) ReadForm(
+    protected override (MagnoliaMountSettings? Connection, IReadOnlyList<MountSettingsProblem> Problems) ReadForm(
         MountIdentity mount, MagnoliaMountConnectionRequest request, MagnoliaMountSettings? current)
         => MagnoliaMountConnectionForm.Read(mount, request, current);
 

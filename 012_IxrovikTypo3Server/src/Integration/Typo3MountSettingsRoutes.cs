@@ -53,7 +53,7 @@ internal sealed class Typo3MountSettingsRoutes()
         };
     }
 
-    protected override (Typo3MountSettings? Candidate, IReadOnlyList<MountSettingsProblem> Problems) ReadForm(
+    protected override (Typo3MountSettings? Connection, IReadOnlyList<MountSettingsProblem> Problems) ReadForm(
         MountIdentity mount, Typo3MountConnectionRequest request, Typo3MountSettings? current) =>
         Typo3MountConnectionForm.Read(mount, request, current);
 
