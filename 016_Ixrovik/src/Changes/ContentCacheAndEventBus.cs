@@ -18,7 +18,10 @@ public enum ContentEventOrigin
 {
     Local,
     Remote,
-    External
+    External,
+    User,
+    Automation,
+    ServerPipeline
 }
 
 /// <summary>

@@ -61,10 +61,12 @@ public interface IComponentsProvider
 }
 
 /// <summary>
-/// Final is the per-item layout and Shared the layout common to all items.
+/// Final is the per-item layout and Shared the layout common to all items. Personalization
+/// reads the base layout without its personalization variants.
 /// </summary>
 public enum LayoutMode
 {
     Final,
-    Shared
+    Shared,
+    Personalization
 }

@@ -27,6 +27,7 @@ public class ItemDescriptor : IEqualityComparer<ItemDescriptor>
     public string Name { get; set; }
     public string Path { get; set; }
     public string Database { get; set; }
+    public string NativeId { get; set; }
 
     /// <summary>
     /// This is IEqualityComparer, not an Equals override, so dictionaries and Distinct use it
