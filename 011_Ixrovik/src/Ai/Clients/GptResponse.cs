@@ -191,8 +191,8 @@ public class ExtendedToolCall : ToolCall
     /// was. The timing fields are set even when execute throws, because they are written in
     /// finally. ResultBytes is only set on success.
     /// </summary>
-    public async Task<Functions.ToolCallResult> MeasureExecutionAsync(
-        Func<Task<Functions.ToolCallResult>> execute,
+    public async Task<ToolCallResult> MeasureExecutionAsync(
+        Func<Task<ToolCallResult>> execute,
         string source)
     {
         // Start time and source are set before execute runs, so they are present even if it fails.
@@ -207,7 +207,7 @@ public class ExtendedToolCall : ToolCall
             // Size is the UTF-8 byte count of the serialized result, so "é" counts as 2. A null
             // serialization counts as 0.
             ResultBytes = System.Text.Encoding.UTF8.GetByteCount(
-                Functions.ToolCallResultSerializer.Serialize(result) ?? string.Empty);
+                ToolCallResultSerializer.Serialize(result) ?? string.Empty);
             return result;
         }
         finally
