@@ -59,7 +59,8 @@ namespace Ixrovik.Content
             string revisionUnavailableReason = null,
             string warning = null,
             ContentOwnerRevisionMove ownerMove = null,
-            string fieldValueHash = null)
+            string fieldValueHash = null,
+            string recoveryWarning = null)
         {
             // An owner move must name a different coordinate than the one written, and a deletion
             // cannot report one. This runs before coordinate is null-checked, so a null coordinate
@@ -95,6 +96,7 @@ namespace Ixrovik.Content
             Deleted = deleted;
             RevisionUnavailableReason = revisionUnavailableReason;
             Warning = warning;
+            RecoveryWarning = recoveryWarning;
         }
 
         public ContentEditCoordinate Coordinate { get; }
@@ -102,6 +104,10 @@ namespace Ixrovik.Content
         public bool Deleted { get; }
         public string RevisionUnavailableReason { get; }
         public string Warning { get; }
+
+        /// <summary>The warnings the store reported with the committed write; null when it
+        /// reported none.</summary>
+        public string RecoveryWarning { get; }
 
         /// <summary>
         /// Present when the write also moved the revision of another,

@@ -113,7 +113,8 @@ public enum ContentFieldKind
     MultilistExtension,
     Frequency,
     SingleReference,
-    Metadata
+    Metadata,
+    CarrierSectionBreak
 }
 
 public enum ContentOperationRefusalReason
@@ -155,7 +156,8 @@ public enum ContentRevisionConflictKind
     Structural,
     SupersededStructural,
     RevisionMismatch,
-    ExpiredAfterRestore
+    ExpiredAfterRestore,
+    WouldDiscard
 }
 
 public enum ContentRootKind

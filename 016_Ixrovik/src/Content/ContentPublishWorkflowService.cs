@@ -44,7 +44,9 @@ public enum PublishCapabilities
     Archive = 4,
     Unarchive = 8,
     SmartPublish = 16,
-    RelatedItems = 32
+    RelatedItems = 32,
+    ScheduledPublish = 64,
+    ScheduledUnpublish = 128
 }
 
 public enum PublishOperationKind

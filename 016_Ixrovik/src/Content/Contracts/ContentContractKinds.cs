@@ -209,7 +209,12 @@ public enum ContentOperation
     PublishTargets,
     PublishDescendants,
     CreateFolder,
-    UpdateContentMediaFacts
+    UpdateContentMediaFacts,
+    AssignContentSecurity,
+    /// <summary>
+    /// An operation whose recorded name this build does not know.
+    /// </summary>
+    Unknown
 }
 
 /// <summary>

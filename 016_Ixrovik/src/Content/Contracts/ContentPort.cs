@@ -67,6 +67,11 @@ public sealed class ContentPageRequest
     /// be narrowed after a page was cut, or the numbers would describe the wrong rows.</summary>
     public string? Text { get; }
 
+    /// <summary>Whether a row of this name passes the request's text: no text passes every
+    /// name, and a null name passes none but that.</summary>
+    public bool Matches(string? name) =>
+        Text == null || (name != null && name.IndexOf(Text, StringComparison.OrdinalIgnoreCase) >= 0);
+
     public int Size { get; }
     public string? Continuation { get; }
     public bool IsFirst => Continuation == null;
