@@ -358,7 +358,7 @@ internal sealed partial class ContentfulScopedPersonReads
             return;
         }
         var status = await _prove(_session, cancellationToken).ConfigureAwait(false);
-        if (status != ContentfulReadSessionStatus.Active)
+        if (status != ContentfulReadSessionStatus.Authorized)
         {
             // When the session is not active, the cached items under this reader's key are dropped
             // before the refusal is recorded.
