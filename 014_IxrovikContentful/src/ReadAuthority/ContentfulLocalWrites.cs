@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Ixrovik.Content;
 using Ixrovik.Contentful.Cma;
+using Ixrovik.Contentful.Reader;
 using Microsoft.Extensions.Logging;
 
 namespace Ixrovik.Contentful.ReadAuthority;
@@ -80,6 +81,20 @@ public sealed class ContentfulLocalWrites
         {
             _notes.RemoveAll(note => string.Equals(note.EntryId, entryId, StringComparison.Ordinal)
                 && (version is not { } seen || note.Deleted || note.Version <= seen));
+        }
+    }
+
+    /// <summary>
+    /// The entry read as missing for this reader: the notes that would show it to that reader
+    /// as its own write no longer stand.
+    /// </summary>
+    internal void NoteGoneFor(string entryId, ContentfulReadCacheKey reader)
+    {
+        ArgumentNullException.ThrowIfNull(reader);
+        lock (_gate)
+        {
+            _notes.RemoveAll(note => string.Equals(note.EntryId, entryId, StringComparison.Ordinal)
+                && !note.Deleted && ContentfulJournalOverlay.IsWriter(note, reader));
         }
     }
 

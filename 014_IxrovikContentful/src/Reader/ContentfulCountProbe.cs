@@ -68,7 +68,7 @@ public sealed record ContentfulIdResolution(
     Guid ItemId,
     ContentfulIssuedIdKind Kind,
     string? SysId,
-    string? Reason)
+    string? Reason = null)
 {
     /// <summary>The provable non-reality a local, never-issued id is declared as.</summary>
     public const string UnknownId = "unknown Contentful id";

@@ -65,7 +65,7 @@ internal sealed class ContentfulScopedReader
       var answer = await _transport.ReadAsync(context, _transport.Address(context, collection, null, parameters), cancellationToken).ConfigureAwait(false);
       if (answer.Status != ContentfulReadStatus.Found)
       {
-        if (!required && answer.Status is ContentfulReadStatus.NotFound or ContentfulReadStatus.Unavailable) return null;
+        if (!required && answer.Status is ContentfulReadStatus.NotFound or ContentfulReadStatus.Forbidden) return null;
         throw new HttpRequestException($"The CMA answered {answer.Status} for the model's {collection}.");
       }
       IReadOnlyList<JsonObject> page = Items(answer.Document);
