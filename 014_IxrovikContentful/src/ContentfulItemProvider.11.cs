@@ -534,10 +534,6 @@ public sealed partial class ContentfulItemProvider :
 
     public void FollowsOutsideChangesSynchronously() => _followsOutsideChangesSynchronously = true;
 
-    public async Task<MediaWriteReceipt> AttachMediaAsync(
-        ActingSubject actor, Guid itemId, MediaContent content, Stream data, CancellationToken ct)
-        => (await AttachMediaCoreAsync(actor, itemId, content, data, ct, false)).Item1;
-
     /// <summary>
     /// Requesting processing bumps the asset version by one, so an asset processed at version 4
     /// settles at 5.

@@ -82,7 +82,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     public async Task<Content.MediaWriteReceipt> ReplaceMediaAsync(
         Content.ActingSubject actor, Guid itemId, Content.MediaContent content, Stream data, CancellationToken ct)
     {
-        var result = await AttachMediaCoreAsync(actor, itemId, content, data, ct, asReplace: true).ConfigureAwait(false);
+        var result = await AttachMediaCoreAsync(actor, itemId, content, data, ct, isReplace: true).ConfigureAwait(false);
         return result.Receipt;
     }
 

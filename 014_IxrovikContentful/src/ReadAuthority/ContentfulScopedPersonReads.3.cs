@@ -10,7 +10,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Ixrovik.Contentful.Authoring;
 using Ixrovik.Contentful.Contracts;
 using Ixrovik.Contentful.Reader;
 

@@ -16,7 +16,7 @@ internal sealed partial class ContentfulScopedPersonReads
     /// </summary>
     private sealed record Held(ContentfulResourceKind Kind, string SysId, JsonObject Document);
 
-    private sealed record Target(ContentfulResourceKind Kind, string SysId, Guid ItemId);
+    internal sealed record Target(ContentfulResourceKind Kind, string SysId, Guid ItemId);
 
     /// <summary>
     /// A transport whose reads are shared through the item cache: reads of
