@@ -8,9 +8,9 @@ namespace Ixrovik.Extensions.Comments;
 
 /// <summary>
 /// Unknown is kept apart from Unavailable, so callers do not treat "not yet known" as "not
-/// supported".
+/// supported". ByLanguage means the store keeps field comments per language.
 /// </summary>
-public enum FieldCommentSupport { Unknown, Available, Unavailable }
+public enum FieldCommentSupport { Unknown, Available, Unavailable, ByLanguage }
 
 /// <summary>The reason a reader is asked to sign in (turn-extensibility.md §7.4). The store says
 /// which account kind would act, and its display language names the account — nothing else from
