@@ -134,12 +134,12 @@ namespace Ixrovik.Operations
                 // A content change is named first and refuses as a stale content
                 // revision - the code an agent re-reads and retries on; any other
                 // change refuses as a disallowed component mutation.
-                var moved = changes.FirstOrDefault(change => change.Kind == DiscardedChangeKind.Content) ?? changes[0];
+                var moved = changes.FirstOrDefault(change => change.Kind == DiscardedChangeKind.ContentChanged) ?? changes[0];
                 return new ContentRevisionConflictException(
                     null,
-                    moved.Kind == DiscardedChangeKind.Content
-                        ? ContentRevisionConflictKind.ExpectedContentRevisionStale
-                        : ContentRevisionConflictKind.ComponentMutationDisallowed,
+                    moved.Kind == DiscardedChangeKind.ContentChanged
+                        ? ContentRevisionConflictKind.ContentChanged
+                        : ContentRevisionConflictKind.Structural,
                     ConcurrentCompositionEdit.LossyRefusal(moved, noun, undo));
             }
 

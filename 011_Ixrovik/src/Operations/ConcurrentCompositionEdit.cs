@@ -234,7 +234,7 @@ public static class ConcurrentCompositionEdit
         var consequences = new List<Ixrovik.Content.DiscardedChange>();
         if (!CompositionRead.SameSlot(current, expected))
         {
-            consequences.Add(new Ixrovik.Content.DiscardedChange(Ixrovik.Content.DiscardedChangeKind.PlacedElsewhere, step.Id,
+            consequences.Add(new Ixrovik.Content.DiscardedChange(Ixrovik.Content.DiscardedChangeKind.MovedElsewhere, step.Id,
                 read.SlotKey(current)));
         }
         else
@@ -245,7 +245,7 @@ public static class ConcurrentCompositionEdit
             var reorderedAgainst = PlaceAmongChanged(read.Placements(current), undo ? step.ToOrder : step.FromOrder, step.Id);
             if (reorderedAgainst != null)
             {
-                consequences.Add(new Ixrovik.Content.DiscardedChange(Ixrovik.Content.DiscardedChangeKind.ArrangedWithin, step.Id, reorderedAgainst));
+                consequences.Add(new Ixrovik.Content.DiscardedChange(Ixrovik.Content.DiscardedChangeKind.Reordered, step.Id, reorderedAgainst));
             }
         }
         var wanted = undo ? step.FromSlot : step.ToSlot;
@@ -370,7 +370,7 @@ public static class ConcurrentCompositionEdit
                 {
                     return CompositionHistoryVerdict.No(HistoryRefusal(noun, undo, "was moved elsewhere"));
                 }
-                consequences.Add(new Ixrovik.Content.DiscardedChange(Ixrovik.Content.DiscardedChangeKind.PlacedElsewhere,
+                consequences.Add(new Ixrovik.Content.DiscardedChange(Ixrovik.Content.DiscardedChangeKind.MovedElsewhere,
                     step.Id, read.SlotKey(placedAt)));
             }
             var settings = read.SettingsOf(step.Id);
@@ -514,7 +514,7 @@ public static class ConcurrentCompositionEdit
         {
             Ixrovik.Content.DiscardedChangeKind.ContentChanged => HistoryContentChangedRefusal(undo, noun == AddNoun),
             Ixrovik.Content.DiscardedChangeKind.SettingsChanged => "The component " + Role(noun) + " had its settings changed by someone else since, so " + Consequence(noun, undo) + ". Read the page again to see the change.",
-            Ixrovik.Content.DiscardedChangeKind.ArrangedWithin => HistoryRefusal(noun, undo, "was moved again within its place"),
+            Ixrovik.Content.DiscardedChangeKind.Reordered => HistoryRefusal(noun, undo, "was moved again within its place"),
             _ => HistoryRefusal(noun, undo, noun == MoveNoun ? "was moved again" : "was moved elsewhere"),
         };
     }

@@ -112,7 +112,7 @@ public sealed class ContractHistoryEnvelope
             undo,
             string.IsNullOrWhiteSpace(NewRevision) ? null : RevisionToken.From(NewRevision),
             ReplayPayload,
-            capabilitiesVerified: true,
+            isConfirmed: true,
             warnings: Warnings,
             made: made);
     }

@@ -36,7 +36,7 @@ namespace Ixrovik.Operations
         public static bool CoversContentOf(this DiscardConsent consent, string componentId)
         {
             return consent != null && consent.Changes.Any(named => Same(named,
-                new DiscardedChange(DiscardedChangeKind.Content, componentId, null)));
+                new DiscardedChange(DiscardedChangeKind.ContentChanged, componentId, null)));
         }
     }
 }

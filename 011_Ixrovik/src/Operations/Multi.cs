@@ -281,7 +281,7 @@ namespace Ixrovik.Operations
                 templateId,
                 stub.Schema?.DisplayName,
                 stub.Parent?.ItemId ?? Guid.Empty,
-                sourceArchived: false,
+                false,
                 stub.IsMediaItem);
         }
     }
@@ -400,7 +400,7 @@ namespace Ixrovik.Operations
                 Guid.Empty,
                 row.TypeName,
                 stub.Parent?.ItemId ?? Guid.Empty,
-                sourceArchived: false,
+                false,
                 stub.IsMediaItem)
             {
                 TypeKey = stub.Type,

@@ -50,11 +50,11 @@ namespace Ixrovik.Operations
             string thisOut = plural ? "these components" : "this component";
             switch (kind)
             {
-                case DiscardedChangeKind.Content:
+                case DiscardedChangeKind.ContentChanged:
                     return "changed " + (plural ? "these components'" : "this component's") + " content";
-                case DiscardedChangeKind.Settings:
+                case DiscardedChangeKind.SettingsChanged:
                     return "changed " + (plural ? "these components'" : "this component's") + " settings";
-                case DiscardedChangeKind.Position:
+                case DiscardedChangeKind.Reordered:
                     return "moved " + thisOut + " within its place";
                 default:
                     // Kinds that are not handled, including plain moves between places, default to
