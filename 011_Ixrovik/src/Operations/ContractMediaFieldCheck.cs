@@ -18,7 +18,7 @@ internal static class ContractMediaFieldCheck
         if (reference is null) throw new ArgumentNullException(nameof(reference));
         // Only media-reference fields with a non-blank value are checked; anything else passes
         // with no refusal.
-        if (loaded?.Kind != ContentFieldKind.MediaReference || string.IsNullOrWhiteSpace(value))
+        if (loaded?.Kind != ContentFieldKind.Attachment || string.IsNullOrWhiteSpace(value))
             return null;
 
         // Canonical image values are checked per asset; values that do not parse as an image go to

@@ -113,7 +113,7 @@ namespace Ixrovik.Operations
             // the caller.
             ContentBackend backend = ContractItemReads.Stores?.Resolve(storeId);
             if (backend?.Publishing == null
-                || !backend.Capabilities.Supports(ContentOperation.PublicationSchedules))
+                || !backend.Capabilities.Supports(ContentOperation.SchedulePublication))
             {
                 return PublicationScheduleRead.Undeclared;
             }

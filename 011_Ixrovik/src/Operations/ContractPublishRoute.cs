@@ -45,7 +45,7 @@ internal static class ContractPublishRoute
         IContentPublishing? face = resolved?.Publishing;
         // A face without the Publishing capability is ignored; both must be present for the
         // contract route.
-        if (face is null || !resolved!.Capabilities.Supports(ContentOperation.Publishing))
+        if (face is null || !resolved!.Capabilities.Supports(ContentOperation.Publish))
         {
             return null;
         }
@@ -107,12 +107,12 @@ internal static class ContractPublishRoute
             capabilities |= PublishCapabilities.Unpublish;
         }
 
-        if (backend.Capabilities.Supports(ContentOperation.SchedulePublish))
+        if (backend.Capabilities.Supports(ContentOperation.SchedulePublication))
         {
             capabilities |= PublishCapabilities.ScheduledPublish;
         }
 
-        if (backend.Capabilities.Supports(ContentOperation.ScheduledUnpublish))
+        if (backend.Capabilities.Supports(ContentOperation.SchedulePublication))
         {
             capabilities |= PublishCapabilities.ScheduledUnpublish;
         }
@@ -194,11 +194,11 @@ internal static class ContractPublishRoute
             IsSpiRoute = true,
             Status = state switch
             {
-                ContentPublishState.UpToDate => PublishComparisonStatus.Identical,
-                ContentPublishState.Pending => PublishComparisonStatus.Modified,
+                ContentPublishState.Published => PublishComparisonStatus.Published,
+                ContentPublishState.Changed => PublishComparisonStatus.RevisionMismatch,
                 ContentPublishState.NotPublished => PublishComparisonStatus.NotPublished,
-                ContentPublishState.NotAvailable => PublishComparisonStatus.TargetMissing,
-                _ => PublishComparisonStatus.CheckFailed,
+                ContentPublishState.Unknown => PublishComparisonStatus.Unknown,
+                _ => PublishComparisonStatus.Unknown,
             },
         };
 

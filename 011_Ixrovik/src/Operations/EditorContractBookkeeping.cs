@@ -71,7 +71,7 @@ internal static class EditorContractBookkeeping
         // can't be prepared.
         if (backend?.Mutations is null
             || backend.Browse is null
-            || !backend.Capabilities.Supports(Content.Contracts.ContentOperation.WriteTypeDefaults))
+            || !backend.Capabilities.Supports(Content.Contracts.ContentOperation.LinkTypeDefaults))
         {
             return null;
         }

@@ -430,7 +430,7 @@ namespace Ixrovik.Operations
         {
             // Both the media flag and the well-known media-library type must hold; either one
             // alone gives no thumbnail.
-            if (!lookupItem.IsMediaItem || !ContractTypes.IsWellKnown(lookupItem.Reference.StoreId, lookupItem.Schema.TypeKey, ContentWellKnownType.MediaLibrary))
+            if (!lookupItem.IsMediaItem || !ContractTypes.IsWellKnown(lookupItem.Reference.StoreId, lookupItem.Schema.TypeKey, ContentWellKnownType.MediaFolder))
             {
                 return null;
             }

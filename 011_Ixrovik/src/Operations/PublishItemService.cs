@@ -573,7 +573,7 @@ public static class PublishItemService
             if (!read.IsComplete)
             {
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.Unsupported,
+                    ContentOperationRefusalReason.ProviderUnsupported,
                     "Cannot publish with subitems: " + read.Refusal);
             }
             return read.Rows.Select(PublishRoot.Of).ToList();
@@ -886,7 +886,7 @@ public static class PublishItemService
 
     // Whether the store fenced this step's publish on the shown revision.
     private static bool FencesPublishes(ContentBackend backend) =>
-        backend?.Capabilities.Supports(ContentOperation.PublishWithRevisionFence) ?? false;
+        backend?.Capabilities.Supports(ContentOperation.PublishFence) ?? false;
 
     /// <summary>Names the unguaranteed nature of an accepted publish exactly once per job, wherever it was let through.</summary>
     private static void SayNotCompared(List<string> warnings)
@@ -1154,9 +1154,9 @@ public static class PublishItemService
             PublishComparisonStatus.Published => ("published", "Published and up to date."),
             PublishComparisonStatus.NameMismatch => ("name-mismatch", "The published item has a different name."),
             PublishComparisonStatus.StalePublished => ("stale-published", $"Version {value.PublishedVersion} is still published, but no version is currently publishable."),
-            PublishComparisonStatus.WorkflowOrRestriction => ("restricted", "No valid version is publishable. Check publish restrictions and workflow."),
+            PublishComparisonStatus.Restricted => ("restricted", "No valid version is publishable. Check publish restrictions and workflow."),
             PublishComparisonStatus.NotValidVersion => ("not-valid-version", $"Current version v{value.CurrentVersion} is not the publishable version. Valid version: v{value.ValidVersion}."),
-            PublishComparisonStatus.NotPublished or PublishComparisonStatus.StaleUnpublishedSubtree => ("not-published", "This item version has not been published yet."),
+            PublishComparisonStatus.NotPublished => ("not-published", "This item version has not been published yet."),
             PublishComparisonStatus.VersionMismatch => ("version-mismatch", $"Published version is v{value.PublishedVersion}; current publishable version is v{value.ValidVersion}."),
             PublishComparisonStatus.RevisionMismatch => ("revision-mismatch", "Changes exist that have not been published yet."),
             PublishComparisonStatus.Archived => ("archived", "The item is archived."),

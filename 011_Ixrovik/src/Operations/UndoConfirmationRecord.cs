@@ -60,7 +60,7 @@ namespace Ixrovik.Operations
       var id = change.ComponentId;
       switch (change.Kind)
       {
-        case DiscardedChangeKind.Content:
+        case DiscardedChangeKind.ContentChanged:
           // Content changes need a Guid id; otherwise nothing matches.
           if (!Guid.TryParse(id, out var itemId))
           {
@@ -70,7 +70,7 @@ namespace Ixrovik.Operations
           return (operation is EditFieldOperation edit && edit.ItemId == itemId)
             || (Guid.TryParse(operation.MainItem?.Id, out var mainId) && mainId == itemId);
 
-        case DiscardedChangeKind.Composition:
+        case DiscardedChangeKind.SettingsChanged:
           return (operation is UpdateRenderingParametersOperation renderingParameters
               && CompositionRead.SameComponent(renderingParameters.ComponentId, id))
             || (operation is UpdateRenderingRulesOperation renderingRules && CompositionRead.SameComponent(renderingRules.ComponentId, id));
