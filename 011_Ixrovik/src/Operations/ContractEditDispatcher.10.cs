@@ -211,7 +211,7 @@ public sealed partial class ContractEditDispatcher
         {
             return (null, "An item cannot be moved under itself; nothing was moved.");
         }
-        var parentView = await PlacementParentOf(parent, ContentOperation.MoveInStructure)
+        var parentView = await PlacementParentOf(parent, ContentOperation.Move)
             .ConfigureAwait(false);
         if (parentView.Why is not null)
         {
@@ -222,7 +222,7 @@ public sealed partial class ContractEditDispatcher
         var names = new List<string>();
         foreach (var item in items)
         {
-            var view = await EditingViewOf(item, ContentOperation.MoveInStructure)
+            var view = await EditingViewOf(item, ContentOperation.Move)
                 .ConfigureAwait(false);
             if (view.Why is not null)
             {
@@ -412,7 +412,7 @@ public sealed partial class ContractEditDispatcher
         if (operation is not null)
         {
             ContractHistory.StampMany(operation, steps, backend.BackendId,
-                placing ? ContentOperation.MoveToPosition : ContentOperation.MoveInStructure);
+                placing ? ContentOperation.MoveToPosition : ContentOperation.Move);
             foreach (var step in steps)
             {
                 _chain.Record(step.Receipt.Touched[0], step.Fence, null);

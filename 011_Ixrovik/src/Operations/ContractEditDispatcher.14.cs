@@ -70,7 +70,7 @@ public sealed partial class ContractEditDispatcher
         {
             // Only version adds and saves can leave a single made revision worth undoing; every
             // other member answers null at once.
-            if (member != ContentOperation.AddVersion && member != ContentOperation.SaveVersion)
+            if (member != ContentOperation.AddVersion && member != ContentOperation.Save)
             {
                 return null;
             }

@@ -64,7 +64,7 @@ namespace Ixrovik.Operations
             // A branch id, even with a type key or template also set, makes this a branch; the
             // store must declare Branch rather than Create for the refusal check below.
             ContentOperation operation = create.BranchId.GetValueOrDefault() != Guid.Empty
-                ? ContentOperation.Branch
+                ? ContentOperation.CreateFromBranch
                 : ContentOperation.Create;
             ContentBackend backend = OwnBackendOf(parent.StoreId);
             if (backend?.Mutations == null || !backend.Capabilities.Supports(operation))

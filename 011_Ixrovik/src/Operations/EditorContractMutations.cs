@@ -102,7 +102,7 @@ internal static class EditorContractMutations
         // Refuse before any write when the store can't honour the identity, rather than let it
         // assign another.
         if (requestedItemId is not null && !Content.Contracts.MutationOperations.HonoursRequestedIdentity(
-            backend.Capabilities, Content.Contracts.ContentOperation.CreateItem))
+            backend.Capabilities, Content.Contracts.ContentOperation.Create))
         {
             throw new Content.ContentWriteUnavailableException("The store " + parent.StoreId
                 + " does not declare creation under a requested identity; the " + purpose
@@ -134,7 +134,7 @@ internal static class EditorContractMutations
         }
         requestedItemId = requestedItemId is Guid ncj && ncj == Guid.Empty ? null : requestedItemId;
         if (requestedItemId is not null && !Content.Contracts.MutationOperations.HonoursRequestedIdentity(
-            backend.Capabilities, Content.Contracts.ContentOperation.CreateItem))
+            backend.Capabilities, Content.Contracts.ContentOperation.Create))
         {
             throw new Content.ContentWriteUnavailableException("The store " + parent.StoreId
                 + " does not declare creation under a requested identity; the " + purpose
@@ -143,7 +143,7 @@ internal static class EditorContractMutations
         // A Conflict answer falls to the default branch here and is reported as unconfirmed, not
         // as a revision conflict as in Confirmed.
         var outcome = backend.Mutations!.CreateAsync(new Content.Contracts.ContentCreation(
-            parent, typeKey, name, RequestedIdentity: requestedItemId)).ConfigureAwait(false).GetAwaiter().GetResult();
+            parent, typeKey, name, requestedItemId: requestedItemId)).ConfigureAwait(false).GetAwaiter().GetResult();
         switch (outcome)
         {
             case Content.Contracts.MutationOutcome.Succeeded created:
@@ -163,7 +163,7 @@ internal static class EditorContractMutations
             // NotPermitted comes first so it becomes a read-only error; any other rejection kind
             // falls to the next case.
             case Content.Contracts.MutationOutcome.Rejected rejected
-                when rejected.Kind == Content.Contracts.MutationOutcome.RejectionKind.NotPermitted:
+                when rejected.Kind == Content.Contracts.MutationOutcome.RejectionKind.Authorization:
                 throw new Content.ContentReadOnlyException("The store refused the " + purpose
                     + ": " + rejected.Message);
             case Content.Contracts.MutationOutcome.Rejected rejected:
@@ -287,8 +287,8 @@ internal static class EditorContractMutations
         }
         // Both capabilities are required: a plain copy that ignored the requested identities would
         // break the map.
-        if (!backend.Capabilities.Supports(Content.Contracts.ContentOperation.CopyItem)
-            || !backend.Capabilities.Supports(Content.Contracts.ContentOperation.CopyWithRequestedIdentities))
+        if (!backend.Capabilities.Supports(Content.Contracts.ContentOperation.Copy)
+            || !backend.Capabilities.Supports(Content.Contracts.ContentOperation.CopyWithIdentity))
         {
             throw new Content.ContentWriteUnavailableException("The store " + parent.StoreId
                 + " does not declare a copy under requested identities; the " + purpose + " was not copied.");
@@ -309,8 +309,8 @@ internal static class EditorContractMutations
             }
         }
         var outcome = Confirmed(backend.Mutations!.CopyAsync(new Content.Contracts.ContentCopy(
-            source, parent, name, CopyDescendants: true,
-            RequestedIdentities: mappedSources)).ConfigureAwait(false).GetAwaiter().GetResult(), purpose);
+            source, parent, name, includeDescendants: true,
+            requestedIdentities: mappedSources)).ConfigureAwait(false).GetAwaiter().GetResult(), purpose);
         var made = outcome.Receipt.Touched.Count > 0 ? outcome.Receipt.Touched[0] : null;
         if (made is null || made.IsMoving
             || !String.Equals(made.StoreId, parent.StoreId, StringComparison.Ordinal)
@@ -348,7 +348,7 @@ internal static class EditorContractMutations
         }
         // Checked before the write so a store that can only move unchanged names refuses instead
         // of dropping the new name.
-        if (!backend.Capabilities.Supports(Content.Contracts.ContentOperation.MoveWithRename))
+        if (!backend.Capabilities.Supports(Content.Contracts.ContentOperation.MoveWithNewName))
         {
             throw new Content.ContentWriteUnavailableException("The store " + target.StoreId
                 + " does not declare a move that gives the item a new name; the " + purpose
@@ -392,7 +392,7 @@ internal static class EditorContractMutations
             case Content.Contracts.MutationOutcome.Conflict:
                 throw new Content.ContentRevisionConflictException();
             case Content.Contracts.MutationOutcome.Rejected rejected
-                when rejected.Kind == Content.Contracts.MutationOutcome.RejectionKind.NotPermitted:
+                when rejected.Kind == Content.Contracts.MutationOutcome.RejectionKind.Authorization:
                 throw new Content.ContentReadOnlyException("The store refused the " + purpose
                     + ": " + rejected.Message);
             case Content.Contracts.MutationOutcome.Rejected rejected:
