@@ -182,14 +182,14 @@ public sealed class ContentfulPersonItems
     /// does; a target the CMA denies or does not have is unreadable, and one whose read failed
     /// otherwise is left unanswered.
     /// </summary>
-    public async Task<IReadOnlyDictionary<(ContentfulResourceKind Kind, string Id), bool>> ResolveTargetsAsync(
+    public async Task<IReadOnlyDictionary<(ContentfulResourceKind Kind, string Id), bool?>> ResolveTargetsAsync(
         ICmaGateway gateway, CmaCallContext? call,
         IEnumerable<(ContentfulResourceKind Kind, string Id)> targets, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(gateway);
         ArgumentNullException.ThrowIfNull(targets);
         var key = KeyOf(call);
-        var answers = new Dictionary<(ContentfulResourceKind Kind, string Id), bool>();
+        var answers = new Dictionary<(ContentfulResourceKind Kind, string Id), bool?>();
         foreach (var target in targets.Distinct())
         {
             if (key is not null && Cache.TryGetResolution(key, target.Kind, target.Id) is { } held)
