@@ -311,7 +311,7 @@ namespace Ixrovik.Contentful.Preview
                     ("Asset", "assets", CmaOperation.AssetRead)
                 })
                 {
-                    var ids = wanted.Where(link => link.Type == linkType).Select(static link => link.Id).ToList();
+                    var ids = wanted.Where(link => link.LinkType == linkType).Select(static link => link.Id).ToList();
                     var returned = new HashSet<string>(StringComparer.Ordinal);
                     // Ids go in slices of 100: 250 linked entries make three reads of 100, 100 and
                     // 50 ids.
