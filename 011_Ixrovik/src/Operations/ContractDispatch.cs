@@ -447,7 +447,7 @@ public static class ContractEditingRoute
 
         // A delete whose target has descendants routes to the contract only
         // when the store declares that its delete takes the descendants too.
-        if (operation == ContentOperation.DeleteItem && targetHasDescendants
+        if (operation == ContentOperation.Delete && targetHasDescendants
             && !MutationOperations.DeletesDescendants(backend.Capabilities))
             return EditingRouteDecision.Legacy(
                 "the delete target has descendants and this store does not declare that its delete takes them with it");
@@ -504,7 +504,7 @@ public static class ContractEditingRoute
             // Each case maps only shapes the contract can take in one call; a multi-item move,
             // copy or delete, a positioned move or a remove that also deletes datasources fall
             // through to null and route legacy.
-            case EditFieldOperation: return ContentOperation.ApplyDocumentEdit;
+            case EditFieldOperation: return ContentOperation.Save;
             case PublishItemOperation publish:
                 // Any verb other than "unpublish", compared ignoring case, counts as publish,
                 // including null or an unknown verb.
@@ -513,29 +513,29 @@ public static class ContractEditingRoute
                     : ContentOperation.Publish;
             case AddComponentOperation add:
                 return add.HasDatasourceCreationIntent
-                    ? ContentOperation.AddDatasource
-                    : ContentOperation.AddComponent;
+                    ? ContentOperation.CompositionCompoundCreate
+                    : ContentOperation.CompositionAdd;
             case MoveComponentsOperation move when move.ComponentIds is { Count: 1 }:
-                return ContentOperation.MoveComponent;
+                return ContentOperation.CompositionMove;
             // A remove that also deletes datasources has more than one effect, so it does not map
             // to RemoveComponent.
             case RemoveComponentsOperation remove when remove.DatasourceDeletes is null or { Count: 0 }:
-                return ContentOperation.RemoveComponent;
+                return ContentOperation.CompositionRemove;
             case PasteComponentsOperation paste when paste.SourceComponentIds is { Count: > 0 }:
-                return ContentOperation.PasteComponents;
-            case RenameItemOperation: return ContentOperation.RenameItem;
+                return ContentOperation.CompositionPaste;
+            case RenameItemOperation: return ContentOperation.Rename;
             case CreateItemOperation create:
                 // An empty branch id is treated as no branch.
                 return create.BranchId is { } b && b != System.Guid.Empty
-                    ? ContentOperation.AddWithBranch
-                    : ContentOperation.AddItem;
+                    ? ContentOperation.CreateFromBranch
+                    : ContentOperation.Create;
             case CopyItemsOperation copy when copy.SourceItemIds is { Count: 1 }:
-                return ContentOperation.CopyItem;
+                return ContentOperation.Copy;
             // A target index means a positioned move, which MoveItem does not carry.
             case MoveItemsOperation move when move.ItemIds is { Count: 1 } && !move.TargetIndex.HasValue:
-                return ContentOperation.MoveItem;
+                return ContentOperation.Move;
             case DeleteItemsOperation delete when delete.Items is { Count: 1 }:
-                return ContentOperation.DeleteItem;
+                return ContentOperation.Delete;
             default:
                 return null;
         }
@@ -568,8 +568,7 @@ public static class ContractEditingRoute
     public static System.Collections.Generic.IReadOnlyList<ContentOperation> PilotOperations { get; } =
         new System.Collections.Generic.List<ContentOperation>
         {
-            ContentOperation.ApplyDocumentEdit,
-            ContentOperation.SaveDocument,
+            ContentOperation.Save,
             ContentOperation.Publish,
             ContentOperation.Unpublish,
         }.AsReadOnly();
