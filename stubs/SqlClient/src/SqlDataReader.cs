@@ -100,6 +100,9 @@ public sealed class SqlDataReader : DbDataReader
 	public override long GetInt64(int ordinal) => Convert.ToInt64(NotNull(ordinal));
 	public override string GetString(int ordinal) => NotNull(ordinal) is string s ? s : Convert.ToString(NotNull(ordinal), System.Globalization.CultureInfo.InvariantCulture);
 	public TimeSpan GetTimeSpan(int ordinal) => (TimeSpan)NotNull(ordinal);
+	public System.Data.SqlTypes.SqlDateTime GetSqlDateTime(int ordinal) => IsDBNull(ordinal) ? System.Data.SqlTypes.SqlDateTime.Null : new System.Data.SqlTypes.SqlDateTime(GetDateTime(ordinal));
+	public System.Data.SqlTypes.SqlBoolean GetSqlBoolean(int ordinal) => IsDBNull(ordinal) ? System.Data.SqlTypes.SqlBoolean.Null : new System.Data.SqlTypes.SqlBoolean(GetBoolean(ordinal));
+	public System.Data.SqlTypes.SqlString GetSqlString(int ordinal) => IsDBNull(ordinal) ? System.Data.SqlTypes.SqlString.Null : new System.Data.SqlTypes.SqlString(GetString(ordinal));
 
 	public override T GetFieldValue<T>(int ordinal)
 	{
