@@ -435,7 +435,7 @@ namespace Ixrovik
 
          try
          {
-            GetTraceLog().IfTracing(log => log.Debug($"[Websockets] ACL cache miss: user={userName}, item={item.Id}"));
+            GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] ACL cache miss: user={userName}, item={item.Id}"));
             var subjectName = session?.AccountName ?? userName;
             if (string.IsNullOrWhiteSpace(subjectName))
             {
@@ -629,7 +629,7 @@ namespace Ixrovik
             removed?.Completion?.TrySetResult(false);
          }
 
-         GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Dropped coalesced outbound message for session {session.SessionId}: key={envelope.CoalesceKey}"));
+         GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Dropped coalesced outbound message for session {session.SessionId}: key={envelope.CoalesceKey}"));
          return false;
       }
 
@@ -898,7 +898,7 @@ namespace Ixrovik
 
          if (filteredCount > 0 || (totalSessions > 0 && validCount == 0))
          {
-            GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Broadcast filtered sessions: type={messageType}, totalSessions={totalSessions}, validSessions={validCount}, filtered={filteredCount}, itemFilter={itemFilterPath}"));
+            GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Broadcast filtered sessions: type={messageType}, totalSessions={totalSessions}, validSessions={validCount}, filtered={filteredCount}, itemFilter={itemFilterPath}"));
          }
 
          if (agentMessageInfo != null)
@@ -1188,7 +1188,7 @@ namespace Ixrovik
             var itemPath = DescribeForLog(request.ItemReadAccessFilter);
             if (!CanUserReadItem(editSession, request.ItemReadAccessFilter, out var failureReason))
             {
-               GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Session {editSession.SessionId} filtered out: user {userName} cannot read item {itemPath}"));
+               GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Session {editSession.SessionId} filtered out: user {userName} cannot read item {itemPath}"));
                return false;
             }
          }
@@ -2347,7 +2347,7 @@ namespace Ixrovik
             replacedTransport.Abort();
          }
 
-         GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Attached {transport.Kind} transport generation {session.SocketGeneration} for session {session.SessionId}"));
+         GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Attached {transport.Kind} transport generation {session.SocketGeneration} for session {session.SessionId}"));
          session.SignalSocketAvailable();
       }
 
@@ -2367,7 +2367,7 @@ namespace Ixrovik
             }
 
             session.ActiveTransport = null;
-            GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Detached transport for session {session.SessionId}; mailbox waiting for reconnect"));
+            GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Detached transport for session {session.SessionId}; mailbox waiting for reconnect"));
             return true;
          }
          finally
@@ -2498,7 +2498,7 @@ namespace Ixrovik
          }
          catch (WebSocketException wsEx)
          {
-            GetTraceLog().Debug($"WebSocket disconnected for session {editSession.SessionId}: {wsEx.Message}");
+            GetTraceLog().Debug<EditSession>($"WebSocket disconnected for session {editSession.SessionId}: {wsEx.Message}");
          }
          catch (Exception ex)
          {
