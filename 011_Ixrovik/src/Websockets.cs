@@ -728,7 +728,7 @@ namespace Ixrovik
                envelope.Seq,
                success: true,
                detail: envelope.Detail,
-               timestampUtc: DateTime.UtcNow);
+               timestamp: DateTime.UtcNow);
 
             if (AgentTransportLogPolicy.ShouldPersistSuccess(envelope.MessageSubtype ?? envelope.MessageType))
             {
@@ -764,7 +764,7 @@ namespace Ixrovik
                envelope.Seq,
                success: false,
                detail: error,
-               timestampUtc: DateTime.UtcNow);
+               timestamp: DateTime.UtcNow);
 
             await LogPersistentEventAsync(new AgentPersistentLogEvent
             {
@@ -784,6 +784,109 @@ namespace Ixrovik
                Error = error
             });
          }
+      }
+
+      /// <summary>
+      /// Returns true only after a completed send. The loop retries when the transport was replaced
+      /// mid-send, so a reconnect does not lose the message. It gives up on session cancellation, a 5
+      /// s send-lock timeout, a 10 s send timeout, a message that no longer applies, or other errors.
+      /// </summary>
+      private static async Task<bool> DeliverEnvelopeAsync(EditSession session, OutboundEnvelope envelope)
+      {
+         while (!session.OutboundCts.IsCancellationRequested)
+         {
+            IOutboundTransport? transport = null;
+            bool lockAcquired = false;
+            try
+            {
+               await WaitForConnectedTransportAsync(session, session.OutboundCts.Token).ConfigureAwait(false);
+
+               if (!await session.SendLock.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false))
+               {
+                  GetTraceLog().Warn($"[Websockets] Send lock timeout for session {session.SessionId}, skipping queued message");
+                  await RecordDeliveryFailureAsync(session, envelope, "timeout", "Send lock timeout: client unresponsive");
+                  return false;
+               }
+
+               lockAcquired = true;
+               // Re-read under SendLock, because attach and detach swap the transport while holding
+               // the same lock.
+               transport = session.ActiveTransport;
+               if (transport == null || !transport.IsOpen)
+               {
+                  continue;
+               }
+
+               if (!envelope.IsStillApplicableTo(session))
+               {
+                  return false;
+               }
+
+               using var cts = CancellationTokenSource.CreateLinkedTokenSource(session.OutboundCts.Token);
+               cts.CancelAfter(TimeSpan.FromSeconds(10));
+               await transport.SendAsync(envelope.PayloadBytes, cts.Token).ConfigureAwait(false);
+               await RecordDeliverySuccessAsync(session, envelope).ConfigureAwait(false);
+               return true;
+            }
+            catch (OperationCanceledException)
+            {
+               // Three causes reach here: the session is draining (give up), the transport was
+               // swapped or closed during the wait or send (retry), or the 10 s CancelAfter fired on a
+               // still-open transport (treat the client as stuck).
+               if (session.OutboundCts.IsCancellationRequested)
+               {
+                  return false;
+               }
+
+               if (!ReferenceEquals(session.ActiveTransport, transport) || transport?.IsOpen != true)
+               {
+                  continue;
+               }
+
+               GetTraceLog().Warn($"[Websockets] Send timeout for session {session.SessionId}, client unresponsive");
+               await RecordDeliveryFailureAsync(session, envelope, "timeout", "Send timeout: client unresponsive");
+
+               // Aborting the stuck transport forces the client to reconnect. Messages still queued
+               // then wait for the next transport instead of each timing out.
+               try
+               {
+                  transport?.Abort();
+               }
+               catch
+               {
+                  // Ignore transport close failures while recovering from timeout.
+               }
+
+               return false;
+            }
+            catch (WebSocketException)
+            {
+               // A transport error on a transport that was since replaced is retried on the new one.
+               // On the same open transport it propagates to the pump, which logs it and completes
+               // the envelope with false.
+               if (!ReferenceEquals(session.ActiveTransport, transport) || transport?.IsOpen != true)
+               {
+                  continue;
+               }
+
+               throw;
+            }
+            catch (Exception wsEx)
+            {
+               GetTraceLog().Error($"Broadcast send error for session {session.SessionId}: {wsEx.Message}", wsEx);
+               await RecordDeliveryFailureAsync(session, envelope, "failed", wsEx.Message);
+               return false;
+            }
+            finally
+            {
+               if (lockAcquired)
+               {
+                  session.SendLock.Release();
+               }
+            }
+         }
+
+         return false;
       }
 
       private static async Task ProcessSessionOutboundQueueAsync(EditSession? session)
