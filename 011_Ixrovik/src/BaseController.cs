@@ -463,7 +463,7 @@ namespace Ixrovik
             return Licensing.LicenseGatePolicy.Evaluate(
                 ResolveSetupState(),
                 AllowsSetupModeLicenseBypass,
-                () => licenseService.ValidateLicense(applySetupModeOverride: true));
+                () => licenseService.ValidateLicense());
         }
 
         /// <summary>
