@@ -366,7 +366,7 @@ namespace Ixrovik
             // not registered, and RegisterApplicationServices always registers one, with or
             // without a database.
             serviceCollection.TryAddSingleton(sp => new ContractReplayChain(
-                stepHistory: sp.GetService<EditOperationSqlStore>()));
+                history: sp.GetService<EditOperationSqlStore>()));
         }
 
         public static void RegisterEditorPayloadWriter(IServiceCollection serviceCollection)
@@ -411,13 +411,13 @@ namespace Ixrovik
             // built when cluster, trigger or notification services are missing. Only the content
             // event bus is required.
             serviceCollection.AddSingleton(sp => new EventBroadcaster(
-                editOperationSqlStore: sp.GetService<EditOperationSqlStore>(),
+                editOpsStore: sp.GetService<EditOperationSqlStore>(),
                 activityCache: sp.GetService<RecentActivityCache>(),
-                pageResolver: sp.GetService<IPageItemLookup>(),
-                triggerService: sp.GetService<IAgentTriggerService>(),
+                pageItemLookup: sp.GetService<IPageItemLookup>(),
+                agentTriggerService: sp.GetService<IAgentTriggerService>(),
                 notificationService: sp.GetService<INotificationService>(),
                 subscriptionStore: sp.GetService<SubscriptionStore>(),
-                contentEventBus: sp.GetRequiredService<IContentEventBus>(),
+                contentEvents: sp.GetRequiredService<IContentEventBus>(),
                 settingsBackendState: sp.GetService<ISettingsBackendState>(),
                 stores: sp.GetService<global::Ixrovik.Content.Contracts.IContentStores>()));
             serviceCollection.AddTransient<IPageResolver, PageResolver>();
@@ -1057,10 +1057,10 @@ namespace Ixrovik
                     serviceProvider.GetRequiredService<SubscriptionStore>(),
                     serviceProvider.GetRequiredService<ITraceLog>(),
                     serviceProvider.GetServices<global::Ixrovik.Export.IItemExportFilter>(),
-                    getTaskService: () => serviceProvider.GetRequiredService<ITaskService>(),
-                    getReviewStore: () => serviceProvider.GetRequiredService<ReviewStore>(),
-                    getAgentRepository: () => serviceProvider.GetRequiredService<IAgentRepository>(),
-                    getAgentVisibilityService: () => serviceProvider.GetRequiredService<IAgentVisibilityService>(),
+                    taskServiceFactory: () => serviceProvider.GetRequiredService<ITaskService>(),
+                    reviewStoreFactory: () => serviceProvider.GetRequiredService<ReviewStore>(),
+                    agentRepositoryFactory: () => serviceProvider.GetRequiredService<IAgentRepository>(),
+                    agentVisibilityServiceFactory: () => serviceProvider.GetRequiredService<IAgentVisibilityService>(),
                     stores: serviceProvider.GetService<global::Ixrovik.Content.Contracts.IContentStores>()));
         }
 
