@@ -33,7 +33,7 @@ namespace Ixrovik
         /// validate the raw body fail.
         /// </summary>
         public AgentSettingsController(IAgentSettingsDocumentService service, IAiModelStore models, SettingsDefaultsProvider defaults, IMcpServerStore mcpServers, ISettingsBackendState backendState = null, IRawJsonBody rawBody = null)
-        { _service = service ?? throw new ArgumentNullException(nameof(service)); _models = models ?? throw new ArgumentNullException(nameof(models)); _defaults = defaults ?? throw new ArgumentNullException(nameof(defaults)); _mcpServers = mcpServers ?? throw new ArgumentNullException(nameof(mcpServers)); _rawBody = rawBody; _backendState = backendState ?? new SettingsBackendState { Kind = SettingsBackendKind.Item, Phase = SettingsBackendCutoverPhase.LegacyItem }; }
+        { _service = service ?? throw new ArgumentNullException(nameof(service)); _models = models ?? throw new ArgumentNullException(nameof(models)); _defaults = defaults ?? throw new ArgumentNullException(nameof(defaults)); _mcpServers = mcpServers ?? throw new ArgumentNullException(nameof(mcpServers)); _rawBody = rawBody; _backendState = backendState ?? new SettingsBackendState { Kind = SettingsBackendKind.Items, Phase = SettingsBackendCutoverPhase.ItemBacked }; }
 
         [System.Web.Mvc.HttpGet] public ActionResult Profiles() => Execute(() => _service.GetProfiles(Live()));
         [System.Web.Mvc.HttpGet] public ActionResult Tools() => Execute(() => _service.GetTools(Live()));
@@ -162,7 +162,7 @@ namespace Ixrovik
             // An item backend is let through only in the SqlBacked and RolledBackToItemAfterBuild
             // phases. Any other item phase answers 404, so the routes look absent rather than
             // failing.
-            if (_backendState.Kind == SettingsBackendKind.Item && _backendState.Phase != SettingsBackendCutoverPhase.SqlBacked && _backendState.Phase != SettingsBackendCutoverPhase.RolledBackToItemAfterBuild) return ContractError(HttpStatusCode.NotFound, "settings-backend-item", "Typed agent-settings routes are unavailable while classic settings remain item-backed.");
+            if (_backendState.Kind == SettingsBackendKind.Items && _backendState.Phase != SettingsBackendCutoverPhase.SqlActive && _backendState.Phase != SettingsBackendCutoverPhase.RolledBack) return ContractError(HttpStatusCode.NotFound, "settings-backend-item", "Typed agent-settings routes are unavailable while classic settings remain item-backed.");
             return null;
         }
 

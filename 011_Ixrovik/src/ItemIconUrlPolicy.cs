@@ -411,9 +411,8 @@ namespace Ixrovik
                 Ixrovik.Content.Contracts.ContentPathAnswer answer =
                     Ixrovik.Operations.ContractBrowseTree.ResolvePlaceAnswer(store, candidate, languageName);
                 Ixrovik.Content.Contracts.ContentRef coordinate = answer.Reference;
-                // The first refusal is kept, and is replaced only when it has kind None and a
-                // later candidate reports a definite kind.
-                if (answer.Refusal != null && (pathRefusal == null || (pathRefusal.Kind == Ixrovik.Content.Contracts.ContentPathRefusalKind.None && answer.Refusal.Kind != Ixrovik.Content.Contracts.ContentPathRefusalKind.None)))
+                // The first refusal is kept: every refusal carries a definite kind.
+                if (answer.Refusal != null && pathRefusal == null)
                 {
                     // Remember the authority for telemetry without allowing an
                     // unrelated indeterminate prefix to erase a folder's answer.

@@ -146,7 +146,7 @@ namespace Ixrovik
                         _publicSiteSelectionService,
                         page.Row,
                         request.SiteName,
-                        string.IsNullOrWhiteSpace(request.SiteName) ? SiteSelectionMode.Unknown : SiteSelectionMode.Specific);
+                        string.IsNullOrWhiteSpace(request.SiteName) ? SiteSelectionMode.Best : SiteSelectionMode.Exact);
                 }
                 catch (Exception exception)
                 {

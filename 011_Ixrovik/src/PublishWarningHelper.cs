@@ -37,33 +37,33 @@ public class PublishWarningHelper
         PublishTargetState result;
         switch (value.Status)
         {
-            case PublishComparisonStatus.CurrentPublished:
+            case PublishComparisonStatus.Published:
                 result = State("published");
                 break;
-            case PublishComparisonStatus.StalePublishedExact:
+            case PublishComparisonStatus.StalePublished:
                 result = State("stale-published", value.PublishedVersion);
                 break;
-            case PublishComparisonStatus.PublicationRestrictionOnly:
+            case PublishComparisonStatus.Restricted:
                 result = State("restricted");
                 break;
-            case PublishComparisonStatus.CurrentButNotPublished:
+            case PublishComparisonStatus.NotPublished:
                 result = State("not-published");
                 break;
-            case PublishComparisonStatus.CurrentLanguageButNotPublished:
+            case PublishComparisonStatus.LanguageNotPublished:
                 result = State("language-not-published");
                 break;
             case PublishComparisonStatus.NameMismatch:
                 result = State("name-changed", publishedName: value.PublishedName);
                 break;
-            case PublishComparisonStatus.CurrentVersionNotPublished:
+            case PublishComparisonStatus.VersionMismatch:
                 result = State("version-not-published", value.PublishedVersion);
                 break;
-            case PublishComparisonStatus.LanguageNotPublished:
+            case PublishComparisonStatus.RevisionMismatch:
                 result = State("changes-not-published");
                 break;
             // Compares the published version with the caller's requested version, not the item's
             // latest, so the message depends on which version is being viewed.
-            case PublishComparisonStatus.CurrentNotValid:
+            case PublishComparisonStatus.NotValidVersion:
                 result = value.PublishedVersion == version
                     ? State("still-published-not-valid", value.PublishedVersion, value.ValidVersion)
                     : State("not-valid-version", null, value.ValidVersion);
