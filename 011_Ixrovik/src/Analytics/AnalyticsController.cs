@@ -45,7 +45,7 @@ public class AnalyticsController : BaseController
             CompareEndDate = compareEnd
         };
         return RunAsync(false, userName => _service.GetPageAnalyticsAsync(store, itemId, language, site, userName,
-            search, range));
+            search, range, System.Threading.CancellationToken.None));
     }
 
     /// <summary>
@@ -56,14 +56,14 @@ public class AnalyticsController : BaseController
         string sort = null, int minViews = 100, int limit = 20, int days = 28, string store = null)
     {
         return RunAsync(false, userName => _service.FindPagesAsync(site, store, itemId, language, sort, minViews,
-            limit, userName, days: days));
+            limit, userName, System.Threading.CancellationToken.None, days: days));
     }
 
     /// <summary>
     /// Checks that a site's analytics store is configured and reachable. Requires administrator access.
     /// </summary>
     [HttpGet]
-    public Task<ActionResult> Test(string site) => RunAsync(true, userName => _service.TestConnectionAsync(site, userName));
+    public Task<ActionResult> Test(string site) => RunAsync(true, userName => _service.TestConnectionAsync(site, userName, System.Threading.CancellationToken.None));
 
     private async Task<ActionResult> RunAsync<T>(bool requireAdministrator, Func<string, Task<T>> action)
     {

@@ -87,7 +87,7 @@ namespace Ixrovik.Cluster
                 return ErrorResult(HttpStatusCode.Forbidden, "Asserted subject is not authorized for this agent");
             }
 
-            var response = await _localAgentExecutor.RunAgentAsync(request);
+            var response = await _localAgentExecutor.RunAgentAsync(request, System.Threading.CancellationToken.None);
             return JsonResult(ClusterRunAgentResult.From(response));
         }
 
@@ -196,7 +196,7 @@ namespace Ixrovik.Cluster
                 agent, request.UserId, roles, isAdministrator,
                 subjectId: request.SubjectId);
             // Anything below Execute, including read-only visibility, is refused.
-            return access >= AiContentAccessLevel.Execute;
+            return access >= AgentAccessLevel.FullAccess;
         }
 
 

@@ -64,7 +64,7 @@ namespace Ixrovik.Mcp.OAuth
                 return new EmptyResult();
             }
 
-            ContentResult result = JsonStatus(200, build(settings, endpoints), includeRateLimitHeaders: false);
+            ContentResult result = JsonStatus(200, build(settings, endpoints), noStore: false);
             // Responses are public and cached for an hour, so a settings change can take up to
             // that long to reach clients.
             Response.Cache.SetCacheability(HttpCacheability.Public);
