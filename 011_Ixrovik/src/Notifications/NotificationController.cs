@@ -355,7 +355,7 @@ public class NotificationController : BaseController
         {
             // Operation batch reads: register every subscribed item first,
             // then describe, rather than one walk per entry.
-            await Content.PersonReadPrefetch.PrefetchStoredAsync(SubscribedItems(subscriptions));
+            await Ixrovik.Content.PersonReadPrefetch.PrefetchStoredAsync(SubscribedItems(subscriptions));
 
             // Views are built one at a time in list order after the prefetch.
             foreach (var sub in subscriptions)
@@ -397,8 +397,8 @@ public class NotificationController : BaseController
             catch (ArgumentException) { continue; }
             catch (FormatException) { continue; }
 
-            names.Add(new Content.Contracts.ContentPrefetchName(
-                itemId, sub.TargetStoreId, null, null, Content.Contracts.ContentPrefetchCoverage.ItemAccess));
+            names.Add(new Ixrovik.Content.Contracts.ContentPrefetchName(
+                itemId, sub.TargetStoreId, null, null, Ixrovik.Content.Contracts.ContentPrefetchCoverage.ItemAccess));
         }
 
         return names;
