@@ -398,7 +398,7 @@ public class NotificationController : BaseController
             catch (FormatException) { continue; }
 
             names.Add(new Ixrovik.Content.Contracts.ContentPrefetchName(
-                itemId, sub.TargetStoreId, null, null, Ixrovik.Content.Contracts.ContentPrefetchCoverage.ItemAccess));
+                itemId, sub.TargetStoreId, null, null, Ixrovik.Content.Contracts.ContentPrefetchCoverage.Item));
         }
 
         return names;
