@@ -757,7 +757,7 @@ namespace Ixrovik.Search
             // no icon instead of a lookup on an incomplete coordinate.
             var primaryIcon = exactCoordinate && !IsExactSearchRow(x)
                 ? null
-                : Helper.ResolveItemIconUrl(queryReads.PresentationAt(x.StoreId, x.Id, x.LanguageName, requestedVersion)?.Icon, stripShellPrefix: false);
+                : Helper.ResolveItemIconUrl(queryReads.PresentationAt(x.StoreId, x.Id, x.LanguageName, requestedVersion)?.Icon);
 
             var result = new SearchResultItemDto
             {

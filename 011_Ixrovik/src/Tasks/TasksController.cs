@@ -2946,7 +2946,7 @@ namespace Ixrovik.Tasks
             {
                 // The list call uses exportAll false, while ExportIssues passes true for the same
                 // query.
-                var response = await _issueService.ListAsync(query, BuildUserGoalActor(), exportAll: false);
+                var response = await _issueService.ListAsync(query, BuildUserGoalActor(), export: false);
                 return JsonResult(response);
             });
         }
@@ -2995,7 +2995,7 @@ namespace Ixrovik.Tasks
         {
             return RunIssueAsync(async () =>
             {
-                var response = await _issueService.ListAsync(query, BuildUserGoalActor(), exportAll: true);
+                var response = await _issueService.ListAsync(query, BuildUserGoalActor(), export: true);
                 // The header line ends in CRLF, and each data row has nine cells matching the nine
                 // headers.
                 var sb = new System.Text.StringBuilder("Severity,Category,Subject,Issue,Suggestion,Disposition,Closure basis,Closure reason,Task\r\n");
