@@ -18,6 +18,8 @@ using Ixrovik.SuggestedEdits;
 using Ixrovik.Users;
 using FromBodyAttribute = System.Web.Http.FromBodyAttribute;
 using FromUriAttribute = System.Web.Http.FromUriAttribute;
+using ReviewerDto = Ixrovik.Models.ReviewerDto;
+using SuccessResponse = Ixrovik.Models.SuccessResponse;
 
 namespace Ixrovik.Reviews
 {
@@ -244,11 +246,9 @@ namespace Ixrovik.Reviews
                 if (_notificationService != null)
                 {
                     await _notificationService.SubscribeAsync(
-                        subscriberUserName: AmbientUser.UserName,
+                        userId: AmbientUser.UserName,
                         targetType: "review",
-                        targetId: result.ReviewId.ToString(),
-                        includeActivity: false,
-                        enableNotifications: true);
+                        targetId: result.ReviewId.ToString());
 
                     foreach (var reviewer in reviewers)
                     {
@@ -258,11 +258,9 @@ namespace Ixrovik.Reviews
                             continue;
 
                         await _notificationService.SubscribeAsync(
-                            subscriberUserName: reviewer.UserName,
+                            userId: reviewer.UserName,
                             targetType: "review",
-                            targetId: result.ReviewId.ToString(),
-                            includeActivity: false,
-                            enableNotifications: true);
+                            targetId: result.ReviewId.ToString());
                     }
                 }
 
@@ -416,7 +414,7 @@ namespace Ixrovik.Reviews
 				};
 
 				// Cheap chat completion — small max tokens keeps latency low and cost trivial.
-				var response = await ai.GetResponse(model, messages, maxTokens: 40);
+				var response = await ai.GetResponse(model, messages, null, null, maxTokens: 40);
 				// Example: a reply of "\"Spring Launch.\"" becomes "Spring Launch".
 				var name = response?.Content?.Trim();
 				// Strip stray quotes the model occasionally adds despite the instruction.
@@ -534,11 +532,9 @@ namespace Ixrovik.Reviews
                             continue;
 
                         await _notificationService.SubscribeAsync(
-                            subscriberUserName: reviewer.UserName,
+                            userId: reviewer.UserName,
                             targetType: "review",
-                            targetId: reviewIdGuid.ToString(),
-                            includeActivity: false,
-                            enableNotifications: true);
+                            targetId: reviewIdGuid.ToString());
                     }
                 }
                 return JsonResult(new SuccessResponse { Success = true });
@@ -984,11 +980,9 @@ namespace Ixrovik.Reviews
                             continue;
 
                         await _notificationService.SubscribeAsync(
-                            subscriberUserName: assignment.ReviewerUserName,
+                            userId: assignment.ReviewerUserName,
                             targetType: "review",
-                            targetId: reviewId.ToString(),
-                            includeActivity: false,
-                            enableNotifications: true);
+                            targetId: reviewId.ToString());
 
                         await _notificationService.NotifyAsync(
                             type: "review-invitation",
@@ -998,7 +992,7 @@ namespace Ixrovik.Reviews
                             {
                                 ReviewId = reviewId.ToString()
                             },
-                            targetUsers: new[] { assignment.ReviewerUserName },
+                            recipientUserIds: new[] { assignment.ReviewerUserName },
                             priority: "high");
                     }
                 }
@@ -1299,7 +1293,7 @@ namespace Ixrovik.Reviews
                         var itemStatus = _approvalService.GetApprovalStatusForReview(
                             context, item.Store, item.ItemId,
                             coordinate.Locale, coordinate.Version,
-                            includeDescendantDecisions: false);
+                            includeReviewFinalDecision: false);
                         if (itemStatus == "Rejected")
                         {
                             foundRejection = true;
@@ -2404,7 +2398,7 @@ namespace Ixrovik.Reviews
                     ReviewId = reviewId.ToString(),
                     Decision = normalized
                 },
-                excludeUserName: AmbientUser.UserName,
+                excludeUserId: AmbientUser.UserName,
                 priority: "high");
         }
 
