@@ -439,6 +439,148 @@ namespace Ixrovik
         }
 
         /// <summary>
+        /// Relays the request to <paramref name="targetUrl"/> and streams the answer back with its
+        /// status. Request headers are copied except hop-by-hop ones and those the request object
+        /// sets itself; cookies are forwarded only with <paramref name="forwardAuthCookies"/>, and
+        /// never the sensitive or anti-forgery ones. A person preview entry marks the answer
+        /// private and passes only the redirects and cookies its policy allows.
+        /// </summary>
+        private async Task<ActionResult> Proxy(string targetUrl, bool forwardAuthCookies = true, ProxyExtras extras = null, Ixrovik.UrlProviders.RenderingHostEntry previewEntry = null)
+        {
+            extras = extras ?? new ProxyExtras();
+            if (!extras.Anonymous && !IsAuthorized() && !Reviews.PreviewUserHelper.IsPreviewUserLoggedIn())
+            {
+                return Redirect(Reviews.ReviewPreviewLoginRedirectUrl.LoginPage());
+            }
+
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(targetUrl);
+            request.Method = Request.HttpMethod;
+            // A preview host's redirects are rewritten by its policy, so they are relayed rather
+            // than followed.
+            request.AllowAutoRedirect = previewEntry == null;
+
+            // Hop-by-hop headers and those HttpWebRequest controls itself are not copied. Range
+            // goes through ApplyProxyRangeHeader, Cookie is rebuilt from a filtered list below,
+            // and Origin is dropped.
+            var headersToSkip = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            {
+                "Connection", "Content-Length", "Content-Encoding", "Transfer-Encoding", "Host",
+                "Expect", "Upgrade", "Keep-Alive", "TE", "User-Agent", "Accept", "Referer",
+                "Accept-Encoding", "Cookie", "Origin", "Range", "If-Modified-Since", "Content-Type", "Date"
+            };
+
+            foreach (var key in Request.Headers.AllKeys)
+            {
+                if (headersToSkip.Contains(key) || extras.ExtraRequestHeaders.ContainsKey(key)) continue;
+                var values = Request.Headers.GetValues(key);
+                if (values != null)
+                {
+                    // A header that appears several times is sent as one comma-joined value.
+                    request.Headers.Add(key, string.Join(",", values));
+                }
+            }
+
+            foreach (var header in extras.ExtraRequestHeaders)
+            {
+                request.Headers[header.Key] = header.Value;
+            }
+
+            var acceptHeader = Request.Headers["Accept"];
+            if (!string.IsNullOrWhiteSpace(acceptHeader))
+            {
+                request.Accept = acceptHeader;
+            }
+
+            ApplyProxyRangeHeader(request, Request.Headers["Range"]);
+
+            if (forwardAuthCookies && Request.Cookies.Count > 0)
+            {
+                var cookieValues = new List<string>();
+                foreach (var key in Request.Cookies.AllKeys)
+                {
+                    if (IsSensitiveCookie(key) || IsAntiForgeryCookie(key))
+                    {
+                        continue;
+                    }
+
+                    var cookie = Request.Cookies.Get(key);
+                    if (cookie == null)
+                    {
+                        continue;
+                    }
+
+                    // A CR or LF inside a name or value would end the Cookie header line, and a
+                    // NUL can truncate it. Any cookie containing one is skipped rather than
+                    // escaped.
+                    if (ContainsControlChars(cookie.Name) || ContainsControlChars(cookie.Value))
+                    {
+                        continue;
+                    }
+
+                    cookieValues.Add($"{cookie.Name}={cookie.Value}");
+                }
+
+                if (cookieValues.Count > 0)
+                {
+                    request.Headers.Add("Cookie", string.Join("; ", cookieValues));
+                }
+            }
+
+            RemovePreviewCookie();
+
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false);
+            }
+            catch (WebException ex) when (ex.Response is HttpWebResponse errorResponse)
+            {
+                // The target answered with an error or redirect status: it is relayed as it is.
+                response = errorResponse;
+            }
+
+            using (response)
+            {
+                Response.StatusCode = (int)response.StatusCode;
+                Response.ContentType = response.ContentType;
+                CopyProxyResponseHeader(response, "Content-Disposition");
+                CopyProxyResponseHeader(response, "Content-Range");
+                CopyProxyResponseHeader(response, "Accept-Ranges");
+                CopyProxyResponseHeader(response, "Cache-Control");
+                CopyProxyResponseHeader(response, "ETag");
+                CopyProxyResponseHeader(response, "Last-Modified");
+
+                if (extras.AllowAnyOrigin)
+                {
+                    Response.AddHeader("Access-Control-Allow-Origin", "*");
+                }
+
+                if (!string.IsNullOrEmpty(extras.HtmlContentSecurityPolicy) &&
+                    response.ContentType != null &&
+                    response.ContentType.StartsWith("text/html", StringComparison.OrdinalIgnoreCase))
+                {
+                    Response.AddHeader("Content-Security-Policy", extras.HtmlContentSecurityPolicy);
+                }
+
+                if (previewEntry != null)
+                {
+                    ApplyPersonPreviewResponse(response, previewEntry);
+                }
+
+                // Stream the response content rather than reading it all into memory.
+                var responseStream = response.GetResponseStream();
+                if (responseStream != null)
+                {
+                    await responseStream.CopyToAsync(Response.OutputStream).ConfigureAwait(false);
+                }
+
+                // The body has already been copied to the output stream; this result only sets
+                // the status code taken from the target.
+                return new HttpStatusCodeResult(response.StatusCode);
+            }
+        }
+
+        /// <summary>
         /// Preview responses are marked private and never stored, and they send no referrer, so
         /// per-person content stays out of shared caches.
         /// </summary>
