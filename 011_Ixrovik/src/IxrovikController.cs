@@ -1620,7 +1620,7 @@ namespace Ixrovik
             var frontendServing = ServiceLocator.ServiceProvider?.GetService<Hosting.EditorFrontendServing>();
             switch (frontendServing?.Mode)
             {
-                case Hosting.EditorFrontendServingMode.StaticBuild:
+                case Hosting.EditorFrontendServingMode.StaticFiles:
                     return "static";
                 case Hosting.EditorFrontendServingMode.DevelopmentServer:
                     return "development";
@@ -1784,7 +1784,7 @@ namespace Ixrovik
             }
 
             var bypassOwnership = BrowserIdentityCookie.IsOwnershipBypassRequested(HttpContext);
-            if (_sessions.RegisterBrowserOwnership(session, consumerBrowserId, bypassOwnership, forceClaim: true, out var revokedSessions))
+            if (_sessions.RegisterBrowserOwnership(session, consumerBrowserId, bypassOwnership, forceTakeover: true, out var revokedSessions))
             {
                 await _sessions.NotifyAndDisconnectSessionsAsync(
                     revokedSessions.Where(existing => existing.SessionId != session.SessionId),
