@@ -139,6 +139,14 @@ namespace Ixrovik
             return config == null ? null : AiImageModel.FromConfig(config);
         }
 
+        /// <summary>
+        /// The default chat model of the instance, or null when none is set or the id is unknown.
+        /// </summary>
+        public AiModelConfig GetDefaultChatModelConfig()
+        {
+            return ModelConfig(Root()?.DefaultChatModelId);
+        }
+
         // --- Search and embeddings ---
 
         public int? GetEmbeddingsDimensions()

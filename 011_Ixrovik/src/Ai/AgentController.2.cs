@@ -68,7 +68,7 @@ namespace Ixrovik.Ai
 
                 // Only the first 100 pending prompts are searched. A queued prompt beyond that
                 // window is reported as not found even though it is still pending.
-                var queuedPrompts = await _agentRepository.GetPendingPromptsAsync(request.AgentId, 100, noTracking: true);
+                var queuedPrompts = await _agentRepository.GetPendingPromptsAsync(request.AgentId, 100);
                 var queuedPrompt = queuedPrompts
                     .FirstOrDefault(prompt => prompt.Id == request.QueuedPromptId);
                 if (queuedPrompt == null)
@@ -225,7 +225,7 @@ Modern, minimalist company logo...
                     Context = request.Context
                 };
 
-                var response = await _agentOrchestrator.RunAgentAsync(runRequest);
+                var response = await _agentOrchestrator.RunAgentAsync(runRequest, System.Threading.CancellationToken.None);
 
                 return JsonResult(new RunAgentResponse
                 {
@@ -462,7 +462,7 @@ Modern, minimalist company logo...
                     Context = effectiveContext
                 };
 
-                var response = await _agentOrchestrator.RunAgentAsync(runRequest);
+                var response = await _agentOrchestrator.RunAgentAsync(runRequest, System.Threading.CancellationToken.None);
 
                 _traceLog.Info<AgentController>($"Started AI Image Edit agent {request.AgentId} for user {userName} with profile {profileId.Value}");
 

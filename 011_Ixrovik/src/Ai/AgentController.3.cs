@@ -550,9 +550,9 @@ namespace Ixrovik.Ai
 				var response = await client.GetResponse(
 					model,
 					chatMessages,
-					loadEmbeddedImages: false,
-					toolChoice: null,
-					timeoutSeconds: AutoReviewRequestDiagnosticsLimit);
+					null,
+					null,
+					cancellationToken: new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(AutoReviewRequestDiagnosticsLimit)).Token);
 
 				if (response == null || string.IsNullOrWhiteSpace(response.Content))
 				{

@@ -257,8 +257,8 @@ namespace Ixrovik.Ai
                     var resolved = await _agentRepository.ResolveToolCallReferenceAsync(agentId, request.ToolCallId);
                     if (resolved.HasValue)
                     {
-                        toolCallId = resolved.Value.toolCallId;
-                        messageId = resolved.Value.messageId;
+                        toolCallId = resolved.Value.ToolCallId;
+                        messageId = resolved.Value.MessageId;
                         _traceLog.Info<AgentController>($"[APPROVAL] Resolved tool call reference '{request.ToolCallId}' to ToolCallId={toolCallId}, MessageId={messageId}");
                     }
                     else
@@ -489,8 +489,8 @@ namespace Ixrovik.Ai
                     var resolved = await _agentRepository.ResolveToolCallReferenceAsync(agentId, request.ToolCallId);
                     if (resolved.HasValue)
                     {
-                        toolCallId = resolved.Value.toolCallId;
-                        messageId = resolved.Value.messageId;
+                        toolCallId = resolved.Value.ToolCallId;
+                        messageId = resolved.Value.MessageId;
                         _traceLog.Info<AgentController>($"[APPROVAL] Resolved tool call reference '{request.ToolCallId}' to ToolCallId={toolCallId}, MessageId={messageId}");
                     }
                     else

@@ -171,7 +171,7 @@ namespace Ixrovik.Ai
 
             try
             {
-                if (member.PrincipalType == AgentMemberPrincipalType.Account)
+                if (member.PrincipalType == AgentMemberPrincipalType.User)
                 {
                     var externalName =
                         Security.ContentSubjects.DescribeAccount(member.PrincipalIdentifier)?.DisplayName;
@@ -272,7 +272,7 @@ namespace Ixrovik.Ai
                     PrincipalIdentifier = normalizedIdentifier,
                     // Account rows carry the subject id current at grant time;
                     // roles carry none.
-                    PrincipalSubjectId = principalType == AgentMemberPrincipalType.Account
+                    PrincipalSubjectId = principalType == AgentMemberPrincipalType.User
                         ? CurrentSubjectIdFor(normalizedIdentifier)
                         : null,
                     AccessLevel = accessLevel,

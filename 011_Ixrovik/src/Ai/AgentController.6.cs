@@ -128,7 +128,7 @@ public partial class AgentController : BaseController
         // The tool names from the catalog are cleaned up the same way for all three tool lists.
         // Blank names are dropped, and names differing only in case are collapsed to one. The
         // result is sorted case-insensitively, so "Search" and "search" produce a single entry.
-        var defaultToolNames = profile.GetToolsByName(toolCatalog: toolCatalog)
+        var defaultToolNames = profile.GetToolsByName(null, toolCatalog)
             .Keys
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .Distinct(StringComparer.InvariantCultureIgnoreCase)
@@ -152,21 +152,21 @@ public partial class AgentController : BaseController
         var contentAllowances = profile.GetContentAllowances();
         var filesystemAllowances = profile.GetFilesystemAllowances();
 
-        skillCatalog ??= AgentSkillHelper.GetSkills(profile.DatabaseName);
+        skillCatalog ??= AgentSkillHelper.GetSkills(profile.DatabaseName, false);
 
         // Stored as sets so the membership tests in the catalog loop below are constant-time.
         var configuredAllowedSkillIds = AgentSkillHelper
-            .GetMergedAllowedSkillIds(profile, skillConfigCatalog: skillConfigCatalog, templateBuilderSettings: templateBuilderSettings)
+            .GetMergedAllowedSkillIds(profile, includeDisabled: false, skillCatalog: skillConfigCatalog, templateBuilderSettings: templateBuilderSettings)
             .ToHashSet();
 
         var configuredPreloadSkillIds = AgentSkillHelper
-            .GetMergedPreloadSkillIds(profile, skillConfigCatalog: skillConfigCatalog, templateBuilderSettings: templateBuilderSettings)
+            .GetMergedPreloadSkillIds(profile, includeDisabled: false, skillCatalog: skillConfigCatalog, templateBuilderSettings: templateBuilderSettings)
             .ToHashSet();
 
         // When no available skills are configured for visibility, this becomes an empty set.
         // AvailableSkills then ends up null.
         var configuredAvailableSkillIds = profile.HasConfiguredAvailableSkillsForVisibility()
-            ? profile.GetAvailableSkillIdsForVisibility(skillConfigCatalog: skillConfigCatalog).ToHashSet()
+            ? profile.GetAvailableSkillIdsForVisibility(false, skillConfigCatalog).ToHashSet()
             : new HashSet<Guid>();
 
         var allowedSkills = new List<AllowedSkillDto>();
@@ -307,7 +307,7 @@ public partial class AgentController : BaseController
 
             if (includeOwned)
             {
-                var ownedAgents = (await _agentRepository.GetAgentSummariesForUserAsync(userName, limit: AutoReviewDiagnosticsLimit, excludeClosed: excludeClosed, searchTerm: searchTerm)).Cast<Ixrovik.Models.Agent>().ToList();
+                var ownedAgents = (await _agentRepository.GetAgentSummariesForUserAsync(userName, status: null, limit: AutoReviewDiagnosticsLimit, excludeClosedAndCancelled: excludeClosed, searchTerm: searchTerm)).Cast<Ixrovik.Models.Agent>().ToList();
                 ownedAgents = await FilterAccessibleAgentsAsync(ownedAgents, userName, roleNames, projectAccessCache);
                 ownedAgents = FilterDefaultAgentListAgents(ownedAgents, includeTaskboardWorkers);
                 // Ownership presentation is applied per source after filtering, because it depends
@@ -318,7 +318,7 @@ public partial class AgentController : BaseController
 
             if (includeShared)
             {
-                var sharedAgents = (await _agentRepository.GetAgentSummariesExcludingUserAsync(userName, AutoReviewDiagnosticsLimit, searchTerm: searchTerm, excludeClosed: excludeClosed)).Cast<Ixrovik.Models.Agent>().ToList();
+                var sharedAgents = (await _agentRepository.GetAgentSummariesExcludingUserAsync(userName, AutoReviewDiagnosticsLimit, searchTerm: searchTerm, excludeClosedAndCancelled: excludeClosed)).Cast<Ixrovik.Models.Agent>().ToList();
                 sharedAgents = await FilterAccessibleAgentsAsync(sharedAgents, userName, roleNames, projectAccessCache);
                 sharedAgents = FilterDefaultAgentListAgents(sharedAgents, includeTaskboardWorkers);
                 ApplyOwnershipPresentation(sharedAgents, userName);
@@ -382,13 +382,13 @@ public partial class AgentController : BaseController
 
             if (includeOwned)
             {
-                var myAgents = (await _agentRepository.GetAgentSummariesForUserAsync(userName, limit: AutoReviewDiagnosticsLimit, searchTerm: searchTerm)).Cast<Ixrovik.Models.Agent>().ToList();
+                var myAgents = (await _agentRepository.GetAgentSummariesForUserAsync(userName, status: null, limit: AutoReviewDiagnosticsLimit, excludeClosedAndCancelled: false, searchTerm: searchTerm)).Cast<Ixrovik.Models.Agent>().ToList();
                 visibleAgents.AddRange(await FilterAccessibleAgentsAsync(myAgents, userName, roleNames, projectAccessCache));
             }
 
             if (includeShared)
             {
-                var sharedAgents = (await _agentRepository.GetAgentSummariesExcludingUserAsync(userName, AutoReviewDiagnosticsLimit, searchTerm)).Cast<Ixrovik.Models.Agent>().ToList();
+                var sharedAgents = (await _agentRepository.GetAgentSummariesExcludingUserAsync(userName, AutoReviewDiagnosticsLimit, searchTerm, false)).Cast<Ixrovik.Models.Agent>().ToList();
                 visibleAgents.AddRange(await FilterAccessibleAgentsAsync(sharedAgents, userName, roleNames, projectAccessCache));
             }
 
@@ -465,7 +465,7 @@ public partial class AgentController : BaseController
             // Fetches up to AutoReviewDiagnosticsLimit rows for the profile. The rows are then
             // narrowed to closed or cancelled ones and filtered by access. Paging runs on the
             // filtered list, so TotalCount reflects what this user can see.
-            var closedAgents = (await _agentRepository.GetAgentSummariesByProfileIdAsync(parsedProfileId, 0, AutoReviewDiagnosticsLimit, searchTerm)).Cast<Ixrovik.Models.Agent>().ToList();
+            var closedAgents = (await _agentRepository.GetAgentSummariesByProfileIdAsync(parsedProfileId, 0, AutoReviewDiagnosticsLimit, searchTerm, false)).Cast<Ixrovik.Models.Agent>().ToList();
 
             closedAgents = closedAgents.Where(IsClosedOrCancelled).ToList();
             closedAgents = await FilterAccessibleAgentsAsync(closedAgents, userName, roleNames, projectAccessCache);

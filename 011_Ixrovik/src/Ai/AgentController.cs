@@ -198,7 +198,7 @@ public partial class AgentController : BaseController
     private async Task<bool> CanAccessAgent(Agent agent, string userName, IEnumerable<string> roleNames = null, IDictionary<Guid, string> projectPermissionCache = null)
     {
         // Visible is the minimum level for reading an agent; managing it requires Owner.
-        return await GetAgentAccessLevelAsync(agent, userName, roleNames, projectPermissionCache) >= AgentAccessLevel.Visible;
+        return await GetAgentAccessLevelAsync(agent, userName, roleNames, projectPermissionCache) >= AgentAccessLevel.View;
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ public partial class AgentController : BaseController
 
     private async Task<bool> CanManageAgent(Agent agent, string userName, IEnumerable<string> roleNames = null, IDictionary<Guid, string> projectPermissionCache = null)
     {
-        return await GetAgentAccessLevelAsync(agent, userName, roleNames, projectPermissionCache) >= AgentAccessLevel.Owner;
+        return await GetAgentAccessLevelAsync(agent, userName, roleNames, projectPermissionCache) >= AgentAccessLevel.FullAccess;
     }
 
     private ActionResult EnsureAiFeatureAccess()

@@ -51,7 +51,7 @@ namespace Ixrovik.Ai
                 var accessLevel = await GetAgentAccessLevelAsync(agent, user.Name);
                 // Anything below read-only is refused; the level that passes is stored on the
                 // agent so the client can tell read-only viewers from full access.
-                if (accessLevel < AgentAccessLevel.ReadOnly)
+                if (accessLevel < AgentAccessLevel.View)
                 {
                     _traceLog.Error<AgentController>($"User {user.Name} is trying to access agent that belongs to {agent.UserId}");
                     return new HttpUnauthorizedResult();
@@ -135,7 +135,6 @@ namespace Ixrovik.Ai
                     // Check if execution is still active (running or in execution loop)
                     var isActive = execution.IsInExecutionLoop || 
                                    execution.Status == AgentExecutionStatus.Running || 
-                                   execution.Status == AgentExecutionStatus.Cancelling ||
                                    execution.Status == AgentExecutionStatus.WaitingForApproval;
                     
                     if (isActive)
@@ -183,7 +182,7 @@ namespace Ixrovik.Ai
                 }
 
                 // Agent Management: operators can see prompts within the agent's workspace.
-                var prompts = await _agentRepository.GetPendingPromptsAsync(agentId, 100, workspaceScoped: true);
+                var prompts = await _agentRepository.GetPendingPromptsAsync(agentId, 100);
                 
                 // Populate source agent names for agent-to-agent requests
                 var sourceAgentIds = prompts
@@ -459,7 +458,7 @@ namespace Ixrovik.Ai
             try
             {
                 // Get agent from database with full profile attached
-                var agent = await _agentRepository.GetAgentAsync(agentId, includeMessages: false, loadProfile: true);
+                var agent = await _agentRepository.GetAgentAsync(agentId, includeMessages: false);
                 if (agent == null)
                 {
                     return new HttpNotFoundResult();
@@ -642,7 +641,7 @@ namespace Ixrovik.Ai
             }
 
             // Persisted history is included, so totals cover more than the in-memory counters.
-            var usage = await _quotaService.GetUsageAsync(targetUserName, includePersistedHistory: true);
+            var usage = await _quotaService.GetUsageAsync(targetUserName, includeHistory: true);
             // Totals across all users have no single limit, so a default QuotaLimits is returned
             // in their place.
             var limits = aggregateAllUsers
