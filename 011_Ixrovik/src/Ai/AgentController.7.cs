@@ -276,7 +276,7 @@ namespace Ixrovik.Ai
                 // host the caller used.
                 string originOverride = Ixrovik.Hosting.RequestOrigin.Current;
                 string url = ContractAgentMedia.PreviewAddressOf(item, new Ixrovik.Content.Contracts.ContentMediaPreviewOptions(
-                    Width: previewWidth, Height: previewHeight, OriginOverride: originOverride));
+                    width: previewWidth, height: previewHeight, origin: originOverride));
 
                 // An empty preview address is reported as a missing item, so callers see the same
                 // 404 as for an unknown id.
@@ -814,7 +814,7 @@ namespace Ixrovik.Ai
                 // entries are tied to request.ProfileId.
                 result = entryId.HasValue
                     ? _agentMemoryService.UpdateEntry(userName, entryId.Value, request.Title, request.Content, false, request.LoadMode)
-                    : _agentMemoryService.AddEntry(userName, request.ProfileId, request.Title, request.Content, loadMode: request.LoadMode);
+                    : _agentMemoryService.AddEntry(userName, request.ProfileId, request.Title, request.Content, false, loadMode: request.LoadMode);
                 }
 
                 // Service-level refusals come back as a normal error reply rather than an

@@ -17,6 +17,7 @@ using Ixrovik.Ai.Clients;
 using Ixrovik.Ai.Functions;
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
+using ErrorResponse = Ixrovik.Models.ErrorResponse;
 
 namespace Ixrovik.Ai
 {
@@ -52,7 +53,7 @@ public ActionResult DeleteMemory(Guid memoryId, string language = null, string s
             }, JsonRequestBehavior.AllowGet);
         }
 
-        var result = entryScope == AgentMemoryScope.ContentItem
+        var result = entryScope == AgentMemoryScope.Subtree
                          ? _agentMemoryService.DeleteSubtreeEntry(
                                new MemoryAccessContext(userName, entryScopeId ?? Guid.Empty,  scopeStore, language, version),
                                memoryId)
@@ -321,13 +322,11 @@ public async Task<ActionResult> DownloadDocument(Guid documentId)
         {
             return ItemTextDescriber.Describe(
                 item,
-                includeFields: true,
-                componentLookup: operation.Components,
-                templateLookup: operation.Schemas,
+                describeChildItems: true,
+                componentsProviderFactory: operation.Components,
+                schemaFactory: operation.Schemas,
                 traceLog: traceLog,
-                includeMeta: false,
-                contentStubReader: operation.SearchReads,
-                includeMedia: true);
+                reads: operation.SearchReads);
         }
 
         /// <summary>
