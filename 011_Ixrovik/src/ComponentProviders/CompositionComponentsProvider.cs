@@ -223,7 +223,7 @@ namespace Ixrovik.ComponentProviders
             // refused as a stale revision rather than written blind.
             if (note?.Steps == null || note.Steps.Count == 0)
             {
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.StaleRevision, UnnotedStepRefusal);
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, UnnotedStepRefusal);
             }
 
             // The coordinate is decoded once, before the loop, so each retry writes the same
@@ -232,7 +232,7 @@ namespace Ixrovik.ComponentProviders
                 "The recorded composition step names a coordinate that can no longer be read.");
             // Without an expectation there is nothing to compare the page with, so the step gets
             // the same refusal as an unnoted one.
-            var expected = _expected ?? throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.StaleRevision, UnnotedStepRefusal);
+            var expected = _expected ?? throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, UnnotedStepRefusal);
 
             // A conflict found and a refusal are single facts; a stale revision re-reads and tries
             // again, at most three times in all.
@@ -263,7 +263,7 @@ namespace Ixrovik.ComponentProviders
                     && !ownSteps(expected, view.Revision))
                 {
                     throw new ContentRevisionConflictException(
-                        view.Revision.Value, ContentRevisionConflictKind.StaleRevision,
+                        view.Revision.Value, ContentRevisionConflictKind.Changed,
                         SomebodyElseRefusal);
                 }
 
@@ -273,7 +273,7 @@ namespace Ixrovik.ComponentProviders
                 var judged = ConcurrentCompositionEdit.JudgeHistory(before, note, true);
                 if (judged.Refused)
                 {
-                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.StaleRevision, judged.Refusal);
+                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, judged.Refusal);
                 }
 
                 // A step that would discard something needs confirmation, which cannot be asked
@@ -281,7 +281,7 @@ namespace Ixrovik.ComponentProviders
                 if (judged.NeedsConfirmation)
                 {
                     throw new ContentRevisionConflictException(
-                        null, ContentRevisionConflictKind.StaleRevision,
+                        null, ContentRevisionConflictKind.Changed,
                         ConcurrentCompositionEdit.LossyRefusal(judged.Discards[0], ConcurrentCompositionEdit.NounOf(note), true));
                 }
 
@@ -308,12 +308,12 @@ namespace Ixrovik.ComponentProviders
                     // A stale revision means the page moved between the read and the write. The
                     // next try is fenced with the revision just read, which the comparison above
                     // then treats as unchanged.
-                    case MutationOutcome.Conflict conflict when conflict.Kind == ContentRevisionConflictKind.StaleRevision:
+                    case MutationOutcome.Conflict conflict when conflict.Kind == ContentRevisionConflictKind.Changed:
                         expected = view.Revision;
                         continue;
                     case MutationOutcome.Conflict conflict when conflict.Kind == ContentRevisionConflictKind.ContentChanged:
                         throw new ContentRevisionConflictException(
-                            null, ContentRevisionConflictKind.StaleRevision,
+                            null, ContentRevisionConflictKind.Changed,
                             ConcurrentCompositionEdit.HistoryContentChangedRefusal(true, note.Kind == "add"));
                     case MutationOutcome.Conflict conflict:
                         throw new ContentRevisionConflictException(conflict.CurrentRevision?.Value, conflict.Kind);
@@ -337,7 +337,7 @@ namespace Ixrovik.ComponentProviders
             // Reached only after three stale conflicts in a row. Nothing of this step was written
             // by then.
             throw new ContentRevisionConflictException(
-                null, ContentRevisionConflictKind.StaleRevision, ConcurrentCompositionEdit.HistoryKeptChangingRefusal(true));
+                null, ContentRevisionConflictKind.Changed, ConcurrentCompositionEdit.HistoryKeptChangingRefusal(true));
         }
 
         public MutationReceipt Restore(ContractHistoryEnvelope receipt)
@@ -807,7 +807,7 @@ namespace Ixrovik.ComponentProviders
 
         private static ContentOperationRefusedException NotStated()
             => new ContentOperationRefusedException(
-                ContentOperationRefusalReason.NotSupported,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 NotStatedReason);
 
         #endregion

@@ -42,7 +42,7 @@ namespace Ixrovik.ComponentProviders
                 // The refusal is raised before anything is written, so a mismatched coordinate
                 // leaves the layout untouched.
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.Unavailable,
+                    ContentOperationRefusalReason.ProviderUnsupported,
                     "Conditional component authoring requires the exact page layout owner; cross-owner writes are not covered.");
             }
         }

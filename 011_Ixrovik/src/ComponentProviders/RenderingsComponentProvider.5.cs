@@ -42,8 +42,8 @@ namespace Ixrovik.ComponentProviders
                 // "{a...}" and "a..." for the same Guid count as different ids here and are
                 // refused.
                 if (expectation == null || !Guid.TryParse(expectation.ComponentId, out var id) || !selected.TryGetValue(id, out var raw) || !string.Equals(raw, expectation.ComponentId, StringComparison.Ordinal))
-                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.PlacementLifecycleForbidden, "Each datasource expectation must identify one selected component exactly.");
-                if (expectations.ContainsKey(id)) throw new ContentOperationRefusedException(ContentOperationRefusalReason.PlacementLifecycleForbidden, "A selected component may carry only one datasource expectation.");
+                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, "Each datasource expectation must identify one selected component exactly.");
+                if (expectations.ContainsKey(id)) throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, "A selected component may carry only one datasource expectation.");
                 expectations.Add(id, expectation);
             }
             // The revision is checked against what was issued for this page before any read, and
@@ -75,7 +75,7 @@ namespace Ixrovik.ComponentProviders
                 var datasource = Datasource(rendering);
                 if (string.IsNullOrWhiteSpace(datasource))
                 {
-                    if (expectations.ContainsKey(rendering.Uid)) throw new ContentOperationRefusedException(ContentOperationRefusalReason.PlacementLifecycleForbidden, "A datasource-free component cannot carry a datasource deletion expectation.");
+                    if (expectations.ContainsKey(rendering.Uid)) throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, "A datasource-free component cannot carry a datasource deletion expectation.");
                     continue;
                 }
                 var descriptor = ResolveDatasourceDescriptor(datasource) ?? throw new ContentRevisionConflictException();
@@ -87,12 +87,12 @@ namespace Ixrovik.ComponentProviders
                     continue;
                 }
                 if (!string.Equals(descriptor.StoreId, _storeId, StringComparison.Ordinal))
-                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.ScopeMismatch, "A datasource resolved outside the owning page store.");
+                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, "A datasource resolved outside the owning page store.");
                 // The expectation's coordinate must equal the resolved datasource's store, id,
                 // language and version, and shared datasources are never deleted even when they
                 // are named.
                 if (!new ContentEditCoordinate(new ContentItemAddress(_storeId, descriptor.Id), descriptor.LanguageName, descriptor.Version).Equals(expectation.Coordinate) || IsDatasourceShared(descriptor))
-                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.ScopeMismatch, "Only the exact local datasource returned by the paired component read may be deleted.");
+                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, "Only the exact local datasource returned by the paired component read may be deleted.");
                 var template = ContractComponentReads.TypeKeyOf(descriptor);
                 if (descriptor.ParentId == Guid.Empty || string.IsNullOrWhiteSpace(template)) throw new ContentWriteUnavailableException("The datasource has no exact parent and template provenance.");
                 // Deletes are non-recursive and tolerate a target that is already gone, and each
@@ -101,7 +101,7 @@ namespace Ixrovik.ComponentProviders
             }
             // Every expectation must have been consumed by one datasource-bearing component;
             // otherwise some expectation went unmatched.
-            if (deletes.Count != datasourceDeletes.Count) throw new ContentOperationRefusedException(ContentOperationRefusalReason.PlacementLifecycleForbidden, "Every datasource expectation must match one datasource-bearing selected component.");
+            if (deletes.Count != datasourceDeletes.Count) throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, "Every datasource expectation must match one datasource-bearing selected component.");
             // Only the first selected rendering's data is reported as the "before" state.
             var before = MapComponentData(renderings[0]);
             // Renderings are removed from the in-memory snapshot before the reference check below,
@@ -114,7 +114,7 @@ namespace Ixrovik.ComponentProviders
                 // the other layer except the inherited copies of the selected components. Shared
                 // pairs with Final, and any other kind checks Shared.
                 if (!AnyRenderingReferencesDatasource(snapshot.Layout, datasource) && !AnyRenderingReferencesDatasourceExceptInheritedSelection(_layouts.GetLayout(_storeId, _page.Id, _page.LanguageName, _page.Version, kind == LayoutKind.Shared ? LayoutKind.Final : LayoutKind.Shared), datasource, selected.Keys)) continue;
-                throw new ContentOperationRefusedException(ContentOperationRefusalReason.ScopeMismatch, "A selected local datasource is still referenced by this page and cannot be deleted.");
+                throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, "A selected local datasource is still referenced by this page and cannot be deleted.");
             }
             ContentLayoutLeafDeleteResult result;
             try

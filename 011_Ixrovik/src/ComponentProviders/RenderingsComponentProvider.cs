@@ -233,7 +233,7 @@ namespace Ixrovik.ComponentProviders
                 if (GetDatasourceTemplateID(item) != System.Guid.Empty)
                 {
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.LegacyReferenceSemantics,
+                        ContentOperationRefusalReason.ProviderUnsupported,
                         "Revision-checked component insertion cannot create datasource items.");
                 }
 
@@ -300,7 +300,7 @@ namespace Ixrovik.ComponentProviders
                 if (targets.Any(rendering => !string.IsNullOrWhiteSpace(Datasource(rendering))))
                 {
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.LegacyReferenceSemantics,
+                        ContentOperationRefusalReason.ProviderUnsupported,
                         "Revision-checked component removal cannot change or orphan datasource items.");
                 }
 
@@ -381,7 +381,7 @@ namespace Ixrovik.ComponentProviders
             if (captured.Count == 0)
             {
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.PreimageUnrestorable,
+                    ContentOperationRefusalReason.Conflict,
                     "This change was recorded before its components were kept with it, so it cannot put them back while the page has changed since. Reload the page.");
             }
 
@@ -395,7 +395,7 @@ namespace Ixrovik.ComponentProviders
                     if (!System.Guid.TryParse(placement.Id, out var uid) || !captured.TryGetValue(uid, out var definition))
                     {
                         throw new ContentOperationRefusedException(
-                            ContentOperationRefusalReason.PreimageUnrestorable,
+                            ContentOperationRefusalReason.Conflict,
                             "The change being reversed did not remove that component, so it cannot put it back.");
                     }
 
@@ -404,7 +404,7 @@ namespace Ixrovik.ComponentProviders
                     if (device.Renderings.Any(value => value.Uid == uid))
                     {
                         throw new ContentOperationRefusedException(
-                            ContentOperationRefusalReason.PreimageUnrestorable,
+                            ContentOperationRefusalReason.Conflict,
                             "That component is in the layout already; nothing was put back.");
                     }
 
@@ -580,7 +580,7 @@ namespace Ixrovik.ComponentProviders
             // A null issuance source skips this check, leaving only the revision comparison.
             if (revisions != null && !revisions.IssuedFor(coordinate, expectedRevision))
             {
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ForeignToken, null);
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.NotIssuedForItem, null);
             }
         }
     }

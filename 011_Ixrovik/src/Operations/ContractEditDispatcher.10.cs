@@ -213,20 +213,20 @@ public sealed partial class ContractEditDispatcher
         }
         var parentView = await PlacementParentOf(parent, ContentOperation.Move)
             .ConfigureAwait(false);
-        if (parentView.Why is not null)
+        if (parentView.refusal is not null)
         {
-            return (null, parentView.Why);
+            return (null, parentView.refusal);
         }
-        var backend = parentView.Backend;
+        var backend = parentView.refusal;
         var references = new List<ContentRef>();
         var names = new List<string>();
         foreach (var item in items)
         {
             var view = await EditingViewOf(item, ContentOperation.Move)
                 .ConfigureAwait(false);
-            if (view.Why is not null)
+            if (view.Refusal is not null)
             {
-                return (null, view.Why);
+                return (null, view.Refusal);
             }
             // Backends are compared by id, ordinally. All items must share the parent's backend
             // because each write goes through that single backend.
@@ -240,7 +240,7 @@ public sealed partial class ContractEditDispatcher
                 ?? item.Item.ItemId.ToString("B"));
         }
         return (new ContractMultiPlacementPlan(
-            backend, parentView.Reference, references,
+            backend, parentView.refusal, references,
             items.Select(_ => true).ToList(), names, -1), null);
     }
     /// <summary>

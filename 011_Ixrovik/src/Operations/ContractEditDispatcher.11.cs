@@ -45,7 +45,7 @@ public sealed partial class ContractEditDispatcher
 			{
 				throw new ContentRevisionConflictException(
 					"An item this change moved has changed since (now at revision " + now.Value + "). Reload before undoing or redoing it.",
-					ContentRevisionConflictKind.VersionChanged, null);
+					ContentRevisionConflictKind.Changed, null);
 			}
 			echoFences.Add((KeyOf(touched), touched, expected));
 		}
@@ -84,7 +84,7 @@ public sealed partial class ContractEditDispatcher
 					conflict.CurrentRevision is null
 						? "An item this change moved has changed since. Reload before undoing or redoing it."
 						: "An item this change moved has changed since (now at revision " + conflict.CurrentRevision.Value + "). Reload before undoing or redoing it.",
-					ContentRevisionConflictKind.VersionChanged, null);
+					ContentRevisionConflictKind.Changed, null);
 			}
 			stopped = OutcomeText(outcome);
 			break;
@@ -119,7 +119,7 @@ public sealed partial class ContractEditDispatcher
 		// If the recorded operation name does not parse, the history is stamped as a reorder.
 		var operationCoordinate = Enum.TryParse<ContentOperation>(envelope.Operation, out var parsed)
 			? parsed
-			: ContentOperation.Reorder;
+			: ContentOperation.MoveToPosition;
 		ContractHistory.StampMany(operation, restamped, backend.BackendId, operationCoordinate);
 		// Each item's fence chain takes the restamped end revision, so a later undo or redo is
 		// checked against the state it leaves.
@@ -307,7 +307,7 @@ public sealed partial class ContractEditDispatcher
 		try { backend = _stores.Resolve(page); }
 		catch (Exception exception) when (exception is not OperationCanceledException) { backend = null; }
 		return backend is not null && ComposedStore.PageLayoutsOf(backend).GetValueOrDefault() == ContentPageLayouts.Owned
-			? ContentOperation.UpdateOwnedContent
+			? ContentOperation.CompositionRemove
 			: null;
 	}
 

@@ -207,15 +207,15 @@ namespace Ixrovik.Operations {
         /// <summary>Resolves a placement parent and reads it as the destination a store writes a placement into: the item, its current revision, and the revision a write against it must carry.</summary>
         private async System.Threading.Tasks.Task<(Ixrovik.Content.Contracts.ContentBackend? backend, Ixrovik.Content.Contracts.ContentRef reference, Ixrovik.Content.Contracts.RevisionToken? expectedRevision, string? refusal)> PlacementParentOf(Ixrovik.Content.ContentEditCoordinate coordinate, Ixrovik.Content.Contracts.ContentOperation operation) {
             var resolved = BackendAndReferenceOf(coordinate, operation);
-            if (resolved.refusal != null) return (null, null!, null, resolved.refusal);
+            if (resolved.Refusal != null) return (null, null!, null, resolved.Refusal);
 
             // The parent is read fresh: its readable reference and revision are what a write
             // against it carries.
-            var parentView = await ReadableRevisionOf(resolved.backend!, resolved.reference).ConfigureAwait(false);
+            var parentView = await ReadableRevisionOf(resolved.Backend!, resolved.Reference).ConfigureAwait(false);
             // Item3 is the resolved store's name as BackendAndReferenceOf returns it. It is passed
             // as is and may be null, which the refusal prints as empty.
             if (!parentView.HasValue) return (null, null!, null, NoParentRevisionRefusal(resolved.Item3, ParticipleOf(operation)));
-            return (resolved.backend, parentView.Value.reference, parentView.Value.revision, null);
+            return (resolved.Backend, parentView.Value.reference, parentView.Value.revision, null);
         }
 
         /// <summary>
@@ -262,7 +262,7 @@ namespace Ixrovik.Operations {
         /// position; null when it does.
         /// </summary>
         private static string? CopyToPositionRefusal(Ixrovik.Content.Contracts.ContentBackend backend)
-            => backend.Mutations != null && backend.Capabilities.Supports(Ixrovik.Content.Contracts.ContentOperation.CopyItemsToPosition)
+            => backend.Mutations != null && backend.Capabilities.Supports(Ixrovik.Content.Contracts.ContentOperation.CopyToPosition)
                 ? null
                 : "The store " + backend.StoreId + " does not declare copying to a position; nothing was copied.";
 
@@ -279,27 +279,27 @@ namespace Ixrovik.Operations {
             if (position < 0) return ContractPlacement.Failed(NegativePositionRefusal);
             if (item == null || parent == null) return ContractPlacement.Failed("The request names no item to place; nothing was moved.");
 
-            var itemView = await EditingViewOf(item, Ixrovik.Content.Contracts.ContentOperation.MoveComponentToPosition).ConfigureAwait(false);
-            if (itemView.refusal != null) return ContractPlacement.Failed(itemView.refusal);
+            var itemView = await EditingViewOf(item, Ixrovik.Content.Contracts.ContentOperation.MoveToPosition).ConfigureAwait(false);
+            if (itemView.Refusal != null) return ContractPlacement.Failed(itemView.Refusal);
 
-            var parentView = await PlacementParentOf(parent, Ixrovik.Content.Contracts.ContentOperation.MoveComponentToPosition).ConfigureAwait(false);
+            var parentView = await PlacementParentOf(parent, Ixrovik.Content.Contracts.ContentOperation.MoveToPosition).ConfigureAwait(false);
             if (parentView.refusal != null) return ContractPlacement.Failed(parentView.refusal);
             // Both ends resolve separately, so a parent in another store is only caught here. This
             // check must stay before MoveToPositionAsync so that no store is asked to move an item
             // out of itself.
-            if (!string.Equals(parentView.backend!.BackendId, itemView.backend!.BackendId, System.StringComparison.Ordinal)) return ContractPlacement.Failed(AcrossStoresRefusal("moved"));
+            if (!string.Equals(parentView.backend!.BackendId, itemView.Backend!.BackendId, System.StringComparison.Ordinal)) return ContractPlacement.Failed(AcrossStoresRefusal("moved"));
 
-            var backend = itemView.backend!;
+            var backend = itemView.Backend!;
             var outcome = await backend.Mutations!.MoveToPositionAsync(
                 new Ixrovik.Content.Contracts.ContentPositionedMove(
-                    itemView.view!.Reference, itemView.view.Revision, parentView.reference, parentView.expectedRevision!, position))
+                    itemView.View!.Reference, itemView.View.Revision, parentView.reference, parentView.expectedRevision!, position))
                 .ConfigureAwait(false);
 
             switch (outcome) {
                 case Ixrovik.Content.Contracts.MutationOutcome.Succeeded succeeded: {
                     // A receipt touching no items falls back to the requested item, so the change
                     // notice always names something.
-                    var subject = succeeded.Receipt.Touched.Count > 0 ? succeeded.Receipt.Touched[0] : itemView.view.Reference;
+                    var subject = succeeded.Receipt.Touched.Count > 0 ? succeeded.Receipt.Touched[0] : itemView.View.Reference;
                     _changes?.Notify(new Ixrovik.Content.Contracts.ChangeNotice(subject, Ixrovik.Content.Contracts.ContentChangeKind.ItemChanged, backend.BackendId));
                     return ContractPlacement.Placed(succeeded.Receipt, backend.BackendId);
                 }
@@ -343,15 +343,15 @@ namespace Ixrovik.Operations {
             var scope = ContractPublicationSchedules.ScopeOf(operation.Scope, out var scopeRefusal);
             if (scopeRefusal != null) return ContractDispatchResult.Failed(scopeRefusal);
 
-            var resolved = BackendAndReferenceOf(item, Ixrovik.Content.Contracts.ContentOperation.PublishItem);
-            if (resolved.refusal != null) return ContractDispatchResult.Failed(resolved.refusal);
-            var backend = resolved.backend!;
+            var resolved = BackendAndReferenceOf(item, Ixrovik.Content.Contracts.ContentOperation.Publish);
+            if (resolved.Refusal != null) return ContractDispatchResult.Failed(resolved.Refusal);
+            var backend = resolved.Backend!;
             Ixrovik.Content.Contracts.ContentPublicationScheduleRequest request;
             try {
                 // action was refused above if unknown, so Value is set. Utc returns null only for
                 // a null At, which this line does not guard. An ArgumentException from the request
                 // constructor becomes a refusal instead of a fault.
-                request = new Ixrovik.Content.Contracts.ContentPublicationScheduleRequest(resolved.reference, action!.Value, Utc(operation.At)!.Value, scope);
+                request = new Ixrovik.Content.Contracts.ContentPublicationScheduleRequest(resolved.Reference, action!.Value, Utc(operation.At)!.Value, scope);
             } catch (System.ArgumentException ex) {
                 return ContractDispatchResult.Failed(RuleOf(ex) + " Nothing was booked.");
             }
@@ -359,7 +359,7 @@ namespace Ixrovik.Operations {
             var outcome = await backend.Publishing!.SchedulePublicationAsync(request).ConfigureAwait(false);
             // This takes Touched[0] with no count check, unlike the reorder path. It relies on a
             // succeeded booking receipt always touching at least one item.
-            var subject = outcome is Ixrovik.Content.Contracts.MutationOutcome.Succeeded succeeded ? succeeded.Receipt.Touched[0] : resolved.reference;
+            var subject = outcome is Ixrovik.Content.Contracts.MutationOutcome.Succeeded succeeded ? succeeded.Receipt.Touched[0] : resolved.Reference;
             // The booked instant is written back only once the store accepted the booking.
             if (outcome is Ixrovik.Content.Contracts.MutationOutcome.Succeeded) operation.At = request.At;
             return Complete(outcome, operation, null, subject, backend.BackendId);
@@ -378,11 +378,11 @@ namespace Ixrovik.Operations {
             if (string.IsNullOrWhiteSpace(operation.ScheduleKey)) return ContractDispatchResult.Failed(NoBookingNamedRefusal);
 
             // Resolved as a booking resolves the item, without opening it for editing.
-            var resolved = BackendAndReferenceOf(item, Ixrovik.Content.Contracts.ContentOperation.PublishItem);
-            if (resolved.refusal != null) return ContractDispatchResult.Failed(resolved.refusal);
-            var backend = resolved.backend!;
+            var resolved = BackendAndReferenceOf(item, Ixrovik.Content.Contracts.ContentOperation.Publish);
+            if (resolved.Refusal != null) return ContractDispatchResult.Failed(resolved.Refusal);
+            var backend = resolved.Backend!;
 
-            var existing = await backend.Publishing!.PublicationSchedulesOfAsync(resolved.reference).ConfigureAwait(false);
+            var existing = await backend.Publishing!.PublicationSchedulesOfAsync(resolved.Reference).ConfigureAwait(false);
             // A refused listing aborts the cancel. Nothing is sent to the store when the pending
             // bookings cannot be read.
             if (existing.IsRefused) return ContractDispatchResult.Failed(existing.RefusalReason + " Nothing was cancelled.");
@@ -393,7 +393,7 @@ namespace Ixrovik.Operations {
             // item is refused here and never reaches the store.
             if (booking == null) return ContractDispatchResult.Failed(NoPendingBookingRefusal(operation.ScheduleKey));
 
-            var outcome = await backend.Publishing.CancelPublicationScheduleAsync(resolved.reference, booking.Key).ConfigureAwait(false);
+            var outcome = await backend.Publishing.CancelPublicationScheduleAsync(resolved.Reference, booking.Key).ConfigureAwait(false);
             // Only once the one named here is actually gone, from its own record.
             if (outcome is Ixrovik.Content.Contracts.MutationOutcome.Succeeded) {
                 // The operation is rewritten from the booking's own record, so the history row
@@ -403,7 +403,7 @@ namespace Ixrovik.Operations {
                 operation.Scope = ContractPublicationSchedules.NameOf(booking.Scope);
             }
             // The subject is the item the store reports as written, or the requested item otherwise.
-            var subject = outcome is Ixrovik.Content.Contracts.MutationOutcome.Succeeded succeeded ? succeeded.Receipt.Touched[0] : resolved.reference;
+            var subject = outcome is Ixrovik.Content.Contracts.MutationOutcome.Succeeded succeeded ? succeeded.Receipt.Touched[0] : resolved.Reference;
             return Complete(outcome, operation, null, subject, backend.BackendId);
         }
 

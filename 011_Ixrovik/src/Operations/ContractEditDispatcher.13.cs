@@ -104,7 +104,7 @@ public sealed partial class ContractEditDispatcher
         => operation is LinkComponentOperation
         && ContractHistory.IsContractRow(operation)
         && !ContractHistory.IsMultiReceiptRow(operation)
-        && operation.ContractHistory!.Operation == ContentOperation.Update.ToString();
+        && operation.ContractHistory!.Operation == ContentOperation.Save.ToString();
 
     private static CompositionSlot? SlotOfLink(CompositionView? composition,
         LinkComponentOperation operation, out string? refusal)
@@ -142,7 +142,7 @@ public sealed partial class ContractEditDispatcher
         && string.Equals(a.Locale, b.Locale, StringComparison.OrdinalIgnoreCase);
 
     private static ContentRevisionConflictException PageChangedSinceShown(string current)
-        => new(current, ContentRevisionConflictKind.Revision,
+        => new(current, ContentRevisionConflictKind.Changed,
             "The page changed since you saw it, so nothing was linked. Reload the page and drop the item again.");
 
     private static int IndexIn(CompositionSlot slot, PlacedComponent placed)
@@ -192,7 +192,7 @@ public sealed partial class ContractEditDispatcher
         // non-empty exclusion set and the store lacks CopyLeavingOut, even if the copy is not
         // deep.
         if (exclusions.Any(excluded => excluded != null && excluded.Count > 0)
-            && !backend.Capabilities.Supports(ContentOperation.CopyLeavingOut))
+            && !backend.Capabilities.Supports(ContentOperation.CopyExcluding))
             return CopyRefused($"The store {backend.StoreId} does not declare a copy that leaves items out, and the export filters leave items of this copy out; nothing was copied.");
 
         // Every source is checked before the first write. A source served by another backend
@@ -255,7 +255,7 @@ public sealed partial class ContractEditDispatcher
                 throw new ContentRevisionConflictException(conflict.CurrentRevision == null
                         ? "An item changed since it was opened. Reload before copying again."
                         : $"An item changed since it was opened (now at revision {conflict.CurrentRevision.Value}). Reload before copying again.",
-                    ContentRevisionConflictKind.Revision, null);
+                    ContentRevisionConflictKind.Changed, null);
             // The rejection's own wording is used only when this is the first source. Later
             // failures name the item that was not copied.
             stopped = receipts.Count == 0 && outcome is MutationOutcome.Rejected rejected
@@ -435,8 +435,8 @@ public sealed partial class ContractEditDispatcher
         && ContractHistory.IsContractRow(operation)
         && operation.ExpectedCoordinate == null
         && operation.ExpectedRevision == null
-        && (operation.ContractHistory!.Operation == ContentOperation.Update.ToString()
-            || operation.ContractHistory.Operation == ContentOperation.UpdateSystemFields.ToString());
+        && (operation.ContractHistory!.Operation == ContentOperation.Save.ToString()
+            || operation.ContractHistory.Operation == ContentOperation.Save.ToString());
 
     internal static string NoCloneDetachRefusal(string? store)
         => $"The store '{store ?? string.Empty}' keeps no clones it can unlink from their source; nothing was unlinked.";
@@ -453,7 +453,7 @@ public sealed partial class ContractEditDispatcher
     {
         if (operation == null) throw new ArgumentNullException(nameof(operation));
         (ContentBackend? backend, ContentRef? item, string? storeId, string? refusal) =
-            BackendAndReferenceOf(shown, ContentOperation.Update);
+            BackendAndReferenceOf(shown, ContentOperation.Save);
         if (refusal != null)
             return new ContractUnclone(refusal, null, 0);
 
@@ -542,7 +542,7 @@ public sealed partial class ContractEditDispatcher
                 ?? receipt.NewRevision;
             steps.Add(new ContractHistoryStep(receipt, fence));
         }
-        ContractHistory.StampMany(operation, steps, backend.BackendId, ContentOperation.Update);
+        ContractHistory.StampMany(operation, steps, backend.BackendId, ContentOperation.Save);
         foreach (ContractHistoryStep step in steps)
             _chain.Record(step.Receipt.Touched[0], step.Fence, null);
 

@@ -33,34 +33,34 @@ namespace Ixrovik.Operations
                 return (null, "An item cannot be placed under itself; nothing was moved.");
             }
 
-            var parentView = await PlacementParentOf(parent, ContentOperation.Place).ConfigureAwait(false);
-            if (parentView.Refusal != null)
+            var parentView = await PlacementParentOf(parent, ContentOperation.MoveToPosition).ConfigureAwait(false);
+            if (parentView.refusal != null)
             {
-                return (null, parentView.Refusal);
+                return (null, parentView.refusal);
             }
             var backend = parentView.backend;
             // The store must declare Add only when at least one item comes from outside the
             // parent.
-            if (arriving.Any(flag => flag) && !backend.Capabilities.Supports(ContentOperation.Add))
+            if (arriving.Any(flag => flag) && !backend.Capabilities.Supports(ContentOperation.Move))
             {
-                return (null, UndeclaredRefusal(backend.StoreId, ContentOperation.Add, "moved"));
+                return (null, UndeclaredRefusal(backend.StoreId, ContentOperation.Move, "moved"));
             }
 
             var refs = new List<ContentRef>();
             foreach (var item in items)
             {
-                var view = await EditingViewOf(item, ContentOperation.Place).ConfigureAwait(false);
+                var view = await EditingViewOf(item, ContentOperation.MoveToPosition).ConfigureAwait(false);
                 if (view.Refusal != null)
                 {
                     return (null, view.Refusal);
                 }
                 // Backends are compared ordinally by id, so every item must live in the parent's
                 // own backend.
-                if (!string.Equals(view.backend.BackendId, backend.BackendId, StringComparison.Ordinal))
+                if (!string.Equals(view.Backend.BackendId, backend.BackendId, StringComparison.Ordinal))
                 {
                     return (null, AcrossStoresRefusal("moved"));
                 }
-                refs.Add(view.view.Reference);
+                refs.Add(view.View.Reference);
             }
 
             // A null listing is refused rather than treated as an empty parent, since the arriving
@@ -256,11 +256,11 @@ namespace Ixrovik.Operations
             var outcome = await backend.Editable.SaveAsync(view.Reference, FieldPatch.Set(field.Name, value), revision).ConfigureAwait(false);
             // A stale conflict surfaces as the same page-changed exception as the earlier checks.
             // Other outcomes go through Complete.
-            if (outcome is MutationOutcome.Conflict conflict && conflict.Kind == ContentRevisionConflictKind.Stale)
+            if (outcome is MutationOutcome.Conflict conflict && conflict.Kind == ContentRevisionConflictKind.Changed)
             {
                 throw PageChangedSinceShown(conflict.CurrentRevision?.Value);
             }
-            var result = Complete(outcome, operation, null, view.Reference, backend.BackendId, field.Kind, field.Name, LabelOf(backend, view), field.CanonicalValue, structural: false, dependant: false, structureJson: null, parameters: null, linkMoved: false, revision, false);
+            var result = Complete(outcome, operation, null, view.Reference, backend.BackendId, field.Kind, field.Name, LabelOf(backend, view), field.CanonicalValue, legacyReplay: false, replay: false, restoredTo: null, forwardOwnerMove: null, undo: false, revision, false);
             if (outcome is MutationOutcome.Succeeded)
             {
                 var after = await backend.Composition.LoadCompositionAsync(pageReference).ConfigureAwait(false);

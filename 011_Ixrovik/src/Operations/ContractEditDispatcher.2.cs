@@ -75,8 +75,8 @@ public sealed partial class ContractEditDispatcher
             if (current is null)
             {
                 throw new ContentRevisionConflictException(
-                    kind: ContentRevisionConflictKind.ConditionalMutationConflict,
-                    message: ConcurrentFieldEdit.FieldGoneRefusal(name, itemName));
+                    kind: ContentRevisionConflictKind.Changed,
+                    explanation: ConcurrentFieldEdit.FieldGoneRefusal(name, itemName));
             }
 
             var verdict = ConcurrentFieldEdit.Judge(current, field.BaseValueHash!, field.Value);
@@ -86,8 +86,8 @@ public sealed partial class ContractEditDispatcher
                 // editor's back, says so: the right action is different once
                 // the change came from their own edit.
                 throw new ContentRevisionConflictException(
-                    kind: ContentRevisionConflictKind.ConditionalMutationConflict,
-                    message: ChangedByOwnEdit(field, reference, expected, target)
+                    kind: ContentRevisionConflictKind.Changed,
+                    explanation: ChangedByOwnEdit(field, reference, expected, target)
                         ? ConcurrentFieldEdit.ChangedByOwnEditRefusal(name, itemName)
                         : ConcurrentFieldEdit.ChangedByOthersRefusal(name, itemName));
             }
@@ -98,7 +98,7 @@ public sealed partial class ContractEditDispatcher
             writes++;
 
             // Only the same-revision race earns another read-and-attempt.
-            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.ConditionalMutationConflict })
+            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Changed })
             {
                 return FieldSaveUnderRule.Written(outcome, target, target.Reference,
                     fencedOn: target.Revision,
@@ -111,8 +111,8 @@ public sealed partial class ContractEditDispatcher
             if (writes >= 3)
             {
                 throw new ContentRevisionConflictException(
-                    kind: ContentRevisionConflictKind.ConditionalMutationConflict,
-                    message: ConcurrentFieldEdit.KeptChangingRefusal(name, itemName));
+                    kind: ContentRevisionConflictKind.Changed,
+                    explanation: ConcurrentFieldEdit.KeptChangingRefusal(name, itemName));
             }
 
             (target, var conflictRefusal) = await CurrentViewAsync(backend, reference).ConfigureAwait(false);
@@ -261,13 +261,13 @@ public sealed partial class ContractEditDispatcher
     /// </summary>
     private static StructuralBase? StructuralBaseOf(ContentOperation member, EditOperation operation)
     {
-        if (member == ContentOperation.RenameItem && operation is RenameItemOperation rename
+        if (member == ContentOperation.Rename && operation is RenameItemOperation rename
             && !string.IsNullOrEmpty(rename.BaseName) && !string.IsNullOrEmpty(rename.NewName))
         {
             return StructuralBase.OfName(rename.BaseName, rename.NewName);
         }
 
-        if (member == ContentOperation.MoveItems && operation is MoveItemsOperation move
+        if (member == ContentOperation.Move && operation is MoveItemsOperation move
             && move.BaseParentId is { } from && from != Guid.Empty
             && (move.TargetParentCoordinate?.Item.ItemId ?? move.TargetParentId) is var to && to != Guid.Empty)
         {
@@ -308,22 +308,22 @@ public sealed partial class ContractEditDispatcher
                 if (!ConcurrentItemEdit.NameHolds(moved.ItemName, basis.Name, basis.NewName))
                 {
                     throw new ContentRevisionConflictException(
-                        kind: ContentRevisionConflictKind.ConditionalMutationConflict,
-                        message: ConcurrentItemEdit.RenamedByOthersRefusal(basis.Name, moved.ItemName));
+                        kind: ContentRevisionConflictKind.Changed,
+                        explanation: ConcurrentItemEdit.RenamedByOthersRefusal(basis.Name, moved.ItemName));
                 }
             }
             else if (!ConcurrentItemEdit.ParentHolds(moved.ItemParentId, basis.Parent!.Value, basis.NewParent!.Value))
             {
                 throw new ContentRevisionConflictException(
-                    kind: ContentRevisionConflictKind.ConditionalMutationConflict,
-                    message: ConcurrentItemEdit.MovedByOthersRefusal(name));
+                    kind: ContentRevisionConflictKind.Changed,
+                    explanation: ConcurrentItemEdit.MovedByOthersRefusal(name));
             }
 
             var outcome = await Dispatch(backend, member, operation, reference, moved.Revision!)
                                    .ConfigureAwait(false);
             writes++;
 
-            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.ConditionalMutationConflict } conflict)
+            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Changed } conflict)
             {
                 return (outcome, moved);
             }
@@ -331,8 +331,8 @@ public sealed partial class ContractEditDispatcher
             if (writes >= 3)
             {
                 throw new ContentRevisionConflictException(
-                    kind: ContentRevisionConflictKind.ConditionalMutationConflict,
-                    message: ConcurrentItemEdit.KeptChangingRefusal(name, basis.Name is not null ? "renamed" : "moved"));
+                    kind: ContentRevisionConflictKind.Changed,
+                    explanation: ConcurrentItemEdit.KeptChangingRefusal(name, basis.Name is not null ? "renamed" : "moved"));
             }
 
             // The conflict names its successor; only one that named none
@@ -344,7 +344,7 @@ public sealed partial class ContractEditDispatcher
 
             if (gone is not null)
             {
-                return (new MutationOutcome.Rejected(MutationOutcome.RejectionKind.ContentUnreadable, gone), moved);
+                return (new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability, gone), moved);
             }
 
             if (read?.Revision is null || read.ItemName is null)
@@ -422,7 +422,7 @@ public sealed partial class ContractEditDispatcher
 
             var revision = undo ? UndoExpectationFor(coordinate, receipt.Revision) : receipt.Revision;
             return new LegacyChange(
-                ContentOperation.MoveItems, target, RevisionToken.From(revision), direction,
+                ContentOperation.Move, target, RevisionToken.From(revision), direction,
                 null, null, null,
                 new[] { itemId },
                 hasParent ? new Dictionary<Guid, Guid> { [itemId] = move.OriginalParentIds![itemId] } : null,
@@ -454,7 +454,7 @@ public sealed partial class ContractEditDispatcher
                     .Select(descendant => descendant.Backup));
 
                 return new LegacyChange(
-                    ContentOperation.DeleteItems, target, LegacyChange.AbsentTarget, ReplayDirection.Undo,
+                    ContentOperation.Delete, target, LegacyChange.AbsentTarget, ReplayDirection.Undo,
                     null, null, null,
                     new[] { itemId },
                     null, null, null, null, null, null, null, null,
@@ -469,7 +469,7 @@ public sealed partial class ContractEditDispatcher
             }
 
             return new LegacyChange(
-                ContentOperation.DeleteItems, target, RevisionToken.From(receipt.Revision), ReplayDirection.Redo,
+                ContentOperation.Delete, target, RevisionToken.From(receipt.Revision), ReplayDirection.Redo,
                 null, null, null,
                 new[] { itemId },
                 null, null, null, null, null, null, null, null,
@@ -487,7 +487,7 @@ public sealed partial class ContractEditDispatcher
         ContentRef reference, string nothing = "Nothing was added.")
     {
         var backend = _stores.Resolve(reference);
-        if (backend?.Composition is null || !backend.Capabilities.Supports(ContentOperation.PlaceComponent))
+        if (backend?.Composition is null || !backend.Capabilities.Supports(ContentOperation.CompositionAddMakesContent))
         {
             return (null, null);
         }

@@ -80,7 +80,7 @@ namespace Ixrovik.Operations
             // The route is decided from the field kinds actually being written, so one kind the
             // contract cannot carry blocks the whole create.
             EditingRouteDecision writesRoute = ContractEditingRoute.Decide(
-                backend, ContentOperation.SaveValues, values.Keys.Select(id => type.Field(id).Kind));
+                backend, ContentOperation.Save, values.Keys.Select(id => type.Field(id).Kind));
             if (!writesRoute.IsContract)
             {
                 return ContractDispatchResult.Failed("This store cannot write these first values on its editing contract ("
@@ -172,7 +172,7 @@ namespace Ixrovik.Operations
                 {
                     new ContractHistoryStep(creation, written),
                     new ContractHistoryStep(saving, written)
-                }, backend.BackendId, ContentOperation.AddField);
+                }, backend.BackendId, ContentOperation.Create);
                 create.ContentWriteReceipt = ToWriteReceipt(saving, saving.Touched[0], false);
                 // Records the revision the value save produced for the touched item, so later
                 // expectations for this page can follow the agreement forward.
@@ -272,7 +272,7 @@ namespace Ixrovik.Operations
 
             EditingRouteDecision decision =
                 ContractEditingRoute.Decide(_stores.Resolve(view.Reference),
-                    ContentOperation.SaveValues);
+                    ContentOperation.Save);
             _bindings.Bind(view, decision, itemName);
             return decision;
         }
@@ -435,10 +435,7 @@ namespace Ixrovik.Operations
                 ContractDispatchResult conversation = Complete(
                     ruled.Outcome, operation, field, ruled.WrittenAt, backend.BackendId,
                     rereadField?.Kind, fieldName, binding.ItemName,
-                    rereadField?.CanonicalValue, failedWhenWarningsReturned: false,
-                    assetApplied: false, lastChangedMessage: null,
-                    coordinateOverride: null,
-                    expectedRevisionOverride: ruled.FencedOn ?? requestedRevision);
+                    rereadField?.CanonicalValue, fencedOn: ruled.FencedOn ?? requestedRevision);
                 StateJudgedSave(field, ruled, requestedRevision);
                 return conversation;
             }
@@ -508,18 +505,18 @@ namespace Ixrovik.Operations
             // Only save, remove, move and paste try to rebuild a missing binding. For any other
             // verb, a missing binding falls through to NotHandled.
             bool remade = binding == null &&
-                          verb.Value is ContentOperation.SaveComposition
-                              or ContentOperation.RemoveComponents
-                              or ContentOperation.MoveComponent
-                              or ContentOperation.PasteComponents;
+                          verb.Value is ContentOperation.CompositionAdd
+                              or ContentOperation.CompositionRemove
+                              or ContentOperation.CompositionMove
+                              or ContentOperation.CompositionPaste;
             if (remade)
             {
                 (binding, string makingAdd) = await ContentMakingAddRouteAsync(page,
-                    verb.Value == ContentOperation.RemoveComponents
+                    verb.Value == ContentOperation.CompositionRemove
                         ? "Nothing was removed."
-                        : verb.Value == ContentOperation.PasteComponents
+                        : verb.Value == ContentOperation.CompositionPaste
                             ? "Nothing was pasted."
-                            : verb.Value == ContentOperation.MoveComponent
+                            : verb.Value == ContentOperation.CompositionMove
                                 ? "Nothing was moved."
                                 : "Nothing was added.").ConfigureAwait(false);
                 if (makingAdd != null)
@@ -544,7 +541,7 @@ namespace Ixrovik.Operations
             // The template of an added component's datasource must belong to the page's store,
             // addressed by type key.
             string datasourceTypeKey = null;
-            if (verb.Value == ContentOperation.AddComponent)
+            if (verb.Value == ContentOperation.CompositionAdd)
             {
                 datasourceTypeKey = StoreTypeKeyOf(backend, binding.Reference.StoreId,
                     ((AddComponentOperation)operation).DatasourceCreationIntent?.Creation.TemplateId ?? Guid.Empty);
@@ -552,10 +549,10 @@ namespace Ixrovik.Operations
             // An add whose datasource template has no type key in the page's store is rejected as
             // invalid. A missing creation intent gives Guid.Empty, which is expected to find no
             // key.
-            if (verb.Value == ContentOperation.AddComponent && datasourceTypeKey == null)
+            if (verb.Value == ContentOperation.CompositionAdd && datasourceTypeKey == null)
             {
                 return Complete(new MutationOutcome.Rejected(
-                    MutationOutcome.RejectionKind.Invalid, TypeNotFoundReason), operation,
+                    MutationOutcome.RejectionKind.Validation, TypeNotFoundReason), operation,
                     null, binding.Reference, backend.BackendId);
             }
 
@@ -563,7 +560,7 @@ namespace Ixrovik.Operations
             // reference up front, and a set that spans more than one store is refused before
             // anything is written.
             IReadOnlyList<CompositionPasteSource> pasteSources = null;
-            if (verb.Value == ContentOperation.PasteComponents)
+            if (verb.Value == ContentOperation.CompositionPaste)
             {
                 // A null list means a clipboard on another store or one that cannot be resolved.
                 // Either way it is refused before any write.
@@ -625,10 +622,7 @@ namespace Ixrovik.Operations
 
             ContractDispatchResult dispatched =
                 Complete(outcome, operation, null, writtenAt, backend.BackendId,
-                    null, null, null, null, failedWhenWarningsReturned: false,
-                    assetApplied: false, lastChangedMessage: null,
-                    coordinateOverride: null,
-                    expectedRevisionOverride: fencedOn != null
+                    null, null, null, null, fencedOn: fencedOn != null
                         ? RevisionToken.From(fencedOn)
                         : requestedRevision);
 

@@ -24,7 +24,7 @@ namespace Ixrovik.Operations {
         /// </summary>
         static Task<MutationOutcome> Dispatch(IContentComposition composition, ContentOperation member, EditOperation operation, ContentRef page, RevisionToken expected, string layer, string datasourceTypeKey, int? position = null, IReadOnlyDictionary<string, RevisionToken> contentRevisions = null, IReadOnlyList<string> removing = null, IReadOnlyList<CompositionPasteSource> pasteSources = null, MadeItemRevision reuse = null) {
             switch (member) {
-                case ContentOperation.ComponentsPasted: {
+                case ContentOperation.CompositionPaste: {
                     var paste = (PasteComponentsOperation)operation;
                     // An explicit position wins over the index carried in the operation, so a
                     // caller can re-place the paste without rebuilding it. The paste sources are
@@ -32,21 +32,21 @@ namespace Ixrovik.Operations {
                     return composition.PasteComponentsAsync(new CompositionPaste(page, expected, paste.PlaceholderKey, position ?? paste.PlaceholderIndex, pasteSources, layer));
                 }
 
-                case ContentOperation.ComponentAdded: {
+                case ContentOperation.CompositionAdd: {
                     var add = (AddComponentOperation)operation;
                     // A blank or whitespace component name becomes null, so the store gets no name
                     // rather than an empty one.
                     return composition.AddComponentAsync(new CompositionAdd(page, expected, add.PlaceholderKey, add.ComponentTypeId.ToString("D"), position ?? add.PlaceholderIndex, layer, string.IsNullOrWhiteSpace(add.ComponentName) ? null : add.ComponentName, reuse));
                 }
 
-                case ContentOperation.ComponentsMoved: {
+                case ContentOperation.CompositionMove: {
                     var move = (MoveComponentsOperation)operation;
                     // Only the first listed component id is moved. An empty ComponentIds list
                     // throws here instead of producing a refusal.
                     return composition.MoveComponentAsync(new CompositionMove(page, expected, move.ComponentIds[0], move.PlaceholderKey, position ?? move.PlaceholderIndex, layer));
                 }
 
-                case ContentOperation.ComponentsRemoved: {
+                case ContentOperation.CompositionRemove: {
                     var remove = (RemoveComponentsOperation)operation;
                     // Any datasource delete carried by the operation counts as deleting an owned
                     // target. A null list and an empty list both count as zero.
@@ -61,7 +61,7 @@ namespace Ixrovik.Operations {
                     // A fence merge error is returned as an Inapplicable rejection before any
                     // store call, so nothing is removed.
                     if (error != null) {
-                        return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Inapplicable, error, null));
+                        return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Applicability, error, null));
                     }
                     // Shared datasources are deleted when the request asks for it, and also
                     // whenever an owned target delete is present.
@@ -95,7 +95,7 @@ namespace Ixrovik.Operations {
 
             // Only a store whose routing decision puts FieldSaved on the contract path goes on;
             // the refusal carries the decision's reason.
-            var decision = ContractEditingRoute.Decide(backend, ContentOperation.FieldSaved);
+            var decision = ContractEditingRoute.Decide(backend, ContentOperation.Save);
             if (!decision.IsContract) {
                 return ContractDispatchResult.Failed(NotOnContractRefusal(decision.Reason));
             }
@@ -194,7 +194,7 @@ namespace Ixrovik.Operations {
             var channel = Complete(
                 receipt.Outcome, field, field, receipt.WrittenAt,
                 backend.BackendId, existingAfter?.Kind, name, itemName,
-                existingAfter?.CanonicalValue, newToken: receipt.FencedOn ?? expected);
+                existingAfter?.CanonicalValue, fencedOn: receipt.FencedOn ?? expected);
             // Client state is updated only after a successful completion is built.
             StateJudgedSave(field, receipt, expected);
             return channel;
@@ -226,9 +226,9 @@ namespace Ixrovik.Operations {
                 return ContractDispatchResult.NotHandled;
             }
 
-            var isCreation = member.Value == ContentOperation.ItemNewlyCreated
-                || member.Value == ContentOperation.LanguageVersionAdded
-                || member.Value == ContentOperation.ItemCopied;
+            var isCreation = member.Value == ContentOperation.Create
+                || member.Value == ContentOperation.AddVersion
+                || member.Value == ContentOperation.Copy;
             // A creation or copy is addressed through its parent. Every other operation is
             // addressed through its own expected coordinate.
             var coordinate = isCreation ? ParentCoordinateOf(operation) : operation.ExpectedCoordinate;
@@ -287,7 +287,7 @@ namespace Ixrovik.Operations {
             // precedes the store declining a delete at all, which answers the media item's own
             // 96015, so the 98009 wording owns every media member's standing. Non-media deletes —
             // whatever the declining store — continue downward.
-            if (backend != null && member.Value == ContentOperation.ItemsDeleted && operation is DeleteItemsOperation mediaCandidate) {
+            if (backend != null && member.Value == ContentOperation.Delete && operation is DeleteItemsOperation mediaCandidate) {
                 // An unreadable store's delete keeps the store's own refusal; only media
                 // membership decides here, and only the media store is declared this way.
                 var medium = IsMedium(backend, reference);
@@ -314,7 +314,7 @@ namespace Ixrovik.Operations {
             // typed refusal to the wire; the store stays untouched (path-4.7 §6.18; prefixed-element
             // admissibility row). True versions are declared whatever
             // their prefix, so a bare child keeps the ordinary create/copy/add-version surface.
-            if (member.Value == ContentOperation.ItemsDeleted) {
+            if (member.Value == ContentOperation.Delete) {
                 // Only deletes are checked for placed content. The refusal is returned before any
                 // store command.
                 var item = backend.Browse?.Describe(reference)?.Name ?? reference.ItemId.ToString("D");
@@ -342,13 +342,13 @@ namespace Ixrovik.Operations {
             // store that declares the stateable capability writes them once, inside the
             // commit, so a value that does not fit releases nothing. Every other store keeps
             // the existing create-then-update path: the capability is the store's promise.
-            if ((member.Value == ContentOperation.ItemNewlyCreated
-                    || member.Value == ContentOperation.LanguageVersionAdded)
+            if ((member.Value == ContentOperation.Create
+                    || member.Value == ContentOperation.AddVersion)
                 && operation is CreateItemOperation creationWithValues
                 && creationWithValues.InitialFields is { Count: > 0 }) {
                 // The last argument tells the initial-values path whether this is a
                 // language-version create or a plain create.
-                return await CreateWithInitialValuesAsync(backend, creationWithValues, reference, member.Value == ContentOperation.LanguageVersionAdded).ConfigureAwait(false);
+                return await CreateWithInitialValuesAsync(backend, creationWithValues, reference, member.Value == ContentOperation.AddVersion).ConfigureAwait(false);
             }
 
             // The pre-change description is read only for existing items. A creation has nothing
@@ -384,7 +384,7 @@ namespace Ixrovik.Operations {
             // The revision a save may produce is exactly the result's recorded revision;
             // an immediate copy creates a new item, so it has no prior revision.
             var newToken = isCreation ? null : judged?.Revision ?? expected;
-            var decided = Complete(outcomeResult, operation, null, touched, backend.BackendId, null, null, null, null, newToken: newToken);
+            var decided = Complete(outcomeResult, operation, null, touched, backend.BackendId, null, null, null, null, fencedOn: newToken);
             // A fenced store update judged under the rule above just established the touched
             // item's truth — its revision carried away and its committed fields applied. State
             // them in the client, so the page's undo then steps to this save's pre-save truth
@@ -457,8 +457,8 @@ namespace Ixrovik.Operations {
             var backend = _stores.Resolve(reference);
             // A store with no mutation surface, or one that does not declare VersionAdded, refuses
             // with nothing written.
-            if (backend?.Mutations == null || !backend.Capabilities.Supports(ContentOperation.VersionAdded)) {
-                return ContractDispatchResult.Failed(UndeclaredRefusal(storeId, ContentOperation.VersionAdded, "added"));
+            if (backend?.Mutations == null || !backend.Capabilities.Supports(ContentOperation.AddVersion)) {
+                return ContractDispatchResult.Failed(UndeclaredRefusal(storeId, ContentOperation.AddVersion, "added"));
             }
 
             // The exact item must resolve through the store's own editing seam before the command
@@ -553,39 +553,39 @@ namespace Ixrovik.Operations {
         Task<MutationOutcome> Dispatch(ContentBackend backend, ContentOperation member, EditOperation operation, ContentRef reference, RevisionToken expected) {
             var mutations = backend.Mutations;
             switch (member) {
-                case ContentOperation.ItemNewlyCreated: {
+                case ContentOperation.Create: {
                     var create = (CreateItemOperation)operation;
                     var typeKey = CreationTypeKeyOf(backend, reference.StoreId, create);
                     // An unknown creation type is returned as an Inapplicable rejection without
                     // calling the store.
                     if (typeKey == null) {
                         return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-                            MutationOutcome.RejectionKind.Inapplicable, TypeNotFoundReason, null));
+                            MutationOutcome.RejectionKind.Applicability, TypeNotFoundReason, null));
                     }
                     return mutations.CreateAsync(new ContentCreation(reference, typeKey, create.Name, null,
                         RequestedIdentityOf(create, out var requestedId) ? requestedId : (Guid?)null));
                 }
 
-                case ContentOperation.LanguageVersionAdded: {
+                case ContentOperation.AddVersion: {
                     var create = (CreateItemOperation)operation;
                     // BranchId must be set for a language-version create, or this line throws.
                     var typeKey = StoreTypeKeyOf(backend, reference.StoreId, create.BranchId!.Value);
                     if (typeKey == null) {
                         return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-                            MutationOutcome.RejectionKind.Inapplicable, "Branch template not found in the exact parent store.", null));
+                            MutationOutcome.RejectionKind.Applicability, "Branch template not found in the exact parent store.", null));
                     }
                     return mutations.CreateFromBranchAsync(new ContentBranchCreation(reference, typeKey, create.Name,
                         RequestedIdentityOf(create, out var requestedId) ? requestedId : (Guid?)null));
                 }
 
-                case ContentOperation.ItemCopied: {
+                case ContentOperation.Copy: {
                     var copy = (CopyItemsOperation)operation;
                     // The copy's source is resolved here. The reference passed in is the target
                     // parent.
                     var source = ContractCoordinates.ToReference(_stores, copy.SourceCoordinate);
                     if (source == null) {
                         return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-                            MutationOutcome.RejectionKind.Malformed,
+                            MutationOutcome.RejectionKind.Structural,
                             "This copy names no exact source coordinate.", null));
                     }
                     // The copy carries no expected revision; it is judged against the store's
@@ -594,7 +594,7 @@ namespace Ixrovik.Operations {
                         copy.Name, copy.CopyChildren));
                 }
 
-                case ContentOperation.ItemsMoved: {
+                case ContentOperation.Move: {
                     // A move names the target parent's exact coordinate, which must resolve
                     // before any command.
                     var move = (MoveItemsOperation)operation;
@@ -602,14 +602,14 @@ namespace Ixrovik.Operations {
                     // An unresolvable destination is a Malformed rejection and sends no command.
                     if (destination == null) {
                         return Task.FromResult<MutationOutcome>(new MutationOutcome.Rejected(
-                            MutationOutcome.RejectionKind.Malformed,
+                            MutationOutcome.RejectionKind.Structural,
                             "This move names no exact target parent coordinate.", null));
                     }
                     // No requested name: the item keeps its own name.
                     return mutations.MoveAsync(new ContentMove(reference, expected, destination));
                 }
 
-                case ContentOperation.ItemRenamed:
+                case ContentOperation.Rename:
                     return mutations.RenameAsync(new ContentRename(reference, expected, ((RenameItemOperation)operation).NewName));
 
                 default:

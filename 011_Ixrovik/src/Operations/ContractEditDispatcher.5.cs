@@ -31,7 +31,7 @@ public sealed partial class ContractEditDispatcher
         {
             // Each case also checks the receipt's own operation, so a receipt of another kind
             // leaves the row untouched instead of being read as the wrong shape.
-            case CreateItemOperation create when receipt.Operation is ContentOperation.Create or ContentOperation.Instantiate:
+            case CreateItemOperation create when receipt.Operation is ContentOperation.Create or ContentOperation.CreateFromBranch:
                 // The id the store made becomes the row's; an id the caller asked for explicitly
                 // stays as it was requested.
                 create.CreatedItemId = created.ItemId.ToString();
@@ -45,7 +45,7 @@ public sealed partial class ContractEditDispatcher
                 copy.CreatedItemIds = new List<Guid> { created.ItemId };
                 copy.Focus = created.ItemId.ToString();
                 break;
-            case RenameItemOperation rename when receipt.Operation is ContentOperation.Edit:
+            case RenameItemOperation rename when receipt.Operation is ContentOperation.Rename:
                 // The name read from the editing view wins over the stub taken before the edit;
                 // the stub is the fallback when the view has no usable name.
                 if (!string.IsNullOrWhiteSpace(read?.ItemName))
@@ -148,7 +148,7 @@ public sealed partial class ContractEditDispatcher
         }
 
         var backend = _stores.Resolve(reference);
-        if (backend?.Undo is null || !backend.Capabilities.Supports(ContentOperation.Replay))
+        if (backend?.Undo is null || !backend.Capabilities.Supports(ContentOperation.ReplayLegacy))
         {
             return ContractDispatchResult.NotHandled;
         }
@@ -171,7 +171,7 @@ public sealed partial class ContractEditDispatcher
 
         LegacyChange change;
         MutationOutcome outcome;
-        if (legacyOperation == ContentOperation.Edit)
+        if (legacyOperation == ContentOperation.Rename)
         {
             var rename = (RenameItemOperation)operation;
             if (string.IsNullOrEmpty(rename.OldName) || string.IsNullOrEmpty(rename.NewName))
@@ -180,12 +180,12 @@ public sealed partial class ContractEditDispatcher
             }
 
             change = new LegacyChange(
-                ContentOperation.Edit,
+                ContentOperation.Rename,
                 reference,
                 RevisionToken.From(expectation),
                 direction,
-                OldName: rename.OldName,
-                NewName: rename.NewName);
+                previousName: rename.OldName,
+                newName: rename.NewName);
         }
         else
         {
@@ -198,11 +198,11 @@ public sealed partial class ContractEditDispatcher
             }
 
             change = new LegacyChange(
-                ContentOperation.SetFields,
+                ContentOperation.Save,
                 reference,
                 RevisionToken.From(expectation),
                 direction,
-                Changes: new[] { fieldChange });
+                fields: new[] { fieldChange });
         }
 
         // The restoration is worked out before the replay, because the replay can change what the
@@ -271,7 +271,7 @@ public sealed partial class ContractEditDispatcher
         HistoryRow? rowUnderRule = null;
         // Only a stale conflict is judged under a history rule; other conflict kinds go on to the
         // composition check or to Complete, which throws.
-        if (outcome is MutationOutcome.Conflict conflict && conflict.Kind == ContentRevisionConflictKind.Stale)
+        if (outcome is MutationOutcome.Conflict conflict && conflict.Kind == ContentRevisionConflictKind.Changed)
         {
             // Both sides moved: a history row under a rule is judged here, where both revisions
             // are in hand.
@@ -300,8 +300,8 @@ public sealed partial class ContractEditDispatcher
         // judged twice. It also accepts a vanished item, which the history rule does not.
         if (rowUnderRule is null
             && outcome is MutationOutcome.Conflict compositionConflict
-            && compositionConflict.Kind is ContentRevisionConflictKind.Stale
-                or ContentRevisionConflictKind.ItemVanished
+            && compositionConflict.Kind is ContentRevisionConflictKind.Changed
+                or ContentRevisionConflictKind.Unreadable
             && backend.Composition is not null)
         {
             // A composition row is judged against the page as it stands now.
@@ -400,7 +400,7 @@ public sealed partial class ContractEditDispatcher
     }
 
     private ContractDispatchResult Complete(MutationOutcome outcome, EditOperation operation,
-        EditFieldOperation? field, ContentRef reference, string backendId, ContentFieldKind? kind, string? fieldName,
+        EditFieldOperation? field, ContentRef reference, string backendId, ContentFieldKind? kind = null, string? fieldName = null,
         string? itemName = null,
         string? previousCanonicalValue = null,
         bool legacyReplay = false,
@@ -581,7 +581,7 @@ public sealed partial class ContractEditDispatcher
         // A store that committed a delete holds no revision to offer and is not a failure.
         // A legacy replay of a delete that published a revision is recorded as that revision.
         if ((receipt.Operation == ContentOperation.Delete && (!legacyReplay || receipt.NewRevision is null))
-            || (receipt.Operation == ContentOperation.Purge && receipt.NewRevision is null))
+            || (receipt.Operation == ContentOperation.DeleteSubtree && receipt.NewRevision is null))
         {
             return new ContentConditionalWriteReceipt(coordinate, revision: null, deleted: true, warning: null, recoveryWarning: warnings);
         }
@@ -667,7 +667,7 @@ public sealed partial class ContractEditDispatcher
 
     private static bool MadeItsCoordinate(MutationReceipt receipt) =>
         receipt.NewRevision is not null
-        && receipt.Operation is ContentOperation.Create or ContentOperation.Instantiate or ContentOperation.Copy;
+        && receipt.Operation is ContentOperation.Create or ContentOperation.CreateFromBranch or ContentOperation.Copy;
 
     /// <summary>
     /// The owner move the row's write receipt stands on, fenced on the revision its restoration

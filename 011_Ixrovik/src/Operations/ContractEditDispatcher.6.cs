@@ -137,7 +137,7 @@ namespace Ixrovik.Operations
 			}
 			// The fence reported is the one the composed write used when there is one, else the
 			// revision the caller expected.
-			ContractDispatchResult result = Complete(mutationOutcome, duplicate, null, writtenAt, contentBackend.BackendId, null, null, null, null, version: false, reindex: false, null, null, structural: false, (fencedOn != null) ? RevisionToken.From(fencedOn) : expected, fenced: false);
+			ContractDispatchResult result = Complete(mutationOutcome, duplicate, null, writtenAt, contentBackend.BackendId, null, null, null, null, legacyReplay: false, replay: false, null, null, undo: false, (fencedOn != null) ? RevisionToken.From(fencedOn) : expected, merged: false);
 			if (mutationOutcome is MutationOutcome.Succeeded succeeded)
 			{
 				// The operation is stamped only after success, so a refused duplicate keeps its
@@ -217,7 +217,7 @@ namespace Ixrovik.Operations
 			// The first touched reference is used as the target, since a rename can change the
 			// reference; on failure the original reference is kept.
 			ContentRef target = ((mutationOutcome is MutationOutcome.Succeeded succeeded) ? succeeded.Receipt.Touched[0] : reference);
-			ContractDispatchResult result = Complete(mutationOutcome, operation, null, target, backend.BackendId, null, null, null, null, version: false, reindex: false, null, null, structural: false, null, fenced: false);
+			ContractDispatchResult result = Complete(mutationOutcome, operation, null, target, backend.BackendId, null, null, null, null, legacyReplay: false, replay: false, null, null, undo: false, null, merged: false);
 			if (mutationOutcome is MutationOutcome.Succeeded succeeded2)
 			{
 				StampStructuralResult(operation, succeeded2.Receipt, before, tuple.View);
@@ -232,7 +232,7 @@ namespace Ixrovik.Operations
 
 		internal static string FieldCarried(ContentBackend backend, EditingView view, string name, FieldPatch patch)
 		{
-			EditingRouteDecision editingRouteDecision = ContractEditingRoute.DecideForPatch(backend, ContentOperation.UpdateContent, view, patch);
+			EditingRouteDecision editingRouteDecision = ContractEditingRoute.DecideForPatch(backend, ContentOperation.Save, view, patch);
 			if (!editingRouteDecision.IsContract)
 			{
 				return NotOnContractRefusal(editingRouteDecision.Reason);
@@ -301,7 +301,7 @@ namespace Ixrovik.Operations
 				{
 					return ContractDispatchResult.NotHandled;
 				}
-				change = new LegacyChange(ContentOperation.Rename, reference, expected, direction, null, renameItemOperation.OldName, renameItemOperation.NewName, null, null, null, null, null, null, null, null, null, includeDescendants: false, null);
+				change = new LegacyChange(ContentOperation.Rename, reference, expected, direction, null, renameItemOperation.OldName, renameItemOperation.NewName, null, null, null, null, null, null, null, null, null, permanent: false, null);
 			}
 			else
 			{
@@ -310,10 +310,10 @@ namespace Ixrovik.Operations
 				{
 					return ContractDispatchResult.Failed(LegacyFieldUnnamedRefusal);
 				}
-				change = new LegacyChange(ContentOperation.UpdateContent, reference, expected, direction, new LegacyFieldChange[1] { legacyFieldChange }, null, null, null, null, null, null, null, null, null, null, null, includeDescendants: false, null);
+				change = new LegacyChange(ContentOperation.Save, reference, expected, direction, new LegacyFieldChange[1] { legacyFieldChange }, null, null, null, null, null, null, null, null, null, null, null, permanent: false, null);
 			}
 			MutationOutcome mutationOutcome = await backend.Undo.ReplayLegacyAsync(change).ConfigureAwait(continueOnCapturedContext: false);
-			ContractDispatchResult result = Complete(mutationOutcome, operation, null, reference, backend.BackendId, null, null, null, null, version: false, reindex: true, null, null, structural: false, null, fenced: false);
+			ContractDispatchResult result = Complete(mutationOutcome, operation, null, reference, backend.BackendId, null, null, null, null, legacyReplay: false, replay: true, null, null, undo: false, null, merged: false);
 			if (mutationOutcome is MutationOutcome.Succeeded)
 			{
 				// The echo uses the revision the replay fenced on, so later history rows can
@@ -357,7 +357,7 @@ namespace Ixrovik.Operations
 				backend = _stores.Resolve(reference);
 				// Replay needs the undo channel, browsing for the version fallback and
 				// revision-aware updates; without any of them the row is left to other handlers.
-				if (backend?.Undo == null || backend.Browse == null || !backend.Capabilities.Supports(ContentOperation.UpdateWithRevisions))
+				if (backend?.Undo == null || backend.Browse == null || !backend.Capabilities.Supports(ContentOperation.ReplayLegacy))
 				{
 					return false;
 				}
@@ -409,29 +409,29 @@ namespace Ixrovik.Operations
 			switch (operation)
 			{
 				case EditFieldOperation _:
-					return ContentOperation.UpdateContent;
+					return ContentOperation.Save;
 				case RenameItemOperation _:
 					return ContentOperation.Rename;
 				case MoveItemsOperation _:
 					return ContentOperation.Move;
 				case ConvertToSharedOperation _:
-					return ContentOperation.PublishVersion;
+					return ContentOperation.MoveWithNewName;
 				case DeleteItemsOperation _:
-					return ContentOperation.Remove;
+					return ContentOperation.Delete;
 				case AddVersionOperation _:
-					return ContentOperation.CreateVersion;
+					return ContentOperation.AddVersion;
 				case RemoveVersionOperation _:
 					return ContentOperation.RemoveVersion;
 				case ChangeTemplateOperation _:
-					return ContentOperation.ChangeTemplate;
+					return ContentOperation.ChangeType;
 				case CopyItemsOperation copyItemsOperation:
 					if (copyItemsOperation.SourceCoordinate == null && copyItemsOperation.TargetParentCoordinate == null && copyItemsOperation.CreatedGraphReceipt == null)
 					{
-						return ContentOperation.CreateNamed;
+						return ContentOperation.Copy;
 					}
 					return null;
 				case CloneItemsOperation _:
-					return ContentOperation.CreateNamed;
+					return ContentOperation.Copy;
 				case ImportItemsOperation _:
 					return ContentOperation.Create;
 				default:
@@ -441,7 +441,7 @@ namespace Ixrovik.Operations
 
 		internal static bool IsStructuralShape(ContentOperation shape)
 		{
-			if (shape != ContentOperation.UpdateContent)
+			if (shape != ContentOperation.Save)
 			{
 				// Only content updates and renames are non-structural; every other shape is
 				// structural.
@@ -455,12 +455,12 @@ namespace Ixrovik.Operations
 			switch (shape)
 			{
 				case ContentOperation.Move:
-				case ContentOperation.Remove:
-				case ContentOperation.CreateVersion:
+				case ContentOperation.Delete:
+				case ContentOperation.AddVersion:
 				case ContentOperation.RemoveVersion:
 					return true;
 				default:
-					return shape == ContentOperation.ChangeTemplate;
+					return shape == ContentOperation.ChangeType;
 			}
 		}
 
@@ -553,7 +553,7 @@ namespace Ixrovik.Operations
 			{
 				return ContractDispatchResult.NotHandled;
 			}
-			if (backend?.Undo == null || backend.Browse == null || !backend.Capabilities.Supports(ContentOperation.UpdateWithRevisions))
+			if (backend?.Undo == null || backend.Browse == null || !backend.Capabilities.Supports(ContentOperation.ReplayLegacy))
 			{
 				return ContractDispatchResult.NotHandled;
 			}
@@ -578,11 +578,11 @@ namespace Ixrovik.Operations
 			ContentRef target = RecordedReference(change, mutationOutcome);
 			// Replaying a create removes what was created, so success is reported as a removal
 			// notice, not a normal completion.
-			if (shape == ContentOperation.CreateNamed || shape == ContentOperation.Create)
+			if (shape == ContentOperation.Copy || shape == ContentOperation.Create)
 			{
 				return CompleteCreatedRemoved(mutationOutcome, operation, target, backend.BackendId);
 			}
-			ContractDispatchResult result = Complete(mutationOutcome, operation, null, target, backend.BackendId, null, null, null, null, version: true, reindex: true, null, null, structural: false, null, fenced: false);
+			ContractDispatchResult result = Complete(mutationOutcome, operation, null, target, backend.BackendId, null, null, null, null, legacyReplay: true, replay: true, null, null, undo: false, null, merged: false);
 			// Absent and versionless targets carry marker revisions that are not real revisions,
 			// so they are not echoed into history.
 			if (mutationOutcome is MutationOutcome.Succeeded && !change.ExpectedRevision.Equals(LegacyChange.AbsentTarget) && !change.ExpectedRevision.Equals(LegacyChange.VersionlessTarget))
@@ -596,7 +596,7 @@ namespace Ixrovik.Operations
 		{
 			if (!(outcome is MutationOutcome.Succeeded))
 			{
-				return Complete(outcome, operation, null, target, backendId, null, null, null, null, version: false, reindex: true, null, null, structural: false, null, fenced: false);
+				return Complete(outcome, operation, null, target, backendId, null, null, null, null, legacyReplay: false, replay: true, null, null, undo: false, null, merged: false);
 			}
 			_changes?.Notify(new ChangeNotice(target, ContentChangeKind.Removed, backendId));
 			return ContractDispatchResult.Ok();

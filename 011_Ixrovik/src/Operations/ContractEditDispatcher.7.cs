@@ -61,14 +61,14 @@ namespace Ixrovik.Operations
                         }
 
                         return new LegacyChange(
-                            ContentOperation.MoveItem,
+                            ContentOperation.Move,
                             reference.Reference,
                             reference.Token,
                             direction,
-                            itemIds: movement.ItemIds,
-                            originParents: originOf.Count == 0 ? null : originOf,
-                            destinationParent: movement.TargetParentId == Guid.Empty ? null : movement.TargetParentId,
-                            destinationIndex: movement.TargetIndex);
+                            items: movement.ItemIds,
+                            previousParents: originOf.Count == 0 ? null : originOf,
+                            newParent: movement.TargetParentId == Guid.Empty ? null : movement.TargetParentId,
+                            newPosition: movement.TargetIndex);
                     }
 
                 case ConvertToSharedOperation sharing:
@@ -102,16 +102,16 @@ namespace Ixrovik.Operations
                     }
 
                     return new LegacyChange(
-                        ContentOperation.ConvertToShared,
+                        ContentOperation.MoveWithNewName,
                         bound.Reference,
                         bound.Token,
                         direction,
-                        storedName: string.IsNullOrWhiteSpace(sharing.OriginalDatasourceName)
+                        previousName: string.IsNullOrWhiteSpace(sharing.OriginalDatasourceName)
                             ? null
                             : sharing.OriginalDatasourceName,
-                        recordedName: string.IsNullOrWhiteSpace(boundName) ? null : boundName,
-                        originParents: new Dictionary<Guid, Guid> { { sharing.DatasourceItemId, sharing.OriginalParentId } },
-                        destinationParent: container);
+                        newName: string.IsNullOrWhiteSpace(boundName) ? null : boundName,
+                        previousParents: new Dictionary<Guid, Guid> { { sharing.DatasourceItemId, sharing.OriginalParentId } },
+                        newParent: container);
 
                 case DeleteItemsOperation trashing:
                     {
@@ -180,13 +180,13 @@ namespace Ixrovik.Operations
                         }
 
                         return new LegacyChange(
-                            ContentOperation.DeleteItem,
+                            ContentOperation.Delete,
                             target,
                             reverseable ? LegacyChange.AbsentTarget : token,
                             direction,
-                            itemIds: deleted,
-                            capturedItems: string.IsNullOrWhiteSpace(trashing.SerializedItems) ? null : trashing.SerializedItems,
-                            hardDelete: trashing.HardDelete);
+                            items: deleted,
+                            archive: string.IsNullOrWhiteSpace(trashing.SerializedItems) ? null : trashing.SerializedItems,
+                            permanent: trashing.HardDelete);
                     }
 
                 case AddVersionOperation added:
@@ -241,7 +241,7 @@ namespace Ixrovik.Operations
                         addedReference,
                         addedToken,
                         direction,
-                        persistedVersionNumber: added.NewVersion > 0 ? added.NewVersion : null);
+                        addedVersion: added.NewVersion > 0 ? added.NewVersion : null);
 
                 case RemoveVersionOperation removedVersion:
                     if (reverseable && string.IsNullOrWhiteSpace(removedVersion.SerializedVersionData))
@@ -285,7 +285,7 @@ namespace Ixrovik.Operations
                             target,
                             reverseable ? LegacyChange.AbsentTarget : selected.Token,
                             direction,
-                            capturedItems: string.IsNullOrWhiteSpace(removedVersion.SerializedVersionData)
+                            archive: string.IsNullOrWhiteSpace(removedVersion.SerializedVersionData)
                                 ? null
                                 : removedVersion.SerializedVersionData);
                     }
@@ -325,12 +325,12 @@ namespace Ixrovik.Operations
                     }
 
                     return new LegacyChange(
-                        ContentOperation.ChangeTemplate,
+                        ContentOperation.ChangeType,
                         templateReference,
                         templateToken,
                         direction,
-                        oldTemplateKey: oldTemplateKey,
-                        newTemplateKey: newTemplateKey);
+                        previousTypeKey: oldTemplateKey,
+                        newTypeKey: newTemplateKey);
 
                 // What the handler puts back is what was copied, cloned, imported: exactly the items its
                 // own confirmation handed to the tree.
@@ -356,7 +356,7 @@ namespace Ixrovik.Operations
                                 createdReference,
                                 createdToken,
                                 direction,
-                                createdItemIds: createdIds);
+                                createdItems: createdIds);
                         }
 
                         // The item held a version the read could not fence on: nothing to stand in for it.
@@ -378,7 +378,7 @@ namespace Ixrovik.Operations
                             alone,
                             LegacyChange.VersionlessTarget,
                             direction,
-                            createdItemIds: createdIds);
+                            createdItems: createdIds);
                     }
 
                 default:

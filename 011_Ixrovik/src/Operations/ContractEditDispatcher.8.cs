@@ -43,7 +43,7 @@ public sealed partial class ContractEditDispatcher
     /// </summary>
     internal static string MediumDeleteRefusal(ContentBackend backend, string name)
     {
-        if (backend.Media != null && backend.Capabilities.Supports(ContentOperation.DeleteMedia))
+        if (backend.Media != null && backend.Capabilities.Supports(ContentOperation.MediaDelete))
             return null;
 
         return "The store " + backend.StoreId + " does not delete media ('" + name + "'); nothing was deleted.";
@@ -314,7 +314,7 @@ public sealed partial class ContractEditDispatcher
     {
         // Publishing operations write through the publishing group, so only that member is
         // required for them.
-        if (operation == ContentOperation.Publish || operation == ContentOperation.BookPublish)
+        if (operation == ContentOperation.Publish || operation == ContentOperation.SchedulePublication)
             return backend.Publishing != null;
         return backend.Mutations != null;
     }
@@ -356,15 +356,15 @@ public sealed partial class ContractEditDispatcher
         switch (operation)
         {
             case ContentOperation.Save: return "saved";
-            case ContentOperation.CreateItem: case ContentOperation.CreateComponent: return "created";
-            case ContentOperation.DeleteItems: return "deleted";
-            case ContentOperation.RenameItem: return "renamed";
-            case ContentOperation.MoveItems: case ContentOperation.MoveComponents: case ContentOperation.MoveToPosition: return "moved";
-            case ContentOperation.CopyItems: case ContentOperation.CopyToPosition: return "copied";
+            case ContentOperation.Create: case ContentOperation.CompositionCompoundCreate: return "created";
+            case ContentOperation.Delete: return "deleted";
+            case ContentOperation.Rename: return "renamed";
+            case ContentOperation.Move: case ContentOperation.CompositionMove: case ContentOperation.MoveToPosition: return "moved";
+            case ContentOperation.Copy: case ContentOperation.CopyToPosition: return "copied";
             case ContentOperation.AddVersion: return "added";
             case ContentOperation.RemoveVersion: return "removed";
             case ContentOperation.ChangeType: return "changed";
-            case ContentOperation.BookPublish: return "booked or cancelled";
+            case ContentOperation.SchedulePublication: return "booked or cancelled";
             // Operations not listed here are reported with the generic participle "written".
             default: return "written";
         }
@@ -404,13 +404,13 @@ public sealed partial class ContractEditDispatcher
             && operation.ExpectedRevision == null
             && ((operation is MoveItemsOperation
                     && ContractHistory.IsMultiReceiptRow(operation)
-                    && operation.ContractHistory.Operation == ContentOperation.MoveItems.ToString())
+                    && operation.ContractHistory.Operation == ContentOperation.Move.ToString())
                 || ((operation is RenameItemOperation || operation is RenameComponentOperation)
                     && !ContractHistory.IsMultiReceiptRow(operation)
-                    && operation.ContractHistory.Operation == ContentOperation.RenameItem.ToString())
+                    && operation.ContractHistory.Operation == ContentOperation.Rename.ToString())
                 || (operation is DeleteItemsOperation
                     && ContractHistory.IsMultiReceiptRow(operation)
-                    && operation.ContractHistory.Operation == ContentOperation.DeleteItems.ToString()));
+                    && operation.ContractHistory.Operation == ContentOperation.Delete.ToString()));
     }
 
     /// <summary>
@@ -511,7 +511,7 @@ public sealed partial class ContractEditDispatcher
         return (operation is CopyItemsOperation copy
                 && copy.SourceCoordinate == null
                 && copy.TargetParentCoordinate == null
-                && string.Equals(operation.ContractHistory.Operation, ContentOperation.CopyItems.ToString(), System.StringComparison.Ordinal))
+                && string.Equals(operation.ContractHistory.Operation, ContentOperation.Copy.ToString(), System.StringComparison.Ordinal))
             || IsPositionedCloneRow(operation);
     }
 

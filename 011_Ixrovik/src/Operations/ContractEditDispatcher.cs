@@ -121,7 +121,7 @@ public sealed partial class ContractEditDispatcher
         // keeps just that one for a move, so named is not null here when the move list is
         // non-empty.
         var malformed = ConcurrentCompositionEdit.Malformed(writerBase, named,
-            member == ContentOperation.MoveComponent ? named![0] : null);
+            member == ContentOperation.CompositionMove ? named![0] : null);
         if (malformed != null)
             return ComposedUnderRule.Refused(malformed);
 
@@ -141,11 +141,11 @@ public sealed partial class ContractEditDispatcher
             var read = CompositionRead.Of(view);
             IReadOnlyList<string>? removing = null;
             CompositionVerdict verdict;
-            if (member == ContentOperation.RemoveComponents)
+            if (member == ContentOperation.CompositionRemove)
             {
                 var removal = ConcurrentCompositionEdit.JudgeRemove(read, named, writerBase);
                 if (removal.Refused)
-                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale, removal.Refusal);
+                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, removal.Refusal);
                 // Everything the writer asked to remove is already gone from the current read, so
                 // nothing is written and the caller completes with the current revision.
                 if (removal.NothingLeft)
@@ -165,7 +165,7 @@ public sealed partial class ContractEditDispatcher
                 // paste does not leave orphan components behind.
                 if (made != null)
                     return await made.RemoveThenRefuseAsync(backend, view, verdict.Refusal).ConfigureAwait(false);
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale, verdict.Refusal);
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, verdict.Refusal);
             }
 
             var outcome = await Dispatch(backend.Composition, member, operation, view.Reference, view.Revision,
@@ -201,7 +201,7 @@ public sealed partial class ContractEditDispatcher
                     "before you remove it.");
             }
 
-            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Stale })
+            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Changed })
             {
                 // A rejected write after content was made still reports the made content, so the
                 // caller can see what exists.
@@ -221,7 +221,7 @@ public sealed partial class ContractEditDispatcher
             {
                 if (made != null)
                     return made.Stopped(view.Reference);
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale,
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed,
                     "The page kept changing while your change was being saved, so it was not saved. Try again in a moment.");
             }
         }
@@ -248,17 +248,17 @@ public sealed partial class ContractEditDispatcher
 
             var duplicateRefusal = ConcurrentCompositionEdit.JudgeDuplicate(CompositionRead.Of(view), source, writerBase);
             if (duplicateRefusal != null)
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale, duplicateRefusal);
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, duplicateRefusal);
 
             var outcome = await duplication.DuplicateAsync(
                 new ComponentDuplication(view.Reference, view.Revision, source, view.Layer),
                 CancellationToken.None).ConfigureAwait(false);
             writes++;
-            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Stale })
+            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Changed })
                 return ComposedUnderRule.Written(outcome, view.Reference, view.Revision, null);
         } while (writes < 3);
 
-        throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale,
+        throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed,
             "The page kept changing while your change was being saved, so it was not saved. Try again in a moment.");
     }
 
@@ -296,14 +296,14 @@ public sealed partial class ContractEditDispatcher
     {
         switch (member)
         {
-            case ContentOperation.MoveComponent:
+            case ContentOperation.CompositionMove:
                 var move = (MoveComponentsOperation)operation;
                 return ConcurrentCompositionEdit.NoteMove(read, named![0],
                     read.SlotKey(move.PlaceholderKey) ?? move.PlaceholderKey, writerBase.After);
-            case ContentOperation.RemoveComponents:
+            case ContentOperation.CompositionRemove:
                 return ConcurrentCompositionEdit.NoteRemove(read, removed!.ToList(),
                     id => ConcurrentCompositionEdit.ContentRevisionOf(writerBase, id));
-            case ContentOperation.PasteComponents:
+            case ContentOperation.CompositionPaste:
                 return null;
             default:
                 var add = (AddComponentOperation)operation;
@@ -330,8 +330,8 @@ public sealed partial class ContractEditDispatcher
 
     static IReadOnlyList<string>? NamedComponents(ContentOperation member, EditOperation operation) => member switch
     {
-        ContentOperation.RemoveComponents => ((RemoveComponentsOperation)operation).ComponentIds?.ToList(),
-        ContentOperation.MoveComponent => ((MoveComponentsOperation)operation).ComponentIds?.Take(1).ToList(),
+        ContentOperation.CompositionRemove => ((RemoveComponentsOperation)operation).ComponentIds?.ToList(),
+        ContentOperation.CompositionMove => ((MoveComponentsOperation)operation).ComponentIds?.Take(1).ToList(),
         _ => null,
     };
 
@@ -340,10 +340,10 @@ public sealed partial class ContractEditDispatcher
     {
         switch (member)
         {
-            case ContentOperation.MoveComponent:
+            case ContentOperation.CompositionMove:
                 var move = (MoveComponentsOperation)operation;
                 return ConcurrentCompositionEdit.JudgeMove(read, named![0], move.PlaceholderKey, writerBase);
-            case ContentOperation.PasteComponents:
+            case ContentOperation.CompositionPaste:
                 return ConcurrentCompositionEdit.JudgeAdd(read, ((PasteComponentsOperation)operation).PlaceholderKey,
                     writerBase, "nothing was pasted");
             default:
@@ -428,7 +428,7 @@ public sealed partial class ContractEditDispatcher
             var read = CompositionRead.Of(view);
             var verdict = ConcurrentCompositionEdit.JudgeHistory(read, note, undo, consent);
             if (verdict.Refused)
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale, verdict.Refusal);
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, verdict.Refusal);
             // An undo or redo that would discard others' changes needs the person's consent. The
             // exception carries the discards so they can be asked about.
             if (verdict.NeedsConfirmation)
@@ -449,7 +449,7 @@ public sealed partial class ContractEditDispatcher
                         .ToList(),
                     note, undo);
 
-            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Stale })
+            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Changed })
             {
                 if (outcome is MutationOutcome.Succeeded succeeded)
                 {
@@ -462,7 +462,7 @@ public sealed partial class ContractEditDispatcher
             }
         } while (writes < 3);
 
-        throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale,
+        throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed,
             ConcurrentCompositionEdit.HistoryKeptChangingRefusal(undo));
     }
 
@@ -503,7 +503,7 @@ public sealed partial class ContractEditDispatcher
             case EditFieldOperation field:
                 if (string.IsNullOrWhiteSpace(field.FieldName) && field.FieldId == Guid.Empty)
                     return null;
-                if (receipt.Operation != ContentOperation.SaveField && receipt.Operation != ContentOperation.ResetField)
+                if (receipt.Operation != ContentOperation.Save && receipt.Operation != ContentOperation.Save)
                     return null;
                 // Undo writes the old value over the new, and redo writes the new over the old.
                 // The field-value hash lets the row detect a later edit.
@@ -569,15 +569,15 @@ public sealed partial class ContractEditDispatcher
             var itemName = LabelOf(backend, view) ?? view.ItemName;
             var rowRefusal = row.RefusalOn(view, itemName);
             if (rowRefusal != null)
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale, rowRefusal);
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, rowRefusal);
 
             var outcome = await backend.Undo.ReplayAsync(FencedOn(fenced, view.Revision), CancellationToken.None)
                 .ConfigureAwait(false);
             replays++;
-            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Stale } again)
+            if (outcome is not MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.Changed } again)
                 return JudgedReplay.Replayed(outcome, view.Revision);
             if (replays >= 3)
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Stale, row.KeptChanging(itemName));
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, row.KeptChanging(itemName));
             conflict = again;
         }
     }

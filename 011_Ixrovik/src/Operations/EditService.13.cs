@@ -120,7 +120,7 @@ public partial class EditService
         var workflows = _extensions?.Of<IWorkflowCommandsExtension>(storeId);
         if (workflows == null)
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.UnpublishablePliant,
+                ContentOperationRefusalReason.PublishingUnavailable,
                 WorkflowCommandsUnavailable(storeId));
         var reference = ContractRefOf(storeId, itemId, locale, version);
         if (reference == null)
@@ -360,7 +360,7 @@ public partial class EditService
             || prior.Undone)
         {
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.IncompatibleTransactionPlan,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 "This history identity already belongs to a different, unavailable, or undone creation request.");
         }
     }

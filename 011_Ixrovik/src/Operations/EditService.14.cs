@@ -40,13 +40,13 @@ public partial class EditService
     /// <summary>Unlocks an exact item through its own backend's item locking: the store names whether it could unlock, and
     /// this returns that answer.</summary>
     public ItemLockAnswer UnlockItem(ItemDescriptor itemDescriptor) =>
-        LockOrUnlock(itemDescriptor, ContentOperation.UnlockItem);
+        LockOrUnlock(itemDescriptor, ContentOperation.Unlock);
 
     private ItemLockAnswer LockOrUnlock(ItemDescriptor itemDescriptor, ContentOperation operation)
     {
         // The verb for the answer texts; every branch below that returns false says nothing was
         // locked or unlocked.
-        var nouns = operation == ContentOperation.LockItem ? "locked" : "unlocked";
+        var nouns = operation == ContentOperation.Lock ? "locked" : "unlocked";
         var item = this.GetContentItem(itemDescriptor);
         if (item == null)
         {
@@ -89,7 +89,7 @@ public partial class EditService
 
         // No cancellation token is passed: once the call starts it runs to the store's answer.
         var cancellation = default(CancellationToken);
-        var work = (operation == ContentOperation.LockItem
+        var work = (operation == ContentOperation.Lock
                 ? backend.Mutations.LockAsync(exact, cancellation)
                 : backend.Mutations.UnlockAsync(exact, cancellation)).ConfigureAwait(false);
         // This blocks on the store's lock or unlock call. ConfigureAwait(false) keeps the
@@ -105,8 +105,8 @@ public partial class EditService
             case MutationOutcome.Rejected rejected:
                 // only an unlock refused by the item's effective access suppresses local rights
                 return new ItemLockAnswer(false, rejected.Message,
-                    SuppressesLocalRights: operation == ContentOperation.UnlockItem
-                                           && rejected.Kind == MutationOutcome.RejectionKind.DeniedByEffectiveAccess);
+                    suppressesLocalRights: operation == ContentOperation.Unlock
+                                           && rejected.Kind == MutationOutcome.RejectionKind.Authorization);
         }
 
         // Any other outcome: the store's answer may have been lost, so the item's state is uncertain.
@@ -718,7 +718,7 @@ public partial class EditService
         }
 
         var backend = this.OwnBackendOf(storeId);
-        if (backend?.Media == null || !backend.Capabilities.Supports(ContentOperation.DeleteMedium))
+        if (backend?.Media == null || !backend.Capabilities.Supports(ContentOperation.MediaDelete))
         {
             return (null, $"The store '{storeId}' does not delete media; nothing was deleted.");
         }

@@ -80,7 +80,7 @@ namespace Ixrovik.Operations
             var atomicWriter = provider as IComponentDatasourceCreateProvider;
             if (atomicWriter is null)
             {
-                throw new ContentOperationRefusedException(ContentOperationRefusalReason.UnsupportedVerb, "This component provider has no receipt-backed layout and datasource creation route.");
+                throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, "This component provider has no receipt-backed layout and datasource creation route.");
             }
             var layoutStore = _contentStores?.Find(pageCoordinate.Item.StoreId);
             // An unversioned store must match what the creation intent declares; a mismatch is

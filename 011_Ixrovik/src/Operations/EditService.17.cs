@@ -276,7 +276,7 @@ namespace Ixrovik.Operations
                 // Paste is refused on stores that provide their own component duplication
                 // extension.
                 if (operation is PasteComponentsOperation && (_extensions ?? new CatalogContentExtensions(_contentStores)).Of<IComponentDuplicationExtension>(coordinate.Item.StoreId) != null)
-                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.Refused, PasteOnContentCopyingStoreReason);
+                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, PasteOnContentCopyingStoreReason);
                 var layer = await UnderCapturedSubject(subject, () => provider.ReadComponentLayerAsync(coordinate, kind, subject));
                 if (layer?.Snapshot == null) throw new ContentWriteUnavailableException("The paired layout for this page is unavailable.");
                 if (!layer.Snapshot.CanWrite) throw new ContentReadOnlyException(layer.Snapshot.ReadOnlyReason);
@@ -299,14 +299,14 @@ namespace Ixrovik.Operations
                     {
                         RequireWellFormed(insertBase, dup.SourceComponentIds);
                         var refusal = ConcurrentCompositionEdit.JudgeDuplicate(read, dup.SourceComponentIds[0], insertBase);
-                        if (refusal != null) throw new ContentRevisionConflictException(diagnostic: refusal);
+                        if (refusal != null) throw new ContentRevisionConflictException(explanation: refusal);
                     }
                     else
                     {
                         var paste = (PasteComponentsOperation)operation;
                         RequireWellFormed(insertBase);
                         var verdict = ConcurrentCompositionEdit.JudgeAdd(read, paste.PlaceholderKey, insertBase, "nothing was pasted");
-                        if (verdict.Refused) throw new ContentRevisionConflictException(diagnostic: verdict.Refusal);
+                        if (verdict.Refused) throw new ContentRevisionConflictException(explanation: verdict.Refusal);
                         // The paste position comes from the verdict and overrides the requested
                         // index.
                         paste.PlaceholderIndex = verdict.Position;
@@ -344,7 +344,7 @@ namespace Ixrovik.Operations
             {
                 var remove = (RemoveComponentsOperation)operation;
                 if (remove.DeleteSharedDatasources)
-                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.Refused, "Global shared datasource deletion is not supported by revision-checked component removal.");
+                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, "Global shared datasource deletion is not supported by revision-checked component removal.");
                 if (remove.ComponentIds == null || remove.ComponentIds.Count == 0)
                     throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, "At least one component id is required.");
                 if (remove.DatasourceDeletes?.Count > 0)

@@ -146,7 +146,7 @@ namespace Ixrovik.Operations {
                     throw new ContentWriteUnavailableException("The paired layout resolved to a different coordinate.");
                 var judged = judge(UnderCapturedSubject(subject, () => PairedRead(layer, components)));
                 if (judged.Refused)
-                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.PageChanged, judged.Refusal);
+                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, judged.Refusal);
                 writes++;
                 // The fence is set before writing, so the caller can see which revision the
                 // attempt was fenced on even when the write throws.
@@ -157,15 +157,15 @@ namespace Ixrovik.Operations {
                     return await write(layer.Snapshot.Revision, judged.Position);
                 }
                 // A component being removed changed since it was read: nothing is removed.
-                catch (ContentRevisionConflictException conflict) when (conflict.Kind == ContentRevisionConflictKind.ValueChanged) {
-                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ValueChanged,
+                catch (ContentRevisionConflictException conflict) when (conflict.Kind == ContentRevisionConflictKind.ContentChanged) {
+                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ContentChanged,
                         "A component you removed was changed by someone else after you read it, and removing it would delete that change, so nothing was removed. Read the page again to see the change before you remove it.");
                 } catch (ContentRevisionConflictException conflict) when (rejudge
-                    && conflict.Kind == ContentRevisionConflictKind.PageChanged) {
+                    && conflict.Kind == ContentRevisionConflictKind.Changed) {
                     // Under three writes the loop reads the page again and judges afresh. With
                     // writes at 3, the third conflict stops it.
                     if (writes >= 3)
-                        throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.PageChanged,
+                        throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed,
                             "The page kept changing while your change was being saved, so it was not saved. Try again in a moment.");
                 }
             }
@@ -238,7 +238,7 @@ namespace Ixrovik.Operations {
         private static void RequireWellFormed(CompositionBase writerBase, IReadOnlyCollection<string> named, string? movedId = null) {
             var refusal = ConcurrentCompositionEdit.Malformed(writerBase, named, movedId);
             if (refusal != null)
-                throw new ContentOperationRefusedException(ContentOperationRefusalReason.AtomicOperationRequired, refusal);
+                throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, refusal);
         }
 
         // Only a plain add, a move, or a remove without datasource deletions is replayed
@@ -271,7 +271,7 @@ namespace Ixrovik.Operations {
                 }
                 // The page changed since the operation was written: the replay reads and
                 // judges again, counting this attempt as one write.
-                catch (ContentRevisionConflictException stale) when (stale.Kind == ContentRevisionConflictKind.PageChanged) { writes = 1; }
+                catch (ContentRevisionConflictException stale) when (stale.Kind == ContentRevisionConflictKind.Changed) { writes = 1; }
             }
             ContentConditionalWriteReceipt? receipt;
             if (restored == null) {
@@ -331,7 +331,7 @@ namespace Ixrovik.Operations {
                 var read = UnderCapturedSubject(subject, () => PairedRead(layer, components));
                 var verdict = ConcurrentCompositionEdit.JudgeHistory(read, note, undo, consent);
                 if (verdict.Refused)
-                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.PageChanged, verdict.Refusal);
+                    throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed, verdict.Refusal);
                 // Confirmation is asked for before anything is written, so discarding other
                 // people's changes is never done silently.
                 if (verdict.NeedsConfirmation) throw CompositionUndoConfirmation.Answer(verdict.Discards!, note, undo);
@@ -346,7 +346,7 @@ namespace Ixrovik.Operations {
                     // it as it was.
                     ConcurrentCompositionEdit.NoteDirectionWritten(note, read, verdict, undo);
                     return (restored, revision);
-                } catch (ContentRevisionConflictException conflict) when (conflict.Kind == ContentRevisionConflictKind.ValueChanged) {
+                } catch (ContentRevisionConflictException conflict) when (conflict.Kind == ContentRevisionConflictKind.ContentChanged) {
                     // A value changed under the write: confirmation is asked for the discards
                     // plus each removed component with a recorded content revision that the
                     // consent does not already cover.
@@ -355,11 +355,11 @@ namespace Ixrovik.Operations {
                         .Where(id => !string.IsNullOrWhiteSpace(note.Steps.FirstOrDefault(step => CompositionRead.SameComponent(step.Id, id))?.ContentRevision))
                         .Select(id => new DiscardedChange(DiscardedChangeKind.Content, id, null))).ToList();
                     throw CompositionUndoConfirmation.Answer(shown, note, undo);
-                } catch (ContentRevisionConflictException conflict) when (conflict.Kind == ContentRevisionConflictKind.PageChanged) {
+                } catch (ContentRevisionConflictException conflict) when (conflict.Kind == ContentRevisionConflictKind.Changed) {
                     // The writes count carries over from the undo's failed restore attempt, so the
                     // limit covers both paths together.
                     if (writes >= 3)
-                        throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.PageChanged,
+                        throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.Changed,
                             ConcurrentCompositionEdit.HistoryKeptChangingRefusal(undo));
                 }
             }

@@ -224,7 +224,7 @@ public partial class EditService
                     && DatasourceDeleteInputsEqual(removeComponents.DatasourceDeletes, replayedRemove.DatasourceDeletes));
         if (!sameTarget)
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.RevisionConflict,
+                ContentOperationRefusalReason.StaleRevision,
                 "This operation identity already belongs to a different edit target or request.");
     }
 
@@ -263,7 +263,7 @@ public partial class EditService
                 throw new ContentWriteUnavailableException("The qualified move's target parent coordinate does not agree with its target parent identity.");
             if (!string.Equals(captured.Item.StoreId, coordinate.Item.StoreId, StringComparison.Ordinal))
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.RevisionConflict,
+                    ContentOperationRefusalReason.StaleRevision,
                     "Move across content stores is not supported.");
             if (!undo) return captured;
         }

@@ -328,13 +328,13 @@ namespace Ixrovik.Operations {
                     var copyError = await ExecuteCopyItemsOperationAsync(copyItemsOperation, isRedo);
                     // Handled means the copy produced a result; Error may be null on success, and
                     // null ends execution here.
-                    if (copyError.Handled) return copyError.Error;
+                    if (copyError.success) return copyError.message;
                     break;
                 }
 
                 case CloneItemsOperation cloneItemsOperation: {
                     var cloneError = await ExecuteCloneItemsOperationAsync(cloneItemsOperation, isRedo);
-                    if (cloneError.Handled) return cloneError.Error;
+                    if (cloneError.success) return cloneError.message;
                     break;
                 }
 

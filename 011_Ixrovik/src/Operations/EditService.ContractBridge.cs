@@ -484,7 +484,7 @@ namespace Ixrovik.Operations
             if (string.IsNullOrWhiteSpace(storeId) || _contentStores == null) return null;
             var declaration = _contentStores.GetCapability<IContentBackendDeclaration>(storeId);
             if (declaration == null ||
-                !declaration.Capabilities.Supports(ContentOperation.CreatedGraphUndo)) return null;
+                !declaration.Capabilities.Supports(ContentOperation.UndoCreatedGraph)) return null;
             return _contentStores.GetCapability<IContentUndo>(storeId);
         }
 

@@ -502,7 +502,7 @@ public partial class EditService
           : OwnBackendOf(store);
       if (registered?.Media is null ||
           !registered.Capabilities.Supports(
-              ContentOperation.Media))
+              ContentOperation.MediaUpload))
       {
         return false;
       }

@@ -11,14 +11,16 @@ namespace Ixrovik.Operations
         internal ItemLockAnswer(
             bool done,
             string refusal,
-            IReadOnlyList<string> warnings,
-            bool notHeld = false)
+            IReadOnlyList<string> warnings = null,
+            bool notHeld = false,
+            bool suppressesLocalRights = false)
         {
             Done = done;
             Refusal = refusal;
             // Warnings are never null, so callers can enumerate them without a check.
             Warnings = warnings ?? Array.Empty<string>();
             NotHeld = notHeld;
+            SuppressesLocalRights = suppressesLocalRights;
         }
 
         /// <summary>The lock request completed.</summary>
@@ -32,5 +34,8 @@ namespace Ixrovik.Operations
 
         /// <summary>The unlock found no lock to remove.</summary>
         public bool NotHeld { get; }
+
+        /// <summary>The store refused an unlock by the item's effective access, so local rights do not apply.</summary>
+        public bool SuppressesLocalRights { get; }
     }
 }

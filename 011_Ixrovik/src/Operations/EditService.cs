@@ -164,7 +164,7 @@ namespace Ixrovik.Operations
         /// Whether creates into <paramref name="storeId"/> are delegated through the contract
         /// dispatcher and a branch expansion may travel that route; false keeps the native
         /// expansion, so an unconfigured store loses nothing. A store whose own backend gives
-        /// no <see cref="ContentOperation.CreateBranch"/> is left on its native expansion too,
+        /// no <see cref="ContentOperation.CreateFromBranch"/> is left on its native expansion too,
         /// so the label can never claim a capability the store did not itself name.
         /// </summary>
         private bool QualifiesBranchCreate(string storeId)
@@ -180,7 +180,7 @@ namespace Ixrovik.Operations
             // CreateBranch among its capabilities. A backend with mutations but without that
             // capability stays native.
             return owner?.Mutations != null
-                && owner.Capabilities.Supports(ContentOperation.CreateBranch);
+                && owner.Capabilities.Supports(ContentOperation.CreateFromBranch);
         }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace Ixrovik.Operations
             if (!(provider is Ixrovik.ComponentProviders.IComponentDatasourceAddUndoProvider compound))
             {
                 throw new Ixrovik.Content.ContentOperationRefusedException(
-                    Ixrovik.Content.ContentOperationRefusalReason.Unsupported,
+                    Ixrovik.Content.ContentOperationRefusalReason.ProviderUnsupported,
                     "This component provider cannot undo the acknowledged datasource add under its receipt guarantee");
             }
 
@@ -398,7 +398,7 @@ namespace Ixrovik.Operations
                     request.PageCoordinate,
                     "undo-component-datasource-add",
                     incomplete.Evidence.PageReceipt?.Revision,
-                    afterPossibleMutation: true,
+                    outcomeUnknown: true,
                     incomplete);
             }
             catch (Exception ex) when (
@@ -412,7 +412,7 @@ namespace Ixrovik.Operations
                     request.PageCoordinate,
                     "undo-component-datasource-add",
                     null,
-                    afterPossibleMutation: true,
+                    outcomeUnknown: true,
                     ex);
             }
         }

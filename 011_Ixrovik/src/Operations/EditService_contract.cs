@@ -122,14 +122,14 @@ namespace Ixrovik.Operations
 			}
 
 			var backend = OwnBackendOf(upload.StoreId);
-			if (backend?.Media == null || !backend.Capabilities.Supports(ContentOperation.ContentMediaUpload))
+			if (backend?.Media == null || !backend.Capabilities.Supports(ContentOperation.MediaUpload))
 			{
 				return (true, $"The store '{upload.StoreId}' takes no upload; nothing was made.");
 			}
 
 			// A store with folders takes the medium into the named folder; a
 			// store without folders takes it by store and locale.
-			var hasFolders = backend.Capabilities.Supports(ContentOperation.ContentCreateFolder);
+			var hasFolders = backend.Capabilities.Supports(ContentOperation.MediaFolders);
 			// A folder store needs a real folder: a missing FolderId and Guid.Empty are refused
 			// alike.
 			if (hasFolders && upload.FolderId.GetValueOrDefault() == Guid.Empty)

@@ -123,7 +123,7 @@ public class EventBroadcaster : IDisposable
         _stores = stores ?? ServiceLocator.ServiceProvider?.GetService<IContentStores>();
         // The agent settings adapter exists only for the contract-store backend, or when no
         // backend state is given. Otherwise the adapter calls in the handlers are skipped.
-        if( settingsBackendState == null || settingsBackendState.Kind == SettingsBackendKind.ContractStore )
+        if( settingsBackendState == null || settingsBackendState.Kind == SettingsBackendKind.Items )
         {
             Action<string, AgentSettingsChangedEvent> broadcast = ( messageType, payload ) =>
             {
@@ -672,7 +672,7 @@ public class EventBroadcaster : IDisposable
                 Websockets.BroadcastDataFreeInvalidationToEveryone( "agent-profiles-changed" );
             }
 
-            if( contentEvent.Origin == ContentEventOrigin.SourceOperation && item != null && contentEvent.FieldChanges != null )
+            if( contentEvent.Origin == ContentEventOrigin.User && item != null && contentEvent.FieldChanges != null )
             {
                 var main = MainRowOf( item );
 
@@ -763,7 +763,7 @@ public class EventBroadcaster : IDisposable
             // (or the save carried no field list at all).
             if( contentEvent.FieldChanges == null || changedContentFieldIds.Count > 0 )
             {
-                DebouncedNotifyItemChanged( descriptor, changedContentFieldIds, sendNotifications: contentEvent.Origin == ContentEventOrigin.SourceOperation );
+                DebouncedNotifyItemChanged( descriptor, changedContentFieldIds, sendNotifications: contentEvent.Origin == ContentEventOrigin.User );
             }
 
             if( sortOrderChanged )
@@ -771,7 +771,7 @@ public class EventBroadcaster : IDisposable
                 DebouncedNotifyItemChanged(
                     RelatedItem( contentEvent, contentEvent.ParentId ),
                     childrenChanged: true,
-                    sendNotifications: contentEvent.Origin == ContentEventOrigin.SourceOperation );
+                    sendNotifications: contentEvent.Origin == ContentEventOrigin.User );
             }
         }
         catch( Exception ex )
@@ -794,9 +794,9 @@ public class EventBroadcaster : IDisposable
             InvalidateAgentCatalogIfRelevant( contentEvent );
 
             // The row is committed - resolve once for the edit-operation log.
-            var item = contentEvent.Origin == ContentEventOrigin.SourceOperation && ShouldTrackEditOperations() ? ResolveItem( contentEvent ) : null;
+            var item = contentEvent.Origin == ContentEventOrigin.User && ShouldTrackEditOperations() ? ResolveItem( contentEvent ) : null;
 
-            if( contentEvent.Origin == ContentEventOrigin.SourceOperation && item != null )
+            if( contentEvent.Origin == ContentEventOrigin.User && item != null )
             {
                 if( ShouldTrackEditOperations() )
                 {
@@ -831,7 +831,7 @@ public class EventBroadcaster : IDisposable
                 DebouncedNotifyItemChanged(
                     RelatedItem( contentEvent, contentEvent.ParentId ),
                     childrenChanged: true,
-                    sendNotifications: contentEvent.Origin == ContentEventOrigin.SourceOperation );
+                    sendNotifications: contentEvent.Origin == ContentEventOrigin.User );
             }
         }
         catch( Exception ex )
@@ -873,7 +873,7 @@ public class EventBroadcaster : IDisposable
             _agentSettingsEvents?.OnMoved( contentEvent );
             InvalidateAgentCatalogIfRelevant( contentEvent );
 
-            if( contentEvent.Origin == ContentEventOrigin.SourceOperation && item != null )
+            if( contentEvent.Origin == ContentEventOrigin.User && item != null )
             {
                 if( ShouldTrackEditOperations() )
                 {
@@ -904,11 +904,11 @@ public class EventBroadcaster : IDisposable
             DebouncedNotifyItemChanged(
                 RelatedItem( contentEvent, contentEvent.ParentId ),
                 childrenChanged: true,
-                sendNotifications: contentEvent.Origin == ContentEventOrigin.SourceOperation );
+                sendNotifications: contentEvent.Origin == ContentEventOrigin.User );
             DebouncedNotifyItemChanged(
                 RelatedItem( contentEvent, contentEvent.OldParentId ),
                 childrenChanged: true,
-                sendNotifications: contentEvent.Origin == ContentEventOrigin.SourceOperation );
+                sendNotifications: contentEvent.Origin == ContentEventOrigin.User );
         }
         catch( Exception ex )
         {
@@ -1027,7 +1027,7 @@ public class EventBroadcaster : IDisposable
             _agentSettingsEvents?.OnDeleted( contentEvent );
             InvalidateAgentCatalogIfRelevant( contentEvent );
 
-            if( contentEvent.Origin == ContentEventOrigin.SourceOperation && ShouldTrackEditOperations() )
+            if( contentEvent.Origin == ContentEventOrigin.User && ShouldTrackEditOperations() )
             {
                 TryStoreOperation(
                     new DeleteItemsOperation
@@ -1050,7 +1050,7 @@ public class EventBroadcaster : IDisposable
             NotifyItemDeleted( deletedItem, contentEvent.ParentId, contentEvent.DatabaseName );
 
             // Remove notification subscriptions for the deleted subtree.
-            if( contentEvent.Origin == ContentEventOrigin.SourceOperation && _subscriptionStore != null )
+            if( contentEvent.Origin == ContentEventOrigin.User && _subscriptionStore != null )
             {
                 // A delete without subtree ids still cleans up subscriptions for the item itself.
                 var affectedIds = ( contentEvent.SubtreeIds.Count > 0
@@ -1090,7 +1090,7 @@ public class EventBroadcaster : IDisposable
         // An already-deleted row falls back to the event's own identity.
         var versionItem = ResolveItem( contentEvent );
 
-        if( contentEvent.Origin == ContentEventOrigin.SourceOperation && ShouldTrackEditOperations() )
+        if( contentEvent.Origin == ContentEventOrigin.User && ShouldTrackEditOperations() )
         {
             TryStoreOperation(
                 new RemoveVersionOperation
@@ -1110,7 +1110,7 @@ public class EventBroadcaster : IDisposable
                 }, contentEvent.Path ?? contentEvent.ItemId.ToString() );
         }
 
-        DebouncedNotifyItemChanged( ToDescriptor( contentEvent, versionItem ), versionsChanged: true, versionAction: "removed", sendNotifications: contentEvent.Origin == ContentEventOrigin.SourceOperation );
+        DebouncedNotifyItemChanged( ToDescriptor( contentEvent, versionItem ), versionsChanged: true, versionAction: "removed", sendNotifications: contentEvent.Origin == ContentEventOrigin.User );
     }
 
     private void OnContentItemVersionAdded( ContentItemVersionAddedEvent contentEvent )
@@ -1123,7 +1123,7 @@ public class EventBroadcaster : IDisposable
         var item = ResolveItem( contentEvent );
         var itemDescriptor = ToDescriptor( contentEvent, item );
 
-        if( contentEvent.Origin == ContentEventOrigin.SourceOperation && ShouldTrackEditOperations() )
+        if( contentEvent.Origin == ContentEventOrigin.User && ShouldTrackEditOperations() )
         {
             TryStoreOperation(
                 new AddVersionOperation
@@ -1249,7 +1249,7 @@ public class EventBroadcaster : IDisposable
                         new ItemChangedNotificationContext { ContextStoreId = item.StoreId, ItemId = item.Id.ToString(), ItemPath = item.Path, Language = language },
                         AmbientAccounts.DescribeAmbient()?.Name,
                         priority: "low",
-                        notificationId: $"item-changed:{item.Id}:{language}" );
+                        deduplicationKey: $"item-changed:{item.Id}:{language}" );
                 }
             }
             else if( _notificationService != null && personReads )
@@ -1268,7 +1268,7 @@ public class EventBroadcaster : IDisposable
                         new ItemChangedNotificationContext { ContextStoreId = itemDescriptor.Database, ItemId = itemId.ToString(), Language = language },
                         AmbientAccounts.DescribeAmbient()?.Name,
                         priority: "low",
-                        notificationId: $"item-changed:{itemId}:{language}" );
+                        deduplicationKey: $"item-changed:{itemId}:{language}" );
                 }
             }
         }
@@ -1565,7 +1565,7 @@ public class EventBroadcaster : IDisposable
     {
         switch( reason )
         {
-            case StoreInvalidationReason.HistoryLostCallerCommit: return "history-lost";
+            case StoreInvalidationReason.HistoryLost: return "history-lost";
             case StoreInvalidationReason.Restored: return "restored";
             case StoreInvalidationReason.Repointed: return "repointed";
             default: return "requested";

@@ -429,7 +429,7 @@ public class ItemYamlSerializer
                 + "items back from YAML; nothing was imported.";
         }
 
-        if (!backend.Capabilities.Supports(ContentOperation.ImportItems))
+        if (!backend.Capabilities.Supports(ContentOperation.Import))
         {
             return "The content store " + storeId + " does not take items back "
                 + "from YAML: its items are made by its own creation route, never from an export. "
@@ -747,7 +747,7 @@ public class ItemYamlSerializer
             case MutationOutcome.Rejected rejected:
                 // Only an invalid request is reported as read only. Every other rejection is a
                 // plain write failure.
-                if (rejected.Kind == MutationOutcome.RejectionKind.InvalidRequest)
+                if (rejected.Kind == MutationOutcome.RejectionKind.Validation)
                 {
                     throw new ContentReadOnlyException(rejected.Message);
                 }
