@@ -226,7 +226,7 @@ namespace Ixrovik.ComponentConversion
         }
 
         // Whether a component type is among the insert options for a placeholder; no options allow any type.
-        public static bool IsAllowedIn(IComponentsProvider provider, string placeholderKey, Guid typeId, LayoutMode mode = LayoutMode.Initial)
+        public static bool IsAllowedIn(IComponentsProvider provider, string placeholderKey, Guid typeId, LayoutMode mode = LayoutMode.Final)
         {
             try
             {

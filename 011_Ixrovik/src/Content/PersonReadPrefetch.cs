@@ -197,7 +197,7 @@ public static class PersonReadPrefetch
 			if (reference != null && reference.ItemId != Guid.Empty)
 				names.Add(new ContentPrefetchName(reference.ItemId, reference.StoreId, reference.NativeId,
 					ContentLookupLocales.IsAsStored(reference) ? null : reference.Locale,
-					ContentPrefetchCoverage.Required));
+					ContentPrefetchCoverage.Full));
 		return names;
 	}
 }

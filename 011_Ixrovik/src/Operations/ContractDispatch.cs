@@ -384,7 +384,7 @@ public static class ContractEditingRoute
     public static EditingRouteDecision Decide(
         ContentBackend? backend,
         ContentOperation operation,
-        IEnumerable<ContentFieldKind> fieldKinds)
+        IEnumerable<ContentFieldKind> fieldKinds = null)
     {
         // The checks run in order and the first miss decides, so the reason recorded is the
         // earliest one that failed.

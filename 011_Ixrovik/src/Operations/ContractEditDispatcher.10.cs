@@ -217,7 +217,7 @@ public sealed partial class ContractEditDispatcher
         {
             return (null, parentView.refusal);
         }
-        var backend = parentView.refusal;
+        var backend = parentView.backend;
         var references = new List<ContentRef>();
         var names = new List<string>();
         foreach (var item in items)
@@ -240,7 +240,7 @@ public sealed partial class ContractEditDispatcher
                 ?? item.Item.ItemId.ToString("B"));
         }
         return (new ContractMultiPlacementPlan(
-            backend, parentView.refusal, references,
+            backend, parentView.reference, references,
             items.Select(_ => true).ToList(), names, -1), null);
     }
     /// <summary>

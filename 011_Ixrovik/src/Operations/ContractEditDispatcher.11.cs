@@ -73,7 +73,7 @@ public sealed partial class ContractEditDispatcher
 			if (outcome is MutationOutcome.Succeeded applied)
 			{
 				reversals.Add(applied.Receipt);
-				_changes?.Notify(new ChangeNotice(touched, ContentChangeKind.Changed, backend.BackendId));
+				_changes?.Notify(new ChangeNotice(touched, ContentChangeKind.Saved, backend.BackendId));
 				continue;
 			}
 			// A conflict becomes a reload error only while nothing has been written. After the
@@ -271,7 +271,7 @@ public sealed partial class ContractEditDispatcher
 		if (outcome is MutationOutcome.Succeeded done)
 		{
 			receipts.Add(done.Receipt);
-			_changes?.Notify(new ChangeNotice(done.Receipt.Touched[0], ContentChangeKind.Changed, backend.BackendId));
+			_changes?.Notify(new ChangeNotice(done.Receipt.Touched[0], ContentChangeKind.Saved, backend.BackendId));
 			return null;
 		}
 		// Partial and uncertain outcomes flag that the store may hold part of the write, so the
@@ -306,7 +306,7 @@ public sealed partial class ContractEditDispatcher
 		// Cancellation still propagates.
 		try { backend = _stores.Resolve(page); }
 		catch (Exception exception) when (exception is not OperationCanceledException) { backend = null; }
-		return backend is not null && ComposedStore.PageLayoutsOf(backend).GetValueOrDefault() == ContentPageLayouts.Owned
+		return backend is not null && ComposedStore.PageLayoutsOf(backend).GetValueOrDefault() == ContentPageLayouts.Composed
 			? ContentOperation.CompositionRemove
 			: null;
 	}

@@ -72,7 +72,7 @@ namespace Ixrovik.Operations {
                 // Each kept receipt is recorded on the replay chain with its own new revision.
                 // Touched[0] is always present because IsReplayable requires at least one touched
                 // item.
-                _chain.Record(receipt.Touched[0], receipt.NewRevision, reseed: null);
+                _chain.Record(receipt.Touched[0], receipt.NewRevision, restoredTo: null);
                 _changes?.Notify(new Ixrovik.Content.Contracts.ChangeNotice(receipt.Touched[0], Ixrovik.Content.Contracts.ContentChangeKind.ItemChanged, backendId));
             }
             // A blank title is replaced outright. Any other title keeps its wording and gets
@@ -142,7 +142,7 @@ namespace Ixrovik.Operations {
             // delete goes ahead unrefused.
             if (backend?.Composition == null || target == null) return null;
             // Only stores whose page layouts are component-composited are checked for placements.
-            if (Ixrovik.ComponentProviders.ComposedStore.PageLayoutsOf(backend) != Ixrovik.Content.Contracts.ContentPageLayouts.ComponentComposited) return null;
+            if (Ixrovik.ComponentProviders.ComposedStore.PageLayoutsOf(backend) != Ixrovik.Content.Contracts.ContentPageLayouts.Composed) return null;
 
             foreach (var page in await PlacingPageCandidatesAsync(backend, target).ConfigureAwait(false)) {
                 // A page being deleted in the same request will not be left linking nothing, so it

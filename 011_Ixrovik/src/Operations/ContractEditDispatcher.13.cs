@@ -239,7 +239,7 @@ public sealed partial class ContractEditDispatcher
             {
                 receipts.Add(succeeded.Receipt);
                 copies.Add(succeeded.Receipt.Touched[0].ItemId);
-                _changes?.Notify(new ChangeNotice(succeeded.Receipt.Touched[0], ContentChangeKind.Updated,
+                _changes?.Notify(new ChangeNotice(succeeded.Receipt.Touched[0], ContentChangeKind.Saved,
                     backend.BackendId));
                 continue;
             }
@@ -515,7 +515,7 @@ public sealed partial class ContractEditDispatcher
             if (outcome is MutationOutcome.Succeeded succeeded)
             {
                 receipts.Add(succeeded.Receipt);
-                _changes?.Notify(new ChangeNotice(succeeded.Receipt.Touched[0], ContentChangeKind.Updated,
+                _changes?.Notify(new ChangeNotice(succeeded.Receipt.Touched[0], ContentChangeKind.Saved,
                     backend.BackendId));
                 continue;
             }

@@ -72,7 +72,7 @@ namespace Ixrovik.Operations
             }
             // If the children listing holds an entry with the parent's own id, the plan is refused
             // with a message about the parent having no version in the reference's locale.
-            var inherited = siblings.FirstOrDefault(sibling => sibling.ItemId == parent.Item.ItemId);
+            var inherited = siblings.FirstOrDefault(sibling => sibling.Reference.ItemId == parent.Item.ItemId);
             if (inherited != null)
             {
                 var label = inherited.Name ?? inherited.Reference.ItemId.ToString("B");
@@ -83,7 +83,7 @@ namespace Ixrovik.Operations
             var currentNames = new List<string>();
             for (var i = 0; i < items.Count; i++)
             {
-                var present = siblings.FirstOrDefault(sibling => sibling.ItemId == items[i].Item.ItemId);
+                var present = siblings.FirstOrDefault(sibling => sibling.Reference.ItemId == items[i].Item.ItemId);
                 // Each arriving flag must agree with the listing: an arriving item must be absent
                 // from the parent's children and a staying item present. Any mismatch means the
                 // children changed after the request was built, so the whole plan is refused.
@@ -127,7 +127,7 @@ namespace Ixrovik.Operations
             }
             // Only template-layout stores with a composition face are handled here. Everything
             // else is left to other dispatchers.
-            if (backend?.Composition == null || ComposedStore.PageLayoutsOf(backend) != ContentPageLayouts.Template)
+            if (backend?.Composition == null || ComposedStore.PageLayoutsOf(backend) != ContentPageLayouts.Carried)
             {
                 return ContractDispatchResult.NotHandled;
             }
@@ -159,7 +159,7 @@ namespace Ixrovik.Operations
             var holder = slot.Field;
             // The linked reference is built by the page's store in the page's locale at the
             // current version.
-            var linkedReference = backend.Browse.ReferenceOf(new ContentRef(pageReference.StoreId, linked, pageReference.Locale, VersionSelector.Current), ContentReferenceKind.Item);
+            var linkedReference = backend.Browse.ReferenceOf(new ContentRef(pageReference.StoreId, linked, pageReference.Locale, VersionSelector.Current), ContentReferenceKind.Entry);
             if (linkedReference == null)
             {
                 return ContractDispatchResult.Failed("The store names no reference for the item " + linked.ToString("B") + ". Nothing was linked.");
@@ -268,7 +268,7 @@ namespace Ixrovik.Operations
                 // the requested index is taken. For example, with index 2 and the item at
                 // positions 0 and 3, position 3 wins because it is one away.
                 var planted = after?.Slot(operation.PlaceholderKey)?.Components
-                    .Where(component => component.ItemId == linked)
+                    .Where(component => component.DataSource?.ItemId == linked)
                     .OrderBy(component => Math.Abs(after.Slot(operation.PlaceholderKey).Components.ToList().IndexOf(component) - operation.PlaceholderIndex))
                     .FirstOrDefault();
                 // If the reloaded page shows no such component, the operation keeps its earlier

@@ -530,9 +530,7 @@ public sealed partial class ContractEditDispatcher
     private static async Task<string?> BranchRootTypeKeyAsync(
         ContentBackend backend, ContentRef parent, Guid branchId)
     {
-        var children = await backend.Placement!.BrowseAsync(parent).ConfigureAwait(false);
-        return (children.FirstOrDefault(child => child.ItemId == branchId)
-                ?? await backend.Placement.LocateItemAsync(branchId, parent.StoreId, parent.Locale).ConfigureAwait(false))
-            ?.TypeKey;
+        return backend.Browse!.Describe(
+            new ContentRef(parent.StoreId, branchId, parent.Locale, VersionSelector.Current))?.Type;
     }
 }

@@ -178,7 +178,7 @@ namespace Ixrovik.Operations
                 // expectations for this page can follow the agreement forward.
                 _chain.Record(saving.Touched[0], saving.NewRevision, null);
                 _changes?.Notify(new ChangeNotice(
-                    created, ContentChangeKind.FieldChanged, backend.BackendId));
+                    created, ContentChangeKind.Saved, backend.BackendId));
                 StampStructuralResult(create, creation, null, null);
                 return ContractDispatchResult.Ok();
             }
@@ -363,7 +363,7 @@ namespace Ixrovik.Operations
                 return await TrySystemFieldSaveAsync(
                     field, backend, view, page, requestedRevision,
                     () => binding.ItemName,
-                    schemaRetargeted: !string.Equals(view.Route.SchemaFingerprint,
+                    schemaMoved: !string.Equals(view.Route.SchemaFingerprint,
                         binding.Route.SchemaFingerprint, StringComparison.Ordinal))
                     .ConfigureAwait(false);
             }

@@ -53,7 +53,7 @@ namespace Ixrovik.Operations {
                     var deletesOwnedTarget = (remove.DatasourceDeletes?.Count ?? 0) > 0;
                     // The caller's removing list wins over the operation's own ids. When both are
                     // null the remove goes ahead with an empty id list.
-                    var ids = removing ?? remove.ComponentIds ?? new List<string>();
+                    var ids = removing ?? remove.ComponentIds?.ToList() ?? new List<string>();
                     // The operation's own content fences are read only when it deletes owned
                     // targets. Otherwise only the caller's contentRevisions are merged.
                     var own = deletesOwnedTarget ? ContentFencesOf(remove) : null;
@@ -127,7 +127,7 @@ namespace Ixrovik.Operations {
             var name = FieldNameOf(field, view);
             if (name == null) {
                 // Phase 7.4: a save may name a system member (12.6.4) rather than a field.
-                return await TrySystemFieldSaveAsync(field, backend, view, view.Reference, expected, () => LabelOf(backend, view), judgeOnly: false).ConfigureAwait(false);
+                return await TrySystemFieldSaveAsync(field, backend, view, view.Reference, expected, () => LabelOf(backend, view), schemaMoved: false).ConfigureAwait(false);
             }
 
             // The store set (Archive 16.8.1; path-4.7 §4) writes through one path or not at

@@ -456,7 +456,7 @@ public sealed partial class ContractEditDispatcher
                     StampHistoryRow(field, fieldName, itemName, previousCanonicalValue);
                 }
 
-                _changes?.Notify(new ChangeNotice(reference, ContentChangeKind.Modified, backendId));
+                _changes?.Notify(new ChangeNotice(reference, ContentChangeKind.Saved, backendId));
                 return ContractDispatchResult.Ok();
 
             // A conflict that reaches this point, whether unjudged or left over after a judgement,

@@ -109,7 +109,7 @@ namespace Ixrovik.Operations
 			{
 				return ContractDispatchResult.NotHandled;
 			}
-			IComponentDuplicationExtension value = _extensions.DuplicationFor(contentBackend);
+			IComponentDuplicationExtension value = _extensions.Of<IComponentDuplicationExtension>(contentBackend.StoreId);
 			if (value == null)
 			{
 				return ContractDispatchResult.NotHandled;
@@ -190,7 +190,7 @@ namespace Ixrovik.Operations
 			// Component renames go through here only for stores whose page layouts are assignable
 			// renderings; a store that fails to resolve is treated like one that does not qualify,
 			// but cancellation still propagates.
-			if (contentBackend == null || ComposedStore.PageLayoutsOf(contentBackend) != ContentPageLayouts.AssignableRenderings)
+			if (contentBackend == null || ComposedStore.PageLayoutsOf(contentBackend) != ContentPageLayouts.Carried)
 			{
 				return ContractDispatchResult.NotHandled;
 			}
@@ -598,7 +598,7 @@ namespace Ixrovik.Operations
 			{
 				return Complete(outcome, operation, null, target, backendId, null, null, null, null, legacyReplay: false, replay: true, null, null, undo: false, null, merged: false);
 			}
-			_changes?.Notify(new ChangeNotice(target, ContentChangeKind.Removed, backendId));
+			_changes?.Notify(new ChangeNotice(target, ContentChangeKind.Deleted, backendId));
 			return ContractDispatchResult.Ok();
 		}
 	}

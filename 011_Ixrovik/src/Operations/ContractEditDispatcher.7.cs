@@ -25,7 +25,7 @@ namespace Ixrovik.Operations
                 return ConditionalRecordOf(operation, direction, storeId, backend, out refusal);
             }
 
-            var reverseable = direction == ReplayDirection.Reverse;
+            var reverseable = direction == ReplayDirection.Undo;
             var recordedLanguage = operation.MainItem?.Language;
 
             switch (operation)

@@ -445,7 +445,7 @@ public sealed partial class ContractEditDispatcher
             if (outcome is MutationOutcome.Conflict { Kind: ContentRevisionConflictKind.WouldDiscard })
                 throw CompositionUndoConfirmation.Answer(
                     verdict.Discards
-                        .Concat(changed.Select(id => new DiscardedChange(DiscardedChangeKind.ComponentContent, id, null)))
+                        .Concat(changed.Select(id => new DiscardedChange(DiscardedChangeKind.ContentChanged, id, null)))
                         .ToList(),
                     note, undo);
 

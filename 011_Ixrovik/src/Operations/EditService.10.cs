@@ -56,8 +56,8 @@ namespace Ixrovik.Operations
             // Every edit here runs with broadcast and restore point turned off and rollback on
             // error turned on. Execute returns an empty or null string on success and an error
             // text otherwise.
-            var result = await Execute(operation, session, broadcast: false, rollbackOnError: true,
-                createRestorePoint: false, cancellationToken: default);
+            var result = await Execute(operation, session, isRedo: false, persist: true,
+                runInBackground: false, cancellationToken: default);
             if (!string.IsNullOrEmpty(result))
                 throw new Exception($"Failed to create version: {result}");
 
@@ -105,8 +105,8 @@ namespace Ixrovik.Operations
                 ToolCallId = toolCallId
             };
 
-            var result = await Execute(operation, session, broadcast: false, rollbackOnError: true,
-                createRestorePoint: false, cancellationToken: default);
+            var result = await Execute(operation, session, isRedo: false, persist: true,
+                runInBackground: false, cancellationToken: default);
             if (!string.IsNullOrEmpty(result))
                 throw new Exception($"Failed to delete version: {result}");
         }
@@ -189,8 +189,8 @@ namespace Ixrovik.Operations
                 ItemId = itemId ?? System.Guid.Empty
             };
 
-            var result = await Execute(operation, session, broadcast: false, rollbackOnError: true,
-                createRestorePoint: false, cancellationToken: default);
+            var result = await Execute(operation, session, isRedo: false, persist: true,
+                runInBackground: false, cancellationToken: default);
             if (!string.IsNullOrEmpty(result))
                 throw new Exception($"Failed to create item: {result}");
 
@@ -356,7 +356,7 @@ namespace Ixrovik.Operations
                 ToolCallId = toolCallId
             };
             
-            var result = await Execute(operation, session, broadcast: false, rollbackOnError: true, createRestorePoint: false, cancellationToken: default);
+            var result = await Execute(operation, session, isRedo: false, persist: true, runInBackground: false, cancellationToken: default);
             if (!string.IsNullOrEmpty(result))
                 throw new Exception($"Failed to move items: {result}");
                 
@@ -436,7 +436,7 @@ namespace Ixrovik.Operations
                 ToolCallId = toolCallId
             };
             
-            var result = await Execute(operation, session, broadcast: false, rollbackOnError: true, createRestorePoint: false, cancellationToken: default);
+            var result = await Execute(operation, session, isRedo: false, persist: true, runInBackground: false, cancellationToken: default);
             if (!string.IsNullOrEmpty(result))
                 throw new Exception($"Failed to delete items: {result}");
                 
@@ -481,8 +481,8 @@ namespace Ixrovik.Operations
                 ItemId = itemId
             };
 
-            var result = await Execute(operation, session, broadcast: false, rollbackOnError: true,
-                createRestorePoint: false, cancellationToken: default);
+            var result = await Execute(operation, session, isRedo: false, persist: true,
+                runInBackground: false, cancellationToken: default);
             if (!string.IsNullOrEmpty(result))
             {
                 throw new Exception(result);
@@ -596,8 +596,8 @@ namespace Ixrovik.Operations
                 CopyChildren = copyChildren
             };
 
-            var result = await Execute(operation, session, broadcast: false, rollbackOnError: true,
-                createRestorePoint: false, cancellationToken: default);
+            var result = await Execute(operation, session, isRedo: false, persist: true,
+                runInBackground: false, cancellationToken: default);
             if (!string.IsNullOrEmpty(result))
                 throw new Exception(result);
 
@@ -675,8 +675,8 @@ namespace Ixrovik.Operations
                 CloneChildren = cloneChildren
             };
 
-            var result = await Execute(operation, session, broadcast: false, rollbackOnError: true,
-                createRestorePoint: false, cancellationToken: default);
+            var result = await Execute(operation, session, isRedo: false, persist: true,
+                runInBackground: false, cancellationToken: default);
             if (!string.IsNullOrEmpty(result))
                 throw new Exception($"Failed to clone items: {result}");
 
@@ -925,7 +925,7 @@ namespace Ixrovik.Operations
 
         public async Task<(IList<LookupSourceOption> Options, string Database)> GetLookupSourcesAsync(ContentItemDescriptor item, Guid fieldId)
         {
-            var choices = await GetLookupChoicesAsync(item, fieldId);
+            var choices = await ResolveLookupSourceAsync(item, fieldId);
             return (choices.Options, choices.Database);
         }
     }

@@ -36,7 +36,7 @@ namespace Ixrovik.Operations
                     owner.StoreId,
                     owner.NativeId,
                     owner.Locale,
-                    ContentPrefetchCoverage.Authored)),
+                    ContentPrefetchCoverage.Item)),
                 ContractBrowseRows.Stores,
                 CancellationToken.None).ConfigureAwait(false);
 
@@ -249,7 +249,7 @@ namespace Ixrovik.Operations
             _store.ReleaseLocks(sessionId);
         }
 
-        public (IList<ComponentType> components, bool editable, ItemDescriptor item) GetPlaceholderSettings(ContentItemReference pageItem, string placeholderKey, LayoutMode layoutMode = LayoutMode.All)
+        public (IList<ComponentType> components, bool editable, ItemDescriptor item) GetPlaceholderSettings(ContentItemReference pageItem, string placeholderKey, LayoutMode layoutMode = LayoutMode.Final)
         {
             var provider = _componentsProviderFactory.GetProviderForPage(pageItem);
             if (provider == null)

@@ -388,7 +388,7 @@ namespace Ixrovik.Operations
             // checks, which apply only to a first run.
             if (isRedo && ContractEditDispatcher.IsMembers14Row(operation))
             {
-                return await RedoCopyRowAsync(operation, context);
+                return await RedoPositionedCopyAsync(operation, context);
             }
             if (operation.SourceItemIds == null || operation.SourceItemIds.Count == 0)
             {
@@ -419,7 +419,7 @@ namespace Ixrovik.Operations
             }
             if (isRedo && ContractEditDispatcher.IsPositionedCloneRow(operation))
             {
-                return await RedoCloneRowAsync(operation, context);
+                return await RedoPositionedCloneAsync(operation, context);
             }
             // The setting defaults to true, so cloning is on unless the host turns it off; redos
             // of positioned clone rows still run even when it is off.

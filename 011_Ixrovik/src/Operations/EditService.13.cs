@@ -254,7 +254,7 @@ public partial class EditService
         if (parentVersion > 0)
             return true;
         return parentVersion == 0
-            && StoreVersioningOf(storeId) == ContentVersioning.VersionedLocales;
+            && StoreVersioningOf(storeId) == ContentVersioning.Versioned;
     }
 
     /// <summary>

@@ -195,7 +195,7 @@ public partial class EditService
         }
 
         // The exact source and parent are read under the delegated subject itself, not the acting one.
-        var executionAccount = this.ResolveExecutionAccount(session);
+        var executionAccount = ResolveExecutionAccount(session);
         // Both reads always run, each under the execution account, before either result is
         // checked. A missing source is reported ahead of a missing parent.
         var exactSource = UnderCapturedSubject(executionAccount, () => this.ReadExactCoordinate(source));
@@ -238,7 +238,7 @@ public partial class EditService
             // Execute may throw after the store created the item. That case is told apart by
             // operation.CreatedCoordinate being set; without it, the exception propagates
             // unchanged.
-            error = await this.Execute(operation, session, reverse: false, includeChildren: true);
+            error = await this.Execute(operation, session, isRedo: false, persist: true);
         }
         catch (Exception ex) when (operation.CreatedCoordinate != null)
         {
@@ -329,7 +329,7 @@ public partial class EditService
             throw new ContentWriteUnavailableException("The content store catalog is unavailable.");
         }
 
-        var executionAccount = this.ResolveExecutionAccount(session);
+        var executionAccount = ResolveExecutionAccount(session);
         var exactSource = UnderCapturedSubject(executionAccount, () => this.ReadExactCoordinate(coordinate));
         var exactParent = UnderCapturedSubject(executionAccount, () => this.ReadExactCoordinate(targetParent));
         if (exactSource == null)
@@ -361,7 +361,7 @@ public partial class EditService
             BaseParentId = unfenced ? null : baseParentId
         };
 
-        var error = await this.Execute(operation, session, reverse: false, includeChildren: true);
+        var error = await this.Execute(operation, session, isRedo: false, persist: true);
         if (!string.IsNullOrEmpty(error))
         {
             throw new Exception(error);
@@ -461,7 +461,7 @@ public partial class EditService
     {
         // An existing expectation is never overwritten, and a blank or empty key just returns with
         // no read and no error.
-        if (operation == null || this.HasConditionalExpectation(operation) || string.IsNullOrWhiteSpace(storeId)
+        if (operation == null || HasConditionalExpectation(operation) || string.IsNullOrWhiteSpace(storeId)
             || itemId == Guid.Empty || string.IsNullOrWhiteSpace(locale))
         {
             return;
@@ -613,7 +613,7 @@ public partial class EditService
     {
         // The unfenced pass needs all three: a non-null operation, no expectation of its own, and
         // an unfenced store.
-        if (operation != null && !this.HasConditionalExpectation(operation) && this.SavesUnfenced(operation))
+        if (operation != null && !HasConditionalExpectation(operation) && this.SavesUnfenced(operation))
         {
             return; // an unfenced save: the store receives only what it performed
         }
@@ -624,7 +624,7 @@ public partial class EditService
             return; // deleting a medium: its facts are read by the delete itself
         }
 
-        this.RequireCapturedExpectation(operation);
+        RequireCapturedExpectation(operation);
     }
 
     /// <summary>
@@ -645,7 +645,7 @@ public partial class EditService
     /// <summary>Whether a row carries no expectation and streams to a store that saves unfenced.</summary>
     private bool UnfencedRowOfUnfencedStore(EditOperation operation)
     {
-        return !this.HasConditionalExpectation(operation) && this.SavesUnfenced(operation);
+        return !HasConditionalExpectation(operation) && this.SavesUnfenced(operation);
     }
 
     private async Task<(EditOperation Aggregate, string? Error)> UndoUploadedMediumAsync(UploadMediaOperation upload, ContentSubject? executionAccount)
@@ -738,7 +738,7 @@ public partial class EditService
         }
 
         // a node still naming the medium answers the delete before the store is asked
-        var referrer = await this.FirstReferrerAsync(storeId, facts.Reference, executionAccount).ConfigureAwait(false);
+        var referrer = await this.ResolveLinkDisplayNameAsync(facts.Reference, storeId, executionAccount).ConfigureAwait(false);
         if (referrer != null)
         {
             return (null, $"The medium is still used by '{referrer}'; undo that change first. Nothing was deleted.");
@@ -746,7 +746,7 @@ public partial class EditService
 
         // the delete carries the revision the store named at record time, never a token of its own
         var outcome = await UnderCapturedSubject(executionAccount, () =>
-                backend.Media.DeleteAsync(facts.Reference, RevisionToken.From(upload.MediumRevision), confirmLinkedContent: true))
+                backend.Media.DeleteAsync(facts.Reference, RevisionToken.From(upload.MediumRevision)))
             .ConfigureAwait(false);
         return (outcome, null);
     }

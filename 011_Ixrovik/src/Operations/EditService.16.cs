@@ -98,7 +98,7 @@ namespace Ixrovik.Operations
             ComponentDatasourceAddOutcome outcome;
             try
             {
-                outcome = await UnderCapturedSubject(subject, () => atomicWriter.AddComponentWithDatasourceAsync(request, subject.CancellationToken));
+                outcome = await UnderCapturedSubject(subject, () => atomicWriter.AddComponentAndCreateDatasourceAsync(request));
             }
             catch (Exception ex)
             {
@@ -111,7 +111,7 @@ namespace Ixrovik.Operations
             // Only a refusal that carries its reason is treated as a clean refusal and thrown. A
             // Refused kind with no refusal object falls through the switch and ends up recorded as
             // uncertain.
-            if (outcome?.Kind == ComponentDatasourceAddOutcomeKind.Refused && outcome.Refusal is not null)
+            if (outcome?.Kind == ComponentDatasourceAddOutcomeKind.RefusedBeforeEffects && outcome.Refusal is not null)
             {
                 throw new ContentOperationRefusedException(outcome.Refusal.Reason, outcome.Refusal.Message);
             }
@@ -148,7 +148,7 @@ namespace Ixrovik.Operations
                             operation.CanRedo = false;
                         }
                         return;
-                    case ComponentDatasourceAddOutcomeKind.PartiallyApplied when outcome.PartialEvidence is not null:
+                    case ComponentDatasourceAddOutcomeKind.PartialOrUncertain when outcome.PartialEvidence is not null:
                         var uncertain = ComponentDatasourceAddOutcome.PartialOrUncertain(request, outcome.PartialEvidence.Reason, outcome.PartialEvidence.CreationEvidence, outcome.PartialEvidence.PageReceipt);
                         LatchUncertainDatasourceAdd(operation, uncertain.PartialEvidence.Reason, uncertain.PartialEvidence.CreationEvidence, uncertain.PartialEvidence.PageReceipt);
                         return;

@@ -353,7 +353,7 @@ namespace Ixrovik.Operations {
                     var shown = verdict.Discards!.Concat(verdict.Remove!
                         .Where(id => consent == null || !DiscardConsents.CoversContentOf(consent, id))
                         .Where(id => !string.IsNullOrWhiteSpace(note.Steps.FirstOrDefault(step => CompositionRead.SameComponent(step.Id, id))?.ContentRevision))
-                        .Select(id => new DiscardedChange(DiscardedChangeKind.Content, id, null))).ToList();
+                        .Select(id => new DiscardedChange(DiscardedChangeKind.ContentChanged, id, null))).ToList();
                     throw CompositionUndoConfirmation.Answer(shown, note, undo);
                 } catch (ContentRevisionConflictException conflict) when (conflict.Kind == ContentRevisionConflictKind.Changed) {
                     // The writes count carries over from the undo's failed restore attempt, so the

@@ -272,7 +272,7 @@ public partial class EditService
         var backend = OwnBackendOf(storeId)
             ?? throw new ContentWriteUnavailableException("The move target parent's store is unavailable.");
         // Stores without numbered versions address the parent at version 0 in the item's locale.
-        if (backend.Versioning != ContentVersioning.Numbered)
+        if (backend.Versioning != ContentVersioning.Versioned)
             return new ContentEditCoordinate(parent, coordinate.Locale, 0);
         var newest = UnderCapturedSubject(subject, () => NewestParentVersion(backend, storeId, parentId, coordinate.Locale));
         if (newest.HasValue)
@@ -366,7 +366,7 @@ public partial class EditService
                 ? HistoryWriteFence.RestorationFor(operation, operation.ContentWriteReceipt?.Coordinate, layoutFence)
                 : null;
             var fence = new CompositionFence();
-            string error = await ExecuteConditionalComponentLayoutAsync(operation, subject, undo, redo, fence);
+            string error = await ApplyEditOperationAsync(operation, subject, undo, redo, fence);
             string fenced = undo || redo ? operation.FencedRevision : null;
             if (error == null && (undo || redo))
                 HistoryRevisionEchoes.Echo(operation, fenced ?? layoutFence, operation.ContentWriteReceipt);

@@ -96,7 +96,7 @@ namespace Ixrovik.Operations
                     () => undo.UndoCreatedGraphAsync(
                         new ContentCreatedGraphUndoRequest(
                             receipt,
-                            ContentDeleteMode.MoveToRecycleBin)));
+                            ContentDeleteMode.Recycle)));
             }
             catch (ContentRevisionConflictException)
             {
@@ -115,9 +115,9 @@ namespace Ixrovik.Operations
             }
             switch (outcome.Kind)
             {
-                case ContentCreatedGraphOutcomeKind.Refused:
+                case ContentCreatedGraphOutcomeKind.RefusedBeforeMutation:
                     return (operation, outcome.Reason ?? "The provider refused the graph undo before mutation.");
-                case ContentCreatedGraphOutcomeKind.UncertainDispatched:
+                case ContentCreatedGraphOutcomeKind.PartialOrUncertain:
                     return LatchUncertainGraphUndo(
                         operation,
                         "Graph undo was dispatched but is incomplete or uncertain: " + outcome.Reason + " Do not repeat undo or redo; inspect the exact destination parent.");

@@ -692,7 +692,7 @@ namespace Ixrovik.Operations
                 case DeleteItemsOperation deleteOperation:
                     // Routed deletions are tried only on a first run. A handled result returns its
                     // own reason; otherwise the plain delete runs.
-                    if (!isRedo && await TryRoutedDeletionsAsync(deleteOperation, context) is
+                    if (!isRedo && await TryDeleteThroughContractAsync(deleteOperation, context) is
                             (true, var canonicalReason))
                         return canonicalReason;
                     return await DoExecute(operation, isRedo, executionAccount);
@@ -775,7 +775,7 @@ namespace Ixrovik.Operations
                     Enum.TryParse<Ixrovik.Content.ActingSubjectKind>(
                         operation.ExecutionSubjectKind, true, out var subjectKind)
                         ? subjectKind
-                        : Ixrovik.Content.ActingSubjectKind.Anonymous,
+                        : Ixrovik.Content.ActingSubjectKind.Unknown,
                     string.IsNullOrWhiteSpace(operation.ExecutionSubjectId)
                         ? null
                         : operation.ExecutionSubjectId,

@@ -349,7 +349,7 @@ namespace Ixrovik.Operations {
                     }
                     // Publish returns directly, so the timing trace at the end of this method is
                     // skipped.
-                    return await ExecutePublishAsync(publishItemOperation);
+                    return await ExecutePublishAsync(publishItemOperation, null);
 
                 case ConvertToSharedOperation convertToSharedOperation: {
                     var componentsProvider = _componentsProviderFactory.GetProviderForPage(ContentItemReferences.ToLoadedContentItemReference(pageItem));
@@ -461,9 +461,9 @@ namespace Ixrovik.Operations {
                 pageItem.LanguageName,
                 pageItem.Version);
 
-            return await dispatcher.TryLinkIntoSlotFieldAsync(
-                operation,
+            return await dispatcher.TryDispatchLinkAsync(
                 coordinate,
+                operation,
                 linkedPageId,
                 operation.LinkedComponentItem.Database);
         }

@@ -274,9 +274,9 @@ namespace Ixrovik.Operations
                 hasId ? fieldId : view.FieldId,
                 view?.Name ?? string.Empty,
                 view?.TypeKey ?? string.Empty,
-                Source: null,
-                Section: null,
-                StandardValues: null,
+                value: null,
+                displayName: null,
+                source: null,
                 view?.Kind ?? Ixrovik.Content.ContentFieldKind.Unknown,
                 view?.NativeType ?? string.Empty);
         }
@@ -696,7 +696,7 @@ namespace Ixrovik.Operations
             // The save blocks on the async call. ConfigureAwait(false) keeps the continuation off
             // the captured context. A null Error means the save succeeded, and that null is what
             // this method returns.
-            return contract.TrySaveAsync(editOperation, createVersion: false, ensureUniqueDisplayName: false)
+            return contract.TrySaveAsync(editOperation, undo: false, redo: false)
                 .ConfigureAwait(false).GetAwaiter().GetResult().Error;
         }
 

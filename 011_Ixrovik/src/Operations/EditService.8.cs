@@ -147,7 +147,7 @@ public partial class EditService
 
                         // Restore using the core YAML serializer
                         // echoId=true to preserve UUIDs
-                        var desc = serializer.ImportItem(itemSetForRoot, rootItem.Id, targetItem.StoreId, echoId: true);
+                        var desc = serializer.ImportItem(itemSetForRoot, rootItem.Id, targetItem.StoreId, replaceExisting: true);
 
                         if (desc != null)
                         {
@@ -385,7 +385,7 @@ public partial class EditService
 
                         // Restore using the core YAML serializer
                         // echoId=true to preserve UUIDs
-                        var desc = serializer.ImportItem(itemSetForRoot, rootItem.Id, targetItem.StoreId, echoId: true);
+                        var desc = serializer.ImportItem(itemSetForRoot, rootItem.Id, targetItem.StoreId, replaceExisting: true);
 
                         if (desc != null)
                         {

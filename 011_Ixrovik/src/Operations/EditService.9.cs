@@ -196,7 +196,7 @@ namespace Ixrovik.Operations
                         error = await ExecuteConditionalOperationAsync(
                             operation,
                             ResolveExecutionAccount(session),
-                            inverse: true);
+                            undo: true);
                     }
                 }
                 catch (ContentRestoreIncompleteException outcome)

@@ -527,7 +527,7 @@ namespace Ixrovik.Operations
                         "so the original copied root cannot be distinguished from a replacement item.";
                 // Anything short of an all-or-nothing guarantee may have left part of the graph
                 // unwritten, so exact deletion is refused.
-                if (receipt.Guarantee != ContentWriteGuarantee.AtomicAllOrNothing)
+                if (receipt.Guarantee != ContentWriteGuarantee.Atomic)
                     return CreatedGraphTierUnavailableReason(receipt.Guarantee);
                 if (receipt.OperationKind != ContentCreatedGraphOperationKind.Copy ||
                     copy.RequestedRootItemId != receipt.RootItemId ||
@@ -547,9 +547,9 @@ namespace Ixrovik.Operations
                 // The enclosing condition has already excluded partial evidence, so reaching here
                 // means the receipt is non-null.
                 var receipt = create.CreatedGraphReceipt!;
-                if (receipt.Guarantee != ContentWriteGuarantee.AtomicAllOrNothing)
+                if (receipt.Guarantee != ContentWriteGuarantee.Atomic)
                     return CreatedGraphTierUnavailableReason(receipt.Guarantee);
-                if (receipt.OperationKind != ContentCreatedGraphOperationKind.Create ||
+                if (receipt.OperationKind != ContentCreatedGraphOperationKind.Branch ||
                     create.RequestedParentCoordinate is null ||
                     !receipt.DestinationParent.Equals(create.RequestedParentCoordinate) ||
                     create.RequestedItemId == Guid.Empty ||

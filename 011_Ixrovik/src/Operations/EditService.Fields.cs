@@ -561,9 +561,9 @@ public partial class EditService
       case MoveItemsOperation move when !move.TargetIndex.HasValue:
         return await TryRoutedArrivalsAsync(move, executionAccount);
       case RenameItemOperation rename:
-        return await TryRoutedRenameAsync(rename, executionAccount);
+        return await RenameContractItemAsync(rename, executionAccount);
       case DeleteItemsOperation delete:
-        return await TryRoutedDeletionsAsync(delete, null);
+        return await TryDeleteThroughContractAsync(delete, null);
     }
     if (operation is MoveItemsOperation positionedMove && positionedMove.TargetIndex.HasValue)
     {

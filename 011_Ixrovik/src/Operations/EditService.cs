@@ -420,7 +420,7 @@ namespace Ixrovik.Operations
         private static void LatchUncertainDatasourceAdd(
             AddComponentOperation operation,
             string reason,
-            ContentCreationPartialEvidence creationEvidence,
+            ContentCreationPartialEvidence creationEvidence = null,
             ContentConditionalWriteReceipt pageEvidence = null)
         {
             // All forward coordinates are cleared so that nothing can later build an undo from a
@@ -561,7 +561,7 @@ namespace Ixrovik.Operations
             ContentItemDescriptor item;
             // The item is read inside an edit session context switch, and the same context is used
             // when the result is reloaded below.
-            using (new EditSessionContextSwitcher())
+            using (new EditSessionContextSwitcher(EditSessionContextSwitcher.CurrentValue))
             {
                 item = GetContentItem(itemDescriptor);
             }
@@ -572,7 +572,7 @@ namespace Ixrovik.Operations
             if (contract == null)
                 throw new Exception("Failed to create version: " + NoContractRegistry("added"));
 
-            var subject = ResolveExecutionAccount();
+            var subject = ResolveExecutionAccount(EditSessionContextSwitcher.CurrentValue);
             var operation = new AddVersionOperation
             {
                 Id = Guid.NewGuid().ToString(),
@@ -583,7 +583,7 @@ namespace Ixrovik.Operations
             };
             // An outcome without an error is still not trusted by itself. The receipt's coordinate
             // is checked next.
-            var outcome = await contract.TryAddVersionAsync(operation);
+            var outcome = await contract.TryAddVersionAsync(operation, false, false);
             if (outcome.Error != null)
             {
                 throw new Exception("Failed to create version: " + outcome.Error);
@@ -603,7 +603,7 @@ namespace Ixrovik.Operations
             // requested ones, under the account captured before dispatch.
             return UnderCapturedSubject(subject, () =>
             {
-                using (new EditSessionContextSwitcher())
+                using (new EditSessionContextSwitcher(EditSessionContextSwitcher.CurrentValue))
                 {
                     return ReadStoreItemById(item.StoreId, item.Id, created.Locale, created.Version);
                 }

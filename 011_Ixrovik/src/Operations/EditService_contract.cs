@@ -151,15 +151,15 @@ namespace Ixrovik.Operations
 				? new ContentMediaUpload(
 					new ContentRef(upload.StoreId, upload.FolderId!.Value, upload.Locale, VersionSelector.Current),
 					name, fileName, mimeType, stream, upload.Data.Length,
-					alternateText: upload.AlternateText, makeASet: false)
+					alternateText: upload.AlternateText, versioned: false)
 				: ContentMediaUpload.Into(
 					upload.StoreId, upload.Locale, name, fileName, mimeType, stream, upload.Data.Length,
-					alternateText: upload.AlternateText, makeASet: false);
+					alternateText: upload.AlternateText, versioned: false);
 
 			// The write runs under the operator's own captured subject.
 			var outcome = await UnderCapturedSubject(
 				executionAccount,
-				() => backend.Editable.ExecuteAsync(request)).ConfigureAwait(false);
+				() => backend.Media.UploadAsync(request)).ConfigureAwait(false);
 			var facts = ContractMediaReads.FactsOf(outcome);
 			// Null facts means the write did not yield a stored medium; the store's own failure
 			// text is preferred when there is one.

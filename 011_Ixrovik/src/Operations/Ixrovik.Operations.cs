@@ -332,7 +332,7 @@ namespace Ixrovik.Operations
             await Ixrovik.Content.PersonReadPrefetch.PrefetchStoredAsync(
                 stored.Where(entry => entry.Store != null)
                     .Select(entry => new Ixrovik.Content.Contracts.ContentPrefetchName(entry.ItemId, entry.Store, null, entry.ItemLanguage,
-                        Ixrovik.Content.Contracts.ContentPrefetchCoverage.Metadata))).ConfigureAwait(false);
+                        Ixrovik.Content.Contracts.ContentPrefetchCoverage.Item))).ConfigureAwait(false);
             return Readable(userName, stored);
         }
 

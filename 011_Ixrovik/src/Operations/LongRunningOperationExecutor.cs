@@ -179,6 +179,30 @@ namespace Ixrovik.Operations
         }
 
         /// <summary>
+        /// Runs an operation's work in the caller's flow, cancellable by its ID while it runs, with
+        /// progress handed to the given callback, and returns the work's result.
+        /// </summary>
+        public async Task<T> Execute<T>(
+            EditOperation operation,
+            EditSession session,
+            Func<EditOperation, LongRunningOperationContext, Task<T>> executeAction,
+            Action<EditOperation, EditSession, OperationProgress> onProgress)
+        {
+            var cts = new CancellationTokenSource();
+            _runningOperations.TryAdd(operation.Id, cts);
+            try
+            {
+                var context = new LongRunningOperationContext(progress => onProgress?.Invoke(operation, session, progress), cts.Token);
+                return await executeAction(operation, context);
+            }
+            finally
+            {
+                _runningOperations.TryRemove(operation.Id, out _);
+                cts.Dispose();
+            }
+        }
+
+        /// <summary>
         /// Cancels a running operation by its ID.
         /// </summary>
         public bool CancelOperation(string operationId)
