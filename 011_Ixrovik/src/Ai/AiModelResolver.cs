@@ -26,7 +26,7 @@ namespace Ixrovik.Ai
         {
             // Only a model-kind reference whose target parses as a Guid resolves. Anything else
             // gives null instead of throwing.
-            return reference is { Kind: ContentReferenceKind.Model }
+            return reference is { Kind: ContentReferenceKind.Entry }
                 && Guid.TryParse(reference.Target, out var modelId)
                 ? GetImageModel(modelId)
                 : null;

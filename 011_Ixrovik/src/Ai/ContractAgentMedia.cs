@@ -46,7 +46,7 @@ public static class ContractAgentMedia
                 return MediaPlacement.None;
             // Shaped when the store can also create media folders; Flattened when it keeps media
             // but cannot make folders, which is the case FolderRefusal words for the caller.
-            return capabilities.Supports(ContentOperation.CreateMediaFolder) ? MediaPlacement.Shaped : MediaPlacement.Flattened;
+            return capabilities.Supports(ContentOperation.MediaFolders) ? MediaPlacement.Folder : MediaPlacement.Store;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -264,7 +264,7 @@ public static class ContractAgentMedia
             var reference = new ContentRef(storeId, itemId, locale, backend.Editable.SelectorForPersistedVersion(version));
             // Fields are listed without inheritance and in definition order, and only the one with
             // the matching id is kept; no match answers null.
-            return browse.FieldsOf(reference, new ContentFieldListing(ContentFieldInheritance.None, ContentFieldOrder.Definition, true))
+            return browse.FieldsOf(reference, new ContentFieldListing(ContentFieldInheritance.OwnValuesOnly, ContentFieldOrder.AsStoreEnumerates, true))
                        ?.FirstOrDefault(field => field.FieldId == fieldId);
         }
         catch (Exception)

@@ -57,7 +57,7 @@ internal static class ContractImageFieldSave
     // this path; every other backend keeps the plain media-id write.
     if (backend?.Browse is null
         || !ContractEditingRoute.Decide(backend, ContentOperation.Read,
-                                        ContentFieldKind.MediaReference).IsContract) return false;
+                                        ContentFieldKind.Image).IsContract) return false;
 
     AgentEditingView view;
     try { view = await ContractAgentReads.EditingViewOf(store, itemId, locale, version).ConfigureAwait(false); }
@@ -70,7 +70,7 @@ internal static class ContractImageFieldSave
       return false;
 
     var field = editing.Field(fieldId);
-    if (field is null || field.Kind != ContentFieldKind.MediaReference || !field.CanWrite) return false;
+    if (field is null || field.Kind != ContentFieldKind.Image || !field.CanWrite) return false;
 
     // The asset is resolved in the view's locale, which may differ from the requested locale.
     var asset = AssetOf(backend, store, mediaId, editing.Reference.Locale);
@@ -81,7 +81,7 @@ internal static class ContractImageFieldSave
                           () => StoreMediaFields.ShapeOf(store, new MediaFieldFacts(
                                    fieldId, field.Name, fieldTypeKey
                                      ?? ContractAgentMedia.FieldTypeKeyOf(store, itemId, locale, fieldId)))
-                                == MediaFieldShape.Renditioned);
+                                == MediaFieldShape.Renditions);
     // Null means the current value was not an image document, so nothing is overwritten.
     if (value is null) return false;
 

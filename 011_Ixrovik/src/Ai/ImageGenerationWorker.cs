@@ -430,9 +430,9 @@ namespace Ixrovik.Ai
 			// A field without an id is described with Guid.Empty.
 			var facts = new MediaFieldFacts(field.FieldId ?? Guid.Empty, field.Name, fieldTypeKey);
 			var shape = StoreMediaFields.ShapeOf(storeId, facts);
-			var value = shape == MediaFieldShape.NotMedia ? null
+			var value = shape == MediaFieldShape.None ? null
 				: StoreMediaFields.ValueFor(storeId, facts, field.NativeValue, mediaId,
-					altText: null, variantName: shape == MediaFieldShape.Bytes ? variantName : null);
+					altText: null, variantName: shape == MediaFieldShape.Renditions ? variantName : null);
 			if (value == null)
 				throw new InvalidOperationException("Unsupported field type for image generation: " +
 					(fieldTypeKey ?? "(the store names no type for this field)"));

@@ -28,9 +28,9 @@ namespace Ixrovik.AiSearch
         /// directly stored fields only, in schema order, system fields included.
         /// </summary>
         private static readonly ContentFieldListing BlobListing = new ContentFieldListing(
-            inheritance: ContentFieldInheritance.DirectOnly,
-            order: ContentFieldOrder.SchemaFieldOrder,
-            includeSystemFields: true);
+            inheritance: ContentFieldInheritance.OwnValuesOnly,
+            order: ContentFieldOrder.AsStoreEnumerates,
+            includeNativeValues: true);
 
         /// <remarks>
         /// Returns the raw stored value of the row's <c>Blob</c> field, which

@@ -130,12 +130,12 @@ namespace Ixrovik.AiSearch
             // The running flag is set only when enabled. A disabled indexer can call Start again
             // without subscribing twice, because the purge guard stops a second sweep.
             _isRunning = true;
-            _contentEventSubscriptions.Add(_contentEvents.Subscribe<ContentItemEvent>(ContentEventPhase.Post, ItemEvent));
-            _contentEventSubscriptions.Add(_contentEvents.Subscribe<ContentItemDeletingEvent>(ContentEventPhase.Post, ItemDeleting));
+            _contentEventSubscriptions.Add(_contentEvents.Subscribe<ContentItemEvent>(ContentEventPhase.Invalidation, ItemEvent));
+            _contentEventSubscriptions.Add(_contentEvents.Subscribe<ContentItemDeletingEvent>(ContentEventPhase.Invalidation, ItemDeleting));
             // A store-wide invalidation changes the subtree without emitting per-item events, so nothing re-keys that
             // subtree's embedding rows. Surface it instead of leaving the stale rows unexplained; the rows are
             // re-evaluated from content only when their items change again or on a rebuild.
-            _contentEventSubscriptions.Add(_contentEvents.Subscribe<ContentStoreInvalidatedEvent>(ContentEventPhase.Post, invalidated =>
+            _contentEventSubscriptions.Add(_contentEvents.Subscribe<ContentStoreInvalidatedEvent>(ContentEventPhase.Invalidation, invalidated =>
             {
                 if (invalidated != null && IndexesStore(invalidated.StoreName))
                 {
@@ -341,7 +341,7 @@ namespace Ixrovik.AiSearch
 
                 // A deliberate delete refreshes the pages of the item itself; otherwise the referrers the event
                 // enumerated are captured here, before the rows disappear.
-                if (contentEvent.Origin == ContentEventOrigin.Ui)
+                if (contentEvent.Origin == ContentEventOrigin.User)
                 {
                     var deliberate = ResolveItem(contentEvent);
                     if (deliberate != null)

@@ -52,7 +52,7 @@ namespace Ixrovik.Search
       _settings = settings;
       if (capturedSubject is null) throw new ArgumentNullException(nameof(capturedSubject));
       _findRegistration = findRegistration ?? throw new ArgumentNullException(nameof(findRegistration));
-      var userName = capturedSubject.Kind == ActingSubjectKind.Authenticated
+      var userName = capturedSubject.Kind == ActingSubjectKind.Person
         && !string.IsNullOrWhiteSpace(capturedSubject.SubjectId)
         ? capturedSubject.UserName
         : null;
@@ -390,7 +390,7 @@ namespace Ixrovik.Search
         var mediaRootIds = mediaRoots is null
           ? null
           : mediaRoots
-              .Where(root => root.Kind == ContentBrowseRootKind.Direct
+              .Where(root => root.Kind == ContentBrowseRootKind.Media
                 && string.Equals(root.Reference.StoreId, mediaStoreId, StringComparison.Ordinal))
               .Select(root => root.Reference.ItemId.Braced())
               .ToArray();

@@ -65,7 +65,7 @@ namespace Ixrovik.Ai.Functions
             ContentFieldKind.ReferenceList =>
                 "This reference list field takes a JSON array of canonical references like [\"ixrovik:entry/<store>/<id>\"] for items " +
                 "or [\"ixrovik:asset/<store>/<id>\"] for media items, each copied exactly as a tool answered it; [] clears it.",
-            ContentFieldKind.Checkbox =>
+            ContentFieldKind.Boolean =>
                 "This checkbox field takes true or false.",
             ContentFieldKind.Integer =>
                 "This integer field takes digits with an optional leading minus sign, like 42.",
@@ -73,19 +73,19 @@ namespace Ixrovik.Ai.Functions
                 "This number field takes an invariant decimal with a dot, like 3.14.",
             ContentFieldKind.Date or ContentFieldKind.DateTime =>
                 "This date field takes ISO 8601 yyyy-MM-ddTHH:mm:ss, ending in Z for UTC, like 2026-09-21T00:00:00Z.",
-            ContentFieldKind.StringList =>
+            ContentFieldKind.TextList =>
                 "This list field takes a JSON array of strings like [\"one\",\"two\"].",
-            ContentFieldKind.NameValueList =>
+            ContentFieldKind.KeyValueList =>
                 "This name/value list field takes a JSON array like [{\"key\":\"alpha\",\"value\":\"1\"}].",
-            ContentFieldKind.GeneralLink =>
+            ContentFieldKind.Link =>
                 "This link field takes a JSON object with the members type (entry, asset, external, anchor, mailto, javascript), reference, url, anchor, query, text, title, window, rel, class, style — for example {\"type\":\"external\",\"url\":\"https://example.com\"}.",
             ContentFieldKind.Json =>
                 "This JSON field takes the JSON text.",
             ContentFieldKind.Image =>
                 "This image field takes a JSON object like {\"asset\":\"ixrovik:asset/<store>/<id>\"}, the asset reference copied exactly as a tool answered it; add \"alt\" only where the field's own value carries one.",
-            ContentFieldKind.File =>
+            ContentFieldKind.Attachment =>
                 "This file field takes a canonical asset reference ixrovik:asset/<store>/<id>.",
-            ContentFieldKind.StoreDefined =>
+            ContentFieldKind.NativeText =>
                 "This field holds its store's own spelling of the value (store-native text): it takes the text exactly as it is to be stored, and the store checks it.",
             _ => null
         };
@@ -177,7 +177,7 @@ namespace Ixrovik.Ai.Functions
             var stripped = FieldValueFormat.StripCdataWrapper(value ?? string.Empty)
                 ?? string.Empty;
             // Text kinds keep leading and trailing spaces because they can be part of the content.
-            return kind is ContentFieldKind.RichText or ContentFieldKind.Text or ContentFieldKind.MultiLineText
+            return kind is ContentFieldKind.RichText or ContentFieldKind.Text or ContentFieldKind.MultilineText
                 ? stripped
                 : stripped.Trim();
         }

@@ -128,7 +128,7 @@ namespace Ixrovik.Ai.Functions
             {
                 // A null capability set counts as unsupported. Any exception from the store lookup
                 // also answers false.
-                return stores.CapabilitiesOf(storeId)?.Supports(ContentOperation.ComponentLayout) == true;
+                return stores.CapabilitiesOf(storeId)?.Supports(ContentOperation.CompositionAddMakesContent) == true;
             }
             catch (Exception)
             {
@@ -242,8 +242,8 @@ namespace Ixrovik.Ai.Functions
                 // The datasource parent and component owner link fields are hidden from the model,
                 // as are system fields. When a role is absent its id is null and no field is
                 // excluded for it.
-                Guid? parentLink = type.FieldPlaying(ContentFieldRole.DatasourceParent)?.FieldId;
-                Guid? ownerLink = type.FieldPlaying(ContentFieldRole.ComponentOwner)?.FieldId;
+                Guid? parentLink = type.FieldPlaying(ContentFieldRole.ParentLink)?.FieldId;
+                Guid? ownerLink = type.FieldPlaying(ContentFieldRole.OwnerLink)?.FieldId;
                 var fields = type.Fields
                     .Where(field => field != null && !string.IsNullOrEmpty(field.Name) && field.FieldId != parentLink
                         && field.FieldId != ownerLink && !GetItemsResponsePolicy.IsSystemField(field.Name))
@@ -352,7 +352,7 @@ namespace Ixrovik.Ai.Functions
             // compared as Device.
             Ixrovik.Content.Layout.Model.LayoutKind expectedKind = operation.ExpectedLayoutKind == "shared"
                 ? Ixrovik.Content.Layout.Model.LayoutKind.Shared
-                : Ixrovik.Content.Layout.Model.LayoutKind.Device;
+                : Ixrovik.Content.Layout.Model.LayoutKind.Final;
             // Every coordinate the preparation recorded must equal what this add names. One
             // differing part refuses the whole add before anything is written.
             if (!request.PageCoordinate.Equals(operation.ExpectedCoordinate)

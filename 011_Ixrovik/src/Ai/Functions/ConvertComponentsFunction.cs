@@ -423,7 +423,7 @@ namespace Ixrovik.Ai.Functions
                 var placement = ConversionComponentSupport.ResolvePlacement(provider, componentId);
                 if (placement == null)
                     continue;
-                var options = provider.GetInsertOptions(new GetInsertOptionsRequest(placement.PlaceholderKey, Ixrovik.ComponentProviders.LayoutMode.Design))?.ToList() ?? new List<ComponentType>();
+                var options = provider.GetInsertOptions(new GetInsertOptionsRequest(placement.PlaceholderKey, Ixrovik.ComponentProviders.LayoutMode.Final))?.ToList() ?? new List<ComponentType>();
                 candidates = candidates == null ? options : candidates.Where(c => options.Any(o => o.Id == c.Id)).ToList();
             }
             // Name matching ignores case and surrounding whitespace. Two allowed types with the

@@ -64,7 +64,7 @@ public class EditFieldsFunction : BaseAgentFunction
             return null;
         }
 
-        if (backend is null || !ContractEditingRoute.Decide(backend, ContentOperation.Update).IsContract)
+        if (backend is null || !ContractEditingRoute.Decide(backend, ContentOperation.Save).IsContract)
         {
             return null;
         }
@@ -97,7 +97,7 @@ public class EditFieldsFunction : BaseAgentFunction
         var field = ListedField(target.View, requested);
         // A field counts as canonical only when it has an ID and the store routes its kind through
         // the contract; anything else falls back to the old path.
-        return field?.FieldId is null || !ContractEditingRoute.Decide(target.Backend, ContentOperation.Update, [field.Kind]).IsContract
+        return field?.FieldId is null || !ContractEditingRoute.Decide(target.Backend, ContentOperation.Save, [field.Kind]).IsContract
             ? CanonicalRoute.Old
             : new CanonicalRoute(target.View, field);
     }
@@ -208,7 +208,7 @@ public class EditFieldsFunction : BaseAgentFunction
             return false;
         }
 
-        return backend is not null && ContractEditingRoute.Decide(backend, ContentOperation.Update).IsContract;
+        return backend is not null && ContractEditingRoute.Decide(backend, ContentOperation.Save).IsContract;
     }
 
     private static ActingSubject PersonOf(AgentFunctionCallContext context, Operations.User user)
@@ -339,7 +339,7 @@ public class EditFieldsFunction : BaseAgentFunction
                 {
                     refused.Add(EditFieldsOutcome.EntryError(entry.Field, "The field '" + field.Name + "' cannot be edited: " + field.ReadOnlyReason));
                 }
-                else if (!ContractEditingRoute.Decide(backend, ContentOperation.Update, [field.Kind]).IsContract)
+                else if (!ContractEditingRoute.Decide(backend, ContentOperation.Save, [field.Kind]).IsContract)
                 {
                     refused.Add(EditFieldsOutcome.EntryError(entry.Field, $"The field '{field.Name}' is a {field.Kind} field, which agent field edits do not write on this store."));
                 }

@@ -500,7 +500,7 @@ public class GetPageContentFunction : BaseAgentFunction
     /// <summary>Names of the types the component insert contract may place at <paramref name="key"/>, in
     /// the order the contract offers them.</summary>
     private static List<string> AcceptedTypes(ComponentProviders.IComponentsProvider provider, string key)
-        => (provider.GetInsertOptions(new ComponentProviders.GetInsertOptionsRequest(key, ComponentProviders.LayoutMode.Adding)) ?? new List<ComponentProviders.ComponentType>())
+        => (provider.GetInsertOptions(new ComponentProviders.GetInsertOptionsRequest(key, ComponentProviders.LayoutMode.Final)) ?? new List<ComponentProviders.ComponentType>())
             .Where(option => !string.IsNullOrEmpty(option.Name))
             .Select(option => option.Name)
             .Distinct(StringComparer.Ordinal)
@@ -922,8 +922,8 @@ public class GetPageContentFunction : BaseAgentFunction
     }
 
     private static readonly Content.Contracts.ContentFieldListing FallbackListing = new(
-        Content.Contracts.ContentFieldInheritance.OwnValues,
-        Content.Contracts.ContentFieldOrder.AccessorOrder,
+        Content.Contracts.ContentFieldInheritance.OwnValuesOnly,
+        Content.Contracts.ContentFieldOrder.AsStoreEnumerates,
         true);
 
     private static IEnumerable<FallbackField> FallbackFields(AgentItemRow item)
@@ -1135,7 +1135,7 @@ public class GetPageContentFunction : BaseAgentFunction
 
         return new InitiatingIdentity(
             userName,
-            new Content.ActingSubject(Content.ActingSubjectKind.Interactive, subjectId, userName),
+            new Content.ActingSubject(Content.ActingSubjectKind.Person, subjectId, userName),
             readers);
     }
 

@@ -96,8 +96,8 @@ internal static class MediaFunctionSupport
     {
         return item is not null && (
             item.Stub.IsMediaItem
-            || ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.MediaItem)
-            || ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.ImageItem));
+            || ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.File)
+            || ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.Image));
     }
 
     /// <summary>
@@ -111,13 +111,13 @@ internal static class MediaFunctionSupport
             && (item.Stub.IsMediaItem
                 || ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.MediaFolder)
                 || ContractBrowseTree.MediaRootIdsOf(item.StoreId).Contains(item.Id))
-            && !ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.MediaItem)
-            && !ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.ImageItem);
+            && !ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.File)
+            && !ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.Image);
     }
 
     public static bool IsImageItem(AgentItemRow? item)
     {
-        return ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.ImageItem);
+        return ContractAgentMedia.IsOfWellKnownType(item, ContentWellKnownType.Image);
     }
 
     /// <summary>
@@ -194,8 +194,8 @@ internal static class MediaFunctionSupport
             ? ContractAgentReads.FieldById(item.StoreId, item.Id, item.Locale, item.Version, wellKnownFieldId)
             : ContractAgentReads.FieldOf(item.StoreId, item.Id, item.Locale, item.Version, fieldIdentifier.Trim());
         if (field is null
-            || (field.Kind != ContentFieldKind.ImageReference
-                && (imageOnly || field.Kind != ContentFieldKind.MediaReference)))
+            || (field.Kind != ContentFieldKind.Image
+                && (imageOnly || field.Kind != ContentFieldKind.Attachment)))
         {
             return null;
         }
@@ -263,7 +263,7 @@ internal static class MediaFunctionSupport
                 : ContractAgentReads.FieldOf(store, owner.Id, owner.Locale, owner.Version, fieldIdentifier.Trim());
             // Only image references count here; a media-reference field yields null even though
             // ResolveMediaItem would accept it.
-            var reference = field?.Kind == ContentFieldKind.ImageReference ? field.Reference : null;
+            var reference = field?.Kind == ContentFieldKind.Image ? field.Reference : null;
             if (reference is null)
             {
                 return null;

@@ -434,7 +434,7 @@ namespace Ixrovik.Ai.Functions
             try
             {
                 // Get available component types for this placeholder
-                var insertOptions = componentsProvider.GetInsertOptions(new GetInsertOptionsRequest(placeholderKey, LayoutMode.Web));
+                var insertOptions = componentsProvider.GetInsertOptions(new GetInsertOptionsRequest(placeholderKey, LayoutMode.Final));
 
                 if (insertOptions != null)
                 {

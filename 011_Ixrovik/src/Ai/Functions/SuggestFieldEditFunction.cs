@@ -92,8 +92,8 @@ namespace Ixrovik.Ai.Functions
                 // store can take the contract route overall and still leave some field kinds off
                 // it.
                 return backend != null
-                    && ContractEditingRoute.Decide(backend, ContentOperation.Write).IsContract
-                    && ContractEditingRoute.Decide(backend, ContentOperation.Write,
+                    && ContractEditingRoute.Decide(backend, ContentOperation.Save).IsContract
+                    && ContractEditingRoute.Decide(backend, ContentOperation.Save,
                         new[] { field.Kind }).IsContract;
             }
             catch (Exception)
@@ -117,7 +117,7 @@ namespace Ixrovik.Ai.Functions
 
                 var backend = ContractAgentReads.Stores?.Resolve(store);
                 return backend != null
-                    && ContractEditingRoute.Decide(backend, ContentOperation.Write).IsContract;
+                    && ContractEditingRoute.Decide(backend, ContentOperation.Save).IsContract;
             }
             catch (Exception)
             {
@@ -528,7 +528,7 @@ namespace Ixrovik.Ai.Functions
 
             // The field's kind has to be on the contract route too, and the store-level route is
             // not enough.
-            if (!ContractEditingRoute.Decide(ContractAgentReads.Stores?.Resolve(store), ContentOperation.Write,
+            if (!ContractEditingRoute.Decide(ContractAgentReads.Stores?.Resolve(store), ContentOperation.Save,
                     new[] { field.Kind }).IsContract)
             {
                 return new ToolCallResult { Error = $"The field '{field.Name}' is a {field.Kind} field, which suggestions do not address on this store." };

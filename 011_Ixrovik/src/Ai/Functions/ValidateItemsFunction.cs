@@ -727,7 +727,7 @@ public sealed class ValidateItemsFunction : BaseAgentFunction
 
     /// <summary>Maps the validation mode to the contract's validation moment.</summary>
     private static ContentValidationMoment ToMoment(ItemValidationMode mode)
-        => mode == ItemValidationMode.Workflow ? ContentValidationMoment.Workflow : ContentValidationMoment.ValidateButton;
+        => mode == ItemValidationMode.Workflow ? ContentValidationMoment.Workflow : ContentValidationMoment.Explicit;
 
     /// <summary>The validation run's own failures (broken validator rules,
     /// build failures, refused runs), kept separate from findings.</summary>
@@ -743,7 +743,7 @@ public sealed class ValidateItemsFunction : BaseAgentFunction
             .Where(finding => finding.Failure != ContentValidationFailure.None)
             .Select(finding => new ValidatorErrorEntry
             {
-                Kind = finding.Failure == ContentValidationFailure.BuildFailed ? "build" : "run",
+                Kind = finding.Failure == ContentValidationFailure.NotBuilt ? "build" : "run",
                 Validator = finding.Rule,
                 FieldId = finding.FieldId?.ToString(),
                 Message = finding.Message

@@ -42,8 +42,8 @@ namespace Ixrovik.Ai.Functions
         // Highest level first.
         private static readonly ValidationLevel[] Levels =
         {
-            ValidationLevel.Required, ValidationLevel.Critical, ValidationLevel.High,
-            ValidationLevel.Medium, ValidationLevel.Low
+            ValidationLevel.Fatal, ValidationLevel.Critical, ValidationLevel.Error,
+            ValidationLevel.Warning, ValidationLevel.Suggestion
         };
 
         private static readonly string[] SeverityKeys =
@@ -88,11 +88,11 @@ namespace Ixrovik.Ai.Functions
             switch (level)
             {
                 case ValidationLevel.Critical:
-                case ValidationLevel.Required:
+                case ValidationLevel.Fatal:
                     return "critical";
-                case ValidationLevel.High: return "high";
-                case ValidationLevel.Medium: return "medium";
-                case ValidationLevel.Low: return "low";
+                case ValidationLevel.Error: return "high";
+                case ValidationLevel.Warning: return "medium";
+                case ValidationLevel.Suggestion: return "low";
                 default: return "info";
             }
         }

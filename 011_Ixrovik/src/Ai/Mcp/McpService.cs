@@ -524,7 +524,7 @@ namespace Ixrovik.Ai.Mcp
             try
             {
                 var reference = backend.Browse.ReferenceOf(
-                    serverRef, Ixrovik.Content.Contracts.ContentReferenceKind.InternalLink);
+                    serverRef, Ixrovik.Content.Contracts.ContentReferenceKind.Entry);
                 return reference?.Format();
             }
             catch (Exception)
