@@ -75,7 +75,7 @@ public static class ContractAgentReads
     /// The one item at this coordinate, asked through the store's own contract.
     /// Null where no item is there (or its version could not be named).
     /// </summary>
-    public static AgentItemRow? Describe(string storeId, Guid itemId, string locale, int version)
+    public static AgentItemRow? Describe(string storeId, Guid itemId, string locale, int version = 0)
     {
         var reference = ReferenceFor(storeId, itemId, locale, version, out var backend, out var browse);
         if (reference is null || backend is null || browse is null)

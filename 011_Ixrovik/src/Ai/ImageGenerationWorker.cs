@@ -153,8 +153,7 @@ namespace Ixrovik.Ai
 						job.EditSize,
 						job.NumberOfImages,
 						job.Logger,
-						quality: job.JpegQuality,
-						mimeType: null);  // Auto-detect PNG/JPEG from image signature
+						jpegQuality: job.JpegQuality);
 
 					// An edit has no fallback: a result without image data is reported and thrown
 					// at once.

@@ -207,7 +207,7 @@ public class GenerateImageFunction : BaseImageGenerationFunction
             string title = await _imageGenerationWorker.DescriptiveFilenameAsync(functionArgs.Prompt);
             AgentMediaUploads.Made made = await AgentMediaUploads.UploadAsync(
                 _editService, context, user, callId, place, title, $"{title}.jpg", "image/jpeg",
-                imageResult.ImageData, createDefaultVersions: true);
+                imageResult.ImageData, generated: true);
 
             TraceLog.Info<GenerateImageFunction>($"Created generated image medium: {made.BracedId} in {made.StoreId}");
 
