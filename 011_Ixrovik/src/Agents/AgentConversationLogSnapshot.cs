@@ -18,7 +18,7 @@ public sealed class AgentConversationLogSnapshot
     /// <summary>
     /// Each entry pairs a tool call's ids with the assistant message that issued it.
     /// </summary>
-    public List<(string MessageId, string ToolCallId, Guid AssistantMessageId)> UnresolvedToolCalls { get; } = new();
+    public List<(string FunctionName, string ToolCallId, Guid MessageId)> UnresolvedToolCalls { get; } = new();
 }
 
 public sealed class AgentConversationLogLastMessage

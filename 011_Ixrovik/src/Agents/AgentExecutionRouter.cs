@@ -83,7 +83,7 @@ namespace Ixrovik.Agents
             if (!IsClusterEnabled() || request?.AgentId == Guid.Empty)
                 return await _localExecutor.StopAgentAsync(request);
 
-            Agent agent = await _agentRepository.GetAgentAsync(request.AgentId, includeMessages: false, includeSkills: false);
+            Agent agent = await _agentRepository.GetAgentAsync(request.AgentId, includeMessages: false, includeAssignedSkillIds: false);
             if (agent == null || string.IsNullOrWhiteSpace(agent.InstanceId) || _runtime.IsCurrentInstance(agent.InstanceId))
                 return await _localExecutor.StopAgentAsync(request);
 
@@ -113,7 +113,7 @@ namespace Ixrovik.Agents
 
             // This is a synchronous member of the interface, so both the repository lookup and the
             // remote call block the calling thread.
-            Agent agent = _agentRepository.GetAgentAsync(agentId, includeMessages: false, includeSkills: false).GetAwaiter().GetResult();
+            Agent agent = _agentRepository.GetAgentAsync(agentId, includeMessages: false, includeAssignedSkillIds: false).GetAwaiter().GetResult();
             if (agent == null || string.IsNullOrWhiteSpace(agent.InstanceId) || _runtime.IsCurrentInstance(agent.InstanceId))
                 return _localExecutor.GetAgentExecution(agentId);
 
@@ -130,7 +130,7 @@ namespace Ixrovik.Agents
             if (!IsClusterEnabled() || agentId == Guid.Empty)
                 return await _localExecutor.RestartAgentAsync(agentId);
 
-            Agent agent = await _agentRepository.GetAgentAsync(agentId, includeMessages: false, includeSkills: false);
+            Agent agent = await _agentRepository.GetAgentAsync(agentId, includeMessages: false, includeAssignedSkillIds: false);
             if (agent == null || string.IsNullOrWhiteSpace(agent.InstanceId) || _runtime.IsCurrentInstance(agent.InstanceId))
                 return await _localExecutor.RestartAgentAsync(agentId);
 
@@ -147,7 +147,7 @@ namespace Ixrovik.Agents
             if (!IsClusterEnabled() || agentId == Guid.Empty)
                 return await _localExecutor.ResumeAgentAsync(agentId);
 
-            Agent agent = await _agentRepository.GetAgentAsync(agentId, includeMessages: false, includeSkills: false);
+            Agent agent = await _agentRepository.GetAgentAsync(agentId, includeMessages: false, includeAssignedSkillIds: false);
             if (agent == null || string.IsNullOrWhiteSpace(agent.InstanceId) || _runtime.IsCurrentInstance(agent.InstanceId))
                 return await _localExecutor.ResumeAgentAsync(agentId);
 

@@ -467,8 +467,8 @@ namespace Ixrovik.Agents
 			while (await reader.ReadAsync())
 			{
 				snapshot.UnresolvedToolCalls.Add((
-					reader.IsDBNull(0) ? null : reader.GetString(0),
 					reader.IsDBNull(1) ? null : reader.GetString(1),
+					reader.IsDBNull(0) ? null : reader.GetString(0),
 					reader.GetGuid(2)));
 				// COUNT(*) OVER () gives the total number of unresolved calls on every row, so the
 				// count can exceed the ten listed; with no rows it keeps its default.

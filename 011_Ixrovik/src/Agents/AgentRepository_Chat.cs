@@ -137,7 +137,7 @@ public partial class AgentRepository
 				Agent? agent = null;
 				try
 				{
-					agent = await GetAgentAsync(agentId, includeMessages: false, includeAuthAccess: true);
+					agent = await GetAgentAsync(agentId, includeMessages: false, includeAssignedSkillIds: true);
 					if (agent != null)
 					{
 						if (agent.ProfileId.HasValue)
@@ -169,7 +169,7 @@ public partial class AgentRepository
 									await skillAssignmentService.SynchronizeToolsAsync(
 										agent,
 										profile,
-										skillOperation: null);
+										selection: null);
 								}
 								if (!AgentModes.IsReadOnly(agent.Mode))
 								{
@@ -244,7 +244,7 @@ public partial class AgentRepository
 									var ctx = AgentFunctionCallContext.Create(
 										agent: agent,
 										mode: agent.Mode,
-										streamToClient: null);
+										streamMessageCallback: null);
 
 									var fc = new Ai.Clients.FunctionCall
 									{
@@ -255,7 +255,7 @@ public partial class AgentRepository
 
 									// overrideAlwaysApproved is passed as true in both the
 									// approval lookup and the auto classification.
-									var approval = functions.GetApprovalInfo(fc, ctx, overrideAlwaysApproved: true);
+									var approval = functions.GetApprovalInfo(fc, ctx, isComplete: true);
 									var approvalStatus = approval?.Status;
 
 									var requiresApproval = AgentApprovalPolicy.RequiresApproval(ctx?.Mode, approvalStatus, functions.RequiresApprovalInAutonomousMode(fc.Name));
@@ -264,7 +264,7 @@ public partial class AgentRepository
 									// result: only the Review and Human routes require approval.
 									if (ctx.IsAutoMode)
 									{
-										var autoClassification = await functions.ClassifyForAutoAsync(fc, ctx, overrideAlwaysApproved: true);
+										var autoClassification = await functions.ClassifyForAutoAsync(fc, ctx, isComplete: true);
 										requiresApproval = autoClassification.Route == AutoCallRoute.Review
 											|| autoClassification.Route == AutoCallRoute.Human;
 										if (requiresApproval)

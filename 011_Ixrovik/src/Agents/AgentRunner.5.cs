@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Todo;
-using Ixrovik.Agents.Tasks;
 using Ixrovik.Ai;
 using Ixrovik.Ai.Clients;
 using Ixrovik.DependencyInjection;
@@ -23,7 +22,7 @@ namespace Ixrovik.Agents
         /// Executes an agent with the provided AI model
         /// </summary>
         public async Task ExecuteAsync(Models.Agent agent, AgentProfile profile, AiModel aiModel,
-    AgentExecutionContext context, string prompt, AiStreamingCallback callback, CancellationToken cancellationToken,
+    AgentExecutionContext context, string prompt, Func<EditorAiResponse, Task> callback, CancellationToken cancellationToken,
     bool inheritToolCallBudget = false, bool suppressPostRunTodoHandling = false, bool suppressStatusUpdates = false,
     bool useManagedTodoMode = false)
         {
@@ -171,7 +170,7 @@ namespace Ixrovik.Agents
                                 // After a queued prompt is delivered, the agent is reloaded with
                                 // chat history so BuildMessagesAsync sees the newly stored
                                 // message. A null reload keeps the previous instance.
-                                var refreshed = await _agentRepository.GetAgentAsync(agent.Id, includeChatHistory: true);
+                                var refreshed = await _agentRepository.GetAgentAsync(agent.Id, includeMessages: true);
                                 if (refreshed != null)
                                 {
                                     agent = refreshed;
@@ -188,7 +187,7 @@ namespace Ixrovik.Agents
                         var queuedProcessed = await ProcessQueuedPromptsAsync(agent.Id, context.UserId, agent.UserId, context);
                         if (queuedProcessed)
                         {
-                            var refreshed = await _agentRepository.GetAgentAsync(agent.Id, includeChatHistory: true);
+                            var refreshed = await _agentRepository.GetAgentAsync(agent.Id, includeMessages: true);
                             if (refreshed != null)
                             {
                                 agent = refreshed;
@@ -401,7 +400,7 @@ namespace Ixrovik.Agents
                         await ProcessQueuedPromptsAsync(agentId, context.UserId, currentAgent?.UserId ?? agent.UserId, context))
                     {
                         _traceLog.Info("[QUEUE] Queued prompts processed after managed todo mode, continuing agent execution");
-                        currentAgent = await _agentRepository.GetAgentAsync(agentId, includeChatHistory: true);
+                        currentAgent = await _agentRepository.GetAgentAsync(agentId, includeMessages: true);
                         // The recursive call passes a null prompt and does not pass
                         // inheritToolCallBudget, so it defaults to false. Each nested call can
                         // recurse again while queued prompts keep arriving.

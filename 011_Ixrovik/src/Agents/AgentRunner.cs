@@ -500,7 +500,7 @@ namespace Ixrovik.Agents
             {
                 // Reloads the agent from storage because the agent passed in may not carry its
                 // messages. System messages are excluded.
-                persistedAgent = await _agentRepository.GetAgentAsync(agent.Id, includeMessages: true, includeSystemMessages: false);
+                persistedAgent = await _agentRepository.GetAgentAsync(agent.Id, includeMessages: true);
             }
             catch (Exception ex)
             {
@@ -551,13 +551,13 @@ namespace Ixrovik.Agents
                             Arguments = toolCall.FunctionArguments,
                             ThoughtSignature = toolCall.ThoughtSignature
                         };
-                        var approvalInfo = agentFunctions.GetApprovalInfo(functionCall, callContext, persistIfRequired: true);
+                        var approvalInfo = agentFunctions.GetApprovalInfo(functionCall, callContext, isComplete: true);
                         // Resume only tool calls that the approval rules mark as explicitly safe.
                         var resumable = AgentApprovalPolicy.IsExplicitlySafe(approvalInfo);
                         if (resumable && callContext.IsAutoMode)
                         {
                             // In Auto mode the call must also classify as safe.
-                            var classification = await agentFunctions.ClassifyForAutoAsync(functionCall, callContext, persistIfRequired: true);
+                            var classification = await agentFunctions.ClassifyForAutoAsync(functionCall, callContext, isComplete: true);
                             resumable = classification.Route == AutoCallRoute.Safe;
                         }
                         if (resumable)
@@ -570,9 +570,8 @@ namespace Ixrovik.Agents
                             await _agentRepository.UpdateToolCallAsync(
                                 toolCall.MessageId,
                                 toolCall.ToolCallId,
-                                errorMessage: AgentApprovalPolicy.DescribeRefusal(approvalInfo),
-                                isCompleted: true,
-                                isPruned: false);
+                                functionError: AgentApprovalPolicy.DescribeRefusal(approvalInfo),
+                                isCompleted: true);
                         }
                     }
                     catch (Exception ex)

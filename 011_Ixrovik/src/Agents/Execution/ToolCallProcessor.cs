@@ -184,7 +184,7 @@ namespace Ixrovik.Agents.Execution
                 ApprovalInfo? approvalInfo = null;
                 if (!alreadyExecuted && functionCallContext is AgentFunctionCallContext ctx && functions is AgentFunctions agentFunctions)
                 {
-                    approvalInfo = agentFunctions.GetApprovalInfo(toolCall.Function, ctx, includeHistoricalCalls: true);
+                    approvalInfo = agentFunctions.GetApprovalInfo(toolCall.Function, ctx, isComplete: true);
                 }
 
                 var requiresApprovalInAutonomousMode = functions is AgentFunctions autonomousFunctions &&
