@@ -59,6 +59,21 @@ namespace Ixrovik.Ai
         }
 
         /// <summary>
+        /// Reads a "|"-joined list as Serialize writes it: the known levels in ladder order, an
+        /// empty list for "unsupported" or when none is known, null for blank input.
+        /// </summary>
+        public static List<string> Parse(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                return null;
+            }
+
+            var valueList = value.Split('|').Select(Normalize).ToList();
+            return Ladder.Where(valueList.Contains).ToList();
+        }
+
+        /// <summary>
         /// First non-blank of the locked value, the override and the item's
         /// default. Null when all three are blank.
         /// </summary>

@@ -128,7 +128,7 @@ namespace Ixrovik.Setup
 	public class GetEmbeddingsConfigResponse
 	{
 		public string ModelId { get; set; }
-		public int Dimensions { get; set; }
+		public int? Dimensions { get; set; }
 		public int InputsPerRequest { get; set; }
 		public int ConcurrentRequests { get; set; }
 		public int MaxInputTokens { get; set; }
@@ -335,6 +335,7 @@ namespace Ixrovik.Setup
 		/// upsert.
 		/// </summary>
 		public List<string> Errors { get; set; } = new List<string>();
+		public string ResolvedProviderType { get; set; }
 	}
 
 	public class StatusSummaryDto

@@ -828,7 +828,7 @@ namespace Ixrovik.Setup
 			// The typed-document path requires a Scripts folder and throws if it is missing rather
 			// than falling back.
 			if (_agentSettingsDocumentService != null
-				&& backendState?.Kind != SettingsBackendKind.Legacy)
+				&& backendState?.Kind != SettingsBackendKind.Items)
 			{
 				AgentSettingsFolderDocumentDto scriptsFolder = _agentSettingsDocumentService
 					.GetFolders("agent-tools")
@@ -1173,7 +1173,7 @@ namespace Ixrovik.Setup
 				throw new InvalidOperationException("Ixrovik settings root not found");
 
 			// Setup cannot complete on a failing license; a "disabled" status is accepted.
-			LicenseValidationResult license = _licenseService?.ValidateLicense(forceRefresh: true);
+			LicenseValidationResult license = _licenseService?.ValidateLicense(useCache: false);
 			// A null result, with no license service, does not block completion.
 			if (license != null && !license.IsValid && !string.Equals(license.Status, "disabled", StringComparison.OrdinalIgnoreCase))
 				throw new InvalidOperationException(string.IsNullOrWhiteSpace(license.Message)

@@ -70,7 +70,7 @@ namespace Ixrovik.Mcp.OAuth
             // Authorization requires a client that can be resolved with its secret requirement.
             // The token and revoke endpoints resolve with requireSecret: false and check the
             // secret themselves.
-            var (client, reason) = await _clients.ResolveAsync(clientId!, settings, requireSecret: true);
+            var (client, reason) = await _clients.ResolveAsync(clientId!, settings, allowFetch: true);
             if (client == null)
                 return AuthorizeOutcome.Page("Unknown client", reason ?? "The client is not known to this server.", 400);
             if (!RedirectUriMatcher.Matches(client.RedirectUris, redirectUri!))
@@ -330,7 +330,7 @@ namespace Ixrovik.Mcp.OAuth
             if (!Limiter.TryAcquire("client:" + clientId, limit: 60, TimeSpan.FromMinutes(1), out _))
                 return TokenError(429, "slow_down", "Too many token requests for this client.");
 
-            var (client, _) = await _clients.ResolveAsync(clientId!, settings, requireSecret: false);
+            var (client, _) = await _clients.ResolveAsync(clientId!, settings, allowFetch: false);
             if (client == null)
                 return TokenError(401, "invalid_client", "Client authentication failed.", basicChallenge: authorizationHeader != null);
 
@@ -499,7 +499,7 @@ namespace Ixrovik.Mcp.OAuth
 
             // Validate the calling client as token endpoint does.
             var (client, _) = string.IsNullOrWhiteSpace(clientId)
-                ? (null, null) : await _clients.ResolveAsync(clientId!, settings, requireSecret: false);
+                ? (null, null) : await _clients.ResolveAsync(clientId!, settings, allowFetch: false);
             // A confidential client that sends no secret is compared against an empty string, so
             // it fails the check.
             if (client == null || (client.Confidential && !SignedTokenHelper.ConstantTimeEquals(presentedSecret ?? string.Empty, client.Secret)))

@@ -285,7 +285,7 @@ namespace Ixrovik.Mcp.Server
         {
             var readable = new List<McpRootResource>();
             IEnumerable<ContentBrowseRoot> items = (storeRoots ?? Array.Empty<ContentBrowseRoot>())
-                .Where(r => r != null && r.Kind == ContentBrowseRootKind.Item && !r.IsContainer);
+                .Where(r => r != null && r.Kind == ContentBrowseRootKind.Content && !r.IsContainer);
 
             foreach (ContentBrowseRoot root in items)
             {
