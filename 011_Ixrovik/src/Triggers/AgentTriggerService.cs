@@ -720,8 +720,8 @@ namespace Ixrovik.Triggers
                         key.AgentId,
                         prompt,
                         key.SummaryDedupeKey,
-                        createdByUserId: agent.UserId,
-                        eventPayloadJson: JsonConvert.SerializeObject(data),
+                        userId: agent.UserId,
+                        data: JsonConvert.SerializeObject(data),
                         priority: 5);
 
                     // The window is marked done before the log write, so a failed log does not
