@@ -716,12 +716,12 @@ namespace Ixrovik.Agents.Execution
         {
             try
             {
-                int estimatedBefore = ContextBreakdownEstimator.Estimate(messages).Values.Sum();
+                int estimatedBefore = ContextBreakdownEstimator.Estimate(messages, null).Values.Sum();
                 int budgetTokens = ToolResultContextEvictor.BudgetTokens(contextWindowTokens);
                 int evicted = ToolResultContextEvictor.EvictStaleLargeToolResults(messages, estimatedBefore, budgetTokens);
                 if (evicted > 0)
                 {
-                    int estimatedAfter = ContextBreakdownEstimator.Estimate(messages).Values.Sum();
+                    int estimatedAfter = ContextBreakdownEstimator.Estimate(messages, null).Values.Sum();
                     // A missing or non-positive window is logged as "unknown"; the budget itself
                     // comes from BudgetTokens, which receives the raw value.
                     string budget = !contextWindowTokens.HasValue || contextWindowTokens.Value <= 0

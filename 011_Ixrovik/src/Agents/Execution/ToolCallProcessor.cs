@@ -532,7 +532,7 @@ namespace Ixrovik.Agents.Execution
                 {
                     result = await existingToolcall.MeasureExecutionAsync(
                         () => run.Functions.ExecuteFunction(toolCall.Function, toolCall.Id, true, functionCallContext),
-                        toolContext: "post-response") ?? new ToolCallResult { Error = "Function returned null result" };
+                        source: "post-response") ?? new ToolCallResult { Error = "Function returned null result" };
                 }
                 catch (Exception ex)
                 {

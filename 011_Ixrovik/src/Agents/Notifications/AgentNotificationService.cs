@@ -55,8 +55,8 @@ namespace Ixrovik.Agents.Notifications
             {
                 AgentRunDiagnosticsStore.RecordProduced(
                     agentId,
-                    eventType: "agent:run:status",
-                    now: DateTime.UtcNow,
+                    messageType: "agent:run:status",
+                    timestamp: DateTime.UtcNow,
                     detail: "AgentNotificationService running status");
                 Websockets.SendMessageToUser("agent:run:status", new AgentRunStatusPayload
                 {
@@ -78,8 +78,8 @@ namespace Ixrovik.Agents.Notifications
             {
                 AgentRunDiagnosticsStore.RecordProduced(
                     agentId,
-                    eventType: "agent:run:status",
-                    now: DateTime.UtcNow,
+                    messageType: "agent:run:status",
+                    timestamp: DateTime.UtcNow,
                     detail: "AgentNotificationService completed status");
                 Websockets.SendMessageToUser("agent:run:status", new AgentRunStatusPayload
                 {
