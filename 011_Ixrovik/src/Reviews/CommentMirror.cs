@@ -544,7 +544,7 @@ namespace Ixrovik.Reviews
         {
             // Only Approved counts as resolved. For any other status the resolver and the resolved
             // date are cleared.
-            var resolved = item.Status == CommentStatus.Approved;
+            var resolved = item.Status == CommentStatus.Resolved;
             return new NativeMirrorRow
             {
                 NativeId = item.NativeId,

@@ -319,11 +319,11 @@ namespace Ixrovik.Reviews
                 await _notificationService.NotifyItemSubscribersAsync(
                     storeId: mainItem.StoreId,
                     itemId: mainItem.ItemId,
-                    itemLanguage: mainItem.Locale,
-                    itemVersion: mainItem.Version,
-                    actionType: "feedback",
-                    subject: $"{subject}: {mainItem.Name}",
-                    summary: $"{comment.AuthorDisplayName ?? comment.Author ?? "Someone"} updated feedback on {mainItem.Place ?? mainItem.Name}",
+                    locale: mainItem.Locale,
+                    version: mainItem.Version,
+                    type: "feedback",
+                    title: $"{subject}: {mainItem.Name}",
+                    message: $"{comment.AuthorDisplayName ?? comment.Author ?? "Someone"} updated feedback on {mainItem.Place ?? mainItem.Name}",
                     context: new ItemFeedbackCommentNotificationContext
                     {
                         TargetType = "item",
@@ -340,7 +340,7 @@ namespace Ixrovik.Reviews
                     priority: "normal",
                     deduplicationKey: $"feedback:comment:{comment.Id}",
                     // For a native row the originating author is not excluded; a local row excludes its author.
-                    excludeOriginatingUserId: nativeRule ? null : comment.Author,
+                    feedbackAuthor: nativeRule ? null : comment.Author,
                     admitRecipient: admitRecipient);
 
                 // A @mention goes to the mentioned user as well, even if that user is not a subscriber.
@@ -473,9 +473,9 @@ namespace Ixrovik.Reviews
                 try
                 {
                     await _notificationService.NotifyAsync(
-                        actionType: "mention",
-                        subject: "Mentioned you in feedback",
-                        summary: $"{comment.AuthorDisplayName ?? comment.Author ?? "Someone"} mentioned you in feedback on {mainItem.Place ?? mainItem.Name}.",
+                        type: "mention",
+                        title: "Mentioned you in feedback",
+                        message: $"{comment.AuthorDisplayName ?? comment.Author ?? "Someone"} mentioned you in feedback on {mainItem.Place ?? mainItem.Name}.",
                         context: new ItemFeedbackCommentNotificationContext
                         {
                             TargetType = "item",
@@ -808,11 +808,11 @@ namespace Ixrovik.Reviews
                 await _notificationService.NotifyItemSubscribersAsync(
                     storeId: mainItem.StoreId,
                     itemId: mainItem.ItemId,
-                    itemLanguage: mainItem.Locale,
-                    itemVersion: mainItem.Version,
-                    actionType: "feedback",
-                    subject: $"Comment removed: {mainItem.Name}",
-                    summary: $"Feedback was removed from {mainItem.Place ?? mainItem.Name}",
+                    locale: mainItem.Locale,
+                    version: mainItem.Version,
+                    type: "feedback",
+                    title: $"Comment removed: {mainItem.Name}",
+                    message: $"Feedback was removed from {mainItem.Place ?? mainItem.Name}",
                     context: new ItemFeedbackCommentNotificationContext
                     {
                         TargetType = "item",
@@ -827,7 +827,7 @@ namespace Ixrovik.Reviews
                     excludeUserId: excludeUserId,
                     priority: "normal",
                     deduplicationKey: $"feedback:comment:{commentId}",
-                    excludeOriginatingUserId: feedbackAuthor,
+                    feedbackAuthor: feedbackAuthor,
                     admitRecipient: admitRecipient);
             }
             catch (Exception exception)
@@ -1341,17 +1341,17 @@ namespace Ixrovik.Reviews
             try
             {
                 await _notificationService.NotifyItemSubscribersAsync(
-                    storeId: entry.StoreId, itemId: entry.ItemId, itemLanguage: entry.Locale, itemVersion: entry.Version,
-                    actionType: "feedback",
-                    subject: $"New comment: {entry.Name}",
-                    summary: $"{author ?? "Someone"} commented on {entry.Place ?? entry.Name} in the content store",
+                    storeId: entry.StoreId, itemId: entry.ItemId, locale: entry.Locale, version: entry.Version,
+                    type: "feedback",
+                    title: $"New comment: {entry.Name}",
+                    message: $"{author ?? "Someone"} commented on {entry.Place ?? entry.Name} in the content store",
                     context: new ItemFeedbackCommentNotificationContext
                     {
                         TargetType = "item", ContextStoreId = entry.StoreId, TargetId = entry.ItemId.ToString(), ItemId = entry.ItemId.ToString(),
                         ItemPath = entry.Place, Language = entry.Locale, Version = comment.Version, FeedbackType = "comment", CommentId = comment.Id.ToString(),
                     },
                     excludeUserId: comment.Author, priority: "normal", deduplicationKey: $"feedback:comment:{comment.Id}",
-                    admitRecipient: admitRecipient).ConfigureAwait(false);
+                    feedbackAuthor: null, admitRecipient: admitRecipient).ConfigureAwait(false);
             }
             catch (Exception exception)
             {

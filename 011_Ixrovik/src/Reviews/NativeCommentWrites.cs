@@ -115,7 +115,7 @@ namespace Ixrovik.Reviews
           case CommentCreateOutcome.NotCreated notCreated:
             // Only a top level field comment on its first attempt is moved to the entry; a reply
             // or a second refusal falls through and removes the row.
-            if (notCreated.Refusal.Reason == CommentWriteRefusalReason.FieldNotConfigured
+            if (notCreated.Refusal.Reason == CommentWriteRefusalReason.FieldCommentsUnavailable
               && request.Field != null && request.ParentNativeId == null && attempt == 0)
             {
               // The content store refused the field: the comment is posted once more at the
@@ -225,7 +225,7 @@ namespace Ixrovik.Reviews
 
     private static CommentWriteDenial Unreachable(CommentListing.Unknown unknown, string store)
     {
-      if (unknown.Reason == CommentListingUnknownReason.NotAuthorised)
+      if (unknown.Reason == CommentListingUnknownReason.Unauthorized)
         return new CommentWriteDenial(HttpStatusCode.Forbidden, "connect-account", unknown.Message,
           unknown.Reason.ToString(), connectStore: store);
       return new CommentWriteDenial(HttpStatusCode.ServiceUnavailable, "store-unreachable",
@@ -301,7 +301,7 @@ namespace Ixrovik.Reviews
       var entry = EntryOf(existing);
       // The current resolved state is sent along, so an edit of the text does not reopen or
       // resolve the comment.
-      var status = existing.IsResolved ? CommentStatus.Resolved : CommentStatus.Open;
+      var status = existing.IsResolved ? CommentStatus.Resolved : CommentStatus.Active;
       var outcome = await threads.UpdateAsync(new CommentUpdateRequest(entry, existing.NativeId,
         existing.NativeVersion.Value, body, status, subject), cancellationToken).ConfigureAwait(false);
 
@@ -372,7 +372,7 @@ namespace Ixrovik.Reviews
         return NativeWriteResult.Refused(Gone());
       }
 
-      var wanted = resolve ? CommentStatus.Resolved : CommentStatus.Open;
+      var wanted = resolve ? CommentStatus.Resolved : CommentStatus.Active;
       var steps = new List<NativeComment> { target };
       // Resolving a top level comment also resolves its open replies; reopening touches only the
       // comment itself.
@@ -439,7 +439,7 @@ namespace Ixrovik.Reviews
       if (target == null)
       {
         // Already gone in the content store: converge here too.
-        await _store.RecordNativeDeletionAsync(comment.MainItemStore, comment.MainItemId, comment.NativeId)
+        await _store.RecordNativeDeletionAsync(comment.MainItemStore, comment.MainItemId, new[] { comment.NativeId })
           .ConfigureAwait(false);
         return NativeWriteResult.Done(null);
       }
@@ -461,7 +461,7 @@ namespace Ixrovik.Reviews
           cancellationToken).ConfigureAwait(false);
         if (removed)
         {
-          await _store.RecordNativeDeletionAsync(comment.MainItemStore, comment.MainItemId, item.NativeId)
+          await _store.RecordNativeDeletionAsync(comment.MainItemStore, comment.MainItemId, new[] { item.NativeId })
             .ConfigureAwait(false);
           continue;
         }

@@ -289,7 +289,7 @@ namespace Ixrovik.Reviews
                 Content.ContentItemDescriptor pageItemDescriptor;
                 using (ElevatedFor(pageItem.Database))
                 {
-                    pageItemDescriptor = ContractServiceReads.Read(pageItem, _stores, throwOnMissing: false);
+                    pageItemDescriptor = ContractServiceReads.Read(pageItem, _stores);
                 }
                 if (IsExactLoadedItem(pageItemDescriptor, pageItem)
                     && _componentsProviderFactory.CanHandlePage(ComponentProviders.ContentItemReferences.ToLoadedContentItemReference(pageItemDescriptor)))
@@ -316,7 +316,7 @@ namespace Ixrovik.Reviews
                     {
                         using (ElevatedFor(d.Descriptor.Database))
                         {
-                            var item = ContractServiceReads.Read(d.Descriptor, _stores, throwOnMissing: false);
+                            var item = ContractServiceReads.Read(d.Descriptor, _stores);
                             return IsExactLoadedItem(item, d.Descriptor)
                                 && _componentsProviderFactory.CanHandlePage(ComponentProviders.ContentItemReferences.ToLoadedContentItemReference(item));
                         }
@@ -598,7 +598,7 @@ namespace Ixrovik.Reviews
                 return false;
             using (ElevatedFor(descriptor.Database))
             {
-                item = ContractServiceReads.Read(descriptor, _stores, throwOnMissing: false);
+                item = ContractServiceReads.Read(descriptor, _stores);
             }
             return IsExactLoadedItem(item, descriptor) && ContentCoordinate.TryCreate(item, out coordinate);
         }
@@ -607,7 +607,7 @@ namespace Ixrovik.Reviews
         {
             try
             {
-                var loadedDescriptor = ItemDescriptor.From(item);
+                var loadedDescriptor = ItemDescriptors.From(item);
                 // Goes through ItemDescriptor's comparison with a coordinate built by
                 // CoordinateOf. Any exception from building or comparing the descriptor makes the
                 // item count as not exactly loaded, so callers treat it as unreadable rather than
@@ -653,7 +653,7 @@ namespace Ixrovik.Reviews
                 Content.ContentItemDescriptor loadedPage;
                 using (ElevatedFor(pageDescriptor.Database))
                 {
-                    loadedPage = ContractServiceReads.Read(pageDescriptor, _stores, throwOnMissing: false);
+                    loadedPage = ContractServiceReads.Read(pageDescriptor, _stores);
                 }
                 if (!IsExactLoadedItem(loadedPage, pageDescriptor) || !_componentsProviderFactory.CanHandlePage(ComponentProviders.ContentItemReferences.ToLoadedContentItemReference(loadedPage)))
                 {
@@ -734,7 +734,7 @@ namespace Ixrovik.Reviews
                 Content.ContentItemDescriptor item;
                 using (ElevatedFor(descriptor.Database))
                 {
-                    item = ContractServiceReads.Read(descriptor, _stores, throwOnMissing: false);
+                    item = ContractServiceReads.Read(descriptor, _stores);
                 }
                 // The loaded item must be the referenced id and language. When the reference pins
                 // a positive version, the loaded version must equal it.
@@ -938,7 +938,7 @@ namespace Ixrovik.Reviews
         {
             var contentRoots = new HashSet<Guid>((roots ?? Array.Empty<Content.Contracts.ContentBrowseRoot>())
                 .Where(root => root?.Stub?.Reference != null
-                    && root.Kind == Content.Contracts.ContentBrowseRootKind.Contents
+                    && root.Kind == Content.Contracts.ContentBrowseRootKind.Content
                     && string.Equals(root.Stub.Reference.StoreId, storeId, StringComparison.Ordinal))
                 .Select(root => root.Stub.Reference.ItemId));
             if (contentRoots.Count < 2 || !contentRoots.Contains(parentId) || string.IsNullOrWhiteSpace(locale))
@@ -999,7 +999,7 @@ namespace Ixrovik.Reviews
                 return false;
             using (ElevatedFor(descriptor.Database))
             {
-                item = ContractServiceReads.Read(descriptor, _stores, throwOnMissing: false);
+                item = ContractServiceReads.Read(descriptor, _stores);
             }
             if (item == null || item.Id != id
                 || !string.Equals(item.StoreId, descriptor.Database, StringComparison.Ordinal)
@@ -1031,7 +1031,7 @@ namespace Ixrovik.Reviews
             }
             foreach (var root in roots ?? Array.Empty<Content.Contracts.ContentBrowseRoot>())
                 if (root?.Stub?.Reference != null
-                    && root.Kind == Content.Contracts.ContentBrowseRootKind.Contents
+                    && root.Kind == Content.Contracts.ContentBrowseRootKind.Content
                     && string.Equals(root.Stub.Reference.StoreId, storeId, StringComparison.Ordinal))
                     ids.Add(root.Stub.Reference.ItemId);
             return ids;
@@ -1058,10 +1058,10 @@ namespace Ixrovik.Reviews
             // any of its memberships includes them.
             if (file != null)
             {
-                if (file.Kind != Content.Contracts.ContentBrowseRootKind.Contents)
+                if (file.Kind != Content.Contracts.ContentBrowseRootKind.Content)
                     return GuestTreeAnswer.Nothing;
                 var firstContentRoot = roots.First(candidate =>
-                    candidate?.Stub?.Reference != null && candidate.Kind == Content.Contracts.ContentBrowseRootKind.Contents
+                    candidate?.Stub?.Reference != null && candidate.Kind == Content.Contracts.ContentBrowseRootKind.Content
                     && string.Equals(candidate.Stub.Reference.StoreId, storeId, StringComparison.Ordinal))
                     .Stub.Reference.ItemId;
                 // Without a root map, every page is shown under each content root. With one, a

@@ -846,11 +846,11 @@ using Ixrovik.Users;
                 {
                     // Each item is broadcast once per successful invitation. N invitations over M
                     // items send N×M messages.
-                    foreach (var collectionItem in await _collectionStore.GetCollectionItemsAsync(review.CollectionId))
+                    foreach (var invitedItem in await _collectionStore.GetCollectionItemsAsync(review.CollectionId))
                     {
                         try
                         {
-                            foreach (var resolved in ReviewContentCoordinates.Resolve(collectionItem))
+                            foreach (var resolved in ReviewContentCoordinates.Resolve(invitedItem))
                             {
                                 _eventBroadcaster.SendMessageToPageEditors(resolved.ToWireDescriptor(), new Message
                                 {
