@@ -6,7 +6,8 @@ public enum ChangeOrigin
 {
     External,
     Local,
-    Remote
+    Remote,
+    Automated
 }
 
 public enum ContentBrowseRootKind
