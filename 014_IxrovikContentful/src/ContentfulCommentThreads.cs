@@ -102,7 +102,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
         if (subject.Kind != ActingSubjectKind.Person || string.IsNullOrWhiteSpace(subject.SubjectId))
         {
             return new CommentWriteRefusal(
-                CommentWriteRefusalReason.NotAuthorized,
+                CommentWriteRefusalReason.Unauthorized,
                 "Contentful comments are written with the commenting person's own Contentful account; this call acts for no signed-in person.");
         }
 
@@ -117,8 +117,8 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
             // resolution failure reads as unavailable.
             var reason = refused.Reason switch
             {
-                ContentOperationRefusalReason.IdentityNotLinked => CommentWriteRefusalReason.NeedsLinkedAccount,
-                ContentOperationRefusalReason.NotPermitted => CommentWriteRefusalReason.NotAuthorized,
+                ContentOperationRefusalReason.IdentityNotLinked => CommentWriteRefusalReason.NotLinked,
+                ContentOperationRefusalReason.NotPermitted => CommentWriteRefusalReason.Unauthorized,
                 _ => CommentWriteRefusalReason.Unavailable,
             };
 
@@ -185,8 +185,8 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
         {
             var reason = refused.Reason switch
             {
-                ContentOperationRefusalReason.IdentityNotLinked => CommentListingUnknownReason.NeedsLinkedAccount,
-                ContentOperationRefusalReason.Unavailable => CommentListingUnknownReason.Unavailable,
+                ContentOperationRefusalReason.IdentityNotLinked => CommentListingUnknownReason.Unauthorized,
+                ContentOperationRefusalReason.Unknown => CommentListingUnknownReason.Unavailable,
                 _ => CommentListingUnknownReason.Refused,
             };
 
@@ -202,9 +202,9 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
             var reason = unknown.Failure switch
             {
                 CmaCommentReadFailure.NotFoundOrUnreadable => CommentListingUnknownReason.NotFoundOrUnreadable,
-                CmaCommentReadFailure.Unauthorized => CommentListingUnknownReason.NeedsLinkedAccount,
+                CmaCommentReadFailure.Unauthorized => CommentListingUnknownReason.Unauthorized,
                 CmaCommentReadFailure.Refused => CommentListingUnknownReason.Refused,
-                _ => CommentListingUnknownReason.Unknown,
+                _ => CommentListingUnknownReason.Transient,
             };
 
             return new CommentListing.Unknown(reason, unknown.Reason);
@@ -230,7 +230,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
         }
         catch (ArgumentException ex)
         {
-            return new CommentListing.Unknown(CommentListingUnknownReason.Unknown, $"Contentful answered comments that are not one entry's whole set of threads ({ex.Message}).");
+            return new CommentListing.Unknown(CommentListingUnknownReason.Transient, $"Contentful answered comments that are not one entry's whole set of threads ({ex.Message}).");
         }
     }
 
@@ -255,8 +255,8 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
                         return new CommentListing.Unknown(
                             refused.Reason switch
                             {
-                                CommentWriteRefusalReason.NotAuthorized => CommentListingUnknownReason.Refused,
-                                CommentWriteRefusalReason.NeedsLinkedAccount => CommentListingUnknownReason.NeedsLinkedAccount,
+                                CommentWriteRefusalReason.Unauthorized => CommentListingUnknownReason.Refused,
+                                CommentWriteRefusalReason.NotLinked => CommentListingUnknownReason.Unauthorized,
                                 _ => CommentListingUnknownReason.Unavailable,
                             },
                             refused.Message);
@@ -341,7 +341,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
         {
             // A reply's anchor is its parent's, so only a thread start is refused up front when this
             // space is known to take no field comments.
-            if (request.ParentNativeId is null && Facts.FieldComments == FieldCommentSupport.Unsupported)
+            if (request.ParentNativeId is null && Facts.FieldComments == FieldCommentSupport.Unavailable)
             {
                 return NotCreated(CommentWriteRefusalReason.FieldCommentsUnavailable, FieldCommentsUnavailableMessage);
             }
@@ -386,7 +386,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
                 // A field comment was accepted: this space takes them.
                 if (field is not null)
                 {
-                    LearnFieldSupport(FieldCommentSupport.Supported);
+                    LearnFieldSupport(FieldCommentSupport.Available);
                 }
 
                 // The answer is converted with a best-effort people lookup and no cancellation,
@@ -398,7 +398,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
                 // The server's rejection shows this space takes no field comments.
                 if (notCreated.Refusal.Kind == CmaCommentRefusalKind.FieldCommentsUnavailable)
                 {
-                    LearnFieldSupport(FieldCommentSupport.Unsupported);
+                    LearnFieldSupport(FieldCommentSupport.Unavailable);
                 }
 
                 // The server's refusal kind maps to a reason with its own message, the server's
@@ -437,7 +437,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
         if (request.ExpectedVersion > int.MaxValue)
         {
             // Contentful stamps no version beyond an int; the wire cannot send one.
-            return Refused(CommentWriteRefusalReason.StaleComment, $"Contentful holds no comment version {request.ExpectedVersion}.");
+            return Refused(CommentWriteRefusalReason.CommentNotFound, $"Contentful holds no comment version {request.ExpectedVersion}.");
         }
 
         var document = await DocumentOf(request.Body, cancellationToken).ConfigureAwait(false);
@@ -497,7 +497,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
         // Same bound as an update: the cast to int below relies on this check.
         if (request.ExpectedVersion > int.MaxValue)
         {
-            return Refused(CommentWriteRefusalReason.StaleComment, $"Contentful holds no comment version {request.ExpectedVersion}.");
+            return Refused(CommentWriteRefusalReason.CommentNotFound, $"Contentful holds no comment version {request.ExpectedVersion}.");
         }
 
         CmaCommentWriteResult answer;
@@ -591,21 +591,21 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
         var contentType = target.ContentType;
         if (contentType is null || !contentType.Fields.Any(candidate => string.Equals(candidate.Id, anchor.FieldKey, StringComparison.Ordinal)))
         {
-            return new CommentWriteRefusal(CommentWriteRefusalReason.StaleComment, $"Contentful entry {target.SysId} has no field '{anchor.FieldKey}'; a field comment names the field by its API id.");
+            return new CommentWriteRefusal(CommentWriteRefusalReason.CommentNotFound, $"Contentful entry {target.SysId} has no field '{anchor.FieldKey}'; a field comment names the field by its API id.");
         }
 
         // Locales compare case-insensitively, field ids ordinally; "en-us" matches a declared
         // "en-US".
         if (!target.Locales.Any(locale => string.Equals(locale, anchor.Locale, StringComparison.OrdinalIgnoreCase)))
         {
-            return new CommentWriteRefusal(CommentWriteRefusalReason.StaleComment, $"This Contentful space declares no locale '{anchor.Locale}'.");
+            return new CommentWriteRefusal(CommentWriteRefusalReason.CommentNotFound, $"This Contentful space declares no locale '{anchor.Locale}'.");
         }
 
         // This check runs after the field and locale checks, so a '.' in a field id the content
         // type declares still reaches this refusal.
         if (anchor.FieldKey.Contains('.') || anchor.Locale.Contains('.'))
         {
-            return new CommentWriteRefusal(CommentWriteRefusalReason.StaleComment, "A Contentful field reference names a field and a locale without '.'.");
+            return new CommentWriteRefusal(CommentWriteRefusalReason.CommentNotFound, "A Contentful field reference names a field and a locale without '.'.");
         }
 
         field = new CmaCommentFieldReference(anchor.FieldKey, anchor.Locale);
@@ -625,8 +625,8 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
     private static CommentWriteRefusal SelectionRefusal(ContentOperationRefusedException refused) => new(
         refused.Reason switch
         {
-            ContentOperationRefusalReason.IdentityNotLinked => CommentWriteRefusalReason.NeedsLinkedAccount,
-            ContentOperationRefusalReason.NotPermitted => CommentWriteRefusalReason.NotAuthorized,
+            ContentOperationRefusalReason.IdentityNotLinked => CommentWriteRefusalReason.NotLinked,
+            ContentOperationRefusalReason.NotPermitted => CommentWriteRefusalReason.Unauthorized,
             _ => CommentWriteRefusalReason.Unavailable,
         },
         refused.Message);
@@ -639,18 +639,18 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
     {
         var (reason, message) = refusal.Kind switch
         {
-            CmaCommentRefusalKind.NotSent => (CommentWriteRefusalReason.SendFailed, "Contentful could not be reached; nothing was sent, so trying again is safe."),
-            CmaCommentRefusalKind.Unauthorized => (CommentWriteRefusalReason.LinkedAccountRejected, "Contentful rejected your linked account (it was revoked or has expired); connect it under Settings → Personal → Connected Accounts."),
-            CmaCommentRefusalKind.Forbidden => (CommentWriteRefusalReason.Forbidden, "Contentful does not let you do this; only a comment's author or a space admin may change or delete it."),
+            CmaCommentRefusalKind.NotSent => (CommentWriteRefusalReason.NotSent, "Contentful could not be reached; nothing was sent, so trying again is safe."),
+            CmaCommentRefusalKind.Unauthorized => (CommentWriteRefusalReason.Unauthorized, "Contentful rejected your linked account (it was revoked or has expired); connect it under Settings → Personal → Connected Accounts."),
+            CmaCommentRefusalKind.Forbidden => (CommentWriteRefusalReason.NotPermitted, "Contentful does not let you do this; only a comment's author or a space admin may change or delete it."),
             CmaCommentRefusalKind.FieldCommentsUnavailable => (CommentWriteRefusalReason.FieldCommentsUnavailable, FieldCommentsUnavailableMessage),
             CmaCommentRefusalKind.NotFoundOrUnreadable => (CommentWriteRefusalReason.NotFoundOrUnreadable, "Contentful does not show you this entry or comment (it is missing, or your account may not read it)."),
             CmaCommentRefusalKind.TextTooLong => (CommentWriteRefusalReason.TextTooLong, TextTooLongMessage),
             CmaCommentRefusalKind.TooManyNodes => (CommentWriteRefusalReason.TooManyNodes, TooManyNodesMessage),
             CmaCommentRefusalKind.ReplyDepth => (CommentWriteRefusalReason.ReplyDepth, "Contentful threads are one level deep; reply to the thread's first comment."),
-            CmaCommentRefusalKind.HasReplies => (CommentWriteRefusalReason.HasReplies, "Contentful deletes a comment with replies only after its replies."),
+            CmaCommentRefusalKind.HasReplies => (CommentWriteRefusalReason.RootHasReplies, "Contentful deletes a comment with replies only after its replies."),
             CmaCommentRefusalKind.EntryCommentLimit => (CommentWriteRefusalReason.EntryCommentLimit, "This entry already holds Contentful's maximum of 100 comments; delete resolved threads in Contentful or here."),
             CmaCommentRefusalKind.RateLimited => (CommentWriteRefusalReason.RateLimited, "Contentful asked to slow down; nothing was written. Try again in a moment."),
-            _ => (CommentWriteRefusalReason.StaleComment, "Contentful refused the comment."),
+            _ => (CommentWriteRefusalReason.CommentNotFound, "Contentful refused the comment."),
         };
 
         return new CommentWriteRefusal(reason, $"{message} ({refusal.Reason})");

@@ -100,7 +100,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                     await EnsureAssetSagaSettledAsync(linkedItemId, ct);
                     var acknowledged = MapPublicationState(ToPublication(linkedState));
                     if (acknowledged == Content.ContentPublishState.Archived)
-                        throw new ContentOperationRefusedException(ContentOperationRefusalReason.Blocked,
+                        throw new ContentOperationRefusedException(ContentOperationRefusalReason.PublishingUnavailable,
                             $"'{node.Path}' references archived asset '{linkedSysId}'; unarchive it before publishing.");
                     // Assets that are already published are left alone; only unpublished ones are
                     // published before the entry.
@@ -233,7 +233,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 var state = await ResolveAssetStateAsync(
                     snapshot, itemId, assetSysId, context, ct, node.Path);
                 if (MapPublicationState(ToPublication(state)) == Content.ContentPublishState.Archived)
-                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.Blocked,
+                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.PublishingUnavailable,
                         $"'{node.Path}' is archived; unarchive it before publishing.");
                 // An asset has no links of its own to check, so only its archived state matters.
                 continue;
@@ -276,7 +276,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             await EnsureAssetSagaSettledAsync(assetId, ct);
             var acknowledged = MapPublicationState(ToPublication(state));
             if (acknowledged == Content.ContentPublishState.Archived)
-                throw new ContentOperationRefusedException(ContentOperationRefusalReason.Blocked,
+                throw new ContentOperationRefusedException(ContentOperationRefusalReason.PublishingUnavailable,
                     $"'{node.Path}' references archived asset '{assetNode.Path}'; unarchive it before publishing.");
             if (acknowledged != Content.ContentPublishState.Published)
                 assets.Add((assetId, assetSysId, state));
@@ -380,14 +380,14 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // Child items would be orphaned in the projection, so archiving is refused before any
         // write.
         if (await HasChildPagesAsync(actor, id, ct).ConfigureAwait(false))
-            throw new ContentOperationRefusedException(ContentOperationRefusalReason.Blocked,
+            throw new ContentOperationRefusedException(ContentOperationRefusalReason.PublishingUnavailable,
                 $"'{node.Path}' has child item(s); move or archive them first.");
 
         // Changed means a published version still exists with newer edits, so it blocks archiving
         // just as Published does.
         if (snapshot.GetPublicationState(id) is { } publication
             && MapPublicationState(publication) is Content.ContentPublishState.Published or Content.ContentPublishState.Changed)
-            throw new ContentOperationRefusedException(ContentOperationRefusalReason.Blocked,
+            throw new ContentOperationRefusedException(ContentOperationRefusalReason.PublishingUnavailable,
                 $"Unpublish '{node.Path}' before archiving it.");
 
         // Captured before removal, because the node is gone from the snapshot once the archive is
@@ -452,7 +452,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             });
         }
 
-        ReportOwnStructure(ExternalContentChangeKind.Removed, itemId, descriptor, snapshot);
+        ReportOwnStructure(ExternalContentChangeKind.Deleted, itemId, descriptor, snapshot);
         var receipt = new PublishReceipt(itemId, Content.ContentPublishState.Archived);
         // A clean archive moves the version by exactly one. For example, from 4 it should answer
         // 5; an answer of 6 means another write landed in between.

@@ -24,7 +24,7 @@ public sealed partial class ContentfulItemProvider :
 {
     internal async Task<PublishReceipt> UnarchiveItemAsync(ActingSubject actor, Guid itemId, CancellationToken ct)
     {
-        await EnsurePublicationAllowedAsync(actor, PublishOperationKind.Restore, ct);
+        await EnsurePublicationAllowedAsync(actor, PublishOperationKind.Unarchive, ct);
         var context = new CmaCallContext(actor);
         int? unarchivedFrom = null;
 
@@ -93,7 +93,7 @@ public sealed partial class ContentfulItemProvider :
                 snapshot.SetPublicationState(itemId, state);
             });
 
-            ReportOwnStructure(ExternalContentChangeKind.Updated, itemId, snapshot.DescribeNode(itemId), snapshot);
+            ReportOwnStructure(ExternalContentChangeKind.Upserted, itemId, snapshot.DescribeNode(itemId), snapshot);
         }
         else if (archived.Node is null)
         {
@@ -111,12 +111,12 @@ public sealed partial class ContentfulItemProvider :
             // change is reported only when one exists.
             if (_snapshot?.DescribeNode(itemId) is { } health && _snapshot.GetNode(itemId) is not null)
             {
-                ReportOwnStructure(ExternalContentChangeKind.Updated, itemId, health, _snapshot);
+                ReportOwnStructure(ExternalContentChangeKind.Upserted, itemId, health, _snapshot);
             }
         }
         else if (!archived.IsAsset && snapshot is not null)
         {
-            ReportOwnStructure(ExternalContentChangeKind.Updated, itemId, snapshot.DescribeNode(itemId), snapshot);
+            ReportOwnStructure(ExternalContentChangeKind.Upserted, itemId, snapshot.DescribeNode(itemId), snapshot);
         }
 
         var receipt = new PublishReceipt(itemId, ContentPublishState.NotPublished);
@@ -207,7 +207,7 @@ public sealed partial class ContentfulItemProvider :
                     ? await _gateway.ReadDocumentAsync(
                         new CmaDocumentRead("assets", sysId, [], CmaOperation.AssetRead), ct, context).ConfigureAwait(false)
                     : await _gateway.ReadDocumentAsync(
-                        new CmaDocumentRead("entries", sysId, [], CmaOperation.EntryContent), ct, context).ConfigureAwait(false);
+                        new CmaDocumentRead("entries", sysId, [], CmaOperation.EntryRead), ct, context).ConfigureAwait(false);
             }
             catch (CmaForbiddenException)
             {
@@ -470,9 +470,8 @@ public sealed partial class ContentfulItemProvider :
     {
         var needed = operation switch
         {
-            MediaOperation.Upload => MediaCapabilities.CanCreate,
-            MediaOperation.Edit => MediaCapabilities.CanEditMedia,
-            MediaOperation.Replace => MediaCapabilities.CanReplaceMediaContent,
+            MediaOperation.Upload => MediaCapabilities.Upload,
+            MediaOperation.Replace => MediaCapabilities.Replace,
             _ => MediaCapabilities.None,
         };
         // MediaCapabilities.None for an unrecognized operation always passes this mask test, so

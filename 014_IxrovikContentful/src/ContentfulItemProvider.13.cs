@@ -426,7 +426,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         var snapshot = Snapshot
             ?? throw new Ixrovik.Content.ContentWriteUnavailableException("The space is not loaded; nothing was changed.", null);
         var linking = _gateway as ICmaChildEntryGateway ?? throw Refuse(
-            ContentOperationRefusalReason.BackendRefused,
+            ContentOperationRefusalReason.NotPermitted,
             "This Contentful connection cannot list what links an entry, so it could not tell whether another entry uses the component's entry; nothing was changed.");
         await ValidateActiveBindingAsync(cancellationToken).ConfigureAwait(false);
         var context = new CmaCallContext(subject);
@@ -448,7 +448,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 // An entry that was published or archived cannot go with its placement.
                 if (current.SysState?.PublishedVersion is not null
                     || current.SysState?.ArchivedVersion is not null)
-                    throw Refuse(ContentOperationRefusalReason.LinkedChangeConflict,
+                    throw Refuse(ContentOperationRefusalReason.Conflict,
                         $"'{name}' was {(current.SysState?.ArchivedVersion is not null ? "archived" : "published")} after it was made; removing it with its placement would take it off the published site. Nothing was changed.");
                 // Another entry also referring to the component's entry would be changed by removing it with
                 // this one.
@@ -456,7 +456,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 // With no planned unlinks every writer is assumed to remove all its links, so only
                 // referrers outside the owners can block removal.
                 if (RemainingReferrer(referrers, entryId, block, owners, unlinks ?? new ContentfulPlannedUnlinks((_, _, _) => int.MaxValue)) is { } referrer)
-                    throw Refuse(ContentOperationRefusalReason.LinkedChangeConflict, owners.Contains(referrer.Id)
+                    throw Refuse(ContentOperationRefusalReason.Conflict, owners.Contains(referrer.Id)
                         ? $"'{name}' is still placed in another language of '{EntryNameOf(snapshot, referrer)}', so its content cannot go with this placement; remove only the placement. Nothing was changed."
                         : $"'{name}' is also linked by '{EntryNameOf(snapshot, referrer)}'; removing it with its placement would change that entry. Nothing was changed.");
                 // The coordinate carries revision 0; the revision actually checked is issued from

@@ -295,7 +295,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         return ContentfulNaming.TryPageTitle(name, out var titled)
             && await FindEntriesAsync(
                     null,
-                    CmaOperation.RoutingTitled,
+                    CmaOperation.EntryRead,
                     context => context.ByHost("ChildPages.HasPageNamed(ContentfulItemProvider)"),
                     query =>
                     {

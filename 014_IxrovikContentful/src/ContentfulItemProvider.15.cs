@@ -307,7 +307,7 @@ public sealed partial class ContentfulItemProvider
                 // before anything is deleted.
                 if (planned.Count >= MaxSubtreeEntries)
                 {
-                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.StructuralLimit,
+                    throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest,
                         $"'{root.Name}' has more than {MaxSubtreeEntries - 1} pages below it; delete them in smaller parts. Nothing was deleted.");
                 }
 

@@ -108,7 +108,7 @@ namespace Ixrovik.Contentful
                 if (shown is not null and not JsonArray)
                 {
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.ProviderRejection,
+                        ContentOperationRefusalReason.InvalidRequest,
                         $"Slot '{fieldId}' does not hold a reference array on the paired page entry.");
                 }
 
@@ -245,7 +245,7 @@ namespace Ixrovik.Contentful
                 if (resolved.SysIds.Count > 0)
                 {
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.PreconditionFailed,
+                        ContentOperationRefusalReason.StaleRevision,
                         $"Slot '{fieldId}' cannot be emptied in {locale}: Contentful keeps no empty list for one language, " +
                         $"so the page would show {resolved.Locale}'s components here again. Nothing was changed.");
                 }
@@ -265,7 +265,7 @@ namespace Ixrovik.Contentful
                 if (!_slots.Any(slot => string.Equals(slot.Id, targetFieldId, StringComparison.Ordinal)))
                 {
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.ProviderRejection,
+                        ContentOperationRefusalReason.InvalidRequest,
                         $"Slot '{targetFieldId}' is not a slot of the paired page entry.");
                 }
 
@@ -274,7 +274,7 @@ namespace Ixrovik.Contentful
                 if (!targetOne && targetShown is not null and not JsonArray)
                 {
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.ProviderRejection,
+                        ContentOperationRefusalReason.InvalidRequest,
                         $"Slot '{targetFieldId}' does not hold a reference array on the paired page entry.");
                 }
 
@@ -290,7 +290,7 @@ namespace Ixrovik.Contentful
                 else
                 {
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.PreconditionFailed,
+                        ContentOperationRefusalReason.StaleRevision,
                         $"Component {itemId:B} is not linked in a slot of this page at the expected revision.");
                 }
 
@@ -508,7 +508,7 @@ namespace Ixrovik.Contentful
                         == ContentfulCellState.Unreadable)
                 {
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.ProviderRejection,
+                        ContentOperationRefusalReason.InvalidRequest,
                         $"Slot '{fieldId}' holds a value that is not a list of entry links; it is shown as it is and not changed here.");
                 }
             }

@@ -376,14 +376,14 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // A copy source is a Contentful entry of the request's own content type.
         if (snapshot.GetNode(sourceItemId)?.EntrySysId is not { } sourceEntry)
         {
-            throw Refuse(ContentOperationRefusalReason.WeakCopySourceRefused, "Only a Contentful entry can be copied.");
+            throw Refuse(ContentOperationRefusalReason.InvalidRequest, "Only a Contentful entry can be copied.");
         }
         // The source must have the request's template. The template must also map to a content
         // type whose fields drive the copy.
         if (snapshot.GetNode(sourceItemId)!.TemplateId != request.TemplateId
             || snapshot.GetContentTypeForTemplate(request.TemplateId) is not { } contentType)
         {
-            throw Refuse(ContentOperationRefusalReason.TemplateIdMismatch, "A copy is an entry of its source's own content type.");
+            throw Refuse(ContentOperationRefusalReason.InvalidTemplate, "A copy is an entry of its source's own content type.");
         }
         var subject = RequireConditionalSubject(actor);
         // The binding is validated before the source entry is read under the subject.
@@ -488,7 +488,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             if (editor.Find(expected.Entry, expected.FieldId, expected.Occurrence) is not { } found)
             {
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.ComponentNotLinkedInSlot,
+                    ContentOperationRefusalReason.InvalidRequest,
                     $"Component {expected.Entry:B} is not linked in a shared slot of this page at the expected revision.");
             }
             // Tuple equality compares slot and position. Two placements resolving to the same
@@ -496,7 +496,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             if (targets.Contains(found))
             {
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.ComponentNotLinkedInSlot,
+                    ContentOperationRefusalReason.InvalidRequest,
                     $"Component {expected.Entry:B} is named twice for one placement; nothing was removed.");
             }
             targets.Add(found);

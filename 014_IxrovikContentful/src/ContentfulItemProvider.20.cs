@@ -39,8 +39,8 @@ public sealed partial class ContentfulItemProvider :
         await EnsureCanWriteMediaAsync(
             actor,
             isReplace
-                ? Ixrovik.Content.MediaOperation.ReplaceContent
-                : Ixrovik.Content.MediaOperation.Create,
+                ? Ixrovik.Content.MediaOperation.Replace
+                : Ixrovik.Content.MediaOperation.Upload,
             ct);
 
         var gateway = _gateway

@@ -57,7 +57,7 @@ public sealed partial class ContentfulItemProvider : IContentfulCreationStatemen
             // Without attribution, a missing subject falls back to an automatic one so the call
             // still carries a context.
             callContext = new CmaCallContext(
-                person ?? new ActingSubject(ActingSubjectKind.Automatic, null, "outside edits"));
+                person ?? new ActingSubject(ActingSubjectKind.System, null, "outside edits"));
         }
 
         try
@@ -117,7 +117,7 @@ public sealed partial class ContentfulItemProvider : IContentfulCreationStatemen
 
         var receipt = await DeleteAsync(
             actor,
-            new ContentConditionalDeleteRequest(block.Coordinate, block.Revision, ContentDeleteMode.Archive, true),
+            new ContentConditionalDeleteRequest(block.Coordinate, block.Revision, ContentDeleteMode.Recycle, true),
             cancellationToken).ConfigureAwait(false);
 
         // A missing receipt, an unconfirmed delete or a missing backup all fail, so the caller

@@ -19,7 +19,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // Writes and restores need at least one reference-array slot. Reads go through
         // ReadPageCompositionAsync, which tolerates none.
         if (owner.Slots.Count == 0)
-            throw new ContentOperationRefusedException(ContentOperationRefusalReason.UnsupportedContentShape, NoSlotReason(owner.Type));
+            throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, NoSlotReason(owner.Type));
         return owner;
     }
 
@@ -47,14 +47,14 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // nothing about the page shape.
         EnsureAdmitted(actor, page.Item.ItemId);
         var node = snapshot.GetNode(page.Item.ItemId)
-            ?? throw new ContentOperationRefusedException(ContentOperationRefusalReason.UnsupportedContentShape, "The page is outside this mount.");
+            ?? throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, "The page is outside this mount.");
         // Only nodes backed by an entry have a sys id. Folders, templates and assets are refused
         // here.
         if (node.EntrySysId is null)
-            throw new ContentOperationRefusedException(ContentOperationRefusalReason.UnsupportedContentShape,
+            throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported,
                 "Only a Contentful entry can own component slots; folders, templates and assets have no composition.");
         var type = snapshot.GetContentTypeForTemplate(node.TemplateId)
-            ?? throw new ContentOperationRefusedException(ContentOperationRefusalReason.UnsupportedContentShape, "The page content type is not part of this store.");
+            ?? throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, "The page content type is not part of this store.");
         var slots = SlotModel.GetSlotFields(type, _options).ToArray();
         return (snapshot, node, type, slots);
     }
@@ -76,8 +76,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // propagates.
         try { subject = CaptureSubjectForWrite(actor); }
         catch (ContentOperationRefusedException refused) when (refused.Reason is ContentOperationRefusalReason
-            .CredentialAuthorityGone or ContentOperationRefusalReason.CredentialProtectionUnavailable
-            or ContentOperationRefusalReason.PendingCredentialMalformed) { credentialRefusal = refused; }
+            .LinkingUnavailable) { credentialRefusal = refused; }
         // The binding is validated even on the display-only path, so a stale binding still fails
         // the read and is not masked as a credential problem.
         await ValidateActiveBindingAsync(cancellationToken).ConfigureAwait(false);
@@ -107,8 +106,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                     entry => ContentfulIds.Entry(entry.Key), entry => entry.Key + ": " + entry.Value));
         }
         catch (ContentOperationRefusedException refused) when (refused.Reason is ContentOperationRefusalReason
-            .CredentialAuthorityGone or ContentOperationRefusalReason.CredentialProtectionUnavailable
-            or ContentOperationRefusalReason.PendingCredentialMalformed)
+            .LinkingUnavailable)
         {
             // Lost while the gateway was in flight: the same display-only door, not an error to the operator.
             return DisplayOnlySlots(actor, snapshot, page, type, slots, refused.Message);
@@ -232,7 +230,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         try { described = snapshot.DescribeNode(page.Item.ItemId); }
         catch (KeyNotFoundException) { return; }
         PublishChanges(fields.Select(group => new ExternalContentChange(
-            ExternalContentChangeKind.Content, page.Item.ItemId, Described: described,
+            ExternalContentChangeKind.Upserted, page.Item.ItemId, Described: described,
             LocaleScope: group.Key, Origin: ContentChangeOrigin.Local, FieldChanges: group.Value)).ToList());
     }
 
@@ -249,7 +247,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             // empty template id.
             try { descriptor = snapshot?.DescribeNode(blockId) ?? throw new KeyNotFoundException(); }
             catch (KeyNotFoundException) { descriptor = new(null, null, Guid.Empty, Guid.Empty); }
-            changes.Add(new ExternalContentChange(ExternalContentChangeKind.Block, blockId,
+            changes.Add(new ExternalContentChange(ExternalContentChangeKind.Created, blockId,
                 Described: new(descriptor.Name, descriptor.Path, descriptor.TemplateId, Guid.Empty, false),
                 LocaleScope: snapshot?.DefaultLocale, Origin: ContentChangeOrigin.Local));
         }
@@ -340,26 +338,26 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             // changed the cell after the recorded write, and restoring would erase their change.
             if (!string.Equals(ContentfulSlotCells.Digest(editor.Fields, slot, cell.Locale),
                     cell.AfterDigest, StringComparison.Ordinal))
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ContentDiverged);
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ContentChanged);
             // A cell that was added, or whose after-state was "missing", also depends on the
             // digests of other locales of the same slot. If any of those changed, the resolved
             // view would come out differently, so the restore is refused.
             var changed = !cell.BeforePresent && Changed(editor.Fields, slot, cell.Dependencies)
                 || cell.AfterDigest == "missing" && Changed(editor.Fields, slot, cell.AfterDependencies);
-            if (changed) throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ContentDiverged);
+            if (changed) throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ContentChanged);
             // When the after-state was "missing", the cell showed a value resolved through
             // fallback. The entry ids resolved now must equal the ids recorded as shown, in the
             // same order.
             if (cell.AfterDigest == "missing" && cell.AfterShown is { } shown
                 && !ContentfulSlotCells.Resolve(editor.Fields, slot, editor.Locales).SysIds.SequenceEqual(shown))
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ContentDiverged);
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ContentChanged);
             var addition = !cell.BeforePresent;
             editor.SetState(cell.Field, cell.Locale, cell.BeforePresent, cell.Before);
             // Checked after SetState. Removing an added cell exposes the fallback value, which
             // must resolve to the ids shown before the addition.
             if (addition && cell.Shown is { } expected
                 && !ContentfulSlotCells.Resolve(editor.Fields, slot, editor.Locales).SysIds.SequenceEqual(expected))
-                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ContentDiverged);
+                throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.ContentChanged);
         }
     }
 

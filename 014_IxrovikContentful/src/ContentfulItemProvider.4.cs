@@ -287,7 +287,7 @@ public sealed partial class ContentfulItemProvider :
                     "The placeholder is not a reference-array slot of the page content type.");
             blockType = space.GetContentTypeForTemplate(request.Creation.TemplateId)
                 ?? throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.OutOfScope,
+                    ContentOperationRefusalReason.NotPermitted,
                     "The component type is not a Contentful content type of this store.");
             if (ContentfulSpaceSnapshot.IsPageType(blockType, _options))
             {
@@ -295,7 +295,7 @@ public sealed partial class ContentfulItemProvider :
                 // field (and its uniqueness identities come from owner field
                 // one); such a "block" would read back as that other page.
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.OutOfScope,
+                    ContentOperationRefusalReason.NotPermitted,
                     $"'{blockType.Name}' is a page type and cannot be created as a component; " +
                     "link an existing page instead.");
             }
@@ -304,7 +304,7 @@ public sealed partial class ContentfulItemProvider :
             if (accepted is { Count: > 0 } && !accepted.Contains(blockType.Sys.Id))
             {
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.OutOfScope,
+                    ContentOperationRefusalReason.NotPermitted,
                     $"Slot '{slot.Id}' does not accept '{blockType.Sys.Id}' entries.");
             }
 
@@ -464,7 +464,7 @@ public sealed partial class ContentfulItemProvider :
                         // No new page revision: the before and after refusal is the
                         // observation.
                         alreadyPlaced = new ContentOperationRefusedException(
-                            ContentOperationRefusalReason.AlreadyPresent,
+                            ContentOperationRefusalReason.DuplicateName,
                             $"Block entry '{entryId}' is already linked in slot '{request.PlaceholderId}' " +
                             $"at position {current.Ids.ToList().IndexOf(identity)}; nothing is retried or compensated.");
                         throw alreadyPlaced;
@@ -513,7 +513,7 @@ public sealed partial class ContentfulItemProvider :
                 if (linked is { Linked: false })
                 {
                     stoppedBy = new ContentfulLinkStop(linked.Revision,
-                        ContentRevisionConflictKind.UnrelatedLink);
+                        ContentRevisionConflictKind.Structural);
                     observation = " A fresh read of the page afterwards shows the slot without the block: " +
                         "it was not linked.";
                 }

@@ -347,9 +347,9 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             subject = CaptureSubjectForWrite(actor);
         }
         catch (ContentOperationRefusedException refusal)
-            when (refusal.Reason is ContentOperationRefusalReason.UnknownPrincipal or
-                ContentOperationRefusalReason.ExpiredSession or
-                ContentOperationRefusalReason.DeniedCapability)
+            when (refusal.Reason is ContentOperationRefusalReason.IdentityUnknown or
+                ContentOperationRefusalReason.IdentityNotLinked or
+                ContentOperationRefusalReason.NotPermitted)
         {
             credentialRefusal = refusal;
         }
@@ -402,9 +402,9 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 ContentfulRevision.TryIssue(coordinate, entryId, pair));
         }
         catch (ContentOperationRefusedException refusal) when
-            (refusal.Reason is ContentOperationRefusalReason.UnknownPrincipal or
-                ContentOperationRefusalReason.ExpiredSession or
-                ContentOperationRefusalReason.DeniedCapability)
+            (refusal.Reason is ContentOperationRefusalReason.IdentityUnknown or
+                ContentOperationRefusalReason.IdentityNotLinked or
+                ContentOperationRefusalReason.NotPermitted)
         {
             // The root explains the blank credential/session condition; keep ordinary navigation usable.
             return DisplayOnly(actor, snapshot, coordinate, selectedFieldIds, refusal.Message);

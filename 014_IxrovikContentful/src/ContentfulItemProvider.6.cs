@@ -142,7 +142,7 @@ public sealed partial class ContentfulItemProvider :
             // An unknown/other mount is never granted write, even when its id is shaped like our coordinate
             // and read admission has treated it as readable for an unrelated work item.
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.WrongStoreWorkItem,
+                ContentOperationRefusalReason.InvalidRequest,
                 "The requested store does not match this concrete Contentful mount.");
         }
 
@@ -151,7 +151,7 @@ public sealed partial class ContentfulItemProvider :
         if (coordinate.Version != 0)
         {
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.WrongStoreWorkItem,
+                ContentOperationRefusalReason.InvalidRequest,
                 "Contentful editable coordinates use Current (zero), not numbered versions.");
         }
 
@@ -164,7 +164,7 @@ public sealed partial class ContentfulItemProvider :
             StringComparer.Ordinal))
         {
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.WrongStoreWorkItem,
+                ContentOperationRefusalReason.InvalidRequest,
                 "The locale is not part of this store.");
         }
 
@@ -314,15 +314,15 @@ public sealed partial class ContentfulItemProvider :
         EnsureAdmitted(actor, sourceId);
         var sourceNode = snapshot.GetNode(sourceId);
         var sourceEntry = sourceNode?.EntrySysId
-            ?? throw Refuse(ContentOperationRefusalReason.WrongStoreWorkItem,
+            ?? throw Refuse(ContentOperationRefusalReason.InvalidRequest,
                 "Only a Contentful entry can be copied.");
         var sourceType = snapshot.GetContentTypeForTemplate(sourceNode!.TemplateId)
-            ?? throw Refuse(ContentOperationRefusalReason.UnknownContentTypeTemplate,
+            ?? throw Refuse(ContentOperationRefusalReason.InvalidTemplate,
                 "The entry's content type is not part of this store.");
         var parentId = request.Parent.Item.ItemId;
         EnsureAdmitted(actor, parentId);
         var parentNode = snapshot.GetNode(parentId)
-            ?? throw Refuse(ContentOperationRefusalReason.WrongStoreWorkItem, OutsideThisMount("The copy's parent"));
+            ?? throw Refuse(ContentOperationRefusalReason.InvalidRequest, OutsideThisMount("The copy's parent"));
 
         // The binding is validated and a write token selected before the first CMA read. A
         // credential that cannot write therefore refuses during planning, inside BeforeAnyWrite.
@@ -344,7 +344,7 @@ public sealed partial class ContentfulItemProvider :
             if (await HasVisibleChildPagesAsync(
                 snapshot, sourceNode, sourceEntry, context, cancellationToken).ConfigureAwait(false))
             {
-                throw Refuse(ContentOperationRefusalReason.UnsafeContentOperation,
+                throw Refuse(ContentOperationRefusalReason.NotPermitted,
                     $"'{sourceNode!.Name}' has pages below it. Contentful copies a page with its own blocks, not with the pages below it: " +
                     "duplicate it without its subitems. Nothing was copied.");
             }
@@ -396,7 +396,7 @@ public sealed partial class ContentfulItemProvider :
                     }
 
                     var type = TypeOf(snapshot, targetId, targetPair)
-                        ?? throw Refuse(ContentOperationRefusalReason.WrongStoreWorkItem,
+                        ?? throw Refuse(ContentOperationRefusalReason.InvalidRequest,
                             "The page links an entry whose content type this store does not know; reload and copy again. Nothing was copied.");
                     // A link to a page neither joins nor stops the copy: pages never
                     // travel with it.
@@ -407,7 +407,7 @@ public sealed partial class ContentfulItemProvider :
                     // One copy is bounded by the entries one CMA page can hold.
                     if (candidates.Count + 1 >= MaxCopyEntries)
                     {
-                        throw Refuse(ContentOperationRefusalReason.UnsafeContentOperation,
+                        throw Refuse(ContentOperationRefusalReason.NotPermitted,
                             $"'{sourceNode!.Name}' links more than {MaxCopyEntries - 1} blocks; this store copies a page with fewer. Nothing was copied.");
                     }
 
@@ -491,7 +491,7 @@ public sealed partial class ContentfulItemProvider :
         // would either read as the same item twice or write one entry twice.
         if (rebind.Values.Distinct(StringComparer.Ordinal).Count() != rebind.Count)
         {
-            throw Refuse(ContentOperationRefusalReason.UnsafeContentOperation,
+            throw Refuse(ContentOperationRefusalReason.NotPermitted,
                 "Two copies were asked for under one identity; nothing was copied.");
         }
 
@@ -522,7 +522,7 @@ public sealed partial class ContentfulItemProvider :
         // name.
         if (!ContentfulSpaceSnapshot.IsExactProjectedName(request.Name))
         {
-            throw Refuse(ContentOperationRefusalReason.WrongStoreWorkItem,
+            throw Refuse(ContentOperationRefusalReason.InvalidRequest,
                 "The name contains characters the projection would alter; the copy's coordinate must be exactly what was requested.");
         }
 
@@ -530,7 +530,7 @@ public sealed partial class ContentfulItemProvider :
         // name refuses.
         if (await HasChildPageNamedAsync(actor, parentId, request.Name, cancellationToken).ConfigureAwait(false))
         {
-            throw Refuse(ContentOperationRefusalReason.TargetAlreadyExists,
+            throw Refuse(ContentOperationRefusalReason.DuplicateName,
                 $"'{parentNode.Path}' already has a child named '{request.Name}'.");
         }
 
@@ -565,7 +565,7 @@ public sealed partial class ContentfulItemProvider :
         // refuses with nothing deleted.
         if (_gateway is not ICmaChildEntryGateway linking)
         {
-            throw Refuse(ContentOperationRefusalReason.WrongStoreWorkItem,
+            throw Refuse(ContentOperationRefusalReason.InvalidRequest,
                 "This Contentful connection cannot list what links an entry, so undoing the copy could not tell whether another page uses what it made; nothing was deleted.");
         }
 
@@ -583,7 +583,7 @@ public sealed partial class ContentfulItemProvider :
             {
                 if (byTemplate.Key is null)
                 {
-                    throw Refuse(ContentOperationRefusalReason.WrongStoreWorkItem,
+                    throw Refuse(ContentOperationRefusalReason.InvalidRequest,
                         "An entry the copy made is no longer in the snapshot; nothing could be undone.");
                 }
 
@@ -621,7 +621,7 @@ public sealed partial class ContentfulItemProvider :
             {
                 await DeleteAsync(actor, new ContentConditionalDeleteRequest(
                     CoordinateOfCopy(entry), fences[entry.EntryId],
-                    ContentDeleteMode.UnpublishAndRemove, false), cancellationToken).ConfigureAwait(false);
+                    ContentDeleteMode.Hard, false), cancellationToken).ConfigureAwait(false);
                 deleted.Add(entry);
             }
             catch (Exception failure) when (deleted.Count > 0 && failure is not System.OutOfMemoryException)

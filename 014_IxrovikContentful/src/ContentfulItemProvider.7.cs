@@ -241,7 +241,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         {
             ContentLinkCompleteness.Complete when answer.ListsEveryReferenceNow => $"'{name}' was duplicated: only this page links it.",
             ContentLinkCompleteness.Complete => $"'{name}' was duplicated: only this page linked it when the reference index was last updated; a link made since may not be counted.",
-            ContentLinkCompleteness.Unknown => $"'{name}' was duplicated: the reference index is not current, so other entries may link it.",
+            ContentLinkCompleteness.Stale => $"'{name}' was duplicated: the reference index is not current, so other entries may link it.",
             _ => $"'{name}' was duplicated: other entries may link it."
         };
 

@@ -382,12 +382,12 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         }
         else if (_lastRefreshError is { } error)
         {
-            descriptor.Health = ContentIntegrationHealth.Failed;
+            descriptor.Health = ContentIntegrationHealth.Unavailable;
             descriptor.HealthDetail = "Snapshot load failed: " + error;
         }
         else if (_lastWriteFailure is { } write)
         {
-            descriptor.Health = ContentIntegrationHealth.Failed;
+            descriptor.Health = ContentIntegrationHealth.Unavailable;
             descriptor.HealthDetail = $"Writes are failing: {write.Reason} (last failure {write.AtUtc:u}). " +
                 "Edits made in the editor are NOT reaching Contentful.";
         }
@@ -434,7 +434,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         return failures.Count == 0 ? ContentFlushResult.Success : new ContentFlushResult(failures);
     }
 
-    public MediaCapabilities Capabilities => MediaCapabilities.Upload | MediaCapabilities.Replace | MediaCapabilities.Delete;
+    public MediaCapabilities Capabilities => MediaCapabilities.Upload | MediaCapabilities.Replace | MediaCapabilities.DeleteItem;
 
     /// <summary>Refuses a publication operation unless the provider is writable and a management
     /// token for the matching CMA operation can be selected for the actor.</summary>

@@ -113,7 +113,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
       if (planned.Count >= MaxSubtreeEntries)
       {
         throw new ContentOperationRefusedException(
-          ContentOperationRefusalReason.Unrecoverable,
+          ContentOperationRefusalReason.Unknown,
           "'" + planned[0].Name + "' and its own blocks are more than " + (MaxSubtreeEntries - 1) + " entries; delete them in smaller parts. Nothing was deleted.");
       }
 
@@ -143,7 +143,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     if (string.IsNullOrEmpty(typeId) || snapshot.GetContentType(typeId) is not CdaContentType type)
     {
       throw new ContentOperationRefusedException(
-        ContentOperationRefusalReason.Unrecoverable,
+        ContentOperationRefusalReason.Unknown,
         "A block of the page is of a content type this editor does not bind, so it cannot be backed up. Nothing was deleted.");
     }
 
@@ -183,14 +183,14 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     if ((pair.SysState?.ArchivedVersion ?? ResourceValue<int?>(pair.SourceDocument?["sys"], "archivedVersion")) is not null)
     {
       throw new ContentOperationRefusedException(
-        ContentOperationRefusalReason.Unrecoverable,
+        ContentOperationRefusalReason.Unknown,
         "'" + name + "' names '" + parent.Name + "' as its parent, but it is archived; unarchive or move it, then delete again. Nothing was deleted.");
     }
 
     if (string.IsNullOrEmpty(typeId) || snapshot.GetContentType(typeId) is null)
     {
       throw new ContentOperationRefusedException(
-        ContentOperationRefusalReason.Unrecoverable,
+        ContentOperationRefusalReason.Unknown,
         "'" + name + "' names '" + parent.Name + "' as its parent, but its content type is not one this editor binds, so it cannot be backed up. Nothing was deleted.");
     }
 
@@ -208,7 +208,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
 
     // A missing node at this point is refused instead of being handed back as null to the caller.
     return snapshot.GetNode(itemId) ?? throw new ContentOperationRefusedException(
-      ContentOperationRefusalReason.Unrecoverable,
+      ContentOperationRefusalReason.Unknown,
       "'" + name + "' names '" + parent.Name + "' as its parent, but this editor could not take it in. Nothing was deleted.");
   }
 
@@ -271,7 +271,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     }
 
     throw new ContentOperationRefusedException(
-      ContentOperationRefusalReason.Unrecoverable,
+      ContentOperationRefusalReason.Unknown,
       "'" + link.Page.Name + "' is still linked by '" + EntryNameOf(snapshot, link.Block) + "'; deleting it would leave that entry linking content that no longer exists. Take it off the page (remove the component, which deletes the page's own block with it) or remove the link first. Nothing was deleted.");
   }
 
@@ -340,7 +340,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     // entry holding newer edits.
     if (!string.Equals(ContentfulRevision.Incarnation(backedUp), ContentfulRevision.Incarnation(current), StringComparison.Ordinal))
     {
-      throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.HoldsNewerEdits, null);
+      throw new ContentRevisionConflictException(null, ContentRevisionConflictKind.WouldDiscard, null);
     }
   }
 

@@ -160,10 +160,10 @@ public sealed partial class ContentfulItemProvider
         foreach (var backup in backups)
         {
             if (HoldsIdentity(backup.Item.ItemId))
-                throw Refuse(ContentOperationRefusalReason.IdTaken, $"'{backup.Header.Name}' exists again "
+                throw Refuse(ContentOperationRefusalReason.DuplicateName, $"'{backup.Header.Name}' exists again "
                     + "under the identity it had; nothing was changed.");
             if (snapshot.GetContentTypeForTemplate(backup.Header.TemplateId) is null)
-                throw Refuse(ContentOperationRefusalReason.Gone, $"The content type of '{backup.Header.Name}' "
+                throw Refuse(ContentOperationRefusalReason.Conflict, $"The content type of '{backup.Header.Name}' "
                     + "is no longer part of this store; nothing was changed.");
         }
     }

@@ -145,7 +145,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             entryId,
             new CmaCallContext(subject),
             cancellationToken).ConfigureAwait(false)
-            ?? throw Refuse(ContentOperationRefusalReason.TargetChanged,
+            ?? throw Refuse(ContentOperationRefusalReason.Conflict,
                 who + " made for this add is gone; nothing was placed.");
 
         // The content type comes from the read document first; only when that carries none does it
@@ -171,7 +171,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         if (entry.SysState?.PublishedVersion is not null
             || entry.SysState?.ArchivedVersion is not null)
         {
-            throw Refuse(ContentOperationRefusalReason.TargetChanged,
+            throw Refuse(ContentOperationRefusalReason.Conflict,
                 $"{who} was {(entry.SysState?.ArchivedVersion is null ? "published" : "archived")} "
                 + $"after this add made it, so it is not this add's draft any more; nothing was placed.");
         }
@@ -180,7 +180,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         if (ContentfulOwnership.OwnerLinkOf(blockType, _options.OwnerField) is not null
             && ContentfulOwnership.LinkedEntryId(entry.Fields[_options.OwnerField], snapshot.DefaultLocale) != pageEntryId)
         {
-            throw Refuse(ContentOperationRefusalReason.TargetChanged,
+            throw Refuse(ContentOperationRefusalReason.Conflict,
                 $"{who} does not belong to this page; nothing was placed.");
         }
         // The revision is issued from the entry as read now and compared ordinally with the one
@@ -188,7 +188,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         var revisionNow = ContentfulRevision.TryIssue(reused.CreatedCoordinate, entryId, entry);
         if (!string.Equals(revisionNow, reused.ExpectedRevision, StringComparison.Ordinal))
         {
-            throw Refuse(ContentOperationRefusalReason.TargetChanged,
+            throw Refuse(ContentOperationRefusalReason.Conflict,
                 $"{who} was changed after this add made it, so it is not placed as this add's own; nothing was placed.");
         }
     }

@@ -410,7 +410,7 @@ internal sealed partial class ContentfulPageSlots
         if (reads.TryGetValue(source.Owner.Id, out var sourceRead) && !Holds(sourceRead, source.Link))
         {
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.NotFound,
+                ContentOperationRefusalReason.InvalidRequest,
                 $"Component {blockId:B} is not linked in the slots of '{OwnerName(source.Owner)}' at the current revision; nothing was moved.");
         }
 

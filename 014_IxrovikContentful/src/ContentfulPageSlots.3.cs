@@ -33,7 +33,7 @@ internal sealed partial class ContentfulPageSlots
     {
         var blockType = _snapshot.GetContentTypeForTemplate(componentTypeId)
                         ?? throw new ContentOperationRefusedException(
-                            ContentOperationRefusalReason.UnsupportedContent,
+                            ContentOperationRefusalReason.ProviderUnsupported,
                             $"Component type {componentTypeId:B} is not a Contentful content type of this store.");
         return (blockType, new ContentEditCoordinate(
             new ContentItemAddress(_page.StoreId, ContentfulIds.BlocksFolder(blockType.Sys.Id)), _language));
@@ -75,7 +75,7 @@ internal sealed partial class ContentfulPageSlots
         // included.
         if (contentTypeKey is not null && !string.Equals(contentTypeKey, blockType.Sys.Id, StringComparison.Ordinal))
         {
-            throw new ContentOperationRefusedException(ContentOperationRefusalReason.UnsupportedContent,
+            throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported,
                 $"A '{blockType.Sys.Id}' component is a '{blockType.Sys.Id}' entry, not a '{contentTypeKey}' one; nothing was made.");
         }
 
@@ -173,13 +173,13 @@ internal sealed partial class ContentfulPageSlots
                      ?? throw new ContentOperationRefusedException(ContentOperationRefusalReason.Conflict,
                          "Component " + componentId + " is not part of this space's projection; nothing was copied.");
         var blockType = _snapshot.GetContentTypeForTemplate(header.TemplateId)
-                        ?? throw new ContentOperationRefusedException(ContentOperationRefusalReason.UnsupportedContent,
+                        ?? throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported,
                             "The component is not a Contentful entry of this store; nothing was copied.");
 
         // A page entry is not a block the canvas duplicates; it is refused before anything is read, so no copy is made.
         if (ContentfulSpaceSnapshot.IsPageType(blockType, _options))
         {
-            throw new ContentOperationRefusedException(ContentOperationRefusalReason.UnsupportedContent,
+            throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported,
                 "'" + header.Name + "' references a page and cannot be duplicated from the canvas. Use Add component to reference an existing page, " +
                 "or duplicate the page itself in the content tree. Nothing was copied.");
         }

@@ -33,7 +33,7 @@ internal sealed partial class ContentfulPageSlots
                 // A single-locale cell holds no list to store empty.
                 if (cellOfGroup.Ids.Count <= cell.Count())
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.InvalidContent,
+                        ContentOperationRefusalReason.InvalidRequest,
                         $"Slot '{cellOfGroup.Field.Id}' cannot be emptied in {cellOfGroup.CellLocale}: Contentful keeps no empty list for one language, " +
                         $"so the page would show {shown}'s components here again. Nothing was changed.");
             }
@@ -234,7 +234,7 @@ internal sealed partial class ContentfulPageSlots
                 // refused before anything is written.
                 if (madeFences is null || !madeFences.TryGetValue(block.ItemId, out var fence))
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.InvalidContent,
+                        ContentOperationRefusalReason.InvalidRequest,
                         MadeWithoutFenceReason(block.Name));
                 // A block changed since the preview stops the redo with a conflict, still before
                 // any write.

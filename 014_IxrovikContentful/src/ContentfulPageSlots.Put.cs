@@ -74,7 +74,7 @@ internal sealed partial class ContentfulPageSlots
             var tree = trees.FirstOrDefault(candidate => candidate.Item.ItemId == id);
             if (tree == null && !restoredSlots.Contains(id))
                 throw new ContentOperationRefusedException(
-                    ContentOperationRefusalReason.ItemShapeChanged,
+                    ContentOperationRefusalReason.Conflict,
                     $"The change being reversed did not take component {ContentfulIds.Format(id)} " +
                     "off the page, so it cannot put it back.");
             var (nextSlot, nextSlotField) = RequireWritableSlot(placement.SlotKey);
@@ -109,7 +109,7 @@ internal sealed partial class ContentfulPageSlots
                   cell.Ids.Count(linked => linked == key.Entry) > key.Occurrence)
             : LinksIn(reads.Values, key.Entry) > 0))
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.ItemShapeChanged,
+                ContentOperationRefusalReason.Conflict,
                 "That component is on the page already; nothing was put back.");
 
         // Returned components save one at a time, in the order they left; once one is saved,
@@ -202,13 +202,13 @@ internal sealed partial class ContentfulPageSlots
                 // removing it would take something the change never made.
                 if (madeFences == null || !madeFences.TryGetValue(block.ItemId, out var fence))
                     throw new ContentOperationRefusedException(
-                        ContentOperationRefusalReason.ItemShapeChanged,
+                        ContentOperationRefusalReason.Conflict,
                         MadeWithoutFenceReason(block.Name));
                 // A block changed since the fence was recorded belongs to a later edit, and
                 // removing it would discard that edit.
                 if (!SameState(block.Revision, fence))
                     throw new ContentRevisionConflictException(
-                        block.Revision, ContentRevisionConflictKind.ItemMoved);
+                        block.Revision, ContentRevisionConflictKind.Structural);
             }
 
             var removed = new List<ContentRootBackup>(blocks.Count);

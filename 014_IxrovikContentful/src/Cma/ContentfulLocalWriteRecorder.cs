@@ -868,7 +868,7 @@ internal class ContentfulLocalWriteRecorder : ICmaGateway, IDisposable
          ValueTask.FromResult(
             access.CredentialFor(subject, operation)
             ?? throw new ContentOperationRefusedException(
-               ContentOperationRefusalReason.PolicyRefusal,
+               ContentOperationRefusalReason.NotPermitted,
                "A review guest only reads; this Contentful call is not a read."));
    }
 

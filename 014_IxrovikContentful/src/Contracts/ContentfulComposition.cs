@@ -35,13 +35,13 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
     /// <summary>The composition operations this mount guarantees.</summary>
     public static IEnumerable<StoreOperationCapability> DeclaredOperations() =>
     [
-        new(ContentOperation.ComponentAdd, OperationGuarantee.Guaranteed),
-        new(ContentOperation.ComponentRemove, OperationGuarantee.Guaranteed),
-        new(ContentOperation.ComponentMove, OperationGuarantee.Guaranteed),
-        new(ContentOperation.ComponentRestore, OperationGuarantee.Guaranteed),
-        new(ContentOperation.ComponentDuplicate, OperationGuarantee.Guaranteed),
-        new(ContentOperation.CompositionCompoundCreate, OperationGuarantee.Guaranteed),
-        new(ContentOperation.CompositionPaste, OperationGuarantee.Guaranteed),
+        new(ContentOperation.CompositionAdd, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionRemove, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionMove, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionRestore, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionPaste, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionCompoundCreate, OperationGuarantee.Atomic),
+        new(ContentOperation.CompositionPaste, OperationGuarantee.Atomic),
     ];
 
     public async Task<CompositionView?> LoadCompositionAsync(ContentRef reference, CancellationToken cancellationToken = default)
@@ -92,7 +92,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.ComponentAdd, async slots =>
+        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.CompositionAdd, async slots =>
         {
             // The component key must parse as a non-empty Guid. An empty Guid is refused as if it
             // were not issued here.
@@ -111,7 +111,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.ComponentDuplicate, async slots =>
+        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.CompositionPaste, async slots =>
         {
             var written = await slots.DuplicatePlacedBlockAsync(Coordinate(request.Page), request.ExpectedRevision.Value, request.InstanceKey, cancellationToken).ConfigureAwait(false);
             return Placement(request.Page, written);
@@ -150,7 +150,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.ComponentMove, async slots =>
+        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.CompositionMove, async slots =>
         {
             var (receipt, preimage) = await slots.MoveAsync(Coordinate(request.Page), request.ExpectedRevision.Value, request.InstanceKey, request.SlotKey, request.Position, cancellationToken).ConfigureAwait(false);
             return new Written(receipt, preimage);
@@ -161,7 +161,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.ComponentRemove, async slots =>
+        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.CompositionRemove, async slots =>
         {
             var selected = request.InstanceKeys.ToArray();
             // An empty revision map becomes null, so no entry fence is sent. Keys are matched
@@ -227,7 +227,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
 
         // The whole replay is fenced by the caller's current expectation, not by the revision the
         // receipt recorded.
-        return Mutate(request.Page, expected, request.Layer, ContentOperation.ComponentRestore, async slots =>
+        return Mutate(request.Page, expected, request.Layer, ContentOperation.CompositionRestore, async slots =>
         {
             // A put back names the placements to restore.
             if (request.PutBack is not null)
@@ -268,7 +268,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.ComponentDuplicate, async slots =>
+        return Mutate(request.Page, request.ExpectedRevision, request.Layer, ContentOperation.CompositionPaste, async slots =>
         {
             if (!Guid.TryParse(request.ComponentKey, out var pageKey) || pageKey == Guid.Empty)
             {
@@ -404,12 +404,12 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
             var outcome = new MutationOutcome.Succeeded(
                 Receipt(operation, page, expectedRevision, written));
 
-            _changes?.Notify(new ChangeNotice(page, ContentChangeKind.LayoutChanged, _backendId));
+            _changes?.Notify(new ChangeNotice(page, ContentChangeKind.Structure, _backendId));
 
             // Each entry the write created is reported as a content change.
             foreach (var created in written.Created ?? [])
             {
-                _changes?.Notify(new ChangeNotice(created, ContentChangeKind.ContentChanged, _backendId));
+                _changes?.Notify(new ChangeNotice(created, ContentChangeKind.ItemChanged, _backendId));
             }
 
             // Every other owner the placement payload names has its layout reported as changed too.
@@ -419,7 +419,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
                 // payload are reported here. This avoids a duplicate layout notice for the page.
                 if (segment.Owner != page.ItemId)
                 {
-                    _changes?.Notify(new ChangeNotice(BlockRef(page, segment.Owner), ContentChangeKind.LayoutChanged, _backendId));
+                    _changes?.Notify(new ChangeNotice(BlockRef(page, segment.Owner), ContentChangeKind.Structure, _backendId));
                 }
             }
 
@@ -541,7 +541,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
             Payload: written.Preimage,
             InstanceScoped: true,
             Warnings: Warnings(receipt.Warning, written.Warnings),
-            Placed: operation is ContentOperation.ComponentAdd or ContentOperation.ComponentDuplicate or ContentOperation.CompositionPaste ? written.Placed : null,
+            Placed: operation is ContentOperation.CompositionAdd or ContentOperation.CompositionPaste or ContentOperation.CompositionPaste ? written.Placed : null,
             Made: written.Made,
             // A paste names every component it placed.
             PlacedAll: operation == ContentOperation.CompositionPaste ? written.PlacedAll : null);

@@ -247,7 +247,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         if (!_access.MayRead(reference, null))
         {
             return ContentPathAnswer.None(new ContentPathRefusal(
-                ContentPathRefusalKind.Gated, "no page you may read at '" + path + "'"));
+                ContentPathRefusalKind.NoItem, "no page you may read at '" + path + "'"));
         }
         return ContentPathAnswer.Found(reference);
     }

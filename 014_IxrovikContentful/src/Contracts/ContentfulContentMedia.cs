@@ -73,19 +73,19 @@ public sealed class ContentfulContentMedia : IContentMedia
         if (TakesUploads)
         {
             yield return new StoreOperationCapability(
-                ContentOperation.UploadMedia, OperationGuarantee.RegionalSerialized);
+                ContentOperation.MediaUpload, OperationGuarantee.MultiStep);
         }
 
         if (TakesReplace)
         {
             yield return new StoreOperationCapability(
-                ContentOperation.ReplaceMedia, OperationGuarantee.RegionalSerialized);
+                ContentOperation.MediaReplace, OperationGuarantee.MultiStep);
         }
 
         if (TakesDelete)
         {
             yield return new StoreOperationCapability(
-                ContentOperation.DeleteMedia, OperationGuarantee.RegionalSerialized);
+                ContentOperation.MediaDelete, OperationGuarantee.MultiStep);
         }
     }
 
@@ -218,7 +218,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                 receipt.Url);
 
             return new MutationOutcome.Succeeded(new MutationReceipt(
-                ContentOperation.ReplaceMedia,
+                ContentOperation.MediaReplace,
                 written,
                 UndoAvailability: new UndoAvailability.Unavailable(
                     "A binary replace is not undone; replace it again instead."),
@@ -243,7 +243,7 @@ public sealed class ContentfulContentMedia : IContentMedia
             return new MutationOutcome.Partial(
                 [
                     new MutationStep("the new binary was uploaded to the space", new MutationReceipt(
-                        ContentOperation.ReplaceMedia,
+                        ContentOperation.MediaReplace,
                         written,
                         new UndoAvailability.Unavailable(
                             "The saga is parked; the provider's maintenance feedback names it."),
@@ -277,7 +277,7 @@ public sealed class ContentfulContentMedia : IContentMedia
 
             return new MutationOutcome.Uncertain(
                 new MutationReceipt(
-                    ContentOperation.ReplaceMedia,
+                    ContentOperation.MediaReplace,
                     written,
                     new UndoAvailability.Unavailable(
                         "The replace was not acknowledged: " + ex.Message),
@@ -339,7 +339,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         {
             await Mount.WriteAsync(
                     provider => provider.EnsureCanWriteMediaAsync(
-                        Actor, MediaOperation.Create, cancellationToken))
+                        Actor, MediaOperation.Upload, cancellationToken))
                 .ConfigureAwait(false);
         }
         catch (ContentOperationRefusedException refused)
@@ -426,7 +426,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                 receipt.Url);
 
             return new MutationOutcome.Succeeded(new MutationReceipt(
-                ContentOperation.UploadMedia,
+                ContentOperation.MediaUpload,
                 created,
                 UndoAvailability: new UndoAvailability.Unavailable(
                     "An upload is not undone; delete the asset instead."),
@@ -459,7 +459,7 @@ public sealed class ContentfulContentMedia : IContentMedia
             return new MutationOutcome.Partial(
                 [
                     new MutationStep("the binary was uploaded to the space", new MutationReceipt(
-                        ContentOperation.UploadMedia,
+                        ContentOperation.MediaUpload,
                         created,
                         new UndoAvailability.Unavailable(
                             "The saga is parked; the provider's maintenance feedback names it."),
@@ -488,7 +488,7 @@ public sealed class ContentfulContentMedia : IContentMedia
 
             return new MutationOutcome.Uncertain(
                 new MutationReceipt(
-                    ContentOperation.UploadMedia,
+                    ContentOperation.MediaUpload,
                     created,
                     new UndoAvailability.Unavailable(
                         "The upload was not acknowledged: " + ex.Message),
@@ -913,7 +913,7 @@ public sealed class ContentfulContentMedia : IContentMedia
             // than trusting either answer.
             return new MutationOutcome.Uncertain(
                 new MutationReceipt(
-                    ContentOperation.DeleteItem,
+                    ContentOperation.Delete,
                     deleted,
                     new UndoAvailability.Unavailable("The delete was not acknowledged: " + ex.Message),
                     Revision: null,
@@ -939,7 +939,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                         new MutationStep(
                             UnpublishedNotDeletedStep,
                             new MutationReceipt(
-                                ContentOperation.UnpublishItem,
+                                ContentOperation.Unpublish,
                                 deleted,
                                 new UndoAvailability.Unavailable(
                                     "A half-completed delete is not reversible by replay."),
@@ -960,7 +960,7 @@ public sealed class ContentfulContentMedia : IContentMedia
         // Deleted outright: a space keeps no recoverable copy of a deleted asset.
         return new MutationOutcome.Succeeded(
             new MutationReceipt(
-                ContentOperation.DeleteItem,
+                ContentOperation.Delete,
                 deleted,
                 UndoAvailability: new UndoAvailability.Unavailable(NoRecoverableCopyReason),
                 Revision: null,

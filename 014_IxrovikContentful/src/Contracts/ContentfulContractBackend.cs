@@ -72,15 +72,15 @@ public static class ContentfulContractBackend
         // operations it cannot serve.
         var operations = new List<StoreOperationCapability>(9)
         {
-            new(ContentOperation.Account, OperationGuarantee.Authoritative),
-            new(ContentOperation.Token, OperationGuarantee.Authoritative),
-            new(ContentOperation.Read, OperationGuarantee.Complete),
-            new(ContentOperation.Subscribe, OperationGuarantee.Authoritative),
-            new(ContentOperation.Export, OperationGuarantee.Authoritative),
-            new(ContentOperation.Types, OperationGuarantee.Authoritative),
-            new(ContentOperation.ContentTypeDefinition, OperationGuarantee.Authoritative),
-            new(ContentOperation.History, OperationGuarantee.Complete),
-            new(ContentOperation.Rollback, OperationGuarantee.Authoritative)
+            new(ContentOperation.Read, OperationGuarantee.Atomic),
+            new(ContentOperation.Read, OperationGuarantee.Atomic),
+            new(ContentOperation.Read, OperationGuarantee.Atomic),
+            new(ContentOperation.Read, OperationGuarantee.Atomic),
+            new(ContentOperation.Read, OperationGuarantee.Atomic),
+            new(ContentOperation.Read, OperationGuarantee.Atomic),
+            new(ContentOperation.Read, OperationGuarantee.Atomic),
+            new(ContentOperation.Read, OperationGuarantee.Atomic),
+            new(ContentOperation.Rollback, OperationGuarantee.Atomic)
         };
         if (composition)
             operations.AddRange(ContentfulComposition.DeclaredOperations());
@@ -91,7 +91,7 @@ public static class ContentfulContractBackend
         // The legacy replay row is added last and only on request; Create requests it exactly when
         // a mount accessor is given.
         if (replaysLegacy)
-            operations.Add(new(ContentOperation.ItemLegacyEditsReplay, OperationGuarantee.Authoritative));
+            operations.Add(new(ContentOperation.ReplayLegacy, OperationGuarantee.Atomic));
         return new(storeId, capabilities, operations);
     }
 
@@ -119,7 +119,7 @@ public static class ContentfulContractBackend
         // A linked-user mount passes null for link completeness and browse values, because no
         // single service snapshot speaks for every person on that mount.
         var browse = new ContentfulContentBrowse(entries, access,
-            attribution.RequiresLinkedUser ? null : ContentLinkCompleteness.BackendAuthoritative,
+            attribution.RequiresLinkedUser ? null : ContentLinkCompleteness.Complete,
             null,
             attribution.RequiresLinkedUser ? null : ContentfulBrowseValues.OfServiceSnapshot(),
             thumbnails, hasMountedTypes: mount is not null);

@@ -115,7 +115,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
     }
 
     public string? NativeName => null;
-    public ContentVersioning Versioning => ContentVersioning.Snapshots;
+    public ContentVersioning Versioning => ContentVersioning.Versioned;
 
     /// <inheritdoc cref="IContentChangeSource.ChangesCoverLocalWrites"/>
     public bool ChangesCoverLocalWrites => false;
@@ -128,11 +128,11 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
 
     /// <inheritdoc cref="IContentBackendDeclaration.PageLayouts"/>
     public ContentPageLayouts PageLayouts => CompositionOperations.AnyDeclared(Capabilities)
-        ? ContentPageLayouts.Supported
-        : ContentPageLayouts.Unimplemented;
+        ? ContentPageLayouts.Composed
+        : ContentPageLayouts.None;
 
     /// <inheritdoc cref="IContentBackendDeclaration.ChildOrder"/>
-    public ContentChildOrder ChildOrder => ContentChildOrder.Unimplemented;
+    public ContentChildOrder ChildOrder => ContentChildOrder.Native;
 
     /// <inheritdoc cref="IEditableContent.SelectorForPersistedVersion"/>
     public VersionSelector SelectorForPersistedVersion(int persistedVersion) =>
@@ -158,7 +158,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         // operation, not as a failure of the view.
         try { return await LoadForEditingCoreAsync(reference, options, cancellationToken).ConfigureAwait(false); }
         catch (Exception ex) when (ex is CmaUnauthorizedException or CmaForbiddenException)
-        { throw new ContentOperationRefusedException(ContentOperationRefusalReason.CredentialRefused, ex.Message, ex); }
+        { throw new ContentOperationRefusedException(ContentOperationRefusalReason.IdentityNotLinked, ex.Message, ex); }
     }
 
     private async Task<EditingView?> LoadForEditingCoreAsync(ContentRef reference, EditingViewOptions options, CancellationToken cancellationToken)
@@ -311,7 +311,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         if (ContentfulRevision.VersionFor(expected.Value, coordinate, entry.EntrySysId) is { } expectedIncarnationVersion)
             expectedVersion = expectedIncarnationVersion;
         else
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.TokenMismatch);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionMismatch);
         var call = ContentfulActingCalls.Of(_actingAttribution);
         var read = await FencedReadAsync(reference, entry, expected, expectedVersion, call, cancellationToken).ConfigureAwait(false);
         if (read.Outcome is { } outcome) return outcome;
@@ -353,9 +353,9 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
     {
         // Only another incarnation throws. A null version, or a plain version difference, is left
         // for the fenced save to answer.
-        if (version is null || ContentfulRevision.ConflictKindAgainst(forSave.Value, read) != ContentRevisionConflictKind.OtherIncarnation)
+        if (version is null || ContentfulRevision.ConflictKindAgainst(forSave.Value, read) != ContentRevisionConflictKind.Replaced)
             return;
-        throw new ContentRevisionConflictException(Revision(reference, entry.EntrySysId, read)?.Value, ContentRevisionConflictKind.OtherIncarnation);
+        throw new ContentRevisionConflictException(Revision(reference, entry.EntrySysId, read)?.Value, ContentRevisionConflictKind.Replaced);
     }
 
     internal ContentfulPilotAsset? ResolveAsset(ContentRef reference)
@@ -571,7 +571,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         if (ContentfulRevision.VersionFor(expected.Value, coordinate, entry.EntrySysId) is { } expectedIncarnationVersion)
             expectedVersion = expectedIncarnationVersion;
         else
-            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.TokenMismatch);
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionMismatch);
         var call = ContentfulActingCalls.Of(_actingAttribution);
         var read = await FencedReadAsync(reference, entry, expected, expectedVersion, call, cancellationToken).ConfigureAwait(false);
         if (read.Outcome is { } outcome) return outcome;

@@ -128,35 +128,35 @@ public sealed class ContentfulMutations : IContentMutations
     {
         yield return new StoreOperationCapability(
             ContentOperation.Move,
-            OperationGuarantee.FencedWrite);
+            OperationGuarantee.Atomic);
         yield return new StoreOperationCapability(
             ContentOperation.Rename,
-            OperationGuarantee.FencedWrite);
+            OperationGuarantee.Atomic);
         yield return new StoreOperationCapability(
             ContentOperation.Delete,
-            OperationGuarantee.ReversibleWrite);
+            OperationGuarantee.Atomic);
         yield return new StoreOperationCapability(
             ContentOperation.Restore,
-            OperationGuarantee.ReversibleWrite);
+            OperationGuarantee.Atomic);
         yield return new StoreOperationCapability(
             ContentOperation.Create,
-            OperationGuarantee.FencedWrite);
+            OperationGuarantee.Atomic);
         yield return new StoreOperationCapability(
             ContentOperation.CreateWithIdentity,
-            OperationGuarantee.FencedWrite);
+            OperationGuarantee.Atomic);
         yield return new StoreOperationCapability(
-            ContentOperation.MoveToRecycleBin,
-            OperationGuarantee.ReversibleWrite);
+            ContentOperation.Archive,
+            OperationGuarantee.Atomic);
         if (_keepsTypeThumbnails)
             yield return new StoreOperationCapability(
-                ContentOperation.SetGlobalBookkeeping,
-                OperationGuarantee.ReversibleWrite);
+                ContentOperation.SetThumbnail,
+                OperationGuarantee.Atomic);
         yield return new StoreOperationCapability(
             ContentOperation.Copy,
-            OperationGuarantee.ReversibleWrite);
+            OperationGuarantee.Atomic);
         yield return new StoreOperationCapability(
-            ContentOperation.MoveToRecycleBinKeepingDescendants,
-            OperationGuarantee.ReversibleWrite);
+            ContentOperation.ArchiveRoot,
+            OperationGuarantee.Atomic);
     }
 
     /// <inheritdoc />
@@ -323,7 +323,7 @@ public sealed class ContentfulMutations : IContentMutations
             var deleted = await _mount.WriteAsync(
                 provider => provider.DeleteAsync(
                     _actor(),
-                    new ContentConditionalDeleteRequest(Exact(touched), revision, ContentDeleteMode.Recoverable, false),
+                    new ContentConditionalDeleteRequest(Exact(touched), revision, ContentDeleteMode.Recycle, false),
                     cancellationToken)).ConfigureAwait(false);
             // Anything short of an explicit Deleted == true, including a null answer, counts as
             // unconfirmed. The entry may still exist.
@@ -601,7 +601,7 @@ public sealed class ContentfulMutations : IContentMutations
         foreach (var entry in reversal.Deleted)
             _changes?.Notify(new ChangeNotice(
                 RefOfCopy(entry),
-                ContentChangeKind.Edit,
+                ContentChangeKind.Saved,
                 _backendId));
         ReportCopyDeleted(reversal.Deleted, heldRoot);
 
@@ -660,7 +660,7 @@ public sealed class ContentfulMutations : IContentMutations
         foreach (var made in copy.Made)
             _changes?.Notify(new ChangeNotice(
                 RefOfCopy(made),
-                ContentChangeKind.Edit,
+                ContentChangeKind.Saved,
                 _backendId));
 
         // Only a depth-0 entry is reported with its parent. Deeper entries sit under another
@@ -943,7 +943,7 @@ public sealed class ContentfulMutations : IContentMutations
                     new ContentConditionalDeleteRequest(
                         target,
                         request.ExpectedRevision.Value,
-                        request.IsPermanent ? ContentDeleteMode.Permanent : ContentDeleteMode.Recoverable,
+                        request.IsPermanent ? ContentDeleteMode.Hard : ContentDeleteMode.Recycle,
                         true),
                     cancellationToken)).ConfigureAwait(false);
         }
@@ -958,7 +958,7 @@ public sealed class ContentfulMutations : IContentMutations
         {
             _changes?.Notify(new ChangeNotice(
                 RefOf(request.Target, entry.ItemId),
-                ContentChangeKind.Edit,
+                ContentChangeKind.Saved,
                 _backendId));
         }
 
@@ -1301,7 +1301,7 @@ public sealed class ContentfulMutations : IContentMutations
             restored.Add((target, backup, put, refusal));
             _changes?.Notify(new ChangeNotice(
                 target,
-                ContentChangeKind.Edit,
+                ContentChangeKind.Saved,
                 _backendId));
             ReportCreated(target.ItemId, target.Locale, BackupImage(backup));
         }
@@ -1337,7 +1337,7 @@ public sealed class ContentfulMutations : IContentMutations
             // The slot is replaced with the finish receipt, so the revision reported is the one
             // after publish or archive.
             restored[index] = (entry.Ref, entry.Backup, receipt, refused);
-            _changes?.Notify(new ChangeNotice(entry.Ref, ContentChangeKind.Edit, _backendId));
+            _changes?.Notify(new ChangeNotice(entry.Ref, ContentChangeKind.Saved, _backendId));
         }
 
         var annotated = restored.Where(entry => entry.Refused is not null).ToArray();
@@ -1688,7 +1688,7 @@ public sealed class ContentfulMutations : IContentMutations
         // Rejections, conflicts and uncertain outcomes send no notice, so listeners hear only of
         // changes that committed.
         if (outcome is MutationOutcome.Succeeded)
-            _changes?.Notify(new ChangeNotice(reference, ContentChangeKind.Edit, _backendId));
+            _changes?.Notify(new ChangeNotice(reference, ContentChangeKind.Saved, _backendId));
         return outcome;
     }
 
@@ -1830,8 +1830,8 @@ public sealed class ContentfulMutations : IContentMutations
         // The snapshot image is preferred. The fallback is used only when the snapshot does not
         // yet hold the entry.
         var held = HeldImageOf(itemId);
-        ReportOwn(OwnNotice(itemId, locale, ContentChangeKind.DescendantCreated, new ChangeObservation(
-            Origin: ChangeOrigin.Behind,
+        ReportOwn(OwnNotice(itemId, locale, ContentChangeKind.Created, new ChangeObservation(
+            Origin: ChangeOrigin.Remote,
             Before: null,
             After: held ?? fallback)));
     }
@@ -1854,9 +1854,9 @@ public sealed class ContentfulMutations : IContentMutations
         ReportOwn(OwnNotice(
             moved.ItemId,
             moved.Locale,
-            ContentChangeKind.Move,
+            ContentChangeKind.Moved,
             new ChangeObservation(
-                Origin: ChangeOrigin.Behind,
+                Origin: ChangeOrigin.Remote,
                 Before: new ChangeImage(after.Name, parent: oldParent, typeKey: after.TypeKey, isPage: after.IsPage),
                 After: after,
                 OldParent: oldParent)));
@@ -1876,9 +1876,9 @@ public sealed class ContentfulMutations : IContentMutations
         ReportOwn(OwnNotice(
             renamed.ItemId,
             renamed.Locale,
-            ContentChangeKind.Rename,
+            ContentChangeKind.Renamed,
             new ChangeObservation(
-                Origin: ChangeOrigin.Behind,
+                Origin: ChangeOrigin.Remote,
                 Before: new ChangeImage(
                     oldName,
                     held?.Place,
@@ -1897,9 +1897,9 @@ public sealed class ContentfulMutations : IContentMutations
         ReportOwn(OwnNotice(
             root,
             locale,
-            ContentChangeKind.ErasePermanently,
+            ContentChangeKind.Deleted,
             new ChangeObservation(
-                Origin: ChangeOrigin.Behind,
+                Origin: ChangeOrigin.Remote,
                 Before: before,
                 SubtreeItemIds: subtree)));
     }
@@ -2006,13 +2006,13 @@ public sealed class ContentfulMutations : IContentMutations
         }
         catch (Exception thrown)
         {
-            return FromException(ContentOperation.SetGlobalBookkeeping, target, thrown);
+            return FromException(ContentOperation.SetThumbnail, target, thrown);
         }
 
         if (written.Stale)
             return new MutationOutcome.Conflict(RevisionToken.From(NoThumbnailRevision.Value), default);
         return new MutationOutcome.Succeeded(new MutationReceipt(
-            ContentOperation.SetGlobalBookkeeping,
+            ContentOperation.SetThumbnail,
             target,
             written.OriginalTypeThumbnailReference is null
                 ? new UndoAvailability.Available(NoThumbnailRevision.Value)

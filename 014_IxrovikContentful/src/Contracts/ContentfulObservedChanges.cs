@@ -57,9 +57,9 @@ public static class ContentfulObservedChanges
         var observation = new ChangeObservation(
             change.Origin switch
             {
-                ContentChangeOrigin.Backend => ChangeOrigin.Backend,
-                ContentChangeOrigin.OwnSave => ChangeOrigin.OwnSave,
-                _ => ChangeOrigin.OutsideBackend,
+                ContentChangeOrigin.Remote => ChangeOrigin.Remote,
+                ContentChangeOrigin.Local => ChangeOrigin.Local,
+                _ => ChangeOrigin.External,
             },
             ImageOf(provider, change.PreImage),
             ImageOf(provider, change.PostImage),
@@ -80,15 +80,13 @@ public static class ContentfulObservedChanges
 
     public static ContentChangeKind KindOf(ExternalContentChangeKind kind) => kind switch
     {
-        ExternalContentChangeKind.Saved or ExternalContentChangeKind.Republished =>
+        ExternalContentChangeKind.Upserted or ExternalContentChangeKind.Refreshed =>
             ContentChangeKind.Saved,
-        ExternalContentChangeKind.Published => ContentChangeKind.Published,
-        ExternalContentChangeKind.Unpublished => ContentChangeKind.Unpublished,
         ExternalContentChangeKind.Moved => ContentChangeKind.Moved,
         ExternalContentChangeKind.Renamed => ContentChangeKind.Renamed,
-        ExternalContentChangeKind.Restored => ContentChangeKind.Restored,
+        ExternalContentChangeKind.Created => ContentChangeKind.Created,
         ExternalContentChangeKind.Deleted => ContentChangeKind.Deleted,
-        ExternalContentChangeKind.Destroyed => ContentChangeKind.Destroyed,
+        ExternalContentChangeKind.Deleting => ContentChangeKind.Deleted,
         _ => throw new ArgumentOutOfRangeException(nameof(kind)),
     };
 

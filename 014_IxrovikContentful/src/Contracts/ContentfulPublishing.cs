@@ -58,7 +58,7 @@ public sealed class ContentfulPublishing : IContentPublishing
     }
 
     /// <summary>Contentful schedules the whole entry, every locale at once.</summary>
-    public PublicationScheduleScopes PublishScopes => PublicationScheduleScopes.EveryLocale;
+    public PublicationScheduleScopes PublishScopes => PublicationScheduleScopes.All;
 
     public string BackendId { get; }
 
@@ -88,7 +88,7 @@ public sealed class ContentfulPublishing : IContentPublishing
                 $"This coordinate is not a Contentful entry of this store; nothing was booked.");
         // Any scope other than every locale is refused, because a Contentful scheduled action
         // covers the whole entry.
-        if (request.Scope != PublicationScheduleScopes.EveryLocale)
+        if (request.Scope != PublicationScheduleScopes.All)
             return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation, ScheduleScopeUnsupportedReason);
 
         return await BookAsync(request.Target, entry.EntrySysId, request.Action, request.At, ContentOperation.SchedulePublication, cancellationToken).ConfigureAwait(false);
@@ -106,7 +106,7 @@ public sealed class ContentfulPublishing : IContentPublishing
         {
             var actions = await _publisher.ScheduledActionsOfAsync(entry.EntrySysId, cancellationToken).ConfigureAwait(false);
             return new ContentPublicationSchedules(
-                PublicationScheduleScopes.EveryLocale,
+                PublicationScheduleScopes.All,
                 actions.Where(action => action.IsPending).Select(action => ScheduleOf(item, action)));
         }
                 catch (Exception failure) when (failure is not OperationCanceledException)
@@ -154,8 +154,8 @@ public sealed class ContentfulPublishing : IContentPublishing
         // A booking is undone by cancelling its action id, which ForBooking records; a
         // cancellation is undone by booking the same action and instant again.
         return payload.IsBooking
-            ? await CancelAsync(target, payload.EntrySysId, payload.ActionId!, ContentOperation.ReplayReceipt, cancellationToken).ConfigureAwait(false)
-            : await BookAsync(target, payload.EntrySysId, payload.Action, payload.At, ContentOperation.ReplayReceipt, cancellationToken).ConfigureAwait(false);
+            ? await CancelAsync(target, payload.EntrySysId, payload.ActionId!, ContentOperation.ReplayLegacy, cancellationToken).ConfigureAwait(false)
+            : await BookAsync(target, payload.EntrySysId, payload.Action, payload.At, ContentOperation.ReplayLegacy, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<MutationOutcome> BookAsync(
@@ -259,7 +259,7 @@ public sealed class ContentfulPublishing : IContentPublishing
         new ContentRef(item.StoreId, item.ItemId, item.Locale, VersionSelector.Unversioned),
         action.Action == CmaScheduledActionKind.Unpublish ? PublicationScheduleAction.Unpublish : PublicationScheduleAction.Publish,
         action.ScheduledFor.UtcDateTime,
-        PublicationScheduleScopes.EveryLocale);
+        PublicationScheduleScopes.All);
 
     public IReadOnlyList<ContentPublishTarget> TargetsFor(ContentRef reference)
     {
@@ -487,7 +487,7 @@ public sealed class ContentfulPublishing : IContentPublishing
                             : new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation, failure.Message);
 
                 var reason = myConflict
-                    ? (ConflictKindOf(failure) == ContentRevisionConflictKind.Gone
+                    ? (ConflictKindOf(failure) == ContentRevisionConflictKind.Replaced
                         ? "it was deleted and made again under the same id since you saw it, so it was not published"
                         : "it changed since you saw it, so it was not published")
                     : spaceRefusal?.Reason ?? failure.Message;
@@ -620,7 +620,7 @@ public sealed class ContentfulPublishing : IContentPublishing
             if (current is ContentRevisionConflictException conflict) return conflict.Kind;
         }
 
-        return ContentRevisionConflictKind.Unknown;
+        return ContentRevisionConflictKind.Unreadable;
     }
 
     /// <summary>

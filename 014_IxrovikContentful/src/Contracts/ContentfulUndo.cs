@@ -188,7 +188,7 @@ public sealed class ContentfulUndo : IContentUndo
                 // and carries the redo pre-image, so undoing the undo restores what the asset held
                 // before this replay.
                 return new MutationOutcome.Succeeded(new MutationReceipt(
-                    ContentOperation.PropertiesChanged,
+                    ContentOperation.Save,
                     reference,
                     new UndoAvailability.Available(acknowledged.Version.ToString()),
                     ContentfulEditableContent.AssetRevision(acknowledged.Version),
@@ -261,7 +261,7 @@ public sealed class ContentfulUndo : IContentUndo
 
         // Only saves and renames are accepted. Every other operation is refused before any other
         // check, even when the mount or store would also rule it out.
-        if (record.Operation is not (ContentOperation.Saved or ContentOperation.Renamed))
+        if (record.Operation is not (ContentOperation.Save or ContentOperation.Rename))
         {
             return new MutationOutcome.Rejected(
                 MutationOutcome.RejectionKind.Applicability,
@@ -283,7 +283,7 @@ public sealed class ContentfulUndo : IContentUndo
         // The opposite direction supplies the value written into the reversing payload. Replaying
         // that payload later therefore runs the row the other way.
         var other = record.Direction == ReplayDirection.Undo ? ReplayDirection.Redo : ReplayDirection.Undo;
-        if (record.Operation == ContentOperation.Renamed)
+        if (record.Operation == ContentOperation.Rename)
         {
             // For an undo the previous name is written and the new name is what a redo must
             // restore; for a redo the two swap. Both must be present, or the reversing receipt
@@ -351,12 +351,12 @@ public sealed class ContentfulUndo : IContentUndo
                 cancellationToken)).ConfigureAwait(false);
             // The reversing payload swaps each field's write and reversed values, so the resulting
             // receipt replays the opposite direction.
-            return ContentfulMutations.FromReceipt(ContentOperation.PropertiesChanged, target, receipt,
+            return ContentfulMutations.FromReceipt(ContentOperation.Save, target, receipt,
                 ContentfulLegacyPayload.ForSave(fields.Select(field => field.Reversed())));
         }
         catch (Exception ex)
         {
-            return ContentfulMutations.FromException(ContentOperation.PropertiesChanged, target, ex);
+            return ContentfulMutations.FromException(ContentOperation.Save, target, ex);
         }
     }
 
@@ -378,15 +378,15 @@ public sealed class ContentfulUndo : IContentUndo
             var ownerGraphId = current?.ParentId ?? default;
             var address = current?.PlaceIsAddress == true ? current.Place : null;
             ContentChangeFeed.Report(_changes, new ChangeNotice(target.ToAddress(), target.Locale, null, ContentChangeKind.Renamed,
-                new ChangeObservation(ChangeOrigin.BackendWriteBack, new ChangeImage(back, address, ownerGraphId, current?.ContentType.Sys.Id, false),
+                new ChangeObservation(ChangeOrigin.Remote, new ChangeImage(back, address, ownerGraphId, current?.ContentType.Sys.Id, false),
                     new ChangeImage(name, address, ownerGraphId, current?.ContentType.Sys.Id, false),
                     default, null, null, null, true, back, false, false), BackendId));
-            return ContentfulMutations.FromReceipt(ContentOperation.PropertiesChanged, target, receipt,
+            return ContentfulMutations.FromReceipt(ContentOperation.Save, target, receipt,
                 ContentfulLegacyPayload.ForRename(back, name));
         }
         catch (Exception ex)
         {
-            return ContentfulMutations.FromException(ContentOperation.PropertiesChanged, target, ex);
+            return ContentfulMutations.FromException(ContentOperation.Save, target, ex);
         }
     }
 
@@ -594,7 +594,7 @@ public sealed class ContentfulUndo : IContentUndo
             || ContentfulFieldPatches.ChangedFallback((payload["shown"] as JsonObject)!, pair!.Fields, _entries.LocaleFallback) is not null)
         {
             return new MutationOutcome.Conflict(ContentfulEditableContent.Revision(reference, entry.EntrySysId, pair),
-                ContentRevisionConflictKind.Overwritten);
+                ContentRevisionConflictKind.Changed);
         }
 
         var storedNulls = payload["nulls"] as JsonObject;
@@ -670,7 +670,7 @@ public sealed class ContentfulUndo : IContentUndo
                         : ContentfulRevision.Acknowledged(coordinate, entry.EntrySysId, saved, fence);
 
                 return new MutationOutcome.Succeeded(new MutationReceipt(
-                    ContentOperation.PropertiesChanged,
+                    ContentOperation.Save,
                     reference,
                     newRevision is null
                         ? new UndoAvailability.Unavailable("CMA did not return the entry creation identity; reload before further editing.")
@@ -715,7 +715,7 @@ public sealed class ContentfulUndo : IContentUndo
 
         switch (receipt.Operation)
         {
-            case ContentOperation.Moved:
+            case ContentOperation.Move:
                 if (!ContentfulStructuralPayload.TryReadMove(receipt.ReplayPayload, out var previousParent))
                 {
                     return NoPreimage();
@@ -726,7 +726,7 @@ public sealed class ContentfulUndo : IContentUndo
                     revision,
                     new ContentRef(target.StoreId, previousParent, target.Locale, target.Version)), cancellationToken).ConfigureAwait(false);
 
-            case ContentOperation.Renamed:
+            case ContentOperation.Rename:
                 if (!ContentfulStructuralPayload.TryReadRename(receipt.ReplayPayload, out var previousName))
                 {
                     return NoPreimage();
@@ -735,10 +735,10 @@ public sealed class ContentfulUndo : IContentUndo
                 return await mutations.RenameAsync(
                     new ContentRename(target, revision, previousName), cancellationToken).ConfigureAwait(false);
 
-            case ContentOperation.ChangesDiscarded:
+            case ContentOperation.Undo:
                 return await mutations.RestoreAsync(new ContentRestore(receipt), cancellationToken).ConfigureAwait(false);
 
-            case ContentOperation.Deleted:
+            case ContentOperation.Delete:
                 // A deletion replays only when its payload names this very item as restored.
                 if (ContentfulStructuralPayload.TryReadRestore(receipt.ReplayPayload, out var unarchived)
                     && unarchived == target.ItemId)
@@ -756,10 +756,10 @@ public sealed class ContentfulUndo : IContentUndo
             // Creations and copies are reversed only by this backend's own mutations type, because
             // they need its receipt-level methods. Any other implementation falls through to the
             // refusal.
-            case ContentOperation.Created when mutations is ContentfulMutations own:
+            case ContentOperation.Create when mutations is ContentfulMutations own:
                 return await own.UndoCreationAsync(receipt, cancellationToken).ConfigureAwait(false);
 
-            case ContentOperation.Copied when mutations is ContentfulMutations own2:
+            case ContentOperation.Copy when mutations is ContentfulMutations own2:
                 return await own2.ReplayCopyAsync(receipt, cancellationToken).ConfigureAwait(false);
         }
 

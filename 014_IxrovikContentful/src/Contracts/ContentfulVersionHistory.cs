@@ -206,7 +206,7 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
         var resolved = await EntryAsync(item, cancellationToken).ConfigureAwait(false);
         if (resolved.Refusal is not null)
             return Refused(
-                resolved.Refusal.Reason == VersionHistoryRefusalReason.Permission ? MutationOutcome.RejectionKind.Authorization : MutationOutcome.RejectionKind.Applicability,
+                resolved.Refusal.Reason == VersionHistoryRefusalReason.Unauthorized ? MutationOutcome.RejectionKind.Authorization : MutationOutcome.RejectionKind.Applicability,
                 resolved.Refusal.Message + ' ' + ContentfulVersionHistory.NothingRestored);
 
         // A revision that cannot be the entry's is a stale conflict, and nothing is written.
@@ -228,7 +228,7 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
         {
             // One read problem and two refusal shapes: the shared mapping (RefusalOf).
             return Refused(
-                refused.Reason is VersionHistoryRefusalReason.Unauthenticated or VersionHistoryRefusalReason.Permission
+                refused.Reason is VersionHistoryRefusalReason.Unauthorized or VersionHistoryRefusalReason.Unauthorized
                     ? MutationOutcome.RejectionKind.Authorization
                     : MutationOutcome.RejectionKind.Applicability,
                 refused.Message + ' ' + ContentfulVersionHistory.NothingRestored);
@@ -458,14 +458,14 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
     // Maps a failed Contentful call to the refusal the pane says; anything else is not handled here.
     private static VersionHistoryRefusal? RefusalOf(Exception error) => error switch
     {
-        ContentOperationRefusedException { Reason: ContentOperationRefusalReason.SignInRequired } refused
-            => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthenticated, refused.Message),
+        ContentOperationRefusedException { Reason: ContentOperationRefusalReason.IdentityUnknown } refused
+            => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, refused.Message),
         ContentOperationRefusedException refused
-            => new VersionHistoryRefusal(VersionHistoryRefusalReason.Permission, refused.Message),
+            => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, refused.Message),
         CmaUnauthorizedException
-            => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthenticated, "Contentful rejected the credential: sign in to Contentful again (or reconnect the mount)."),
+            => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, "Contentful rejected the credential: sign in to Contentful again (or reconnect the mount)."),
         CmaForbiddenException
-            => new VersionHistoryRefusal(VersionHistoryRefusalReason.Permission, "Your Contentful account may not read this entry's versions."),
+            => new VersionHistoryRefusal(VersionHistoryRefusalReason.Unauthorized, "Your Contentful account may not read this entry's versions."),
         HttpRequestException { StatusCode: HttpStatusCode.NotFound }
             => NotFound("This entry no longer exists in Contentful (or your account may not read it)."),
         HttpRequestException or CmaRateLimitException or TimeoutException
@@ -480,7 +480,7 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
         new(new MutationOutcome.Rejected(kind, message, null));
 
     private static VersionHistoryRefusal NotRead() => new(
-        VersionHistoryRefusalReason.Permission,
+        VersionHistoryRefusalReason.Unauthorized,
         "This Contentful view reads for another person: the space's versions are read with your own access.");
 
     private static VersionHistoryRefusal NoSuchVersion() => NotFound("This entry has no such version in Contentful.");
@@ -506,7 +506,7 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
         // Read access is checked only after resolution, so a missing entry and a forbidden one
         // give different messages.
         if (!_access.MayRead(item, null))
-            return (null, new(VersionHistoryRefusalReason.Permission, "Your account may not read this entry."));
+            return (null, new(VersionHistoryRefusalReason.Unauthorized, "Your account may not read this entry."));
 
         // Locale codes compare case-insensitively: spaces often declare them lower-cased.
         if (!_editable.Locales.Any(declared => string.Equals(declared.Code, item.Locale, StringComparison.OrdinalIgnoreCase)))

@@ -79,8 +79,8 @@ internal sealed class ContentfulAuthorizedContentRegistrationAdapter
             new ContentfulSnapshotOrigin(
                 ContentfulValueSource.Management,
                 view.AccessMode == ContentfulReadAccessMode.ServiceGrant
-                    ? ContentfulSnapshotScope.EnvironmentSettings
-                    : ContentfulSnapshotScope.AccessibleResources,
+                    ? ContentfulSnapshotScope.Service
+                    : ContentfulSnapshotScope.Person,
                 view.SweepStartedUtc));
         // Applied after Build, so the snapshot records that these entries' parents cannot be shown
         // to this person.

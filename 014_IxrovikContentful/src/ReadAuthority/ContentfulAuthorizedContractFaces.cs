@@ -65,7 +65,7 @@ using System.Threading.Tasks;
     new ContentfulContentBrowse(
      entries,
      access,
-     ContentLinkCompleteness.Partial,
+     ContentLinkCompleteness.VisibleOnly,
      null,
      ContentfulBrowseValues.OfPersonProjection(),
      typeThumbnails,

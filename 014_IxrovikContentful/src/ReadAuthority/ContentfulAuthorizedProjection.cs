@@ -344,7 +344,7 @@ using System.Threading.Tasks;
     Kind = "cms",
     Description = "Request-scoped Contentful content filtered by the active user authority.",
     CanWrite = false,
-    Health = ContentIntegrationHealth.Healthy,
+    Health = ContentIntegrationHealth.Ready,
     Databases =
     {
      Provenance.Mount.StoreId

@@ -72,7 +72,7 @@ internal sealed class ContentfulAuthorizedProjectionDeclaration : IContentBacken
   {
    EnsureLive();
 
-   return ContentVersioning.WriteSide;
+   return ContentVersioning.Versioned;
   }
  }
 
@@ -102,7 +102,7 @@ internal sealed class ContentfulAuthorizedProjectionDeclaration : IContentBacken
   {
    EnsureLive();
 
-   return ContentPageLayouts.WriteSide;
+   return ContentPageLayouts.Composed;
   }
  }
 
@@ -112,7 +112,7 @@ internal sealed class ContentfulAuthorizedProjectionDeclaration : IContentBacken
   {
    EnsureLive();
 
-   return ContentChildOrder.WriteSide;
+   return ContentChildOrder.Native;
   }
  }
 

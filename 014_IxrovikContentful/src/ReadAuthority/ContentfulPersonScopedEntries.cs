@@ -248,7 +248,7 @@ internal sealed class ContentfulPersonScopedEntries : IContentfulPilotEntries
         // A null path also fails this test and is refused as unsupported.
         if (path?.StartsWith("/", StringComparison.Ordinal) != true)
             return (null, new ContentPathRefusal(
-                ContentPathRefusalKind.UnsupportedPath,
+                ContentPathRefusalKind.NotAPlace,
                 $"'{path}' is no place of this space (a place starts with '/')"));
 
         // Blocks on the async resolve via the thread pool so the await inside does not need this
@@ -262,7 +262,7 @@ internal sealed class ContentfulPersonScopedEntries : IContentfulPilotEntries
         var entry = Find(itemId);
         if (entry is null)
             return (null, new ContentPathRefusal(
-                ContentPathRefusalKind.NotFound,
+                ContentPathRefusalKind.NoItem,
                 $"the page '{path}' names cannot be shown"));
 
         return (entry, null);

@@ -199,7 +199,7 @@ internal sealed partial class ContentfulScopedPersonReads
 
 		switch (listing.Kind)
 		{
-			case ContentLookupScopeKind.Sites:
+			case ContentLookupScopeKind.All:
 				// Null types means the listing named none, so every entry is read; a named list
 				// that resolves to no model types yields no query at all.
 				if (typeIds is null)
@@ -208,7 +208,7 @@ internal sealed partial class ContentfulScopedPersonReads
 					segments.Add(new PickerSegment(EntriesOfTypesQuery(typeIds), null));
 				break;
 
-			case ContentLookupScopeKind.PageChildren:
+			case ContentLookupScopeKind.OwnedBy:
 				if (listing.PageSysId is { } pageId)
 				{
 					// A single model is filtered by its owner link directly;
@@ -235,7 +235,7 @@ internal sealed partial class ContentfulScopedPersonReads
 				}
 				break;
 
-			case ContentLookupScopeKind.Root:
+			case ContentLookupScopeKind.Shared:
 				// A model with an owner link holds its roots where that
 				// link is absent.
 				foreach (var type in types)

@@ -142,25 +142,25 @@ internal sealed partial class ContentfulScopedPersonReads
         if (asked.Equals(mediaRoot, StringComparison.OrdinalIgnoreCase)
             || asked.StartsWith(mediaRoot + "/", StringComparison.OrdinalIgnoreCase))
         {
-            return PathLookup.Refused(ContentPathRefusalKind.Oversized,
+            return PathLookup.Refused(ContentPathRefusalKind.NotAnAddress,
                 $"'{path}' is the place an asset is shown at, not an address: an asset is looked up by its id");
         }
 
         if (!asked.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase))
         {
-            return PathLookup.Refused(ContentPathRefusalKind.Malformed, $"'{path}' is no page place of this space (a page's place is {root}/{{slug}}/…)");
+            return PathLookup.Refused(ContentPathRefusalKind.NotAnAddress, $"'{path}' is no page place of this space (a page's place is {root}/{{slug}}/…)");
         }
 
         var segments = asked[(root.Length + 1)..].Split('/');
         if (segments.Any(segment => segment.Length == 0))
         {
-            return PathLookup.Refused(ContentPathRefusalKind.Malformed, $"'{path}' has an empty segment");
+            return PathLookup.Refused(ContentPathRefusalKind.NotAnAddress, $"'{path}' has an empty segment");
         }
 
         // A path deeper than 33 segments is refused before any read is made.
         if (segments.Length > 33)
         {
-            return PathLookup.Refused(ContentPathRefusalKind.Malformed, $"'{path}' is deeper than {33} pages");
+            return PathLookup.Refused(ContentPathRefusalKind.NotAnAddress, $"'{path}' is deeper than {33} pages");
         }
 
         // Loads the model first, so _model is set by the time it is read on the next line.
@@ -214,11 +214,11 @@ internal sealed partial class ContentfulScopedPersonReads
                 // is refused as the place a block is shown at.
                 if (index == 0 && segments.Length == 3 && segment.Equals("Blocks", StringComparison.OrdinalIgnoreCase))
                 {
-                    return PathLookup.Refused(ContentPathRefusalKind.Oversized,
+                    return PathLookup.Refused(ContentPathRefusalKind.NotAnAddress,
                         $"'{path}' is the place a block is shown at, not an address: a block is looked up by its id");
                 }
 
-                return PathLookup.Refused(ContentPathRefusalKind.NotFound,
+                return PathLookup.Refused(ContentPathRefusalKind.NoItem,
                     $"no page '{segment}' you may read below '{parent}'");
             }
 
@@ -226,7 +226,7 @@ internal sealed partial class ContentfulScopedPersonReads
             // asks for at most two rows; a second match in any one type makes the name ambiguous.
             if (found.Count > 1 || held.Any(answer => answer.Total > 1))
             {
-                return PathLookup.Refused(ContentPathRefusalKind.Duplicate,
+                return PathLookup.Refused(ContentPathRefusalKind.Ambiguous,
                     $"'{path}' is ambiguous: more than one page has the slug '{segment}' below '{parent}' — open the page by its id");
             }
 
@@ -236,7 +236,7 @@ internal sealed partial class ContentfulScopedPersonReads
             // be shown is never cached or recorded as a place.
             if (!Representable(ContentfulResourceKind.Entry, row))
             {
-                return PathLookup.Refused(ContentPathRefusalKind.NotFound,
+                return PathLookup.Refused(ContentPathRefusalKind.NoItem,
                     $"the page '{segment}' below '{parent}' cannot be shown");
             }
 
@@ -271,7 +271,7 @@ internal sealed partial class ContentfulScopedPersonReads
         // With a non-empty segment list the loop always sets current or returns early, so the null
         // branch covers only the case where current was never set.
         return current is null
-            ? PathLookup.Refused(ContentPathRefusalKind.Malformed, $"'{path}' names no page")
+            ? PathLookup.Refused(ContentPathRefusalKind.NotAnAddress, $"'{path}' names no page")
             : new PathLookup(ContentfulIds.Entry(current), null);
     }
 

@@ -55,30 +55,30 @@ public sealed class ContentfulInboundChanges : IInboundChangeExtension, IContent
         // MaxDepth 8 is ample for a body that may hold only the topic and a flat sys, so deeper
         // nesting fails here as JSON that is too deep and is refused as not JSON.
         try { root = JsonNode.Parse(delivery.Body, documentOptions: new JsonDocumentOptions { MaxDepth = 8 }) as JsonObject; }
-        catch (JsonException) { return InboundParse.Refused(InboundRefusal.InvalidBody, "not JSON"); }
+        catch (JsonException) { return InboundParse.Refused(InboundRefusal.Malformed, "not JSON"); }
         if (root is null)
-            return InboundParse.Refused(InboundRefusal.InvalidBody, "not a JSON object");
+            return InboundParse.Refused(InboundRefusal.Malformed, "not a JSON object");
 
         // Only "topic" and "sys" may appear at the top level; any other name refuses the whole
         // delivery, and the name is cut to 40 characters for the message.
         foreach (var (name, _) in root)
             if (name is not ("topic" or "sys"))
-                return InboundParse.Refused(InboundRefusal.UnexpectedProperty, $"a property beyond the identity: {Short(name)}");
+                return InboundParse.Refused(InboundRefusal.NotIdentityOnly, $"a property beyond the identity: {Short(name)}");
 
         if (root["sys"] is not JsonObject sys)
-            return InboundParse.Refused(InboundRefusal.InvalidBody, "no sys");
+            return InboundParse.Refused(InboundRefusal.Malformed, "no sys");
 
         // Only the identity's own properties are allowed. A property beyond it is
         // refused, and a smuggled object in a scalar slot is no identity either.
         foreach (var (name, value) in sys)
         {
             if (!ContentfulWebhookPayload.SysProperties.Contains(name, StringComparer.Ordinal))
-                return InboundParse.Refused(InboundRefusal.UnexpectedProperty, $"a property beyond the identity: sys.{Short(name)}");
+                return InboundParse.Refused(InboundRefusal.NotIdentityOnly, $"a property beyond the identity: sys.{Short(name)}");
 
             // A sys value that is an object or array is refused even when its name is allowed, so
             // every later Text read sees a scalar or nothing.
             if (value is JsonObject or JsonArray)
-                return InboundParse.Refused(InboundRefusal.UnexpectedProperty, $"sys.{name} is a whole object, not an id");
+                return InboundParse.Refused(InboundRefusal.NotIdentityOnly, $"sys.{name} is a whole object, not an id");
         }
 
         // The body, and the notification's own declaration of it: one fact, copied twice,
@@ -93,18 +93,18 @@ public sealed class ContentfulInboundChanges : IInboundChangeExtension, IContent
             topic = string.IsNullOrWhiteSpace(fromHeader) ? null : fromHeader.Trim();
         else if (!string.IsNullOrWhiteSpace(fromHeader)
                  && !string.Equals(fromBody, fromHeader.Trim(), StringComparison.Ordinal))
-            return InboundParse.Refused(InboundRefusal.InvalidBody, "the topic and its header differ");
+            return InboundParse.Refused(InboundRefusal.Malformed, "the topic and its header differ");
         else
             topic = fromBody;
 
         if (!TryAction(topic, out var resourceKind, out var action))
-            return InboundParse.Refused(InboundRefusal.InvalidBody, "an unknown topic");
+            return InboundParse.Refused(InboundRefusal.Malformed, "an unknown topic");
 
         var storeBinding = _provider.StoreBinding;
         var space = Text(sys["space"]);
         var environment = Text(sys["environment"]);
         if (space is null || environment is null)
-            return InboundParse.Refused(InboundRefusal.InvalidBody, "no space or environment");
+            return InboundParse.Refused(InboundRefusal.Malformed, "no space or environment");
 
         // A delivery from another space or environment is not this reader's. The
         // environment may be named by its alias as well as by its concrete id.
@@ -118,14 +118,14 @@ public sealed class ContentfulInboundChanges : IInboundChangeExtension, IContent
         if (!string.Equals(space, bindingSpace, StringComparison.Ordinal)
             || (!string.Equals(environment, bindingEnvironment, StringComparison.Ordinal)
                 && !string.Equals(environment, storeBinding?.RequestedEnvironment, StringComparison.Ordinal)))
-            return InboundParse.Refused(InboundRefusal.WrongStore, "another space or environment");
+            return InboundParse.Refused(InboundRefusal.NotThisStore, "another space or environment");
 
         // The id is capped: a row's key is how every later revision is told the same
         // document, so an id too long to store could not be followed either.
         // Contentful's own ids are not this long.
         var id = Text(sys["id"]);
         if (id is null || id.Length > 256)
-            return InboundParse.Refused(InboundRefusal.InvalidBody, "no id");
+            return InboundParse.Refused(InboundRefusal.Malformed, "no id");
 
         // `version` may arrive as a number or as a numeric string.
         int? version = sys["version"] is JsonValue version0
@@ -208,7 +208,7 @@ public sealed class ContentfulInboundChanges : IInboundChangeExtension, IContent
                 return false;
 
             resourceKind = ContentTypeKind;
-            kind = InboundChangeKind.Schema;
+            kind = InboundChangeKind.ModelChanged;
             return true;
         }
 
@@ -221,7 +221,7 @@ public sealed class ContentfulInboundChanges : IInboundChangeExtension, IContent
         {
             "create" => InboundChangeKind.Created,
             // `auto_save` is a save like any other.
-            "save" or "auto_save" => InboundChangeKind.Changed,
+            "save" or "auto_save" => InboundChangeKind.Saved,
             "archive" => InboundChangeKind.Archived,
             "unarchive" => InboundChangeKind.Unarchived,
             "publish" => InboundChangeKind.Published,
