@@ -45,7 +45,7 @@ public sealed partial class ContractEditDispatcher
 			{
 				throw new ContentRevisionConflictException(
 					"An item this change moved has changed since (now at revision " + now.Value + "). Reload before undoing or redoing it.",
-					ContentRevisionConflictKind.VersionChanged, null);
+					ContentRevisionConflictKind.Changed, null);
 			}
 			echoFences.Add((KeyOf(touched), touched, expected));
 		}
@@ -73,7 +73,7 @@ public sealed partial class ContractEditDispatcher
 			if (outcome is MutationOutcome.Succeeded applied)
 			{
 				reversals.Add(applied.Receipt);
-				_changes?.Notify(new ChangeNotice(touched, ContentChangeKind.Changed, backend.BackendId));
+				_changes?.Notify(new ChangeNotice(touched, ContentChangeKind.Saved, backend.BackendId));
 				continue;
 			}
 			// A conflict becomes a reload error only while nothing has been written. After the
@@ -84,7 +84,7 @@ public sealed partial class ContractEditDispatcher
 					conflict.CurrentRevision is null
 						? "An item this change moved has changed since. Reload before undoing or redoing it."
 						: "An item this change moved has changed since (now at revision " + conflict.CurrentRevision.Value + "). Reload before undoing or redoing it.",
-					ContentRevisionConflictKind.VersionChanged, null);
+					ContentRevisionConflictKind.Changed, null);
 			}
 			stopped = OutcomeText(outcome);
 			break;
@@ -119,7 +119,7 @@ public sealed partial class ContractEditDispatcher
 		// If the recorded operation name does not parse, the history is stamped as a reorder.
 		var operationCoordinate = Enum.TryParse<ContentOperation>(envelope.Operation, out var parsed)
 			? parsed
-			: ContentOperation.Reorder;
+			: ContentOperation.MoveToPosition;
 		ContractHistory.StampMany(operation, restamped, backend.BackendId, operationCoordinate);
 		// Each item's fence chain takes the restamped end revision, so a later undo or redo is
 		// checked against the state it leaves.
@@ -271,7 +271,7 @@ public sealed partial class ContractEditDispatcher
 		if (outcome is MutationOutcome.Succeeded done)
 		{
 			receipts.Add(done.Receipt);
-			_changes?.Notify(new ChangeNotice(done.Receipt.Touched[0], ContentChangeKind.Changed, backend.BackendId));
+			_changes?.Notify(new ChangeNotice(done.Receipt.Touched[0], ContentChangeKind.Saved, backend.BackendId));
 			return null;
 		}
 		// Partial and uncertain outcomes flag that the store may hold part of the write, so the
@@ -306,8 +306,8 @@ public sealed partial class ContractEditDispatcher
 		// Cancellation still propagates.
 		try { backend = _stores.Resolve(page); }
 		catch (Exception exception) when (exception is not OperationCanceledException) { backend = null; }
-		return backend is not null && ComposedStore.PageLayoutsOf(backend).GetValueOrDefault() == ContentPageLayouts.Owned
-			? ContentOperation.UpdateOwnedContent
+		return backend is not null && ComposedStore.PageLayoutsOf(backend).GetValueOrDefault() == ContentPageLayouts.Composed
+			? ContentOperation.CompositionRemove
 			: null;
 	}
 
