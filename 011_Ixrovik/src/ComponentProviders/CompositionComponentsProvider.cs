@@ -295,7 +295,7 @@ namespace Ixrovik.ComponentProviders
                 }
 
                 var outcome = CompositionDirectionWrite.WriteAsync(
-                    _store.Composition, view.Reference, view, written, note, judged).GetAwaiter().GetResult().Item1;
+                    _store.Composition, view.Reference, view, written, note, judged, null).GetAwaiter().GetResult().Item1;
                 switch (outcome)
                 {
                     case MutationOutcome.Succeeded succeeded:

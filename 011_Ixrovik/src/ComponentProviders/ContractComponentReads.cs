@@ -350,7 +350,7 @@ public static class ContractComponentReads
     /// Fields include inherited ones, ordered by template then name. FieldValue depends on this
     /// order for which duplicate it returns.
     /// </summary>
-    private static readonly ContentFieldListing NativeListing = new(ContentFieldInheritance.InheritedAndSelf, ContentFieldOrder.TemplateThenName, true);
+    private static readonly ContentFieldListing NativeListing = new(ContentFieldInheritance.Effective, ContentFieldOrder.AsStoreEnumerates, true);
 
     private static ContentItemDescriptor Project(ContentBackend backend, ContentStub stub)
     {

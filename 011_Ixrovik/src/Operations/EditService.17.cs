@@ -67,7 +67,7 @@ namespace Ixrovik.Operations
             // The fence records the expectation before any write, so later steps and callers see
             // what the write was checked against.
             fence.Expected = expected;
-            var components = UnderCapturedSubject(subject, () => _components);
+            var components = UnderCapturedSubject(subject, () => _componentsProviderFactory.GetProviderForPage(ContentItemReferences.ToLoadedContentItemReference(GetContentItem(pageItem, subject))));
             var provider = components as IEditableComponentLayoutProvider ?? throw new ContentWriteUnavailableException("This component provider has no paired layout editing capability.");
             // A paired row replays as a unit and returns here, before any per-kind undo or redo
             // logic.
@@ -91,7 +91,7 @@ namespace Ixrovik.Operations
                     var created = copy.Created;
                     if (created == null || created.Count == 0)
                         throw new ContentWriteUnavailableException($"The {copy.Made} component was never acknowledged, so there is nothing to remove.");
-                    var removed = await UnderCapturedSubject(subject, () => provider.RemoveComponentsAsync(created, coordinate, kind, subject, expected));
+                    var removed = await UnderCapturedSubject(subject, () => provider.RemoveComponentsAsync(coordinate, kind, expected, created));
                     operation.ContentWriteReceipt = removed.Receipt;
                     // A copy undo must come back with an exact preimage. The copy redo path
                     // refuses to run without it.
@@ -110,7 +110,7 @@ namespace Ixrovik.Operations
                     await RestoreDatasourceRemoveAsync(removePair, provider, coordinate, kind, expected, subject);
                     return null;
                 }
-                var result = await UnderCapturedSubject(subject, () => _components.ApplyEditOperationAsync(operation, false));
+                var result = await UnderCapturedSubject(subject, () => provider.RestoreLayoutAsync(coordinate, kind, expected, operation.PreviousConditionalLayoutPayload));
                 operation.ContentWriteReceipt = result.Receipt;
                 return null;
             }
@@ -132,7 +132,7 @@ namespace Ixrovik.Operations
                 // before anything changes.
                 var layoutCodec = layoutExtension.Of<ILayoutPayloadExtension>(coordinate.Item.StoreId);
                 if (layoutCodec == null) throw new ContentWriteUnavailableException("The owning layout payload codec is unavailable.");
-                var result = await UnderCapturedSubject(subject, () => _components.ApplyEditOperationAsync(operation, false));
+                var result = await UnderCapturedSubject(subject, () => provider.UpdateRenderingParametersAsync(coordinate, kind, expected, componentId, parameters.Parameters ?? new Dictionary<string, string>()));
                 CaptureLayoutAcknowledgement(operation, result, redo);
                 if (!undo && !redo)
                 {
@@ -150,7 +150,7 @@ namespace Ixrovik.Operations
             else if (operation is UpdateRenderingRulesOperation rules)
             {
                 componentId = rules.ComponentId;
-                var result = await UnderCapturedSubject(subject, () => _components.ApplyEditOperationAsync(operation, false));
+                var result = await UnderCapturedSubject(subject, () => provider.UpdateRenderingRulesAsync(coordinate, kind, expected, componentId, rules.RulesJson));
                 CaptureLayoutAcknowledgement(operation, result, redo);
                 // An empty string, not null, stands for "no prior rules", so undo can write the
                 // absence back.
@@ -170,9 +170,8 @@ namespace Ixrovik.Operations
                     RequireWellFormed(moveBase, [componentId], componentId);
                     var moved = componentId; CompositionRead judged = null;
                     result = await UnderCompositionRuleAsync(provider, components, coordinate, kind, subject,
-                        read => ConcurrentCompositionEdit.JudgeMove(read, moved, move.PlaceholderKey,
-                            move.CompositionBase.Before, move.CompositionBase.After, out judged),
-                        (rev, pos) => provider.MoveComponentsAsync(new List<string> { moved }, new List<LayoutPosition> { new(pos) }, coordinate, kind, operation.ParentContainerId, subject, rev),
+                        read => ConcurrentCompositionEdit.JudgeMove(judged = read, moved, move.PlaceholderKey, moveBase),
+                        (rev, pos) => provider.MoveComponentAsync(coordinate, kind, rev, moved, move.PlaceholderKey, pos),
                         true, fence);
                     // The history slot falls back to the requested placeholder key when the judged
                     // read does not resolve it.
@@ -180,7 +179,7 @@ namespace Ixrovik.Operations
                 }
                 else
                 {
-                    result = await UnderCapturedSubject(subject, () => _components.ApplyEditOperationAsync(operation, redo));
+                    result = await UnderCapturedSubject(subject, () => provider.MoveComponentAsync(coordinate, kind, expected, componentId, move.PlaceholderKey, move.PlaceholderIndex));
                 }
                 CaptureLayoutAcknowledgement(operation, result, redo);
                 if (!undo && !redo)
@@ -206,7 +205,7 @@ namespace Ixrovik.Operations
                     {
                         RequireWellFormed(memberBase, null, null);
                         await UnderCompositionRuleAsync<bool>(provider, components, coordinate, kind, subject,
-                            read => ConcurrentCompositionEdit.JudgeDatasourceMember(read, add.PlaceholderKey, memberBase.Before, out _),
+                            read => ConcurrentCompositionEdit.JudgeAdd(read, add.PlaceholderKey, memberBase),
                             async (rev, pos) =>
                             {
                                 await ExecuteComponentDatasourceAddAsync(add, provider, coordinate, kind, rev, subject);
@@ -228,8 +227,8 @@ namespace Ixrovik.Operations
                     RequireWellFormed(addBase, null, null);
                     CompositionRead judged = null;
                     result = await UnderCompositionRuleAsync(provider, components, coordinate, kind, subject,
-                        read => ConcurrentCompositionEdit.JudgeAdd(read, add.PlaceholderKey, addBase.After, out judged),
-                        (rev, pos) => provider.AddComponentAsync(add.ComponentPath, add.DataSource, new LayoutPosition(pos), coordinate, kind, operation.ParentContainerId, subject, rev),
+                        read => ConcurrentCompositionEdit.JudgeAdd(judged = read, add.PlaceholderKey, addBase),
+                        (rev, pos) => provider.AddComponentAsync(coordinate, kind, rev, add.ComponentTypeId, add.ComponentId, add.PlaceholderKey, pos, add.ComponentName),
                         true, fence);
                     // Composition history is recorded only when the provider returned the created
                     // id.
@@ -239,7 +238,7 @@ namespace Ixrovik.Operations
                 }
                 else
                 {
-                    result = await UnderCapturedSubject(subject, () => _components.ApplyEditOperationAsync(operation, redo));
+                    result = await UnderCapturedSubject(subject, () => provider.AddComponentAsync(coordinate, kind, expected, add.ComponentTypeId, add.ComponentId, add.PlaceholderKey, add.PlaceholderIndex, add.ComponentName));
                 }
                 CaptureLayoutAcknowledgement(operation, result, redo);
                 // An add without the created component is treated as unacknowledged, even though
@@ -265,7 +264,7 @@ namespace Ixrovik.Operations
                 {
                     if (string.IsNullOrWhiteSpace(operation.PreviousConditionalLayoutPayload))
                         throw new ContentWriteUnavailableException($"The exact removal preimage of this {copyOp.Noun} was not captured.");
-                    var redone = await UnderCapturedSubject(subject, () => provider.RemoveComponentsAsync(copyOp.Created, coordinate, kind, subject, expected));
+                    var redone = await UnderCapturedSubject(subject, () => provider.RemoveComponentsAsync(coordinate, kind, expected, copyOp.Created));
                     operation.ContentWriteReceipt = redone.Receipt;
                     operation.Focus = copyOp.Created?.FirstOrDefault();
                     operation.Undone = false;
@@ -277,7 +276,7 @@ namespace Ixrovik.Operations
                 // extension.
                 if (operation is PasteComponentsOperation && (_extensions ?? new CatalogContentExtensions(_contentStores)).Of<IComponentDuplicationExtension>(coordinate.Item.StoreId) != null)
                     throw new ContentOperationRefusedException(ContentOperationRefusalReason.ProviderUnsupported, PasteOnContentCopyingStoreReason);
-                var layer = await UnderCapturedSubject(subject, () => provider.ReadComponentLayerAsync(coordinate, kind, subject));
+                var layer = await UnderCapturedSubject(subject, () => provider.GetEditableComponentLayoutAsync(kind));
                 if (layer?.Snapshot == null) throw new ContentWriteUnavailableException("The paired layout for this page is unavailable.");
                 if (!layer.Snapshot.CanWrite) throw new ContentReadOnlyException(layer.Snapshot.ReadOnlyReason);
                 if (!coordinate.Equals(layer.Snapshot.Coordinate)) throw new ContentWriteUnavailableException("The paired layout resolved to a different coordinate.");
@@ -291,7 +290,7 @@ namespace Ixrovik.Operations
                 }
                 else
                 {
-                    var read = UnderCapturedSubject(subject, () => provider.ReadLayout(layer));
+                    var read = UnderCapturedSubject(subject, () => PairedRead(layer, components));
                     // With a base, the fence takes the revision just read. The judge below decides
                     // whether concurrent changes still permit the insert.
                     fence.Revision = layer.Snapshot.Revision;
@@ -304,7 +303,7 @@ namespace Ixrovik.Operations
                     else
                     {
                         var paste = (PasteComponentsOperation)operation;
-                        RequireWellFormed(insertBase);
+                        RequireWellFormed(insertBase, null);
                         var verdict = ConcurrentCompositionEdit.JudgeAdd(read, paste.PlaceholderKey, insertBase, "nothing was pasted");
                         if (verdict.Refused) throw new ContentRevisionConflictException(explanation: verdict.Refusal);
                         // The paste position comes from the verdict and overrides the requested
@@ -318,7 +317,7 @@ namespace Ixrovik.Operations
                     // The source must exist on this page before the provider is asked to duplicate
                     // it.
                     if (components.GetComponent(sourceId) == null) throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, "The component to duplicate does not exist on this page.");
-                    var data = await UnderCapturedSubject(subject, () => provider.DuplicateComponentAsync(sourceId, coordinate, kind, subject, expected)) ?? throw new ContentWriteUnavailableException("The provider did not acknowledge the duplicated component.");
+                    var data = await UnderCapturedSubject(subject, () => components.DuplicateComponent(sourceId, new Dictionary<string, string>())) ?? throw new ContentWriteUnavailableException("The provider did not acknowledge the duplicated component.");
                     duplicate.ComponentIds = new List<string> { data.Id };
                     operation.Description = BuildComponentPath(data, components);
                     operation.Title = $"Duplicate {data.Name ?? "component"}";
@@ -330,10 +329,10 @@ namespace Ixrovik.Operations
                     var pageOwner = GetContentItem(pageItem, subject) ?? throw new ContentReadOnlyException("The page layout owner is unavailable or unreadable.");
                     // A closure message is returned as the result, and no receipt or fenced write
                     // is recorded for this paste.
-                    if (await UnderCapturedSubject(subject, () => PasteDatasourceClosureAsync(paste, pageOwner, subject)) is { } closureMessage)
+                    if (await UnderCapturedSubject(subject, () => ExecutePasteComponentsOperation(paste, pageOwner, components)) is { } closureMessage)
                         return closureMessage;
                 }
-                var written = await UnderCapturedSubject(subject, () => provider.ReadComponentLayerAsync(coordinate, kind, subject));
+                var written = await UnderCapturedSubject(subject, () => provider.GetEditableComponentLayoutAsync(kind));
                 // The receipt uses the re-read revision and falls back to the expectation when the
                 // re-read yields none.
                 operation.ContentWriteReceipt = new ContentConditionalWriteReceipt(coordinate, string.IsNullOrWhiteSpace(written?.Snapshot?.Revision) ? expected : written.Snapshot.Revision);
@@ -361,17 +360,17 @@ namespace Ixrovik.Operations
                         if (remove.CompositionBase is { } leafBase && !redo)
                         {
                             RequireWellFormed(leafBase, remove.ComponentIds.ToList());
-                            List<string> remaining = null;
+                            IReadOnlyList<string> remaining = null;
                             result = await UnderCompositionRuleAsync(provider, components, coordinate, kind, subject,
-                                read => ConcurrentCompositionEdit.JudgeRemove(read, remove.ComponentIds, out remaining),
-                                (rev, pos) => compound.DeleteComponentsAndUnreferencedDatasourcesAsync(remove.ComponentIds, expectations, coordinate, kind, subject, rev), true, fence);
+                                read => JudgedRemoval(ConcurrentCompositionEdit.JudgeRemove(read, remove.ComponentIds, leafBase), out remaining),
+                                (rev, pos) => compound.RemoveComponentsAndDeleteDatasourceLeavesAsync(coordinate, kind, rev, remove.ComponentIds.ToList(), expectations), true, fence);
                             // A null result means concurrent edits left nothing to remove. The
                             // operation completes as a no-op with the fence state.
                             if (result == null)
                                 return NothingLeftToRemove(operation, coordinate, fence.Revision, capturedExpected);
                         }
                         else
-                            result = await UnderCapturedSubject(subject, () => compound.DeleteComponentsAndUnreferencedDatasourcesAsync(remove.ComponentIds, expectations, coordinate, kind, subject, expected));
+                            result = await UnderCapturedSubject(subject, () => compound.RemoveComponentsAndDeleteDatasourceLeavesAsync(coordinate, kind, expected, remove.ComponentIds.ToList(), expectations));
                     }
                     catch (ContentLayoutLeafDeleteIncompleteException exception)
                     {
@@ -392,19 +391,19 @@ namespace Ixrovik.Operations
                     if (remove.CompositionBase is { } removeBase && !redo)
                     {
                         RequireWellFormed(removeBase, remove.ComponentIds.ToList());
-                        List<string> remaining = null;
+                        IReadOnlyList<string> remaining = null;
                         CompositionRead judged = null;
                         result = await UnderCompositionRuleAsync(provider, components, coordinate, kind, subject,
-                            read => ConcurrentCompositionEdit.JudgeRemove(read, remove.ComponentIds, out remaining, out judged),
-                            (rev, pos) => provider.RemoveComponentsAsync(remove.ComponentIds, coordinate, kind, subject, rev), true, fence);
+                            read => JudgedRemoval(ConcurrentCompositionEdit.JudgeRemove(judged = read, remove.ComponentIds, removeBase), out remaining),
+                            (rev, pos) => provider.RemoveComponentsAsync(coordinate, kind, rev, remove.ComponentIds.ToList(), ContentRevisionsOf(removeBase, remove.ComponentIds)), true, fence);
                         if (result == null)
                             return NothingLeftToRemove(operation, coordinate, fence.Revision, capturedExpected);
                         // Remaining ids are the ones the judge found still present. Each one's
                         // revision comes from the composition base.
-                        operation.CompositionHistory = ConcurrentCompositionEdit.NoteRemove(judged, remaining.ToList(), id => removeBase.RevisionOf(id));
+                        operation.CompositionHistory = ConcurrentCompositionEdit.NoteRemove(judged, remaining.ToList(), id => ConcurrentCompositionEdit.ContentRevisionOf(removeBase, id));
                     }
                     else
-                        result = await UnderCapturedSubject(subject, () => provider.RemoveComponentsAsync(remove.ComponentIds, coordinate, kind, subject, expected));
+                        result = await UnderCapturedSubject(subject, () => provider.RemoveComponentsAsync(coordinate, kind, expected, remove.ComponentIds.ToList()));
                     CaptureLayoutAcknowledgement(operation, result, redo);
                 }
                 // With several removals, the first id is the focus.

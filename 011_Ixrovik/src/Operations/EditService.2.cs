@@ -192,10 +192,9 @@ namespace Ixrovik.Operations {
             foreach (var target in placed.GroupBy(component => component.Placeholder, StringComparer.OrdinalIgnoreCase))
                 groups.Add(new KeyValuePair<string, IEnumerable<string>>(target.Key, target.Select(component => component.Id)));
             return new CompositionRead(groups,
-                id => IDs.IsNodeId(id)
-                    ? placed.FirstOrDefault(component => CompositionRead.SameComponent(component.Id, id))?.Position
-                    : null,
-                id => ConcurrentCompositionEdit.ContentRevisionOf(layer, id));
+                null,
+                id => ComponentPresentationData.SettingsRevisionOf(
+                    placed.FirstOrDefault(component => CompositionRead.SameComponent(component.Id, id))?.RenderingDefinition));
         }
 
         // The content revisions the writer's base holds for the given ids, or null when none.

@@ -753,12 +753,12 @@ namespace Ixrovik.Operations {
                 }
                 else {
                     // Cross-page paste when the target provider is not a copy provider.
-                    var (transferredCopy, transferError) = await CopyItemBackedComponentAcrossPages(
+                    var (transferredCopy, transferError) = await PasteItemBackedComponentAsync(
                         sourceComponent,
-                        targetProvider,
                         operation,
-                        targetIndex,
-                        idMap);
+                        targetProvider,
+                        idMap,
+                        targetIndex);
                     if (transferError != null) {
                         // A transfer error stops the paste, but copies already created in this run
                         // remain on the page.

@@ -763,7 +763,7 @@ namespace Ixrovik.Operations
                 {
                     // The worker's acting subject is replaced with the captured account before the
                     // executor starts.
-                    capturedRedoSubject.Replaced = capturedRedoAccount;
+                    using var replacedRedoSubject = new ActingSubjectOverrideScope(capturedRedoAccount?.Acting() ?? _actingSubjects.Current);
                     var error = await _longRunningExecutor.Execute<string>(
                         operation,
                         session,

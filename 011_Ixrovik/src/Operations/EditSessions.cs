@@ -973,7 +973,7 @@ public class EditSessions : IDisposable
 
         // The license is refreshed on each call. An invalid or missing license enforces
         // single-browser mode. Only a valid license with unlimited users turns enforcement off.
-        var licenseResult = _licenseService?.ValidateLicense(forceRefresh: true);
+        var licenseResult = _licenseService?.ValidateLicense(useCache: false);
         if (licenseResult?.IsValid != true)
         {
             return true;

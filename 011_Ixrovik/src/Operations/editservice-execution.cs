@@ -261,12 +261,12 @@ namespace Ixrovik.Operations
 			var arriving = items.Select(item => item.ParentId != parent.Id).ToList();
 			// Whole-request preparation: every source coordinate and the target placement are planned
 			// before the first item moves.
-			var (plan, placementError) = await dispatcher.PrepareMultiPlacementAsync(
+			var (plan, placementError) = await dispatcher.PlanPlacementAsync(
+				new ContentEditCoordinate(new ContentItemAddress(parent.StoreId, parent.Id),
+					parent.LanguageName, parent.Version),
 				items.Select(item => new ContentEditCoordinate(
 					new ContentItemAddress(item.StoreId, item.Id), item.LanguageName, item.Version)).ToList(),
 				arriving,
-				new ContentEditCoordinate(new ContentItemAddress(parent.StoreId, parent.Id),
-					parent.LanguageName, parent.Version),
 				move.TargetIndex.Value);
 			if (plan == null) return (true, placementError);
 			var errors = new List<string>();
@@ -354,12 +354,12 @@ namespace Ixrovik.Operations
 		{
 			// A precondition failure refuses the WHOLE request before any placement runs, so no item has
 			// moved.
-			var (plan, error) = dispatcher.PrepareMultiPlacementAsync(
+			var (plan, error) = dispatcher.PlanPlacementAsync(
+				new ContentEditCoordinate(new ContentItemAddress(parent.StoreId, parent.Id),
+					parent.LanguageName, parent.Version),
 				items.Select(item => new ContentEditCoordinate(
 					new ContentItemAddress(item.StoreId, item.Id), item.LanguageName, item.Version)).ToList(),
 				items.Select(item => item.ParentId != parent.Id).ToList(),
-				new ContentEditCoordinate(new ContentItemAddress(parent.StoreId, parent.Id),
-					parent.LanguageName, parent.Version),
 				index).GetAwaiter().GetResult();
 			if (plan == null) return new List<string> { error };
 			var result = dispatcher.PlaceManyAsync(plan, null).GetAwaiter().GetResult();
@@ -376,12 +376,12 @@ namespace Ixrovik.Operations
 			EditOperation operation, bool isRedo, ContentSubject executionAccount)
 		{
 			// The copy-media step runs on every application, redo included, and its answer comes first.
-			var (mediaHandled, mediaRefusal) = await TryUploadMediaAsync(operation, isRedo, executionAccount);
+			var (mediaHandled, mediaRefusal) = await ApplyContractUploadAsync(operation, isRedo, executionAccount);
 			if (mediaHandled)
 				return (true, mediaRefusal);
 			if (isRedo)
 			{
-				var (legacyHandled, legacyError) = await TryRedoUnrecordedLegacyAsync(operation);
+				var (legacyHandled, legacyError) = await TryRedoThroughContractAsync(operation);
 				if (legacyHandled)
 					return (true, legacyError);
 			}

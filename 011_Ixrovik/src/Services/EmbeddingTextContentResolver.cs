@@ -46,7 +46,7 @@ namespace Ixrovik.Services
             }
 
             // Without a builder or a layout, the plain field text includes the fallback notice.
-            return EmbeddingTextContentBuilder.CreateTextContent(itemInLanguage, includeFallbackNotice: true);
+            return EmbeddingTextContentBuilder.CreateTextContent(itemInLanguage, includeItemPath: true);
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace Ixrovik.Services
             {
                 return pageBuilder.BuildEmbeddingText(itemInLanguage, pageSchema);
             }
-            return EmbeddingTextContentBuilder.CreateTextContent(itemInLanguage, includeFallbackNotice: true);
+            return EmbeddingTextContentBuilder.CreateTextContent(itemInLanguage, includeItemPath: true);
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace Ixrovik.Services
                 // gate.
                 return pageBuilder.BuildEmbeddingText(itemInLanguage, pageSchema, readsResolved, readGate);
             }
-            return EmbeddingTextContentBuilder.CreateTextContent(itemInLanguage, includeFallbackNotice: true, readsResolved);
+            return EmbeddingTextContentBuilder.CreateTextContent(itemInLanguage, includeItemPath: true, readsResolved);
         }
 
         /// <summary>

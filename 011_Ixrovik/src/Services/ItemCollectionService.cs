@@ -93,7 +93,7 @@ public class ItemCollectionService
                 // A QueryScopeOnly root is not fully reachable by walking children. Its members
                 // are pulled in through the store's entry query, and any other shape relies on the
                 // tree walk alone.
-                if (rootReference.BrowseShape != ContentBrowseRootShape.QueryScopeOnly)
+                if (rootReference.BrowseShape != ContentBrowseRootShape.Collections)
                 {
                     continue;
                 }

@@ -18,7 +18,7 @@ namespace Ixrovik.Utils {
         /// <summary>
         /// The store-agnostic metadata-field listing used to read an item's fields without inheritance.
         /// </summary>
-        private static readonly ContentFieldListing StoreListing = new ContentFieldListing(ContentFieldInheritance.None, ContentFieldOrder.Stored, true);
+        private static readonly ContentFieldListing StoreListing = new ContentFieldListing(ContentFieldInheritance.OwnValuesOnly, ContentFieldOrder.AsStoreEnumerates, true);
 
         /// <summary>
         /// The minimal facts the describer needs about a page: its store/item/locale identity, the

@@ -78,11 +78,11 @@ namespace Ixrovik.TreeIndicators.Providers
         private static IndicatorItemResult DetermineOverallStatus(Guid itemId, IReadOnlyList<PublishTargetComparison> values)
         {
             var allPublished = values.All(value => value.Status == PublishComparisonStatus.Published);
-            var hasRestriction = values.Any(value => value.Status == PublishComparisonStatus.ValidButNoVersions);
-            var hasNotValid = values.Any(value => value.Status == PublishComparisonStatus.NotAValidVersion);
-            var issues = values.Where(value => value.Status is PublishComparisonStatus.NotPublished
-                or PublishComparisonStatus.ItemNotPublished or PublishComparisonStatus.LanguageNotPublished
-                or PublishComparisonStatus.PublishedButOldVersion).ToArray();
+            var hasRestriction = values.Any(value => value.Status == PublishComparisonStatus.Restricted);
+            var hasNotValid = values.Any(value => value.Status == PublishComparisonStatus.NotValidVersion);
+            var issues = values.Where(value => value.Status is PublishComparisonStatus.RevisionMismatch
+                or PublishComparisonStatus.NotPublished or PublishComparisonStatus.LanguageNotPublished
+                or PublishComparisonStatus.VersionMismatch).ToArray();
 
             string severity;
             string tooltip;
@@ -97,13 +97,13 @@ namespace Ixrovik.TreeIndicators.Providers
             {
                 // A restriction on any target outranks targets that are merely unpublished.
                 severity = "error";
-                var restrictedTargets = values.Where(value => value.Status == PublishComparisonStatus.ValidButNoVersions).ToArray();
+                var restrictedTargets = values.Where(value => value.Status == PublishComparisonStatus.Restricted).ToArray();
                 tooltip = restrictedTargets.Length == 1 ? $"{restrictedTargets[0].TargetKey}: No valid version - check publish restrictions" : $"{restrictedTargets.Length} target(s) have publish restrictions";
             }
             else if (hasNotValid)
             {
                 severity = "neutral";
-                var notValid = values.First(candidate => candidate.Status == PublishComparisonStatus.NotAValidVersion);
+                var notValid = values.First(candidate => candidate.Status == PublishComparisonStatus.NotValidVersion);
                 // Only the first not-valid target is named, even if several report it.
                 tooltip = $"This version is not valid for publishing. Valid: v{notValid.ValidVersion}";
             }
@@ -134,12 +134,12 @@ namespace Ixrovik.TreeIndicators.Providers
         private static string Detail(PublishTargetComparison value) => value.Status switch
         {
             PublishComparisonStatus.Published => "Published",
-            PublishComparisonStatus.ItemNotPublished => "Item not yet published",
+            PublishComparisonStatus.NotPublished => "Item not yet published",
             PublishComparisonStatus.LanguageNotPublished => "Language version not yet published",
-            PublishComparisonStatus.PublishedButOldVersion => $"Published: v{value.PublishedVersion}, Current: v{value.ValidVersion}",
-            PublishComparisonStatus.NotPublished => "Changes not yet published",
-            PublishComparisonStatus.PublishedButNoValidVersion => $"Version {value.PublishedVersion} still published but no valid version",
-            PublishComparisonStatus.NotAValidVersion => $"Current version (v{value.CurrentVersion}) is not the publishable version",
+            PublishComparisonStatus.VersionMismatch => $"Published: v{value.PublishedVersion}, Current: v{value.ValidVersion}",
+            PublishComparisonStatus.RevisionMismatch => "Changes not yet published",
+            PublishComparisonStatus.StalePublished => $"Version {value.PublishedVersion} still published but no valid version",
+            PublishComparisonStatus.NotValidVersion => $"Current version (v{value.CurrentVersion}) is not the publishable version",
             PublishComparisonStatus.Archived => "Archived",
             _ => value.SpiDetail ?? value.Status.ToString()
         };

@@ -163,7 +163,7 @@ public class ValidationIndicatorProvider : IIndicatorProvider, IStoreScopedIndic
         // Run the item's contract validation and surface its findings.
         var answer = await ContractValidation.RunAsync(
             _stores, item.StoreId, item.ItemId, item.Locale, item.Version,
-            ContentValidationMoment.Save);
+            ContentValidationMoment.Explicit);
 
         // No answer or no findings gives no indicator, and that null is what gets cached.
         return answer != null && answer.Findings.Count > 0
@@ -194,8 +194,8 @@ public class ValidationIndicatorProvider : IIndicatorProvider, IStoreScopedIndic
                 case ContentFindingSeverity.Error:
                 // Critical and Blocking findings count as errors. Only error messages are kept, at
                 // most three.
-                case ContentFindingSeverity.Critical:
-                case ContentFindingSeverity.Blocking:
+                case ContentFindingSeverity.CriticalError:
+                case ContentFindingSeverity.FatalError:
                     errorCount++;
                     if (messages.Count < 3)
                         messages.Add(item.Message);
