@@ -248,7 +248,7 @@ namespace Ixrovik.Ai.Clients
                     // agent id.
                     if (agentId.HasValue && agentId.Value != Guid.Empty)
                     {
-                        Ixrovik.Ai.Clients.PayloadDebugStore.Store(agentId.Value, jsonString);
+                        Ixrovik.Ai.PayloadDebugStore.Store(agentId.Value, jsonString);
                         TraceLog?.Debug<ChatGptApiClient>($"Payload stored for agent {agentId.Value}");
                     }
 
@@ -283,7 +283,7 @@ namespace Ixrovik.Ai.Clients
 
                         if (agentId.HasValue && agentId.Value != Guid.Empty)
                         {
-                            Ixrovik.Ai.Clients.PayloadDebugStore.StoreResponse(agentId.Value, errorResponse);
+                            Ixrovik.Ai.PayloadDebugStore.StoreResponse(agentId.Value, errorResponse);
                         }
 
                         _traceLog.Error<ChatGptApiClient>("Error response: " + errorResponse);
@@ -356,7 +356,7 @@ namespace Ixrovik.Ai.Clients
 
                         if (agentId.HasValue && agentId.Value != Guid.Empty)
                         {
-                            Ixrovik.Ai.Clients.PayloadDebugStore.StoreResponse(agentId.Value, rawResponseBuilder.ToString());
+                            Ixrovik.Ai.PayloadDebugStore.StoreResponse(agentId.Value, rawResponseBuilder.ToString());
                         }
 
                         // The requested tier comes from the payload, not the model, so a tier
@@ -390,7 +390,7 @@ namespace Ixrovik.Ai.Clients
 
                         if (agentId.HasValue && agentId.Value != Guid.Empty)
                         {
-                            Ixrovik.Ai.Clients.PayloadDebugStore.StoreResponse(agentId.Value, responseContent);
+                            Ixrovik.Ai.PayloadDebugStore.StoreResponse(agentId.Value, responseContent);
                         }
 
                         var nonStreamingResult = await ProcessNonStreamingResponse(responseContent, callback);
@@ -430,7 +430,7 @@ namespace Ixrovik.Ai.Clients
                 // Store response even on parse error
                 if (agentId.HasValue && agentId.Value != Guid.Empty && rawResponseBuilder != null)
                 {
-                    Ixrovik.Ai.Clients.PayloadDebugStore.StoreResponse(agentId.Value, rawResponseBuilder.ToString());
+                    Ixrovik.Ai.PayloadDebugStore.StoreResponse(agentId.Value, rawResponseBuilder.ToString());
                 }
 
                 return new GptResponse { Error = $"unexpected_error: {ex.Message}", NumInputTokens = approxPromptTokens };
@@ -736,7 +736,7 @@ namespace Ixrovik.Ai.Clients
 
             if (agentId.HasValue && agentId.Value != Guid.Empty)
             {
-                Ixrovik.Ai.Clients.PayloadDebugStore.Store(agentId.Value, jsonString);
+                Ixrovik.Ai.PayloadDebugStore.Store(agentId.Value, jsonString);
                 TraceLog?.Debug<ChatGptApiClient>($"Anthropic payload stored for agent {agentId.Value}");
             }
 
@@ -758,7 +758,7 @@ namespace Ixrovik.Ai.Clients
 
                     if (agentId.HasValue && agentId.Value != Guid.Empty)
                     {
-                        Ixrovik.Ai.Clients.PayloadDebugStore.StoreResponse(agentId.Value, errorContent);
+                        Ixrovik.Ai.PayloadDebugStore.StoreResponse(agentId.Value, errorContent);
                     }
 
                     _traceLog.Error<ChatGptApiClient>("Anthropic error response: " + errorContent);
@@ -817,7 +817,7 @@ namespace Ixrovik.Ai.Clients
 
                     if (agentId.HasValue && agentId.Value != Guid.Empty)
                     {
-                        Ixrovik.Ai.Clients.PayloadDebugStore.StoreResponse(agentId.Value, rawResponseBuilder.ToString());
+                        Ixrovik.Ai.PayloadDebugStore.StoreResponse(agentId.Value, rawResponseBuilder.ToString());
                     }
 
                     if ((streamingResult.NumInputTokens <= 0 && streamingResult.NumOutputTokens <= 0) ||
@@ -849,7 +849,7 @@ namespace Ixrovik.Ai.Clients
                 string responseContent = await response.Content.ReadAsStringAsync();
                 if (agentId.HasValue && agentId.Value != Guid.Empty)
                 {
-                    Ixrovik.Ai.Clients.PayloadDebugStore.StoreResponse(agentId.Value, responseContent);
+                    Ixrovik.Ai.PayloadDebugStore.StoreResponse(agentId.Value, responseContent);
                 }
 
                 return await ProcessAnthropicNonStreamingResponse(responseContent, callback);

@@ -1,4 +1,6 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Ixrovik.Agents.Allowances;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Operations;
 using Ixrovik.Personalization;

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Ixrovik.Agents.Allowances;
 using Ixrovik.Ai.Clients;
 using Ixrovik.ComponentProviders;

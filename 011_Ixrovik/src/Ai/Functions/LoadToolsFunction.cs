@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using Ixrovik.Ai.Clients;
 
 namespace Ixrovik.Ai.Functions
 {
