@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
+using Ixrovik.Hosting;
 using Newtonsoft.Json.Linq;
 
 namespace Ixrovik.Analytics.Clarity
@@ -14,15 +15,24 @@ namespace Ixrovik.Analytics.Clarity
     public class ClarityClient
     {
         private const string ExportUrl = "https://www.clarity.ms/export-data/api/v1/project-live-insights";
+        /// <summary>Host setting that points the export at another address (a proxy, or a local stand-in).</summary>
+        private const string ExportUrlSetting = "Ixrovik.Analytics.ClarityExportUrl";
         private readonly HttpClient _httpClient;
 
         public ClarityClient(HttpClient httpClient) => _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
+
+        /// <summary>A Clarity project ID is short and made of ASCII letters and digits only.</summary>
+        public static bool IsValidProjectId(string projectId)
+        {
+            return !string.IsNullOrEmpty(projectId) && projectId.Length <= 32
+                   && projectId.All(c => (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9'));
+        }
 
         /// <summary>The project's dashboard metrics for the last 1 to 3 days, broken down by URL.</summary>
         public async Task<ClarityExport> ExportByUrlAsync(string token, int numOfDays, CancellationToken cancellationToken)
         {
             int days = Math.Min(3, Math.Max(1, numOfDays));
-            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, ExportUrl + "?numOfDays=" + days + "&dimension1=URL"))
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, HostSettings.GetSetting(ExportUrlSetting, ExportUrl) + "?numOfDays=" + days + "&dimension1=URL"))
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false))
