@@ -283,7 +283,7 @@ namespace Ixrovik.Ai
 			var skillIds = new HashSet<Guid>((skillCatalog == null
 					? profile.GetPreloadSkills(includeDisabled)
 					: profile.GetPreloadSkills(includeDisabled, skillCatalog))
-				.Select(x => x.SkillId));
+				.Select(x => x.Id));
 
 			AppendTemplateBuilderSettingsSkillIds(
 				profile,

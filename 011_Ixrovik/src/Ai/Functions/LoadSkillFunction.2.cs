@@ -413,7 +413,7 @@ namespace Ixrovik.Ai.Functions
             out string? error)
         {
             error = null;
-            var resolvedSkills = AgentSkillHelper.GetSkillsByIds(profile, requestedSkillIds, includeContent: false);
+            var resolvedSkills = AgentSkillHelper.GetSkillsByIds(profile, requestedSkillIds, includeDisabled: false);
             if (!resolvedSkills.Any())
             {
                 error = requestedSkillIds.Any()
@@ -567,7 +567,7 @@ namespace Ixrovik.Ai.Functions
                     return new List<AgentSkillDefinition>();
                 }
 
-                return InScope(context, AgentSkillHelper.GetAvailableSkillsForProfileVisibility(profile, includeContent: false));
+                return InScope(context, AgentSkillHelper.GetAvailableSkillsForProfileVisibility(profile, includeDisabled: false));
             }
             catch (Exception ex)
             {
@@ -594,7 +594,7 @@ namespace Ixrovik.Ai.Functions
                 // Readable skills come from the profile's database as a whole, not from its
                 // allowed or visible lists. This is the widest set, and the executor requires it
                 // to be non-empty.
-                return InScope(context, AgentSkillHelper.GetSkills(profile.DatabaseName, includeContent: false));
+                return InScope(context, AgentSkillHelper.GetSkills(profile.DatabaseName, includeDisabled: false));
             }
             catch (Exception ex)
             {
@@ -617,7 +617,7 @@ namespace Ixrovik.Ai.Functions
 
                 // Union of visible and allowed skills for the parameter enum.
                 var skillsById = new Dictionary<Guid, AgentSkillDefinition>();
-                foreach (var skill in AgentSkillHelper.GetAvailableSkillsForProfileVisibility(profile, includeContent: false))
+                foreach (var skill in AgentSkillHelper.GetAvailableSkillsForProfileVisibility(profile, includeDisabled: false))
                 {
                     if (skill?.Id != null && skill.Id != Guid.Empty)
                         skillsById[skill.Id] = skill;
