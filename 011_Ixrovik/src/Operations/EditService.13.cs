@@ -120,7 +120,7 @@ public partial class EditService
         var workflows = _extensions?.Of<IWorkflowCommandsExtension>(storeId);
         if (workflows == null)
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.UnpublishablePliant,
+                ContentOperationRefusalReason.PublishingUnavailable,
                 WorkflowCommandsUnavailable(storeId));
         var reference = ContractRefOf(storeId, itemId, locale, version);
         if (reference == null)
@@ -254,7 +254,7 @@ public partial class EditService
         if (parentVersion > 0)
             return true;
         return parentVersion == 0
-            && StoreVersioningOf(storeId) == ContentVersioning.VersionedLocales;
+            && StoreVersioningOf(storeId) == ContentVersioning.Versioned;
     }
 
     /// <summary>
@@ -360,7 +360,7 @@ public partial class EditService
             || prior.Undone)
         {
             throw new ContentOperationRefusedException(
-                ContentOperationRefusalReason.IncompatibleTransactionPlan,
+                ContentOperationRefusalReason.ProviderUnsupported,
                 "This history identity already belongs to a different, unavailable, or undone creation request.");
         }
     }
