@@ -196,7 +196,7 @@ namespace Ixrovik.Ai
 
                 // A tool that resolves through an allowed skill is still dropped when its group
                 // falls outside the scope.
-                if (!eligibility.AllowsFunction (kvp.Value.Group))
+                if (!eligibility.AllowsFunction (kvp.Value.FunctionName))
                     continue;
 
                 tools.Add (kvp.Key, kvp.Value);

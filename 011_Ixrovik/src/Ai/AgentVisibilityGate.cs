@@ -31,7 +31,7 @@ namespace Ixrovik.Ai
         /// <summary>
         /// Denied verdicts carry AccessLevel None or a level below ReadOnly.
         /// </summary>
-        public bool Allowed => AccessLevel >= AgentAccessLevel.ReadOnly;
+        public bool Allowed => AccessLevel >= AgentAccessLevel.View;
     }
 
     /// <summary>
@@ -172,7 +172,7 @@ namespace Ixrovik.Ai
                         principal.Exists && principal.IsAdministrator,
                         subjectId: session.User.SubjectId).ConfigureAwait(false);
 
-                    if (accessLevel < AgentAccessLevel.ReadOnly)
+                    if (accessLevel < AgentAccessLevel.View)
                         verdict.DenialReason =
                             "Access resolved to " + accessLevel +
                             "; sessionUser=" + session.User.Name +

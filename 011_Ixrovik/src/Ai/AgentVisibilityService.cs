@@ -104,7 +104,7 @@ namespace Ixrovik.Ai
                 .Where(agent => !(!string.IsNullOrWhiteSpace(agent.OwnerSubjectId)
                     ? string.Equals(agent.OwnerSubjectId, subjectId, StringComparison.Ordinal)
                     : string.Equals(agent.UserId, userName, StringComparison.InvariantCultureIgnoreCase)))
-                .Where(agent => (agent.VisibilityModeValue ?? (agent.ProjectId.HasValue ? AgentVisibilityMode.ProjectMembers : AgentVisibilityMode.ExplicitList)) == AgentVisibilityMode.ProjectMembers)
+                .Where(agent => (agent.VisibilityModeValue ?? (agent.ProjectId.HasValue ? AgentVisibilityMode.ProjectMembers : AgentVisibilityMode.ExplicitMembers)) == AgentVisibilityMode.ProjectMembers)
                 .Where(agent => agent.ProjectId.HasValue && !effectiveProjectPermissions.ContainsKey(agent.ProjectId.Value))
                 .Select(agent => agent.ProjectId!.Value)
                 .Distinct()
@@ -193,7 +193,7 @@ namespace Ixrovik.Ai
             // project, ExplicitList otherwise. The agent passed in is changed.
             agent.VisibilityModeValue ??= agent.ProjectId.HasValue
                 ? AgentVisibilityMode.ProjectMembers
-                : AgentVisibilityMode.ExplicitList;
+                : AgentVisibilityMode.ExplicitMembers;
 
             // Blank role names are dropped. Matching ignores case, so "Editors" and "editors" are
             // one role.

@@ -244,7 +244,7 @@ internal static class CaptureWorkerDispatch
             int selectedAt = BasePathHolding(selected, page);
             // A named direct host, or a named proxy that does not hold the URL, leaves the URL as
             // captured; the depth contest below is skipped.
-            if (selected.Mode == RenderingHostEntry.ModeProxy && selectedAt >= 0)
+            if (selected.Mode == RenderingHostMode.Proxy && selectedAt >= 0)
                 return ProxyPathOf(selected, page, selectedAt, suffix);
             return previewUrl;
         }
@@ -263,7 +263,7 @@ internal static class CaptureWorkerDispatch
                 continue;
             }
 
-            if (entry.Mode != RenderingHostEntry.ModeProxy)
+            if (entry.Mode != RenderingHostMode.Proxy)
             {
                 directDepth = Math.Max(directDepth, depth);
             }

@@ -269,7 +269,7 @@ namespace Ixrovik.Ai
             var cost = aggregateAllUsers
                 ? await _store.GetCostAggregateAllUsersAsync(from, to)
                 : await _store.GetCostAggregateAsync(userName, from, to);
-            return (counts.Tokens, counts.Images, cost);
+            return (counts.totalTokens, counts.totalImages, cost);
         }
 
         public Task<List<string>> GetUsersWithUsageAsync()

@@ -89,7 +89,7 @@ public sealed class ContractAnalyticsContentMap : IAnalyticsContentMap
         {
             // With a context item, the matcher decides the site and the eligible list is used only
             // to name known sites in the error message.
-            candidate = _matcher.Match(PageDescriptors.Of(context), siteName, string.IsNullOrWhiteSpace(siteName) ? SiteSelectionMode.InferFromPath : SiteSelectionMode.ExplicitSiteOnly).Site;
+            candidate = _matcher.Match(PageDescriptors.Of(context), siteName, string.IsNullOrWhiteSpace(siteName) ? SiteSelectionMode.Best : SiteSelectionMode.Exact).Site;
         }
         else if (!string.IsNullOrWhiteSpace(siteName))
         {
@@ -203,7 +203,7 @@ public sealed class ContractAnalyticsContentMap : IAnalyticsContentMap
     private AnalyticsPageLocation Describe(ContractRow page, string siteName)
     {
         var pageDescriptor = PageDescriptors.Of(page);
-        var selectionMode = string.IsNullOrWhiteSpace(siteName) ? SiteSelectionMode.InferFromPath : SiteSelectionMode.ExplicitSiteOnly;
+        var selectionMode = string.IsNullOrWhiteSpace(siteName) ? SiteSelectionMode.Best : SiteSelectionMode.Exact;
         PublicSiteMatch siteMatch;
         PublicSiteResolution resolution;
         EditingHostSelection hostSelection;
@@ -231,7 +231,7 @@ public sealed class ContractAnalyticsContentMap : IAnalyticsContentMap
             Store = page.StoreId,
             SiteName = siteEntry?.Name ?? resolution.Selection?.SiteName ?? resolution.Selection?.Name,
             Language = page.Locale,
-            SiteLanguages = siteEntry?.Languages ?? new(),
+            SiteLanguages = siteEntry?.Languages ?? new List<string>(),
             RootPath = siteEntry?.RootPath,
             RootItemId = siteEntry?.RootItemId,
             Origin = resolution.Selection?.Origin,

@@ -128,6 +128,12 @@ namespace Ixrovik.Search
         public string SourceProvider { get; set; }
 
         /// <summary>
+        /// The requested root the provider found this item below; null when the provider searched
+        /// no requested root.
+        /// </summary>
+        public Guid? FoundBelowRoot { get; set; }
+
+        /// <summary>
         /// Creates a result from a content row.
         /// </summary>
         public static SearchResult FromRow(ContractRow item, string sourceProvider, float score = 0f)

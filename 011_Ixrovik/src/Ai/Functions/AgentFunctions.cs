@@ -468,7 +468,7 @@ namespace Ixrovik.Ai.Functions
                             // A menu entry with no function name never matches a built-in
                             // function, because it is looked up as the empty string. It is then
                             // tried as an MCP function.
-                            if (!_functionsByName.TryGetValue(loadedTool.FunctionName ?? String.Empty, out loadedFunction))
+                            if (!_functionsByName.TryGetValue(loadedTool.ToolFunctionName ?? String.Empty, out loadedFunction))
                             {
                                 try { loadedFunction = _mcpService.GenerateMcpFunction(loadedTool.ToolConfig); }
                                 catch (Exception ex) { return CreateLoadedRetryResult(functionCall.Name, "MCP resolution failed: " + ex.Message); }
@@ -633,10 +633,10 @@ namespace Ixrovik.Ai.Functions
             // Binding strictness depends on the mode: auto mode binds to the exact dispatched
             // call, MCP to the exact MCP call, and an interactive run is advisory.
             var markerMode = context.IsAutoMode
-                ? ApprovalBindingMode.ExactDispatchedCall
+                ? ApprovalBindingMode.Strict
                 : context.McpPolicy == null
-                    ? ApprovalBindingMode.InteractiveAdvisory
-                    : ApprovalBindingMode.ExactMcpCall;
+                    ? ApprovalBindingMode.RecordedApproval
+                    : ApprovalBindingMode.Mcp;
             // The approved name is taken from the recorded call when present, so an approval given
             // for one tool is compared against the name actually called.
             var approvedName = !string.IsNullOrEmpty(currentToolCall.FunctionName)
@@ -802,7 +802,7 @@ namespace Ixrovik.Ai.Functions
                 {
                     // A menu entry that is not a built-in function is taken as an MCP proxy and
                     // refused over MCP.
-                    if (!_functionsByName.TryGetValue(entry.Value.FunctionName ?? String.Empty, out var menuFunction))
+                    if (!_functionsByName.TryGetValue(entry.Value.ToolFunctionName ?? String.Empty, out var menuFunction))
                     {
                         return "Tools that proxy other MCP servers are not exposed over MCP.";
                     }

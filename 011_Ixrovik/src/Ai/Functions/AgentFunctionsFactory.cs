@@ -25,7 +25,7 @@ namespace Ixrovik.Ai.Functions
         }
 
         public AgentFunctions Create(
-            Dictionary<string, (string ProviderName, AgentToolConfig Config)> tools,
+            Dictionary<string, (string Mode, AgentToolConfig Config)> tools,
             IInMemoryApprovalService inMemoryApprovalService = null)
         {
             // Every IAgentFunction registration is gathered afresh per call, so a function added
