@@ -72,7 +72,7 @@ public static class EmbeddingStoreCoverage
     {
         // Excluded and person-only stores share this state. Only the on-save case below changes
         // it.
-        coverage = StoreCoverageStates.NotIndexed;
+        coverage = StoreIndexCoverageKind.NotIndexed;
 
         // The registration is the single decision, so it is asked first and
         // nothing below may overturn it.
@@ -102,7 +102,7 @@ public static class EmbeddingStoreCoverage
         // Only a backend that a rebuild cannot enumerate whole is listed as indexed on save.
         if (backend is not null && backend.ListingReach != ContentListingReach.Complete)
         {
-            coverage = StoreCoverageStates.IndexedOnSave;
+            coverage = StoreIndexCoverageKind.IndexedOnSave;
             return IndexedOnSaveReason;
         }
 
