@@ -600,7 +600,7 @@ public partial class AgentRunner
                     response.NumCacheCreationTokens);
             }
 
-            turnAttempt.CostKnown = ProviderCostReconciler.FromResponse(response, aiModel).CostKnown;
+            turnAttempt.CostKnown = Services.ProviderCostReconciler.FromResponse(response, aiModel).CostKnown;
 
             // A failure before any output with no usage report is treated as a known zero cost, so
             // it does not count as unknown spend.
