@@ -9,6 +9,7 @@ using Ixrovik.Ai;
 using Ixrovik.Export;
 using Ixrovik.Reviews;
 using Ixrovik.Security;
+using Ixrovik.Models;
 using Ixrovik.Tasks;
 using Ixrovik.Users;
 
@@ -28,7 +29,7 @@ public class NotificationService : INotificationService {
     /// Acting subject under which subscription matching reads the item hierarchy.
     /// </summary>
     private static readonly ActingSubject SubscriptionMatching = new(
-        ActingSubjectKind.BrowseStore,
+        ActingSubjectKind.System,
         null,
         "notification subscription matching");
 
@@ -185,7 +186,7 @@ public class NotificationService : INotificationService {
         }
 
         // Collect all subscribers.
-        var subscriberIds = await _subscriptionStore.GetSubscribersAsync(normalizedTargetType, normalizedTargetId, eventType: type, checkMuted: true, targetStoreId: targetStoreId);
+        var subscriberIds = await _subscriptionStore.GetSubscribersAsync(normalizedTargetType, normalizedTargetId, eventType: type, unmutedOnly: true, targetStoreId: targetStoreId);
 
         if (!string.IsNullOrWhiteSpace(excludeUserId)) {
             subscriberIds = subscriberIds
@@ -290,7 +291,7 @@ public class NotificationService : INotificationService {
                     var accessLevel = await _agentVisibilityServiceFactory()
                         .GetAccessLevelAsync(agent, userId, roleNames ?? Enumerable.Empty<string>(), isAdministrator, null, null);
                     // Any access level at or above Read admits the user.
-                    return accessLevel >= AgentAccessLevel.Read;
+                    return accessLevel >= AgentAccessLevel.View;
 
                 default:
                     return false;
@@ -388,12 +389,12 @@ public class NotificationService : INotificationService {
         var itemLanguage = locale;
 
         // Direct subscribers (explicit or auto).
-        var direct = await _subscriptionStore.GetSubscribersAsync("item", encodedItemId, eventType: type, checkMuted: true, language: itemLanguage, targetStoreId: storeId);
+        var direct = await _subscriptionStore.GetSubscribersAsync("item", encodedItemId, eventType: type, unmutedOnly: true, language: itemLanguage, targetStoreId: storeId);
 
         // Ancestor subscribers (include-descendants).
         var ancestorIds = ReadAncestorIds(storeId, itemId);
 
-        var ancestor = await _subscriptionStore.GetSubscribersForAncestorsAsync("item", ancestorIds, eventType: type, checkMuted: true, language: itemLanguage, targetStoreId: storeId);
+        var ancestor = await _subscriptionStore.GetSubscribersForAncestorsAsync("item", ancestorIds, eventType: type, unmutedOnly: true, language: itemLanguage, targetStoreId: storeId);
 
         var recipients = direct.Concat(ancestor)
             .Where(u => !string.IsNullOrWhiteSpace(u))
