@@ -20,4 +20,6 @@ public class CreateTaskRequest
     public DateTime? DueDate { get; set; }
     public int? SortOrder { get; set; }
     public Guid? BatchId { get; set; }
+    /// <summary>A task of the same project that blocks the new task once it exists.</summary>
+    public Guid? AutoBlockedByTaskId { get; set; }
 }

@@ -202,7 +202,7 @@ public sealed class IssueService : IIssueService
                 await IssueStore.SaveAsync(db, tx, issue, false);
                 // History records the first active task link's original task id, read before any
                 // retirement below.
-                await IssueStore.HistoryAsync(db, tx, issue, request.Action, previous, actor.UserName, actor.ActorType, reason, null, issue.TaskLinks.FirstOrDefault(l => l.Active)?.OriginalTaskId);
+                await IssueStore.HistoryAsync(db, tx, issue, request.Action, previous, actor.UserName, actor.ActorType, reason, issue.TaskLinks.FirstOrDefault(l => l.Active)?.OriginalTaskId);
                 // Once an issue leaves the unresolved dispositions, all its task links are
                 // deactivated in the database and in memory, so the returned rows match what was
                 // stored.

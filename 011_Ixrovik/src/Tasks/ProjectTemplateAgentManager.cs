@@ -111,7 +111,7 @@ public class ProjectTemplateAgentManager
 
         if (await FindTemplateAgentIdAsync(projectTemplateId, userId) is Guid existingAgentId)
         {
-            Agent? existingAgent = await _agentRepository.GetAgentAsync(existingAgentId, includeLargeFields: false, includeToolCalls: false);
+            Agent? existingAgent = await _agentRepository.GetAgentAsync(existingAgentId, includeMessages: false, includeAssignedSkillIds: false);
             if (existingAgent != null)
             {
                 // The stored context is replaced with a freshly built one on every reuse; the

@@ -51,7 +51,7 @@ namespace Ixrovik.Tasks
 
             try
             {
-                var projectTemplate = ProjectTemplateHelper.GetProjectTemplateById(projectTemplateId, includeRelated: true);
+                var projectTemplate = ProjectTemplateHelper.GetProjectTemplateById(projectTemplateId, includeDisabled: true);
                 if (projectTemplate == null)
                 {
                     return Task.FromResult(clone);

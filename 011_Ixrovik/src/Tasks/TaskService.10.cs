@@ -14,7 +14,7 @@ namespace Ixrovik.Tasks
         /// <summary>
         /// Creates a new project, optionally below a parent project, with the current username as owner.
         /// </summary>
-        public async Task<ProjectWithPermission> CreateProjectAsync(CreateProjectRequest request, string username, IEnumerable<string> roleNames, string userDisplayName)
+        public async Task<ProjectWithPermission> CreateProjectAsync(CreateProjectRequest request, string username, string userDisplayName, IEnumerable<string> roleNames)
         {
             if (request == null)
                 throw new ArgumentNullException(nameof(request));
@@ -121,8 +121,7 @@ namespace Ixrovik.Tasks
                     project,
                     instantiableTaskTemplates,
                     projectTemplate?.Id,
-                    username,
-                    enforceEligibility: true);
+                    username);
             }
 
             // The project is reloaded rather than returned as built, so the result reflects

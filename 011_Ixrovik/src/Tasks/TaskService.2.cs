@@ -257,7 +257,7 @@ namespace Ixrovik.Tasks
                 // refreshWhenMissing is false, so members the lookup cannot resolve are skipped
                 // instead of triggering a refresh. When no user search is configured, every member
                 // is skipped.
-                var resolved = _userSearch?.ResolveUser(memberIdentifier, refreshWhenMissing: false);
+                var resolved = _userSearch?.ResolveUser(memberIdentifier);
                 if (resolved == null)
                 {
                     continue;
@@ -594,7 +594,7 @@ namespace Ixrovik.Tasks
 
             ValidateTaskTemplateDefinitions(selectedTemplates);
             // Assignment notifications are turned off for template-created tasks.
-            return await CreateTaskTemplatesAsync(project, selectedTemplates, projectTemplate.Id, username, notifyAssignmentsAsync: false);
+            return await CreateTaskTemplatesAsync(project, selectedTemplates, projectTemplate.Id, username);
         }
 
         private async Task AddAutoBlockedByDependencyAsync(TaskItem createdTask, Guid? blockerTaskId)

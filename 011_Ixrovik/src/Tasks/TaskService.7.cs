@@ -10,10 +10,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Ixrovik.Editor;
 using Ixrovik.Agents;
 using Ixrovik.Services;
-using static Ixrovik.Ai.Helpers;
 
 namespace Ixrovik.Tasks
 {
@@ -213,7 +211,7 @@ namespace Ixrovik.Tasks
                 entry => CreateOwnProjectOverviewSummary(
                     entry.Project,
                     tasksByProjectId.TryGetValue(entry.Project.ProjectId, out var projectTasks) ? projectTasks : new List<TaskItem>(),
-                    projectDependenciesByProjectId.TryGetValue(entry.Project.ProjectId, out var deps) && deps.Any(item => item.Status != ProjectDependencyStatus.Done),
+                    projectDependenciesByProjectId.TryGetValue(entry.Project.ProjectId, out var deps) && ResolveOpenProjectBlockerIds(entry.Project.ProjectId, deps, projectsById).Count > 0,
                     tasksById,
                     blockersByTaskId,
                     agentStatusesById,
@@ -353,7 +351,7 @@ namespace Ixrovik.Tasks
 
             foreach (var task in tasks)
             {
-                var normalizedTaskStatus = NormalizeTaskStatus(task.Status, treatInvalidAsTodo: true);
+                var normalizedTaskStatus = NormalizeTaskStatus(task.Status, allowUnknown: true);
                 var blockedByTaskIds = ResolveBlockedByTaskIds(task, blockersByTaskId, tasksById);
                 // A pending project-level dependency marks every task in the project as blocked,
                 // even tasks with no task-level blockers.

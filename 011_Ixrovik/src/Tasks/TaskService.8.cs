@@ -209,7 +209,7 @@ public partial class TaskService : ITaskService
 			var resolvedSkillIds = NormalizePlannerSkillIds(extraSkillIds);
 			if (!resolvedSkillIds.Any())
 			{
-				resolvedSkillIds = await ResolveExecutionTaskSkillIdsForTaskAsync(freshTask, username);
+				resolvedSkillIds = await GetTaskExecutionSkillIdsAsync(freshTask, username);
 			}
 
 			var task = new TaskItem
@@ -408,7 +408,7 @@ public partial class TaskService : ITaskService
 			if (!claimed)
 				return;
 
-			var resolvedSkillIds = await ResolveExecutionTaskSkillIdsForTaskAsync(freshTask, username);
+			var resolvedSkillIds = await GetTaskExecutionSkillIdsAsync(freshTask, username);
 
 			var task = new TaskItem
 			{
@@ -715,7 +715,7 @@ public partial class TaskService : ITaskService
 					PreviousStatus = previousStatus,
 					Status = currentStatus
 				},
-				actorUserId: actorUserId,
+				excludeUserId: actorUserId,
 				priority: priority);
 		}
 		catch
@@ -743,7 +743,7 @@ public partial class TaskService : ITaskService
 					TaskTitle = taskTitle,
 					Reason = "execution-failed"
 				},
-				actorUserId: actorUserId,
+				excludeUserId: actorUserId,
 				priority: "high");
 		}
 		catch
@@ -770,7 +770,7 @@ public partial class TaskService : ITaskService
 					ProjectTitle = projectTitle,
 					Status = "Finished"
 				},
-				actorUserId: actorUserId,
+				excludeUserId: actorUserId,
 				priority: "normal");
 		}
 		catch

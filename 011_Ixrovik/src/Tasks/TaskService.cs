@@ -235,8 +235,8 @@ namespace Ixrovik.Tasks
                     "TaskService.CreateTaskTemplatesAsync",
                     previousAssigneeType: null,
                     previousAssigneeId: null,
-                    newAssigneeType: task.AssigneeType,
-                    newAssigneeId: task.AssigneeId,
+                    nextAssigneeType: task.AssigneeType,
+                    nextAssigneeId: task.AssigneeId,
                     new { source = "template", templateId = definition.Id });
                 // Broadcast failures are swallowed so a notification problem does not stop the
                 // rest of the template being instantiated.
@@ -684,7 +684,7 @@ namespace Ixrovik.Tasks
             // stored.
             try
             {
-                Ixrovik.Server.Web.Mvc.Websockets.BroadcastProjectPropertiesUpdated(request.ProjectId.ToString(), username);
+                Websockets.BroadcastProjectPropertiesUpdated(request.ProjectId.ToString(), username);
             }
             catch { }
 
