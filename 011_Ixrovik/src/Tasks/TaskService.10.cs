@@ -190,37 +190,26 @@ namespace Ixrovik.Tasks
                     // finds the task; the fallback to task only matters if that ever stops
                     // holding.
                     tasksById.TryGetValue(task.TaskId, out var currentTask);
-                    assignedAgentStatuses.TryGetValue(task.TaskId, out var assignedAgentStatus);
+                    assignedAgentStatuses.TryGetValue(task.AssignedAgentId ?? Guid.Empty, out var assignedAgentStatus);
+                    var blockedByTaskIds = ResolveBlockedByTaskIds(currentTask ?? task, blockersByTaskId, tasksById);
                     return new TaskExecutionRecord
                     {
-                        TaskId = task.TaskId,
-                        Title = task.Title,
-                        Prompt = task.Prompt,
-                        Priority = task.Priority,
-                        FormattedTaskId = task.FormattedTaskId,
-                        ParentTaskId = task.ParentTaskId,
-                        Status = task.Status,
-                        AssignedAgentId = task.AssignedAgentId,
-                        AssignedAgentStatus = assignedAgentStatus,
-                        BranchName = task.BranchName,
-                        SortOrder = task.SortOrder,
-                        ResultSummary = task.ResultSummary,
-                        CreatedBy = task.CreatedBy,
-                        CreatedAt = task.CreatedAt,
+                        TaskId = task.TaskId.ToString(),
+                        ProjectId = projectId.ToString(),
+                        TaskStatus = task.Status,
+                        ExecutionState = TaskExecutionStateResolver.ResolveExecutionState(
+                            NormalizeTaskStatus(task.Status, allowUnknown: true),
+                            blockedByTaskIds.Count > 0 || blockedProjectIds.Count > 0,
+                            task.AssigneeType,
+                            assignedAgentStatus,
+                            costLimitReached,
+                            capacityReached),
+                        AgentId = task.AssignedAgentId?.ToString(),
+                        BlockedByTaskIds = blockedByTaskIds.Select(id => id.ToString()).ToList(),
+                        BlockedByProjectIds = blockedProjectIds.Select(id => id.ToString()).ToList(),
+                        ResultData = task.ResultData,
                         UpdatedAt = task.UpdatedAt,
-                        BlockerIds = blockersByTaskId.TryGetValue(task.TaskId, out var blockerIds) ? blockerIds : new List<Guid>(),
-                        BlockedProjectIds = blockedProjectIds.ToList(),
-                        IsDispatchable = ResolveIsDispatchable(
-                            currentTask ?? task,
-                            projectId,
-                            blockerIds: blockersByTaskId.TryGetValue(task.TaskId, out var blockers) ? blockers : new List<Guid>(),
-                            openBlockingProjectIds: blockedProjectIds,
-                            costLimitReached: costLimitReached,
-                            capacityReached: capacityReached),
-                        CostUsed = project?.CostUsed ?? 0,
-                        MaxConcurrentAgents = project?.MaxConcurrentAgents ?? 6,
-                        ProjectionVersion = projectionVersion,
-                        ProjectionUpdatedAt = projectionUpdatedAt
+                        Version = projectionVersion
                     };
                 })
                 .ToList();

@@ -412,7 +412,7 @@ namespace Ixrovik.Tasks
         public async Task<List<TaskExecutionRecord>> GetTaskExecutionStatesAsync(Guid projectId, string username, IEnumerable<string> roleNames)
         {
             await EnsurePermissionAsync(projectId, username, roleNames, "Viewer");
-            return await BuildTaskExecutionRecordsAsync(projectId);
+            return await GetExecutionTreeAsync(projectId);
         }
 
         public async Task NotifyTaskAgentStatusChangedAsync(Guid projectId, Guid taskId, bool refreshProjectCapacityStates = false)

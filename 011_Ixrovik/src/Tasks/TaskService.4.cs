@@ -620,7 +620,7 @@ namespace Ixrovik.Tasks
         {
             // This method has no try/catch, so store or build failures reach the caller. A task
             // with no record sends nothing.
-            var records = await BuildTaskExecutionRecordsAsync(projectId);
+            var records = await GetExecutionTreeAsync(projectId);
             // Record ids are strings, so the Guid is compared in text form, ignoring case.
             var record = records.FirstOrDefault(candidate => string.Equals(candidate.TaskId, taskId.ToString(), StringComparison.OrdinalIgnoreCase));
             if (record == null)
@@ -642,7 +642,7 @@ namespace Ixrovik.Tasks
             {
                 // Records are built once and sent to every user member. The cost is members times
                 // records messages.
-                var records = await BuildTaskExecutionRecordsAsync(projectId);
+                var records = await GetExecutionTreeAsync(projectId);
                 var members = await _store.GetProjectMembersAsync(projectId);
                 foreach (var member in members)
                 {

@@ -70,7 +70,7 @@ namespace Ixrovik.Tasks
                     return;
                 }
 
-                var records = await BuildTaskExecutionRecordsAsync(projectId);
+                var records = await GetExecutionTreeAsync(projectId);
                 var members = await _store.GetProjectMembersAsync(projectId);
 
                 foreach (var record in records)
