@@ -265,7 +265,7 @@ internal sealed class ContentChangeSourceWiring : IDisposable
 
         switch (notice.Kind)
         {
-            case ContentChangeKind.Modified:
+            case ContentChangeKind.Saved:
                 _bus.Publish(new ContentItemSavedEvent(storeId, itemId, language,
                     version, changed?.Name, changed?.Place,
                     TypeIdOf(storeId, changed), changed?.Parent ?? Guid.Empty, origin,
@@ -414,7 +414,7 @@ internal sealed class ContentChangeSourceWiring : IDisposable
     /// </summary>
     private static ContentEventOrigin Map(ChangeOrigin origin) => origin switch
     {
-        ChangeOrigin.DeliberateEdit => ContentEventOrigin.User,
+        ChangeOrigin.Local => ContentEventOrigin.User,
         ChangeOrigin.Automated => ContentEventOrigin.Automation,
         _ => ContentEventOrigin.ServerPipeline,
     };

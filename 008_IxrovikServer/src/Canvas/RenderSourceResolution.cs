@@ -85,7 +85,7 @@ internal static class RenderSourceResolution
         {
             return new RenderSourceAnswer(Current: false, Reason: Undeclared, Checks: 0, WaitedMs: 0);
         }
-        if (source.Consistency == RenderSourceConsistency.ReadYourWrites)
+        if (source.Consistency == RenderSourceConsistency.Immediate)
         {
             // Nothing to wait for: the read is already consistent.
             return new RenderSourceAnswer(Current: true, Reason: null, Checks: 0, WaitedMs: 0);

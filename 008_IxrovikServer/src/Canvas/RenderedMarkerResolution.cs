@@ -165,7 +165,7 @@ internal static class RenderedMarkerResolution
                 continue;
             var entityKey = marker.EntityKey.Trim();
             if (names.ItemOf(vocabulary, marker.EntityKind.Trim(), entityKey) is { } itemId && itemId != Guid.Empty)
-                result.Add(new ContentPrefetchName(itemId, storeId, entityKey, LocaleOf(marker, request.Locale), ContentPrefetchCoverage.Fields));
+                result.Add(new ContentPrefetchName(itemId, storeId, entityKey, LocaleOf(marker, request.Locale), ContentPrefetchCoverage.Full));
         }
         return result;
     }

@@ -49,7 +49,7 @@ internal sealed class RequestViewStores : IContentStores
         // Anonymous, non-user or id-less subjects get no wrapper, so their reads see the
         // registered backends unrouted.
         if (subject is null
-            || subject.Kind != ActingSubjectKind.AuthenticatedUser
+            || subject.Kind != ActingSubjectKind.Person
             || string.IsNullOrWhiteSpace(subject.SubjectId))
         {
             return registered;

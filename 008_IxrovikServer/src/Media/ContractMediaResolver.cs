@@ -220,7 +220,7 @@ public static class IxrovikMediaEndpoints
                         context.Request.Query["store"].ToString(),
                         null,
                         context.Request.Query["locale"].ToString(),
-                        Ixrovik.Content.Contracts.ContentPrefetchCoverage.Image) });
+                        Ixrovik.Content.Contracts.ContentPrefetchCoverage.Full) });
                 // Outside a review, serving runs as the person so their read refusals apply to the
                 // qualified item.
                 return Ixrovik.Server.Content.PersonReadRefusals.RunAsPersonAsync<IResult>(

@@ -48,7 +48,7 @@ internal sealed class MediaRequestPipeline
 
         foreach (var resolver in _resolvers)
         {
-            var resolved = resolver.Resolve(request, outFileName: null);
+            var resolved = resolver.Resolve(request, databaseName: null);
             if (resolved == null) continue;
 
             var contentType = resolved.ContentType;

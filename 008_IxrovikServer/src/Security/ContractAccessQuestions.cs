@@ -80,8 +80,8 @@ internal sealed class ContractAccessQuestions
             ContentAccessRight.Create => Ask(access, a => a.MayCreate(reference, subject: subject)),
             ContentAccessRight.Delete => Ask(access, a => a.MayDelete(reference, subject)),
             ContentAccessRight.Rename => Ask(access, a => a.MayRename(reference, subject)),
-            ContentAccessRight.ReadLocale => Ask(access, a => a.MayReadLocale(reference.StoreId, reference.Locale, subject)),
-            ContentAccessRight.WriteLocale => Ask(access, a => a.MayWriteLocale(reference, subject)),
+            ContentAccessRight.LanguageRead => Ask(access, a => a.MayReadLocale(reference.StoreId, reference.Locale, subject)),
+            ContentAccessRight.LanguageWrite => Ask(access, a => a.MayWriteLocale(reference, subject)),
             _ => false
         };
     }

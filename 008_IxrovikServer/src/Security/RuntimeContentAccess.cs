@@ -88,7 +88,7 @@ internal sealed class RuntimeContentAccess : IContentSubjectResolver, IActingCon
         var isAdmin = ApplyDecision(entry?.IsAdministrator == true, userName, "administrator");
         // In None mode roles are emptied while the administrator flag is forced true, so access
         // rests on the admin flag alone.
-        var roles = _mode == RuntimeSecurityMode.None
+        var roles = _mode == RuntimeSecurityMode.Off
             ? (IReadOnlyList<string>)Array.Empty<string>()
             : entry?.RoleNames ?? Array.Empty<string>();
         return new ContentSubject(userName, isAdmin, roles,

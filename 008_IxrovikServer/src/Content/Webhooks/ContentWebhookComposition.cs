@@ -81,7 +81,7 @@ internal static class ContentWebhookComposition
             // Subscribing in the factory means the settler hears invalidations only once it has
             // been resolved; the hosted SettleOwner below resolves it at startup.
             bus.Subscribe<ContentStoreInvalidatedEvent>(
-                ContentEventPhase.AfterCommit,
+                ContentEventPhase.Notification,
                 invalidated => settler.NoteStoreInvalidated(invalidated.StoreName, invalidated.OccurredAtUtc.UtcDateTime));
             return settler;
         });
@@ -108,7 +108,7 @@ internal static class ContentWebhookComposition
 
             IContentEventBus bus = sp.GetService<IContentEventBus>() ?? ContentEventBus.Instance;
             bus.Subscribe<ContentStoreInvalidatedEvent>(
-                ContentEventPhase.AfterCommit,
+                ContentEventPhase.Notification,
                 invalidated => follower.NoteStoreInvalidated(invalidated.StoreName));
             return follower;
         });

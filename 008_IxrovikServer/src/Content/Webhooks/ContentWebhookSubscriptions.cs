@@ -266,7 +266,7 @@ namespace Ixrovik.Server.Content.Webhooks
                 // the row becomes active without a new secret.
                 if (await extension.FindAsync(
                         live.SubscriptionId.ToString("D"), administrator, cancellationToken)
-                    .ConfigureAwait(false) is { Status: ChangeSubscriptionStatus.Created, RemoteDefinitionId: { } remoteAfterFind })
+                    .ConfigureAwait(false) is { Status: ChangeSubscriptionStatus.Done, RemoteDefinitionId: { } remoteAfterFind })
                 {
                     await UpdateAsync(
                         live,
@@ -312,13 +312,13 @@ namespace Ixrovik.Server.Content.Webhooks
                     storeId);
                 // An unreachable CMS is treated like a refusal, and the row falls through to
                 // manual setup below.
-                created = new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Error, null,
+                created = new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Failed, null,
                     "The CMS could not be reached.");
             }
 
             // A created answer without a remote id is not taken as success, and ends in manual
             // setup.
-            if (created is { Status: ChangeSubscriptionStatus.Created, RemoteDefinitionId: { } remote })
+            if (created is { Status: ChangeSubscriptionStatus.Done, RemoteDefinitionId: { } remote })
             {
                 await UpdateAsync(
                     live,
@@ -471,13 +471,13 @@ namespace Ixrovik.Server.Content.Webhooks
                 var remoteId = disabled.RemoteDefinitionId;
                 // The outcome starts as success. A row with no stored id whose definition the CMS
                 // reports as not found therefore counts as cleaned, without a delete call.
-                outcome = new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Created, null, null);
+                outcome = new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Done, null, null);
                 if (remoteId is null)
                 {
                     var found = await extension.FindAsync(
                             disabled.SubscriptionId.ToString("D"), administrator, cancellationToken)
                         .ConfigureAwait(false);
-                    if (found is { Status: ChangeSubscriptionStatus.Created, RemoteDefinitionId: { } discovered })
+                    if (found is { Status: ChangeSubscriptionStatus.Done, RemoteDefinitionId: { } discovered })
                     {
                         remoteId = discovered;
                     }
@@ -504,13 +504,13 @@ namespace Ixrovik.Server.Content.Webhooks
                     disabled.StoreId);
                 // An exception from find or delete becomes an error outcome, so the row is marked
                 // for cleanup rather than the failure surfacing. Cancellation still propagates.
-                outcome = new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Error, null,
+                outcome = new ChangeSubscriptionOutcome(ChangeSubscriptionStatus.Failed, null,
                     "The CMS could not be reached.");
             }
 
             // The cleanup marker is pending exactly while the definition could
             // not be deleted.
-            var cleaned = outcome.Status == ChangeSubscriptionStatus.Created;
+            var cleaned = outcome.Status == ChangeSubscriptionStatus.Done;
             // A write happens only when the marker disagrees with the result. A cleaned row
             // carrying the marker loses it, and a failed one without it gains it. When they
             // already agree, nothing is written.
@@ -705,7 +705,7 @@ namespace Ixrovik.Server.Content.Webhooks
 
         private static string ManualReason(ChangeSubscriptionOutcome outcome) => outcome.Status switch
         {
-            ChangeSubscriptionStatus.AccountRejected =>
+            ChangeSubscriptionStatus.Refused =>
                 "The CMS did not let your account create the webhook (it needs the space admin role). Set it up by hand with the values below.",
             ChangeSubscriptionStatus.NotLinked =>
                 "Your account is not linked to this CMS, so Ixrovik cannot create the webhook for you. Set it up by hand with the values below, or link your account and turn it on again.",

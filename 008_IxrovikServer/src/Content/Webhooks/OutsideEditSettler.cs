@@ -214,9 +214,9 @@ internal sealed class OutsideEditSettler
         _unmountedSince.Remove(entry.StoreId);
         switch (entry.Kind)
         {
-            case InboundChangeKind.Modified:
+            case InboundChangeKind.Saved:
                 break;
-            case InboundChangeKind.ItemDeleted:
+            case InboundChangeKind.Deleted:
                 // Close the edit this item has, so what was delivered so far is still recorded.
                 var deleted = await _store.OpenBurstAsync(entry.StoreId, entry.ResourceKind, entry.NativeId, cancellationToken).ConfigureAwait(false);
                 if (deleted is not null)
@@ -372,7 +372,7 @@ internal sealed class OutsideEditSettler
         var settled = 0;
         // At most 50 due bursts are settled per pass, and the rest come due on later passes. Due
         // bursts are those whose deadline has passed, as of Now.
-        foreach (var burst in await _store.DueBurstsAsync(Now, limit: 50, cancellationToken).ConfigureAwait(false))
+        foreach (var burst in await _store.DueBurstsAsync(Now, max: 50, cancellationToken).ConfigureAwait(false))
         {
             try
             {
@@ -413,18 +413,18 @@ internal sealed class OutsideEditSettler
                 "The store was disconnected before the edit settled.", Now, cancellationToken).ConfigureAwait(false);
         }
         var delivered = CurrentIncarnation(await _store.DeliveredAsync(burst.StoreId, burst.ResourceKind, burst.NativeId,
-            afterOrdinal: 1, beforeOrdinal: long.MaxValue, cancellationToken).ConfigureAwait(false));
+            from: 1, to: long.MaxValue, cancellationToken).ConfigureAwait(false));
         // Only the item's most recent incarnation counts: deliveries before its latest creation
         // or deletion refer to an item that no longer exists.
         var mine = delivered
-            .Where(row => OutsideOutcomes.BurstOf(row.Outcome) == burst.BurstId && row.Kind == InboundChangeKind.Modified)
+            .Where(row => OutsideOutcomes.BurstOf(row.Outcome) == burst.BurstId && row.Kind == InboundChangeKind.Saved)
             .ToList();
         // The known revision is the latest one across the burst and every delivery of the current
         // incarnation, not only this burst's deliveries. The item must be read at that revision
         // before the edit is treated as complete.
         var known = delivered.Aggregate(burst.Known, (latest, row) => Revisions.Latest(latest, row.Revision));
         var journal = await _store.JournalAsync(burst.StoreId, burst.ResourceKind, burst.NativeId,
-            afterOrdinal: 0, beforeOrdinal: known.Ordinal, cancellationToken).ConfigureAwait(false);
+            fromOrdinal: 0, toOrdinal: known.Ordinal, cancellationToken).ConfigureAwait(false);
         var effective = (await _webhooks.ListAsync(cancellationToken).ConfigureAwait(false))
             .ToDictionary(row => row.SubscriptionId, row => row.JournalingEffectiveAtUtc);
         // The versions are ordered by Revisions.Order, so First() is the edit's earliest outside
@@ -582,7 +582,7 @@ internal sealed class OutsideEditSettler
                 // This journal covers only the ordinals between the baseline and the read
                 // revision, which is the span the chain walks.
                 var chainJournal = await _store.JournalAsync(burst.StoreId, burst.ResourceKind, burst.NativeId,
-                    afterOrdinal: baseline.Revision.Ordinal, beforeOrdinal: readRevision.Ordinal, cancellationToken).ConfigureAwait(false);
+                    fromOrdinal: baseline.Revision.Ordinal, toOrdinal: readRevision.Ordinal, cancellationToken).ConfigureAwait(false);
                 reconstruction = OutsideEditReconstructor.Reconstruct(baseline, first,
                     Chain(steps, outside, delivered, chainJournal, details.SourceName), final, read.Fields);
             }
@@ -608,13 +608,13 @@ internal sealed class OutsideEditSettler
     {
         // Both a creation and a deletion start a new incarnation, and the latest one by received
         // time decides.
-        var deletions = delivered.Where(row => row.Kind is InboundChangeKind.ItemCreated or InboundChangeKind.ItemDeleted).ToList();
+        var deletions = delivered.Where(row => row.Kind is InboundChangeKind.Created or InboundChangeKind.Deleted).ToList();
         if (deletions.Count == 0)
             return [.. delivered];
         var since = deletions.Max(row => row.ReceivedAtUtc);
         // Deliveries received at exactly the same time as the latest creation or deletion still
         // count. The deletion itself is dropped.
-        return [.. delivered.Where(row => row.ReceivedAtUtc >= since && row.Kind != InboundChangeKind.ItemDeleted)];
+        return [.. delivered.Where(row => row.ReceivedAtUtc >= since && row.Kind != InboundChangeKind.Deleted)];
     }
 
     /// <summary>Looks up the people linked to every named user into <paramref name="cache"/>; true when all are linked to exactly one person.</summary>
@@ -676,8 +676,8 @@ internal sealed class OutsideEditSettler
                 return ChainVersion.Outside(revision);
             // An archived step, or a move, copy, unpublish or archive delivery, changes no values.
             // Such a step counts as neutral rather than as a gap.
-            if (step.Kind == RevisionStepKind.Archived || deliveries.Any(row => row.Kind is InboundChangeKind.ItemMoved
-                    or InboundChangeKind.ItemCopied or InboundChangeKind.ItemUnpublished or InboundChangeKind.ItemArchived))
+            if (step.Kind == RevisionStepKind.Unchanged || deliveries.Any(row => row.Kind is InboundChangeKind.Structure
+                    or InboundChangeKind.Unpublished or InboundChangeKind.Archived))
             {
                 return ChainVersion.Neutral(revision);
             }
@@ -749,7 +749,7 @@ internal sealed class OutsideEditSettler
         if (recorder is null)
             return 0;
         var dispatched = 0;
-        foreach (var row in await _store.DueOutboxAsync(Now, limit: 20, cancellationToken).ConfigureAwait(false))
+        foreach (var row in await _store.DueOutboxAsync(Now, max: 20, cancellationToken).ConfigureAwait(false))
         {
             OutsideEditRecordResult result;
             try

@@ -47,7 +47,7 @@ internal sealed class LeadSignInDescription : Ixrovik.Integrations.IContentInteg
             Kind = attentionNeeded ? "cms" : "internal",
             Description = $"The CMS people log in to Ixrovik with ({LeadSignInOptions.SectionName}).",
             CanWrite = false,
-            Health = attentionNeeded ? ContentIntegrationHealth.NeedsAttention : ContentIntegrationHealth.Healthy,
+            Health = attentionNeeded ? ContentIntegrationHealth.Unavailable : ContentIntegrationHealth.Ready,
             HealthDetail = attentionNeeded
                 ? $"The login page offers the password login only: {state.Reason}"
                 : null,

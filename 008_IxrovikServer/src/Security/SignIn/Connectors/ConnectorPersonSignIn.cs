@@ -397,7 +397,7 @@ internal sealed class ConnectorPersonSignIn
             // "D" form, so the new link is seen.
             serving.ForgetPerson(attempt.SubjectId!.Value.ToString("D"));
 
-            return Results.Redirect(CmsLinkCallback.CompletionUrl(context.Request, Provider, subjectId: null, error: null, popup: true, mountKey: attempt.MountKey, popupFlow: PopupOf(attempt), purpose: LinkPurpose));
+            return Results.Redirect(CmsLinkCallback.CompletionUrl(context.Request, Provider, attempt: null, error: null, linked: true, mountKey: attempt.MountKey, popup: PopupOf(attempt), flow: LinkPurpose));
         }
 
         var principal = finish.Principal!;
@@ -434,7 +434,7 @@ internal sealed class ConnectorPersonSignIn
                 code, sentence, attempt.PopupAttempt);
         }
 
-        return Results.Redirect(CmsLinkCallback.CompletionUrl(context.Request, Provider, subjectId: null, error: code, popup: false, mountKey: attempt.MountKey, popupFlow: null, purpose: LinkPurpose));
+        return Results.Redirect(CmsLinkCallback.CompletionUrl(context.Request, Provider, attempt: null, error: code, linked: false, mountKey: attempt.MountKey, popup: null, flow: LinkPurpose));
     }
 
     /// <summary>The popup flow of an attempt started from a popup, or null.</summary>

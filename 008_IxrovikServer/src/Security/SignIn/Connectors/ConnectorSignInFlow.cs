@@ -72,7 +72,7 @@ internal sealed class ConnectorSignInFlow : ICmsSignInFlow
         }
 
         // Non-login purposes still get exactly the target's one scope.
-        return Task.FromResult(CmsSignInScopes.Of(target.Scope!));
+        return Task.FromResult(CmsSignInScopes.Of([target.Scope!]));
     }
 
     public Task<CmsAdministratorRole> AdministratorRoleAsync(string scope, CancellationToken cancellationToken)
