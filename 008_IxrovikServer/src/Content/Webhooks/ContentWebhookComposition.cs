@@ -40,8 +40,8 @@ internal static class ContentWebhookComposition
         {
             ContentWebhookSubscriptions turnOn = new(
                 sp.GetRequiredService<IContentWebhookStore>(),
-                contentExtensions: () => sp.GetService<IContentExtensions>(),
-                contentStores: () => sp.GetService<IContentStores>(),
+                extensions: () => sp.GetService<IContentExtensions>(),
+                stores: () => sp.GetService<IContentStores>(),
                 time: sp.GetService<TimeProvider>() ?? TimeProvider.System,
                 logger: sp.GetRequiredService<ILoggerFactory>().CreateLogger<ContentWebhookSubscriptions>());
 
@@ -69,9 +69,9 @@ internal static class ContentWebhookComposition
             OutsideEditSettler settler = new(
                 sp.GetRequiredService<IContentWebhookStore>(),
                 sp.GetRequiredService<IOutsideEditStore>(),
-                contentExtensions: () => sp.GetService<IContentExtensions>(),
-                contentStores: () => sp.GetService<IContentStores>(),
-                changeRecorder: () => sp.GetService<IOutsideEditRecorder>(),
+                extensions: () => sp.GetService<IContentExtensions>(),
+                stores: () => sp.GetService<IContentStores>(),
+                recorder: () => sp.GetService<IOutsideEditRecorder>(),
                 time: sp.GetService<TimeProvider>() ?? TimeProvider.System,
                 logger: sp.GetRequiredService<ILoggerFactory>().CreateLogger<OutsideEditSettler>());
 
