@@ -150,12 +150,15 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     {
         try
         {
-            var documents = await _gateway.ReadDocumentsAsync(new CmaDocumentQuery(Collection(kind), Query: ContentfulReadQueries.SysIndex(ids), Operation: Operation(kind)), cancellationToken, context).ConfigureAwait(false);
+            var documents = await _gateway.ReadDocumentAsync(new CmaDocumentRead(Collection(kind), null,
+                [new("sys.id[in]", string.Join(",", ids)), new("select", "sys.id,sys.version"),
+                    new("limit", ids.Count.ToString(System.Globalization.CultureInfo.InvariantCulture))],
+                Operation(kind)), cancellationToken, context).ConfigureAwait(false);
             // Items lacking an id or version are skipped. A duplicate id would make ToDictionary
             // throw.
             return (documents?["items"] as JsonArray ?? new JsonArray())
                 .OfType<JsonObject>()
-                .Select(o => (ContentfulPreviewShape.Id(o), ContentfulPreviewShape.Version(o)))
+                .Select(o => (ContentfulPreviewShape.IdOf(o), o["sys"]?["version"] is JsonValue v && v.TryGetValue<int>(out var n) ? n : (int?)null))
                 .Where(o => o.Item1 is not null && o.Item2 is not null)
                 .ToDictionary(o => o.Item1!, o => o.Item2!.Value, StringComparer.Ordinal);
         }
@@ -263,7 +266,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
 
         // Every content item and media item the snapshot holds is marked stale, and the model is
         // reloaded in full.
-        foreach (var itemId in snapshot.ContentTypes.SelectMany(contentType => contentType.Items)
+        foreach (var itemId in snapshot.ContentTypes.SelectMany(contentType => snapshot.GetEntryIdsOfType(contentType.Sys.Id))
                      .Concat(snapshot.GetMediaItemIds()).Distinct())
         {
             _staleNodes[itemId] = null;
@@ -284,31 +287,19 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // the space queried.
         if (parent?.Children.Any(childId => snapshot is not null
             && snapshot.GetNode(childId) is { EntrySysId: not null } child
-            && PageTitleFor(snapshot, child) is { } title
+            && child.Name is { } title
             && string.Equals(title, name, StringComparison.Ordinal)) is true)
         {
             return true;
         }
 
-        // The remote query runs only when the name is a valid page title; otherwise the answer is
-        // false even though no local child matched.
-        return ContentfulNaming.TryPageTitle(name, out var titled)
-            && await FindEntriesAsync(
-                    null,
-                    CmaOperation.EntryRead,
-                    context => context.ByHost("ChildPages.HasPageNamed(ContentfulItemProvider)"),
-                    query =>
-                    {
-                        query["content_type"] = ContentfulObjectModel.PageShellName;
-                        query["links_to_entry"] = parentId.ToString("N");
-                        query["fields.title"] = titled;
-                        query["fields.site"] = Section.DefaultSiteName;
-                        // One row is enough to answer yes or no.
-                        query["limit"] = "1";
-                    },
-                    CloudCosts.Scenario.Unspecified,
-                    false,
-                    cancellationToken).ConfigureAwait(false) is { Rows.Count: > 0 };
+        // With the whole space held locally no remote listing is needed; otherwise the parent's
+        // listed child pages are compared by name.
+        if (HoldsWholeSpace)
+            return false;
+        var listed = await ChildPagesAsync(actor, parentId, size: ContentfulScopedPersonReads.LinkerPageLimit, cancellationToken)
+            .ConfigureAwait(false);
+        return listed?.Rows.Any(row => string.Equals(row.Name, name, StringComparison.Ordinal)) == true;
     }
 
     internal async Task<bool> HasChildPagesAsync(ActingSubject actor, Guid parentId, CancellationToken cancellationToken = default)
@@ -337,8 +328,8 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         var request = new ContentPageRequest(size);
         // The root has its own listing call; every other parent goes through the children listing.
         return parentId == ContentfulIds.Root
-            ? await entries.RootChildrenPageAsync(parentId, request, cancellationToken: cancellationToken).ConfigureAwait(false)
-            : await entries.ChildrenPageAsync(parentId, request, cancellationToken: cancellationToken).ConfigureAwait(false);
+            ? await entries.RootChildrenPageAsync(parentId, request, listingLocale: null, cancellationToken: cancellationToken).ConfigureAwait(false)
+            : await entries.ChildrenPageAsync(parentId, request, listingLocale: null, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 
     internal bool CanListChildEntries => _gateway is ICmaChildEntryGateway;

@@ -76,7 +76,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             if (kind == ContentfulResourceKind.Entry)
             {
                 // Forget only the version knowledge of the changed entry.
-                NoteDeliveredVersion(contentId);
+                NoteDeliveredVersion(contentId, null);
             }
 
             // A gone entry moves the space past the session with no version. Entries that still

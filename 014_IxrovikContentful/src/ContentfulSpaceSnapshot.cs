@@ -473,7 +473,7 @@ public sealed partial class ContentfulSpaceSnapshot
     /// and time, the version now known and whether it is archived; an answer that could not tell
     /// its publication is recorded as unknown. Called under the mutation lock.
     /// </summary>
-    private void SetPublicationState(Guid id, CmaSysState sys)
+    internal void SetPublicationState(Guid id, CmaSysState sys)
     {
         var state = new PublicationState(sys.PublishedVersion, sys.PublishedAt?.ToUniversalTime(), sys.Version,
             Archived: sys.ArchivedVersion is not null)

@@ -1,0 +1,131 @@
+using Ixrovik.Content;
+using Ixrovik.Contentful.Cda;
+using Ixrovik.Contentful.Cma;
+using Ixrovik.Contentful.Reader;
+using System.Text.Json.Nodes;
+
+namespace Ixrovik.Contentful;
+
+public sealed partial class ContentfulItemProvider
+{
+    /// <summary>
+    /// The subject a write acts as, captured once before the write. With linked attribution the
+    /// actor must be a verified person whose linked account resolves; otherwise the write is
+    /// refused with the resolver's reason. Without it, the actor writes as given.
+    /// </summary>
+    private ActingSubject CaptureSubjectForWrite(ActingSubject? actor)
+    {
+        if (_options.RequiresLinkedUserAttribution)
+        {
+            if (actor is null || actor.Kind != ActingSubjectKind.Person || string.IsNullOrWhiteSpace(actor.SubjectId))
+                throw new ContentOperationRefusedException(ContentOperationRefusalReason.IdentityUnknown,
+                    "Contentful write refused because the acting identity is unknown. Sign in with a verified account and try again.");
+            // Resolving only checks the link here; a refusal propagates with its own reason.
+            LinkedUserCredentialResolver.Resolve(_options, _linkedTokenSource, actor, _logger);
+        }
+
+        return actor is null
+            ? new ActingSubject(ActingSubjectKind.System, null, "contentful")
+            : new ActingSubject(actor.Kind, actor.SubjectId, actor.UserName);
+    }
+
+    /// <summary>True while an announced change to the item has not been confirmed by a read.</summary>
+    private bool IsStale(Guid itemId) => _staleNodes.ContainsKey(itemId);
+
+    /// <summary>True when the snapshot records the item as archived.</summary>
+    private bool IsArchived(Guid itemId) => _snapshot?.GetPublicationState(itemId)?.Archived == true;
+
+    /// <summary>True when the provider still serves a loaded projection for the person's check.</summary>
+    private bool RequireMounted(ActingSubject person)
+    {
+        ArgumentNullException.ThrowIfNull(person);
+        return !_disposed && _snapshot is not null;
+    }
+
+    /// <summary>The publication a management answer reports, as the snapshot records it.</summary>
+    private static ContentfulSpaceSnapshot.PublicationState ToPublication(CmaSysState sys) =>
+        new(sys.PublishedVersion, sys.PublishedAt?.ToUniversalTime(), sys.Version, Archived: sys.ArchivedVersion is not null)
+        {
+            Unknown = sys.PublicationUnknown,
+        };
+
+    /// <summary>
+    /// Unpublishes one asset at its current version. An asset with no published version is left as
+    /// read and reports no versions; otherwise the answer carries the version unpublished at, the
+    /// version it moved to and the version read before the write.
+    /// </summary>
+    private async Task<(CmaSysState State, int? UnpublishedAt, int? UnpublishedTo, int? ReadBefore)> UnpublishAssetAsync(
+        string assetSysId, CmaCallContext context, CancellationToken ct)
+    {
+        var current = await _gateway.GetAssetStateAsync(assetSysId, ct, context).ConfigureAwait(false)
+            ?? throw new InvalidOperationException($"Contentful asset {assetSysId} no longer exists.");
+        if (current.PublishedVersion is null)
+            return (current, null, null, null);
+        var unpublished = await _gateway.UnpublishAssetAsync(assetSysId, current.Version, ct, context).ConfigureAwait(false);
+        var state = unpublished.SysState ?? new CmaSysState(unpublished.Version, null, null, null);
+        return (state, unpublished.Version - 1, unpublished.Version, current.Version);
+    }
+
+    /// <summary>
+    /// Brings the versions this provider delivered for the shown entries up to what the space now
+    /// holds: the version index answers first, and an entry the index shows behind is read directly.
+    /// </summary>
+    private async Task RevalidateDeliveredEntriesAsync(
+        IReadOnlyList<(Guid ItemId, ContentfulResourceKind Kind, string SysId)> shown, CancellationToken cancellationToken)
+    {
+        var delivered = shown
+            .Where(item => item.Kind == ContentfulResourceKind.Entry && _deliveredVersions.ContainsKey(item.SysId))
+            .Select(item => item.SysId)
+            .Distinct(StringComparer.Ordinal)
+            .ToList();
+        if (delivered.Count == 0 || _gateway is null)
+            return;
+
+        var context = new CmaCallContext(new ActingSubject(ActingSubjectKind.System, null, "shown items check"));
+        var index = await IndexVersionsAsync(ContentfulResourceKind.Entry, delivered, context, cancellationToken).ConfigureAwait(false);
+        foreach (var sysId in delivered)
+        {
+            if (!_deliveredVersions.TryGetValue(sysId, out var wanted))
+                continue;
+            var version = index is not null && index.TryGetValue(sysId, out var listed) && listed >= wanted
+                ? listed
+                : await ConsistentVersionAsync(ContentfulResourceKind.Entry, sysId, context, cancellationToken).ConfigureAwait(false);
+            // An entry gone, archived or unreadable forgets its delivered version.
+            NoteDeliveredVersion(sysId, version);
+        }
+    }
+
+    internal sealed partial class ContentfulSlotEditor
+    {
+        /// <summary>A management link to the entry with the given id.</summary>
+        private static JsonObject Link(string entrySysId) => new()
+        {
+            ["sys"] = new JsonObject
+            {
+                ["type"] = "Link",
+                ["linkType"] = "Entry",
+                ["id"] = entrySysId,
+            },
+        };
+
+        /// <summary>
+        /// Removes the locale's key, matched exactly and ignoring case as Own reads it, so no
+        /// differently cased twin is left behind.
+        /// </summary>
+        private static void RemoveKey(JsonObject byLocale, string locale)
+        {
+            foreach (var key in byLocale.Select(pair => pair.Key)
+                         .Where(key => string.Equals(key, locale, StringComparison.OrdinalIgnoreCase)).ToList())
+            {
+                byLocale.Remove(key);
+            }
+        }
+
+        /// <summary>The refusal for a one-entry slot that already shows a value.</summary>
+        private static ContentOperationRefusedException Occupied(string fieldId, JsonNode shown) =>
+            new(ContentOperationRefusalReason.Conflict,
+                shown is JsonObject { } link && link["sys"]?["id"] is JsonValue id
+                    ? $"Slot '{fieldId}' already holds entry '{id}'; remove it before placing another."
+                    : $"Slot '{fieldId}' already holds a value; remove it before placing another.");
+    }
+}
