@@ -208,7 +208,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // A binding without a store identity yields no coordinate, which makes the entry move pair
         // be skipped.
         return storeId is null ? null
-            : new Content.ContentEditCoordinate(new Content.ContentItemAddress(storeId, itemId), locale);
+            : new Content.ContentEditCoordinate(new Content.ContentItemAddress(storeId, itemId), locale, Content.ContentVersionRef.Current);
     }
 
     /// <summary>

@@ -95,6 +95,59 @@ public sealed partial class ContentfulItemProvider
         }
     }
 
+    /// <summary>
+    /// Creates one entry of the request's template under its parent, with the request's item id
+    /// as its sys id. The given fields (a copy's) come first; the derived name, slug, parent link
+    /// and sort order and the request's initial fields go over them, and the stated cells over
+    /// everything. The acknowledged fields are handed back, the entry is taken into the
+    /// projection, and the receipt carries its first revision.
+    /// </summary>
+    private async Task<ContentCreationOutcome> CreateEntryAsync(
+        ActingSubject actor,
+        ContentTemplateRootCreateRequest request,
+        JsonObject? fields,
+        CancellationToken cancellationToken,
+        JsonObject? stated = null,
+        Action<JsonObject>? acknowledged = null)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        EnsureWritable();
+        var snapshot = RequireEditableCoordinate(request.Parent);
+        var subject = CaptureSubjectForWrite(actor);
+        var parentId = request.Parent.Item.ItemId;
+        EnsureAdmitted(actor, parentId);
+        var parent = snapshot.GetNode(parentId)
+            ?? throw Refuse(ContentOperationRefusalReason.InvalidRequest, $"Parent {parentId:B} is not part of the Contentful projection.");
+        var contentType = snapshot.GetContentTypeForTemplate(request.TemplateId)
+            ?? throw Refuse(ContentOperationRefusalReason.InvalidTemplate,
+                $"Template {request.TemplateId:B} is not a Contentful content type of this store.");
+        if (snapshot.GetNode(request.ItemId) is not null)
+            throw Refuse(ContentOperationRefusalReason.DuplicateName, $"Item {request.ItemId:B} already exists in this store.");
+
+        var derived = BuildCreationFields(snapshot, contentType, request.Name, parent, parentId);
+        var merged = MergeInitialFields(snapshot, contentType, request, derived);
+        var body = fields is null ? new JsonObject() : (JsonObject)fields.DeepClone();
+        foreach (var (key, value) in merged)
+            body[key] = value?.DeepClone();
+        if (stated is not null)
+        {
+            foreach (var (key, value) in stated)
+                body[key] = value?.DeepClone();
+        }
+
+        var entryId = request.ItemId.ToString("N");
+        var created = await _gateway.CreateEntryAsync(
+                entryId, contentType.Sys.Id, body, cancellationToken, new CmaCallContext(subject))
+            .ConfigureAwait(false);
+        acknowledged?.Invoke(created.Fields);
+        AdmitUnloadedEntry(request.ItemId, entryId, created);
+        NoteDeliveredVersion(entryId, created.Version);
+        var coordinate = new ContentEditCoordinate(
+            new ContentItemAddress(request.Parent.Item.StoreId, request.ItemId), request.Parent.Locale, ContentVersionRef.Current);
+        return ContentCreationOutcome.Acknowledged(
+            new ContentCreationReceipt(coordinate, request.Parent, ContentfulRevision.Issue(coordinate, entryId, created)));
+    }
+
     internal sealed partial class ContentfulSlotEditor
     {
         /// <summary>A management link to the entry with the given id.</summary>

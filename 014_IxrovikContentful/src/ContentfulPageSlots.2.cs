@@ -61,13 +61,13 @@ internal sealed partial class ContentfulPageSlots
 
     /// <summary>The exact coordinate that owns a given root's layout: its own entry in the page's language.</summary>
     private ContentEditCoordinate OwnerCoordinate(Owner owner) =>
-        new(new ContentItemAddress(_page.StoreId, owner.Id), _language);
+        new(new ContentItemAddress(_page.StoreId, owner.Id), _language, ContentVersionRef.Current);
 
     /// <summary>
     /// Built afresh on each use from the page's store, item id and language, so equality checks
     /// compare values rather than one shared instance.
     /// </summary>
-    internal ContentEditCoordinate PageCoordinate => new(new ContentItemAddress(_page.StoreId, _pageId), _language);
+    internal ContentEditCoordinate PageCoordinate => new(new ContentItemAddress(_page.StoreId, _pageId), _language, ContentVersionRef.Current);
 
     /// <summary>The entry's Contentful sys id, or the id's plain form when the snapshot does not know the entry.</summary>
     private string SysIdOf(Guid entryId) => _snapshot.GetNode(entryId)?.EntrySysId ?? entryId.ToString("N");

@@ -36,7 +36,7 @@ internal sealed partial class ContentfulPageSlots
                             ContentOperationRefusalReason.ProviderUnsupported,
                             $"Component type {componentTypeId:B} is not a Contentful content type of this store.");
         return (blockType, new ContentEditCoordinate(
-            new ContentItemAddress(_page.StoreId, ContentfulIds.BlocksFolder(blockType.Sys.Id)), _language));
+            new ContentItemAddress(_page.StoreId, ContentfulIds.BlocksFolder(blockType.Sys.Id)), _language, ContentVersionRef.Current));
     }
 
     /// <summary>
@@ -226,7 +226,7 @@ internal sealed partial class ContentfulPageSlots
         var created = await space.CreateCopyOfEntryAsync(
             Actor,
             new ContentTemplateRootCreateRequest(
-                new ContentEditCoordinate(new ContentItemAddress(_page.StoreId, folder.Id), _language),
+                new ContentEditCoordinate(new ContentItemAddress(_page.StoreId, folder.Id), _language, ContentVersionRef.Current),
                 ContentfulIds.Template(blockType.Sys.Id),
                 copyId,
                 copyName),

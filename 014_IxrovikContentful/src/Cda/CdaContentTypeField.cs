@@ -25,4 +25,13 @@ public sealed class CdaContentTypeField
     public CdaFieldItems? Items { get; set; }
 
     public List<CdaValidation>? Validations { get; set; }
+
+    /// <summary>
+    /// True for an enabled, shown field that holds one plain value: a symbol, text, number,
+    /// integer, date or boolean.
+    /// </summary>
+    public static bool IsWritableScalar(CdaContentTypeField field) =>
+        field is { Disabled: false, Omitted: false }
+        && field.Type is CdaFieldTypes.Symbol or CdaFieldTypes.Text or CdaFieldTypes.Integer
+            or CdaFieldTypes.Number or CdaFieldTypes.Date or CdaFieldTypes.Boolean;
 }
