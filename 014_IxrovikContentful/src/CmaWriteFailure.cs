@@ -116,6 +116,13 @@ public sealed record ContentfulRestoreFinish(
 /// </summary>
 public sealed class CmaRootRestoreFinishRefusedException : Exception
 {
+    public CmaRootRestoreFinishRefusedException(string stage, CmaEntry restoredEntry, Exception innerException)
+        : base($"The restored entry was acknowledged, but its {stage} step was refused.", innerException)
+    {
+        Stage = stage;
+        RestoredEntry = restoredEntry;
+    }
+
     /// <summary>
     /// Names the terminal step that could not be reported, paired with the entry returned in place
     /// of a restored result.

@@ -188,8 +188,8 @@ public sealed partial class ContentfulItemProvider
         ArgumentNullException.ThrowIfNull(itemIds);
         // Duplicate ids are removed first, so each item is resolved and returned once.
         var rows = await ResolveShownAsync(itemIds.Distinct().ToList(), cancellationToken).ConfigureAwait(false);
-        return rows.Select(row => new ContentfulCurrentEntryId(row.Id, row.Kind == ContentfulResourceKind.Asset,
-            row.Stable)).ToList();
+        return rows.Select(row => new ContentfulCurrentEntryId(row.ItemId, row.Kind == ContentfulResourceKind.Asset,
+            row.SysId)).ToList();
     }
 
     async Task<CmaEntry> IContentfulCurrentEntries.ReadAsync(
@@ -312,14 +312,12 @@ public sealed partial class ContentfulItemProvider
         {
             var finished = await _coordinator.FinishRestoredRootAsync(
                 pending.EntryId, pending.Restored, pending.Payload, pending.Finish, subject,
-                pending.Validate, pending.Accepted, cancellationToken, reportFinishRace: Race)
+                pending.Validate, pending.Accepted, cancellationToken, raced: Race)
                 .ConfigureAwait(false);
             return new ContentConditionalWriteReceipt(
                 pending.Coordinate,
                 ContentfulRevision.Issue(pending.Coordinate, pending.EntryId, finished),
-                AllowsNonDurableCompletion: false,
-                DiagnosticFingerprint: null,
-                Warning: JoinWarnings(pending.Warning, raced));
+                warning: JoinWarnings(pending.Warning, raced));
         }
         catch (CmaRootRestoreFinishRefusedException refused)
         {
@@ -328,9 +326,7 @@ public sealed partial class ContentfulItemProvider
             throw new ContentfulRestoreFinishRefusedException(new ContentConditionalWriteReceipt(
                 pending.Coordinate,
                 ContentfulRevision.Issue(pending.Coordinate, pending.EntryId, refused.RestoredEntry),
-                AllowsNonDurableCompletion: false,
-                DiagnosticFingerprint: null,
-                Warning: FinishRefusedWarning(refused)),
+                warning: FinishRefusedWarning(refused)),
                 refused.Stage,
                 refused);
         }
@@ -482,7 +478,7 @@ public sealed partial class ContentfulItemProvider
         string? restoredIncarnation = null;
         string? raced = null;
         void IssueCommittingReceipt(CmaEntry restored)
-            => restoredIncarnation = ContentfulRevision.Issue(request.Coordinate, entryId, restored).Value;
+            => restoredIncarnation = ContentfulRevision.Issue(request.Coordinate, entryId, restored);
         // The confirmed version is remembered as soon as the coordinator reports the restored
         // entry, so later conditional writes name it.
         void NoteRestored(CmaEntry restored) => NoteDeliveredVersion(entryId, restored.SysState?.Version);
@@ -491,14 +487,12 @@ public sealed partial class ContentfulItemProvider
         {
             var restored = await _coordinator.RestoreRootAsync(
                 entryId, typeId, payload, subject, IssueCommittingReceipt, NoteRestored,
-                cancellationToken, finish: deferFinish ? null : finish, reportFinishRace: Race)
+                cancellationToken, finish: deferFinish ? null : finish, raced: Race)
                 .ConfigureAwait(false);
             var receipt = new ContentConditionalWriteReceipt(
                 request.Coordinate,
                 ContentfulRevision.Issue(request.Coordinate, entryId, restored),
-                AllowsNonDurableCompletion: false,
-                DiagnosticFingerprint: null,
-                Warning: JoinWarnings(warning, raced));
+                warning: JoinWarnings(warning, raced));
 
             // A pending finish exists only when it was deferred and there is a state to restore.
             // Otherwise it is null, and nothing remains to finish.
@@ -515,9 +509,7 @@ public sealed partial class ContentfulItemProvider
             throw new ContentfulRestoreFinishRefusedException(new ContentConditionalWriteReceipt(
                 request.Coordinate,
                 ContentfulRevision.Issue(request.Coordinate, entryId, refused.RestoredEntry),
-                AllowsNonDurableCompletion: false,
-                DiagnosticFingerprint: null,
-                Warning: FinishRefusedWarning(refused)),
+                warning: FinishRefusedWarning(refused)),
                 refused.Stage,
                 refused);
         }

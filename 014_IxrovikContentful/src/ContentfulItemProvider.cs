@@ -112,8 +112,8 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // page links in that slot.
         var blockIds = ReadCells(fields, slotLocales, pageType.Sys.Id, [slot]).Single().Ids;
         return new ContentfulLinkProbe(
-            AlreadyLinked: blockIds.Contains(blockId),
-            ExpectedRevision: ContentfulRevision.TryIssue(page, pageEntryId, entry));
+            Linked: blockIds.Contains(blockId),
+            Revision: ContentfulRevision.TryIssue(page, pageEntryId, entry));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
@@ -215,7 +215,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             subject = new ActingSubject(
                 ActingSubjectKind.System,
                 subjectId: null,
-                displayName: "contentful mount read");
+                userName: "contentful mount read");
         }
         var call = personOnly
             ? CmaCallContext.PersonOnly(subject)
@@ -261,8 +261,8 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             TypeThumbnails = TypeThumbnails,
         };
         var host = new ContentfulScopedReadHost(
-            _projectionItems.Cache, _projectionItems.Models, metrics: null,
-            resolvableIdsOf: ResolvableIdOf);
+            _projectionItems.Cache, _projectionItems.Models,
+            knownId: ResolvableIdOf);
         // Person-only sessions skip this, so each person's model is filled by its own reads rather
         // than from the space's snapshot.
         if (!personOnly)

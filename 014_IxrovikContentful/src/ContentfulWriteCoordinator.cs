@@ -371,7 +371,7 @@ public sealed class ContentfulWriteCoordinator
         Action<CmaEntry>? validateCurrent = null,
         Func<CmaEntry, CmaCallContext, CancellationToken, Task>? captureBeforeMutationAsync = null) =>
         MutateInLaneAsync(entrySysId, subject, expectedVersion, async (current, context, token) =>
-            { if (captureBeforeMutation is not null) captureBeforeMutation(current); if (captureBeforeMutationAsync is not null) await captureBeforeMutationAsync(current, context, token).ConfigureAwait(false); return await _gateway.DeleteEntryAsync(entrySysId, current.Version, token, context).ConfigureAwait(false); },
+            { if (captureBeforeMutation is not null) captureBeforeMutation(current); if (captureBeforeMutationAsync is not null) await captureBeforeMutationAsync(current, context, token).ConfigureAwait(false); await _gateway.DeleteEntryAsync(entrySysId, current.Version, token, context).ConfigureAwait(false); return current; },
             accepted, ct, validateCurrent, null, fencingRead: true);
 
     /// <summary>
