@@ -117,7 +117,8 @@ public sealed partial class ContentfulItemProvider
             {
                 var name = EntryNameOf(snapshot, appeared[0]);
                 stop = new ContentfulSubtreeStop(ContentfulSubtreeStopKind.ChildAppeared, entry.ItemId, entry.Name,
-                    $"'{name}' was added below '{entry.Name}' while it was being deleted, so '{entry.Name}' was not deleted. Reload and delete again.");
+                    $"'{name}' was added below '{entry.Name}' while it was being deleted, so '{entry.Name}' was not deleted. Reload and delete again.",
+                    null, null);
                 break;
             }
 
@@ -127,7 +128,7 @@ public sealed partial class ContentfulItemProvider
                 // raises a conflict. Only the root gets the live check, which treats meaningful
                 // content in the live entry as a conflict.
                 await _coordinator.DeleteEntryAsync(entry.EntryId, subject, entry.Pair.Version,
-                    checkPublicationState: entry.Depth == 0
+                    validateCurrent: entry.Depth == 0
                         ? live =>
                         {
                             if (ContentfulOwnership.HasMeaningfulContent(live.Fields, DefaultLocale, live.Version))
@@ -135,8 +136,8 @@ public sealed partial class ContentfulItemProvider
                                 throw new ContentRevisionConflictException();
                             }
                         }
-                        : null,
-                    cancellationToken: cancellationToken).ConfigureAwait(false);
+                        : (Action<CmaEntry>?)null,
+                    ct: cancellationToken).ConfigureAwait(false);
                 deletedIds.Add(entry.EntryId);
                 var (backup, limitation) = backups.TryGetValue(entry.EntryId, out var captured) ? captured : default;
                 deleted.Add(new ContentfulDeletedEntry(entry.ItemId, entry.EntryId, entry.Name, entry.Depth,

@@ -37,7 +37,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // The ids are issued for this store before admission.
         IssuedIds?.IssueMany(StoreIdForIds, ids.Select(id => (ContentfulIssuedIdKind.Entry, id)));
         await AdmitAsync(context.Subject, ids.Select(id => new ContentfulPrefetchTarget(
-            ContentfulIds.Entry(id), id, RepeatedFieldOccurrence: false, AssetFileField: false)).ToList(),
+            ContentfulIds.Entry(id), id)).ToList(),
             cancellationToken).ConfigureAwait(false);
         // The projection is read once after admission. Every id is judged against the same
         // snapshot.
@@ -553,7 +553,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             cells.Add(new ContentfulSlotCell(
                 slot, ContentfulIds.TemplateField(contentTypeId, slot.Id),
                 resolved.SysIds.Select(ContentfulIds.Entry).ToList(),
-                resolved.Origin != ContentfulProjectionOrigin.LocalizedValue)
+                resolved.Origin != Ixrovik.Content.Contracts.FieldValueOrigin.None)
             {
                 CellLocale = resolved.CellLocale,
                 State = resolved.State,

@@ -282,7 +282,7 @@ public sealed partial class ContentfulItemProvider :
             {
                 version = await CreateOrReconcileAssetAsync(
                         sagaState, content.Name, filename, snapshot.DefaultLocale,
-                        writeContext, createLocaleFails: false, ct);
+                        writeContext, reconcileBeforeFirstAttempt: false, ct);
             }
             sagaState.AssetVersion = version;
             sagaState.Phase = MediaUploadSagaPhase.AssetCreated;
@@ -294,7 +294,7 @@ public sealed partial class ContentfulItemProvider :
             // A processing request targets this version exactly.
             var processing = await RequestAssetProcessingAsync(
                     sagaState, snapshot.DefaultLocale, writeContext, version,
-                    createLocaleFails: false, ct);
+                    reconcileBeforeFirstAttempt: false, ct);
             // Processing may advance the asset version, so the saga and the returned settled
             // version follow the processing result instead of the mutation's result.
             version = processing.Version;

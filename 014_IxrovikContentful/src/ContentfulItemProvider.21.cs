@@ -162,7 +162,7 @@ public sealed partial class ContentfulItemProvider : IContentfulCreationStatemen
 
             // Only content types with a link or link-list field are queried here, as only those
             // can carry the parent link the filter below matches on.
-            foreach (var siblingType in snapshot.ContentTypes.Where(candidateType => candidateType.Fields.Any(field => string.Equals(field.Type, TypeMapping.LinkTypeText, StringComparison.Ordinal) || string.Equals(field.Type, TypeMapping.LinkListTypeText, StringComparison.Ordinal))))
+            foreach (var siblingType in snapshot.ContentTypes.Where(candidateType => candidateType.Fields.Any(field => string.Equals(field.Type, CdaFieldTypes.Link, StringComparison.Ordinal) || string.Equals(field.Type, CdaFieldTypes.Array, StringComparison.Ordinal))))
             {
                 queries.Add(ContentfulQuery.Entries(siblingType.Sys.Id) with
                 {

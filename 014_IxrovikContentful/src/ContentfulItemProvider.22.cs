@@ -3,6 +3,7 @@ using Ixrovik.Contentful.Cda;
 using Ixrovik.Contentful.Cma;
 using Ixrovik.Contentful.Reader;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging;
 
 namespace Ixrovik.Contentful;
 
@@ -146,6 +147,86 @@ public sealed partial class ContentfulItemProvider
             new ContentItemAddress(request.Parent.Item.StoreId, request.ItemId), request.Parent.Locale, ContentVersionRef.Current);
         return ContentCreationOutcome.Acknowledged(
             new ContentCreationReceipt(coordinate, request.Parent, ContentfulRevision.Issue(coordinate, entryId, created)));
+    }
+
+    /// <summary>
+    /// Reads the space's editor interfaces (field help texts and groups) and gives each content
+    /// type its own; when none can be read the types carry none and the reason is kept for the
+    /// health details.
+    /// </summary>
+    private async Task AttachEditorInterfacesAsync(IReadOnlyList<CdaContentType> contentTypes, CancellationToken cancellationToken)
+    {
+        CmaEditorInterfaceRead read;
+        if (_gateway is null)
+        {
+            read = CmaEditorInterfaceRead.NotRead("the mount has no management credential");
+        }
+        else
+        {
+            try
+            {
+                var items = await _gateway.GetEditorInterfacesAsync(cancellationToken,
+                        new CmaCallContext(new ActingSubject(ActingSubjectKind.System, null, "contentful model load")))
+                    .ConfigureAwait(false);
+                read = items is null
+                    ? CmaEditorInterfaceRead.NotRead("the management gateway reads no editor interfaces")
+                    : CmaEditorInterfaceRead.Read(items);
+            }
+            catch (Exception exception) when (exception is CmaForbiddenException or CmaUnauthorizedException
+                                                  or ContentOperationRefusedException or HttpRequestException)
+            {
+                read = CmaEditorInterfaceRead.NotRead(exception.Message);
+            }
+        }
+
+        read.AttachTo(contentTypes);
+        _editorInterfaceState = read.Reason;
+    }
+
+    /// <summary>Whether the loaded content model carries field help texts and groups.</summary>
+    private string EditorInterfaceDetail(ContentfulSpaceSnapshot? snapshot)
+    {
+        if (snapshot is null)
+            return "No content model is loaded.";
+        if (_editorInterfaceState is { } reason)
+            return "Not read (" + reason + "); fields show without help texts and groups.";
+        var described = snapshot.ContentTypes.Count(type => type.EditorInterface is not null);
+        return $"Read for {described} of {snapshot.ContentTypes.Count} content types.";
+    }
+
+    /// <summary>
+    /// Starts, once, the watch that reads the space's locales every <see cref="LocaleCheckInterval"/>
+    /// and reloads the model when they differ from the loaded ones; disposal stops it.
+    /// </summary>
+    private void StartLocaleWatch()
+    {
+        if (Interlocked.Exchange(ref _localeWatchStarted, 1) != 0)
+            return;
+        var stop = _localeWatchStop.Token;
+        _ = Task.Run(async () =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                try
+                {
+                    await Task.Delay(LocaleCheckInterval, stop).ConfigureAwait(false);
+                    var read = await _cdaGateway.GetLocalesAsync(stop).ConfigureAwait(false);
+                    var loaded = _snapshot?.Locales;
+                    if (loaded is not null
+                        && !read.Select(locale => locale.Code).ToHashSet(StringComparer.Ordinal).SetEquals(loaded))
+                        ScheduleModelReloadOfLocales();
+                }
+                catch (OperationCanceledException) when (stop.IsCancellationRequested)
+                {
+                    return;
+                }
+                catch (Exception exception) when (exception is HttpRequestException or InvalidOperationException)
+                {
+                    _logger.LogInformation("Contentful locales could not be checked ({Reason}); the next check tries again.",
+                        exception.Message);
+                }
+            }
+        }, CancellationToken.None);
     }
 
     internal sealed partial class ContentfulSlotEditor

@@ -230,8 +230,8 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         try { described = snapshot.DescribeNode(page.Item.ItemId); }
         catch (KeyNotFoundException) { return; }
         PublishChanges(fields.Select(group => new ExternalContentChange(
-            ExternalContentChangeKind.Upserted, page.Item.ItemId, Described: described,
-            LocaleScope: group.Key, Origin: ContentChangeOrigin.Local, FieldChanges: group.Value)).ToList());
+            ExternalContentChangeKind.Upserted, page.Item.ItemId, described, described,
+            languageName: group.Key, origin: ContentChangeOrigin.Local, fieldChanges: group.Value)).ToList());
     }
 
     /// <summary>Publish this editor's own block creations and deletions as content changes, described from the current snapshot
@@ -247,15 +247,15 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
             // empty template id.
             try { descriptor = snapshot?.DescribeNode(blockId) ?? throw new KeyNotFoundException(); }
             catch (KeyNotFoundException) { descriptor = new(null, null, Guid.Empty, Guid.Empty); }
-            changes.Add(new ExternalContentChange(ExternalContentChangeKind.Created, blockId,
-                Described: new(descriptor.Name, descriptor.Path, descriptor.TemplateId, Guid.Empty, false),
-                LocaleScope: snapshot?.DefaultLocale, Origin: ContentChangeOrigin.Local));
+            changes.Add(new ExternalContentChange(ExternalContentChangeKind.Created, blockId, null,
+                new(descriptor.Name, descriptor.Path, descriptor.TemplateId, Guid.Empty, false),
+                languageName: snapshot?.DefaultLocale, origin: ContentChangeOrigin.Local));
         }
         // Deleted blocks are described from their backup header, because the snapshot no longer
         // holds them.
         foreach (var blockBackup in deleted) changes.Add(new ExternalContentChange(ExternalContentChangeKind.Deleted, blockBackup.Item.ItemId,
-            new(blockBackup.Header.Name, null, blockBackup.Header.TemplateId, Guid.Empty, false),
-            LocaleScope: snapshot?.DefaultLocale, Origin: ContentChangeOrigin.Local));
+            new(blockBackup.Header.Name, null, blockBackup.Header.TemplateId, Guid.Empty, false), null,
+            languageName: snapshot?.DefaultLocale, origin: ContentChangeOrigin.Local));
         PublishChanges(changes);
     }
 

@@ -724,7 +724,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                         expectedRevision,
                         pair),
                     null);
-            return new ContentConditionalWriteReceipt(coordinate);
+            return new ContentConditionalWriteReceipt(coordinate, null, deleted: true);
         }
         catch (CmaEntryDeletePartialFailureException failure)
         {

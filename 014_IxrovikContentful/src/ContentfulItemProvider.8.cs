@@ -253,8 +253,8 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // asked — while either wrapper was absent that fact was lost outright.
         _gateway = ContentfulLocalWriteRecorder.Wrap(
             cmaGateway ?? new ContentfulManagementClient(
-                options, tokenSelector: _tokenSelector, linkedTokenHealth: linkedTokenHealth,
-                cmaAnswers: cmaAnswers),
+                options, tokenSelector: _tokenSelector, tokenHealth: linkedTokenHealth,
+                answers: cmaAnswers),
             LocalWrites,
             PersonItems,
             writeJournal is null ? null
@@ -633,7 +633,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                     // constructed holding one starts under that snapshot and
                     // replaces it with the origin of its own full adoption.
                     ContentfulSnapshotScope.Service,
-                    CheckedAt: DateTimeOffset.UtcNow));
+                    AsOfUtc: DateTimeOffset.UtcNow));
             // The snapshot is installed only after locales, types and editor interfaces all
             // loaded, so a partial load never replaces a working model.
             MutateProjection(() => _snapshot = snapshot);

@@ -50,7 +50,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
     private volatile ContentfulSpaceSnapshot? _snapshot;
     private volatile string? _lastRefreshError;
     private IContentWriteFeedback? _writeFeedback;
-    private (DateTime, string)? _lastWriteFailure;
+    private (DateTime AtUtc, string Reason)? _lastWriteFailure;
     private readonly IActingSubjectAccessor _actingSubjectAccessor;
     private readonly ILinkedCmsTokenSource _linkedTokenSource;
     private readonly ICmaTokenSelector _tokenSelector;
