@@ -139,7 +139,7 @@ internal sealed class MagnoliaLinkMount(MagnoliaMount mount)
         MagnoliaMountProvider? owner = null;
         // Only an owner with a live serving mount yields a link mount; a matched owner without one
         // gives no answer.
-        return collection.TryGetOwner(mountKey, ref owner) && owner?.ServingMount is { } live
+        return collection.TryGetOwner(mountKey, out owner) && owner?.ServingMount is { } live
             ? new MagnoliaLinkMount(live)
             : null;
     }
