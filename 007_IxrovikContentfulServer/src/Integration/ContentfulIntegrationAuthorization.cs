@@ -75,7 +75,7 @@ internal sealed class ContentfulIntegrationAuthorization : IContentfulIntegratio
         // Copies the popup marker into the properties so every completion or failure route can
         // answer the popup window.
         CmsLinkCallback.CarryPopup(context.Request, properties);
-        return Results.Challenge(properties, [ContentfulSignInDefaults.AuthenticationScheme]);
+        return Results.Challenge(properties, [ContentfulSignInScheme.SchemeName]);
     }
 
     internal static AuthenticationProperties Properties(ContentfulOAuthState state, string secret)
@@ -317,7 +317,7 @@ internal sealed class ContentfulIntegrationAuthorization : IContentfulIntegratio
     private static HttpClient SchemeBackchannel(IServiceProvider services)
     {
         var options = services.GetRequiredService<IOptionsMonitor<OAuthOptions>>()
-            .Get(ContentfulSignInDefaults.AuthenticationScheme);
+            .Get(ContentfulSignInScheme.SchemeName);
         return options.Backchannel
             ?? throw new InvalidOperationException("The Contentful sign-in scheme is not composed on this host.");
     }
