@@ -24,6 +24,7 @@ using Ixrovik.Content.Security;
 using Ixrovik.Operations;
 using Ixrovik.Security;
 using ItemDescriptor = Ixrovik.Operations.ItemDescriptor;
+using ImportItemResult = Ixrovik.Models.ImportItemResult;
 using System.Diagnostics;
 using HtmlAgilityPack;
 using ContentStub = Ixrovik.Content.Contracts.ContentStub;
@@ -275,7 +276,7 @@ namespace Ixrovik
                         try
                         {
                             // Check if template exists (from serialized data)
-                            if (!ContractExportReads.TypeIsDefined(targetItem.StoreId, itemToRestore.TemplateId))
+                            if (!ContractExportReads.TypeIsDefined(targetItem.StoreId, itemToRestore.TemplateId, targetItem.LanguageName))
                             {
                                 result.ErrorMessage = $"Template not found: {itemToRestore.TemplateId}";
                                 importResults.Add(result);
@@ -514,8 +515,8 @@ namespace Ixrovik
                     foreach (var scope in new[]
                              {
                                  PublicationScheduleScopes.Item,
-                                 PublicationScheduleScopes.Descendants,
-                                 PublicationScheduleScopes.SubItemsOnly
+                                 PublicationScheduleScopes.Locale,
+                                 PublicationScheduleScopes.Version
                              })
                     {
                         // Scopes is a bit set. Each scope is listed when its bit is set, so

@@ -314,8 +314,8 @@ public partial class EditorController : BaseController
 
         // Host-level access and content rights are checked before the extension is consulted. For
         // a write, the person also needs item modify rights and write access to the locale.
-        if (!HasReadAccess(under) || !CanContent(under, ContentAccessRight.ItemRead)
-            || (write && (!CanContent(under, ContentAccessRight.ItemModify)
+        if (!HasReadAccess(under) || !CanContent(under, ContentAccessRight.Read)
+            || (write && (!CanContent(under, ContentAccessRight.Write)
                 || !ContractBrowseTree.MayWriteLocale(reference))))
         {
             return new EditorController.VersionHistoryRequestTarget { Error = ErrorResult(HttpStatusCode.Forbidden, "Access denied") };
@@ -533,6 +533,34 @@ public partial class EditorController : BaseController
             // Identity values sent by the client are stripped from the parsed operation before it
             // is used.
             return EditOperationIdentity.StripClientIdentity(ParseOperation(json));
+        }
+
+        private static EditOperation ParseOperation(JObject jObject)
+        {
+            // The discriminator is matched exactly and case-sensitively. A missing "type" is
+            // refused with ArgumentException.
+            string type = jObject.Value<string>("type");
+            if (string.IsNullOrEmpty(type))
+            {
+                throw new ArgumentException("Invalid operation type");
+            }
+
+            if (type == "delete-items")
+            {
+                // Need to bind case-insensitive for backwards compatibility
+                var canUndo = jObject.Value<bool?>("canUndo") ?? jObject.Value<bool?>("CanUndo");
+                // The camel-case resolver is applied only to delete-items.
+                var settings = new JsonSerializerSettings { ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver() };
+                var deleteItemsOperation = jObject.ToObject<DeleteItemsOperation>(JsonSerializer.Create(settings));
+                // An explicit false in either casing is kept, and only an absent value defaults
+                // to true.
+                deleteItemsOperation.CanUndo = canUndo ?? true;
+                return deleteItemsOperation;
+            }
+
+            // Every other type binds as the operation store reads it back, which knows each
+            // operation type and refuses an unknown one.
+            return EditOperationSqlStore.DeserializeEditOperation(jObject.ToString(Formatting.None), type);
         }
     }
 

@@ -70,6 +70,27 @@ namespace Ixrovik
 			return result;
 		}
 
+		/// <summary>
+		/// Replaces the media item's contents with the request's first posted file, fenced against
+		/// the revision the request names in <c>expectedRevision</c>, as shown at its own reference.
+		/// </summary>
+		private Task<Ixrovik.Content.MediaItemReceipt> ReplaceMediaAsync(Ixrovik.Content.Contracts.ContentStub existingItem)
+			=> ReplaceMediaAsync(existingItem, existingItem.Reference);
+
+		/// <summary>As <see cref="ReplaceMediaAsync(Ixrovik.Content.Contracts.ContentStub)"/>, as shown at <paramref name="shownAt"/>.</summary>
+		private Task<Ixrovik.Content.MediaItemReceipt> ReplaceMediaAsync(
+				Ixrovik.Content.Contracts.ContentStub existingItem,
+				Ixrovik.Content.Contracts.ContentRef shownAt)
+			=> ReplaceMediaAsync(existingItem, shownAt, Request.Files[0], Request["expectedRevision"]);
+
+		/// <summary>Replaces the media item's contents with <paramref name="file"/>, fenced against <paramref name="expectedRevision"/>.</summary>
+		private static Task<Ixrovik.Content.MediaItemReceipt> ReplaceMediaAsync(
+				Ixrovik.Content.Contracts.ContentStub existingItem,
+				Ixrovik.Content.Contracts.ContentRef shownAt,
+				HttpPostedFileBase file,
+				string expectedRevision)
+			=> replaceMediaContentsAsync(shownAt, existingItem, file, expectedRevision);
+
 		#region Ixrovik Legacy Mappers
 
 		/// <summary>

@@ -128,7 +128,7 @@ public partial class EditorController
         // Ids are matched case-insensitively, so a child whose id differs from the filter's answer
         // only by letter case is still kept.
         var authorizedChildIds = new HashSet<string>(authorizedChildren.Select(x => x.Id), StringComparer.OrdinalIgnoreCase);
-        var visibleRows = rows.Where(row => authorizedChildIds.Contains(row.Id)).ToList();
+        var visibleRows = rows.Where(row => authorizedChildIds.Contains(row.ItemId.ToString())).ToList();
 
         // Empty entries from repeated or trailing commas are dropped; include names are matched
         // case-sensitively, so only "idPath" enables the id path.
@@ -151,7 +151,7 @@ public partial class EditorController
         // Version 0 is accepted; only a negative version is rejected. Kind must be exactly
         // "shared" or "final", with case preserved.
         if (request?.PageItem == null
-            || !request.PageItem.TryGetId(ref pageItemId)
+            || !request.PageItem.TryGetId(out pageItemId)
             || string.IsNullOrWhiteSpace(request.PageItem.Database)
             || string.IsNullOrWhiteSpace(request.PageItem.Language)
             || request.PageItem.Version < 0

@@ -127,7 +127,7 @@ namespace Ixrovik
             Guid pageId = Guid.Empty;
             // Unlike lookup choices, referrer counts need id, store and language all named
             // explicitly, with no fallback.
-            if (page == null || !page.TryGetId(ref pageId) || pageId == Guid.Empty
+            if (page == null || !page.TryGetId(out pageId) || pageId == Guid.Empty
                 || String.IsNullOrWhiteSpace(page.Database) || String.IsNullOrWhiteSpace(page.Language))
             {
                 return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "page names the open page (id, store, language).");
@@ -144,7 +144,7 @@ namespace Ixrovik
             // Prefetching every id in one batch before the loop lets the per-id referrer queries
             // below run against already loaded content.
             await PersonReadPrefetch.PrefetchAsync(
-                ids.Select(id => new ContentPrefetchName(page.Database, id, page.Language)),
+                ids.Select(id => new ContentPrefetchName(id, page.Database, null, page.Language)),
                 ContractBrowseRows.Stores,
                 default).ConfigureAwait(false);
 

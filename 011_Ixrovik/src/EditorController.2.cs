@@ -187,7 +187,7 @@ namespace Ixrovik
                     // Redo is disabled up front because a job-run operation is executed with
                     // addToUndoRedo false and is not on the redo stack.
                     operation.CanRedo = false;
-                    var executeError = await _editService.Execute(operation, editSession, addToUndoRedo: false, addToRecent: true, runAsJob: true);
+                    var executeError = await _editService.Execute(operation, editSession, isRedo: false, persist: true, runInBackground: true);
                     if (executeError != null)
                     {
                         return ErrorResult(System.Net.HttpStatusCode.BadRequest, executeError);
@@ -216,7 +216,7 @@ namespace Ixrovik
             string error;
             try
             {
-                error = await _editService.Execute(operation, editSession, addToUndoRedo: false, addToRecent: true, runAsJob: false);
+                error = await _editService.Execute(operation, editSession, isRedo: false, persist: true, runInBackground: false);
                 TraceAddComponentHttpProfile(
                     addComponentOperation,
                     "http-edit-service",

@@ -55,7 +55,7 @@ public partial class EditorController : BaseController
 		if (provider == null)
 			return ErrorResult(HttpStatusCode.NotFound, "Item not found");
 
-		var language = Content.LanguageNameFormat.Normalize(request.Language);
+		var language = Ixrovik.Content.LanguageNameFormat.Normalize(request.Language);
 		// Zero or a negative version is passed on as 0.
 		var version = request.Version > 0 ? request.Version : 0;
 
@@ -129,7 +129,7 @@ public partial class EditorController : BaseController
 			    provider, target, !string.IsNullOrWhiteSpace(request.TargetFolderId), language, out var placeError) == null)
 			return ErrorResult(HttpStatusCode.BadRequest, placeError);
 
-		var servingPerson = Content.PersonReadRoute.ServingPerson();
+		var servingPerson = Ixrovik.Content.PersonReadRoute.ServingPerson();
 
 		var normalizedAspectRatio = NormalizeAspectRatio(request.AspectRatio);
 
@@ -227,7 +227,7 @@ public partial class EditorController : BaseController
 		// immediately, so any operations already undone stay undone and are not reported.
 		foreach (var operationId in request.EditOperationIds)
 		{
-			var operation = await Content.PersonReadPrefetch.StoredAsync(_editOperationSqlStore.GetEditOperation(operationId));
+			var operation = await Ixrovik.Content.PersonReadPrefetch.StoredAsync(_editOperationSqlStore.GetEditOperation(operationId));
 			if (operation == null)
 			{
 				return ErrorResult(HttpStatusCode.NotFound, "Operation not found: " + operationId);
@@ -286,7 +286,7 @@ public partial class EditorController : BaseController
 			{
 				// The background result is returned right away as if completed. No confirmation
 				// consent is attached on this path.
-				var (bgUndo, bgUndoError) = _editService.UndoInBackground(session, operationId, useTransaction: true);
+				var (bgUndo, bgUndoError) = _editService.UndoInBackground(session, operationId);
 				if (bgUndoError != null)
 				{
 					return ErrorResult(HttpStatusCode.BadRequest, bgUndoError);
@@ -307,7 +307,7 @@ public partial class EditorController : BaseController
 				// in the loop or into another request.
 				using (CompositionUndoConfirmation.Consent(ConsentOf(request)))
 				{
-					(undone, undoneError) = await _editService.Undo(session, operationId, useTransaction: true);
+					(undone, undoneError) = await _editService.Undo(session, operationId);
 				}
 
 				if (undoneError != null)
@@ -349,7 +349,7 @@ public partial class EditorController : BaseController
 
 		foreach (var operationId in request.EditOperationIds)
 		{
-			var operation = await Content.PersonReadPrefetch.StoredAsync(_editOperationSqlStore.GetEditOperation(operationId));
+			var operation = await Ixrovik.Content.PersonReadPrefetch.StoredAsync(_editOperationSqlStore.GetEditOperation(operationId));
 			if (operation == null)
 			{
 				return ErrorResult(HttpStatusCode.NotFound, "Operation not found: " + operationId);
@@ -375,7 +375,7 @@ public partial class EditorController : BaseController
 
 			if (operation.IsLongRunning && !EditService.RequiresDurableCompletion(operation))
 			{
-				var (redoneOp, redoError) = _editService.RedoInBackground(session, operationId, useTransaction: true);
+				var (redoneOp, redoError) = _editService.RedoInBackground(session, operationId);
 				if (redoError != null)
 				{
 					return ErrorResult(HttpStatusCode.BadRequest, redoError);
@@ -397,7 +397,7 @@ public partial class EditorController : BaseController
 				string redoError;
 				using (CompositionUndoConfirmation.Consent(ConsentOf(request)))
 				{
-					(redoneOp, redoError) = await _editService.Redo(session, operationId, useTransaction: true);
+					(redoneOp, redoError) = await _editService.Redo(session, operationId);
 				}
 
 				if (redoError != null)

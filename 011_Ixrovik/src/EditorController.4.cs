@@ -540,7 +540,7 @@ namespace Ixrovik
             {
                 return ErrorResult(HttpStatusCode.BadRequest, "Target item does not exist");
             }
-            var targetDescriptor = ItemDescriptor.From(target);
+            var targetDescriptor = ItemDescriptors.From(target);
 
             // Every requested item must resolve. A single missing item rejects the whole request
             // before any reordering starts.
@@ -550,7 +550,7 @@ namespace Ixrovik
                 return ErrorResult(HttpStatusCode.BadRequest, "Items not found");
             }
 
-            var itemDescriptors = items.Select(ItemDescriptor.From).ToList();
+            var itemDescriptors = items.Select(ItemDescriptors.From).ToList();
             var warnings = _editService.ReorderItems(targetDescriptor, moveItemsRequest.Index, itemDescriptors);
 
             if (warnings.Count > 0)

@@ -354,9 +354,9 @@ namespace Ixrovik
 			{
 				case ContentAccessRight.Create: return ContractAccess.MayCreate(storeId, itemId, locale).GetValueOrDefault();
 				case ContentAccessRight.Write: return ContractAccess.MayEdit(storeId, itemId, locale, version).GetValueOrDefault();
-				// Unprotected means readable with no subject given.
-				case ContentAccessRight.Unprotected: return ContractAccess.MayRead(storeId, itemId, locale, (ContentSubject)null).GetValueOrDefault();
-				case ContentAccessRight.Language: return ContractAccess.MayReadLocale(storeId, locale).GetValueOrDefault();
+				// Read means readable with no subject given.
+				case ContentAccessRight.Read: return ContractAccess.MayRead(storeId, itemId, locale, (ContentSubject)null).GetValueOrDefault();
+				case ContentAccessRight.LanguageRead: return ContractAccess.MayReadLocale(storeId, locale).GetValueOrDefault();
 				default: return false;
 			}
 		}

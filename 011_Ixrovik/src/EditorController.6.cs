@@ -113,7 +113,7 @@ namespace Ixrovik
 
         private static ItemDescriptor DescribeEditorItem(ContentItemDescriptor item)
         {
-            return ItemDescriptor.From(item);
+            return ItemDescriptors.From(item);
         }
 
         private Task<EditorContentReadOperation> OpenContentReadOperationAsync()

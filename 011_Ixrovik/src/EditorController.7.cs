@@ -623,7 +623,7 @@ namespace Ixrovik
             if (sessionId.HasValue)
             {
                 var session = _sessions.GetSessionIfExists(sessionId.Value);
-                var key = Personalization.ActivePersonalizationRules.BuildKey(ItemDescriptor.From(descriptor), request.ComponentId);
+                var key = Personalization.ActivePersonalizationRules.BuildKey(ItemDescriptors.From(descriptor), request.ComponentId);
                 if (IsValidSession(session) && !string.IsNullOrWhiteSpace(key) && session.ActivePersonalizationRules.TryGetValue(key, out var activeRuleId))
                 {
                     parsed.ActiveRuleId = activeRuleId;

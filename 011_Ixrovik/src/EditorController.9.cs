@@ -346,11 +346,11 @@ namespace Ixrovik
             }
             // Only operations whose id comes back from this lookup receive an itemHistoryIndex.
             // Rows for keys never recorded in itemOffsets are skipped.
-            foreach (var row in _editOperationSqlStore.GetEditHistoryIndexes(referencedItems, 5000))
+            foreach (var (operationId, database, itemId, language, index) in _editOperationSqlStore.GetEditHistoryIndexes(referencedItems, 5000))
             {
-                if (itemOffsets.TryGetValue((row.Database, row.ItemId, row.Language), out var offset))
+                if (itemOffsets.TryGetValue((database, itemId, language), out var offset))
                 {
-                    itemHistoryIndexes[row.OperationId] = offset + row.Index;
+                    itemHistoryIndexes[operationId] = offset + index;
                 }
             }
 
@@ -552,9 +552,13 @@ namespace Ixrovik
             {
                 return null;
             }
-            // A non-null refusal from the guard means the resolved version is not acceptable for a
+            // A refusal from the guard means the resolved version is not acceptable for a
             // personal coordinate.
-            if (guard?.RefuseMovingVersion(store, row.Version, "personal content coordinate") != null)
+            try
+            {
+                guard?.RequireExactVersion(store, row.Version, "personal content coordinate", "version");
+            }
+            catch (ArgumentException)
             {
                 return null;
             }

@@ -142,7 +142,7 @@ namespace Ixrovik
 							createItemRequest.BranchId,
 							null,
 							null,
-							providerKey: resolvedProviderKey);
+							typeKey: resolvedProviderKey);
 						return JsonResult(DescribeEditorItem(targetDescriptor));
 					}
 				}
@@ -198,9 +198,9 @@ namespace Ixrovik
 				parentItem.StoreId, branch.Type, ContentWellKnownType.Folder);
 			var createdRef = isFolder
 				? EditorContractMutations.CreateFromBranch(contract, parentRef, branchId, name,
-					origin: "item created from the branch")
+					null, "item created from the branch")
 				: EditorContractMutations.Create(contract, parentRef, branchId, name,
-					origin: "item created from the branch");
+					null, "item created from the branch");
 			// The returned version is the persisted version of the created ref, not the in-memory
 			// one, so the caller's ReadStoreContent finds a stored item.
 			return new ItemDescriptor(createdRef.ItemId, createdRef.Locale,
@@ -221,7 +221,7 @@ namespace Ixrovik
 					"The parent has no version the store " + parentItem.StoreId
 					+ " can create under; nothing was written.");
 			var createdRef = EditorContractMutations.CreateByKey(
-				contract, parentRef, typeKey, name, origin: "item");
+				contract, parentRef, typeKey, name, null, "item");
 			return new ItemDescriptor(createdRef.ItemId, createdRef.Locale,
 				contract.Editable.PersistedVersionOf(createdRef.Version))
 			{ Database = createdRef.StoreId };

@@ -566,7 +566,7 @@ namespace Ixrovik
         {
             var validation = await ContractValidation.RunAsync(
                 _contentStores, item.StoreId, item.Id, item.LanguageName,
-                item.Version, Ixrovik.Content.Contracts.ContentValidationMoment.AdHoc);
+                item.Version, Ixrovik.Content.Contracts.ContentValidationMoment.Explicit);
             // When the store refuses to validate, a single suspended entry is returned and carries
             // the refusal reason, instead of an empty list that would read as "no issues".
             if (validation != null && validation.IsRefused)
