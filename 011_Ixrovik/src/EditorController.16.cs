@@ -180,8 +180,8 @@ namespace Ixrovik
 			if (!rowStub.IsMediaItem)
 				return dto;
 
-			// A publication state of None is sent as null rather than "none".
-			dto.Publication = rowStub.Publication != Ixrovik.Content.ContentPublishState.None ? rowStub.Publication.ToString().ToLowerInvariant() : null;
+			// An unknown publication state is sent as null rather than "unknown".
+			dto.Publication = rowStub.Publication != Ixrovik.Content.ContentPublishState.Unknown ? rowStub.Publication.ToString().ToLowerInvariant() : null;
 
 			var facts = Operations.ContractMediaReads.FactsOf(reference);
 			var extraction = facts?.Extension;
@@ -197,7 +197,7 @@ namespace Ixrovik
 			dto.Updated = Helper.StatisticInstant(statistics?.Updated);
 			dto.UpdatedBy = statistics?.UpdatedBy;
 
-			var isImage = Helper.IsImageMedia(Operations.ContractTypes.IsWellKnown(storeProductId, rowStub.Type, Ixrovik.Content.Contracts.ContentWellKnownType.Media), mediaType, extraction, rowStub.Name);
+			var isImage = Helper.IsImageMedia(Operations.ContractTypes.IsWellKnown(storeProductId, rowStub.Type, Ixrovik.Content.Contracts.ContentWellKnownType.Image), mediaType, extraction, rowStub.Name);
 
 			// Preview and download links are built only for image media.
 			if (!isImage)

@@ -280,7 +280,7 @@ namespace Ixrovik
 
             var allModels = aiModelStore.GetAll();
             var models = allModels
-                .Where(model => model.Kind == AiModelKind.ImageGeneration)
+                .Where(model => model.Kind == AiModelKind.Image)
                 .ToList();
 
             // A configured default model that is not an image-generation model is still listed, so
@@ -392,7 +392,7 @@ namespace Ixrovik
             // deduplicated.
             void add(AgentToolConfig tool)
             {
-                if (tool == null || !imageToolTemplateIds.Contains(tool.ToolTemplateId))
+                if (tool == null || !imageToolTemplateIds.Contains(tool.TemplateId))
                     return;
                 if (tool.Id != null && !tool.Id.IsEmpty && !seen.Add(tool.Id))
                     return;
@@ -434,7 +434,7 @@ namespace Ixrovik
 
             // Prefetches the names recorded in the collected configurations and the profile folder
             // before the selection below reads them.
-            await PersonReadPrefetch.PrefetchStoredAsync(PersonReadPrefetch.NamesOfRecord(toolConfigs, profile?.DefaultMediaFolder));
+            await PersonReadPrefetch.PrefetchStoredAsync(PersonReadPrefetch.NamesOfRecords(new object[] { toolConfigs, profile?.DefaultMediaFolder }));
             return await SelectDefaultImageFolderAsync(toolConfigs, profile?.DefaultMediaFolder, storeId, language, userName);
         }
 

@@ -169,7 +169,7 @@ namespace Ixrovik
                 IContentExtensions extensions = provider.GetService(typeof(IContentExtensions)) as IContentExtensions;
                 ContractEditableOverlay overlay = new(
                     stores,
-                    new ContractEditDispatcher(stores, bindings, changes, dataTemplates: null, extensions: extensions));
+                    new ContractEditDispatcher(stores, bindings, changes, extensions: extensions));
 
                 EditingRouteDecision decision = await overlay.ApplyAsync(model, reference);
                 // Logging is deduplicated by decision value. Only the first reference that reaches
@@ -268,14 +268,14 @@ namespace Ixrovik
             // selected item. An item that can be read that way was already refused above, so it
             // gets no second chance here.
             if (string.IsNullOrWhiteSpace(storeId)
-                || ContractServiceReads.ReadSelected(itemDescriptor, languages: null) != null)
+                || ContractServiceReads.ReadSelected(itemDescriptor) != null)
             {
                 return new HttpStatusCodeResult(HttpStatusCode.NotFound);
             }
 
             // A native parent can still be a valid insertion target whose
             // current language version is empty; permissions remain fail-closed.
-            List<InsertOptionDto> options = _insertOptionsService.GetOptions(storeId, parentId);
+            List<Ixrovik.InsertOptions.InsertOptionDto> options = _insertOptionsService.GetOptions(storeId, parentId);
             // An empty option list is reported as 404 so that an unknown parent does not look like
             // a real parent with nothing to offer.
             if (options.Count == 0)

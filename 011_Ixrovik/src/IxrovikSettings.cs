@@ -27,6 +27,7 @@ namespace Ixrovik
         private readonly IMcpServerStore _mcpServers;
         private readonly IHomeQuickActionStore _homeQuickActions;
         private readonly IEnumerable<IHelpTopicSource> _helpTopicSources;
+        private readonly IContentSchemaStore _contentSchemas;
 
         public IxrovikSettings(
             IRootSettingsStore rootSettings,
@@ -38,7 +39,8 @@ namespace Ixrovik
             IWorkspaceStore workspaces,
             IMcpServerStore mcpServers,
             IHomeQuickActionStore homeQuickActions,
-            IEnumerable<IHelpTopicSource> helpTopicSources)
+            IEnumerable<IHelpTopicSource> helpTopicSources,
+            IContentSchemaStore contentSchemas = null)
         {
             _rootSettings = rootSettings;
             _searchSettings = searchSettings;
@@ -50,6 +52,7 @@ namespace Ixrovik
             _mcpServers = mcpServers;
             _homeQuickActions = homeQuickActions;
             _helpTopicSources = helpTopicSources ?? Enumerable.Empty<IHelpTopicSource>();
+            _contentSchemas = contentSchemas;
         }
 
         // --- Helper Methods ---
@@ -145,6 +148,21 @@ namespace Ixrovik
         public AiModelConfig GetDefaultChatModelConfig()
         {
             return ModelConfig(Root()?.DefaultChatModelId);
+        }
+
+        /// <summary>
+        /// The placeholder names the content schemas ignore, from their comma or line separated
+        /// lists; each name once, compared without case. Empty without a schema store.
+        /// </summary>
+        public List<string> GetIgnoredPlaceholders()
+        {
+            return (_contentSchemas?.GetAll() ?? Array.Empty<ContentSchemaConfig>())
+                .Where(schema => !string.IsNullOrEmpty(schema?.IgnoredPlaceholders))
+                .SelectMany(schema => schema.IgnoredPlaceholders.Split(new[] { '\n', '\r', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                .Select(name => name.Trim())
+                .Where(name => name.Length > 0)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
         }
 
         // --- Search and embeddings ---
