@@ -346,9 +346,9 @@ namespace Ixrovik
             }
             // Only operations whose id comes back from this lookup receive an itemHistoryIndex.
             // Rows for keys never recorded in itemOffsets are skipped.
-            foreach (var (operationId, database, itemId, language, index) in _editOperationSqlStore.GetEditHistoryIndexes(referencedItems, 5000))
+            foreach (var (operationId, historyStore, historyItemId, historyLanguage, index) in _editOperationSqlStore.GetEditHistoryIndexes(referencedItems, 5000))
             {
-                if (itemOffsets.TryGetValue((database, itemId, language), out var offset))
+                if (itemOffsets.TryGetValue((historyStore, historyItemId, historyLanguage), out var offset))
                 {
                     itemHistoryIndexes[operationId] = offset + index;
                 }

@@ -24,7 +24,7 @@ namespace Ixrovik.Ai
     /// </summary>
     public partial class AgentController : BaseController
     {
-        public async Task<ActionResult> Start(RunAgentRequest prompt)
+        public async Task<ActionResult> Start(AiPrompt prompt)
         {
             if (!IsAuthorized())
             {
@@ -397,7 +397,7 @@ namespace Ixrovik.Ai
                     Context = initialContext,
                     ClientMessageId = prompt.ClientMessageId,
                     Attachments = prompt.Attachments
-                });
+                }, System.Threading.CancellationToken.None);
 
                 // Startup errors are reported twice: once over the websocket so open editor views
                 // learn of it, and once as the HTTP error. A websocket failure is only logged and
@@ -496,28 +496,12 @@ namespace Ixrovik.Ai
                         // generated. Its failures do not reach this request's error handling.
                         Task.Run(async () =>
                         {
-                            var nameComponents = await _agentOrchestrator.GenerateAgentChatComponentsNameAsync(initialContext, prompt.Message, chatProfile);
-                            Ixrovik.Observability.AgentObservationCapture.Capture(
-                                Ixrovik.Observability.AgentObservationSource.NameGeneration,
-                                Ixrovik.Agents.CapabilityIds.PolicyNone,
-                                new Ixrovik.Observability.AgentObservation(),
-                                reasoningEffort: nameComponents.ReasoningEffort,
-                                candidateRanking: Ixrovik.Observability.AgentObservationCandidateRanking.FromNameGeneration(nameComponents.RawOutput, nameComponents.SecondaryObjective));
-                            var generatedName = nameComponents.PrimaryName;
-                            // A blank generated name leaves the initial name in place. Only the
-                            // display name and its timestamp are written, and the other name
-                            // fields are passed as null.
+                            var generatedName = await GenerateAgentNameAsync(prompt.Message, chatProfile);
+                            // A blank generated name leaves the initial name in place, and a
+                            // rename made meanwhile wins over the generated one.
                             if (!string.IsNullOrWhiteSpace(generatedName))
                             {
-                                await _agentRepository.UpdateAgentNameFieldsAsync(
-                                    prompt.AgentId,
-                                    displayName: generatedName,
-                                    nameSlug: null,
-                                    nameLabel: null,
-                                    nameOption: null,
-                                    nameState: null,
-                                    nameGeneratedAt: DateTime.UtcNow,
-                                    nameLastReferencedOn: null);
+                                await UpdateAgentNameAsync(prompt.AgentId, generatedName, userName, initialAgentName);
                             }
                         });
                     }
