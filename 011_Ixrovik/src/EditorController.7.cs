@@ -81,7 +81,7 @@ namespace Ixrovik
                 target.Reference.ItemId,
                 target.Reference.Locale,
                 ContractPublishReads.PersistedVersionOf(target) ?? 0,
-                ContentOperation.SetComponentThumbnail,
+                ContentOperation.SetThumbnail,
                 ComponentThumbnailPurpose);
         }
 
@@ -346,7 +346,7 @@ namespace Ixrovik
                 // JPEG has no alpha channel, so transparent areas are flattened onto white rather
                 // than left to the encoder's default.
                 image.BackgroundColor = MagickColors.White;
-                image.Alpha(AlphaOption.Remove);
+                image.Alpha(AlphaAction.Remove);
                 image.Format = MagickFormat.Jpeg;
                 image.Quality = 85;
                 return image.ToByteArray(MagickFormat.Jpeg);
@@ -479,12 +479,12 @@ namespace Ixrovik
             using (var stream = new MemoryStream(imageBytes, writable: false))
             {
                 return await ContractMediaReads.UploadAsync(new ContentMediaUpload(
-                    Folder: folder,
-                    Name: itemName,
-                    FileName: itemName + ".jpg",
-                    ContentType: "image/jpeg",
-                    Data: stream,
-                    ByteLength: imageBytes.Length)).ConfigureAwait(false);
+                    folder: folder,
+                    name: itemName,
+                    fileName: itemName + ".jpg",
+                    mimeType: "image/jpeg",
+                    data: stream,
+                    declaredSize: imageBytes.Length)).ConfigureAwait(false);
             }
         }
 
