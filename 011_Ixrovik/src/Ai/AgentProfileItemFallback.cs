@@ -90,7 +90,7 @@ namespace Ixrovik.Ai
             // Blocks on the async child listing; each level of the tree costs one synchronous
             // wait.
             IReadOnlyList<AgentItemRow> children = ListingBridge.Wait(
-                ContractAgentReads.ChildrenAsync(storeId, itemId, locale, languageVersion: 0));
+                ContractAgentReads.ChildrenAsync(storeId, itemId, locale, version: 0));
             if (children == null) return;
 
             // Children inherit the profile's locale rather than their own.
@@ -108,7 +108,7 @@ namespace Ixrovik.Ai
             if (row.ParentId == Guid.Empty) return 0;
 
             IReadOnlyList<AgentItemRow> siblings = ListingBridge.Wait(
-                ContractAgentReads.ChildrenAsync(storeId, row.ParentId, row.Locale, languageVersion: 0));
+                ContractAgentReads.ChildrenAsync(storeId, row.ParentId, row.Locale, version: 0));
             if (siblings == null) return 0;
 
             for (int i = 0; i < siblings.Count; i++)

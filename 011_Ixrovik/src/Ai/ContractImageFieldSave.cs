@@ -57,7 +57,7 @@ internal static class ContractImageFieldSave
     // this path; every other backend keeps the plain media-id write.
     if (backend?.Browse is null
         || !ContractEditingRoute.Decide(backend, ContentOperation.Read,
-                                        ContentFieldKind.Image).IsContract) return false;
+                                        new[] { ContentFieldKind.Image }).IsContract) return false;
 
     AgentEditingView view;
     try { view = await ContractAgentReads.EditingViewOf(store, itemId, locale, version).ConfigureAwait(false); }
@@ -125,7 +125,7 @@ internal static class ContractImageFieldSave
     // No prior renditions on a field that holds renditions: build a first-rendition document.
     if (holdsRenditions())
       return CanonicalFieldValues.FormatImage(new CanonicalImage(
-        image: null, image?.Alt, null, null,
+        asset: null, image?.Alt, null, null,
         variants: new[] { new CanonicalImageVariant(RenditionName(renditionName, null), asset,
                                                     video: null, crop: null) },
         false, false));
@@ -160,7 +160,7 @@ internal static class ContractImageFieldSave
     if (!replaced) variants.Add(new CanonicalImageVariant(name, asset, video: null, crop: null));
     // The top-level image is cleared because a renditioned document carries its asset inside each
     // rendition.
-    return new CanonicalImage(image: null, image.Alt, image.Width, image.Height, variants, image.Loop, image.Autoplay);
+    return new CanonicalImage(asset: null, image.Alt, image.Width, image.Height, variants, image.Loop, image.Autoplay);
   }
 
   private static string RenditionName(string requested, IReadOnlyList<CanonicalImageVariant> variants)
