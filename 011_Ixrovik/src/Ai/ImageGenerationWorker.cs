@@ -74,7 +74,7 @@ namespace Ixrovik.Ai
 			if (job == null) throw new ArgumentNullException(nameof(job));
 			var registry = ContractAgentReads.Stores;
 			// A target that resolves to a null reference adds no name to the prefetch.
-			var names = PersonReadPrefetch.NamesOf(RefOf(job.Item), RefOf(job.PageItem));
+			var names = PersonReadPrefetch.NamesOf(new[] { RefOf(job.Item), RefOf(job.PageItem) });
 
 			await PersonReadRoute.RunInOwnScopeAsync(job.Actor, registry,
 				() => PersonReadPrefetch.RunOwnAsync("image job", names, registry,
@@ -180,7 +180,7 @@ namespace Ixrovik.Ai
 						finalImageResult = await job.ImageClient.GetImageDataStreaming(
 							job.Prompt,
 							quality: "low",
-							onPartialImageReceived: async (partialResult) =>
+							onPartialImage: async (partialResult) =>
 							{
 								// Callbacks may arrive several times per job; the count only feeds
 								// the final log line.
@@ -206,7 +206,7 @@ namespace Ixrovik.Ai
 						finalImageResult = await job.ImageClient.GetImageDataStreaming(
 							job.Prompt,
 							quality: "low",
-							onPartialImageReceived: null,
+							onPartialImage: null,
 							logger: job.Logger,
 							cancellationToken: CancellationToken.None,  // Jobs should not be cancelled
 							jpegQuality: 85,  // Higher quality for final image
@@ -431,7 +431,7 @@ namespace Ixrovik.Ai
 			var shape = StoreMediaFields.ShapeOf(storeId, facts);
 			var value = shape == MediaFieldShape.None ? null
 				: StoreMediaFields.ValueFor(storeId, facts, field.NativeValue, mediaId,
-					altText: null, variantName: shape == MediaFieldShape.Renditions ? variantName : null);
+					altText: null, renditionName: shape == MediaFieldShape.Renditions ? variantName : null);
 			if (value == null)
 				throw new InvalidOperationException("Unsupported field type for image generation: " +
 					(fieldTypeKey ?? "(the store names no type for this field)"));

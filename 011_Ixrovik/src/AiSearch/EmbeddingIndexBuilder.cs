@@ -214,8 +214,8 @@ namespace Ixrovik.AiSearch
 
 				// Process items in batches
 				await _itemCollectionService.CollectAllItemsAsync(
-					itemsPerBatch: 45000,
-					onBatch: async batch =>
+					batchSize: 45000,
+					onBatchReady: async batch =>
 					{
 						if (cancellationToken.IsCancellationRequested) return;
 

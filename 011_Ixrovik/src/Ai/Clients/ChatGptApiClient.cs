@@ -195,7 +195,7 @@ namespace Ixrovik.Ai.Clients
         /// An error is returned in GptResponse.Error and not thrown. The request runs for both APIs
         /// and both reply modes, with the cache, effort and image retries applied.
         /// </summary>
-        public async Task<GptResponse> GetResponse(AiModel? model, List<ChatMessage> messages, List<GptFunction>? functions, Func<GptResponse, Task>? callback, int? maxTokens = null, bool forceJsonResponse = false, bool stream = true, CancellationToken cancellationToken = default, Guid? agentId = null)
+        public async Task<GptResponse> GetResponse(AiModel? model, List<ChatMessage> messages, List<GptFunction>? functions = null, Func<GptResponse, Task>? callback = null, int? maxTokens = null, bool forceJsonResponse = false, bool stream = true, CancellationToken cancellationToken = default, Guid? agentId = null)
         {
             string? modelName = model?.Name;
             // Request shaping is shared with BuildRequestBody, so the preview and the real request

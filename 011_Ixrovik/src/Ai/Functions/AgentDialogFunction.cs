@@ -261,7 +261,7 @@ public abstract class AgentDialogFunction : BaseAgentFunction
                             context.Agent.Id,
                             context.RunId ?? Guid.Empty,
                             targetUserForStatus,
-                            rootAgentId: 0,
+                            seq: 0,
                             waitingData);
                         TraceLog.Info<AgentDialogFunction>($"Broadcast WaitingForInput status for agent {context.Agent.Id}");
                     }
@@ -552,7 +552,7 @@ public abstract class AgentDialogFunction : BaseAgentFunction
                             context.Agent.Id,
                             context.RunId ?? Guid.Empty,
                             targetUserForStatus,
-                            rootAgentId: 0,
+                            seq: 0,
                             runningData);
                     }
                     else

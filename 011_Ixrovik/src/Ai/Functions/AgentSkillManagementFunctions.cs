@@ -150,7 +150,7 @@ public class CreateAgentSkillFunction : AgentSkillManagementFunctionBase
         try
         {
             // Each call gets a fresh mutation id, so a retried tool call counts as a new mutation.
-            var created = service.CreateSkill(skill, markDeployment: true, mutationId: Guid.NewGuid(), authorization);
+            var created = service.CreateSkill(skill, expectedAbsent: true, mutationId: Guid.NewGuid(), authorization);
             await Task.CompletedTask;
 
             var result = ToResult(created, unknownTools);

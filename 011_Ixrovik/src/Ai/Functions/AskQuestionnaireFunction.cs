@@ -374,8 +374,8 @@ namespace Ixrovik.Ai.Functions
         // exception, including one from the wait, becomes the "Failed to show questionnaire" error
         // below.
         var result = await RequestDialogAsync<QuestionnaireResult>(
-            dialog: "questionnaire",
-            request: questionnaireRequest,
+            dialogType: "questionnaire",
+            parameters: questionnaireRequest,
             context: context,
             title: title,
             description: description,

@@ -249,7 +249,7 @@ namespace Ixrovik.Ai.Functions
             {
                 // Blocks on the async repository call because the approval check is synchronous.
                 var refreshedAgent = Task.Run(async () =>
-                    await agentRepository.GetAgentAsync(context.Agent.Id, includePPaths: false, includeUsers: false)
+                    await agentRepository.GetAgentAsync(context.Agent.Id, includeMessages: false, includeAssignedSkillIds: false)
                 ).GetAwaiter().GetResult();
 
                 if (refreshedAgent?.Context == null)
@@ -741,7 +741,7 @@ namespace Ixrovik.Ai.Functions
                     return null;
                 }
 
-                var existingAgent = await agentRepository.GetAgentAsync(context.Agent.Id, includePPaths: false, includeUsers: false);
+                var existingAgent = await agentRepository.GetAgentAsync(context.Agent.Id, includeMessages: false, includeAssignedSkillIds: false);
                 if (existingAgent == null)
                 {
                     TraceLog.Warn<BaseAgentFunction>($"Agent not found: {context.Agent.Id}");
@@ -816,7 +816,7 @@ namespace Ixrovik.Ai.Functions
             ContentItemDescriptor item,
             AgentFunctionCallContext context,
             Ixrovik.Operations.User executionUser,
-            ContentAccessRight requiredAccessRight,
+            ContentAccessRight requiredAccessRight = ContentAccessRight.Read,
             bool requireLanguageRead = true)
         {
             if (item == null)
@@ -843,7 +843,7 @@ namespace Ixrovik.Ai.Functions
             AgentItemRow item,
             AgentFunctionCallContext context,
             Ixrovik.Operations.User executionUser,
-            ContentAccessRight requiredAccessRight,
+            ContentAccessRight requiredAccessRight = ContentAccessRight.Read,
             bool requireLanguageRead = true)
         {
             return item != null

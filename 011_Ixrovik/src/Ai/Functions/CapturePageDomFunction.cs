@@ -113,7 +113,7 @@ public class CapturePageDomFunction : AgentDialogFunction
 
         // This call passes NoDialogTimeout, whereas the screenshot tool uses the default wait.
         var result = await RequestDialogAsync<CapturePageDomResult>(
-            functionName: "capture-page-dom",
+            dialogType: "capture-page-dom",
             parameters: parameters,
             context: context,
             title: title,

@@ -310,7 +310,7 @@ public class CapturePageScreenshotFunction : AgentDialogFunction
             : dialogArgs.Description;
 
         var result = await RequestDialogAsync<CapturePageScreenshotResult>(
-            functionName: "capture-page-screenshot",
+            dialogType: "capture-page-screenshot",
             parameters: parameters,
             context: context,
             title: title,

@@ -116,7 +116,7 @@ namespace Ixrovik.Ai.Functions
             try
             {
                 // Load the agent
-                var agent = await _agentRepository.GetAgentAsync(agentId, includeLogs: false, includeChatHistory: false);
+                var agent = await _agentRepository.GetAgentAsync(agentId, includeMessages: false);
                 if (agent == null)
                 {
                     return new ToolCallResult { Error = $"Agent not found: {functionArgs.AgentId}" };

@@ -201,7 +201,7 @@ namespace Ixrovik.Ai.Functions
 
                 // The save is confirmed up front because a person has already approved the call. A
                 // new Guid is generated for each save.
-                var created = service.CreateProfile(profile, confirmSave: true, Guid.NewGuid(), authorization);
+                var created = service.CreateProfile(profile, expectedAbsent: true, Guid.NewGuid(), authorization);
                 // This only keeps the method asynchronous for the override; the work above is
                 // synchronous.
                 await Task.CompletedTask;

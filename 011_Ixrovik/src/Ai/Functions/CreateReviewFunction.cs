@@ -163,7 +163,7 @@ namespace Ixrovik.Ai.Functions;
         error = root is null
             ? "create-review takes one argument object"
             : AgentToolArguments.UnknownArgument(root, AllowedArguments)
-                ?? AgentToolArguments.EntriesRefusal(root["items"], "items", ItemArguments, allowEmpty: true);
+                ?? AgentToolArguments.EntriesRefusal(root["items"], "items", ItemArguments, required: false);
         return error is null;
     }
 

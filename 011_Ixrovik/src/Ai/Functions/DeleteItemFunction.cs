@@ -79,8 +79,8 @@ namespace Ixrovik.Ai.Functions
                     context?.Session,
                     user ?? context?.Session?.User,
                     itemToDelete.ToItemDescriptor(),
-                    identity: callId,
-                    parentIdentity: context?.CurrentToolCall?.ToolCallId
+                    callId: callId,
+                    toolCallId: context?.CurrentToolCall?.ToolCallId
                 );
                 TraceLog.Info<DeleteItemFunction>($"Recycled item via EditService: {deletedItemId} ({deletedItemName}) at path {deletedItemPath}");
 

@@ -101,10 +101,7 @@ internal sealed class EditFieldOperationDispatcher : IEditFieldOperationDispatch
                 // UserMetadataLock for notification purposes (matching direct lock pattern)
                 var executeError = await _editService.Execute(
                     operation,
-                    session,
-                    outputResult: false,
-                    isHeadless: true,
-                    isFromCommandEdit: false);
+                    session);
 
                 // A rejection that reaches us as a string is a pre-validation refusal (field/path not
                 // executable) carrying the exact reason the agent must see. It must never be answered

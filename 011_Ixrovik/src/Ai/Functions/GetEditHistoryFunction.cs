@@ -204,7 +204,7 @@ namespace Ixrovik.Ai.Functions
                 d.Version == requestedVersion))
                 return false;
 
-            var row = ContractServiceReads.Read(Descriptor(requestedVersion), _stores, preload: false);
+            var row = ContractServiceReads.Read(Descriptor(requestedVersion), _stores, withChildren: false);
             if (row == null || row.Id != itemId ||
                 !string.Equals(row.StoreId, args.Store, StringComparison.Ordinal) ||
                 !string.Equals(row.LanguageName, args.Language, StringComparison.Ordinal) ||

@@ -242,8 +242,7 @@ public class GetPageContentFunction : BaseAgentFunction
         if (context?.Session?.User?.IsLimitedPreviewUser ?? false)
         {
             var authorizedItems = await _agentAccessService.FilterAuthorizedItems(
-                new[] { page.ToItemDescriptor() },
-                user: null);
+                new[] { page.ToItemDescriptor() });
             if (authorizedItems?.Any(candidate =>
                     candidate != null && Guid.TryParse(candidate.Id, out var id)
                     && id == page.Id
@@ -285,7 +284,7 @@ public class GetPageContentFunction : BaseAgentFunction
                     .Select(source => new Content.Contracts.ContentPrefetchName(
                         source.Id,
                         string.IsNullOrWhiteSpace(source.StoreId) ? page.StoreId : source.StoreId,
-                        databaseName: null,
+                        NativeId: null,
                         source.Language)),
                 ContractAgentReads.Stores);
         }

@@ -159,8 +159,8 @@ namespace Ixrovik.Ai.Functions
                     parsedArgs.Title.Trim(),
                     parsedArgs.Message.Trim(),
                     new NotificationContextDto { Source = "agent", AgentId = context?.Agent?.Id.ToString() },
-                    type: "normal",
-                    targetStore: parsedArgs.TargetStore);
+                    priority: "normal",
+                    targetStoreId: parsedArgs.TargetStore);
             }
 
             var recipients = parsedArgs.RecipientUsernames ?? new List<string>();
@@ -189,7 +189,7 @@ namespace Ixrovik.Ai.Functions
                     parsedArgs.Message.Trim(),
                     new NotificationContextDto { Source = "agent", AgentId = context?.Agent?.Id.ToString() },
                     recipients,
-                    type: "normal");
+                    priority: "normal");
             }
 
             return new ToolCallResult

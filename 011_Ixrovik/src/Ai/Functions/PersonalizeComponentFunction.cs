@@ -397,7 +397,7 @@ namespace Ixrovik.Ai.Functions
                 // generateVersion: false keeps the edit on the current item version. isSimulated:
                 // true is passed for every agent call made through this function.
                 string err = await _editService.Execute(
-                    operation, context.Session, generateVersion: false, isSimulated: true);
+                    operation, context.Session);
 
                 if (!string.IsNullOrEmpty(err))
                     return new ToolCallResult { Error = err };

@@ -396,9 +396,7 @@ namespace Ixrovik.Ai.Functions
 
                         // Ensure all component removals complete together
                         var saveError = await _editService.Execute(operation,
-                            context.Session,
-                            clearPageCache: false,
-                            logItemVersion: true);
+                            context.Session);
 
                         if (!string.IsNullOrEmpty(saveError))
                         {

@@ -158,8 +158,8 @@ namespace Ixrovik.Ai.Functions
             var root = AgentToolArguments.ParseObject(json);
             error = root != null
                 ? AgentToolArguments.UnknownArgument(root, AllowedArguments) ??
-                  AgentToolArguments.EntriesRefusal(root["itemsToAdd"], "itemsToAdd", AddedItemArguments, requireVersion: false) ??
-                  AgentToolArguments.EntriesRefusal(root["itemsToRemove"], "itemsToRemove", RemovedItemArguments, requireVersion: false)
+                  AgentToolArguments.EntriesRefusal(root["itemsToAdd"], "itemsToAdd", AddedItemArguments, required: false) ??
+                  AgentToolArguments.EntriesRefusal(root["itemsToRemove"], "itemsToRemove", RemovedItemArguments, required: false)
                 : "update-review takes one argument object with reviewId";
             // Runs only once the shape checks pass, so root is known to be non-null here.
             if (error == null && string.IsNullOrWhiteSpace(PageMutationArgumentsContract.ExactString(root, "reviewId")))

@@ -198,7 +198,7 @@ namespace Ixrovik.Ai.Mcp
                             Description = tool.Description,
                             LinkedServerId = server.ItemId == Guid.Empty ? (Guid?)null : server.ItemId,
                             McpSchemaJson = SchemaJson(tool)
-                        }, explicitId: true, mutationId: Guid.NewGuid(), authorization: authorization);
+                        }, expectedAbsent: true, mutationId: Guid.NewGuid(), authorization: authorization);
                         result.NewToolsDiscoveredCount++;
                         result.ToolsDiscovered.Add(tool.Name);
                     }

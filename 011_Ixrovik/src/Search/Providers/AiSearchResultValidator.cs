@@ -246,7 +246,7 @@ public class AiSearchResultValidator : IAiSearchResultValidator
         var item = result?.Item;
         var text = item == null
             ? null
-            : EmbeddingTextContentResolver.GetTextForEmbeddingItem(item.Stub, _pageEmbeddingTextBuilder, reads: context?.Reads, gate: EmbeddingTextReadGate.As(context?.EffectiveUserName));
+            : EmbeddingTextContentResolver.GetTextForEmbeddingItem(item.Stub, _pageEmbeddingTextBuilder, pageSchema: null, reads: context?.Reads, readGate: EmbeddingTextReadGate.As(context?.EffectiveUserName));
 
         return new AiSearchValidationCandidate
         {

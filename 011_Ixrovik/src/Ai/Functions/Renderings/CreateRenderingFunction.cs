@@ -145,7 +145,7 @@ namespace Ixrovik.Ai.Functions.Renderings
                       Placeholders = parsed.Placeholders?.Select(p => p?.ToPlaceholder()).ToList(),
                       InsertInto  = parsed.InsertInto
                     },
-                    DynamicRenderingToolSupport.CallerFor(context));
+                    DynamicRenderingToolSupport.CallerFor(context), CancellationToken.None);
       }
       catch (UnauthorizedAccessException ex)
       {
@@ -180,12 +180,12 @@ namespace Ixrovik.Ai.Functions.Renderings
         // Both the rendering and its component template are added to the agent context with
         // updateExisting true, so a repeated create refreshes entries already there. Each is
         // skipped when Describe returns null.
-        await this.AddItemToContextAsync(context, renderingItem, this._agentRepository, updateExisting: true, toolLog: this.FunctionName);
+        await this.AddItemToContextAsync(context, renderingItem, this._agentRepository, createdByAgent: true, source: this.FunctionName);
       }
 
       if (typeItem is not null)
       {
-        await this.AddItemToContextAsync(context, typeItem, this._agentRepository, updateExisting: true, toolLog: this.FunctionName);
+        await this.AddItemToContextAsync(context, typeItem, this._agentRepository, createdByAgent: true, source: this.FunctionName);
       }
 
       // The kind comes from the outcome, not from the request, so the message follows what the

@@ -124,7 +124,7 @@ namespace Ixrovik.Ai.Functions.Renderings
                       ExpectedContentHash = parsed.ExpectedContentHash,
                       DryRun         = parsed.DryRun
                     },
-                    DynamicRenderingToolSupport.CallerFor(context));
+                    DynamicRenderingToolSupport.CallerFor(context), CancellationToken.None);
       }
       catch (UnauthorizedAccessException ex)
       {
@@ -159,7 +159,7 @@ namespace Ixrovik.Ai.Functions.Renderings
         {
           // updateExisting is false here, unlike create, so an entry already in the context is
           // left as it is.
-          await this.AddItemToContextAsync(context, renderingItem, this._agentRepository, updateExisting: false, toolLog: this.FunctionName);
+          await this.AddItemToContextAsync(context, renderingItem, this._agentRepository, createdByAgent: false, source: this.FunctionName);
         }
       }
 
