@@ -188,7 +188,7 @@ namespace Ixrovik.Ai.Functions
         }
 
         private static IEnumerable<KeyValuePair<string, string>> DatasourceValues(AddComponentFunctionArgs functionArgs)
-            => functionArgs?.Datasource?.Props ?? Array.Empty<KeyValuePair<string, string>>();
+            => (IEnumerable<KeyValuePair<string, string>>)functionArgs?.Datasource?.Props ?? Array.Empty<KeyValuePair<string, string>>();
 
 
         private static bool TryOptionalExactString(JObject value, string name, out string result, out string error)

@@ -157,7 +157,7 @@ namespace Ixrovik.Ai.Functions
                         parsedArgs.TargetParent?.Store,
                         parsedArgs.TargetParent?.ItemId ?? Guid.Empty,
                         parsedArgs.TargetParent?.Language,
-                        parsedArgs.TargetParent?.Version ?? (int?)0,
+                        parsedArgs.TargetParent?.Version ?? 0,
                         typeKey)
                 };
             }

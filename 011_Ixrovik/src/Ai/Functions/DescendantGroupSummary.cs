@@ -91,6 +91,52 @@ internal static class DescendantGroupSummary
   }
 
   /// <summary>
+  /// Counts the items per group of the keys' values. Groups come largest first, ties in the order
+  /// of their key values; only the first <paramref name="maxGroups"/> are listed and the rest are
+  /// summed into OtherGroupCount and OtherCount.
+  /// </summary>
+  public static DescendantGroupSummaryResult Build(IEnumerable<DescendantGroupFacts> items, IReadOnlyList<string> keys, int maxGroups)
+  {
+    var groups = new Dictionary<string, GroupAccumulator>(StringComparer.Ordinal);
+    int totalItems = 0;
+    foreach (var item in items ?? Enumerable.Empty<DescendantGroupFacts>())
+    {
+      if (item == null)
+      {
+        continue;
+      }
+
+      totalItems++;
+      foreach (var tuple in Expand(item, keys ?? Array.Empty<string>()))
+      {
+        var identity = string.Join("\u001f", tuple.Select(value => value.Identity));
+        if (!groups.TryGetValue(identity, out var group))
+        {
+          group = new GroupAccumulator(tuple);
+          groups[identity] = group;
+        }
+
+        group.Count++;
+      }
+    }
+
+    var ordered = groups.Values
+      .OrderByDescending(group => group.Count)
+      .ThenBy(group => group.SortText, StringComparer.Ordinal)
+      .ToList();
+    var listed = ordered.Take(Math.Max(0, maxGroups)).ToList();
+    var rest = ordered.Skip(listed.Count).ToList();
+    return new DescendantGroupSummaryResult
+    {
+      TotalItems = totalItems,
+      GroupCount = ordered.Count,
+      Groups = listed.Select(group => group.ToRow()).ToList(),
+      OtherGroupCount = rest.Count,
+      OtherCount = rest.Sum(group => group.Count)
+    };
+  }
+
+  /// <summary>
   /// Builds the cross product of each key's values for one item. An item in languages en and de,
   /// grouped by language and version 3, yields two tuples: (en,v3) and (de,v3).
   /// </summary>

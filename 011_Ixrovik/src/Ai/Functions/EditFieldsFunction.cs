@@ -1404,7 +1404,7 @@ public class EditFieldsFunction : BaseAgentFunction
             return false;
         }
 
-        return SelectedComponentEditScope.IsAllowed(context.Agent.Context, ItemDescriptor.From(target.Item), selected =>
+        return SelectedComponentEditScope.IsAllowed(context.Agent.Context, ItemDescriptors.From(target.Item), selected =>
         {
             if (selected?.PageItem is null
                 || !Guid.TryParse(selected.PageItem.Id, out var pageId)
@@ -1421,7 +1421,7 @@ public class EditFieldsFunction : BaseAgentFunction
             if (string.Equals(selected.ComponentId, args.ComponentId, StringComparison.Ordinal)
                 || IsNestedLocalComponent(target.PageItem, selected.ComponentId, args.ComponentId))
             {
-                return [ItemDescriptor.From(target.Item)];
+                return [ItemDescriptors.From(target.Item)];
             }
 
             return null;

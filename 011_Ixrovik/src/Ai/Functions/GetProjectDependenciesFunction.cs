@@ -1,3 +1,4 @@
+using Ixrovik.Models;
 using Newtonsoft.Json;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Operations;

@@ -3,7 +3,6 @@ using Ixrovik.Ai.Clients;
 using Ixrovik.Models;
 using Ixrovik.Operations;
 using Ixrovik.Triggers;
-using ApprovalStatus = global::ApprovalStatus;
 
 namespace Ixrovik.Ai.Functions;
 
