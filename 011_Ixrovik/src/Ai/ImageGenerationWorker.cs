@@ -196,7 +196,7 @@ namespace Ixrovik.Ai
 							logger: job.Logger,
 							cancellationToken: CancellationToken.None,  // Jobs should not be cancelled
 							jpegQuality: 85,  // Higher quality for final image
-							aspectRatio: job.AspectRatio);
+							size: job.AspectRatio);
 					}
 					else
 					{
@@ -210,7 +210,7 @@ namespace Ixrovik.Ai
 							logger: job.Logger,
 							cancellationToken: CancellationToken.None,  // Jobs should not be cancelled
 							jpegQuality: 85,  // Higher quality for final image
-							aspectRatio: job.AspectRatio);
+							size: job.AspectRatio);
 					}
 
 					if (finalImageResult?.ImageData != null)

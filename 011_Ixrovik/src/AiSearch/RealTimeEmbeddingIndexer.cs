@@ -1098,7 +1098,7 @@ namespace Ixrovik.AiSearch
                 // images.
                 NeedsImagePayload = configs.Any(c => c.SupportsImages);
                 RequestGroups = EmbeddingRequestKey.Group(configs, c => new EmbeddingRequestKey(
-                    c.ProviderItem?.Id, c.ModelName, c.Dimensions, c.DocumentPrefix, c.SupportsImages));
+                    c.ProviderItem?.Id.Value, c.ModelName, c.Dimensions, c.DocumentPrefix, c.SupportsImages));
             }
 
             public GenerationSelection Selection { get; }

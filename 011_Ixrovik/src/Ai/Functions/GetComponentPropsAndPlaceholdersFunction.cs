@@ -244,7 +244,7 @@ namespace Ixrovik.Ai.Functions
                         return JsonResult(new ComponentDatasourceIntentResult
                         {
                             DatasourceIntent = preparationIntent,
-                            WritableFields = preparation.Datasource.WritableFields,
+                            WritableFields = preparation.Datasource.WritableFields?.Select(field => new CompositionContentField(field.FieldId, field.Name, field.TypeKey)).ToList(),
                             Instruction = DatasourceIntentInstruction
                         });
                     }

@@ -97,7 +97,7 @@ public class GetProjectDependenciesFunction : BaseAgentFunction
 
         try
         {
-            var dependencies = await _taskService.GetProjectDependenciesAsync(projectId, username, roleNames)
+            IEnumerable<ProjectDependency> dependencies = await _taskService.GetProjectDependenciesAsync(projectId, username, roleNames)
                                ?? new List<ProjectDependency>();
 
             if (dependsOnProjectId.HasValue)

@@ -250,7 +250,7 @@ public class MemoryWriteFunction : BaseAgentFunction
                 return new ToolCallResult { Error = "No agent profile available for memory storage" };
             }
 
-            var userResult = _memoryService.AddEntry(memoryUser, context.Agent.ProfileId.Value, writeArgs.Title, writeArgs.Content);
+            var userResult = _memoryService.AddEntry(memoryUser, context.Agent.ProfileId.Value, writeArgs.Title, writeArgs.Content, enforceMemoryEnabled: true);
             if (!userResult.Success)
             {
                 return new ToolCallResult { Error = userResult.Error };
@@ -322,7 +322,7 @@ public class MemoryWriteFunction : BaseAgentFunction
         if (scope != AgentMemoryScope.Subtree)
         {
             var userResult = action == "update"
-                ? _memoryService.UpdateEntry(memoryUser, entryId, writeArgs.Title, writeArgs.Content)
+                ? _memoryService.UpdateEntry(memoryUser, entryId, writeArgs.Title, writeArgs.Content, enforceMemoryEnabled: true)
                 : _memoryService.DeleteEntry(memoryUser, entryId);
             if (!userResult.Success)
             {

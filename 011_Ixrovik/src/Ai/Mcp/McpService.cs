@@ -96,7 +96,7 @@ namespace Ixrovik.Ai.Mcp
 
             // Unlike the document path, listing here is not wrapped, so a listing failure
             // propagates to the caller instead of landing in result.Errors.
-            var tools = await client.ListToolsAsync();
+            var tools = ToolsOf(await client.ListToolsAsync());
             await WriteToolItemsAsync(server, tools, mcpToolsFolder, result);
 
             return result;
@@ -131,7 +131,7 @@ namespace Ixrovik.Ai.Mcp
                     result.Errors.Add(msg);
                     return result;
                 }
-                tools = await client.ListToolsAsync();
+                tools = ToolsOf(await client.ListToolsAsync());
             }
             catch (Exception ex) when (!(ex is OutOfMemoryException))
             {
@@ -406,10 +406,10 @@ namespace Ixrovik.Ai.Mcp
 
             var creation = new Ixrovik.Content.Contracts.ContentCreation(
                 parent: parent,
-                type: templateKey,
+                typeKey: templateKey,
                 name: itemName,
-                fields: null,
-                itemId: itemId);
+                initialContent: null,
+                requestedItemId: itemId);
             // The mutation call is blocked on synchronously, which holds the pool thread until it
             // completes.
             var outcome = mutations.CreateAsync(creation).GetAwaiter().GetResult();
@@ -641,12 +641,12 @@ namespace Ixrovik.Ai.Mcp
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", server.AuthToken);
 
             var sseClientTransport = new HttpClientTransport(
-                new HttpClientTransportOptions { Endpoint = new Uri(server.Url) },
+                new ModelContextProtocol.Client.HttpClientTransportOptions { Endpoint = new Uri(server.Url) },
                 httpClient);
 
             try
             {
-                return await McpClient.CreateAsync(transport: sseClientTransport);
+                return await McpClient.CreateAsync(clientTransport: sseClientTransport);
             }
             catch (Exception ex)
             {
@@ -654,6 +654,45 @@ namespace Ixrovik.Ai.Mcp
                 _traceLog.Error<McpService>($"Failed to create SSE MCP client for server '{server.Name}': {ex.Message}");
                 return null;
             }
+        }
+
+        /// <summary>
+        /// A stdio server is a local process: its Url holds the command line, the program first and
+        /// its arguments after it, separated by spaces.
+        /// </summary>
+        private async Task<McpClient> CreateStdioClientAsync(McpServer server)
+        {
+            var parts = (server.Url ?? string.Empty).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0)
+            {
+                _traceLog.Error<McpService>($"Cannot create stdio MCP client for server '{server.Name}': no command is configured.");
+                return null;
+            }
+
+            var stdioClientTransport = new StdioClientTransport(new StdioClientTransportOptions
+            {
+                Name = server.Name,
+                Command = parts[0],
+                Arguments = parts.Skip(1).ToList()
+            });
+
+            try
+            {
+                return await McpClient.CreateAsync(clientTransport: stdioClientTransport);
+            }
+            catch (Exception ex)
+            {
+                _traceLog.Error<McpService>($"Failed to create stdio MCP client for server '{server.Name}': {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>The listed tools in the service's own shape: name, description and argument schema.</summary>
+        private static List<McpTool> ToolsOf(IEnumerable<McpClientTool> tools)
+        {
+            return (tools ?? Enumerable.Empty<McpClientTool>())
+                .Select(tool => new McpTool { Name = tool.Name, Description = tool.Description, JsonSchema = tool.JsonSchema })
+                .ToList();
         }
 
         /// <summary>
