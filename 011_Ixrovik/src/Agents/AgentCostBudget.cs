@@ -186,9 +186,9 @@ public static class AgentCostBudget
         decimal? limit,
         decimal ownCost,
         decimal descendantCost,
-        IEnumerable<AgentCostBudgetLink> ancestors,
-        decimal unpersistedCost,
-        bool atLimit)
+        IEnumerable<AgentCostBudgetLink> ancestors = null,
+        decimal unpersistedCost = 0m,
+        bool atLimit = false)
     {
         decimal spend = Spend(ownCost, descendantCost);
         // The agent's own limit is checked first and without pending cost, so it takes priority

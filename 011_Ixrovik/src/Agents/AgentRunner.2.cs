@@ -222,6 +222,35 @@ namespace Ixrovik.Agents
             int callbackCount = 0;
             int throttledCount = 0;
 
+            // Keepalives reach the caller as stream messages, the way other stream messages do.
+            Task SendHeartbeatAsync(AgentStreamMessage message)
+            {
+                return callback(new EditorAiResponse
+                {
+                    State = message.Type.ToString(),
+                    StreamMessage = message
+                });
+            }
+
+            // Each streamed chunk ends the keepalives; updates to the caller are throttled to one
+            // per 20 ms and carry the content received so far.
+            async Task SendUpdateChunkAsync(GptResponse response)
+            {
+                heartbeatMonitor?.MarkProviderResponseObserved();
+                callbackCount++;
+                if ((DateTime.Now - lastUpdate).TotalMilliseconds <= 20)
+                {
+                    throttledCount++;
+                    return;
+                }
+
+                responseMessage.Content = Ixrovik.Ai.AgentMessageSanitizer.SanitizeAssistantContent(response.Content, profile, true);
+                responseMessage.Reasoning = response.Reasoning;
+                responseMessage.ReasoningDetails = response.ReasoningDetails;
+                await this.SendUpdateChunkAsync(callback, response, contentTracker, responseMessage.Id, costTracker, model, aiModel, agent, profile);
+                lastUpdate = DateTime.Now;
+            }
+
             try
             {
                 // Create heartbeat monitor to send keepalive messages during idle periods

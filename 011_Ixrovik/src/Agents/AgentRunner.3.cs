@@ -244,7 +244,7 @@ namespace Ixrovik.Agents
                 }
 
                 // Only prompts written by the account this run acts as are delivered here.
-                var unreadPromptsByAuthor = Ixrovik.Agents.Execution.QueuedPromptAuthor.OwnFor(unreadPrompts, userId, ownerUserName);
+                var unreadPromptsByAuthor = QueuedPromptAuthor.OwnFor(unreadPrompts, userId, ownerUserName);
                 if (unreadPromptsByAuthor.Count == 0)
                 {
                     _traceLog.Info<AgentRunner>($"[QUEUE] Agent {agentId}: the {unreadPrompts.Count} queued prompt(s) were written by other accounts than the one this run acts as; each runs in a run of its own as its author");
@@ -255,7 +255,7 @@ namespace Ixrovik.Agents
                 // which gets the source agent of each prompt in queue order, so the order of the
                 // list decides which prompts are delivered now and which wait for a later turn.
                 var pendingPrompts = unreadPromptsByAuthor
-                    .Take(Ixrovik.Agents.Execution.QueuedPromptDelivery.CountForTurn(unreadPromptsByAuthor.Select(prompt => prompt.SourceAgentId).ToList(), agentId))
+                    .Take(QueuedPromptDelivery.CountForTurn(unreadPromptsByAuthor.Select(prompt => prompt.SourceAgentId).ToList(), agentId))
                     .ToList();
 
                 _traceLog.Info<AgentRunner>($"[QUEUE] Found {pendingPrompts.Count} pending prompt(s) for agent {agentId}");

@@ -138,7 +138,7 @@ namespace Ixrovik.Agents
                 agent.Context = agentContext;
 
                 await _agentRepository.UpdateAgentContextAsync(agent.Id, agentContext);
-                _traceLog.Debug($"[EXECUTE] Merged context from agent for {agent.Id}");
+                _traceLog.Debug<AgentRunner>($"[EXECUTE] Merged context from agent for {agent.Id}");
             }
 
             // Attachments alone count as a prompt, so an attachment-only message still creates a
@@ -257,7 +257,7 @@ namespace Ixrovik.Agents
                 var userMsgId = await PersistUserMessageAsync(userMessage, agent.Id);
 
                 // Broadcast user message to all connected WebSocket clients
-                Websockets.AgentWebsocketHandler.BroadcastAgentUserMessage(agent.Id, context.UserId, userMsgId, prompt ?? string.Empty, context.ClientMessageId, context.Attachments, messageOrigin, sourceAgentName);
+                Websockets.BroadcastAgentUserMessage(agent.Id, context.UserId, userMsgId, prompt ?? string.Empty, context.ClientMessageId, context.Attachments, messageOrigin, sourceAgentName);
 
                 // Clear attachments after first use (they should only be sent once)
                 context.Attachments = null;
@@ -289,6 +289,22 @@ namespace Ixrovik.Agents
                 context,
                 editSession,
                 ct => SendAgentMessageAsync(ct, context.RequestId));
+
+            // Stream messages the tools send during the run reach the caller wrapped in a
+            // response, as the approved-call path sends them; without a callback they are dropped.
+            async Task SendAgentMessageAsync(AgentStreamMessage message, Guid? requestId)
+            {
+                if (callback == null || message == null)
+                {
+                    return;
+                }
+
+                await callback(new EditorAiResponse
+                {
+                    State = message.Type.ToString(),
+                    StreamMessage = message
+                });
+            }
 
             // The id is captured once because the agent variable may be replaced by reloads in the
             // catch and finally paths.
@@ -569,7 +585,7 @@ namespace Ixrovik.Agents
                                               currentAgent?.Status == AgentChatStatus.WaitingForInput;
                         await _agentRepository.SetRequestStatusAsync(agentId, context.RequestId.Value,
                             cancellationToken.IsCancellationRequested ? "cancelled" : currentAgent?.Status.ToString() ?? "unknown",
-                            finished: !statusForFinish);
+                            terminal: !statusForFinish);
                     }
                     catch (Exception ex)
                     {

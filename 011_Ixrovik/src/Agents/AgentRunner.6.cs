@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Ixrovik.Agents.Execution;
 using Ixrovik.Ai;
 using Ixrovik.Ai.Clients;
-using Ixrovik.Ai.Clients.OpenAi;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Models;
 using Ixrovik.Services;
@@ -25,26 +24,24 @@ public partial class AgentRunner
     protected async Task ExecuteToolCallingLoopAsync(
         Guid agentId,
         List<ChatMessage> messages,
-        ChatGptClient chatGptClient,
-        AiModel? aiModel,
-        string model,
-        int? maxTokens,
-        string? toolChoiceName,
-        bool forceJsonResponse,
-        bool stream,
-        Dictionary<string, (string DisplayName, AgentToolConfig Config)>? functions,
-        AgentFunctionsFactory? functionsFactory,
-        CancellationToken cancellationToken,
+        Ixrovik.Ai.Functions.AgentFunctions functions,
         Func<EditorAiResponse, Task>? callback,
-        AiFunctionCallContext functionCallContext,
-        AgentExecutionContext context,
+        FunctionCallContext functionCallContext,
+        ChatGptApiClient chatGptClient,
+        AiModel? aiModel,
         Agent? agent,
         AgentProfile? profile,
-        bool suppressStatusUpdates,
-        bool useManagedTodoMode,
+        AgentExecutionContext context,
+        int? maxTokens,
+        bool forceJsonResponse,
+        bool stream,
+        CancellationToken cancellationToken,
         string? userId,
-        int initialToolCallCount = 0,
-        bool resumedAfterToolResults = false)
+        string model,
+        bool useManagedTodoMode,
+        bool suppressStatusUpdates,
+        bool resumedAfterToolResults = false,
+        int initialToolCallCount = 0)
     {
         // Paired with ExitExecutionLoop in the finally block, so every return, break or exception
         // below leaves the loop state balanced.
@@ -171,7 +168,7 @@ public partial class AgentRunner
 
                             // Boundaries are pure MessageIndex arithmetic, so summary and
                             // retained rows always abut.
-                            var window = await _agentRepository.GetRecentConversationWindowAsync(agentId);
+                            var window = await _agentRepository.GetRecentConversationWindowAsync(agentId, pairLimit: null);
 
                             // Plan returns null when the window has no clean boundary to cut at.
                             // This pass then skips compression, and the check runs again on the
@@ -338,7 +335,7 @@ public partial class AgentRunner
                                     ReasoningDetails = lastResponse?.ReasoningDetails,
                                     State = "CostLimitReached",
                                 };
-                                ApplyCostSnapshot(costLimitResponse, costTracker, aiModel, contextTokensUsedFallback: lastContextUsedTokens, contextOccupancyOverride: null);
+                                ApplyCostSnapshot(costLimitResponse, costTracker, aiModel, contextUsedTokens: lastContextUsedTokens);
                                 await callback(costLimitResponse);
                             }
 
@@ -541,7 +538,7 @@ public partial class AgentRunner
                 functions,
                 responseMessage,
                 callback,
-                functionCallContext: functionCallContext,
+                context: functionCallContext,
                 contentTracker: contentTracker,
                 costTracker: costTracker,
                 chatGptClient: chatGptClient,
@@ -563,7 +560,7 @@ public partial class AgentRunner
             {
                 var firstCount = response.ToolCalls.Count;
                 response.ToolCalls = response.ToolCalls
-                    .Where(toolCall => explicitSingleToolCallScope.MatchesToolCall(toolCall))
+                    .Where(toolCall => explicitSingleToolCallScope.Allows(toolCall?.Function?.Name, responseMessage.Id, toolCall?.Index ?? -1, toolCall?.Id))
                     .ToList();
                 var dropped = firstCount - response.ToolCalls.Count;
                 if (dropped > 0)
@@ -861,7 +858,7 @@ public partial class AgentRunner
                     // context usage. Otherwise the last measured usage is reported.
                     var errorCostLimitFromMessage = TryParseRequestedTokensFromError(response.Error);
                     var errorContextOverride = errorCostLimitFromMessage ?? lastContextUsedTokens;
-                    ApplyCostSnapshot(errorResponse, costTracker, aiModel, contextTokensUsedFallback: errorContextOverride, contextOccupancyOverride: null);
+                    ApplyCostSnapshot(errorResponse, costTracker, aiModel, contextUsedTokens: errorContextOverride);
 
                     await callback(errorResponse);
                 }
@@ -1422,7 +1419,7 @@ public partial class AgentRunner
                         State = "CostLimitReached",
                         AssistantMessageIndex = GetLastAssistantMessageIndex(updatedMessages)
                     };
-                    ApplyCostSnapshot(costLimitResponse, costTracker, aiModel, contextTokensUsedFallback: lastContextUsedTokens, contextOccupancyOverride: null);
+                    ApplyCostSnapshot(costLimitResponse, costTracker, aiModel, contextUsedTokens: lastContextUsedTokens);
                     await callback(costLimitResponse);
                 }
                 break; // Exit the loop
@@ -1512,7 +1509,7 @@ public partial class AgentRunner
                 State = responseState,
                 AssistantMessageIndex = GetLastAssistantMessageIndex(updatedMessages)
             };
-            ApplyCostSnapshot(finalResponse, costTracker, aiModel, contextTokensUsedFallback: lastContextUsedTokens, contextOccupancyOverride: null);
+            ApplyCostSnapshot(finalResponse, costTracker, aiModel, contextUsedTokens: lastContextUsedTokens);
             await callback(finalResponse);
         }
 
