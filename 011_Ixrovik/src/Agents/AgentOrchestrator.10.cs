@@ -157,7 +157,7 @@ namespace Ixrovik.Agents
                     parent.Id,
                     ChildRunReport.Compose(agentId, status, outcome?.FinalAnswer, failure ?? agent.StatusMessage, warning),
                     agentId,
-                    visitorEmail: agent.UserId);
+                    userId: agent.UserId);
 
                 _traceLog.Info($"[CHILD REPORT] Queued the {status} report of agent {agentId} for parent {parent.Id}");
             }

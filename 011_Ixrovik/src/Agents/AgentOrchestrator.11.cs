@@ -18,7 +18,7 @@ namespace Ixrovik.Agents
     /// </summary>
     public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprovalService, IDisposable
     {
-        public async Task<RunAgentResponse> RunAgentAsync(RunAgentRequest request, CancellationToken cancellationToken)
+        public async Task<RunAgentResponse> RunAgentAsync(RunAgentRequest request, CancellationToken cancellationToken = default)
         {
             IDisposable? durableExecutionLease = null;
             CancellationTokenSource? executionCts = null;

@@ -455,7 +455,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
             .Select(r => r.Execution)
             .Where(e => e.Status == AgentExecutionStatus.Running ||
                         e.Status == AgentExecutionStatus.WaitingForApproval ||
-                        e.Status == AgentExecutionStatus.Pending)
+                        e.Status == AgentExecutionStatus.Queued)
             .ToList();
     }
 
@@ -611,11 +611,11 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
             var instanceId = GetCurrentClusterInstanceId();
             // Both queries are limited to agents assigned to this instance and capped at 1000
             // each, so agents beyond that cap are not recovered in this pass.
-            var runningAgents = await _agentRepository.GetAgentsWithStatusAsync(AgentChatStatus.Running, limit: 1000, fetchEntireAgent: false, assignedInstance: instanceId);
+            var runningAgents = await _agentRepository.GetAgentsWithStatusAsync(AgentChatStatus.Running, limit: 1000, includeMessages: false, instanceId: instanceId);
 
             // Also recover agents in "WaitingForInput" status - these were interrupted mid-execution
             // and need to be restarted from their persisted ProviderChatLog
-            var waitingForInputAgents = await _agentRepository.GetAgentsWithStatusAsync(AgentChatStatus.WaitingForInput, limit: 1000, fetchEntireAgent: false, assignedInstance: instanceId);
+            var waitingForInputAgents = await _agentRepository.GetAgentsWithStatusAsync(AgentChatStatus.WaitingForInput, limit: 1000, includeMessages: false, instanceId: instanceId);
             // An agent returned by both queries is kept once, so it is never restarted twice.
             var agentsToRecover = runningAgents
                 .Concat(waitingForInputAgents)

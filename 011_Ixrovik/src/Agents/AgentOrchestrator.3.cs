@@ -147,12 +147,12 @@ namespace Ixrovik.Agents
                 // NotNeeded or Failed.
                 var outcome = DeferredAgentRecoveries.ClassifyRunResponse(
                     response.Reason,
-                    response.Status == AgentExecutionStatus.Started || response.Status == AgentExecutionStatus.Running);
+                    response.Status == AgentExecutionStatus.Queued || response.Status == AgentExecutionStatus.Running);
                 if (outcome == AgentRecoveryOutcome.Deferred)
                 {
                     _traceLog.Info<AgentOrchestrator>($"Deferred recovery of agent {agent.Id} ({agent.Name}): another execution still owns its lease; retrying every {_deferredRecoveries.RetryInterval.TotalSeconds:0}s until it is released");
                 }
-                else if (outcome == AgentRecoveryOutcome.Restarted)
+                else if (outcome == AgentRecoveryOutcome.Recovered)
                 {
                     _traceLog.Info<AgentOrchestrator>($"Successfully restarted agent {agent.Id} ({agent.Name})");
                 }
@@ -479,19 +479,17 @@ namespace Ixrovik.Agents
             return async chunk =>
             {
                 // Always send the message (including first chunk with envelope) so clients can "lock" to the message ID.
-                _traceLog.Info<AgentOrchestrator>($"SENDING MESSAGE: Type={chunk.Type}, state={chunk.State}, Agent={agentId}");
+                var messageType = MapChunkToMessageType(chunk);
+                _traceLog.Info<AgentOrchestrator>($"SENDING MESSAGE: Type={messageType}, state={chunk.State}, Agent={agentId}");
 
-                // The assistant message id comes from the agent id and the chunk's index. It stays
-                // null when the chunk has no index.
+                // The chunk itself is the message's data, so its assistant message index and
+                // state travel with it.
                 var message = new AgentStreamMessage
                 {
-                    Type = MapChunkToMessageType(chunk),
-                    AgentId = agentId,
-                    AssistantMessageId = GetAssistantMessageId(agentId, chunk.AssistantMessageIndex),
+                    Type = messageType,
                     Timestamp = DateTime.UtcNow,
-                    Data = chunk.Data,
-                    Chunk = chunk,
-                    State = chunk.State
+                    Data = chunk,
+                    Error = chunk.ErrorMessage
                 };
 
                 // Send to all clients (primary and visitors)
@@ -506,7 +504,7 @@ namespace Ixrovik.Agents
                     _traceLog.Error<AgentOrchestrator>($"Error broadcasting message to clients for agent {agentId}: {ex.Message}", ex);
                 }
 
-                _traceLog.Info<AgentOrchestrator>($"SENT MESSAGE: Type={chunk.Type}, state={chunk.State}, Agent={agentId}");
+                _traceLog.Info<AgentOrchestrator>($"SENT MESSAGE: Type={messageType}, state={chunk.State}, Agent={agentId}");
             };
         }
 

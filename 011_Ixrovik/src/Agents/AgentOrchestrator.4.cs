@@ -752,7 +752,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
                         });
                     }
                     
-                    _traceLog.Debug($"[QUEUE-IMMEDIATE] Agent {agentId} is already running; queued a trigger for run completion");
+                    _traceLog.Debug<AgentOrchestrator>($"[QUEUE-IMMEDIATE] Agent {agentId} is already running; queued a trigger for run completion");
                     return;
                 }
                 else
@@ -766,7 +766,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
             var pendingPrompts = await _agentRepository.GetPendingPromptsAsync(agentId, 1);
             if (pendingPrompts == null || pendingPrompts.Count == 0)
             {
-                _traceLog.Debug($"[QUEUE-IMMEDIATE] Agent {agentId} has no pending prompts after its active run");
+                _traceLog.Debug<AgentOrchestrator>($"[QUEUE-IMMEDIATE] Agent {agentId} has no pending prompts after its active run");
                 return; // No queued prompts, nothing to do
             }
 
@@ -964,7 +964,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
         // already recorded.
         _pendingApprovals.TryAdd(key, new InMemoryApproval { ToolCallId = toolCallId });
         
-        _traceLog.Debug($"[IN-MEMORY APPROVAL] Registered pending approval request for agent {agentId}, toolCall {toolCallId}");
+        _traceLog.Debug<AgentOrchestrator>($"[IN-MEMORY APPROVAL] Registered pending approval request for agent {agentId}, toolCall {toolCallId}");
     }
     
     /// <summary>
@@ -986,7 +986,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
             return true;
         }
         
-        _traceLog.Debug($"[IN-MEMORY APPROVAL] Tool call {toolCallId} for agent {agentId} not found in pending approvals");
+        _traceLog.Debug<AgentOrchestrator>($"[IN-MEMORY APPROVAL] Tool call {toolCallId} for agent {agentId} not found in pending approvals");
         return false;
     }
     
@@ -1008,7 +1008,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
             return true;
         }
         
-        _traceLog.Debug($"[IN-MEMORY APPROVAL] Tool call {toolCallId} for agent {agentId} not found in pending approvals");
+        _traceLog.Debug<AgentOrchestrator>($"[IN-MEMORY APPROVAL] Tool call {toolCallId} for agent {agentId} not found in pending approvals");
         return false;
     }
     
@@ -1043,7 +1043,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
         var key = (agentId, toolCallId);
         if (_pendingApprovals.TryRemove(key, out var removed))
         {
-            _traceLog.Debug($"[IN-MEMORY APPROVAL] Cleared approval for agent {agentId}, toolCall {toolCallId}");
+            _traceLog.Debug<AgentOrchestrator>($"[IN-MEMORY APPROVAL] Cleared approval for agent {agentId}, toolCall {toolCallId}");
         }
     }
     
@@ -1062,7 +1062,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
         
         if (keysToRemove.Count > 0)
         {
-            _traceLog.Debug($"[IN-MEMORY APPROVAL] Cleared {keysToRemove.Count} pending approvals for agent {agentId}");
+            _traceLog.Debug<AgentOrchestrator>($"[IN-MEMORY APPROVAL] Cleared {keysToRemove.Count} pending approvals for agent {agentId}");
         }
     }
 

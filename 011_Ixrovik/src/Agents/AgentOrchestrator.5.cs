@@ -7,6 +7,7 @@ using Ixrovik.Ai;
 using Ixrovik.Media;
 using Ixrovik.Agents.Execution;
 using Ixrovik.Agents.Notifications;
+using Ixrovik.Models;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
 namespace Ixrovik.Agents
@@ -117,7 +118,7 @@ namespace Ixrovik.Agents
                     var request = await GetInterruptedRequestAsync(agentId).ConfigureAwait(false);
                     if (request != null)
                     {
-                        await Repository.SetRequestStatusAsync(agentId, request.RequestId, "cancelled").ConfigureAwait(false);
+                        await Repository.SetRequestStatusAsync(agentId, request.RequestId, "cancelled", true).ConfigureAwait(false);
                     }
 
                     await _orchestrator.LogPersistentEventAsync(new AgentPersistentLogEvent

@@ -287,7 +287,7 @@ namespace Ixrovik.Agents
                         execution.Context,
                         onMessage: async msg =>
                         {
-                            _traceLog.Debug($"EXECUTION: Broadcasting message Type={msg.Type} for agent {request.AgentId}");
+                            _traceLog.Debug<AgentOrchestrator>($"EXECUTION: Broadcasting message Type={msg.Type} for agent {request.AgentId}");
                             await BroadcastMessageToAllClients(execution, msg);
                         },
                         cancellationToken: _cts.Token,

@@ -43,7 +43,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
                     SessionId = context.SessionId,
                     User = new User { Name = context.UserId, FullName = context.UserDisplayName, Ai = true }
                 };
-                _traceLog.Debug($"Created ephemeral session for agent {agentId}");
+                _traceLog.Debug<AgentOrchestrator>($"Created ephemeral session for agent {agentId}");
             }
 
             // 1. Get or create agent (may read command managers - must be within the session scope)

@@ -195,7 +195,7 @@ namespace Ixrovik.Agents
             return (execution.ExecutionTask != null && !execution.ExecutionTask.IsCompleted) ||
                    execution.IsInExecutionLoop ||
                    execution.Status == AgentExecutionStatus.Running ||
-                   execution.Status == AgentExecutionStatus.Initializing ||
+                   execution.Status == AgentExecutionStatus.Queued ||
                    execution.Status == AgentExecutionStatus.WaitingForApproval;
         }
 

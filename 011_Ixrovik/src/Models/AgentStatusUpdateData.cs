@@ -13,6 +13,7 @@ namespace Ixrovik.Models
     {
         public string State { get; set; }
         public string Message { get; set; }
+        public string Reason { get; set; }
         /// <summary>
         /// Costs use decimal, so small per-token amounts add exactly, for example 0.1 + 0.2 is
         /// exactly 0.3.
