@@ -33,34 +33,34 @@ namespace Ixrovik.Operations
                 return (null, "An item cannot be placed under itself; nothing was moved.");
             }
 
-            var parentView = await PlacementParentOf(parent, ContentOperation.Place).ConfigureAwait(false);
-            if (parentView.Refusal != null)
+            var parentView = await PlacementParentOf(parent, ContentOperation.MoveToPosition).ConfigureAwait(false);
+            if (parentView.refusal != null)
             {
-                return (null, parentView.Refusal);
+                return (null, parentView.refusal);
             }
             var backend = parentView.backend;
             // The store must declare Add only when at least one item comes from outside the
             // parent.
-            if (arriving.Any(flag => flag) && !backend.Capabilities.Supports(ContentOperation.Add))
+            if (arriving.Any(flag => flag) && !backend.Capabilities.Supports(ContentOperation.Move))
             {
-                return (null, UndeclaredRefusal(backend.StoreId, ContentOperation.Add, "moved"));
+                return (null, UndeclaredRefusal(backend.StoreId, ContentOperation.Move, "moved"));
             }
 
             var refs = new List<ContentRef>();
             foreach (var item in items)
             {
-                var view = await EditingViewOf(item, ContentOperation.Place).ConfigureAwait(false);
+                var view = await EditingViewOf(item, ContentOperation.MoveToPosition).ConfigureAwait(false);
                 if (view.Refusal != null)
                 {
                     return (null, view.Refusal);
                 }
                 // Backends are compared ordinally by id, so every item must live in the parent's
                 // own backend.
-                if (!string.Equals(view.backend.BackendId, backend.BackendId, StringComparison.Ordinal))
+                if (!string.Equals(view.Backend.BackendId, backend.BackendId, StringComparison.Ordinal))
                 {
                     return (null, AcrossStoresRefusal("moved"));
                 }
-                refs.Add(view.view.Reference);
+                refs.Add(view.View.Reference);
             }
 
             // A null listing is refused rather than treated as an empty parent, since the arriving
@@ -72,7 +72,7 @@ namespace Ixrovik.Operations
             }
             // If the children listing holds an entry with the parent's own id, the plan is refused
             // with a message about the parent having no version in the reference's locale.
-            var inherited = siblings.FirstOrDefault(sibling => sibling.ItemId == parent.Item.ItemId);
+            var inherited = siblings.FirstOrDefault(sibling => sibling.Reference.ItemId == parent.Item.ItemId);
             if (inherited != null)
             {
                 var label = inherited.Name ?? inherited.Reference.ItemId.ToString("B");
@@ -83,7 +83,7 @@ namespace Ixrovik.Operations
             var currentNames = new List<string>();
             for (var i = 0; i < items.Count; i++)
             {
-                var present = siblings.FirstOrDefault(sibling => sibling.ItemId == items[i].Item.ItemId);
+                var present = siblings.FirstOrDefault(sibling => sibling.Reference.ItemId == items[i].Item.ItemId);
                 // Each arriving flag must agree with the listing: an arriving item must be absent
                 // from the parent's children and a staying item present. Any mismatch means the
                 // children changed after the request was built, so the whole plan is refused.
@@ -127,7 +127,7 @@ namespace Ixrovik.Operations
             }
             // Only template-layout stores with a composition face are handled here. Everything
             // else is left to other dispatchers.
-            if (backend?.Composition == null || ComposedStore.PageLayoutsOf(backend) != ContentPageLayouts.Template)
+            if (backend?.Composition == null || ComposedStore.PageLayoutsOf(backend) != ContentPageLayouts.Carried)
             {
                 return ContractDispatchResult.NotHandled;
             }
@@ -159,7 +159,7 @@ namespace Ixrovik.Operations
             var holder = slot.Field;
             // The linked reference is built by the page's store in the page's locale at the
             // current version.
-            var linkedReference = backend.Browse.ReferenceOf(new ContentRef(pageReference.StoreId, linked, pageReference.Locale, VersionSelector.Current), ContentReferenceKind.Item);
+            var linkedReference = backend.Browse.ReferenceOf(new ContentRef(pageReference.StoreId, linked, pageReference.Locale, VersionSelector.Current), ContentReferenceKind.Entry);
             if (linkedReference == null)
             {
                 return ContractDispatchResult.Failed("The store names no reference for the item " + linked.ToString("B") + ". Nothing was linked.");
@@ -256,11 +256,11 @@ namespace Ixrovik.Operations
             var outcome = await backend.Editable.SaveAsync(view.Reference, FieldPatch.Set(field.Name, value), revision).ConfigureAwait(false);
             // A stale conflict surfaces as the same page-changed exception as the earlier checks.
             // Other outcomes go through Complete.
-            if (outcome is MutationOutcome.Conflict conflict && conflict.Kind == ContentRevisionConflictKind.Stale)
+            if (outcome is MutationOutcome.Conflict conflict && conflict.Kind == ContentRevisionConflictKind.Changed)
             {
                 throw PageChangedSinceShown(conflict.CurrentRevision?.Value);
             }
-            var result = Complete(outcome, operation, null, view.Reference, backend.BackendId, field.Kind, field.Name, LabelOf(backend, view), field.CanonicalValue, structural: false, dependant: false, structureJson: null, parameters: null, linkMoved: false, revision, false);
+            var result = Complete(outcome, operation, null, view.Reference, backend.BackendId, field.Kind, field.Name, LabelOf(backend, view), field.CanonicalValue, legacyReplay: false, replay: false, restoredTo: null, forwardOwnerMove: null, undo: false, revision, false);
             if (outcome is MutationOutcome.Succeeded)
             {
                 var after = await backend.Composition.LoadCompositionAsync(pageReference).ConfigureAwait(false);
@@ -268,7 +268,7 @@ namespace Ixrovik.Operations
                 // the requested index is taken. For example, with index 2 and the item at
                 // positions 0 and 3, position 3 wins because it is one away.
                 var planted = after?.Slot(operation.PlaceholderKey)?.Components
-                    .Where(component => component.ItemId == linked)
+                    .Where(component => component.DataSource?.ItemId == linked)
                     .OrderBy(component => Math.Abs(after.Slot(operation.PlaceholderKey).Components.ToList().IndexOf(component) - operation.PlaceholderIndex))
                     .FirstOrDefault();
                 // If the reloaded page shows no such component, the operation keeps its earlier

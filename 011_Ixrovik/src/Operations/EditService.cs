@@ -164,7 +164,7 @@ namespace Ixrovik.Operations
         /// Whether creates into <paramref name="storeId"/> are delegated through the contract
         /// dispatcher and a branch expansion may travel that route; false keeps the native
         /// expansion, so an unconfigured store loses nothing. A store whose own backend gives
-        /// no <see cref="ContentOperation.CreateBranch"/> is left on its native expansion too,
+        /// no <see cref="ContentOperation.CreateFromBranch"/> is left on its native expansion too,
         /// so the label can never claim a capability the store did not itself name.
         /// </summary>
         private bool QualifiesBranchCreate(string storeId)
@@ -180,7 +180,7 @@ namespace Ixrovik.Operations
             // CreateBranch among its capabilities. A backend with mutations but without that
             // capability stays native.
             return owner?.Mutations != null
-                && owner.Capabilities.Supports(ContentOperation.CreateBranch);
+                && owner.Capabilities.Supports(ContentOperation.CreateFromBranch);
         }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace Ixrovik.Operations
             if (!(provider is Ixrovik.ComponentProviders.IComponentDatasourceAddUndoProvider compound))
             {
                 throw new Ixrovik.Content.ContentOperationRefusedException(
-                    Ixrovik.Content.ContentOperationRefusalReason.Unsupported,
+                    Ixrovik.Content.ContentOperationRefusalReason.ProviderUnsupported,
                     "This component provider cannot undo the acknowledged datasource add under its receipt guarantee");
             }
 
@@ -398,7 +398,7 @@ namespace Ixrovik.Operations
                     request.PageCoordinate,
                     "undo-component-datasource-add",
                     incomplete.Evidence.PageReceipt?.Revision,
-                    afterPossibleMutation: true,
+                    outcomeUnknown: true,
                     incomplete);
             }
             catch (Exception ex) when (
@@ -412,7 +412,7 @@ namespace Ixrovik.Operations
                     request.PageCoordinate,
                     "undo-component-datasource-add",
                     null,
-                    afterPossibleMutation: true,
+                    outcomeUnknown: true,
                     ex);
             }
         }
@@ -420,7 +420,7 @@ namespace Ixrovik.Operations
         private static void LatchUncertainDatasourceAdd(
             AddComponentOperation operation,
             string reason,
-            ContentCreationPartialEvidence creationEvidence,
+            ContentCreationPartialEvidence creationEvidence = null,
             ContentConditionalWriteReceipt pageEvidence = null)
         {
             // All forward coordinates are cleared so that nothing can later build an undo from a
@@ -561,7 +561,7 @@ namespace Ixrovik.Operations
             ContentItemDescriptor item;
             // The item is read inside an edit session context switch, and the same context is used
             // when the result is reloaded below.
-            using (new EditSessionContextSwitcher())
+            using (new EditSessionContextSwitcher(EditSessionContextSwitcher.CurrentValue))
             {
                 item = GetContentItem(itemDescriptor);
             }
@@ -572,7 +572,7 @@ namespace Ixrovik.Operations
             if (contract == null)
                 throw new Exception("Failed to create version: " + NoContractRegistry("added"));
 
-            var subject = ResolveExecutionAccount();
+            var subject = ResolveExecutionAccount(EditSessionContextSwitcher.CurrentValue);
             var operation = new AddVersionOperation
             {
                 Id = Guid.NewGuid().ToString(),
@@ -583,7 +583,7 @@ namespace Ixrovik.Operations
             };
             // An outcome without an error is still not trusted by itself. The receipt's coordinate
             // is checked next.
-            var outcome = await contract.TryAddVersionAsync(operation);
+            var outcome = await contract.TryAddVersionAsync(operation, false, false);
             if (outcome.Error != null)
             {
                 throw new Exception("Failed to create version: " + outcome.Error);
@@ -603,7 +603,7 @@ namespace Ixrovik.Operations
             // requested ones, under the account captured before dispatch.
             return UnderCapturedSubject(subject, () =>
             {
-                using (new EditSessionContextSwitcher())
+                using (new EditSessionContextSwitcher(EditSessionContextSwitcher.CurrentValue))
                 {
                     return ReadStoreItemById(item.StoreId, item.Id, created.Locale, created.Version);
                 }
