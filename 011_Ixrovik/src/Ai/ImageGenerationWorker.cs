@@ -153,8 +153,7 @@ namespace Ixrovik.Ai
 						job.EditSize,
 						job.NumberOfImages,
 						job.Logger,
-						quality: job.JpegQuality,
-						mimeType: null);  // Auto-detect PNG/JPEG from image signature
+						jpegQuality: job.JpegQuality);
 
 					// An edit has no fallback: a result without image data is reported and thrown
 					// at once.
@@ -430,9 +429,9 @@ namespace Ixrovik.Ai
 			// A field without an id is described with Guid.Empty.
 			var facts = new MediaFieldFacts(field.FieldId ?? Guid.Empty, field.Name, fieldTypeKey);
 			var shape = StoreMediaFields.ShapeOf(storeId, facts);
-			var value = shape == MediaFieldShape.NotMedia ? null
+			var value = shape == MediaFieldShape.None ? null
 				: StoreMediaFields.ValueFor(storeId, facts, field.NativeValue, mediaId,
-					altText: null, variantName: shape == MediaFieldShape.Bytes ? variantName : null);
+					altText: null, variantName: shape == MediaFieldShape.Renditions ? variantName : null);
 			if (value == null)
 				throw new InvalidOperationException("Unsupported field type for image generation: " +
 					(fieldTypeKey ?? "(the store names no type for this field)"));
