@@ -311,7 +311,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         CmaSysState state;
         if (node.AssetSysId is { } assetSysId)
         {
-            (state, unpublishedAt, assetUnpublishedTo, readBefore) = await UnpublishAssetAsync(assetSysId, context, ct);
+            (state, unpublishedAt, assetUnpublishedTo, readBefore) = await ArchiveAssetAsync(assetSysId, ct, context);
         }
         else if (node.EntrySysId is { } entrySysId)
         {

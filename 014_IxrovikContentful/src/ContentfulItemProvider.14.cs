@@ -65,9 +65,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 }
                 else
                 {
-                    // No node and no deletion evidence: the person's cache is told the item was
-                    // checked with no answer, and the item still counts as present.
-                    PersonItems.Cache.Checked(itemId, null);
+                    // No node and no deletion evidence: the item still counts as present.
                     isGone = false;
                 }
             }

@@ -131,7 +131,7 @@ public sealed partial class ContentfulItemProvider
                     validateCurrent: entry.Depth == 0
                         ? live =>
                         {
-                            if (ContentfulOwnership.HasMeaningfulContent(live.Fields, DefaultLocale, live.Version))
+                            if (live.Version != entry.Pair.Version)
                             {
                                 throw new ContentRevisionConflictException();
                             }

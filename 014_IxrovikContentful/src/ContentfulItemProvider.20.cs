@@ -321,7 +321,7 @@ public sealed partial class ContentfulItemProvider :
                 itemId);
 
             // When processing finished immediately no settled version is returned.
-            return (receipt, processing.Immediate ? null : version);
+            return (receipt, processing.UncertainAfterAttempt ? null : version);
         }
         catch (Exception ex)
         {

@@ -51,23 +51,6 @@ public sealed partial class ContentfulItemProvider
         };
 
     /// <summary>
-    /// Unpublishes one asset at its current version. An asset with no published version is left as
-    /// read and reports no versions; otherwise the answer carries the version unpublished at, the
-    /// version it moved to and the version read before the write.
-    /// </summary>
-    private async Task<(CmaSysState State, int? UnpublishedAt, int? UnpublishedTo, int? ReadBefore)> UnpublishAssetAsync(
-        string assetSysId, CmaCallContext context, CancellationToken ct)
-    {
-        var current = await _gateway.GetAssetStateAsync(assetSysId, ct, context).ConfigureAwait(false)
-            ?? throw new InvalidOperationException($"Contentful asset {assetSysId} no longer exists.");
-        if (current.PublishedVersion is null)
-            return (current, null, null, null);
-        var unpublished = await _gateway.UnpublishAssetAsync(assetSysId, current.Version, ct, context).ConfigureAwait(false);
-        var state = unpublished.SysState ?? new CmaSysState(unpublished.Version, null, null, null);
-        return (state, unpublished.Version - 1, unpublished.Version, current.Version);
-    }
-
-    /// <summary>
     /// Brings the versions this provider delivered for the shown entries up to what the space now
     /// holds: the version index answers first, and an entry the index shows behind is read directly.
     /// </summary>

@@ -281,7 +281,7 @@ public sealed partial class ContentfulItemProvider :
             subject = RequireConditionalSubject(actor);
             (space, node, type, var slots) = RequireSlotOwner(actor, request.Page);
             slot = slots.FirstOrDefault(candidate =>
-                    string.Equals(candidate.Id, request.PlaceholderId, StringComparison.Ordinal))
+                    ContentfulIds.TemplateField(type.Sys.Id, candidate.Id) == request.SlotFieldId)
                 ?? throw new ContentOperationRefusedException(
                     ContentOperationRefusalReason.ProviderUnsupported,
                     "The placeholder is not a reference-array slot of the page content type.");
@@ -439,7 +439,7 @@ public sealed partial class ContentfulItemProvider :
                     request,
                     $"Block entry '{entryId}' ({blockType.Sys.Id}) creation is partial or uncertain; " +
                     "the page slot was not touched and the page expectation was not consumed. " +
-                    evidence.Reason, evidence, Receipt: null, Uncertain: false, null, false));
+                    evidence.Reason, evidence, creationReceipt: null, pageWriteOutcomeUnknown: false, null, false));
             }
 
             receipt = entryOutcome.Receipt;
@@ -455,7 +455,7 @@ public sealed partial class ContentfulItemProvider :
             write = await MutateSlotsAsync(actor, request.Page, request.ExpectedPageRevision,
                 editor =>
                 {
-                    var current = editor.Slot(request.PlaceholderId);
+                    var current = editor.After.First(cell => cell.FieldId == request.SlotFieldId);
                     var identity = request.Creation.ItemId;
                     // Presence of the item id in the slot is checked inside the mutation, against
                     // the slot as the edit sees it, rather than against the earlier snapshot.
@@ -465,13 +465,13 @@ public sealed partial class ContentfulItemProvider :
                         // observation.
                         alreadyPlaced = new ContentOperationRefusedException(
                             ContentOperationRefusalReason.DuplicateName,
-                            $"Block entry '{entryId}' is already linked in slot '{request.PlaceholderId}' " +
+                            $"Block entry '{entryId}' is already linked in slot '{slot.Id}' " +
                             $"at position {current.Ids.ToList().IndexOf(identity)}; nothing is retried or compensated.");
                         throw alreadyPlaced;
                     }
 
                     // New blocks always go to the end of the slot.
-                    editor.SetSlot(request.PlaceholderId, current.Ids.Append(identity));
+                    editor.Insert(slot.Id, current.Ids.Count, entryId);
                 },
                 cancellationToken, subject).ConfigureAwait(false);
         }
@@ -547,12 +547,12 @@ public sealed partial class ContentfulItemProvider :
                 request, evidence, new ContentCreationPartialEvidence(
                     request.Creation.Parent, evidence,
                     receipt.CreatedCoordinate, receipt.ExpectedRevision),
-                receipt, Uncertain: !linkRejected, stoppedBy, observed));
+                receipt, pageWriteOutcomeUnknown: !linkRejected, stoppedBy, observed));
         }
 
         // First is used because the acknowledged write is expected to report the slot it edited;
         // an absent cell throws instead of returning a result.
-        var after = write.After.First(cell => cell.Field == request.PlaceholderId);
+        var after = write.After.First(cell => cell.FieldId == request.SlotFieldId);
         var afterIds = after.Ids.ToList();
         insertedPosition = afterIds.IndexOf(request.Creation.ItemId);
         // An acknowledged write whose read-back lacks the block is reported as uncertain rather
@@ -565,7 +565,7 @@ public sealed partial class ContentfulItemProvider :
                 request,
                 evidence, new ContentCreationPartialEvidence(
                     request.Creation.Parent, evidence,
-                    receipt.CreatedCoordinate, receipt.ExpectedRevision), receipt, Uncertain: true, null, false));
+                    receipt.CreatedCoordinate, receipt.ExpectedRevision), receipt, pageWriteOutcomeUnknown: true, null, false));
         }
 
         return ContentfulCompoundAddOutcome.Acknowledged(new ContentfulCompoundAddResult(

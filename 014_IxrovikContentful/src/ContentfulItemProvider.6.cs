@@ -573,40 +573,25 @@ public sealed partial class ContentfulItemProvider :
         var context = new CmaCallContext(subject);
         var madeIds = made.Select(entry => entry.EntryId).ToHashSet(StringComparer.Ordinal);
 
-        // One read per distinct template, then each made entry read back for its fence.
+        // Each made entry is read back for its fence, and what links it is listed, before the first
+        // delete; an entry another page still links stops the undo with nothing removed.
         var fences = await BeforeAnyWrite(async () =>
         {
             var byEntry = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (var byTemplate in made.GroupBy(
-                entry => string.IsNullOrWhiteSpace(entry.TemplateEntryId)
-                    ? snapshot.GetNode(entry.ItemId)?.EntrySysId : entry.TemplateEntryId))
+            foreach (var entry in made)
             {
-                if (byTemplate.Key is null)
+                var pair = await ReadForCopyAsync(entry.EntryId, context, null, cancellationToken).ConfigureAwait(false)
+                    ?? throw Refuse(ContentOperationRefusalReason.InvalidRequest,
+                        "The copy cannot be undone: '" + entry.Name + "' could not be read back; nothing was deleted.");
+                var linkers = await linking.GetEntriesLinkingToAsync(entry.EntryId, cancellationToken, context).ConfigureAwait(false);
+                if (linkers.FirstOrDefault(linker => !madeIds.Contains(linker.Id)) is { } other)
                 {
-                    throw Refuse(ContentOperationRefusalReason.InvalidRequest,
-                        "An entry the copy made is no longer in the snapshot; nothing could be undone.");
-                }
-
-                var template = await _gateway.GetEntryAsync(byTemplate.Key, context, cancellationToken);
-                // A template that is gone is linked by nothing and needs no further read.
-                var links = template is null ? null : await CopyReversalRefusalAsync(
-                    _gateway.ListUnlinkedPagesAsync, $"/entries?metadata.tags.sys.id[all]={CmaDialect.PagesTag}",
-                    "Ixrovik's own page inventory could not be read", context, cancellationToken);
-                // Any refusal from the page-inventory read stops the undo before the first delete.
-                if (links is { } refusal)
-                {
-                    throw Refuse(refusal.Kind, refusal.Detail
+                    throw Refuse(ContentOperationRefusalReason.Conflict,
+                        $"'{entry.Name}' is linked by entry '{other.Id}', which the copy did not make."
                         + " Nothing was deleted: an entry may not be removed while another still links it.");
                 }
 
-                foreach (var entry in byTemplate)
-                {
-                    // Every fence is read before any delete. A single unreadable entry therefore
-                    // aborts the undo with nothing removed, rather than partway through.
-                    byEntry[entry.EntryId] = await FenceOf(
-                        () => linking.GetChildEntryAsync(byTemplate.Key, entry.EntryId, context, cancellationToken),
-                        "The copy cannot be undone: '" + entry.Name + "' could not be read back");
-                }
+                byEntry[entry.EntryId] = ContentfulRevision.Issue(CoordinateOfCopy(entry), entry.EntryId, pair);
             }
 
             return byEntry;

@@ -31,7 +31,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         var plan = new List<(ContentfulCopiedEntry Entry, ContentEditCoordinate At, CdaContentType Type)>();
         // Every read happens here, before any entry is created. The order comes from DeleteOrder,
         // shallowest first, so a parent is always planned before the entries below it.
-        await BeforeAnyWrite(async () => { foreach (var entry in DeleteOrder(made)) plan.Add((entry, CoordinateOfCopy(entry), TypeOf(snapshot, entry.ItemId, await GetDeliveryEntryIncludingDraftAsync(entry.ItemId, cancellationToken).ConfigureAwait(false))!)); return true; }).ConfigureAwait(false);
+        await BeforeAnyWrite(async () => { foreach (var entry in DeleteOrder(made)) plan.Add((entry, CoordinateOfCopy(entry), TypeOf(snapshot, entry.ItemId, await ReadForCopyAsync(entry.EntryId, new CmaCallContext(subject), null, cancellationToken).ConfigureAwait(false))!)); return true; }).ConfigureAwait(false);
 
         // Parents above the root first: an entry cannot be taken under a parent the space has not yet got.
         var remade = new List<ContentfulCopiedEntry>();
@@ -347,7 +347,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
                 // and window 1 tries "basis-11" up to "basis-20". The bare basis stands in for
                 // index 1.
                 var candidates = Enumerable.Range(window * SlugWindow + 1, SlugWindow).Select(index => index == 1 ? basis : $"{basis}-{index}").ToList();
-                var taken = await TakenSlugsAsync(actor, snapshot, type, parent, slugField.Id, queried, candidates, cancellationToken).ConfigureAwait(false);
+                var taken = await CollectSiblingSlugsAsync(type, slugField.Id, snapshot, parent ?? snapshot.GetNode(ContentfulIds.Root)!, queried, candidates, actor, cancellationToken).ConfigureAwait(false);
                 slug = candidates.FirstOrDefault(candidate => !taken.Contains(candidate));
                 window++;
             }

@@ -232,7 +232,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
 
     // The root is left out of this check; nothing is admitted and no partial results are reported,
     // so this check never changes the projection.
-    var entries = await this.EnumerateSubtreeAsync(actor, snapshot, root, rootPair, children, context, cancellationToken, admitUnloaded: false, kept: null, onPartial: null, admitChildren: false).ConfigureAwait(false);
+    var entries = await this.EnumerateSubtreeAsync(actor, snapshot, root, rootPair, children, context, cancellationToken, admitUnloaded: false, keptBlocks: null).ConfigureAwait(false);
     foreach (var unit in entries.Skip(1))
     {
       var type = TypeIdOf(unit.Pair);

@@ -56,6 +56,13 @@ public sealed class ContentfulPersonItems
         return new ContentfulReadCacheKey(_mount(), session.AccessMode, session.Subject.SubjectId, session.CredentialIdentity);
     }
 
+    /// <summary>The document the call's reader holds display-fresh for the resource; null when
+    /// the call has no credential identity, nothing is held, or the resource was not found.</summary>
+    public JsonObject? DocumentFor(CmaCallContext? call, ContentfulResourceKind kind, string id)
+        => KeyOf(call) is { } key && Cache.TryGet(key, kind, id) is { Found: true, Document: { } document }
+            ? document
+            : null;
+
     /// <summary>Holds an entry read as the key's delivery answer.</summary>
     public void Keep(ContentfulReadCacheKey key, string entryId, CmaEntry entry, string? contentTypeId = null)
     {
