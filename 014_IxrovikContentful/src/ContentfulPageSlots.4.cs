@@ -294,7 +294,7 @@ internal sealed partial class ContentfulPageSlots
                         $"Put back {Names(body.Unmade.Take(returned.Count))}; '{backup.Header.Name}' could not be put back: {failure.Message} " +
                         "The components were not placed again; nothing was retried.",
                         null,
-                        repairable: false,
+                        uncertain: false,
                         failure);
                 }
             }
@@ -315,7 +315,7 @@ internal sealed partial class ContentfulPageSlots
                     $"Put back {Names(body.Unmade)}, but placing {(body.Unmade.Count == 1 ? "it" : "them")} again failed: {failure.Message} " +
                     "They are in their blocks folders; nothing was retried.",
                     null,
-                    repairable: !IsDefiniteRefusal(failure),
+                    uncertain: !IsDefiniteRefusal(failure),
                     failure);
             }
             return ContentfulPlacementReports.Reported(_itemProvider, new ContentfulPlacementWrite(

@@ -257,7 +257,7 @@ internal sealed partial class ContentfulPageSlots
                     $"{(removed.Count == 0 ? "" : $" and {Names(removed)} removed")}, but '{block.Name}' " +
                     $"was not removed: {error.Message} It stays in its blocks folder; nothing was " +
                     "retried.",
-                    inverseWrite, definite: false, error);
+                    inverseWrite, uncertain: true, error);
             }
         }
 

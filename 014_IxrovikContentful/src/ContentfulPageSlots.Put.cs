@@ -129,7 +129,7 @@ internal sealed partial class ContentfulPageSlots
             {
                 throw new ContentfulPlacementStoppedException(
                     $"Put back {Names(returning.Take(returned.Count))}; '{backup.Header.Name}' could not be put back: {ex.Message} " +
-                    "The components were not placed again; nothing was retried.", null, retryable: false, ex);
+                    "The components were not placed again; nothing was retried.", null, uncertain: false, ex);
             }
         }
 
@@ -163,7 +163,7 @@ internal sealed partial class ContentfulPageSlots
             throw new ContentfulPlacementStoppedException(
                 $"Put back {Names(returning)}, but placing {(returning.Count == 1 ? "it" : "them")} again failed: {ex.Message} " +
                 "They are in their blocks folders; nothing was retried.",
-                null, retryable: !IsDefiniteRefusal(ex), ex);
+                null, uncertain: !IsDefiniteRefusal(ex), ex);
         }
 
         return ContentfulPlacementReports.Reported(_itemProvider,
@@ -228,7 +228,7 @@ internal sealed partial class ContentfulPageSlots
                             ContentfulPlacementPayload.WriteUnplaced(body.Owner, null, removed,
                                 RemovalFences(blocks, removed)),
                             removed.Select(done => done.Item.ItemId).ToArray()),
-                        retryable: false, ex);
+                        uncertain: false, ex);
                 }
 
             return ContentfulPlacementReports.Reported(_itemProvider,
@@ -257,7 +257,7 @@ internal sealed partial class ContentfulPageSlots
             {
                 throw new ContentfulPlacementStoppedException(
                     $"Put back {Names(body.Unmade.Take(returned.Count))}; '{backup.Header.Name}' could not be put back: {ex.Message} Nothing was retried.",
-                    null, retryable: false, ex);
+                    null, uncertain: false, ex);
             }
         }
 
