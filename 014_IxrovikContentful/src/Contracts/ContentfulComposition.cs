@@ -448,9 +448,8 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
                 operation,
                 new[] { page, madeBlock },
                 new UndoAvailability.Available(expectedRevision.Value),
-                Payload: ContentfulPlacementPayload.WriteUnplaced(page.ItemId, [madeBlock.ItemId]),
-                InstanceScoped: true,
-                Made: new[] { new MadeItemRevision(madeBlock, RevisionToken.From(creation.ExpectedRevision)) });
+                replayPayload: ContentfulPlacementPayload.WriteUnplaced(page.ItemId, [madeBlock.ItemId]),
+                made: new[] { new MadeItemRevision(madeBlock, RevisionToken.From(creation.ExpectedRevision)) });
             // A stop that carries a current revision is also reported as a conflict. The caller
             // can then reload and retry the link.
             var stop = partialFailure.Evidence.StoppedBy;
@@ -477,7 +476,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
             var completed = partialFailure.Completed;
             var step = completed is not null
                 ? new MutationStep("Part of the change was made.", Receipt(operation, page, expectedRevision, Placement(page, completed)))
-                : new MutationStep("Part of the change was made.", new MutationReceipt(operation, page, new UndoAvailability.Unavailable("A half-completed change is reviewed, not replayed."), InstanceScoped: true));
+                : new MutationStep("Part of the change was made.", new MutationReceipt(operation, page, new UndoAvailability.Unavailable("A half-completed change is reviewed, not replayed.")));
 
             return new MutationOutcome.Partial(
                 new[] { step },
@@ -537,12 +536,11 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
             operation,
             references,
             undo,
-            Revision: receipt.Revision is null ? null : RevisionToken.From(receipt.Revision),
-            Payload: written.Preimage,
-            InstanceScoped: true,
-            Warnings: Warnings(receipt.Warning, written.Warnings),
-            Placed: operation is ContentOperation.CompositionAdd or ContentOperation.CompositionPaste or ContentOperation.CompositionPaste ? written.Placed : null,
-            Made: written.Made,
+            newRevision: receipt.Revision is null ? null : RevisionToken.From(receipt.Revision),
+            replayPayload: written.Preimage,
+            warnings: Warnings(receipt.Warning, written.Warnings),
+            placement: operation is ContentOperation.CompositionAdd or ContentOperation.CompositionPaste or ContentOperation.CompositionPaste ? written.Placed : null,
+            made: written.Made,
             // A paste names every component it placed.
             PlacedAll: operation == ContentOperation.CompositionPaste ? written.PlacedAll : null);
     }

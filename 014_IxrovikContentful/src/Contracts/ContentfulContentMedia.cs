@@ -220,12 +220,11 @@ public sealed class ContentfulContentMedia : IContentMedia
             return new MutationOutcome.Succeeded(new MutationReceipt(
                 ContentOperation.MediaReplace,
                 written,
-                UndoAvailability: new UndoAvailability.Unavailable(
+                undo: new UndoAvailability.Unavailable(
                     "A binary replace is not undone; replace it again instead."),
-                Revision: null,
-                ContinuationHandle: null,
-                ProviderAcknowledged: true,
-                Facts: facts));
+                newRevision: null,
+                isConfirmed: true,
+                media: facts));
         }
         // The remote write's own outcomes first, so a typed failure is never relabelled by the
         // catch-alls below.
@@ -247,10 +246,9 @@ public sealed class ContentfulContentMedia : IContentMedia
                         written,
                         new UndoAvailability.Unavailable(
                             "The saga is parked; the provider's maintenance feedback names it."),
-                        Revision: null,
-                        ContinuationHandle: null,
-                        ProviderAcknowledged: true,
-                        Facts: new ContentMediaFacts(
+                        newRevision: null,
+                        isConfirmed: true,
+                        media: new ContentMediaFacts(
                             written,
                             ContentfulMediaRoles.AssetTypeKeyOf(replacement.MimeType),
                             replacement.MimeType,
@@ -258,7 +256,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                         OwnerMove: null)),
                 ],
                 [new MutationStep("the asset's file is updated and its processing requested: " + seen.Message, null)],
-                Conflict: null);
+                stoppedBy: null);
         }
         catch (ContentWriteException deterministic) when (deterministic is not MediaRemoteWriteException)
         {
@@ -281,9 +279,8 @@ public sealed class ContentfulContentMedia : IContentMedia
                     written,
                     new UndoAvailability.Unavailable(
                         "The replace was not acknowledged: " + ex.Message),
-                    Revision: null,
-                    ContinuationHandle: null,
-                    ProviderAcknowledged: false),
+                    newRevision: null,
+                    isConfirmed: false),
                 MutationProbeHandle.From("contentful-asset:" + medium.ItemId.ToString("N")));
         }
     }
@@ -428,17 +425,16 @@ public sealed class ContentfulContentMedia : IContentMedia
             return new MutationOutcome.Succeeded(new MutationReceipt(
                 ContentOperation.MediaUpload,
                 created,
-                UndoAvailability: new UndoAvailability.Unavailable(
+                undo: new UndoAvailability.Unavailable(
                     "An upload is not undone; delete the asset instead."),
-                Revision: version is null
+                newRevision: version is null
                     ? null
                     : ContentfulEditableContent.AssetRevision(version.Value),
-                ContinuationHandle: null,
-                ProviderAcknowledged: true,
-                Warnings: request.Versioned
+                isConfirmed: true,
+                warnings: request.Versioned
                     ? new[] { "Contentful keeps no versions; the asset was created unversioned." }
                     : null,
-                Facts: facts));
+                media: facts));
         }
         // The same split as `ReplaceAsync`: a typed denial is the space's answer, and past the
         // upload the space may hold anything.
@@ -463,10 +459,9 @@ public sealed class ContentfulContentMedia : IContentMedia
                         created,
                         new UndoAvailability.Unavailable(
                             "The saga is parked; the provider's maintenance feedback names it."),
-                        Revision: null,
-                        ContinuationHandle: null,
-                        ProviderAcknowledged: true,
-                        Facts: new ContentMediaFacts(
+                        newRevision: null,
+                        isConfirmed: true,
+                        media: new ContentMediaFacts(
                             created,
                             ContentfulMediaRoles.AssetTypeKeyOf(request.MimeType),
                             request.MimeType,
@@ -474,7 +469,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                         OwnerMove: null)),
                 ],
                 [new MutationStep("the asset is created and its processing requested: " + seen.Message, null)],
-                Conflict: null);
+                stoppedBy: null);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -492,9 +487,8 @@ public sealed class ContentfulContentMedia : IContentMedia
                     created,
                     new UndoAvailability.Unavailable(
                         "The upload was not acknowledged: " + ex.Message),
-                    Revision: null,
-                    ContinuationHandle: null,
-                    ProviderAcknowledged: false),
+                    newRevision: null,
+                    isConfirmed: false),
                 MutationProbeHandle.From("contentful-asset:" + itemId.ToString("N")));
         }
     }
@@ -916,9 +910,8 @@ public sealed class ContentfulContentMedia : IContentMedia
                     ContentOperation.Delete,
                     deleted,
                     new UndoAvailability.Unavailable("The delete was not acknowledged: " + ex.Message),
-                    Revision: null,
-                    ContinuationHandle: null,
-                    ProviderAcknowledged: false),
+                    newRevision: null,
+                    isConfirmed: false),
                 MutationProbeHandle.From("contentful-asset:" + medium.ItemId.ToString("N")));
         }
 
@@ -944,8 +937,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                                 new UndoAvailability.Unavailable(
                                     "A half-completed delete is not reversible by replay."),
                                 ContentfulEditableContent.AssetRevision(unpublished),
-                                ContinuationHandle: null,
-                                ProviderAcknowledged: true)),
+                                isConfirmed: true)),
                     ],
                     [
                         new MutationStep(
@@ -954,7 +946,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                                 : FailedAfterUnpublishStep + " " + outcome.Failure.Message,
                             null),
                     ],
-                    Conflict: null);
+                    stoppedBy: null);
         }
 
         // Deleted outright: a space keeps no recoverable copy of a deleted asset.
@@ -962,11 +954,10 @@ public sealed class ContentfulContentMedia : IContentMedia
             new MutationReceipt(
                 ContentOperation.Delete,
                 deleted,
-                UndoAvailability: new UndoAvailability.Unavailable(NoRecoverableCopyReason),
-                Revision: null,
-                ContinuationHandle: null,
-                ProviderAcknowledged: true,
-                Warnings: permanent ? null : new[] { RecoverableRequestWarning }));
+                undo: new UndoAvailability.Unavailable(NoRecoverableCopyReason),
+                newRevision: null,
+                isConfirmed: true,
+                warnings: permanent ? null : new[] { RecoverableRequestWarning }));
     }
 
     // Contentful spaces keep their assets without folders, so an upload that names one is refused.

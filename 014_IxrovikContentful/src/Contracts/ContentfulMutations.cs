@@ -255,7 +255,7 @@ public sealed class ContentfulMutations : IContentMutations
             var (typeKey, onTheSpot) = TypeOf(templateId);
             ReportCreated(itemId, createdRef.Locale, new ChangeImage(
                 request.Name,
-                parent: onTheSpot ? parentRef.ItemId : Guid.Empty,
+                place: null, parent: onTheSpot ? parentRef.ItemId : Guid.Empty,
                 typeKey: typeKey ?? request.TypeKey,
                 isPage: typeKey is not null && onTheSpot));
             return Notified(
@@ -671,7 +671,7 @@ public sealed class ContentfulMutations : IContentMutations
                 made.Locale,
                 new ChangeImage(
                     made.Name,
-                    parent: made.Depth == 0 ? made.ParentItemId : Guid.Empty,
+                    place: null, parent: made.Depth == 0 ? made.ParentItemId : Guid.Empty,
                     typeKey: made.ContentTypeId,
                     isPage: IsPageTypeKey(made.ContentTypeId)));
         var warnings = copy.Blocks.Select(block => block.Reason)
@@ -756,7 +756,7 @@ public sealed class ContentfulMutations : IContentMutations
             // rebuilt from the copy's own record.
             var pageHeld = heldPage ?? new ChangeImage(
                 page.Name,
-                parent: page.Depth == 0 ? page.ParentItemId : Guid.Empty,
+                place: null, parent: page.Depth == 0 ? page.ParentItemId : Guid.Empty,
                 typeKey: page.ContentTypeId,
                 isPage: IsPageTypeKey(page.ContentTypeId));
             ReportDeleted(page.ItemId, page.Locale, pageHeld, [page.ItemId, ..deleted
@@ -769,7 +769,7 @@ public sealed class ContentfulMutations : IContentMutations
         {
             var held = new ChangeImage(
                 entry.Name,
-                parent: entry.Depth == 0 ? entry.ParentItemId : Guid.Empty,
+                place: null, parent: entry.Depth == 0 ? entry.ParentItemId : Guid.Empty,
                 typeKey: entry.ContentTypeId,
                 isPage: IsPageTypeKey(entry.ContentTypeId));
             ReportDeleted(entry.ItemId, entry.Locale, held, [entry.ItemId]);
@@ -1016,7 +1016,7 @@ public sealed class ContentfulMutations : IContentMutations
     private ChangeImage ImageOfDeleted(ContentfulDeletedEntry entry) =>
         entry.Backup is { } backup
             ? BackupImage(backup)
-            : new ChangeImage(entry.Name, isPage: false);
+            : new ChangeImage(entry.Name, null, Guid.Empty, null, isPage: false);
 
     private static MutationOutcome DeletedWhole(ContentDeletion request, ContentfulSubtreeDeletion deletion)
     {
@@ -1292,7 +1292,7 @@ public sealed class ContentfulMutations : IContentMutations
                 return new MutationOutcome.Partial(
                     restored.Select(RestoredStep),
                     remaining,
-                    Conflict: null);
+                    stoppedBy: null);
             }
 
             // The index is recorded before the Add, so it points at this entry's slot in restored.
@@ -1331,7 +1331,7 @@ public sealed class ContentfulMutations : IContentMutations
                 return new MutationOutcome.Partial(
                     restored.Select(RestoredStep),
                     remaining,
-                    Conflict: null);
+                    stoppedBy: null);
             }
 
             // The slot is replaced with the finish receipt, so the revision reported is the one
@@ -1768,7 +1768,7 @@ public sealed class ContentfulMutations : IContentMutations
         // missing parent becomes Guid.Empty.
         return new ChangeImage(
             backup.Header.Name,
-            parent: onTheSpot ? backup.ParentId ?? Guid.Empty : Guid.Empty,
+            place: null, parent: onTheSpot ? backup.ParentId ?? Guid.Empty : Guid.Empty,
             typeKey: type,
             isPage: type is not null && onTheSpot);
     }
@@ -1831,9 +1831,9 @@ public sealed class ContentfulMutations : IContentMutations
         // yet hold the entry.
         var held = HeldImageOf(itemId);
         ReportOwn(OwnNotice(itemId, locale, ContentChangeKind.Created, new ChangeObservation(
-            Origin: ChangeOrigin.Remote,
-            Before: null,
-            After: held ?? fallback)));
+            origin: ChangeOrigin.Remote,
+            before: null,
+            after: held ?? fallback)));
     }
 
     private void ReportMoved(ContentRef moved, string? name, Guid oldParent, Guid newParent)
@@ -1856,10 +1856,10 @@ public sealed class ContentfulMutations : IContentMutations
             moved.Locale,
             ContentChangeKind.Moved,
             new ChangeObservation(
-                Origin: ChangeOrigin.Remote,
-                Before: new ChangeImage(after.Name, parent: oldParent, typeKey: after.TypeKey, isPage: after.IsPage),
-                After: after,
-                OldParent: oldParent)));
+                origin: ChangeOrigin.Remote,
+                before: new ChangeImage(after.Name, place: null, parent: oldParent, typeKey: after.TypeKey, isPage: after.IsPage),
+                after: after,
+                oldParent: oldParent)));
     }
 
     private void ReportRenamed(ContentRef renamed, string oldName, string newName)
@@ -1878,14 +1878,14 @@ public sealed class ContentfulMutations : IContentMutations
             renamed.Locale,
             ContentChangeKind.Renamed,
             new ChangeObservation(
-                Origin: ChangeOrigin.Remote,
-                Before: new ChangeImage(
+                origin: ChangeOrigin.Remote,
+                before: new ChangeImage(
                     oldName,
                     held?.Place,
                     after.Parent,
                     after.TypeKey,
                     after.IsPage),
-                After: after,
+                after: after,
                 NameChanged: true,
                 OldName: oldName)));
     }
@@ -1899,9 +1899,9 @@ public sealed class ContentfulMutations : IContentMutations
             locale,
             ContentChangeKind.Deleted,
             new ChangeObservation(
-                Origin: ChangeOrigin.Remote,
-                Before: before,
-                SubtreeItemIds: subtree)));
+                origin: ChangeOrigin.Remote,
+                before: before,
+                subtree: subtree)));
     }
 
     /// <summary>

@@ -190,7 +190,7 @@ public sealed class ContentfulPublishing : IContentPublishing
             operation,
             [affected],
             new UndoAvailability.Available(booked.Id),
-            ReplayPayload: ContentfulSchedulePayload.ForBooking(booked.Id, entrySysId, action, at)));
+            replayPayload: ContentfulSchedulePayload.ForBooking(booked.Id, entrySysId, action, at)));
     }
 
     private async Task<MutationOutcome> CancelAsync(
@@ -234,7 +234,7 @@ public sealed class ContentfulPublishing : IContentPublishing
             operation,
             [new ContentRef(item.StoreId, item.ItemId, item.Locale, VersionSelector.Unversioned)],
             new UndoAvailability.Available(pending.Id),
-            ReplayPayload: ContentfulSchedulePayload.ForCancellation(entrySysId, action, instant)));
+            replayPayload: ContentfulSchedulePayload.ForCancellation(entrySysId, action, instant)));
     }
 
     /// <summary>
@@ -439,11 +439,11 @@ public sealed class ContentfulPublishing : IContentPublishing
                     operation,
                     touched,
                     new UndoAvailability.Unavailable("Publication is reversed by unpublishing, not by replaying this receipt."),
-                    ReplayPayload: null,
-                    Warnings: receipt.ResultingState == ContentPublishState.Unknown
+                    replayPayload: null,
+                    warnings: receipt.ResultingState == ContentPublishState.Unknown
                         ? new[] { "Contentful did not report the resulting publication state." }
                         : !string.IsNullOrEmpty(receipt.Detail) ? new[] { receipt.Detail } : null,
-                    PublicationMoves: MovesOf(reference, itemId, receipt).Concat(
+                    publicationMoves: MovesOf(reference, itemId, receipt).Concat(
                         (receipt.AlsoPublished ?? []).SelectMany(dependent => MovesOf(reference, dependent.ItemId, dependent))))));
             }
             catch (OperationCanceledException)
@@ -469,7 +469,7 @@ public sealed class ContentfulPublishing : IContentPublishing
                             operation,
                             dependents.SelectMany(dependent => EveryLocaleOf(reference.StoreId, dependent.ItemId, reference.Locale)),
                             new UndoAvailability.Unavailable("Publication is reversed by unpublishing, not by replaying this receipt."),
-                            PublicationMoves: dependents.SelectMany(dependent => MovesOf(reference, dependent.ItemId, dependent)))));
+                            publicationMoves: dependents.SelectMany(dependent => MovesOf(reference, dependent.ItemId, dependent)))));
                 }
 
                 var spaceRefusal = SpaceRefusal(failure, itemId);
@@ -510,8 +510,8 @@ public sealed class ContentfulPublishing : IContentPublishing
                 operation,
                 completed.SelectMany(step => step.Receipt.Touched).Distinct(),
                 new UndoAvailability.Unavailable("Publication is reversed by unpublishing, not by replaying this receipt."),
-                Warnings: completed.SelectMany(step => step.Receipt.Warnings),
-                PublicationMoves: completed.SelectMany(step => step.Receipt.PublicationMoves)));
+                warnings: completed.SelectMany(step => step.Receipt.Warnings),
+                publicationMoves: completed.SelectMany(step => step.Receipt.PublicationMoves)));
     }
 
     /// <summary>
@@ -737,7 +737,7 @@ public sealed class ContentfulPublishing : IContentPublishing
             new UndoAvailability.Unavailable(archive
                 ? "An archive is reversed by unarchiving, not by replaying this receipt."
                 : "An unarchive is reversed by archiving, not by replaying this receipt."),
-            Warnings: receipt.ResultingState != (archive ? ContentPublishState.Archived : ContentPublishState.Draft)
+            warnings: receipt.ResultingState != (archive ? ContentPublishState.Archived : ContentPublishState.Draft)
                 ? new[] { $"Contentful reported the item {receipt.ResultingState} after the {(archive ? "archive." : "unarchive.")}" }
                 : !string.IsNullOrEmpty(receipt.Detail) ? new[] { receipt.Detail } : null));
     }
