@@ -2,6 +2,8 @@ using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Extensions.Layout;
 
+using RejectionKind = Ixrovik.Content.Contracts.MutationOutcome.RejectionKind;
+
 namespace Ixrovik.Contentful.Contracts;
 
 /// <summary>
@@ -542,7 +544,7 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
             placement: operation is ContentOperation.CompositionAdd or ContentOperation.CompositionPaste or ContentOperation.CompositionPaste ? written.Placed : null,
             made: written.Made,
             // A paste names every component it placed.
-            PlacedAll: operation == ContentOperation.CompositionPaste ? written.PlacedAll : null);
+            placements: operation == ContentOperation.CompositionPaste ? written.PlacedAll : null);
     }
 
     /// <summary>

@@ -253,7 +253,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                             ContentfulMediaRoles.AssetTypeKeyOf(replacement.MimeType),
                             replacement.MimeType,
                             replacement.DeclaredSize ?? 0),
-                        OwnerMove: null)),
+                        ownerMove: null)),
                 ],
                 [new MutationStep("the asset's file is updated and its processing requested: " + seen.Message, null)],
                 stoppedBy: null);
@@ -466,7 +466,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                             ContentfulMediaRoles.AssetTypeKeyOf(request.MimeType),
                             request.MimeType,
                             request.DeclaredSize ?? 0),
-                        OwnerMove: null)),
+                        ownerMove: null)),
                 ],
                 [new MutationStep("the asset is created and its processing requested: " + seen.Message, null)],
                 stoppedBy: null);
@@ -592,8 +592,8 @@ public sealed class ContentfulContentMedia : IContentMedia
             reference,
             asset.MimeType ?? "application/octet-stream",
             () => mount.Read(provider => provider.OpenAssetBlob(served.Value)),
-            Size: asset.Size,
-            FileName: FileNameOf(asset));
+            size: asset.Size,
+            fileName: FileNameOf(asset));
     }
 
     // The read from the attached asset files: the asset's shown file address is read, its size and
@@ -619,8 +619,8 @@ public sealed class ContentfulContentMedia : IContentMedia
                 // A missing or zero-byte file is an empty medium, not a binary.
                 return data is null || data.Length <= 0 ? null : new MemoryStream(data, writable: false);
             },
-            Size: asset.Size is { } size && size >= 0 ? asset.Size : null,
-            FileName: FileNameOf(asset));
+            size: asset.Size is { } size && size >= 0 ? asset.Size : null,
+            fileName: FileNameOf(asset));
     }
 
     // The file's name: the asset's name, with its extension when it has one.
@@ -684,12 +684,11 @@ public sealed class ContentfulContentMedia : IContentMedia
             ContentfulMediaRoles.AssetTypeKeyOf(mimeType),
             mimeType,
             asset.Size is { } size && size >= 0 ? size : 0,
-            Extension: extension.Length == 0 ? null : extension,
-            Width: asset.Width is { } width && width >= 0 ? width : null,
-            Height: asset.Height is { } height && height >= 0 ? height : null,
-            Url: string.IsNullOrWhiteSpace(url) ? null : url,
-            AlternateText: alternateText,
-            AltText: alternateText);
+            extension: extension.Length == 0 ? null : extension,
+            width: asset.Width is { } width && width >= 0 ? width : null,
+            height: asset.Height is { } height && height >= 0 ? height : null,
+            previewAddress: string.IsNullOrWhiteSpace(url) ? null : url,
+            alternateText: alternateText);
     }
 
     // The asset's own text in the exact locale: an unreadable or unvouched definition reads as no

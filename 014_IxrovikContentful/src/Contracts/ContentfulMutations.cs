@@ -1886,8 +1886,8 @@ public sealed class ContentfulMutations : IContentMutations
                     after.TypeKey,
                     after.IsPage),
                 after: after,
-                NameChanged: true,
-                OldName: oldName)));
+                renamed: true,
+                oldName: oldName)));
     }
 
     private void ReportDeleted(Guid root, string? locale, ChangeImage? before, IReadOnlyList<Guid> subtree)
@@ -1901,6 +1901,7 @@ public sealed class ContentfulMutations : IContentMutations
             new ChangeObservation(
                 origin: ChangeOrigin.Remote,
                 before: before,
+                after: null,
                 subtree: subtree)));
     }
 
