@@ -86,26 +86,26 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         var ownerId = entry.OwnerId;
         // The owner reference is built only when it is asked for, and only when the entry records
         // an owner.
-        Func<ContentRef?>? ownerReference = ownerId is Guid owner ? () => new ContentRef(_entries.StoreId, owner, locale) : null;
+        Func<ContentRef?>? ownerReference = ownerId is Guid owner ? () => new ContentRef(_entries.StoreId, owner, locale, VersionSelector.Unversioned) : null;
         // When the page supplies a children callback and the entry's answer is unknown or only
         // "potentially has children", the stub asks lazily through that callback. Otherwise it
         // uses the entry's recorded Children value.
         return childrenOf is not null && entry.ChildrenAnswer is null or ContentHasChildren.Unknown
             ? new ContentStub(reference, name, name, schema, () => childrenOf(entry.ItemId),
                 entry.Place, parent, placeIsAddress: entry.PlaceIsAddress, statistics: statistics,
-                ownerEdit: ownerReference, publication: entry.Publication)
+                owner: ownerReference, publication: entry.Publication)
             : new ContentStub(reference, name, name, schema, entry.Children, entry.Place, parent,
-                placeIsAddress: entry.PlaceIsAddress, statistics: statistics, ownerEdit: ownerReference,
+                placeIsAddress: entry.PlaceIsAddress, statistics: statistics, owner: ownerReference,
                 publication: entry.Publication);
     }
 
     private ContentStub StubOf(ContentfulPilotRoot root, string locale) => new(
-        new ContentRef(_entries.StoreId, root.ItemId, locale), root.Name, root.Name,
+        new ContentRef(_entries.StoreId, root.ItemId, locale, VersionSelector.Unversioned), root.Name, root.Name,
         new ContentSchemaSummary(root.TypeKey, root.TypeName), root.HasChildren, root.Place,
         statistics: () => new ContentStatistics(null, null));
 
     private ContentStub StubOf(ContentfulPilotMediaRoot root, string locale) => new(
-        new ContentRef(_entries.StoreId, root.ItemId, locale), root.Name, root.Name,
+        new ContentRef(_entries.StoreId, root.ItemId, locale, VersionSelector.Unversioned), root.Name, root.Name,
         new ContentSchemaSummary("contentful:media", "Contentful Media"), root.HasChildren, root.Place,
         statistics: () => new ContentStatistics(null, null));
 
@@ -116,7 +116,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         new ContentRef(_entries.StoreId, asset.ItemId, locale, VersionSelector.Unversioned, asset.AssetSysId),
         asset.Name, asset.Name,
         new ContentSchemaSummary(asset.TypeKey, ContentfulMediaRoles.AssetTypeNameOf(asset.TypeKey)), false,
-        asset.Place, new ContentRef(_entries.StoreId, root.ItemId, locale, VersionSelector.Unversioned), ownerIsAncestor: true,
+        asset.Place, new ContentRef(_entries.StoreId, root.ItemId, locale, VersionSelector.Unversioned), isMediaItem: true,
         statistics: () => new ContentStatistics(asset.CreatedUtc?.UtcDateTime, asset.UpdatedUtc?.UtcDateTime),
         publication: asset.Publication);
 
@@ -194,7 +194,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         foreach (var row in entries.Rows)
         {
             // Each row is gated under the listing's locale.
-            var rowReference = new ContentRef(listing.StoreId, row.ItemId, listing.Locale);
+            var rowReference = new ContentRef(listing.StoreId, row.ItemId, listing.Locale, VersionSelector.Unversioned);
             if (!_access.MayRead(rowReference, null))
             {
                 return null;
@@ -272,7 +272,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         Require(item, nameof(LocalesOf));
         // With no reference to take a locale from, the gate is asked under the store's default
         // locale.
-        var reference = new ContentRef(store, item, _entries.DefaultLocale);
+        var reference = new ContentRef(store, item, _entries.DefaultLocale, VersionSelector.Unversioned);
         return _access.MayRead(reference, null) ? _entries.LocalesOf(item) : null;
     }
 
@@ -294,7 +294,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         // A locale the item has gives one unversioned version, matched case-insensitively; any
         // other locale gives an empty list.
         return known.Any(known => StringComparer.OrdinalIgnoreCase.Equals(known, locale))
-            ? new ContentVersion[] { new(VersionSelector.Unversioned, RevisionToken: null) }
+            ? new ContentVersion[] { new(VersionSelector.Unversioned, (RevisionToken?)null) }
             : Array.Empty<ContentVersion>();
     }
 
@@ -332,7 +332,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
             var mediaRoot = _entries.MediaRoot();
             if (mediaRoot is not null)
             {
-                return _access.MayRead(new ContentRef(reference.StoreId, mediaRoot.ItemId, reference.Locale), null)
+                return _access.MayRead(new ContentRef(reference.StoreId, mediaRoot.ItemId, reference.Locale, VersionSelector.Unversioned), null)
                     ? StubOf(mediaRoot, reference.Locale)
                     : null;
             }
@@ -353,7 +353,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         {
             return null;
         }
-        var parentReference = new ContentRef(reference.StoreId, parentId, reference.Locale);
+        var parentReference = new ContentRef(reference.StoreId, parentId, reference.Locale, VersionSelector.Unversioned);
         return _access.MayRead(parentReference, null) ? StubOf(parent, reference.Locale) : null;
     }
 
@@ -425,7 +425,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         {
             return null;
         }
-        var reference = new ContentRef(_entries.StoreId, rootId, locale);
+        var reference = new ContentRef(_entries.StoreId, rootId, locale, VersionSelector.Unversioned);
         return _access.MayRead(reference, null) ? StubOf(root, locale) : null;
     }
 
@@ -446,7 +446,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         // list.
         foreach (var root in roots)
         {
-            var reference = new ContentRef(store, root.ItemId, _entries.DefaultLocale);
+            var reference = new ContentRef(store, root.ItemId, _entries.DefaultLocale, VersionSelector.Unversioned);
             if (!_access.MayRead(reference, null))
             {
                 return null;
@@ -555,10 +555,10 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         }
         // A type with no thumbnail record gets no medium asset and revision "0".
         var record = _thumbnails.Find(new[] { type.Sys.Id }).GetValueOrDefault(type.Sys.Id);
-        return new ContentPresentation(MediumAssetId: record?.MediumId is { } medium
+        return new ContentPresentation(hasLayout: false, thumbnail: record?.MediumId is { } medium
                 ? ContentfulIds.Format(ContentfulIds.Asset(medium))
                 : null,
-            Revision: RevisionToken.From((record?.Revision ?? 0L).ToString(CultureInfo.InvariantCulture)));
+            thumbnailRevision: RevisionToken.From((record?.Revision ?? 0L).ToString(CultureInfo.InvariantCulture)));
     }
 
     public PublishingRestrictions? PublishingRestrictionsOf(ContentRef reference)
@@ -701,7 +701,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
                 {
                     return null;    // an entry or an unknown item is not an asset
                 }
-                var assetRef = new ContentRef(_entries.StoreId, asset.ItemId, reference.Locale);
+                var assetRef = new ContentRef(_entries.StoreId, asset.ItemId, reference.Locale, VersionSelector.Unversioned);
                 if (!_access.MayRead(assetRef, null))
                 {
                     return null;
@@ -716,7 +716,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
                 {
                     return null;
                 }
-                var entryRef = new ContentRef(_entries.StoreId, entry.ItemId, reference.Locale);
+                var entryRef = new ContentRef(_entries.StoreId, entry.ItemId, reference.Locale, VersionSelector.Unversioned);
                 if (!_access.MayRead(entryRef, null))
                 {
                     return null;
@@ -778,9 +778,9 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         // Completeness rules: with no coverage configured, or a snapshot scoped to one person, the
         // answer is None as of the snapshot. A snapshot built by querying is Complete as of the
         // snapshot. Otherwise the reader's freshness decides it.
-        var (completeness, @as) = coverage is ContentLinkCompleteness.None
+        var (completeness, @as) = coverage is ContentLinkCompleteness.VisibleOnly
             || origin.Scope is ContentfulSnapshotScope.Person
-            ? (ContentLinkCompleteness.None, snapshotAsOf)
+            ? (ContentLinkCompleteness.VisibleOnly, snapshotAsOf)
             : !read.Queried
                 ? ServiceCompleteness(read, origin, snapshotAsOf, incoming)
                 : (ContentLinkCompleteness.Complete, snapshotAsOf);
@@ -924,7 +924,7 @@ public sealed class ContentfulContentBrowse : IContentBrowse
         {
             // Either form of type bound on an asset lookup gives an empty, total page of 0 rather
             // than null.
-            if (page.TypeKeys is not null || page.Scope is { Kind: ContentLookupScopeKind.Types })
+            if (page.TypeKeys is not null)
             {
                 // Assets have no entry content type: a type-bounded question about assets answers empty.
                 return new ContentPage<ContentStub>(Array.Empty<ContentStub>(), null, 0, false);

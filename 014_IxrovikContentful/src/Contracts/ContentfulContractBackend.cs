@@ -122,7 +122,7 @@ public static class ContentfulContractBackend
             attribution.RequiresLinkedUser ? null : ContentLinkCompleteness.Complete,
             null,
             attribution.RequiresLinkedUser ? null : ContentfulBrowseValues.OfServiceSnapshot(),
-            thumbnails, hasMountedTypes: mount is not null);
+            thumbnails, composesPages: mount is not null);
         // Mutations, media and composition read the acting subject through a delegate, so the
         // subject is resolved at each write and not fixed when the backend is built.
         var mutations = mount is null ? null : new ContentfulMutations(

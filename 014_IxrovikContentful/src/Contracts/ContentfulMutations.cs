@@ -1920,16 +1920,16 @@ public sealed class ContentfulMutations : IContentMutations
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        if (!string.Equals(request.TypeRoot.StoreId, _storeId, StringComparison.Ordinal))
+        if (!string.Equals(request.Target.StoreId, _storeId, StringComparison.Ordinal))
             return Rejected(
                 MutationOutcome.RejectionKind.Applicability,
-                $"This backend owns {_storeId} and was handed {request.TypeRoot.StoreId}.");
+                $"This backend owns {_storeId} and was handed {request.Target.StoreId}.");
         // Refused before access is checked when the mount keeps no thumbnails, which matches
         // DeclaredOperations leaving this operation out.
         if (!_keepsTypeThumbnails)
             return Rejected(MutationOutcome.RejectionKind.Applicability, ThumbnailsUnsupportedReason);
 
-        var target = request.TypeRoot;
+        var target = request.Target;
         if (!_access.MayEdit(target, null))
             return Rejected(
                 MutationOutcome.RejectionKind.Authorization,
@@ -1960,10 +1960,8 @@ public sealed class ContentfulMutations : IContentMutations
 
         // NumberStyles.None admits digits only, so signs, spaces and separators make the token
         // unrecognised.
-        var expected = request.ExpectedRevision.Any
-            ? (long?)null
-            : request.ExpectedRevision.Equals(NoThumbnailRevision)
-                ? -1L
+        var expected = request.ExpectedRevision.Equals(NoThumbnailRevision)
+                ? (long?)-1L
                 : long.TryParse(request.ExpectedRevision.Value,
                     System.Globalization.NumberStyles.None,
                     System.Globalization.CultureInfo.InvariantCulture,
