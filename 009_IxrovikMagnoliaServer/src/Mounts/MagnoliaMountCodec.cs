@@ -48,7 +48,7 @@ internal static class MagnoliaMountCodec
         // never exposes it.
         return new ContentMountChange(
             settings.Mount.StoreId,
-            Source: ConnectionSource,
+            ConnectionSource: ConnectionSource,
             SettingsJson: JsonSerializer.Serialize(stored, Json),
             Secrets: new Dictionary<string, string>(StringComparer.Ordinal)
             {

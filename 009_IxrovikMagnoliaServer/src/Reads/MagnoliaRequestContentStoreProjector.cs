@@ -45,6 +45,17 @@ internal sealed class MagnoliaRequestContentStoreProjector
     // mount's reviewer user, not for a link of the guest's own.
     private const long GuestProofIncarnation = 0L;
 
+    public MagnoliaRequestContentStoreProjector(
+        MountOwnerCollectionFactory<MagnoliaMountProvider> mounts,
+        Ixrovik.Users.IActingSubjectAccessor subjects,
+        PersonReadProofs<MagnoliaReadProofKey, ConnectorWhoAmI> proofs,
+        ILogger<MagnoliaRequestContentStoreProjector> logger)
+        : base("magnolia", MagnoliaMountProvider.LifecycleTexts.CmsName, mounts, subjects)
+    {
+        _proofs = proofs ?? throw new ArgumentNullException(nameof(proofs));
+        _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+    }
+
     /// <summary>
     /// Reads go through a lease taken from the owner, so a generation is held while the request
     /// projects from it.
@@ -77,7 +88,7 @@ internal sealed class MagnoliaRequestContentStoreProjector
         // The person's own name, as the CMS knows it: served only through a verified
         // link that the connector has not refused under the same incarnation.
         if (mount.PersonLinkOf(person) is
-            { State: MountPersonLinkState.Verified, Incarnation: { } incarnation, User: { } username }
+            { State: MountPersonLinkState.Linked, Incarnation: { } incarnation, User: { } username }
                 && mount.SubjectRefusalOf(person.SubjectId, incarnation) is null)
         {
             // The read proof runs on the linked name, remembered per name and

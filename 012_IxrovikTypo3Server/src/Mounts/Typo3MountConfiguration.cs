@@ -17,13 +17,13 @@ internal static class Typo3MountConfiguration
 
     /// <summary>Reads, validates, and enumerates the configured mounts (immutable for the process).</summary>
     public static IReadOnlyList<Typo3MountSettings> Read(IConfiguration configuration) =>
-        MountConfigurationReader.Read(configuration, SectionName, Typo3MountProvider.LifecycleTexts.CmsName,
-            validateConnection: static (Typo3ConnectionSettings connection, string path) => connection.Validate(path),
-            build: static (child, _, connection, _) =>
+        MountConfigurationReader.Read<Typo3ConnectionSettings, Typo3MountSettings>(configuration, SectionName, Typo3MountProvider.LifecycleTexts.CmsName,
+            validate: static (Typo3ConnectionSettings connection, string path) => connection.Validate(path),
+            read: static (child, _, connection, _) =>
                 () => new Typo3MountSettings(MountIdentity.Of("typo3", child.Key),
                     MountConfigurationReader.NameOf(child, connection.BaseUri), connection,
                     connection.NamedInstallation),
-            validateMounts: static (mounts, problems) =>
+            across: static (mounts, problems) =>
             {
                 // Two configured mounts may not designate the same bound named installation: one
                 // installation is one mount (its remote asset identities are rooted in it), so two
