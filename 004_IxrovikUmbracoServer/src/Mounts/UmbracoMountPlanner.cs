@@ -5,6 +5,7 @@ using Ixrovik.Integrations.Kit;
 using Ixrovik.Integrations.Mounts;
 using Ixrovik.Server.ContentMounts;
 using Ixrovik.Server.ContentMounts.Storage;
+using Ixrovik.Umbraco.Contracts;
 
 namespace Ixrovik.Umbraco.Server.Mounts;
 

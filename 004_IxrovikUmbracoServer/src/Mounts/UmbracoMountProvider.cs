@@ -1,6 +1,5 @@
 using Ixrovik.Content;
 using Ixrovik.Content.Contracts;
-using Ixrovik.Content.Nodes;
 using Ixrovik.Extensions.Attribution;
 using Ixrovik.Extensions.Changes;
 using Ixrovik.Extensions.Integrations;
@@ -11,9 +10,7 @@ using Ixrovik.Providers;
 using Ixrovik.Server.ContentMounts;
 using Ixrovik.Server.ContentMounts.Settings;
 using Ixrovik.Server.ContentMounts.Storage;
-using Ixrovik.Server.Http.BackendFeatureNegotiation;
 using Ixrovik.Server.Security;
-using Ixrovik.Server.SignIn;
 using Ixrovik.Umbraco.Contracts;
 using Ixrovik.Umbraco.Http;
 using Ixrovik.Umbraco.Management;
@@ -92,8 +89,8 @@ internal sealed class UmbracoMountProvider
             var provenance = ProjectionAuthoringGate.PersonsOwnProvenance(projection, actor, Mount, registered.Store.Id);
             return provenance is not null
                 && provenance.AccessMode == (generation.Mount.Attribution == UmbracoAttribution.LinkedPerson
-                    ? AccessMode.Personal
-                    : AccessMode.Service);
+                    ? ProjectionAccessMode.LinkedAccount
+                    : ProjectionAccessMode.ServiceGrant);
         });
     }
 

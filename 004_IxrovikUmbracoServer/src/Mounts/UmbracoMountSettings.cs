@@ -3,7 +3,6 @@ using Ixrovik.Server.ContentMounts.Settings;
 using Ixrovik.Server.ContentMounts.Storage;
 using Ixrovik.Umbraco.Contracts;
 using Ixrovik.Umbraco.Http;
-using Ixrovik.Umbraco.Reads;
 
 namespace Ixrovik.Umbraco.Server.Mounts;
 

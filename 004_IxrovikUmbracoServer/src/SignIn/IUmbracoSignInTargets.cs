@@ -22,7 +22,7 @@ internal interface IUmbracoSignInTargets
     Task<UmbracoSignInTarget?> ForFlowAsync(string origin, string scope, CancellationToken cancellationToken);
 
     /// <summary>The origin of the served installation a scope names, or <c>null</c>.</summary>
-    Task<string?> OriginOfAsync(string scope, CancellationToken cancellationToken);
+    Task<string?> OriginOfAsync(string scope, CancellationToken cancellationToken = default);
 
     /// <summary>Whether a mount key names a mount this host serves settings for.</summary>
     bool Serves(string mountKey);

@@ -54,7 +54,7 @@ internal sealed class UmbracoBackOfficeClient
         }, cancellationToken);
 
     /// <summary>Revokes a token; true when Umbraco accepted the revocation.</summary>
-    public async Task<bool> RevokeAsync(string origin, string token, string hint, CancellationToken cancellationToken)
+    public async Task<bool> RevokeAsync(string origin, string token, string hint, CancellationToken cancellationToken = default)
     {
         using HttpRequestMessage request = new(HttpMethod.Post, UmbracoBackOffice.At(origin, "/umbraco/management/api/v1/security/back-office/revoke"))
         {

@@ -49,7 +49,7 @@ internal sealed class UmbracoLinkRevocation
             .ConfigureAwait(false);
         foreach (LinkedCmsTokenRecord link in links)
         {
-            if (link.Origin is LinkedAccountOrigin.Login)
+            if (link.Origin is LinkedAccountOrigin.SignIn)
             {
                 await EndAsync(subjectId, link, cancellationToken).ConfigureAwait(false);
             }

@@ -60,14 +60,14 @@ internal sealed class UmbracoLinkedPersonTokenSource : IUmbracoAccessTokenSource
         _person = person ?? throw new ArgumentNullException(nameof(person));
         // Only a People subject with a Guid id is accepted, which is what lets NotLinkedAsync
         // parse the id without a check.
-        if (person.Kind != ActingSubjectKind.People || !Guid.TryParse(person.SubjectId, out _))
+        if (person.Kind != ActingSubjectKind.Person || !Guid.TryParse(person.SubjectId, out _))
         {
             throw new ArgumentException("A person's token source is one verified person's.", nameof(person));
         }
         _linkIncarnation = linkIncarnation;
     }
 
-    public UmbracoCredentialKind Kind => UmbracoCredentialKind.LinkedPerson;
+    public UmbracoCredentialKind Kind => UmbracoCredentialKind.Person;
 
     public async ValueTask<string> GetTokenAsync(CancellationToken cancellationToken)
     {
@@ -79,13 +79,13 @@ internal sealed class UmbracoLinkedPersonTokenSource : IUmbracoAccessTokenSource
         }
         var lookup = _vault.TryGetToken("umbraco", _target.Scope, _target.Scope, _person);
         // Too recently refused to retry: fail fast and name why, never a fake 401.
-        if (lookup.Status == LinkedTokenStatus.RetryableFailure)
+        if (lookup.Status == LinkedTokenStatus.Unavailable)
         {
             // A recent retryable failure is reported as unavailable and does not reach Umbraco
             // again.
             throw Missing(UmbracoPersonLinkRefusals.Unavailable(_target.Origin));
         }
-        (long Secret, string Token)? stored = lookup.Status == LinkedTokenStatus.Found
+        (long Secret, string Token)? stored = lookup.Status == LinkedTokenStatus.Linked
             && lookup.CredentialId is { } id && lookup.Token is { } token
             ? (id, token)
             : null;
@@ -125,14 +125,14 @@ internal sealed class UmbracoLinkedPersonTokenSource : IUmbracoAccessTokenSource
             // A transport failure or timeout is not an answer about the link: it surfaces as an upstream
             // fault, never as "not signed in".
             throw new UmbracoRefusedException(new UmbracoRefusal(
-                UmbracoRefusalKind.UpstreamFault, UmbracoApi.Management, "POST",
+                UmbracoRefusalKind.Unreachable, UmbracoApi.Management, "POST",
                 "/umbraco/management/api/v1/security/back-office/token", null, null,
                 "Umbraco did not answer the refresh of the person's sign-in (" + ex.GetType().Name + ")."), ex);
         }
 
         switch (result.Status)
         {
-            case CredentialRefreshStatus.Available:
+            case CredentialRefreshStatus.Fresh:
                 if (UmbracoTokenSet.TryParse(result.Secret!) is not { } rotated)
                 {
                     throw Broken("The vaulted Umbraco sign-in cannot be read by this build; sign in to Umbraco again.");
@@ -141,7 +141,7 @@ internal sealed class UmbracoLinkedPersonTokenSource : IUmbracoAccessTokenSource
                 // the one forced refresh stays spent.
                 _refusedAccessToken = null;
                 return rotated.AccessToken;
-            case CredentialRefreshStatus.Refused:
+            case CredentialRefreshStatus.Broken:
                 throw Broken(result.Reason ?? "Umbraco refused the sign-in's token; sign in to Umbraco again.");
             default:
                 // Any other status means the credential went away during the refresh, so the link
@@ -225,11 +225,11 @@ internal sealed class UmbracoLinkedPersonTokenSource : IUmbracoAccessTokenSource
 
     /// <summary>A connection that broke, named with the person, origin and mount.</summary>
     private UmbracoRefusedException Broken(string reason) => new(new UmbracoRefusal(
-        UmbracoRefusalKind.BrokenConnection, UmbracoApi.Delivery, "", "",
-        Diagnostic: UmbracoPersonLinkRefusals.For(UmbracoPersonLink.Broken(reason), _person, _target.Origin, _target.MountKey)));
+        UmbracoRefusalKind.LinkBroken, UmbracoApi.Delivery, "", "",
+        Status: null, Detail: UmbracoPersonLinkRefusals.For(UmbracoPersonLink.Broken(reason), _person, _target.Origin, _target.MountKey)));
 
     /// <summary>The "not signed in" refusal carrying <paramref name="detail"/> as its diagnostic.</summary>
     private static UmbracoRefusedException Missing(string detail) => new(new UmbracoRefusal(
-        UmbracoRefusalKind.NotAuthenticated, UmbracoApi.Delivery, "", "",
-        Diagnostic: detail));
+        UmbracoRefusalKind.LinkMissing, UmbracoApi.Delivery, "", "",
+        Status: null, Detail: detail));
 }

@@ -28,7 +28,7 @@ internal sealed class UmbracoPersonLinks : IUmbracoPersonLinks
         ArgumentNullException.ThrowIfNull(person);
         // Only a real subject with a GUID id and a non-blank scope can hold a link; anything else
         // answers not linked without touching the vault.
-        if (person.Kind != ActingSubjectKind.Subject
+        if (person.Kind != ActingSubjectKind.Person
             || !Guid.TryParse(person.SubjectId, out var subjectId)
             || string.IsNullOrWhiteSpace(scope))
         {
@@ -45,11 +45,11 @@ internal sealed class UmbracoPersonLinks : IUmbracoPersonLinks
             var lookup = vault.TryGetToken(UmbracoSignInScheme.ProviderName, scope, scope, person);
             switch (lookup.Status)
             {
-                case LinkedTokenStatus.Found when lookup.CredentialId is { } credentialId:
+                case LinkedTokenStatus.Linked when lookup.CredentialId is { } credentialId:
                     return UmbracoPersonLink.Linked(credentialId);
                 // The guarded Found case above takes every found token with an id; this one sees
                 // only those without.
-                case LinkedTokenStatus.Found:
+                case LinkedTokenStatus.Linked:
                     // A found token without its credential id cannot be linked to.
                     _logger.LogError(
                         "The vault answered subject {SubjectId}'s Umbraco link for {Scope} without its id.",

@@ -1,7 +1,6 @@
 using Ixrovik.Server.ContentMounts;
 using Ixrovik.Server.ContentMounts.Settings;
 using Ixrovik.Server.ContentMounts.Storage;
-using Ixrovik.Server.Oidc.Clients;
 using Ixrovik.Server.Security.SignIn;
 using Ixrovik.Umbraco.Contracts;
 using Ixrovik.Umbraco.Protocol;
