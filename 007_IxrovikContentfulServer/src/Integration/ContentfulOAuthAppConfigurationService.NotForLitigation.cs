@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Options;
 using Ixrovik.Contentful.Server.Mounts;
-using Ixrovik.Server.Security.Connectors;
 using Ixrovik.Server.Security.SignIn;
 
 namespace Ixrovik.Contentful.Server.Integration;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Ixrovik.Contentful.Provider;
 
 namespace Ixrovik.Contentful.Server.Mounts;
 
