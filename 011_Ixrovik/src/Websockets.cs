@@ -435,7 +435,7 @@ namespace Ixrovik
 
          try
          {
-            GetTraceLog().IfTracing(log => log.Debug($"[Websockets] ACL cache miss: user={userName}, item={item.Id}"));
+            GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] ACL cache miss: user={userName}, item={item.Id}"));
             var subjectName = session?.AccountName ?? userName;
             if (string.IsNullOrWhiteSpace(subjectName))
             {
@@ -629,7 +629,7 @@ namespace Ixrovik
             removed?.Completion?.TrySetResult(false);
          }
 
-         GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Dropped coalesced outbound message for session {session.SessionId}: key={envelope.CoalesceKey}"));
+         GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Dropped coalesced outbound message for session {session.SessionId}: key={envelope.CoalesceKey}"));
          return false;
       }
 
@@ -728,7 +728,7 @@ namespace Ixrovik
                envelope.Seq,
                success: true,
                detail: envelope.Detail,
-               timestampUtc: DateTime.UtcNow);
+               timestamp: DateTime.UtcNow);
 
             if (AgentTransportLogPolicy.ShouldPersistSuccess(envelope.MessageSubtype ?? envelope.MessageType))
             {
@@ -764,7 +764,7 @@ namespace Ixrovik
                envelope.Seq,
                success: false,
                detail: error,
-               timestampUtc: DateTime.UtcNow);
+               timestamp: DateTime.UtcNow);
 
             await LogPersistentEventAsync(new AgentPersistentLogEvent
             {
@@ -784,6 +784,109 @@ namespace Ixrovik
                Error = error
             });
          }
+      }
+
+      /// <summary>
+      /// Returns true only after a completed send. The loop retries when the transport was replaced
+      /// mid-send, so a reconnect does not lose the message. It gives up on session cancellation, a 5
+      /// s send-lock timeout, a 10 s send timeout, a message that no longer applies, or other errors.
+      /// </summary>
+      private static async Task<bool> DeliverEnvelopeAsync(EditSession session, OutboundEnvelope envelope)
+      {
+         while (!session.OutboundCts.IsCancellationRequested)
+         {
+            IOutboundTransport? transport = null;
+            bool lockAcquired = false;
+            try
+            {
+               await WaitForConnectedTransportAsync(session, session.OutboundCts.Token).ConfigureAwait(false);
+
+               if (!await session.SendLock.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false))
+               {
+                  GetTraceLog().Warn($"[Websockets] Send lock timeout for session {session.SessionId}, skipping queued message");
+                  await RecordDeliveryFailureAsync(session, envelope, "timeout", "Send lock timeout: client unresponsive");
+                  return false;
+               }
+
+               lockAcquired = true;
+               // Re-read under SendLock, because attach and detach swap the transport while holding
+               // the same lock.
+               transport = session.ActiveTransport;
+               if (transport == null || !transport.IsOpen)
+               {
+                  continue;
+               }
+
+               if (!envelope.IsStillApplicableTo(session))
+               {
+                  return false;
+               }
+
+               using var cts = CancellationTokenSource.CreateLinkedTokenSource(session.OutboundCts.Token);
+               cts.CancelAfter(TimeSpan.FromSeconds(10));
+               await transport.SendAsync(envelope.PayloadBytes, cts.Token).ConfigureAwait(false);
+               await RecordDeliverySuccessAsync(session, envelope).ConfigureAwait(false);
+               return true;
+            }
+            catch (OperationCanceledException)
+            {
+               // Three causes reach here: the session is draining (give up), the transport was
+               // swapped or closed during the wait or send (retry), or the 10 s CancelAfter fired on a
+               // still-open transport (treat the client as stuck).
+               if (session.OutboundCts.IsCancellationRequested)
+               {
+                  return false;
+               }
+
+               if (!ReferenceEquals(session.ActiveTransport, transport) || transport?.IsOpen != true)
+               {
+                  continue;
+               }
+
+               GetTraceLog().Warn($"[Websockets] Send timeout for session {session.SessionId}, client unresponsive");
+               await RecordDeliveryFailureAsync(session, envelope, "timeout", "Send timeout: client unresponsive");
+
+               // Aborting the stuck transport forces the client to reconnect. Messages still queued
+               // then wait for the next transport instead of each timing out.
+               try
+               {
+                  transport?.Abort();
+               }
+               catch
+               {
+                  // Ignore transport close failures while recovering from timeout.
+               }
+
+               return false;
+            }
+            catch (WebSocketException)
+            {
+               // A transport error on a transport that was since replaced is retried on the new one.
+               // On the same open transport it propagates to the pump, which logs it and completes
+               // the envelope with false.
+               if (!ReferenceEquals(session.ActiveTransport, transport) || transport?.IsOpen != true)
+               {
+                  continue;
+               }
+
+               throw;
+            }
+            catch (Exception wsEx)
+            {
+               GetTraceLog().Error($"Broadcast send error for session {session.SessionId}: {wsEx.Message}", wsEx);
+               await RecordDeliveryFailureAsync(session, envelope, "failed", wsEx.Message);
+               return false;
+            }
+            finally
+            {
+               if (lockAcquired)
+               {
+                  session.SendLock.Release();
+               }
+            }
+         }
+
+         return false;
       }
 
       private static async Task ProcessSessionOutboundQueueAsync(EditSession? session)
@@ -898,7 +1001,7 @@ namespace Ixrovik
 
          if (filteredCount > 0 || (totalSessions > 0 && validCount == 0))
          {
-            GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Broadcast filtered sessions: type={messageType}, totalSessions={totalSessions}, validSessions={validCount}, filtered={filteredCount}, itemFilter={itemFilterPath}"));
+            GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Broadcast filtered sessions: type={messageType}, totalSessions={totalSessions}, validSessions={validCount}, filtered={filteredCount}, itemFilter={itemFilterPath}"));
          }
 
          if (agentMessageInfo != null)
@@ -1188,7 +1291,7 @@ namespace Ixrovik
             var itemPath = DescribeForLog(request.ItemReadAccessFilter);
             if (!CanUserReadItem(editSession, request.ItemReadAccessFilter, out var failureReason))
             {
-               GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Session {editSession.SessionId} filtered out: user {userName} cannot read item {itemPath}"));
+               GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Session {editSession.SessionId} filtered out: user {userName} cannot read item {itemPath}"));
                return false;
             }
          }
@@ -2347,7 +2450,7 @@ namespace Ixrovik
             replacedTransport.Abort();
          }
 
-         GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Attached {transport.Kind} transport generation {session.SocketGeneration} for session {session.SessionId}"));
+         GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Attached {transport.Kind} transport generation {session.SocketGeneration} for session {session.SessionId}"));
          session.SignalSocketAvailable();
       }
 
@@ -2367,7 +2470,7 @@ namespace Ixrovik
             }
 
             session.ActiveTransport = null;
-            GetTraceLog().IfTracing(log => log.Debug($"[Websockets] Detached transport for session {session.SessionId}; mailbox waiting for reconnect"));
+            GetTraceLog().IfTracing<EditSession>(log => log.Debug($"[Websockets] Detached transport for session {session.SessionId}; mailbox waiting for reconnect"));
             return true;
          }
          finally
@@ -2498,7 +2601,7 @@ namespace Ixrovik
          }
          catch (WebSocketException wsEx)
          {
-            GetTraceLog().Debug($"WebSocket disconnected for session {editSession.SessionId}: {wsEx.Message}");
+            GetTraceLog().Debug<EditSession>($"WebSocket disconnected for session {editSession.SessionId}: {wsEx.Message}");
          }
          catch (Exception ex)
          {

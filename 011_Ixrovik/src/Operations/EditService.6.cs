@@ -328,13 +328,13 @@ namespace Ixrovik.Operations {
                     var copyError = await ExecuteCopyItemsOperationAsync(copyItemsOperation, isRedo);
                     // Handled means the copy produced a result; Error may be null on success, and
                     // null ends execution here.
-                    if (copyError.Handled) return copyError.Error;
+                    if (copyError.success) return copyError.message;
                     break;
                 }
 
                 case CloneItemsOperation cloneItemsOperation: {
                     var cloneError = await ExecuteCloneItemsOperationAsync(cloneItemsOperation, isRedo);
-                    if (cloneError.Handled) return cloneError.Error;
+                    if (cloneError.success) return cloneError.message;
                     break;
                 }
 
@@ -349,7 +349,7 @@ namespace Ixrovik.Operations {
                     }
                     // Publish returns directly, so the timing trace at the end of this method is
                     // skipped.
-                    return await ExecutePublishAsync(publishItemOperation);
+                    return await ExecutePublishAsync(publishItemOperation, null);
 
                 case ConvertToSharedOperation convertToSharedOperation: {
                     var componentsProvider = _componentsProviderFactory.GetProviderForPage(ContentItemReferences.ToLoadedContentItemReference(pageItem));
@@ -461,9 +461,9 @@ namespace Ixrovik.Operations {
                 pageItem.LanguageName,
                 pageItem.Version);
 
-            return await dispatcher.TryLinkIntoSlotFieldAsync(
-                operation,
+            return await dispatcher.TryDispatchLinkAsync(
                 coordinate,
+                operation,
                 linkedPageId,
                 operation.LinkedComponentItem.Database);
         }
@@ -753,12 +753,12 @@ namespace Ixrovik.Operations {
                 }
                 else {
                     // Cross-page paste when the target provider is not a copy provider.
-                    var (transferredCopy, transferError) = await CopyItemBackedComponentAcrossPages(
+                    var (transferredCopy, transferError) = await PasteItemBackedComponentAsync(
                         sourceComponent,
-                        targetProvider,
                         operation,
-                        targetIndex,
-                        idMap);
+                        targetProvider,
+                        idMap,
+                        targetIndex);
                     if (transferError != null) {
                         // A transfer error stops the paste, but copies already created in this run
                         // remain on the page.
