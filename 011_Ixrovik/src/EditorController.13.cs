@@ -53,7 +53,7 @@ namespace Ixrovik
                 () => new ConcurrentDictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal))
                 .GetOrAdd(item.StoreId, storeId =>
                     (ListingBridge.Wait(ContractBrowseTree.RootsOfAsync(storeId)) ?? Array.Empty<ContentBrowseRoot>())
-                        .Where(root => TemplateVocabulary.IsTypeRoot(root.Path))
+                        .Where(root => root.Kind == ContentBrowseRootKind.Templates)
                         .Select(root => root.Stub.Place?.TrimEnd('/'))
                         .Where(place => !String.IsNullOrEmpty(place))
                         .ToList());
@@ -176,7 +176,7 @@ namespace Ixrovik
                 // commands.
                 if (!workflowFacts.IsServed)
                 {
-                    commands = WorkflowReads.DescribeLoadedCommands(item, WorkflowCommandScope.OnState);
+                    commands = WorkflowReads.DescribeLoadedCommands(item, WorkflowCommandScope.State);
                 }
                 else
                 {
