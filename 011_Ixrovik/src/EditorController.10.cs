@@ -52,12 +52,12 @@ namespace Ixrovik
                 // A per-item children check runs only when children were asked for and the
                 // listing's answer is not being reused. This keeps one lookup per row off the
                 // common unfiltered path.
-                var item = await BuildAuthorizedTreeItemAsync(operation, row, checkForChildren && !childrenFromListing,
-                    includes, idPathPrefix, roles);
+                var item = await describeItemAsync(operation, row, checkForChildren && !childrenFromListing,
+                    roles, includes, idPathPrefix);
 
                 if (childrenFromListing)
                 {
-                    // This overwrites whatever BuildAuthorizedTreeItemAsync set, so the listing
+                    // This overwrites whatever describeItemAsync set, so the listing
                     // row is the single source of HasChildren here. It relies on the check having
                     // been skipped on the call above.
                     item.HasChildren = row.Stub.HasChildren;

@@ -118,7 +118,7 @@ namespace Ixrovik
 			return jsonObject.ToString();
 		}
 
-		private async Task<ItemDto> describeItemAsync(Ixrovik.Content.EditorContentReadOperation operation, Operations.ContractRow row, bool checkChildren, IReadOnlyList<Ixrovik.Content.Contracts.ContentWellKnownType> roles, string[] includes, string idPathPrefix)
+		private static async Task<ItemDto> describeItemAsync(Ixrovik.Content.EditorContentReadOperation operation, Operations.ContractRow row, bool checkChildren, IReadOnlyList<Ixrovik.Content.Contracts.ContentWellKnownType> roles, string[] includes, string idPathPrefix)
 		{
 			if (row == null)
 				throw new ArgumentNullException(nameof(row));
@@ -204,10 +204,13 @@ namespace Ixrovik
 				return dto;
 
 			var appHost = Ixrovik.Hosting.RequestOrigin.Current;
+			// Preview addresses name the row's own version.
+			string mediaUrlOf(Ixrovik.Content.Contracts.ContentMediaPreviewOptions options, Ixrovik.Content.EditorContentReadOperation readOperation)
+				=> Ixrovik.Content.EditorMediaPreviewAddresses.PreviewAddressOf(readOperation, storeProductId, itemId, locale, row.Version, options);
 
-			dto.ThumbUrl = mediaUrlOf(new Ixrovik.Content.Contracts.ContentMediaPreviewOptions(width: 140, height: 140, stretch: true, transparent: true, appHost: appHost), operation);
-			dto.PreviewUrl = mediaUrlOf(new Ixrovik.Content.Contracts.ContentMediaPreviewOptions(width: 500, height: 500, stretch: true, transparent: true, appHost: appHost), operation);
-			dto.DownloadUrl = mediaUrlOf(new Ixrovik.Content.Contracts.ContentMediaPreviewOptions(stretch: true, transparent: false, prepareScale: false, appHost: appHost), operation);
+			dto.ThumbUrl = mediaUrlOf(new Ixrovik.Content.Contracts.ContentMediaPreviewOptions(width: 140, height: 140, origin: appHost), operation);
+			dto.PreviewUrl = mediaUrlOf(new Ixrovik.Content.Contracts.ContentMediaPreviewOptions(width: 500, height: 500, origin: appHost), operation);
+			dto.DownloadUrl = mediaUrlOf(new Ixrovik.Content.Contracts.ContentMediaPreviewOptions(origin: appHost), operation);
 
 			dto.Width = facts?.Width is int wDimension ? wDimension.ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
 			dto.Height = facts?.Height is int hDimension ? hDimension.ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
