@@ -270,4 +270,8 @@ public partial class EditorController
             return ContentWriteErrorResult(e);
         }
     }
+
+    /// <summary>The component's personalization rules as the client edits them, read through the store's rules extension.</summary>
+    private static PersonalizationRuleSetDto PersonalizationRulesOf(ComponentData component, Ixrovik.Extensions.Personalization.IPersonalizationRulesExtension rulesExtension)
+        => ClientRulesOf(rulesExtension, component?.RenderingDefinition?.RulesXml);
 }
