@@ -15,7 +15,7 @@ public interface IPlaceholderRenderingsExtension : Ixrovik.Content.Contracts.ICo
         Ixrovik.Content.ContentItemDescriptor page,
         string placeholderKey,
         string layoutPayload,
-        Guid? deviceId);
+        Guid? deviceId = null);
 
     /// <summary>
     /// Placeholder settings item for the key on this page.

@@ -181,7 +181,7 @@ public partial class RenderingsComponentProvider : ComponentProviderBase,
 		List<ContentItemDescriptor> descriptors;
 		if (request.Mode == LayoutMode.Personalization)
 		{
-			LayoutDocument baseLayout = ReadLayout(includeVariants: false);
+			LayoutDocument baseLayout = ReadLayout(false);
 			// In personalization mode only the base layout without variants is considered, and an
 			// empty layout yields no types rather than falling through to the final layout.
 			descriptors = baseLayout == null || baseLayout.Devices.Count == 0
@@ -190,13 +190,13 @@ public partial class RenderingsComponentProvider : ComponentProviderBase,
 		}
 		else
 		{
-			LayoutDocument finalLayout = ReadLayout(includeVariants: true);
+			LayoutDocument finalLayout = ReadLayout(true);
 			descriptors = GetAllowedRenderingDescriptors(placeholderKey, LayoutPayload(finalLayout));
 			// When the final layout allows nothing, the base layout is tried before the
 			// placeholder settings.
 			if (descriptors == null || descriptors.Count == 0)
 			{
-				LayoutDocument baseLayout = ReadLayout(includeVariants: false);
+				LayoutDocument baseLayout = ReadLayout(false);
 				if (baseLayout != null && baseLayout.Devices.Count > 0)
 				{
 					descriptors = GetAllowedRenderingDescriptors(placeholderKey, LayoutPayload(baseLayout));
@@ -542,7 +542,7 @@ public partial class RenderingsComponentProvider : ComponentProviderBase,
 						if (path.StartsWith("./"))
 						{
 							// Relative location below the page item.
-							folder = this.TryGetRelativeItem(pageItem, path.Substring(2));
+							folder = this.RelativeItem(pageItem, path.Substring(2));
 						}
 						else
 						{
@@ -602,7 +602,7 @@ public partial class RenderingsComponentProvider : ComponentProviderBase,
 	{
 		// Every device layout contributed by the item's layout fields; the
 		// context device (a chain device under inheritance) is preferred.
-		DeviceLayout device = this.ReadDeviceLayout(this.ReadLayout(includeVariants: true));
+		DeviceLayout device = this.ReadDeviceLayout(this.ReadLayout(true));
 		// Grouped single pass — the placeholder's renderings stay in document
 		// order because a device layout lists its renderings sequentially.
 		var placeholderRenderings = device?.Renderings

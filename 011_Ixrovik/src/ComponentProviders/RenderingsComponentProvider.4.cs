@@ -74,12 +74,12 @@ namespace Ixrovik.ComponentProviders
 
         private List<string> GetRootPlaceholdersFromLayoutFieldFallback()
         {
-            var devices = ReadLayout();
+            var devices = ReadLayout(true);
             // A null layout gives false here, and the non-default layout is read.
             bool defaultLayout = devices?.Devices.Count == 0;
             var deviceLayout = ReadDeviceLayout(ReadLayout(defaultLayout));
 
-            var layout = deviceLayout != null ? ResolveDefault(deviceLayout.LayoutId) : null;
+            var layout = deviceLayout?.LayoutId is Guid layoutId ? ResolveDefault(layoutId) : null;
             return layout != null ? GetPlaceholders(layout) : new List<string>();
 
         }

@@ -141,6 +141,12 @@ namespace Ixrovik.ComponentProviders
             return new ComponentLayoutLeafDeleteResult(new ComponentLayoutWriteResult(result.PageReceipt, kind, before, null, preimage, 0), acknowledgements, result.Guarantee);
         }
 
+        private bool AnyRenderingReferencesDatasource(LayoutDocument document, ContentItemDescriptor datasource)
+        {
+            // Every rendering of every device counts. A null document counts as no reference.
+            return document?.Devices.SelectMany(device => device.Renderings).Any(rendering => ResolveDatasourceForWrite(Datasource(rendering))?.Id == datasource.Id) == true;
+        }
+
         private bool AnyRenderingReferencesDatasourceExceptInheritedSelection(LayoutDocument document, ContentItemDescriptor datasource, IEnumerable<Guid> selectedComponentIds)
         {
             var selected = new HashSet<Guid>(selectedComponentIds);
