@@ -208,7 +208,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         // A binding without a store identity yields no coordinate, which makes the entry move pair
         // be skipped.
         return storeId is null ? null
-            : new Content.ContentEditCoordinate(new Content.ContentItemAddress(storeId, itemId), locale);
+            : new Content.ContentEditCoordinate(new Content.ContentItemAddress(storeId, itemId), locale, Content.ContentVersionRef.Current);
     }
 
     /// <summary>
@@ -311,7 +311,7 @@ public sealed partial class ContentfulItemProvider : IContentfulMediaUploadState
         CmaSysState state;
         if (node.AssetSysId is { } assetSysId)
         {
-            (state, unpublishedAt, assetUnpublishedTo, readBefore) = await UnpublishAssetAsync(assetSysId, context, ct);
+            (state, unpublishedAt, assetUnpublishedTo, readBefore) = await ArchiveAssetAsync(assetSysId, ct, context);
         }
         else if (node.EntrySysId is { } entrySysId)
         {

@@ -220,12 +220,11 @@ public sealed class ContentfulContentMedia : IContentMedia
             return new MutationOutcome.Succeeded(new MutationReceipt(
                 ContentOperation.MediaReplace,
                 written,
-                UndoAvailability: new UndoAvailability.Unavailable(
+                undo: new UndoAvailability.Unavailable(
                     "A binary replace is not undone; replace it again instead."),
-                Revision: null,
-                ContinuationHandle: null,
-                ProviderAcknowledged: true,
-                Facts: facts));
+                newRevision: null,
+                isConfirmed: true,
+                media: facts));
         }
         // The remote write's own outcomes first, so a typed failure is never relabelled by the
         // catch-alls below.
@@ -247,18 +246,17 @@ public sealed class ContentfulContentMedia : IContentMedia
                         written,
                         new UndoAvailability.Unavailable(
                             "The saga is parked; the provider's maintenance feedback names it."),
-                        Revision: null,
-                        ContinuationHandle: null,
-                        ProviderAcknowledged: true,
-                        Facts: new ContentMediaFacts(
+                        newRevision: null,
+                        isConfirmed: true,
+                        media: new ContentMediaFacts(
                             written,
                             ContentfulMediaRoles.AssetTypeKeyOf(replacement.MimeType),
                             replacement.MimeType,
                             replacement.DeclaredSize ?? 0),
-                        OwnerMove: null)),
+                        ownerMove: null)),
                 ],
                 [new MutationStep("the asset's file is updated and its processing requested: " + seen.Message, null)],
-                Conflict: null);
+                stoppedBy: null);
         }
         catch (ContentWriteException deterministic) when (deterministic is not MediaRemoteWriteException)
         {
@@ -281,9 +279,8 @@ public sealed class ContentfulContentMedia : IContentMedia
                     written,
                     new UndoAvailability.Unavailable(
                         "The replace was not acknowledged: " + ex.Message),
-                    Revision: null,
-                    ContinuationHandle: null,
-                    ProviderAcknowledged: false),
+                    newRevision: null,
+                    isConfirmed: false),
                 MutationProbeHandle.From("contentful-asset:" + medium.ItemId.ToString("N")));
         }
     }
@@ -428,17 +425,16 @@ public sealed class ContentfulContentMedia : IContentMedia
             return new MutationOutcome.Succeeded(new MutationReceipt(
                 ContentOperation.MediaUpload,
                 created,
-                UndoAvailability: new UndoAvailability.Unavailable(
+                undo: new UndoAvailability.Unavailable(
                     "An upload is not undone; delete the asset instead."),
-                Revision: version is null
+                newRevision: version is null
                     ? null
                     : ContentfulEditableContent.AssetRevision(version.Value),
-                ContinuationHandle: null,
-                ProviderAcknowledged: true,
-                Warnings: request.Versioned
+                isConfirmed: true,
+                warnings: request.Versioned
                     ? new[] { "Contentful keeps no versions; the asset was created unversioned." }
                     : null,
-                Facts: facts));
+                media: facts));
         }
         // The same split as `ReplaceAsync`: a typed denial is the space's answer, and past the
         // upload the space may hold anything.
@@ -463,18 +459,17 @@ public sealed class ContentfulContentMedia : IContentMedia
                         created,
                         new UndoAvailability.Unavailable(
                             "The saga is parked; the provider's maintenance feedback names it."),
-                        Revision: null,
-                        ContinuationHandle: null,
-                        ProviderAcknowledged: true,
-                        Facts: new ContentMediaFacts(
+                        newRevision: null,
+                        isConfirmed: true,
+                        media: new ContentMediaFacts(
                             created,
                             ContentfulMediaRoles.AssetTypeKeyOf(request.MimeType),
                             request.MimeType,
                             request.DeclaredSize ?? 0),
-                        OwnerMove: null)),
+                        ownerMove: null)),
                 ],
                 [new MutationStep("the asset is created and its processing requested: " + seen.Message, null)],
-                Conflict: null);
+                stoppedBy: null);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -492,9 +487,8 @@ public sealed class ContentfulContentMedia : IContentMedia
                     created,
                     new UndoAvailability.Unavailable(
                         "The upload was not acknowledged: " + ex.Message),
-                    Revision: null,
-                    ContinuationHandle: null,
-                    ProviderAcknowledged: false),
+                    newRevision: null,
+                    isConfirmed: false),
                 MutationProbeHandle.From("contentful-asset:" + itemId.ToString("N")));
         }
     }
@@ -598,8 +592,8 @@ public sealed class ContentfulContentMedia : IContentMedia
             reference,
             asset.MimeType ?? "application/octet-stream",
             () => mount.Read(provider => provider.OpenAssetBlob(served.Value)),
-            Size: asset.Size,
-            FileName: FileNameOf(asset));
+            size: asset.Size,
+            fileName: FileNameOf(asset));
     }
 
     // The read from the attached asset files: the asset's shown file address is read, its size and
@@ -625,8 +619,8 @@ public sealed class ContentfulContentMedia : IContentMedia
                 // A missing or zero-byte file is an empty medium, not a binary.
                 return data is null || data.Length <= 0 ? null : new MemoryStream(data, writable: false);
             },
-            Size: asset.Size is { } size && size >= 0 ? asset.Size : null,
-            FileName: FileNameOf(asset));
+            size: asset.Size is { } size && size >= 0 ? asset.Size : null,
+            fileName: FileNameOf(asset));
     }
 
     // The file's name: the asset's name, with its extension when it has one.
@@ -690,12 +684,11 @@ public sealed class ContentfulContentMedia : IContentMedia
             ContentfulMediaRoles.AssetTypeKeyOf(mimeType),
             mimeType,
             asset.Size is { } size && size >= 0 ? size : 0,
-            Extension: extension.Length == 0 ? null : extension,
-            Width: asset.Width is { } width && width >= 0 ? width : null,
-            Height: asset.Height is { } height && height >= 0 ? height : null,
-            Url: string.IsNullOrWhiteSpace(url) ? null : url,
-            AlternateText: alternateText,
-            AltText: alternateText);
+            extension: extension.Length == 0 ? null : extension,
+            width: asset.Width is { } width && width >= 0 ? width : null,
+            height: asset.Height is { } height && height >= 0 ? height : null,
+            previewAddress: string.IsNullOrWhiteSpace(url) ? null : url,
+            alternateText: alternateText);
     }
 
     // The asset's own text in the exact locale: an unreadable or unvouched definition reads as no
@@ -916,9 +909,8 @@ public sealed class ContentfulContentMedia : IContentMedia
                     ContentOperation.Delete,
                     deleted,
                     new UndoAvailability.Unavailable("The delete was not acknowledged: " + ex.Message),
-                    Revision: null,
-                    ContinuationHandle: null,
-                    ProviderAcknowledged: false),
+                    newRevision: null,
+                    isConfirmed: false),
                 MutationProbeHandle.From("contentful-asset:" + medium.ItemId.ToString("N")));
         }
 
@@ -944,8 +936,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                                 new UndoAvailability.Unavailable(
                                     "A half-completed delete is not reversible by replay."),
                                 ContentfulEditableContent.AssetRevision(unpublished),
-                                ContinuationHandle: null,
-                                ProviderAcknowledged: true)),
+                                isConfirmed: true)),
                     ],
                     [
                         new MutationStep(
@@ -954,7 +945,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                                 : FailedAfterUnpublishStep + " " + outcome.Failure.Message,
                             null),
                     ],
-                    Conflict: null);
+                    stoppedBy: null);
         }
 
         // Deleted outright: a space keeps no recoverable copy of a deleted asset.
@@ -962,11 +953,10 @@ public sealed class ContentfulContentMedia : IContentMedia
             new MutationReceipt(
                 ContentOperation.Delete,
                 deleted,
-                UndoAvailability: new UndoAvailability.Unavailable(NoRecoverableCopyReason),
-                Revision: null,
-                ContinuationHandle: null,
-                ProviderAcknowledged: true,
-                Warnings: permanent ? null : new[] { RecoverableRequestWarning }));
+                undo: new UndoAvailability.Unavailable(NoRecoverableCopyReason),
+                newRevision: null,
+                isConfirmed: true,
+                warnings: permanent ? null : new[] { RecoverableRequestWarning }));
     }
 
     // Contentful spaces keep their assets without folders, so an upload that names one is refused.
