@@ -108,7 +108,7 @@ namespace Ixrovik.Agents
             {
                 // Close chooses Closed instead of Stopped. The same status is used for the log
                 // event and the client notification.
-                var status = close ? AgentChatStatus.Closed : AgentChatStatus.Stopped;
+                var status = close ? AgentChatStatus.Closed : AgentChatStatus.Idle;
                 await Repository.UpdateAgentStatusAsync(agentId, status).ConfigureAwait(false);
                 // The status change above is committed before this block, so a failure while
                 // settling the request, logging or notifying only logs a warning. The run stays
