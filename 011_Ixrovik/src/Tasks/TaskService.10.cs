@@ -208,7 +208,7 @@ namespace Ixrovik.Tasks
                         BlockedByTaskIds = blockedByTaskIds.Select(id => id.ToString()).ToList(),
                         BlockedByProjectIds = blockedProjectIds.Select(id => id.ToString()).ToList(),
                         ResultData = task.ResultData,
-                        UpdatedAt = task.UpdatedAt,
+                        UpdatedAt = projectionUpdatedAt,
                         Version = projectionVersion
                     };
                 })
