@@ -93,7 +93,7 @@ public static class HostCoreContentSeamComposition
             sp => new ContractEditorItemPolicy(
                 Ixrovik.Content.PersonReadRoute.ScopeAware(sp.GetRequiredService<IContentStores>()),
                 sp.GetRequiredService<IContentStoreRegistry>().Find,
-                componentsFactory: sp.GetService<ComponentsProviderFactory>(),
+                components: sp.GetService<ComponentsProviderFactory>(),
                 extensions: sp.GetService<IContentExtensions>())));
 
         return services;

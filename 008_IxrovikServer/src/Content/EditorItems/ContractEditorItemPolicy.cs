@@ -165,7 +165,7 @@ namespace Ixrovik.Server.Content.EditorItems
                 nameof(item));
             // The evaluator is asked before the lock so the editor decision and the lock state
             // describe the same resolved row.
-            var access = this._access.Editor(asked.StoreId, asked.Id, asked.LanguageName, asked.Version);
+            var access = this._access.Editor(asked.StoreId, asked.Id, asked.LanguageName, asked.Version, subject: null, applyFinalStatePolicy: true);
             var (lockingOn, held) = this.LockOf(asked);
             // With no ambient user the user name is null, so no held lock counts as owned.
             var owned = held is { } holder && string.Equals(holder.Holder, AmbientUserContext.Current?.UserName, StringComparison.OrdinalIgnoreCase);
@@ -208,7 +208,7 @@ namespace Ixrovik.Server.Content.EditorItems
             // Both rights are checked before the lock so a user without rights never triggers a
             // lock lookup.
             return asked != null
-                && this._access.Can(ContentAccessRight.CreateVersion, asked)
+                && this._access.Can(ContentAccessRight.LanguageWrite, asked)
                 && this._access.Can(ContentAccessRight.Write, asked)
                 && !LockedByAnother(this.LockOf(asked).Holder);
         }

@@ -16,7 +16,7 @@ namespace Ixrovik.Server.Content.EditorItems
         private static readonly Shown Nothing = new(string.Empty, false, false, false);
 
         private static readonly ContentFieldListing NativeListing = new(
-            ContentFieldInheritance.Own, ContentFieldOrder.SectionThenSort, IncludeStandard: true);
+            ContentFieldInheritance.OwnValuesOnly, ContentFieldOrder.AsStoreEnumerates, includeNativeValues: true);
 
         /// <summary>Reads the item one dispatch works on, exactly as the dispatch would: its read version, one content language.</summary>
         internal delegate (ContentStub? Stub, int Version)? StubRead(
@@ -175,7 +175,7 @@ namespace Ixrovik.Server.Content.EditorItems
                 // The shared view is keyed by the reference's own locale, not typeLocale, so
                 // invariant items share one type view per store and type key.
                 type = Shared(
-                    typeReader.DescribeTypeOf(new ContentRef(storeId, reference.ItemId, typeLocale)),
+                    typeReader.DescribeTypeOf(new ContentRef(storeId, reference.ItemId, typeLocale, VersionSelector.Current)),
                     reference.Locale);
             }
 
@@ -187,7 +187,7 @@ namespace Ixrovik.Server.Content.EditorItems
                 storeId,
                 invariant ? string.Empty : reference.Locale,
                 version,
-                type?.TypeId ?? Guid.Empty,
+                type is not null && Guid.TryParse(type.TypeKey, out var typeId) ? typeId : Guid.Empty,
                 stub.Schema.DisplayName,
                 stub.Parent?.ItemId ?? Guid.Empty,
                 stub.HasChildren,
@@ -387,7 +387,7 @@ namespace Ixrovik.Server.Content.EditorItems
                 DisplayName = string.IsNullOrEmpty(schema?.DisplayName) ? name : schema.DisplayName,
                 ShortDescription = schema?.Help ?? string.Empty,
                 TypeKey = schema?.TypeKey ?? string.Empty,
-                Kind = schema?.Kind ?? ContentFieldKind.String,
+                Kind = schema?.Kind ?? ContentFieldKind.Text,
                 NativeType = schema?.NativeType ?? string.Empty,
                 Source = schema?.Source ?? string.Empty,
                 SortOrder = schema?.SortOrder ?? 0,
@@ -431,7 +431,7 @@ namespace Ixrovik.Server.Content.EditorItems
                 Reference = new EditorFieldReference { Item = entry.Reference(), Id = fieldId },
                 Name = name,
                 TypeKey = schema?.TypeKey ?? string.Empty,
-                Kind = schema?.Kind ?? ContentFieldKind.String,
+                Kind = schema?.Kind ?? ContentFieldKind.Text,
                 NativeType = schema?.NativeType ?? string.Empty,
                 Source = schema?.Source ?? string.Empty,
                 LinkParts = schema?.LinkParts,
@@ -553,7 +553,7 @@ namespace Ixrovik.Server.Content.EditorItems
                 reference = link?.Reference;
             }
             else if (row is not null
-                && row.Kind == ContentFieldKind.File
+                && row.Kind == ContentFieldKind.Attachment
                 && ContentReferenceValue.TryParse(row.CanonicalValue, out var file)
                 && file is not null)
             {
@@ -680,9 +680,9 @@ namespace Ixrovik.Server.Content.EditorItems
             string? canonicalValue) =>
             origin switch
             {
-                FieldValueOrigin.Item => new Shown(nativeValue ?? string.Empty, true, false, false, canonicalValue),
-                FieldValueOrigin.TypeStandard => new Shown(nativeValue ?? string.Empty, false, true, false, canonicalValue),
-                FieldValueOrigin.Fallback or FieldValueOrigin.Default => new Shown(nativeValue ?? string.Empty, false, false, true, canonicalValue),
+                FieldValueOrigin.Own => new Shown(nativeValue ?? string.Empty, true, false, false, canonicalValue),
+                FieldValueOrigin.TypeDefault => new Shown(nativeValue ?? string.Empty, false, true, false, canonicalValue),
+                FieldValueOrigin.OtherLocale or FieldValueOrigin.CloneSource => new Shown(nativeValue ?? string.Empty, false, false, true, canonicalValue),
                 _ => Nothing        // not stored: holds no value
             };
 
@@ -839,14 +839,14 @@ namespace Ixrovik.Server.Content.EditorItems
             }
 
             // An invariant item has no language, so it always reports zero versions.
-            if (store is null || store.Versioning != ContentVersioning.Persisted || string.IsNullOrWhiteSpace(item.LanguageName))
+            if (store is null || store.Versioning != ContentVersioning.Versioned || string.IsNullOrWhiteSpace(item.LanguageName))
             {
                 entry.Versions = 0;
                 return 0;
             }
 
             var versions = BrowseOf(item.StoreId)?.VersionsOf(
-                new ContentRef(item.StoreId, item.Id, item.LanguageName), item.LanguageName);
+                new ContentRef(item.StoreId, item.Id, item.LanguageName, VersionSelector.Current), item.LanguageName);
             // Zero when the browse backend is missing or returns no list.
             entry.Versions = versions?.Count ?? 0;
             return entry.Versions.Value;
