@@ -14,6 +14,7 @@ CREATE TABLE [dbo].[Ixrovik.ContentWebhookSubscriptions] (
     [RemoteDefinitionId] nvarchar(512) NULL,
     [RemoteCleanupPending] bit NOT NULL DEFAULT 0,
     [CreatedBy] nvarchar(256) NOT NULL,
+    [CreatedBySubjectId] uniqueidentifier NULL,
     [CreatedAtUtc] datetime2 NOT NULL,
     [LastDeliveryAtUtc] datetime2 NULL,
     [LastRefusalAtUtc] datetime2 NULL,

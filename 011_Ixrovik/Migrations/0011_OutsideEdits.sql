@@ -1,7 +1,7 @@
 -- Outside edits: the journal of Ixrovik's own writes, the values observed per revision, the
 -- bursts of outside changes per resource and the outbox of settled edits still to record.
 
-CREATE TABLE [dbo].[Ixrovik.OutsideEditJournal] (
+CREATE TABLE [dbo].[Ixrovik.ContentLocalWriteJournal] (
     [OperationId] uniqueidentifier NOT NULL PRIMARY KEY,
     [StoreId] nvarchar(256) NOT NULL,
     [ResourceKind] nvarchar(128) NOT NULL,
@@ -24,10 +24,10 @@ CREATE TABLE [dbo].[Ixrovik.OutsideEditJournal] (
 );
 GO
 
-CREATE INDEX [IX_Ixrovik_OutsideEditJournal_Resource] ON [dbo].[Ixrovik.OutsideEditJournal] ([StoreId], [ResourceKind], [NativeId]);
+CREATE INDEX [IX_Ixrovik_ContentLocalWriteJournal_Resource] ON [dbo].[Ixrovik.ContentLocalWriteJournal] ([StoreId], [ResourceKind], [NativeId]);
 GO
 
-CREATE TABLE [dbo].[Ixrovik.OutsideEditObservations] (
+CREATE TABLE [dbo].[Ixrovik.ContentObservedValues] (
     [Id] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [StoreId] nvarchar(256) NOT NULL,
     [ResourceKind] nvarchar(128) NOT NULL,
@@ -41,10 +41,10 @@ CREATE TABLE [dbo].[Ixrovik.OutsideEditObservations] (
 );
 GO
 
-CREATE INDEX [IX_Ixrovik_OutsideEditObservations_Resource] ON [dbo].[Ixrovik.OutsideEditObservations] ([StoreId], [ResourceKind], [NativeId], [RevisionOrdinal]);
+CREATE INDEX [IX_Ixrovik_ContentObservedValues_Resource] ON [dbo].[Ixrovik.ContentObservedValues] ([StoreId], [ResourceKind], [NativeId], [RevisionOrdinal]);
 GO
 
-CREATE TABLE [dbo].[Ixrovik.OutsideEditBursts] (
+CREATE TABLE [dbo].[Ixrovik.ContentOutsideBursts] (
     [BurstId] uniqueidentifier NOT NULL PRIMARY KEY,
     [SubscriptionId] uniqueidentifier NOT NULL,
     [StoreId] nvarchar(256) NOT NULL,
@@ -69,10 +69,10 @@ CREATE TABLE [dbo].[Ixrovik.OutsideEditBursts] (
 );
 GO
 
-CREATE INDEX [IX_Ixrovik_OutsideEditBursts_Resource] ON [dbo].[Ixrovik.OutsideEditBursts] ([StoreId], [ResourceKind], [NativeId], [State]);
+CREATE INDEX [IX_Ixrovik_ContentOutsideBursts_Resource] ON [dbo].[Ixrovik.ContentOutsideBursts] ([StoreId], [ResourceKind], [NativeId], [State]);
 GO
 
-CREATE TABLE [dbo].[Ixrovik.OutsideEditOutbox] (
+CREATE TABLE [dbo].[Ixrovik.ContentOutsideOutbox] (
     [BurstId] uniqueidentifier NOT NULL PRIMARY KEY,
     [StoreId] nvarchar(256) NOT NULL,
     [OutsideEditJson] nvarchar(max) NOT NULL,

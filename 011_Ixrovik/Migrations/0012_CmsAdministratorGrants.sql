@@ -11,3 +11,19 @@ CREATE TABLE [dbo].[Ixrovik.CmsAdministratorGrants] (
     CONSTRAINT [PK_Ixrovik_CmsAdministratorGrants] PRIMARY KEY ([SubjectId], [Provider], [Scope])
 );
 GO
+
+-- An administrator who took a provider-granted administratorship away by hand keeps the provider
+-- from granting it again until the mark is cleared.
+ALTER TABLE [dbo].[Ixrovik.Users] ADD [AdministratorRemovedByHand] bit NOT NULL DEFAULT 0;
+GO
+
+-- Legacy account names and the accounts they resolve to, for the administrator's repair page.
+CREATE TABLE [dbo].[Ixrovik.IdentityMigrationMap] (
+    [LegacyName] nvarchar(256) NOT NULL PRIMARY KEY,
+    [SubjectId] uniqueidentifier NULL,
+    [ResolutionSource] nvarchar(64) NOT NULL,
+    [IsAmbiguous] bit NOT NULL DEFAULT 0,
+    [IsHidden] bit NOT NULL DEFAULT 0,
+    [UpdatedUtc] datetime2 NOT NULL
+);
+GO

@@ -47,4 +47,24 @@ public sealed class CmsAdministratorGrantsTests
 		Assert.True(after.IsAdministrator);
 		Assert.Empty(await _users.GrantedScopesAsync(user.SubjectId, "umbraco", default));
 	}
+	[Fact]
+	public async Task AnAdministratorshipTakenAwayByHandIsNotGrantedAgainUntilTheMarkIsCleared()
+	{
+		var user = await _users.CreateLocalUserAsync(NewName(), "pw three");
+		var held = new[] { new CmsAdministratorStatement("site-b", CmsAdministratorRole.Held) };
+		await _users.ApplyAsync(user.SubjectId, "typo3", held, default);
+
+		var outcome = await _users.UpdateAccountAsync(user.SubjectId, new RuntimeAccountUpdate("Gus", null, false, false, []), default);
+		Assert.Equal(RuntimeAccountUpdateStatus.Updated, outcome.Status);
+		Assert.True(outcome.StampRotated);
+		var listed = Assert.Single(await _users.ListAccountsAsync(["typo3"], default), account => account.SubjectId == user.SubjectId);
+		Assert.True(listed.AdministratorRemovedByHand);
+		Assert.Empty(listed.AdministratorGrantedBy);
+		Assert.False((await _users.ApplyAsync(user.SubjectId, "typo3", held, default)).IsAdministrator);
+
+		await _users.ClearAdministratorOverrideAsync(user.SubjectId, null, default);
+		Assert.True((await _users.ApplyAsync(user.SubjectId, "typo3", held, default)).IsAdministrator);
+		Assert.Equal(RuntimeAccountUpdateStatus.UnknownRole,
+			(await _users.UpdateAccountAsync(user.SubjectId, new RuntimeAccountUpdate("Gus", null, true, false, ["no such role"]), default)).Status);
+	}
 }
