@@ -38,7 +38,7 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
     /// <summary>
     /// The subject of a read with the mount's credential: it names no signed-in person.
     /// </summary>
-    private static readonly ActingSubject MountReader = new(ActingSubjectKind.System, SubjectId: null, "contentful comment read (mount credential)");
+    private static readonly ActingSubject MountReader = new(ActingSubjectKind.System, null, "contentful comment read (mount credential)");
 
     private readonly string _storeId;
     private readonly ContentfulItemProvider _provider;
@@ -64,10 +64,10 @@ internal sealed class ContentfulCommentThreads : ICommentThreadsExtension
     /// <summary>Contentful's caps, against what this space has learned about field comments.</summary>
     public CommentThreadFacts Facts
         => new(
-            MaxBodyCharacters: 512,
-            MaxThreads: 100,
-            MaxRepliesPerThread: 100,
-            FieldComments: (FieldCommentSupport)Volatile.Read(ref _fieldComments));
+            textLimit: 512,
+            nodeLimit: 100,
+            maxCommentsPerEntry: 100,
+            fieldComments: (FieldCommentSupport)Volatile.Read(ref _fieldComments));
 
     private ContentfulOptions Options => _provider.Options;
 

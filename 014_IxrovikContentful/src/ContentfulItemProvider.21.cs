@@ -111,7 +111,7 @@ public sealed partial class ContentfulItemProvider : IContentfulCreationStatemen
         }
     }
 
-    private async Task<ContentRootBackup> RemovePlacedBlockAsync(ContentfulPlacedBlock block, ActingSubject? actor, CancellationToken cancellationToken)
+    internal async Task<ContentRootBackup> RemovePlacedBlockAsync(ContentfulPlacedBlock block, ActingSubject? actor, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(block);
 

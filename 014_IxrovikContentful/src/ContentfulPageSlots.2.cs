@@ -113,7 +113,7 @@ internal sealed partial class ContentfulPageSlots
     /// <summary>
     /// True only for an owner that appears as the owner of some slot in the current tree.
     /// </summary>
-    private bool IsPlacedOwner(Guid ownerId) => Tree().Any(slot => slot.Owner.Id == ownerId);
+    private bool IsPlacedOwner(Guid ownerId) => Tree(null).Any(slot => slot.Owner.Id == ownerId);
 
     private async Task<ContentfulItemProvider.ContentfulSlotLayoutRead> ReadOwnerAsync(
         ContentfulItemProvider space,
@@ -341,7 +341,7 @@ internal sealed partial class ContentfulPageSlots
 
                         // The exact key is used so the placement keeps its occurrence identity
                         // within the same owner.
-                        editor.InsertExactly(target.Id, index, key);
+                        editor.Insert(target.Id, index, SysIdOf(key.Entry));
                     },
                     cancellationToken)
                 .ConfigureAwait(false);
@@ -364,7 +364,7 @@ internal sealed partial class ContentfulPageSlots
                         throw new ContentOperationRefusedException(ContentOperationRefusalReason.InvalidRequest, notAccepted);
                     }
 
-                    editor.InsertExactly(target.Id, index, key);
+                    editor.Insert(target.Id, index, SysIdOf(key.Entry));
                 })],
                 cancellationToken)
             .ConfigureAwait(false);

@@ -183,12 +183,10 @@ internal sealed partial class ContentfulPageSlots
             receipt,
             ContentfulPlacementPayload.Write(
                 segments,
-                removed: null,
+                made: null,
                 removedItems,
                 RemovalFences(blocks, removedItems)),
-            Removed: [.. removedItems.Select(backup => backup.Item.ItemId)],
-            Alert: null,
-            Kept: kept));
+            Blocks: [.. removedItems.Select(backup => backup.Item.ItemId)]));
     }
 
     /// <summary>
@@ -251,11 +249,10 @@ internal sealed partial class ContentfulPageSlots
                 receipt,
                 ContentfulPlacementPayload.Write(
                     inverse,
-                    removed: null,
+                    made: null,
                     removedItems,
                     RemovalFences(deletable, removedItems)),
-                Removed: body.Made,
-                Alert: null));
+                Blocks: body.Made));
         }
 
         if (body.Unmade.Count > 0)
@@ -325,10 +322,7 @@ internal sealed partial class ContentfulPageSlots
                     returned,
                     null,
                     null),
-                returned,
-                Alert: null,
-                OwnerFences: WithOwnerWrites(returnedAt, inverse),
-                UndoFences: body.UnmadeFences.Where(fence => returned.Contains(fence.Key)).ToDictionary(fence => fence.Key, fence => fence.Value)));
+                returned));
         }
 
         // Placements only.
@@ -336,7 +330,6 @@ internal sealed partial class ContentfulPageSlots
         return ContentfulPlacementReports.Reported(_itemProvider, new ContentfulPlacementWrite(
             result.Item1,
             ContentfulPlacementPayload.Write(result.Item2),
-            Array.Empty<Guid>(),
-            Alert: null));
+            Array.Empty<Guid>()));
     }
 }

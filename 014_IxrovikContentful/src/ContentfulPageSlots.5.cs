@@ -240,7 +240,7 @@ internal sealed partial class ContentfulPageSlots
                 // Blocks are removed in the order they are given, and each backup is kept in that
                 // same order. The first removed.Count blocks are exactly the ones already gone,
                 // which RemovalFences and the id list below rely on.
-                removed.Add(await space.RemovePlacedBlockAsync(Actor, block, cancellationToken)
+                removed.Add(await space.RemovePlacedBlockAsync(block, Actor, cancellationToken)
                     .ConfigureAwait(false));
             }
             catch (Exception error) when (error is not OutOfMemoryException)
@@ -249,8 +249,8 @@ internal sealed partial class ContentfulPageSlots
                 // and its revision. A later undo can then put those blocks back and finish the
                 // job.
                 var inverseWrite = new ContentfulPlacementWrite(pageReceipt,
-                    ContentfulPlacementPayload.Write(inverse, removed: removed,
-                        removalFences: RemovalFences(blocks, removed)),
+                    ContentfulPlacementPayload.Write(inverse, unmade: removed,
+                        unmadeFences: RemovalFences(blocks, removed)),
                     blocks.Take(removed.Count).Select(done => done.ItemId).ToArray());
                 throw new ContentfulPlacementStoppedException(
                     $"The placement was taken out" +

@@ -215,7 +215,7 @@ internal sealed partial class ContentfulPageSlots
             foreach (var block in blocks)
                 try
                 {
-                    removed.Add(await provider.RemovePlacedBlockAsync(Actor, block, cancellationToken)
+                    removed.Add(await provider.RemovePlacedBlockAsync(block, Actor, cancellationToken)
                         .ConfigureAwait(false));
                 }
                 catch (Exception ex) when (removed.Count > 0 && ex is not OutOfMemoryException)

@@ -70,18 +70,17 @@ internal sealed partial class ContentfulPageSlots
         return [.. tree.Select((slot, slotIndex) =>
         {
             return new CompositionSlot(
-                Name: slot.Key,
-                Path: slot.Key,
-                Components: [.. slot.Ids.Select((id, index) => pageCells != null ? PlacedOrUnavailable(id, keys[slotIndex][index], paired) : Placed(id, keys[slotIndex][index])).OfType<PlacedComponent>()],
-                CanAddComponents: canEdit,
-                AllowedComponentTypes: offers?[slot.Key],
-                MaxItems: SlotModel.HoldsOne(slot.Field) ? 1 : null,
-                CanReorderComponents: true,
-                ParentPlacementKey: slot.Owner.Id == _pageId ? null : ContentfulPlacementKey.First(slot.Owner.Id),
-                Source: new CompositionSlotField(EntryRef(slot.Owner.Id), ContentfulIds.TemplateField(slot.Owner.Type.Sys.Id, slot.Field.Id)),
-                Shared: !slot.Field.Localized,
-                Origin: slot.Origin,
-                OriginLocale: slot.Origin == FieldValueOrigin.OtherLocale ? slot.OriginLocale : null);
+                key: slot.Key,
+                displayName: slot.Key,
+                components: [.. slot.Ids.Select((id, index) => pageCells != null ? PlacedOrUnavailable(id, keys[slotIndex][index], paired) : Placed(id, keys[slotIndex][index])).OfType<PlacedComponent>()],
+                canEdit: canEdit,
+                offers: offers?[slot.Key],
+                capacity: SlotModel.HoldsOne(slot.Field) ? 1 : null,
+                ownerInstanceKey: slot.Owner.Id == _pageId ? null : ContentfulPlacementKey.First(slot.Owner.Id),
+                field: new CompositionSlotField(EntryRef(slot.Owner.Id), ContentfulIds.TemplateField(slot.Owner.Type.Sys.Id, slot.Field.Id)),
+                isShared: !slot.Field.Localized,
+                origin: slot.Origin,
+                originLocale: slot.Origin == FieldValueOrigin.OtherLocale ? slot.OriginLocale : null);
         })];
     }
 
@@ -263,12 +262,11 @@ internal sealed partial class ContentfulPageSlots
         var typeName = _snapshot.GetContentTypeForTemplate(header.TemplateId)?.Name ?? _snapshot.GetNode(header.TemplateId)?.Name;
         var fallbackKey = ContentfulIds.Format(blockId);
         return new PlacedComponent(
-            PlacementKey: instanceKey ?? fallbackKey,
-            Type: header.TemplateId == Guid.Empty ? fallbackKey : header.TemplateId.ToString("D"),
-            Name: !string.IsNullOrWhiteSpace(header.Name) ? header.Name : !string.IsNullOrWhiteSpace(typeName) ? typeName : fallbackKey,
-            Source: EntryRef(blockId),
-            AdminPreviewHtml: null,
-            AssetTypeLine: string.IsNullOrWhiteSpace(typeName) ? null : typeName);
+            instanceKey: instanceKey ?? fallbackKey,
+            componentKey: header.TemplateId == Guid.Empty ? fallbackKey : header.TemplateId.ToString("D"),
+            displayName: !string.IsNullOrWhiteSpace(header.Name) ? header.Name : !string.IsNullOrWhiteSpace(typeName) ? typeName : fallbackKey,
+            dataSource: EntryRef(blockId),
+            typeName: string.IsNullOrWhiteSpace(typeName) ? null : typeName);
     }
 
     private PlacedComponent PlacedAlways(Guid blockId)

@@ -10,7 +10,7 @@ internal sealed record ContentfulPlacementWrite(
     Ixrovik.Content.ContentConditionalWriteReceipt PageReceipt,
     string Payload,
     IReadOnlyList<Guid> Blocks,
-    PlacedComponent Placed,
+    PlacedComponent? Placed = null,
     IReadOnlyDictionary<Guid, string>? MadeRevisions = null,
     IReadOnlyList<string>? Warnings = null,
     IReadOnlyDictionary<Guid, string>? MadeRestoredTo = null,

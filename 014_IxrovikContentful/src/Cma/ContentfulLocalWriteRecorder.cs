@@ -174,7 +174,7 @@ internal class ContentfulLocalWriteRecorder : ICmaGateway, IDisposable
       // gives no credential for fails before a request is made.
       _guestReads = new ContentfulManagementClient(
          options,
-         selector: new GuestReadSelector(access));
+         tokenSelector: new GuestReadSelector(access));
       _guests = access;
    }
 

@@ -272,7 +272,7 @@ public sealed class ContentfulPublishing : IContentPublishing
         {
             // "Publish now" refuses up front when the token cannot publish at all, and the action panel reads
             // that through this seam rather than through a visible command to be refused by.
-            _publisher.EnsureCanPublishAsync(PublishOperationKind.Publish).GetAwaiter().GetResult();
+            _publisher.EnsureCanPublishAsync(PublishOperationKind.Publish, CancellationToken.None).GetAwaiter().GetResult();
             return [Delivery];
         }
         catch (Exception failure) when (failure is InvalidOperationException or ContentWriteException)

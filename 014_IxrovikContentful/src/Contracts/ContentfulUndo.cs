@@ -347,7 +347,7 @@ public sealed class ContentfulUndo : IContentUndo
                     coordinate,
                     fields.Select(field => new ContentFieldChange(field.Id, field.Write)).ToList(),
                     expectedRevision,
-                    "ixrovik", Force: true),
+                    "ixrovik"),
                 cancellationToken)).ConfigureAwait(false);
             // The reversing payload swaps each field's write and reversed values, so the resulting
             // receipt replays the opposite direction.
