@@ -160,7 +160,7 @@ internal sealed class ContentfulAuthorizedContentRegistrationAdapter
         // offered.
         ContentStore neutralStore = new(
             sourceStore.Id, sourceStore.Name, sourceStore.ProviderName,
-            supportsSearch: writes is not null, supportsPublishing: false);
+            canWrite: writes is not null);
         ContentStoreRegistration registration;
         // Thumbnail addresses are contributed only when there is no writes extension. Authoring,
         // writes and access faces are added only when they are supplied.

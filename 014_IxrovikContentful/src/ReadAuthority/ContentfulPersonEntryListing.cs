@@ -85,7 +85,7 @@ internal static partial class ContentfulPersonEntryListing
                 // The id match is one row in total, so a skip past it still reports the total of 1
                 // but yields no rows; a skip of 0 shows the row.
                 return ContentQueryPage.Offset(
-                    totalCount: 1,
+                    total: 1,
                     normalized.Skip == 0 ? [single] : [],
                     normalized.Skip);
             }
@@ -193,10 +193,10 @@ internal static partial class ContentfulPersonEntryListing
         return new ContentQueryRow(
             row.ItemId,
             record,
-            Sys: null,
-            ContentType: row.ContentType.Sys.Id,
-            ContentTypeName: row.ContentType.Name,
-            UpdatedUtc: row.UpdatedUtc);
+            path: null,
+            contentTypeId: row.ContentType.Sys.Id,
+            contentTypeName: row.ContentType.Name,
+            updatedUtc: row.UpdatedUtc);
     }
 
     /// <summary>A sys id: at most 64 characters of ASCII letters, digits, '-', '.' or '_',
@@ -238,10 +238,10 @@ internal static partial class ContentfulPersonEntryListing
             rows.Add(new ContentQueryRow(
                 entry.ItemId,
                 name,
-                Sys: null,
-                ContentType: entry.ContentType.Sys.Id,
-                ContentTypeName: entry.ContentType.Name,
-                UpdatedUtc: entry.UpdatedUtc));
+                path: null,
+                contentTypeId: entry.ContentType.Sys.Id,
+                contentTypeName: entry.ContentType.Name,
+                updatedUtc: entry.UpdatedUtc));
         }
 
         return rows;
@@ -286,17 +286,17 @@ internal static partial class ContentfulPersonEntryListing
             rows.Add(new ContentQueryRow(
                 asset.ItemId,
                 asset.Name,
-                Sys: null,
-                ContentType: kind,
-                ContentTypeName: ContentfulAssetKinds.NameOf(kind),
-                UpdatedUtc: asset.UpdatedUtc,
-                File: new ContentQueryFile(
-                    MimeType: mime,
-                    FileName: fileName,
-                    Size: asset.Size is >= 0 ? asset.Size : null,
-                    Width: asset.Width is >= 0 ? asset.Width : null,
-                    Height: asset.Height is >= 0 ? asset.Height : null),
-                Status: PublicationOf(listed.Document) ?? asset.Publication));
+                path: null,
+                contentTypeId: kind,
+                contentTypeName: ContentfulAssetKinds.NameOf(kind),
+                updatedUtc: asset.UpdatedUtc,
+                file: new ContentQueryFile(
+                    mimeType: mime,
+                    fileName: fileName,
+                    size: asset.Size is >= 0 ? asset.Size : null,
+                    width: asset.Width is >= 0 ? asset.Width : null,
+                    height: asset.Height is >= 0 ? asset.Height : null),
+                publication: PublicationOf(listed.Document) ?? asset.Publication));
         }
 
         return rows;
@@ -320,6 +320,23 @@ internal static partial class ContentfulPersonEntryListing
         && value.TryGetValue<string>(out var name) && name.Trim().Length > 0
             ? name.Trim()
             : null;
+
+    /// <summary>The publication a listed document's sys block states; null when it states no version.</summary>
+    private static ContentPublishState? PublicationOf(JsonObject? document)
+    {
+        if (document?["sys"] is not JsonObject sys || Int(sys, "version") is not { } version)
+            return null;
+        var publishedAt = (sys["publishedAt"] as JsonValue)?.TryGetValue<string>(out var text) == true
+            && DateTimeOffset.TryParse(text, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed)
+                ? parsed
+                : (DateTimeOffset?)null;
+        return ContentfulItemProvider.MapPublicationState(new ContentfulSpaceSnapshot.PublicationState(
+            Int(sys, "publishedVersion"), publishedAt, version, Archived: Int(sys, "archivedVersion") is not null));
+
+        static int? Int(JsonObject sys, string name)
+            => (sys[name] as JsonValue)?.TryGetValue<int>(out var value) == true ? value : null;
+    }
 
     internal sealed record Lease(string StoreId, Func<IDisposable> Enter);
 }

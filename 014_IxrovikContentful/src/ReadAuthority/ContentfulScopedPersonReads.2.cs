@@ -558,7 +558,7 @@ internal sealed partial class ContentfulScopedPersonReads
     {
         lock (_gate)
         {
-            return _archived.Select(pair => (pair.Key.kind, pair.Key.id, pair.Value)).ToList();
+            return _archived.Select(pair => (pair.Key.Kind, pair.Key.Id, pair.Value)).ToList();
         }
     }
 

@@ -157,16 +157,16 @@ public sealed class ContentfulInboundChanges : IInboundChangeExtension, IContent
         return InboundParse.Accepted(new[]
         {
             new InboundChange(
-                StoreId: _storeId,
-                ResourceKind: resourceKind,
-                NativeId: id,
-                ItemId: itemId,
-                Action: action,
-                Revision: ContentfulRevisions.OfDelivered(version),
-                Category: Short(actor, 128),
-                At: null,
-                DeliveryKey: key,
-                TopicId: itemTemplateId)
+                storeId: _storeId,
+                resourceKind: resourceKind,
+                nativeId: id,
+                itemId: itemId,
+                kind: action,
+                revision: ContentfulRevisions.OfDelivered(version),
+                nativeActor: Short(actor, 128),
+                occurredAtUtc: null,
+                deliveryKey: key,
+                templateId: itemTemplateId)
         });
     }
 
