@@ -128,12 +128,11 @@ public static class ContentfulContractBackend
         var mutations = mount is null ? null : new ContentfulMutations(
             storeId, backendId, access, mount, () => attribution.ActingSubject, changes,
             attribution.RequiresLinkedUser ? null : browse,
-            hasThumbnails: thumbnails is not null);
+            keepsTypeThumbnails: thumbnails is not null);
         // The media face's write author is the mount's attributing subject, exactly the field-write author.
         var media = mount is null ? null : new ContentfulContentMedia(entries, access,
             new ContentfulMediaWriters(mount, () => attribution.ActingSubject),
-            principals: null,
-            principalsOrigin: attribution.RequiresLinkedUser ? null : ContentfulBrowseValues.OfServiceSnapshot());
+            values: attribution.RequiresLinkedUser ? null : ContentfulBrowseValues.OfServiceSnapshot());
         // The declaration is built from the same mutations and media instances the backend
         // receives. If a face is not composed, its rows are absent from the declaration as well.
         var capabilityDeclaration = CapabilitiesFor(storeId, capabilities, composition: mount is not null,

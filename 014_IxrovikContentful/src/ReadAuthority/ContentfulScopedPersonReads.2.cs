@@ -390,8 +390,10 @@ internal sealed partial class ContentfulScopedPersonReads
             [.. model.Types.Select(type => Resource(type.Id, type.Document))],
             assets.ToImmutable(),
             entries.ToImmutable(),
-            editorInterfaces);
-        view.SweepStartedUtc = _oldestRead ?? model.ReadUtc;
+            editorInterfaces)
+        {
+            SweepStartedUtc = _oldestRead ?? model.ReadUtc,
+        };
         return view;
     }
 

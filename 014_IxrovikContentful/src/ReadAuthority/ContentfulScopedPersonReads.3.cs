@@ -49,7 +49,7 @@ internal sealed partial class ContentfulScopedPersonReads
         var size_ = Math.Clamp(size, 1, _reader.Options.ContentPageLimit);
         // Cursor paging always starts its query at skip 0. The position advances only through the
         // service's next token.
-        var query = queries[position.Segment].Page(size_, paging == ContentfulListingPaging.Page ? position.Skip : 0);
+        var query = queries[position.Segment].Page(size_, paging == ContentfulListingPaging.Offset ? position.Skip : 0);
         var address = paging == ContentfulListingPaging.Cursor
             ? position.Next is null ? "cursor|" + query : "next|" + position.Next
             : "page|" + query;
@@ -95,7 +95,7 @@ internal sealed partial class ContentfulScopedPersonReads
         }
         // A total is reported only for page paging over a single query. With several segments, one
         // segment's total is not the list's.
-        return new ContentfulListingAnswer(items, paging == ContentfulListingPaging.Page && queries.Count == 1 ? page.Total : null, nextToken, plusRefused, page.AsOf);
+        return new ContentfulListingAnswer(items, paging == ContentfulListingPaging.Offset && queries.Count == 1 ? page.Total : null, nextToken, plusRefused, page.AsOf);
         }
         finally { _fetch.Release(); }
     }
