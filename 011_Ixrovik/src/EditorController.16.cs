@@ -70,6 +70,27 @@ namespace Ixrovik
 			return result;
 		}
 
+		/// <summary>
+		/// Replaces the media item's contents with the request's first posted file, fenced against
+		/// the revision the request names in <c>expectedRevision</c>, as shown at its own reference.
+		/// </summary>
+		private Task<Ixrovik.Content.MediaItemReceipt> ReplaceMediaAsync(Ixrovik.Content.Contracts.ContentStub existingItem)
+			=> ReplaceMediaAsync(existingItem, existingItem.Reference);
+
+		/// <summary>As <see cref="ReplaceMediaAsync(Ixrovik.Content.Contracts.ContentStub)"/>, as shown at <paramref name="shownAt"/>.</summary>
+		private Task<Ixrovik.Content.MediaItemReceipt> ReplaceMediaAsync(
+				Ixrovik.Content.Contracts.ContentStub existingItem,
+				Ixrovik.Content.Contracts.ContentRef shownAt)
+			=> ReplaceMediaAsync(existingItem, shownAt, Request.Files[0], Request["expectedRevision"]);
+
+		/// <summary>Replaces the media item's contents with <paramref name="file"/>, fenced against <paramref name="expectedRevision"/>.</summary>
+		private static Task<Ixrovik.Content.MediaItemReceipt> ReplaceMediaAsync(
+				Ixrovik.Content.Contracts.ContentStub existingItem,
+				Ixrovik.Content.Contracts.ContentRef shownAt,
+				HttpPostedFileBase file,
+				string expectedRevision)
+			=> replaceMediaContentsAsync(shownAt, existingItem, file, expectedRevision);
+
 		#region Ixrovik Legacy Mappers
 
 		/// <summary>
@@ -159,8 +180,8 @@ namespace Ixrovik
 			if (!rowStub.IsMediaItem)
 				return dto;
 
-			// A publication state of None is sent as null rather than "none".
-			dto.Publication = rowStub.Publication != Ixrovik.Content.ContentPublishState.None ? rowStub.Publication.ToString().ToLowerInvariant() : null;
+			// An unknown publication state is sent as null rather than "unknown".
+			dto.Publication = rowStub.Publication != Ixrovik.Content.ContentPublishState.Unknown ? rowStub.Publication.ToString().ToLowerInvariant() : null;
 
 			var facts = Operations.ContractMediaReads.FactsOf(reference);
 			var extraction = facts?.Extension;
@@ -176,7 +197,7 @@ namespace Ixrovik
 			dto.Updated = Helper.StatisticInstant(statistics?.Updated);
 			dto.UpdatedBy = statistics?.UpdatedBy;
 
-			var isImage = Helper.IsImageMedia(Operations.ContractTypes.IsWellKnown(storeProductId, rowStub.Type, Ixrovik.Content.Contracts.ContentWellKnownType.Media), mediaType, extraction, rowStub.Name);
+			var isImage = Helper.IsImageMedia(Operations.ContractTypes.IsWellKnown(storeProductId, rowStub.Type, Ixrovik.Content.Contracts.ContentWellKnownType.Image), mediaType, extraction, rowStub.Name);
 
 			// Preview and download links are built only for image media.
 			if (!isImage)

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Todo;
-using Ixrovik.Agents.Tasks;
 using Ixrovik.Ai;
 using Ixrovik.Ai.Clients;
 using Ixrovik.DependencyInjection;
@@ -23,7 +22,7 @@ namespace Ixrovik.Agents
         /// Executes an agent with the provided AI model
         /// </summary>
         public async Task ExecuteAsync(Models.Agent agent, AgentProfile profile, AiModel aiModel,
-    AgentExecutionContext context, string prompt, AiStreamingCallback callback, CancellationToken cancellationToken,
+    AgentExecutionContext context, string prompt, Func<EditorAiResponse, Task> callback, CancellationToken cancellationToken,
     bool inheritToolCallBudget = false, bool suppressPostRunTodoHandling = false, bool suppressStatusUpdates = false,
     bool useManagedTodoMode = false)
         {
@@ -139,7 +138,7 @@ namespace Ixrovik.Agents
                 agent.Context = agentContext;
 
                 await _agentRepository.UpdateAgentContextAsync(agent.Id, agentContext);
-                _traceLog.Debug($"[EXECUTE] Merged context from agent for {agent.Id}");
+                _traceLog.Debug<AgentRunner>($"[EXECUTE] Merged context from agent for {agent.Id}");
             }
 
             // Attachments alone count as a prompt, so an attachment-only message still creates a
@@ -171,7 +170,7 @@ namespace Ixrovik.Agents
                                 // After a queued prompt is delivered, the agent is reloaded with
                                 // chat history so BuildMessagesAsync sees the newly stored
                                 // message. A null reload keeps the previous instance.
-                                var refreshed = await _agentRepository.GetAgentAsync(agent.Id, includeChatHistory: true);
+                                var refreshed = await _agentRepository.GetAgentAsync(agent.Id, includeMessages: true);
                                 if (refreshed != null)
                                 {
                                     agent = refreshed;
@@ -188,7 +187,7 @@ namespace Ixrovik.Agents
                         var queuedProcessed = await ProcessQueuedPromptsAsync(agent.Id, context.UserId, agent.UserId, context);
                         if (queuedProcessed)
                         {
-                            var refreshed = await _agentRepository.GetAgentAsync(agent.Id, includeChatHistory: true);
+                            var refreshed = await _agentRepository.GetAgentAsync(agent.Id, includeMessages: true);
                             if (refreshed != null)
                             {
                                 agent = refreshed;
@@ -258,7 +257,7 @@ namespace Ixrovik.Agents
                 var userMsgId = await PersistUserMessageAsync(userMessage, agent.Id);
 
                 // Broadcast user message to all connected WebSocket clients
-                Websockets.AgentWebsocketHandler.BroadcastAgentUserMessage(agent.Id, context.UserId, userMsgId, prompt ?? string.Empty, context.ClientMessageId, context.Attachments, messageOrigin, sourceAgentName);
+                Websockets.BroadcastAgentUserMessage(agent.Id, context.UserId, userMsgId, prompt ?? string.Empty, context.ClientMessageId, context.Attachments, messageOrigin, sourceAgentName);
 
                 // Clear attachments after first use (they should only be sent once)
                 context.Attachments = null;
@@ -290,6 +289,22 @@ namespace Ixrovik.Agents
                 context,
                 editSession,
                 ct => SendAgentMessageAsync(ct, context.RequestId));
+
+            // Stream messages the tools send during the run reach the caller wrapped in a
+            // response, as the approved-call path sends them; without a callback they are dropped.
+            async Task SendAgentMessageAsync(AgentStreamMessage message, Guid? requestId)
+            {
+                if (callback == null || message == null)
+                {
+                    return;
+                }
+
+                await callback(new EditorAiResponse
+                {
+                    State = message.Type.ToString(),
+                    StreamMessage = message
+                });
+            }
 
             // The id is captured once because the agent variable may be replaced by reloads in the
             // catch and finally paths.
@@ -401,7 +416,7 @@ namespace Ixrovik.Agents
                         await ProcessQueuedPromptsAsync(agentId, context.UserId, currentAgent?.UserId ?? agent.UserId, context))
                     {
                         _traceLog.Info("[QUEUE] Queued prompts processed after managed todo mode, continuing agent execution");
-                        currentAgent = await _agentRepository.GetAgentAsync(agentId, includeChatHistory: true);
+                        currentAgent = await _agentRepository.GetAgentAsync(agentId, includeMessages: true);
                         // The recursive call passes a null prompt and does not pass
                         // inheritToolCallBudget, so it defaults to false. Each nested call can
                         // recurse again while queued prompts keep arriving.
@@ -570,7 +585,7 @@ namespace Ixrovik.Agents
                                               currentAgent?.Status == AgentChatStatus.WaitingForInput;
                         await _agentRepository.SetRequestStatusAsync(agentId, context.RequestId.Value,
                             cancellationToken.IsCancellationRequested ? "cancelled" : currentAgent?.Status.ToString() ?? "unknown",
-                            finished: !statusForFinish);
+                            terminal: !statusForFinish);
                     }
                     catch (Exception ex)
                     {

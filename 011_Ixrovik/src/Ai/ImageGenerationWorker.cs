@@ -74,7 +74,7 @@ namespace Ixrovik.Ai
 			if (job == null) throw new ArgumentNullException(nameof(job));
 			var registry = ContractAgentReads.Stores;
 			// A target that resolves to a null reference adds no name to the prefetch.
-			var names = PersonReadPrefetch.NamesOf(RefOf(job.Item), RefOf(job.PageItem));
+			var names = PersonReadPrefetch.NamesOf(new[] { RefOf(job.Item), RefOf(job.PageItem) });
 
 			await PersonReadRoute.RunInOwnScopeAsync(job.Actor, registry,
 				() => PersonReadPrefetch.RunOwnAsync("image job", names, registry,
@@ -153,8 +153,7 @@ namespace Ixrovik.Ai
 						job.EditSize,
 						job.NumberOfImages,
 						job.Logger,
-						quality: job.JpegQuality,
-						mimeType: null);  // Auto-detect PNG/JPEG from image signature
+						jpegQuality: job.JpegQuality);
 
 					// An edit has no fallback: a result without image data is reported and thrown
 					// at once.
@@ -181,7 +180,7 @@ namespace Ixrovik.Ai
 						finalImageResult = await job.ImageClient.GetImageDataStreaming(
 							job.Prompt,
 							quality: "low",
-							onPartialImageReceived: async (partialResult) =>
+							onPartialImage: async (partialResult) =>
 							{
 								// Callbacks may arrive several times per job; the count only feeds
 								// the final log line.
@@ -197,7 +196,7 @@ namespace Ixrovik.Ai
 							logger: job.Logger,
 							cancellationToken: CancellationToken.None,  // Jobs should not be cancelled
 							jpegQuality: 85,  // Higher quality for final image
-							aspectRatio: job.AspectRatio);
+							size: job.AspectRatio);
 					}
 					else
 					{
@@ -207,11 +206,11 @@ namespace Ixrovik.Ai
 						finalImageResult = await job.ImageClient.GetImageDataStreaming(
 							job.Prompt,
 							quality: "low",
-							onPartialImageReceived: null,
+							onPartialImage: null,
 							logger: job.Logger,
 							cancellationToken: CancellationToken.None,  // Jobs should not be cancelled
 							jpegQuality: 85,  // Higher quality for final image
-							aspectRatio: job.AspectRatio);
+							size: job.AspectRatio);
 					}
 
 					if (finalImageResult?.ImageData != null)
@@ -430,9 +429,9 @@ namespace Ixrovik.Ai
 			// A field without an id is described with Guid.Empty.
 			var facts = new MediaFieldFacts(field.FieldId ?? Guid.Empty, field.Name, fieldTypeKey);
 			var shape = StoreMediaFields.ShapeOf(storeId, facts);
-			var value = shape == MediaFieldShape.NotMedia ? null
+			var value = shape == MediaFieldShape.None ? null
 				: StoreMediaFields.ValueFor(storeId, facts, field.NativeValue, mediaId,
-					altText: null, variantName: shape == MediaFieldShape.Bytes ? variantName : null);
+					altText: null, renditionName: shape == MediaFieldShape.Renditions ? variantName : null);
 			if (value == null)
 				throw new InvalidOperationException("Unsupported field type for image generation: " +
 					(fieldTypeKey ?? "(the store names no type for this field)"));

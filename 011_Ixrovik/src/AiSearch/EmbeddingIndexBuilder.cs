@@ -28,9 +28,9 @@ namespace Ixrovik.AiSearch
         /// directly stored fields only, in schema order, system fields included.
         /// </summary>
         private static readonly ContentFieldListing BlobListing = new ContentFieldListing(
-            inheritance: ContentFieldInheritance.DirectOnly,
-            order: ContentFieldOrder.SchemaFieldOrder,
-            includeSystemFields: true);
+            inheritance: ContentFieldInheritance.OwnValuesOnly,
+            order: ContentFieldOrder.AsStoreEnumerates,
+            includeNativeValues: true);
 
         /// <remarks>
         /// Returns the raw stored value of the row's <c>Blob</c> field, which
@@ -214,8 +214,8 @@ namespace Ixrovik.AiSearch
 
 				// Process items in batches
 				await _itemCollectionService.CollectAllItemsAsync(
-					itemsPerBatch: 45000,
-					onBatch: async batch =>
+					batchSize: 45000,
+					onBatchReady: async batch =>
 					{
 						if (cancellationToken.IsCancellationRequested) return;
 

@@ -40,8 +40,8 @@ internal static class ContentWebhookComposition
         {
             ContentWebhookSubscriptions turnOn = new(
                 sp.GetRequiredService<IContentWebhookStore>(),
-                contentExtensions: () => sp.GetService<IContentExtensions>(),
-                contentStores: () => sp.GetService<IContentStores>(),
+                extensions: () => sp.GetService<IContentExtensions>(),
+                stores: () => sp.GetService<IContentStores>(),
                 time: sp.GetService<TimeProvider>() ?? TimeProvider.System,
                 logger: sp.GetRequiredService<ILoggerFactory>().CreateLogger<ContentWebhookSubscriptions>());
 
@@ -69,9 +69,9 @@ internal static class ContentWebhookComposition
             OutsideEditSettler settler = new(
                 sp.GetRequiredService<IContentWebhookStore>(),
                 sp.GetRequiredService<IOutsideEditStore>(),
-                contentExtensions: () => sp.GetService<IContentExtensions>(),
-                contentStores: () => sp.GetService<IContentStores>(),
-                changeRecorder: () => sp.GetService<IOutsideEditRecorder>(),
+                extensions: () => sp.GetService<IContentExtensions>(),
+                stores: () => sp.GetService<IContentStores>(),
+                recorder: () => sp.GetService<IOutsideEditRecorder>(),
                 time: sp.GetService<TimeProvider>() ?? TimeProvider.System,
                 logger: sp.GetRequiredService<ILoggerFactory>().CreateLogger<OutsideEditSettler>());
 
@@ -81,7 +81,7 @@ internal static class ContentWebhookComposition
             // Subscribing in the factory means the settler hears invalidations only once it has
             // been resolved; the hosted SettleOwner below resolves it at startup.
             bus.Subscribe<ContentStoreInvalidatedEvent>(
-                ContentEventPhase.AfterCommit,
+                ContentEventPhase.Notification,
                 invalidated => settler.NoteStoreInvalidated(invalidated.StoreName, invalidated.OccurredAtUtc.UtcDateTime));
             return settler;
         });
@@ -108,7 +108,7 @@ internal static class ContentWebhookComposition
 
             IContentEventBus bus = sp.GetService<IContentEventBus>() ?? ContentEventBus.Instance;
             bus.Subscribe<ContentStoreInvalidatedEvent>(
-                ContentEventPhase.AfterCommit,
+                ContentEventPhase.Notification,
                 invalidated => follower.NoteStoreInvalidated(invalidated.StoreName));
             return follower;
         });
