@@ -107,11 +107,11 @@ internal sealed class ContentfulGraphQL : IGraphQLExtension
         var refusal = await RefusalForAsync(person, cancellationToken).ConfigureAwait(false);
         if (refusal is not null)
         {
-            return GraphQLEndpoint.Refused(EndpointName, address, item.Locale, signsIntoContentful: true, CredentialWords, refusal);
+            return GraphQLEndpoint.Refused(EndpointName, address, item.Locale, drafts: true, CredentialWords, refusal);
         }
 
         var baseItemQuery = await BaseItemQueryAsync(item, cancellationToken).ConfigureAwait(false);
-        return GraphQLEndpoint.Open(EndpointName, address, item.Locale, signsIntoContentful: true, CredentialWords, baseItemQuery);
+        return GraphQLEndpoint.Open(EndpointName, address, item.Locale, drafts: true, CredentialWords, baseItemQuery);
     }
 
     public async Task<GraphQLAnswer> QueryAsync(
