@@ -304,7 +304,7 @@ internal sealed partial class ContentfulScopedPersonReads
                 .Select(target => target.ItemId)
                 .Except(targets.Where(target => target is not null && !target.Presence).Select(target => target.ItemId))
                 .ToHashSet();
-            var level = await ResolveAsync(targets, resolveUnknown, answered, cancellationToken).ConfigureAwait(false);
+            var level = await ScopedReadsAsync(targets, answered, cancellationToken, resolveUnknown).ConfigureAwait(false);
             await ReadLevelAsync(level, true, cancellationToken, presenceOnly).ConfigureAwait(false);
             var depth = 0;
             while (true)
