@@ -82,4 +82,8 @@ internal sealed partial class ContentfulScopedPersonReads
 
         return cut;
     }
+
+    /// <summary>One list page of the entries of every given model.</summary>
+    private static ContentfulQuery EntriesOfTypesQuery(IEnumerable<ContentfulModelType> types) =>
+        ContentfulQuery.Entries().OfTypes(types.Select(type => type.Id)).AsListPage();
 }

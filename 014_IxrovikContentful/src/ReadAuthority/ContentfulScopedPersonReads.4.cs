@@ -256,9 +256,7 @@ internal sealed partial class ContentfulScopedPersonReads
 				break;
 		}
 
-		// Queries with text search are pinned to the default locale.
-		return segments.Select(segment =>
-			segment.Query.HasText ? segment with { Locale = ContentfulLocale.Literal(default_) } : segment).ToList();
+		return segments;
 	}
 
 	/// <summary>
