@@ -42,10 +42,27 @@ namespace Ixrovik.Contentful.Server.Mounts;
 internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGeneration, ContentfulMountSettings>
 {
 	private readonly ContentfulMountProviderContext _ownerContext;
+	/// <summary>
+	/// The key the OAuth app is kept under in the Contentful app store, which is already the
+	/// provider's own: the empty key, the one the client source reads.
+	/// </summary>
+	internal const string ProviderKey = "";
 	internal static readonly MountLifecycleTexts LifecycleTexts = MountLifecycleTexts.For(
 		"Contentful",
 		"space",
 		"Connect a Contentful space from Settings → CMS Integrations.");
+
+	public ContentfulMountProvider(IServiceProvider services, ILogger logger, ContentfulMountProviderContext context)
+		: base(
+			services,
+			logger,
+			MountIdentity.Of("contentful", (context ?? throw new ArgumentNullException(nameof(context))).MountKey),
+			LifecycleTexts,
+			context.Definition is { } definition ? ContentfulMountSettings.Of(definition) : null,
+			context.Rows)
+	{
+		_ownerContext = context;
+	}
 	/// <summary>
 	/// Attribution seen by the contract faces; it adds lease state and service-read grants on top
 	/// of the provider's own attribution.

@@ -1,0 +1,41 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Ixrovik.Contentful.Server.Integration;
+using Ixrovik.Contentful.Server.Mounts;
+using Ixrovik.Contentful.Server.Reads;
+using Ixrovik.Contentful.Server.SignIn;
+using Ixrovik.Server.ContentMounts.Settings;
+using Ixrovik.Server.Host;
+
+namespace Ixrovik.Contentful.Server;
+
+/// <summary>
+/// The Contentful integration as an executable carries it: its storage and mounts, their settings
+/// and account links, the per-person request views, its sign-in, and its routes under the
+/// integration prefix.
+/// </summary>
+public sealed class ContentfulIntegrationModule : IContentIntegrationModule
+{
+    /// <inheritdoc />
+    public string Name => "contentful";
+
+    /// <inheritdoc />
+    public void ConfigureServices(WebApplicationBuilder builder, HostBootContext context)
+    {
+        ArgumentNullException.ThrowIfNull(builder);
+        builder.Services.AddContentfulStorage();
+        builder.Services.AddContentfulMountProvider();
+        builder.Services.AddSingleton<IMountSettingsIntegration<ContentfulMountSettings>, ContentfulMountSettingsIntegration>();
+        builder.Services.AddSingleton<IMountSettingsRoutes<ContentfulMountSettings, ContentfulMountConnectionRequest>, ContentfulMountSettingsRoutes>();
+        builder.Services.AddMountAccountLinks<ContentfulMountSettings, ContentfulMountAccountLinks>();
+        builder.Services.AddContentfulAuthorizedRequestViews();
+        builder.AddContentfulSignIn();
+    }
+
+    /// <inheritdoc />
+    public void MapEndpoints(WebApplication app, HostBootContext context)
+    {
+        ArgumentNullException.ThrowIfNull(app);
+        app.MapContentfulIntegration();
+    }
+}
