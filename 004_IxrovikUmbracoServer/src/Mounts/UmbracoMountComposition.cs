@@ -17,7 +17,7 @@ internal static class UmbracoMountComposition
         // The kind key "umbraco" must match the key the planner and MountIdentity.Of use, or plans
         // and stored rows will not meet.
         services.AddMountIntegration("umbraco", UmbracoMountProvider.LifecycleTexts.CmsName);
-        services.AddCmsIdentityBoundary("umbraco", CmsIdentityBoundaryKind.DeliveredMountReads);
+        services.AddCmsIdentityBoundary("umbraco", CmsIdentityBoundaryKind.PerScope);
         services.AddUmbracoStorage();
         // The planner is registered as lifecycle owner of the provider; the settings ports below
         // rely on it being present.

@@ -29,7 +29,7 @@ public static class ContentfulMountComposition
         // These two calls are plain Add registrations and are not guarded against a second call to
         // this method.
         services.AddMountIntegration("contentful", ContentfulMountProvider.LifecycleTexts.CmsName);
-        services.AddCmsIdentityBoundary("contentful", CmsIdentityBoundaryKind.Contentful);
+        services.AddCmsIdentityBoundary("contentful", CmsIdentityBoundaryKind.ProviderWide);
         services.TryAddSingleton(services => new ContentfulMountPlanner(
             services,
             services.GetRequiredService<IConfiguration>(),

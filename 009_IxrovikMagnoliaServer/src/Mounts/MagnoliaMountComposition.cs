@@ -30,7 +30,7 @@ internal static class MagnoliaMountComposition
 
         // The Server-side CMS boundary. This one happens to have no connector bearer lifecycle:
         // its conventions and external proof are read at the point of use.
-        services.AddCmsIdentityBoundary("magnolia");
+        services.AddCmsIdentityBoundary("magnolia", CmsIdentityBoundaryKind.PerScope);
 
         // Each mounted installation durably owns its served membership/allocation/tag catalog. The
         // migration runs within its owning project DbSchema; products never name these tables.

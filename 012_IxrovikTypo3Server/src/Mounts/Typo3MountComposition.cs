@@ -26,7 +26,7 @@ internal static class Typo3MountComposition
         // The same "typo3" key is used by the identity boundary and connector sign-in below, so
         // the three registrations must stay in step.
         services.AddMountIntegration("typo3", Typo3MountProvider.LifecycleTexts.CmsName);
-        services.AddCmsIdentityBoundary("typo3");
+        services.AddCmsIdentityBoundary("typo3", CmsIdentityBoundaryKind.PerScope);
         services.AddTypo3Storage();
         services.AddMountOwners<Typo3MountProvider, Typo3MountPlanner>();
         // TryAdd keeps a single shared instance when another integration has already registered
