@@ -1,3 +1,4 @@
+using Ixrovik.Models;
 using Newtonsoft.Json;
 using Ixrovik.Ai.Clients;
 using Ixrovik.Operations;
@@ -96,7 +97,7 @@ public class GetProjectDependenciesFunction : BaseAgentFunction
 
         try
         {
-            var dependencies = await _taskService.GetProjectDependenciesAsync(projectId, username, roleNames)
+            IEnumerable<ProjectDependency> dependencies = await _taskService.GetProjectDependenciesAsync(projectId, username, roleNames)
                                ?? new List<ProjectDependency>();
 
             if (dependsOnProjectId.HasValue)
