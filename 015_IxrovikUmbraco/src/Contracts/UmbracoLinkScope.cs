@@ -4,7 +4,7 @@ namespace Ixrovik.Umbraco.Contracts;
 /// The scope person links to Umbraco accounts are kept under: one Umbraco installation, so an
 /// account linked on one site never stands for a person on another.
 /// </summary>
-internal static class UmbracoLinkScope
+public static class UmbracoLinkScope
 {
     /// <summary>The scope of the installation <paramref name="installation"/>.</summary>
     public static string Of(Guid installation) => "umbraco:" + installation.ToString("D");
