@@ -415,7 +415,7 @@ namespace Ixrovik
         private static string DefaultEditableStoreId()
         {
             // The store surface is the supported path here, so its contract answer is authoritative.
-            return Ixrovik.Operations.ContractGatedReads.Stores?.StoreIdOf(null);
+            return Ixrovik.Operations.ContractGatedReads.Stores?.Stores?.FirstOrDefault(store => store.IsDefaultEditable)?.Id;
         }
 
         private ContentItemDescriptor ReadNamedStorePath(string storeName, string path, string language)
