@@ -432,7 +432,10 @@ namespace Ixrovik
         private static bool IsMediaLibraryFolder(ContentStub item)
         {
             return item != null
-                && !ContractTypes.IsWellKnown(item.Reference.StoreId, item.Type, ContentWellKnownType.MediaAttachment);
+                // A media attachment is an image, file or video item; anything else can hold media.
+                && !ContractTypes.IsWellKnown(item.Reference.StoreId, item.Type, ContentWellKnownType.Image)
+                && !ContractTypes.IsWellKnown(item.Reference.StoreId, item.Type, ContentWellKnownType.File)
+                && !ContractTypes.IsWellKnown(item.Reference.StoreId, item.Type, ContentWellKnownType.Video);
         }
 
         private Content.Contracts.ContentMediaFacts CreateComponentThumbnailMediaItem(byte[] imageBytes, ContentStub folder, string displayName, out string failure)
