@@ -429,7 +429,7 @@ namespace Ixrovik
                 return ErrorResult(HttpStatusCode.BadRequest, target.Label + " does not have a __Thumbnail field");
             }
 
-            if (StoreMediaFields.ShapeOf(targetItem.Reference.StoreId, StoreMediaFields.FactsOf(field)) != MediaFieldShape.Image)
+            if (StoreMediaFields.ShapeOf(targetItem.Reference.StoreId, StoreMediaFields.FactsOf(field)) != MediaFieldShape.Medium)
             {
                 return ErrorResult(HttpStatusCode.BadRequest, target.Label + " __Thumbnail field is not an image field");
             }
@@ -799,7 +799,7 @@ namespace Ixrovik
 
         private static bool IsTemplateStub(ContentStub item)
         {
-            return item != null && ContractTypes.IsWellKnown(item.Reference.StoreId, item.Type, ContentWellKnownType.Template);
+            return item != null && ContractTypes.IsWellKnown(item.Reference.StoreId, item.Type, ContentWellKnownType.Type);
         }
 
         private static string GetComponentThumbnailDisplayName(ComponentData component, ContentStub fallbackItem)
