@@ -15,6 +15,10 @@ public sealed class PersonalizationRuleSetDto
     [JsonProperty("unsupported")]
     public bool Unsupported { get; set; }
 
+    /// <summary>The rule the editing session shows as active, when one is chosen.</summary>
+    [JsonProperty("activeRuleId")]
+    public string? ActiveRuleId { get; set; }
+
     [JsonProperty("unsupportedReasons")]
     public List<string> UnsupportedReasons { get; set; } = new();
 }

@@ -20,6 +20,7 @@ public sealed class SqlConnectionStringBuilder : DbConnectionStringBuilder
 		["app"] = "Application Name", ["application name"] = "Application Name",
 		["mars"] = "Multiple Active Result Sets", ["multipleactiveresultsets"] = "Multiple Active Result Sets",
 		["max pool size"] = "Max Pool Size", ["command timeout"] = "Command Timeout",
+		["attachdbfilename"] = "AttachDbFilename", ["initial file name"] = "AttachDbFilename", ["extended properties"] = "AttachDbFilename",
 	};
 
 	public SqlConnectionStringBuilder() { }
@@ -62,6 +63,7 @@ public sealed class SqlConnectionStringBuilder : DbConnectionStringBuilder
 	public string UserID { get => Str("User ID"); set => this["User ID"] = value; }
 	public string Password { get => Str("Password"); set => this["Password"] = value; }
 	public bool IntegratedSecurity { get => Bool("Integrated Security", false); set => this["Integrated Security"] = value; }
+	public string AttachDBFilename { get => Str("AttachDbFilename"); set => this["AttachDbFilename"] = value; }
 	public string ApplicationName { get => Str("Application Name"); set => this["Application Name"] = value; }
 	public int ConnectTimeout { get => Int("Connect Timeout", 15); set => this["Connect Timeout"] = value; }
 	public int CommandTimeout { get => Int("Command Timeout", 30); set => this["Command Timeout"] = value; }

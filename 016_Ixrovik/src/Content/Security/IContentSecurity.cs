@@ -30,6 +30,7 @@ namespace Ixrovik.Content.Security
         Rename = 3,
         Delete = 4,
         LanguageRead = 5,
-        LanguageWrite = 6
+        LanguageWrite = 6,
+        Publish = 7
     }
 }
