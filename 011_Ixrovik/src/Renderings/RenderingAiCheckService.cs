@@ -240,7 +240,7 @@ namespace Ixrovik.Renderings
                         return RenderingAiCheckOutcome.Failed("The AI check is busy. Open the review again in a moment.");
                     }
 
-                    response = await client.GetResponse(model, messages, maxOutputTokens: maxTokens, jsonObjectResponse: true, isProtected: false, cancellationToken: deadline.Token);
+                    response = await client.GetResponse(model, messages, maxTokens: maxTokens, forceJsonResponse: true, stream: false, cancellationToken: deadline.Token);
                 }
                 catch (OperationCanceledException)
                 {
