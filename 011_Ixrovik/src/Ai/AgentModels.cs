@@ -50,4 +50,8 @@ public class ClosedAgentsByProfileGroup
     /// </summary>
     public int TotalClosedCount { get; set; }
     public List<Agent> Agents { get; set; }
+    /// <summary>
+    /// True when the profile has closed agents that are not listed in Agents.
+    /// </summary>
+    public bool HasMore { get; set; }
 }
