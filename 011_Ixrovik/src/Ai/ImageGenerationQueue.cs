@@ -153,6 +153,17 @@ namespace Ixrovik.Ai
 		}
 
 		/// <summary>
+		/// The key a job for the field runs under, as the enqueue methods build it:
+		/// "{itemId}_{fieldId} en" for a generation, "{itemId}_{fieldId}_edit_en" for an edit.
+		/// </summary>
+		public static string GetJobKey(Guid itemId, Guid fieldId, string locale, bool isEdit)
+		{
+			return isEdit
+				? $"{ContentIdFormat.Braced(itemId)}_{ContentIdFormat.Braced(fieldId)}_edit_{locale}"
+				: $"{ContentIdFormat.Braced(itemId)}_{ContentIdFormat.Braced(fieldId)} {locale}";
+		}
+
+		/// <summary>
 		/// Check if an image generation for a specific field is already in progress
 		/// </summary>
 		public bool IsJobInProgress(string key)
