@@ -234,6 +234,13 @@ public class ApprovalInfo
   [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
   [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
   public string? Source { get; set; }
+
+  /// <summary>
+  /// The result a tool decided while its approval was checked; kept in process, never written.
+  /// </summary>
+  [System.Text.Json.Serialization.JsonIgnore]
+  [Newtonsoft.Json.JsonIgnore]
+  public ToolCallResult? ToolCallResult { get; set; }
 }
 
 /// <summary>

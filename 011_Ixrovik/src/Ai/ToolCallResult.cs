@@ -74,6 +74,42 @@ namespace Ixrovik.Ai
         /// Optional list of long-running tasks started by the tool.
         /// </summary>
         public List<Task> LongRunningTasks { get; set; }
+
+        /// <summary>
+        /// True when the tool paused the run to wait for a person's answer.
+        /// </summary>
+        public bool WaitingForHuman { get; set; }
+
+        /// <summary>
+        /// The question the person is asked while the run waits.
+        /// </summary>
+        public string WaitingForHumanMessage { get; set; }
+
+        /// <summary>
+        /// Hash of the call's arguments; a dismissal reported back with it stops the same question
+        /// being asked again.
+        /// </summary>
+        public string WaitingForHumanUniqueHashSeed { get; set; }
+
+        /// <summary>
+        /// The arguments of the call that produced this result.
+        /// </summary>
+        public string Args { get; set; }
+
+        /// <summary>
+        /// The name of the function that produced this result.
+        /// </summary>
+        public string FunctionCalled { get; set; }
+
+        /// <summary>
+        /// Named values the tool hands back besides its message.
+        /// </summary>
+        public Dictionary<string, string> ReturnValues { get; set; } = new Dictionary<string, string>();
+
+        /// <summary>
+        /// A group of questions put to the person at once, as JSON.
+        /// </summary>
+        public string QuestionGroup { get; set; }
     }
 
     public static class ToolCallResultSerializer

@@ -228,7 +228,7 @@ namespace Ixrovik.Ai.Functions
             // Incomplete arguments always count as waiting for a human.
             if (!isComplete)
             {
-                return new global::ApprovalInfo
+                return new ApprovalInfo
                 {
                     Status = ApprovalStatus.Required,
                     ToolCallResult = new ToolCallResult { WaitingForHuman = true }
@@ -251,7 +251,7 @@ namespace Ixrovik.Ai.Functions
                             if (DateTime.UtcNow >= expiryAtTime)
                             {
                                 _dismissedHashes.TryRemove(specificHash, out _);
-                                return new global::ApprovalInfo
+                                return new ApprovalInfo
                                 {
                                     Status = ApprovalStatus.NotRequired,
                                     ToolCallResult = new ToolCallResult
@@ -268,7 +268,7 @@ namespace Ixrovik.Ai.Functions
                 { }
             }
 
-            return new global::ApprovalInfo { Status = ApprovalStatus.Required };
+            return new ApprovalInfo { Status = ApprovalStatus.Required };
         }
 
         public override Task SetToolCallDescriptionAsync(ExtendedToolCall extendedToolCall, bool isComplete, FunctionCallContext context)
@@ -316,6 +316,19 @@ namespace Ixrovik.Ai.Functions
             // Expiry is compared directly, so an entry past its time reads as not dismissed even
             // before cleanup removes it.
             return _dismissedHashes.TryGetValue(hashString, out DateTime expiryAtTime) && DateTime.UtcNow < expiryAtTime;
+        }
+
+        /// <summary>
+        /// SHA-256 of the call's argument text as lower-case hex, so the same arguments always give
+        /// the same hash.
+        /// </summary>
+        private static string BuildHash(string args)
+        {
+            using (SHA256 sha = SHA256.Create())
+            {
+                byte[] hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(args ?? string.Empty));
+                return string.Concat(hash.Select(b => b.ToString("x2")));
+            }
         }
 
         /// <summary>
