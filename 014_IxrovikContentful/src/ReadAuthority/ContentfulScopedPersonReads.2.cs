@@ -390,8 +390,10 @@ internal sealed partial class ContentfulScopedPersonReads
             [.. model.Types.Select(type => Resource(type.Id, type.Document))],
             assets.ToImmutable(),
             entries.ToImmutable(),
-            editorInterfaces);
-        view.SweepStartedUtc = _oldestRead ?? model.ReadUtc;
+            editorInterfaces)
+        {
+            SweepStartedUtc = _oldestRead ?? model.ReadUtc,
+        };
         return view;
     }
 
@@ -558,7 +560,7 @@ internal sealed partial class ContentfulScopedPersonReads
     {
         lock (_gate)
         {
-            return _archived.Select(pair => (pair.Key.kind, pair.Key.id, pair.Value)).ToList();
+            return _archived.Select(pair => (pair.Key.Kind, pair.Key.Id, pair.Value)).ToList();
         }
     }
 
