@@ -263,7 +263,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
         {
             // allowClosed is set so that checkpoints can still be logged after the agent was
             // closed.
-            var persisted = await _agentRepository.GetAgentAsync(agentId, allowClosed: true);
+            var persisted = await _agentRepository.GetAgentAsync(agentId);
 
             await LogPersistentEventAsync(new AgentPersistentLogEvent
             {
@@ -275,16 +275,11 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
                 EventType = "checkpoint",
                 Stage = stage,
                 Status = persisted?.Status.ToString(),
-                StatusMessage = persisted?.StatusMessage,
-                CurrentMessageId = persisted?.CurrentMessageId,
-                CurrentPrompt = persisted?.CurrentPrompt,
-                ErrorReportSetAt = persisted?.ErrorReportSetAt,
-                UpdatedAtUtc = persisted == null ? null : new System.Nullable<DateTime>(persisted.UpdatedAtUtc),
-                HasPersistedRequestRow = persisted?.RequestId != null,
-                PersistedRequestAdmittedAt = persisted?.RequestAdmittedAt,
-                PersistedRequestOrigin = persisted?.RequestOrigin,
-                PersistedEffectiveModelType = persisted?.EffectiveModel?.Type,
-                PersistedEffectiveModelName = persisted?.EffectiveModel?.Model,
+                Payload = new
+                {
+                    statusMessage = persisted?.StatusMessage,
+                    updatedAt = persisted == null ? null : new System.Nullable<DateTime>(persisted.UpdatedDate)
+                },
                 Source = source,
                 Summary = summary
             });
