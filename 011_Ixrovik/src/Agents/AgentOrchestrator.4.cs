@@ -1054,7 +1054,7 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
     {
         // The keys are copied to a list first, so entries can be removed without enumerating the
         // live key set.
-        var keysToRemove = _pendingApprovals.Keys.Where(k => k.agentId == agentId).ToList();
+        var keysToRemove = _pendingApprovals.Keys.Where(k => k.Item1 == agentId).ToList();
         foreach (var key in keysToRemove)
         {
             _pendingApprovals.TryRemove(key, out _);
