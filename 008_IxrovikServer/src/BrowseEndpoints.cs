@@ -299,7 +299,7 @@ internal static class BrowseEndpoints
 
         private string? Address(ContentQueryRow row, ContentMediaPreviewOptions options)
         {
-            var reference = AccessRefs.ForRead(stores, storeId, row.Id, language);
+            var reference = AccessRefs.ForRead(stores, storeId, row.Id, language, 0, defaultForBlankLocale: true);
 
             // When no read reference can be made for the row, no address is produced for it.
             if (reference is null)
