@@ -171,7 +171,7 @@ internal sealed class ContentfulAuthorizedReadComposition : IContentComposition,
 
     private ContentfulSpaceSnapshot? PointOf(ContentItemReference reference)
     {
-        return this._provider.PointSnapshot(new(reference.Id));
+        return this._provider.PointSnapshot([reference.Id]);
     }
 
     private bool IsContext(ContentItemReference reference, ContentfulSpaceSnapshot snapshot)

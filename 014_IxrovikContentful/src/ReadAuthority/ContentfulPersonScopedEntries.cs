@@ -182,7 +182,7 @@ internal sealed class ContentfulPersonScopedEntries : IContentfulPilotEntries
             options.NameFields,
             options.SlugField,
             options.ParentField,
-            isPageType: ContentfulPagePlaces.IsPageType(type, options),
+            isPage: ContentfulPagePlaces.IsPageType(type, options),
             defaultLocale: DefaultLocale);
     }
 
@@ -236,7 +236,7 @@ internal sealed class ContentfulPersonScopedEntries : IContentfulPilotEntries
             listed.Continuation,
             listed.Total,
             row => _reads.ChildrenOf(frozenRows, row),
-            faithful: true);
+            ChildrenAnsweredForReader: true);
     }
 
     /// <inheritdoc/>
@@ -324,7 +324,7 @@ internal sealed class ContentfulPersonScopedEntries : IContentfulPilotEntries
         else
         {
             answer = await _reads.ListEntriesAsync(
-                    new ContentfulEntryListing(typeKeys, null, page.Text),
+                    new ContentfulEntryListing(typeKeys, null, page.Text, false, false),
                     ContentfulListingPaging.Cursor,
                     page.Size,
                     page.Continuation,
@@ -347,7 +347,7 @@ internal sealed class ContentfulPersonScopedEntries : IContentfulPilotEntries
     {
         ArgumentNullException.ThrowIfNull(page);
         var answer = await _reads.ListAssetsAsync(
-                new ContentfulAssetListingSpec(null, page.Text, Picker: true),
+                new ContentfulAssetListingSpec(null, page.Text, false, false),
                 ContentfulListingPaging.Cursor,
                 page.Size,
                 page.Continuation,
