@@ -1,6 +1,7 @@
 using Ixrovik.Content;
 using Ixrovik.Contentful.Cda;
 using Ixrovik.Contentful.Cma;
+using Ixrovik.Contentful.Preview;
 using Ixrovik.Contentful.Reader;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
@@ -210,6 +211,23 @@ public sealed partial class ContentfulItemProvider
                 }
             }
         }, CancellationToken.None);
+    }
+
+    /// <summary>The space's Content Preview API this mount reads previews and GraphQL through.</summary>
+    internal IContentfulPreviewApi SpacePreviewApi =>
+        _spacePreview ?? throw new InvalidOperationException("This Contentful mount serves no Content Preview API.");
+
+    /// <summary>
+    /// The Contentful sys id behind an item and whether it is an asset: what the projection names
+    /// or once named, else an asset id issued for it; null when none is known.
+    /// </summary>
+    internal async Task<(bool IsAsset, string SysId)?> SysIdOfAsync(Guid itemId, CancellationToken cancellationToken)
+    {
+        if (ResolvableIdOf(itemId) is { } known)
+            return (known.Kind == ContentfulResourceKind.Asset, known.SysId);
+        return await IssuedAssetSysIdAsync(itemId, cancellationToken).ConfigureAwait(false) is { } asset
+            ? (true, asset)
+            : null;
     }
 
     internal sealed partial class ContentfulSlotEditor
