@@ -37,7 +37,7 @@ internal sealed class ContentfulOutsideChangeDetails : IOutsideChangeDetailsExte
 
     public Task<OutsideChangeDetails> ReadAsync(string resourceKind, string nativeId,
         ActingSubject credentialActor, CancellationToken cancellationToken = default)
-        => _provider.ReadOutsideAsync(resourceKind, nativeId, credentialActor, cancellationToken);
+        => _provider.FetchCurrentAsync(credentialActor, resourceKind, nativeId, cancellationToken)!;
 
     public Task<IReadOnlyList<RevisionStep>> ChainAsync(string resourceKind, string nativeId,
         RevisionIdentity after, RevisionIdentity upTo, ActingSubject credentialActor,
