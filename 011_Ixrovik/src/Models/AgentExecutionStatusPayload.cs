@@ -3,6 +3,7 @@ namespace Ixrovik.Models
     using System;
     using Newtonsoft.Json;
     using Ixrovik.Operations;
+    using Ixrovik.Ai;
 
     /// <summary>
     /// AgentId is a Guid here but a string in the other run payloads. Both reach the client as JSON
@@ -25,5 +26,14 @@ namespace Ixrovik.Models
 
         [JsonProperty("error")]
         public string Error { get; set; }
+
+        [JsonProperty("activeModelName")]
+        public string ActiveModelName { get; set; }
+
+        [JsonProperty("activeModelItemId")]
+        public string ActiveModelItemId { get; set; }
+
+        [JsonProperty("activeReasoningModel")]
+        public AiModelDto ActiveReasoningModel { get; set; }
     }
 }

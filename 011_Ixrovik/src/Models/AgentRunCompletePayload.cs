@@ -8,6 +8,7 @@ namespace Ixrovik.Models
     public class AgentRunCompletePayload
     {
         public string AgentId { get; set; }
+        public Guid RunId { get; set; }
         public DateTime Timestamp { get; set; }
         public string FinalStatus { get; set; }
     }

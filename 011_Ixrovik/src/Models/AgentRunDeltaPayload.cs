@@ -14,6 +14,9 @@ namespace Ixrovik.Models
         [JsonProperty("agentId")]
         public string AgentId { get; set; }
 
+        [JsonProperty("runId")]
+        public Guid RunId { get; set; }
+
         [JsonProperty("seq")]
         public int Seq { get; set; }
 

@@ -8,6 +8,7 @@ namespace Ixrovik.Models
     public class AgentRunStartPayload
     {
         public string AgentId { get; set; }
+        public Guid RunId { get; set; }
         public string AgentName { get; set; }
         public string StartedBy { get; set; }
         public DateTime Timestamp { get; set; }

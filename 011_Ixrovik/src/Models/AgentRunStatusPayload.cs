@@ -12,6 +12,7 @@ namespace Ixrovik.Models
     public class AgentRunStatusPayload
     {
         public string AgentId { get; set; }
+        public Guid RunId { get; set; }
         public int Seq { get; set; }
         public object Data { get; set; }
     }

@@ -1,6 +1,7 @@
 namespace Ixrovik.Models
 {
     using System;
+    using System.Collections.Generic;
     using Newtonsoft.Json;
     using Ixrovik.Operations;
 
@@ -21,5 +22,23 @@ namespace Ixrovik.Models
 
         [JsonProperty("timestamp")]
         public DateTime Timestamp { get; set; }
+
+        [JsonProperty("userName")]
+        public string UserName { get; set; }
+
+        [JsonProperty("clientMessageId")]
+        public string ClientMessageId { get; set; }
+
+        [JsonProperty("attachments")]
+        public List<AgentMessageAttachment> Attachments { get; set; }
+
+        [JsonProperty("messageOrigin")]
+        public string MessageOrigin { get; set; }
+
+        [JsonProperty("sourceAgentName")]
+        public string SourceAgentName { get; set; }
+
+        [JsonProperty("triggerName")]
+        public string TriggerName { get; set; }
     }
 }

@@ -24,5 +24,8 @@ namespace Ixrovik.Models
         [JsonProperty("version")]
         [System.Text.Json.Serialization.JsonPropertyName("version")]
         public int Version { get; set; }
+        [JsonProperty("database")]
+        [System.Text.Json.Serialization.JsonPropertyName("database")]
+        public string Database { get; set; }
     }
 }

@@ -17,5 +17,8 @@ namespace Ixrovik.Models
         [JsonPropertyAttribute("placeholderKeys")]
         [JsonPropertyName("placeholderKeys")]
         public List<string> PlaceholderKeys { get; set; }
+        [JsonPropertyAttribute("layoutMode")]
+        [JsonPropertyName("layoutMode")]
+        public string LayoutMode { get; set; }
     }
 }

@@ -13,5 +13,6 @@ namespace Ixrovik.Models
         public List<string> Providers { get; set; }
         public string Language { get; set; }
         public Guid? SessionId { get; set; }
+        public string Database { get; set; }
     }
 }

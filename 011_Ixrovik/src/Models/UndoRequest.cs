@@ -11,5 +11,7 @@ namespace Ixrovik.Models
     {
         public ItemDescriptor Item { get; set; }
         public List<string> EditOperationIds { get; set; }
+        public bool DiscardOthersChanges { get; set; }
+        public List<ContentWriteFailureResponse.Change> ConfirmedChanges { get; set; }
     }
 }
