@@ -419,10 +419,9 @@ public partial class AgentController : BaseController
                 {
                     ProfileId = group.Key.ProfileId,
                     ProfileName = group.Key.ProfileName,
-                    ProfileIconSvg = null,
+                    ProfileSvgIcon = null,
                     Agents = new List<Ixrovik.Models.Agent>(),
-                    TotalCount = group.Count(),
-                    HasMore = group.Count() > 0
+                    TotalClosedCount = group.Count()
                 })
                 .ToList();
 
