@@ -368,17 +368,6 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
     }
 
     /// <summary>
-    /// The scope is entered and disposed around the read even if the delegate throws.
-    /// </summary>
-    private static T InSystemContentScope<T>(Func<T> read)
-    {
-        using (SystemContentScope.Enter())
-        {
-            return read();
-        }
-    }
-
-    /// <summary>
     /// The end report's sequence baseline, taken before the run starts while its last
     /// completed message is known. Returns null when there is no parent to report to,
     /// no settled message yet, or the read fails.
