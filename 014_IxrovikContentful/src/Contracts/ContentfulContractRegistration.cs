@@ -192,7 +192,7 @@ public static class ContentfulContractRegistration
         if (provider is not null)
         {
             services.Add(new ContentfulInboundChanges(backend.StoreId, provider));
-            services.Add(new ContentfulChangeSubscription(provider, snapshotBackend: null));
+            services.Add(new ContentfulChangeSubscription(provider));
             services.Add(new ContentfulOutsideChangeDetails(backend.StoreId, provider));
         }
         // RoleExtensions builds new instances on each enumeration, so these are separate objects

@@ -90,7 +90,7 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
             var draft = await _gateway.GetEntryAsync(entry.EntrySysId, cancellationToken, call).ConfigureAwait(false);
             // Pages are 1-based: page 3 of size 20 skips 40 snapshots.
             var skip = (page - 1) * pageSize;
-            var snapshots = await _gateway.ListEntrySnapshotsAsync(entry.EntrySysId, skip, pageSize, cancellationToken, call).ConfigureAwait(false);
+            var snapshots = await _gateway.GetEntrySnapshotsAsync(entry.EntrySysId, skip, pageSize, cancellationToken, call).ConfigureAwait(false);
             // This fetches the entry a second time instead of using the draft above.
             var published = await IsPublishedAsync(entry.EntrySysId, call, cancellationToken).ConfigureAwait(false);
             var draftKept = DraftKept(draft);
