@@ -55,7 +55,7 @@ namespace Ixrovik.Server;
 /// <summary>
 /// Registrations that must run right after <see cref="WebApplication.CreateBuilder"/> — before host startup — to bind the content runtime.
 /// </summary>
-public static class IxrovikServerServices
+public static partial class IxrovikServerServices
 {
     /// <summary>
     /// Registers the runtime host services: MVC, editor frontend serving, the content event bus, database migration,
@@ -512,16 +512,6 @@ public static class IxrovikServerServices
         builder.Services.AddHostedService<DevSettingsSeedInit>();
 
         return builder;
-    }
-
-    /// <summary>
-    /// Host connection string for Ixrovik SQL: <c>ConnectionStrings:ixrovik</c>, falling back to <c>ConnectionStrings:master</c>.
-    /// </summary>
-    public static string? IxrovikConnectionString(IConfiguration configuration)
-    {
-        // A connection string set to an empty string is not null, so it does not fall back to
-        // master. AddIxrovikServer then refuses it as whitespace.
-        return configuration.GetConnectionString("ixrovik") ?? configuration.GetConnectionString("master");
     }
 
     public static string? UseEnvironmentSecretWhenMissing(string? configuredSecret, string? environmentSecret)

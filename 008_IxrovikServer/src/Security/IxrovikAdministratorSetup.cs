@@ -12,7 +12,7 @@ namespace Ixrovik.Server.Security;
 public static class AdministratorRequests
 {
     /// <summary>True for an authenticated principal with the administrator claim or the administrator role.</summary>
-    public static bool IsAdministrator(System.Security.Claims.ClaimsPrincipal principal)
+    public static bool IsAdministrator(this System.Security.Claims.ClaimsPrincipal principal)
         => principal.Identity?.IsAuthenticated is true
             && (string.Equals(principal.FindFirstValue("ixrovik:is_administrator"), "true", StringComparison.OrdinalIgnoreCase)
             || principal.IsInRole("ixrovik\\Administrators"));
