@@ -16,6 +16,10 @@ public class UpdateItemCollectionRequest
     [JsonPropertyName("collectionId")]
     public string CollectionId { get; set; }
 
+    [JsonProperty("name")]
+    [JsonPropertyName("name")]
+    public string Name { get; set; }
+
     [JsonProperty("items")]
     [JsonPropertyName("items")]
     public List<CreateItemCollectionItem> Items { get; set; }
