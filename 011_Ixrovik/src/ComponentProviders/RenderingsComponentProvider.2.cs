@@ -238,7 +238,7 @@ namespace Ixrovik.ComponentProviders
             document.Kind = fieldId == WellKnownSystemFields.FinalLayout
                 ? LayoutKind.Final
                 : LayoutKind.Shared;
-            _layoutWriter.SetLayout(RequireStore(item), item.Id, item.LanguageName, item.Version, document);
+            _layoutWriter.SetLayout(RequireStore(item), item.Id, item.LanguageName, item.Version, document, expectedRevision: null);
         }
 
         private Guid? DefaultDevice() => _layouts.GetDefaultDeviceId(_storeId);

@@ -692,6 +692,57 @@ public partial class RenderingsComponentProvider : ComponentProviderBase,
 		}
 	}
 
+	/// <summary>
+	/// The folder a new datasource goes in: the first configured location of the rendering that
+	/// resolves, else a components folder below the page; null when there is none.
+	/// </summary>
+	private ContentItemDescriptor GetDatasourceFolder(ContentItemDescriptor pageItem, ContentItemDescriptor renderingItem)
+	{
+		return GetDatasourceFolderIfExists(pageItem, renderingItem);
+	}
+
+	/// <summary>
+	/// Creates the datasource item under the folder with the component id as its item id. The
+	/// provided name is used when given, else the bare component id; either is made unique among
+	/// the folder's children.
+	/// </summary>
+	private ContentItemDescriptor CreateDatasourceItem(ContentItemDescriptor folder, Guid templateId, string componentId, string providedName)
+	{
+		Guid itemId = Guid.Parse(componentId);
+		string baseName = string.IsNullOrWhiteSpace(providedName) ? itemId.ToString("N") : providedName;
+		string name = Utils.ComponentUtils.CreateUniqueComponentName(baseName, folder);
+		using (SystemContentScope.Enter())
+		{
+			return CreateItem(folder, name, templateId, itemId);
+		}
+	}
+
+	/// <summary>
+	/// Adds a rendering to the final layout of the layout item (the shared layout when asked) at
+	/// the given index of its placeholder, and saves the layout.
+	/// </summary>
+	private void InsertRendering(string placeholderKey, int placeholderIndex, bool addToSharedLayout, string componentId, ContentItemDescriptor renderingItem, ContentItemDescriptor datasourceItem, ContentItemDescriptor layoutItem, string renderingParameters, bool profileAddComponent = false)
+	{
+		Guid layoutFieldId = addToSharedLayout ? WellKnownSystemFields.SharedLayout : WellKnownSystemFields.FinalLayout;
+		LayoutDocument document = ReadLayout(layoutItem, layoutFieldId);
+		DeviceLayout device = ReadDeviceLayout(document)
+			?? throw new InvalidOperationException("The layout of '" + layoutItem.Path + "' has no device to add the component to.");
+		RenderingLayout rendering = new RenderingLayout(addToSharedLayout ? LayoutKind.Shared : LayoutKind.Final)
+		{
+			Uid = Guid.Parse(componentId),
+			RenderingId = renderingItem.Id,
+			Parameters = _layoutPayloads.ReadParameters(renderingParameters)
+		};
+		if (datasourceItem != null)
+		{
+			rendering.DataSource.ItemId = datasourceItem.Id;
+			rendering.DataSource.Raw = ContentIdFormat.Braced(datasourceItem.Id);
+		}
+
+		InsertAtPlaceholder(device, rendering, placeholderKey, placeholderIndex);
+		SaveLayoutDocument(layoutItem, layoutFieldId, document, profileAddComponent);
+	}
+
 	protected virtual string GetDefaultRenderingParameters(ContentItemDescriptor renderingItem)
 	{
 		return null;
