@@ -96,16 +96,16 @@ namespace Ixrovik
             return JsonResult(rows.Select(row => new PageComponentDto
             {
                 Id = row.Component.Id,
-                UniqueId = row.Component.UniqueId,
-                ComponentId = row.Component.ComponentId,
-                PlaceholderKey = row.Component.PlaceholderKey,
+                UniqueId = row.Component.RenderingDefinition?.UniqueId,
+                ComponentId = row.Component.RenderingDefinition?.ItemID,
+                Placeholder = row.Component.Placeholder,
                 Type = row.Component.Type,
                 Name = row.Component.Name,
                 RegisteredMethodName = row.Component.RegisteredMethodName,
                 RenderingItem = row.Component.RenderingItem,
                 DataSourceItem = row.Component.DataSourceItem,
                 VersionedDataSourceItem = DescribeEditorItem(row.VersionedDataSourceItem),
-                PageTemplateRendering = row.Component.PageTemplateRendering,
+                PageTemplateRendering = row.Component.RenderingDefinition,
                 IsPartialDesign = row.Component.IsPartialDesign,
                 Metadata = row.Component.Metadata
             }).ToList());

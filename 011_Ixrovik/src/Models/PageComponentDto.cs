@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Ixrovik.ComponentProviders;
 using Ixrovik.Operations;
 using System;
 
@@ -13,13 +14,23 @@ namespace Ixrovik.Models
         /// </summary>
         public string Id { get; set; } = null!;
 
+        public string? UniqueId { get; set; }
+
+        public string? ComponentId { get; set; }
+
         public string Name { get; set; } = null!;
 
         public string Type { get; set; } = null!;
 
+        public string? RegisteredMethodName { get; set; }
+
         public string? Placeholder { get; set; }
 
-        public ItemDescriptor? DataSourceItem { get; set; }
+        public ContentItemReference? RenderingItem { get; set; }
+
+        public ContentItemReference? DataSourceItem { get; set; }
+
+        public ItemDescriptor? VersionedDataSourceItem { get; set; }
 
         /// <summary>
         /// Only this nullable member is dropped from Newtonsoft output when null; the others are
@@ -35,5 +46,11 @@ namespace Ixrovik.Models
         public bool IsShared { get; set; }
 
         public bool HasPersonalization { get; set; }
+
+        public ComponentPresentationData? PageTemplateRendering { get; set; }
+
+        public bool IsPartialDesign { get; set; }
+
+        public Dictionary<string, string>? Metadata { get; set; }
     }
 }

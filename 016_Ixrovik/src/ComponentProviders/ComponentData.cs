@@ -20,5 +20,21 @@ namespace Ixrovik.ComponentProviders
         public Guid? LayoutFieldId { get; set; }
         public ContentItemReference? RenderingItem { get; set; }
         public ComponentPresentationData? RenderingDefinition { get; set; }
+
+        /// <summary>
+        /// The name under which the component's rendering method is registered, when the
+        /// provider knows one.
+        /// </summary>
+        public string? RegisteredMethodName { get; set; }
+
+        /// <summary>
+        /// Whether the component comes from a partial design rather than from the page itself.
+        /// </summary>
+        public bool IsPartialDesign { get; set; }
+
+        /// <summary>
+        /// Extra provider-specific values for the component, passed through to the editor as-is.
+        /// </summary>
+        public Dictionary<string, string>? Metadata { get; set; }
     }
 }
