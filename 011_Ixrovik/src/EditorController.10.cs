@@ -186,7 +186,7 @@ namespace Ixrovik
                     || !string.Equals(stub.Reference.StoreId, parent.StoreId, StringComparison.Ordinal)
                     || !string.Equals(stub.Reference.Locale, parent.Locale, StringComparison.Ordinal)
                     || !(byRole
-                        ? RowMatchesRoles(stub.Type, roles)
+                        ? RowMatchesRoles(stub.Reference.StoreId, stub.Type, roles)
                         : EditRootPolicy.IsTreeType(stub.Type)))
                 {
                     continue;
@@ -242,6 +242,25 @@ namespace Ixrovik
             // A continuation counts as a possible child even when this page's rows were all
             // filtered out, because later pages may still hold readable rows.
             return page.Rows.Count > 0 || page.Continuation != null;
+        }
+
+        // A row matches a role filter when its type is known and its store declares that type
+        // to be at least one of the requested well-known types.
+        private static bool RowMatchesRoles(string storeId, string type, IReadOnlyList<ContentWellKnownType> roles)
+        {
+            return !string.IsNullOrEmpty(type)
+                && roles.Any(role => ContractTypes.IsWellKnown(storeId, type, role));
+        }
+
+        // Which listing rows the unfiltered tree shows.
+        private static class EditRootPolicy
+        {
+            // A row whose type the store could not name is left out of the tree; every typed
+            // row is shown.
+            internal static bool IsTreeType(string type)
+            {
+                return !string.IsNullOrEmpty(type);
+            }
         }
 
         private static string TypeLabelOf(ContentStub stub)
