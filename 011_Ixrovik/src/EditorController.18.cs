@@ -44,7 +44,7 @@ namespace Ixrovik
             {
                 // A page that is sent must carry a non-empty id; store and language fall back to
                 // the item's own when blank.
-                if (!request.Page.TryGetId(ref pageId) || pageId == Guid.Empty)
+                if (!request.Page.TryGetId(out pageId) || pageId == Guid.Empty)
                 {
                     return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "page names the open page by its id.");
                 }
@@ -83,7 +83,7 @@ namespace Ixrovik
             try
             {
                 // Pages are fixed at 100 choices; a blank continuation starts from the first page.
-                choices = await _editService.GetLookupChoicesAsync(item, request.FieldId, new ContentPageRequest(
+                choices = await _editService.ResolveLookupSourceAsync(item, request.FieldId, new ContentPageRequest(
                     100,
                     String.IsNullOrWhiteSpace(request.Continuation) ? null : request.Continuation,
                     request.Text,
@@ -107,6 +107,29 @@ namespace Ixrovik
                 Continuation = choices.Continuation,
                 Total = choices.Total
             });
+        }
+
+        // One lookup option as the dialog lists it; the owner is marked when it is the open page.
+        private static LookupItemDto ToLookupItem(LookupSourceOption option, Guid pageId)
+        {
+            return new LookupItemDto
+            {
+                Id = option.Id,
+                Name = option.Name,
+                Value = option.Value,
+                Label = option.Label,
+                TypeKey = option.TypeKey,
+                TypeName = option.TypeName,
+                Status = option.Publication?.ToString(),
+                Updated = option.Updated,
+                Owner = option.Owner == null ? null : new LookupOwnerDto
+                {
+                    Id = option.Owner.ItemId.ToString(),
+                    Name = option.OwnerName,
+                    IsThisPage = option.Owner.ItemId == pageId
+                },
+                Thumbnail = option.Thumbnail
+            };
         }
 
         /// <summary>

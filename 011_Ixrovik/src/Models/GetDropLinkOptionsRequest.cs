@@ -15,5 +15,10 @@ namespace Ixrovik.Models
     {
         [JsonPropertyName("item")] public ItemDescriptor Item { get; set; }
         [JsonPropertyName("fieldId")] public Guid FieldId { get; set; }
+        [JsonPropertyName("page")] public ItemDescriptor Page { get; set; }
+        [JsonPropertyName("scope")] public string Scope { get; set; }
+        [JsonPropertyName("types")] public List<string> Types { get; set; }
+        [JsonPropertyName("continuation")] public string Continuation { get; set; }
+        [JsonPropertyName("text")] public string Text { get; set; }
     }
 }
