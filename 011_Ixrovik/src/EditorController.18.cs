@@ -109,6 +109,31 @@ namespace Ixrovik
             });
         }
 
+        /// <summary>
+        /// The items a field's source offers, with the store the picks are written against.
+        /// </summary>
+        [HttpPost]
+        public async Task<ActionResult> GetLookupSources(GetDropLinkOptionsRequest request)
+        {
+            if (!BaseController.IsAuthorized())
+            {
+                return new HttpUnauthorizedResult();
+            }
+
+            ContentItemDescriptor item = ReadStoreContent(request.Item);
+            if (item == null)
+            {
+                return new HttpStatusCodeResult(HttpStatusCode.NotFound);
+            }
+
+            LookupChoices choices = await _editService.ResolveLookupSourceAsync(item, request.FieldId);
+            return JsonResult(new LookupSourcesResponse
+            {
+                Items = choices.Options.Select(option => new LookupItemDto { Id = option.Id, Name = option.Name }).ToList(),
+                Database = choices.Database
+            });
+        }
+
         // One lookup option as the dialog lists it; the owner is marked when it is the open page.
         private static LookupItemDto ToLookupItem(LookupSourceOption option, Guid pageId)
         {
