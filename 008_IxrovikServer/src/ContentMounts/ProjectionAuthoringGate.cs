@@ -6,8 +6,44 @@ using Ixrovik.Providers;
 namespace Ixrovik.Server.ContentMounts;
 
 /// <summary>Decides whether a person may author through a projection store.</summary>
-public sealed class ProjectionAuthoringGate
+public sealed class ProjectionAuthoringGate : IProjectionAuthoringGate
 {
+    private readonly IReadOnlyList<IMountOwnerRegistry> _registries;
+    private readonly IServiceReadGrants? _grants;
+
+    public ProjectionAuthoringGate(IEnumerable<IMountOwnerRegistry> registries, IServiceReadGrants? grants)
+    {
+        _registries = [.. registries ?? throw new ArgumentNullException(nameof(registries))];
+        _grants = grants;
+    }
+
+    /// <summary>
+    /// Allowed when the projection does not ask to be asked. Otherwise the provenance must be the
+    /// actor's own, its mount still served, a service grant still current, and the store's own
+    /// answer decides.
+    /// </summary>
+    public async Task<ProjectionAuthoring> MayAuthorAsync(ContentStoreRegistration projection,
+        IRequestProjectionProvenanceExtension provenance, ActingSubject actor,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(projection);
+        ArgumentNullException.ThrowIfNull(provenance);
+        var extension = projection.GetCapability<IProjectionAuthoringExtension>();
+        if (extension is null)
+            return ProjectionAuthoring.Allowed;
+        if (PersonsOwnProvenance(projection, actor, provenance.Mount, provenance.StoreId) is null
+            || !_registries.Any(registry
+                => string.Equals(registry.Provider, provenance.Mount.Provider, StringComparison.Ordinal)
+                   && registry.TryGetOwner(provenance.Mount.Key.Value, out _)))
+            return ProjectionAuthoring.Refused(ProjectionAuthoringStatus.NotConnected);
+        if (provenance.AccessMode == ProjectionAccessMode.ServiceGrant
+            && (_grants is null || !await _grants.IsGrantedAsync(provenance.Mount, provenance.StoreId,
+                actor.SubjectId, cancellationToken).ConfigureAwait(false)))
+            return ProjectionAuthoring.Refused(ProjectionAuthoringStatus.NotGranted);
+        return await extension.MayAuthorAsync(actor, cancellationToken).ConfigureAwait(false)
+               ?? ProjectionAuthoring.Refused(ProjectionAuthoringStatus.NotConnected);
+    }
+
     /// <summary>
     /// The projection's provenance when it is the actor's own through <paramref name="mount"/> against
     /// the store <paramref name="storeId"/>: the actor is a person, and the provenance names this mount,
