@@ -200,7 +200,7 @@ internal sealed class ContractImageEditSourceReader : IImageEditSourceReader
                 // Only a plain single-image field can be edited; gallery-shaped and other media
                 // fields are refused here.
                 if (Operations.StoreMediaFields.ShapeOf(storeId,
-                        Operations.StoreMediaFields.FactsOf(fieldDescriptor)) != MediaFieldShape.PlainImage)
+                        Operations.StoreMediaFields.FactsOf(fieldDescriptor)) != MediaFieldShape.Medium)
                 {
                     return new ImageEditSources { Error = "Field is not an image field" };
                 }

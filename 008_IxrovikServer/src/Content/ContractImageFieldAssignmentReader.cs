@@ -43,7 +43,7 @@ internal sealed class ContractImageFieldAssignmentReader : IImageFieldAssignment
         // item read through the contracts, then the re-read items themselves.
         var freshContext = _reads.Reread(contextItem);
         var freshField = _reads.Reread(fieldItem);
-        return ItemDescriptor.From(
+        return ItemDescriptors.From(
             _pageItemLookup.FindPageItem(freshContext ?? freshField)
             ?? ContractServiceReads.Read(sessionItem, _stores)
             ?? freshContext ?? freshField);
