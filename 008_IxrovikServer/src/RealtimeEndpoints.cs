@@ -290,7 +290,7 @@ internal static class RealtimeEndpoints
             // never trips the cap. With a cap of 5 and 5 active users, a new user is refused.
             if (admittingUser is null || !sessions.UserHasActiveConnection(admittingUser.Name))
             {
-                licensePermitted = sessions.GetActiveLicenseUserCount(excludeVirtualUsers: false) < license.MaxConcurrentUsers.Value;
+                licensePermitted = sessions.GetActiveLicenseUserCount() < license.MaxConcurrentUsers.Value;
             }
         }
 

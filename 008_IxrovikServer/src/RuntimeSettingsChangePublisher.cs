@@ -57,7 +57,7 @@ public static class SqlSettingsComposition
 		serviceCollection.AddIxrovikSettingsCutover<RuntimeSettingsChangePublisher>(
 			ServicesConfigurator.GetConnectionString(),
 			Path.Combine(stateDirectory, "settings-backend.json"),
-			SettingsBackendFloor.Constraining,
+			SettingsBackendFloor.Sql,
 			forceSql: true);
 
 		// The hub is registered here as a singleton, and the change publisher above resolves it on

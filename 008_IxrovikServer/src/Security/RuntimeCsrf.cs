@@ -8,7 +8,7 @@ namespace Ixrovik.Server.Security;
 // The realtime channel carries its anti-forgery token in its own request header.
 internal static class RuntimeCsrf
 {
-    public static CsrfRequestFacts FactsOf(HttpContext context)
+    public static CsrfRequestFacts FactsOf(this HttpContext context)
     {
         var request = context.Request;
         return new CsrfRequestFacts
@@ -48,7 +48,7 @@ internal static class RuntimeCsrf
     }
 
     // Names the readable anti-forgery cookie in a response header.
-    public static void StateCookieName(HttpContext context, CsrfCookiePair names)
+    public static void StateCookieName(this HttpContext context, CsrfCookiePair names)
     {
         // Headers cannot be added once the response has started; the header is then silently
         // skipped.
