@@ -163,10 +163,8 @@ internal sealed class RequestEditorAuthoringServices : IContentAccess
         // a backend routed for the acting person, limited to its faces when provenance exists.
         if (registry is RequestViewStores) return backend;
         if (registration is null || !IsProjected(registration)) return backend;
-        return PersonReadRoute.ForPerson(
-            backend,
-            RequestProjections.ProvenanceOf(registration) is null ? null : RequestProjections.FacesOf(registration),
-            _actor);
+        PersonStoreFaces? faces = RequestProjections.ProvenanceOf(registration) is null ? null : RequestProjections.FacesOf(registration);
+        return faces is null ? null : PersonReadRoute.Compose(backend, faces, _actor, PersonReadRoute.ProjectionWriteRefusal(storeId, _actor));
     }
 
     /// <summary>
@@ -260,7 +258,8 @@ internal sealed class RequestEditorAuthoringServices : IContentAccess
             request.StoreId,
             request.ItemId,
             request.LanguageName,
-            request.Version);
+            request.Version,
+            defaultForBlankLocale: true);
 
     private ContentRef? WriteRef(EditorItemSourceRequest request) =>
         AccessRefs.ForWrite(
@@ -268,7 +267,8 @@ internal sealed class RequestEditorAuthoringServices : IContentAccess
             request.StoreId,
             request.ItemId,
             request.LanguageName,
-            request.Version);
+            request.Version,
+            defaultForBlankLocale: true);
 
     public async Task<EditorItemSourceModel?> GetEditableItemAsync(
         EditorItemSourceRequest request,
@@ -333,8 +333,8 @@ internal sealed class RequestEditorAuthoringServices : IContentAccess
         ContentCapabilitySet? capabilities = resolved?.Capabilities.Capabilities;
         // Create is considered only when the store supports item creation or media upload.
         if (capabilities is null
-            || (capabilities.Creation != CapabilitySupport.Supported
-                && capabilities.MediaUpload != CapabilitySupport.Supported))
+            || (capabilities.Creation != CapabilitySupport.ReadWrite
+                && capabilities.MediaUpload != CapabilitySupport.ReadWrite))
             return false;
         if (!projected)
             return NativeEntry(() => ContractAccess.MayCreate(
@@ -695,6 +695,6 @@ internal sealed class RequestEditorAuthoringServices : IContentAccess
         /// <summary>The save-time refusal: the provider's reason when the status says it
         /// cannot write and a reason was given, otherwise the generic sentence.</summary>
         internal static string CannotWriteNow(ProjectionAuthoring answer, string cms) =>
-            answer.Status is ProjectionAuthoringStatus.CannotWrite ? answer.Reason ?? CannotWrite(cms) : CannotWrite(cms);
+            answer.Status is ProjectionAuthoringStatus.CannotAuthor ? answer.Reason ?? CannotWrite(cms) : CannotWrite(cms);
     }
 }

@@ -468,7 +468,7 @@ internal sealed class RequestEditorContentReadOperationFactory(
 				owner.FindRegistration,
 				storeId => owner.Access,
 				_components,
-				browseStore: storeId => BrowseOf(owner.FindRegistration, registry, storeId),
+				browse: storeId => BrowseOf(owner.FindRegistration, registry, storeId),
 				extensions: viewExtensions);
 			_properties = properties.Select(provider => new OperationPropertyProvider(owner, _reads, provider)).ToArray();
 			var facts = new OperationEditorItemFacts(owner, _reads, EditorItemFacts.OverContract(
@@ -478,10 +478,10 @@ internal sealed class RequestEditorContentReadOperationFactory(
 				policy,
 				_properties,
 				trace,
-				publishing => owner.Access.MayReadPairAt(publishing.StoreId, publishing.ItemId, publishing.Locale),
-				browseStore: storeId => BrowseOf(owner.FindRegistration, registry, storeId),
-				typesStore: storeId => TypesOf(owner.FindRegistration, registry, storeId),
-				identityStore: storeId => viewExtensions.Of<INativeIdentityExtension>(storeId)));
+				publishing => owner.Access.MayReadPairAt(publishing.StoreId, publishing.ItemId, publishing.Locale, 0),
+				browseOf: storeId => BrowseOf(owner.FindRegistration, registry, storeId),
+				typesOf: storeId => TypesOf(owner.FindRegistration, registry, storeId),
+				nativeIdentityOf: storeId => viewExtensions.Of<INativeIdentityExtension>(storeId)));
 			var resolver = new RequestEditorReferenceResolver(owner, _reads, sites, nativeSubject);
 			var models = new SourceBackedEditorItemModelBuilder(serializers);
 			_models = new OperationItemModels(facts, null, models, resolver, owner.Access, owner.FindRegistration);
@@ -1042,7 +1042,7 @@ internal sealed class RequestEditorContentReadOperationFactory(
 				storeId)?.LocalesOf(
 				storeId,
 				id);
-			return locales is not null && locales.Any(locale => owner.Access.MayReadPairAt(storeId, id, locale));
+			return locales is not null && locales.Any(locale => owner.Access.MayReadPairAt(storeId, id, locale, 0));
 		}
 
 		public bool Serves(Guid scopeId)

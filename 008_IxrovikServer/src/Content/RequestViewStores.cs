@@ -124,6 +124,6 @@ internal sealed class RequestViewStores : IContentStores
         var provenance = RequestProjections.ProvenanceOf(registration);
         // Faces are read only when provenance is present. Otherwise ForPerson receives null faces.
         var faces = provenance is null ? null : RequestProjections.FacesOf(registration);
-        return PersonReadRoute.ForPerson(registered, faces, _person);
+        return faces is null ? null : PersonReadRoute.Compose(registered, faces, _person, PersonReadRoute.ProjectionWriteRefusal(registered.StoreId, _person));
     }
 }
