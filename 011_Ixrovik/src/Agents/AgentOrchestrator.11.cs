@@ -1,6 +1,5 @@
 using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;
-using Ixrovik.Agents.Rendering;
 using Ixrovik.Ai;
 using Ixrovik.Operations;
 using Ixrovik.Services;
@@ -188,7 +187,7 @@ namespace Ixrovik.Agents
                     // Safety net for the queue prompt recovery path, which passes
                     // Message=null: adopt the owning RequestId so the run's note rows
                     // join the existing agent_requests row instead of leaving orphans behind.
-                    var inheritedPreserve = (await _agentRepository.GetPendingPromptsAsync(request.AgentId, 1, compactOutput: false, skipCompaction: true))
+                    var inheritedPreserve = (await _agentRepository.GetPendingPromptsAsync(request.AgentId, 1))
                         .FirstOrDefault();
                     // If tool calls have already run and are waiting for a response, the request
                     // currently being charged owns the run. Otherwise the oldest pending prompt's
@@ -404,8 +403,8 @@ namespace Ixrovik.Agents
                     request.UserDisplayName ?? request.UserId,
                     DateTime.UtcNow,
                     autoSelect: request.AutoSelect,
-                    startProfileId: request.StartProfileId,
-                    startProfileName: request.StartProfileName);
+                    profileId: request.StartProfileId,
+                    profileName: request.StartProfileName);
 
                 await TryAutoSubscribeAgentRunAsync(request.AgentId, request.UserId);
 
@@ -439,249 +438,21 @@ namespace Ixrovik.Agents
                 // Start execution in background (don't await) - token source already linked.
                 execution.ExecutionTask = Task.Run(async () =>
                 {
-                    // Capture the exception that tripped the run in a local variable so later
-                    // awaits cannot overwrite it.
-                    Exception? lastError = null;
-                    AgentStreamComplete? settledComplete = null;
-                    // Failures inside the run are caught here, so saving messages, consuming the
-                    // event and releasing the lease still happen after an error.
                     try
-                    {                        
-                        // Benchmark sessions: disable all pausing for deterministic capture
-                        var isBenchmark = context.Context.TryGetValue("_benchmark_runId", out _) ||
-                                          context.Context.TryGetValue("_benchmark_session", out _);
-                        // Benchmark contexts never pause. Pausing always reports refusal, and
-                        // resuming always reports success.
-                        if (isBenchmark)
-                        {
-                            execution.JobMayPause = false;
-                            execution.OnPause = () => false;
-                            execution.OnResume = () => true;
-                        }
-
-                        // Execute agent with the authoritative runner owned by _runners.
-                        var committedRunner = _runners.TryGetValue(request.AgentId, out var runnerToRun)
-                            ? runnerToRun
-                            : runner;
-
-                        var result = await ExecuteWithLockAsync(request.AgentId, "AgentOrchestrator.RunAgentAsync", async () =>
-                            await committedRunner.RunAsync());
-
-                        settledComplete = new AgentStreamComplete
-                        {
-                            Response = result.Response ?? string.Empty,
-                            TokensUsed = result.TokensUsed,
-                            ReasoningTokens = result.ReasoningTokens,
-                            ExecutionTime = result.ExecutionTime.TotalMilliseconds,
-                            ErrorMessage = result.TerminalReason.RequiresSuspend ? null : result.Error,
-                            CompletedAt = DateTime.UtcNow,
-                            Attachments = result.Attachments
-                        };
-
-                        // Broadcast the per-agent terminal stream-complete as soon as RunAsync returns.
-                        if (!result.SuppressStreamCompleteEvent)
-                        {
-                            // This first completion message always carries no error and goes out
-                            // before messages are saved. The settled version, sent after saving,
-                            // carries the error text.
-                            await BroadcastMessageToAllClients(execution, new AgentStreamMessage
-                            {
-                                Type = AgentStreamMessageType.StreamComplete,
-                                Data = new AgentStreamComplete
-                                {
-                                    Response = result.Response ?? string.Empty,
-                                    TokensUsed = result.TokensUsed,
-                                    ReasoningTokens = result.ReasoningTokens,
-                                    ExecutionTime = result.ExecutionTime.TotalMilliseconds,
-                                    ErrorMessage = null,
-                                    CompletedAt = DateTime.UtcNow,
-                                    Attachments = result.Attachments
-                                }
-                            });
-                        }
-
-                        // Persist tokens for runs that end without a new message so that
-                        // settlement keeps the request row instead of refunding it.
-                        if (!result.TerminalReason.RequiresSuspend
-                            && result.NewMessages?.Any() != true
-                            && (result.TokensUsed > 0 || result.ReasoningTokens > 0))
-                        {
-                            await ConfirmAdmissionAsync(request.AgentId, request.UserId, admissionKind);
-                        }
-
-                        // Each branch disposes the run's token source and drops the per-agent
-                        // token entry. After this point the run can no longer be cancelled by
-                        // token.
-                        if (result.TerminalReason.RequiresSuspend)
-                        {
-                            // External-input pause — do NOT set Completed or fire StreamComplete.
-                            execution.Status = AgentExecutionStatus.Paused;
-                            execution.StatusMessage = AgentTerminalReason.ExternalPause.ToString();
-                            execution.CompletedAt = null;
-
-                            execution.CancellationTokenSource?.Dispose();
-                            _cancellationTokens.TryRemove(request.AgentId, out _);
-                        }
-                        else if (result.Success)
-                        {
-                            execution.Status = AgentExecutionStatus.Completed;
-                            execution.CompletedAt = DateTime.UtcNow;
-
-                            execution.CancellationTokenSource?.Dispose();
-                            _cancellationTokens.TryRemove(request.AgentId, out _);
-                        }
-                        else
-                        {
-                            execution.Status = AgentExecutionStatus.Error;
-                            execution.StatusMessage = result.Error;
-                            execution.CompletedAt = null;
-
-                            execution.CancellationTokenSource?.Dispose();
-                            _cancellationTokens.TryRemove(request.AgentId, out _);
-                        }
-
-                        // Persist final agent status before lifecycle side effects.
-                        var terminalStatus = (result.TerminalReason.RequiresSuspend ? AgentChatStatus.Idle : result.Success ? AgentChatStatus.Idle : AgentChatStatus.Error);
-                        var persistenceResult = await _agentRepository.UpdateAgentStatusAsync(request.AgentId, terminalStatus);
-
-                        // The wake-ups run as detached tasks so they do not hold up the
-                        // completion handling below.
-                        var promoteForSessionless = request.SessionInteractivity == SessionInteractivity.Sessionless;
-                        // The sessionless wake-up is fired for every run, not only sessionless
-                        // ones. Failures are only logged, so they never change the run's outcome.
-                        _ = Task.Run(async () =>
-                        {
-                            try
-                            {
-                                await TriggerNextSessionlessAgentIfNeededAsync(request.AgentId, null, "coalesced sessionless DB write").ConfigureAwait(false);
-                            }
-                            catch (Exception ex)
-                            {
-                                _traceLog.Warning<AgentOrchestrator>($"Post-terminal sessionless coalesce wake-up failed for agent {request.AgentId}: {ex.Message}");
-                            }
-                        });
-                        // Promoting an idle agent frees up a machine slot, so the capacity scan is
-                        // marked dirty to re-evaluate waiting agents.
-                        if (promoteForSessionless)
-                        {
-                            _ = Task.Run(async () =>
-                            {
-                                try
-                                {
-                                    await _agentRepository.PromoteIdleAgentAsync(AgentChatStatus.Idle, skipAdminInteractive: false, skipAdminBenchmark: true);
-                                    BackgroundAgentService.MarkMachineCapacityScanDirty();
-                                }
-                                catch (Exception ex)
-                                {
-                                    _traceLog.Warning<AgentOrchestrator>($"Post-terminal promote_idle for agent {request.AgentId} failed: {ex.Message}");
-                                }
-                            });
-                        }
-
-                        // Active → Pending only when keepalive is engaged AND nobody is waiting
-                        // on a yield.
-                        if (AgentActivitySignals.KeepRunningAfterRun(execution, request.KeepAlive))
-                        {
-                            execution.AutoStopped = false;
-                            execution.Status = AgentExecutionStatus.Pending;
-                            PersistAgentRuntimeStatus(
-                                request.AgentId,
-                                session,
-                                "keepalive-pending",
-                                AgentExecutionStatus.Pending,
-                                new AgentStatusUpdate
-                                {
-                                    Status = AgentExecutionStatus.Pending,
-                                    Message = "Agent kept alive (pending user input)",
-                                    Reason = "user-input"
-                                });
-                        }
-                        else
-                        {
-                            // Without keepalive, the in-memory status is set again here, because a
-                            // suspend that was earlier marked Paused must still end as Paused.
-                            execution.AutoStopped = context.Quota?.AutoStopped ?? false;
-                            execution.Status = result.TerminalReason.RequiresSuspend ? AgentExecutionStatus.Paused : (result.Success ? AgentExecutionStatus.Completed : AgentExecutionStatus.Error);
-                            PersistAgentRuntimeStatus(
-                                request.AgentId,
-                                session,
-                                "run-completion",
-                                execution.Status,
-                                new AgentStatusUpdate
-                                {
-                                    Status = execution.Status,
-                                    Message = result.TerminalReason.RequiresSuspend
-                                        ? "Agent needs external input"
-                                        : result.Success
-                                            ? "Agent execution completed"
-                                            : $"Agent error: {result.Error}",
-                                    Reason = result.TerminalReason.RequiresSuspend
-                                        ? result.TerminalReason.ToString()
-                                        : null
-                                });
-                        }
+                    {
+                        executionEntered = true;
+                        await ExecuteAgentInternalAsync(request.AgentId, request.ProfileId, context, request.Name, request.Message, executionCts.Token,
+                            msg => BroadcastMessageToAllClients(execution, msg));
                     }
                     catch (Exception ex)
                     {
-                        // Local capture so later awaits cannot mislabel the outcome.
-                        lastError = ex;
+                        _traceLog.Error<AgentOrchestrator>($"Error executing agent {request.AgentId}: {ex.Message}", ex);
                     }
-
-                    // Input draining is paused before saving, so new input is not taken in while
-                    // this run's turn is being written.
-                    async Task UpdateMessagesAsync()
+                    finally
                     {
-                        // Pause the per-conversation input drain over the persist window.
-                        await PauseInputEventDrainForConversationAsync(request.AgentId, skipPauseDrainForSessionOwned: false);
-
-                        // Ingest the response
-                        await SaveMessagesAsync(request.AgentId, execution, session);
+                        backgroundExecutionLease?.Dispose();
+                        backgroundExecutionLease = null;
                     }
-
-                    // Saving happens under the same per-agent lock as the run itself, so it cannot
-                    // overlap another run's execution for this agent.
-                    await ExecuteWithLockAsync(request.AgentId, "AgentOrchestrator.UpdateMessagesAsync",
-                        () => UpdateMessagesAsync());
-
-                    JobProcessingResult.ProcessingStatus? jobProcessingStatus = null;
-                    UserInput? eventInput = null;
-                    // Consume the user event AFTER SaveMessagesAsync, which needs
-                    // LastEventProcessed to find the event.
-                    if (execution.LastEventProcessed != null)
-                    {
-                        // Only a UserInput whose status is "completed" moves to "consumed". Any
-                        // other processed event is still marked Complete and cleared.
-                        eventInput = execution.LastEventProcessed as UserInput;
-                        if (eventInput != null && eventInput.EventStatus == "completed")
-                        {
-                            eventInput.EventStatus = "consumed";
-                        }
-                        jobProcessingStatus = JobProcessingResult.ProcessingStatus.Complete;
-                        // Remove it from the agent so repeated calls to CanAgentShutDown
-                        // aren't blocked forever after it executes for the first time
-                        execution.LastEventProcessed = null;
-                    }
-
-                    // Broadcast the settled output now — AFTER SaveMessagesAsync has
-                    // inserted the new assistant turn into the agent log.
-                    var playerToRespondTo = await GetPlayerForAgentAsync(request.AgentId, forceRefresh: true);
-
-                    // The settled completion exists only if the run returned. When the run threw,
-                    // no final StreamComplete is sent.
-                    if (settledComplete != null)
-                    {
-                        await BroadcastMessageToAllClients(execution, new AgentStreamMessage
-                        {
-                            Type = AgentStreamMessageType.StreamComplete,
-                            Data = settledComplete
-                        });
-                    }
-                    // The durable lease is released only here, after messages are saved and the
-                    // settled completion is broadcast. If an exception escapes the steps above
-                    // (save, event handling, broadcast), this line is never reached, and the lease
-                    // stays held by the returned handle.
-                    backgroundExecutionLease?.Dispose();
-                    backgroundExecutionLease = null;
                 });
 
                 // The response returns before the background run finishes. Queued means started
@@ -722,7 +493,7 @@ namespace Ixrovik.Agents
                 {
                     AgentId = request.AgentId,
                     Status = stoppedBeforeExecution
-                        ? AgentExecutionStatus.StoppedBeforeExecution
+                        ? AgentExecutionStatus.Cancelled
                         : AgentExecutionStatus.Error,
                     Message = stoppedBeforeExecution ? $"Agent execution stopped before it began: {startedExecution!.CancelReason}" : ex.Message,
                     StartedAt = DateTime.UtcNow

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Ixrovik.Ai;
-using Ixrovik.Ai.Collections;
 using Ixrovik.Ai.Mcp;
 using Ixrovik.Agents;
 using Ixrovik.Agents.Execution;
@@ -246,88 +245,23 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
             dispatched = true;
             execution.ExecutionTask = Task.Run(async () =>
             {
-                bool resumeEntered = false;
                 try
                 {
-                    await _agentHistoryService.SyncAgentSummariesAsync(Guid.Parse(execution.AgentId), execution.Context.SessionId);
-                    var unreadMailMark = _agentSubscriptionService != null
-                        ? await _agentRepository.GetAgentUnreadMailMarkAsync(Guid.Parse(execution.AgentId))
-                        : null;
-                    runner.SeedAwayMailDeliveryMarks(unreadMailMark);
-
-                    // resumeEntered separates failures during setup (summary sync, mail marks)
-                    // from failures of the run itself. Only the latter mark the attempt ended and
-                    // report to the parent.
-                    resumeEntered = true;
-                    var resumeResponse = await runner.RunAgentInternalAsync(aiModel, runResult =>
-                    {
-                        execution.LastActivityAt = DateTime.UtcNow;
-                        execution.LastActivityType = runResult.Type;
-                        execution.LastActivityMessage = runResult.Message;
-                        return Task.CompletedTask;
-                    }, retainedLease);
-                    await NoteTopicRunOutcomeAsync(Guid.Parse(execution.AgentId),
-                        resumeResponse.Status, execution.Error, default);
+                    await runner.ResumeAsync(agent, profile, aiModel, context, CreateStreamingCallback(agentId, execution), execution.CancellationTokenSource.Token);
                 }
                 catch (OperationCanceledException)
                 {
-                    // Cancellation is intentional. A budget stop needs its reason
-                    // stamped and must still be reported.
-                    var reportBaseline = execution.ChildReportBaseline;
-                    var agentId = Guid.Parse(execution.AgentId);
-                    string? outcomeDescription = null;
-                    // A non-null description means this cancellation was a cost-limit stop. Any
-                    // other cancellation leaves the stored status alone and resumes no
-                    // descendants.
-                    try { outcomeDescription = (await GetCostLimitStopAsync(agent))?.ToString(); }
-                    catch (Exception ex) { _traceLog.Warn($"[RESUME] Could not stamp the budget stop of agent {agentId}: {ex.Message}"); }
-                    if (outcomeDescription != null)
-                    {
-                        try
-                        {
-                            await _agentRepository.UpdateAgentStatusAsync(agentId, AgentChatStatus.CostLimitReached, outcomeDescription);
-                        }
-                        catch (Exception ex) { _traceLog.Warn($"[RESUME] Could not stamp the budget stop of agent {agentId}: {ex.Message}"); }
-                    }
-                    // The in-memory status changes to Stopped only after the budget stamp has been
-                    // attempted. Each persistence step is wrapped on its own so one failure does
-                    // not skip the rest.
-                    execution.Status = AgentExecutionStatus.Stopped;
+                    execution.Status = AgentExecutionStatus.Cancelled;
                     _traceLog.Info($"[RESUME] Execution cancelled for agent {execution.AgentId}");
-                    if (outcomeDescription != null)
-                    {
-                        try { await PersistOutcomeAsync(agentId, execution.Context.RequestId, AgentChatStatus.CostLimitReached, outcomeDescription); }
-                        catch (Exception ex) { _traceLog.Warn($"[RESUME] Could not persist the budget stop of agent {agentId}: {ex.Message}"); }
-                    }
-                    if (resumeEntered)
-                    {
-                        // Mark the end of this attempt, not the end of the run.
-                        RemoveIndexedPendingInstruction(agentId, IndexedMessageType.Stop);
-                        await _agentRepository.MarkAttemptEndedAsync(agentId);
-                        await _agentHistoryService.SyncAgentSummariesAsync(agentId);
-                        await ReportRunEndToParentAsync(agentId, reportBaseline, outcomeDescription);
-                    }
-                    // Only a budget stop brings stopped sub-agents back.
-                    if (outcomeDescription != null)
-                    {
-                        await ResumeDescendantsStoppedByBudgetAsync(agentId);
-                    }
                 }
                 catch (Exception ex)
                 {
                     _traceLog.Error($"[RESUME] Error in resume execution: {ex.Message}", ex);
-                    var reportBaseline = execution.ChildReportBaseline;
-                    var agentId = Guid.Parse(execution.AgentId);
-                    // The error status is persisted even when the run never started. The parent is
-                    // notified only when resumeEntered is true.
                     await _agentRepository.UpdateAgentStatusAsync(agentId, AgentChatStatus.Error, ex.Message);
-                    if (resumeEntered)
-                    {
-                        RemoveIndexedPendingInstruction(agentId, IndexedMessageType.Stop);
-                        await _agentRepository.MarkAttemptEndedAsync(Guid.Parse(execution.AgentId));
-                        await _agentHistoryService.SyncAgentSummariesAsync(agentId);
-                        await ReportRunEndToParentAsync(agentId, reportBaseline, ex.Message);
-                    }
+                }
+                finally
+                {
+                    retainedLease?.Dispose();
                 }
             }, execution.CancellationTokenSource.Token);
             
@@ -368,96 +302,14 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
     }
 
     /// <summary>
-    /// The end report's sequence baseline, taken before the run starts while its last
-    /// completed message is known. Returns null when there is no parent to report to,
-    /// no settled message yet, or the read fails.
+    /// The scope is entered and disposed around the read even if the delegate throws.
     /// </summary>
-    private async Task<int?> GetChildReportBaselineAsync(Models.Agent agent)
+    private static T InSystemContentScope<T>(Func<T> read)
     {
-        // A report is only prepared when the agent has a parent that still exists as far as
-        // AgentLifecycle is concerned.
-        if (!agent.ParentAgentId.HasValue || !AgentLifecycle.IsDispoable(agent.ParentAgentId.Value))
+        using (SystemContentScope.Enter())
         {
-            // No parent (or one that is itself gone for good), so there's nothing to deliver to.
-            return null;
-        }
-        if (!agent.TotalInteractions.HasValue || agent.TotalInteractions <= 0)
-        {
-            // The agent has no settled message yet; the end report then carries the entire conversation.
-            return null;
-        }
-        try
-        {
-            // Exclude this agent's own report so it is not delivered a second time.
-            var lastMessage = await _agentRepository.GetLastCompletedMessageSequenceAsync(
-                agent.Id, excludeReportsFromAgent: agent.Id);
-            // Example: if the last completed message has sequence 42, the end report covers
-            // messages after 42. Without a baseline it covers the whole conversation.
-            return lastMessage.Sequence;
-        }
-        catch (Exception ex)
-        {
-            _traceLog.Warn($"[CHILD REPORT] Could not take the transcript end of agent {agent.Id}: {ex.Message}");
-            return null;
+            return read();
         }
     }
 
-    /// <summary>
-    /// Reports a settled run of a child agent to the conversation of the agent that created it.
-    /// </summary>
-    private async Task ReportRunEndToParentAsync(Guid agentId, int? reportBaseline, string? failure = null)
-    {
-        try
-        {
-            var agent = await _agentRepository.GetAgentAsync(agentId, false, false);
-            // A child that was deleted during the run reports nothing, even when its parent still
-            // exists.
-            if (agent == null || !AgentLifecycle.IsDispoable(agentId))
-            {
-                // The run was deleted, so there is nobody to report as or to.
-                return;
-            }
-            if (!agent.ParentAgentId.HasValue)
-            {
-                // No parent means nobody to report to.
-                return;
-            }
-
-            var recoveryReason = "AgentOrchestrator.SubmitChildReportOutcomeAsync("
-                + AgentKind.Sub + ", " + BackgroundRecoveryFeature.SubAgent + ", child "
-                + agentId + ", report to " + agent.ParentAgentId.Value + ")";
-            // The delivery goes through the submit path that checks the parent's own state.
-            var (notice, queued, refusal) = await SubmitChildReportOutcomeAsync(
-                agent.ParentAgentId.Value, BuildChildReportNotice(agent, failure), reportBaseline);
-            // QueueIfRefused runs before the notice check. A refused delivery can then be retried
-            // through background recovery under the reason built above.
-            QueueIfRefused(queued, refusal, AdmissionKind.Automatic, recoveryReason);
-
-            if (notice == null)
-            {
-                return;
-            }
-
-            // The report is the parent's input now; open the run that carries it.
-            if (queued == null)
-            {
-                // Nothing to open — the report is already the parent's input.
-                return;
-            }
-            // Enqueueing happens before QueueAgentForRunAsync, so the run that opens finds the
-            // report already queued.
-            EnqueueQueued(queued);
-            await QueueAgentForRunAsync(agent.ParentAgentId.Value);
-        }
-        catch (OperationCanceledException)
-        {
-            // Cancellation propagates to the caller. Every other failure is logged and swallowed,
-            // so a failed report never fails the child's own end handling.
-            throw;
-        }
-        catch (Exception ex)
-        {
-            _traceLog.Error($"[CHILD REPORT] Deliver report for agent {agentId} to parent failed: {ex.Message}", ex);
-        }
-    }
 }
