@@ -114,10 +114,10 @@ internal sealed class ContentfulSignInFlow(
         // Recorded after the profile is built, so a throw there leaves the flow unidentified.
         _userId = info.Id;
         return new CmsSignInAccount(
-            Identity: new CmsSignInIdentity("contentful", info.Id, profile.SuggestedUserName, profile.DisplayName, info.Email),
-            CmsUserId: info.Id,
-            CmsUserEmail: info.Email,
-            Secret: accessToken);
+            identity: new CmsSignInIdentity("contentful", info.Id, profile.SuggestedUserName, profile.DisplayName, info.Email),
+            cmsUserId: info.Id,
+            cmsUserEmail: info.Email,
+            secret: accessToken);
     }
 
     /// <summary>
@@ -144,7 +144,7 @@ internal sealed class ContentfulSignInFlow(
         // from an unknown one on both paths.
         _connected = connected;
 
-        if (purpose is CmsSignInPurpose.Lead)
+        if (purpose is CmsSignInPurpose.Login)
         {
             return await LeadScopeAsync(leadMount, cancellationToken).ConfigureAwait(false);
         }
@@ -223,7 +223,7 @@ internal sealed class ContentfulSignInFlow(
             subjectId: subjectId,
             provider: Provider,
             scope: scope,
-            secret: account.Secret,
+            token: account.Secret,
             cmsUserId: account.CmsUserId,
             cmsUserEmail: account.CmsUserEmail,
             origin: origin,
@@ -238,7 +238,7 @@ internal sealed class ContentfulSignInFlow(
     {
         if (_userId is null)
         {
-            return CmsAdministratorRole.NotDetermined;
+            return CmsAdministratorRole.Unknown;
         }
 
         // Scopes handed out by Scopes() resolve directly; everything else is checked against the
@@ -247,25 +247,25 @@ internal sealed class ContentfulSignInFlow(
         {
             if (_connected is null)
             {
-                return CmsAdministratorRole.NotDetermined;
+                return CmsAdministratorRole.Unknown;
             }
 
             if (!_connected.Contains(scope))
             {
                 logger.LogInformation(
                     "A Contentful administrator grant names a space that is no longer connected; it is not held any more.");
-                return CmsAdministratorRole.Missing;
+                return CmsAdministratorRole.NotHeld;
             }
 
             if (!_spaceOfTarget.TryGetValue(scope, out spaceId))
             {
-                return CmsAdministratorRole.NotDetermined;
+                return CmsAdministratorRole.Unknown;
             }
 
             // A space already refused by a probe answers Missing without another membership read.
             if (_accessOfSpace.TryGetValue(spaceId, out var knownAccess) && knownAccess is SpaceAccess.Refused)
             {
-                return CmsAdministratorRole.Missing;
+                return CmsAdministratorRole.NotHeld;
             }
         }
 
@@ -298,7 +298,7 @@ internal sealed class ContentfulSignInFlow(
                 logger.LogInformation(
                     "Contentful refused the signing-in person the space's members (status {StatusCode}); the space Admin role is not held.",
                     (int)response.StatusCode);
-                return CmsAdministratorRole.Missing;
+                return CmsAdministratorRole.NotHeld;
             }
 
             if (response.StatusCode is not HttpStatusCode.OK)
@@ -306,7 +306,7 @@ internal sealed class ContentfulSignInFlow(
                 logger.LogWarning(
                     "Contentful did not answer the space Admin role of the signing-in person (status {StatusCode}); nothing changes.",
                     (int)response.StatusCode);
-                return CmsAdministratorRole.NotDetermined;
+                return CmsAdministratorRole.Unknown;
             }
 
             await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
@@ -327,7 +327,7 @@ internal sealed class ContentfulSignInFlow(
         {
             logger.LogWarning(
                 exception, "The space Admin role of the signing-in Contentful person could not be read; nothing changes.");
-            return CmsAdministratorRole.NotDetermined;
+            return CmsAdministratorRole.Unknown;
         }
     }
 

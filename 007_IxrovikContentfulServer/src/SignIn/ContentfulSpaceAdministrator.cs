@@ -24,8 +24,8 @@ internal static class ContentfulSpaceAdministrator
         ContentfulSpaceMembership.AdminOf(root, userId) switch
         {
             true => CmsAdministratorRole.Held,
-            false => CmsAdministratorRole.Missing,
-            null => CmsAdministratorRole.NotDetermined,
+            false => CmsAdministratorRole.NotHeld,
+            null => CmsAdministratorRole.Unknown,
         };
 
     /// <summary>Whether the carrier listed members who are not the signing-in person (diagnostics).</summary>
