@@ -186,7 +186,7 @@ internal sealed class ContentfulIntegrationAuthorization : IContentfulIntegratio
             cancellationToken).ConfigureAwait(false);
         // A mount owned by the UI is linked per mount and revision; otherwise the token is linked
         // under the attempt's scope alone.
-        if (string.Equals(current.Summary.Owner, MountOwner.UserInterface, StringComparison.Ordinal))
+        if (string.Equals(current.Summary.Owner, MountSettingsSummary.SettingsOwner, StringComparison.Ordinal))
         {
             await ContentfulMountLinks.LinkForMountAsync(
                     services.GetRequiredService<Ixrovik.Server.Security.ILinkedCmsTokenVault>(),
@@ -197,7 +197,7 @@ internal sealed class ContentfulIntegrationAuthorization : IContentfulIntegratio
                     accessToken,
                     user.Id,
                     user.Email,
-                    Ixrovik.Server.Security.LinkedAccountOrigin.InStore,
+                    Ixrovik.Server.Security.LinkedAccountOrigin.AccountLink,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -210,7 +210,7 @@ internal sealed class ContentfulIntegrationAuthorization : IContentfulIntegratio
                 accessToken,
                 user.Id,
                 user.Email,
-                Ixrovik.Server.Security.LinkedAccountOrigin.InStore,
+                Ixrovik.Server.Security.LinkedAccountOrigin.AccountLink,
                 cancellationToken).ConfigureAwait(false);
         }
         return CompletionUrl(context.Request, null, error: null, linked: true,
@@ -290,7 +290,7 @@ internal sealed class ContentfulIntegrationAuthorization : IContentfulIntegratio
     {
         var storeId = ContentfulMountTargets.Binding(mount)?.StoreId;
         if (storeId is null or { Length: 0 }
-            || !string.Equals(mount.Summary.Owner, MountOwner.UserInterface, StringComparison.Ordinal))
+            || !string.Equals(mount.Summary.Owner, MountSettingsSummary.SettingsOwner, StringComparison.Ordinal))
         {
             return;
         }
@@ -305,7 +305,7 @@ internal sealed class ContentfulIntegrationAuthorization : IContentfulIntegratio
                 accessToken,
                 user.Id,
                 user.Email,
-                Ixrovik.Server.Security.LinkedAccountOrigin.Connected,
+                Ixrovik.Server.Security.LinkedAccountOrigin.MountConnect,
                 cancellationToken)
             .ConfigureAwait(false);
     }

@@ -140,7 +140,7 @@ internal sealed class ContentfulMountSettingsIntegration(
         return new(
             service ? "Service" : "LinkedUser",
             service ? "serviceGrant" : "linkedUserLink",
-            Managed: false,
+            ReadPolicyEnforced: false,
             additional);
     }
 }

@@ -42,8 +42,8 @@ internal sealed class ContentfulHeadDefaults : IRenderingHostMountDefaults
         // without home types the "?" is dropped and the slug is required.
         return RenderingHostMountDefaultsAnswer.Of(new RenderingHostMountDefaults(
             MountKey: target.Summary.MountKey,
-            ProviderCode: "proxy",
-            MappedPaths: ["/" + mapped.RootName],
-            ReturnFormsAt: $"/{{lang}}/{{field:{mapped.SlugField}" + (mapped.HomeTypes is { Length: > 0 } ? "?" : "") + "}"));
+            Mode: "proxy",
+            Sites: ["/" + mapped.RootName],
+            Route: $"/{{lang}}/{{field:{mapped.SlugField}" + (mapped.HomeTypes is { Length: > 0 } ? "?" : "") + "}"));
     }
 }

@@ -199,7 +199,7 @@ internal sealed class ContentfulOAuthHandler : CmsOAuthHandler<OAuthOptions>
         return ContentfulIntegrationAuthorization.FailureRoute(
                 Request,
                 properties,
-                errorCode: string.Equals(errorCode, CmsSignInFailures.UserLinkedCode(Provider), StringComparison.Ordinal) ? errorCode : null)
+                code: string.Equals(errorCode, CmsSignInFailures.UserLinkedCode(Provider), StringComparison.Ordinal) ? errorCode : null)
             ?? base.FailureRoute(properties, errorCode);
     }
 
