@@ -1,3 +1,5 @@
+using System;
+using System.Web.Hosting;
 using Microsoft.Extensions.Configuration;
 using Ixrovik.Hosting;
 using Ixrovik.Server.Host;
@@ -21,5 +23,16 @@ internal static class KernelCompatPriming
 		}
 
 		HostSettings.Current = new ConfigurationHostSettings(configuration);
+	}
+
+	/// <summary>
+	/// Points the kernel's environment reads at the host: path mapping below
+	/// <paramref name="contentRootPath"/> and the request origin taken from
+	/// <paramref name="requestUrl"/>, each only where the host has not set its own.
+	/// </summary>
+	public static void PrimeEnvironment(string contentRootPath, Func<Uri?> requestUrl)
+	{
+		HostingEnvironment.ContentRootPath ??= contentRootPath;
+		RequestOrigin.Source ??= () => requestUrl()?.GetLeftPart(UriPartial.Authority);
 	}
 }
