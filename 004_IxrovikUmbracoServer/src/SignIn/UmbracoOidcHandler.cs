@@ -151,8 +151,8 @@ internal sealed class UmbracoOidcHandler : CmsOAuthHandler<OAuthOptions>
             // Only a successful link started from a mount is sent to the mount-keyed completion
             // URL; any other outcome from the completion is returned unchanged.
             return done.Linked && UmbracoSignInFlow.IsMountLink(properties)
-                ? CmsSignInOutcome.Completed(CmsLinkCallback.CompletionUrl(Request, Provider, ResourceId: null, Error: null, Linked: true,
-                    Mount: UmbracoSignInFlow.MountOf(properties), Popup: CmsLinkCallback.PopupOf(properties)))
+                ? CmsSignInOutcome.Completed(CmsLinkCallback.CompletionUrl(Request, Provider, attempt: null, error: null, linked: true,
+                    mountKey: UmbracoSignInFlow.MountOf(properties), popup: CmsLinkCallback.PopupOf(properties)))
                 : done;
         }
         finally
@@ -166,8 +166,8 @@ internal sealed class UmbracoOidcHandler : CmsOAuthHandler<OAuthOptions>
     /// <summary>A mount link's failure goes to the mount-keyed completion URL, the same way a completed one does; the popup mode rides as it does.</summary>
     protected override string FailureRoute(AuthenticationProperties? properties, string errorCode) =>
         properties is not null && UmbracoSignInFlow.IsMountLink(properties)
-            ? CmsLinkCallback.CompletionUrl(Request, Provider, ResourceId: null, Error: errorCode, Linked: false,
-                Mount: UmbracoSignInFlow.MountOf(properties), Popup: CmsLinkCallback.PopupOf(properties))
+            ? CmsLinkCallback.CompletionUrl(Request, Provider, attempt: null, error: errorCode, linked: false,
+                mountKey: UmbracoSignInFlow.MountOf(properties), popup: CmsLinkCallback.PopupOf(properties))
             : base.FailureRoute(properties, errorCode);
 
     /// <summary>The installation a challenge is sent to: the one the click's mount points at, else the one serving the lead's mount (the lead's own,

@@ -146,23 +146,23 @@ internal sealed class UmbracoSignInCompletion
                 // identified, counts as viewer rather than refusal.
                 return _user?.IsAdministrator switch
                 {
-                    true => CmsAdministratorRole.Administrator,
-                    false => CmsAdministratorRole.Refused,
-                    null => CmsAdministratorRole.Viewer,
+                    true => CmsAdministratorRole.Held,
+                    false => CmsAdministratorRole.NotHeld,
+                    null => CmsAdministratorRole.Unknown,
                 };
             }
             // A second grant's token cannot ask this site about a group; without the connected
             // set the optimistic viewer.
             if (_owner._targets is null)
             {
-                return CmsAdministratorRole.Viewer;
+                return CmsAdministratorRole.Unknown;
             }
             var scopes = await _owner._targets.ConnectedInstallationsAsync(cancellationToken).ConfigureAwait(false);
             // A scope is refused only when the connected set is known and lacks it; an unknown set
             // leaves the viewer role.
             return scopes is not null && !scopes.Contains(scope)
-                ? CmsAdministratorRole.Refused
-                : CmsAdministratorRole.Viewer;
+                ? CmsAdministratorRole.NotHeld
+                : CmsAdministratorRole.Unknown;
         }
 
         public async Task VaultAsync(ILinkedCmsTokenVault vault, Guid subjectId, string scope,
