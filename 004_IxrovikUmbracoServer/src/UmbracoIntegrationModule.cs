@@ -1,13 +1,16 @@
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Ixrovik.Server.Host;
+using Ixrovik.Server.RenderingHosts;
 using Ixrovik.Umbraco.Server.Integration;
 using Ixrovik.Umbraco.Server.Mounts;
+using Ixrovik.Umbraco.Server.RenderingHosts;
 using Ixrovik.Umbraco.Server.SignIn;
 
 namespace Ixrovik.Umbraco.Server;
 
 /// <summary>
 /// The Umbraco integration as an executable carries it: its mounts and settings, its back-office
-/// sign-in and person links, and its routes under the integration prefix.
+/// sign-in and person links, its rendering heads' defaults, and its routes under the integration prefix.
 /// </summary>
 public sealed class UmbracoIntegrationModule : IContentIntegrationModule
 {
@@ -20,6 +23,9 @@ public sealed class UmbracoIntegrationModule : IContentIntegrationModule
         ArgumentNullException.ThrowIfNull(builder);
         builder.Services.AddUmbracoMounts();
         builder.AddUmbracoSignIn();
+        // A rendering head on an Umbraco mount is proposed and given its environment by these two.
+        builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IRenderingHostMountDefaults, UmbracoHeadDefaults>());
+        builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IRenderingHostMountEnvironment, UmbracoHeadEnvironment>());
     }
 
     /// <inheritdoc />
