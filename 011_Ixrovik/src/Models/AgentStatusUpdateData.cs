@@ -23,6 +23,13 @@ namespace Ixrovik.Models
         public decimal? TotalOutputTokenCost { get; set; }
         public decimal? TotalCachedTokenCost { get; set; }
         public decimal? TotalCacheWriteTokenCost { get; set; }
+        public decimal? TotalImageCost { get; set; }
+        public decimal? TotalReviewCost { get; set; }
+        public decimal? TotalMarkupCost { get; set; }
+        public decimal? TotalReportedCost { get; set; }
+        public decimal? TotalInputAudioCost { get; set; }
+        public decimal? TotalOutputAudioCost { get; set; }
+        public decimal? TotalOutputImageCost { get; set; }
         /// <summary>
         /// Token totals are int, which caps them at 2,147,483,647.
         /// </summary>
@@ -31,5 +38,9 @@ namespace Ixrovik.Models
         public int? TotalOutputTokens { get; set; }
         public int? TotalCachedTokens { get; set; }
         public int? TotalCacheWriteTokens { get; set; }
+        public int? TotalInputAudioTokens { get; set; }
+        public int? TotalOutputAudioTokens { get; set; }
+        public int? TotalOutputImageTokens { get; set; }
+        public int? TotalReasoningTokens { get; set; }
     }
 }

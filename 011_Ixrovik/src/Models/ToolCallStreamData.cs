@@ -37,5 +37,13 @@ namespace Ixrovik.Models
         [JsonPropertyAttribute("requiresApproval")]
         [System.Text.Json.Serialization.JsonPropertyNameAttribute("requiresApproval")]
         public object RequiresApproval { get; set; }
+
+        [JsonPropertyAttribute("state")]
+        [System.Text.Json.Serialization.JsonPropertyNameAttribute("state")]
+        public string State { get; set; }
+
+        [JsonPropertyAttribute("reviewing")]
+        [System.Text.Json.Serialization.JsonPropertyNameAttribute("reviewing")]
+        public bool Reviewing { get; set; }
     }
 }

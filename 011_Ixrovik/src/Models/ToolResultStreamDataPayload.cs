@@ -38,5 +38,20 @@ namespace Ixrovik.Models
         [JsonPropertyAttribute("functionName")]
         [System.Text.Json.Serialization.JsonPropertyNameAttribute("functionName")]
         public string FunctionName { get; set; }
+
+        [JsonPropertyAttribute("truncated")]
+        [System.Text.Json.Serialization.JsonPropertyNameAttribute("truncated")]
+        public bool Truncated { get; set; }
+
+        /// <summary>
+        /// The length of Result before it was cut; null when nothing was cut.
+        /// </summary>
+        [JsonPropertyAttribute("originalLength")]
+        [System.Text.Json.Serialization.JsonPropertyNameAttribute("originalLength")]
+        public int? OriginalLength { get; set; }
+
+        [JsonPropertyAttribute("responseTimeMs")]
+        [System.Text.Json.Serialization.JsonPropertyNameAttribute("responseTimeMs")]
+        public int? ResponseTimeMs { get; set; }
     }
 }
