@@ -189,7 +189,7 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
             .Select(field => field!)
             .ToList();
         var identity = _entries.IdentityOf(entry.ContentType, entry.EntrySysId, pair);
-        var itemId = identity?.ExternalId;
+        var itemId = identity?.Name;
         // A parent that is the content type's blocks folder is shown as the content root. Any
         // other parent is passed through unchanged.
         var parent = identity?.ParentId is { } rdfParent && rdfParent == ContentfulIds.BlocksFolder(entry.ContentType.Sys.Id)
@@ -203,12 +203,12 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
             Capabilities.Declared,
             revision,
             BackendId,
-            unavailableReason: revision is null ? "CMA did not return the entry creation identity; reload before further editing." : null,
+            readOnlyReason: revision is null ? "CMA did not return the entry creation identity; reload before further editing." : null,
             null,
             null,
             null,
             itemId,
-            parentId: parent);
+            itemParentId: parent);
     }
 
     /// <summary>
@@ -340,6 +340,67 @@ public sealed partial class ContentfulEditableContent : IEditableContent, IConte
         if (personCheck?.Refusal is { } personRefusal)
             return personRefusal;
         return await WriteFencedAsync(reference, entry, coordinate, expected, pair, read.Held, fields, call, undo, personCheck?.Warnings, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Changes an asset's text metadata (title, description) as one acting editor, fenced at the
+    /// asset version the save names: a request naming another version becomes
+    /// <see cref="MutationOutcome.Conflict"/>. The file is replaced by an upload, never typed over.
+    /// </summary>
+    private async Task<MutationOutcome> SaveAssetAsync(ContentRef reference, ContentfulPilotAsset asset, FieldPatch patch, RevisionToken expected, CancellationToken cancellationToken)
+    {
+        if (!_access.MayEdit(reference))
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, "This account may not edit this asset.");
+        if (patch.Touches(ContentfulAssetFields.File))
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Validation,
+                ContentfulAssetFields.FileIsReplacedReason,
+                new[] { new FieldRejection(ContentfulAssetFields.File, ContentfulAssetFields.FileIsReplacedReason) });
+        // An asset revision is its plain version number; any other token names no version of it.
+        if (ExpectedAssetVersion(expected) is not { } expectedVersion)
+            return new MutationOutcome.Conflict(null, ContentRevisionConflictKind.RevisionMismatch);
+        var call = ContentfulActingCalls.Of(_actingAttribution);
+        CmaAsset current;
+        try
+        {
+            current = await _gateway.GetAssetAsync(asset.AssetSysId, cancellationToken, call).ConfigureAwait(false);
+        }
+        catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
+        {
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Structural, "This asset is no longer in the space.");
+        }
+        if (current.Version != expectedVersion)
+            return new MutationOutcome.Conflict(AssetRevision(current.Version));
+        // The write works on a copy, so current.Fields stays the base for the change notice.
+        var fields = (JsonObject)current.Fields.DeepClone();
+        var undo = new JsonObject();
+        var rejection = new ContentfulFieldPatches(_entries, _access).Apply(ContentfulAssetFields.TextType, fields, patch, reference.Locale, undo);
+        if (rejection is not null) return rejection;
+        try
+        {
+            using (ContentfulWriteBase.For(asset.AssetSysId, current.Version, current.Fields))
+            {
+                var written = await _gateway.PutAssetAsync(asset.AssetSysId, current.Version, fields, cancellationToken, call).ConfigureAwait(false);
+                _entries.NoteAcknowledgedAssetWrite(reference.ItemId, asset.AssetSysId, written);
+                ContentChangeFeed.Report(_changes, ContentfulOwnSaves.Notice(Exact(reference), BackendId, ContentfulAssetFields.TextType,
+                    ContentfulAssetFields.TypeScope, current.Fields, written.Fields ?? fields,
+                    _ => reference.Locale,
+                    new ChangeImage(asset.Name, asset.Place, Guid.Empty, asset.TypeKey, null)));
+                return new MutationOutcome.Succeeded(new MutationReceipt(
+                    ContentOperation.Save,
+                    Exact(reference),
+                    new UndoAvailability.Available(written.Version.ToString(CultureInfo.InvariantCulture)),
+                    AssetRevision(written.Version),
+                    AssetUndoPayload(asset.AssetSysId, written.Version, undo)));
+            }
+        }
+        catch (CmaVersionConflictException)
+        {
+            return new MutationOutcome.Conflict();
+        }
+        catch (CmaForbiddenException ex)
+        {
+            return new MutationOutcome.Rejected(MutationOutcome.RejectionKind.Authorization, ex.Message);
+        }
     }
 
     internal static string AssetUndoPayload(string assetSysId, int version, JsonObject previous) =>

@@ -72,8 +72,7 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
     {
         ArgumentNullException.ThrowIfNull(item);
         ArgumentNullException.ThrowIfNull(person);
-        ArgumentOutOfRangeException.ThrowIfLessThan(page, 1);
-        ArgumentOutOfRangeException.ThrowIfLessThan(pageSize, 1);
+        VersionHistoryPage.CheckPage(page, pageSize);
 
         // Refuse before any Contentful call: an unverified claimant marker reads nothing.
         if (!ReadsFor(person)) return new VersionHistoryPage(NotRead());
@@ -88,23 +87,27 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
         try
         {
             var draft = await _gateway.GetEntryAsync(entry.EntrySysId, cancellationToken, call).ConfigureAwait(false);
-            // Pages are 1-based: page 3 of size 20 skips 40 snapshots.
-            var skip = (page - 1) * pageSize;
-            var snapshots = await _gateway.GetEntrySnapshotsAsync(entry.EntrySysId, skip, pageSize, cancellationToken, call).ConfigureAwait(false);
+            // Pages count from 0 and the draft holds the listing's first place: page 0 is the
+            // draft and pageSize - 1 snapshots, page 2 of size 20 skips 39 snapshots.
+            var skip = page == 0 ? 0 : page * pageSize - 1;
+            var take = page == 0 ? pageSize - 1 : pageSize;
+            // The listing is asked for at least one snapshot, so its total is known even when the
+            // page holds the draft alone.
+            var snapshots = await _gateway.GetEntrySnapshotsAsync(entry.EntrySysId, skip, Math.Max(1, take), cancellationToken, call).ConfigureAwait(false);
             // This fetches the entry a second time instead of using the draft above.
             var published = await IsPublishedAsync(entry.EntrySysId, call, cancellationToken).ConfigureAwait(false);
             var draftKept = DraftKept(draft);
 
             var rows = new List<(string Id, DateTimeOffset At, string? Author, bool IsDraft, bool IsPublished)>();
             // The open row is the entry's current draft, shown on the first page only.
-            if (page == 1)
+            if (page == 0)
             {
                 // The draft row's date falls back to the newest snapshot date when the entry
                 // carries no dates of its own.
                 rows.Add((DraftVersionId, DraftDate(draft, snapshots.Items.FirstOrDefault()?.CreatedAt), UpdatedByOf(draft), true, false));
             }
             // The newest snapshot is the published state when the entry is published.
-            rows.AddRange(snapshots.Items.Select((snapshot, index) =>
+            rows.AddRange(snapshots.Items.Take(take).Select((snapshot, index) =>
                 (snapshot.Id, snapshot.CreatedAt, snapshot.CreatedBy, false, published && skip + index == 0)));
 
             // A name that cannot be read is left out, never invented.
@@ -120,9 +123,8 @@ internal sealed partial class ContentfulVersionHistory : IVersionHistoryExtensio
                     row.IsDraft ? draftKept : null))
                 .ToArray();
 
-            // HasMore comes from the snapshot listing alone; the draft row on page 1 is not
-            // counted in pageSize.
-            return new VersionHistoryPage(entries, snapshots.HasMore);
+            // The total counts the draft row beside every snapshot the listing reported.
+            return new VersionHistoryPage(entries, snapshots.Total + 1, page, pageSize);
         }
         catch (Exception error) when (RefusalOf(error) is { } refused)
         {

@@ -197,7 +197,7 @@ public sealed class ContentfulSnapshotPilotEntries : IContentfulPilotEntries
     public string DefaultLocale => this.snapshot()?.DefaultLocale ?? "en-US";
 
     /// <inheritdoc />
-    public (string FieldKey, Guid ItemId)? IdentityOf(
+    public (string Name, Guid ParentId)? IdentityOf(
         CdaContentType type, string entrySysId, CmaEntry entry) =>
         this.snapshot()?.IdentityOf(type, entrySysId, entry);
 

@@ -103,10 +103,10 @@ public interface IContentfulPilotEntries
     string? OwnerLinkField => null;
 
     /// <summary>
-    ///     The entry's persisted identity as a (fieldKey, Guid) pair. Null when the type has no marker scheme or the
-    ///     stored value is not parseable.
+    ///     The entry's name and parent as the snapshot derives them from its stored fields. Null when this store
+    ///     derives none.
     /// </summary>
-    (string FieldKey, Guid ItemId)? IdentityOf(CdaContentType type, string entrySysId, CmaEntry entry)
+    (string Name, Guid ParentId)? IdentityOf(CdaContentType type, string entrySysId, CmaEntry entry)
         => null;
 
     /// <summary>A parent's own held children, or null when this store serves no child edges.</summary>

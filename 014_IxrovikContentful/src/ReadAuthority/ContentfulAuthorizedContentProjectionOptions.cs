@@ -34,6 +34,12 @@ public sealed class ContentfulAuthorizedContentProjectionOptions
 
     public IReadOnlyList<string> HomeTypes { get; }
 
+    /// <summary>
+    /// The content type the mount's page tree hangs from: its first home type, or null when the
+    /// mount names none. Its entries are parents, never owned blocks.
+    /// </summary>
+    public string? ParentModelId => HomeTypes.Count > 0 ? HomeTypes[0] : null;
+
     public IReadOnlyList<string> NameFields { get; }
 
     public string RootName { get; }

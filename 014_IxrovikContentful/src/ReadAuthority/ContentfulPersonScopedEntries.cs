@@ -171,7 +171,7 @@ internal sealed class ContentfulPersonScopedEntries : IContentfulPilotEntries
     public string OwnerLinkField => _reads.Options.OwnerField;
 
     /// <inheritdoc/>
-    public (string FieldKey, Guid ItemId)? IdentityOf(CdaContentType type, string entrySysId, CmaEntry entry)
+    public (string Name, Guid ParentId)? IdentityOf(CdaContentType type, string entrySysId, CmaEntry entry)
     {
         ArgumentNullException.ThrowIfNull(type);
         ArgumentNullException.ThrowIfNull(entry);
