@@ -387,7 +387,7 @@ public sealed class ContentfulContentMedia : IContentMedia
                         rowCreated = true;
                         try
                         {
-                            return await provider.AttachUploadAsync(
+                            return await provider.AttachMediaAsync(
                                     Actor, itemId, resolved.Content, resolved.Spool.Stream,
                                     cancellationToken)
                                 .ConfigureAwait(false);
