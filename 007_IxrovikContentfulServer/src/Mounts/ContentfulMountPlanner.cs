@@ -76,7 +76,7 @@ internal sealed class ContentfulMountPlanner : MountOwnerPlanner<ContentfulMount
     protected override async Task<string?> ExpectedStoreIdAsync(MountOwnerRow row, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(row);
-        var connection = row.Row.Connection;
+        var connection = ((ContentMountSnapshot)row.Row).Connection;
         if (connection is null)
         {
             return null;

@@ -145,7 +145,7 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
 			{
 				// This blocks on the asynchronous lookup because the property-style contract is
 				// synchronous; it cannot be cancelled.
-				return _grants.IsGrantedAsync(identity.Mount, identity.StoreId, subject.SubjectId, CancellationToken.None).GetAwaiter().GetResult();
+				return _grants.IsGrantedAsync(MountIdentity.Of("contentful", identity.MountKey), identity.StoreId, subject.SubjectId, CancellationToken.None).GetAwaiter().GetResult();
 			}
 			catch (Exception exception)
 			{
@@ -261,8 +261,8 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
 		// Linked-user attribution means reads run per person; otherwise reads use the service
 		// token and projection permissions, and only that mode gets a service credential.
 		var accessMode = provider.Options.RequiresLinkedUserAttribution
-			? ContentfulReadAccessMode.PerPersonLinked
-			: ContentfulReadAccessMode.ServiceReadWithProjectionPermissions;
+			? ContentfulReadAccessMode.LinkedUserLink
+			: ContentfulReadAccessMode.ServiceGrant;
 		// Each publication takes a fresh read generation, so identities from an earlier generation
 		// of the same mount never compare equal.
 		generation.Publish(
@@ -271,7 +271,7 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
 			accessMode,
 			new ContentfulAuthorizedContentProjectionOptions(provider.Options),
             ContentfulCmaReadAuthorityProbe.NormalizeManagementApiBaseUrl(provider.Options.ManagementApiBaseUrl),
-			accessMode == ContentfulReadAccessMode.ServiceReadWithProjectionPermissions
+			accessMode == ContentfulReadAccessMode.ServiceGrant
 				? new(provider.Options.ManagementToken, $"service:{NextReadCredentialIncarnation()}") : null);
 		// Reads go through the generation's leases; person-admitted faces use the AdmittingPersons
 		// leases.
@@ -336,7 +336,7 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
 		
 		// The lifecycle detail reads "Loading" only while loading; every other health shows "Setup
 		// required".
-		descriptor.Details.Add(new("Lifecycle", health.Health == ContentIntegrationHealth.Loading ? "Loading" : "Setup required"));
+		descriptor.Details.Add(new("Lifecycle", health.Detail == LifecycleTexts.Loading ? "Loading" : "Setup required"));
 		
 		return descriptor;
 	}
@@ -381,7 +381,7 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
 
 		var options = DeploymentDefaults(services.GetService<IConfiguration>());
 		// UI connections may name an alias, so binding resolves it to a concrete environment.
-		options.EnvironmentBindingMode = ContentfulEnvironmentBindingMode.ResolveAlias;
+		options.EnvironmentBindingMode = ContentfulEnvironmentBindingMode.Alias;
 		var signIn = services.GetService<IOptions<ContentfulSignInOptions>>()?.Value;
 		if (signIn != null)
 		{
@@ -460,7 +460,7 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
 	/// <summary>
 	/// Only person-originated observations count; a notice with no observation never does.
 	/// </summary>
-	internal static bool EndsPersonReads(ChangeNotice notice) => notice.Observation is { Origin: ChangeOrigin.Person };
+	internal static bool EndsPersonReads(ChangeNotice notice) => notice.Observation is { Origin: ChangeOrigin.Local };
 
 	internal string MountKey => _ownerContext.MountKey;
 
@@ -491,7 +491,7 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
 			    && projectionProvenance is { } provenance
 			    && provenance.Mount.Equals(generation.ReadIdentity)
 			    && provenance.AccessMode == generation.ReadAccessMode
-			    && (provenance.AccessMode != ContentfulReadAccessMode.ServiceReadWithProjectionPermissions
+			    && (provenance.AccessMode != ContentfulReadAccessMode.ServiceGrant
 			        || string.Equals(provenance.CredentialIdentity, generation.ReadServiceCredential?.CacheIdentity, StringComparison.Ordinal)))
 			{
 				// Even with matching provenance, the actor still needs a request-authoring
@@ -661,7 +661,7 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
     /// and has exactly the requested identity; otherwise Unavailable.
     /// </summary>
     private static ContentfulReadCredentialResolution ResolveServiceReadCredential(MountGenerationLease<ContentfulMountGeneration> held, ContentfulMountIdentity requested) =>
-        held.TryWhileServing(generation => generation.ReadAccessMode == ContentfulReadAccessMode.ServiceReadWithProjectionPermissions
+        held.TryWhileServing(generation => generation.ReadAccessMode == ContentfulReadAccessMode.ServiceGrant
             && generation.ReadIdentity is { } identity
             && identity.Equals(requested)
             && generation.ReadServiceCredential is { } credential
@@ -702,7 +702,7 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
                StringComparer.Ordinal.Equals(registration.Store.Id, identity.StoreId)
                && StringComparer.Ordinal.Equals(registration.Store.ProviderName, "contentful")
                && registration.Store.CanWrite == (registration.GetCapability<IProjectionWritesExtension>() is not null)
-               && (!registration.Store.CanWrite || accessMode == ContentfulReadAccessMode.PerPersonLinked)
+               && (!registration.Store.CanWrite || accessMode == ContentfulReadAccessMode.LinkedUserLink)
                && !registration.Store.IsDefaultEditable
                && ReferenceEquals(ContentfulProjections.ProvenanceOf(registration), provenance)
                && PublishesNoContractWriter(registration)

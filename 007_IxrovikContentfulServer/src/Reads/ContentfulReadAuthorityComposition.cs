@@ -176,7 +176,7 @@ internal sealed class ContentfulAuthorizedRequestRegistrationBuilder
                 lease.AssetFiles,
                 lease.TypeThumbnails,
                 _authoring,
-                lease.AccessMode == ContentfulReadAccessMode.Personal && resolution.Session.LinkedCredentialId is not null
+                lease.AccessMode == ContentfulReadAccessMode.LinkedUserLink && resolution.Session.LinkedCredentialId is not null
                     ? lease.PersonWrites?.Invoke(factorySubject)
                     : null,
                 lease.MountAccess);

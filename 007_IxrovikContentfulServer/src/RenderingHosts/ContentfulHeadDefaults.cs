@@ -21,7 +21,7 @@ internal sealed class ContentfulHeadDefaults : IRenderingHostMountDefaults
 
     public Task<RenderingHostMountDefaultsAnswer> DefaultsForAsync(
         string mountKey, CancellationToken cancellationToken) =>
-        MountHeadSettings.DefaultsForAsync(_services, mountKey, Of, cancellationToken);
+        MountHeadSettings.DefaultsForAsync<ContentfulMountSettings>(_services, mountKey, Of, cancellationToken);
 
     private RenderingHostMountDefaultsAnswer Of(MountSettingsTarget<ContentfulMountSettings> target)
     {

@@ -53,7 +53,7 @@ internal static class ContentfulSignInComposition
         ValidateLoginConfiguration(contentful);
 
         builder.AddCmsOAuthScheme<ContentfulOAuthHandler, ContentfulSignInScheme>(
-            scheme: ContentfulSignInScheme.SchemeName,
+            authenticationScheme: ContentfulSignInScheme.SchemeName,
             configure: options =>
             {
                 // The handler resolves the real credentials per request.
