@@ -762,4 +762,61 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
             requested => ResolveServiceReadCredential(held, requested),
             candidate => TryPublishReadCandidate(held, selected, candidate));
     }
+
+    /// <summary>
+    /// Leases the registered generation for one authorized read of <paramref name="selected"/>: true with the lease
+    /// when the generation serves that store and is fully published, false with no lease otherwise. The lease
+    /// holds the generation until it is disposed.
+    /// </summary>
+    internal bool TryAcquireReadLease(ContentStoreRegistration selected, out ContentfulOwnerGenerationReadLease lease)
+    {
+        ArgumentNullException.ThrowIfNull(selected);
+        lease = null;
+        var held = Host.TryAcquireRegistered();
+        if (held is null)
+        {
+            return false;
+        }
+
+        try
+        {
+            // The same admission as a read boundary: serving, fully published, and naming the selected store.
+            if (held.TryWhileServing(generation =>
+                generation.ReadIdentity is { } identity
+                && generation.ReadProjectionOptions is not null
+                && generation.ReadManagementApiBaseUrl is not null
+                && StringComparer.Ordinal.Equals(selected.Store.Id, identity.StoreId) ? generation : null, out var ready) is not true
+                || ready is null)
+            {
+                held.Dispose();
+                return false;
+            }
+
+            var provider = ready.Provider;
+            var guests = provider.ReviewGuestReadCredentials;
+            lease = new ContentfulOwnerGenerationReadLease(
+                ready.ReadIdentity,
+                ready.ReadAccessMode,
+                selected.Store,
+                ready.ReadProjectionOptions,
+                ready.ReadManagementApiBaseUrl,
+                requested => ResolveServiceReadCredential(held, requested),
+                candidate => TryPublishReadCandidate(held, selected, candidate),
+                held.Dispose,
+                provider.PersonReadHost,
+                provider.LocalWrites,
+                provider.AssetFiles,
+                provider.TypeThumbnails,
+                guests is null ? null : subject => guests(subject),
+                ready.PersonWrites,
+                selected.GetCapability<Ixrovik.Content.Contracts.IContentAccess>());
+            return true;
+        }
+        catch
+        {
+            // Any failure releases the lease so the generation can be retired.
+            held.Dispose();
+            throw;
+        }
+    }
 }
