@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http;
+using Ixrovik.DependencyInjection;
 using Ixrovik.Providers;
 using Ixrovik.Server;
 using Ixrovik.Server.Content;
@@ -31,6 +32,7 @@ public sealed class ServerBootTests
 	[Fact]
 	public async Task TheComposedServerStartsAndTurnsAnAnonymousScriptCallAwayWithItsLoginPage()
 	{
+		var located = ServiceLocator.ServiceProvider;
 		var root = Directory.CreateTempSubdirectory("ixrovik-boot").FullName;
 		var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = "Development", ContentRootPath = root });
 		builder.Configuration["ConnectionStrings:ixrovik"] = _db.ConnectionString;
@@ -63,6 +65,7 @@ public sealed class ServerBootTests
 		finally
 		{
 			await app.StopAsync();
+			ServiceLocator.ServiceProvider = located;
 			Directory.Delete(root, recursive: true);
 		}
 	}
