@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http;
+using Ixrovik.DependencyInjection;
+using Ixrovik.Hosting;
 using Ixrovik.Providers;
 using Ixrovik.Server;
 using Ixrovik.Server.Content;
@@ -32,6 +34,7 @@ public sealed class ServerBootTests
 	public async Task TheComposedServerStartsAndTurnsAnAnonymousScriptCallAwayWithItsLoginPage()
 	{
 		var root = Directory.CreateTempSubdirectory("ixrovik-boot").FullName;
+		using var ambient = new AmbientState();
 		var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = "Development", ContentRootPath = root });
 		builder.Configuration["ConnectionStrings:ixrovik"] = _db.ConnectionString;
 		builder.Configuration["IxrovikFrontend:RequireStaticFiles"] = "false";
@@ -64,6 +67,29 @@ public sealed class ServerBootTests
 		{
 			await app.StopAsync();
 			Directory.Delete(root, recursive: true);
+		}
+	}
+
+	/// <summary>The process-wide state the server's start installs, put back for the other tests.</summary>
+	private sealed class AmbientState : IDisposable
+	{
+		private readonly IServiceProvider _locator = ServiceLocator.ServiceProvider;
+		private readonly IHostSettings _settings = HostSettings.Current;
+		private readonly string _contentRoot = System.Web.Hosting.HostingEnvironment.ContentRootPath;
+		private readonly Func<string?>? _origin = RequestOrigin.Source;
+		private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor _accessor = System.Web.IxrovikHttpContext.Accessor;
+		private readonly bool _kernel = KernelAvailability.IsComposed;
+
+		public void Dispose()
+		{
+			ServiceLocator.ServiceProvider = _locator;
+			HostSettings.Current = _settings;
+			System.Web.Hosting.HostingEnvironment.ContentRootPath = _contentRoot;
+			RequestOrigin.Source = _origin;
+			System.Web.IxrovikHttpContext.Accessor = _accessor;
+			KernelAvailability.Install(_kernel);
+			AmbientUserDirectory.Reset();
+			AccountIds.Reset();
 		}
 	}
 }
