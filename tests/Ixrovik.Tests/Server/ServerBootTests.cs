@@ -31,7 +31,7 @@ public sealed class ServerBootTests
 	}
 
 	[Fact]
-	public async Task TheComposedServerStartsAndTurnsAnAnonymousScriptCallAwayWithItsLoginPage()
+	public async Task TheComposedServerStartsServesItsSignInLinksAndTurnsAnAnonymousScriptCallAwayWithItsLoginPage()
 	{
 		var root = Directory.CreateTempSubdirectory("ixrovik-boot").FullName;
 		using var ambient = new AmbientState();
@@ -62,6 +62,10 @@ public sealed class ServerBootTests
 			using var response = await client.SendAsync(request);
 			Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
 			Assert.Equal(IxrovikAuthPaths.Login, response.Headers.GetValues(IxrovikAuthPaths.LoginUrlHeader).Single());
+
+			// The editor's own routes answer through the MVC dispatcher: the public sign-in links.
+			var config = await client.GetStringAsync(IxrovikAuthPaths.Config);
+			Assert.Contains(IxrovikAuthPaths.Login, config);
 		}
 		finally
 		{
