@@ -438,18 +438,23 @@ namespace Ixrovik.Agents
                 // Start execution in background (don't await) - token source already linked.
                 execution.ExecutionTask = Task.Run(async () =>
                 {
+                    Exception? failure = null;
+                    Models.Agent? ended = null;
                     try
                     {
                         executionEntered = true;
                         await ExecuteAgentInternalAsync(request.AgentId, request.ProfileId, context, request.Name, request.Message, executionCts.Token,
                             msg => BroadcastMessageToAllClients(execution, msg));
+                        ended = await _agentRepository.GetAgentAsync(request.AgentId);
                     }
                     catch (Exception ex)
                     {
+                        failure = ex;
                         _traceLog.Error<AgentOrchestrator>($"Error executing agent {request.AgentId}: {ex.Message}", ex);
                     }
                     finally
                     {
+                        SettleBackgroundRun(execution, ended, failure);
                         backgroundExecutionLease?.Dispose();
                         backgroundExecutionLease = null;
                     }
@@ -499,6 +504,42 @@ namespace Ixrovik.Agents
                     StartedAt = DateTime.UtcNow
                 };
             }
+        }
+
+        /// <summary>
+        /// Settles a background run's in-memory execution once the run has returned or thrown. The
+        /// agent's persisted status, not the return, tells a run parked for the user (approval,
+        /// input or a cost limit) from a finished or failed one; a parked run stays open with no
+        /// completion time. Without a settled status the execution would keep reading as active,
+        /// so no later run of the agent would start and cleanup would never remove it.
+        /// </summary>
+        internal static void SettleBackgroundRun(AgentExecution execution, Models.Agent? ended, Exception? failure)
+        {
+            if (failure is OperationCanceledException)
+            {
+                execution.Status = AgentExecutionStatus.Cancelled;
+            }
+            else if (failure != null)
+            {
+                execution.Status = AgentExecutionStatus.Error;
+                execution.Error = failure.Message;
+            }
+            else if (ended?.Status is AgentChatStatus.WaitingForApproval or AgentChatStatus.WaitingForInput or AgentChatStatus.CostLimitReached)
+            {
+                execution.Status = AgentExecutionStatus.WaitingForApproval;
+                return;
+            }
+            else if (ended?.Status == AgentChatStatus.Error)
+            {
+                execution.Status = AgentExecutionStatus.Error;
+                execution.Error = ended.StatusMessage ?? "Agent execution failed";
+            }
+            else
+            {
+                execution.Status = AgentExecutionStatus.Completed;
+            }
+
+            execution.CompletedAt = DateTime.UtcNow;
         }
     }
 }

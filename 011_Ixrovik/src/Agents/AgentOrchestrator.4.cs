@@ -245,23 +245,31 @@ public partial class AgentOrchestrator : IAgentExecutionService, IInMemoryApprov
             dispatched = true;
             execution.ExecutionTask = Task.Run(async () =>
             {
+                Exception? failure = null;
+                Models.Agent? ended = null;
                 try
                 {
                     await runner.ResumeAsync(agent, profile, aiModel, context, CreateStreamingCallback(agentId, execution), execution.CancellationTokenSource.Token);
+                    ended = await _agentRepository.GetAgentAsync(agentId);
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException ex)
                 {
-                    execution.Status = AgentExecutionStatus.Cancelled;
+                    failure = ex;
                     _traceLog.Info($"[RESUME] Execution cancelled for agent {execution.AgentId}");
                 }
                 catch (Exception ex)
                 {
+                    failure = ex;
                     _traceLog.Error($"[RESUME] Error in resume execution: {ex.Message}", ex);
                     await _agentRepository.UpdateAgentStatusAsync(agentId, AgentChatStatus.Error, ex.Message);
                 }
                 finally
                 {
+                    SettleBackgroundRun(execution, ended, failure);
                     retainedLease?.Dispose();
+                    // The detached run has held the resume guard since dispatch; releasing it
+                    // once the run is over admits the agent's next resume.
+                    _activeResumes.TryRemove(agentId, out _);
                 }
             }, execution.CancellationTokenSource.Token);
             

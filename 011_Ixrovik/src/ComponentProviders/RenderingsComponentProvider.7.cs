@@ -127,11 +127,10 @@ namespace Ixrovik.ComponentProviders
             var result = await _conditionalLayoutLeafDeletes.SetLayoutAndDeleteLeavesAsync(
                 new ContentLayoutLeafDeleteRequest(request.PageCoordinate, snapshot.Layout, request.ExpectedPageRevision, new[] { delete }),
                 cancellationToken).ConfigureAwait(false);
-            return new ComponentDatasourceAddUndoResult(request, new ContentLayoutLeafDeleteResult(
-                result.PageReceipt,
-                result.DatasourceDeletes,
-                result.RestoredOwnLayer ?? new ContentLayoutOwnLayerPreimage(request.PageCoordinate, request.Kind, request.OwnLayerPreimage, request.PreviousLayoutHasDefinition),
-                result.Guarantee));
+            // Only the store can acknowledge that the own layer is back at its preimage (including
+            // an inherited layer with no definition); an answer without that acknowledgement is
+            // refused by the result rather than completed from the request.
+            return new ComponentDatasourceAddUndoResult(request, result);
         }
 
         /// <summary>The page's editable layer, checked to be this page's, writable and of the asked kind.</summary>
