@@ -97,7 +97,7 @@ namespace Ixrovik.ComponentProviders
                 if (descriptor.ParentId == Guid.Empty || string.IsNullOrWhiteSpace(template)) throw new ContentWriteUnavailableException("The datasource has no exact parent and template provenance.");
                 // Deletes are non-recursive and tolerate a target that is already gone, and each
                 // one carries its parent and template.
-                deletes.Add(new ContentLayoutLeafDeleteParticipant(new ContentConditionalDeleteRequest(expectation.Coordinate, expectation.ExpectedRevision, ContentDeleteMode.Recycle, captureRootBackup: true), descriptor.ParentId, template));
+                deletes.Add(new ContentLayoutLeafDeleteParticipant(new ContentConditionalDeleteRequest(expectation.Coordinate, expectation.ExpectedRevision, ContentDeleteMode.Hard, captureRootBackup: true), descriptor.ParentId, template));
             }
             // Every expectation must have been consumed by one datasource-bearing component;
             // otherwise some expectation went unmatched.

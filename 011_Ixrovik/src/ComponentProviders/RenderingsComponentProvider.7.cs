@@ -121,7 +121,7 @@ namespace Ixrovik.ComponentProviders
             var rendering = device.Renderings.SingleOrDefault(value => value.Uid == id) ?? throw new ContentRevisionConflictException();
             device.Renderings.Remove(rendering);
             var delete = new ContentLayoutLeafDeleteParticipant(
-                new ContentConditionalDeleteRequest(request.ChildCoordinate, request.ExpectedChildRevision, ContentDeleteMode.Recycle, captureRootBackup: true),
+                new ContentConditionalDeleteRequest(request.ChildCoordinate, request.ExpectedChildRevision, ContentDeleteMode.Hard, captureRootBackup: true),
                 request.ParentCoordinate.Item.ItemId,
                 request.TemplateId);
             var result = await _conditionalLayoutLeafDeletes.SetLayoutAndDeleteLeavesAsync(
