@@ -143,7 +143,7 @@ public sealed class ContentfulContentValidation : IContentValidation
             return ("size", "has " + length.ToString(CultureInfo.InvariantCulture) + (value is JsonArray ? " items" : " characters")
                 + ", outside the allowed " + Bounds(size), false);
         if (Constraint(validation, "range") is { } range && type is "Integer" or "Number"
-            && value is JsonValue number && number.TryGetValue<double>(out var amount) && !Within(amount, range))
+            && NumberOf(value) is { } amount && !Within(amount, range))
             return ("range", "is " + amount.ToString(CultureInfo.InvariantCulture) + ", outside the allowed " + Bounds(range), false);
         if (Constraint(validation, "in") is { ValueKind: JsonValueKind.Array } allowed
             && !allowed.EnumerateArray().Any(candidate => SameValue(candidate, value)))
@@ -192,10 +192,16 @@ public sealed class ContentfulContentValidation : IContentValidation
     {
         JsonValueKind.String => value is JsonValue text && text.TryGetValue<string>(out var words)
             && string.Equals(words, candidate.GetString(), StringComparison.Ordinal),
-        JsonValueKind.Number => value is JsonValue number && number.TryGetValue<double>(out var amount)
+        JsonValueKind.Number => NumberOf(value) is { } amount
             && candidate.TryGetDouble(out var allowed) && amount == allowed,
         _ => false
     };
+
+    // A number whichever way the node holds it, parsed or written as a CLR value.
+    private static double? NumberOf(JsonNode value) =>
+        value is JsonValue number && number.GetValueKind() == JsonValueKind.Number
+            ? double.Parse(number.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture)
+            : null;
 
     // Absent, null, a blank string and an empty list all count as no value.
     private static bool IsEmpty(JsonNode? value) => value switch
