@@ -26,6 +26,8 @@ internal static class ContentfulAssetListing
             .Select(asset =>
             {
                 string decisive = ContentfulMediaRoles.DecidingMimeType(asset.MimeType, asset.Extension);
+                // A blank deciding MIME type is listed as octet-stream, as a listed file always names one.
+                if (string.IsNullOrWhiteSpace(decisive)) decisive = "application/octet-stream";
                 return (asset, decisive, kind: ContentfulAssetKinds.KindOf(decisive));
             });
 
