@@ -290,6 +290,24 @@ internal sealed class TSqlTranslator
 		return (s, ne, alias, a);
 	}
 
+	/// <summary>The table a later source of a FROM clause [s, e) names by the given alias (UPDATE alias ... FROM x JOIN table alias).</summary>
+	private List<Tok> JoinedTarget(int s, int e, string alias)
+	{
+		for (int k = s, depth = 0; k < e; k++)
+		{
+			if (t[k].K == TK.LP) depth++;
+			else if (t[k].K == TK.RP) depth--;
+			else if (depth == 0 && k > s && t[k].IsIdent && t[k].T.Equals(alias, StringComparison.OrdinalIgnoreCase))
+			{
+				int ne = t[k - 1].Is("AS") ? k - 1 : k;
+				int ns = ne - 1;
+				while (ns - 2 >= s && t[ns - 1].K == TK.Dot) ns -= 2;
+				if (ns >= s && t[ns].IsIdent && !t[ns].Is("JOIN")) return t.GetRange(ns, ne - ns);
+			}
+		}
+		return null;
+	}
+
 	private void Update(int m)
 	{
 		int i = m + 1;
@@ -369,7 +387,7 @@ internal sealed class TSqlTranslator
 			else
 			{
 				r.Add(Tok.Raw("UPDATE"));
-				r.AddRange(match ? t.GetRange(src.NameS, src.NameE - src.NameS) : targetTokens);
+				r.AddRange(match ? t.GetRange(src.NameS, src.NameE - src.NameS) : JoinedTarget(from + 1, fe, targetWord) ?? targetTokens);
 				r.Add(Tok.Raw("AS \"__t\""));
 				r.AddRange(setToks);
 				r.Add(new Tok(TK.Word, "FROM"));
