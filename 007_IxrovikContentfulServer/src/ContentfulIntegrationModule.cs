@@ -1,11 +1,14 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Ixrovik.Contentful.Server.Integration;
 using Ixrovik.Contentful.Server.Mounts;
 using Ixrovik.Contentful.Server.Reads;
+using Ixrovik.Contentful.Server.RenderingHosts;
 using Ixrovik.Contentful.Server.SignIn;
 using Ixrovik.Server.ContentMounts.Settings;
 using Ixrovik.Server.Host;
+using Ixrovik.Server.RenderingHosts;
 
 namespace Ixrovik.Contentful.Server;
 
@@ -30,6 +33,9 @@ public sealed class ContentfulIntegrationModule : IContentIntegrationModule
         builder.Services.AddMountAccountLinks<ContentfulMountSettings, ContentfulMountAccountLinks>();
         builder.Services.AddContentfulAuthorizedRequestViews();
         builder.AddContentfulSignIn();
+        // A rendering head on a Contentful mount is proposed and given its environment by these two.
+        builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IRenderingHostMountDefaults, ContentfulHeadDefaults>());
+        builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IRenderingHostMountEnvironment, ContentfulHeadEnvironment>());
     }
 
     /// <inheritdoc />
