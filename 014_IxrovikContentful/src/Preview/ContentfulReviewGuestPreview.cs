@@ -39,47 +39,52 @@ internal sealed class ContentfulReviewGuestPreview : IReviewGuestPreviewExtensio
     public async Task<PersonPreviewAnswer> ServeReviewGuestAsync(PersonPreviewRead read,
         PersonPreviewReviewGuest guest, CancellationToken cancellationToken)
     {
-        // The invocation carries the request path, so admission sees exactly which resource the
-        // guest is about to read.
         ContentfulPreviewRequest request = ContentfulPreviewKinds.TypeFor(read);
-        var invocation = new ContentfulReviewGuestAdmission.Invocation(
-            nameof(ContentfulReviewGuestPreview),
-            nameof(ServeReviewGuestAsync),
-            PathOf(request));
-
-        ContentfulReviewGuestAdmission.Scope scope =
-            await _admission.AdmitAsync(read, guest, invocation, cancellationToken)
-                .ConfigureAwait(false);
-        // A refused guest gets the refusal as is, and nothing is read from Contentful.
-        if (scope.Refuse is { } refused)
-        {
-            return refused;
-        }
+        // The scope reads through the same preview API, so the admission's own lookups of parents
+        // use the key too; the guest's entries are narrowed to the locales the review grants.
+        var scope = new ContentfulReviewGuestAdmission.Scope(guest,
+            new ContentfulReviewGuestAdmission.PreviewRead(_api.GetAsync), boundsLocales: true);
 
         ContentfulPreviewApiAnswer answer;
-        // The admission scope is ended in finally, so it closes even when the read throws or is
-        // cancelled. It closes before the answer is inspected.
         try
         {
-            answer = await _api.ReadAsync(request, scope.Access.AccessToken, cancellationToken)
+            answer = await _api.GetAsync(PathOf(request) + QueryOf(read.Query), cancellationToken)
                 .ConfigureAwait(false);
+
+            // A 404 is checked before the success range, so it becomes "not found" rather than a
+            // refusal.
+            if (answer.Status == (int)HttpStatusCode.NotFound)
+            {
+                return NotFound(request);
+            }
+
+            // Any 2xx counts as success, from 200 through 299. Every other status is named by Failed.
+            if (answer.Status < 200 || answer.Status >= 300 || answer.Body is null)
+            {
+                return Failed(answer);
+            }
+
+            // An entry the review does not reach answers as not found; an entries collection
+            // keeps only what it reaches.
+            if (request.Kind == ContentfulPreviewKind.Entry
+                && !await _admission.AdmitsAsync(answer.Body, scope, cancellationToken).ConfigureAwait(false))
+            {
+                return NotFound(request);
+            }
+
+            if (request.Kind == ContentfulPreviewKind.Entries)
+            {
+                await _admission.ScopeCollectionAsync(answer.Body, scope, cancellationToken).ConfigureAwait(false);
+            }
         }
-        finally
+        catch (ContentfulReviewGuestAdmission.ModelUnavailableException unavailable)
         {
-            await _admission.EndAsync(scope, invocation, cancellationToken).ConfigureAwait(false);
+            // The content model the admission decides by could not be read; Failed names its
+            // status, and a 200 that carried no model as an unavailable preview.
+            return Failed(unavailable.Answer);
         }
 
-        // A 404 is checked before the success range, so it becomes "not found" rather than a
-        // refusal.
-        if (answer.Status == (int)HttpStatusCode.NotFound)
-        {
-            return NotFound(request);
-        }
-
-        // Any 2xx counts as success, from 200 through 299. Every other status is named by Failed.
-        return answer.Status >= 200 && answer.Status < 300
-            ? ContentfulPreviewShape.Json(answer.Body)
-            : Failed(answer);
+        return ContentfulPreviewShape.Answer(answer.Status, answer.Body);
     }
 
     /// <summary>
