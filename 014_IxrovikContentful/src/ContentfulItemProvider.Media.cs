@@ -114,12 +114,6 @@ public sealed partial class ContentfulItemProvider
             throw new NotSupportedException($"'{node.Path}' is not a Contentful asset node.");
         }
 
-        if (HasMediaWriteInProgress(itemId))
-        {
-            throw new ContentWriteException(
-                $"Contentful asset '{node.Path}' is still being written; delete it once the write settles.");
-        }
-
         // A missing or insufficient token is reported before the space is asked anything.
         await _tokenSelector.SelectAsync(subject, CmaOperation.AssetDelete, ct).ConfigureAwait(false);
         var outcome = await ContentfulFencedAssetDelete.DeleteAsync(
