@@ -1,5 +1,4 @@
 using Ixrovik.Content;
-using Ixrovik.Contentful.Contracts;
 using Ixrovik.Contentful.ReadAuthority;
 
 namespace Ixrovik.Contentful;
