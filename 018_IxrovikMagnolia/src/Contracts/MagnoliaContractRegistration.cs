@@ -100,9 +100,7 @@ public static class MagnoliaContractRegistration
     internal static MagnoliaStoreFaces Global(MagnoliaMount mount)
     {
         ArgumentNullException.ThrowIfNull(mount);
-        // The person and review-guest previews are not registered: their files stay out of the build
-        // (see the project file).
-        IReadOnlyList<object> extensions = [new Changes.MagnoliaChangeSubscription(mount),
+        IReadOnlyList<object> extensions = [new Preview.MagnoliaPersonPreview(mount), new Preview.MagnoliaReviewGuestPreview(mount), new Changes.MagnoliaChangeSubscription(mount),
             new Changes.MagnoliaInboundChanges(mount), new Changes.MagnoliaOutsideChangeDetails(mount), new Changes.MagnoliaShownItemsCheck(mount)];
         // Global reads as nobody in particular, so these services carry no person's own read
         // rights.

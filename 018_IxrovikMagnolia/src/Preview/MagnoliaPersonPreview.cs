@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using Ixrovik.Content;
 using Ixrovik.Extensions.Preview;
+using Ixrovik.Integrations.Kit;
 using Ixrovik.Integrations.Kit.Connectors;
 using Ixrovik.Magnolia.Contracts;
 
@@ -9,7 +10,7 @@ namespace Ixrovik.Magnolia.Preview;
 
 /// <summary>
 /// Reads the signed-in person's own preview of a Magnolia site: <c>/.rest/ixrovik/v1/whoami</c> and
-/// <c>/.rest/ixrovik/v1/delivery/…</c>, both with the person's own credential.
+/// <c>/.rest/ixrovik/v1/delivery/…</c>, both as the person's own linked Magnolia user.
 /// </summary>
 internal sealed class MagnoliaPersonPreview : IPersonPreviewExtension
 {
@@ -41,24 +42,34 @@ internal sealed class MagnoliaPersonPreview : IPersonPreviewExtension
 
     public async Task<PersonPreviewAnswer> ServeAsync(PersonPreviewRead read, ActingSubject person, CancellationToken cancellationToken)
     {
-        // The path is checked before the person and the environment, so an unserved path is a 404
+        // The path is checked before the person, so an unserved path is a 404
         // whatever the caller.
         string? endpoint = EndpointOf(read.VendorPath);
         if (endpoint == null)
             return Refuse(404, "magnolia.preview-not-served", $"Magnolia serves only /.rest/ixrovik/v1/{{whoami,delivery/…}} to previews; \"{read.VendorPath}\" is not one of them.");
         if (!IsPerson(person))
             return Refuse(400, "magnolia.preview-without-person", "a preview names the person to view as, and no person identifier");
-        if (!_mount.CanServe(read.Environment))
-            return Refuse(403, "magnolia.preview-environment-not-served", $"mount {_mount.Mount.Key.Value} does not serve environment \"{read.Environment}\" (its default mode is {_mount.AnswerMode})");
+        // The read carries no credential (the host keeps those), so it is signed for the Magnolia
+        // user the person is linked to.
+        if (_mount.PersonLinkOf(person) is not { State: MountPersonLinkState.Linked, User: { } user })
+            return Refuse(403, PersonPreviewRefusalCodes.PersonRefused, _mount.PersonLinkRefusalFor(person) ?? "This person is not linked to a Magnolia user of this site.");
 
-        ConnectorRawAnswer answer = await _mount.Perform(
-            person, read.Environment, client => client.RawGetAsPersonAsync(endpoint, read.Credential, cancellationToken)).ConfigureAwait(false);
-
-        if (answer.ReadFailed)
-            return Refuse(502, "magnolia.connector-outage", $"mount {_mount.Mount.Key.Value} names no AEM to serve this preview from");
-        if (answer.TimedOut)
+        ConnectorRawAnswer answer;
+        try
+        {
+            answer = await _mount.Reads.Client.GetRawAsync(endpoint, null, user, cancellationToken).ConfigureAwait(false);
+        }
+        // The connector client raises an unreachable Magnolia and its own timeout rather than answering them.
+        catch (HttpRequestException)
+        {
+            return Refuse(502, "magnolia.connector-outage", $"mount {_mount.Mount.Key.Value} could not reach Magnolia to serve this preview from");
+        }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
             return Refuse(504, "magnolia.connector-timeout", "Magnolia did not answer before the connector gave up");
-        if (answer.Refused)
+        }
+
+        if (!answer.Succeeded)
         {
             int status = (int)answer.Status;
             // A 401 whose body carries a "subject-" refusal is turned into a 409, so the preview

@@ -29,24 +29,29 @@ internal sealed class MagnoliaReviewGuestPreview : IReviewGuestPreviewExtension
             return Refuse(404, "magnolia.preview-not-served", $"Magnolia serves only /.rest/ixrovik/v1/delivery/{{path}} to a review guest; \"{read.VendorPath}\" is not one of them.");
 
         (string? user, string? refusal) = Scope(guest);
-        // Scope refusals come before the environment check, so a review with no pages or no
-        // reviewer user is refused even in an environment the mount does not serve.
+        // Scope refusals come before the read, so a review with no pages or no reviewer user is
+        // refused without asking Magnolia.
         if (refusal != null)
             return Refuse(403, "magnolia.preview-review-guest-not-served", refusal);
 
-        if (!_mount.CanServe(read.Environment))
-            return Refuse(403, "magnolia.preview-environment-not-served", $"mount {_mount.Mount.Key.Value} does not serve environment \"{read.Environment}\" (its default mode is {_mount.AnswerMode})");
-
-        // The null-forgiving operator holds because Scope returns a non-null user whenever it
-        // returns no refusal.
-        ConnectorRawAnswer answer = await _mount.PerformAsRole(
-            user!, Ixrovik.Magnolia.Protocol.Answers.ConnectorStatus.PersonRole, read.Environment, client => client.RawGetAsRoleAsync(endpoint, cancellationToken)).ConfigureAwait(false);
-
-        if (answer.ReadFailed)
-            return Refuse(502, "magnolia.connector-outage", $"mount {_mount.Mount.Key.Value} names no AEM to serve this preview from");
-        if (answer.TimedOut)
+        // The null-forgiving operator holds because Scope returns no refusal only for a mount that
+        // names its reviewer user; the read is signed for that user.
+        ConnectorRawAnswer answer;
+        try
+        {
+            answer = await _mount.Reads.Client.GetRawAsync(endpoint, null, _mount.ReviewUser!, cancellationToken).ConfigureAwait(false);
+        }
+        // The connector client raises an unreachable Magnolia and its own timeout rather than answering them.
+        catch (HttpRequestException)
+        {
+            return Refuse(502, "magnolia.connector-outage", $"mount {_mount.Mount.Key.Value} could not reach Magnolia to serve this preview from");
+        }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
             return Refuse(504, "magnolia.connector-timeout", "Magnolia did not answer before the connector gave up");
-        if (answer.Refused)
+        }
+
+        if (!answer.Succeeded)
         {
             int status = (int)answer.Status;
             // Both 401 and 403 from Magnolia become a 403 that points at the reviewer user's
