@@ -3,9 +3,9 @@ using Ixrovik.Extensions.Preview;
 
 namespace Ixrovik.Contentful.Preview;
 
-// Serves a review guest's preview reads from Contentful: the guest is admitted, the read is
-// made with the guest's own key, and the answer is passed on as JSON, as "not found", or as a
-// named refusal.
+// Serves a review guest's preview reads from Contentful: the read is made with the space's
+// preview key, the guest's review admits what it grants, and the answer is passed on as JSON,
+// as "not found", or as a named refusal.
 internal sealed class ContentfulReviewGuestPreview : IReviewGuestPreviewExtension
 {
     private readonly IContentfulPreviewApi _api;
@@ -39,47 +39,56 @@ internal sealed class ContentfulReviewGuestPreview : IReviewGuestPreviewExtensio
     public async Task<PersonPreviewAnswer> ServeReviewGuestAsync(PersonPreviewRead read,
         PersonPreviewReviewGuest guest, CancellationToken cancellationToken)
     {
-        // The invocation carries the request path, so admission sees exactly which resource the
-        // guest is about to read.
         ContentfulPreviewRequest request = ContentfulPreviewKinds.TypeFor(read);
-        var invocation = new ContentfulReviewGuestAdmission.Invocation(
-            nameof(ContentfulReviewGuestPreview),
-            nameof(ServeReviewGuestAsync),
-            PathOf(request));
-
-        ContentfulReviewGuestAdmission.Scope scope =
-            await _admission.AdmitAsync(read, guest, invocation, cancellationToken)
-                .ConfigureAwait(false);
-        // A refused guest gets the refusal as is, and nothing is read from Contentful.
-        if (scope.Refuse is { } refused)
+        // Without the space's preview key no guest is served, and nothing is read from Contentful.
+        if (!_api.HasKey)
         {
-            return refused;
+            return Refuse(403, "preview-review-guest-not-served", ContentfulReviewGuestAccess.NoKeyRefusal(_options));
         }
+
+        // The admission's own lookups of parents and the content model read with the same key.
+        var scope = new ContentfulReviewGuestAdmission.Scope(guest, _api.GetAsync, true);
 
         ContentfulPreviewApiAnswer answer;
-        // The admission scope is ended in finally, so it closes even when the read throws or is
-        // cancelled. It closes before the answer is inspected.
         try
         {
-            answer = await _api.ReadAsync(request, scope.Access.AccessToken, cancellationToken)
+            answer = await _api.GetAsync(PathOf(request) + QueryOf(read.Query), cancellationToken)
                 .ConfigureAwait(false);
+
+            // A 404 is checked before the success range, so it becomes "not found" rather than a
+            // refusal.
+            if (answer.Status == (int)HttpStatusCode.NotFound)
+            {
+                return NotFound(request);
+            }
+
+            // Any 2xx counts as success, from 200 through 299. Every other status is named by Failed.
+            if (answer.Status < 200 || answer.Status >= 300)
+            {
+                return Failed(answer);
+            }
+
+            // The key reads the whole environment, so the admission keeps only what the review grants:
+            // an entry outside it is not found, and a collection loses the entries it rules out.
+            if (request.Kind == ContentfulPreviewKind.Entry
+                && !await _admission.AdmitsAsync(answer.Body, scope, cancellationToken).ConfigureAwait(false))
+            {
+                return NotFound(request);
+            }
+
+            if (request.Kind == ContentfulPreviewKind.Entries)
+            {
+                await _admission.ScopeCollectionAsync(answer.Body, scope, cancellationToken).ConfigureAwait(false);
+            }
         }
-        finally
+        catch (ContentfulReviewGuestAdmission.ModelUnavailableException unavailable)
         {
-            await _admission.EndAsync(scope, invocation, cancellationToken).ConfigureAwait(false);
+            // The content model could not be read, so nothing can be admitted; a model read that
+            // answered 2xx is still named by Failed, as unavailable.
+            return Failed(unavailable.Answer);
         }
 
-        // A 404 is checked before the success range, so it becomes "not found" rather than a
-        // refusal.
-        if (answer.Status == (int)HttpStatusCode.NotFound)
-        {
-            return NotFound(request);
-        }
-
-        // Any 2xx counts as success, from 200 through 299. Every other status is named by Failed.
-        return answer.Status >= 200 && answer.Status < 300
-            ? ContentfulPreviewShape.Json(answer.Body)
-            : Failed(answer);
+        return ContentfulPreviewShape.Answer(answer.Status, answer.Body);
     }
 
     /// <summary>
