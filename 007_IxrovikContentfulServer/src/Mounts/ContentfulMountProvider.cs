@@ -594,17 +594,17 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
             options,
             Services.GetRequiredService<ILoggerFactory>().CreateLogger<ContentfulItemProvider>(),
             writeFeedback: Services.GetService<IContentWriteFeedback>(),
-            actorSubjects: actors,
-            linkedTokens: tokens,
+            actingSubjectAccessor: actors,
+            linkedTokenSource: tokens,
             maintenanceFeedback: Services.GetService<IContentMaintenanceFeedback>(),
             mediaSagaJournal: Services.GetService<IContentMediaSagaJournal>(),
             linkedTokenHealth: Services.GetService<ILinkedCmsTokenHealthSink>(),
-            answerLedger: Services.GetService<ContentfulCmaAnswerLedger>(),
-            issuedUpdateIds: Services.GetService<ContentfulIssuedIds>(),
-            personItems: Services.GetService<ContentfulPersonItemCache>(),
+            cmaAnswers: Services.GetService<ContentfulCmaAnswerLedger>(),
+            issuedIds: Services.GetService<ContentfulIssuedIds>(),
+            itemCache: Services.GetService<ContentfulPersonItemCache>(),
             modelCache: Services.GetService<ContentfulModelCache>(),
-            localWriteJournal: Services.GetService<ILocalWriteJournal>(),
-            componentThumbnailStore: Services.GetService<IComponentThumbnailStore>());
+            writeJournal: Services.GetService<ILocalWriteJournal>(),
+            componentThumbnails: Services.GetService<IComponentThumbnailStore>());
         // If binding or initialization fails the candidate is disposed, so a failed build leaks no
         // provider.
         try
