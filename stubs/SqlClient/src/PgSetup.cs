@@ -16,7 +16,7 @@ internal static class PgSetup
 	{
 		string key = pg.Host + ":" + pg.Port + "/" + pg.Database;
 		lock (Done) if (Done.Contains(key)) return;
-		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v5()') IS NOT NULL", pg))
+		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v6()') IS NOT NULL", pg))
 		{
 			if (check.ExecuteScalar() is not true)
 			{
@@ -35,6 +35,9 @@ CREATE SCHEMA IF NOT EXISTS sys;
 CREATE TABLE IF NOT EXISTS tsql.procs (name text PRIMARY KEY, params text NOT NULL, body text NOT NULL);
 CREATE TABLE IF NOT EXISTS tsql.names (lower text PRIMARY KEY, original text NOT NULL, is_bit boolean NOT NULL DEFAULT false);
 CREATE TABLE IF NOT EXISTS tsql.types (name text PRIMARY KEY, columns text NOT NULL, names text NOT NULL);
+CREATE SEQUENCE IF NOT EXISTS tsql.rowversion;
+CREATE OR REPLACE FUNCTION tsql.rowversion_touch() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN NEW := jsonb_populate_record(NEW, jsonb_build_object(TG_ARGV[0], int8send(nextval('tsql.rowversion')))); RETURN NEW; END $$;
 CREATE OR REPLACE FUNCTION public.sysutcdatetime() RETURNS timestamp LANGUAGE sql STABLE AS $$ SELECT statement_timestamp() AT TIME ZONE 'UTC' $$;
 CREATE OR REPLACE FUNCTION public.getutcdate() RETURNS timestamp LANGUAGE sql STABLE AS $$ SELECT statement_timestamp() AT TIME ZONE 'UTC' $$;
 CREATE OR REPLACE FUNCTION public.getdate() RETURNS timestamp LANGUAGE sql STABLE AS $$ SELECT statement_timestamp() AT TIME ZONE 'UTC' $$;
@@ -209,6 +212,6 @@ CREATE OR REPLACE VIEW sys.columns AS SELECT a.attname::text AS name, a.attrelid
 CREATE OR REPLACE VIEW sys.types AS SELECT name, CASE WHEN true THEN 1 END AS is_table_type, abs(hashtext(name)) AS user_type_id FROM tsql.types;
 CREATE OR REPLACE VIEW sys.table_types AS SELECT * FROM sys.types;
 CREATE OR REPLACE VIEW sys.procedures AS SELECT name, object_id, schema_id FROM sys.objects WHERE type = 'P';
-CREATE OR REPLACE FUNCTION public.tsql_setup_v5() RETURNS void LANGUAGE sql AS $$ SELECT $$;
+CREATE OR REPLACE FUNCTION public.tsql_setup_v6() RETURNS void LANGUAGE sql AS $$ SELECT $$;
 """;
 }

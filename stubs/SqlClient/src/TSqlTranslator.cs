@@ -31,6 +31,7 @@ internal sealed class TSqlTranslator
 	private List<Tok> t;
 	private bool _catalog;
 	private int _aliasSeq;
+	private string _rowVersion;
 	public readonly Dictionary<string, string> Names = new(StringComparer.Ordinal);
 	/// <summary>Columns of a CREATE TABLE / ALTER TABLE ADD on a permanent table: spelling as written and whether it is bit.</summary>
 	public readonly List<(string Name, bool Bit)> Columns = new();
@@ -601,6 +602,9 @@ internal sealed class TSqlTranslator
 		string name = RenderList(t.GetRange(i, ne - i));
 		var sb = new StringBuilder(temp ? "CREATE TEMP TABLE " : "CREATE TABLE ").Append(name).Append(" (").Append(cols).Append(')');
 		foreach (var ix in indexes) sb.Append(";\n").Append(ix.Replace("{table}", name));
+		if (_rowVersion != null)
+			sb.Append(";\nCREATE TRIGGER ").Append(Quote("rv_" + t[ne - 1].T)).Append(" BEFORE UPDATE ON ").Append(name)
+				.Append(" FOR EACH ROW EXECUTE FUNCTION tsql.rowversion_touch(").Append("'" + _rowVersion.ToLowerInvariant().Replace("'", "''") + "'").Append(')');
 		return sb.ToString();
 	}
 
@@ -665,6 +669,8 @@ internal sealed class TSqlTranslator
 			if (te < b && t[te].K == TK.Dot) te += 2;
 			if (te < b && t[te].K == TK.LP) te = Close(t, te) + 1;
 			sb.Append(MapType(j, te));
+			// rowversion: a fresh 8-byte value on insert (here) and on every update (trigger, see CreateTable).
+			if (t[j].IsAny("ROWVERSION", "TIMESTAMP")) { sb.Append(" DEFAULT int8send(nextval('tsql.rowversion'))"); _rowVersion = t[a].T; }
 			for (int k = te; k < b; k++)
 			{
 				if (t[k].Is("IDENTITY"))
