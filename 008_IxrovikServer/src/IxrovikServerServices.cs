@@ -472,6 +472,7 @@ public static partial class IxrovikServerServices
         // LDB 105: the webhook subsystem — SQL-backed definitions/outbox, signing, bounded
         // delivery. Fire-and-forget: nothing registered here gates boot or the durable write.
         builder.Services.AddIxrovikContentWebhooks(ixrovikConnection);
+        builder.Services.AddContentServiceReadGrants();
 
         // TSI 042 slice 2: per-rendering-definition creator thumbnails — the rendering-item
         // UI route, the listing query, and the browse cache live in the hosting process.

@@ -334,7 +334,7 @@ public static class SettingsExportCommand
         {
             for (var directory = new DirectoryInfo(Path.GetFullPath(start)); directory is not null; directory = directory.Parent)
             {
-                if (Directory.Exists(Path.Combine(directory.FullName, "backend", "Ixrovik.Core")))
+                if (Directory.Exists(Path.Combine(directory.FullName, "backend", "Ixrovik.Core")) || File.Exists(Path.Combine(directory.FullName, "016_Ixrovik", "Ixrovik.Core.csproj")))
                     return directory.FullName;
             }
         }

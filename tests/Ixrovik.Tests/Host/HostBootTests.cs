@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Ixrovik.Contentful.Server;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Hosting;
 using Ixrovik.Magnolia.Server;
@@ -65,6 +66,7 @@ public sealed class HostBootTests : IClassFixture<HostBootTests.BootedHost>
 	[Theory]
 	[InlineData("--settings-import", "status", 0, "\"Phase\"")]
 	[InlineData("--projection-retirement", "status", 0, "phase:")]
+	[InlineData("--settings-export", "verify", 0, "ok   root-settings")]
 	[InlineData("--settings-import", "no-such-verb", 2, "usage: --settings-import")]
 	public async Task EachCommandPrintsItsReportAndExitsWithItsCode(string command, string verb, int exitCode, string report)
 	{
@@ -114,9 +116,9 @@ public sealed class HostBootTests : IClassFixture<HostBootTests.BootedHost>
 		private WebApplication? _app;
 		private Action _restore = () => { };
 
-		/// <summary>The program's modules, in its order (the Contentful module is not built yet).</summary>
+		/// <summary>The program's four modules, in its order.</summary>
 		public static IReadOnlyList<IContentIntegrationModule> Modules =>
-			[new UmbracoIntegrationModule(), new Typo3IntegrationModule(), new MagnoliaIntegrationModule()];
+			[new ContentfulIntegrationModule(), new UmbracoIntegrationModule(), new Typo3IntegrationModule(), new MagnoliaIntegrationModule()];
 
 		public string[] Args(params string[] command) =>
 		[
