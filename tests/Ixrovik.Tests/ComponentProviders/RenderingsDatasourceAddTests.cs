@@ -23,7 +23,7 @@ public class RenderingsDatasourceAddTests
         public Guid? GetDefaultDeviceId(string storeId) => null;
     }
 
-    private sealed class QuietLog : ITraceLog
+    internal sealed class QuietLog : ITraceLog
     {
         public void Info<T>(string message) { }
         public void Info(string message) { }
@@ -41,7 +41,7 @@ public class RenderingsDatasourceAddTests
         public void IfTracing<T>(Action<ITraceLogger> action) { }
     }
 
-    private sealed class Payloads : ILayoutPayloadExtension
+    internal sealed class Payloads : ILayoutPayloadExtension
     {
         public RenderingLayout ReadRendering(string payload, RenderingLayout inherited = null) => throw new NotSupportedException();
         public string CaptureRendering(RenderingLayout rendering) => throw new NotSupportedException();

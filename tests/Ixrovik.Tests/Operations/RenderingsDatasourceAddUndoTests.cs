@@ -10,6 +10,7 @@ using Ixrovik.Content.Layout;
 using Ixrovik.Content.Layout.Model;
 using Ixrovik.Extensions.Layout;
 using Ixrovik.Operations;
+using Ixrovik.Tests.ComponentProviders;
 using Xunit;
 
 namespace Ixrovik.Tests.Operations;
@@ -68,40 +69,10 @@ public class RenderingsDatasourceAddUndoTests
             throw new NotSupportedException();
     }
 
-    private sealed class QuietLog : ITraceLog
-    {
-        public void Info<T>(string message) { }
-        public void Info(string message) { }
-        public void Error<T>(string message) { }
-        public void Error(string message) { }
-        public void Error<T>(Exception exception) { }
-        public void Error(Exception exception) { }
-        public void Error<T>(string message, Exception exception) { }
-        public void Error(string message, Exception exception) { }
-        public void Warn<T>(string message) { }
-        public void Warn<T>(string message, Exception exception) { }
-        public void Warn(string message) { }
-        public void Warn(string message, Exception exception) { }
-        public void Debug<T>(string message) { }
-        public void IfTracing<T>(Action<ITraceLogger> action) { }
-    }
-
-    private sealed class Payloads : ILayoutPayloadExtension
-    {
-        public RenderingLayout ReadRendering(string payload, RenderingLayout inherited = null) => throw new NotSupportedException();
-        public string CaptureRendering(RenderingLayout rendering) => throw new NotSupportedException();
-        public PersonalizationRuleSet ReadRules(string payload) => throw new NotSupportedException();
-        public PersonalizationRuleSet ReadRulesJson(string payload) => throw new NotSupportedException();
-        public string WriteRules(PersonalizationRuleSet rules) => throw new NotSupportedException();
-        public IReadOnlyDictionary<string, string> ReadParameters(string payload) => throw new NotSupportedException();
-        public string WriteParameters(IReadOnlyDictionary<string, string> parameters) => throw new NotSupportedException();
-        public string WriteLayout(LayoutDocument document) => throw new NotSupportedException();
-        public Task<LayoutDocumentView> DocumentViewAsync(ContentRef page, ActingSubject person, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-    }
 
     private static RenderingsComponentProvider Provider(PageStore store) => new RenderingsComponentProvider(
         new ContentItemDescriptor(PageId, "Home", "Home", "/home", Store, "en", 1, Guid.NewGuid(), "Page", Guid.NewGuid(), false),
-        store, new QuietLog(), layoutPayloads: new Payloads());
+        store, new RenderingsDatasourceAddTests.QuietLog(), layoutPayloads: new RenderingsDatasourceAddTests.Payloads());
 
     // The undo request as the forward add's acknowledgement leaves it: the component on "main",
     // its new datasource below the parent, and a final layer that had no definition before.
