@@ -6,6 +6,7 @@ using Ixrovik.Contentful.Server.Mounts;
 using Ixrovik.Contentful.Server.Reads;
 using Ixrovik.Contentful.Server.RenderingHosts;
 using Ixrovik.Contentful.Server.SignIn;
+using Ixrovik.Reviews;
 using Ixrovik.Server.ContentMounts.Settings;
 using Ixrovik.Server.Host;
 using Ixrovik.Server.RenderingHosts;
@@ -31,6 +32,8 @@ public sealed class ContentfulIntegrationModule : IContentIntegrationModule
         builder.Services.AddSingleton<IMountSettingsIntegration<ContentfulMountSettings>, ContentfulMountSettingsIntegration>();
         builder.Services.AddSingleton<IMountSettingsRoutes<ContentfulMountSettings, ContentfulMountConnectionRequest>, ContentfulMountSettingsRoutes>();
         builder.Services.AddMountAccountLinks<ContentfulMountSettings, ContentfulMountAccountLinks>();
+        // Review comments on a Contentful store name the Contentful account that wrote them.
+        builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<ICommentAccountLinks, ContentfulCommentAccountLinks>());
         builder.Services.AddContentfulAuthorizedRequestViews();
         builder.AddContentfulSignIn();
         // A rendering head on a Contentful mount is proposed and given its environment by these two.

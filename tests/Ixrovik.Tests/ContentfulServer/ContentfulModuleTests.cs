@@ -1,5 +1,6 @@
 using Ixrovik.Contentful.Server;
 using Ixrovik.Contentful.Server.Mounts;
+using Ixrovik.Reviews;
 using Ixrovik.Server.ContentMounts;
 using Ixrovik.Server.Host;
 using Ixrovik.Server.RenderingHosts;
@@ -29,6 +30,7 @@ public sealed class ContentfulModuleTests
 
         Assert.Contains(builder.Services, d => d.ServiceType == typeof(MountOwnerCollectionFactory<ContentfulMountProvider>));
         Assert.NotEmpty(app.Services.GetServices<IRenderingHostMountDefaults>());
+        Assert.Single(app.Services.GetServices<ICommentAccountLinks>());
         Assert.Contains("/ixrovik/integrations/contentful/mounts/{mountKey}/connection", routes);
         Assert.Contains("/ixrovik/integrations/contentful/mounts/{mountKey}/oauth/authorize", routes);
         Assert.Contains("/ixrovik/integrations/contentful/mounts/{mountKey}/my-link", routes);
