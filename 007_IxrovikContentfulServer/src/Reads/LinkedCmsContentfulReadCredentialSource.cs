@@ -40,6 +40,11 @@ internal sealed class LinkedCmsContentfulReadCredentialSource : IContentfulLinke
             return ContentfulReadCredentialResolution.Unavailable;
         }
 
+        if (lookup.Status == LinkedTokenStatus.NotLinked)
+        {
+            return ContentfulReadCredentialResolution.NotLinked;
+        }
+
         if (lookup.Status != LinkedTokenStatus.Linked || string.IsNullOrWhiteSpace(lookup.Token))
         {
             return ContentfulReadCredentialResolution.Unavailable;

@@ -15,6 +15,9 @@ public sealed class ContentfulReadCredentialResolution
     /// <summary>A credential exists but cannot be used now.</summary>
     public static ContentfulReadCredentialResolution Unavailable { get; } = new(ContentfulReadCredentialStatus.Unavailable, null);
 
+    /// <summary>The person has no Contentful account linked for the mount's space.</summary>
+    public static ContentfulReadCredentialResolution NotLinked { get; } = new(ContentfulReadCredentialStatus.NotLinked, null);
+
     public ContentfulReadCredentialStatus Status { get; }
 
     /// <summary>The active credential; null unless <see cref="Status"/> is Active.</summary>

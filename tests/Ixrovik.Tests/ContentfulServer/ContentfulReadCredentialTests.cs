@@ -49,9 +49,11 @@ public class ContentfulReadCredentialTests
     [Fact]
     public void NoLinkBlankTokenOrUnreadableVaultGiveNoCredential()
     {
+        var notLinked = new LinkedCmsContentfulReadCredentialSource(new Tokens(_ => new LinkedTokenLookup(LinkedTokenStatus.NotLinked))).Resolve(Mount, Editor);
+        Assert.Equal(ContentfulReadCredentialStatus.NotLinked, notLinked.Status);
+
         var answers = new Func<string, LinkedTokenLookup>[]
         {
-            _ => new LinkedTokenLookup(LinkedTokenStatus.NotLinked),
             _ => new LinkedTokenLookup(LinkedTokenStatus.Linked, " ", 3),
             _ => new LinkedTokenLookup(LinkedTokenStatus.Unavailable),
             _ => throw new InvalidOperationException("vault down"),
