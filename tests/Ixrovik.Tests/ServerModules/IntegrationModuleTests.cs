@@ -17,7 +17,7 @@ namespace Ixrovik.Tests.ServerModules;
 public sealed class IntegrationModuleTests
 {
     /// <summary>Composes one module on a bare host and maps its endpoints; answers its services and route patterns.</summary>
-    private static (IServiceCollection Services, IReadOnlyList<string> Routes) Boot(IContentIntegrationModule module)
+    internal static (IServiceCollection Services, IReadOnlyList<string> Routes) Boot(IContentIntegrationModule module)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = "Production" });
         var context = new HostBootContext([], "test", false, builder.Configuration);
