@@ -32,7 +32,7 @@ internal static class BrowseEndpoints
 {
     public static void MapContentBrowse(this WebApplication app)
     {
-        app.MapGet("/ixrovik/browse/roots", RootsAsync);
+        app.MapGet("/ixrovik/browse/roots", Task<IResult> (HttpContext context) => RootsAsync(context));
 
         app.MapGet("/ixrovik/browse/types", async (HttpContext context) =>
         {
@@ -67,7 +67,7 @@ internal static class BrowseEndpoints
                 }).ConfigureAwait(false);
         });
 
-        app.MapGet("/ixrovik/browse/entries", EntriesAsync);
+        app.MapGet("/ixrovik/browse/entries", Task<IResult> (HttpContext context) => EntriesAsync(context));
     }
 
     /// <summary>The content rows one root-scoped request asks for — the paging and narrowing the rows

@@ -14,7 +14,7 @@ namespace Ixrovik.Server.Canvas;
 internal static class RenderSourceEndpoints
 {
     public const string Path = "/ixrovik/canvas/render-source";
-    public static void MapRenderSource(this WebApplication app) => app.MapPost(Path, ReadAsync);
+    public static void MapRenderSource(this WebApplication app) => app.MapPost(Path, Task<IResult> (HttpContext context) => ReadAsync(context));
     internal static async Task<IResult> ReadAsync(HttpContext context)
     {
         // A runtime auth cookie counts as signed in even when the user context says otherwise.

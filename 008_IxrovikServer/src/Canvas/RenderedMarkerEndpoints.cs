@@ -28,7 +28,7 @@ internal static class RenderedMarkerEndpoints
 
     public static void MapRenderedMarkers(this WebApplication app)
     {
-        app.MapPost(Path, ResolveAsync);
+        app.MapPost(Path, Task<IResult> (HttpContext context) => ResolveAsync(context));
     }
 
     internal static async Task<IResult> ResolveAsync(HttpContext context)

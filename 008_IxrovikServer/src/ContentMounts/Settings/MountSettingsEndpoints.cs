@@ -23,7 +23,7 @@ public static class MountSettingsEndpoints
         ArgumentNullException.ThrowIfNull(group);
 
         group.MapGet("/mounts",
-            (HttpContext context) => ListAsync<TSettings, TRequest>(context));
+            Task<IResult> (HttpContext context) => ListAsync<TSettings, TRequest>(context));
 
         group.MapGet("/mounts/{mountKey}/setup",
             (HttpContext context, string mountKey) => SetupAsync<TSettings, TRequest>(context, mountKey));

@@ -25,7 +25,7 @@ internal static class PersonLinkEndpoints
 	{
 		ArgumentNullException.ThrowIfNull(app);
 
-		_ = app.MapGet(ListPath, ListAsync);
+		_ = app.MapGet(ListPath, Task<IResult> (HttpContext context) => ListAsync(context));
 		_ = app.MapPost("/ixrovik/integrations/my-links/{linkId:long}/unlink", UnlinkAsync);
 
 		// Each registered catalog gets its own completion route, so a provider is answered only
