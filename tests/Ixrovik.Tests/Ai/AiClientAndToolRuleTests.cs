@@ -14,30 +14,13 @@ using Ixrovik.Analytics.Clarity;
 using Ixrovik.Hosting;
 using Ixrovik.Search;
 using Ixrovik.Validation;
+using Ixrovik.Tests.Sql;
 using Xunit;
 
 namespace Ixrovik.Tests.Ai;
 
 public class AiClientAndToolRuleTests
 {
-    private sealed class QuietLog : ITraceLog
-    {
-        public void Info<T>(string message) { }
-        public void Info(string message) { }
-        public void Error<T>(string message) { }
-        public void Error(string message) { }
-        public void Error<T>(Exception exception) { }
-        public void Error(Exception exception) { }
-        public void Error<T>(string message, Exception exception) { }
-        public void Error(string message, Exception exception) { }
-        public void Warn<T>(string message) { }
-        public void Warn<T>(string message, Exception exception) { }
-        public void Warn(string message) { }
-        public void Warn(string message, Exception exception) { }
-        public void Debug<T>(string message) { }
-        public void IfTracing<T>(Action<ITraceLogger> action) { }
-    }
-
     /// <summary>One HTTP answer on a local port; records the request it got.</summary>
     private sealed class OneAnswerServer : IDisposable
     {
@@ -111,7 +94,7 @@ public class AiClientAndToolRuleTests
         using var server = new OneAnswerServer(200, """{"model":"jev-latest","answers":{"a":{"type":"noul","noul":0.8}},"usage":{"input_tokens":12}}""");
         var payload = TypeSafeSearchValidationJson.BuildRequestPayload(null, "news", new[] { new AiSearchValidationCandidate { Id = "a", Name = "News" } });
 
-        var response = await new TypeSafeSystemOneClient("key-1", $"http://127.0.0.1:{server.Port}/v1/", new QuietLog(), "TypeSafe").EvaluateAsync(payload);
+        var response = await new TypeSafeSystemOneClient("key-1", $"http://127.0.0.1:{server.Port}/v1/", new SqlDatabaseFixture.TraceLog(), "TypeSafe").EvaluateAsync(payload);
 
         Assert.True(response.IsSuccess);
         Assert.Equal(("/v1/evaluate", "Bearer key-1", payload), (server.Path, server.Authorization, server.Body));
@@ -124,12 +107,12 @@ public class AiClientAndToolRuleTests
     {
         using (var server = new OneAnswerServer(401, "no"))
         {
-            var refused = await new TypeSafeSystemOneClient("bad", $"http://127.0.0.1:{server.Port}", new QuietLog(), "OpenRouter").EvaluateAsync("{}");
+            var refused = await new TypeSafeSystemOneClient("bad", $"http://127.0.0.1:{server.Port}", new SqlDatabaseFixture.TraceLog(), "OpenRouter").EvaluateAsync("{}");
             Assert.Equal((false, 401), (refused.IsSuccess, refused.StatusCode));
             Assert.Contains("OpenRouter answered 401", refused.Error);
         }
 
-        var unreachable = await new TypeSafeSystemOneClient("key", $"http://127.0.0.1:{FreePort()}", new QuietLog(), "TypeSafe").EvaluateAsync("{}");
+        var unreachable = await new TypeSafeSystemOneClient("key", $"http://127.0.0.1:{FreePort()}", new SqlDatabaseFixture.TraceLog(), "TypeSafe").EvaluateAsync("{}");
         Assert.Equal((false, 0), (unreachable.IsSuccess, unreachable.StatusCode));
         Assert.False(string.IsNullOrEmpty(unreachable.Error));
         Assert.Equal(TypeSafeSearchValidation.DefaultBaseUrl + "/evaluate", TypeSafeSystemOneClient.ResolveEndpointUrl("  "));

@@ -8,6 +8,7 @@ using Ixrovik.Content.Contracts;
 using Ixrovik.Content.Layout;
 using Ixrovik.Content.Layout.Model;
 using Ixrovik.Extensions.Layout;
+using Ixrovik.Tests.Sql;
 using Xunit;
 
 namespace Ixrovik.Tests.ComponentProviders;
@@ -21,24 +22,6 @@ public class RenderingsDatasourceAddTests
     {
         public LayoutDocument GetLayout(string storeId, Guid itemId, string language, int? version, LayoutKind kind) => new LayoutDocument();
         public Guid? GetDefaultDeviceId(string storeId) => null;
-    }
-
-    internal sealed class QuietLog : ITraceLog
-    {
-        public void Info<T>(string message) { }
-        public void Info(string message) { }
-        public void Error<T>(string message) { }
-        public void Error(string message) { }
-        public void Error<T>(Exception exception) { }
-        public void Error(Exception exception) { }
-        public void Error<T>(string message, Exception exception) { }
-        public void Error(string message, Exception exception) { }
-        public void Warn<T>(string message) { }
-        public void Warn<T>(string message, Exception exception) { }
-        public void Warn(string message) { }
-        public void Warn(string message, Exception exception) { }
-        public void Debug<T>(string message) { }
-        public void IfTracing<T>(Action<ITraceLogger> action) { }
     }
 
     internal sealed class Payloads : ILayoutPayloadExtension
@@ -56,7 +39,7 @@ public class RenderingsDatasourceAddTests
 
     private static RenderingsComponentProvider Provider() => new RenderingsComponentProvider(
         new ContentItemDescriptor(PageId, "Home", "Home", "/home", Store, "en", 1, Guid.NewGuid(), "Page", Guid.NewGuid(), false),
-        new Layouts(), new QuietLog(), layoutPayloads: new Payloads());
+        new Layouts(), new SqlDatabaseFixture.TraceLog(), layoutPayloads: new Payloads());
 
     private static ContentEditCoordinate Coordinate(Guid itemId) => new ContentEditCoordinate(new ContentItemAddress(Store, itemId), "en", 1);
 

@@ -11,6 +11,7 @@ using Ixrovik.Content.Layout.Model;
 using Ixrovik.Extensions.Layout;
 using Ixrovik.Operations;
 using Ixrovik.Tests.ComponentProviders;
+using Ixrovik.Tests.Sql;
 using Xunit;
 
 namespace Ixrovik.Tests.Operations;
@@ -72,7 +73,7 @@ public class RenderingsDatasourceAddUndoTests
 
     private static RenderingsComponentProvider Provider(PageStore store) => new RenderingsComponentProvider(
         new ContentItemDescriptor(PageId, "Home", "Home", "/home", Store, "en", 1, Guid.NewGuid(), "Page", Guid.NewGuid(), false),
-        store, new RenderingsDatasourceAddTests.QuietLog(), layoutPayloads: new RenderingsDatasourceAddTests.Payloads());
+        store, new SqlDatabaseFixture.TraceLog(), layoutPayloads: new RenderingsDatasourceAddTests.Payloads());
 
     // The undo request as the forward add's acknowledgement leaves it: the component on "main",
     // its new datasource below the parent, and a final layer that had no definition before.

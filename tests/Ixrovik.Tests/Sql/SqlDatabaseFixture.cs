@@ -49,7 +49,7 @@ public sealed class SqlDatabaseFixture : IDisposable
 		command.ExecuteNonQuery();
 	}
 
-	private sealed class TraceLog : ITraceLog
+	internal sealed class TraceLog : ITraceLog
 	{
 		public void Info<T>(string message) { }
 		public void Info(string message) { }
