@@ -89,6 +89,9 @@ public sealed class AiSearchIndexAndQueryTests : IClassFixture<AiSearchIndexAndQ
 		}
 		var status = await processor.GetStatusAsync();
 		Assert.True(texts.Count == await repository.GetIndexedItemCountAsync(generationId), status.Status + " " + string.Join("; ", status.RecentErrors));
+		// Activation seeds the generation's clusters from its own vectors before it switches over.
+		await repository.PopulateCentroidsAsync(1024, generationId);
+		await repository.ReassignAllClusterIdsAsync(2000, null, generationId);
 		await repository.ActivateGenerationAsync(generationId);
 
 		// The query side as the AI search provider runs it: the active generation's provider and model embed the
