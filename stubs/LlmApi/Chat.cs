@@ -269,12 +269,10 @@ static partial class Chat
         ctx.Response.Headers.CacheControl = "no-cache";
     }
 
-    // One SSE event. The OpenAI-compatible reader strips every "data: " in a line, so any inside
-    // the JSON strings is written with an escaped space.
+    // One SSE event: the JSON on one data line, as the providers write it.
     public static async Task Send(HttpContext ctx, string? eventName, JsonNode data)
     {
-        string line = data.ToJsonString().Replace("data: ", "data:\\u0020");
-        await ctx.Response.WriteAsync((eventName == null ? "" : $"event: {eventName}\n") + "data: " + line + "\n\n");
+        await ctx.Response.WriteAsync((eventName == null ? "" : $"event: {eventName}\n") + "data: " + data.ToJsonString() + "\n\n");
         await ctx.Response.Body.FlushAsync();
     }
 }

@@ -2053,7 +2053,7 @@ namespace Ixrovik.Ai.Clients
                 // numTokens counts every line read, including blank ones. It is only used as the
                 // output figure in callbacks before usage arrives.
                 numTokens++;
-                string data = currentLine.Replace("data: ", "");
+                string data = currentLine.StartsWith("data: ") ? currentLine.Substring(6) : currentLine;
 
                 if (string.IsNullOrWhiteSpace(data) || currentLine.StartsWith(":"))
                 {
