@@ -1,5 +1,6 @@
 using Ixrovik.Ai;
 using Ixrovik.Ai.Clients;
+using Ixrovik.AiSearch.Providers;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Settings;
 using Ixrovik.Settings.Caching;
@@ -125,12 +126,34 @@ public sealed class ProviderChatTests : IClassFixture<LlmApiFixture>, IDisposabl
 		Assert.Equal("You asked: Parse data: 42", reply.Content);
 	}
 
-	/// <summary>A provider pointing at the stand-in and a chat model on it, stored and resolved as the program does.</summary>
-	private AiModel Model(AiProviderConfig provider)
+	[Fact]
+	public async Task EmbeddingsComeBackOnePerInputInInputOrder()
+	{
+		var provider = _settings.Get(Provider(new AiProviderConfig { ProviderType = "openai", ApiKey = "sk-local" }));
+		var factory = new EmbeddingProviderFactory([new OpenAiEmbeddingProvider(_log), new GenericEmbeddingProvider(_log)], _log);
+		using var client = factory.CreateClient(provider);
+
+		var vectors = await client.CreateEmbeddingsBatchAsync(["red apple pie", "red apple", "stock market"], "local-embed", 64);
+		var single = await client.CreateEmbeddingAsync("red apple", "local-embed", 64);
+
+		Assert.IsType<OpenAiEmbeddingClient>(client);
+		Assert.All(vectors, v => Assert.Equal(64, v.Length));
+		Assert.Equal(single, vectors[1]);
+		Assert.NotEqual(vectors[0], vectors[2]);
+	}
+
+	/// <summary>A provider pointing at the stand-in, stored in the settings.</summary>
+	private SettingsId Provider(AiProviderConfig provider)
 	{
 		provider.Name = "Local " + provider.ProviderType;
 		provider.ApiBaseUrl = _api.Origin + "/v1";
-		var providerId = _settings.Create(provider);
+		return _settings.Create(provider);
+	}
+
+	/// <summary>A chat model on a stored provider, resolved by id as the program does.</summary>
+	private AiModel Model(AiProviderConfig provider)
+	{
+		var providerId = Provider(provider);
 		var modelId = ((IAiModelStore)_settings).Create(new AiModelConfig
 		{
 			Key = "local-chat-" + Guid.NewGuid().ToString("N")[..8],
