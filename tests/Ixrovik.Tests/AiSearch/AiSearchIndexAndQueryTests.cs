@@ -1,13 +1,11 @@
 using System.Data.SqlClient;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Ixrovik.AiSearch;
 using Ixrovik.AiSearch.Providers;
 using Ixrovik.DependencyInjection;
 using Ixrovik.Server.Host;
 using Ixrovik.Settings;
 using Ixrovik.Settings.Sql;
+using Ixrovik.Tests.LlmClients;
 using Ixrovik.Tests.Sql;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -20,12 +18,12 @@ namespace Ixrovik.Tests.AiSearch;
 /// embedded and ranked against the stored vectors by the search service.
 /// </summary>
 [Collection("Sql")]
-public sealed class AiSearchIndexAndQueryTests : IClassFixture<AiSearchIndexAndQueryTests.LlmApi>
+public sealed class AiSearchIndexAndQueryTests : IClassFixture<LlmApiFixture>
 {
 	private readonly SqlDatabaseFixture _db;
-	private readonly LlmApi _llm;
+	private readonly LlmApiFixture _llm;
 
-	public AiSearchIndexAndQueryTests(SqlDatabaseFixture db, LlmApi llm)
+	public AiSearchIndexAndQueryTests(SqlDatabaseFixture db, LlmApiFixture llm)
 	{
 		_db = db;
 		_llm = llm;
@@ -36,7 +34,7 @@ public sealed class AiSearchIndexAndQueryTests : IClassFixture<AiSearchIndexAndQ
 	{
 		var log = new SqlDatabaseFixture.TraceLog();
 		var backend = new SqlSettingsBackend(new SqlSettingsDocumentStore(_db.ConnectionString), new SettingsDefaultsProvider());
-		var provider = new AiProviderConfig { Name = "Local", ProviderType = "openai", ApiKey = "local-key", ApiBaseUrl = _llm.BaseUrl + "/v1" };
+		var provider = new AiProviderConfig { Name = "Local", ProviderType = "openai", ApiKey = "local-key", ApiBaseUrl = _llm.Origin + "/v1" };
 		backend.Create(provider);
 		var model = new AiModelConfig { Key = "local-embed", ModelName = "local-embed", Kind = AiModelKind.Embeddings, ProviderId = provider.Id };
 		backend.Create(model);
@@ -109,58 +107,5 @@ public sealed class AiSearchIndexAndQueryTests : IClassFixture<AiSearchIndexAndQ
 		Assert.All(hits, hit => Assert.Equal(store, hit.Store));
 		Assert.Equal(5 / Math.Sqrt(8 * 10), hits[0].Score, 2);
 		Assert.Equal(1 / Math.Sqrt(8 * 11), hits[2].Score, 2);
-	}
-
-	/// <summary>The built LLM provider stand-in (stubs/LlmApi) on a free loopback port, stopped on dispose.</summary>
-	public sealed class LlmApi : IDisposable
-	{
-		private readonly Process _process;
-
-		public LlmApi()
-		{
-			var root = new DirectoryInfo(AppContext.BaseDirectory);
-			while (root != null && !File.Exists(Path.Combine(root.FullName, "Ixrovik.sln")))
-				root = root.Parent;
-			var dll = Path.Combine(root!.FullName, "stubs", "LlmApi", "bin", "Debug", "net10.0", "LlmApi.dll");
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			BaseUrl = "http://127.0.0.1:" + port;
-
-			var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-			start.ArgumentList.Add(dll);
-			start.ArgumentList.Add("--urls");
-			start.ArgumentList.Add(BaseUrl);
-			_process = Process.Start(start)!;
-			_process.OutputDataReceived += (_, _) => { };
-			_process.ErrorDataReceived += (_, _) => { };
-			_process.BeginOutputReadLine();
-			_process.BeginErrorReadLine();
-
-			var deadline = DateTime.UtcNow.AddSeconds(30);
-			while (true)
-			{
-				try
-				{
-					using var probe = new TcpClient();
-					probe.Connect(IPAddress.Loopback, port);
-					return;
-				}
-				catch (SocketException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-				{
-					Thread.Sleep(100);
-				}
-			}
-		}
-
-		public string BaseUrl { get; }
-
-		public void Dispose()
-		{
-			if (!_process.HasExited)
-				_process.Kill(entireProcessTree: true);
-			_process.Dispose();
-		}
 	}
 }
