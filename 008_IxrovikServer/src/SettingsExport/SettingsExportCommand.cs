@@ -137,7 +137,7 @@ public static class SettingsExportCommand
                     // else into Ixrovik.Core's Defaults folder.
                     var retiredPath = !string.IsNullOrWhiteSpace(retireOut)
                         ? Path.Combine(Path.GetFullPath(retireOut), "retired.json")
-                        : Path.Combine(repositoryRoot, "backend", "Ixrovik.Core", "Settings", "Defaults", "retired.json");
+                        : Path.Combine(FindProjectDirectory(repositoryRoot, "Ixrovik.Core") ?? Path.Combine(repositoryRoot, "backend", "Ixrovik.Core"), "Settings", "Defaults", "retired.json");
                     WriteAtomically(retiredPath, retired.ToUtf8Bytes());
                     output.WriteLine($"retired {area}/{id:D}: {retiredPath}");
                     return 0;

@@ -24,19 +24,7 @@ public sealed class HostJobTests : IClassFixture<SignedInHost>
 	public async Task ExportedSettingsAreStagedBackThroughTheCutoverImport()
 	{
 		var folder = Path.Combine(Path.GetTempPath(), "ixrovik-export-" + Guid.NewGuid().ToString("N")[..10]);
-		var console = Console.Out;
-		var restore = HostBootTests.BootedHost.KeepProcessState();
-		Console.SetOut(new StringWriter());
-		try
-		{
-			Assert.Equal(0, await IxrovikHostBootstrap.RunAsync(
-				_jobs.Host.Args("--settings-export", "export", "--out", folder), null, HostBootTests.BootedHost.Modules, null));
-		}
-		finally
-		{
-			Console.SetOut(console);
-			restore();
-		}
+		Assert.Equal(0, await RunCommandAsync("--settings-export", "export", "--out", folder));
 
 		var candidates = Directory.GetFiles(folder, "*.json")
 			.Select(file => JObject.Parse(File.ReadAllText(file)))
@@ -61,6 +49,31 @@ public sealed class HostJobTests : IClassFixture<SignedInHost>
 		Assert.Equal(HttpStatusCode.OK, (await _jobs.PostAsync("/ixrovik/settings-cutover", new { verb = "rollback", breakGlass = BreakGlass })).Status);
 		var (_, reset) = await _jobs.PostAsync("/ixrovik/settings-cutover", new { verb = "reset", breakGlass = BreakGlass });
 		Assert.Equal(0, (int)reset!["phase"]!);
+	}
+
+	[Fact]
+	public async Task ARetiredDefaultIsWrittenIntoTheCoreProjectsDefaultsFolderOfTheCheckout()
+	{
+		// A checkout of the numbered parts, found from the working directory as the command finds it.
+		var checkout = Path.Combine(Path.GetTempPath(), "ixrovik-checkout-" + Guid.NewGuid().ToString("N")[..10]);
+		var defaults = Directory.CreateDirectory(Path.Combine(checkout, "016_Ixrovik", "Settings", "Defaults")).FullName;
+		File.WriteAllText(Path.Combine(checkout, "016_Ixrovik", "Ixrovik.Core.csproj"), "<Project />");
+		File.WriteAllText(Path.Combine(defaults, "project-templates.json"), "{}");
+		var id = Guid.NewGuid();
+		var directory = Environment.CurrentDirectory;
+		Environment.CurrentDirectory = checkout;
+		try
+		{
+			Assert.Equal(0, await RunCommandAsync("--settings-export", "retire", "project-templates/" + id));
+		}
+		finally
+		{
+			Environment.CurrentDirectory = directory;
+		}
+
+		Assert.Contains(id.ToString("D"), File.ReadAllText(Path.Combine(defaults, "retired.json")));
+		Assert.False(Directory.Exists(Path.Combine(checkout, "backend")));
+		Directory.Delete(checkout, recursive: true);
 	}
 
 	[Fact]
@@ -170,5 +183,22 @@ public sealed class HostJobTests : IClassFixture<SignedInHost>
 		Assert.Equal(HttpStatusCode.BadRequest, missing);
 		Assert.Equal("storeId is required.", (string)answer!["error"]!);
 		Assert.Equal(HttpStatusCode.NotFound, (await _jobs.PostAsync("/ixrovik/integrations/webhooks/instructions", new { storeId = "typo3-mount:main" })).Status);
+	}
+
+	/// <summary>Runs one of the program's commands against the booted host's settings, its report unread.</summary>
+	private async Task<int> RunCommandAsync(params string[] command)
+	{
+		var console = Console.Out;
+		var restore = HostBootTests.BootedHost.KeepProcessState();
+		Console.SetOut(new StringWriter());
+		try
+		{
+			return await IxrovikHostBootstrap.RunAsync(_jobs.Host.Args(command), null, HostBootTests.BootedHost.Modules, null);
+		}
+		finally
+		{
+			Console.SetOut(console);
+			restore();
+		}
 	}
 }
