@@ -92,7 +92,7 @@ public sealed class HostJobTests : IClassFixture<SignedInHost>
 	}
 
 	[Fact]
-	public async Task EachIntegrationOffersItsMountSetupAndRefusesAnInvalidConnection()
+	public async Task EachIntegrationOffersItsMountSetupAndTheContentfulSignInAppIsKept()
 	{
 		// "~bWFpbg" is the route token of the mount key "main".
 		foreach (var integration in new[] { "contentful", "umbraco", "typo3", "magnolia" })
@@ -109,6 +109,11 @@ public sealed class HostJobTests : IClassFixture<SignedInHost>
 		});
 		Assert.Equal(HttpStatusCode.BadRequest, refused);
 		Assert.Equal("invalid-settings", (string)answer!["code"]!);
+
+		var (savedApp, _) = await _jobs.PostAsync("/ixrovik/integrations/contentful/oauth-app", new { clientId = "cf-client", clientSecret = "cf-secret", mutationId = Guid.NewGuid() });
+		Assert.Equal(HttpStatusCode.OK, savedApp);
+		var (_, contentful) = await _jobs.GetAsync("/ixrovik/integrations/contentful/mounts");
+		Assert.Equal("cf-client", (string)contentful!["oauthApp"]!["clientId"]!);
 
 		var (_, summary) = await _jobs.GetAsync("/ixrovik/setup/GetStatusSummary");
 		Assert.False((bool)summary!["hasProviders"]!);
