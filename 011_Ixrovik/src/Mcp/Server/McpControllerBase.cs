@@ -33,9 +33,13 @@ namespace Ixrovik.Mcp.Server
         protected McpAccessSettingsProvider SettingsProvider { get; }
         protected override bool RequireIxrovikRequestHeader => false;
 
+        /// <summary>
+        /// The editor's cookie anti-forgery guard is not run here: MCP clients send no cookies and
+        /// prove themselves with bearer tokens, client credentials or the consent token, and every
+        /// answer sets its own caching.
+        /// </summary>
         protected override void OnActionExecuting(ActionExecutingContext filterContext)
         {
-            base.OnActionExecuting(filterContext);
         }
 
         /// <summary>The public endpoint URLs of this instance.</summary>
