@@ -16,7 +16,7 @@ internal static class PgSetup
 	{
 		string key = pg.Host + ":" + pg.Port + "/" + pg.Database;
 		lock (Done) if (Done.Contains(key)) return;
-		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v6()') IS NOT NULL", pg))
+		using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_setup_v7()') IS NOT NULL", pg))
 		{
 			if (check.ExecuteScalar() is not true)
 			{
@@ -212,6 +212,13 @@ CREATE OR REPLACE VIEW sys.columns AS SELECT a.attname::text AS name, a.attrelid
 CREATE OR REPLACE VIEW sys.types AS SELECT name, CASE WHEN true THEN 1 END AS is_table_type, abs(hashtext(name)) AS user_type_id FROM tsql.types;
 CREATE OR REPLACE VIEW sys.table_types AS SELECT * FROM sys.types;
 CREATE OR REPLACE VIEW sys.procedures AS SELECT name, object_id, schema_id FROM sys.objects WHERE type = 'P';
-CREATE OR REPLACE FUNCTION public.tsql_setup_v6() RETURNS void LANGUAGE sql AS $$ SELECT $$;
+-- SUM with SQL Server's result types: int for int, smallint and tinyint, bigint for bigint (PostgreSQL gives bigint and numeric).
+CREATE OR REPLACE AGGREGATE tsql.sum(integer) (SFUNC = int4pl, STYPE = integer);
+CREATE OR REPLACE FUNCTION tsql.sum_smallint(s integer, v smallint) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN v IS NULL THEN s ELSE COALESCE(s, 0) + v END $$;
+CREATE OR REPLACE AGGREGATE tsql.sum(smallint) (SFUNC = tsql.sum_smallint, STYPE = integer);
+CREATE OR REPLACE AGGREGATE tsql.sum(bigint) (SFUNC = int8pl, STYPE = bigint);
+CREATE OR REPLACE AGGREGATE tsql.sum(numeric) (SFUNC = numeric_add, STYPE = numeric);
+CREATE OR REPLACE AGGREGATE tsql.sum(double precision) (SFUNC = float8pl, STYPE = double precision);
+CREATE OR REPLACE FUNCTION public.tsql_setup_v7() RETURNS void LANGUAGE sql AS $$ SELECT $$;
 """;
 }

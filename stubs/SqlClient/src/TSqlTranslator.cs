@@ -991,6 +991,7 @@ internal sealed class TSqlTranslator
 		}
 		if (fname == "substring") { sb.Append("substr(CAST(").Append(R(a[0])).Append(" AS text), ").Append(string.Join(", ", a.Skip(1).Select(R))).Append(')'); return rp; }
 		if (fname == "ceiling") fname = "ceil";
+		if (fname == "sum") fname = "tsql.sum";
 		if (fname == "getdate" || fname == "sysdatetime" || fname == "getutcdate" || fname == "sysutcdatetime" || fname == "sysdatetimeoffset" || fname == "newid") { sb.Append(fname).Append("()"); return rp; }
 		sb.Append(fname).Append('(');
 		for (int n = 0; n < a.Count; n++) { if (n > 0) sb.Append(", "); sb.Append(R(a[n])); }
