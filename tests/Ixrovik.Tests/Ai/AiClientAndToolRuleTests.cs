@@ -195,4 +195,12 @@ public class AiClientAndToolRuleTests
         Assert.Equal("warning", ValidateItemsResponsePolicy.LevelName(level));
         Assert.False(ValidateItemsResponsePolicy.TryParseLevel("42", out _));
     }
+
+    [Fact]
+    public async Task AToolThatAddsItsParametersOneByOneDescribesThem()
+    {
+        var parameters = await new SearchImagesFunction(null, new SqlDatabaseFixture.TraceLog()).GetParametersAsync(null);
+
+        Assert.Contains("store", parameters.properties.Keys);
+    }
 }

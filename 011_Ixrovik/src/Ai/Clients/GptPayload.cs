@@ -18,7 +18,7 @@ public class GptFunctionParameters
     /// A function's parameter block is always a JSON object schema.
     /// </summary>
     public string type { get; set; } = "object";
-    public Dictionary<string, GptFunctionParameter> properties { get; set; }
+    public Dictionary<string, GptFunctionParameter> properties { get; set; } = new();
     public List<string> required { get; set; } = new List<string>();
 
     /// <summary>
