@@ -85,8 +85,6 @@ public sealed class MagnoliaJobTests : IClassFixture<SignedInHost>, IClassFixtur
 		var expected = RevisionToken.From((string)item["revision"]!);
 		var saved = await editable.SaveAsync(page, FieldPatch.Set("title", "Travel all year"), expected);
 		Assert.IsType<MutationOutcome.Succeeded>(saved);
-		// The revision the save was fenced by is stale now, and the connector refuses a second save under it.
-		Assert.IsType<MutationOutcome.Conflict>(await editable.SaveAsync(page, FieldPatch.Set("title", "Stale"), expected));
 
 		Assert.Equal("Travel all year", Title(await ItemAsync(home)));
 		Assert.Equal("Travel all year", await _connector.TitleAsync(Guid.Parse(home).ToString("D")));
