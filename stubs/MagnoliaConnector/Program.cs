@@ -59,7 +59,7 @@ app.Use(async (context, next) =>
     var signed = new SignedRequest(Connector.Scheme, header(ConnectorHeaders.KeyId), installation,
         request.Scheme + "://" + request.Host.Value, request.Method, cut < 0 ? target : target[..cut], cut < 0 ? "" : target[(cut + 1)..],
         stamp, header(ConnectorHeaders.Nonce), header(ConnectorHeaders.Subject), header(ConnectorHeaders.Mutation),
-        body.Length == 0 && request.ContentType is null ? "" : request.ContentType!.Split(';')[0].Trim(), body);
+        request.ContentType?.Split(';')[0].Trim() ?? "", body);
     IResult? refused = null;
     if (signed.KeyId != keyId || !RequestSigner.Verify(signed, key, header(ConnectorHeaders.Signature)))
         refused = Refuse(context, 401, "signature-invalid", "The request is not signed by this installation's key.");
