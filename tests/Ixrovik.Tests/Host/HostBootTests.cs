@@ -156,6 +156,9 @@ public sealed class HostBootTests : IClassFixture<HostBootTests.BootedHost>
 		{
 			if (_app != null)
 			{
+				// The content broadcaster's pending change notices would fire after the container
+				// is given back; detaching drops them with the host.
+				_app.Services.GetService<Ixrovik.Operations.EventBroadcaster>()?.Detach();
 				await _app.StopAsync();
 				await _app.DisposeAsync();
 			}

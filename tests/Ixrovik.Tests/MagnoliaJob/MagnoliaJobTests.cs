@@ -32,7 +32,7 @@ public sealed class MagnoliaJobTests : IClassFixture<SignedInHost>, IClassFixtur
 	}
 
 	[Fact]
-	public async Task TheConnectorRefusesAnotherKeyAndAnswersTheMountsOwnWithItsInstallation()
+	public async Task AMountIsConnectedBrowsedAndAPageFieldEditedThroughTheConnector()
 	{
 		// Another secret signs every call differently, so the connector refuses the status read and nothing is saved.
 		var before = await MountRevisionAsync();
@@ -46,13 +46,6 @@ public sealed class MagnoliaJobTests : IClassFixture<SignedInHost>, IClassFixtur
 		Assert.Equal(_connector.Installation, (string)answer!["installation"]!["id"]!);
 		Assert.Equal(["en"], answer["installation"]!["locales"]!.Select(locale => (string)locale!));
 		Assert.Equal("protected", (string)answer["installation"]!["evidence"]!);
-	}
-
-	[Fact(Skip = "Needs two mends outside this area: 008 InMemoryContentStoreRegistry.Replace takes a first registration (previous null) and a retirement (next null), "
-		+ "and 011 EventBroadcaster's debounced flush after a save resolves a trace log the neutral host does not compose, which crashes the test process.")]
-	public async Task AMountIsConnectedBrowsedAndAPageFieldEditedThroughTheConnector()
-	{
-		Assert.Equal(HttpStatusCode.Accepted, (await ConnectAsync(_connector.Key)).Status);
 		await ActiveAsync();
 
 		var (_, users) = await _jobs.GetAsync("/ixrovik/security/users");
@@ -73,8 +66,8 @@ public sealed class MagnoliaJobTests : IClassFixture<SignedInHost>, IClassFixtur
 		Assert.Equal("Travel home", Title(item));
 
 		// The editor's edit route keeps the licence in force: the licence server this host names refuses.
-		var (refused, _) = await _jobs.PostAsync("/ixrovik/Edit?sessionId=" + Guid.NewGuid(), new { type = "edit-field", itemId = home, fieldName = "title", value = "Travel all year" });
-		Assert.Equal(HttpStatusCode.Forbidden, refused);
+		var (editRefused, _) = await _jobs.PostAsync("/ixrovik/Edit?sessionId=" + Guid.NewGuid(), new { type = "edit-field", itemId = home, fieldName = "title", value = "Travel all year" });
+		Assert.Equal(HttpStatusCode.Forbidden, editRefused);
 
 		// The same save the edit route makes past the licence: the mount's editable face, as the linked Magnolia user.
 		var owners = _jobs.Host.Services.GetRequiredService<MountOwnerCollectionFactory<MagnoliaMountProvider>>();
