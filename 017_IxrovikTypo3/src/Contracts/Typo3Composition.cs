@@ -111,7 +111,7 @@ internal sealed class Typo3Composition : IContentComposition
         new(ContentOperation.CompositionAdd, OperationGuarantee.Atomic),
         new(ContentOperation.CompositionRemove, OperationGuarantee.Atomic),
         new(ContentOperation.CompositionMove, OperationGuarantee.Atomic),
-        new(ContentOperation.Restore, OperationGuarantee.BestEffort),
+        new(ContentOperation.CompositionRestore, OperationGuarantee.BestEffort),
         new(ContentOperation.CompositionPaste, OperationGuarantee.Atomic),
     ];
 
