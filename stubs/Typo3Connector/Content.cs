@@ -37,6 +37,7 @@ public sealed class Content
     public const long OptInGroup = 2;
     private const int Language = 0;
 
+    private readonly string _installation;
     private readonly long _workspace;
     private readonly object _lock = new();
     private readonly List<Record> _records;
@@ -47,8 +48,9 @@ public sealed class Content
     private readonly BackendUser _editor = new(3, "editor", "editor@example.test");
     private long _seq = 1;
 
-    public Content(long workspace)
+    public Content(string installation, long workspace)
     {
+        _installation = installation;
         _workspace = workspace;
         _records =
         [
@@ -205,7 +207,7 @@ public sealed class Content
 
     private CoordinateAnswer Coordinate(Record record) => new(
         record.Table, record.Uid, Language,
-        new Guid(MD5.HashData(Encoding.UTF8.GetBytes(record.Table + ":" + record.Uid))).ToString("D"),
+        RecordGuid(record).ToString("D"),
         Token(record),
         new CoordinateState(0, record.Version),
         new CoordinateAccess(true, true, true, true, record.Table == "pages", record.Table == "pages"),
@@ -226,6 +228,15 @@ public sealed class Content
         var location = Hash(record.Pid + ":" + record.Sorting + ":" + _workspace);
         return string.Join('.', RevisionTokens.Scheme, record.Table, record.Uid, Language, record.Ord, own, item, location, "", "", "");
     }
+
+    /// <summary>
+    /// The identity the connector states for a record: named over Ixrovik's record namespace from
+    /// the installation, the workspace and the address, as the integration names it too.
+    /// </summary>
+    private Guid RecordGuid(Record record) => UUIDNext.Uuid.NewNameBased(RecordNamespace,
+        "ixrovik-record:" + _installation + ":" + _workspace + ":" + record.Table + ":" + record.Uid);
+
+    private static readonly Guid RecordNamespace = new("5d1f6a0e-7c3b-4e52-9a1d-3f0b8c6e2a47");
 
     private static string Hash(string text) => Base64Url.EncodeToString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 }

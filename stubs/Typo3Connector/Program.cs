@@ -24,7 +24,7 @@ var access = new Signatures(
     builder.Configuration["Key"] ?? Signatures.DefaultKey,
     builder.Configuration["Installation"] ?? Signatures.DefaultInstallation,
     long.Parse(builder.Configuration["Workspace"] ?? "1", System.Globalization.CultureInfo.InvariantCulture));
-var content = new Content(access.Workspace);
+var content = new Content(access.Installation, access.Workspace);
 const string Root = "/typo3/ixrovik/v1/";
 
 // The backend entry point, answered unsigned: it says this is a TYPO3 site.
@@ -65,7 +65,7 @@ app.MapGet(Root + "schema", () => Results.Json(Content.Schema));
 
 app.MapGet(Root + "whoami", (HttpContext context) =>
     content.User(context.Request.Headers["X-Ixrovik-Subject"]) is { } user
-        ? Results.Json(new ConnectorWhoAmI(user.Uid, user.Name, true, false,
+        ? Results.Json(new ConnectorWhoAmI(user.Uid, user.Uid.ToString(System.Globalization.CultureInfo.InvariantCulture), true, false,
             [new WhoAmIGroup(Content.OptInGroup, "Ixrovik editors")],
             [new WhoAmIWorkspace(access.Workspace, "Ixrovik", "member")]))
         : Refusals.Of(403, "subject-unknown"));

@@ -171,9 +171,9 @@ internal sealed class Typo3EditableContent : IEditableContent, IContentBackendDe
         if (parts is not null)
             _reads.Seen.Note(_reader, item.Id, parts.Ord);
         var browse = new Typo3ContentBrowse(_reads, _reader);
-        var displayName = item.Kind == Typo3ItemKind.Page
-            ? browse.DisplayNameOf(item, language)
-            : null;
+        // Every item is named: a content element's view states its container, and a parent is
+        // stated with the item's name.
+        var displayName = browse.DisplayNameOf(item, language);
         // The container a content element sits in: the nearest ancestor.
         var containerId = item.Kind != Typo3ItemKind.Page && ancestorChain.Count > 0
             ? ancestorChain[^1].Id
