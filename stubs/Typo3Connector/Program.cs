@@ -9,8 +9,6 @@
 // Start: dotnet stubs/Typo3Connector/bin/Debug/net10.0/Typo3Connector.dll --urls http://127.0.0.1:5280
 //   [--KeyId ixrovik-local] [--Key <unpadded base64url, 32+ bytes>] [--Installation <guid>] [--Workspace 1]
 // and connect a TYPO3 mount to that address with the same key id, key, installation and workspace.
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using Ixrovik.Typo3.Protocol.Answers;
 using Ixrovik.Typo3.Protocol.Requests;
 using Typo3Connector;
