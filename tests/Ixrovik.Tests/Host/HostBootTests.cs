@@ -176,11 +176,26 @@ public sealed class HostBootTests : IClassFixture<HostBootTests.BootedHost>
 		{
 			var services = ServiceLocator.ServiceProvider;
 			var settings = HostSettings.Current;
+			ForgetLocatedServices();
 			return () =>
 			{
 				ServiceLocator.ServiceProvider = services;
 				HostSettings.Current = settings;
+				ForgetLocatedServices();
 			};
+		}
+
+		/// <summary>
+		/// The static facades keep the services they first located (LocatedOnce); each host here
+		/// has its own container, so they locate again from the one that is current.
+		/// </summary>
+		private static void ForgetLocatedServices()
+		{
+			const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+			foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(assembly => assembly.GetName().Name!.StartsWith("Ixrovik", StringComparison.Ordinal)))
+				foreach (var type in assembly.GetTypes().Where(type => !type.ContainsGenericParameters))
+					foreach (var field in type.GetFields(statics).Where(field => field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(LocatedOnce<>)))
+						field.FieldType.GetProperty("Value")!.SetValue(field.GetValue(null), null);
 		}
 
 		/// <summary>The host project's folder: its appsettings, scenario overlay and editor page.</summary>
