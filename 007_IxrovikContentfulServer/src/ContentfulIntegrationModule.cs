@@ -36,6 +36,7 @@ public sealed class ContentfulIntegrationModule : IContentIntegrationModule
         builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<ICommentAccountLinks, ContentfulCommentAccountLinks>());
         builder.Services.AddContentfulAuthorizedRequestViews();
         builder.AddContentfulSignIn();
+        builder.Services.TryAddSingleton<IContentfulIntegrationAuthorization, ContentfulIntegrationAuthorization>();
         // A rendering head on a Contentful mount is proposed and given its environment by these two.
         builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IRenderingHostMountDefaults, ContentfulHeadDefaults>());
         builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IRenderingHostMountEnvironment, ContentfulHeadEnvironment>());

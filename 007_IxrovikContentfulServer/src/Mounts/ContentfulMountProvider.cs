@@ -380,8 +380,10 @@ internal sealed class ContentfulMountProvider : MountOwner<ContentfulMountGenera
 		ArgumentNullException.ThrowIfNull(services);
 
 		var options = DeploymentDefaults(services.GetService<IConfiguration>());
-		// UI connections may name an alias, so binding resolves it to a concrete environment.
-		options.EnvironmentBindingMode = ContentfulEnvironmentBindingMode.Alias;
+		// UI connections name the concrete environment picked from the space's list (as
+		// ContentfulMountTargets.Bind does); alias binding needs a service management token, which
+		// these options never carry.
+		options.EnvironmentBindingMode = ContentfulEnvironmentBindingMode.Concrete;
 		var signIn = services.GetService<IOptions<ContentfulSignInOptions>>()?.Value;
 		if (signIn != null)
 		{

@@ -41,7 +41,6 @@ internal sealed class ContentfulComposition : IContentComposition, IComponentDup
         new(ContentOperation.CompositionRemove, OperationGuarantee.Atomic),
         new(ContentOperation.CompositionMove, OperationGuarantee.Atomic),
         new(ContentOperation.CompositionRestore, OperationGuarantee.Atomic),
-        new(ContentOperation.CompositionPaste, OperationGuarantee.Atomic),
         new(ContentOperation.CompositionCompoundCreate, OperationGuarantee.Atomic),
         new(ContentOperation.CompositionPaste, OperationGuarantee.Atomic),
     ];

@@ -67,18 +67,11 @@ public static class ContentfulContractBackend
         ContentCapabilitySet capabilities, bool composition = false, ContentfulMutations mutations = null,
         ContentfulContentMedia media = null, bool replaysLegacy = false)
     {
-        // The nine base rows are declared for every mount. Each optional face adds its own rows
+        // The base rows are declared for every mount. Each optional face adds its own rows
         // below, so a mount-less backend never advertises composition, mutation or media
         // operations it cannot serve.
         var operations = new List<StoreOperationCapability>(9)
         {
-            new(ContentOperation.Read, OperationGuarantee.Atomic),
-            new(ContentOperation.Read, OperationGuarantee.Atomic),
-            new(ContentOperation.Read, OperationGuarantee.Atomic),
-            new(ContentOperation.Read, OperationGuarantee.Atomic),
-            new(ContentOperation.Read, OperationGuarantee.Atomic),
-            new(ContentOperation.Read, OperationGuarantee.Atomic),
-            new(ContentOperation.Read, OperationGuarantee.Atomic),
             new(ContentOperation.Read, OperationGuarantee.Atomic),
             new(ContentOperation.Rollback, OperationGuarantee.Atomic)
         };
