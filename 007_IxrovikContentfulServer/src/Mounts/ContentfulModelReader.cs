@@ -46,7 +46,7 @@ internal sealed class ContentfulModelReader
         // that is read only up to the first thousand.
         using var response = await GetAsync($"{EnvironmentPath}/content_types?limit=1000", cancellationToken).ConfigureAwait(false);
         return response.RootElement.TryGetProperty("items", out var items)
-            ? JsonSerializer.Deserialize<List<Ixrovik.Contentful.Cda.CdaContentType>>(items) ?? []
+            ? JsonSerializer.Deserialize<List<Ixrovik.Contentful.Cda.CdaContentType>>(items, new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? []
             : [];
     }
 
