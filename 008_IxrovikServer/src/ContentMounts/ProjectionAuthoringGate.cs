@@ -19,8 +19,7 @@ public sealed class ProjectionAuthoringGate : IProjectionAuthoringGate
 
     /// <summary>
     /// Allowed when the projection does not ask to be asked. Otherwise the provenance must be the
-    /// actor's own, its mount still served, a service grant still current, and the store's own
-    /// answer decides.
+    /// actor's own, its mount still served and a service grant still current.
     /// </summary>
     public async Task<ProjectionAuthoring> MayAuthorAsync(ContentStoreRegistration projection,
         IRequestProjectionProvenanceExtension provenance, ActingSubject actor,
@@ -40,8 +39,8 @@ public sealed class ProjectionAuthoringGate : IProjectionAuthoringGate
             && (_grants is null || !await _grants.IsGrantedAsync(provenance.Mount, provenance.StoreId,
                 actor.SubjectId, cancellationToken).ConfigureAwait(false)))
             return ProjectionAuthoring.Refused(ProjectionAuthoringStatus.NotGranted);
-        return await extension.MayAuthorAsync(actor, cancellationToken).ConfigureAwait(false)
-               ?? ProjectionAuthoring.Refused(ProjectionAuthoringStatus.NotConnected);
+        // The projection's extension is the one that asked this gate, so it is not asked back.
+        return ProjectionAuthoring.Allowed;
     }
 
     /// <summary>
