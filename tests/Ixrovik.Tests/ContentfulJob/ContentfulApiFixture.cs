@@ -1,10 +1,9 @@
-using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Net.Http.Headers;
 using System.Text;
 using Ixrovik.Tests.Host;
 using Ixrovik.Tests.HostJobs;
+using Ixrovik.Tests.StandIns;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -21,11 +20,11 @@ public sealed class ContentfulApiFixture : IAsyncLifetime
 {
     private readonly Dictionary<string, string?> _previous = new();
     private const string AdminPassword = "Boot-Admin-Pass-1";
-    private Process? _process;
+    private StandInProcess? _standIn;
     private CookieContainer _cookies = new();
 
     /// <summary>Scheme, host and port of the running stand-in, e.g. http://127.0.0.1:40123.</summary>
-    public string Origin { get; private set; } = "";
+    public string Origin => _standIn!.Origin;
 
     public HostBootTests.BootedHost Host { get; } = new();
 
@@ -34,41 +33,7 @@ public sealed class ContentfulApiFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var dll = Path.Combine(RepositoryRoot(), "stubs", "ContentfulApi", "bin", "Debug", "net10.0", "ContentfulApi.dll");
-        if (!File.Exists(dll))
-            throw new FileNotFoundException("Build the solution first (dotnet build Ixrovik.sln): the Contentful stand-in is not built.", dll);
-
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Origin = "http://127.0.0.1:" + port;
-
-        var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(dll);
-        start.ArgumentList.Add("--urls");
-        start.ArgumentList.Add(Origin);
-        _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-
-        using var probe = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(100))
-        {
-            try
-            {
-                (await probe.GetAsync(Origin + "/spaces")).Dispose();
-                break;
-            }
-            catch (HttpRequestException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-            {
-            }
-            catch (TaskCanceledException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-            {
-            }
-        }
+        _standIn = new StandInProcess("ContentfulApi", "/spaces");
 
         Point("Ixrovik__Security__Contentful__AuthorizationEndpoint", Origin + "/oauth/authorize");
         Point("Ixrovik__Security__Contentful__TokenEndpoint", Origin + "/oauth/token");
@@ -133,25 +98,12 @@ public sealed class ContentfulApiFixture : IAsyncLifetime
         await Host.DisposeAsync();
         foreach (var (name, value) in _previous)
             Environment.SetEnvironmentVariable(name, value);
-        if (_process is { HasExited: false })
-            _process.Kill(entireProcessTree: true);
-        _process?.WaitForExit(5000);
-        _process?.Dispose();
+        _standIn?.Dispose();
     }
 
     private void Point(string variable, string value)
     {
         _previous[variable] = Environment.GetEnvironmentVariable(variable);
         Environment.SetEnvironmentVariable(variable, value);
-    }
-
-    private static string RepositoryRoot()
-    {
-        for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory != null; directory = directory.Parent)
-        {
-            if (File.Exists(Path.Combine(directory.FullName, "Ixrovik.sln")))
-                return directory.FullName;
-        }
-        throw new DirectoryNotFoundException("Ixrovik.sln is not above " + AppContext.BaseDirectory);
     }
 }

@@ -1,6 +1,4 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
+using Ixrovik.Tests.StandIns;
 
 namespace Ixrovik.Tests.LlmClients;
 
@@ -10,65 +8,10 @@ namespace Ixrovik.Tests.LlmClients;
 /// </summary>
 public sealed class LlmApiFixture : IDisposable
 {
-	private readonly Process _process;
-
-	public LlmApiFixture()
-	{
-		var dll = Path.Combine(RepositoryRoot(), "stubs", "LlmApi", "bin", "Debug", "net10.0", "LlmApi.dll");
-		if (!File.Exists(dll))
-			throw new FileNotFoundException("Build the solution first (dotnet build Ixrovik.sln): the LLM stand-in is not built.", dll);
-
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
-		Origin = "http://127.0.0.1:" + port;
-
-		var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-		start.ArgumentList.Add(dll);
-		start.ArgumentList.Add("--urls");
-		start.ArgumentList.Add(Origin);
-		_process = Process.Start(start)!;
-		_process.OutputDataReceived += (_, _) => { };
-		_process.ErrorDataReceived += (_, _) => { };
-		_process.BeginOutputReadLine();
-		_process.BeginErrorReadLine();
-
-		using var probe = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-		for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
-		{
-			try
-			{
-				probe.GetAsync(Origin + "/v1/models").GetAwaiter().GetResult().Dispose();
-				return;
-			}
-			catch (HttpRequestException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-			{
-			}
-			catch (TaskCanceledException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-			{
-			}
-		}
-	}
+	private readonly StandInProcess _standIn = new("LlmApi", "/v1/models");
 
 	/// <summary>Scheme, host and port of the running stand-in, e.g. http://127.0.0.1:40123.</summary>
-	public string Origin { get; }
+	public string Origin => _standIn.Origin;
 
-	public void Dispose()
-	{
-		if (!_process.HasExited)
-			_process.Kill(entireProcessTree: true);
-		_process.WaitForExit(5000);
-		_process.Dispose();
-	}
-
-	private static string RepositoryRoot()
-	{
-		for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory != null; directory = directory.Parent)
-		{
-			if (File.Exists(Path.Combine(directory.FullName, "Ixrovik.sln")))
-				return directory.FullName;
-		}
-		throw new DirectoryNotFoundException("Ixrovik.sln is not above " + AppContext.BaseDirectory);
-	}
+	public void Dispose() => _standIn.Dispose();
 }

@@ -1,10 +1,8 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Ixrovik.Magnolia;
 using Ixrovik.Magnolia.Http;
 using Ixrovik.Magnolia.Protocol.Answers;
 using Ixrovik.Magnolia.Protocol.Requests;
+using Ixrovik.Tests.StandIns;
 using Xunit;
 
 namespace Ixrovik.Tests.MagnoliaJob;
@@ -15,48 +13,15 @@ namespace Ixrovik.Tests.MagnoliaJob;
 /// </summary>
 public sealed class MagnoliaConnectorFixture : IDisposable
 {
-	private readonly Process _process;
+	private readonly StandInProcess _standIn;
 
 	public MagnoliaConnectorFixture()
 	{
-		var dll = Path.Combine(RepositoryRoot(), "stubs", "MagnoliaConnector", "bin", "Debug", "net10.0", "MagnoliaConnector.dll");
-		if (!File.Exists(dll))
-			throw new FileNotFoundException("Build the solution first (dotnet build Ixrovik.sln): the Magnolia connector stand-in is not built.", dll);
-
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
-		Origin = "http://127.0.0.1:" + port;
-
-		var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-		foreach (var argument in new[] { dll, "--urls", Origin, "--Connector:Installation", Installation, "--Connector:KeyId", KeyId, "--Connector:Key", Key })
-			start.ArgumentList.Add(argument);
-		_process = Process.Start(start)!;
-		_process.OutputDataReceived += (_, _) => { };
-		_process.ErrorDataReceived += (_, _) => { };
-		_process.BeginOutputReadLine();
-		_process.BeginErrorReadLine();
-
-		using var probe = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-		for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
-		{
-			try
-			{
-				probe.GetAsync(Origin + "/.rest/health/ready").GetAwaiter().GetResult().Dispose();
-				return;
-			}
-			catch (HttpRequestException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-			{
-			}
-			catch (TaskCanceledException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-			{
-			}
-		}
+		_standIn = new StandInProcess("MagnoliaConnector", "/.rest/health/ready", "--Connector:Installation", Installation, "--Connector:KeyId", KeyId, "--Connector:Key", Key);
 	}
 
 	/// <summary>Scheme, host and port of the running stand-in, e.g. http://127.0.0.1:40123.</summary>
-	public string Origin { get; }
+	public string Origin => _standIn.Origin;
 
 	/// <summary>The installation the stand-in answers as.</summary>
 	public string Installation { get; } = "8b2d4f6a-1c3e-4a5b-9d7f-0e2c4a6b8d1f";
@@ -79,21 +44,5 @@ public sealed class MagnoliaConnectorFixture : IDisposable
 		return Assert.Single(answer.Nodes!).Properties!["title"].Value?.GetString();
 	}
 
-	public void Dispose()
-	{
-		if (!_process.HasExited)
-			_process.Kill(entireProcessTree: true);
-		_process.WaitForExit(5000);
-		_process.Dispose();
-	}
-
-	private static string RepositoryRoot()
-	{
-		for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory != null; directory = directory.Parent)
-		{
-			if (File.Exists(Path.Combine(directory.FullName, "Ixrovik.sln")))
-				return directory.FullName;
-		}
-		throw new DirectoryNotFoundException("Ixrovik.sln is not above " + AppContext.BaseDirectory);
-	}
+	public void Dispose() => _standIn.Dispose();
 }
