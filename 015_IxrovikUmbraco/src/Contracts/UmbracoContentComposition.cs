@@ -1089,7 +1089,7 @@ internal sealed class UmbracoContentComposition : IContentComposition
         new StoreOperationCapability(ContentOperation.CompositionMove, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.CompositionRestore, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.CompositionCompoundCreate, OperationGuarantee.Atomic),
-        new StoreOperationCapability(ContentOperation.CompositionAdd, OperationGuarantee.Atomic),
+        new StoreOperationCapability(ContentOperation.CompositionPaste, OperationGuarantee.Atomic),
         new StoreOperationCapability(ContentOperation.UpdateContentMediaFacts, OperationGuarantee.Atomic),
     ];
 

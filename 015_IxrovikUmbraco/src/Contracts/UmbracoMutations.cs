@@ -1397,7 +1397,6 @@ internal sealed class UmbracoMutations : IContentMutations
         new(ContentOperation.MoveToPosition, OperationGuarantee.MultiStep),
         new(ContentOperation.Rename, OperationGuarantee.Atomic),
         new(ContentOperation.Delete, OperationGuarantee.Atomic),
-        new(ContentOperation.Undo, OperationGuarantee.Atomic),
         new(ContentOperation.Restore, OperationGuarantee.Atomic),
         new(ContentOperation.SetThumbnail, OperationGuarantee.MultiStep),
     ];
