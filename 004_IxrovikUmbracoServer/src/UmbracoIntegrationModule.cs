@@ -3,6 +3,7 @@ using Ixrovik.Server.Host;
 using Ixrovik.Server.RenderingHosts;
 using Ixrovik.Umbraco.Server.Integration;
 using Ixrovik.Umbraco.Server.Mounts;
+using Ixrovik.Umbraco.Server.Reads;
 using Ixrovik.Umbraco.Server.RenderingHosts;
 using Ixrovik.Umbraco.Server.SignIn;
 
@@ -22,6 +23,7 @@ public sealed class UmbracoIntegrationModule : IContentIntegrationModule
     {
         ArgumentNullException.ThrowIfNull(builder);
         builder.Services.AddUmbracoMounts();
+        builder.Services.AddUmbracoRequestViews();
         builder.AddUmbracoSignIn();
         // A rendering head on an Umbraco mount is proposed and given its environment by these two.
         builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IRenderingHostMountDefaults, UmbracoHeadDefaults>());

@@ -56,6 +56,9 @@ public sealed class UmbracoConnectorFixture : IDisposable
 	/// <summary>Scheme, host and port of the running stand-in, e.g. http://127.0.0.1:40123.</summary>
 	public string Origin { get; }
 
+	/// <summary>The host's answer to the one mount connection the tests sharing this site make.</summary>
+	public Task<(HttpStatusCode Status, Newtonsoft.Json.Linq.JToken? Body)>? Connection { get; set; }
+
 	public void Dispose()
 	{
 		if (!_process.HasExited)

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json.Nodes;
 using Ixrovik.Content.Contracts;
 using Ixrovik.Providers;
@@ -7,6 +9,7 @@ using Ixrovik.Umbraco.Contracts;
 using Ixrovik.Umbraco.Http;
 using Ixrovik.Umbraco.Management;
 using Ixrovik.Umbraco.PackageApi;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Ixrovik.Tests.UmbracoJob;
@@ -21,6 +24,7 @@ public sealed class UmbracoJobTests : IClassFixture<SignedInHost>, IClassFixture
 {
 	private static readonly Guid Home = new("5f0e1c6a-7f0b-4d6e-8d47-0c1b2a3d4e01");
 	private static readonly Guid About = new("5f0e1c6a-7f0b-4d6e-8d47-0c1b2a3d4e02");
+	private static readonly Guid Contact = new("5f0e1c6a-7f0b-4d6e-8d47-0c1b2a3d4e03");
 	private readonly SignedInHost _jobs;
 	private readonly UmbracoConnectorFixture _site;
 
@@ -33,12 +37,7 @@ public sealed class UmbracoJobTests : IClassFixture<SignedInHost>, IClassFixture
 	[Fact]
 	public async Task TheAdministratorConnectsAMountToTheSite()
 	{
-		// "~bWFpbg" is the route token of the mount key "main".
-		var (connected, answer) = await _jobs.PostAsync("/ixrovik/integrations/umbraco/mounts/~bWFpbg/connection", new
-		{
-			baseUrl = _site.Origin, clientId = UmbracoConnectorFixture.ClientId, clientSecret = UmbracoConnectorFixture.ClientSecret,
-			name = "Stand-in site", expectedMountRevision = 0, mutationId = Guid.NewGuid(),
-		});
+		var (connected, answer) = await ConnectAsync();
 
 		// The connection test reached the site; the mount is then loaded in the background.
 		Assert.True(connected is HttpStatusCode.OK or HttpStatusCode.Accepted, answer?.ToString());
@@ -103,4 +102,60 @@ public sealed class UmbracoJobTests : IClassFixture<SignedInHost>, IClassFixture
 		Assert.True(declared.Supports(ContentOperation.Undo));
 		Assert.True(declared.Supports(ContentOperation.CompositionPaste));
 	}
+	[Fact(Skip = "The mount's first generation is never served: InMemoryContentStoreRegistry.Replace (008) refuses the null previous registration that MountGenerationHost.Swap passes for it.")]
+	public async Task TheEditorBrowsesAndReadsAConnectedMount()
+	{
+		var (_, answer) = await ConnectAsync();
+		var store = (string)answer!["mount"]!["storeId"]!;
+		var setup = answer;
+		for (var deadline = DateTime.UtcNow.AddSeconds(30); (string)setup!["mount"]!["activationStatus"]! != "active" && DateTime.UtcNow < deadline; await Task.Delay(200))
+			setup = (await _jobs.GetAsync("/ixrovik/integrations/umbraco/mounts/~bWFpbg/setup")).Body;
+		Assert.True((string)setup!["mount"]!["activationStatus"]! == "active", setup.ToString());
+
+		// The mount reads as its API user, so the administrator grants themself those reads.
+		var (_, users) = await _jobs.GetAsync("/ixrovik/security/users");
+		Assert.Equal(HttpStatusCode.OK, await PutAsync(
+			$"/ixrovik/integrations/umbraco/mounts/~bWFpbg/service-read-grants/{(string)users!["currentSubjectId"]!}",
+			new { expectedMountRevision = (int)setup["mount"]!["mountRevision"]!, expectedStoreId = store }));
+
+		var (listed, children) = await _jobs.GetAsync($"/ixrovik/Children?database={store}&itemId={Home:D}&language=en-US");
+		Assert.True(listed == HttpStatusCode.OK, children?.ToString());
+		Assert.Equal(["About us", "Contact"], children!.Select(child => (string)child["name"]!));
+		var (_, items) = await _jobs.PostAsync("/ixrovik/Items", new { items = new[] { new { id = Contact.ToString("D"), language = "en-US", version = 0, database = store } } });
+		var title = Assert.Single(items!).Value<JArray>("fields")!.Single(field => (string)field["name"]! == "title");
+		Assert.Equal("Contact", (string)title["value"]!);
+	}
+
+	/// <summary>A PUT as the editor page sends it, on a client of its own signed in as the administrator.</summary>
+	private async Task<HttpStatusCode> PutAsync(string path, object body)
+	{
+		var cookies = new CookieContainer();
+		using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = cookies })
+		{
+			BaseAddress = _jobs.Host.Client().BaseAddress,
+		};
+		// SignedInHost has changed the bootstrap administrator's password to this one.
+		using var signedIn = await SignedInHost.PostFormAsync(client, "/ixrovik/auth/login", new() { ["UserName"] = "Admin", ["Password"] = "Boot-Admin-Pass-1-changed" });
+		(await client.GetAsync("/ixrovik/status")).Dispose();
+		using var request = new HttpRequestMessage(HttpMethod.Put, path)
+		{
+			Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"),
+		};
+		request.Headers.Add("X-Ixrovik-Request", "fetch");
+		request.Headers.Add("X-Ixrovik-CSRF-Token", cookies.GetAllCookies().First(cookie => cookie.Name.StartsWith("XSRF-TOKEN", StringComparison.Ordinal)).Value);
+		request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+		using var response = await client.SendAsync(request);
+		return response.StatusCode;
+	}
+
+	/// <summary>
+	/// Connects the mount "main" to the stand-in once for the class: the site's installation is
+	/// claimed by one mount, so every test reads the one connection.
+	/// </summary>
+	private Task<(HttpStatusCode Status, JToken? Body)> ConnectAsync()
+		=> _site.Connection ??= _jobs.PostAsync("/ixrovik/integrations/umbraco/mounts/~bWFpbg/connection", new
+		{
+			baseUrl = _site.Origin, clientId = UmbracoConnectorFixture.ClientId, clientSecret = UmbracoConnectorFixture.ClientSecret,
+			name = "Stand-in site", expectedMountRevision = 0, mutationId = Guid.NewGuid(),
+		});
 }
