@@ -102,7 +102,7 @@ public sealed class UmbracoJobTests : IClassFixture<SignedInHost>, IClassFixture
 		Assert.True(declared.Supports(ContentOperation.Undo));
 		Assert.True(declared.Supports(ContentOperation.CompositionPaste));
 	}
-	[Fact(Skip = "The mount's first generation is never served: InMemoryContentStoreRegistry.Replace (008) refuses the null previous registration that MountGenerationHost.Swap passes for it.")]
+	[Fact]
 	public async Task TheEditorBrowsesAndReadsAConnectedMount()
 	{
 		var (_, answer) = await ConnectAsync();
