@@ -317,7 +317,12 @@ public static class ContractBrowseTree
             return null;
         }
 
-        return await browse.ChildrenAsync(reference, page ?? ContentPageRequest.First, cancellationToken).ConfigureAwait(false);
+        // One of the store's own roots lists its children through RootChildrenAsync.
+        var roots = await browse.RootsAsync(reference.StoreId, ContentPageRequest.First, cancellationToken).ConfigureAwait(false);
+        var root = roots?.Rows.FirstOrDefault(candidate => candidate.Reference.ItemId == itemId);
+        return root is not null
+            ? await browse.RootChildrenAsync(root.Reference, page ?? ContentPageRequest.First, cancellationToken).ConfigureAwait(false)
+            : await browse.ChildrenAsync(reference, page ?? ContentPageRequest.First, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Every item below one item, walked level by level under one cap for the whole
