@@ -199,7 +199,7 @@ public sealed class HostBootTests : IClassFixture<HostBootTests.BootedHost>
 		}
 
 		/// <summary>The host project's folder: its appsettings, scenario overlay and editor page.</summary>
-		private static string HostFolder()
+		internal static string HostFolder()
 		{
 			for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory != null; directory = directory.Parent)
 			{
@@ -210,9 +210,12 @@ public sealed class HostBootTests : IClassFixture<HostBootTests.BootedHost>
 			throw new DirectoryNotFoundException("host/Ixrovik.Server.Host is not above " + AppContext.BaseDirectory);
 		}
 
-		private void Admin(string sql)
+		private void Admin(string sql) => Admin(_server, sql);
+
+		/// <summary>Runs one statement against the test server's own database.</summary>
+		internal static void Admin(string server, string sql)
 		{
-			using var connection = new SqlConnection(_server);
+			using var connection = new SqlConnection(server);
 			connection.Open();
 			using var command = new SqlCommand(sql, connection);
 			command.ExecuteNonQuery();

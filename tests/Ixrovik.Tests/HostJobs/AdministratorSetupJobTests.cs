@@ -71,7 +71,7 @@ public sealed class AdministratorSetupJobTests : IClassFixture<AdministratorSetu
 
 		public async Task InitializeAsync()
 		{
-			CopyHostFolder(HostFolder(), _root);
+			CopyHostFolder(HostBootTests.BootedHost.HostFolder(), _root);
 			Admin($"CREATE DATABASE [{_name}]");
 			var connectionString = new SqlConnectionStringBuilder(_server) { InitialCatalog = _name }.ConnectionString;
 			_previousDatabase = Environment.GetEnvironmentVariable(DatabaseVariable);
@@ -119,23 +119,6 @@ public sealed class AdministratorSetupJobTests : IClassFixture<AdministratorSetu
 			}
 		}
 
-		private static string HostFolder()
-		{
-			for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory != null; directory = directory.Parent)
-			{
-				var candidate = Path.Combine(directory.FullName, "host", "Ixrovik.Server.Host");
-				if (File.Exists(Path.Combine(candidate, "appsettings.json")))
-					return candidate;
-			}
-			throw new DirectoryNotFoundException("host/Ixrovik.Server.Host is not above " + AppContext.BaseDirectory);
-		}
-
-		private void Admin(string sql)
-		{
-			using var connection = new SqlConnection(_server);
-			connection.Open();
-			using var command = new SqlCommand(sql, connection);
-			command.ExecuteNonQuery();
-		}
+		private void Admin(string sql) => HostBootTests.BootedHost.Admin(_server, sql);
 	}
 }
