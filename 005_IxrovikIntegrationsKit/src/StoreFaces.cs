@@ -64,4 +64,12 @@ public sealed record StoreFaces(
 
     /// <summary>The registration the store contributes: its handle and its services.</summary>
     public ContentStoreRegistration Registration() => new(Store, Services);
+
+    /// <summary>
+    /// A registration of the faces themselves, the change feed and the extensions, with no backend
+    /// composed: the editable face describes its capabilities from it, since the backend asks the
+    /// editable face for them.
+    /// </summary>
+    public ContentStoreRegistration FacesRegistration() =>
+        new(Store, new object?[] { Editable, Access, Undo, Publishing, Browse, Composition, Types, Mutations, Export, Media, Changes }.OfType<object>().Concat(Extensions));
 }

@@ -63,8 +63,19 @@ internal sealed class InMemoryContentStoreRegistry : IContentStoreRegistry
     public void Replace(ContentStoreRegistration previous, ContentStoreRegistration next)
     {
         // A mount's first publication has no registration before it, and a retirement none after.
-        if (previous is null) { if (next is not null) Register(next); return; }
-        if (next is null) { Unregister(previous.Store.Id, previous); return; }
+        if (previous is null)
+        {
+            if (next is not null)
+                Register(next);
+            return;
+        }
+
+        if (next is null)
+        {
+            Unregister(previous.Store.Id, previous);
+            return;
+        }
+
         if (!string.Equals(previous.Store.Id, next.Store.Id, StringComparison.Ordinal))
             throw new ArgumentException("A replacement keeps the store id.", nameof(next));
 

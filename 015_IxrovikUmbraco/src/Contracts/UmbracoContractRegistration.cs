@@ -188,7 +188,7 @@ public static class UmbracoContractRegistration
             () => new StoreOperationCapabilities(store.Id,
                 // Read off the faces themselves: the registration's backend asks this very
                 // declaration for its capabilities, so going through it never returns.
-                new ContentStoreRegistration(store, new object?[] { faces!.Editable, faces.Access, faces.Undo, faces.Publishing, faces.Browse, faces.Composition, faces.Types, faces.Mutations, faces.Media, faces.Changes }.OfType<object>().Concat(faces.Extensions)).Capabilities,
+                faces!.Faces.FacesRegistration().Capabilities,
                 UmbracoEditableContent.OperationsFor(reads.PackagePresent)),
             mount.Writers, mount.Lanes, changeFeed, mount.SharedChangesPublishWithAnyLanguage);
         var undo = new UmbracoUndo(editable, composition, mutations, publishing, media);

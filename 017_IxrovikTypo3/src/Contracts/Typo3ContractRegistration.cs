@@ -140,11 +140,7 @@ public static class Typo3ContractRegistration
             reads, reader, mount.WritePath, mount.Changes,
             // Described from the faces' own services: building the backend for it would read
             // these very capabilities again.
-            () => new(store.Id, new ContentStoreRegistration(store, new object?[]
-                {
-                    faces!.Editable, faces.Access, faces.Undo, faces.Publishing, faces.Browse, faces.Composition,
-                    faces.Types, faces.Mutations, faces.Export, faces.Media, faces.Changes,
-                }.OfType<object>().Concat(faces.Extensions)).Capabilities, Typo3EditableContent.Operations));
+            () => new(store.Id, faces!.FacesRegistration().Capabilities, Typo3EditableContent.Operations));
         // Undo is handed the same editable, mutations and composition instances the faces expose,
         // so it replays through the very services that made the change.
         var composition = new Typo3Composition(reads, reader, mount.WritePath, mount.Changes);

@@ -133,11 +133,9 @@ public static class MagnoliaContractRegistration
         MagnoliaPublishing publishing = new(reads, reader, mount.WritePath, mount.Jobs, feed, mount.Installation.Status.Versions?.Retention);
         // The description callback reads faces lazily; faces is assigned below, so this must only
         // be invoked after Compose returns.
-        // The capabilities are described from the faces' own services: the faces' registration builds their backend,
+        // The capabilities are described from the faces themselves: the faces' registration builds their backend,
         // which asks this editable face for its capabilities, so describing them through it would never end.
-        MagnoliaEditableContent content = new(reads, reader, mount.WritePath, feed, () => new(store.Id, new ContentStoreRegistration(store,
-            [faces!.Editable, faces.Access, faces.Undo, faces.Publishing, faces.Browse, faces.Composition, faces.Types, faces.Mutations, faces.Export, faces.Media, faces.Changes, .. faces.Extensions]).Capabilities,
-            MagnoliaEditableContent.Operations));
+        MagnoliaEditableContent content = new(reads, reader, mount.WritePath, feed, () => new(store.Id, faces!.Faces.FacesRegistration().Capabilities, MagnoliaEditableContent.Operations));
         // Undo is built over the same content, composition and mutations held by the faces, so
         // undoing touches the same write path.
         MagnoliaUndo undo = new(content, composition, mutations);
